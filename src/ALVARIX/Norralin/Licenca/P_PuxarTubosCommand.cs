@@ -1,0 +1,21 @@
+using Hydraulics;
+using Catalog;
+using Calculator;
+using Autodesk.Revit.Attributes;
+
+namespace ALVARIX.Norralin.Licenca;
+
+/// <summary>
+/// Manual transaction mode means the created command opens and commits its own Revit transactions.
+/// </summary>
+[Transaction(TransactionMode.Manual)]
+public sealed class P_PuxarTubosCommand : ComandoProtegido
+{
+    /// <summary>
+    /// A new ConnectPipesCommand is built on every call, so runs share no instance state.
+    /// </summary>
+    private protected override Autodesk.Revit.UI.IExternalCommand CreateCommand()
+    {
+        return new AlvarixHydraulic.Pressure.ConnectPipesCommand();
+    }
+}

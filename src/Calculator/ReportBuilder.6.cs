@@ -1,0 +1,533 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace Calculator
+{
+    public sealed partial class ReportBuilder
+    {
+        public string Header()
+        {
+            // A null profile contributes an empty category, because concatenating null gives an
+            // empty string.
+            return profile?.Category+Resources.Strings.aNo()+pipeMaterial+Resources.Strings.RB()+(allowFallback?Resources.Strings.q():Resources.Strings.aNP());
+        }
+
+        /// <summary>
+        /// Builds a new list on every access.
+        /// </summary>
+        public static IList<(string,string)>TermLabelPairs{get{return TermLabelSet.Select(x=>(x,Resources.Strings.QZ()+x)).ToList();}}
+
+        public(double?,string,string)LookupValue(string key,bool useAlternate,double diameter)
+        {
+            // An unknown key is checked first, so it reports its error even when the diameter is
+            // also invalid.
+            if(!TermLabelMap.ContainsKey(key))
+            {
+                return(null,null,Resources.Strings.aNp());
+            }
+            // Written as !(diameter>0) so NaN is rejected along with zero and negatives.
+            if(!(diameter>0))
+            {
+                return(null,null,Resources.Strings.aNQ());
+            }
+            List<string>notes=new List<string>();
+            string variant=useAlternate?Resources.Strings.Kn():Resources.Strings.SN();
+            // When the profile's cacheKey equals sO, the range check uses the chosen variant
+            // instead.
+            string rangeKey=profile.cacheKey==Resources.Strings.sO()?variant:profile.cacheKey;
+            int index=CheckAngleRange(diameter,rangeKey,notes);
+            double?[] values=profile.Lookup(key,variant);
+            string usedVariant=variant;
+            // If the requested variant has no table, the SN table is used and a note records the
+            // fallback.
+            if(values==null)
+            {
+                values=profile.Lookup(key,Resources.Strings.SN());
+                usedVariant=Resources.Strings.SN();
+                notes.Add(Resources.Strings.alv());
+            }
+            // On failure the tuple carries only the message. On success the message slot is null.
+            if(values==null||!values[index].HasValue)
+            {
+                return(null,null,Resources.Strings.alW()+TermLabelMap[key]+Resources.Strings.es()+NumberedLabelSet[index]);
+            }
+            string text=TermLabelMap[key]+Resources.Strings.es()+NumberedLabelSet[index]+Resources.Strings.sS()+(usedVariant==Resources.Strings.Kn()?Resources.Strings.Kn():Resources.Strings.ml())+Resources.Strings.alw()+FormatValue(values[index].Value,2)+Resources.Strings.EI();
+            if(notes.Count>0)
+            {
+                text+=Resources.Strings.eF()+string.Join(Resources.Strings.KG(),notes)+Resources.Strings.dt();
+            }
+            return(values[index],text,null);
+        }
+
+        public global::Catalog.Table BuildSummary2()
+        {
+            // With no data, the table keeps its dimensions but has no headers, cells or rows.
+            global::Catalog.Table table=new global::Catalog.Table{Width=lowThreshold,Height=minimumLimit,Spacing=extentX,Margin=extentY};
+            if(data==null)
+            {
+                return table;
+            }
+            Dictionary<string,int>headerCounts=new Dictionary<string,int>(StringComparer.Ordinal);
+            Dictionary<(string,string,double,double),double>cellTotals=new Dictionary<(string,string,double,double),double>();
+            foreach(Account account in data.accounts.Values())
+            {
+                // A failure on one account drops only that account, so the rest of the table still
+                // builds.
+                try
+                {
+                    if(account.a==Resources.Strings.alj()&&account.gpm!=null)
+                    {
+                        double elevation=0;
+                        try
+                        {
+                            double?measured=TryGetNumeric(account.A,Resources.Strings.ama());
+                            if(measured.HasValue)
+                            {
+                                // Feet to millimetres, rounded to a whole number. If the reading
+                                // is missing or fails, elevation stays 0.
+                                elevation=Math.Round(measured.Value*0.3048*1000);
+                            }
+                        }
+                        catch
+                        {
+                        }
+                        (string,string,double,double)cellKey=(account.gpd??Resources.Strings.q(),account.gpm.gop??Resources.Strings.q(),elevation,Math.Round(account.gpm.b*1000,1));
+                        double total;
+                        // Cells sum C per owner, gop, elevation and b*1000 rounded to one decimal,
+                        // e.g. b=0.02 keys as 20.0. The rounding lets nearly equal doubles share a
+                        // cell.
+                        cellTotals[cellKey]=(cellTotals.TryGetValue(cellKey,out total)?total:0)+account.gpm.C;
+                    }
+                    else if(AlternateResults.ContainsKey(GetKey(account.A)))
+                    {
+                        ClearanceResult group=AlternateResults.a(GetKey(account.A));
+                        // A row is added only if no existing row matches it in all eight fields,
+                        // so duplicate groups appear once.
+                        if(!table.Rows.Any(row=>row.Item1==group.gor&&BuildDescription(group.A)==row.Item2&&(group.gos??Resources.Strings.q())==row.Item3&&group.got==row.Item4&&group.gou==row.Item5&&group.a==row.Item6&&group.gov==row.Item7&&group.gow==row.Item8))
+                        {
+                            table.Rows.Add((group.gor,BuildDescription(group.A),group.gos??Resources.Strings.q(),group.got,group.gou,group.a,group.gov,group.gow));
+                        }
+                    }
+                    else
+                    {
+                        foreach(Delta sample in account.samples)
+                        {
+                            if(sample.gpb.HasValue&&sample.gpb.Value>0&&!string.IsNullOrEmpty(sample.gpa))
+                            {
+                                // Only the text before the first ';' counts as the header,
+                                // trimmed. Samples count only when gpb is above 0.
+                                string header=sample.gpa.Split(';')[0].Trim();
+                                int count;
+                                headerCounts[header]=(headerCounts.TryGetValue(header,out count)?count:0)+1;
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                }
+            }
+            // Headers are counted with ordinal keys but listed in current-culture order.
+            table.Headers=headerCounts.OrderBy(x=>x.Key,StringComparer.CurrentCulture).Select(x=>(x.Key,x.Value)).ToList();
+            // The sort is stable, so cells that tie on the first three key parts keep their
+            // insertion order.
+            table.Cells=cellTotals.OrderBy(x=>x.Key.Item1).ThenBy(x=>x.Key.Item2).ThenBy(x=>x.Key.Item3).Select(x=>(x.Key.Item1,x.Key.Item2,x.Key.Item3,x.Key.Item4,x.Value)).ToList();
+            return table;
+        }
+
+        private static double[]ReadMeasures(global::Catalog.A start,global::Catalog.A end)
+        {
+            try
+            {
+                // Six values: three from start, then three from end. Returns null if either end is
+                // missing or any read throws.
+                return start==null||end==null?null:new double[]{start.B(),start.b(),start.C(),end.B(),end.b(),end.C()};
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public static string FormatMeters(double value)
+        {
+            // A fixed culture keeps the number format the same whatever the user's locale.
+            return Resources.Strings.aNq()+value.ToString(Resources.Strings.aNR(),new CultureInfo(Resources.Strings.CQ()))+Resources.Strings.aNr();
+        }
+
+        public bool IsMetric()
+        {
+            // The same flag drives UnitLabel and FillSection's IsActive and Weight.
+            return computeAllocations;
+        }
+
+        private string Units()
+        {
+            return isStrict?Resources.Strings.aNs():Resources.Strings.aNS();
+        }
+
+        public string UnitLabel()
+        {
+            return computeAllocations?Resources.Strings.aNt()+Units():Resources.Strings.aNT();
+        }
+
+        private void FillSection(Edge2 edge,global::Catalog.SampleResult result)
+        {
+            // The nonempty gqi map replaces data.accounts both for walking the chain here and for
+            // resolving the source account further down.
+            var chain=CollectChain(edge.a,edge.gpw,2000,edge.gqi!=null&&edge.gqi.GetCount()>0?edge.gqi:null);
+            global::Catalog.Segment2 current=null;
+            Delta lastSample=null;
+            double lastStartY=0;
+            foreach(var link in chain)
+            {
+                if(link.Item1!=null)
+                {
+                    Account account=link.Item1;
+                    Delta sample=link.Item2.HasValue&&link.Item2.Value<account.samples.Count?account.samples[link.Item2.Value]:null;
+                    double angle=sample!=null?sample.goz-account.gpi:0;
+                    double pressure=sample!=null?sample.B:0;
+                    double flow=sample!=null?sample.b:account.c;
+                    if(sample!=null)
+                    {
+                        lastSample=sample;
+                    }
+                    long nodeId=account.A!=null?account.A.A():0;
+                    if(account.a==Resources.Strings.alj()&&account.gpm!=null)
+                    {
+                        ApproachParameters approach=account.gpm;
+                        lastStartY=approach.B;
+                        // Consecutive approach accounts merge into one segment only while the
+                        // current segment has the same tag, StartY within 1e-06 and EndY within
+                        // 0.001 of b*1000. A change in either value starts a new segment.
+                        if(current==null||current.Tag!=Resources.Strings.aNU()||Math.Abs(current.StartY-approach.B)>1e-06||Math.Abs(current.EndY-approach.b*1000)>0.001)
+                        {
+                            double endX=0;
+                            try
+                            {
+                                double?measured=TryGetNumeric(account.A,Resources.Strings.ama());
+                                if(measured.HasValue)
+                                {
+                                    // Converts feet to millimetres without rounding, e.g. 10 ft
+                                    // becomes 3048 mm. BuildSummary2 rounds the same reading to
+                                    // whole millimetres.
+                                    endX=measured.Value*0.3048*1000;
+                                }
+                            }
+                            catch
+                            {
+                            }
+                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),StartX=approach.A,StartY=approach.B,EndX=endX,EndY=approach.b*1000,Length=approach.D,Depth=approach.c,Temperature=account.c};
+                            result.Segments.Add(current);
+                        }
+                        // Width and Height accumulate over every merged approach account. Flow
+                        // keeps only the last account's value.
+                        current.Width+=approach.C;
+                        current.Height+=account.gpn.GetValueOrDefault();
+                        double[]vertex=ReadMeasures(account.gph,sample!=null?sample.A:null);
+                        if(vertex!=null)
+                        {
+                            current.Vertices.Add(vertex);
+                        }
+                        current.Angle+=angle;
+                        current.Pressure+=pressure;
+                        current.Flow=flow;
+                        current.NodeIds.Add(nodeId);
+                    }
+                    else if(account.a==Resources.Strings.Io()||account.a==Resources.Strings.all()||account.gpk)
+                    {
+                        // Each of these accounts gets its own segment and never merges with
+                        // neighbours.
+                        string tag=account.a==Resources.Strings.Io()?Resources.Strings.Io():account.gpk?Resources.Strings.aNu():Resources.Strings.all();
+                        global::Catalog.Segment2 segment=new global::Catalog.Segment2{Tag=tag,Temperature=account.c,Flow=flow,Angle=angle,Pressure=pressure,NodeIds={nodeId}};
+                        double[]vertex=ReadMeasures(account.gph,sample!=null?sample.A:null);
+                        if(vertex!=null)
+                        {
+                            segment.Vertices.Add(vertex);
+                        }
+                        if(tag==Resources.Strings.Io())
+                        {
+                            double offset=account.gpp!=null?account.gpp.gre:0;
+                            result.Offset+=offset;
+                            segment.Group=Resources.Strings.aNV()+offset.ToString(Resources.Strings.aNR())+Resources.Strings.amU();
+                        }
+                        else if(tag==Resources.Strings.aNu())
+                        {
+                            segment.Group=account.gpq!=null&&account.gpq.gro.Any(x=>x.a.HasValue)?Resources.Strings.aNW()+flow.ToString(Resources.Strings.aNR())+Resources.Strings.amU():Resources.Strings.aNv();
+                        }
+                        else
+                        {
+                            segment.Group=Resources.Strings.aNw()+pressure.ToString(Resources.Strings.aNX())+Resources.Strings.amU();
+                        }
+                        result.Segments.Add(segment);
+                        // Clearing current makes the next pipe or approach account open a fresh
+                        // segment instead of extending the one before this fitting.
+                        current=null;
+                    }
+                    else
+                    {
+                        // A plain account joins the open tagged segment. Otherwise it opens one
+                        // that inherits the StartY of the last approach seen.
+                        if(current==null||current.Tag!=Resources.Strings.aNU())
+                        {
+                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),Temperature=account.c,StartY=lastStartY};
+                            result.Segments.Add(current);
+                        }
+                        // Depth is taken from the first sample that has one, and later samples
+                        // leave it alone.
+                        if(current.Depth==0&&sample!=null&&sample.gpc.HasValue)
+                        {
+                            current.Depth=sample.gpc.Value;
+                        }
+                        current.Height+=sample?.gpb??0;
+                        double[]vertex=ReadMeasures(account.gph,sample!=null?sample.A:null);
+                        if(vertex!=null)
+                        {
+                            current.Vertices.Add(vertex);
+                        }
+                        current.Angle+=angle;
+                        current.Pressure+=pressure;
+                        current.Flow=flow;
+                        current.NodeIds.Add(nodeId);
+                    }
+                }
+            }
+            // With no sampled account in the chain, Scale falls back to edge.D.
+            result.Scale=lastSample!=null?lastSample.b:edge.D;
+            // A closing segment is added only when the last sample's goz differs from edge.gpx by
+            // more than 1e-06, and its angle is that difference. It is added before naming, so it
+            // gets a letter too.
+            if(lastSample!=null&&Math.Abs(lastSample.goz-edge.gpx)>1e-06)
+            {
+                result.Segments.Add(new global::Catalog.Segment2{Tag=Resources.Strings.aNx(),Angle=lastSample.goz-edge.gpx,Temperature=lastSample.b,Flow=edge.D,Group=Resources.Strings.aNY(),NodeIds={edge.A.A()}});
+            }
+            // Segments are named A-B, B-C and so on. The letter stops at Z, so from the 26th
+            // segment every name is Z-Z.
+            char letter='A';
+            foreach(var segment in result.Segments)
+            {
+                string from=letter.ToString();
+                letter=letter>='Z'?'Z':(char)(letter+1);
+                segment.Name=from+"-"+letter;
+            }
+            global::Catalog.OrderedDictionary<long,Account>accounts=edge.gqi!=null&&edge.gqi.GetCount()>0?edge.gqi:data.accounts;
+            Account source=accounts.ContainsKey(edge.a)?accounts.a(edge.a):null;
+            result.Lower=edge.gqg;
+            // Upper is 0 unless the source account exists and gpw is a valid sample index.
+            result.Upper=source!=null&&edge.gpw.HasValue&&edge.gpw.Value<source.samples.Count?source.samples[edge.gpw.Value].c:0;
+            // Example: D=10, Lower=2, Upper=3, E=1 gives Tolerance 6.
+            result.Tolerance=edge.D-result.Lower-result.Upper+edge.E;
+            int firstIndex=result.Segments.FindIndex(x=>x.Tag==Resources.Strings.aNU());
+            if(firstIndex>=0)
+            {
+                for(int index=0;index<firstIndex;index++)
+                {
+                    if(result.Segments[index].Tag==Resources.Strings.aNU())
+                    {
+                        result.Segments[index].Name+=Resources.Strings.aNy();
+                    }
+                }
+                // Only the second segment with the aNU tag gets the aNZ suffix. Later ones are
+                // left unchanged.
+                var next=result.Segments.Skip(firstIndex+1).FirstOrDefault(x=>x.Tag==Resources.Strings.aNU());
+                if(next!=null)
+                {
+                    next.Name+=Resources.Strings.aNZ();
+                }
+            }
+            result.IsActive=computeAllocations;
+            // Weight holds edge.b when allocations are computed and the last approach StartY
+            // otherwise.
+            result.Weight=computeAllocations?edge.b:lastStartY;
+        }
+
+        public List<global::Catalog.Point2>BuildRows()
+        {
+            List<global::Catalog.Point2>rows=new List<global::Catalog.Point2>();
+            if(data==null)
+            {
+                return rows;
+            }
+            foreach(Flag order in data.orders)
+            {
+                if(order?.A!=null)
+                {
+                    Account account=data.accounts.ContainsKey(order.gqz)?data.accounts.a(order.gqz):null;
+                    var names=GetNames(order.A);
+                    // Orders come first, then batches. The label falls back to F(), then to q.
+                    rows.Add(new global::Catalog.Point2{Id=order.A.A(),Label=string.IsNullOrEmpty(names.Item1)?order.A.F()??Resources.Strings.q():names.Item1,Name=account?.gpd??order.grb??Resources.Strings.q(),X=order.gre,Y=account?.c??order.b,Z=account?.D??0,Unit=(account?.c??order.b)< -1e-09?Resources.Strings.aNz():account?.gps??Resources.Strings.q(),Group=order.a??Resources.Strings.q(),IsVisible=order.grf});
+                }
+            }
+            foreach(Batch batch in data.batches)
+            {
+                if(batch?.A!=null)
+                {
+                    Account account=data.accounts.ContainsKey(batch.grh)?data.accounts.a(batch.grh):null;
+                    var names=GetNames(batch.A);
+                    double value=account?.c??batch.grm;
+                    // Weight is the smallest gro weight, or the value itself when gro is empty.
+                    double weight=batch.gro.Count>0?batch.gro.Min(x=>x.weight):value;
+                    rows.Add(new global::Catalog.Point2{Id=batch.A.A(),Label=string.IsNullOrEmpty(names.Item1)?batch.A.F()??Resources.Strings.q():names.Item1,Name=account?.gpd??batch.grj??Resources.Strings.q(),IsSelected=true,Value=value,Limit=batch.grk,Weight=weight,Unit=account?.gps??Resources.Strings.q(),Group=batch.a??Resources.Strings.q(),Category=batch.B??Resources.Strings.q(),IsVisible=batch.grl,IsLocked=batch.gro.Any(x=>x.A>0)});
+                }
+            }
+            return rows;
+        }
+
+        public List<(long,string,string,string,double)>FindMatches()
+        {
+            List<(long,string,string,string,double)>matches=new List<(long,string,string,string,double)>();
+            if(data==null)
+            {
+                return matches;
+            }
+            foreach(Account account in data.accounts.Values())
+            {
+                try
+                {
+                    // Case-insensitive substring match on gps. An account that throws is skipped.
+                    if(account?.A!=null&&(account.gps??Resources.Strings.q()).IndexOf(Resources.Strings.anA(),StringComparison.OrdinalIgnoreCase)>=0)
+                    {
+                        matches.Add((account.A.A(),DescribeNode(account.A),account.gpd??Resources.Strings.q(),account.a??Resources.Strings.q(),account.E));
+                    }
+                }
+                catch
+                {
+                }
+            }
+            // Results are sorted by E, ascending.
+            return matches.OrderBy(x=>x.Item5).ToList();
+        }
+
+        public List<global::Catalog.RecordHeader>GetEntries()
+        {
+            List<global::Catalog.RecordHeader>headers=new List<global::Catalog.RecordHeader>();
+            // Secondary notes come before primary ones. Notes that ParseEntry cannot read return
+            // null and are dropped.
+            foreach(string note in GetSecondaryNotes())
+            {
+                global::Catalog.RecordHeader header=global::Catalog.UiText.ParseEntry(note,Resources.Strings.ana());
+                if(header!=null)
+                {
+                    headers.Add(header);
+                }
+            }
+            foreach(string note in GetPrimaryNotes())
+            {
+                global::Catalog.RecordHeader header=global::Catalog.UiText.ParseEntry(note,Resources.Strings.anB());
+                if(header!=null)
+                {
+                    headers.Add(header);
+                }
+            }
+            return headers;
+        }
+
+        public List<global::Catalog.RecordHeader>GetAllEntries()
+        {
+            // Order of the result: base entries, conflicts, buckets by key, grouped entries,
+            // report entries.
+            List<global::Catalog.RecordHeader>headers=new List<global::Catalog.RecordHeader>(baseEntries);
+            headers.AddRange(conflicts);
+            if(data==null)
+            {
+                return headers;
+            }
+            foreach(var bucket in data.buckets.Where(HasEntryWithKey).OrderBy(x=>x.Key))
+            {
+                Account account=data.accounts.a(bucket.Key);
+                var names=GetNames(account.A);
+                headers.Add(new global::Catalog.RecordHeader{Id=bucket.Key,Code=names.Item1,Name=names.Item2,Kind=account.A.B()??Resources.Strings.Ke(),Owner=account.gpd,Location=Resources.Strings.anb(),Region=bucket.Value.items.Count+Resources.Strings.anC()});
+            }
+            headers.AddRange(GetGroupedEntries());
+            headers.AddRange(ToReportEntries());
+            return headers;
+        }
+
+        internal List<global::Catalog.RecordHeader> GetGroupedEntries()
+        {
+            List<global::Catalog.RecordHeader> headers = new List<global::Catalog.RecordHeader>();
+
+            if(data==null)
+            {
+                return headers;
+            }
+
+            foreach (var group in data.positions.Values().Where(x => x != null && x.A != null).GroupBy(x => x.gqz).OrderBy(g => g.Key))
+            {
+                // A group without any non-positive item produces no entry. The first such item
+                // supplies the names and kind.
+                var itens = group.Where(IsNonPositive).ToList();
+
+                if (itens.Count == 0)
+                    continue;
+
+                var reference = itens[0];
+                var nomes = GetNames(reference.A);
+
+                string valor;
+                var hasValueForElement = entries.TryGetValue(group.Key, out var nodeValue);
+
+                // In mode akh, a stored entry with a null second item selects @and. Any other akh
+                // case selects anD.
+                if (mode == Resources.Strings.akh() && hasValueForElement && nodeValue.Item2 == null)
+                {
+                    valor = Resources.Strings.@and();
+                }
+                else if (mode == Resources.Strings.akh())
+                {
+                    valor = Resources.Strings.anD();
+                }
+                else
+                {
+                    valor = Resources.Strings.anc();
+                }
+
+                (double,string)?detected=mode==Resources.Strings.akH()?FindElevationFromSource(reference.A):null;
+                // Elevation detection runs only in mode akH. Otherwise nothing is appended.
+                string between_detection_and_elev=detected.HasValue?global::Catalog.UiText.FormatOptional(detected.Value.Item2+Resources.Strings.eF()+FormatValue(detected.Value.Item1,2)+Resources.Strings.dt()):Resources.Strings.q();
+
+                headers.Add(new global::Catalog.RecordHeader
+                {
+                    Id = group.Key,
+                    Code = nomes.Item1,
+                    Name = nomes.Item2,
+                    Kind = reference.A.B() ?? Resources.Strings.Ke(),
+                    Owner = string.Join(Resources.Strings.hM(), itens.Select(x => x.b).Distinct()),
+                    Location = Resources.Strings.anE(),
+                    Remark = LookupName(group.Key),
+                    Region = global::Catalog.UiText.FormatOption(valor, computeAllocations) + between_detection_and_elev
+                });
+            }
+            return headers;
+        }
+
+        public List<long>GetIdentifiers()
+        {
+            // Combines account keys, position gqz and accepted ids, keeping positive values once
+            // each.
+            return data==null?new List<long>():data.accounts.Keys().Concat(data.positions.Values().Select(x=>x.gqz)).Concat(accepted.Select(x=>x.A)).Where(x=>x>0).Distinct().ToList();
+        }
+
+        public static string FormatList(int count, IEnumerable<string> names)
+        {
+            List<string>list=(names??Enumerable.Empty<string>()).ToList();
+            // The WB suffix marks that count exceeds the number of names shown. Null names are
+            // treated as empty.
+            return count.ToString()+Resources.Strings.ane()+(list.Count>0?Resources.Strings.eg()+string.Join(Resources.Strings.KG(),list)+(count>list.Count?Resources.Strings.WB():Resources.Strings.q()):Resources.Strings.q())+Resources.Strings.F();
+        }
+
+        public static string FormatNumberedList(int count,IEnumerable<string>names)
+        {
+            List<string>list=(names??Enumerable.Empty<string>()).ToList();
+            return count.ToString()+Resources.Strings.anF()+(list.Count>0?Resources.Strings.eg()+string.Join(Resources.Strings.KG(),list)+(count>list.Count?Resources.Strings.WB():Resources.Strings.q()):Resources.Strings.q())+Resources.Strings.F();
+        }
+
+        public static string ComposeText(string subject,string first,string second,string third)
+        {
+            // Subject appears twice, once after first and once after second.
+            return Resources.Strings.anf()+first+Resources.Strings.anG()+subject+Resources.Strings.fa()+second+Resources.Strings.ang()+subject+Resources.Strings.anH()+third+Resources.Strings.anh();
+        }
+    }
+}

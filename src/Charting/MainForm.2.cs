@@ -1,0 +1,543 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using Analysis;
+using Catalog;
+using Geometry;
+using ALVARIX.Norralin.Assistente;
+using Strings = Resources.Strings;
+
+namespace Charting;
+
+internal sealed partial class MainForm : Form
+{
+    public List<ChartSettings> GetReports() => loadedItems;
+    private void SetReports(List<ChartSettings> aa) => loadedItems = aa;
+    public string GetTitle() => lastQuery;
+    private void SetTitle(string aa) => lastQuery = aa;
+
+    /// <summary>
+    /// Colours the conflicting rows, marks rejected series and updates the hint banner and tab title.
+    /// </summary>
+    private void UpdateGridStyles()
+    {
+        var set = this.model.ItemNames();
+        foreach (DataGridViewRow row in this.primaryGrid.Rows)
+        {
+            // Rows without a SectorConfig tag, or whose track fails validation, are left as they
+            // are here.
+            if (!(row.Tag is SectorConfig f) || ResponseParser.ValidateTrack(f) != null)
+                continue;
+            var conflict = set.Contains(f.Key);
+            // Non-conflicting rows are reset as well, so a row that stops conflicting loses its
+            // earlier colours and tooltip.
+            row.DefaultCellStyle.BackColor = conflict ? Color.FromArgb(250, 205, 200) : Color.White;
+            row.DefaultCellStyle.ForeColor = conflict ? Color.FromArgb(150, 20, 10) : Color.Black;
+            var ttMsg = conflict ? this.model.FindNamesMatching(f.Key) : Strings.q();
+            foreach (DataGridViewCell cell in row.Cells) cell.ToolTipText = ttMsg;
+        }
+
+        var structural = this.model.CategoryNames();
+        foreach (DataGridViewRow row in this.secondaryGrid.Rows)
+        {
+            if (!(row.Tag is SeriesConfig t) || !structural.Contains(t.Title))
+                continue;
+            row.DefaultCellStyle.ForeColor = Color.FromArgb(170, 20, 10);
+            foreach (DataGridViewCell cell in row.Cells) cell.ToolTipText = Strings.Bpz();
+        }
+
+        var msg = this.model.Summarize();
+        this.hintPanel.Visible = msg.Length > 0;
+        this.hintLabel.Text = msg.Length > 0 ? Strings.axr() + msg + Strings.BQA() : Strings.q();
+        // The conflict count appears in the tab title only when there is at least one conflict.
+        this.basicTab.Text = set.Count > 0 ? Strings.BQa() + set.Count + Strings.BQB() : Strings.BoZ();
+    }
+
+    /// <summary>Finishes a run: commits the grid edits, stops the refresh timer and reports the outcome.</summary>
+    public void CompleteRun()
+    {
+        // Commits any cell still in edit mode; without this, ReadInputs would miss the value being
+        // typed.
+        this.primaryGrid.EndEdit();
+        this.secondaryGrid.EndEdit();
+        this.tertiaryGrid.EndEdit();
+        // Stopped so that a pending refresh cannot run after the run is reported as finished.
+        this.refreshTimer.Stop();
+        if (this.CurrentSettings() != null)
+            this.ReadInputs();
+        this.RefreshMessages();
+        this.statusLabel2.Text = this.CurrentSettings() == null
+            ? Strings.BQc()
+            : Strings.BQb() + (this.model.items.Count > 0 ? Strings.eg() + this.model.Summarize() + Strings.F() : Strings.BQC());
+    }
+
+    /// <summary>Arms the progress overlay for one assistant call.</summary>
+    private void StartRun(Provedor aa, string ab, string ac)
+    {
+        this.expectedSeconds = AssistantService.GetMedianSeconds(aa, ab, ac, out this.estimateCount);
+        this.defaultText = ProviderSettings.AllModelNames[(int)aa] + Strings.gL() + ab + Strings.eF() + (ac == Strings.BNg() ? Strings.BQd() : Strings.BQD()) + Strings.dt();
+        // Per-run state is reset so the previous call's counts and status key do not show in the
+        // new banner.
+        this.completedCount = 0;
+        this.activeKey = null;
+        this.activeIndex = 0;
+        this.elapsedWatch = Stopwatch.StartNew();
+        // Without a median estimate there is nothing to measure against, so the bar only animates.
+        this.progressBar.Style = this.expectedSeconds.HasValue ? ProgressBarStyle.Continuous : ProgressBarStyle.Marquee;
+        this.progressBar.Value = 0;
+        this.progressBar.Visible = this.progressLabel.Visible = true;
+        this.ScrollToStatus();
+        // Renders the first banner at once instead of waiting for the first timer tick.
+        this.UpdateProgress();
+        this.loadTimer.Start();
+    }
+
+    private void StopRun()
+    {
+        this.loadTimer.Stop();
+        // The watch is null if StopRun runs before any StartRun.
+        this.elapsedWatch?.Stop();
+        this.progressBar.Visible = this.progressLabel.Visible = false;
+    }
+
+    /// <summary>Formats elapsed seconds as minutes and seconds.</summary>
+    private static string FormatTime(double aa) => ((int)aa / 60).ToString(Strings.Fq(), invariantCulture) + Strings.FR() + ((int)aa % 60).ToString(Strings.Fq(), invariantCulture);
+
+    private void UpdateProgress()
+    {
+        // Nothing to show before a run has started.
+        if (elapsedWatch == null) return;
+        double aa = elapsedWatch.Elapsed.TotalSeconds;
+        this.progressLabel.Text = BuildStatusText(aa, this.expectedSeconds, this.estimateCount, this.completedCount, this.defaultText, this.activeKey, this.activeIndex);
+        if (this.expectedSeconds.HasValue)
+        {
+            this.progressBar.Style = ProgressBarStyle.Continuous;
+            // Capped at 99 so the bar never reads full while the call is still running. With 60 s
+            // expected, 45 s elapsed gives 75 and 90 s elapsed stays at 99.
+            this.progressBar.Value = (int)Math.Max(0, Math.Min(99, aa / this.expectedSeconds.Value * 100));
+        }
+    }
+
+    /// <summary>Time, estimate and progress banner.</summary>
+    public static string BuildStatusText(double aa, double? ab, int ac, int ad, string ae)
+        => BuildStatusText(aa, ab, ac, ad, ae, null, 0);
+
+    /// <summary>Overload that replaces the progress line by the text for a status key.</summary>
+    public static string BuildStatusText(double aa, double? ab, int ac, int ad, string ae, string af, int ag)
+    {
+        // Status-key text is shown only while nothing has completed; once the completed count is
+        // above zero, the counted progress line wins.
+        if (af != null && ad <= 0)
+        {
+            var ai = new CultureInfo(Strings.CQ());
+            string ah;
+            if (af == Strings.BQE())
+                ah = Strings.BQf();
+            else if (af == Strings.BQe())
+                ah = Strings.BQG() + ag.ToString(Strings.Ks(), ai) + Strings.BQg() + (AssistantService.RequestTimeoutMs / 60000) + Strings.FS();
+            else if (af == Strings.RJ())
+                ah = Strings.BQH() + ag.ToString(Strings.Ks(), ai) + Strings.BQh();
+            else if (af == Strings.BQF())
+                ah = Strings.BQI();
+            else
+                ah = ag > 0
+                    ? Strings.BQj() + ag + Strings.BQK() + (AssistantService.ReadTimeoutMs / 60000) + Strings.hG()
+                    : Strings.BQi() + (AssistantService.ReadTimeoutMs / 60000) + Strings.BQJ();
+            // Both inner calls go through the five-argument overload, which passes no status key,
+            // so they always take the plain-banner branch and cannot recurse again. The first two
+            // lines of that banner are kept and the status text replaces the progress line.
+            return BuildStatusText(aa, ab, ac, 0, ae).Split('\n')[0] + Strings.Lz() + BuildStatusText(aa, ab, ac, 0, ae).Split('\n')[1] + Strings.Lz() + ah;
+        }
+        var banner = ae + Strings.BQk() + FormatTime(aa);
+        // The estimate and sample count are shown only when a median is known; the overrun marker
+        // is added once elapsed time passes it.
+        if (ab.HasValue)
+            banner += Strings.BQL() + FormatTime(ab.Value) + Strings.BQl() + ac + (ac == 1 ? Strings.BQm() : Strings.BQM()) + Strings.dt() + (aa > ab.Value ? Strings.BQN() : Strings.q());
+        else
+            banner += Strings.BQn();
+        banner += Strings.Lz() + (ad > 0 ? Strings.BQo() + ad.ToString(Strings.Ks(), new CultureInfo(Strings.CQ())) + Strings.BQh() : Strings.BQO());
+        return banner;
+    }
+
+    /// <summary>Updates the progress bar and label and scrolls the status into view.</summary>
+    public void ShowProgress(double aa, double? ab, int ac, int ad, string ae) => this.ShowProgress(aa, ab, ac, ad, ae, null, 0);
+
+    /// <summary>Overload that forwards the status key to the banner helper.</summary>
+    public void ShowProgress(double aa, double? ab, int ac, int ad, string ae, string af, int ag)
+    {
+        this.progressBar.Visible = this.progressLabel.Visible = true;
+        this.progressBar.Style = ab.HasValue ? ProgressBarStyle.Continuous : ProgressBarStyle.Marquee;
+        // Same clamp as UpdateProgress: 0 to 99, with the fraction truncated by the int cast.
+        if (ab.HasValue) this.progressBar.Value = (int)Math.Max(0, Math.Min(99, aa / ab.Value * 100));
+        this.progressLabel.Text = BuildStatusText(aa, ab, ac, ad, ae, af, ag);
+        this.statusLabel2.Text = Strings.BQP() + ae + Strings.BQp();
+        this.ScrollToStatus();
+    }
+
+    /// <summary>
+    /// Scrolls the status label into view.
+    /// </summary>
+    public void ScrollToStatus()
+    {
+        if (this.contentPanel == null) return;
+        // Scrolling only affects display, so any failure is ignored and a progress update never
+        // throws from here.
+        try
+        {
+            this.contentPanel.PerformLayout();
+            this.contentPanel.ScrollControlIntoView(this.statusLabel2);
+        }
+        catch { }
+    }
+
+    /// <summary>Collects the reasons that keep the action button disabled.</summary>
+    public List<string> CollectWarnings()
+    {
+        var aa = new List<string>();
+        // The remaining checks all read the settings, so without them a single reason is returned.
+        if (this.CurrentSettings() == null)
+        {
+            aa.Add(Strings.BQQ());
+            return aa;
+        }
+        if (includeFlag)
+            aa.Add(Strings.BQq());
+        if (this.fileNameBox.Text.Trim().Length == 0)
+            aa.Add(Strings.BQR());
+        else if (this.fileNameBox.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            aa.Add(Strings.BQr());
+        if (this.categoryCombo.SelectedIndex < 0)
+            aa.Add(Strings.aAi());
+
+        var e3 = this.CurrentSettings().Series.Where(DelegateCache.Instance.IsDefaultedRow).Select(DelegateCache.Instance.LabelOf).ToList();
+        if (e3.Count > 0)
+            aa.Add(Strings.BQS() + string.Join(Strings.dr(), e3));
+
+        if (this.analysis == null || !this.analysis.Panels.Any(DelegateCache.Instance.IsFlagClear))
+            aa.Add(Strings.BQs());
+        if (this.analysis != null)
+        {
+            var ac = ShapeBuilder.BuildReport(this.analysis);
+            // Only the first report entry is listed.
+            if (ac.Count > 0)
+                aa.Add(Strings.BQT() + ac[0]);
+        }
+        if (this.CurrentSettings().Units.Any(DelegateCache.Instance.HasNote))
+        {
+            var ad = QueryHelpers.BuildValidation(this.CurrentSettings());
+            if (ad.Warnings.Count > 0)
+                aa.Add(Strings.BQt() + ad.Warnings[0] + (ad.Warnings.Count > 1 ? Strings.BcB() + (ad.Warnings.Count - 1) + Strings.dt() : Strings.q()));
+        }
+
+        return aa;
+    }
+
+    private void UpdateButtons()
+    {
+        var lines = this.CollectWarnings();
+        // Enabled only when no blocking reason remains.
+        this.actionButton.Enabled = lines.Count == 0;
+        this.actionButton.BackColor = this.actionButton.Enabled ? Color.FromArgb(30, 120, 60) : Color.FromArgb(165, 165, 165);
+        // This resolves to the List<string> overload, which renders the reasons as link text, not
+        // the one that stores loaded items.
+        this.SetReports(lines);
+        if (this.CurrentSettings() != null && this.IsAdvancedTabShown())
+        {
+            int ab = this.CurrentSettings().Series.Count(DelegateCache.Instance.IsDefaultedRowTwo);
+            this.issuesTab.Text = Strings.BQU() + this.CurrentSettings().Series.Count(DelegateCache.Instance.IsActiveRow) + Strings.hM() + this.CurrentSettings().Series.Count + (ab > 0 ? Strings.BQu() : Strings.q()) + Strings.dt();
+            // Return here so the no-settings title below is not applied.
+            return;
+        }
+        if (this.CurrentSettings() == null && this.IsAdvancedTabShown())
+            this.issuesTab.Text = Strings.Boz();
+    }
+
+    private void SetReports(List<string> aa)
+    {
+        var ab = new SegmentBuilder();
+        this.helpLink.Links.Clear();
+        if (aa.Count == 0)
+        {
+            this.helpLink.Text = Strings.q();
+            return;
+        }
+
+        ab.text = new StringBuilder(Strings.BQV());
+        ab.segments = new List<Tuple<int, int, string>>();
+        Action<string, string> ac = ab.AddSegment;
+        for (int ad = 0; ad < aa.Count; ad++)
+        {
+            if (ad > 0) ab.text.Append(Strings.KG());
+            string ae = aa[ad];
+            if (ae.StartsWith(Strings.BQv()))
+            {
+                ab.text.Append(ae + Strings.cG());
+                // These link keys are the ones HandleWarningLink dispatches on.
+                ac(Strings.BQW(), Strings.Zc());
+                ab.text.Append(Strings.aPf());
+                ac(Strings.BQw() + (ae.Contains(Strings.LY()) ? Strings.BQx() : Strings.BQX()), Strings.BQY());
+            }
+            else if (ae.StartsWith(Strings.akK()))
+                ac(ae, Strings.akK());
+            else if (ae == Strings.aAi())
+                ac(ae, Strings.aAi());
+            else
+                ab.text.Append(ae);
+        }
+        this.helpLink.Text = ab.text.ToString();
+        foreach (var aj in ab.segments)
+            this.helpLink.Links.Add(aj.Item1, aj.Item2, aj.Item3);
+    }
+
+    /// <summary>Follows the label's links into the form's editable site.</summary>
+    public void HandleWarningLink(string aa)
+    {
+        if (aa == Strings.Zc())
+        {
+            if (this.IsAdvancedTabShown()) this.tabs.SelectedTab = this.issuesTab;
+            foreach (DataGridViewRow ac in this.secondaryGrid.Rows)
+            {
+                // Picks the first shown row with this pattern whose MinLimit is not above zero, so
+                // zero and negative values count as missing.
+                if (ac.Tag is SeriesConfig ad && ad.IsShown && ad.Pattern == Strings.zZ() && !(ad.MinLimit > 0))
+                {
+                    this.secondaryGrid.Focus();
+                    this.secondaryGrid.CurrentCell = ac.Cells[Strings.Zc()];
+                    // Passing true selects the cell's whole content, ready to be overtyped.
+                    this.secondaryGrid.BeginEdit(true);
+                    return;
+                }
+            }
+        }
+        else if (aa == Strings.BQY())
+        {
+            var ah = new AllowedNameFilter();
+            ah.allowedNames = this.CurrentSettings()?.Series.Where(DelegateCache.Instance.IsDefaultedRowThree).Select(DelegateCache.Instance.TitleOf).ToList() ?? new List<string>();
+            // With nothing to hide, the status text is left untouched.
+            if (ah.allowedNames.Count == 0) return;
+            this.ApplyIssueFlags(ah.MatchesAllowedName, false);
+            this.statusLabel2.Text = Strings.BQy() + string.Join(Strings.dr(), ah.allowedNames) + Strings.BQZ();
+        }
+        else if (aa == Strings.akK())
+        {
+            this.fileNameBox.Focus();
+        }
+        else if (aa == Strings.aAi())
+        {
+            this.categoryCombo.Focus();
+            this.categoryCombo.DroppedDown = true;
+        }
+    }
+
+    /// <summary>Checks/unchecks the rows matching the predicate and re-renders.</summary>
+    private void ApplyIssueFlags(Func<SeriesConfig, bool> aa, bool ab = false)
+    {
+        if (this.CurrentSettings() == null) return;
+        this.secondaryGrid.EndEdit();
+        // Pending edits are committed first, so an open cell cannot write back over the flags set
+        // below.
+        foreach (var f in this.CurrentSettings().Series.Where(aa))
+            f.IsShown = ab;
+        // Grid events raised by the reload are flagged as programmatic. The finally block clears
+        // the flag even if ReloadLines throws.
+        this.suppressEvents = true;
+        try
+        {
+            this.ReloadLines();
+        }
+        finally
+        {
+            this.suppressEvents = false;
+        }
+        // A single refresh is scheduled after the whole batch instead of one per row.
+        this.ScheduleRefresh();
+    }
+
+    private Control BuildLayout2()
+    {
+        // The grid takes the free height; the button row stays pinned to the bottom.
+        var aa = new TableLayoutPanel {
+            Dock = DockStyle.Fill,
+            RowCount = 3, ColumnCount = 1,
+        };
+        aa.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        aa.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        aa.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        aa.Controls.Add(new Label {
+            AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(2, 4, 2, 4),
+            BackColor = Color.FromArgb(255, 248, 214), ForeColor = Color.FromArgb(110, 70, 0),
+            Text = Strings.BQz()
+        }, 0, 0);
+        aa.Controls.Add(this.secondaryGrid, 0, 1);
+
+        var bb = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
+        var cc = new Button { Text = Strings.BqA(), AutoSize = true };
+        cc.Click += this.OnDetailSelectionChanged;
+        var dd = new Button { Text = Strings.Bqa(), AutoSize = true };
+        dd.Click += this.OnShowAllClick;
+        var ee = new Button { Text = Strings.BqB(), AutoSize = true };
+        ee.Click += this.OnShowSelectedClick;
+        bb.Controls.AddRange(new Control[] { cc, dd, ee });
+
+        aa.Controls.Add(bb, 0, 2);
+        return aa;
+    }
+
+    private void Accept()
+    {
+        // Reasons are checked again because Accept can run while the button state is out of date;
+        // if any remain, the dialog stays open without a message.
+        if (this.CollectWarnings().Count > 0) return;
+        this.SetReports(this.ReadInputs());
+        this.ApplyReportOptions(new ReportOptions {
+            confirm = this.autoCheckBox.Checked && this.allowDetails,
+            IncludeViews = this.includeDetailsBox.Checked
+        });
+
+        // The result is set before Close so the caller sees OK.
+        this.DialogResult = DialogResult.OK;
+        this.Close();
+    }
+
+    /// <summary>Snapshot of the form as drawn.</summary>
+    public Bitmap CaptureImage()
+    {
+        // Covers the whole form, borders included. The caller owns the returned bitmap and should
+        // dispose it.
+        var bitmap = new Bitmap(this.Width, this.Height);
+        this.DrawToBitmap(bitmap, new Rectangle(0, 0, this.Width, this.Height));
+        return bitmap;
+    }
+
+    /// <summary>
+    /// The selected item, or null when the first entry is chosen.
+    /// </summary>
+    private ComponentType GetSelectedCategory() => this.categoryBox.SelectedIndex > 0 && this.categoryBox.SelectedIndex - 1 < this.categoryItems.Count
+        ? this.categoryItems[this.categoryBox.SelectedIndex - 1]
+        : null;
+
+    private CatalogNode GetSelectedSource() => this.kindCombo.SelectedItem as CatalogNode;
+
+    public ComponentType SelectedCategory() => this.GetSelectedCategory();
+
+    public EvaluationContext GetCurrentReport() => this.current;
+
+    public bool IsFlagged() => this.includeFlag;
+
+    private void DescribeItem(ComponentType aa = null)
+    {
+        // The previous value is restored instead of false, so a caller that had already set
+        // isRefreshing keeps it set after this returns.
+        bool ab = this.isRefreshing;
+        this.isRefreshing = true;
+        try
+        {
+            CatalogNode ac = this.GetSelectedSource();
+            this.categoryItems.Clear();
+            this.categoryBox.Items.Clear();
+            if (ac != null) this.categoryItems.AddRange(ac.GetMatchingChildren());
+            this.categoryBox.Items.Add(categoryItems.Count > 0 ? Strings.BqC() : Strings.Bqb() + (ac?.Suffix ?? Strings.Ke()) + Strings.dt());
+            foreach (ComponentType f in this.categoryItems)
+                this.categoryBox.Items.Add(f.Title);
+            // Index 0 is always the placeholder entry. The given item is reselected at its list
+            // position plus one if it is still present; otherwise the placeholder is selected.
+            this.categoryBox.SelectedIndex = aa != null && this.categoryItems.Contains(aa) ? this.categoryItems.IndexOf(aa) + 1 : 0;
+            this.categoryBox.Enabled = this.categoryItems.Count > 0;
+            if (ac != null && categoryItems.Count == 0)
+            {
+                this.errorLabel.ForeColor = System.Drawing.Color.DimGray;
+                this.errorLabel.Text = ac.Prefix + Strings.Bqc() + ac.Suffix + Strings.BqD() + ac.Tooltip + Strings.Lt();
+            }
+        }
+        finally
+        {
+            this.isRefreshing = ab;
+        }
+    }
+
+    /// <summary>Builds the option controls of the top panel.</summary>
+    private void BuildOptions(FlowLayoutPanel aa)
+    {
+        aa.Controls.Add(this.CreateCaption(Strings.Bqd(), true));
+        foreach (CatalogNode f in ProviderCatalog.Nodes) this.kindCombo.Items.Add(f);
+        // Throws if ProviderCatalog.Nodes is empty; the form needs at least one node.
+        this.kindCombo.SelectedIndex = 0;
+        aa.Controls.Add(this.kindCombo);
+        // kindCombo's initial selection and this first fill both happen before their change
+        // handlers are attached, so neither OnCategoryChanged nor OnSourceChanged fires during
+        // construction.
+        this.DescribeItem();
+        aa.Controls.Add(this.categoryBox);
+        kindCombo.SelectedIndexChanged += this.OnCategoryChanged;
+        aa.Controls.Add(this.formatCombo);
+        this.buttonRow.Controls.AddRange(new Control[] { this.scopeCombo, this.refreshButton });
+        aa.Controls.Add(this.buttonRow);
+
+        FlowLayoutPanel ab, ac;
+        aa.Controls.Add(ab = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 2, 0, 0) });
+        ab.Controls.AddRange(new Control[] { this.hintLabel2, this.amountBox, this.extraLabel, this.extraBox });
+
+        aa.Controls.Add(ac = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) });
+        ac.Controls.AddRange(new Control[] { this.extraCaption, this.categoryBox2, this.levelBox });
+
+        FlowLayoutPanel ad = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) };
+        FlowLayoutPanel ae;
+        {
+            var af = ad;
+            af.Controls.Add(new Label { Text = Strings.cX(), AutoSize = true, Margin = new Padding(0, 6, 4, 0) });
+            af.Controls.Add(this.countBox);
+            var ag = ae = new FlowLayoutPanel {
+                AutoSize = true, WrapContents = true, MaximumSize = new System.Drawing.Size(340, 0), Margin = new Padding(0) };
+            foreach (string ah in ShapeBuilder2.SkidSizes)
+            {
+                var ai = new CheckBox {
+                    Text = ah == Strings.BqE() ? Strings.Bqe() : ah,
+                    Checked = true, AutoSize = true, Margin = new Padding(0, 0, 8, 0) };
+                if (ah == Strings.BqF())
+                    ai.Text = Strings.Bqf();
+                this.checkBoxesByKey[ah] = ai;
+                ai.CheckedChanged += this.OnSaveClick;
+                ag.Controls.Add(ai);
+            }
+
+            this.countBox.ValueChanged += this.OnSortChanged;
+            this.optionsPanel.Controls.Add(af);
+            this.optionsPanel.Controls.Add(ag);
+
+            this.toolTip.SetToolTip(this.countBox, Strings.BqG());
+            // The dictionary is keyed by the raw size string, not the display text. Both lookups
+            // throw if SkidSizes lacks those keys.
+            this.toolTip.SetToolTip(this.checkBoxesByKey[Strings.BqE()], Strings.Bqg());
+            this.toolTip.SetToolTip(this.checkBoxesByKey[Strings.BqH()], Strings.Bqh());
+            aa.Controls.Add(this.optionsPanel);
+            this.detailsPanel.Controls.AddRange(new Control[] { this.folderLabel, this.detailCombo });
+            aa.Controls.Add(this.detailsPanel);
+            aa.Controls.Add(this.noteCaption);
+            aa.Controls.Add(this.errorLabel);
+        }
+
+        this.toolTip.SetToolTip(this.formatCombo, Strings.BqI());
+        this.toolTip.SetToolTip(this.extraBox, Strings.Bqi());
+        this.toolTip.SetToolTip(this.amountBox, Strings.BqJ());
+        this.toolTip.SetToolTip(this.detailCombo, Strings.Bqj());
+
+        this.categoryBox.SelectedIndexChanged += this.OnSourceChanged;
+        this.categoryBox2.SelectedIndexChanged += this.OnCheckChanged;
+        this.levelBox.SelectedIndexChanged += this.OnOptionChanged;
+        this.formatCombo.SelectedIndexChanged += this.OnPanelSelected;
+        this.scopeCombo.SelectedIndexChanged += this.OnDetailToggle;
+        this.refreshButton.Click += this.OnOpenEditorClick;
+        this.toolTip.SetToolTip(this.scopeCombo, Strings.BqK());
+        this.toolTip.SetToolTip(this.refreshButton, Strings.Bqk());
+        this.extraBox.TextChanged += this.OnFlagChanged;
+        this.amountBox.TextChanged += this.OnResetClick;
+        this.detailCombo.TextChanged += this.NumberParser;
+        this.RebuildControls();
+    }
+}
