@@ -30,7 +30,7 @@ public static class ChangeReport
     }
 
     /// <summary>Texto de uma classificação; nulo → classificação desconhecida.</summary>
-    public static string FormatEntry(TextHelpers.dcp entry)
+    public static string FormatEntry(TextHelpers.CatalogEntry entry)
     {
         if(entry == null)
          return Strings.BeI();
@@ -50,7 +50,7 @@ public static class ChangeReport
     /// <summary>
     /// Busca a classificação cujo texto formatado é o informado. Nulo se não casar com nenhuma.
     /// </summary>
-    public static TextHelpers.dcp FindByName(string text)
+    public static TextHelpers.CatalogEntry FindByName(string text)
     {
      return TextHelpers.hwr.FirstOrDefault(entry => FormatEntry(entry) == text);
     }
@@ -78,7 +78,7 @@ public static class ChangeReport
     /// Classificação correspondente a um sistema: pelo nome, depois pela sigla
     /// ou apelidos, depois pela sigla do sistema. Nulo se nenhuma casa.
     /// </summary>
-    public static TextHelpers.dcp FindMatch(TextHelpers.dcq system)
+    public static TextHelpers.CatalogEntry FindMatch(TextHelpers.ModelSystemType system)
     {
         if (system == null)
             return null;
@@ -88,7 +88,7 @@ public static class ChangeReport
         // Tries the classification name first, then its code or an alias against the system name,
         // and last its code against the system code. The last step is skipped when the system code
         // is empty, so an empty code never produces a match.
-        TextHelpers.dcp match = TextHelpers.hwr.FirstOrDefault(entry => Normalize(entry.a) == nameKey);
+        TextHelpers.CatalogEntry match = TextHelpers.hwr.FirstOrDefault(entry => Normalize(entry.a) == nameKey);
         if (match == null)
         {
          match = TextHelpers.hwr.FirstOrDefault(entry => Normalize(entry.A) == nameKey || entry.hxb.Any(alias => Normalize(alias) == nameKey));
@@ -103,7 +103,7 @@ public static class ChangeReport
         return match;
     }
 
-    public static bool IsSameEntry(TextHelpers.dcq system, TextHelpers.dcp entry)
+    public static bool IsSameEntry(TextHelpers.ModelSystemType system, TextHelpers.CatalogEntry entry)
     {
         // The name must match exactly, with only the system side trimmed, not by the normalized
         // key used elsewhere.
@@ -115,7 +115,7 @@ public static class ChangeReport
     }
 
     /// <summary>Seleciona uma classificação conhecida, sincronizando os campos.</summary>
-    public static void AssignTarget(ChangeItem item, TextHelpers.dcp entry)
+    public static void AssignTarget(ChangeItem item, TextHelpers.CatalogEntry entry)
     {
         item.Match = entry;
         if (entry == null)
@@ -157,14 +157,14 @@ public static class ChangeReport
     /// próprio aparecem como linhas sem sistema.
     /// </summary>
     public static List<ChangeItem> BuildChanges(
-        IEnumerable<TextHelpers.dcq> systems,
+        IEnumerable<TextHelpers.ModelSystemType> systems,
         IDictionary<long, int> priorities = null)
     {
         // A null sequence of systems gives only the classification rows.
-        List<TextHelpers.dcq> sources = (systems ?? new TextHelpers.dcq[0]).ToList();
+        List<TextHelpers.ModelSystemType> sources = (systems ?? new TextHelpers.ModelSystemType[0]).ToList();
         List<ChangeItem> items = new List<ChangeItem>();
 
-        foreach (TextHelpers.dcq source in sources.OrderBy(s => s.A, StringComparer.CurrentCultureIgnoreCase))
+        foreach (TextHelpers.ModelSystemType source in sources.OrderBy(s => s.A, StringComparer.CurrentCultureIgnoreCase))
         {
             ChangeItem item = new ChangeItem
             {
@@ -181,7 +181,7 @@ public static class ChangeReport
                 : source.hxd;
             items.Add(item);
         }
-        foreach (TextHelpers.dcp entry in TextHelpers.hwr)
+        foreach (TextHelpers.CatalogEntry entry in TextHelpers.hwr)
         {
          // A classification gets its own row only when no system row targets it and no system
          // already has its name.
@@ -217,7 +217,7 @@ public static class ChangeReport
     /// <summary>Indica se o campo exibido difere do estado original do sistema.</summary>
     public static bool HasChange(ChangeItem item, string field)
     {
-     TextHelpers.dcq source = item.Source;
+     TextHelpers.ModelSystemType source = item.Source;
         if(field == Strings.akK())
         {
             // Without a source, the name counts as changed only when it is not blank. With a
@@ -264,7 +264,7 @@ public static class ChangeReport
     public static List<string> DescribeChanges(ChangeItem item)
     {
         List<string> changes = new List<string>();
-        TextHelpers.dcq source = item.Source;
+        TextHelpers.ModelSystemType source = item.Source;
         if (HasChange(item, Strings.akK()))
         {
          changes.Add(
@@ -575,7 +575,7 @@ public static class ChangeReport
             {
                 // Only rows without a match are checked here. A non-empty code that belongs to a
                 // known classification with a different classification value draws a warning.
-                TextHelpers.dcp known = TextHelpers.hwr.FirstOrDefault(k => Normalize(k.A) == Normalize(item.Code) && Normalize(item.Code).Length > 0);
+                TextHelpers.CatalogEntry known = TextHelpers.hwr.FirstOrDefault(k => Normalize(k.A) == Normalize(item.Code) && Normalize(item.Code).Length > 0);
                 if (known != null && known.B != item.Classification)
                 {
                     entry.Messages.Add(
@@ -590,7 +590,7 @@ public static class ChangeReport
                     );
                 }
 
-                TextHelpers.dcp candidate = new TextHelpers.dcp
+                TextHelpers.CatalogEntry candidate = new TextHelpers.CatalogEntry
                 {
                     a = item.Name,
                     A = item.Code,
@@ -756,9 +756,9 @@ public static class ChangeReport
 
  public sealed class ChangeItem
  {
-  public TextHelpers.dcq Source;
-  public TextHelpers.dcp Target;
-  public TextHelpers.dcp Match;
+  public TextHelpers.ModelSystemType Source;
+  public TextHelpers.CatalogEntry Target;
+  public TextHelpers.CatalogEntry Match;
   public bool IsCreated;
   public bool IsLocked;
   public int Priority;

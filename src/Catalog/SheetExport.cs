@@ -274,7 +274,7 @@ namespace Catalog
                     Tag correspondencia = tagList.FirstOrDefault(tag => string.Equals((tag.Title ?? Strings.q()).Trim(), sigla, StringComparison.OrdinalIgnoreCase));
                     if (correspondencia == null)
                     {
-                        TextHelpers.dcp candidato = TextHelpers.hwr.FirstOrDefault(item => item.A == sigla);
+                        TextHelpers.CatalogEntry candidato = TextHelpers.hwr.FirstOrDefault(item => item.A == sigla);
                         if (candidato != null)
                         {
                             correspondencia = tagList.FirstOrDefault(tag => ToSearchKey(tag.Code) == ToSearchKey(candidato.a));

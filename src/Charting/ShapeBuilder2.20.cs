@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Geometry;
-using static Resources;
+using Strings = global::Resources.Strings;
 
 namespace Charting
 {

@@ -62,7 +62,7 @@ namespace Geometry
                     ui.MainWindowHandle);
 
                 // Available system types (piping) + pipe counters per type.
-                List<TextHelpers.dcq> catalogo = LoadPipingSystems(doc);
+                List<TextHelpers.ModelSystemType> catalogo = LoadPipingSystems(doc);
                 Dictionary<long, int> contagem = PipingSystemTools.CountElementsPerSystemType(doc);
                 List<ChangeReport.ChangeItem>? itensUi = ChangeReport.BuildChanges(catalogo, contagem);
                 PipingSystemTools.SyncRequest _esResult = ItemSelectionDialog.Show(esOwner, doc.Title, itensUi, catalogo.Count);
@@ -179,16 +179,16 @@ namespace Geometry
         /// Reads all PIPING system TYPES of the project with their
         /// abbreviation, classification, comments, line colour and pipe count.
         /// </summary>
-        internal static List<TextHelpers.dcq> LoadPipingSystems(Document doc)
+        internal static List<TextHelpers.ModelSystemType> LoadPipingSystems(Document doc)
         {
-            List<TextHelpers.dcq> result = new List<TextHelpers.dcq>();
+            List<TextHelpers.ModelSystemType> result = new List<TextHelpers.ModelSystemType>();
 
             Dictionary<long, int> contagem = CountPipesPerSystemType(doc);
 
             foreach (PipingSystemType systemType in new FilteredElementCollector(doc)
                 .OfClass(typeof(PipingSystemType)).Cast<PipingSystemType>())
             {
-                TextHelpers.dcq entry = new TextHelpers.dcq();
+                TextHelpers.ModelSystemType entry = new TextHelpers.ModelSystemType();
                 // A type whose name cannot be read is left out entirely. Every later field is
                 // optional and keeps its default if reading it fails.
                 try

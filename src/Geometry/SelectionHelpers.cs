@@ -211,7 +211,7 @@ namespace Geometry
         /// Projeta a identidade resolvida para o relatório. As referências ausentes ficam
         /// nulas; os avisos acumulados na seleção são transferidos para o relatório.
         /// </summary>
-        internal static void TransferSelections(ReportBuilder report, PointSelection selection)
+        internal static void TransferSelections(Calculator.ReportBuilder report, PointSelection selection)
         {
             // A null selection leaves the report untouched.
             if (selection == null) return;

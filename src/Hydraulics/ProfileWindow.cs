@@ -1813,7 +1813,7 @@ namespace Hydraulics
             /// tall, joined by the straight bottom edge. offset moves the whole figure down, which
             /// the shadow uses.
             /// </summary>
-            internal Geometry BuildPath(double offset)
+            internal System.Windows.Media.Geometry BuildPath(double offset)
             {
                 PathFigure figure = new PathFigure { StartPoint = new Point(Layout.Left, Layout.Top + offset), IsClosed = true };
                 figure.Segments.Add(new LineSegment(new Point(Layout.Right, Layout.Top + offset), true));

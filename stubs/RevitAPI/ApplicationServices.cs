@@ -1,0 +1,42 @@
+// Stand-in for the host's API (Autodesk.Revit.ApplicationServices): the application object, with its
+// shared-parameter file setting and new project documents.
+using System;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public class Application
+    {
+        public Creation.Application Create { get; } = new Creation.Application();
+
+        public string VersionNumber { get; set; } = "2025";
+
+        public string VersionBuild { get; set; } = "25.0.0.0";
+
+        public string VersionName { get; set; } = "2025";
+
+        public string Username { get; set; } = Environment.UserName;
+
+        public string SharedParametersFilename { get; set; } = string.Empty;
+
+        public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
+
+        /// <summary>Opens the shared-parameter file the setting names, or null when it names none.</summary>
+        public DefinitionFile OpenSharedParameterFile()
+        {
+            if (string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename)) return null;
+            return DefinitionFile.Read(SharedParametersFilename);
+        }
+
+        public Document NewProjectDocument(UnitSystem unitSystem) => new Document(this);
+
+        /// <summary>Runs the failure-processing handlers on the given failures, as the host does when a transaction ends.</summary>
+        public FailureProcessingResult RaiseFailuresProcessing(FailuresAccessor accessor)
+        {
+            var args = new FailuresProcessingEventArgs(accessor);
+            FailuresProcessing?.Invoke(this, args);
+            return args.ProcessingResult;
+        }
+    }
+}

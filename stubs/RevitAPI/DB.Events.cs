@@ -1,0 +1,18 @@
+// Stand-in for the host's API (Autodesk.Revit.DB.Events): the failure-processing event arguments.
+using System;
+
+namespace Autodesk.Revit.DB.Events
+{
+    public class FailuresProcessingEventArgs : EventArgs
+    {
+        private readonly FailuresAccessor accessor;
+
+        public FailuresProcessingEventArgs(FailuresAccessor accessor) { this.accessor = accessor; }
+
+        public FailureProcessingResult ProcessingResult { get; private set; } = FailureProcessingResult.Continue;
+
+        public FailuresAccessor GetFailuresAccessor() => accessor;
+
+        public void SetProcessingResult(FailureProcessingResult result) { ProcessingResult = result; }
+    }
+}
