@@ -11,7 +11,7 @@ namespace Calculator
         /// <summary>
         /// Busca em largura pelas conexões até encontrar o registro associado ao ramal.
         /// </summary>
-        private RecordHeader FindEntry(IEnumerable<ConnectorRef> starts, int maxVisited = 3000)
+        private RecordHeader FindEntry(IEnumerable<Catalog.A> starts, int maxVisited = 3000)
         {
             // With nothing registered no walk can succeed, so it is skipped.
             if (elementById.Count == 0)
@@ -20,7 +20,7 @@ namespace Calculator
             }
 
             var visited = new HashSet<long>();
-            var queue = new Queue<ConnectorRef>(starts);
+            var queue = new Queue<Catalog.A>(starts);
 
             // The visited cap bounds the search on large networks. Hitting it returns null exactly
             // as if nothing were connected.
@@ -87,12 +87,12 @@ namespace Calculator
             return result != 0 ? result : NumberFormatter.CompareOrdinalSafe(left.Item3, right.Item3);
         }
 
-        private static long GetKey(ModelElement element)
+        private static long GetKey(Z element)
         {
             return element.GetId();
         }
 
-        private ModelElement SafeGetParent(ModelElement element)
+        private Z SafeGetParent(Z element)
         {
             try
             {
@@ -104,7 +104,7 @@ namespace Calculator
             }
         }
 
-        private (string, string) GetNames(ModelElement element)
+        private (string, string) GetNames(Z element)
         {
             var parent = SafeGetParent(element);
             string family = Resources.Strings.Empty();
@@ -147,7 +147,7 @@ namespace Calculator
             return (family, name);
         }
 
-        private string BuildDescription(ModelElement element)
+        private string BuildDescription(Z element)
         {
             var names = GetNames(element);
             // A null category falls back to a placeholder so the description is always built.
@@ -155,7 +155,7 @@ namespace Calculator
             return Resources.Strings.ElementIdPrefix() + NumberFormatter.LongToText(GetKey(element)) + Resources.Strings.FieldSeparator() + category + Resources.Strings.FieldSeparator() + names.Item1 + Resources.Strings.NameSeparator() + names.Item2;
         }
 
-        private static string GetKind(ModelElement element)
+        private static string GetKind(Z element)
         {
             try
             {
@@ -167,16 +167,16 @@ namespace Calculator
             }
         }
 
-        private static bool IsRoot(ModelElement element)
+        private static bool IsRoot(Z element)
         {
             return element.IsRoot();
         }
 
-        private static List<ConnectorRef> GetFilteredChildren(ModelElement element)
+        private static List<Catalog.A> GetFilteredChildren(Z element)
         {
-            var result = new List<ConnectorRef>();
+            var result = new List<Catalog.A>();
 
-            IList<ConnectorRef> connectors;
+            IList<Catalog.A> connectors;
 
             try
             {
@@ -220,11 +220,11 @@ namespace Calculator
             return result;
         }
 
-        private static List<ConnectorRef> GetFilteredParents(ConnectorRef connector)
+        private static List<Catalog.A> GetFilteredParents(Catalog.A connector)
         {
-            var result = new List<ConnectorRef>();
+            var result = new List<Catalog.A>();
 
-            IList<ConnectorRef> connectedRefs;
+            IList<Catalog.A> connectedRefs;
 
             try
             {
@@ -244,7 +244,7 @@ namespace Calculator
             {
                 try
                 {
-                    ModelElement owner = connected.GetOwner();
+                    Z owner = connected.GetOwner();
                     // Self-connections, ignored owners and owners that are neither root nor
                     // terminal are dropped. The walk only steps onto root or terminal elements.
                     if (owner == null || owner.GetId() == connector.GetOwner().GetId() || owner.IsIgnored())
@@ -273,7 +273,7 @@ namespace Calculator
             return result;
         }
 
-        private static ModelElement GetDevice(ConnectorRef connector)
+        private static Z GetDevice(Catalog.A connector)
         {
             try
             {
@@ -348,7 +348,7 @@ namespace Calculator
             return Resources.Strings.FirstSystemCode();
         }
 
-        private string ResolveCategory(ConnectorRef connector)
+        private string ResolveCategory(Catalog.A connector)
         {
             string text = ClassifyOrNull(GetLocationKey(connector));
             if (text == Resources.Strings.OtherSystemCode())
@@ -380,10 +380,10 @@ namespace Calculator
             return byName;
         }
 
-        private static bool HasExcludedName(ConnectorRef connector)
+        private static bool HasExcludedName(Catalog.A connector)
         {
             string str = Resources.Strings.Empty();
-            ModelElement system = GetDevice(connector);
+            Z system = GetDevice(connector);
             if (system != null)
             {
                 try
@@ -420,10 +420,10 @@ namespace Calculator
             }.Any((string name) => str == name);
         }
 
-        private static string ClassifyByName(ConnectorRef connector)
+        private static string ClassifyByName(Catalog.A connector)
         {
             string str = Resources.Strings.Empty();
-            ModelElement system = GetDevice(connector);
+            Z system = GetDevice(connector);
             if (system != null)
             {
                 try
@@ -469,7 +469,7 @@ namespace Calculator
             return Resources.Strings.OtherSystemCode();
         }
 
-        private string GetLocationKey(ConnectorRef connector)
+        private string GetLocationKey(Catalog.A connector)
         {
             var system = GetDevice(connector);
             if (system == null)
@@ -505,25 +505,25 @@ namespace Calculator
                                                                       select x);
         }
 
-        private bool MatchesTokenList(ConnectorRef connector)
+        private bool MatchesTokenList(Catalog.A connector)
         {
             string text = NumberFormatter.ToSearchKey(GetLocationKey(connector));
             return text.Length > 0 && classTokens.Any((string token) => text.Contains(token));
         }
 
-        private void RecordLinks(ConnectorRef connector, ModelElement via = null)
+        private void RecordLinks(Catalog.A connector, Z via = null)
         {
             string locationKey = GetLocationKey(connector);
-            List<ModelElement> elements;
+            List<Z> elements;
             if (via != null)
             {
                 // With a via element, the owners on the far side of the connector are recorded,
                 // not the connector's own owner.
-                elements = GetFilteredParents(connector).Select((ConnectorRef x) => x.GetOwner()).ToList();
+                elements = GetFilteredParents(connector).Select((Catalog.A x) => x.GetOwner()).ToList();
             }
             else
             {
-                elements = new List<ModelElement> { connector.GetOwner() };
+                elements = new List<Z> { connector.GetOwner() };
             }
 
             foreach (var element in elements)
@@ -546,9 +546,9 @@ namespace Calculator
             }
         }
 
-        private List<ConnectorRef> CollectChildrenWith(ModelElement element, ConnectorRef excluded = null)
+        private List<Catalog.A> CollectChildrenWith(Z element, Catalog.A excluded = null)
         {
-            var result = new List<ConnectorRef>();
+            var result = new List<Catalog.A>();
             foreach (var child in GetFilteredChildren(element))
             {
                 // This skips the joint the caller came through.
@@ -576,7 +576,7 @@ namespace Calculator
             return result;
         }
 
-        private static string GetNameOrEmpty(ConnectorRef connector)
+        private static string GetNameOrEmpty(Catalog.A connector)
         {
             try
             {
@@ -588,13 +588,13 @@ namespace Calculator
             }
         }
 
-        private static double GetHeightInMeters(ConnectorRef connector)
+        private static double GetHeightInMeters(Catalog.A connector)
         {
             // Feet to metres: 10 ft gives 3.048.
             return connector.GetElevation() * 0.3048;
         }
 
-        private static double? TryGetScaledValue(ConnectorRef connector)
+        private static double? TryGetScaledValue(Catalog.A connector)
         {
             try
             {
@@ -618,13 +618,13 @@ namespace Calculator
             return NumberFormatter.ToCommaDecimal(value, digits);
         }
 
-        private static double? TryGetNumeric(ModelElement element, string name)
+        private static double? TryGetNumeric(Z element, string name)
         {
             try
             {
                 // This returns the raw value with no unit conversion. It is null when the
                 // parameter is missing, has no value or cannot be read.
-                ParameterData parameter = element.GetParameter(name);
+                Catalog.a parameter = element.GetParameter(name);
                 if (parameter != null && parameter.HasValue())
                 {
                     return parameter.AsDouble();
@@ -637,14 +637,14 @@ namespace Calculator
             return null;
         }
 
-        private bool MatchesAnyName(ModelElement element, List<string> names)
+        private bool MatchesAnyName(Z element, List<string> names)
         {
             var (family, name) = GetNames(element);
             string text = NumberFormatter.ToSearchKey(family + Resources.Strings.Delimiter() + name);
             return names.Any((string x) => text.Contains(x));
         }
 
-        private bool IsExcludedDevice(ModelElement element)
+        private bool IsExcludedDevice(Z element)
         {
             if (!NameSetR.Contains(GetKind(element)))
             {
@@ -662,7 +662,7 @@ namespace Calculator
             return resultLines.Any((string x) => text.Contains(x));
         }
 
-        private bool MatchesRole(ModelElement element)
+        private bool MatchesRole(Z element)
         {
             var (family, name) = GetNames(element);
             // Family and normalized name are joined with no delimiter, so a key can match across
@@ -686,7 +686,7 @@ namespace Calculator
             return false;
         }
 
-        private bool IsExcludedCached(ModelElement element)
+        private bool IsExcludedCached(Z element)
         {
             var key = GetKey(element);
             if (!excludedCache.ContainsKey(key))
@@ -717,7 +717,7 @@ namespace Calculator
             return excludedCache[key];
         }
 
-        private bool IsTypeCached(ModelElement element)
+        private bool IsTypeCached(Z element)
         {
             var key = GetKey(element);
             if (!isLeaf.ContainsKey(key))
@@ -755,20 +755,20 @@ namespace Calculator
             return NumberFormatter.TrimWhitespace(NumberFormatter.CollapseWhitespace(PatternRegexD.Replace(NumberFormatter.ToSearchKey(value), Resources.Strings.Delimiter())));
         }
 
-        private static IList<ParameterData> GetReadings(ModelElement element)
+        private static IList<Catalog.a> GetReadings(Z element)
         {
             try
             {
                 // The result is never null and is empty on failure.
-                return element.GetParameters()?.ToList() ?? new List<ParameterData>();
+                return element.GetParameters()?.ToList() ?? new List<Catalog.a>();
             }
             catch
             {
-                return new List<ParameterData>();
+                return new List<Catalog.a>();
             }
         }
 
-        private static string GetTypeLower(ParameterData parameter)
+        private static string GetTypeLower(Catalog.a parameter)
         {
             try
             {
@@ -782,7 +782,7 @@ namespace Calculator
             }
         }
 
-        private (double?, string, List<string>) CollectCandidates(ModelElement element)
+        private (double?, string, List<string>) CollectCandidates(Z element)
         {
             // Rank is the position in errorMessages followed by PrimaryCodeList. Empty keys are
             // dropped because every string contains the empty string, so they would match every
@@ -790,7 +790,7 @@ namespace Calculator
             var allNames = errorMessages.Concat(PrimaryCodeList).Select(NormalizeKey2).Where((string x) => !string.IsNullOrEmpty(x))
                 .ToList();
             var issues = new List<string>();
-            var scopes = new (string, ModelElement)[2]
+            var scopes = new (string, Z)[2]
             {
             (Resources.Strings.ElementScope(), element),
             (Resources.Strings.TypeScope(), SafeGetParent(element))
@@ -806,7 +806,7 @@ namespace Calculator
                     continue;
                 }
 
-                var list = new List<(int Rank, int Order, ParameterData Param)>();
+                var list = new List<(int Rank, int Order, Catalog.a Param)>();
                 foreach (var parameter in GetReadings(target))
                 {
                     string shortName;
@@ -860,7 +860,7 @@ namespace Calculator
             return (null, (issues.Count > 0) ? (Resources.Strings.FirstSearchIssuesPrefix() + string.Join(Resources.Strings.IssueSeparator(), issues)) : Resources.Strings.FirstSearchNotFound(), issues);
         }
 
-        private bool IsFeatureCached(ModelElement element)
+        private bool IsFeatureCached(Z element)
         {
             var key = GetKey(element);
             if (!featureCache.ContainsKey(key))
@@ -896,9 +896,9 @@ namespace Calculator
             return featureCache[key];
         }
 
-        private (double?, string) FindReading(ModelElement element, List<string> names)
+        private (double?, string) FindReading(Z element, List<string> names)
         {
-            var scopes = new (string, ModelElement)[2]
+            var scopes = new (string, Z)[2]
             {
             (Resources.Strings.ElementScope(), element),
             (Resources.Strings.TypeScope(), SafeGetParent(element))
@@ -917,7 +917,7 @@ namespace Calculator
                         continue;
                     }
 
-                    var candidates = new List<ParameterData>();
+                    var candidates = new List<Catalog.a>();
                     try
                     {
                         var direct = target.LookupParameter(name);
@@ -1006,7 +1006,7 @@ namespace Calculator
             return (null, null);
         }
 
-        private (double?, string) ReadValue(ParameterData parameter)
+        private (double?, string) ReadValue(Catalog.a parameter)
         {
             try
             {
@@ -1077,12 +1077,12 @@ namespace Calculator
             return null;
         }
 
-        private (double?, string, List<string>, string) CollectLabels(ModelElement element)
+        private (double?, string, List<string>, string) CollectLabels(Z element)
         {
             var allNames = namePatterns.Select(NumberFormatter.ToSearchKey).Where((string x) => !string.IsNullOrEmpty(x))
                 .ToList();
             var issues = new List<string>();
-            (string, ModelElement)[] scopes = new (string, ModelElement)[2]
+            (string, Z)[] scopes = new (string, Z)[2]
             {
             (Resources.Strings.ElementScope(), element),
             (Resources.Strings.TypeScope(), SafeGetParent(element))
@@ -1095,7 +1095,7 @@ namespace Calculator
                     continue;
                 }
 
-                var list = new List<(int, int, ParameterData)>();
+                var list = new List<(int, int, Catalog.a)>();
                 foreach (var parameter in GetReadings(target))
                 {
                     string searchKey;
@@ -1153,7 +1153,7 @@ namespace Calculator
             return (null, (issues.Count > 0) ? (Resources.Strings.SecondSearchIssuesPrefix() + string.Join(Resources.Strings.IssueSeparator(), issues)) : Resources.Strings.SecondSearchNotFound(), issues, flagNote);
         }
 
-        private static string GetDisplayName(ModelElement element)
+        private static string GetDisplayName(Z element)
         {
             try
             {

@@ -208,10 +208,10 @@ public sealed partial class ReportBuilder
     /// Looks up by identifier first, then by name. An exception from either lookup counts as not
     /// found.
     /// </summary>
-    private global::Catalog.AnnotationEntry FindParameter(ModelElement element, string key)
+    private global::Catalog.a FindParameter(Z element, string key)
     {
         NameParts definition = this.DefinitionsByKey()[key];
-        global::Catalog.AnnotationEntry parameter = null;
+        global::Catalog.a parameter = null;
         try
         {
             parameter = element.FindById(definition.Identifier);
@@ -240,7 +240,7 @@ public sealed partial class ReportBuilder
     /// Looks up by identifier only, with no name fallback. Any exception, including one from the
     /// key lookup, gives null.
     /// </summary>
-    private global::Catalog.AnnotationEntry FindParameterSafe(ModelElement element, string key)
+    private global::Catalog.a FindParameterSafe(Z element, string key)
     {
         try
         {
@@ -252,7 +252,7 @@ public sealed partial class ReportBuilder
         }
     }
 
-    private bool WriteParameter(ModelElement element, string key, object value)
+    private bool WriteParameter(Z element, string key, object value)
     {
         // NameSetB keys are not written to excluded devices unless their id is in excludedIds, and
         // the skip reports success. Null values still pass, so those parameters can be cleared.
@@ -261,7 +261,7 @@ public sealed partial class ReportBuilder
             return true;
         }
 
-        global::Catalog.AnnotationEntry parameter = this.FindParameter(element, key);
+        global::Catalog.a parameter = this.FindParameter(element, key);
         string name = this.DefinitionsByKey()[key].Name;
         if (parameter == null || parameter.IsReadOnly())
         {
@@ -339,7 +339,7 @@ public sealed partial class ReportBuilder
         return global::Catalog.NumberFormatter.RoundToDigits(value, 3);
     }
 
-    private global::Catalog.Model OpenModel()
+    private global::Catalog.c OpenModel()
     {
         try
         {
@@ -355,7 +355,7 @@ public sealed partial class ReportBuilder
     /// Returns null when the model passes every check, else the message of the first failing check.
     /// A check that throws is treated as passed.
     /// </summary>
-    private static string ValidateModel(global::Catalog.Model model)
+    private static string ValidateModel(global::Catalog.c model)
     {
         if (model == null) return Resources.Strings.alH();
         try
@@ -393,7 +393,7 @@ public sealed partial class ReportBuilder
     /// Returns the override colour as three components joined by LY, the form ColorValueSet holds.
     /// Returns null when there is no override or reading fails.
     /// </summary>
-    private static string FormatCoordinates(global::Catalog.Model model, long id)
+    private static string FormatCoordinates(global::Catalog.c model, long id)
     {
         try
         {
@@ -419,9 +419,9 @@ public sealed partial class ReportBuilder
     /// data.buckets get alK whatever their length; the others are classified by length rounded to
     /// three places.
     /// </summary>
-    private global::Catalog.OrderedDictionary<long, (ModelElement, string, bool)> CollectTargets()
+    private global::Catalog.OrderedDictionary<long, (Z, string, bool)> CollectTargets()
     {
-        global::Catalog.OrderedDictionary<long, (ModelElement, string, bool)> targets = new global::Catalog.OrderedDictionary<long, (ModelElement, string, bool)>();
+        global::Catalog.OrderedDictionary<long, (Z, string, bool)> targets = new global::Catalog.OrderedDictionary<long, (Z, string, bool)>();
         foreach (KeyValuePair<long, Account> entry in data.accounts)
         {
             Account account = entry.Value;
@@ -450,7 +450,7 @@ public sealed partial class ReportBuilder
 
     private void UpdateSummary()
     {
-        global::Catalog.Model model = this.OpenModel();
+        global::Catalog.c model = this.OpenModel();
         try
         {
             flowSpec.locale = model == null ? Resources.Strings.q() : model.GetLocale() ?? Resources.Strings.alL();
@@ -486,7 +486,7 @@ public sealed partial class ReportBuilder
 
         flowSpec.HasReference = templateId.HasValue;
 
-        global::Catalog.OrderedDictionary<long, (ModelElement, string, bool)> targets = CollectTargets();
+        global::Catalog.OrderedDictionary<long, (Z, string, bool)> targets = CollectTargets();
 
         // Every category starts at zero, so the tally update below always finds a value.
         foreach ((string, string, int[]) category in categories)
@@ -500,7 +500,7 @@ public sealed partial class ReportBuilder
         foreach (string kind in NameSetC.Concat
                      (NameSetD))
         {
-            foreach (ModelElement element in this.FindSources(kind))
+            foreach (Z element in this.FindSources(kind))
             {
                 long id = GetKey(element);
                 if (visited.Contains(id)) continue;
@@ -526,7 +526,7 @@ public sealed partial class ReportBuilder
             }
         }
 
-        foreach (KeyValuePair<long, (ModelElement, string, bool)> target in targets)
+        foreach (KeyValuePair<long, (Z, string, bool)> target in targets)
         {
             // Targets marked false are not coloured, but a palette colour left on them is removed.
             if (!target.Value.Item3)
@@ -576,7 +576,7 @@ public sealed partial class ReportBuilder
         // analysisNotes holds PairNameSetA and yI, then each distinct kind of the accepted owners
         // and segment entries in first-seen order.
         analysisNotes = new List<string>(PairNameSetA) { Resources.Strings.yI() };
-        foreach (ModelElement element in accepted.Select(Helpers.Instance.GetOwner).Concat
+        foreach (Z element in accepted.Select(Helpers.Instance.GetOwner).Concat
                      (data.segments.Keys().Where(ContainsKey).Select(GetEntry)).ToList())
         {
             string kind = GetKind(element);
@@ -625,7 +625,7 @@ public sealed partial class ReportBuilder
             foreach (KeyValuePair<long, Account> entry in data.accounts)
             {
                 Account account = entry.Value;
-                ModelElement element = account.Element;
+                Z element = account.Element;
                 string label = ((account.Kind == Resources.Strings.all())
                                 ? Resources.Strings.alM()
                                 : account.Prefix) + Resources.Strings.alm() +
@@ -658,7 +658,7 @@ public sealed partial class ReportBuilder
                 branchCount++;
             }
 
-            Dictionary<long, ModelElement> owners = new Dictionary<long, ModelElement>();
+            Dictionary<long, Z> owners = new Dictionary<long, Z>();
             foreach (Index index in accepted)
             {
                 owners[GetKey(index.owner)] = index.owner;
@@ -668,7 +668,7 @@ public sealed partial class ReportBuilder
             {
                 long id = segment.Key;
                 (double, double, string) values = segment.Value;
-                ModelElement target;
+                Z target;
                 // Segment values go to the account element when the id is an account, else to the
                 // accepted owner with that id. Ids matching neither are skipped.
                 if (data.accounts.ContainsKey(id))
@@ -707,7 +707,7 @@ public sealed partial class ReportBuilder
                 {
                     Lookup = group.Value
                 };
-                ModelElement element = lookup.Lookup.Values().First().Element;
+                Z element = lookup.Lookup.Values().First().Element;
                 // Takes the shortest of the Ij and akx distances. When neither exists, null clears
                 // the parameter.
                 List<double> distances = new[] { Resources.Strings.Ij(), Resources.Strings.akx() }
@@ -728,7 +728,7 @@ public sealed partial class ReportBuilder
             HashSet<long> handled = new HashSet<long>();
             foreach (string kind in DefaultTags())
             {
-                foreach (ModelElement element in this.FindSources(kind))
+                foreach (Z element in this.FindSources(kind))
                 {
                     long id = GetKey(element);
                     if (handled.Contains(id) || excludedIds.Contains(id) || !IsExcludedDevice(element)) continue;
@@ -736,7 +736,7 @@ public sealed partial class ReportBuilder
                     bool cleared = false;
                     foreach (string key in NameSetB)
                     {
-                        global::Catalog.AnnotationEntry parameter = this.FindParameterSafe(element, key);
+                        global::Catalog.a parameter = this.FindParameterSafe(element, key);
                         try
                         {
                             if (parameter != null && parameter.HasValue() && !parameter.IsReadOnly() &&
@@ -760,11 +760,11 @@ public sealed partial class ReportBuilder
             string[] checkParams = [..PairNameSetA, ..TripleNameSet, ..DefaultTags()];
             foreach (string kind in checkParams)
             {
-                foreach (ModelElement element in this.FindSources(kind))
+                foreach (Z element in this.FindSources(kind))
                 {
                     long id = GetKey(element);
                     if (data.accounts.ContainsKey(id) || grouped.ContainsKey(id) || excludedIds.Contains(id)) continue;
-                    global::Catalog.AnnotationEntry statusParameter = this.FindParameter(element, Resources.Strings.aLO());
+                    global::Catalog.a statusParameter = this.FindParameter(element, Resources.Strings.aLO());
                     bool hasStatus;
                     try
                     {
@@ -784,7 +784,7 @@ public sealed partial class ReportBuilder
                     foreach (string key in vRestantes)
                     {
                         bool isInt = NameSetB.Contains(key);
-                        global::Catalog.AnnotationEntry p = isInt ? this.FindParameterSafe(element, key) : this.FindParameter(element, key);
+                        global::Catalog.a p = isInt ? this.FindParameterSafe(element, key) : this.FindParameter(element, key);
                         if (p != null)
                         {
                             WriteParameter(element, key, (object)null);
@@ -825,7 +825,7 @@ public sealed partial class ReportBuilder
     /// Returns the size, a description of its source, and a failure reason. The reason is null
     /// whenever a size is returned; the description is null when sizing fails.
     /// </summary>
-    private (double, string, string) ComputeValue(ModelElement element, global::Catalog.ComponentUse first, global::Catalog.ComponentUse second)
+    private (double, string, string) ComputeValue(Z element, global::Catalog.ComponentUse first, global::Catalog.ComponentUse second)
     {
         long id = GetKey(element);
         // Filtering runs once per element id. The cached notes are copied so ResolveSegmentSize

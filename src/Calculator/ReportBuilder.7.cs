@@ -137,7 +137,7 @@ namespace Calculator
         /// Builds a normalized search key from both names plus two optional parameter texts.
         /// Lookups that fail or return empty text are left out.
         /// </summary>
-        private string DescribeEntry(ModelItem element)
+        private string DescribeEntry(Z element)
         {
             var value = GetNames(element);
             List<string> list = new List<string>
@@ -173,7 +173,7 @@ namespace Calculator
         /// </summary>
         private void AssignPairs()
         {
-            OrderedDictionary<long, (ModelItem Root, string Kind, List<Obstacle> Links)> sources = new OrderedDictionary<long, (ModelItem Root, string Kind, List<Obstacle> Links)>();
+            OrderedDictionary<long, (Z Root, string Kind, List<Obstacle> Links)> sources = new OrderedDictionary<long, (Z Root, string Kind, List<Obstacle> Links)>();
             IEnumerable<string> enumerable = NameSetE;
             IEnumerable<string> second = new string[1]
             {
@@ -181,7 +181,7 @@ namespace Calculator
             };
             foreach (string name in enumerable.Concat(second))
             {
-                foreach (ModelItem source in FindSources(name))
+                foreach (Z source in FindSources(name))
                 {
                     // A source found under several names keeps the status from the first name that
                     // found it.
@@ -197,7 +197,7 @@ namespace Calculator
                     }
                 }
             }
-            List<(long Key, ModelItem Root, List<Obstacle> Links)> list = new List<(long Key, ModelItem Root, List<Obstacle> Links)>();
+            List<(long Key, Z Root, List<Obstacle> Links)> list = new List<(long Key, Z Root, List<Obstacle> Links)>();
             Dictionary<long, string> dictionary = new Dictionary<long, string>();
             HashSet<long> knownKeys = new HashSet<long>(sources.Keys());
 
@@ -274,7 +274,7 @@ namespace Calculator
                 }
                 foreach (Obstacle obstacle in blocking)
                 {
-                    ModelItem host = null;
+                    Z host = null;
                     // Only the host of the first filtered parent is used.
                     foreach (Obstacle parent in GetFilteredParents(obstacle))
                     {
@@ -308,7 +308,7 @@ namespace Calculator
             for (int i = 0; i < list.Count; i++)
             {
                 long key = list[i].Item1;
-                ModelItem element = list[i].Item2;
+                Z element = list[i].Item2;
                 List<Obstacle> links = list[i].Item3;
                 double? flow = null;
                 string flowSource = Strings.q();
@@ -378,7 +378,7 @@ namespace Calculator
         /// <summary>
         /// Appending the element key keeps the entry distinct when two elements share both names.
         /// </summary>
-        private static string BuildEntryKey(ReportBuilder builder, ModelItem element)
+        private static string BuildEntryKey(ReportBuilder builder, Z element)
         {
             var value = builder.GetNames(element);
             return value.Item1 + Strings.IJ() + value.Item2 + Strings.VY() + NumberFormatter.LongToText(GetKey(element)) + Strings.dt();

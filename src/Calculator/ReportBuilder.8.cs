@@ -31,12 +31,12 @@ public sealed partial class ReportBuilder
             Index source = sources[sourceIndex];
 
             // Cada item é (Conector, Sistema, ChaveDoPai, IndiceNoPai).
-            Queue<(Connector, string, long, int?)> queue = new();
+            Queue<(Catalog.A, string, long, int?)> queue = new();
 
             // The mode is reset per source and switched only when one of its start connectors
             // resolves to the akx system.
             source.mode = Resources.Strings.Ij();
-            foreach (Connector start in source.holdings)
+            foreach (Catalog.A start in source.holdings)
             {
                 var (isPerdido, effectiveAbbr) = resolver.ResolveEndpoint(source, start);
                 if (isPerdido == Resources.Strings.akx()) source.mode = Resources.Strings.akx();
@@ -49,12 +49,12 @@ public sealed partial class ReportBuilder
 
             while (queue.Count > 0)
             {
-                (Connector, string, long, int?) current = queue.Dequeue();
+                (Catalog.A, string, long, int?) current = queue.Dequeue();
                 string system = current.Item2;
-                foreach (Connector connector in GetFilteredParents(current.Item1))
+                foreach (Catalog.A connector in GetFilteredParents(current.Item1))
                 {
                     ValidityFilter filter = new ValidityFilter { Resolver = resolver, Reference = connector };
-                    ModelElement element = connector.GetOwner();
+                    Z element = connector.GetOwner();
                     long key = GetKey(element);
 
                     // Connectors matching the token list are recorded and the walk stops there; no
@@ -146,7 +146,7 @@ public sealed partial class ReportBuilder
                             // before the children it enqueues; the head phase below relies on this
                             // order to read a parent's sample heads before its children need them.
                             resolver.SourceLists.accountIds.Add(key);
-                            List<Connector> next;
+                            List<Catalog.A> next;
                             string nextSystem;
 
                             if (node.kind == Resources.Strings.alj())
@@ -160,21 +160,21 @@ public sealed partial class ReportBuilder
                             else if (isFeature)
                             {
                                 if (system == Resources.Strings.akw()) this.conflictMessages.Add(Resources.Strings.any() + this.BuildDescription(element));
-                                foreach (Connector linked in this.CollectChildrenWith(element, connector)) resolver.SourceLists.seenNames.Add(this.GetLocationKey(linked));
+                                foreach (Catalog.A linked in this.CollectChildrenWith(element, connector)) resolver.SourceLists.seenNames.Add(this.GetLocationKey(linked));
                                 // Children without a route name are preferred. If none qualify but
                                 // candidates exist, every candidate is followed and a conflict is
                                 // logged naming the first one.
-                                List<Connector> others = GetFilteredChildren(element).Where(filter.IsValidCandidate).ToList();
+                                List<Catalog.A> others = GetFilteredChildren(element).Where(filter.IsValidCandidate).ToList();
                                 // ??= builds the filter delegate once and reuses it on later
                                 // feature nodes.
-                                next = others.Where(resolver.Predicate ??= new Func<Connector, bool>(resolver.HasNoRouteName)).ToList();
+                                next = others.Where(resolver.Predicate ??= new Func<Catalog.A, bool>(resolver.HasNoRouteName)).ToList();
                                 if (next.Count == 0 && others.Count > 0)
                                 {
                                     next = others;
                                     this.conflictMessages.Add(Resources.Strings.anZ() + this.BuildDescription(element) + Resources.Strings.anz() + this.GetLocationKey(others[0]) + Resources.Strings.aOA());
                                 }
                                 if (next.Count == 0) this.conflictMessages.Add(Resources.Strings.aOa() + this.BuildDescription(element));
-                                foreach (Connector _ in next)
+                                foreach (Catalog.A _ in next)
                                     resolver.AddUniqueItem(sourceIndex, Resources.Strings.akw(), Resources.Strings.aOB() + BuildEntryKey(this, element) + Resources.Strings.aOb());
                                 // Everything downstream of a feature node is walked as the akw
                                 // system, whatever system reached it.
@@ -182,7 +182,7 @@ public sealed partial class ReportBuilder
                             }
                             else if (isPrimary)
                             {
-                                foreach (Connector linked in this.CollectChildrenWith(element, connector)) resolver.SourceLists.seenNames.Add(this.GetLocationKey(linked));
+                                foreach (Catalog.A linked in this.CollectChildrenWith(element, connector)) resolver.SourceLists.seenNames.Add(this.GetLocationKey(linked));
                                 next = GetFilteredChildren(element).Where(filter.HasRouteNotReference).ToList();
                                 // A derivation note is written when the arrival connector has the
                                 // aOC name or any onward child leads back to a source.
@@ -204,11 +204,11 @@ public sealed partial class ReportBuilder
                                 {
                                     if (!node.isMarked) resolver.SourceLists.uncoveredNotes.Add(this.BuildDescription(element));
                                 }
-                                foreach (Connector linked in this.CollectChildrenWith(element, connector)) resolver.SourceLists.seenNames.Add(this.GetLocationKey(linked));
+                                foreach (Catalog.A linked in this.CollectChildrenWith(element, connector)) resolver.SourceLists.seenNames.Add(this.GetLocationKey(linked));
                                 next = GetFilteredChildren(element).Where(filter.HasRouteNotReferenceAlt).ToList();
                                 nextSystem = system;
                             }
-                            foreach (Connector child in next)
+                            foreach (Catalog.A child in next)
                             {
                                 node.samples.Add(new Delta
                                 {
@@ -646,22 +646,22 @@ public sealed partial class ReportBuilder
     /// ids, token matches, excluded devices and yg kinds that are not excluded-cached are not
     /// entered.
     /// </summary>
-    private HashSet<long> CollectReachableKeys(Index source, Connector start)
+    private HashSet<long> CollectReachableKeys(Index source, Catalog.A start)
     {
         var sourceKey = GetKey(source.owner);
         var reached = new HashSet<long>();
-        var queue = new Queue<Connector>();
+        var queue = new Queue<Catalog.A>();
         queue.Enqueue(start);
         while (queue.Count > 0)
         {
-            foreach (Connector connector in GetFilteredParents(queue.Dequeue()))
+            foreach (Catalog.A connector in GetFilteredParents(queue.Dequeue()))
             {
-                ModelElement element = connector.GetOwner();
+                Z element = connector.GetOwner();
                 long key = GetKey(element);
                 if (key != sourceKey && !reached.Contains(key) && !this.excludedIds.Contains(key) && !MatchesTokenList(connector) && !this.IsExcludedDevice(element) && (GetKind(element) != Resources.Strings.yg() || this.IsExcludedCached(element)))
                 {
                     reached.Add(key);
-                    foreach (Connector child in GetFilteredChildren(element))
+                    foreach (Catalog.A child in GetFilteredChildren(element))
                     {
                         // The joint the walk arrived through is skipped so the search does not
                         // step straight back.
@@ -672,10 +672,10 @@ public sealed partial class ReportBuilder
         }
         return reached;
     }
-    private static ModelElement GetFirstPart(Connector connector)
+    private static Z GetFirstPart(Catalog.A connector)
     {
         // Returns the owner of the first filtered parent, or null when there is none.
-        foreach (Connector linked in GetFilteredParents(connector)) return linked.GetOwner();
+        foreach (Catalog.A linked in GetFilteredParents(connector)) return linked.GetOwner();
         return null;
     }
 }

@@ -276,13 +276,13 @@ namespace Calculator
 						int num9 = enumerator15.Current.Key;
 						List<int> rotas = enumerator15.Current.Value;
 						aC.Records = this.accepted[num9];
-						List<ModelElement> dnos = new List<ModelElement>();
+						List<Z> dnos = new List<Z>();
 						foreach (ValueTuple<int, long> secaoKey in aC.Filter.Context.SourceLists.routeLinks)
 						{
 							ReportBuilder.KeyMatcher ac = new ReportBuilder.KeyMatcher();
 							ac.Context = aC;
 							ac.Key = secaoKey;
-							if (ac.Key.Item1 == num9 && ac.Context.Filter.Context.SourceLists.accounts.ContainsKey(ac.Key.Item2) && !Enumerable.Any<ModelElement>(dnos, ac.MatchesKey))
+							if (ac.Key.Item1 == num9 && ac.Context.Filter.Context.SourceLists.accounts.ContainsKey(ac.Key.Item2) && !Enumerable.Any<Z>(dnos, ac.MatchesKey))
 							{
 								dnos.Add(ac.Context.Filter.Context.SourceLists.accounts.Get(ac.Key.Item2).Element);
 							}
@@ -292,7 +292,7 @@ namespace Calculator
 							GroupIndex = num9,
 							source = aC.Records,
 							routes = rotas,
-							elements = Enumerable.ToList<ModelElement>(Enumerable.Select<int, ModelElement>(rotas, aC.ResolveRecord)),
+							elements = Enumerable.ToList<Z>(Enumerable.Select<int, Z>(rotas, aC.ResolveRecord)),
 							nodes = dnos
 						});
 					}
@@ -309,7 +309,7 @@ namespace Calculator
 			int i2 = 0;
 			while (i2 < array2.Length)
 			{
-				foreach (ModelElement item in this.FindSources(array2[i2]))
+				foreach (Z item in this.FindSources(array2[i2]))
 				{
 					if (item.IsValid())
 					{
@@ -334,7 +334,7 @@ namespace Calculator
 			int i3 = 0;
 			while (i3 < array4.Length)
 			{
-				foreach (ModelElement item2 in this.FindSources(array4[i3]))
+				foreach (Z item2 in this.FindSources(array4[i3]))
 				{
 					if (item2.IsValid())
 					{
@@ -436,14 +436,14 @@ namespace Calculator
 				Strings.akw(),
 				Strings.akx()
 			};
-			using (List<ModelElement>.Enumerator enumerator = Enumerable.ToList<ModelElement>(Enumerable.SelectMany<string, ModelElement>(Enumerable.Concat<string>(ReportBuilder.NameSetR, new string[]
+			using (List<Z>.Enumerator enumerator = Enumerable.ToList<Z>(Enumerable.SelectMany<string, Z>(Enumerable.Concat<string>(ReportBuilder.NameSetR, new string[]
 			{
 				Strings.yg()
 			}), aD.LookupRecords)).GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					ModelElement arg = enumerator.Current;
+					Z arg = enumerator.Current;
 					ReportBuilder.ValueChecker ad = new ReportBuilder.ValueChecker();
 					ad.Source = aD;
 					ad.Id = GetKey(arg);
@@ -584,7 +584,7 @@ namespace Calculator
 			return Enumerable.ToList<global::Catalog.RecordHeader>(Enumerable.ThenBy<global::Catalog.RecordHeader, long>(Enumerable.OrderBy<global::Catalog.RecordHeader, int>(list, ReportBuilder.Helpers.Instance.SegmentKind), ReportBuilder.Helpers.Instance.SegmentOffset));
 		}
 
-		internal bool IsCandidateAllowed(ModelElement av)
+		internal bool IsCandidateAllowed(Z av)
 		{
 			ReportBuilder.EntryRef aw = default(ReportBuilder.EntryRef);
 			aw.Target = av;
@@ -615,7 +615,7 @@ namespace Calculator
 		/// with a value above zero. Read errors count as no value, and null name lists count as
 		/// empty.
 		/// </summary>
-		internal bool HasPositiveSignal(ModelElement av)
+		internal bool HasPositiveSignal(Z av)
 		{
 			foreach (global::Catalog.Component component in GetFilteredChildren(av))
 			{
@@ -637,7 +637,7 @@ namespace Calculator
 			{
 				if (!string.IsNullOrWhiteSpace(text))
 				{
-					foreach (ModelElement z in new ModelElement[]
+					foreach (Z z in new Z[]
 					{
 						av,
 						this.SafeGetParent(av)
@@ -677,11 +677,11 @@ namespace Calculator
 		/// one of the listed strings. Returns null when neither side or both sides are flagged, aoP
 		/// when only the akL side is, and aoo when only the aoN side is.
 		/// </summary>
-		internal static string GetTrendLabel(ModelElement av, ModelElement aw)
+		internal static string GetTrendLabel(Z av, Z aw)
 		{
 			bool flag = false;
 			bool flag2 = false;
-			foreach (ModelElement z in new ModelElement[]
+			foreach (Z z in new Z[]
 			{
 				av,
 				aw
@@ -772,14 +772,14 @@ namespace Calculator
 			// Expected label: aoP with computeAllocations, aoo otherwise. These match the values
 			// GetTrendLabel returns.
 			string text = this.computeAllocations ? Strings.aoP() : Strings.aoo();
-			using (List<ModelElement>.Enumerator enumerator = Enumerable.ToList<ModelElement>(Enumerable.SelectMany<string, ModelElement>(Enumerable.Concat<string>(ReportBuilder.NameSetR, new string[]
+			using (List<Z>.Enumerator enumerator = Enumerable.ToList<Z>(Enumerable.SelectMany<string, Z>(Enumerable.Concat<string>(ReportBuilder.NameSetR, new string[]
 			{
 				Strings.yg()
 			}), this.GetEntriesFor)).GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					ModelElement av = enumerator.Current;
+					Z av = enumerator.Current;
 					long num = GetKey(av);
 					if (hashSet.Add(num) && !av.IsIgnored() && this.IsExcludedDevice(av))
 					{

@@ -105,7 +105,7 @@ internal static class FamilyEditService
 
     sealed class RequestContext
     {
-        public I Client;
+        public RequestOptions Client;
         public CancellationToken CancellationToken;
         public string Prompt;
         public RequestContext()

@@ -45,14 +45,14 @@ namespace Charting
             return ScaledOffsetFromHeight(state.Context, factor, offset);
         }
 
-        private static ComponentType FindEntryByAlias(string alias, ref AliasSearch search)
+        private static ComponentType FindEntryByAlias(string alias, ref AliasEntries search)
         {
             LabelMatcher2 matcher = new LabelMatcher2();
             matcher.Label = alias;
             return search.Items.FirstOrDefault(matcher.Matches);
         }
 
-        private static Quantity DrawAliasedSymbol(string name, double factor, double offset, ref AliasSymbolState state)
+        private static Quantity DrawAliasedSymbol(string name, double factor, double offset, ref AliasedSymbolState state)
         {
             ColumnFormula formula = state.Component?.FindById(state.Prefix + name + state.Suffix);
             if (formula != null && formula.IsApplicable(state.Context))
@@ -83,7 +83,7 @@ namespace Charting
             return sum;
         }
 
-        private static ComponentType FindEntryByCode(string code, ref CodeSearch search)
+        private static ComponentType FindEntryByCode(string code, ref CodeEntries search)
         {
             TagMatcher2 matcher = new TagMatcher2();
             matcher.Tag = code;
@@ -113,14 +113,14 @@ namespace Charting
             return ScaledOffsetFromHeight(context.Context, factor, offset);
         }
 
-        private static ComponentType FindEntryByLabel(string id, ref LabelSearch search)
+        private static ComponentType FindEntryByLabel(string id, ref LabelEntries search)
         {
             IdMatcher matcher = new IdMatcher();
             matcher.Id = id;
             return search.Items.FirstOrDefault(matcher.Matches);
         }
 
-        private static void AddGroupedEntry(string id, string title, string defaultValue, bool hinted, string[] keys, Func<EvaluationContext, ChartSettings> resolver, ColumnFormula[] formulas, ref GroupedEntryList entries)
+        private static void AddGroupedEntry(string id, string title, string defaultValue, bool hinted, string[] keys, Func<EvaluationContext, ChartSettings> resolver, ColumnFormula[] formulas, ref GroupedEntries entries)
         {
             LabelSelector selector = new LabelSelector();
             selector.Label = id;
@@ -219,7 +219,7 @@ namespace Charting
         /// Same registration rule as AddGroupedEntry. Only the list type, the Unit and the Hint
         /// resources differ.
         /// </summary>
-        private static void AddSecondaryGroupedEntry(string id, string title, string defaultValue, bool hinted, string[] keys, Func<EvaluationContext, ChartSettings> resolver, ColumnFormula[] formulas, ref SecondaryEntryList entries)
+        private static void AddSecondaryGroupedEntry(string id, string title, string defaultValue, bool hinted, string[] keys, Func<EvaluationContext, ChartSettings> resolver, ColumnFormula[] formulas, ref SecondaryGroupedEntries entries)
         {
             NamedSelector selector = new NamedSelector();
             selector.Name = id;
@@ -308,7 +308,7 @@ namespace Charting
             return CreateSeries(Resources.Strings.bwY(), Resources.Strings.Cjp(), function.Apply, Resources.Strings.q());
         }
 
-        private static void DrawFramedSymbol(string name, string label, double horizontal, double vertical, Quantity level, bool useAlternate, ref SymbolFrame frame, ref FrameExtent extent)
+        private static void DrawFramedSymbol(string name, string label, double horizontal, double vertical, Quantity level, bool useAlternate, ref SymbolFrame frame, ref FrameQuantity extent)
         {
             FrameFlag flag;
             flag.UseAlternate = useAlternate;
@@ -377,7 +377,7 @@ namespace Charting
             return ScaledOffsetFromHeight(frame.Context, factor, offset);
         }
 
-        private static void MarkMatchingKeys(string key, string[] names, ref KeyFlagState state)
+        private static void MarkMatchingKeys(string key, string[] names, ref KeyMarks state)
         {
             // The key is joined into the pattern as it stands, so any regex syntax in it takes
             // effect. The pattern must define capture group 1, which is read below.
@@ -396,7 +396,7 @@ namespace Charting
             }
         }
 
-        private static ComponentType FindFirstByTag(string symbol, ref TagSearch search)
+        private static ComponentType FindFirstByTag(string symbol, ref TagEntries search)
         {
             SymbolMatcher matcher = new SymbolMatcher();
             matcher.Symbol = symbol;
@@ -406,7 +406,7 @@ namespace Charting
             return search.Items.First(matcher.Matches);
         }
 
-        private static Quantity ResolveValueOrDefault(double factor, double offset, ref DefaultValueState state)
+        private static Quantity ResolveValueOrDefault(double factor, double offset, ref ValueDefault state)
         {
             if (!state.UseHeight)
             {
@@ -415,21 +415,21 @@ namespace Charting
             return ScaledOffsetFromHeight(state.Context, factor, offset);
         }
 
-        private static ComponentType FindFirstByTitle(string title, ref TitleSearch search)
+        private static ComponentType FindFirstByTitle(string title, ref TitleEntries search)
         {
             TitleMatcher matcher = new TitleMatcher();
             matcher.Title = title;
             return search.Items.First(matcher.Matches);
         }
 
-        private static ComponentType FindFirstById(string group, ref IdSearch search)
+        private static ComponentType FindFirstById(string group, ref IdEntries search)
         {
             GroupMatcher matcher = new GroupMatcher();
             matcher.Group = group;
             return search.Items.First(matcher.Matches);
         }
 
-        private static ComponentType FindFirstByCategory(string region, ref CategorySearch search)
+        private static ComponentType FindFirstByCategory(string region, ref CategoryEntries search)
         {
             RegionMatcher matcher = new RegionMatcher();
             matcher.Region = region;
@@ -450,7 +450,7 @@ namespace Charting
             state.Chart.Series.Add(CreateMarker(name, caption, origin + direction * end.Value, direction, end));
         }
 
-        private static ComponentType FindFirstByGroup(string sector, ref GroupSearch search)
+        private static ComponentType FindFirstByGroup(string sector, ref GroupEntries search)
         {
             SectorMatcher matcher = new SectorMatcher();
             matcher.Sector = sector;
@@ -477,7 +477,7 @@ namespace Charting
             state.Chart.Series.Add(value);
         }
 
-        private static ComponentType FindFirstByOwner(string className, ref OwnerSearch search)
+        private static ComponentType FindFirstByOwner(string className, ref OwnerEntries search)
         {
             ClassMatcher matcher = new ClassMatcher();
             matcher.Class = className;
@@ -496,14 +496,14 @@ namespace Charting
             return AddRange(state.Chart, name, label, kind, start, end, state.Diameter + (Quantity)RoundToTenth(2.0 * spacing), 0.0, 0.0);
         }
 
-        private static ComponentType FindFirstByRef(string type, ref RefSearch search)
+        private static ComponentType FindFirstByRef(string type, ref RefEntries search)
         {
             TypeMatcher matcher = new TypeMatcher();
             matcher.Type = type;
             return search.Items.First(matcher.Matches);
         }
 
-        private static string GetTextValue(string key, ref TextValueSource source)
+        private static string GetTextValue(string key, ref TextValues source)
         {
             object obj;
             // A missing key and a null value both give the same fallback text.
@@ -528,7 +528,7 @@ namespace Charting
             return Convert.ToString(obj, InvariantCulture);
         }
 
-        private static Quantity ResolveTypedValue(string code, ref TypedValueSource source)
+        private static Quantity ResolveTypedValue(string code, ref TypedValueState source)
         {
             ClassCodeMatcher matcher = new ClassCodeMatcher();
             matcher.Code = code;

@@ -38,7 +38,7 @@ namespace Geometry
         private ModelCatalog catalog;                            // resultado do test/list (Gratis)
         private bool loadingModels;                              // test/list em andamento
         private string recommendedModel = Resources.Strings.CRG(); // modelo recomendado para o hardware
-        private ChatSession chatSession;                         // sessão corrente
+        private RequestOptions chatSession;                         // sessão corrente
         private bool sessionExtended;
         private CancellationTokenSource requestCancel;           // cancela a requisição em curso
         private bool busy;                                       // processando
@@ -921,7 +921,7 @@ namespace Geometry
             if (chatSession == null || chatSession.ofu != provider || chatSession.ofv != model || chatSession.ofy != endpoint)
             {
                 if (chatSession != null && chatSession.oga.Count > 0) AddMessage(Resources.Strings.azI(), Resources.Strings.cRb());
-                chatSession = new ChatSession
+                chatSession = new RequestOptions
                 {
                     ofu = provider,
                     ofv = model,
@@ -970,7 +970,7 @@ namespace Geometry
             // 1500 bytes logs as 1.
             AssistantSession.WriteLog(Resources.Strings.cRf() + userText.Length.ToString() + Resources.Strings.cRG() + AssistantSession.Truncate(userText, 200)
                 + (attachment != null ? Resources.Strings.cRg() + (attachment.Data.Length / 1024).ToString() + Resources.Strings.BHd() + (continuationId == null ? Resources.Strings.cRH() : Resources.Strings.q()) + Resources.Strings.ss() : Resources.Strings.q()));
-            ChatSession session = chatSession;
+            RequestOptions session = chatSession;
             // The |= makes the flag sticky: once a turn qualifies, every later turn of this
             // session is configured the same way until a new session resets it.
             sessionExtended |= AssistantService.SupportsImages(provider, model, userText, attachment != null);
@@ -1324,7 +1324,7 @@ namespace Geometry
             ModelCatalog result;
             try
             {
-                result = await Task.Run(() => OllamaHelpers.ProbeModelAsync(ollamaUrl, ChatSession.A, CancellationToken.None));
+                result = await Task.Run(() => OllamaHelpers.ProbeModelAsync(ollamaUrl, RequestOptions.A, CancellationToken.None));
             }
             catch
             {

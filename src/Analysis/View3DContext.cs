@@ -1,0 +1,6 @@
+namespace Analysis
+{
+    internal class View3DContext
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Calculator
+{
+    public class ChannelRecord
+    {
+    }
+}

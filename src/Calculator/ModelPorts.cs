@@ -1,0 +1,10 @@
+namespace Calculator
+{
+    public interface Z
+    {
+    }
+
+    public interface z
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Catalog
+{
+    public class Segment2
+    {
+    }
+}

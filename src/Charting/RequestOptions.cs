@@ -1,0 +1,6 @@
+namespace Charting
+{
+    public class RequestOptions
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Geometry
+{
+    internal class BottomBorderPanel : System.Windows.Forms.Panel
+    {
+    }
+}

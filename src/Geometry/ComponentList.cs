@@ -1,0 +1,6 @@
+namespace Geometry
+{
+    public class ComponentList
+    {
+    }
+}

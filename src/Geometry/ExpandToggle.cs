@@ -1,0 +1,6 @@
+namespace Geometry
+{
+    internal class ExpandToggle : System.Windows.Forms.Control
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Geometry
+{
+    internal class FlatButton : System.Windows.Forms.Control
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Geometry
+{
+    internal class PlaceholderTextBox : System.Windows.Forms.TextBox
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Hydraulics
+{
+    public class JsonSerializer
+    {
+    }
+}
