@@ -47,7 +47,7 @@ internal static partial class CommandDispatch
     // schema follows the current catalog.
     return new object[]
     {
-      BuildRequest(Resources.Strings.Cqs(), Resources.Strings.cac(), Resources.Strings.caD() + string.Join(Resources.Strings.dr(), ShapeBuilder2.Items().Select<ComponentType, string>(DelegateCache.Instance.CatalogItemName)) + Resources.Strings.cad(), ToDictionary(new object[]
+      BuildRequest(Resources.Strings.Cqs(), Resources.Strings.cac(), Resources.Strings.caD() + string.Join(Resources.Strings.dr(), ShapeBuilder2.Items.Select<ComponentType, string>(DelegateCache.Instance.CatalogItemName)) + Resources.Strings.cad(), ToDictionary(new object[]
       {
         Resources.Strings.wm(),
         ToDictionary(new object[]
@@ -73,7 +73,7 @@ internal static partial class CommandDispatch
           Resources.Strings.yy(),
           Resources.Strings.CTX(),
           Resources.Strings.CTY(),
-          ShapeBuilder2.Items().Select<ComponentType, string>(DelegateCache.Instance.CatalogItemCode).ToArray<string>(),
+          ShapeBuilder2.Items.Select<ComponentType, string>(DelegateCache.Instance.CatalogItemCode).ToArray<string>(),
           Resources.Strings.wN(),
           Resources.Strings.caf()
         }),
@@ -91,7 +91,7 @@ internal static partial class CommandDispatch
           Resources.Strings.yy(),
           Resources.Strings.CTX(),
           Resources.Strings.CTY(),
-          ShapeBuilder2.Items().SelectMany<ComponentType, string>(DelegateCache.Instance.CatalogItemOptions).Distinct<string>().ToArray<string>(),
+          ShapeBuilder2.Items.SelectMany<ComponentType, string>(DelegateCache.Instance.CatalogItemOptions).Distinct<string>().ToArray<string>(),
           Resources.Strings.wN(),
           Resources.Strings.cag()
         }),
@@ -204,7 +204,7 @@ internal static partial class CommandDispatch
                 Resources.Strings.yy(),
                 Resources.Strings.CTX(),
                 Resources.Strings.CTY(),
-                ShapeBuilder2.Items().SelectMany<ComponentType, string>(DelegateCache.Instance.CatalogItemOptionList).Distinct<string>().ToArray<string>()
+                ShapeBuilder2.Items.SelectMany<ComponentType, string>(DelegateCache.Instance.CatalogItemOptionList).Distinct<string>().ToArray<string>()
               }),
               Resources.Strings.BFF(),
               ToDictionary(new object[]
@@ -428,9 +428,9 @@ internal static partial class CommandDispatch
       {
         if (session == null)
           throw new AssistantException(error);
-        Dictionary<string, object> dictionary = session.Target().A(maxResultRows);
+        Dictionary<string, object> dictionary = session.Target().BuildSummary(maxResultRows);
         // The summary text embeds the counts of three collections of the opened target.
-        dictionary[Resources.Strings.CRd()] = Resources.Strings.caT() + session.Target().jdm.Count.ToString() + Resources.Strings.cat() + session.Target().jdl.Count.ToString() + Resources.Strings.caU() + session.Target().jdn.Count.ToString() + Resources.Strings.cau();
+        dictionary[Resources.Strings.CRd()] = Resources.Strings.caT() + session.Target().Records.Count.ToString() + Resources.Strings.cat() + session.Target().Samples.Count.ToString() + Resources.Strings.caU() + session.Target().Notes.Count.ToString() + Resources.Strings.cau();
         return dictionary;
       }
     }
@@ -485,7 +485,7 @@ internal static partial class CommandDispatch
     // The logo is used only when cae is true (the default) and the stored snapshot actually has
     // data.
     byte[] logoData = (byte[]) null;
-    ResponseSnapshot logo = j.olr;
+    ResponseSnapshot logo = ChatState.olr;
     if (ReadOptionalBool(arguments, Resources.Strings.cae(), true) && logo?.Data != null)
       logoData = logo.Data;
     string name = ReadOptionalString(arguments, Resources.Strings.wm());
@@ -571,7 +571,7 @@ internal static partial class CommandDispatch
       Resources.Strings.caX()
     }).Where<string>(new Func<string, bool>(lookup.IsTruthyFlag)).ToList<string>();
     if (list.Count > 0)
-      throw new AssistantException(Resources.Strings.cBe() + string.Join(Resources.Strings.dr(), (IEnumerable<string>) list) + Resources.Strings.cBF() + string.Join(Resources.Strings.dr(), ShapeBuilder2.Items().Select<ComponentType, string>(DelegateCache.Instance.CatalogItemDisplayName)) + Resources.Strings.cBf());
+      throw new AssistantException(Resources.Strings.cBe() + string.Join(Resources.Strings.dr(), (IEnumerable<string>) list) + Resources.Strings.cBF() + string.Join(Resources.Strings.dr(), ShapeBuilder2.Items.Select<ComponentType, string>(DelegateCache.Instance.CatalogItemDisplayName)) + Resources.Strings.cBf());
   }
 
   internal static Layer ResolveSheetSettings(
@@ -584,7 +584,7 @@ internal static partial class CommandDispatch
     // The flag comes either from the agD argument or, when a logo is present, from the file name
     // passed through Codec.a matching cBG. A null file name is replaced first, so a value is
     // always passed to Codec.a.
-    bool flag = ReadOptionalBool(arguments, Resources.Strings.agD(), false) || hasLogo && Regex.IsMatch(Codec.a(fileName ?? Resources.Strings.q()), Resources.Strings.cBG());
+    bool flag = ReadOptionalBool(arguments, Resources.Strings.agD(), false) || hasLogo && Regex.IsMatch(Codec.normalizarPadraoNomenclatura(fileName ?? Resources.Strings.q()), Resources.Strings.cBG());
     // An explicit standard wins. A missing or blank one falls back to the name parsed from the
     // file name, which may also be null.
     if (string.IsNullOrEmpty(standard))
@@ -1002,7 +1002,7 @@ internal static partial class CommandDispatch
   /// index must lie within CategoryTable, and Item2 must name a BuiltInCategory member, or
   /// Enum.Parse throws.
   /// </summary>
-  private static Autodesk.Revit.DB.BuiltInCategory ParseBuiltInCategory(int index) => System.Enum.Parse<Autodesk.Revit.DB.BuiltInCategory>(TextUtils.CategoryTable[index].Item2);
+  private static Autodesk.Revit.DB.BuiltInCategory ParseBuiltInCategory(int index) => (Autodesk.Revit.DB.BuiltInCategory)System.Enum.Parse(typeof(Autodesk.Revit.DB.BuiltInCategory), TextUtils.CategoryTable[index].Item2);
 
   private static string GetElementLabel(Autodesk.Revit.DB.Document document, Autodesk.Revit.DB.ElementId id)
   {

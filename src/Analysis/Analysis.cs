@@ -6,7 +6,7 @@ namespace Analysis
 
         private static System.Collections.Generic.Dictionary<string, object> ParseObject(string json)
         {
-            return ChatApi.CreateJsonSerializer().dxf(json ?? Resources.Strings.q()) as System.Collections.Generic.Dictionary<string, object>;
+            return ChatApi.CreateJsonSerializer().Deserialize(json ?? Resources.Strings.q()) as System.Collections.Generic.Dictionary<string, object>;
         }
 
         private static string FormatGigabytes(long bytes)
@@ -173,7 +173,7 @@ namespace Analysis
                 // ChooseModel still treats it as possibly usable.
                 try
                 {
-                    string body = ChatApi.CreateJsonSerializer().a((object)new System.Collections.Generic.Dictionary<string, object>()
+                    string body = ChatApi.CreateJsonSerializer().Serialize((object)new System.Collections.Generic.Dictionary<string, object>()
                     {
                         { Resources.Strings.cgj(), (object)model.Name }
                     });
@@ -282,7 +282,7 @@ namespace Analysis
         /// <summary>
         /// A fixed culture keeps number formatting the same whatever the machine locale is.
         /// </summary>
-        private static readonly System.Globalization.CultureInfo Culture = System.Globalization.CultureInfo.GetCultureInfo(Resources.Strings.CQ());
+        private static System.Globalization.CultureInfo Culture => System.Globalization.CultureInfo.GetCultureInfo(Resources.Strings.CQ());
         /// <summary>
         /// Group 1 of this pattern must capture the date text that DeleteOldLogs parses.
         /// </summary>
@@ -392,7 +392,7 @@ namespace Analysis
              {
                   '\n',
                   ' '
-             }).Split('\n', System.StringSplitOptions.None), line => line.TrimEnd()));
+             }).Split(new char[] { '\n' }, System.StringSplitOptions.None), line => line.TrimEnd()));
             flag = false;
             if (list.Count > q)
             {

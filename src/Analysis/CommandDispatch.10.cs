@@ -20,7 +20,7 @@ namespace Analysis
             matcher.category = ReadOptionalString2(p, Strings.cdG());
             // The limit is 30 when no value is produced.
             int mx = (int)ReadOptionalLong(p, Strings.CXu(), 30L, 1L, 100L).GetValueOrDefault(30L);
-            Catalogo catalogoArqv = LoadFamilyCatalog();
+            Catalogo catalogoArqv = System.Threading.Tasks.Task.Run(DelegateCache.Instance.LoadCatalog).GetAwaiter().GetResult();
             IEnumerable<FamiliaInfo> fams = catalogoArqv.families;
             if (matcher.category != null)
                 fams = fams.Where(matcher.MatchesCategory);
@@ -56,12 +56,12 @@ namespace Analysis
             ValidateKeys(p, new[] { Strings.Bgr() });
             // The id is required; a missing value throws.
             loader.id = ReadOptionalString2(p, Strings.Bgr()) ?? throw new AssistantException(Strings.cEE());
-            FamiliaInfo info = LoadFamilyCatalog().families.FirstOrDefault(loader.MatchesId);
+            FamiliaInfo info = System.Threading.Tasks.Task.Run(DelegateCache.Instance.LoadCatalog).GetAwaiter().GetResult().families.FirstOrDefault(loader.MatchesId);
             if (info == null)
                 throw new AssistantException(Strings.cEe() + Truncate(loader.id, 40) + Strings.cEF());
             string arquivo = info.ArquivoCache;
             if (!System.IO.File.Exists(arquivo))
-                throw new AssistantException(Strings.RB() + TruncateName(info.name) + Strings.cEf());
+                throw new AssistantException(Strings.RB() + Truncate(info.name) + Strings.cEf());
             // GetFullPath resolves relative segments before the prefix test, so the cached file
             // must really lie under the data folder. Trimming trailing backslashes and then
             // appending a fixed ending gives the root the same form whether or not the configured
@@ -93,8 +93,8 @@ namespace Analysis
             // Throws when the user declines or the command is cancelled, so nothing is loaded
             // without a yes.
             ShowConfirmation(
-                Strings.cEH() + FormatText(TruncateName(loader.source.Text)) + Strings.cEh(),
-                Strings.cEI() + FormatText(loader.source.Suffix ?? Strings.Ke()) + Strings.cEi() + (existe ? Strings.cEJ() : Strings.q()) + Strings.cEj(),
+                Strings.cEH() + FormatInlineValue(Truncate(loader.source.Text)) + Strings.cEh(),
+                Strings.cEI() + FormatInlineValue(loader.source.Suffix ?? Strings.Ke()) + Strings.cEi() + (existe ? Strings.cEJ() : Strings.q()) + Strings.cEj(),
                 estado);
             // Reset before the transaction so the result reflects only this load attempt.
             loader.loaded = false;
@@ -115,7 +115,7 @@ namespace Analysis
             // When no family came back, the name falls back to the catalogue entry's text.
             return ToDictionary(new object[] {
                 Strings.CRd(), loader.loaded ? Strings.cEL() : Strings.cEk(),
-                Strings.yz(), loader.family != null ? TruncateName(loader.family.Name) : TruncateName(loader.source.Text),
+                Strings.yz(), loader.family != null ? Truncate(loader.family.Name) : Truncate(loader.source.Text),
                 Strings.cEl(), loader.family?.Id.Value,
                 Strings.BRT(), tipos.ToArray()
             });

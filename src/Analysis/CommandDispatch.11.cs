@@ -4,12 +4,63 @@ namespace Analysis {
     internal static partial class CommandDispatch {
         private sealed partial class DelegateCache
         {
+            internal static readonly DelegateCache Instance = new DelegateCache();
+
+            internal object BuildRowData(global::Hydraulics.TagRecord record)
+            {
+                // One fitting of the pump line: its branch, id, family, equivalent length and loss.
+                return CommandDispatch.ToDictionary(new object[] { "ramal", record.Title, Resources.Strings.Bgr(), record.CreatedStamp, Resources.Strings.akK(), record.Owner, "acessorio", record.IsActive, "rotulo", record.Tags, "leq_m", record.Score, "perda_mca", CommandDispatch.RoundFinite(record.Weight, 4), "erro", record.Source });
+            }
+
+            internal string DescribeEntry(global::Calculator.Standards.CatalogItem item)
+            {
+                return item.Code + ": " + item.ToString();
+            }
+
+            internal string GetEntryKey(global::Calculator.Standards.CatalogItem item)
+            {
+                return item.Code;
+            }
+
+            internal global::System.Collections.Generic.IEnumerable<string> GetPendencies(global::Calculator.TankSizing.Unidade unit)
+            {
+                return unit.Pendencias;
+            }
+
+            internal double GetValue(global::Hydraulics.DataItem item)
+            {
+                return item.ScaledValue();
+            }
+
+            internal global::Calculator.Standards.ProfileEntry Resolve(global::Calculator.Standards.ProfileEntry entry)
+            {
+                return entry.Clone();
+            }
+
+            /// <summary>
+            /// Informative alerts (the lowest severity) are the ones merged when a reply is too long.
+            /// </summary>
+            internal bool IsPrefixed(string text)
+            {
+                return text.StartsWith(MessageLog.AlertPrefix(Resources.Strings.CVC()), global::System.StringComparison.Ordinal);
+            }
+
+            internal bool IsPrefixedObject(object value)
+            {
+                return value is string text && IsPrefixed(text);
+            }
+
+            internal string StripPrefix(string text)
+            {
+                return text.Substring(MessageLog.AlertPrefix(Resources.Strings.CVC()).Length);
+            }
+
             internal object MapConnectorRow(global::Hydraulics.IrrigationDesigner.ZoneResult zone)
             {
                 // Each figure is rounded to its own precision: flows and volumes to 3 places,
                 // demand and per-outlet values to 2, head loss to 1. Pressure and the outlet
                 // counts are written as they are.
-                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.akK(), zone.Name, Resources.Strings.CUx(), CommandDispatch.RoundFinite(zone.Flow, 3), Resources.Strings.cRt(), CommandDispatch.RoundFinite(zone.Demand, 2), Resources.Strings.cRU(), CommandDispatch.RoundFinite(zone.HourlyVolume, 3), Resources.Strings.CUy(), zone.Pressure, Resources.Strings.cRu(), CommandDispatch.RoundFinite(zone.PressureFlow, 2), Resources.Strings.cRV(), zone.OutletCount, Resources.Strings.cRv(), zone.MinOutlets, Resources.Strings.cRW(), zone.SpacedOutlets, Resources.Strings.cRw(), zone.Classification, Resources.Strings.cRX(), CommandDispatch.RoundFinite(zone.FlowPerOutlet, 2), Resources.Strings.cRx(), CommandDispatch.RoundFinite(zone.FlowOnSegment, 3), Resources.Strings.cRY(), CommandDispatch.RoundFinite(zone.HeadLoss, 1), Resources.Strings.abx(), CommandDispatch.SerializeElementReport(zone.Hydraulics), Resources.Strings.cRy(), CommandDispatch.ToDictionary(new object[] { Resources.Strings.Cur(), zone.Hydraulics.I, Resources.Strings.CuU(), CommandDispatch.RoundFinite(zone.Hydraulics.i, 2) }) });
+                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.akK(), zone.Name, Resources.Strings.CUx(), CommandDispatch.RoundFinite(zone.Flow, 3), Resources.Strings.cRt(), CommandDispatch.RoundFinite(zone.Demand, 2), Resources.Strings.cRU(), CommandDispatch.RoundFinite(zone.HourlyVolume, 3), Resources.Strings.CUy(), zone.Pressure, Resources.Strings.cRu(), CommandDispatch.RoundFinite(zone.PressureFlow, 2), Resources.Strings.cRV(), zone.OutletCount, Resources.Strings.cRv(), zone.MinOutlets, Resources.Strings.cRW(), zone.SpacedOutlets, Resources.Strings.cRw(), zone.Classification, Resources.Strings.cRX(), CommandDispatch.RoundFinite(zone.FlowPerOutlet, 2), Resources.Strings.cRx(), CommandDispatch.RoundFinite(zone.FlowOnSegment, 3), Resources.Strings.cRY(), CommandDispatch.RoundFinite(zone.HeadLoss, 1), Resources.Strings.abx(), CommandDispatch.SerializeElementReport(zone.Hydraulics), Resources.Strings.cRy(), CommandDispatch.ToDictionary(new object[] { Resources.Strings.Cur(), zone.Hydraulics.Minimum, Resources.Strings.CuU(), CommandDispatch.RoundFinite(zone.Hydraulics.Margin, 2) }) });
             }
 
             internal object HydraulicItemLabel(global::Hydraulics.IrrigationDesigner.MonthlyRow row)
@@ -170,7 +221,7 @@ namespace Analysis {
 
             internal string UnitLabel(global::Analysis.PipeToolSupport.ResultMetric metric)
             {
-                return metric.a;
+                return metric.Label;
             }
 
             /// <summary>
@@ -240,7 +291,7 @@ namespace Analysis {
 
             internal object DescribeHydraulicItemRow(global::Catalog.SampleResult result)
             {
-                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.Bgr(), result.Id, Resources.Strings.akK(), CommandDispatch.Truncate(result.Code, 120), Resources.Strings.cAU(), CommandDispatch.ToJsonNumber(result.Minimum) });
+                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.Bgr(), result.Id, Resources.Strings.akK(), CommandDispatch.Truncate(result.Code, 120), Resources.Strings.cAU(), CommandDispatch.RoundToHundredths(result.Minimum) });
             }
 
             internal bool DescribeBoolRow(global::System.ValueTuple<long, string, string, string, double> x)
@@ -259,7 +310,7 @@ namespace Analysis {
 
             internal object CategoryItemName(global::System.ValueTuple<long, string, string, string, double> x)
             {
-                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.Bgr(), x.Item1, Resources.Strings.akK(), CommandDispatch.Truncate(x.Item2, 120), Resources.Strings.auO(), x.Item3, Resources.Strings.crM(), CommandDispatch.ToJsonNumber(x.Item5) });
+                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.Bgr(), x.Item1, Resources.Strings.akK(), CommandDispatch.Truncate(x.Item2, 120), Resources.Strings.auO(), x.Item3, Resources.Strings.crM(), CommandDispatch.RoundToHundredths(x.Item5) });
             }
 
             internal object TrimmedTextCell(string text)
@@ -567,12 +618,12 @@ namespace Analysis {
 
             internal string KeyValueKey(global::System.Collections.Generic.KeyValuePair<string, string> pair)
             {
-                return CommandDispatch.ToDisplayText((object)pair.Key);
+                return CommandDispatch.FormatInlineValue((object)pair.Key);
             }
 
             internal global::System.Threading.Tasks.Task<global::ALVARIX.Norralin.Familias.Catalogo> LoadCatalog()
             {
-                return global::Catalog.FamilyCatalogStore.LoadAsync();
+                return global::Catalog.ALVARIXApi.CatalogoAsync();
             }
 
             internal object DescribeFamilyInfo(global::ALVARIX.Norralin.Familias.FamiliaInfo family)
@@ -580,12 +631,12 @@ namespace Analysis {
                 // The cache check runs through SafeInvoke rather than being called directly.
                 CacheChecker checker = new CacheChecker();
                 checker.info = family;
-                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.Bgr(), checker.info.id, Resources.Strings.akK(), CommandDispatch.TruncateName(checker.info.name), Resources.Strings.aAi(), CommandDispatch.TruncateName(checker.info.category), Resources.Strings.BhG(), CommandDispatch.TruncateName(checker.info.manufacturer), Resources.Strings.BLb(), checker.info.version, Resources.Strings.crT(), CommandDispatch.SafeInvoke(new global::System.Func<bool>(checker.IsCached)) });
+                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.Bgr(), checker.info.id, Resources.Strings.akK(), CommandDispatch.Truncate(checker.info.name), Resources.Strings.aAi(), CommandDispatch.Truncate(checker.info.category), Resources.Strings.BhG(), CommandDispatch.Truncate(checker.info.manufacturer), Resources.Strings.BLb(), checker.info.version, Resources.Strings.crT(), CommandDispatch.SafeInvoke(new global::System.Func<bool>(checker.IsCached)) });
             }
 
             internal object TextValue(string text)
             {
-                return CommandDispatch.TruncateName(text);
+                return CommandDispatch.Truncate(text);
             }
 
             internal object DescribeBoolRow(global::System.ValueTuple<string, Autodesk.Revit.DB.BuiltInCategory, string, string[]> c)

@@ -168,7 +168,7 @@ namespace Analysis
             /// </summary>
             internal bool MatchesNormalized(T0 item)
             {
-                return string.Equals(RemoveDiacritics(keySelector.Selector(item)), RemoveDiacritics(expected), StringComparison.OrdinalIgnoreCase);
+                return string.Equals(Helpers.NormalizeText(keySelector.Selector(item)), Helpers.NormalizeText(expected), StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -181,30 +181,30 @@ namespace Analysis
             {
                 // Every lookup indexes values directly, so an unknown key throws
                 // KeyNotFoundException.
-                return QuoteValue(values[key].Item1);
+                return FormatInlineValue(values[key].Item1);
             }
 
             internal string FormatField(ScheduleFieldEntry entry)
             {
                 // The comparison value is converted with the given culture, so decimal separators
                 // follow it and not the thread culture.
-                return QuoteValue(values[entry.FieldName].Item1) + Resources.Strings.es() + entry.Condition + Resources.Strings.es() + QuoteValue(Convert.ToString(entry.Value, culture));
+                return FormatInlineValue(values[entry.FieldName].Item1) + Resources.Strings.es() + entry.Condition + Resources.Strings.es() + FormatInlineValue(Convert.ToString(entry.Value, culture));
             }
 
             internal string FormatTupleValue((string, bool, bool) field)
             {
-                return QuoteValue(values[field.Item1].Item1);
+                return FormatInlineValue(values[field.Item1].Item1);
             }
 
             internal string FormatTupleWithFlag((string, bool, bool) field)
             {
                 // Item2 picks which suffix follows the quoted field name.
-                return QuoteValue(values[field.Item1].Item1) + (field.Item2 ? Resources.Strings.crX() : Resources.Strings.q());
+                return FormatInlineValue(values[field.Item1].Item1) + (field.Item2 ? Resources.Strings.crX() : Resources.Strings.q());
             }
 
             internal string FormatName(string key)
             {
-                return QuoteValue(values[key].Item1);
+                return FormatInlineValue(values[key].Item1);
             }
 
             internal object GetValue(string key)
@@ -278,7 +278,7 @@ namespace Analysis
                 });
                 // Extended fields are added through the indexer, so they overwrite any earlier
                 // entry with the same key.
-                if (options.IncludeExtendedFields())
+                if (options.IsDarcyWeisbach)
                 {
                     map[Resources.Strings.cSd()] = RoundFinite(line.MinimumCharge, 0);
                     map[Resources.Strings.cSE()] = RoundFinite(line.Markup, 5);
@@ -306,7 +306,7 @@ namespace Analysis
             internal bool MatchesTypeName(Standards.CatalogItem item)
             {
                 // The == operator gives an ordinal, case-sensitive comparison of the code.
-                return item.Code() == name;
+                return item.Code == name;
             }
         }
 

@@ -29,13 +29,13 @@ namespace Analysis
             bool settingsFound;
 
             // Any exception while probing the file counts as no file.
-            try { settingsFound = File.Exists(PipeSettings.B(Resources.Strings.KZ())); }
+            try { settingsFound = File.Exists(PipeSettings.GetDataFilePath(Resources.Strings.KZ())); }
             catch { settingsFound = false; }
 
             // If loading fails, defaults are used and settingsFound is cleared even when the file
             // exists. This way the source label at 44 never credits the file for values it did not
             // supply.
-            try { builder.options = PipeSettings.J(); }
+            try { builder.options = PipeSettings.Load(); }
             catch
             {
                 builder.options = new PipeSettings();
@@ -62,16 +62,16 @@ namespace Analysis
             // Defaults are logged only when the caller omitted the value. The assignment below
             // then overwrites the settings value.
             if (!efficiency.HasValue)
-                log.A(Resources.Strings.CVf(), (object)builder.options.elu, source + Resources.Strings.CVG());
+                log.A(Resources.Strings.CVf(), (object)builder.options.MinVelocity, source + Resources.Strings.CVG());
 
             if (!secondEfficiency.HasValue)
-                log.A(Resources.Strings.CVg(), (object)builder.options.elv, source);
+                log.A(Resources.Strings.CVg(), (object)builder.options.PumpEfficiency, source);
 
             if (efficiency.HasValue)
-                builder.options.elu = efficiency.Value;
+                builder.options.MinVelocity = efficiency.Value;
 
             if (secondEfficiency.HasValue)
-                builder.options.elv = secondEfficiency.Value;
+                builder.options.PumpEfficiency = secondEfficiency.Value;
 
             #region Vazao da Bomba
 
@@ -100,7 +100,7 @@ namespace Analysis
                 if (log.Header.Count > 0)
                     return log.A(Resources.Strings.CTS(), Resources.Strings.CVi(), input, (Dictionary<string, object>)null, (Dictionary<string, object>)null);
 
-                PumpCalculator.SizingResult sizing = PumpCalculator.CalculatePump(flow.Value, head.Value, builder.options.elu, builder.options.elv);
+                PumpCalculator.SizingResult sizing = PumpCalculator.CalculatePump(flow.Value, head.Value, builder.options.MinVelocity, builder.options.PumpEfficiency);
 
                 if (sizing.Errors.Count > 0)
                     throw new AssistantException(string.Join(Resources.Strings.es(), sizing.Errors));
@@ -140,13 +140,13 @@ namespace Analysis
                 designFlow = flow.Value;
 
                 if (hours.HasValue)
-                    builder.options.elt = hours.Value;
-                else log.A(Resources.Strings.CVp(), (object)(builder.options.elt.ToString() + Resources.Strings.CVQ()), source);
+                    builder.options.MaxVelocity = hours.Value;
+                else log.A(Resources.Strings.CVp(), (object)(builder.options.MaxVelocity.ToString() + Resources.Strings.CVQ()), source);
             }
             else if (volume.HasValue && hours.HasValue)
             {
-                builder.options.els = volume.Value;
-                builder.options.elt = hours.Value;
+                builder.options.DefaultDiameter = volume.Value;
+                builder.options.MaxVelocity = hours.Value;
             }
             else if (volume.HasValue)
                 log.A(Resources.Strings.CtC(), Resources.Strings.CVq());
@@ -159,17 +159,17 @@ namespace Analysis
             string method = GetTrimmedString(args, Resources.Strings.ka(), 10);
 
             if (method == Resources.Strings.KK())
-                builder.options.eli = MetodoPerda.FairWhippleHsiao;
+                builder.options.LossMethod = MetodoPerda.FairWhippleHsiao;
             else if (method == Resources.Strings.KL())
-                builder.options.eli = MetodoPerda.HazenWilliams;
+                builder.options.LossMethod = MetodoPerda.HazenWilliams;
             else if (method == Resources.Strings.Kk())
-                builder.options.eli = MetodoPerda.DarcyWeisbach;
+                builder.options.LossMethod = MetodoPerda.DarcyWeisbach;
             else
             {
                 if (method != null)
                     throw new AssistantException(Resources.Strings.CVr());
 
-                log.A(Resources.Strings.CVS(), (object)builder.options.c(), source + Resources.Strings.CVs());
+                log.A(Resources.Strings.CVS(), (object)builder.options.MethodName, source + Resources.Strings.CVs());
             }
 
             string material = GetTrimmedString(args, Resources.Strings.SP(), 40);
@@ -184,22 +184,22 @@ namespace Analysis
 
             // Under FairWhippleHsiao, only td, CtF or Ctf are accepted. Other materials throw even
             // when they are in KeyIndexMap.
-            if (builder.options.eli == MetodoPerda.FairWhippleHsiao)
+            if (builder.options.LossMethod == MetodoPerda.FairWhippleHsiao)
             {
                 if (material == null)
                     log.A(Resources.Strings.SP(), Resources.Strings.CVt());
                 else if (material == Resources.Strings.td())
-                    builder.options.elw = true;
+                    builder.options.UsePlasticPipe = true;
                 else if (material == Resources.Strings.CtF() || material == Resources.Strings.Ctf())
-                    builder.options.elw = false;
+                    builder.options.UsePlasticPipe = false;
                 else
                     throw new AssistantException(Resources.Strings.CVU() + material + Resources.Strings.CVu());
             }
-            else if (builder.options.eli == MetodoPerda.HazenWilliams)
+            else if (builder.options.LossMethod == MetodoPerda.HazenWilliams)
             {
                 if (!coefficient.HasValue)
                     log.A(Resources.Strings.CtI(), Resources.Strings.CVV() + (material != null ? Resources.Strings.CVv() + material : Resources.Strings.q()) + Resources.Strings.dt());
-                else builder.options.elj = coefficient.Value;
+                else builder.options.HazenWilliamsC = coefficient.Value;
             }
             else
             {
@@ -207,26 +207,26 @@ namespace Analysis
                 // a PipeMaterials index.
                 if (roughness.HasValue)
                 {
-                    builder.options.elo = roughness.Value;
-                    builder.options.eln = -1;
+                    builder.options.Roughness = roughness.Value;
+                    builder.options.MaterialIndex = -1;
                 }
                 else if (material == null)
                     log.A(Resources.Strings.SP(), Resources.Strings.CVW());
                 else
                 {
-                    builder.options.eln = KeyIndexMap[material];
-                    builder.options.elo = HydraulicCalculator.PipeMaterials[builder.options.eln].eza;
+                    builder.options.MaterialIndex = KeyIndexMap[material];
+                    builder.options.Roughness = HydraulicCalculator.PipeMaterials[builder.options.MaterialIndex].Roughness;
 
-                    log.A(Resources.Strings.CVw() + HydraulicCalculator.PipeMaterials[builder.options.eln].A + Resources.Strings.dt(), (object)(builder.options.elo.ToString() + Resources.Strings.IG())
-                        , HydraulicCalculator.PipeMaterials[builder.options.eln].a + Resources.Strings.CVX());
+                    log.A(Resources.Strings.CVw() + HydraulicCalculator.PipeMaterials[builder.options.MaterialIndex].Name + Resources.Strings.dt(), (object)(builder.options.Roughness.ToString() + Resources.Strings.IG())
+                        , HydraulicCalculator.PipeMaterials[builder.options.MaterialIndex].Standard + Resources.Strings.CVX());
                 }
 
                 // maxLoss is range-checked for every method but only applied in this branch. This
                 // branch also covers any eli left from settings that is neither FairWhippleHsiao
                 // nor HazenWilliams.
                 if (maxLoss.HasValue)
-                    builder.options.elp = maxLoss.Value;
-                else log.A(Resources.Strings.CVx(), (object)(builder.options.elp.ToString() + Resources.Strings.JG()), source);
+                    builder.options.WaterTemperature = maxLoss.Value;
+                else log.A(Resources.Strings.CVx(), (object)(builder.options.WaterTemperature.ToString() + Resources.Strings.JG()), source);
             }
 
             #endregion
@@ -235,7 +235,7 @@ namespace Analysis
 
             // Under FairWhippleHsiao this is elw, which keeps its settings value when no material
             // was given. Otherwise it is true only for material td.
-            bool materialFlag = builder.options.eli == MetodoPerda.FairWhippleHsiao ? builder.options.elw : material == Resources.Strings.td();
+            bool materialFlag = builder.options.LossMethod == MetodoPerda.FairWhippleHsiao ? builder.options.UsePlasticPipe : material == Resources.Strings.td();
 
             DataExtent firstGroup = ReadSegmentGroup(args, Resources.Strings.aup(), Resources.Strings.aup(), materialFlag, log, true);
 
@@ -252,12 +252,12 @@ namespace Analysis
 
                 // Single branch forces elx off. In the two-branch case, elx keeps its settings
                 // value when secondOption is absent.
-                builder.options.ely = true;
-                builder.options.elx = false;
+                builder.options.CheckVelocity = true;
+                builder.options.IncludeLocalLosses = false;
             }
             else
             {
-                builder.options.ely = false;
+                builder.options.CheckVelocity = false;
 
                 if (secondInput == null)
                     log.A(Resources.Strings.aks(), Resources.Strings.CVy());
@@ -268,12 +268,12 @@ namespace Analysis
                     log.A(Resources.Strings.CtN(), Resources.Strings.CVZ());
 
                 if (secondOption.HasValue)
-                    builder.options.elx = secondOption.Value;
+                    builder.options.IncludeLocalLosses = secondOption.Value;
             }
 
             // These four values are read only with two branches. Under a single branch they are
             // neither validated nor applied.
-            if (!builder.options.ely)
+            if (!builder.options.CheckVelocity)
             {
                 double? firstValue = GetNumberInRange(args, Resources.Strings.CtQ(), 0d, 100d);
                 double? secondValue = GetNumberInRange(args, Resources.Strings.CtR(), 0d, 9000d);
@@ -281,26 +281,26 @@ namespace Analysis
                 double? fourthValue = GetNumberInRange(args, Resources.Strings.CtT(), 0d, 100d);
 
                 if (firstValue.HasValue)
-                    builder.options.ema = firstValue.Value;
-                else log.A(Resources.Strings.Mv(), (object)(builder.options.ema.ToString() + Resources.Strings.EI()), source + Resources.Strings.CVz());
+                    builder.options.SafetyFactor = firstValue.Value;
+                else log.A(Resources.Strings.Mv(), (object)(builder.options.SafetyFactor.ToString() + Resources.Strings.EI()), source + Resources.Strings.CVz());
 
                 if (secondValue.HasValue)
-                    builder.options.emb = secondValue.Value;
-                else log.A(Resources.Strings.CvA(), (object)(builder.options.emb.ToString() + Resources.Strings.EI()), source + Resources.Strings.Cva());
+                    builder.options.AtmosphericPressure = secondValue.Value;
+                else log.A(Resources.Strings.CvA(), (object)(builder.options.AtmosphericPressure.ToString() + Resources.Strings.EI()), source + Resources.Strings.Cva());
 
                 if (thirdValue.HasValue)
-                    builder.options.emc = thirdValue.Value;
-                else log.A(Resources.Strings.CvB(), (object)(builder.options.emc.ToString() + Resources.Strings.JG()), source);
+                    builder.options.AmbientTemperature = thirdValue.Value;
+                else log.A(Resources.Strings.CvB(), (object)(builder.options.AmbientTemperature.ToString() + Resources.Strings.JG()), source);
 
                 if (fourthValue.HasValue)
-                    builder.options.emd = fourthValue.Value;
-                else log.A(Resources.Strings.Cvb(), (object)(builder.options.emd.ToString() + Resources.Strings.EI()), source);
+                    builder.options.SuctionHeight = fourthValue.Value;
+                else log.A(Resources.Strings.Cvb(), (object)(builder.options.SuctionHeight.ToString() + Resources.Strings.EI()), source);
             }
 
             // Always logged, since emk to emn have no input key here and always come from
             // settings.
-            log.A(Resources.Strings.CvC(), (object)(Resources.Strings.Cvc() + builder.options.emk.ToString() + Resources.Strings.eu() + builder.options.eml.ToString() + Resources.Strings.CvD()
-                + builder.options.emm.ToString() + Resources.Strings.eu() + builder.options.emn.ToString()), source);
+            log.A(Resources.Strings.CvC(), (object)(Resources.Strings.Cvc() + builder.options.MinPressure.ToString() + Resources.Strings.eu() + builder.options.RecommendedPressure.ToString() + Resources.Strings.CvD()
+                + builder.options.MinVelocityLimit.ToString() + Resources.Strings.eu() + builder.options.MaxVelocityLimit.ToString()), source);
 
             // Any value logged as missing ends the run here with no final result, only an optional
             // preview. The defaults logged at 266 and elsewhere use the three-argument form and do
@@ -316,7 +316,7 @@ namespace Analysis
                     HydraulicAnalysis preview = PumpCalculator.CalculateSystem(builder.options, designFlow, null, null);
 
                     preliminary = ToDictionary(new object[] { Resources.Strings.CTz(), RoundFinite(preview.FlowPerHour, 4), Resources.Strings.CVk(), RoundFinite(preview.FlowPerSecond * 1000d, 4)
-                        , Resources.Strings.Cvd(), RoundFinite(preview.IdealDiameterMm, 1), Resources.Strings.CvE(), builder.options.elt
+                        , Resources.Strings.Cvd(), RoundFinite(preview.IdealDiameterMm, 1), Resources.Strings.CvE(), builder.options.MaxVelocity
                         , Resources.Strings.Cve(), RoundFinite(preview.MinDiameterMm, 1), Resources.Strings.CvF(), RoundFinite(preview.NominalDiameter, 0)
                         , Resources.Strings.Cvf(), Resources.Strings.CvG() });
                 }
@@ -333,11 +333,11 @@ namespace Analysis
             // when reordering arguments or keys. secondGroup is null whenever ely is true.
             HydraulicAnalysis analysis = PumpCalculator.CalculateSystem(builder.options, designFlow, secondGroup, firstGroup);
 
-            log.Sections.Add(builder.options.e());
+            log.Sections.Add(builder.options.FormulaDetails);
             log.Sections.Add(Resources.Strings.CvH());
             log.Sections.Add(Resources.Strings.Cvh());
 
-            if (!builder.options.ely)
+            if (!builder.options.CheckVelocity)
                 log.Sections.Add(Resources.Strings.CvI());
 
             log.Sections.Add(Resources.Strings.Cvi() + analysis.FormatLimits() + Resources.Strings.CvJ());
@@ -348,9 +348,9 @@ namespace Analysis
             Func<PriceLine, Dictionary<string, object>> mapBranch = builder.BuildParameterMap;
 
             Dictionary<string, object> result = ToDictionary(new object[] { Resources.Strings.CTz(), RoundFinite(analysis.FlowPerHour, 4), Resources.Strings.CVk(), RoundFinite(analysis.FlowPerSecond * 1000d, 4)
-                , Resources.Strings.ka(), builder.options.E(), Resources.Strings.aup(), mapBranch(analysis.SecondaryBranch) });
+                , Resources.Strings.ka(), builder.options.ParameterSummary, Resources.Strings.aup(), mapBranch(analysis.SecondaryBranch) });
 
-            if (!builder.options.ely)
+            if (!builder.options.CheckVelocity)
                 result[Resources.Strings.aks()] = mapBranch(analysis.PrimaryBranch);
 
             result[Resources.Strings.Cvj()] = RoundFinite(analysis.TotalHeadLoss, 3);
@@ -363,10 +363,10 @@ namespace Analysis
             result[Resources.Strings.CVo()] = Calculator.ReportWriter.RoundToScale(analysis.HorsepowerPerSection);
 
             // This block reads PrimaryBranch, which is only filled with two branches.
-            if (!builder.options.ely)
+            if (!builder.options.CheckVelocity)
                 result[Resources.Strings.CvK()] = ToDictionary(new object[] { Resources.Strings.Cvk(), RoundFinite(analysis.AtmosphericPressure, 3), Resources.Strings.CvL(), RoundFinite(analysis.VaporPressure, 3)
                     , Resources.Strings.Cvl(), RoundFinite(analysis.StaticHeadAdjustment, 3), Resources.Strings.CvM(), RoundFinite(analysis.PrimaryBranch.QuantitySubtotal(), 3)
-                    , Resources.Strings.Cvm(), RoundFinite(analysis.NetPressure, 3), Resources.Strings.CvN(), RoundFinite(builder.options.ema + builder.options.emd, 3)
+                    , Resources.Strings.Cvm(), RoundFinite(analysis.NetPressure, 3), Resources.Strings.CvN(), RoundFinite(builder.options.SafetyFactor + builder.options.SuctionHeight, 3)
                     , Resources.Strings.sC(), analysis.HasPressureShortfall() });
 
             result[Resources.Strings.Cvd()] = RoundFinite(analysis.IdealDiameterMm, 1);
@@ -381,14 +381,14 @@ namespace Analysis
                 RoundFinite(analysis.SecondaryBranch.ReferenceDay, 3).ToString() + Resources.Strings.Cvo() + RoundFinite(analysis.SecondaryBranch.WindowStart, 2).ToString()
                 + Resources.Strings.eu() + RoundFinite(analysis.SecondaryBranch.WindowEnd, 2).ToString() + Resources.Strings.Jq(), Resources.Strings.CvP());
 
-            if (!builder.options.ely)
+            if (!builder.options.CheckVelocity)
             {
                 log.A(Resources.Strings.Cvp(), analysis.PrimaryBranch.IsWithinWindow(),
                     RoundFinite(analysis.PrimaryBranch.ReferenceDay, 3).ToString() + Resources.Strings.Cvo() + RoundFinite(analysis.PrimaryBranch.WindowStart, 2).ToString()
                     + Resources.Strings.eu() + RoundFinite(analysis.PrimaryBranch.WindowEnd, 2).ToString() + Resources.Strings.Jq(), Resources.Strings.CvP());
 
                 log.A(Resources.Strings.kS(), analysis.HasPressureShortfall(), Resources.Strings.CvQ()
-                    + RoundFinite(analysis.NetPressure, 2).ToString() + Resources.Strings.Cvq() + RoundFinite(builder.options.ema + builder.options.emd, 2).ToString() + Resources.Strings.EI(),
+                    + RoundFinite(analysis.NetPressure, 2).ToString() + Resources.Strings.Cvq() + RoundFinite(builder.options.SafetyFactor + builder.options.SuctionHeight, 2).ToString() + Resources.Strings.EI(),
                     Resources.Strings.CvR());
             }
 
@@ -464,7 +464,7 @@ namespace Analysis
                 if (store == null)
                     throw new AssistantException(Resources.Strings.CWb() + PumpCalculator.storeError + Resources.Strings.CWC());
 
-                IList<(string, string)> catalog = Calculator.ReportBuilder.A;
+                IList<(string, string)> catalog = Calculator.ReportBuilder.TermLabelPairs;
 
                 foreach (object item in entries)
                 {

@@ -30,7 +30,7 @@ namespace Analysis
             if (matcher.name != null && item == null) throw new AssistantException(Strings.CWH() + AssistantSession.Truncate(matcher.name, 40) + Strings.F());
             var phase = GetIntInRange(args, Strings.aEa(), 1, 100000);
             if (item == null) log.A(Strings.CtV(), Strings.CWh());
-            if (phase == null) log.A(Strings.aEa(), Strings.CWI() + (item?.Unit() ?? Strings.avB()) + Strings.CWi());
+            if (phase == null) log.A(Strings.aEa(), Strings.CWI() + (item?.Unit ?? Strings.avB()) + Strings.CWi());
             var mode = GetTrimmedString(args, Strings.aHZ(), 20) ?? Strings.agq();
             if (mode != Strings.agq() && mode != Strings.agR() && mode != Strings.arG()) throw new AssistantException(Strings.CWJ());
             if (!args.ContainsKey(Strings.aHZ())) log.A(Strings.CWj(), Strings.agq(), Strings.CWK());
@@ -85,8 +85,8 @@ namespace Analysis
             if (tolerance != null) input.Tolerance = tolerance.Value; else if (mode != Strings.arG()) log.a(Strings.CVc(), Strings.CWw());
             if (item != null)
             {
-                input.Name = item.Code();
-                log.A(Strings.CWX(), Strings.CWx() + item.Price().ToString(Strings.Kq(), DecimalCulture) + Strings.aHE() + item.Unit() + Strings.CWY() + item.Weight().ToString(Strings.Kq(), DecimalCulture) + Strings.CWy() + item.Limit().ToString(Strings.Kq(), DecimalCulture) + Strings.CWZ() + item.Unit() + Strings.aHe(), Strings.CWz() + item.Description() + Strings.RB());
+                input.Name = item.Code;
+                log.A(Strings.CWX(), Strings.CWx() + item.Price.ToString(Strings.Kq(), DecimalCulture) + Strings.aHE() + item.Unit + Strings.CWY() + item.Weight.ToString(Strings.Kq(), DecimalCulture) + Strings.CWy() + item.Limit.ToString(Strings.Kq(), DecimalCulture) + Strings.CWZ() + item.Unit + Strings.aHe(), Strings.CWz() + item.Description + Strings.RB());
             }
             if (phase != null) input.Phase = phase.Value;
             // Capacity is cleared on purpose, so TankSizing.Design works it out rather than taking
@@ -120,14 +120,14 @@ namespace Analysis
                 Dictionary<string, object> partial = null;
                 // A partial figure can be built only when both a catalog item and a phase are
                 // known. Otherwise the early reply carries no numbers.
-                if (item != null && phase != null) { var product = TankSizing.Product(phase.Value, item.Price()); var flowResult = TankSizing.BuildFlowResult(product, TankSizing.ScaleByThousand(phase.Value, item.Limit())); partial = ToDictionary(Strings.Cwb(), RoundFinite(product, 1), Strings.CwC(), RoundFinite(flowResult.Threshold ?? 0, 3), Strings.WT(), flowResult.Message); }
+                if (item != null && phase != null) { var product = TankSizing.Product(phase.Value, item.Price); var flowResult = TankSizing.BuildFlowResult(product, TankSizing.ScaleByThousand(phase.Value, item.Limit)); partial = ToDictionary(Strings.Cwb(), RoundFinite(product, 1), Strings.CwC(), RoundFinite(flowResult.Threshold ?? 0, 3), Strings.WT(), flowResult.Message); }
                 return log.A(Strings.CTs(), title, echo, null, partial);
             }
             var design = TankSizing.Design(input);
             log.Sections.Add(Strings.Cwc());
             // The extra section is added only when the design uses more than one line.
             if (design.Lines > 1) log.Sections.Add(Strings.CwD() + design.Lines + Strings.Cwd() + design.Lines + Strings.CwE());
-            var result = ToDictionary(Strings.CtV(), design.Pipe.Description(), Strings.aEa(), design.Demand, Strings.Cwe(), design.Capacity, Strings.CwF(), design.Period, Strings.Cwf(), design.Threshold, Strings.CUC(), design.Level, Strings.CUD(), design.Count, Strings.Cwb(), RoundFinite(design.Distance, 1), Strings.CwC(), design.MaxDistance.HasValue ? (object)RoundFinite(design.MaxDistance.Value, 3) : null, Strings.CUg(), design.Lines, Strings.CwG(), design.Region, Strings.Cwg(), design.Standard);
+            var result = ToDictionary(Strings.CtV(), design.Pipe.Description, Strings.aEa(), design.Demand, Strings.Cwe(), design.Capacity, Strings.CwF(), design.Period, Strings.Cwf(), design.Threshold, Strings.CUC(), design.Level, Strings.CUD(), design.Count, Strings.Cwb(), RoundFinite(design.Distance, 1), Strings.CwC(), design.MaxDistance.HasValue ? (object)RoundFinite(design.MaxDistance.Value, 3) : null, Strings.CUg(), design.Lines, Strings.CwG(), design.Region, Strings.Cwg(), design.Standard);
             // Each unit is flattened through the reflection-based ToDictionary below.
             var units = new Dictionary<string, object>(); foreach (var entry in design.Results) units[entry.Key] = ToDictionary(entry.Value); result[Strings.auV()] = units;
             log.A(Strings.CwH(), !design.Primary.Flagged, design.Primary.Message, design.Primary.Guidance);

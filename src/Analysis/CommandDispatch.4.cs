@@ -246,7 +246,7 @@ namespace Analysis
                 var t = all[i];
                 var it = ToDictionary(new object[]
                 {
-                    Strings.Bgr(), t.Element.Id.Value, Strings.aAi(), GetCategoryName(t.Element), Strings.akK(), TruncateText(GetElementLabel(t.Element), 80),
+                    Strings.Bgr(), t.Element.Id.Value, Strings.aAi(), GetCategoryName(t.Element), Strings.akK(), Truncate(GetElementLabel(t.Element), 80),
                     Strings.aTd(), t.Label, Strings.CWd(), t.Length,
                     Strings.CxW(), new object[] { FormatNumber(t.Connector.Origin.X), FormatNumber(t.Connector.Origin.Y), FormatNumber(t.Connector.Origin.Z) }
                 });

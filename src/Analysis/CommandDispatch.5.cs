@@ -203,7 +203,7 @@ throw new AssistantException(Resources.Strings.CYl() + string.Join(Resources.Str
 }
 List<string> preview = operations.Select(operation => operation.Label).ToList();
 // The preview lists one label per pending operation and is shown before any Apply runs.
-ShowReportDialog(Resources.Strings.CyN() + QuoteValue(parameterName) + Resources.Strings.Ckl() + operations.Count.ToString() + Resources.Strings.Cyn(), Resources.Strings.CyO(), preview, skipped, context);
+ShowReportDialog(Resources.Strings.CyN() + FormatInlineValue(parameterName) + Resources.Strings.Ckl() + operations.Count.ToString() + Resources.Strings.Cyn(), Resources.Strings.CyO(), preview, skipped, context);
 int appliedCount = 0;
 List<string> errors = new List<string>();
 List<object> reportRows = new List<object>();

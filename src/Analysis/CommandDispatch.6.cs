@@ -27,10 +27,10 @@ internal static partial class CommandDispatch
             // null and .Value cannot fail.
             if (name == Resources.Strings.CZL()) return BuildElementDetails(doc, ReadOptionalLong(args, Resources.Strings.Bgr(), null, 1, long.MaxValue).Value);
             if (name == Resources.Strings.CZN()) return DescribeSelection(uidoc, doc);
-            if (name == Resources.Strings.Cqv()) return RunHydraulicCheck(uidoc, doc, args, context);
-            if (name == Resources.Strings.CqW()) return RunReview(uidoc, doc, ReadOptionalBool(args, Resources.Strings.CZs(), false));
+            if (name == Resources.Strings.Cqv()) return HighlightElements(uidoc, doc, args, context);
+            if (name == Resources.Strings.CqW()) return ClearHighlights(uidoc, doc, ReadOptionalBool(args, Resources.Strings.CZs(), false));
             // No keys are allowed here, so any argument at all is rejected.
-            if (name == Resources.Strings.CqU()) { ValidateKeys(args); return RunDiagnostics(context.application, doc, context); }
+            if (name == Resources.Strings.CqU()) { ValidateKeys(args); return RunPressureAnalysis(context.application, doc, context); }
             if (name == Resources.Strings.CZz()) return CreatePipingSchedule(uidoc, doc, args, context);
             if (name == Resources.Strings.CzA()) return CreateElementSchedule(uidoc, doc, args, context);
             if (name == Resources.Strings.Cza()) return DescribeCategory(doc, args);
@@ -181,7 +181,7 @@ internal static partial class CommandDispatch
             // 10,000,000.
             int limit=(int)ReadOptionalLong(par,Resources.Strings.CXu(),200,1,500).Value; int off=(int)ReadOptionalLong(par,Resources.Strings.CZk(),0,0,10000000).Value;
             var fittings=new List<object>(); int total=0;
-            var byType=PipeToolSupport.ResultMetrics.ToDictionary(y=>y.Name,y=>0);
+            var byType=PipeToolSupport.ResultMetrics.ToDictionary(y=>y.Label,y=>0);
             foreach(Pipe p in new FilteredElementCollector(d).OfClass(typeof(Pipe)).Cast<Pipe>())
             {
                 string sn=null,sid=null,type=null,lvn=null,lvid=null; double diaMm=0;
@@ -210,7 +210,7 @@ internal static partial class CommandDispatch
                 try{Parameter fl=p.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH);if(fl!=null&&fl.HasValue)it[Resources.Strings.CvT()]=ToMeters(fl.AsDouble());}catch{}
                 // byType counts, for each metric, how many of the returned pipes have it. Pipes
                 // skipped by paging are not counted.
-                foreach(PipeToolSupport.ResultMetric h in PipeToolSupport.FillMetricValues(it,PipeToolSupport.ResultMetrics,m=>ReadLengthParameter(p,m))) byType[h.Name]++;
+                foreach(PipeToolSupport.ResultMetric h in PipeToolSupport.FillMetricValues(it,PipeToolSupport.ResultMetrics,m=>ReadLengthParameter(p,m))) byType[h.Label]++;
                 string veloz=ReadParameterString(p,Resources.Strings.aLP(),Resources.Strings.aLo());if(!string.IsNullOrEmpty(veloz))it[Resources.Strings.CzN()]=TruncateText(veloz);
                 fittings.Add(it);
             }

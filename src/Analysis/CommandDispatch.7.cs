@@ -474,7 +474,7 @@ namespace Analysis
 				transactionGroup.Start();
 				try
 				{
-					global::Catalog.ProgressForm progress = new global::Catalog.ProgressForm(Resources.Strings.cAs(), Resources.Strings.CQR());
+					global::Geometry.ParameterCleanupHelper.ProgressDialog progress = new global::Geometry.ParameterCleanupHelper.ProgressDialog(Resources.Strings.cAs(), Resources.Strings.CQR());
 					try
 					{
 						try
@@ -520,7 +520,7 @@ namespace Analysis
 					throw new AssistantException(string.Concat(Resources.Strings.cAT(), ex.Message));
 				}
 			}
-			List<string> notes = new List<string>(report.Notes());
+			List<string> notes = new List<string>(report.Notes);
 			string outputPath = global::Geometry.PressureAlvarixCommand.WriteOutputFile(report, notes);
 			global::Catalog.Table table = report.BuildSummary2();
 			List<global::Catalog.SampleResult> results = report.BuildResults();
@@ -585,7 +585,7 @@ namespace Analysis
 					Resources.Strings.caA(), RoundToHundredths(table.Margin)
 				}),
 				Resources.Strings.caa(), notes.Where(hasText).Select(text => (object)Truncate(text.Trim(), 120)).Take(40).ToArray(),
-				Resources.Strings.BHb(), report.Alerts().Where(text => !string.IsNullOrWhiteSpace(text)).Take(15).Select(text => (object)Truncate(text, 120)).ToArray(),
+				Resources.Strings.BHb(), report.Alerts.Where(text => !string.IsNullOrWhiteSpace(text)).Take(15).Select(text => (object)Truncate(text, 120)).ToArray(),
 				Resources.Strings.caB(), outputPath
 			});
 		}

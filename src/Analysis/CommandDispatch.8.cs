@@ -266,7 +266,7 @@ internal static partial class CommandDispatch
         OverrideGraphicSettings ai = af.GetFilterOverrides(ag) ?? new OverrideGraphicSettings();
         // The solid fill pattern is looked up only when a surface or cut colour is set; if none is
         // found, only the colour is changed.
-        ElementId aj = (ah.BackgroundColor != null || ah.TextColor != null) ? GetSolidFillPatternId(ae) : ElementId.InvalidElementId;
+        ElementId aj = (ah.BackgroundColor != null || ah.TextColor != null) ? FindSolidFillPatternId(ae) : ElementId.InvalidElementId;
         if (ah.ForegroundColor != null) ai.SetProjectionLineColor(ah.ForegroundColor);
         if (ah.BackgroundColor != null)
         {
@@ -341,5 +341,12 @@ internal static partial class CommandDispatch
             ak[Resources.Strings.cCI()] = Truncate(ap.Message, 200);
         }
         return ak;
+    }
+
+    // Até 'max' nomes, separados; quando há mais, termina com reticências.
+    private static string JoinLimited(IEnumerable<string> names, int max)
+    {
+        List<string> list = names.ToList();
+        return string.Join(Resources.Strings.dr(), list.Take(max)) + (list.Count > max ? Resources.Strings.abg() : Resources.Strings.q());
     }
 }

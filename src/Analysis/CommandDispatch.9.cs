@@ -113,7 +113,7 @@ namespace Analysis
             if (viewNote != null)
                 notes.Add(viewNote);
 
-            ShowReportDialog(Strings.cCr() + Quote(creator.filterName) + Strings.RB() + (creator.applyOverrides ? Strings.cCS() : Strings.q()) + Strings.CYV(), Strings.cCs(), details, notes, context);
+            ShowReportDialog(Strings.cCr() + FormatInlineValue(creator.filterName) + Strings.RB() + (creator.applyOverrides ? Strings.cCS() : Strings.q()) + Strings.CYV(), Strings.cCs(), details, notes, context);
 
             creator.createdFilter = null;
             // CreateParameterFilter fills createdFilter, which the result reads below.
@@ -212,7 +212,7 @@ namespace Analysis
             if (viewNote != null)
                 notes.Add(viewNote);
 
-            ShowReportDialog(Strings.ccj() + (remover.action == Strings.cbj() ? Strings.cck() : Strings.ccK()) + Strings.ccL() + Quote(remover.filter.Name) + Strings.ccl(), Strings.ccM(), details, notes, context);
+            ShowReportDialog(Strings.ccj() + (remover.action == Strings.cbj() ? Strings.cck() : Strings.ccK()) + Strings.ccL() + FormatInlineValue(remover.filter.Name) + Strings.ccl(), Strings.ccM(), details, notes, context);
             RunInTransactionGroup(remover.document, Strings.cCT(), remover.RemoveOrOverrideFilter);
             LogError(Strings.Czb(), 1, remover.action + Strings.es() + remover.filter.Name + Strings.fa() + remover.view.Name);
 
@@ -405,7 +405,7 @@ namespace Analysis
 
             // 1024 here matches PixelSize and the size in the result, so the confirmation states
             // the real output width.
-            ShowConfirmation(Strings.cDb(), Strings.cDC() + Quote(view.Name) + Strings.cDc() + 1024.ToString() + Strings.cDD(), context);
+            ShowConfirmation(Strings.cDb(), Strings.cDC() + FormatInlineValue(view.Name) + Strings.cDc() + 1024.ToString() + Strings.cDD(), context);
 
             // A fresh GUID-named folder per call means any file found in it came from this export,
             // and concurrent calls cannot collide.
@@ -559,7 +559,7 @@ namespace Analysis
         {
             try
             {
-                Parameter parameter = FindParameter(element, metric.ParameterGuid, metric.ParameterName);
+                Parameter parameter = FindParameter(element, metric.ParameterName, metric.AlternateName);
                 if (parameter == null || !parameter.HasValue)
                     return null;
 

@@ -16,17 +16,26 @@ namespace Analysis
         private const string MissingArgumentsMessage = "Faltam dados obrigatórios que o motor do ALVARIX não tem como padrão. Pergunte ao usuário (todas as perguntas de uma vez, curtas) e NÃO suponha valores; depois chame a ferramenta de novo com as respostas. Pode mostrar o pré-cálculo como referência.";
         private const string PresentationInstructions = "Apresente: (1) premissas assumidas (padrões do plugin, com a origem) para o usuário confirmar; (2) método; (3) resultados em tabela; (4) verificações contra os limites; (5) alertas. Não altere os números e não acrescente coeficientes que não vieram aqui. Nada foi gravado no modelo.";
 
-        private static readonly CultureInfo DecimalCulture;
+        private static readonly CultureInfo DecimalCulture = CultureInfo.GetCultureInfo("pt-BR");
 
-        private static readonly Dictionary<string, int> KeyIndexMap;
+        /// <summary>
+        /// The material names the calculation tool offers, in their order, to the index of the
+        /// material in HydraulicCalculator.PipeMaterials; the names past the table's end take its
+        /// last material.
+        /// </summary>
+        private static readonly Dictionary<string, int> KeyIndexMap = new string[] { Strings.td(), Strings.CtF(), Strings.Ctf(), Strings.tm(), Strings.CtG(), Strings.Ctg(), Strings.CtH(), Strings.Cth() }
+            .Select((name, index) => new KeyValuePair<string, int>(name, Math.Min(index, HydraulicCalculator.PipeMaterials.Length - 1)))
+            .GroupBy(pair => pair.Key).ToDictionary(group => group.Key, group => group.First().Value);
 
-        private static readonly CultureInfo InvariantCulture;
+        private static readonly CultureInfo InvariantCulture = CultureInfo.InvariantCulture;
 
         private const double MillimetersPerFoot = 304.8;
 
-        private static readonly Autodesk.Revit.DB.BuiltInCategory[] PrimaryCategories;
+        /// <summary>Pipes and flex pipes first, then the fittings and accessories placed on them.</summary>
+        private static readonly Autodesk.Revit.DB.BuiltInCategory[] PrimaryCategories = { BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_FlexPipeCurves, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory };
 
-        private static readonly Autodesk.Revit.DB.BuiltInCategory[] SecondaryCategories;
+        /// <summary>Fixtures and equipment that pipes connect to.</summary>
+        private static readonly Autodesk.Revit.DB.BuiltInCategory[] SecondaryCategories = { BuiltInCategory.OST_PlumbingFixtures, BuiltInCategory.OST_MechanicalEquipment };
 
         private const int MaxTextLength = 500;
 
@@ -38,17 +47,35 @@ namespace Analysis
 
         private const int MaxRowCount = 500;
 
-        private static readonly HashSet<string> KnownParameterNames;
+        /// <summary>The tools that change the model or the views, each after the user's confirmation.</summary>
+        private static readonly HashSet<string> KnownParameterNames = new HashSet<string>
+        {
+            Strings.Cqv(), Strings.CqW(), Strings.CXW(), Strings.CXZ(), Strings.CxC(), Strings.Cxe(), Strings.CxH(), Strings.Cxj(),
+            Strings.CZz(), Strings.CzA(), Strings.CZy(), Strings.CZX(), Strings.CzC(), Strings.CZx(), Strings.Cyt(), Strings.CZw(),
+            Strings.CZZ(), Strings.CZY(), Strings.Czb()
+        };
 
-        private static readonly string[] AllowedNames;
+        /// <summary>Every tool the model may call: those Execute runs, the excluded ones and those DispatchCommand runs.</summary>
+        private static readonly string[] AllowedNames =
+        {
+            Strings.CZa(), Strings.CZC(), Strings.CZd(), Strings.CZG(), Strings.CZL(), Strings.CZN(), Strings.Cqv(), Strings.CqW(),
+            Strings.CqU(), Strings.CZz(), Strings.CzA(), Strings.Cza(), Strings.CZy(), Strings.CXQ(), Strings.CXW(), Strings.CXZ(),
+            Strings.CxC(), Strings.Cxe(), Strings.CxH(), Strings.Cxj(), Strings.CZX(), Strings.CzC(), Strings.CZx(), Strings.Cyt(),
+            Strings.Cqu(), Strings.Czc(), Strings.CZw(), Strings.CZZ(), Strings.CzB(), Strings.CZY(), Strings.Czb(),
+            Strings.Cqs(), Strings.Cqt(), Strings.CqT(),
+            Strings.Cys(), Strings.CyT(), Strings.CTS(), Strings.CTs(), Strings.CTT()
+        };
 
-        private static readonly HashSet<string> KnownUnits;
+        /// <summary>The tools DispatchCommand runs without the model: standards, family catalogue and calculators.</summary>
+        private static readonly HashSet<string> KnownUnits = new HashSet<string> { Strings.Cys(), Strings.CyT(), Strings.CTS(), Strings.CTs(), Strings.CTT() };
 
-        private static readonly List<ElementHandle> DeferredItems;
+        private static readonly List<ElementHandle> DeferredItems = new List<ElementHandle>();
 
-        internal static readonly string[] ExcludedNames;
+        /// <summary>The tools ExecuteCommand runs, which need no open model.</summary>
+        internal static readonly string[] ExcludedNames = { Strings.Cqs(), Strings.Cqt(), Strings.CqT() };
 
-        private static readonly Guid ServerGuid;
+        /// <summary>Id of the Extensible Storage schema that keeps the project notes.</summary>
+        private static readonly Guid ServerGuid = new Guid("5b0f7c2e-8d41-4a6b-9e3a-2c7d1f4b6a90");
 
         private const int MaxRecordCount = 5000;
 
@@ -60,11 +87,22 @@ namespace Analysis
 
         private const double InverseScaleFactor = 1.6404199475065615;
 
-        private static readonly char[] InvalidChars;
+        /// <summary>Characters the host refuses in element names.</summary>
+        private static readonly char[] InvalidChars = { '\\', ':', '{', '}', '[', ']', '|', ';', '<', '>', '?', '`', '~' };
 
-        private static readonly (string, BuiltInCategory, string, string[])[] CategoryDefinitions;
+        /// <summary>
+        /// TextUtils.CategoryTable with its second name read as the BuiltInCategory it names; a
+        /// name that is none gives INVALID.
+        /// </summary>
+        private static readonly (string, BuiltInCategory, string, string[])[] CategoryDefinitions = TextUtils.CategoryTable
+            .Select(row => (row.Item1, Enum.TryParse(row.Item2, out BuiltInCategory category) ? category : BuiltInCategory.INVALID, row.Item3, row.Item4)).ToArray();
 
-        private static readonly Dictionary<string, ScheduleFilterType> FilterTypeByName;
+        /// <summary>The rule operators of TextUtils.KnownStates as schedule filter types.</summary>
+        private static readonly Dictionary<string, ScheduleFilterType> FilterTypeByName = new Dictionary<string, ScheduleFilterType>
+        {
+            { Strings.cbp(), ScheduleFilterType.Equal }, { Strings.cbQ(), ScheduleFilterType.NotEqual }, { Strings.cbq(), ScheduleFilterType.Contains },
+            { Strings.cbR(), ScheduleFilterType.BeginsWith }, { Strings.cbr(), ScheduleFilterType.GreaterThan }, { Strings.cEX(), ScheduleFilterType.LessThan }
+        };
 
         /// <summary>
         /// Tool names here must match the names given to BuildRequest in BuildToolCatalog. An

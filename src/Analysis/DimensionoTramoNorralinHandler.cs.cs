@@ -176,7 +176,7 @@ private static object CheckPipingSystems(
 
     var summary = assigner.curves.Select(assigner.DescribeCurve).ToList();
     ShowReportDialog(
-        Strings.CYU() + assigner.curves.Count + Strings.CYu() + FormatDisplayValue(assigner.systemType.Name) + Strings.CYV(),
+        Strings.CYU() + assigner.curves.Count + Strings.CYu() + FormatInlineValue(assigner.systemType.Name) + Strings.CYV(),
         Strings.CYv() + assigner.systemType.SystemClassification.ToString() + Strings.CYW(),
         summary, skipped, context);
 

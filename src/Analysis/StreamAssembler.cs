@@ -75,7 +75,7 @@ namespace Analysis
                 {
                     // Content that is not a string is serialized first, and TotalChars counts the
                     // serialized length.
-                    var z = (x as string) ?? ChatApi.CreateJsonSerializer().a(x);
+                    var z = (x as string) ?? ChatApi.CreateJsonSerializer().Serialize(x);
                     s.Text.Append(z); TotalChars += z.Length;
                 }
                 if (q.ContainsKey(Resources.Strings.cHE())) s.Payload = q[Resources.Strings.cHE()];
@@ -97,7 +97,7 @@ namespace Analysis
                 s.Key = Resources.Strings.cHd() + s.Id.ToString();
                 object v, bb;
                 v = (t != null && t.TryGetValue(Resources.Strings.cgU(), out bb)) ? bb : null;
-                string r = (v != null) ? ((v as string) ?? ChatApi.CreateJsonSerializer().a(v)) : Resources.Strings.Css();
+                string r = (v != null) ? ((v as string) ?? ChatApi.CreateJsonSerializer().Serialize(v)) : Resources.Strings.Css();
                 s.Text.Append(r);
                 // A missing title still adds the length of the fallback string.
                 TotalChars += r.Length + (s.Title ?? Resources.Strings.q()).Length;
@@ -170,7 +170,7 @@ namespace Analysis
                     object r = null;
                     // A parse failure is swallowed, so the entry is still emitted with an empty
                     // dictionary.
-                    try { r = ChatApi.CreateJsonSerializer().dxf(q.Text.Length == 0 ? Resources.Strings.Css() : q.Text.ToString()); } catch { }
+                    try { r = ChatApi.CreateJsonSerializer().Deserialize(q.Text.Length == 0 ? Resources.Strings.Css() : q.Text.ToString()); } catch { }
                     p.Add(new Dictionary<string, object>
                     {
                         [Resources.Strings.yy()] = Resources.Strings.cgo(),

@@ -120,7 +120,7 @@ namespace Calculator
             this.detailsLabel.Text = Resources.Strings.vt() + summary.Title + Resources.Strings.aen()
                             + summary.Note
                             + (string.IsNullOrEmpty(summary.Code) ? Resources.Strings.q() : Resources.Strings.oQ() + summary.Code + Resources.Strings.dt())
-                            + Resources.Strings.aeO() + summary.Total().ToString()
+                            + Resources.Strings.aeO() + summary.Total.ToString()
                             + Resources.Strings.aeo() + summary.SmallCount.ToString()
                             + Resources.Strings.aeP() + summary.MediumCount.ToString()
                             + Resources.Strings.aep() + summary.LargeCount.ToString()

@@ -122,7 +122,7 @@ internal static class LicenseManager
     {
         // The assembly token check always runs first and throws on mismatch.
         AssemblyIdentity.RequireExpectedPublicKeyToken();
-        if (!KeyStore.HasPrimaryKeys())
+        if (!KeyStore.HasPrimaryKeys)
         {
             return;
         }

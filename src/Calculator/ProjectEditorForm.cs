@@ -147,7 +147,7 @@ namespace Calculator
                 catalogCombo.Items.Add(new ItemEntry(item));
             // Falls back to the first catalogue item when no item has the default code.
             int defaultIndex = System.Linq.Enumerable.ToList<Standards.CatalogItem>(Standards.CatalogItems)
-                .FindIndex(item => item.Code() == Strings.aKe());
+                .FindIndex(item => item.Code == Strings.aKe());
             catalogCombo.SelectedIndex = defaultIndex >= 0 ? defaultIndex : 0;
             // Subscribed only after the initial index is set. RefreshCatalogDetails touches
             // capacityInput and the labels, which do not exist yet at this point.
@@ -404,15 +404,15 @@ namespace Calculator
             Standards.CatalogItem item = entry != null ? entry.Item : null;
             if (item == null) return;
 
-            ((Label)unitLabel).Text = DescribeUnit(item.Unit());
-            priceLabel.Text = Strings.aHd() + item.Price().ToString(Strings.Kq(), FormatCulture) + Strings.aHE() + item.Unit() + Strings.aHe();
-            weightLabel.Text = Strings.aHF() + item.Weight().ToString(Strings.Kq(), FormatCulture);
-            capacityInput.Value = (decimal)Math.Max(0, Math.Min(500, item.Limit()));
+            ((Label)unitLabel).Text = DescribeUnit(item.Unit);
+            priceLabel.Text = Strings.aHd() + item.Price.ToString(Strings.Kq(), FormatCulture) + Strings.aHE() + item.Unit + Strings.aHe();
+            weightLabel.Text = Strings.aHF() + item.Weight.ToString(Strings.Kq(), FormatCulture);
+            capacityInput.Value = (decimal)Math.Max(0, Math.Min(500, item.Limit));
 
             // Worked example: phase 20 and capacity 25 give a loading of 20 × 25 / 1000 = 0.5.
             // With a price of 700, demand is 14000, which exceeds 12000 and turns the banner red.
             // Either limit alone triggers it.
-            double demand = (double)phaseInput.Value * item.Price();
+            double demand = (double)phaseInput.Value * item.Price;
             double loading = (double)phaseInput.Value * (double)capacityInput.Value / 1000.0;
             bool exceeded = demand > 12000.0 || loading > 3.8;
             warningLabel.BackColor = exceeded ? Color.FromArgb(250, 219, 216) : Color.FromArgb(254, 249, 231);
@@ -465,7 +465,7 @@ namespace Calculator
             foreach (object item in catalogCombo.Items)
             {
                 ItemEntry entry = item as ItemEntry;
-                if (entry != null && entry.Item.Code() == input.Name)
+                if (entry != null && entry.Item.Code == input.Name)
                 {
                     catalogCombo.SelectedIndex = catalogCombo.Items.IndexOf(entry);
                     break;
@@ -569,7 +569,7 @@ namespace Calculator
             // changing it.
             TankSizing.DesignInput result = new TankSizing.DesignInput
             {
-                Name = ((ItemEntry)catalogCombo.SelectedItem).Item.Code(),
+                Name = ((ItemEntry)catalogCombo.SelectedItem).Item.Code,
                 Phase = (int)phaseInput.Value,
                 Hours = (double)hoursInput.Value,
                 Cycles = (int)cyclesCombo.SelectedItem,
@@ -792,8 +792,8 @@ namespace Calculator
             public ItemEntry(Standards.CatalogItem item)
             {
                 this.Item = item;
-                DisplayName = item.Description();
-                this.Summary = string.Format(FormatCulture, Strings.cMc(), item.Price(), item.Unit(), item.Weight(), item.Limit());
+                DisplayName = item.Description;
+                this.Summary = string.Format(FormatCulture, Strings.cMc(), item.Price, item.Unit, item.Weight, item.Limit);
             }
 
             /// <summary>

@@ -23,7 +23,7 @@ namespace Calculator
                 IList<Catalog.a> parameters;
                 try
                 {
-                    parameters = element.G();
+                    parameters = element.Parameters;
                 }
                 catch
                 {
@@ -36,7 +36,7 @@ namespace Calculator
                     string key;
                     try
                     {
-                        key = BB.ToSearchKey((object)(parameter.A() ?? Resources.Strings.q()));
+                        key = BB.ToSearchKey((object)(parameter.DefinitionName ?? Resources.Strings.q()));
                     }
                     catch
                     {
@@ -48,16 +48,16 @@ namespace Calculator
                         continue;
                     try
                     {
-                        if (!parameter.B())
+                        if (!parameter.HasValue)
                             continue;
                         // A parameter of the first kind matches only when c() is exactly 1. One of
                         // the second kind matches when its text, normalised through ToSearchKey,
                         // equals one of the four accepted values.
-                        if (parameter.a() == Resources.Strings.aMB() && parameter.c() == 1)
+                        if (parameter.StorageTypeName == Resources.Strings.aMB() && parameter.AsInteger() == 1)
                             return true;
-                        if (parameter.a() == Resources.Strings.alF())
+                        if (parameter.StorageTypeName == Resources.Strings.alF())
                         {
-                            string value = BB.ToSearchKey((object)(parameter.C() ?? Resources.Strings.q()));
+                            string value = BB.ToSearchKey((object)(parameter.AsString() ?? Resources.Strings.q()));
                             if (value == Resources.Strings.akd() || value == Resources.Strings.Ff() || value == Resources.Strings.aoO() || value == Resources.Strings.H())
                                 return true;
                         }
@@ -88,7 +88,7 @@ namespace Calculator
                 long key = GetKey(candidate);
                 // The key is marked as seen before the b() test, so a skipped duplicate stays
                 // skipped.
-                if (!seen.Add(key) || candidate.b())
+                if (!seen.Add(key) || candidate.IsMepCurve)
                     continue;
                 IList<Catalog.A> children;
                 try
@@ -114,7 +114,7 @@ namespace Calculator
                 catch
                 {
                 }
-                entries.Add(Resources.Strings.sk() + BB.LongToText(key) + Resources.Strings.Jy() + (candidate.B() ?? Resources.Strings.Ke()) + Resources.Strings.Jy() + firstName + Resources.Strings.IJ() + secondName + Resources.Strings.aop() + location + Resources.Strings.aoS());
+                entries.Add(Resources.Strings.sk() + BB.LongToText(key) + Resources.Strings.Jy() + (candidate.CategoryDisplayName ?? Resources.Strings.Ke()) + Resources.Strings.Jy() + firstName + Resources.Strings.IJ() + secondName + Resources.Strings.aop() + location + Resources.Strings.aoS());
             }
             return entries;
         }
@@ -128,28 +128,28 @@ namespace Calculator
                 Account account = pair.Value;
                 // The baseline comes from the accepted group the account points to, so gpe must
                 // index into accepted.
-                calculator.Baseline = accepted[account.gpe].score;
+                calculator.Baseline = accepted[account.sourceIndex].score;
                 foreach (Delta sample in account.samples)
                 {
                     // Sample deltas are set before any sample is read below.
-                    sample.b = sample.a - sample.goz;
+                    sample.pressure = sample.head - sample.height;
                 }
                 // Seeding with account.c (and account.gpi for limits) means Min and Max never run
                 // on an empty list when the account has no samples.
-                var values = new List<double> { account.c };
+                var values = new List<double> { account.pressure };
                 values.AddRange(account.samples.Select(Helpers.Instance.MeasurementValue));
-                var limits = new List<double> { account.gpi };
+                var limits = new List<double> { account.height };
                 limits.AddRange(account.samples.Select(Helpers.Instance.MeasurementLimit));
-                account.D = account.samples.Count > 0 ? account.samples.Min(Helpers.Instance.MeasurementMinimum) : account.c;
+                account.D = account.samples.Count > 0 ? account.samples.Min(Helpers.Instance.MeasurementMinimum) : account.pressure;
                 account.d = account.samples.Count > 0 ? account.samples.Max(Helpers.Instance.MeasurementMaximum) : 0d;
                 account.E = values.Min();
                 account.e = values.Max();
                 // With any adjustment or measured sample, F is the largest candidate weight.
                 // Otherwise it is the baseline minus the tightest limit: baseline 10 with limits
                 // {4, 6} gives F = 6.
-                if (account.gpl != 0d || account.b != 0d || account.samples.Any(Helpers.Instance.HasMeasurement))
+                if (account.inheritedGain != 0d || account.inheritedStaticCorrection != 0d || account.samples.Any(Helpers.Instance.HasMeasurement))
                 {
-                    var weights = new List<double> { calculator.Baseline + account.gpl + account.b - account.gpi };
+                    var weights = new List<double> { calculator.Baseline + account.inheritedGain + account.inheritedStaticCorrection - account.height };
                     weights.AddRange(account.samples.Select(calculator.ComputeDelta));
                     account.F = weights.Max();
                 }
@@ -158,25 +158,25 @@ namespace Calculator
                     account.F = calculator.Baseline - limits.Min();
                 }
 
-                double? primaryLimit = account.a == Resources.Strings.alj() ? account.gpm.D : (double?)null;
-                string limitText = account.a == Resources.Strings.alj() ? null : account.gpr;
-                double? secondaryLimit = account.a == Resources.Strings.alj() ? account.gpm.B : (double?)null;
+                double? primaryLimit = account.kind == Resources.Strings.alj() ? account.segment.D : (double?)null;
+                string limitText = account.kind == Resources.Strings.alj() ? null : account.warning;
+                double? secondaryLimit = account.kind == Resources.Strings.alj() ? account.segment.B : (double?)null;
                 double minimum = account.E;
                 double maximum = account.e;
                 // For this account kind the range checked is the spread of sample scales, not the
                 // measured values.
-                if (account.a == Resources.Strings.Io())
+                if (account.kind == Resources.Strings.Io())
                 {
                     List<double> scales = account.samples.Count <= 0
-                        ? new List<double> { account.c }
+                        ? new List<double> { account.pressure }
                         : account.samples.Select(Helpers.Instance.MeasurementScale).ToList();
                     minimum = scales.Min();
                     maximum = scales.Max();
                 }
-                account.gps = DescribeViolations(minimum, maximum, primaryLimit, limitText, secondaryLimit);
+                account.status = DescribeViolations(minimum, maximum, primaryLimit, limitText, secondaryLimit);
                 // The description is rebuilt with F as the upper value. If the wording changes,
                 // the account counts as one whose result changes under the alternate rule.
-                if (DescribeViolations(minimum, account.F, primaryLimit, limitText, secondaryLimit) != account.gps)
+                if (DescribeViolations(minimum, account.F, primaryLimit, limitText, secondaryLimit) != account.status)
                 {
                     countByCode[Resources.Strings.akS()]++;
                 }
@@ -184,7 +184,7 @@ namespace Calculator
                 {
                     // If the description is the no-issue text, only the prefix is kept. Otherwise
                     // the prefix is joined to it with the separator.
-                    account.gps = Resources.Strings.aos() + (account.gps == Resources.Strings.FN() ? Resources.Strings.q() : Resources.Strings.gL() + account.gps);
+                    account.status = Resources.Strings.aos() + (account.status == Resources.Strings.FN() ? Resources.Strings.q() : Resources.Strings.gL() + account.status);
                 }
             }
             counters[Resources.Strings.akV()] = data.buckets.GetCount();
@@ -195,20 +195,20 @@ namespace Calculator
                 var issues = new List<string>();
                 // The 1e-09 tolerance stops values that equal the bound up to rounding from being
                 // flagged.
-                if (edge.D < lowThreshold - 1e-09)
+                if (edge.Pressure < lowThreshold - 1e-09)
                     issues.Add(Resources.Strings.aob());
-                if (edge.D > extentX + 1e-09)
+                if (edge.Pressure > extentX + 1e-09)
                     issues.Add(Resources.Strings.aoC());
-                edge.gqh = issues.Count > 0 ? string.Join(Resources.Strings.gL(), issues) : Resources.Strings.FN();
+                edge.status = issues.Count > 0 ? string.Join(Resources.Strings.gL(), issues) : Resources.Strings.FN();
                 var extremeIssues = new List<string>();
-                if (edge.D < lowThreshold - 1e-09)
+                if (edge.Pressure < lowThreshold - 1e-09)
                     extremeIssues.Add(Resources.Strings.aob());
                 // The alternate check keeps D for the lower bound but tests d against the upper
                 // one. Any difference in wording adds to the same counter as the accounts.
-                if (edge.d > extentX + 1e-09)
+                if (edge.staticPressure > extentX + 1e-09)
                     extremeIssues.Add(Resources.Strings.aoC());
                 string extremeText = extremeIssues.Count > 0 ? string.Join(Resources.Strings.gL(), extremeIssues) : Resources.Strings.FN();
-                if (extremeText != edge.gqh)
+                if (extremeText != edge.status)
                 {
                     countByCode[Resources.Strings.akS()]++;
                 }
@@ -273,7 +273,7 @@ namespace Calculator
             }
             foreach (KeyValuePair<(long, string), Edge2> pair in data.positions)
             {
-                bucketsByKey.GetOrAdd((pair.Value.gpv, pair.Value.gpu), new List<Edge2>()).Add(pair.Value);
+                bucketsByKey.GetOrAdd((pair.Value.sourceIndex, pair.Value.system), new List<Edge2>()).Add(pair.Value);
             }
         }
 
@@ -287,10 +287,10 @@ namespace Calculator
         {
             Catalog.OrderedDictionary<long, Account> accounts = source ?? data.accounts;
             var chain = new List<(Account, int?)>();
-            for (; accounts.ContainsKey(id) && chain.Count < limit; id = accounts.a(id).gpf)
+            for (; accounts.ContainsKey(id) && chain.Count < limit; id = accounts.Get(id).gpf)
             {
-                chain.Add((accounts.a(id), link));
-                link = accounts.a(id).gpg;
+                chain.Add((accounts.Get(id), link));
+                link = accounts.Get(id).gpg;
             }
             chain.Reverse();
             return chain;
@@ -420,8 +420,8 @@ namespace Calculator
         {
             try
             {
-                return parameter != null && parameter.a() == Resources.Strings.alF()
-                    ? (parameter.C() ?? Resources.Strings.q()).Trim()
+                return parameter != null && parameter.StorageTypeName == Resources.Strings.alF()
+                    ? (parameter.AsString() ?? Resources.Strings.q()).Trim()
                     : Resources.Strings.q();
             }
             catch
@@ -444,7 +444,7 @@ namespace Calculator
             {
                 try
                 {
-                    owner = item.a();
+                    owner = item.Owner;
                 }
                 catch
                 {
@@ -457,7 +457,7 @@ namespace Calculator
             {
                 try
                 {
-                    label = ReadText(owner.A(name));
+                    label = ReadText(owner.Id(name));
                 }
                 catch
                 {
@@ -469,7 +469,7 @@ namespace Calculator
             Z parent;
             try
             {
-                parent = owner.E();
+                parent = owner.TypeElement;
             }
             catch
             {
@@ -479,7 +479,7 @@ namespace Calculator
                 return (Resources.Strings.q(), Resources.Strings.q());
             try
             {
-                label = ReadText(parent.a(Resources.Strings.aoY()));
+                label = ReadText(parent.GetBuiltInParameter(Resources.Strings.aoY()));
             }
             catch
             {
@@ -491,7 +491,7 @@ namespace Calculator
             {
                 try
                 {
-                    label = ReadText(parent.A(name));
+                    label = ReadText(parent.Id(name));
                 }
                 catch
                 {
@@ -512,7 +512,7 @@ namespace Calculator
             foreach (Edge2 edge in data.positions.Values())
             {
                 // An empty source, and anything unrecognised, counts as missing.
-                string source = ResolveLabel(edge.gpy, edge.A).Item2;
+                string source = ResolveLabel(edge.connector, edge.Element).Item2;
                 if (source == Resources.Strings.aoX()) direct++;
                 else if (source == Resources.Strings.aox()) fromType++;
                 else if (source == Resources.Strings.aoy()) fromParent++;
@@ -523,10 +523,10 @@ namespace Calculator
 
         private string DescribeResult(Edge2 result)
         {
-            string label = ExtractLabel(result.gpy, result.A);
+            string label = ExtractLabel(result.connector, result.Element);
             if (label.Length > 0)
-                return label + Resources.Strings.QP() + this.DescribeNode(result.A);
-            return this.DescribeNode(result.A);
+                return label + Resources.Strings.QP() + this.DescribeNode(result.Element);
+            return this.DescribeNode(result.Element);
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ public sealed partial class ReportBuilder
     {
         if (this.MainId.HasValue && element != null)
         {
-            return element.A() == this.MainId.Value;
+            return element.Id == this.MainId.Value;
         }
 
         return false;
@@ -70,7 +70,7 @@ public sealed partial class ReportBuilder
 
         if (this.PrefixId.HasValue)
         {
-            if (element.A() == this.PrefixId.Value)
+            if (element.Id == this.PrefixId.Value)
             {
                 return Strings.aOk();
             }
@@ -78,7 +78,7 @@ public sealed partial class ReportBuilder
 
         if (this.SuffixId.HasValue)
         {
-            if (element.A() == this.SuffixId.Value)
+            if (element.Id == this.SuffixId.Value)
             {
                 return Strings.aSR();
             }
@@ -152,7 +152,7 @@ public sealed partial class ReportBuilder
         string system;
         try
         {
-            system = reference.e() ?? Strings.q();
+            system = reference.PipeSystemTypeName ?? Strings.q();
         }
         catch
         {
@@ -176,7 +176,7 @@ public sealed partial class ReportBuilder
     {
         try
         {
-            return reference.e() ?? Strings.q();
+            return reference.PipeSystemTypeName ?? Strings.q();
         }
         catch
         {
@@ -202,7 +202,7 @@ public sealed partial class ReportBuilder
         }
 
         var kind = GetKind(element);
-        var result = element.b() || ((kind == Strings.yF() || kind == Strings.yd()) && element.c() && !this.IsExcludedDevice(element) && !this.IsExcludedCached(element) && !this.MatchesAnyName(element, this.altitudeKeys) && !this.excludedIds.Contains(key) && this.GetObstructionStatus(element).Item1 == null && !this.IsAmbiguous(element));
+        var result = element.IsMepCurve || ((kind == Strings.yF() || kind == Strings.yd()) && element.IsFamilyInstance && !this.IsExcludedDevice(element) && !this.IsExcludedCached(element) && !this.MatchesAnyName(element, this.altitudeKeys) && !this.excludedIds.Contains(key) && this.GetObstructionStatus(element).Item1 == null && !this.IsAmbiguous(element));
         this.isFlagged[key] = result;
         return result;
     }
@@ -235,9 +235,9 @@ public sealed partial class ReportBuilder
     private Label2 BuildSymbolInfo(Z element)
     {
         var info = new Label2();
-        info.A = element;
-        info.gox = Strings.q();
-        info.B = Strings.q();
+        info.Element = element;
+        info.key = Strings.q();
+        info.ShortName = Strings.q();
         global::Catalog.A chosen = null;
         foreach (var reference in GetFilteredChildren(element))
         {
@@ -259,11 +259,11 @@ public sealed partial class ReportBuilder
         }
 
         var location = this.GetLocationKey(chosen);
-        info.gox = global::Catalog.NumberFormatter.ToSearchKey((object)location);
-        info.a = this.ResolveCategory(chosen);
-        info.goy = this.MatchesTokenList(chosen);
+        info.key = global::Catalog.NumberFormatter.ToSearchKey((object)location);
+        info.Name = this.ResolveCategory(chosen);
+        info.matched = this.MatchesTokenList(chosen);
         var name = ReferenceName(chosen);
-        info.B = (location.Length > 0 ? location : Strings.ant()) + (name.Length > 0 ? Strings.QP() + name : Strings.q());
+        info.ShortName = (location.Length > 0 ? location : Strings.ant()) + (name.Length > 0 ? Strings.QP() + name : Strings.q());
         return info;
     }
 
@@ -278,7 +278,7 @@ public sealed partial class ReportBuilder
         var queue = new Queue<(global::Catalog.A Reference, List<long> Path)>();
         var visited = new HashSet<long>
         {
-            GetKey(start.a())
+            GetKey(start.Owner)
         };
         queue.Enqueue((start, new List<long>()));
         // The start element counts toward limit. Once limit elements are visited the walk ends,
@@ -288,7 +288,7 @@ public sealed partial class ReportBuilder
             var current = queue.Dequeue();
             foreach (var parent in GetFilteredParents(current.Reference))
             {
-                var element = parent.a();
+                var element = parent.Owner;
                 var key = GetKey(element);
                 if (visited.Contains(key))
                 {
@@ -303,7 +303,7 @@ public sealed partial class ReportBuilder
                 }
 
                 visited.Add(key);
-                if (element.b())
+                if (element.IsMepCurve)
                 {
                     found.Add((element, current.Path));
                     continue;
@@ -342,7 +342,7 @@ public sealed partial class ReportBuilder
     {
         // The cache key leaves out limit, so the first call for a pair fixes the result. Every
         // caller passes 5000.
-        var cacheKey = (GetKey(element), start.A());
+        var cacheKey = (GetKey(element), start.Id);
         if (this.pairCache.TryGetValue(cacheKey, out var cached))
         {
             return cached;
@@ -358,7 +358,7 @@ public sealed partial class ReportBuilder
         {
             foreach (var parent in GetFilteredParents(queue.Dequeue()))
             {
-                var next = parent.a();
+                var next = parent.Owner;
                 var nextKey = GetKey(next);
                 if (nextKey == ownKey)
                 {
@@ -372,7 +372,7 @@ public sealed partial class ReportBuilder
 
                 visited.Add(nextKey);
                 // Collectors are walked through without any of the checks below.
-                if (!next.b())
+                if (!next.IsMepCurve)
                 {
                     if (this.excludedIds.Contains(nextKey) || this.GetObstructionStatus(next).Item1 != null || this.ResolveStatus(next) != null || this.MatchesAnyName(next, NameSetN.ToList()))
                     {
@@ -432,7 +432,7 @@ public sealed partial class ReportBuilder
         }).Distinct().SelectMany(new Func<string, IEnumerable<Z>>(this.GetEntriesOf)).ToList())
         {
             var key = GetKey(element);
-            if (!element.b() && element.c())
+            if (!element.IsMepCurve && element.IsFamilyInstance)
             {
                 if (this.excludedIds.Contains(key) || this.GetObstructionStatus(element).Item1 != null || this.ResolveStatus(element) != null)
                 {
@@ -444,7 +444,7 @@ public sealed partial class ReportBuilder
                         }
 
                         var outcome = this.EvaluatePair(element, reference, 5000);
-                        if (!outcome.Reached && !outcome.Blocked && this.pairIds.TryGetValue((key, reference.A()), out var reachedIds))
+                        if (!outcome.Reached && !outcome.Blocked && this.pairIds.TryGetValue((key, reference.Id), out var reachedIds))
                         {
                             ids.UnionWith(reachedIds);
                         }
@@ -494,7 +494,7 @@ public sealed partial class ReportBuilder
         {
             try
             {
-                matcher.Second = device.J() ?? Strings.q();
+                matcher.Second = device.SystemTypeName ?? Strings.q();
             }
             catch
             {
@@ -599,9 +599,9 @@ public sealed partial class ReportBuilder
         {
             foreach (var element in this.FindSources(kind))
             {
-                if (element.b() && !resolver.Nodes.ContainsKey(GetKey(element)))
+                if (element.IsMepCurve && !resolver.Nodes.ContainsKey(GetKey(element)))
                 {
-                    resolver.Nodes.a(GetKey(element), this.BuildSymbolInfo(element));
+                    resolver.Nodes.Get(GetKey(element), this.BuildSymbolInfo(element));
                 }
             }
         }
@@ -609,7 +609,7 @@ public sealed partial class ReportBuilder
         var links = new List<(long From, long To, string Description, List<long> Path)>();
         foreach (var node in resolver.Nodes)
         {
-            foreach (var reference in GetFilteredChildren(node.Value.A))
+            foreach (var reference in GetFilteredChildren(node.Value.Element))
             {
                 foreach (var hit in this.FindReachable(reference, 60))
                 {
@@ -619,7 +619,7 @@ public sealed partial class ReportBuilder
                         links.Add((
                             node.Key,
                             target,
-                            string.Concat(node.Key.ToString(), Strings.FR(), reference.A().ToString()),
+                            string.Concat(node.Key.ToString(), Strings.FR(), reference.Id.ToString()),
                             hit.Path
                         ));
                     }
@@ -635,7 +635,7 @@ public sealed partial class ReportBuilder
 
         foreach (var link in links)
         {
-            if (SameKey(resolver.Nodes.a(link.From), resolver.Nodes.a(link.To)))
+            if (SameKey(resolver.Nodes.Get(link.From), resolver.Nodes.Get(link.To)))
             {
                 // Union step: the root of From is hung under the root of To, and only when SameKey
                 // accepts both node infos. Links that fail SameKey stay as cross links between
@@ -699,7 +699,7 @@ public sealed partial class ReportBuilder
         }).Distinct().SelectMany(new Func<string, IEnumerable<Z>>(resolver.EntriesFor)).ToList())
         {
             var key = GetKey(element);
-            if (!element.b() && element.c())
+            if (!element.IsMepCurve && element.IsFamilyInstance)
             {
                 if (this.excludedIds.Contains(key) || this.GetObstructionStatus(element).Item1 != null || this.ResolveStatus(element) != null)
                 {
@@ -721,10 +721,10 @@ public sealed partial class ReportBuilder
                                     continue;
                                 }
 
-                                matcher.Detail = resolver.Nodes.a(target);
+                                matcher.Detail = resolver.Nodes.Get(target);
                                 // Only targets in one of the two reference categories produce an
                                 // entry in this pass.
-                                if (matcher.Detail.a == Strings.Ij() || matcher.Detail.a == Strings.akw())
+                                if (matcher.Detail.Name == Strings.Ij() || matcher.Detail.Name == Strings.akw())
                                 {
                                     if (NameSetJ.Any(new Func<string, bool>(matcher.HasLabel)))
                                     {
@@ -732,7 +732,7 @@ public sealed partial class ReportBuilder
                                     }
 
                                     var root = resolver.FindRoot(target);
-                                    resolver.AddIfUnlinked(root, Strings.aSY(), string.Concat(new string[] { Strings.aSy(), this.BuildDescription(element), Strings.aSZ(), matcher.Detail.a, Strings.aSz() }));
+                                    resolver.AddIfUnlinked(root, Strings.aSY(), string.Concat(new string[] { Strings.aSy(), this.BuildDescription(element), Strings.aSZ(), matcher.Detail.Name, Strings.aSz() }));
                                     foreach (var id in hit.Path)
                                     {
                                         if (!pathsByRoot.ContainsKey(root))
@@ -763,7 +763,7 @@ public sealed partial class ReportBuilder
 
             // Collectors, elements failing c(), and candidates already lie on traced runs, so they
             // are not examined as joints here.
-            if (element.b() || !element.c() || this.IsCandidate(element))
+            if (element.IsMepCurve || !element.IsFamilyInstance || this.IsCandidate(element))
             {
                 continue;
             }
@@ -797,13 +797,13 @@ public sealed partial class ReportBuilder
                         continue;
                     }
 
-                    matcher.Detail = resolver.Nodes.a(target);
-                    if (matcher.Detail.a == null)
+                    matcher.Detail = resolver.Nodes.Get(target);
+                    if (matcher.Detail.Name == null)
                     {
                         continue;
                     }
 
-                    if (IsReserved(matcher.Detail.a))
+                    if (IsReserved(matcher.Detail.Name))
                     {
                         continue;
                     }
@@ -818,7 +818,7 @@ public sealed partial class ReportBuilder
 
                     var root = resolver.FindRoot(target);
                     resolver.AddIfUnlinked(root, string.Concat(category, Strings.eF(), ReferenceName(reference), Strings.dt()), string.Concat(new string[] { Strings.asA(), category, Strings.Xa(), guarded ? Strings.asa() : Strings.q(), this.BuildDescription(element) }));
-                    var label = resolver.Labels.a(root);
+                    var label = resolver.Labels.Get(root);
                     // Path ids are kept only when the root's label, whether set in this pass or
                     // earlier, starts with asB.
                     if (label.Item2.StartsWith(Strings.asB(), StringComparison.Ordinal))
@@ -840,7 +840,7 @@ public sealed partial class ReportBuilder
         foreach (var entry in crossLinks)
         {
             var root = entry.Key;
-            var node = resolver.Nodes.a(root);
+            var node = resolver.Nodes.Get(root);
             // Roots already labelled, or whose node has goy set, are left out.
             if (resolver.Labels.ContainsKey(root) || node.goy)
             {
@@ -862,7 +862,7 @@ public sealed partial class ReportBuilder
             {
                 // entry.Value is never empty, because a list is created only when a cross link is
                 // added to it.
-                var other = resolver.Nodes.a(entry.Value[0].Root);
+                var other = resolver.Nodes.Get(entry.Value[0].Root);
                 // When the single label's Item2 equals this node's category, this proceeds only if
                 // that category is reserved. Otherwise both categories must be non-null and at
                 // least one of them reserved.
@@ -888,7 +888,7 @@ public sealed partial class ReportBuilder
         foreach (var entry in crossLinks)
         {
             var root = entry.Key;
-            var node = resolver.Nodes.a(root);
+            var node = resolver.Nodes.Get(root);
             if (resolver.Labels.ContainsKey(root))
             {
                 continue;
@@ -896,7 +896,7 @@ public sealed partial class ReportBuilder
 
             foreach (var link in entry.Value.GroupBy(Helpers.Instance.GroupFirstIdAlt).Select(Helpers.Instance.GroupFirstItem))
             {
-                var other = resolver.Nodes.a(link.Root);
+                var other = resolver.Nodes.Get(link.Root);
                 if (resolver.Labels.ContainsKey(link.Root) || node.a == null || other.a == null || node.a == other.a)
                 {
                     continue;
@@ -947,7 +947,7 @@ public sealed partial class ReportBuilder
                 filter.ExcludedIds.AddRange(path.Where(new Func<long, bool>(filter.IsNotExcluded)).OrderBy(Helpers.Instance.LongIdentitySixth));
             }
 
-            var first = resolver.Nodes.a(filter.ExcludedIds[0]);
+            var first = resolver.Nodes.Get(filter.ExcludedIds[0]);
             var names = this.GetNames(first.A);
             var header = new global::Catalog.RecordHeader();
             header.Id = filter.ExcludedIds[0];
@@ -980,13 +980,13 @@ public sealed partial class ReportBuilder
     /// </summary>
     private static string GetShortName(Label2 symbol)
     {
-        var index = symbol.B.LastIndexOf(Strings.QP(), StringComparison.Ordinal);
+        var index = symbol.ShortName.LastIndexOf(Strings.QP(), StringComparison.Ordinal);
         if (index < 0)
         {
             return Strings.asf();
         }
 
-        return symbol.B.Substring(index + 3);
+        return symbol.ShortName.Substring(index + 3);
     }
 }
 }

@@ -29,7 +29,7 @@ namespace Calculator
                 var current = queue.Dequeue();
                 foreach (var parent in GetFilteredParents(current))
                 {
-                    var owner = parent.GetOwner();
+                    var owner = parent.Owner;
                     long ownerId = GetKey(owner);
 
                     // The registry is checked before the visited and candidate tests. A registered
@@ -89,14 +89,14 @@ namespace Calculator
 
         private static long GetKey(Z element)
         {
-            return element.GetId();
+            return element.Id;
         }
 
         private Z SafeGetParent(Z element)
         {
             try
             {
-                return element?.GetParent();
+                return element?.TypeElement;
             }
             catch
             {
@@ -116,7 +116,7 @@ namespace Calculator
             {
                 try
                 {
-                    family = parent.GetFamilyName() ?? Resources.Strings.Empty();
+                    family = parent.FamilyName ?? Resources.Strings.Empty();
                 }
                 catch
                 {
@@ -125,7 +125,7 @@ namespace Calculator
 
                 try
                 {
-                    name = parent.GetName() ?? Resources.Strings.Empty();
+                    name = parent.Name ?? Resources.Strings.Empty();
                 }
                 catch
                 {
@@ -136,7 +136,7 @@ namespace Calculator
             {
                 try
                 {
-                    name = element.GetName() ?? Resources.Strings.Empty();
+                    name = element.Name ?? Resources.Strings.Empty();
                 }
                 catch
                 {
@@ -151,7 +151,7 @@ namespace Calculator
         {
             var names = GetNames(element);
             // A null category falls back to a placeholder so the description is always built.
-            string category = element.GetCategoryName() ?? Resources.Strings.UnknownCategory();
+            string category = element.CategoryDisplayName ?? Resources.Strings.UnknownCategory();
             return Resources.Strings.ElementIdPrefix() + NumberFormatter.LongToText(GetKey(element)) + Resources.Strings.FieldSeparator() + category + Resources.Strings.FieldSeparator() + names.Item1 + Resources.Strings.NameSeparator() + names.Item2;
         }
 
@@ -159,7 +159,7 @@ namespace Calculator
         {
             try
             {
-                return element.GetClassification() ?? Resources.Strings.Empty();
+                return element.PartType ?? Resources.Strings.Empty();
             }
             catch
             {
@@ -169,7 +169,7 @@ namespace Calculator
 
         private static bool IsRoot(Z element)
         {
-            return element.IsRoot();
+            return element.IsMepCurve;
         }
 
         private static List<Catalog.A> GetFilteredChildren(Z element)
@@ -180,7 +180,7 @@ namespace Calculator
 
             try
             {
-                connectors = element.GetConnectors();
+                connectors = element.Connectors;
             }
             catch
             {
@@ -199,12 +199,12 @@ namespace Calculator
                 {
                     // Only piping connectors in one of the two accepted directions are returned. A
                     // connector that throws is skipped without losing the rest.
-                    if (connector.GetDomain() != Resources.Strings.PipingDomain())
+                    if (connector.Domain != Resources.Strings.PipingDomain())
                     {
                         continue;
                     }
 
-                    string direction = connector.GetDirection();
+                    string direction = connector.Direction;
                     if (direction != Resources.Strings.FirstDirection() && direction != Resources.Strings.SecondDirection())
                     {
                         continue;
@@ -228,7 +228,7 @@ namespace Calculator
 
             try
             {
-                connectedRefs = connector.GetConnectedRefs();
+                connectedRefs = connector.AllRefs;
             }
             catch
             {
@@ -244,20 +244,20 @@ namespace Calculator
             {
                 try
                 {
-                    Z owner = connected.GetOwner();
+                    Z owner = connected.Owner;
                     // Self-connections, ignored owners and owners that are neither root nor
                     // terminal are dropped. The walk only steps onto root or terminal elements.
-                    if (owner == null || owner.GetId() == connector.GetOwner().GetId() || owner.IsIgnored())
+                    if (owner == null || owner.Id == connector.Owner.Id || owner.IsMepSystem)
                     {
                         continue;
                     }
 
-                    if (!owner.IsRoot() && !owner.IsTerminal())
+                    if (!owner.IsMepCurve && !owner.IsFamilyInstance)
                     {
                         continue;
                     }
 
-                    string direction = connected.GetDirection();
+                    string direction = connected.Direction;
                     if (direction != Resources.Strings.FirstDirection() && direction != Resources.Strings.SecondDirection())
                     {
                         continue;
@@ -277,7 +277,7 @@ namespace Calculator
         {
             try
             {
-                return connector.GetSystem();
+                return connector.MepSystem;
             }
             catch
             {
@@ -388,7 +388,7 @@ namespace Calculator
             {
                 try
                 {
-                    str = system.GetTypeName() ?? Resources.Strings.Empty();
+                    str = system.SystemTypeName ?? Resources.Strings.Empty();
                 }
                 catch
                 {
@@ -400,7 +400,7 @@ namespace Calculator
             {
                 try
                 {
-                    str = connector.GetSystemTypeName() ?? Resources.Strings.Empty();
+                    str = connector.PipeSystemTypeName ?? Resources.Strings.Empty();
                 }
                 catch
                 {
@@ -428,7 +428,7 @@ namespace Calculator
             {
                 try
                 {
-                    str = system.GetTypeName() ?? Resources.Strings.Empty();
+                    str = system.SystemTypeName ?? Resources.Strings.Empty();
                 }
                 catch
                 {
@@ -442,7 +442,7 @@ namespace Calculator
             {
                 try
                 {
-                    str = connector.GetSystemTypeName() ?? Resources.Strings.Empty();
+                    str = connector.PipeSystemTypeName ?? Resources.Strings.Empty();
                 }
                 catch
                 {
@@ -480,7 +480,7 @@ namespace Calculator
             var names = new List<string>();
             try
             {
-                names.Add(system.GetName() ?? Resources.Strings.Empty());
+                names.Add(system.Name ?? Resources.Strings.Empty());
             }
             catch
             {
@@ -488,10 +488,10 @@ namespace Calculator
 
             try
             {
-                var parent = system.GetParent();
+                var parent = system.TypeElement;
                 if (parent != null)
                 {
-                    names.Add(parent.GetName() ?? Resources.Strings.Empty());
+                    names.Add(parent.Name ?? Resources.Strings.Empty());
                 }
             }
             catch
@@ -519,11 +519,11 @@ namespace Calculator
             {
                 // With a via element, the owners on the far side of the connector are recorded,
                 // not the connector's own owner.
-                elements = GetFilteredParents(connector).Select((Catalog.A x) => x.GetOwner()).ToList();
+                elements = GetFilteredParents(connector).Select((Catalog.A x) => x.Owner).ToList();
             }
             else
             {
-                elements = new List<Z> { connector.GetOwner() };
+                elements = new List<Z> { connector.Owner };
             }
 
             foreach (var element in elements)
@@ -580,7 +580,7 @@ namespace Calculator
         {
             try
             {
-                return connector.GetName() ?? Resources.Strings.Empty();
+                return connector.Description ?? Resources.Strings.Empty();
             }
             catch
             {
@@ -591,18 +591,18 @@ namespace Calculator
         private static double GetHeightInMeters(Catalog.A connector)
         {
             // Feet to metres: 10 ft gives 3.048.
-            return connector.GetElevation() * 0.3048;
+            return connector.OriginZ * 0.3048;
         }
 
         private static double? TryGetScaledValue(Catalog.A connector)
         {
             try
             {
-                if (connector.GetShape() == Resources.Strings.RoundShape())
+                if (connector.ProfileShape == Resources.Strings.RoundShape())
                 {
                     // This converts a radius in feet to a diameter in millimetres, rounded to one
                     // decimal. A radius of 0.25 ft gives 152.4. Non-round shapes return null.
-                    return NumberFormatter.RoundToDigits(connector.GetRadius() * 2.0 * 0.3048 * 1000.0, 1);
+                    return NumberFormatter.RoundToDigits(connector.Radius * 2.0 * 0.3048 * 1000.0, 1);
                 }
             }
             catch
@@ -624,8 +624,8 @@ namespace Calculator
             {
                 // This returns the raw value with no unit conversion. It is null when the
                 // parameter is missing, has no value or cannot be read.
-                Catalog.a parameter = element.GetParameter(name);
-                if (parameter != null && parameter.HasValue())
+                Catalog.a parameter = element.LookupParameter(name);
+                if (parameter != null && parameter.HasValue)
                 {
                     return parameter.AsDouble();
                 }
@@ -651,7 +651,7 @@ namespace Calculator
                 return false;
             }
 
-            if (element.IsRoot())
+            if (element.IsMepCurve)
             {
                 return false;
             }
@@ -694,7 +694,7 @@ namespace Calculator
                 var flag = false;
                 try
                 {
-                    if (elbowCodes.Count > 0 && !element.IsRoot() && !IsExcludedDevice(element))
+                    if (elbowCodes.Count > 0 && !element.IsMepCurve && !IsExcludedDevice(element))
                     {
                         var (family, name) = GetNames(element);
                         flag = AnyEndsWith(elbowCodes, new string[2]
@@ -727,7 +727,7 @@ namespace Calculator
                 {
                     // Excluded devices and elbow-coded elements never count here, so an element
                     // cannot be both kinds.
-                    if (sectionNames.Count > 0 && !element.IsRoot() && SecondaryCodeArray.Contains(GetKind(element)) && !IsExcludedDevice(element) && !IsExcludedCached(element))
+                    if (sectionNames.Count > 0 && !element.IsMepCurve && SecondaryCodeArray.Contains(GetKind(element)) && !IsExcludedDevice(element) && !IsExcludedCached(element))
                     {
                         var (family, name) = GetNames(element);
                         flag = AnyEndsWith(sectionNames, new string[2]
@@ -760,7 +760,7 @@ namespace Calculator
             try
             {
                 // The result is never null and is empty on failure.
-                return element.GetParameters()?.ToList() ?? new List<Catalog.a>();
+                return element.Parameters?.ToList() ?? new List<Catalog.a>();
             }
             catch
             {
@@ -774,7 +774,7 @@ namespace Calculator
             {
                 // The unit type is lower-cased so the callers' unit-token checks see a single
                 // casing.
-                return (parameter.GetUnitType() ?? Resources.Strings.Empty()).ToLowerInvariant();
+                return (parameter.DataTypeId ?? Resources.Strings.Empty()).ToLowerInvariant();
             }
             catch
             {
@@ -812,7 +812,7 @@ namespace Calculator
                     string shortName;
                     try
                     {
-                        shortName = NormalizeKey2(parameter.GetName());
+                        shortName = NormalizeKey2(parameter.DefinitionName);
                     }
                     catch
                     {
@@ -839,7 +839,7 @@ namespace Calculator
                     var (value, source) = ReadValue(candidate.Param);
                     if (!value.HasValue)
                     {
-                        issues.Add(scope + Resources.Strings.ParameterLabel() + candidate.Param.GetName() + Resources.Strings.SourceLabel() + source + Resources.Strings.DetailClose());
+                        issues.Add(scope + Resources.Strings.ParameterLabel() + candidate.Param.DefinitionName + Resources.Strings.SourceLabel() + source + Resources.Strings.DetailClose());
                         continue;
                     }
 
@@ -847,11 +847,11 @@ namespace Calculator
                     // tried.
                     if (value.Value <= 0.0)
                     {
-                        issues.Add(scope + Resources.Strings.ParameterLabel() + candidate.Param.GetName() + Resources.Strings.NonPositiveLabel() + FormatValue(value.Value) + Resources.Strings.NonPositiveSuffix());
+                        issues.Add(scope + Resources.Strings.ParameterLabel() + candidate.Param.DefinitionName + Resources.Strings.NonPositiveLabel() + FormatValue(value.Value) + Resources.Strings.NonPositiveSuffix());
                         continue;
                     }
 
-                    return (value, scope + Resources.Strings.ParameterLabel() + candidate.Param.GetName() + Resources.Strings.SourceLabel() + source + Resources.Strings.DetailClose(), issues);
+                    return (value, scope + Resources.Strings.ParameterLabel() + candidate.Param.DefinitionName + Resources.Strings.SourceLabel() + source + Resources.Strings.DetailClose(), issues);
                 }
             }
 
@@ -868,11 +868,11 @@ namespace Calculator
                 var flag = false;
                 // An element whose id label differs from the main id is flagged before any other
                 // test.
-                if (!element.IsRoot() && GetIdLabel(element) != null && !MatchesMainId(element))
+                if (!element.IsMepCurve && GetIdLabel(element) != null && !MatchesMainId(element))
                 {
                     flag = true;
                 }
-                else if (!element.IsRoot() && !IsExcludedDevice(element) && !IsExcludedCached(element) && !IsTypeCached(element))
+                else if (!element.IsMepCurve && !IsExcludedDevice(element) && !IsExcludedCached(element) && !IsTypeCached(element))
                 {
                     // Names matching an altitude key flag the element without looking at its
                     // connectors.
@@ -936,9 +936,9 @@ namespace Calculator
                     {
                         try
                         {
-                            foreach (var parameter in target.GetParameters())
+                            foreach (var parameter in target.Parameters)
                             {
-                                if (NumberFormatter.ToSearchKey(parameter.GetName()) == searchKey)
+                                if (NumberFormatter.ToSearchKey(parameter.DefinitionName) == searchKey)
                                 {
                                     candidates.Add(parameter);
                                     break;
@@ -954,12 +954,12 @@ namespace Calculator
                     {
                         try
                         {
-                            if (!parameter.HasValue())
+                            if (!parameter.HasValue)
                             {
                                 continue;
                             }
 
-                            string storage = parameter.GetStorageType();
+                            string storage = parameter.StorageTypeName;
                             if (storage == Resources.Strings.DoubleStorage())
                             {
                                 var value = parameter.AsDouble();
@@ -972,10 +972,10 @@ namespace Calculator
                                 {
                                     // 9806.65 Pa is one metre of water column, so the result is a
                                     // head in metres. For example, 98066.5 Pa becomes 10.
-                                    value = converter.ToPascals(value) / 9806.65;
+                                    value = converter.ConvertPressureFromInternal(value) / 9806.65;
                                 }
 
-                                return (value, scope + Resources.Strings.ParameterLabel() + parameter.GetName() + Resources.Strings.SourceLabel() + (unit.Contains(Resources.Strings.MeterUnitToken()) ? Resources.Strings.MeterSourceLabel() : (unit.Contains(Resources.Strings.PressureUnitToken()) ? Resources.Strings.PressureSourceLabel() : Resources.Strings.RawSourceLabel())) + Resources.Strings.DetailClose());
+                                return (value, scope + Resources.Strings.ParameterLabel() + parameter.DefinitionName + Resources.Strings.SourceLabel() + (unit.Contains(Resources.Strings.MeterUnitToken()) ? Resources.Strings.MeterSourceLabel() : (unit.Contains(Resources.Strings.PressureUnitToken()) ? Resources.Strings.PressureSourceLabel() : Resources.Strings.RawSourceLabel())) + Resources.Strings.DetailClose());
                             }
 
                             if (storage == Resources.Strings.StringStorage())
@@ -985,7 +985,7 @@ namespace Calculator
                                 {
                                     // Comma decimal separators become dots before parsing.
                                     var parsed = NumberFormatter.ParseNullableDouble(match.Value.Replace(',', '.'));
-                                    return (parsed.Value, scope + Resources.Strings.ParameterLabel() + parameter.GetName() + Resources.Strings.TextSourceLabel());
+                                    return (parsed.Value, scope + Resources.Strings.ParameterLabel() + parameter.DefinitionName + Resources.Strings.TextSourceLabel());
                                 }
                             }
 
@@ -993,7 +993,7 @@ namespace Calculator
                             // through to the next candidate or scope.
                             if (storage == Resources.Strings.IntegerStorage())
                             {
-                                return (parameter.AsInteger(), scope + Resources.Strings.ParameterLabel() + parameter.GetName() + Resources.Strings.IntegerSourceLabel());
+                                return (parameter.AsInteger(), scope + Resources.Strings.ParameterLabel() + parameter.DefinitionName + Resources.Strings.IntegerSourceLabel());
                             }
                         }
                         catch
@@ -1010,12 +1010,12 @@ namespace Calculator
         {
             try
             {
-                if (!parameter.HasValue())
+                if (!parameter.HasValue)
                 {
                     return (null, Resources.Strings.NoValueLabel());
                 }
 
-                string storage = parameter.GetStorageType();
+                string storage = parameter.StorageTypeName;
                 if (storage == Resources.Strings.DoubleStorage())
                 {
                     var value = parameter.AsDouble();
@@ -1025,7 +1025,7 @@ namespace Calculator
                         // This is the same head conversion as in FindReading, but here pressure is
                         // tested before feet. A unit type containing both tokens is therefore read
                         // as pressure.
-                        return (converter.ToPascals(value) / 9806.65, Resources.Strings.PressureConvertedLabel());
+                        return (converter.ConvertPressureFromInternal(value) / 9806.65, Resources.Strings.PressureConvertedLabel());
                     }
 
                     if (unit.Contains(Resources.Strings.FeetUnitToken()))
@@ -1101,7 +1101,7 @@ namespace Calculator
                     string searchKey;
                     try
                     {
-                        searchKey = NumberFormatter.ToSearchKey(parameter.GetName());
+                        searchKey = NumberFormatter.ToSearchKey(parameter.DefinitionName);
                     }
                     catch
                     {
@@ -1116,9 +1116,9 @@ namespace Calculator
                     {
                         try
                         {
-                            if (string.Equals(parameter.GetStorageType(), Resources.Strings.IntegerStorage(), StringComparison.Ordinal) && parameter.AsInteger() == 1)
+                            if (string.Equals(parameter.StorageTypeName, Resources.Strings.IntegerStorage(), StringComparison.Ordinal) && parameter.AsInteger() == 1)
                             {
-                                flagNote = Resources.Strings.FlagNotePrefix() + parameter.GetName() + Resources.Strings.FlagNoteSuffix();
+                                flagNote = Resources.Strings.FlagNotePrefix() + parameter.DefinitionName + Resources.Strings.FlagNoteSuffix();
                             }
                         }
                         catch
@@ -1142,11 +1142,11 @@ namespace Calculator
                     // Unlike CollectCandidates, zero or negative values are accepted here.
                     if (!value.HasValue)
                     {
-                        issues.Add(scope + Resources.Strings.ParameterLabel() + parameter.GetName() + Resources.Strings.SourceLabel() + source + Resources.Strings.DetailClose());
+                        issues.Add(scope + Resources.Strings.ParameterLabel() + parameter.DefinitionName + Resources.Strings.SourceLabel() + source + Resources.Strings.DetailClose());
                         continue;
                     }
 
-                    return (value, scope + Resources.Strings.ParameterLabel() + parameter.GetName() + Resources.Strings.SourceLabel() + source + Resources.Strings.DetailClose(), issues, flagNote);
+                    return (value, scope + Resources.Strings.ParameterLabel() + parameter.DefinitionName + Resources.Strings.SourceLabel() + source + Resources.Strings.DetailClose(), issues, flagNote);
                 }
             }
 
@@ -1157,7 +1157,7 @@ namespace Calculator
         {
             try
             {
-                string mark = element.GetMark();
+                string mark = element.GetBuiltInParameter("ALL_MODEL_MARK")?.AsString();
                 // A non-empty mark wins. A description is used even when empty, since only null is
                 // skipped.
                 if (!string.IsNullOrEmpty(mark))
@@ -1171,7 +1171,7 @@ namespace Calculator
 
             try
             {
-                string description = element.GetDescription();
+                string description = element.GetBuiltInParameter("ALL_MODEL_DESCRIPTION")?.AsString();
                 if (description != null)
                 {
                     return description;

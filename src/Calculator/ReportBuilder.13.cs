@@ -278,18 +278,18 @@ namespace Calculator
         }
         private bool ContainsKey(long id)
         {
-            return this.data.accounts.A(id);
+            return this.data.accounts.ContainsKey(id);
         }
         private Z GetEntry(long id)
         {
-            return this.data.accounts.a(id).A;
+            return this.data.accounts.Get(id).A;
         }
         private bool HasEntryWithKey(System.Collections.Generic.KeyValuePair<long, Bucket> entry)
         {
             // A bucket with no items is reported as false without querying accounts.
             if (entry.Value.items.Count > 0)
             {
-                return this.data.accounts.A(entry.Key);
+                return this.data.accounts.ContainsKey(entry.Key);
             }
             return false;
         }
@@ -300,11 +300,11 @@ namespace Calculator
             // whatever gpz is.
             if (!this.computeAllocations)
             {
-                return edge.gpz <= 0.0;
+                return edge.Flow <= 0.0;
             }
-            if (edge.b <= 0.0)
+            if (edge.allocated <= 0.0)
             {
-                return edge.gpz <= 0.0;
+                return edge.Flow <= 0.0;
             }
             return false;
         }
@@ -320,11 +320,11 @@ namespace Calculator
             // number and a new, empty ordered dictionary. A found dictionary is the stored
             // instance, so changes to it reach the record. A fallback dictionary is created fresh
             // on each call and is not attached to the record.
-            bool flag = recordRef.Record.gsi.TryGetValue(idBox.Id, out value);
+            bool flag = recordRef.Record.flows.TryGetValue(idBox.Id, out value);
             double value2;
-            bool flag2 = recordRef.Record.gsj.TryGetValue(idBox.Id, out value2);
+            bool flag2 = recordRef.Record.lengths.TryGetValue(idBox.Id, out value2);
             Catalog.OrderedDictionary<string, int> value3;
-            bool flag3 = recordRef.Record.gsk.TryGetValue(idBox.Id, out value3);
+            bool flag3 = recordRef.Record.tallies.TryGetValue(idBox.Id, out value3);
             return new System.ValueTuple<double, double, Catalog.OrderedDictionary<string, int>>(flag ? value : 0, flag2 ? value2 : 0, (!flag3) ? new Catalog.OrderedDictionary<string, int>() : value3);
         }
         /// <summary>
@@ -333,7 +333,7 @@ namespace Calculator
         /// </summary>
         private bool HasPositiveValue(ref EntryRef entryRef)
         {
-            foreach (Catalog.A source in this.GetFilteredChildren(entryRef.Target))
+            foreach (Catalog.A source in GetFilteredChildren(entryRef.Target))
             {
                 string category = this.ResolveCategory(source);
                 // Only akw is passed on as it is. Every other category, including null, is queried
@@ -409,7 +409,7 @@ namespace Calculator
         }
         private bool ContainsPair(long id, string name)
         {
-            return this.data.positions.A(new System.ValueTuple<long, string>(id, name));
+            return this.data.positions.ContainsKey(new System.ValueTuple<long, string>(id, name));
         }
         private System.Collections.Generic.IEnumerable<Z> GetEntriesOf(string name)
         {
@@ -418,9 +418,9 @@ namespace Calculator
         private static bool SameKey(Label2 first, Label2 second)
         {
             // The two labels are equal only when both gox and a match.
-            if (first.gox == second.gox)
+            if (first.key == second.key)
             {
-                return first.a == second.a;
+                return first.Name == second.Name;
             }
             return false;
         }

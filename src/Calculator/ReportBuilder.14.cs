@@ -37,6 +37,12 @@ public sealed partial class ReportBuilder
 
     internal sealed class NameParts
     {
+        public string A;
+        public string a;
+        public string B;
+        public string b;
+        public string Identifier;
+        public string Mode;
         public string Name;
         public string ShortName;
         public string Group;
@@ -46,6 +52,12 @@ public sealed partial class ReportBuilder
 
     internal sealed class ParseState
     {
+        public bool Completed;
+        public bool HasReference;
+        public int UnmatchedCount;
+        public int appliedCount;
+        public int failedCount;
+        public string errorText;
         public bool Started;
         public bool Finished;
         public string currentToken;
@@ -59,6 +71,22 @@ public sealed partial class ReportBuilder
 
     internal sealed class ApproachParameters
     {
+        /// <summary>
+        /// Set by GetPipeSegment: A accumulated flow, a declared flow, B design flow, b diameter
+        /// (m), C length (m), c unit head loss (m/m), D velocity (m/s), gon table summary, goo pipe
+        /// type, gop where the type came from, goq notes.
+        /// </summary>
+        public double A;
+        public double a;
+        public double B;
+        public double b;
+        public double C;
+        public double c;
+        public double D;
+        public string gon;
+        public string goo;
+        public string gop;
+        public System.Collections.Generic.List<string> goq;
         public double Start;
         public double End;
         public double Minimum;
@@ -74,6 +102,15 @@ public sealed partial class ReportBuilder
 
     internal sealed class ClearanceResult
     {
+        public long gor;
+        public string gos;
+        public double got;
+        public double gou;
+        public double? gov;
+        public bool gow;
+        public string a;
+        public string b;
+        public string B;
         public Z Element;
         public long elementId;
         public string name;
@@ -115,6 +152,23 @@ public sealed partial class ReportBuilder
         public string unit;
         public double? lower;
         public double? upper;
+        public Catalog.A connector;
+        public double height;
+        public double loss;
+        public string note;
+        public double gain;
+        public double factor;
+        public double unitLoss;
+        public double correction;
+        public double staticCorrection;
+        public double head;
+        public double totalGain;
+        public double totalCorrection;
+        public double totalStaticCorrection;
+        public double pressure;
+        public string gpa;
+        public double? gpb;
+        public double? gpc;
     }
 
     internal sealed class Account
@@ -152,6 +206,34 @@ public sealed partial class ReportBuilder
         public ReportBuilder.Batch batch;
         public string label;
         public string status;
+        public string kind;
+        public string system;
+        public int sourceIndex;
+        public long parentKey;
+        /// <summary>
+        /// Null only for nodes directly below a source.
+        /// </summary>
+        public int? childIndex;
+        public Catalog.A entry;
+        public double height;
+        public bool isMarked;
+        public double inheritedGain;
+        public double inheritedCorrection;
+        public double inheritedStaticCorrection;
+        public double inletHead;
+        public double pressure;
+        public ReportBuilder.ApproachParameters segment;
+        public double setupFactor;
+        public string warning;
+        public double D;
+        public double d;
+        public double E;
+        public double e;
+        public double F;
+        public double? gpn;
+        public double Length;
+        public double Rate;
+        public string Prefix;
     }
 
     internal sealed class Edge2
@@ -159,7 +241,7 @@ public sealed partial class ReportBuilder
         public Z Element;
         public long sourceId;
         public long TargetId;
-        public string key;
+        public long key;
         public int rank;
         public int? level;
         public double distance;
@@ -182,10 +264,46 @@ public sealed partial class ReportBuilder
         public string summary;
         public Catalog.OrderedDictionary<long, ReportBuilder.Account> accounts;
         public int? group;
+        public Catalog.A connector;
+        public string system;
+        public int sourceIndex;
+        public long parentKey;
+        public int? childIndex;
+        public double height;
+        public string flowSource;
+        public double nominalValue;
+        public string flowNote;
+        public bool hasAllocation;
+        public double allocated;
+        public string sizeKey;
+        public string sizeNote;
+        public string sizeSource;
+        public double fullAllocated;
+        public bool isSplit;
+        public double inheritedGain;
+        public double staticPressure;
+        public double E;
+        public double gqg;
+        public string Category;
+        public string Comment;
+        public string Description;
+        public double Average;
+        public double Deviation;
+        public double Median;
+        public double Sum;
+        public bool IsValid;
     }
 
     internal sealed class Index
     {
+        public string mode;
+        public double? totalFlow;
+        public double? velocityFactor;
+        public double? cost;
+        public double? usage;
+        public string flowSource;
+        public string detail;
+        public double? minimumHeight;
         public Z owner;
         public System.Collections.Generic.List<Catalog.A> holdings;
         public double score;
@@ -209,6 +327,16 @@ public sealed partial class ReportBuilder
 
     internal sealed class Annotation
     {
+        public string role;
+        public double flow;
+        public double velocityFactor;
+        public (string, string, double) mainRun;
+        public double reserve;
+        public string reserveSource;
+        public double pressure;
+        public int sourceIndex;
+        public double maxLoss;
+        public string warning;
         public Z Element;
         public string text;
         public string Kind;
@@ -226,6 +354,16 @@ public sealed partial class ReportBuilder
 
     internal sealed class Flag
     {
+        public long key;
+        public int sourceIndex;
+        public string system;
+        public double flow;
+        public double velocityFactor;
+        public double setHeight;
+        public bool isDefault;
+        public double pressure;
+        public string note;
+        public bool isNegative;
         public Z Element;
         public long elementId;
         public int index;
@@ -242,6 +380,11 @@ public sealed partial class ReportBuilder
 
     internal sealed class Point2
     {
+        public double pressure;
+        public double adjustedPressure;
+        public double correction;
+        public double staticPressure;
+        public double loss;
         public double X;
         public double Y;
         public double Value;
@@ -252,6 +395,15 @@ public sealed partial class ReportBuilder
 
     internal sealed class Batch
     {
+        public long key;
+        public int sourceIndex;
+        public string system;
+        public double? limit;
+        public string limitSource;
+        public bool missingLimit;
+        public double pressure;
+        public double staticPressure;
+        public string status;
         public Z Element;
         public long elementId;
         public int index;
@@ -273,6 +425,11 @@ public sealed partial class ReportBuilder
 
     internal sealed class DataProvider
     {
+        public System.Collections.Generic.List<string> mismatchNotes = new System.Collections.Generic.List<string>();
+        public System.Collections.Generic.List<string> excludedNotes = new System.Collections.Generic.List<string>();
+        public System.Collections.Generic.List<string> derivationNotes = new System.Collections.Generic.List<string>();
+        public System.Collections.Generic.List<string> uncoveredNotes = new System.Collections.Generic.List<string>();
+        public System.Collections.Generic.List<string> branchNotes = new System.Collections.Generic.List<string>();
         public System.Collections.Generic.Dictionary<long, double> lengths;
         public System.Collections.Generic.Dictionary<long, double> flows;
         public System.Collections.Generic.Dictionary<long, Catalog.OrderedDictionary<string, int>> tallies;
@@ -329,6 +486,7 @@ public sealed partial class ReportBuilder
 
     internal sealed class Summary
     {
+        public int GroupIndex;
         public int Count;
         public ReportBuilder.Index index;
         public System.Collections.Generic.List<int> ranks;
@@ -615,15 +773,15 @@ public sealed partial class ReportBuilder
         }
 
         internal long GetItemId(global::Catalog.B item) {
-            return item.A();
+            return item.Id;
         }
 
         internal string GetItemName(global::Catalog.B item) {
-            return item.a();
+            return item.Name;
         }
 
         internal string GetItemNameAlt(global::Catalog.B item) {
-            return item.a();
+            return item.Name;
         }
 
         internal string GroupName(ValueTuple<string, string, int[]> group) {
@@ -752,7 +910,7 @@ public sealed partial class ReportBuilder
         }
 
         internal double GetAmount(global::Catalog.A item) {
-            return item.C();
+            return item.OriginZ;
         }
 
         internal bool HasItemsAlt(global::Catalog.A item) {
@@ -764,7 +922,7 @@ public sealed partial class ReportBuilder
         }
 
         internal double GetAmountAlt(global::Catalog.A item) {
-            return item.C();
+            return item.OriginZ;
         }
 
         internal bool IsTypeA(ReportBuilder.ClearanceResult result) {

@@ -160,7 +160,7 @@ namespace Calculator
             internal double ComputeDelta(Delta delta)
             {
                 // Example: Baseline 10 with C 2, D 3 and goz 1 gives 14.
-                return Baseline + delta.C + delta.D - delta.goz;
+                return Baseline + delta.totalGain + delta.totalStaticCorrection - delta.height;
             }
         }
 
@@ -229,23 +229,23 @@ namespace Calculator
             internal string FormatEntry(Edge2 edge)
             {
                 // A null gpy gives the q text, so GetLocationKey is never called with null.
-                if (edge.gpy == null)
+                if (edge.connector == null)
                 {
                     return Resources.Strings.q();
                 }
-                return Owner.GetLocationKey(edge.gpy);
+                return Owner.GetLocationKey(edge.connector);
             }
 
             internal string FormatNode(Account account)
             {
-                return Owner.GetLocationKey(account.gph);
+                return Owner.GetLocationKey(account.entry);
             }
 
             internal bool IsSignificant(Account account)
             {
                 // The 1e-09 margin keeps values that equal extentY up to rounding error from
                 // counting as above it.
-                return account.gpm.D > Owner.extentY + 1e-09;
+                return account.segment.D > Owner.extentY + 1e-09;
             }
 
             internal string NameOf(long id)
@@ -256,24 +256,24 @@ namespace Calculator
 
             internal string FormatReference(Annotation annotation)
             {
-                return string.Concat(Resources.Strings.cMW(), Owner.BuildDescription(annotation.A), Resources.Strings.eg(), annotation.b);
+                return string.Concat(Resources.Strings.cMW(), Owner.BuildDescription(annotation.Element), Resources.Strings.eg(), annotation.Label);
             }
 
             internal bool IsUnlinkedEntry(KeyValuePair<long, Account> entry)
             {
                 // All three conditions must hold: type equal to alj, a non-positive gpm.A, and no
                 // bucket under the same key.
-                return entry.Value.a == Resources.Strings.alj() && entry.Value.gpm.A <= 0d && !Owner.data.buckets.ContainsKey(entry.Key);
+                return entry.Value.kind == Resources.Strings.alj() && entry.Value.segment.A <= 0d && !Owner.data.buckets.ContainsKey(entry.Key);
             }
 
             internal int CountMembers(long id)
             {
-                return Owner.data.buckets.a(id).items.Count;
+                return Owner.data.buckets.Get(id).items.Count;
             }
 
             internal string LabelOf(long id)
             {
-                return Owner.BuildDescription(Nodes.a(id).A);
+                return Owner.BuildDescription(Nodes.Get(id).A);
             }
 
             internal string FormatRecord(Z record)
@@ -317,7 +317,7 @@ namespace Calculator
                 {
                     result.gos,
                     Resources.Strings.Jy(),
-                    Owner.BuildDescription(result.A),
+                    Owner.BuildDescription(result.Element),
                     Resources.Strings.cMw(),
                     ReportBuilder.FormatValue(result.got, 3),
                     Resources.Strings.cMX(),
@@ -335,20 +335,20 @@ namespace Calculator
 
             internal string FormatNodeLabel(Account account)
             {
-                return Owner.BuildDescription(account.A);
+                return Owner.BuildDescription(account.Element);
             }
 
             internal string FormatNodeSummary(Account account)
             {
                 return string.Concat(new string[]
                 {
-                    Owner.BuildDescription(account.A),
+                    Owner.BuildDescription(account.Element),
                     Resources.Strings.sS(),
-                    account.gpd,
+                    account.label,
                     Resources.Strings.aQp(),
-                    ReportBuilder.FormatNumber(account.gpm.A, 2),
+                    ReportBuilder.FormatNumber(account.segment.A, 2),
                     Resources.Strings.cMZ(),
-                    ReportBuilder.FormatNumber(account.gpm.a, 2)
+                    ReportBuilder.FormatNumber(account.segment.a, 2)
                 });
             }
 
@@ -356,15 +356,15 @@ namespace Calculator
             {
                 return string.Concat(new string[]
                 {
-                    account.gpd,
+                    account.label,
                     Resources.Strings.Jy(),
-                    Owner.BuildDescription(account.A),
+                    Owner.BuildDescription(account.Element),
                     Resources.Strings.cMw(),
-                    ReportBuilder.FormatNumber(account.gpm.B, 3),
+                    ReportBuilder.FormatNumber(account.segment.B, 3),
                     Resources.Strings.cMz(),
-                    ReportBuilder.FormatNumber(account.gpm.b * 1000d, 1),
+                    ReportBuilder.FormatNumber(account.segment.b * 1000d, 1),
                     Resources.Strings.cmA(),
-                    ReportBuilder.FormatNumber(account.gpm.D, 2),
+                    ReportBuilder.FormatNumber(account.segment.D, 2),
                     Resources.Strings.Op()
                 });
             }
@@ -379,22 +379,22 @@ namespace Calculator
                     Edge2 edge = entry.Value;
                     // A non-empty per-edge chain (gqi) takes precedence. An empty or null one
                     // falls back to the shared Nodes map.
-                    Catalog.OrderedDictionary<long, Account> chain = edge.gqi != null && edge.gqi.GetCount() > 0 ? edge.gqi : Nodes;
-                    long current = edge.a;
+                    Catalog.OrderedDictionary<long, Account> chain = edge.accounts != null && edge.accounts.GetCount() > 0 ? edge.accounts : Nodes;
+                    long current = edge.parentKey;
                     // Walks the parent chain by following gpf from the edge's start. It stops when
                     // an id is not in the chain or after 5000 steps, so a cyclic chain cannot loop
                     // forever.
-                    for (int step = 0; chain.ContainsKey(current) && step < 5000; current = chain.a(current).gpf, step++)
+                    for (int step = 0; chain.ContainsKey(current) && step < 5000; current = chain.Get(current).gpf, step++)
                     {
                         if (current == id)
                         {
                             result.Add(string.Concat(new string[]
                             {
-                                Owner.DescribeNode(edge.A),
+                                Owner.DescribeNode(edge.Element),
                                 Resources.Strings.sS(),
                                 entry.Key.Item2,
                                 Resources.Strings.cma(),
-                                ReportBuilder.FormatNumber(edge.D, 2),
+                                ReportBuilder.FormatNumber(edge.Pressure, 2),
                                 Resources.Strings.amU()
                             }));
                             // Each edge is listed at most once, even if the id appears again
@@ -413,7 +413,7 @@ namespace Calculator
                 int comparison = Catalog.NumberFormatter.CompareOrdinalSafe(left.Key.Item2, right.Key.Item2);
                 if (comparison == 0)
                 {
-                    return Catalog.NumberFormatter.CompareOrdinalSafe(Owner.BuildDescription(left.Value.A), Owner.BuildDescription(right.Value.A));
+                    return Catalog.NumberFormatter.CompareOrdinalSafe(Owner.BuildDescription(left.Value.Element), Owner.BuildDescription(right.Value.Element));
                 }
                 return comparison;
             }
@@ -435,7 +435,7 @@ namespace Calculator
 
             internal bool IsMatch(Account account)
             {
-                return account.gpe == Counter.Value && account.gpd == Name;
+                return account.sourceIndex == Counter.Value && account.label == Name;
             }
         }
 
@@ -473,7 +473,7 @@ namespace Calculator
             internal bool IsOwnedBy(Annotation annotation)
             {
                 // An annotation without a target element gives false instead of throwing.
-                return annotation.A != null && annotation.A.A() == OwnerId;
+                return annotation.Element != null && annotation.Element.Id == OwnerId;
             }
         }
 
@@ -571,7 +571,7 @@ namespace Calculator
                 {
                     if (!Children[id].Any(Roots.Contains))
                     {
-                        Labels.a(id, (first, second));
+                        Labels.Get(id, (first, second));
                     }
                 }
             }
@@ -583,7 +583,7 @@ namespace Calculator
                 bool hasMember = Owner.data != null && Children[id].Any(IsMember);
                 // The cmB text is used only when the node is reserved and has at least one member.
                 // Every other case falls through to cmb.
-                if (ReportBuilder.IsReserved(Nodes.a(id).a))
+                if (ReportBuilder.IsReserved(Nodes.Get(id).a))
                 {
                     if (hasMember)
                     {
@@ -610,7 +610,7 @@ namespace Calculator
 
             internal (string, string) LabelFor((long, string, long, List<long>) group)
             {
-                return (Nodes.a(group.Item1).gox, Nodes.a(group.Item1).a);
+                return (Nodes.Get(group.Item1).gox, Nodes.Get(group.Item1).a);
             }
 
             internal int CountGroup(long id)
@@ -625,7 +625,7 @@ namespace Calculator
 
             internal bool HasLabel(string value)
             {
-                return Detail.gox.Contains(value);
+                return Detail.key.Contains(value);
             }
         }
 
@@ -635,7 +635,7 @@ namespace Calculator
 
             internal bool MatchesLabel(string value)
             {
-                return Detail.gox.Contains(value);
+                return Detail.key.Contains(value);
             }
         }
 
@@ -771,7 +771,7 @@ namespace Calculator
             {
                 // Only items whose direction points strongly against Vector pass. For unit
                 // vectors, this means within about 18 degrees of exact opposition.
-                return ReportBuilder.DotProduct(Vector, item.c()) < -0.95;
+                return ReportBuilder.DotProduct(Vector, item.BasisZ) < -0.95;
             }
         }
 
@@ -928,7 +928,7 @@ namespace Calculator
                     IList<Catalog.a> items;
                     try
                     {
-                        items = pair.Item2.G();
+                        items = pair.Item2.Parameters;
                     }
                     catch
                     {

@@ -17,7 +17,7 @@ namespace Calculator
         /// </summary>
         private ReportBuilder.Document2 LoadSettings()
         {
-            ReportBuilder.Document2 settings = this.BuildPipeCatalog();
+            ReportBuilder.Document2 settings = BuildPipeCatalog();
             try
             {
                 string path = Path.Combine(unitLabel ?? Resources.Strings.q(), Resources.Strings.Ky(), Resources.Strings.tq());
@@ -270,7 +270,7 @@ namespace Calculator
             // them. A failed check throws and no instance is produced.
             LicenseScope.ValidateEnvironment();
             LicenseManager.EnsureLicensed();
-            if (KeyStore.HasPrimaryKeys())
+            if (KeyStore.HasPrimaryKeys)
             {
                 License? license = LicenseManager.GetActiveLicense();
                 // Expiry allows 60 seconds of slack. The machine fingerprint is trimmed and
@@ -473,8 +473,8 @@ namespace Calculator
             {
                 try
                 {
-                    global::Catalog.B actor = this.converter.a(name);
-                    if (actor != null && actor.B())
+                    global::Catalog.B actor = this.converter.GetCategory(name);
+                    if (actor != null && actor.AllowsBoundParameters)
                     {
                         actors.Add(actor);
                     }
@@ -494,7 +494,7 @@ namespace Calculator
         {
             try
             {
-                global::Catalog.b target = this.converter.B(reference);
+                global::Catalog.b target = this.converter.GetSharedParameter(reference);
                 if (target != null)
                 {
                     return new System.ValueTuple<global::Catalog.b?, string?>(target, Resources.Strings.aLR());
@@ -505,9 +505,9 @@ namespace Calculator
             }
             try
             {
-                foreach (global::Catalog.b candidate in this.converter.B())
+                foreach (global::Catalog.b candidate in this.converter.GetBoundParameters())
                 {
-                    if (candidate != null && candidate.A() == name)
+                    if (candidate != null && candidate.Name == name)
                     {
                         return new System.ValueTuple<global::Catalog.b?, string?>(candidate, Resources.Strings.aLr());
                     }
@@ -518,7 +518,7 @@ namespace Calculator
             }
             try
             {
-                global::Catalog.b byName = this.converter.b(name);
+                global::Catalog.b byName = this.converter.FindParameterByName(name);
                 if (byName != null)
                 {
                     return new System.ValueTuple<global::Catalog.b?, string?>(byName, Resources.Strings.aLS());
@@ -560,7 +560,7 @@ namespace Calculator
         {
             try
             {
-                string state = item.B() ?? Resources.Strings.q();
+                string state = item.GroupTypeName() ?? Resources.Strings.q();
                 if (state.Length == 0)
                 {
                     // An empty state counts as failing, and a disabled state counts as passing.
@@ -573,7 +573,7 @@ namespace Calculator
                 string description;
                 try
                 {
-                    description = item.b();
+                    description = item.GroupLabel();
                 }
                 catch
                 {
@@ -588,7 +588,7 @@ namespace Calculator
             // Fallback when reading the state throws: the status code decides the result instead.
             try
             {
-                string code = item.C();
+                string code = item.DataTypeName();
                 return new System.ValueTuple<bool?, string?>(new bool?(code == Resources.Strings.aLV()), (code == Resources.Strings.aLV()) ? Resources.Strings.aLu() : ((code == Resources.Strings.aLv()) ? Resources.Strings.aLU() : code));
             }
             catch
@@ -608,7 +608,7 @@ namespace Calculator
             {
                 try
                 {
-                    bool applied = this.converter.A(item, rule, host, force);
+                    bool applied = this.converter.SetBinding(item, rule, host, force);
                     if (applied)
                     {
                         return applied;
@@ -620,7 +620,7 @@ namespace Calculator
             }
             try
             {
-                return this.converter.A(item, rule, null, force);
+                return this.converter.SetBinding(item, rule, null, force);
             }
             catch
             {
@@ -632,7 +632,7 @@ namespace Calculator
         {
             try
             {
-                return this.converter.A(item);
+                return this.converter.GetBinding(item);
             }
             catch
             {
@@ -687,14 +687,14 @@ namespace Calculator
                     bool attached = false;
                     try
                     {
-                        item.A(host);
+                        item.SetGroupType(host);
                         attached = true;
                     }
                     catch
                     {
                         try
                         {
-                            item.a(host);
+                            item.SetUnsupportedLabel(host);
                             attached = true;
                         }
                         catch

@@ -10,17 +10,17 @@ public sealed partial class ReportBuilder
 {
     private void BuildRollup(List<string> messages)
     {
-        List<(string, string, string, List<global::Catalog.Candidate>)> missing =
-            new List<(string, string, string, List<global::Catalog.Candidate>)>();
-        foreach (NameParts definition in Definitions())
+        List<(string, string, string, List<global::Catalog.B>)> missing =
+            new List<(string, string, string, List<global::Catalog.B>)>();
+        foreach (NameParts definition in Definitions)
         {
             ExclusionFilter filter = new ExclusionFilter();
             string name = definition.Name;
-            List<global::Catalog.Candidate> candidates =
+            List<global::Catalog.B> candidates =
                 ResolveActors(((definition.tags != null) ? definition.tags : analysisNotes));
-            global::Catalog.Component component;
+            global::Catalog.b component;
             string source;
-            (global::Catalog.Component, string) located =
+            (global::Catalog.b, string) located =
                 LocateTarget(name, definition.Identifier);
             component = located.Item1;
             source = located.Item2;
@@ -36,12 +36,12 @@ public sealed partial class ReportBuilder
             (bool?, string) status = CheckStatus(component);
             if (filter.Exclusions == null)
             {
-                bool applied = TryApply(component, converter.CreateSelection(candidates), false);
+                bool applied = TryApply(component, converter.CreateInstanceBinding(candidates), false);
                 messages.Add(Resources.Strings.qI()
                     + name + Resources.Strings.qS() + source + Resources.Strings.alB() + FormatFlag(applied));
                 // GetRule is read again after applying. If it still yields null, the selection
                 // just built is verified instead.
-                VerifyEntity(component, GetRule(component) ?? converter.CreateSelection(candidates), name, messages, status);
+                VerifyEntity(component, GetRule(component) ?? converter.CreateInstanceBinding(candidates), name, messages, status);
                 continue;
             }
 
@@ -52,7 +52,7 @@ public sealed partial class ReportBuilder
                 continue;
             }
 
-            List<global::Catalog.Candidate> added =
+            List<global::Catalog.B> added =
                 candidates.Where(filter.IsNotExcluded).ToList();
 
             // This applies only to definitions without their own tags that were found through
@@ -67,10 +67,10 @@ public sealed partial class ReportBuilder
                 };
                 // Items are compared by CandidateId, so a candidate with the same id counts as
                 // seen whatever its name.
-                List<global::Catalog.Candidate> extra = filter.Exclusions.GetItems().Where(seen.IsNotSeen).ToList();
+                List<global::Catalog.B> extra = filter.Exclusions.GetItems().Where(seen.IsNotSeen).ToList();
                 if (extra.Count > 0)
                 {
-                    TryApply(component, converter.CreateSelection(candidates), true);
+                    TryApply(component, converter.CreateInstanceBinding(candidates), true);
                     VerifyEntity(component, GetRule(component), name, messages, status);
                     List<string> extraNames = global::Catalog.NumberFormatter.SortOrdinal(extra.Select(Helpers.Instance.CandidateName));
                     messages.Add(Resources.Strings.qI() + name + Resources.Strings.alC() +
@@ -84,7 +84,7 @@ public sealed partial class ReportBuilder
             {
                 // Candidates not yet in the rule are appended and the whole rule is re-applied.
                 // With nothing new, the rule is left unchanged and only verified.
-                foreach (global::Catalog.Candidate candidate in added) filter.Exclusions.Add(candidate);
+                foreach (global::Catalog.B candidate in added) filter.Exclusions.Add(candidate);
                 TryApply(component, filter.Exclusions, true);
                 messages.Add(
                     Resources.Strings.qI() +
@@ -109,9 +109,9 @@ public sealed partial class ReportBuilder
             Resources.Strings.ald(),
             Resources.Strings.qC()
         };
-        foreach ((string, string, string, List<global::Catalog.Candidate>) entry in missing)
+        foreach ((string, string, string, List<global::Catalog.B>) entry in missing)
         {
-            (string cat, string id, string mode, List<global::Catalog.Candidate> peers) = entry;
+            (string cat, string id, string mode, List<global::Catalog.B> peers) = entry;
             lines.Add(Resources.Strings.XU() + id +
                 Resources.Strings.XV() + cat + Resources.Strings.XV() + mode + Resources.Strings.Xv());
         }
@@ -121,7 +121,7 @@ public sealed partial class ReportBuilder
         string previousPath = null;
         try
         {
-            previousPath = converter.GetSharedFilePath();
+            previousPath = converter.SharedParametersFilename;
         }
         catch
         {
@@ -135,15 +135,15 @@ public sealed partial class ReportBuilder
             // the last entry line is terminated too.
             System.IO.File.WriteAllText(tempPath,
                 string.Join(Resources.Strings.Kc(), lines) + Resources.Strings.Kc(), new UTF8Encoding(true));
-            converter.SetSharedFilePath(tempPath);
+            converter.SharedParametersFilename = tempPath;
 
-            System.Collections.Generic.IList<global::Catalog.Component> definitions = converter.ReadDefinitions();
+            System.Collections.Generic.IList<global::Catalog.b> definitions = converter.GetSharedParametersFromFile();
             // A null result throws, but the finally block still restores the old path and deletes
             // the file.
             if (definitions == null) throw new Exception(Resources.Strings.xb() + tempPath);
 
-            Dictionary<string, global::Catalog.Component> byName = new Dictionary<string, global::Catalog.Component>();
-            foreach (global::Catalog.Component item in definitions)
+            Dictionary<string, global::Catalog.b> byName = new Dictionary<string, global::Catalog.b>();
+            foreach (global::Catalog.b item in definitions)
             {
                 try
                 {
@@ -156,19 +156,19 @@ public sealed partial class ReportBuilder
                 }
             }
 
-            foreach ((string, string, string, List<global::Catalog.Candidate>) entry in missing)
+            foreach ((string, string, string, List<global::Catalog.B>) entry in missing)
             {
-                (string cat, string id, string mode, List<global::Catalog.Candidate> peers) = entry;
+                (string cat, string id, string mode, List<global::Catalog.B> peers) = entry;
                 // Created definitions are matched by their name against the entry's identifier.
                 // Both sides are lower-cased, so case is ignored.
-                if (!byName.TryGetValue(id.ToLowerInvariant(), out global::Catalog.Component created) || created == null)
+                if (!byName.TryGetValue(id.ToLowerInvariant(), out global::Catalog.b created) || created == null)
                 {
                     conflictMessages.Add(Resources.Strings.qI() + cat + Resources.Strings.alE());
                     continue;
                 }
 
                 bool applied = TryApply(created,
-                    converter.CreateSelection(peers), false);
+                    converter.CreateInstanceBinding(peers), false);
                 messages.Add(Resources.Strings.qI() + cat + Resources.Strings.xc() +
                     (mode == Resources.Strings.wQ()
                         ? Resources.Strings.xD()
@@ -188,7 +188,7 @@ public sealed partial class ReportBuilder
             // failure in one still lets the other run. Both run even when binding throws.
             try
             {
-                if (previousPath != null) converter.SetSharedFilePath(previousPath);
+                if (previousPath != null) converter.SharedParametersFilename = previousPath;
             }
             catch
             {
@@ -210,11 +210,11 @@ public sealed partial class ReportBuilder
     /// </summary>
     private global::Catalog.a FindParameter(Z element, string key)
     {
-        NameParts definition = this.DefinitionsByKey()[key];
+        NameParts definition = this.DefinitionsByKey[key];
         global::Catalog.a parameter = null;
         try
         {
-            parameter = element.FindById(definition.Identifier);
+            parameter = element.GetParameterByGuid(definition.Identifier);
         }
         catch
         {
@@ -225,7 +225,7 @@ public sealed partial class ReportBuilder
         {
             try
             {
-                parameter = element.FindByName(definition.Name);
+                parameter = element.LookupParameter(definition.Name);
             }
             catch
             {
@@ -244,7 +244,7 @@ public sealed partial class ReportBuilder
     {
         try
         {
-            return element.FindById(this.DefinitionsByKey()[key].Identifier);
+            return element.GetParameterByGuid(this.DefinitionsByKey[key].Identifier);
         }
         catch
         {
@@ -262,8 +262,8 @@ public sealed partial class ReportBuilder
         }
 
         global::Catalog.a parameter = this.FindParameter(element, key);
-        string name = this.DefinitionsByKey()[key].Name;
-        if (parameter == null || parameter.IsReadOnly())
+        string name = this.DefinitionsByKey[key].Name;
+        if (parameter == null || parameter.IsReadOnly)
         {
             // Failures are tallied per parameter name, not per element. Missing and read-only
             // parameters count the same.
@@ -273,7 +273,7 @@ public sealed partial class ReportBuilder
 
         try
         {
-            string storage = parameter.GetStorageType();
+            string storage = parameter.StorageTypeName;
             // A null value means clear. An already empty parameter, or a text one holding empty
             // text, is left alone. Otherwise it is reset, or for text storage set to q(). Errors
             // while clearing are ignored and still return true.
@@ -281,12 +281,12 @@ public sealed partial class ReportBuilder
             {
                 try
                 {
-                    if (!parameter.HasValue() || (storage == Resources.Strings.alF() && string.IsNullOrEmpty(parameter.AsText()))) return true;
-                    if (parameter.CanReset())
+                    if (!parameter.HasValue || (storage == Resources.Strings.alF() && string.IsNullOrEmpty(parameter.AsString()))) return true;
+                    if (parameter.CanEdit)
                     {
-                        parameter.Reset();
+                        parameter.ClearValue();
                     }
-                    else if (storage == Resources.Strings.alF()) parameter.Set(Resources.Strings.q());
+                    else if (storage == Resources.Strings.alF()) parameter.SetValue(Resources.Strings.q());
                 }
                 catch
                 {
@@ -300,7 +300,7 @@ public sealed partial class ReportBuilder
                 // Text storage takes strings as given and doubles with three decimals, with the
                 // dot replaced by a comma. Any other value type fails the cast and is counted as a
                 // failure.
-                parameter.Set(value as string ?? global::Catalog.NumberFormatter.ToExactDecimalString((double)value, 3).Replace('.', ','));
+                parameter.SetValue(value as string ?? global::Catalog.NumberFormatter.ToExactDecimalString((double)value, 3).Replace('.', ','));
             }
             else if (storage == Resources.Strings.alf())
             {
@@ -314,9 +314,9 @@ public sealed partial class ReportBuilder
                 // 0.3048 is metres per foot, so a unit containing alg gets the value in feet:
                 // 3.048 becomes 10.0.
                 if (unit.Contains(Resources.Strings.alg()))
-                    parameter.Set(number / 0.3048);
+                    parameter.SetValue(number / 0.3048);
                 else
-                    parameter.Set(number);
+                    parameter.SetValue(number);
             }
             else
             {
@@ -343,7 +343,7 @@ public sealed partial class ReportBuilder
     {
         try
         {
-            return converter.OpenModel();
+            return converter.GetActiveView();
         }
         catch
         {
@@ -360,7 +360,7 @@ public sealed partial class ReportBuilder
         if (model == null) return Resources.Strings.alH();
         try
         {
-            if (model.IsReadOnly()) return Resources.Strings.alh();
+            if (model.IsTemplate) return Resources.Strings.alh();
         }
         catch
         {
@@ -369,7 +369,7 @@ public sealed partial class ReportBuilder
         string name;
         try
         {
-            name = model.GetName() ?? Resources.Strings.q();
+            name = model.Name ?? Resources.Strings.q();
         }
         catch
         {
@@ -380,7 +380,7 @@ public sealed partial class ReportBuilder
         if (KeyNameSet.Contains(name)) return Resources.Strings.alI() + name + Resources.Strings.ali();
         try
         {
-            if (!model.IsEditable()) return Resources.Strings.alJ();
+            if (!model.AllowsGraphicsOverrides()) return Resources.Strings.alJ();
         }
         catch
         {
@@ -397,7 +397,7 @@ public sealed partial class ReportBuilder
     {
         try
         {
-            int[] color = model.GetOverrideColor(id);
+            int[] color = model.GetProjectionLineColor(id);
             if (color != null)
                 return color[0] + Resources.Strings.LY() + color[1] + Resources.Strings.LY() + color[2];
         }
@@ -425,7 +425,7 @@ public sealed partial class ReportBuilder
         foreach (KeyValuePair<long, Account> entry in data.accounts)
         {
             Account account = entry.Value;
-            if (account.Kind == Resources.Strings.alj() && NameSetC.Contains(this.GetKind(account.Element)))
+            if (account.kind == Resources.Strings.alj() && NameSetC.Contains(GetKind(account.Element)))
             {
                 targets.Set(entry.Key, (account.Element,
                     data.buckets.ContainsKey(entry.Key) ? Resources.Strings.alK() : this.ClassifyVelocity(ReadLength(account)),
@@ -436,7 +436,7 @@ public sealed partial class ReportBuilder
         foreach (KeyValuePair<long, Account> entry in data.accounts)
         {
             Account account = entry.Value;
-            if (account.Kind != Resources.Strings.alk() || !NameSetD.Contains(this.GetKind(account.Element)) ||
+            if (account.kind != Resources.Strings.alk() || !NameSetD.Contains(GetKind(account.Element)) ||
                 IsExcludedCached(account.Element)) continue;
             targets.Set(entry.Key,
                 data.buckets.ContainsKey(entry.Key)
@@ -453,7 +453,7 @@ public sealed partial class ReportBuilder
         global::Catalog.c model = this.OpenModel();
         try
         {
-            flowSpec.locale = model == null ? Resources.Strings.q() : model.GetLocale() ?? Resources.Strings.alL();
+            flowSpec.locale = model == null ? Resources.Strings.q() : model.ViewTypeName ?? Resources.Strings.alL();
         }
         catch
         {
@@ -477,7 +477,7 @@ public sealed partial class ReportBuilder
         long? templateId = null;
         try
         {
-            templateId = converter.FindTemplateId();
+            templateId = converter.GetSolidFillPatternId();
         }
         catch
         {
@@ -516,7 +516,7 @@ public sealed partial class ReportBuilder
                 if (color == null || !ColorValueSet.Contains(color)) continue;
                 try
                 {
-                    model.ClearOverride(id);
+                    model.ResetOverrides(id);
                     flowSpec.appliedCount += 1;
                 }
                 catch
@@ -536,7 +536,7 @@ public sealed partial class ReportBuilder
                     string color = FormatCoordinates(model, target.Key);
                     if (color != null && ColorValueSet.Contains(color))
                     {
-                        model.ClearOverride(target.Key);
+                        model.ResetOverrides(target.Key);
                         flowSpec.appliedCount += 1;
                     }
                 }
@@ -551,7 +551,7 @@ public sealed partial class ReportBuilder
             try
             {
                 // A category missing from colorByCategory throws here and is counted as failed.
-                model.SetOverride(GetKey(target.Value.Item1),
+                model.SetOverrides(GetKey(target.Value.Item1),
                     colorByCategory[target.Value.Item2], templateId);
                 global::Catalog.OrderedDictionary<string, int> tally =
                     target.Value.Item3 ? flowSpec.counts : flowSpec.seenCounts;
@@ -577,7 +577,7 @@ public sealed partial class ReportBuilder
         // and segment entries in first-seen order.
         analysisNotes = new List<string>(PairNameSetA) { Resources.Strings.yI() };
         foreach (Z element in accepted.Select(Helpers.Instance.GetOwner).Concat
-                     (data.segments.Keys().Where(ContainsKey).Select(GetEntry)).ToList())
+                     (data.buckets.Keys().Where(ContainsKey).Select(GetEntry)).ToList())
         {
             string kind = GetKind(element);
             if (!string.IsNullOrEmpty(kind) && !analysisNotes.Contains(kind)) analysisNotes.Add(kind);
@@ -585,7 +585,7 @@ public sealed partial class ReportBuilder
 
         try
         {
-            hostItems = converter.GetHostItems() ?? new List<object>();
+            hostItems = converter.GetAvailableGroupTypes() ?? new List<object>();
         }
         catch
         {
@@ -608,7 +608,7 @@ public sealed partial class ReportBuilder
         // and aliasPairs are still refreshed.
         if (!hasGroups || accepted.Count <= 0) return;
 
-        this.converter.BeginChanges();
+        this.converter.StartTransaction();
         try
         {
             // Missing parameters are bound before any value is written. The regenerate that
@@ -626,29 +626,29 @@ public sealed partial class ReportBuilder
             {
                 Account account = entry.Value;
                 Z element = account.Element;
-                string label = ((account.Kind == Resources.Strings.all())
+                string label = ((account.kind == Resources.Strings.all())
                                 ? Resources.Strings.alM()
                                 : account.Prefix) + Resources.Strings.alm() +
-                            GetNames(accepted[account.SourceIndex].owner).Item1;
+                            GetNames(accepted[account.sourceIndex].owner).Item1;
                 // Length goes to alj and alk accounts of MergedNameSet kinds, and to any other
                 // account whose element already has the parameter.
-                if (((account.Kind == Resources.Strings.alj() || account.Kind == Resources.Strings.alk()) &&
+                if (((account.kind == Resources.Strings.alj() || account.kind == Resources.Strings.alk()) &&
                      MergedNameSet.Contains(
                          GetKind(element))) || FindParameter(element, Resources.Strings.aLc()) != null)
                 {
                     WriteParameter(element, Resources.Strings.aLc(), ReadLength(account));
                 }
 
-                if (account.Kind != Resources.Strings.Io() || FindParameter(element, Resources.Strings.aLE()) != null)
+                if (account.kind != Resources.Strings.Io() || FindParameter(element, Resources.Strings.aLE()) != null)
                 {
                     WriteParameter(element, Resources.Strings.aLE(), global::Catalog.NumberFormatter.RoundToDigits(account.Rate, 4));
                 }
 
-                WriteParameter(element, Resources.Strings.aLO(), account.Status);
+                WriteParameter(element, Resources.Strings.aLO(), account.status);
                 WriteParameter(element, Resources.Strings.aLp(), label);
-                if (account.Kind == Resources.Strings.alj())
+                if (account.kind == Resources.Strings.alj())
                 {
-                    ApproachParameters approach = account.Approach;
+                    ApproachParameters approach = account.segment;
                     WriteParameter(element, Resources.Strings.aLf(), RoundThree(approach.Height));
                     WriteParameter(element, Resources.Strings.aLI(), RoundThree(approach.Depth));
                     WriteParameter(element, Resources.Strings.aLj(), global::Catalog.NumberFormatter.RoundToDigits(approach.Slope, 5));
@@ -664,7 +664,7 @@ public sealed partial class ReportBuilder
                 owners[GetKey(index.owner)] = index.owner;
             }
 
-            foreach (KeyValuePair<long, (double, double, string)> segment in data.segments)
+            foreach (KeyValuePair<long, (double, double, string)> segment in data.buckets)
             {
                 long id = segment.Key;
                 (double, double, string) values = segment.Value;
@@ -715,7 +715,7 @@ public sealed partial class ReportBuilder
                     .ToList();
                 WriteParameter(element, Resources.Strings.aLL(), distances.Count > 0 ? RoundThree(distances.Min()) : null);
                 WriteParameter(element, Resources.Strings.aLm(),
-                    lookup.Lookup.ContainsKey(Resources.Strings.akw()) ? RoundThree(lookup.Lookup.Get(Resources.Strings.akw()).Distance) : null);
+                    lookup.Lookup.ContainsKey(Resources.Strings.akw()) ? RoundThree(lookup.Lookup.Get(Resources.Strings.akw()).distance) : null);
                 WriteParameter(element, Resources.Strings.aLO(), string.Join(Resources.Strings.Jy(), keys.Where(lookup.HasLookupAlt).Select(lookup.LookupStatusText)));
                 WriteParameter(element, Resources.Strings.aLp(), string.Join(Resources.Strings.EL(), keys.Where(lookup.HasLookupThird)));
                 branchCount++;
@@ -726,7 +726,7 @@ public sealed partial class ReportBuilder
             // happened.
             pumpCount = 0;
             HashSet<long> handled = new HashSet<long>();
-            foreach (string kind in DefaultTags())
+            foreach (string kind in DefaultTags)
             {
                 foreach (Z element in this.FindSources(kind))
                 {
@@ -739,10 +739,10 @@ public sealed partial class ReportBuilder
                         global::Catalog.a parameter = this.FindParameterSafe(element, key);
                         try
                         {
-                            if (parameter != null && parameter.HasValue() && !parameter.IsReadOnly() &&
-                                parameter.CanReset())
+                            if (parameter != null && parameter.HasValue && !parameter.IsReadOnly &&
+                                parameter.CanEdit)
                             {
-                                parameter.Reset();
+                                parameter.ClearValue();
                                 cleared = true;
                             }
                         }
@@ -757,7 +757,7 @@ public sealed partial class ReportBuilder
 
             // Elements of these kinds that took no part in this run lose their values when they
             // still carry a status text or are in forcedIds.
-            string[] checkParams = [..PairNameSetA, ..TripleNameSet, ..DefaultTags()];
+            string[] checkParams = [..PairNameSetA, ..TripleNameSet, ..DefaultTags];
             foreach (string kind in checkParams)
             {
                 foreach (Z element in this.FindSources(kind))
@@ -768,7 +768,7 @@ public sealed partial class ReportBuilder
                     bool hasStatus;
                     try
                     {
-                        hasStatus = statusParameter != null && !string.IsNullOrEmpty(statusParameter.AsText());
+                        hasStatus = statusParameter != null && !string.IsNullOrEmpty(statusParameter.AsString());
                     }
                     catch
                     {
@@ -817,7 +817,7 @@ public sealed partial class ReportBuilder
         }
         finally
         {
-            converter.EndChanges();
+            converter.NoOp();
         }
     }
 
@@ -825,7 +825,7 @@ public sealed partial class ReportBuilder
     /// Returns the size, a description of its source, and a failure reason. The reason is null
     /// whenever a size is returned; the description is null when sizing fails.
     /// </summary>
-    private (double, string, string) ComputeValue(Z element, global::Catalog.ComponentUse first, global::Catalog.ComponentUse second)
+    private (double, string, string) ComputeValue(Z element, global::Catalog.A first, global::Catalog.A second)
     {
         long id = GetKey(element);
         // Filtering runs once per element id. The cached notes are copied so ResolveSegmentSize

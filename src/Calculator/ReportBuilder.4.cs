@@ -148,7 +148,7 @@ namespace Calculator
                 {
                     try
                     {
-                        string name = NumberFormatter.ToSearchKey((object)parameter.A());
+                        string name = NumberFormatter.ToSearchKey((object)parameter.DefinitionName);
                         // The match runs on the normalised key. The exact name or the prefix
                         // qualifies, unless either excluded fragment appears.
                         if (!(name == Strings.akj() || name.StartsWith(Strings.alZ())) || name.Contains(Strings.alz()) || name.Contains(Strings.aMA()))
@@ -160,7 +160,7 @@ namespace Calculator
                         try
                         {
                             // If reading the description fails, the parameter is not excluded.
-                            string description = parameter.E();
+                            string description = parameter.AsValueString();
                             excluded = description != null && description.ToLowerInvariant().Contains(Strings.aMa());
                         }
                         catch
@@ -172,19 +172,19 @@ namespace Calculator
                             continue;
                         }
 
-                        string storage = parameter.a();
+                        string storage = parameter.StorageTypeName;
                         double? value;
                         if (storage == Strings.alf())
                         {
-                            value = parameter.b();
+                            value = parameter.AsDouble();
                         }
                         else if (storage == Strings.aMB())
                         {
-                            value = parameter.c();
+                            value = parameter.AsInteger();
                         }
                         else if (storage == Strings.alF())
                         {
-                            value = ParseNullableDouble((object)parameter.C());
+                            value = ParseNullableDouble((object)parameter.AsString());
                         }
                         else
                         {
@@ -195,7 +195,7 @@ namespace Calculator
                         // For example, 150 moves on to the next parameter.
                         if (value.HasValue && 0d < value.Value && value.Value <= 100d)
                         {
-                            return (value.Value, Strings.aMb() + parameter.A() + Strings.aMC());
+                            return (value.Value, Strings.aMb() + parameter.DefinitionName + Strings.aMC());
                         }
                     }
                     catch
@@ -405,7 +405,7 @@ namespace Calculator
         {
             List<string> rejected = new List<string>();
             // Parameters named after known definitions are never treated as fittings.
-            HashSet<string> known = new HashSet<string>(Definitions().Select(Helpers.Instance.GetDefinitionName), StringComparer.Ordinal);
+            HashSet<string> known = new HashSet<string>(Definitions.Select(Helpers.Instance.GetDefinitionName), StringComparer.Ordinal);
             List<(int, int, int, int, Catalog.a, string, bool)> candidates = new List<(int, int, int, int, Catalog.a, string, bool)>();
             int order = 0;
 
@@ -421,7 +421,7 @@ namespace Calculator
                     string name;
                     try
                     {
-                        name = parameter.A();
+                        name = parameter.DefinitionName;
                     }
                     catch
                     {
@@ -465,34 +465,34 @@ namespace Calculator
                 {
                     // The name's unit is the default factor. A unit written inside a text value
                     // replaces it.
-                    double factor = GetUnitFactor(NumberFormatter.ToSearchKey((object)parameter.A()));
-                    if (!parameter.B())
+                    double factor = GetUnitFactor(NumberFormatter.ToSearchKey((object)parameter.DefinitionName));
+                    if (!parameter.HasValue)
                     {
                         reason = Strings.aMl();
                     }
-                    else if (parameter.a() == Strings.alf())
+                    else if (parameter.StorageTypeName == Strings.alf())
                     {
                         // These values go through the converter, and the name's unit factor is not
                         // applied.
                         if (GetTypeLower(parameter).Contains(Strings.aMI()))
                         {
-                            value = converter.a(parameter.b());
+                            value = converter.ConvertFlowFromInternal(parameter.AsDouble());
                             reason = Strings.aMM();
                         }
                         else
                         {
-                            value = parameter.b() * factor;
+                            value = parameter.AsDouble() * factor;
                             reason = factor == 1d ? Strings.aMN() : Strings.aMm();
                         }
                     }
-                    else if (parameter.a() == Strings.aMB())
+                    else if (parameter.StorageTypeName == Strings.aMB())
                     {
-                        value = parameter.c() * factor;
+                        value = parameter.AsInteger() * factor;
                         reason = factor == 1d ? Strings.aMO() : Strings.aMn();
                     }
-                    else if (parameter.a() == Strings.alF())
+                    else if (parameter.StorageTypeName == Strings.alF())
                     {
-                        string text = parameter.C() ?? Strings.q();
+                        string text = parameter.AsString() ?? Strings.q();
                         Match match = PatternRegexE.Match(text);
                         if (match.Success)
                         {
@@ -519,13 +519,13 @@ namespace Calculator
                 // next candidate is tried.
                 if (!value.HasValue || value.Value <= 0d)
                 {
-                    rejected.Add(candidate.Item6 + Strings.aMK() + parameter.A() + Strings.aMP()
+                    rejected.Add(candidate.Item6 + Strings.aMK() + parameter.DefinitionName + Strings.aMP()
                         + (!value.HasValue ? reason : Strings.mY() + FormatValue(value.Value, 3) + Strings.aMp())
                         + Strings.dt());
                 }
                 else
                 {
-                    return (value, parameter.A(), candidate.Item6 + Strings.aMK() + parameter.A() + Strings.aMP() + reason + Strings.dt(), candidate.Item7, rejected);
+                    return (value, parameter.DefinitionName, candidate.Item6 + Strings.aMK() + parameter.DefinitionName + Strings.aMP() + reason + Strings.dt(), candidate.Item7, rejected);
                 }
             }
 
@@ -569,7 +569,7 @@ namespace Calculator
                 double? flow = null;
                 try
                 {
-                    flow = connector == null ? null : connector.I();
+                    flow = connector == null ? null : connector.FlowRate();
                 }
                 catch
                 {
@@ -622,7 +622,7 @@ namespace Calculator
             try
             {
                 // A null connector throws here and is caught, so the parameter search still runs.
-                double? direct = connector.h();
+                double? direct = connector.ConnectorParameterValue();
                 if (direct.HasValue && direct.Value > 0d)
                 {
                     return (direct.Value, Strings.aMw());
@@ -651,9 +651,9 @@ namespace Calculator
             // Only root parents are read.
             foreach (Catalog.A parent in GetFilteredParents(connector))
             {
-                if (IsRoot(parent.a()))
+                if (IsRoot(parent.Owner))
                 {
-                    double? value = TryGetNumeric(parent.a(), Strings.aMZ());
+                    double? value = TryGetNumeric(parent.Owner, Strings.aMZ());
                     if (value.HasValue && value.Value > 0d)
                     {
                         return (value.Value, Strings.aMz());
@@ -695,7 +695,7 @@ namespace Calculator
             {
                 try
                 {
-                    length = element.I() ?? 0d;
+                    length = element.CurveLength ?? 0d;
                 }
                 catch
                 {
@@ -737,13 +737,13 @@ namespace Calculator
                 pipeSource = string.Concat(new string[]
                 {
                     Strings.amd(), system, Strings.jo(), pipeType,
-                    record != null ? string.Concat(new string[] { Strings.amE(), record.B, Strings.ame(), record.C, Strings.amF() }) : Strings.q()
+                    record != null ? string.Concat(new string[] { Strings.amE(), record.Group, Strings.ame(), record.Note, Strings.amF() }) : Strings.q()
                 });
             }
             else if (record != null)
             {
-                pipeType = record.a;
-                pipeSource = string.Concat(new string[] { record.B, Strings.QP(), record.b, Strings.ame(), record.C, Strings.aMC() });
+                pipeType = record.Name;
+                pipeSource = string.Concat(new string[] { record.Group, Strings.QP(), record.Code, Strings.ame(), record.Note, Strings.aMC() });
             }
             else
             {
@@ -788,7 +788,7 @@ namespace Calculator
                 (Catalog.A, int) current = queue.Dequeue();
                 foreach (Catalog.A link in GetFilteredParents(current.Item1))
                 {
-                    Z owner = link.a();
+                    Z owner = link.Owner;
                     long key = GetKey(owner);
                     // Each owner is examined once, which stops loops in cyclic networks.
                     if (visited.Contains(key))
@@ -825,7 +825,7 @@ namespace Calculator
             try
             {
                 // Both null and an exception give an empty list.
-                return converter.A(name) ?? new List<Z>();
+                return converter.GetElementsByCategory(name) ?? new List<Z>();
             }
             catch
             {
@@ -837,7 +837,7 @@ namespace Calculator
         {
             try
             {
-                return converter.a();
+                return converter.GetProjectBasePointElevation();
             }
             catch
             {

@@ -54,7 +54,7 @@ public sealed partial class ReportBuilder
         // H() may throw, so any failure gives the same empty label as a null name.
         try
         {
-            return obstacle.H() ?? Resources.Strings.q();
+            return obstacle.Description ?? Resources.Strings.q();
         }
         catch
         {
@@ -135,7 +135,7 @@ public sealed partial class ReportBuilder
     {
         // Coordinates are rounded to 6 digits so tiny float noise shares one cache entry. Adding
         // 0.0 turns a rounded -0.0 into 0.0, so both signs give the same key.
-        ValueTuple<long, double, double, double> cacheKey = new ValueTuple<long, double, double, double>(GetKey(element), Catalog.NumberFormatter.RoundToDigits(obstacle.B(), 6) + 0.0, Catalog.NumberFormatter.RoundToDigits(obstacle.b(), 6) + 0.0, Catalog.NumberFormatter.RoundToDigits(obstacle.C(), 6) + 0.0);
+        ValueTuple<long, double, double, double> cacheKey = new ValueTuple<long, double, double, double>(GetKey(element), Catalog.NumberFormatter.RoundToDigits(obstacle.OriginX, 6) + 0.0, Catalog.NumberFormatter.RoundToDigits(obstacle.OriginY, 6) + 0.0, Catalog.NumberFormatter.RoundToDigits(obstacle.OriginZ, 6) + 0.0);
         if (reachabilityCache.TryGetValue(cacheKey, out var cached))
         {
             return cached;
@@ -152,7 +152,7 @@ public sealed partial class ReportBuilder
         {
             foreach (Catalog.A link in GetFilteredParents(queue.Dequeue()))
             {
-                Z next = link.a();
+                Z next = link.Owner;
                 long nextKey = GetKey(next);
                 // Skip the element itself, nodes already expanded, caller-excluded keys and links
                 // on the token list. None of these end the search.
@@ -203,13 +203,13 @@ public sealed partial class ReportBuilder
         if (candidates != null && candidates.Count > 0)
         {
             return (from c in candidates
-                    where converter.A(c.C()) != 0.0
+                    where converter.ConvertPressureFromInternal(c.OriginZ) != 0.0
                     select c).ToList();
         }
         List<Catalog.A> list = (from c in (from c in GetFilteredChildren(element)
-                                           where c.C() > converter.B()
+                                           where c.OriginZ > converter.GetProjectBasePointElevation()
                                            select c).ToList()
-                                where c.O() > 0.0
+                                where c.Radius > 0.0
                                 select c).ToList();
         // Categorized children are preferred. Otherwise all ties at the highest converted C are
         // kept.
@@ -223,9 +223,9 @@ public sealed partial class ReportBuilder
             return list;
         }
         // MaxBy here yields the highest value itself. The 1E-09 tolerance keeps every tie.
-        double highest = Catalog.NumberFormatter.MaxBy(list, (Catalog.A c) => converter.A(c.C()));
+        double highest = Catalog.NumberFormatter.MaxBy(list, (Catalog.A c) => converter.ConvertPressureFromInternal(c.OriginZ));
         return (from c in list
-                where Math.Abs(converter.A(c.C()) - highest) < 1E-09
+                where Math.Abs(converter.ConvertPressureFromInternal(c.OriginZ) - highest) < 1E-09
                 select c).ToList();
     }
     private ValueTuple<List<Catalog.A>, string, List<Catalog.A>, List<Catalog.A>> SplitObstacleGroups(Z element, bool strict, List<Catalog.A> candidates, HashSet<long> excluded)
@@ -244,7 +244,7 @@ public sealed partial class ReportBuilder
         List<Catalog.A> all = (from c in (from c in GetFilteredChildren(element)
                                           where IsShieldedFrom(element, c, excluded)
                                           select c).ToList()
-                               where c.B() + converter.B() > 0.0
+                               where c.GetProjectBasePointElevation() + converter.GetProjectBasePointElevation() > 0.0
                                select c).ToList();
         List<Catalog.A> open = (from c in all
                                 where !IsPathBlocked(element, c)
@@ -274,9 +274,9 @@ public sealed partial class ReportBuilder
         }
         // Among several open obstacles, all ties at the highest converted O are kept, with note
         // amn.
-        double highest = Catalog.NumberFormatter.MaxBy(open, (Catalog.A c) => converter.A(c.O()));
+        double highest = Catalog.NumberFormatter.MaxBy(open, (Catalog.A c) => converter.ConvertPressureFromInternal(c.Radius));
         return new ValueTuple<List<Catalog.A>, string, List<Catalog.A>, List<Catalog.A>>((from c in open
-                                                                                          where Math.Abs(converter.A(c.O()) - highest) < 1E-09
+                                                                                          where Math.Abs(converter.ConvertPressureFromInternal(c.Radius) - highest) < 1E-09
                                                                                           select c).ToList(), Resources.Strings.amn(), all, rest);
     }
     private static string NormalizeKey(string value)
@@ -289,7 +289,7 @@ public sealed partial class ReportBuilder
     internal bool IsPrimaryHazard(Z element)
     {
         // Null elements, elements flagged by b() and excluded devices are never hazards.
-        if (element == null || element.b() || IsExcludedDevice(element))
+        if (element == null || element.IsMepCurve || IsExcludedDevice(element))
         {
             return false;
         }
@@ -299,7 +299,7 @@ public sealed partial class ReportBuilder
     }
     private bool IsSecondaryHazard(Z element)
     {
-        if (element == null || element.b() || IsExcludedDevice(element))
+        if (element == null || element.IsMepCurve || IsExcludedDevice(element))
         {
             return false;
         }
@@ -313,23 +313,23 @@ public sealed partial class ReportBuilder
         {
             // Entries without a value give (null, empty, empty). Only the three storage types
             // below are read. Any exception ends in the same empty result.
-            if (!entry.B())
+            if (!entry.HasValue)
             {
                 return new ValueTuple<double?, string, string>(null, Resources.Strings.q(), Resources.Strings.q());
             }
-            string storageType = entry.a();
+            string storageType = entry.StorageTypeName;
             string unitType = GetTypeLower(entry);
             if (storageType == Resources.Strings.alf())
             {
-                return new ValueTuple<double?, string, string>(entry.b(), unitType, storageType);
+                return new ValueTuple<double?, string, string>(entry.AsDouble(), unitType, storageType);
             }
             if (storageType == Resources.Strings.aMB())
             {
-                return new ValueTuple<double?, string, string>(entry.c(), unitType, storageType);
+                return new ValueTuple<double?, string, string>(entry.AsInteger(), unitType, storageType);
             }
             if (storageType == Resources.Strings.alF())
             {
-                Match match = PatternRegexE.Match(entry.C() ?? Resources.Strings.q());
+                Match match = PatternRegexE.Match(entry.AsString() ?? Resources.Strings.q());
                 if (match.Success)
                 {
                     // Commas become points, so a decimal comma is read the same way as a decimal
@@ -348,7 +348,7 @@ public sealed partial class ReportBuilder
         long key = GetKey(element);
         ClearanceResult result = new ClearanceResult
         {
-            A = element,
+            Element = element,
             gor = key,
             gos = source,
             got = ((approach != null) ? approach.B : 0.0)
@@ -361,7 +361,7 @@ public sealed partial class ReportBuilder
             string rawName;
             try
             {
-                rawName = entry.Item2.A() ?? Resources.Strings.q();
+                rawName = entry.Item2.DefinitionName ?? Resources.Strings.q();
             }
             catch
             {
@@ -390,7 +390,7 @@ public sealed partial class ReportBuilder
             // 9806.65 is 1000 × 9.80665, the weight of a cubic metre of water in newtons, so a
             // converted pressure becomes metres of water column (98066.5 → 10.0). Names containing
             // amS are divided by 9.80665 only (49.03 → 5.0). All other values are used as stated.
-            double head = (isPressure ? (converter.A(parsed.Item1.Value) / 9806.65) : (normalized.Contains(Resources.Strings.amS()) ? (parsed.Item1.Value / 9.80665) : parsed.Item1.Value));
+            double head = (isPressure ? (converter.ConvertPressureFromInternal(parsed.Item1.Value) / 9806.65) : (normalized.Contains(Resources.Strings.amS()) ? (parsed.Item1.Value / 9.80665) : parsed.Item1.Value));
             // Zero or negative heads are skipped, so a later entry can still supply the value.
             if (head <= 0.0)
                 continue;
@@ -417,7 +417,7 @@ public sealed partial class ReportBuilder
                 string rawName;
                 try
                 {
-                    rawName = entry.Item2.A() ?? Resources.Strings.q();
+                    rawName = entry.Item2.DefinitionName ?? Resources.Strings.q();
                 }
                 catch
                 {
@@ -457,7 +457,7 @@ public sealed partial class ReportBuilder
             string rawName;
             try
             {
-                rawName = entry.Item2.A() ?? Resources.Strings.q();
+                rawName = entry.Item2.DefinitionName ?? Resources.Strings.q();
             }
             catch
             {
@@ -475,7 +475,7 @@ public sealed partial class ReportBuilder
                 {
                     // Values are multiplied by 3.6 when stored as a double with an aMI unit, after
                     // converter.a, or when the name contains aNC (2.5 → 9.0).
-                    double value = ((parsed.Item3 == Resources.Strings.alf() && parsed.Item2.Contains(Resources.Strings.aMI())) ? (converter.a(parsed.Item1.Value) * 3.6) : (normalized.Contains(Resources.Strings.aNC()) ? (parsed.Item1.Value * 3.6) : parsed.Item1.Value));
+                    double value = ((parsed.Item3 == Resources.Strings.alf() && parsed.Item2.Contains(Resources.Strings.aMI())) ? (converter.ConvertFlowFromInternal(parsed.Item1.Value) * 3.6) : (normalized.Contains(Resources.Strings.aNC()) ? (parsed.Item1.Value * 3.6) : parsed.Item1.Value));
                     if (isDirect)
                     {
                         velocity = value;
@@ -526,7 +526,7 @@ public sealed partial class ReportBuilder
         foreach (KeyValuePair<long, ClearanceResult> item in AlternateResults)
         {
             ClearanceResult value = item.Value;
-            ValueTuple<string, string> names = GetNames(value.A);
+            ValueTuple<string, string> names = GetNames(value.Element);
             // Rows are added only with a reason in b, or when the default velocity was used; the
             // latter show a range from defaultHeight to gou.
             string text = ((value.b != null) ? Catalog.UiText.Bracket(value.b) : (value.gow ? Catalog.UiText.FormatRange(defaultHeight, value.gou) : null));
@@ -537,7 +537,7 @@ public sealed partial class ReportBuilder
                     Id = item.Key,
                     Code = names.Item1,
                     Name = names.Item2,
-                    Kind = value.A.B() ?? Resources.Strings.Ke(),
+                    Kind = value.Element.CategoryDisplayName ?? Resources.Strings.Ke(),
                     Owner = value.gos ?? Resources.Strings.pw(),
                     Location = Resources.Strings.aNi(),
                     Remark = LookupName(item.Key),
@@ -552,7 +552,7 @@ public sealed partial class ReportBuilder
             Z element = null;
             try
             {
-                element = ((data?.accounts != null && data.accounts.ContainsKey(item2.Key)) ? data.accounts.a(item2.Key).A : null);
+                element = ((data?.accounts != null && data.accounts.ContainsKey(item2.Key)) ? data.accounts.Get(item2.Key).A : null);
             }
             catch { }
 
@@ -564,8 +564,8 @@ public sealed partial class ReportBuilder
                     Id = item2.Key,
                     Code = names2.Item1,
                     Name = names2.Item2,
-                    Kind = element.B() ?? Resources.Strings.Ke(),
-                    Owner = data.accounts.a(item2.Key).gpd ?? Resources.Strings.pw(),
+                    Kind = element.CategoryDisplayName ?? Resources.Strings.Ke(),
+                    Owner = data.accounts.Get(item2.Key).gpd ?? Resources.Strings.pw(),
                     Location = Resources.Strings.aNi(),
                     Remark = LookupName(item2.Key),
                     Region = Catalog.UiText.Bracket(Resources.Strings.aNJ())

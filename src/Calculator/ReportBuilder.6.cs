@@ -77,12 +77,12 @@ namespace Calculator
                 // builds.
                 try
                 {
-                    if(account.a==Resources.Strings.alj()&&account.gpm!=null)
+                    if(account.kind==Resources.Strings.alj()&&account.segment!=null)
                     {
                         double elevation=0;
                         try
                         {
-                            double?measured=TryGetNumeric(account.A,Resources.Strings.ama());
+                            double?measured=TryGetNumeric(account.Element,Resources.Strings.ama());
                             if(measured.HasValue)
                             {
                                 // Feet to millimetres, rounded to a whole number. If the reading
@@ -93,21 +93,21 @@ namespace Calculator
                         catch
                         {
                         }
-                        (string,string,double,double)cellKey=(account.gpd??Resources.Strings.q(),account.gpm.gop??Resources.Strings.q(),elevation,Math.Round(account.gpm.b*1000,1));
+                        (string,string,double,double)cellKey=(account.label??Resources.Strings.q(),account.segment.gop??Resources.Strings.q(),elevation,Math.Round(account.segment.b*1000,1));
                         double total;
                         // Cells sum C per owner, gop, elevation and b*1000 rounded to one decimal,
                         // e.g. b=0.02 keys as 20.0. The rounding lets nearly equal doubles share a
                         // cell.
-                        cellTotals[cellKey]=(cellTotals.TryGetValue(cellKey,out total)?total:0)+account.gpm.C;
+                        cellTotals[cellKey]=(cellTotals.TryGetValue(cellKey,out total)?total:0)+account.segment.C;
                     }
-                    else if(AlternateResults.ContainsKey(GetKey(account.A)))
+                    else if(AlternateResults.ContainsKey(GetKey(account.Element)))
                     {
-                        ClearanceResult group=AlternateResults.a(GetKey(account.A));
+                        ClearanceResult group=AlternateResults.Get(GetKey(account.Element));
                         // A row is added only if no existing row matches it in all eight fields,
                         // so duplicate groups appear once.
-                        if(!table.Rows.Any(row=>row.Item1==group.gor&&BuildDescription(group.A)==row.Item2&&(group.gos??Resources.Strings.q())==row.Item3&&group.got==row.Item4&&group.gou==row.Item5&&group.a==row.Item6&&group.gov==row.Item7&&group.gow==row.Item8))
+                        if(!table.Rows.Any(row=>row.Item1==group.gor&&BuildDescription(group.Element)==row.Item2&&(group.gos??Resources.Strings.q())==row.Item3&&group.got==row.Item4&&group.gou==row.Item5&&group.a==row.Item6&&group.gov==row.Item7&&group.gow==row.Item8))
                         {
-                            table.Rows.Add((group.gor,BuildDescription(group.A),group.gos??Resources.Strings.q(),group.got,group.gou,group.a,group.gov,group.gow));
+                            table.Rows.Add((group.gor,BuildDescription(group.Element),group.gos??Resources.Strings.q(),group.got,group.gou,group.a,group.gov,group.gow));
                         }
                     }
                     else
@@ -143,7 +143,7 @@ namespace Calculator
             {
                 // Six values: three from start, then three from end. Returns null if either end is
                 // missing or any read throws.
-                return start==null||end==null?null:new double[]{start.B(),start.b(),start.C(),end.B(),end.b(),end.C()};
+                return start==null||end==null?null:new double[]{start.OriginX,start.OriginY,start.OriginZ,end.OriginX,end.OriginY,end.OriginZ};
             }
             catch
             {
@@ -177,7 +177,7 @@ namespace Calculator
         {
             // The nonempty gqi map replaces data.accounts both for walking the chain here and for
             // resolving the source account further down.
-            var chain=CollectChain(edge.a,edge.gpw,2000,edge.gqi!=null&&edge.gqi.GetCount()>0?edge.gqi:null);
+            var chain=CollectChain(edge.parentKey,edge.childIndex,2000,edge.accounts!=null&&edge.accounts.GetCount()>0?edge.accounts:null);
             global::Catalog.Segment2 current=null;
             Delta lastSample=null;
             double lastStartY=0;
@@ -187,17 +187,17 @@ namespace Calculator
                 {
                     Account account=link.Item1;
                     Delta sample=link.Item2.HasValue&&link.Item2.Value<account.samples.Count?account.samples[link.Item2.Value]:null;
-                    double angle=sample!=null?sample.goz-account.gpi:0;
-                    double pressure=sample!=null?sample.B:0;
-                    double flow=sample!=null?sample.b:account.c;
+                    double angle=sample!=null?sample.height-account.height:0;
+                    double pressure=sample!=null?sample.loss:0;
+                    double flow=sample!=null?sample.pressure:account.pressure;
                     if(sample!=null)
                     {
                         lastSample=sample;
                     }
-                    long nodeId=account.A!=null?account.A.A():0;
-                    if(account.a==Resources.Strings.alj()&&account.gpm!=null)
+                    long nodeId=account.Element!=null?account.Element.Id:0;
+                    if(account.kind==Resources.Strings.alj()&&account.segment!=null)
                     {
-                        ApproachParameters approach=account.gpm;
+                        ApproachParameters approach=account.segment;
                         lastStartY=approach.B;
                         // Consecutive approach accounts merge into one segment only while the
                         // current segment has the same tag, StartY within 1e-06 and EndY within
@@ -207,7 +207,7 @@ namespace Calculator
                             double endX=0;
                             try
                             {
-                                double?measured=TryGetNumeric(account.A,Resources.Strings.ama());
+                                double?measured=TryGetNumeric(account.Element,Resources.Strings.ama());
                                 if(measured.HasValue)
                                 {
                                     // Converts feet to millimetres without rounding, e.g. 10 ft
@@ -219,14 +219,14 @@ namespace Calculator
                             catch
                             {
                             }
-                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),StartX=approach.A,StartY=approach.B,EndX=endX,EndY=approach.b*1000,Length=approach.D,Depth=approach.c,Temperature=account.c};
+                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),StartX=approach.A,StartY=approach.B,EndX=endX,EndY=approach.b*1000,Length=approach.D,Depth=approach.c,Temperature=account.pressure};
                             result.Segments.Add(current);
                         }
                         // Width and Height accumulate over every merged approach account. Flow
                         // keeps only the last account's value.
                         current.Width+=approach.C;
                         current.Height+=account.gpn.GetValueOrDefault();
-                        double[]vertex=ReadMeasures(account.gph,sample!=null?sample.A:null);
+                        double[]vertex=ReadMeasures(account.entry,sample!=null?sample.connector:null);
                         if(vertex!=null)
                         {
                             current.Vertices.Add(vertex);
@@ -236,26 +236,26 @@ namespace Calculator
                         current.Flow=flow;
                         current.NodeIds.Add(nodeId);
                     }
-                    else if(account.a==Resources.Strings.Io()||account.a==Resources.Strings.all()||account.gpk)
+                    else if(account.kind==Resources.Strings.Io()||account.kind==Resources.Strings.all()||account.isMarked)
                     {
                         // Each of these accounts gets its own segment and never merges with
                         // neighbours.
-                        string tag=account.a==Resources.Strings.Io()?Resources.Strings.Io():account.gpk?Resources.Strings.aNu():Resources.Strings.all();
-                        global::Catalog.Segment2 segment=new global::Catalog.Segment2{Tag=tag,Temperature=account.c,Flow=flow,Angle=angle,Pressure=pressure,NodeIds={nodeId}};
-                        double[]vertex=ReadMeasures(account.gph,sample!=null?sample.A:null);
+                        string tag=account.kind==Resources.Strings.Io()?Resources.Strings.Io():account.isMarked?Resources.Strings.aNu():Resources.Strings.all();
+                        global::Catalog.Segment2 segment=new global::Catalog.Segment2{Tag=tag,Temperature=account.pressure,Flow=flow,Angle=angle,Pressure=pressure,NodeIds={nodeId}};
+                        double[]vertex=ReadMeasures(account.entry,sample!=null?sample.connector:null);
                         if(vertex!=null)
                         {
                             segment.Vertices.Add(vertex);
                         }
                         if(tag==Resources.Strings.Io())
                         {
-                            double offset=account.gpp!=null?account.gpp.gre:0;
+                            double offset=account.flag!=null?account.flag.setHeight:0;
                             result.Offset+=offset;
                             segment.Group=Resources.Strings.aNV()+offset.ToString(Resources.Strings.aNR())+Resources.Strings.amU();
                         }
                         else if(tag==Resources.Strings.aNu())
                         {
-                            segment.Group=account.gpq!=null&&account.gpq.gro.Any(x=>x.a.HasValue)?Resources.Strings.aNW()+flow.ToString(Resources.Strings.aNR())+Resources.Strings.amU():Resources.Strings.aNv();
+                            segment.Group=account.batch!=null&&account.batch.limit.HasValue?Resources.Strings.aNW()+flow.ToString(Resources.Strings.aNR())+Resources.Strings.amU():Resources.Strings.aNv();
                         }
                         else
                         {
@@ -272,7 +272,7 @@ namespace Calculator
                         // that inherits the StartY of the last approach seen.
                         if(current==null||current.Tag!=Resources.Strings.aNU())
                         {
-                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),Temperature=account.c,StartY=lastStartY};
+                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),Temperature=account.pressure,StartY=lastStartY};
                             result.Segments.Add(current);
                         }
                         // Depth is taken from the first sample that has one, and later samples
@@ -282,7 +282,7 @@ namespace Calculator
                             current.Depth=sample.gpc.Value;
                         }
                         current.Height+=sample?.gpb??0;
-                        double[]vertex=ReadMeasures(account.gph,sample!=null?sample.A:null);
+                        double[]vertex=ReadMeasures(account.entry,sample!=null?sample.connector:null);
                         if(vertex!=null)
                         {
                             current.Vertices.Add(vertex);
@@ -295,13 +295,13 @@ namespace Calculator
                 }
             }
             // With no sampled account in the chain, Scale falls back to edge.D.
-            result.Scale=lastSample!=null?lastSample.b:edge.D;
+            result.Scale=lastSample!=null?lastSample.pressure:edge.Pressure;
             // A closing segment is added only when the last sample's goz differs from edge.gpx by
             // more than 1e-06, and its angle is that difference. It is added before naming, so it
             // gets a letter too.
-            if(lastSample!=null&&Math.Abs(lastSample.goz-edge.gpx)>1e-06)
+            if(lastSample!=null&&Math.Abs(lastSample.height-edge.height)>1e-06)
             {
-                result.Segments.Add(new global::Catalog.Segment2{Tag=Resources.Strings.aNx(),Angle=lastSample.goz-edge.gpx,Temperature=lastSample.b,Flow=edge.D,Group=Resources.Strings.aNY(),NodeIds={edge.A.A()}});
+                result.Segments.Add(new global::Catalog.Segment2{Tag=Resources.Strings.aNx(),Angle=lastSample.height-edge.height,Temperature=lastSample.pressure,Flow=edge.Pressure,Group=Resources.Strings.aNY(),NodeIds={edge.Element.Id}});
             }
             // Segments are named A-B, B-C and so on. The letter stops at Z, so from the 26th
             // segment every name is Z-Z.
@@ -312,13 +312,13 @@ namespace Calculator
                 letter=letter>='Z'?'Z':(char)(letter+1);
                 segment.Name=from+"-"+letter;
             }
-            global::Catalog.OrderedDictionary<long,Account>accounts=edge.gqi!=null&&edge.gqi.GetCount()>0?edge.gqi:data.accounts;
-            Account source=accounts.ContainsKey(edge.a)?accounts.a(edge.a):null;
+            global::Catalog.OrderedDictionary<long,Account>accounts=edge.accounts!=null&&edge.accounts.GetCount()>0?edge.accounts:data.accounts;
+            Account source=accounts.ContainsKey(edge.parentKey)?accounts.Get(edge.parentKey):null;
             result.Lower=edge.gqg;
             // Upper is 0 unless the source account exists and gpw is a valid sample index.
-            result.Upper=source!=null&&edge.gpw.HasValue&&edge.gpw.Value<source.samples.Count?source.samples[edge.gpw.Value].c:0;
+            result.Upper=source!=null&&edge.childIndex.HasValue&&edge.childIndex.Value<source.samples.Count?source.samples[edge.childIndex.Value].correction:0;
             // Example: D=10, Lower=2, Upper=3, E=1 gives Tolerance 6.
-            result.Tolerance=edge.D-result.Lower-result.Upper+edge.E;
+            result.Tolerance=edge.Pressure-result.Lower-result.Upper+edge.E;
             int firstIndex=result.Segments.FindIndex(x=>x.Tag==Resources.Strings.aNU());
             if(firstIndex>=0)
             {
@@ -340,7 +340,7 @@ namespace Calculator
             result.IsActive=computeAllocations;
             // Weight holds edge.b when allocations are computed and the last approach StartY
             // otherwise.
-            result.Weight=computeAllocations?edge.b:lastStartY;
+            result.Weight=computeAllocations?edge.allocated:lastStartY;
         }
 
         public List<global::Catalog.Point2>BuildRows()
@@ -352,24 +352,24 @@ namespace Calculator
             }
             foreach(Flag order in data.orders)
             {
-                if(order?.A!=null)
+                if(order?.Element!=null)
                 {
-                    Account account=data.accounts.ContainsKey(order.gqz)?data.accounts.a(order.gqz):null;
-                    var names=GetNames(order.A);
+                    Account account=data.accounts.ContainsKey(order.key)?data.accounts.Get(order.key):null;
+                    var names=GetNames(order.Element);
                     // Orders come first, then batches. The label falls back to F(), then to q.
-                    rows.Add(new global::Catalog.Point2{Id=order.A.A(),Label=string.IsNullOrEmpty(names.Item1)?order.A.F()??Resources.Strings.q():names.Item1,Name=account?.gpd??order.grb??Resources.Strings.q(),X=order.gre,Y=account?.c??order.b,Z=account?.D??0,Unit=(account?.c??order.b)< -1e-09?Resources.Strings.aNz():account?.gps??Resources.Strings.q(),Group=order.a??Resources.Strings.q(),IsVisible=order.grf});
+                    rows.Add(new global::Catalog.Point2{Id=order.Element.Id,Label=string.IsNullOrEmpty(names.Item1)?order.Element.Name??Resources.Strings.q():names.Item1,Name=account?.label??order.Label??Resources.Strings.q(),X=order.setHeight,Y=account?.pressure??order.pressure,Z=account?.D??0,Unit=(account?.pressure??order.pressure)< -1e-09?Resources.Strings.aNz():account?.status??Resources.Strings.q(),Group=order.system??Resources.Strings.q(),IsVisible=order.isDefault});
                 }
             }
             foreach(Batch batch in data.batches)
             {
-                if(batch?.A!=null)
+                if(batch?.Element!=null)
                 {
-                    Account account=data.accounts.ContainsKey(batch.grh)?data.accounts.a(batch.grh):null;
-                    var names=GetNames(batch.A);
-                    double value=account?.c??batch.grm;
+                    Account account=data.accounts.ContainsKey(batch.key)?data.accounts.Get(batch.key):null;
+                    var names=GetNames(batch.Element);
+                    double value=account?.pressure??batch.pressure;
                     // Weight is the smallest gro weight, or the value itself when gro is empty.
-                    double weight=batch.gro.Count>0?batch.gro.Min(x=>x.weight):value;
-                    rows.Add(new global::Catalog.Point2{Id=batch.A.A(),Label=string.IsNullOrEmpty(names.Item1)?batch.A.F()??Resources.Strings.q():names.Item1,Name=account?.gpd??batch.grj??Resources.Strings.q(),IsSelected=true,Value=value,Limit=batch.grk,Weight=weight,Unit=account?.gps??Resources.Strings.q(),Group=batch.a??Resources.Strings.q(),Category=batch.B??Resources.Strings.q(),IsVisible=batch.grl,IsLocked=batch.gro.Any(x=>x.A>0)});
+                    double weight=batch.points.Count>0?batch.points.Min(x=>x.weight):value;
+                    rows.Add(new global::Catalog.Point2{Id=batch.Element.Id,Label=string.IsNullOrEmpty(names.Item1)?batch.Element.Name??Resources.Strings.q():names.Item1,Name=account?.label??batch.name??Resources.Strings.q(),IsSelected=true,Value=value,Limit=batch.limit,Weight=weight,Unit=account?.status??Resources.Strings.q(),Group=batch.system??Resources.Strings.q(),Category=batch.limitSource??Resources.Strings.q(),IsVisible=batch.missingLimit,IsLocked=batch.points.Any(x=>x.correction!=0)});
                 }
             }
             return rows;
@@ -387,9 +387,9 @@ namespace Calculator
                 try
                 {
                     // Case-insensitive substring match on gps. An account that throws is skipped.
-                    if(account?.A!=null&&(account.gps??Resources.Strings.q()).IndexOf(Resources.Strings.anA(),StringComparison.OrdinalIgnoreCase)>=0)
+                    if(account?.Element!=null&&(account.status??Resources.Strings.q()).IndexOf(Resources.Strings.anA(),StringComparison.OrdinalIgnoreCase)>=0)
                     {
-                        matches.Add((account.A.A(),DescribeNode(account.A),account.gpd??Resources.Strings.q(),account.a??Resources.Strings.q(),account.E));
+                        matches.Add((account.Element.Id,DescribeNode(account.Element),account.label??Resources.Strings.q(),account.kind??Resources.Strings.q(),account.E));
                     }
                 }
                 catch
@@ -436,9 +436,9 @@ namespace Calculator
             }
             foreach(var bucket in data.buckets.Where(HasEntryWithKey).OrderBy(x=>x.Key))
             {
-                Account account=data.accounts.a(bucket.Key);
-                var names=GetNames(account.A);
-                headers.Add(new global::Catalog.RecordHeader{Id=bucket.Key,Code=names.Item1,Name=names.Item2,Kind=account.A.B()??Resources.Strings.Ke(),Owner=account.gpd,Location=Resources.Strings.anb(),Region=bucket.Value.items.Count+Resources.Strings.anC()});
+                Account account=data.accounts.Get(bucket.Key);
+                var names=GetNames(account.Element);
+                headers.Add(new global::Catalog.RecordHeader{Id=bucket.Key,Code=names.Item1,Name=names.Item2,Kind=account.Element.CategoryDisplayName??Resources.Strings.Ke(),Owner=account.label,Location=Resources.Strings.anb(),Region=bucket.Value.items.Count+Resources.Strings.anC()});
             }
             headers.AddRange(GetGroupedEntries());
             headers.AddRange(ToReportEntries());
@@ -454,7 +454,7 @@ namespace Calculator
                 return headers;
             }
 
-            foreach (var group in data.positions.Values().Where(x => x != null && x.A != null).GroupBy(x => x.gqz).OrderBy(g => g.Key))
+            foreach (var group in data.positions.Values().Where(x => x != null && x.Element != null).GroupBy(x => x.key).OrderBy(g => g.Key))
             {
                 // A group without any non-positive item produces no entry. The first such item
                 // supplies the names and kind.
@@ -507,7 +507,7 @@ namespace Calculator
         {
             // Combines account keys, position gqz and accepted ids, keeping positive values once
             // each.
-            return data==null?new List<long>():data.accounts.Keys().Concat(data.positions.Values().Select(x=>x.gqz)).Concat(accepted.Select(x=>x.A)).Where(x=>x>0).Distinct().ToList();
+            return data==null?new List<long>():data.accounts.Keys().Concat(data.positions.Values().Select(x=>x.key)).Concat(accepted.Select(x=>x.A)).Where(x=>x>0).Distinct().ToList();
         }
 
         public static string FormatList(int count, IEnumerable<string> names)

@@ -40,7 +40,7 @@ namespace Calculator
                     int[] indices = (isDefault ? DefaultCategory.Item3 : Categories.First(matcher.MatchesTupleKey).Item3);
                     SampleResult result = new SampleResult
                     {
-                        Id = value.Element.GetId(),
+                        Id = value.Element.Id,
                         Label = names.Item1,
                         Unit = names.Item2
                     };
@@ -48,13 +48,13 @@ namespace Calculator
                     // The code comes from the anchor label when it is non-empty. Otherwise it
                     // falls back to the first name, then the mark, then Strings.sk() followed by
                     // the id.
-                    if (ExtractLabel(value.Anchor, value.Element).Length <= 0)
+                    if (ExtractLabel(value.connector, value.Element).Length <= 0)
                     {
-                        code = (string.IsNullOrEmpty(names.Item1) ? (value.Element.GetMark() ?? (Strings.sk() + value.Element.GetId())) : names.Item1);
+                        code = (string.IsNullOrEmpty(names.Item1) ? (value.Element.GetBuiltInParameter("ALL_MODEL_MARK")?.AsString() ?? (Strings.sk() + value.Element.Id)) : names.Item1);
                     }
                     else
                     {
-                        code = ExtractLabel(value.Anchor, value.Element);
+                        code = ExtractLabel(value.connector, value.Element);
                     }
                     result.Code = code;
                     result.Description = entry.Key.Item2 ?? value.Description ?? Strings.q();
@@ -74,31 +74,31 @@ namespace Calculator
                     {
                         // If the location lookup fails, Note is left as Strings.q() and the row is
                         // still built.
-                        result.Note = ((value.Anchor != null) ? GetLocationKey(value.Anchor) : Strings.q());
+                        result.Note = ((value.connector != null) ? GetLocationKey(value.connector) : Strings.q());
                     }
                     catch
                     {
                         result.Note = Strings.q();
                     }
-                    result.Reference = ExtractLabel(value.Anchor, value.Element);
+                    result.Reference = ExtractLabel(value.connector, value.Element);
                     try
                     {
                         HashSet<long> seen = new HashSet<long>();
                         // The chain walk is capped at 2000 steps. An empty path is passed as null,
                         // so it is treated the same as having no path. The seen set keeps each
                         // element id once.
-                        foreach ((Account, int?) item in CollectChain(value.StartId, value.TargetId, 2000, (value.Path != null && value.Path.GetCount() > 0) ? value.Path : null))
+                        foreach ((Account, int?) item in CollectChain(value.parentKey, value.TargetId, 2000, (value.accounts != null && value.accounts.GetCount() > 0) ? value.accounts : null))
                         {
-                            if (item.Item1?.Element != null && seen.Add(item.Item1.Element.GetId()))
+                            if (item.Item1?.Element != null && seen.Add(item.Item1.Element.Id))
                             {
-                                result.SampleIds.Add(item.Item1.Element.GetId());
+                                result.SampleIds.Add(item.Item1.Element.Id);
                             }
                         }
                         // A negative or out-of-range PairIndex means no pair. When a pair exists,
                         // its owner goes first in SampleIds.
-                        if (value.PairIndex >= 0 && value.PairIndex < accepted.Count && accepted[value.PairIndex].owner != null && seen.Add(accepted[value.PairIndex].owner.GetId()))
+                        if (value.sourceIndex >= 0 && value.sourceIndex < accepted.Count && accepted[value.sourceIndex].owner != null && seen.Add(accepted[value.sourceIndex].owner.Id))
                         {
-                            result.SampleIds.Insert(0, accepted[value.PairIndex].owner.GetId());
+                            result.SampleIds.Insert(0, accepted[value.sourceIndex].owner.Id);
                         }
                         // The result's own id goes last unless the chain already added it.
                         if (seen.Add(result.Id))
@@ -154,10 +154,10 @@ namespace Calculator
             {
                 try
                 {
-                    ParameterValue parameter = element.LookupParameter(name);
-                    if (parameter != null && !string.IsNullOrEmpty(parameter.AsText()))
+                    Catalog.a parameter = element.LookupParameter(name);
+                    if (parameter != null && !string.IsNullOrEmpty(parameter.AsString()))
                     {
-                        list.Add(parameter.AsText());
+                        list.Add(parameter.AsString());
                     }
                 }
                 catch
@@ -173,7 +173,7 @@ namespace Calculator
         /// </summary>
         private void AssignPairs()
         {
-            OrderedDictionary<long, (Z Root, string Kind, List<Obstacle> Links)> sources = new OrderedDictionary<long, (Z Root, string Kind, List<Obstacle> Links)>();
+            OrderedDictionary<long, (Z Root, string Kind, List<Catalog.A> Links)> sources = new OrderedDictionary<long, (Z Root, string Kind, List<Catalog.A> Links)>();
             IEnumerable<string> enumerable = NameSetE;
             IEnumerable<string> second = new string[1]
             {
@@ -185,7 +185,7 @@ namespace Calculator
                 {
                     // A source found under several names keeps the status from the first name that
                     // found it.
-                    if (!source.IsValid() || sources.ContainsKey(GetKey(source)))
+                    if (!source.IsFamilyInstance || sources.ContainsKey(GetKey(source)))
                     {
                         continue;
                     }
@@ -197,7 +197,7 @@ namespace Calculator
                     }
                 }
             }
-            List<(long Key, Z Root, List<Obstacle> Links)> list = new List<(long Key, Z Root, List<Obstacle> Links)>();
+            List<(long Key, Z Root, List<Catalog.A> Links)> list = new List<(long Key, Z Root, List<Catalog.A> Links)>();
             Dictionary<long, string> dictionary = new Dictionary<long, string>();
             HashSet<long> knownKeys = new HashSet<long>(sources.Keys());
 
@@ -213,7 +213,7 @@ namespace Calculator
                 long key = current.Key;
                 filter.Root = current.Value.Item1;
                 string kind = current.Value.Item2;
-                List<Obstacle> links = current.Value.Item3;
+                List<Catalog.A> links = current.Value.Item3;
                 string text = ((kind == Strings.aKU()) ? Strings.anj() : Strings.zt());
                 // Sources with a restricted name that are not the main id are only counted, never
                 // paired.
@@ -231,7 +231,7 @@ namespace Calculator
                 }
                 var (candidates, note, tagged, blocking) = SplitObstacleGroups(filter.Root, kind == Strings.aKU(), links, knownKeys);
                 filter.Candidates = candidates;
-                List<Obstacle> filtered = FilterCandidates(filter.Root, kind == Strings.aKU(), links);
+                List<Catalog.A> filtered = FilterCandidates(filter.Root, kind == Strings.aKU(), links);
                 // The candidate-set mismatch and the varying-height checks are exclusive. Heights
                 // are compared only when both candidate sets agree.
                 if (filtered.Count != filter.Candidates.Count || filtered.Any(filter.NotInCandidates))
@@ -272,13 +272,13 @@ namespace Calculator
                     }
                     continue;
                 }
-                foreach (Obstacle obstacle in blocking)
+                foreach (Catalog.A obstacle in blocking)
                 {
                     Z host = null;
                     // Only the host of the first filtered parent is used.
-                    foreach (Obstacle parent in GetFilteredParents(obstacle))
+                    foreach (Catalog.A parent in GetFilteredParents(obstacle))
                     {
-                        host = parent.GetHost();
+                        host = parent.Owner;
                         break;
                     }
                     string obstacleName = GetNameOrEmpty(obstacle);
@@ -309,7 +309,7 @@ namespace Calculator
             {
                 long key = list[i].Item1;
                 Z element = list[i].Item2;
-                List<Obstacle> links = list[i].Item3;
+                List<Catalog.A> links = list[i].Item3;
                 double? flow = null;
                 string flowSource = Strings.q();
                 string description = DescribeEntry(element);

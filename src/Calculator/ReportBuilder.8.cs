@@ -54,7 +54,7 @@ public sealed partial class ReportBuilder
                 foreach (Catalog.A connector in GetFilteredParents(current.Item1))
                 {
                     ValidityFilter filter = new ValidityFilter { Resolver = resolver, Reference = connector };
-                    Z element = connector.GetOwner();
+                    Z element = connector.Owner;
                     long key = GetKey(element);
 
                     // Connectors matching the token list are recorded and the walk stops there; no
@@ -79,7 +79,7 @@ public sealed partial class ReportBuilder
                     // kept only when it is Ij or akw, and anything else falls back to pw.
                     string classification = !string.IsNullOrEmpty(mappedClass) ? mappedClass : nameClass == Resources.Strings.Ij() || nameClass == Resources.Strings.akw() ? nameClass : Resources.Strings.pw();
                     (string, string, string) entryKey = (locationKey, classification, system);
-                    resolver.SourceLists.entryCounts.Set(entryKey, resolver.SourceLists.entryCounts.GetValueOrDefault(entryKey, 0) + 1);
+                    resolver.SourceLists.pairCounts.Set(entryKey, resolver.SourceLists.pairCounts.GetValueOrDefault(entryKey, 0) + 1);
 
                     // Excluded devices end the walk: they become terminal edges in positionList
                     // and are never expanded. A mismatch note is written only when the device's
@@ -91,7 +91,7 @@ public sealed partial class ReportBuilder
                             resolver.SourceLists.mismatchNotes.Add(Resources.Strings.anU() + this.BuildDescription(element) + Resources.Strings.anu() + category + Resources.Strings.anV() + locationKey + Resources.Strings.anv() + system + Resources.Strings.anW() + system + Resources.Strings.F());
                         resolver.SourceLists.positionList.Add(new Edge2
                         {
-                            element = element,
+                            Element = element,
                             key = key,
                             system = system,
                             sourceIndex = sourceIndex,
@@ -104,11 +104,11 @@ public sealed partial class ReportBuilder
                     else if (resolver.Links.ContainsKey(key))
                     {
                         resolver.SourceLists.names.Add(Resources.Strings.anw() + this.BuildDescription(element));
-                        resolver.SourceLists.loops.Add((sourceIndex, key));
+                        resolver.SourceLists.ranks.Add((sourceIndex, key));
                     }
                     else if (key == GetKey(source.owner))
                     {
-                        resolver.SourceLists.returnsToSource.Add(sourceIndex);
+                        resolver.SourceLists.seenIndexes.Add(sourceIndex);
                     }
                     else if (this.excludedIds.Contains(key))
                     {
@@ -129,7 +129,7 @@ public sealed partial class ReportBuilder
                         {
                             Account node = new()
                             {
-                                element = element,
+                                Element = element,
                                 system = system,
                                 sourceIndex = sourceIndex,
                                 parentKey = current.Item3,
@@ -245,8 +245,8 @@ public sealed partial class ReportBuilder
                       NumberFormatter.RoundToDigits(edge.connector.GetZ(), 5) + 0d);
             // Flow values are stored on every edge, including duplicates, before the duplicate
             // check below.
-            var (flow, flowSource, nominalValue, flowNote) = ResolveFlowValues(edge.element, edge.connector, edge.system);
-            edge.flow = flow;
+            var (flow, flowSource, nominalValue, flowNote) = ResolveFlowValues(edge.Element, edge.connector, edge.system);
+            edge.Flow = flow;
             edge.flowSource = flowSource;
             edge.nominalValue = nominalValue;
             edge.flowNote = flowNote;
@@ -255,7 +255,7 @@ public sealed partial class ReportBuilder
             if (!seenPositions.Add(position)) continue;
             if (this.computeAllocations)
             {
-                var sizing = ResolveSizeAndSource(edge.element, edge.flow, edge.connector, edge.system);
+                var sizing = ResolveSizeAndSource(edge.Element, edge.Flow, edge.connector, edge.system);
                 edge.hasAllocation = true;
                 edge.allocated = sizing.Item1;
                 edge.sizeKey = sizing.Item2;
@@ -280,8 +280,8 @@ public sealed partial class ReportBuilder
                     }
                 }
                 if (!string.IsNullOrEmpty(sizing.Item4))
-                    resolver.SourceLists.clearanceNotes.Set((edge.key, edge.system),
-                        this.BuildDescription(edge.element) + Resources.Strings.sS() + edge.system + Resources.Strings.aOG() + sizing.Item4);
+                    resolver.SourceLists.notes.Set((edge.key, edge.system),
+                        this.BuildDescription(edge.Element) + Resources.Strings.sS() + edge.system + Resources.Strings.aOG() + sizing.Item4);
                 // Only positive allocations are rolled up the parent chain.
                 if (edge.allocated > 0d)
                 {
@@ -300,21 +300,21 @@ public sealed partial class ReportBuilder
             }
             // Edges with zero or negative flow are reported and take no part in the flow roll-up;
             // their allocation has already been rolled up above.
-            if (edge.flow <= 0d)
+            if (edge.Flow <= 0d)
             {
-                resolver.SourceLists.zeroFlowNotes.Set((edge.key, edge.system),
-                    this.BuildDescription(edge.element) + Resources.Strings.sS() + edge.system + Resources.Strings.ss());
+                resolver.SourceLists.statuses.Set((edge.key, edge.system),
+                    this.BuildDescription(edge.Element) + Resources.Strings.sS() + edge.system + Resources.Strings.ss());
                 continue;
             }
             long flowAncestor = edge.parentKey;
             while (resolver.Links.ContainsKey(flowAncestor))
             {
-                accumulatedCosts.Set(flowAncestor, accumulatedCosts.GetValueOrDefault(flowAncestor, 0d) + edge.flow);
+                accumulatedCosts.Set(flowAncestor, accumulatedCosts.GetValueOrDefault(flowAncestor, 0d) + edge.Flow);
                 flowAncestor = resolver.Links.Get(flowAncestor).parentKey;
             }
             // The loop stops at the first key without a node; it is credited as well, which is how
             // source totals end up under the source owner's key.
-            accumulatedCosts.Set(flowAncestor, accumulatedCosts.GetValueOrDefault(flowAncestor, 0d) + edge.flow);
+            accumulatedCosts.Set(flowAncestor, accumulatedCosts.GetValueOrDefault(flowAncestor, 0d) + edge.Flow);
         }
         // Perda de carga + vazão acumulada por grupo
         foreach (var nodeKey in resolver.SourceLists.accountIds)
@@ -323,19 +323,19 @@ public sealed partial class ReportBuilder
             if (node.kind == Resources.Strings.all())
             {
                 double flow = accumulatedCosts.GetValueOrDefault(nodeKey, 0d);
-                resolver.SourceLists.flowSummaries.Set(nodeKey, (flow, ComputeVelocityFactor(nodeKey, flow), Resources.Strings.aOg()));
+                resolver.SourceLists.extents.Set(nodeKey, (flow, ComputeVelocityFactor(nodeKey, flow), Resources.Strings.aOg()));
                 long? routeAncestor = resolver.FindAncestorWithRoute(node.parentKey);
-                resolver.SourceLists.branchNotes.Add(Resources.Strings.anZ() + this.BuildDescription(node.element) + Resources.Strings.aOH() + FormatValue(flow, 2) + Resources.Strings.aOh() + (routeAncestor.HasValue ? FormatValue(GetValueOrZero(resolver.Links.Get(routeAncestor.Value).element), 2) : Resources.Strings.pw()));
+                resolver.SourceLists.branchNotes.Add(Resources.Strings.anZ() + this.BuildDescription(node.Element) + Resources.Strings.aOH() + FormatValue(flow, 2) + Resources.Strings.aOh() + (routeAncestor.HasValue ? FormatValue(GetValueOrZero(resolver.Links.Get(routeAncestor.Value).Element), 2) : Resources.Strings.pw()));
             }
             else if (node.kind == Resources.Strings.Io())
             {
                 double flow = accumulatedCosts.GetValueOrDefault(nodeKey, 0d);
-                resolver.SourceLists.flowSummaries.Set(nodeKey, (flow, ComputeVelocityFactor(nodeKey, flow), Resources.Strings.aOI()));
+                resolver.SourceLists.extents.Set(nodeKey, (flow, ComputeVelocityFactor(nodeKey, flow), Resources.Strings.aOI()));
             }
-            else if (node.kind == Resources.Strings.alk() && !NameSetH.Contains(GetKind(node.element)) && !IsExcludedDevice(node.element))
+            else if (node.kind == Resources.Strings.alk() && !NameSetH.Contains(GetKind(node.Element)) && !IsExcludedDevice(node.Element))
             {
                 double flow = accumulatedCosts.GetValueOrDefault(nodeKey, 0d);
-                resolver.SourceLists.flowSummaries.Set(nodeKey, (flow, ComputeVelocityFactor(nodeKey, flow), Resources.Strings.aOi()));
+                resolver.SourceLists.extents.Set(nodeKey, (flow, ComputeVelocityFactor(nodeKey, flow), Resources.Strings.aOi()));
             }
         }
         // For each source this reads the total credited to its owner key by the roll-up above.
@@ -344,7 +344,7 @@ public sealed partial class ReportBuilder
             double flow = accumulatedCosts.GetValueOrDefault(GetKey(source.owner), 0d);
             source.totalFlow = flow;
             source.velocityFactor = ComputeVelocityFactor(GetKey(source.owner), flow);
-            resolver.SourceLists.flowSummaries.Set(GetKey(source.owner), (flow, source.velocityFactor.Value, Resources.Strings.aOJ()));
+            resolver.SourceLists.extents.Set(GetKey(source.owner), (flow, source.velocityFactor.Value, Resources.Strings.aOJ()));
         }
 
         // Carga nos Pipe Segments
@@ -364,7 +364,7 @@ public sealed partial class ReportBuilder
             this.currentVariant = node.system;
             node.inletHead = inletHead;
             node.pressure = inletHead - node.height;
-            var element = node.element;
+            var element = node.Element;
             if (node.kind == Resources.Strings.alj())
             {
                 var segment = this.GetPipeSegment(element, node.system);
@@ -375,13 +375,13 @@ public sealed partial class ReportBuilder
                 if (this.includeTopLevelSetup && !resolver.Links.ContainsKey(node.parentKey))
                 {
                     node.setupFactor = 1d;
-                    setupLoss = 1d * segment.unitLoss;
+                    setupLoss = 1d * segment.c;
                 }
                 foreach (var sample in node.samples)
                 {
                     // Example: unitLoss 0.2, quantity 5 and a setup loss of 0.2 give a sample loss
                     // of 1.2.
-                    sample.loss = segment.unitLoss * segment.quantity + setupLoss;
+                    sample.loss = segment.c * segment.C + setupLoss;
                     sample.note = setupLoss != 0d ? Resources.Strings.aOj() + FormatValue(1d, 2) + Resources.Strings.aOK() + FormatValue(setupLoss, 4) + Resources.Strings.amU() : Resources.Strings.q();
                 }
             }
@@ -391,7 +391,7 @@ public sealed partial class ReportBuilder
                 double flow = this.accumulatedCosts.GetValueOrDefault(nodeKey, 0d);
                 double velocityFactor = this.ComputeVelocityFactor(nodeKey, flow);
                 long? routeAncestor = resolver.FindAncestorWithRoute(node.parentKey);
-                var mainRun = resolver.BuildRouteSummary(routeAncestor.HasValue ? resolver.Links.Get(routeAncestor.Value).element : null, Resources.Strings.TQ(), velocityFactor);
+                var mainRun = resolver.BuildRouteSummary(routeAncestor.HasValue ? resolver.Links.Get(routeAncestor.Value).Element : null, Resources.Strings.TQ(), velocityFactor);
                 var (reading, readingLabel) = this.FindReading(element, this.lineCodes);
                 double reserve;
                 string reserveSource;
@@ -407,9 +407,9 @@ public sealed partial class ReportBuilder
                 }
                 var annotation = new Annotation
                 {
-                    element = element,
+                    Element = element,
                     role = role,
-                    label = label,
+                    Label = label,
                     flow = flow,
                     velocityFactor = velocityFactor,
                     mainRun = mainRun,
@@ -445,14 +445,14 @@ public sealed partial class ReportBuilder
                 double flow = this.accumulatedCosts.GetValueOrDefault(nodeKey, 0d);
                 var flag = new Flag
                 {
-                    element = element,
+                    Element = element,
                     key = nodeKey,
                     sourceIndex = node.sourceIndex,
                     system = node.system,
                     flow = flow,
                     velocityFactor = this.ComputeVelocityFactor(nodeKey, flow),
                     setHeight = labels.Item1.GetValueOrDefault(),
-                    label = labels.Item2,
+                    Label = labels.Item2,
                     isDefault = !labels.Item1.HasValue,
                     pressure = node.pressure,
                     note = labels.Item4
@@ -482,7 +482,7 @@ public sealed partial class ReportBuilder
                     if (!string.IsNullOrEmpty(computed.Item3)) this.namesById.Set(nodeKey, this.BuildDescription(element) + Resources.Strings.sM() + computed.Item3 + Resources.Strings.aOS());
                     var mainSource = this.FindMainSource(sample.connector, node.system, 8);
                     var segment = mainSource != null ? this.GetPipeSegment(mainSource, node.system) : inheritedSegment;
-                    double unitLoss = segment != null ? segment.unitLoss : 0d;
+                    double unitLoss = segment != null ? segment.c : 0d;
                     sample.note = (string.IsNullOrEmpty(computed.Item2) ? Resources.Strings.aOs() : computed.Item2) + (mainSource != null ? Resources.Strings.q() : Resources.Strings.aOT());
                     // The setup term adds exactly 1 to the factor, so the extra computed later is
                     // 1 here and 0 otherwise.
@@ -500,16 +500,16 @@ public sealed partial class ReportBuilder
                         var result = BuildHeightResult(element, node.system, segment, unitLoss);
                         this.AlternateResults.Set(nodeKey, result);
                         double extra = factor - computed.Item1;
-                        if (result.error == null)
+                        if (result.b == null)
                         {
                             this.namesById.Remove(nodeKey);
-                            sample.loss = result.value + extra * unitLoss;
+                            sample.loss = result.gou + extra * unitLoss;
                             // The factor is derived back from the loss. Example: result value 0.6,
                             // extra 1, unitLoss 0.2 gives loss 0.8 and factor 4; a near-zero unit
                             // loss keeps the plain factor to avoid dividing by it.
                             sample.factor = unitLoss > 1e-12 ? sample.loss / unitLoss : factor;
                         }
-                        sample.note = result.description + (extra > 0d ? Resources.Strings.aOt() + FormatValue(extra, 2) + Resources.Strings.EI() : Resources.Strings.q()) + (mainSource != null ? Resources.Strings.q() : Resources.Strings.aOT());
+                        sample.note = result.B + (extra > 0d ? Resources.Strings.aOt() + FormatValue(extra, 2) + Resources.Strings.EI() : Resources.Strings.q()) + (mainSource != null ? Resources.Strings.q() : Resources.Strings.aOT());
                     }
                 }
                 if (node.isMarked)
@@ -529,7 +529,7 @@ public sealed partial class ReportBuilder
                     }
                     var batch = new Batch
                     {
-                        element = element,
+                        Element = element,
                         key = nodeKey,
                         sourceIndex = node.sourceIndex,
                         system = node.system,
@@ -587,14 +587,14 @@ public sealed partial class ReportBuilder
             var correction = parent == null ? 0d : parent.samples[edge.childIndex.Value].totalCorrection;
             var staticCorrection = parent == null ? 0d : parent.samples[edge.childIndex.Value].totalStaticCorrection;
             edge.inheritedGain = gain;
-            edge.pressure = head - edge.height;
+            edge.Pressure = head - edge.height;
             edge.staticPressure = source.score + gain + staticCorrection - edge.height;
             // The path loss is recovered by removing gains and corrections from the head drop.
             // Example: score 40, gain 5, correction -2 and head 30 give a loss of 13.
-            edge.loss = source.score + gain + correction - head;
+            edge.HeadLoss = source.score + gain + correction - head;
             var positionKey = (edge.key, edge.system);
             // For each (key, system), only the edge with the lowest pressure is kept.
-            if (!resolver.SourceLists.positions.ContainsKey(positionKey) || edge.pressure < resolver.SourceLists.positions.Get(positionKey).pressure)
+            if (!resolver.SourceLists.positions.ContainsKey(positionKey) || edge.Pressure < resolver.SourceLists.positions.Get(positionKey).Pressure)
                 resolver.SourceLists.positions.Set(positionKey, edge);
         }
 
@@ -615,28 +615,28 @@ public sealed partial class ReportBuilder
         foreach (long nodeKey in resolver.SourceLists.accountIds)
         {
             var node = resolver.Links.Get(nodeKey);
-            var element = node.element;
+            var element = node.Element;
             string kind = GetKind(element);
             // Only straight segments and non-excluded alk nodes of kind yF or yd are grouped.
             if (node.kind != Resources.Strings.alj() && !(node.kind == Resources.Strings.alk() && (kind == Resources.Strings.yF() || kind == Resources.Strings.yd()) && !this.IsExcludedCached(element)))
                 continue;
             var branches = GetFilteredChildren(element).Where(Helpers.Instance.IsBranchTarget).ToList();
             if (branches.Count == 0) continue;
-            resolver.SourceLists.buckets.GetOrAdd(nodeKey, new Bucket { ownerKey = nodeKey }).items = branches;
+            resolver.SourceLists.buckets.GetOrAdd(nodeKey, new Bucket { key = nodeKey }).items = branches;
             // A node with no terminals below it passes its bucket up through ancestors that also
             // have none; GetOrAdd keeps the first owner, and the walk stops at the first ancestor
             // with terminals.
             if (resolver.GetDepth(nodeKey) != 0) continue;
             for (long ancestor = node.parentKey; resolver.Links.ContainsKey(ancestor) && resolver.GetDepth(ancestor) == 0; ancestor = resolver.Links.Get(ancestor).parentKey)
-                resolver.SourceLists.buckets.GetOrAdd(ancestor, new Bucket { ownerKey = nodeKey });
+                resolver.SourceLists.buckets.GetOrAdd(ancestor, new Bucket { key = nodeKey });
         }
 
         // Índices de roll-up
-        resolver.SourceLists.flowTotals = new Dictionary<long, double>(accumulatedCosts
+        resolver.SourceLists.flows = new Dictionary<long, double>(accumulatedCosts
                           .ToDictionary(entry => entry.Key, entry => entry.Value));
-        resolver.SourceLists.usageTotals = accumulatedUsage
+        resolver.SourceLists.lengths = accumulatedUsage
                           .ToDictionary(entry => entry.Key, entry => entry.Value);
-        resolver.SourceLists.fittingCounts = fittingCountById
+        resolver.SourceLists.tallies = fittingCountById
                           .ToDictionary(entry => entry.Key, entry => entry.Value);
 
         return resolver.SourceLists;
@@ -656,7 +656,7 @@ public sealed partial class ReportBuilder
         {
             foreach (Catalog.A connector in GetFilteredParents(queue.Dequeue()))
             {
-                Z element = connector.GetOwner();
+                Z element = connector.Owner;
                 long key = GetKey(element);
                 if (key != sourceKey && !reached.Contains(key) && !this.excludedIds.Contains(key) && !MatchesTokenList(connector) && !this.IsExcludedDevice(element) && (GetKind(element) != Resources.Strings.yg() || this.IsExcludedCached(element)))
                 {
@@ -675,7 +675,7 @@ public sealed partial class ReportBuilder
     private static Z GetFirstPart(Catalog.A connector)
     {
         // Returns the owner of the first filtered parent, or null when there is none.
-        foreach (Catalog.A linked in GetFilteredParents(connector)) return linked.GetOwner();
+        foreach (Catalog.A linked in GetFilteredParents(connector)) return linked.Owner;
         return null;
     }
 }

@@ -20,7 +20,7 @@ namespace Calculator
 				dbb.Request = this.accepted[i];
 				if (dbb.Request.holdings.Count >= 2)
 				{
-					List<HashSet<long>> list = Enumerable.ToList<HashSet<long>>(Enumerable.Select<global::Catalog.Component, HashSet<long>>(dbb.Request.holdings, dbb.CollectVisited));
+					List<HashSet<long>> list = Enumerable.ToList<HashSet<long>>(Enumerable.Select<global::Catalog.A, HashSet<long>>(dbb.Request.holdings, dbb.CollectVisited));
 					List<int> list2 = Enumerable.Range(0, dbb.Request.holdings.Count).ToList<int>();
 					dbb.Parents = new List<int>(list2);
 					foreach (int num in list2)
@@ -98,7 +98,7 @@ namespace Calculator
 							// passes. Routes without a group go in unchanged.
 							dbd.ExcludedValue = dbd.ExcludedValues[v % dbd.ExcludedValues.Count];
 							ReportBuilder.Index czm2 = czm.Clone();
-							czm2.holdings = Enumerable.ToList<global::Catalog.Component>(Enumerable.Where<global::Catalog.Component>(czm.holdings, dbd.IsAllowed));
+							czm2.holdings = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(czm.holdings, dbd.IsAllowed));
 							list5.Add(czm2);
 						}
 						else
@@ -125,12 +125,12 @@ namespace Calculator
 						{
 							dictionary[keyValuePair.Key] = (dictionary2 = new Dictionary<int, double>());
 						}
-						dictionary2[v3] = czl.Value;
+						dictionary2[v3] = czl.Pressure;
 						// For each position key the lowest Value across passes wins. A value must
 						// undercut the kept one by more than 1E-12, so near ties keep the earlier
 						// pass. Every pass's value is still stored in dictionary, which becomes
 						// flowTable.
-						if (!g2.ContainsKey(keyValuePair.Key) || czl.Value < g2.Get(keyValuePair.Key).Value - 1E-12)
+						if (!g2.ContainsKey(keyValuePair.Key) || czl.Pressure < g2.Get(keyValuePair.Key).Pressure - 1E-12)
 						{
 							g2.Set(keyValuePair.Key, czl);
 						}
@@ -152,17 +152,17 @@ namespace Calculator
 							idBox.Id = enumerator9.Current;
 							ReportBuilder.Account czk = recordRef.Record.accounts.Get(idBox.Id);
 							double num5;
-							num5 = (recordRef.Record.baseLoads.TryGetValue(idBox.Id, out num5) ? num5 : 0.0);
+							num5 = (recordRef.Record.flows.TryGetValue(idBox.Id, out num5) ? num5 : 0.0);
 							if (this.computeAllocations)
 							{
 								double num6;
 								// With computeAllocations the allocated load replaces the base
 								// load. A missing entry counts as 0.
-								num5 = (recordRef.Record.allocatedLoads.TryGetValue(idBox.Id, out num6) ? num6 : 0.0);
+								num5 = (recordRef.Record.lengths.TryGetValue(idBox.Id, out num6) ? num6 : 0.0);
 							}
 							// Lowest sample value, or BaseValue when there are no samples. It is
 							// used only to break load ties.
-							double num7 = (czk.samples.Count > 0) ? Enumerable.Min<ReportBuilder.Delta>(czk.samples, ReportBuilder.Helpers.Instance.GetSampleValue) : czk.BaseValue;
+							double num7 = (czk.samples.Count > 0) ? Enumerable.Min<ReportBuilder.Delta>(czk.samples, ReportBuilder.Helpers.Instance.GetSampleValue) : czk.pressure;
 							if (!dbc.Links.ContainsKey(idBox.Id))
 							{
 								// list6 records first-seen order and is not reordered when a later
@@ -199,7 +199,7 @@ namespace Calculator
 				global::Catalog.OrderedDictionary<long, ValueTuple<double, double, string>> g4 = new global::Catalog.OrderedDictionary<long, ValueTuple<double, double, string>>();
 				foreach (ReportBuilder.DataProvider provider3 in dbc.SourceLists)
 				{
-					foreach (KeyValuePair<long, ValueTuple<double, double, string>> keyValuePair2 in provider3.totals)
+					foreach (KeyValuePair<long, ValueTuple<double, double, string>> keyValuePair2 in provider3.extents)
 					{
 						long key = keyValuePair2.Key;
 						ValueTuple<double, double, string> value = keyValuePair2.Value;
@@ -218,7 +218,7 @@ namespace Calculator
 						}
 					}
 				}
-				rollup.totals = g4;
+				rollup.extents = g4;
 				rollup.legs = Enumerable.ToList<ReportBuilder.Annotation>(Enumerable.Select<long, ReportBuilder.Annotation>(Enumerable.Where<long>(list6, dbc.IsLinkWithNote), dbc.GetNote));
 				rollup.orders = Enumerable.ToList<ReportBuilder.Flag>(Enumerable.Select<long, ReportBuilder.Flag>(Enumerable.Where<long>(list6, dbc.HasPrimaryLink), dbc.GetPrimaryLink));
 				rollup.batches = Enumerable.ToList<ReportBuilder.Batch>(Enumerable.Select<long, ReportBuilder.Batch>(Enumerable.Where<long>(list6, dbc.HasSecondaryLink), dbc.GetSecondaryLink));
@@ -290,10 +290,10 @@ namespace Calculator
 						this.groupResults.Add(new ReportBuilder.Summary
 						{
 							GroupIndex = num9,
-							source = aC.Records,
-							routes = rotas,
+							index = aC.Records,
+							ranks = rotas,
 							elements = Enumerable.ToList<Z>(Enumerable.Select<int, Z>(rotas, aC.ResolveRecord)),
-							nodes = dnos
+							Others = dnos
 						});
 					}
 				}
@@ -311,7 +311,7 @@ namespace Calculator
 			{
 				foreach (Z item in this.FindSources(array2[i2]))
 				{
-					if (item.IsValid())
+					if (item.IsFamilyInstance)
 					{
 						long key2 = GetKey(item);
 						// Each element is checked once, even when several names find it.
@@ -322,7 +322,7 @@ namespace Calculator
 							// The suffix depends on whether any filtered child has routes.
 							if (!this.data.accounts.ContainsKey(key2))
 							{
-								this.primaryFindings.Add(this.BuildDescription(item) + Strings.QP() + ((!Enumerable.Any<global::Catalog.Component>(GetFilteredChildren(item), ReportBuilder.Helpers.Instance.HasRoutes)) ? Strings.aoA() : Strings.aOz()));
+								this.primaryFindings.Add(this.BuildDescription(item) + Strings.QP() + ((!Enumerable.Any<global::Catalog.A>(GetFilteredChildren(item), ReportBuilder.Helpers.Instance.HasRoutes)) ? Strings.aoA() : Strings.aOz()));
 							}
 						}
 					}
@@ -336,7 +336,7 @@ namespace Calculator
 			{
 				foreach (Z item2 in this.FindSources(array4[i3]))
 				{
-					if (item2.IsValid())
+					if (item2.IsFamilyInstance)
 					{
 						long key3 = GetKey(item2);
 						if (!hashSet2.Contains(key3) && this.IsTypeCached(item2))
@@ -344,7 +344,7 @@ namespace Calculator
 							hashSet2.Add(key3);
 							if (!this.data.accounts.ContainsKey(key3))
 							{
-								this.secondaryFindings.Add(this.BuildDescription(item2) + Strings.QP() + ((!Enumerable.Any<global::Catalog.Component>(GetFilteredChildren(item2), ReportBuilder.Helpers.Instance.HasSegments)) ? Strings.aoB() : Strings.aoa()));
+								this.secondaryFindings.Add(this.BuildDescription(item2) + Strings.QP() + ((!Enumerable.Any<global::Catalog.A>(GetFilteredChildren(item2), ReportBuilder.Helpers.Instance.HasSegments)) ? Strings.aoB() : Strings.aoa()));
 							}
 						}
 					}
@@ -352,15 +352,15 @@ namespace Calculator
 				i3++;
 			}
 			HashSet<ValueTuple<int, int>> hashSet3 = new HashSet<ValueTuple<int, int>>();
-			foreach (ValueTuple<int, long> valueTuple2 in this.data.routeLinks)
+			foreach (ValueTuple<int, long> valueTuple2 in this.data.ranks)
 			{
 				ReportBuilder.Account czk2 = this.data.accounts.GetValueOrDefault(valueTuple2.Item2, null);
 				// A conflict is a route link whose account belongs to a different route. Both
 				// indexes must lie within accepted. Each ordered pair (account route, link route)
 				// is reported once, so (1,2) and (2,1) give separate messages.
-				if (czk2 != null && czk2.routeIndex != valueTuple2.Item1 && valueTuple2.Item1 >= 0 && czk2.routeIndex >= 0 && valueTuple2.Item1 < this.accepted.Count && czk2.routeIndex < this.accepted.Count && hashSet3.Add(new ValueTuple<int, int>(czk2.routeIndex, valueTuple2.Item1)))
+				if (czk2 != null && czk2.sourceIndex != valueTuple2.Item1 && valueTuple2.Item1 >= 0 && czk2.sourceIndex >= 0 && valueTuple2.Item1 < this.accepted.Count && czk2.sourceIndex < this.accepted.Count && hashSet3.Add(new ValueTuple<int, int>(czk2.sourceIndex, valueTuple2.Item1)))
 				{
-					this.conflictMessages.Add(ComposeText(this.BuildDescription(this.accepted[czk2.routeIndex].owner), this.BuildDescription(this.accepted[valueTuple2.Item1].owner), this.BuildDescription(czk2.Element), FormatValue(this.ToHeightAboveField(this.accepted[czk2.routeIndex].score), 3)));
+					this.conflictMessages.Add(ComposeText(this.BuildDescription(this.accepted[czk2.sourceIndex].owner), this.BuildDescription(this.accepted[valueTuple2.Item1].owner), this.BuildDescription(czk2.Element), FormatValue(this.ToHeightAboveField(this.accepted[czk2.sourceIndex].score), 3)));
 				}
 			}
 			List<string> list7 = new List<string>();
@@ -447,7 +447,7 @@ namespace Calculator
 					ReportBuilder.ValueChecker ad = new ReportBuilder.ValueChecker();
 					ad.Source = aD;
 					ad.Id = GetKey(arg);
-					if (hashSet.Add(ad.Id) && !this.excludedIds.Contains(ad.Id) && !arg.IsIgnored())
+					if (hashSet.Add(ad.Id) && !this.excludedIds.Contains(ad.Id) && !arg.IsMepSystem)
 					{
 						bool flag = this.IsExcludedDevice(arg);
 						// An element qualifies if it is an excluded device. It also qualifies if
@@ -455,10 +455,10 @@ namespace Calculator
 						// match it.
 						if (flag || (!(GetKind(arg) != Strings.yg()) && !this.IsExcludedCached(arg)))
 						{
-							List<global::Catalog.Component> list2 = GetFilteredChildren(arg);
-							List<global::Catalog.Component> arg2 = Enumerable.ToList<global::Catalog.Component>(Enumerable.Where<global::Catalog.Component>(list2, ad.Source.IsExcluded));
-							List<global::Catalog.Component> list3 = Enumerable.ToList<global::Catalog.Component>(Enumerable.Where<global::Catalog.Component>(arg2, ReportBuilder.Helpers.Instance.HasLinks));
-							List<global::Catalog.Component> list4 = Enumerable.ToList<global::Catalog.Component>(Enumerable.Where<global::Catalog.Component>(arg2, ReportBuilder.Helpers.Instance.NoRoutes));
+							List<global::Catalog.A> list2 = GetFilteredChildren(arg);
+							List<global::Catalog.A> arg2 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(list2, ad.Source.IsExcluded));
+							List<global::Catalog.A> list3 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(arg2, ReportBuilder.Helpers.Instance.HasLinks));
+							List<global::Catalog.A> list4 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(arg2, ReportBuilder.Helpers.Instance.NoRoutes));
 							bool flag2 = Enumerable.Any<string>(ad.Source.ExcludedNames, new Func<string, bool>(ad.Passes));
 							string text = null;
 							string text2 = null;
@@ -467,12 +467,12 @@ namespace Calculator
 							{
 								if (list3.Count > 0)
 								{
-									List<global::Catalog.Component> list5 = new List<global::Catalog.Component>(list3);
-									foreach (global::Catalog.Component parent in list3)
+									List<global::Catalog.A> list5 = new List<global::Catalog.A>(list3);
+									foreach (global::Catalog.A parent in list3)
 									{
 										list5.AddRange(GetFilteredParents(parent));
 									}
-									List<string> list6 = Enumerable.ToList<string>(Enumerable.Select<global::Catalog.Component, string>(Enumerable.Where<global::Catalog.Component>(list5, new Func<global::Catalog.Component, bool>(this.MatchesTokenList)), new Func<global::Catalog.Component, string>(this.GetLocationKey)));
+									List<string> list6 = Enumerable.ToList<string>(Enumerable.Select<global::Catalog.A, string>(Enumerable.Where<global::Catalog.A>(list5, new Func<global::Catalog.A, bool>(this.MatchesTokenList)), new Func<global::Catalog.A, string>(this.GetLocationKey)));
 									text2 = Strings.aod();
 									text3 = ad.Source.JoinKeys(list3);
 									// FindEntry is consulted only when no child or parent yielded
@@ -506,7 +506,7 @@ namespace Calculator
 									// This branch has no linked or unrouted children. It flags the
 									// element when every child has no segments and is unresolved,
 									// or when there are no children at all.
-									if (list2.Count > 0 && Enumerable.All<global::Catalog.Component>(list2, ReportBuilder.Helpers.Instance.NoSegments) && Enumerable.All<global::Catalog.Component>(list2, ad.Source.IsUnresolved))
+									if (list2.Count > 0 && Enumerable.All<global::Catalog.A>(list2, ReportBuilder.Helpers.Instance.NoSegments) && Enumerable.All<global::Catalog.A>(list2, ad.Source.IsUnresolved))
 									{
 										text2 = Strings.aoH();
 										text3 = Strings.pw();
@@ -522,7 +522,7 @@ namespace Calculator
 							}
 							else if (flag)
 							{
-								List<global::Catalog.Component> list7 = Enumerable.ToList<global::Catalog.Component>(Enumerable.Where<global::Catalog.Component>(list4, new Func<global::Catalog.Component, bool>(ad.Rejects)));
+								List<global::Catalog.A> list7 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(list4, new Func<global::Catalog.A, bool>(ad.Rejects)));
 								if (list7.Count > 0)
 								{
 									text2 = Strings.aoj();
@@ -570,7 +570,7 @@ namespace Calculator
 									Id = ad.Id,
 									Code = valueTuple.Item1,
 									Name = valueTuple.Item2,
-									Kind = (arg.GetName() ?? Strings.Ke()),
+									Kind = (arg.Name ?? Strings.Ke()),
 									Owner = text3,
 									Location = text2,
 									Region = text
@@ -617,7 +617,7 @@ namespace Calculator
 		/// </summary>
 		internal bool HasPositiveSignal(Z av)
 		{
-			foreach (global::Catalog.Component component in GetFilteredChildren(av))
+			foreach (global::Catalog.A component in GetFilteredChildren(av))
 			{
 				double? num;
 				try
@@ -647,8 +647,8 @@ namespace Calculator
 						{
 							try
 							{
-								global::Catalog.ParameterValue parameter = z.LookupParameter(text.Trim());
-								if (parameter != null && parameter.HasValue() && parameter.GetTypeName() == Strings.alf() && parameter.AsDouble() > 0.0)
+								global::Catalog.a parameter = z.LookupParameter(text.Trim());
+								if (parameter != null && parameter.HasValue && parameter.GetTypeName() == Strings.alf() && parameter.AsDouble() > 0.0)
 								{
 									return true;
 								}
@@ -689,10 +689,10 @@ namespace Calculator
 			{
 				if (z != null)
 				{
-					IList<global::Catalog.ParameterValue> list;
+					IList<global::Catalog.a> list;
 					try
 					{
-						list = z.GetParameters();
+						list = z.Parameters;
 					}
 					catch
 					{
@@ -701,12 +701,12 @@ namespace Calculator
 					}
 					if (list != null)
 					{
-						foreach (global::Catalog.ParameterValue parameter in list)
+						foreach (global::Catalog.a parameter in list)
 						{
 							string text;
 							try
 							{
-								text = global::Catalog.NumberFormatter.ToSearchKey(parameter.GetName() ?? Strings.q());
+								text = global::Catalog.NumberFormatter.ToSearchKey(parameter.DefinitionName ?? Strings.q());
 							}
 							catch
 							{
@@ -720,7 +720,7 @@ namespace Calculator
 								bool flag5 = false;
 								try
 								{
-									if (!parameter.HasValue())
+									if (!parameter.HasValue)
 									{
 										continue;
 									}
@@ -781,7 +781,7 @@ namespace Calculator
 				{
 					Z av = enumerator.Current;
 					long num = GetKey(av);
-					if (hashSet.Add(num) && !av.IsIgnored() && this.IsExcludedDevice(av))
+					if (hashSet.Add(num) && !av.IsMepSystem && this.IsExcludedDevice(av))
 					{
 						string trend;
 						try
@@ -802,7 +802,7 @@ namespace Calculator
 							string text2 = Strings.pw();
 							try
 							{
-								global::Catalog.Component component = Enumerable.FirstOrDefault<global::Catalog.Component>(GetFilteredChildren(av), new Func<global::Catalog.Component, bool>(this.HasFeatures));
+								global::Catalog.A component = Enumerable.FirstOrDefault<global::Catalog.A>(GetFilteredChildren(av), new Func<global::Catalog.A, bool>(this.HasFeatures));
 								if (component != null)
 								{
 									text2 = this.GetLocationKey(component);
@@ -816,7 +816,7 @@ namespace Calculator
 								Strings.sk(),
 								global::Catalog.NumberFormatter.LongToText(num),
 								Strings.Jy(),
-								av.GetName() ?? Strings.Ke(),
+								av.Name ?? Strings.Ke(),
 								Strings.Jy(),
 								valueTuple.Item1,
 								Strings.IJ(),
@@ -824,11 +824,11 @@ namespace Calculator
 								Strings.aop(),
 								text2,
 								Strings.aoQ(),
-								this.MapLabel(trend),
+								MapLabel(trend),
 								Strings.aoq(),
-								this.MapLabel(text),
+								MapLabel(text),
 								Strings.aoR(),
-								this.MapLabel(text),
+								MapLabel(text),
 								Strings.aor()
 							}));
 						}

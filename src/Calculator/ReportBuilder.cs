@@ -294,7 +294,7 @@ namespace Calculator
 			try
 			{
 				ReportBuilder.FragmentMatcher matcher = new ReportBuilder.FragmentMatcher();
-				if (element == null || element.b() || !element.c())
+				if (element == null || element.IsMepCurve || !element.IsFamilyInstance)
 				{
 					return null;
 				}
@@ -344,7 +344,7 @@ namespace Calculator
 			{
 				// A missing element or a failing lookup gives the sk prefix plus the id, so this
 				// never throws.
-				Z element = this.converter.A(elementId);
+				Z element = this.converter.GetElementById(elementId);
 				if (element != null)
 				{
 					return this.BuildDescription(element);
@@ -370,7 +370,7 @@ namespace Calculator
 			Z start;
 			try
 			{
-				start = this.converter.A(startId);
+				start = this.converter.GetElementById(startId);
 			}
 			catch
 			{
@@ -439,7 +439,7 @@ namespace Calculator
 						long nextId;
 						try
 						{
-							next = parent.a();
+							next = parent.Owner;
 							nextId = GetKey(next);
 						}
 						catch

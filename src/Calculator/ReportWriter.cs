@@ -74,9 +74,9 @@ namespace Calculator
             body.Append(Heading(Strings.SectionInputData()));
 
             rows = new List<TableCell[]>();
-            rows.Add(Pair(Strings.LabelPipe(), design.Pipe.GetLabel()));
-            rows.Add(Pair(Strings.LabelDemandPrefix() + (design.Pipe.GetUnit() == Strings.UnitDefault() ? Strings.DemandUnitDefault() : design.Pipe.GetUnit() + Strings.UnitSuffix()) + Strings.CloseParen(),
-                design.Demand.ToString(Strings.NumberFormatDefault(), Culture) + Strings.Separator() + design.Pipe.GetUnit()));
+            rows.Add(Pair(Strings.LabelPipe(), design.Pipe.Description));
+            rows.Add(Pair(Strings.LabelDemandPrefix() + (design.Pipe.Unit == Strings.UnitDefault() ? Strings.DemandUnitDefault() : design.Pipe.Unit + Strings.UnitSuffix()) + Strings.CloseParen(),
+                design.Demand.ToString(Strings.NumberFormatDefault(), Culture) + Strings.Separator() + design.Pipe.Unit));
             rows.Add(Pair(Strings.LabelCapacityPeriod(), design.Capacity.ToString(Strings.NumberFormatMedium(), Culture) + Strings.ValueSeparator() + design.Period.ToString(Strings.NumberFormatMedium(), Culture)));
             rows.Add(Pair(Strings.LabelThreshold(), design.Threshold.HasValue
                 ? design.Threshold.Value.ToString(Strings.NumberFormatMedium(), Culture) + Strings.ThresholdUnit()
@@ -92,8 +92,8 @@ namespace Calculator
             rows.Add(Pair(Strings.LabelReserve(), design.Reserve.ToString(Strings.NumberFormatPrecise(), Culture) + Strings.ReserveUnit()));
             // Flow rate and depth limit each fall back to the backup input independently. The
             // depth is shown only when a flow rate exists.
-            double? flowRate = input.FlowRate ?? input.Backup.FlowRate;
-            double? depthLimit = input.DepthLimit ?? input.Backup.DepthLimit;
+            double? flowRate = input.FlowRate ?? input.Backup.Coefficient;
+            double? depthLimit = input.DepthLimit ?? input.Backup.Span;
             string flowText;
             if (flowRate.HasValue)
             {
@@ -110,7 +110,7 @@ namespace Calculator
             body.Append(TableXml(new int[] { 5200, 9400 }, new string[] { Strings.ColumnParameter(), Strings.ColumnValue() }, rows, 17, Strings.ColorAccent()));
 
             body.Append(Heading(Strings.SectionPrimary()));
-            body.Append(Paragraph(Run(design.Primary.Text, design.Primary.IsHighlighted, design.Primary.IsHighlighted ? Strings.ColorFlagged() : Strings.ColorNormal(), 0), null, Strings.AlignLeft(), 0, 120));
+            body.Append(Paragraph(Run(design.Primary.Message, design.Primary.Flagged, design.Primary.Flagged ? Strings.ColorFlagged() : Strings.ColorNormal(), 0), null, Strings.AlignLeft(), 0, 120));
             body.Append(Heading(Strings.SectionDiagrams()));
             body.Append(Paragraph(Run(Strings.DiagramsIntro(), false, Strings.ColorMuted(), 17), null, Strings.AlignLeft(), 0, 80));
             try
@@ -398,7 +398,7 @@ namespace Calculator
                 List<TableCell[]> methodRows = new List<TableCell[]>();
                 methodRows.Add(new TableCell[]
                 {
-                    new TableCell(hydraulics.IsLimited ? Strings.MethodLimited() : Strings.MethodStandard(), Strings.AlignLeft()),
+                    new TableCell(hydraulics.DistributesFlow ? Strings.MethodLimited() : Strings.MethodStandard(), Strings.AlignLeft()),
                     new TableCell(hydraulics.OutletCount.ToString(Culture), Strings.AlignLeft()),
                     new TableCell(hydraulics.Rate.ToString(Strings.NumberFormatMedium(), Culture) + Strings.SpeedUnit(), Strings.AlignLeft()),
                     new TableCell(hydraulics.Speed.ToString(Strings.NumberFormatShort(), Culture) + Strings.SpeedUnit(), Strings.AlignLeft()),
@@ -439,7 +439,7 @@ namespace Calculator
                 {
                     body.Append(Paragraph(Run(Strings.ProfileUnavailable(), false, Strings.ColorMuted(), 16), null, Strings.AlignLeft(), 40, 80));
                 }
-                if (hydraulics.IsLimited)
+                if (hydraulics.DistributesFlow)
                 {
                     body.Append(Paragraph(Run(Strings.LimitedNote(), false, Strings.ColorMuted(), 15), null, Strings.AlignLeft(), 0, 80));
                 }

@@ -202,13 +202,13 @@ namespace Calculator
             {
                 try { AppConfig.LoadConfig(); } catch { }
             }
-            if (!SessionManager.HasAccount())
+            if (!SessionManager.HasAccount)
             {
                 reason = Resources.Strings.aGR();
                 return false;
             }
-            DateTime? lastSync = SessionManager.LastSyncTime();
-            if (SessionManager.IsExpired() && lastSync.HasValue)
+            DateTime? lastSync = SessionManager.LastSyncTime;
+            if (SessionManager.IsExpired && lastSync.HasValue)
             {
                 double minutesSinceSync = (DateTime.UtcNow - lastSync.Value).TotalMinutes;
                 if (minutesSinceSync >= 0 && minutesSinceSync < 10)
@@ -230,42 +230,42 @@ namespace Calculator
             }
             // Session state is read again after the refresh. Each failing state keeps its own
             // reason and falls back to a fixed text when no error message is set.
-            if (!SessionManager.HasAccount())
+            if (!SessionManager.HasAccount)
             {
-                reason = SessionManager.ErrorMessage() ?? Resources.Strings.aGS();
+                reason = SessionManager.ErrorMessage ?? Resources.Strings.aGS();
                 return false;
             }
-            if (SessionManager.IsSyncing())
+            if (SessionManager.IsSyncing)
             {
-                reason = SessionManager.ErrorMessage() ?? Resources.Strings.aGs();
+                reason = SessionManager.ErrorMessage ?? Resources.Strings.aGs();
                 return false;
             }
-            if (SessionManager.IsRefreshing())
+            if (SessionManager.IsRefreshing)
             {
                 reason = GetFallbackStatus();
                 return false;
             }
-            if (SessionManager.IsExpired())
+            if (SessionManager.IsExpired)
             {
                 return true;
             }
-            if (!string.IsNullOrEmpty(SessionManager.ErrorMessage()))
+            if (!string.IsNullOrEmpty(SessionManager.ErrorMessage))
             {
-                reason = SessionManager.ErrorMessage();
+                reason = SessionManager.ErrorMessage;
                 return false;
             }
-            if (!SessionManager.LastSyncTime().HasValue)
+            if (!SessionManager.LastSyncTime.HasValue)
             {
                 reason = Resources.Strings.aGT();
                 return false;
             }
-            if (SessionManager.IsGuest())
+            if (SessionManager.IsGuest)
             {
-                reason = Resources.Strings.aGt() + (string.IsNullOrEmpty(SessionManager.RefreshToken()) ? Resources.Strings.F() : Resources.Strings.eF() + SessionManager.RefreshToken() + Resources.Strings.Lt()) + Resources.Strings.aGU();
+                reason = Resources.Strings.aGt() + (string.IsNullOrEmpty(SessionManager.RefreshToken) ? Resources.Strings.F() : Resources.Strings.eF() + SessionManager.RefreshToken + Resources.Strings.Lt()) + Resources.Strings.aGU();
             }
             else
             {
-                reason = Resources.Strings.aGu() + (string.IsNullOrEmpty(SessionManager.RefreshToken()) ? Resources.Strings.F() : Resources.Strings.aGV() + SessionManager.RefreshToken() + Resources.Strings.Lt()) + Resources.Strings.aGv();
+                reason = Resources.Strings.aGu() + (string.IsNullOrEmpty(SessionManager.RefreshToken) ? Resources.Strings.F() : Resources.Strings.aGV() + SessionManager.RefreshToken + Resources.Strings.Lt()) + Resources.Strings.aGv();
             }
             return false;
         }
@@ -286,10 +286,10 @@ namespace Calculator
                 // The link text depends on the lock state first, then on whether an account
                 // exists.
                 dialog.AddCommandLink(Autodesk.Revit.UI.TaskDialogCommandLinkId.CommandLink1,
-                    SessionManager.IsLocked() ? Resources.Strings.aGy() : SessionManager.HasAccount() ? Resources.Strings.aGY() : Resources.Strings.aGx());
+                    SessionManager.IsLocked ? Resources.Strings.aGy() : SessionManager.HasAccount ? Resources.Strings.aGY() : Resources.Strings.aGx());
                 if (dialog.Show() == Autodesk.Revit.UI.TaskDialogResult.CommandLink1)
                 {
-                    LoginWindow.Show(commandData != null ? commandData.Application.MainWindowHandle : IntPtr.Zero);
+                    new Action(() => LoginWindow.Show(commandData != null ? commandData.Application.MainWindowHandle : IntPtr.Zero))();
                 }
             }
             catch { }

@@ -18,7 +18,7 @@ namespace Calculator
         {
             foreach (Standards.CatalogItem item in Standards.CatalogItems)
             {
-                if (item.Code() == code)
+                if (item.Code == code)
                 {
                     return item;
                 }
@@ -1294,7 +1294,7 @@ namespace Calculator
             LicenseManager.EnsureLicensed();
             // The detailed licence test runs only when primary keys are present. The two calls
             // above it run on every call, before any input is read.
-            if (KeyStore.HasPrimaryKeys())
+            if (KeyStore.HasPrimaryKeys)
             {
                 License license = LicenseManager.GetActiveLicense();
                 // Rejects when there is no active licence, when it is not verified, when it
@@ -1308,11 +1308,11 @@ namespace Calculator
             }
             Standards.CatalogItem item = FindCatalogItem(context.Input.Name);
             double demand = context.Input.Phase;
-            context.Flow = item.Price();
-            context.Pressure = item.Weight();
+            context.Flow = item.Price;
+            context.Pressure = item.Weight;
             // An explicit Capacity on the input overrides the catalogue limit. A null here leaves
             // the total volume null further down.
-            context.Headloss = context.Input.Capacity ?? item.Limit();
+            context.Headloss = context.Input.Capacity ?? item.Limit;
             context.Height = context.Input.Hours;
             context.Stage = context.Input.Cycles;
             context.Length = context.Input.Efficiency;

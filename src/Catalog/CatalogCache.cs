@@ -588,7 +588,7 @@ namespace Catalog
         // ----------------------------------------------------------------
         public enum Acao { Criar, UsarExistente, Sobrescrever, Completar, Pular }
 
-        public enum Modo { UsarExistente, Sobrescrever } // escolha do usuário para o que JÁ existe no projeto
+        public enum Modo { UsarExistente, Sobrescrever, ModoCarpeta, RutasOriginales } // escolha do usuário para o que JÁ existe no projeto
 
         /// <summary>
         /// The sets hold text produced by NormalizeText and compare it ordinally.
@@ -749,7 +749,7 @@ namespace Catalog
         public static List<KeyValuePair<string, List<FamilyGroup>>> GroupByGroup(IEnumerable<ProductRecord> products)
         {
             var groups = new Dictionary<string, FamilyGroup>(StringComparer.OrdinalIgnoreCase);
-            var knownGroups = TextHelpers.hwr;
+            var knownGroups = TextHelpers.StandardCatalog;
             foreach (var product in products ?? new ProductRecord[0])
             {
                 foreach (var name in product.Standards.Concat(product.Components.Select(c => c.Label)).Select(NormalizeText).Where(text => text.Length > 0))
@@ -771,15 +771,15 @@ namespace Catalog
             {
                 var index = -1;
                 for (var i = 0; i < knownGroups.Count; i++)
-                    if (string.Equals(knownGroups[i].A, group.Name, StringComparison.OrdinalIgnoreCase)) { index = i; break; }
+                    if (string.Equals(knownGroups[i].Abbreviation, group.Name, StringComparison.OrdinalIgnoreCase)) { index = i; break; }
                 if (index >= 0)
                 {
                     // The position in knownGroups sets the order. Code and status come from the
                     // known entry only when no component supplied them, and family only when it is
                     // still unset.
                     group.SortOrder = index;
-                    if (group.Status.Length == 0) { group.Code = knownGroups[index].a; group.Status = Resources.Strings.BHQ(); }
-                    if (group.Family.Length == 0) group.Family = ToKnownFamily(knownGroups[index].B);
+                    if (group.Status.Length == 0) { group.Code = knownGroups[index].Name; group.Status = Resources.Strings.BHQ(); }
+                    if (group.Family.Length == 0) group.Family = ToKnownFamily(knownGroups[index].Classification);
                 }
                 // A name in ExcludedNames always goes to KnownFamilies[2], overriding any family
                 // set earlier.
@@ -838,7 +838,7 @@ namespace Catalog
         public static string DetectSourceTag(string path, string fileName)
         {
             // A blank fileName is replaced by a default before the match.
-            if (ManifestTools.GetMatchStatus(path, string.IsNullOrWhiteSpace(fileName) ? Resources.Strings.wn() : fileName).Contains(Resources.Strings.Bha())) return Resources.Strings.BhB();
+            if (TextHelpers.CheckReservedFileName(path, string.IsNullOrWhiteSpace(fileName) ? Resources.Strings.wn() : fileName).Contains(Resources.Strings.Bha())) return Resources.Strings.BhB();
             if ((path + Resources.Strings.es() + Path.GetFileName(fileName ?? Resources.Strings.q())).IndexOf(Resources.Strings.Bhb(), StringComparison.OrdinalIgnoreCase) >= 0) return Resources.Strings.BhC();
             return Resources.Strings.q();
         }

@@ -34,7 +34,7 @@ public static class ChangeReport
     {
         if(entry == null)
          return Strings.BeI();
-        return entry.A + Strings.alm() + entry.a;
+        return entry.Abbreviation + Strings.alm() + entry.Name;
     }
 
     /// <summary>
@@ -44,7 +44,7 @@ public static class ChangeReport
     {
         // The unknown-classification text is appended last. FindByName gives null for it, as for
         // any text that matches no classification.
-        return TextHelpers.hwr.Select(FormatEntry).Concat(new string[] { Strings.BeI() }).ToList();
+        return TextHelpers.StandardCatalog.Select(FormatEntry).Concat(new string[] { Strings.BeI() }).ToList();
     }
 
     /// <summary>
@@ -52,7 +52,7 @@ public static class ChangeReport
     /// </summary>
     public static TextHelpers.CatalogEntry FindByName(string text)
     {
-     return TextHelpers.hwr.FirstOrDefault(entry => FormatEntry(entry) == text);
+     return TextHelpers.StandardCatalog.FirstOrDefault(entry => FormatEntry(entry) == text);
     }
 
     private static string Normalize(string text)
@@ -69,7 +69,7 @@ public static class ChangeReport
     private static string ColorKey(string text)
     {
         byte red, green, blue;
-        if (!TextHelpers.A(text, out red, out green, out blue))
+        if (!TextHelpers.TryParseColor(text, out red, out green, out blue))
             return (text ?? Strings.q()).Trim();
         return red.ToString() + Strings.LY() + green.ToString() + Strings.LY() + blue.ToString();
     }
@@ -83,20 +83,20 @@ public static class ChangeReport
         if (system == null)
             return null;
 
-        string nameKey = Normalize(system.A);
-        string codeKey = Normalize(system.a);
+        string nameKey = Normalize(system.Name);
+        string codeKey = Normalize(system.Abbreviation);
         // Tries the classification name first, then its code or an alias against the system name,
         // and last its code against the system code. The last step is skipped when the system code
         // is empty, so an empty code never produces a match.
-        TextHelpers.CatalogEntry match = TextHelpers.hwr.FirstOrDefault(entry => Normalize(entry.a) == nameKey);
+        TextHelpers.CatalogEntry match = TextHelpers.StandardCatalog.FirstOrDefault(entry => Normalize(entry.Name) == nameKey);
         if (match == null)
         {
-         match = TextHelpers.hwr.FirstOrDefault(entry => Normalize(entry.A) == nameKey || entry.hxb.Any(alias => Normalize(alias) == nameKey));
+         match = TextHelpers.StandardCatalog.FirstOrDefault(entry => Normalize(entry.Abbreviation) == nameKey || entry.Equivalents.Any(alias => Normalize(alias) == nameKey));
             if (match == null)
             {
                 if (!(codeKey.Length > 0))
                     return null;
-                match = TextHelpers.hwr.FirstOrDefault(entry => Normalize(entry.A) == codeKey);
+                match = TextHelpers.StandardCatalog.FirstOrDefault(entry => Normalize(entry.Abbreviation) == codeKey);
             }
         }
 
@@ -109,9 +109,9 @@ public static class ChangeReport
         // key used elsewhere.
         return system != null
             && entry != null
-            && (system.A ?? Strings.q()).Trim() == entry.a
-            && system.B == entry.B
-            && TextHelpers.A(system, entry);
+            && (system.Name ?? Strings.q()).Trim() == entry.Name
+            && system.Classification == entry.Classification
+            && TextHelpers.MatchesEntry(system, entry);
     }
 
     /// <summary>Seleciona uma classificação conhecida, sincronizando os campos.</summary>
@@ -121,11 +121,11 @@ public static class ChangeReport
         if (entry == null)
             return;
 
-        item.Name = entry.a;
-        item.Code = entry.A;
-        item.Description = entry.b;
-        item.Color = entry.C;
-        item.Classification = entry.B;
+        item.Name = entry.Name;
+        item.Code = entry.Abbreviation;
+        item.Description = entry.Description;
+        item.Color = entry.Color;
+        item.Classification = entry.Classification;
     }
 
     /// <summary>Restaura os campos a partir do estado original do sistema.</summary>
@@ -140,11 +140,11 @@ public static class ChangeReport
             return;
         }
 
-        item.Name = (item.Source.A ?? Strings.q());
-        item.Code = (item.Source.a ?? Strings.q());
-        item.Description = (item.Source.b ?? Strings.q());
-        item.Color = (item.Source.C ?? Strings.q());
-        item.Classification = (item.Source.B ?? Strings.q());
+        item.Name = (item.Source.Name ?? Strings.q());
+        item.Code = (item.Source.Abbreviation ?? Strings.q());
+        item.Description = (item.Source.Description ?? Strings.q());
+        item.Color = (item.Source.Color ?? Strings.q());
+        item.Classification = (item.Source.Classification ?? Strings.q());
         // Match is kept only when the system already agrees with its classification. Otherwise it
         // stays null, and BuildEntries runs its known-code checks on the row.
         item.Match = IsSameEntry(item.Source, item.Target) ? item.Target : null;
@@ -164,7 +164,7 @@ public static class ChangeReport
         List<TextHelpers.ModelSystemType> sources = (systems ?? new TextHelpers.ModelSystemType[0]).ToList();
         List<ChangeItem> items = new List<ChangeItem>();
 
-        foreach (TextHelpers.ModelSystemType source in sources.OrderBy(s => s.A, StringComparer.CurrentCultureIgnoreCase))
+        foreach (TextHelpers.ModelSystemType source in sources.OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase))
         {
             ChangeItem item = new ChangeItem
             {
@@ -176,17 +176,17 @@ public static class ChangeReport
             // Priority comes from the dictionary, keyed by hxc, when it has an entry there, and
             // otherwise from hxd.
             item.Priority = priorities != null
-                && priorities.TryGetValue(source.hxc, out priority)
+                && priorities.TryGetValue(source.Id, out priority)
                 ? priority
-                : source.hxd;
+                : source.UseCount;
             items.Add(item);
         }
-        foreach (TextHelpers.CatalogEntry entry in TextHelpers.hwr)
+        foreach (TextHelpers.CatalogEntry entry in TextHelpers.StandardCatalog)
         {
          // A classification gets its own row only when no system row targets it and no system
          // already has its name.
          if (items.Any(i => i.Target == entry)
-                || sources.Any(s => Normalize(s.A) == Normalize(entry.a))
+                || sources.Any(s => Normalize(s.Name) == Normalize(entry.Name))
             )
             {
                 continue;
@@ -224,14 +224,14 @@ public static class ChangeReport
             // source, the trimmed name is compared to the original exactly as stored.
             return source == null
                 ? (item.Name ?? Strings.q()).Trim().Length > 0
-                : (item.Name ?? Strings.q()).Trim() != (source.A ?? Strings.q());
+                : (item.Name ?? Strings.q()).Trim() != (source.Name ?? Strings.q());
         }
         else if(field == Strings.Bei())
         {
         return (
        (item.Code ?? Strings.q()).Trim()
        !=
-       (source == null ? Strings.q() : (source.a ?? Strings.q()))
+       (source == null ? Strings.q() : (source.Abbreviation ?? Strings.q()))
       );
         }
         else if(field == Strings.BeJ())
@@ -239,16 +239,16 @@ public static class ChangeReport
         return (
          (item.Description ?? Strings.q()).Trim()
          !=
-         (source == null ? Strings.q() : (source.b ?? Strings.q()))
+         (source == null ? Strings.q() : (source.Description ?? Strings.q()))
         );
         }
         else if(field == Strings.Bej())
         {
-            return ColorKey(item.Color) != (source == null ? Strings.q() : ColorKey(source.C));
+            return ColorKey(item.Color) != (source == null ? Strings.q() : ColorKey(source.Color));
         }
         else if(field == Strings.BeK())
         {
-         return source == null ? (item.Classification ?? Strings.q()).Length > 0 : item.Classification != source.B;
+         return source == null ? (item.Classification ?? Strings.q()).Length > 0 : item.Classification != source.Classification;
         }
 
         // Field names not listed above report no change.
@@ -269,7 +269,7 @@ public static class ChangeReport
         {
          changes.Add(
              Strings.Bek()
-                 + Quote(source != null ? source.A : null)
+                 + Quote(source != null ? source.Name : null)
                  + Strings.sM()
                  + Quote((item.Name ?? Strings.q()).Trim())
          );
@@ -277,14 +277,14 @@ public static class ChangeReport
 
         if (HasChange(item, Strings.BeK()))
         {
-         changes.Add(Strings.BeL() + (source == null ? Strings.Bel() : TextHelpers.a(source.B)) + Strings.sM() + TextHelpers.a(item.Classification));
+         changes.Add(Strings.BeL() + (source == null ? Strings.Bel() : TextHelpers.GetClassificationLabel(source.Classification)) + Strings.sM() + TextHelpers.GetClassificationLabel(item.Classification));
         }
 
         if (HasChange(item, Strings.Bei()))
         {
          changes.Add(
              Strings.BeM()
-                 + Quote(source != null ? source.a : null)
+                 + Quote(source != null ? source.Abbreviation : null)
                  + Strings.sM()
                  + Quote((item.Code ?? Strings.q()).Trim())
          );
@@ -294,7 +294,7 @@ public static class ChangeReport
         {
             changes.Add(
                 Strings.Bem()
-                    + (source != null && source.b == null ? Strings.BeN() : Quote((source != null ? source.b : null)))
+                    + (source != null && source.Description == null ? Strings.BeN() : Quote((source != null ? source.Description : null)))
                     + Strings.sM()
                     + Quote((item.Description ?? Strings.q()).Trim())
             );
@@ -304,7 +304,7 @@ public static class ChangeReport
         {
          changes.Add(
              Strings.Ben()
-                 + Quote(source == null ? Strings.q() : ColorKey(source.C))
+                 + Quote(source == null ? Strings.q() : ColorKey(source.Color))
                  + Strings.sM()
                  + Quote(ColorKey(item.Color))
          );
@@ -321,7 +321,7 @@ public static class ChangeReport
             item.IsAdded()
                 ? (item.IsCreated ? Strings.BDj() : Strings.BeO())
                 : (item.IsLocked ? Strings.Beo() : (
-                        item.Classification != item.Source.B
+                        item.Classification != item.Source.Classification
                             ? Strings.BeP()
                             : (
                                 DescribeChanges(item).Count > 0
@@ -336,9 +336,9 @@ public static class ChangeReport
     {
         return (
             !item.IsAdded()
-                ? TextHelpers.A(
-                    item.Source.A,
-                    item.Source.B
+                ? TextHelpers.ResolveSystemCode(
+                    item.Source.Name,
+                    item.Source.Classification
                 )
                 : Strings.q()
         );
@@ -349,7 +349,7 @@ public static class ChangeReport
         return (
             GetStatus(item) == Strings.Beo()
                 ? Strings.BeQ()
-                : TextHelpers.A(
+                : TextHelpers.ResolveSystemCode(
                     (item.Name ?? Strings.q()).Trim(),
                     item.Classification
                 )
@@ -379,7 +379,7 @@ public static class ChangeReport
         // A blocked or unchanged system keeps its original name.
         if (blocked || status == Strings.BeO())
         {
-            yield return Normalize(item.Source.A);
+            yield return Normalize(item.Source.Name);
             yield break;
         }
 
@@ -390,7 +390,7 @@ public static class ChangeReport
         // Without reverse, a reclassified row holds both its original and its new name; with
         // reverse, only the new one.
         if (status == Strings.BeP() && !reverse)
-            yield return Normalize(item.Source.A);
+            yield return Normalize(item.Source.Name);
 
         yield return Normalize(item.Name);
     }
@@ -451,7 +451,7 @@ public static class ChangeReport
         foreach (ChangeItem item in items)
         {
             if (item.Source != null)
-                existingNames.Add(item.Source.A);
+                existingNames.Add(item.Source.Name);
         }
         // Checks each row's final name against the names every other row holds once applied,
         // including unchanged rows that have no entry. A conflict set here makes that row count as
@@ -485,7 +485,7 @@ public static class ChangeReport
                     entry.Conflict = (
                         Strings.Ber()
                             + (
-                                other.Source == null ? other.Name : other.Source.A
+                                other.Source == null ? other.Name : other.Source.Name
                             )
                             + Strings.BeS()
                     );
@@ -524,7 +524,7 @@ public static class ChangeReport
                 // for it.
                 if (
                     !reverse
-                    && Normalize(entry.Change.Name) == Normalize(entry.Change.Source.A)
+                    && Normalize(entry.Change.Name) == Normalize(entry.Change.Source.Name)
                 )
                 {
                     entry.Messages.Add(
@@ -561,7 +561,7 @@ public static class ChangeReport
             {
                 entry.Messages.Add(
                     Strings.BDZ()
-                        + item.Source.A
+                        + item.Source.Name
                         + Strings.BDz()
                         + entry.OldValue
                         + Strings.BdA()
@@ -575,30 +575,30 @@ public static class ChangeReport
             {
                 // Only rows without a match are checked here. A non-empty code that belongs to a
                 // known classification with a different classification value draws a warning.
-                TextHelpers.CatalogEntry known = TextHelpers.hwr.FirstOrDefault(k => Normalize(k.A) == Normalize(item.Code) && Normalize(item.Code).Length > 0);
-                if (known != null && known.B != item.Classification)
+                TextHelpers.CatalogEntry known = TextHelpers.StandardCatalog.FirstOrDefault(k => Normalize(k.Abbreviation) == Normalize(item.Code) && Normalize(item.Code).Length > 0);
+                if (known != null && known.Classification != item.Classification)
                 {
                     entry.Messages.Add(
                         Strings.BeU()
                             + item.Code.Trim()
                             + Strings.Beu()
-                            + known.A
+                            + known.Abbreviation
                             + Strings.eF()
-                            + TextHelpers.a(known.B)
+                            + TextHelpers.GetClassificationLabel(known.Classification)
                             + Strings.BeV()
-                            + TextHelpers.a(item.Classification)
+                            + TextHelpers.GetClassificationLabel(item.Classification)
                     );
                 }
 
                 TextHelpers.CatalogEntry candidate = new TextHelpers.CatalogEntry
                 {
-                    a = item.Name,
-                    A = item.Code,
-                    B = item.Classification
+                    Name = item.Name,
+                    Abbreviation = item.Code,
+                    Classification = item.Classification
                 };
                 foreach (
-                    string message in TextHelpers.A(
-                        candidate
+                    string message in TextHelpers.GetEntryWarnings(
+                        candidate, TextHelpers.StandardCatalog
                     )
                 )
                 {
@@ -627,7 +627,7 @@ public static class ChangeReport
             }
 
             // A description set where the original had none gets an extra message.
-            if (!item.IsAdded() && item.Source.b == null && HasChange(item, Strings.BeJ()))
+            if (!item.IsAdded() && item.Source.Description == null && HasChange(item, Strings.BeJ()))
             {
                 entry.Messages.Add(Strings.BeW());
             }
@@ -670,14 +670,14 @@ public static class ChangeReport
 
         if (
             (status == Strings.BDj() || status == Strings.BeP())
-            && TextHelpers.A(item.Classification) == null
+            && TextHelpers.FindClassification(item.Classification) == null
         )
         {
             return (
                 Strings.BdE()
                 + (
-                    TextHelpers.hwq.ContainsKey(item.Classification ?? Strings.q())
-                    ? Strings.eF() + TextHelpers.hwq[item.Classification] + Strings.Lt()
+                    TextHelpers.ClassificationHints.ContainsKey(item.Classification ?? Strings.q())
+                    ? Strings.eF() + TextHelpers.ClassificationHints[item.Classification] + Strings.Lt()
                     : Strings.F()
                 )
             );
@@ -688,18 +688,18 @@ public static class ChangeReport
                     item.Match
                     is {} match
                     && (
-                        name != match.a
+                        name != match.Name
                         || (
-                            (item.Code ?? Strings.q()).Trim() != match.A
-                            || item.Classification != match.B
+                            (item.Code ?? Strings.q()).Trim() != match.Abbreviation
+                            || item.Classification != match.Classification
                         )
                    )
                 )
         {
-            return Strings.Bey() + match.A + Strings.BeZ();
+            return Strings.Bey() + match.Abbreviation + Strings.BeZ();
         }
 
-        return TextHelpers.A(
+        return TextHelpers.GetCreateBlockReason(
             item.Code,
             name,
             item.Classification
@@ -722,7 +722,7 @@ public static class ChangeReport
   var renamed = new Dictionary<string, ChangeEntry>();
   foreach (ChangeEntry entry in pending)
    if (entry.Change.Source != null && (entry.Status == Strings.Bep() || entry.Status == Strings.BeP()))
-    renamed[Normalize(entry.Change.Source.A)] = entry;
+    renamed[Normalize(entry.Change.Source.Name)] = entry;
   while (pending.Count > 0) {
    ChangeEntry next = null;
    foreach (ChangeEntry entry in pending) {
@@ -740,15 +740,15 @@ public static class ChangeReport
    // them are marked as conflicts and the loop ends.
    if (next == null) {
     foreach (ChangeEntry entry in pending)
-     entry.Conflict = (Strings.Bez() + entry.Change.Source?.A + Strings.BFA() + entry.Change.Name.Trim() + Strings.BFa());
+     entry.Conflict = (Strings.Bez() + entry.Change.Source?.Name + Strings.BFA() + entry.Change.Name.Trim() + Strings.BFa());
     break;
    }
    pending.Remove(next);
    ordered.Add(next);
    ChangeEntry current;
    // Frees the original name only when this row is the one recorded for it.
-   if (next.Change.Source != null && renamed.TryGetValue(Normalize(next.Change.Source.A), out current) && current == next)
-    renamed.Remove(Normalize(next.Change.Source.A));
+   if (next.Change.Source != null && renamed.TryGetValue(Normalize(next.Change.Source.Name), out current) && current == next)
+    renamed.Remove(Normalize(next.Change.Source.Name));
   }
   ordered.AddRange(entries.Where(e => e.Conflict != null));
   return ordered;
@@ -784,6 +784,6 @@ public static class ChangeReport
      public string OldValue = Strings.q();
      public string NewValue = Strings.q();
      public string UniqueName = Strings.q();
-     public string DisplayName() => this.Change.Source == null ? (this.Change.Name ?? Strings.q()).Trim() : this.Change.Source.A;
+     public string DisplayName() => this.Change.Source == null ? (this.Change.Name ?? Strings.q()).Trim() : this.Change.Source.Name;
     }
 }

@@ -205,7 +205,7 @@ namespace Catalog
         private static SectorConfig isolado(SectorConfig setor)
         {
             var copia = setor.Copy();
-            copia.IsActive = true;
+            copia.IsOpen = true;
             copia.Layout = null;
             return copia;
         }
@@ -437,7 +437,7 @@ namespace Catalog
                                 deslocamento = comCoordenada(deslocamento, v, posV - coordenada(setorMin, v));
                                 deslocamento = comCoordenada(deslocamento, k, posK - coordenada(setorMin, k));
                                 // Moves below 1e-6 are skipped as rounding noise.
-                                if (deslocamento.Magnitude() > 1e-06)
+                                if (deslocamento.Magnitude > 1e-06)
                                 {
                                     aplicarDeslocamento(setor, deslocamento);
                                     // The bounds are shifted by the same offset instead of
@@ -514,11 +514,11 @@ namespace Catalog
                     Vector3 dados = Vector3.FromArray(serie.Data);
                     // A stored direction more than about 18 degrees off the face normal (dot below
                     // 0.95) is only reported and left unchanged.
-                    if (dados.Magnitude() > 1e-06 && dados.Normalized().Dot(normal) < 0.95)
+                    if (dados.Magnitude > 1e-06 && dados.Normalized.Dot(normal) < 0.95)
                     {
                         log.Add(string.Concat(new[]
                         {
-                            Strings.aoh(), serie.Title, Strings.BOb(), dados.Normalized().ToString(), Strings.BOC(),
+                            Strings.aoh(), serie.Title, Strings.BOb(), dados.Normalized.ToString(), Strings.BOC(),
                             LengthSettings.ReplaceEmptyWithDefault(direcao), Strings.BNx(), alvo.Heading, Strings.BOc(),
                             normal.ToString(), Strings.BOD()
                         }));
@@ -621,7 +621,7 @@ namespace Catalog
         {
             var log = new List<string>();
             // With fewer than two active sectors there is nothing to place a part against.
-            if (config == null || config.Sectors.Count(s => s.IsActive) < 2)
+            if (config == null || config.Sectors.Count(s => s.IsOpen) < 2)
             {
                 return log;
             }
@@ -680,7 +680,7 @@ namespace Catalog
                 }
 
                 var candidatos = config.Sectors
-                    .Where(s => s.IsActive && !s.IsVisible && s != setor && !jaIncluidos.Contains(s.Key))
+                    .Where(s => s.IsOpen && !s.IsVisible && s != setor && !jaIncluidos.Contains(s.Key))
                     .Select(s => CalcularLimites(s, out Vector3 mn, out Vector3 mx) ? Tuple.Create(s, mn, mx) : null)
                     .Where(t => t != null)
                     .ToList();
@@ -812,7 +812,7 @@ namespace Catalog
                 var deslocamento = new Vector3(setor.Minimums[0] - minimosAntes[0], setor.Minimums[1] - minimosAntes[1], setor.Minimums[2] - minimosAntes[2]);
                 log.Add(string.Format(InvCult, Strings.BOl(), setor.Heading, LengthSettings.ReplaceEmptyWithDefault(direcao), escolhido.Item1.Heading,
                     formatarDim(ancora.MinMm.GetValueOrDefault(0.5)), formatarDim(ancora.MaxMm.GetValueOrDefault(0.5)),
-                    deslocamento.Magnitude() > 0.5 ? string.Format(InvCult, Strings.BOM(), deslocamento.X, deslocamento.Y, deslocamento.Z) : Strings.q()));
+                    deslocamento.Magnitude > 0.5 ? string.Format(InvCult, Strings.BOM(), deslocamento.X, deslocamento.Y, deslocamento.Z) : Strings.q()));
             }
 
             // Runs only if some part was anchored in the -Z direction and CurrencyCode starts with
@@ -850,9 +850,9 @@ namespace Catalog
                 }
 
                 Vector3 posicao = Vector3.FromArray(serie.Bounds);
-                Vector3 normal = Vector3.FromArray(serie.DefaultValues).Normalized();
+                Vector3 normal = Vector3.FromArray(serie.DefaultValues).Normalized;
                 var candidatos = config.Sectors
-                    .Where(s => s.IsActive && !s.IsVisible)
+                    .Where(s => s.IsOpen && !s.IsVisible)
                     .Select(s => CalcularLimites(s, out Vector3 mn, out Vector3 mx) ? Tuple.Create(s, mn, mx) : null)
                     .Where(t => t != null)
                     .ToList();
@@ -881,7 +881,7 @@ namespace Catalog
                         // clamping the annotation's position into the face rectangle.
                         double posU = Math.Max(coordenada(candidato.Item2, u), Math.Min(coordenada(candidato.Item3, u), coordenada(posicao, u)));
                         double posV = Math.Max(coordenada(candidato.Item2, v), Math.Min(coordenada(candidato.Item3, v), coordenada(posicao, v)));
-                        double distancia = (comCoordenada(comCoordenada(comCoordenada(default, k, posK), u, posU), v, posV) - posicao).Magnitude();
+                        double distancia = (comCoordenada(comCoordenada(comCoordenada(default, k, posK), u, posU), v, posV) - posicao).Magnitude;
                         if (distancia < menorDistancia)
                         {
                             menorDistancia = distancia;

@@ -278,7 +278,7 @@ namespace Catalog
 
             // On sign-out the cards are dropped so the previous account's catalogue is not left
             // visible. While signed in, fetch only if nothing is loaded yet.
-            if (!SessionManager.HasAccount())
+            if (!SessionManager.HasAccount)
             {
                 _familias.Clear();
                 _lista.Children.Clear();

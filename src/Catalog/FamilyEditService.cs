@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using CatalogEntry = Catalog.QuoteMatcher.CatalogEntry;
 
 namespace Catalog;
 
@@ -113,7 +114,7 @@ internal static class FamilyEditService
         }
         internal Task<string> SendPrompt()
         {
-            return Client.A(Prompt, CancellationToken);
+            return Client.SendAsync(Prompt, null, null, CancellationToken);
         }
     }
 }

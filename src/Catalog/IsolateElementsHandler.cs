@@ -56,7 +56,7 @@ namespace Catalog
 
                 if (ProcessActiveDocument)
                 {
-                    ClearOverrides(uiDocument);
+                    ClearOverrides(uiDocument.Document);
                     return;
                 }
 

@@ -276,7 +276,7 @@ internal static class QuoteMatcher
                 var entry = type.GetApplicable(target).FirstOrDefault(e =>
                     string.Equals(e.Id, line.Name, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(NormalizeText(e.Template), NormalizeText(line.Name), StringComparison.Ordinal)
-                    || string.Equals(NormalizeText(e.RenderTemplate()), NormalizeText(line.Name), StringComparison.Ordinal));
+                    || string.Equals(NormalizeText(e.RenderTemplate), NormalizeText(line.Name), StringComparison.Ordinal));
                 if (entry == null)
                 {
                     result.Tags.Add(Strings.Bmv() + line.Name + Strings.BmR() + string.Join(Strings.dr(), type.GetApplicable(target).Select(e => e.Template)) + Strings.dt());
@@ -374,7 +374,7 @@ internal static class QuoteMatcher
             if (fields == null) continue;
 
             string? ReadText(string key) => fields.TryGetValue(key, out var value) && value != null ? Convert.ToString(value, Invariant) : null;
-            double? ReadNumber(string key) => fields.TryGetValue(key, out var value) && value != null ? ResponseParser.ParseNullableDouble(value) : null;
+            double? ReadNumber(string key) => fields.TryGetValue(key, out var value) && value != null ? ResponseParser.ToNumber(value) : null;
 
             var record = new ValueRecord
             {

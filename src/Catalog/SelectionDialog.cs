@@ -329,7 +329,7 @@ internal sealed class SelectionDialog : Form
 	{
 		foreach (KeyValuePair<CampoSelecao, (Label adesivo, Label rotulo, Button importar)> item in selectionControls)
 		{
-			SelectionEntry entry = catalog.Get(item.Key);
+			SelectionEntry entry = catalog[item.Key];
 			Label label = item.Value.adesivo;
 			if (entry == null)
 			{

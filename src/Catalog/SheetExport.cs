@@ -269,15 +269,15 @@ namespace Catalog
                 foreach (string sigla in entry.Acronyms)
                 {
                     // A title match is tried first (trimmed, case-insensitive). Only when that
-                    // fails is the code compared through the TextHelpers.hwr entry whose A equals
+                    // fails is the code compared through the TextHelpers.StandardCatalog entry whose Abbreviation equals
                     // the acronym, using search keys on both sides.
                     Tag correspondencia = tagList.FirstOrDefault(tag => string.Equals((tag.Title ?? Strings.q()).Trim(), sigla, StringComparison.OrdinalIgnoreCase));
                     if (correspondencia == null)
                     {
-                        TextHelpers.CatalogEntry candidato = TextHelpers.hwr.FirstOrDefault(item => item.A == sigla);
+                        TextHelpers.CatalogEntry candidato = TextHelpers.StandardCatalog.FirstOrDefault(item => item.Abbreviation == sigla);
                         if (candidato != null)
                         {
-                            correspondencia = tagList.FirstOrDefault(tag => ToSearchKey(tag.Code) == ToSearchKey(candidato.a));
+                            correspondencia = tagList.FirstOrDefault(tag => ToSearchKey(tag.Code) == ToSearchKey(candidato.Name));
                         }
                     }
 

@@ -8,6 +8,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using static Geometry.ParameterCleanupHelper;
 
 namespace Catalog
 {

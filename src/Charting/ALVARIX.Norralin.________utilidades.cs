@@ -1256,7 +1256,7 @@ namespace Charting {
             }
 
             internal bool IsRequiredOption(SectorConfig sector) {
-                return sector.IsRequired && !sector.IsVisible;
+                return sector.IsOpen && !sector.IsVisible;
             }
 
             internal string GetKey(ParsedLine line) {

@@ -297,7 +297,7 @@ namespace Charting
             try
             {
                 string json = ResponseParser.ExtractJsonObject(ServiceUrls.ExtractModelFromText(text ?? Resources.Strings.q()));
-                return json == null ? null : ChatApi.CreateJsonSerializer().dxf(json) as Dictionary<string, object>;
+                return json == null ? null : ChatApi.CreateJsonSerializer().Deserialize(json) as Dictionary<string, object>;
             }
             catch
             {
@@ -357,7 +357,7 @@ namespace Charting
             }
             try
             {
-                Dictionary<string, object> values = ChatApi.CreateJsonSerializer().dxf(json) as Dictionary<string, object>;
+                Dictionary<string, object> values = ChatApi.CreateJsonSerializer().Deserialize(json) as Dictionary<string, object>;
                 // An object with the first key but not the second is treated as an error payload
                 // from the provider. Its message is cut to 200 characters.
                 if (values != null && values.ContainsKey(Resources.Strings.sr()) && !values.ContainsKey(Resources.Strings.BtD()))
@@ -373,7 +373,7 @@ namespace Charting
             // tag and the settings are still returned.
             try
             {
-                foreach (string warning in Catalog.Codec.a(settings))
+                foreach (string warning in Catalog.Codec.AutoPosicionar(settings))
                     settings.Tags.Add(Resources.Strings.BxX() + warning);
             }
             catch (Exception ex)
@@ -510,7 +510,7 @@ namespace Charting
             builder.AppendLine(Resources.Strings.BYa());
             builder.AppendLine(Resources.Strings.BYB());
             builder.AppendLine(Resources.Strings.BYb());
-            foreach (ComponentType type in ShapeBuilder2.Items())
+            foreach (ComponentType type in ShapeBuilder2.Items)
             {
                 // The option list is added only when EmptyOptions is non-empty, and the keys only
                 // when there is more than one.
@@ -569,7 +569,7 @@ namespace Charting
                 record.DisplayCode = Read(Resources.Strings.BYH()) ?? Resources.Strings.q();
                 record.SearchCode = Read(Resources.Strings.BTW()) ?? Resources.Strings.q();
                 object raw;
-                record.MinDiameter = ResponseParser.a(values.TryGetValue(Resources.Strings.BtI(), out raw) ? raw : null);
+                record.MinDiameter = ResponseParser.ToNumber(values.TryGetValue(Resources.Strings.BtI(), out raw) ? raw : null);
                 // Diameters are kept only in (0, 2000]. A null value fails both comparisons and
                 // stays null.
                 if (record.MinDiameter <= 0d || record.MinDiameter > 2000d)
@@ -599,7 +599,7 @@ namespace Charting
                 // MaxDiameter is read only for types with a non-empty Hint.
                 record.MaxDiameter = type == null || type.Hint.Length <= 0
                     ? (double?)null
-                    : ResponseParser.a(values.TryGetValue(Resources.Strings.BRC(), out raw) ? raw : null);
+                    : ResponseParser.ToNumber(values.TryGetValue(Resources.Strings.BRC(), out raw) ? raw : null);
                 if (record.MaxDiameter <= 0d || record.MaxDiameter > 2000d)
                     record.MaxDiameter = null;
                 object components;
@@ -695,7 +695,7 @@ namespace Charting
             else
             {
                 builder.AppendLine(Resources.Strings.BYO());
-                foreach (ComponentType type in ShapeBuilder2.Items())
+                foreach (ComponentType type in ShapeBuilder2.Items)
                 {
                     builder.AppendLine(Resources.Strings.BYC() + type.Identifier + Resources.Strings.jo() + type.Title + Resources.Strings.eg()
                         + string.Join(Resources.Strings.dr(), type.Items.Select(column => column.Id)));
@@ -806,7 +806,7 @@ namespace Charting
                 {
                     Sheet sheet = new Sheet();
                     object raw;
-                    double? thickness = ResponseParser.a(row.TryGetValue(Resources.Strings.Zc(), out raw) ? raw : null);
+                    double? thickness = ResponseParser.ToNumber(row.TryGetValue(Resources.Strings.Zc(), out raw) ? raw : null);
                     // Thickness outside (0, 2000] is stored as 0 and warned about below.
                     sheet.Thickness = thickness > 0d && thickness <= 2000d ? thickness.Value : 0d;
                     Dictionary<string, object> dimensions = row.TryGetValue(Resources.Strings.BRD(), out raw) ? raw as Dictionary<string, object> : null;
@@ -827,12 +827,12 @@ namespace Charting
                             if (cellValues != null)
                             {
                                 object inner;
-                                measure = ResponseParser.a(cellValues.TryGetValue(Resources.Strings.BPO(), out inner) ? inner : null);
+                                measure = ResponseParser.ToNumber(cellValues.TryGetValue(Resources.Strings.BPO(), out inner) ? inner : null);
                                 label = ReadDictionaryString(cellValues, Resources.Strings.Blr()).Trim();
                             }
                             else
                             {
-                                measure = ResponseParser.a(cell);
+                                measure = ResponseParser.ToNumber(cell);
                                 label = Resources.Strings.q();
                             }
                             // Measures are kept only in (0, 50000]. A measure without a label is

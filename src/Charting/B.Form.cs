@@ -195,7 +195,7 @@ internal sealed partial class MainForm : Form
         }
         ItemGroup group = QuoteMatcher.ApplyLines(category, current, records, query);
         group.Title = origin;
-        if (!group.HasItems())
+        if (!group.HasItems)
         {
             this.countLabel.Text = ((group.Tags.Count > 0) ? (Resources.Strings.BRG() + string.Join(Resources.Strings.KG(), group.Tags)) : Resources.Strings.BRf());
             return group;
@@ -349,7 +349,7 @@ internal sealed partial class MainForm : Form
     private void OnTabChanged(object sender, EventArgs e)
     {
         // Items are reloaded only when the detail tab is entered and a result exists.
-        if (tabs.SelectedTab == detailTab && CurrentResult() != null)
+        if (tabs.SelectedTab == detailTab && CurrentSettings() != null)
         {
             ReloadItems();
         }
@@ -414,7 +414,7 @@ internal sealed partial class MainForm : Form
     {
         if (!isRefreshing)
         {
-            this.DescribeItem(null);
+            this.DescribeItem();
             RebuildControls();
             RefreshView(true);
         }
@@ -938,7 +938,7 @@ internal sealed partial class MainForm : Form
 
         internal void OnCopyClick(object sender, EventArgs e)
         {
-            if (this.owner.CurrentResult() != null)
+            if (this.owner.CurrentSettings() != null)
             {
                 // Clipboard access can fail while another process holds it. The error is ignored,
                 // and the status text changes only on success.
@@ -974,9 +974,9 @@ internal sealed partial class MainForm : Form
         internal void OnLinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             // The file name box changes only when the result has a non-blank file name.
-            if (this.Owner.CurrentResult() != null && !string.IsNullOrWhiteSpace(this.Owner.CurrentResult().FileName))
+            if (this.Owner.CurrentSettings() != null && !string.IsNullOrWhiteSpace(this.Owner.CurrentSettings().DefaultName))
             {
-                this.Owner.fileNameBox.Text = this.Owner.CurrentResult().FileName;
+                this.Owner.fileNameBox.Text = this.Owner.CurrentSettings().DefaultName;
             }
         }
 

@@ -31,9 +31,9 @@ internal sealed partial class MainForm : Form
         // its field.
         painel_topo.Controls.AddRange(new Control[]
         {
-            this.A(Strings.BoV(), true), fileNameBox, headingLink,
-            this.A(Strings.cV(), false), descriptionTextBox,
-            this.A(Strings.Bov(), true), categoryCombo, this.A(Strings.BoW(), false), unitComboBox
+            this.CreateCaption(Strings.BoV(), true), fileNameBox, headingLink,
+            this.CreateCaption(Strings.cV(), false), descriptionTextBox,
+            this.CreateCaption(Strings.Bov(), true), categoryCombo, this.CreateCaption(Strings.BoW(), false), unitComboBox
         });
         headingLink.LinkClicked += contexto.OnLinkClicked;
         tabela_raiz.Controls.Add(painel_topo, 0, 0);

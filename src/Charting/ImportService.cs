@@ -93,13 +93,13 @@ namespace Charting
 				{
 					// A missing or non-numeric value becomes 0, and the cast truncates toward
 					// zero: 2.9 gives 2 and -1.5 gives -1.
-					options.Level = (int)ResponseParser.ToNullableDouble(dictionary[Strings.aki()]).GetValueOrDefault();
+					options.Level = (int)ResponseParser.ToNumber(dictionary[Strings.aki()]).GetValueOrDefault();
 				}
 				if (dictionary.ContainsKey(Strings.Zc()))
 				{
 					// Threshold stays null when the key is absent, and the method-setup checks
 					// rely on that.
-					options.Threshold = ResponseParser.ToNullableDouble(dictionary[Strings.Zc()]);
+					options.Threshold = ResponseParser.ToNumber(dictionary[Strings.Zc()]);
 				}
 				// The kind is checked only after the whole row is parsed. An unknown kind is
 				// reported and the row is dropped.
@@ -279,7 +279,7 @@ namespace Charting
 						state.Query = Strings.Brk() + item.UserName + Strings.BrN();
 						break;
 					}
-					if ((record.Kind == Strings.asr() || record.Kind == Strings.WM()) && ResponseParser.ToNullableDouble(item.ApiKey) == null)
+					if ((record.Kind == Strings.asr() || record.Kind == Strings.WM()) && ResponseParser.ToNumber(item.ApiKey) == null)
 					{
 						state.ShowGrid = false;
 						state.Query = Strings.Bpn();
@@ -435,7 +435,7 @@ namespace Charting
 						state.Query = Strings.Brt();
 						break;
 					}
-					string parseError = QueryHelpers.ExtractReferences(expression, otherNames, out var references);
+					string parseError = QueryHelpers.ValidateExpression(expression, otherNames, out var references);
 					if (parseError != null)
 					{
 						state.ShowGrid = false;

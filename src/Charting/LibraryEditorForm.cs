@@ -61,7 +61,7 @@ namespace Charting {
             Padding = new Padding(10);
 
             TableLayoutPanel tlp = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, RowCount = 3 };
-            tlp.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(480, 0), Text = "Hinterlegte Typsätze: " + MaterialStore.StorageFilePath() }, 0, 0);
+            tlp.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(480, 0), Text = "Hinterlegte Typsätze: " + MaterialStore.StorageFilePath }, 0, 0);
             // Returns the label added just above, which then spans both columns.
             tlp.SetColumnSpan(tlp.GetControlFromPosition(0, 0), 2);
 

@@ -394,7 +394,7 @@ internal sealed partial class MainForm : Form
         // Reasons are checked again because Accept can run while the button state is out of date;
         // if any remain, the dialog stays open without a message.
         if (this.CollectWarnings().Count > 0) return;
-        this.SetReports(this.ReadInputs());
+        this.SetReports(new List<ChartSettings> { this.ReadInputs() });
         this.ApplyReportOptions(new ReportOptions {
             confirm = this.autoCheckBox.Checked && this.allowDetails,
             IncludeViews = this.includeDetailsBox.Checked

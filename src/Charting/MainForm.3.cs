@@ -354,7 +354,7 @@ namespace Charting
             if (type == null)
             {
                 UpdateAdvancedVisibility();
-                if (GetSelectedSource()?.GetModels().Count > 0)
+                if (GetSelectedSource()?.GetMatchingChildren().Count > 0)
                     errorLabel.Text = Strings.q();
                 ClearResults();
                 statusLabel2.Text = Strings.q();
@@ -496,18 +496,18 @@ namespace Charting
 
             // Visibility is carried over only when both charts have options and their agB values
             // match as strings. Otherwise the changed-key set is reset.
-            if (GetDefinition()?.Options != null && chart.Options != null
-                && object.Equals(ReadStringValue(GetDefinition(), Strings.agB()), ReadStringValue(chart, Strings.agB())))
+            if (CurrentSettings()?.Options != null && chart.Options != null
+                && object.Equals(ReadStringValue(CurrentSettings(), Strings.agB()), ReadStringValue(chart, Strings.agB())))
             {
-                MergeStateEntries(GetDefinition(), chart, changedKeys);
-                QueryHelpers.MergeItems(GetDefinition(), chart);
+                MergeStateEntries(CurrentSettings(), chart, changedKeys);
+                QueryHelpers.MergeItems(CurrentSettings(), chart);
             }
             else
             {
                 changedKeys.Clear();
             }
 
-            bool hasErrors = current.HasErrors();
+            bool hasErrors = current.HasErrors;
             includeFlag = false;
             errorLabel.ForeColor = hasErrors ? Color.FromArgb(170, 40, 30) : Color.FromArgb(30, 110, 50);
             errorLabel.Text = (hasErrors ? Strings.Bqv() : Strings.BqV()) + (isAdvanced ? Strings.BqW() : Strings.q());
@@ -623,7 +623,7 @@ namespace Charting
                 var matcher = new KeyedRecordMatcher { reference = sector };
                 SectorConfig target = next.Sectors.FirstOrDefault(matcher.MatchesReference);
                 if (target != null)
-                    target.IsShown = matcher.reference.IsShown;
+                    target.IsOpen = matcher.reference.IsOpen;
             }
             foreach (SeriesConfig series in previous.Series.Where(nameFilter.MatchesNameSet))
             {

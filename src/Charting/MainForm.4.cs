@@ -20,19 +20,19 @@ internal sealed partial class MainForm : Form
         /// used. The suppressEvents check keeps changes the form makes itself from being written
         /// back into A().
         /// </summary>
-        internal void OnTemplateSelected(object sender, EventArgs e) { if (Owner.A() != null && !Owner.suppressEvents) { Owner.A().jjz = ResponseParser.localizedKeys[Math.Max(0, Owner.categoryCombo.SelectedIndex)]; Owner.ScheduleRefresh(); } }
+        internal void OnTemplateSelected(object sender, EventArgs e) { if (Owner.CurrentSettings() != null && !Owner.suppressEvents) { Owner.CurrentSettings().CurrencyCode = ResponseParser.localizedKeys[Math.Max(0, Owner.categoryCombo.SelectedIndex)]; Owner.ScheduleRefresh(); } }
         /// <summary>
         /// Index 0 and no selection both store Resources.Strings.q(). Unlike the template combo,
         /// this change does not schedule a refresh.
         /// </summary>
-        internal void OnPaletteSelected(object sender, EventArgs e) { if (Owner.A() != null && !Owner.suppressEvents) { Owner.A().jka = Owner.unitComboBox.SelectedIndex <= 0 ? Resources.Strings.q() : ResponseParser.directionNames[Owner.unitComboBox.SelectedIndex]; } }
+        internal void OnPaletteSelected(object sender, EventArgs e) { if (Owner.CurrentSettings() != null && !Owner.suppressEvents) { Owner.CurrentSettings().Description = Owner.unitComboBox.SelectedIndex <= 0 ? Resources.Strings.q() : ResponseParser.directionNames[Owner.unitComboBox.SelectedIndex]; } }
         /// <summary>
         /// Each view button's Tag must hold an IsometricPainter.Vista, or this cast throws.
         /// </summary>
         internal void OnViewButtonClicked(object sender, EventArgs e) { Owner.viewState = (IsometricPainter.Vista)((Button)sender).Tag; Owner.chartPanel.Invalidate(); }
         internal void OnRefreshClicked(object sender, EventArgs e) => Owner.CompleteRun();
         internal void OnViewportInvalidated(object sender, EventArgs e) => Owner.chartPanel.Invalidate();
-        internal void OnCanvasPaint(object sender, PaintEventArgs e) => IsometricPainter.DrawScene(e.Graphics, Owner.chartPanel.ClientRectangle, Owner.analysisRows, Owner.viewState, Owner.elapsedSeconds, Owner.analysis != null ? IsometricPainter.FormatDimensions(Owner.analysis) : null, (IList<Anchor>)Owner.analysis?.jpf, Owner.CollectKeys(), Owner.showHiddenBox.Checked, Owner.GetSelectedIdentifier());
+        internal void OnCanvasPaint(object sender, PaintEventArgs e) => IsometricPainter.DrawScene(e.Graphics, Owner.chartPanel.ClientRectangle, Owner.analysisRows, Owner.viewState, Owner.elapsedSeconds, Owner.analysis != null ? IsometricPainter.FormatDimensions(Owner.analysis) : null, (IList<Anchor>)Owner.analysis?.Anchors, Owner.CollectKeys(), Owner.showHiddenBox.Checked, Owner.GetSelectedIdentifier());
         /// <summary>
         /// selectedRow holds the last mouse X while dragging, and -1 means no drag is in progress.
         /// </summary>
@@ -59,13 +59,13 @@ internal sealed partial class MainForm : Form
         /// The new prefix is numbered from the current count, so with 2 items the new one ends in
         /// 3.
         /// </summary>
-        internal void OnAddItemClicked(object sender, EventArgs e) { if (Owner.A() == null) return; Owner.A().jkm.Add(new UnitCatalog() { Prefix = Resources.Strings.cNU() + (Owner.A().jkm.Count + 1) }); Owner.ReloadItems(); Owner.ScheduleRefresh(); }
+        internal void OnAddItemClicked(object sender, EventArgs e) { if (Owner.CurrentSettings() == null) return; Owner.CurrentSettings().Units.Add(new UnitCatalog() { Prefix = Resources.Strings.cNU() + (Owner.CurrentSettings().Units.Count + 1) }); Owner.ReloadItems(); Owner.ScheduleRefresh(); }
         /// <summary>
         /// If the row's Tag is not a UnitCatalog in the list, nothing is removed, but the grid is
         /// still reloaded and refreshed.
         /// </summary>
-        internal void OnRemoveItemClicked(object sender, EventArgs e) { if (Owner.A() == null || Owner.tertiaryGrid.CurrentRow == null) return; Owner.A().jkm.Remove(Owner.tertiaryGrid.CurrentRow.Tag as UnitCatalog); Owner.ReloadItems(); Owner.ScheduleRefresh(); }
-        internal void OnApplyClicked(object sender, EventArgs e) { if (Owner.A() != null) Owner.a(true); }
+        internal void OnRemoveItemClicked(object sender, EventArgs e) { if (Owner.CurrentSettings() == null || Owner.tertiaryGrid.CurrentRow == null) return; Owner.CurrentSettings().Units.Remove(Owner.tertiaryGrid.CurrentRow.Tag as UnitCatalog); Owner.ReloadItems(); Owner.ScheduleRefresh(); }
+        internal void OnApplyClicked(object sender, EventArgs e) { if (Owner.CurrentSettings() != null) Owner.DetachItemsGrid(true); }
         internal void OnCloseClicked(object sender, EventArgs e) => Owner.Accept();
         internal void OnLinkClicked2(object sender, LinkLabelLinkClickedEventArgs e) => Owner.HandleWarningLink(e.Link.LinkData as string);
     }
@@ -154,12 +154,12 @@ internal sealed partial class MainForm : Form
         // the unmatched lines are listed with at most 4 candidate descriptions.
         if (context.options == null || context.options.Location != null)
         {
-            countLabel.Text = Resources.Strings.cNv() + string.Join(Resources.Strings.KG(), unmatched) + Resources.Strings.cNW() + string.Join(Resources.Strings.dr(), context.scenario.A(current).Select<ColumnFormula, string>(DelegateCache.Instance.CandidateDescription).Take(4)) + Resources.Strings.cNw();
+            countLabel.Text = Resources.Strings.cNv() + string.Join(Resources.Strings.KG(), unmatched) + Resources.Strings.cNW() + string.Join(Resources.Strings.dr(), context.scenario.GetApplicable(current).Select<ColumnFormula, string>(DelegateCache.Instance.CandidateDescription).Take(4)) + Resources.Strings.cNw();
             return;
         }
         context.token = modeCombo.Text.Trim();
         // The snapshot is taken on the UI thread, before the background task starts.
-        context.snapshot = current.a();
+        context.snapshot = current.Clone();
         // A non-null loadCancel is what marks a lookup as running for the check at the top.
         loadCancel = new CancellationTokenSource();
         context.cancel = loadCancel.Token;

@@ -207,7 +207,7 @@ internal sealed partial class MainForm {
         // loading throws.
         suppressEvents=true;
         try{
-            LoadSettings(settings);
+            SetDefinition(settings);
             headingLink.Text=string.IsNullOrWhiteSpace(settings.DefaultName)?Resources.Strings.q():Resources.Strings.BPx()+settings.DefaultName+Resources.Strings.BPY();
             descriptionTextBox.Text=settings.Source;
             // IndexOf gives -1 for an unknown value, and Math.Max turns that into the first entry.
@@ -279,7 +279,7 @@ internal sealed partial class MainForm {
         }
         // With Outer entries the suffix holds their count. An Outer without entries gives a fixed
         // marker, and no Outer gives Resources.Strings.q().
-        string suffix=((config.Outer?.Entries)is not null)?(Resources.Strings.BpD()+config.Outer!.Entries!.Count+Resources.Strings.Bpd()):((config.Outer)is not null)?Resources.Strings.Bpc():Resources.Strings.q();
+        string suffix=((config.Outer?.Samples)is not null)?(Resources.Strings.BpD()+config.Outer!.Samples!.Count+Resources.Strings.Bpd()):((config.Outer)is not null)?Resources.Strings.Bpc():Resources.Strings.q();
         if(config.Segments is not null){
             suffix+=Resources.Strings.BpE()+config.Segments!.Count+Resources.Strings.Bpd();
         }

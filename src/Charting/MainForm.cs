@@ -15,8 +15,8 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 		private static string ApplyOverrides(SectorConfig aa, string ab) {
 			// Entries are separated by ';' and written as key=number. An entry without exactly one
 			// '=', or with an empty key, is skipped silently.
-			foreach (string ae in Regex.Replace(ab ?? Resources.Strings.q(), Resources.Strings.Bpe(), Resources.Strings.q()).Split(';', System.StringSplitOptions.None)) {
-				string[] af = ae.Split('=', System.StringSplitOptions.None);
+			foreach (string ae in Regex.Replace(ab ?? Resources.Strings.q(), Resources.Strings.Bpe(), Resources.Strings.q()).Split(';')) {
+				string[] af = ae.Split('=');
 				if (af.Length == 2) {
 					string ag = ResponseParser.NormalizeKey(af[0]);
 					double? ah = ResponseParser.ToNumber(af[1].Trim());
@@ -69,7 +69,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			foreach (SectorConfig ab in this.CurrentSettings().Sectors) {
 				int ac = this.primaryGrid.Rows.Add(new object[]
 				{
-					ab.IsIncluded,
+					ab.IsOpen,
 					ab.Heading,
 					ab.Theme,
 					((this.CurrentSettings().FindColor(ab.Kind) != null) ? ab.Kind : Resources.Strings.q()),
@@ -119,7 +119,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			if (a != null) {
 				if (a == Resources.Strings.BPb()) {
 					// A null or non-bool cell value counts as false.
-					k.IsIncluded = value is bool && (bool)value;
+					k.IsOpen = value is bool && (bool)value;
 				}
 				else if (a == Resources.Strings.aMl()) {
 					k.IsVisible = value is bool && (bool)value;
@@ -145,7 +145,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 						// the style and reports it in the status bar.
 						if (k.Style != null && FormatNumbers(array) != FormatNumbers(k.Minimums)) {
 							k.Style = null;
-							dataGridViewRow.Cells[Resources.Strings.BPh()].Value = this.DescribeItem(null);
+							dataGridViewRow.Cells[Resources.Strings.BPh()].Value = this.DescribeItem((LengthSettings)null);
 							this.statusLabel2.Text = string.Concat(new string[]
 							{
 								Resources.Strings.BpJ(),
@@ -259,7 +259,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			bool flag7 = l.Appearance != null && ((array != null && FormatNumbers(array) != FormatNumbers(l.Bounds)) || (array2 != null && FormatNumbers(array2) != FormatNumbers(Enumerable.ToArray<double>(Enumerable.Select<double, double>(l.DefaultValues, (Func<double, double>) ((double A) => Math.Round(A, 3)))))));
 			if (flag7) {
 				l.Appearance = null;
-				dataGridViewRow.Cells[Resources.Strings.BPh()].Value = this.DescribeItem(null);
+				dataGridViewRow.Cells[Resources.Strings.BPh()].Value = this.DescribeItem((LengthSettings)null);
 			}
 			bool flag8 = array == null;
 			if (flag8) {
@@ -689,7 +689,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 					// bounds.
 					bool flag2 = Enumerable.Any<SectorConfig>(this.CurrentSettings().Sectors, (Func<SectorConfig, bool>) ((SectorConfig A) => !string.IsNullOrWhiteSpace(A.Key))) || Enumerable.Any<SeriesConfig>(this.CurrentSettings().Series, (Func<SeriesConfig, bool>) ((SeriesConfig A) => !string.IsNullOrWhiteSpace(A.Tooltip)));
 					if (flag2) {
-						cjd = Codec.ResolveReferences(this.CurrentSettings());
+						cjd = Codec.ResolverAncoragens(this.CurrentSettings());
 						this.SyncCellValues();
 					}
 					this.analysis = ShapeBuilder.BuildModelCore(this.CurrentSettings());

@@ -79,7 +79,7 @@ namespace Charting
 
         public override string ToString() { return DisplayName; }
 
-        private static string ChoiceFile() { return Path.Combine(AssistantService.DefaultDataFolder(), Resources.Strings.BoH()); }
+        private static string ChoiceFile() { return Path.Combine(AssistantService.DefaultDataFolder, Resources.Strings.BoH()); }
 
         /// <summary>
         /// Indexes AllModelNames by the enum's integer value, so every Provedor value must be a
@@ -203,7 +203,7 @@ namespace Charting
         {
             try
             {
-                Directory.CreateDirectory(AssistantService.DefaultDataFolder());
+                Directory.CreateDirectory(AssistantService.DefaultDataFolder);
                 File.WriteAllText(ChoiceFile(), ((int)aa).ToString(CultureInfo.InvariantCulture) + Resources.Strings.Lz() + ab + Resources.Strings.BoL());
             }
             catch { }

@@ -238,9 +238,9 @@ namespace Charting
       {
         record[Strings.aMl()] = true;
       }
-      if (!sector.jlr)
+      if (!sector.IsOpen)
       {
-        // This field is only ever written as false. A true jlr leaves the key out.
+        // This field is only ever written as false. A true IsOpen leaves the key out.
         record[Strings.Bti()] = false;
       }
       // Values must be non-null. The entries are copied into a new dictionary with object values.
@@ -298,22 +298,22 @@ namespace Charting
       {
         record[Strings.BtK()] = ConvertLength(sector.Style);
       }
-      // When jmi is 0 or 1 the whole layout is left out. jmk must be non-null because its Length
+      // When Count is 0 or 1 the whole layout is left out. Mode must be non-null because its Length
       // is read.
-      if (sector.Layout != null && sector.Layout.jmi > 1)
+      if (sector.Layout != null && sector.Layout.Count > 1)
       {
         Dictionary<string, object> layout = new Dictionary<string, object>
         {
-          [Strings.aEa()] = sector.Layout.jmi,
-          [Strings.Tw()] = sector.Layout.jmj
+          [Strings.aEa()] = sector.Layout.Count,
+          [Strings.Tw()] = sector.Layout.Span
         };
-        if (sector.Layout.jmk.Length > 0)
+        if (sector.Layout.Mode.Length > 0)
         {
-          layout[Strings.Blq()] = sector.Layout.jmk;
+          layout[Strings.Blq()] = sector.Layout.Mode;
         }
-        if (sector.Layout.jml != null)
+        if (sector.Layout.Positions != null)
         {
-          layout[Strings.BNz()] = sector.Layout.jml;
+          layout[Strings.BNz()] = sector.Layout.Positions;
         }
         record[Strings.BUF()] = layout;
       }

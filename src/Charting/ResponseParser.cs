@@ -336,7 +336,7 @@ namespace Charting
                 // one, either gap drops the series with a warning.
                 if (series.Appearance != null)
                 {
-                    Vector3 axis = Codec.AxisVector(series.Appearance.Prefix);
+                    Vector3 axis = Codec.vetorDirecao(series.Appearance.Prefix);
                     bounds = bounds ?? new double[3];
                     if (orientation == null || VectorLength(orientation) < 1e-06)
                         orientation = new double[] { axis.X, axis.Y, axis.Z };
@@ -409,7 +409,7 @@ namespace Charting
             // are skipped when there are none.
             if (settings.Sectors.Any(sector => sector.Style != null) || settings.Series.Any(series => series.Appearance != null))
             {
-                foreach (string warning in Codec.CheckStyles(settings))
+                foreach (string warning in Codec.ResolverAncoragens(settings))
                     settings.Tags.Add(Strings.BtN() + warning);
             }
 
@@ -430,7 +430,7 @@ namespace Charting
                 return null;
 
             string title = GetString(source, Strings.BtO(), 40) ?? GetString(source, Strings.Bto(), 40);
-            string prefix = Codec.ResolveAxis(GetString(source, Strings.BtP(), 30));
+            string prefix = Codec.NormalizarDirecao(GetString(source, Strings.BtP(), 30));
             // A style block needs both a title and a resolvable axis prefix. Without either, the
             // whole block is discarded.
             if (string.IsNullOrWhiteSpace(title) || prefix == null)
@@ -448,7 +448,7 @@ namespace Charting
                 IsEnabled = GetBool(source, Strings.wA()).GetValueOrDefault()
             };
 
-            string suffix = Codec.NormalizeSuffix(GetString(source, Strings.Btr(), 20) ?? Strings.q());
+            string suffix = Codec.normalizarPadraoNomenclatura(GetString(source, Strings.Btr(), 20) ?? Strings.q());
             settings.Suffix = suffix.StartsWith(Strings.BtS()) || suffix.StartsWith(Strings.Bts()) || suffix == Strings.BtT()
                 ? Strings.Bnk()
                 : Strings.BNz();
@@ -492,7 +492,7 @@ namespace Charting
             sector.Heading = GetString(source, Strings.akK(), 80) ?? sector.Key;
             sector.Kind = GetString(source, Strings.SP(), 40) ?? Strings.q();
             sector.IsVisible = GetBool(source, Strings.aMl()).GetValueOrDefault();
-            sector.IsShown = GetBool(source, Strings.Bti()).GetValueOrDefault(true);
+            sector.IsOpen = GetBool(source, Strings.Bti()).GetValueOrDefault(true);
             sector.Minimums = GetVector3(source, Strings.BtJ()) ?? new double[3];
             sector.Maximums = GetVector3(source, Strings.BtZ()) ?? new double[3];
             // The two vectors have different bounds: 50000 for minimums and 3600 for maximums.

@@ -28,8 +28,8 @@ namespace Charting
             // X and Y are not exactly perpendicular after snapping, so Z is taken as X × Y and Y
             // is recomputed as Z × X. This yields an exactly orthonormal right-handed frame, which
             // BuildReport checks to 1e-6.
-            axisZ = axisX.Cross(axisY).Normalized();
-            axisY = axisZ.Cross(axisX).Normalized();
+            axisZ = axisX.Cross(axisY).Normalized;
+            axisY = axisZ.Cross(axisX).Normalized;
         }
 
         private static Vector3 CleanAxis(Vector3 axis)
@@ -37,7 +37,7 @@ namespace Charting
             // Snapping turns components within 1e-12 of 0 or ±1 into exact values. A 90° turn then
             // yields exact axes instead of leftovers like cos(π/2) ≈ 6e-17.
             Func<double, double> snap = DelegateCache.SnapFunc ?? (DelegateCache.SnapFunc = DelegateCache.Instance.SnapScalar);
-            return new Vector3(snap(axis.X), snap(axis.Y), snap(axis.Z)).Normalized();
+            return new Vector3(snap(axis.X), snap(axis.Y), snap(axis.Z)).Normalized;
         }
 
         private static Vector3 PerpendicularTo(Vector3 direction)
@@ -45,7 +45,7 @@ namespace Charting
             // Z is crossed with the direction unless the direction is within about 26° of Z, where
             // the cross product would get short. X is used instead in that case.
             Vector3 reference = Math.Abs(direction.Z) < 0.9 ? new Vector3(0, 0, 1) : new Vector3(1, 0, 0);
-            return reference.Cross(direction).Normalized();
+            return reference.Cross(direction).Normalized;
         }
 
         private static double[] Pt(double x, double y)
@@ -572,9 +572,9 @@ namespace Charting
 
         public static Model BuildModel(ChartSettings settings)
         {
-            // Codec.Prepare runs only when some sector has a Style or some series an Appearance.
+            // Codec.ResolverAncoragens runs only when some sector has a Style or some series an Appearance.
             if (settings != null && (settings.Sectors.Any(DelegateCache.OutlineFilter ?? (DelegateCache.OutlineFilter = DelegateCache.Instance.HasOutline)) || settings.Series.Any(DelegateCache.DimensionFilter ?? (DelegateCache.DimensionFilter = DelegateCache.Instance.HasDimension))))
-                global::Catalog.Codec.Prepare(settings);
+                global::Catalog.Codec.ResolverAncoragens(settings);
             return BuildModelCore(settings);
         }
 
@@ -584,7 +584,7 @@ namespace Charting
 
             foreach (SectorConfig src in settings.Sectors)
             {
-                if (!src.IsActive)
+                if (!src.IsOpen)
                     continue;
                 string layerError = ResponseParser.ValidateTrack(src);
                 Panel2 obj = layerError == null ? BuildFeature(src, out layerError) : null;
@@ -613,7 +613,7 @@ namespace Charting
                 {
                     Vertex = ls,
                     Position = Vector3.FromArray(ls.Bounds),
-                    Tangent = Vector3.FromArray(ls.DefaultValues).Normalized(),
+                    Tangent = Vector3.FromArray(ls.DefaultValues).Normalized,
                     IsFixed = ls.MinLimit != null && ls.MinLimit.Value > 0,
                 };
                 // A positive MinLimit fixes the weight. Otherwise MaxLimit is used, or 0 when
@@ -640,7 +640,7 @@ namespace Charting
                 Vector3 up = PerpendicularTo(dir);
                 // up × side = up × (dir × up) = dir when up is a unit vector perpendicular to dir.
                 // Origin and Target therefore span the plate with dir as its right-handed normal.
-                Vector3 side = dir.Cross(up).Normalized();
+                Vector3 side = dir.Cross(up).Normalized;
 
                 Panel2 plate = new Panel2
                 {
@@ -717,10 +717,10 @@ namespace Charting
             if (matcher.Target.Style == null && layout.Positions != null)
                 origin = Vector3.FromArray(layout.Positions);
 
-            if (source != null && global::Catalog.Codec.TryGetEndpoints(source, out Vector3 pointA, out Vector3 pointB))
+            if (source != null && global::Catalog.Codec.CalcularLimites(source, out Vector3 pointA, out Vector3 pointB))
             {
                 origin = (pointA + pointB) * 0.5;
-                axis = global::Catalog.Codec.HasAxis(source) ? global::Catalog.Codec.GetAxis(source) : global::Catalog.Codec.AxisFromCode(matcher.Target.Style.AxisCode);
+                axis = global::Catalog.Codec.ehTemaOrientavel(source) ? global::Catalog.Codec.normalLocal(source) : global::Catalog.Codec.vetorDirecao(matcher.Target.Style.Prefix);
             }
 
             if (layout.Mode == Resources.Strings.wn())
@@ -731,7 +731,7 @@ namespace Charting
                 axis = new Vector3(0.0, 0.0, 1.0);
 
             // RotateVectorAxis assumes a unit axis.
-            axis = axis.Normalized();
+            axis = axis.Normalized;
             // Count includes the original, so Count - 1 copies are produced, each turned by Step()
             // degrees times its multiplier. Tags are numbered index + 1, from 2 to Count. The body
             // runs only when the caller enumerates.
@@ -794,11 +794,11 @@ namespace Charting
                 SegmentGroups = source.SegmentGroups,
             };
 
-            Vector3 axisDirection = d.Direction.Normalized();
+            Vector3 axisDirection = d.Direction.Normalized;
             // When the rotation axis is within about 2.6° of the panel normal, all attributes are
             // kept except the BNQ and BOk entries. Otherwise only the BVI entry survives. Either
             // way a new ordinal dictionary is built, so source and copy do not share it.
-            obj.Attributes = Math.Abs(axisDirection.Dot(source.ComputeNormal())) > 0.999
+            obj.Attributes = Math.Abs(axisDirection.Dot(source.ComputeNormal)) > 0.999
                 ? source.Attributes.Where(DelegateCache.SizeKeyFilter ?? (DelegateCache.SizeKeyFilter = DelegateCache.Instance.IsNotSizeKey)).ToDictionary(DelegateCache.KeySelector ?? (DelegateCache.KeySelector = DelegateCache.Instance.GetKey), DelegateCache.ValueSelector ?? (DelegateCache.ValueSelector = DelegateCache.Instance.GetValue), StringComparer.Ordinal)
                 : source.Attributes.Where(DelegateCache.FormulaKeyFilter ?? (DelegateCache.FormulaKeyFilter = DelegateCache.Instance.IsFormulaKey)).ToDictionary(DelegateCache.FormulaKeySelector ?? (DelegateCache.FormulaKeySelector = DelegateCache.Instance.GetFormulaKey), DelegateCache.FormulaValueSelector ?? (DelegateCache.FormulaValueSelector = DelegateCache.Instance.GetFormulaValue), StringComparer.Ordinal);
             obj.Layer = source.Layer;
@@ -847,7 +847,7 @@ namespace Charting
             {
                 if (!IsMarked(top) || top.Code != Resources.Strings.Bns() || top.Loops.Count != 1 || top.Layer != Resources.Strings.BnL() || top.MinY <= 0)
                     continue;
-                Vector3 dir = top.ComputeNormal();
+                Vector3 dir = top.ComputeNormal;
                 double tEnd = top.StartPoint.Dot(dir);
                 double tOther = tEnd + top.Thickness;
                 double lo = Math.Min(tEnd, tOther);
@@ -859,13 +859,13 @@ namespace Charting
                     // hole.
                     if (!cand.IsVisible || cand.IsLocked || cand.Code != Resources.Strings.Bns() || cand.Loops.Count != 1 || cand.Layer != Resources.Strings.BnL() || cand.MinY <= 0)
                         continue;
-                    double dot = cand.ComputeNormal().Dot(dir);
+                    double dot = cand.ComputeNormal.Dot(dir);
                     if (Math.Abs(dot) < 0.999)
                         continue;
                     Vector3 diff = cand.StartPoint - top.StartPoint;
                     // The start points may differ only along the normal. Any sideways offset over
                     // 0.01 means the two are not coaxial.
-                    if ((diff - dir * diff.Dot(dir)).Magnitude() > 0.01)
+                    if ((diff - dir * diff.Dot(dir)).Magnitude > 0.01)
                         continue;
                     double cEnd = cand.StartPoint.Dot(dir);
                     // Sign(dot) measures an anti-parallel candidate's thickness in top's
@@ -1264,14 +1264,14 @@ namespace Charting
                 string tag = obj.Tag + Resources.Strings.eF() + obj.Code + Resources.Strings.dt();
                 Vector3 d;
 
-                if (Math.Abs(obj.Origin.Magnitude() - 1.0) > 1e-6
-                    || Math.Abs(obj.Target.Magnitude() - 1.0) > 1e-6
+                if (Math.Abs(obj.Origin.Magnitude - 1.0) > 1e-6
+                    || Math.Abs(obj.Target.Magnitude - 1.0) > 1e-6
                     || Math.Abs(obj.Origin.Dot(obj.Target)) > 1e-6)
                 {
                     issues.Add(tag + Resources.Strings.BVN());
                 }
 
-                Vector3 dir = obj.ComputeNormal();
+                Vector3 dir = obj.ComputeNormal;
                 foreach (List<Segment2> contour in obj.Loops.Concat(obj.Segments != null ? new[] { obj.Segments } : new List<Segment2>[0]))
                 {
                     for (int i = 0; i < contour.Count; i++)
@@ -1280,14 +1280,14 @@ namespace Charting
                         Segment2 end = contour[(i + 1) % contour.Count];
 
                         d = beg.To - end.From;
-                        if (d.Magnitude() > 1e-6)
+                        if (d.Magnitude > 1e-6)
                             issues.Add(tag + Resources.Strings.BVn());
 
-                        if (beg.Length() < 1.0 - 1e-6)
+                        if (beg.Length < 1.0 - 1e-6)
                             issues.Add(tag + Resources.Strings.BVO());
 
                         double expect = ReferenceEquals(contour, obj.Segments) ? obj.Thickness : 0.0;
-                        foreach (Vector3 pt in beg.IsArc ? new[] { beg.From, beg.Via, beg.To } : new[] { beg.From, beg.To })
+                        foreach (Vector3 pt in beg.HasVia ? new[] { beg.From, beg.Via, beg.To } : new[] { beg.From, beg.To })
                         {
                             d = pt - obj.StartPoint;
                             if (Math.Abs(d.Dot(dir) - expect) > 1e-6)
@@ -1305,7 +1305,7 @@ namespace Charting
                 else if (obj.Code == Resources.Strings.BnM())
                 {
                     Vector3 axis = obj.Shift - obj.Offset;
-                    Vector3 tang = axis.Normalized();
+                    Vector3 tang = axis.Normalized;
                     d = obj.Offset - obj.StartPoint;
                     if (Math.Abs(d.Dot(dir)) > 1e-6 || Math.Abs(tang.Dot(dir)) > 1e-6)
                         issues.Add(tag + Resources.Strings.BVp());
@@ -1318,7 +1318,7 @@ namespace Charting
                     {
                         foreach (Vector3 pt in new[] { seg.From, seg.To, seg.Via })
                         {
-                            if (!seg.IsArc && pt.Equals(seg.Via))
+                            if (!seg.HasVia && pt.Equals(seg.Via))
                                 continue;
                             d = pt - obj.Offset;
                             double radVal = d.Dot(rad);
@@ -1337,7 +1337,7 @@ namespace Charting
                     for (int i = 0; i + 1 < obj.Edges.Count; i++)
                     {
                         d = obj.Edges[i].To - obj.Edges[i + 1].From;
-                        if (d.Magnitude() > 1e-6)
+                        if (d.Magnitude > 1e-6)
                             issues.Add(tag + Resources.Strings.BVR());
                     }
 
@@ -1356,10 +1356,10 @@ namespace Charting
             foreach (Anchor anchor in model.Anchors)
             {
                 Panel2 obj = model.Panels[anchor.Index];
-                Vector3 d = obj.StartPoint + obj.ComputeNormal() * obj.Thickness - anchor.Position;
-                if (d.Magnitude() <= 1e-6)
+                Vector3 d = obj.StartPoint + obj.ComputeNormal * obj.Thickness - anchor.Position;
+                if (d.Magnitude <= 1e-6)
                 {
-                    d = obj.ComputeNormal();
+                    d = obj.ComputeNormal;
                     if (d.Dot(anchor.Tangent) >= 1.0 - 1e-6)
                         continue;
                 }
@@ -1381,7 +1381,7 @@ namespace Charting
             foreach (Segment2 segment in path)
             {
                 samples.Add(segment.From);
-                if (!segment.IsArc)
+                if (!segment.HasVia)
                     continue;
 
                 Vector3 p0 = segment.From;
@@ -1389,16 +1389,16 @@ namespace Charting
                 Vector3 p2 = segment.To;
                 Vector3 axis = (arcPoint - p0).Cross(p2 - p0);
                 // Collinear arc points are kept as a corner through Via.
-                if (axis.Magnitude() < 1e-9)
+                if (axis.Magnitude < 1e-9)
                 {
                     samples.Add(arcPoint);
                     continue;
                 }
 
-                axis = axis.Normalized();
+                axis = axis.Normalized;
                 // Builds a 2D frame in the arc's plane centred on the arc's mid point, so
                 // SolveCircle can run on (From, origin, To).
-                Vector3 normal = (p0 - arcPoint).Normalized();
+                Vector3 normal = (p0 - arcPoint).Normalized;
                 Vector3 secondary = axis.Cross(normal);
 
                 Func<Vector3, double[]> project = new Func<Vector3, double[]>(delegate (Vector3 point)
@@ -1504,7 +1504,7 @@ namespace Charting
                     {
                         var translator = new Translator
                         {
-                            Offset = obj.ComputeNormal() * obj.Thickness
+                            Offset = obj.ComputeNormal * obj.Thickness
                         };
                         // Extrusion faces are a bottom cap with holes, the same cap moved by
                         // normal × thickness, and one side quad per edge of every loop, holes
@@ -1536,7 +1536,7 @@ namespace Charting
                             ArcItem = item
                         };
                         sampler.ArcPoints = SamplePath(sampler.ArcItem.Item.Loops[0]);
-                        sampler.ArcNormal = (sampler.ArcItem.Item.Shift - sampler.ArcItem.Item.Offset).Normalized();
+                        sampler.ArcNormal = (sampler.ArcItem.Item.Shift - sampler.ArcItem.Item.Offset).Normalized;
                         sampler.ArcCenter = sampler.ArcItem.Item.Offset;
                         sampler.SweepAngle = sampler.ArcItem.Item.Height - sampler.ArcItem.Item.Width;
                         double maxRad = sampler.ArcPoints.Max(new Func<Vector3, double>(sampler.DistanceToAxis));
@@ -1577,7 +1577,7 @@ namespace Charting
                         // pair up one-to-one.
                         List<Vector3> lower = Resample(SamplePath(obj.Loops[0], 10.0), 48);
                         List<Vector3> upper = Resample(SamplePath(obj.Segments, 10.0), 48);
-                        Vector3 dir = obj.ComputeNormal();
+                        Vector3 dir = obj.ComputeNormal;
                         int shift = 0;
                         double nearest = double.MaxValue;
                         // The upper ring is rotated to start at the point nearest lower[0],
@@ -1587,9 +1587,9 @@ namespace Charting
                         {
                             Vector3 gap = upper[l] - lower[0];
                             gap = gap - dir * gap.Dot(dir);
-                            if (gap.Magnitude() < nearest)
+                            if (gap.Magnitude < nearest)
                             {
-                                nearest = gap.Magnitude();
+                                nearest = gap.Magnitude;
                                 shift = l;
                             }
                         }
@@ -1626,7 +1626,7 @@ namespace Charting
                             sweep.ProfilePointList.AddRange(sampled);
                         }
                         sweep.ProfilePointList.Add(obj.Edges[obj.Edges.Count - 1].To);
-                        sweep.SweepNormal = obj.ComputeNormal();
+                        sweep.SweepNormal = obj.ComputeNormal;
                         List<double[]> points = obj.Polylines[0];
                         var sections = new List<List<Vector3>>();
                         for (sweep.PointIndex = 0; sweep.PointIndex < sweep.ProfilePointList.Count; sweep.PointIndex++)
@@ -1639,10 +1639,10 @@ namespace Charting
                             // least two profile points are needed.
                             Vector3 tangent = ((offsetPoint.Profile.PointIndex == 0) ? (offsetPoint.Profile.ProfilePointList[1] - offsetPoint.Profile.ProfilePointList[0]) :
                                     (offsetPoint.Profile.PointIndex == offsetPoint.Profile.ProfilePointList.Count - 1) ? (offsetPoint.Profile.ProfilePointList[offsetPoint.Profile.PointIndex] - offsetPoint.Profile.ProfilePointList[offsetPoint.Profile.PointIndex - 1])
-                                    : (offsetPoint.Profile.ProfilePointList[offsetPoint.Profile.PointIndex + 1] - offsetPoint.Profile.ProfilePointList[offsetPoint.Profile.PointIndex - 1])).Normalized();
+                                    : (offsetPoint.Profile.ProfilePointList[offsetPoint.Profile.PointIndex + 1] - offsetPoint.Profile.ProfilePointList[offsetPoint.Profile.PointIndex - 1])).Normalized;
                             // The section's x runs along tangent × normal and its y along the
                             // sweep normal.
-                            offsetPoint.OffsetDirection = tangent.Cross(offsetPoint.Profile.SweepNormal).Normalized();
+                            offsetPoint.OffsetDirection = tangent.Cross(offsetPoint.Profile.SweepNormal).Normalized;
                             // ToList must stay. OffsetPointAt reads Profile.PointIndex when it
                             // runs, so a lazy Select would build every section at whatever index
                             // the loop had reached by the time it is enumerated.
@@ -1702,7 +1702,7 @@ namespace Charting
         {
             var d = new List<double> { 0.0 };
             for (int i = 1; i <= points.Count; i++)
-                d.Add(d[i - 1] + (points[i % points.Count] - points[i - 1]).Magnitude());
+                d.Add(d[i - 1] + (points[i % points.Count] - points[i - 1]).Magnitude);
             double total = d[d.Count - 1];
             var list = new List<Vector3>();
             for (int j = 0; j < count; j++)
@@ -1987,7 +1987,7 @@ namespace Charting
 
             internal bool IsShort(Segment2 segment)
             {
-                return segment.Length() < 1.0 - 1e-6;
+                return segment.Length < 1.0 - 1e-6;
             }
 
             internal List<Vector3> SampleLoop(List<Segment2> loop)
@@ -2086,7 +2086,7 @@ namespace Charting
             {
                 var segment = new Segment2
                 {
-                    IsArc = path.IsArc,
+                    HasVia = path.IsArc,
                     From = Origin + AxisX * path.Start[0] + AxisY * path.Start[1],
                     To = Origin + AxisX * path.End[0] + AxisY * path.End[1]
                 };
@@ -2101,7 +2101,7 @@ namespace Charting
 
             internal bool IsOtherNamed(SectorConfig sector)
             {
-                return !ReferenceEquals(sector, Target) && string.Equals(sector.Key, Target.Style.ReferenceKey, StringComparison.OrdinalIgnoreCase);
+                return !ReferenceEquals(sector, Target) && string.Equals(sector.Key, Target.Style.Title, StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -2126,7 +2126,7 @@ namespace Charting
             {
                 return new Segment2
                 {
-                    IsArc = segment.IsArc,
+                    HasVia = segment.HasVia,
                     From = RotateVector(segment.From),
                     To = RotateVector(segment.To),
                     Via = RotateVector(segment.Via),
@@ -2250,7 +2250,7 @@ namespace Charting
             internal double DistanceToAxis(Vector3 point)
             {
                 Vector3 from = point - ArcCenter;
-                return (from - ArcNormal * from.Dot(ArcNormal)).Magnitude();
+                return (from - ArcNormal * from.Dot(ArcNormal)).Magnitude;
             }
 
             /// <summary>

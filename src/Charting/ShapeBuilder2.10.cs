@@ -124,9 +124,9 @@ namespace Charting
             SectorConfig hexSector;
             int threadCount;
             Vector3 cross = axis.Cross(sideAxis);
-            normal = cross.Normalized();
+            normal = cross.Normalized;
             cross = normal.Cross(axis);
-            sideAxis = cross.Normalized();
+            sideAxis = cross.Normalized;
             // The 2.5 floor wins over the 0.9 * rim cap, so on a narrow rim boltSize can exceed
             // the rim.
             boltSize = RoundToTenth(System.Math.Max(2.5,

@@ -202,8 +202,8 @@ namespace Charting {
                 // When bounds are bounded, the stem part is capped at Depth + Offset + Clearance;
                 // otherwise the full stem length is used.
                 Quantity length = Quantity.FromNumber(bossTop) +
-                        (bounds.IsBounded
-                            ? Quantity.Min(stemLength, Quantity.FromNumber(RoundToTenth(bounds.Depth + bounds.Offset + bounds.Clearance)))
+                        (bounds.IsClamped
+                            ? Quantity.Min(stemLength, Quantity.FromNumber(RoundToTenth(bounds.Top + bounds.Right + bounds.Bottom)))
                             : stemLength);
 
                 SeriesConfig marker = CreateMarker(

@@ -193,7 +193,7 @@ internal static partial class ShapeBuilder2
     private static ChartSettings BuildSectionModel(EvaluationContext context, int variant)
     {
         ChartSettings settings = new ChartSettings();
-        AddDefaultHeader(settings, context);
+        AddHeader(settings, context);
         LabelLayout metrics = CreateMetrics(context, false);
         LabelLayout primary = CreatePrimaryLayout(context);
         // Variant 0 uses metrics for the body and primary for the outlet. Variant 1 swaps them.
@@ -262,7 +262,7 @@ internal static partial class ShapeBuilder2
         }
 
         ChartSettings settings = new ChartSettings();
-        AddDefaultHeader(settings, context);
+        AddHeader(settings, context);
         AddAnnotation(settings, Strings.tO(), Strings.bLr(), Strings.bLS(), 60);
         LabelLayout layout = CreateMetrics(context, false);
         LabelLayout raised = CreateMetrics(context, true);

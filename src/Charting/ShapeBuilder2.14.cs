@@ -74,11 +74,11 @@ namespace Charting
         private static void BindDataSources(List<ComponentType> types)
         {
             ElementCollection elements = default(ElementCollection);
-            elements.A = types;
+            elements.Items = types;
             FindElementByName(Resources.Strings.Sc(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings205 ?? (CachedDelegates.ZToStrings205 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetByVersion));
             ComponentType type = FindElementByName(Resources.Strings.blY(), ref elements);
-            type.FindById(Resources.Strings.bAQ()).mff = Resources.Strings.bly();
-            type.FindById(Resources.Strings.bAq()).mff = Resources.Strings.blZ();
+            type.FindById(Resources.Strings.bAQ()).Template = Resources.Strings.bly();
+            type.FindById(Resources.Strings.bAq()).Template = Resources.Strings.blZ();
             type.DefaultOptionsProvider = CachedDelegates.ZToStrings206 ?? (CachedDelegates.ZToStrings206 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetByVersionB));
             FindElementByName(Resources.Strings.blz(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings207 ?? (CachedDelegates.ZToStrings207 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedA));
             FindElementByName(Resources.Strings.bfH(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings208 ?? (CachedDelegates.ZToStrings208 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedB));

@@ -247,7 +247,7 @@ namespace Charting
         private static void RegisterGroups(List<ComponentType> types)
         {
             GroupRef groups = default;
-            groups.Components = types;
+            groups.Items = types;
             foreach (string familyName in CoupleFamilyNames)
             {
                 ComponentType type = FindEntryByName(familyName, ref groups);

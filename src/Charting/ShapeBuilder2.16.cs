@@ -224,8 +224,8 @@ internal static partial class ShapeBuilder2
     Quantity half = ResolveMeasure(context, Strings.bnV()) * (Quantity) 0.5;
     Quantity reach = ResolveMeasure(context, Strings.bnU());
     AddPlaneItem(settings, Strings.bOH(), Strings.bOh(), Strings.bai(), UpAxis, Quantity.FromNumber(0.0) - half, half, RoundToTenth(1.2 * context.Value + 10.0), null);
-    AddBarSegment(settings, context, layout, Strings.bOI(), Strings.bEP(), Strings.baU(), UpAxis * -1d, half, half + reach);
-    AddBarSegment(settings, context, layout, Strings.bOi(), Strings.bEp(), Strings.bBF(), UpAxis, half, half + reach);
+    AddGraduatedSegment(settings, context, layout, Strings.bOI(), Strings.bEP(), Strings.baU(), UpAxis * -1d, half, half + reach);
+    AddGraduatedSegment(settings, context, layout, Strings.bOi(), Strings.bEp(), Strings.bBF(), UpAxis, half, half + reach);
     
     AddSimpleItem(settings, Strings.bEQ(), Strings.ben(), UpAxis, Quantity.FromNumber(-0.6) - half - reach, half + reach + (Quantity) 0.6, layout.Spacing);
     
@@ -242,7 +242,7 @@ internal static partial class ShapeBuilder2
     LayoutInfo upperLayout = BuildLayout(context, true);
     Quantity reach = ResolveMeasure(context, Strings.bnU());
     Quantity height = ResolveMeasure(context, Strings.bnV());
-    AddBarSegment(settings, context, layout, Strings.bOJ(), Strings.bea(), Strings.baU(), UpAxis * -1d, Quantity.FromNumber(0.0), reach);
+    AddGraduatedSegment(settings, context, layout, Strings.bOJ(), Strings.bea(), Strings.baU(), UpAxis * -1d, Quantity.FromNumber(0.0), reach);
     AddPlaneItem(settings, Strings.bOH(), Strings.bOj(), Strings.bai(), UpAxis, (Quantity) (-0.5), height, RoundToTenth(1.25 * context.Value + 10.0), null);
     // The cap occupies the top upperLayout.Width of the height, so it ends exactly at height.
     Quantity capStart = height - upperLayout.Width;
@@ -275,7 +275,7 @@ internal static partial class ShapeBuilder2
     {
       foreach (SectorConfig sector in settings.Sectors.Where(ShouldSkip))
       {
-        sector.jlr = false;
+        sector.IsOpen = false;
       }
     }
     
@@ -320,13 +320,13 @@ internal static partial class ShapeBuilder2
     LabelInfo label)
   {
     // A missing label or an unknown component leaves the label untouched.
-    if (System.ReferenceEquals(label, null))
+    if (ReferenceEquals(label, null))
     {
       return;
     }
     
     var component = FindItemByName(label.Name);
-    if (System.ReferenceEquals(component, null))
+    if (ReferenceEquals(component, null))
     {
       return;
     }
@@ -510,7 +510,7 @@ internal static partial class ShapeBuilder2
     // The reference axis is swapped when the direction is nearly vertical, so the cross product
     // never collapses to zero.
     var side = Math.Abs(direction.Z) < 0.9 ? ForwardVector : UpAxis;
-    var across = direction.Cross(side).Normalized();
+    var across = direction.Cross(side).Normalized;
     for (var index = 0; index < 8; index++)
     {
       var visible = boltCount == 8 || index % 2 == 0;
@@ -528,7 +528,7 @@ internal static partial class ShapeBuilder2
       {
         // This targets the last sector, so it must directly follow the CreateFigure call for the
         // same bolt.
-        settings.Sectors[settings.Sectors.Count - 1].jlr = false;
+        settings.Sectors[settings.Sectors.Count - 1].IsOpen = false;
       }
     }
     

@@ -52,13 +52,13 @@ namespace Charting
             ];
         }
 
-        static string[] AddMappedVariants(string[] names) => names.Concat(names.Select(AppendThirdSuffix)).ToArray();
+        static string[] AddMappedVariants(string[] names) => names.Concat(names.Select(CachedDelegates.Instance.AppendThirdSuffix)).ToArray();
 
         static void BuildSections(List<ComponentType> sections)
         {
             // The lookup is passed by ref to every FindEntryByAlias call, so it must hold the list
             // before the first search.
-            SectionLookup lookup = default;
+            AliasEntries lookup = default;
             lookup.Sections = sections;
             // The three sections added here are looked up again by the last three body groups.
             // They must be in the list before those calls, or the lookups return null and the
@@ -89,28 +89,28 @@ namespace Charting
                 }
             }
 
-            Func<string, double, double, ColumnFormula> buildItem = BuildItemA;
-            Func<string, double, double, ColumnFormula> buildAltItem = BuildItemB;
-            Func<IEnumerable<ColumnFormula>> sourceEntries = GetSourceEntries;
+            Func<string, double, double, ColumnFormula> buildItem = CachedDelegates.Instance.BuildItemA;
+            Func<string, double, double, ColumnFormula> buildAltItem = CachedDelegates.Instance.BuildItemB;
+            Func<IEnumerable<ColumnFormula>> sourceEntries = CachedDelegates.Instance.GetSourceEntries;
             string[] fromBegin = [Resources.Strings.boV(), Resources.Strings.bPN()];
             string[] fromEnd = [Resources.Strings.BYh()];
 
             // Only the first group and the Sd group combine main and secondary bodies and get both
             // begin and end options. The last three groups get end options only.
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.bDR(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPn(), 0.75, 15) }).Concat(BuildSecondaryBodies(Resources.Strings.q())).Concat(new[] { buildAltItem(Resources.Strings.bPO(), 0.8, 10) }), SelectKindsPrimary, CalcPrimary90, fromBegin, fromEnd);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.bDs(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPn(), 0.9, 20) }), SelectKindsSecondary, CalcSecondary45, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.bDT(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPn(), 1.5, 25) }), SelectKindsTertiary, CalcTertiary90, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.bDt(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPn(), 2, 30) }), SelectKindsQuaternary, CalcQuaternary45, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.ZL(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPo(), 0.6, 25) }), SelectKindsFifth, CalcFifthByLimit, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.rW(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPo(), 0.6, 25) }), SelectKindsSixth, CalcSixthByLimit, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.bet(), ref lookup), sourceEntries().Concat(new[] { buildItem(Resources.Strings.bPo(), 0.6, 25) }), SelectKindsSeventh, CalcSeventhByLimit, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.beO(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPo(), 0.9, 40) }), SelectKindsEighth, CalcEighthByLimit, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.Sd(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(BuildSecondaryBodies(Resources.Strings.q())), SelectKindsNinth, BuildSimpleSymbol, fromBegin, fromEnd);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.beU(), ref lookup), sourceEntries(), SelectKindsNinthAlt, BuildLabelSymbol, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.ZO(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { CreateSymbol(Resources.Strings.bPP(), Resources.Strings.bns(), 0.1, 6, IsRoundShape, Resources.Strings.q(), false) }), SelectKindsTenth, BuildArrowSymbol, fromBegin, null);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.bPj(), ref lookup), BuildSecondaryBodies(Resources.Strings.q()).Concat(new[] { buildAltItem(Resources.Strings.bPO(), 0.9, 12) }), SelectKindsTenthAlt, CalcEleventh60, null, fromEnd);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.bPk(), ref lookup), BuildSecondaryBodies(Resources.Strings.q()).Concat(new[] { buildAltItem(Resources.Strings.bPp(), 0.8, 30) }), SelectKindsEleventh, CalcTwelfthByLimit, null, fromEnd);
-            AddBodyGroup(FindEntryByAlias(Resources.Strings.bPl(), ref lookup), BuildSecondaryBodies(Resources.Strings.q()).Concat(new[] { buildAltItem(Resources.Strings.bPO(), 0.8, 10), CreateSymbol(Resources.Strings.bPQ(), Resources.Strings.bPq(), 0.45, 25, IsSquareShape, Resources.Strings.bPR(), true), CreateSymbol(Resources.Strings.bPr(), Resources.Strings.bPS(), 1, 0, IsSquareShape, Resources.Strings.bPs(), true), CreateSymbol(Resources.Strings.bPT(), Resources.Strings.bPt(), 0.94, -1, IsSquareShape, Resources.Strings.q(), true) }), SelectKindsTwelfth, BuildDetailedSymbol, null, fromEnd);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.bDR(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPn(), 0.75, 15) }).Concat(BuildSecondaryBodies(Resources.Strings.q())).Concat(new[] { buildAltItem(Resources.Strings.bPO(), 0.8, 10) }), CachedDelegates.Instance.SelectKindsPrimary, CachedDelegates.Instance.CalcPrimary90, fromBegin, fromEnd);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.bDs(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPn(), 0.9, 20) }), CachedDelegates.Instance.SelectKindsSecondary, CachedDelegates.Instance.CalcSecondary45, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.bDT(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPn(), 1.5, 25) }), CachedDelegates.Instance.SelectKindsTertiary, CachedDelegates.Instance.CalcTertiary90, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.bDt(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPn(), 2, 30) }), CachedDelegates.Instance.SelectKindsQuaternary, CachedDelegates.Instance.CalcQuaternary45, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.ZL(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPo(), 0.6, 25) }), CachedDelegates.Instance.SelectKindsFifth, CachedDelegates.Instance.CalcFifthByLimit, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.rW(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPo(), 0.6, 25) }), CachedDelegates.Instance.SelectKindsSixth, CachedDelegates.Instance.CalcSixthByLimit, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.bet(), ref lookup), sourceEntries().Concat(new[] { buildItem(Resources.Strings.bPo(), 0.6, 25) }), CachedDelegates.Instance.SelectKindsSeventh, CachedDelegates.Instance.CalcSeventhByLimit, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.beO(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { buildItem(Resources.Strings.bPo(), 0.9, 40) }), CachedDelegates.Instance.SelectKindsEighth, CachedDelegates.Instance.CalcEighthByLimit, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.Sd(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(BuildSecondaryBodies(Resources.Strings.q())), CachedDelegates.Instance.SelectKindsNinth, BuildSimpleSymbol, fromBegin, fromEnd);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.beU(), ref lookup), sourceEntries(), CachedDelegates.Instance.SelectKindsNinthAlt, BuildLabelSymbol, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.ZO(), ref lookup), BuildMainBodies(Resources.Strings.q()).Concat(new[] { CreateSymbol(Resources.Strings.bPP(), Resources.Strings.bns(), 0.1, 6, IsRoundShape, Resources.Strings.q(), false) }), CachedDelegates.Instance.SelectKindsTenth, BuildArrowSymbol, fromBegin, null);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.bPj(), ref lookup), BuildSecondaryBodies(Resources.Strings.q()).Concat(new[] { buildAltItem(Resources.Strings.bPO(), 0.9, 12) }), CachedDelegates.Instance.SelectKindsTenthAlt, CachedDelegates.Instance.CalcEleventh60, null, fromEnd);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.bPk(), ref lookup), BuildSecondaryBodies(Resources.Strings.q()).Concat(new[] { buildAltItem(Resources.Strings.bPp(), 0.8, 30) }), CachedDelegates.Instance.SelectKindsEleventh, CachedDelegates.Instance.CalcTwelfthByLimit, null, fromEnd);
+            AddBodyGroup(FindEntryByAlias(Resources.Strings.bPl(), ref lookup), BuildSecondaryBodies(Resources.Strings.q()).Concat(new[] { buildAltItem(Resources.Strings.bPO(), 0.8, 10), CreateSymbol(Resources.Strings.bPQ(), Resources.Strings.bPq(), 0.45, 25, IsSquareShape, Resources.Strings.bPR(), true), CreateSymbol(Resources.Strings.bPr(), Resources.Strings.bPS(), 1, 0, IsSquareShape, Resources.Strings.bPs(), true), CreateSymbol(Resources.Strings.bPT(), Resources.Strings.bPt(), 0.94, -1, IsSquareShape, Resources.Strings.q(), true) }), CachedDelegates.Instance.SelectKindsTwelfth, BuildDetailedSymbol, null, fromEnd);
         }
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace Charting
                     IsVisible = v.IsVisible,
                     Unit = v.Unit,
                     IsRequired = v.IsRequired,
-                    Condition = gate.Condition is not null ? gate.Allows : IsNotAvailable,
+                    Condition = gate.Condition is not null ? gate.Allows : CachedDelegates.Instance.IsNotAvailable,
                 };
             }
             // Extras are appended after the wrapping loop, so they keep their own conditions.
@@ -181,7 +181,7 @@ namespace Charting
         /// </summary>
         static ArcLayout CreateLayout(EvaluationContext prms, bool doattu = false)
         {
-            LayoutScope scope = default;
+            AliasedSymbolState scope = default;
             scope.Context = prms;
             scope.UseWeight = doattu;
             scope.NominalSuffix = scope.UseWeight ? Resources.Strings.bdI() : Resources.Strings.q();
@@ -250,7 +250,7 @@ namespace Charting
                 AddLocalizedEntry(data, Resources.Strings.bPy(), Resources.Strings.bPZ(), false, prms);
                 // First throws if no color matches the kind, so DrawLocalizedEntry must have added
                 // a matching color first.
-                data.Colors.First(MatchesKind).HexValue = Resources.Strings.bPZ();
+                data.Colors.First(CachedDelegates.Instance.MatchesKind).HexValue = Resources.Strings.bPZ();
                 AddAnnotation(data, Resources.Strings.tK(), Resources.Strings.bPz(), Resources.Strings.bpA(), 80);
                 AddAnnotation(data, Resources.Strings.bpa(), Resources.Strings.bpB(), Resources.Strings.bcj(), 10);
                 AddAnnotation(data, Resources.Strings.boe(), Resources.Strings.bLr(), Resources.Strings.bpb(), 60);
@@ -342,7 +342,7 @@ namespace Charting
             double markTheoretical = RoundToTenth(vals.StartAngle / 2 + 0.03 * s + 2.5 + 0.006 * s + 0.8);
             // Example with s 100: 0.05*100+6 = 11.
             double markTheoreticalFree = RoundToTenth(0.05 * s + 6);
-            var mirrorer = radius.Cross(ForwardVector).Normalized();
+            var mirrorer = radius.Cross(ForwardVector).Normalized;
             // Flips the perpendicular so it never points along facing. The 1e-9 tolerance keeps
             // the direction when facing is perpendicular to it.
             double mirrorerDirection = mirrorer.Dot(facing) > 1e-9 ? -1 : 1;
@@ -369,9 +369,9 @@ namespace Charting
                 // Only visible sectors added by this call get the prefixed parameter.
                 for (int i = partCountBegin; i < data.Sectors.Count; i++)
                 {
-                    if (!data.Sectors[i].IsHidden)
+                    if (!data.Sectors[i].IsVisible)
                     {
-                        data.Sectors[i].Parameters[Resources.Strings.BVI()] = Resources.Strings.qY() + prefix + Resources.Strings.ss();
+                        data.Sectors[i].Extras[Resources.Strings.BVI()] = Resources.Strings.qY() + prefix + Resources.Strings.ss();
                     }
                 }
             }

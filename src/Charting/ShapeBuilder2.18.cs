@@ -61,7 +61,7 @@ internal static partial class ShapeBuilder2
 
 	private static RingLayout BuildMetrics(EvaluationContext context, bool alternate)
 	{
-		MetricsScope scope = default(MetricsScope);
+		CodedSymbolState scope = default(CodedSymbolState);
 		scope.Context = context;
 		scope.Alternate = alternate;
 		scope.Suffix = (scope.Alternate ? Resources.Strings.bdI() : Resources.Strings.q());
@@ -156,7 +156,7 @@ internal static partial class ShapeBuilder2
 		// The reference switches when the axis lies mostly along Z (|Z| ≥ 0.9), so the cross
 		// product below keeps a usable length.
 		Vector3 reference = ((Math.Abs(axis.Z) < 0.9) ? ForwardVector : UpAxis);
-		Vector3 side = axis.Cross(reference).Normalized();
+		Vector3 side = axis.Cross(reference).Normalized;
 		// Sixteen bolt figures are always created. Those at or beyond activeCount stay in the
 		// chart but are marked inactive, so sector names and counts do not depend on size.
 		for (int i = 0; i < 16; i++)
@@ -175,7 +175,7 @@ internal static partial class ShapeBuilder2
 			{
 				// This assumes CreateFigure appended its sector last in chart.Sectors, so the bolt
 				// just added is the one disabled.
-				chart.Sectors[chart.Sectors.Count - 1].IsActive = false;
+				chart.Sectors[chart.Sectors.Count - 1].IsOpen = false;
 			}
 		}
 	}
@@ -228,7 +228,7 @@ internal static partial class ShapeBuilder2
 			Vector3 direction = entry.Item2;
 			AddPlaneItem(chart, Resources.Strings.bEi() + suffix, Resources.Strings.bEJ() + suffix + Resources.Strings.bEj(), Resources.Strings.bai(), direction, height, reach + 0.5, layout.Left);
 			AddLabeledSegment(chart, context, layout, Resources.Strings.bEK() + suffix, Resources.Strings.bEk() + suffix, Resources.Strings.hS() + suffix, direction, reach);
-			CreateFigure(chart, Resources.Strings.bEi() + suffix + Resources.Strings.bdR(), Resources.Strings.bEL() + suffix + Resources.Strings.bEl(), direction, height - 0.01, reach + 0.6, layout.Right);
+			AddSimpleItem(chart, Resources.Strings.bEi() + suffix + Resources.Strings.bdR(), Resources.Strings.bEL() + suffix + Resources.Strings.bEl(), direction, height - 0.01, reach + 0.6, layout.Right);
 		}
 		chart.Tags.Add(Resources.Strings.bEM());
 		// Only bends under 89° get an angle-specific tag, so 90° bends carry just the generic one.
@@ -257,7 +257,7 @@ internal static partial class ShapeBuilder2
 			directions.Add(DownVector * -1.0);
 		}
 		AddPlaneItem(chart, Resources.Strings.bew(), Resources.Strings.bpp(), Resources.Strings.bai(), UpAxis, Quantity.FromNumber(-0.5) - measure, measure + 0.5, layout.Left);
-		CreateFigure(chart, Resources.Strings.bex(), Resources.Strings.beY(), UpAxis, Quantity.FromNumber(-0.6) - measure, measure + 0.6, layout.Right);
+		AddSimpleItem(chart, Resources.Strings.bex(), Resources.Strings.beY(), UpAxis, Quantity.FromNumber(-0.6) - measure, measure + 0.6, layout.Right);
 		AddLabeledSegment(chart, context, layout, Resources.Strings.bDb(), Resources.Strings.bey(), Resources.Strings.baU(), UpAxis * -1.0, measure);
 		AddLabeledSegment(chart, context, layout, Resources.Strings.bEC(), Resources.Strings.beZ(), Resources.Strings.bBF(), UpAxis, measure);
 		for (int j = 0; j < directions.Count; j++)
@@ -266,7 +266,7 @@ internal static partial class ShapeBuilder2
 			string labelSuffix = ((directions.Count > 1) ? (Resources.Strings.es() + (j + 1)) : Resources.Strings.q());
 			string nameSuffix = ((directions.Count > 1) ? (Resources.Strings.S() + (j + 1)) : Resources.Strings.q());
 			AddPlaneItem(chart, Resources.Strings.bDB() + nameSuffix, Resources.Strings.bFA() + labelSuffix + Resources.Strings.bpQ(), Resources.Strings.bai(), direction, Quantity.FromNumber(0.0), measure + 0.5, branchLayout.Left);
-			CreateFigure(chart, Resources.Strings.bDB() + nameSuffix + Resources.Strings.bdR(), Resources.Strings.bFb() + labelSuffix + Resources.Strings.dt(), direction, Quantity.FromNumber(0.0), measure + 0.6, branchLayout.Right);
+			AddSimpleItem(chart, Resources.Strings.bDB() + nameSuffix + Resources.Strings.bdR(), Resources.Strings.bFb() + labelSuffix + Resources.Strings.dt(), direction, Quantity.FromNumber(0.0), measure + 0.6, branchLayout.Right);
 			// Branch series are numbered from 3 upward.
 			AddLabeledSegment(chart, context, branchLayout, Resources.Strings.bDB() + nameSuffix + Resources.Strings.bFc(), Resources.Strings.bFD() + labelSuffix, Resources.Strings.hS() + (3 + j), direction, measure);
 		}
@@ -284,14 +284,14 @@ internal static partial class ShapeBuilder2
 		{
 			Quantity depth = ScaledOffset(context, 0.2, 20.0);
 			AddPlaneItem(chart, Resources.Strings.bai(), Resources.Strings.bqJ(), Resources.Strings.bai(), UpAxis, Quantity.FromNumber(-0.5) - depth, depth + 0.5, layout.Left);
-			CreateFigure(chart, Resources.Strings.bqj(), Resources.Strings.bqK(), UpAxis, Quantity.FromNumber(-0.6) - depth, depth + 0.6, layout.Right);
+			AddSimpleItem(chart, Resources.Strings.bqj(), Resources.Strings.bqK(), UpAxis, Quantity.FromNumber(-0.6) - depth, depth + 0.6, layout.Right);
 			AddBlockSegment(chart, context, layout, Resources.Strings.bDb(), Resources.Strings.bEP(), Resources.Strings.baU(), UpAxis * -1.0, depth);
 			AddBlockSegment(chart, context, layout, Resources.Strings.bEC(), Resources.Strings.bEp(), Resources.Strings.bBF(), UpAxis, depth);
 			return chart;
 		}
 		Quantity plate = ScaledOffset(context, 0.03, 4.0);
 		AddPlaneItem(chart, Resources.Strings.bqk(), Resources.Strings.bqL(), Resources.Strings.bai(), UpAxis, Quantity.FromNumber(-0.5) - plate, plate + 0.5, layout.Top);
-		CreateFigure(chart, Resources.Strings.bEQ(), Resources.Strings.bql(), UpAxis, Quantity.FromNumber(-0.01) - plate, plate + 0.01, layout.Left);
+		AddSimpleItem(chart, Resources.Strings.bEQ(), Resources.Strings.bql(), UpAxis, Quantity.FromNumber(-0.01) - plate, plate + 0.01, layout.Left);
 		AddPlainSegment(chart, context, layout, Resources.Strings.bDb(), Resources.Strings.bEP(), Resources.Strings.baU(), UpAxis * -1.0, plate);
 		AddPlainSegment(chart, context, layout, Resources.Strings.bEC(), Resources.Strings.bEp(), Resources.Strings.bBF(), UpAxis, plate);
 		return chart;
@@ -313,7 +313,7 @@ internal static partial class ShapeBuilder2
 		AddPlaneItem(chart, Resources.Strings.bBZ(), Resources.Strings.bOC(), Resources.Strings.bai(), UpAxis, length * (Quantity)0.5, length + 0.5, (layout.Left + reducedLayout.Left) * (Quantity)0.5);
 		AddPlaneItem(chart, Resources.Strings.bar(), Resources.Strings.bOc(), Resources.Strings.bai(), UpAxis, length, end + 0.5, reducedLayout.Left);
 		AddLabeledSegment(chart, context, reducedLayout, Resources.Strings.bEC(), Resources.Strings.beD(), Resources.Strings.bBF(), UpAxis, end);
-		CreateFigure(chart, Resources.Strings.aTL(), Resources.Strings.bOD(), UpAxis, (Quantity)(-0.6), end + 0.6, reducedLayout.Right);
+		AddSimpleItem(chart, Resources.Strings.aTL(), Resources.Strings.bOD(), UpAxis, (Quantity)(-0.6), end + 0.6, reducedLayout.Right);
 		return chart;
 	}
 
@@ -459,9 +459,9 @@ internal static partial class ShapeBuilder2
 	private static void AddCircleRing(ChartSettings chart, string name, string label, string kind, Vector3 axis, Vector3 center, double radius, Quantity start, Quantity end, Quantity size, int count, double startAngle = 15.0)
 	{
 		Vector3 up = ((Math.Abs(axis.Z) < 0.9) ? ForwardVector : UpAxis);
-		Vector3 side = axis.Cross(up).Normalized();
+		Vector3 side = axis.Cross(up).Normalized;
 		// Up is recomputed so that side, up and axis are mutually perpendicular unit vectors.
-		up = side.Cross(axis).Normalized();
+		up = side.Cross(axis).Normalized;
 		for (int i = 0; i < count; i++)
 		{
 			// Angles are in degrees from startAngle. With 12 parts and the default 15°, they fall
@@ -476,8 +476,8 @@ internal static partial class ShapeBuilder2
 	private static void AddPolygonRing(ChartSettings chart, string name, string label, Vector3 axis, Vector3 center, double radius, double size, Quantity start, Quantity end, int count = 4)
 	{
 		Vector3 up = ((Math.Abs(axis.Z) < 0.9) ? ForwardVector : UpAxis);
-		Vector3 side = axis.Cross(up).Normalized();
-		up = side.Cross(axis).Normalized();
+		Vector3 side = axis.Cross(up).Normalized;
+		up = side.Cross(axis).Normalized;
 		for (int i = 0; i < count; i++)
 		{
 			// There is a half-step start; with the default 4 parts, points sit at 45°, 135°, 225°

@@ -240,17 +240,19 @@ namespace Charting
 
             // The first port points down and is sized by size; the second points up, is sized by
             // amount and uses the range variant, which is also why its marker is filled.
+            ChoiceContext choice = new ChoiceContext { Context = context };
             foreach ((string anchor, string hint, Vector3 direction, double length, string markerName, string markerBody, bool useRange) in new[]
             {
                 (global::Resources.Strings.aks(), global::Resources.Strings.brO(), UpAxis * -1.0, size, global::Resources.Strings.mC(), global::Resources.Strings.aVe(), false),
                 (global::Resources.Strings.aup(), global::Resources.Strings.bro(), UpAxis, amount, global::Resources.Strings.Lx(), global::Resources.Strings.Ty(), true)
             })
             {
+                ChoiceFlag choiceFlag = new ChoiceFlag { UseHeight = useRange };
                 Quantity capLength = useRange ? BuildRange(context) : BuildAmount(context);
                 Quantity rearZ = baseQty * (Quantity)0.5;
-                Quantity depth2 = DrawChoiceSymbol(0.12, 8.0, context, useRange);
-                AddSegmentedPart(result, anchor, hint, global::Resources.Strings.bai(), direction, center, (Quantity)0.0, rearZ - depth2 + (Quantity)0.5, DrawChoiceSymbol(1.25, 12.0, context, useRange));
-                AddSegmentedPart(result, anchor + global::Resources.Strings.bJW(), hint + global::Resources.Strings.brP(), global::Resources.Strings.bai(), direction, center, rearZ - depth2, rearZ, DrawChoiceSymbol(1.9, 40.0, context, useRange));
+                Quantity depth2 = DrawChoiceSymbol(0.12, 8.0, ref choice, ref choiceFlag);
+                AddSegmentedPart(result, anchor, hint, global::Resources.Strings.bai(), direction, center, (Quantity)0.0, rearZ - depth2 + (Quantity)0.5, DrawChoiceSymbol(1.25, 12.0, ref choice, ref choiceFlag));
+                AddSegmentedPart(result, anchor + global::Resources.Strings.bJW(), hint + global::Resources.Strings.brP(), global::Resources.Strings.bai(), direction, center, rearZ - depth2, rearZ, DrawChoiceSymbol(1.9, 40.0, ref choice, ref choiceFlag));
                 AddSegmentedPart(result, anchor + global::Resources.Strings.bdR(), hint + global::Resources.Strings.brp(), global::Resources.Strings.q(), direction, center, Quantity.FromNumber(0.0) + widthQty * (Quantity)0.2, rearZ + (Quantity)0.01, capLength).IsVisible = true;
                 // With length 100 the radius is 0.25*137 + 0.25*230 = 91.75; this uses 1.25 where
                 // BuildPrimary uses 1.15.
@@ -343,13 +345,14 @@ namespace Charting
         /// </summary>
         private static void ApplyOverrides(List<ComponentType> definitions)
         {
-            ComponentType tilted = FindEntryByLabel(global::Resources.Strings.bfd(), definitions);
+            LabelEntries entries = new LabelEntries { Items = definitions };
+            ComponentType tilted = FindEntryByLabel(global::Resources.Strings.bfd(), ref entries);
             if (tilted is not null)
             {
                 tilted.Resolver = new Func<EvaluationContext, ChartSettings>(BuildProfile);
             }
 
-            ComponentType warehoused = FindEntryByLabel(global::Resources.Strings.zA(), definitions);
+            ComponentType warehoused = FindEntryByLabel(global::Resources.Strings.zA(), ref entries);
             if (warehoused is not null)
             {
                 Converter converter = new Converter();
@@ -357,7 +360,7 @@ namespace Charting
                 warehoused.Resolver = new Func<EvaluationContext, ChartSettings>(converter.Convert);
             }
 
-            ComponentType front = FindEntryByLabel(global::Resources.Strings.bCb(), definitions);
+            ComponentType front = FindEntryByLabel(global::Resources.Strings.bCb(), ref entries);
             if (front is not null)
             {
                 // The formula is added only when its id is absent, so running this again inserts
@@ -381,7 +384,7 @@ namespace Charting
                 front.Resolver = new Func<EvaluationContext, ChartSettings>(BuildFront2);
             }
 
-            ComponentType selector = FindEntryByLabel(global::Resources.Strings.zW(), definitions);
+            ComponentType selector = FindEntryByLabel(global::Resources.Strings.zW(), ref entries);
             if (selector is not null)
             {
                 SwitchSelector switchSelector = new SwitchSelector();

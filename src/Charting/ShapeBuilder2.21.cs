@@ -5,10 +5,10 @@ namespace Charting
         private static void DrawPumpCurves(System.Collections.Generic.List<ComponentType> definitions)
         {
             // The local is declared without new and filled field by field. This compiles only
-            // because EntryListContext is a struct and Entries is its only field to assign. Adding
+            // because GroupedEntries is a struct and Items is its only field to assign. Adding
             // a field means starting from default instead.
-            EntryListContext context;
-            context.Entries = definitions;
+            GroupedEntries context;
+            context.Items = definitions;
             // This one array instance goes to most of the entries below. Changing its contents
             // later changes the size keys of every entry that received it.
             string[] sizeKeys = new string[]{Resources.Strings.bRd(), Resources.Strings.bsG(), Resources.Strings.bRe(), Resources.Strings.bRf()};
@@ -83,7 +83,7 @@ namespace Charting
         /// </summary>
         private static void DrawBodyWithFlanges(ChartSettings chart, EvaluationContext context, string id, string label, string seriesName, string seriesLabel, bool filled, Vector3 direction, Vector3 origin, global::Geometry.Quantity start, global::Geometry.Quantity end, bool heavyFlange)
         {
-            FlangeContext state = default;
+            BarbState state = default;
             state.IsFilled = filled;
             state.Context = context;
             // Chosen from the caller's filled flag before any DrawBarbSymbol call sees the state.

@@ -84,7 +84,7 @@ namespace Charting {
             // headSize uses the same ResolveAmount value that BuildBody uses. It is set only when
             // the item found by name has a non-empty D; otherwise it stays null and no size tag is
             // added.
-            double? headSize = FindItemByName(context.Name).D.Length > 0 ? ResolveAmount(context) : (double?)null;
+            double? headSize = FindItemByName(context.Name).Hint.Length > 0 ? ResolveAmount(context) : (double?)null;
             // The 1e-9 margin stops a head size that equals the pipe size, apart from
             // floating-point rounding, from raising the tag. Both numbers are formatted with
             // InvariantCulture so the tag text is the same under any user locale.

@@ -45,23 +45,25 @@ namespace Charting
             // The two tuples mirror each other: opposite directions and opposite flags. The flag
             // changes the DrawMarkSymbol offsets used for each side. These name/code/tag sets are
             // the same ones BuildBackScroll passes to DrawBodyWithFlanges.
+            MarkContext mark = new MarkContext { Context = context };
             foreach (var (direction, name, title, code, tag, flag) in new (Vector3, string, string, string, string, bool)[]
             {
                 (UpAxis * -1d, Strings.aks(), Strings.brO(), Strings.mC(), Strings.aVe(), false),
                 (UpAxis, Strings.aup(), Strings.bro(), Strings.Lx(), Strings.Ty(), true)
             })
             {
+                MarkFlag markFlag = new MarkFlag { UseHeight = flag };
                 AddSegmentedPart(settings, name + Strings.bvW(), title + Strings.bvw(), Strings.bvt(), direction, side,
-                    heightQ * 0.3, heightQ * 0.5 + DrawMarkSymbol(0.6, 30d, context, flag),
-                    DrawMarkSymbol(1.3, 12d, context, flag));
+                    heightQ * 0.3, heightQ * 0.5 + DrawMarkSymbol(0.6, 30d, ref mark, ref markFlag),
+                    DrawMarkSymbol(1.3, 12d, ref mark, ref markFlag));
                 AddSegmentedPart(settings, name + Strings.bvX(), title + Strings.bvx(), Strings.tO(), direction, side,
-                    heightQ * 0.5 + DrawMarkSymbol(0.1, 4d, context, flag),
-                    heightQ * 0.5 + DrawMarkSymbol(0.3, 14d, context, flag), DrawMarkSymbol(1.5, 16d, context, flag));
+                    heightQ * 0.5 + DrawMarkSymbol(0.1, 4d, ref mark, ref markFlag),
+                    heightQ * 0.5 + DrawMarkSymbol(0.3, 14d, ref mark, ref markFlag), DrawMarkSymbol(1.5, 16d, ref mark, ref markFlag));
                 // The flanged body begins 0.5 inside the part above, which ends at heightQ * 0.5
                 // plus the same (0.6, 30) mark offset.
                 DrawBodyWithFlanges(settings, context, name, title, code, tag, flag, direction, side,
-                    heightQ * 0.5 + DrawMarkSymbol(0.6, 30d, context, flag) - 0.5,
-                    heightQ * 0.5 + DrawMarkSymbol(1d, 50d, context, flag), true);
+                    heightQ * 0.5 + DrawMarkSymbol(0.6, 30d, ref mark, ref markFlag) - 0.5,
+                    heightQ * 0.5 + DrawMarkSymbol(1d, 50d, ref mark, ref markFlag), true);
             }
 
             AddSegmentedPart(settings, Strings.bVu(), Strings.bVV(), Strings.bai(), DownVector, center, -0.5, offsetQ,
@@ -184,6 +186,7 @@ namespace Charting
 
         private static void BuildCatalog(List<ComponentType> types)
         {
+            SecondaryGroupedEntries entries = new SecondaryGroupedEntries { Items = types };
             var tags = new[] { Strings.bRd(), Strings.bsG(), Strings.bRe(), Strings.bRf() };
             // The `tags` array is shared by several entries below. The torso entry builds a new
             // array with Concat, so the shared one is never modified.
@@ -196,7 +199,7 @@ namespace Charting
                 CreateSeries(Strings.bWt(), Strings.bWU(), CachedDelegates.Instance.ScaleBM14, Strings.q()),
                 CreateArrowSymbol(2.2, 70d), CreateHatchSymbol(3.2, 120d), CreateTriangleSymbol(6.4, 280d),
                 CreateZigzagSymbol(2.4, 110d), CreateWedgeSymbol(0.12, 8d)
-            }, types);
+            }, ref entries);
             // The added tag is also the key of one of this entry's own series. The tail, face and
             // legs entries follow the same pattern with their tag keys.
             AddSecondaryGroupedEntry(Strings.bWu(), Strings.bWV(), Strings.bWv(), true,
@@ -208,7 +211,7 @@ namespace Charting
                     CreateSeries(Strings.bWW(), Strings.bWx(), CachedDelegates.Instance.ScaleBN4, Strings.q()),
                     CreateArrowSymbol(2.2, 70d), CreateHatchSymbol(3.2, 120d), CreateTriangleSymbol(6.4, 280d),
                     CreateZigzagSymbol(2.6, 120d), CreateWedgeSymbol(0.12, 8d)
-                }, types);
+                }, ref entries);
             AddSecondaryGroupedEntry(Strings.bWY(), Strings.bWy(), Strings.bWZ(), true, new[] { Strings.bWz() }, BuildTail,
                 new ColumnFormula[]
                 {
@@ -219,7 +222,7 @@ namespace Charting
                     CreateSeries(Strings.bwC(), Strings.bwc(), CachedDelegates.Instance.ScaleBo26, Strings.q()),
                     CreateSeries(Strings.bWz(), Strings.bwD(), CachedDelegates.Instance.ScaleBP28, Strings.q()),
                     CreateSeries(Strings.bWt(), Strings.bwd(), CachedDelegates.Instance.ScaleBp08, Strings.q())
-                }, types);
+                }, ref entries);
             AddSecondaryGroupedEntry(Strings.bwE(), Strings.bwe(), Strings.bwF(), false,
                 new[] { Strings.bRd(), Strings.bRc() }, BuildFace, new ColumnFormula[]
                 {
@@ -227,7 +230,7 @@ namespace Charting
                     CreateSeries(Strings.bAw(), Strings.bCd(), CachedDelegates.Instance.ScaleBq24, Strings.q()),
                     CreateSeries(Strings.bRc(), Strings.bRD(), CachedDelegates.Instance.ScaleBR26, Strings.q()),
                     CreateSeries(Strings.bRd(), Strings.bRE(), CachedDelegates.Instance.ScaleBr2, Strings.q())
-                }, types);
+                }, ref entries);
             AddSecondaryGroupedEntry(Strings.bwg(), Strings.bwH(), Strings.bwh(), true, tags, BuildArm, new ColumnFormula[]
             {
                 CreateSpiralSymbol(1.2, 80d), CreateStarSymbol(2.6, 80d), CreateCircleSymbol(1.1, 45d),
@@ -235,7 +238,7 @@ namespace Charting
                 CreateSeries(Strings.bwI(), Strings.bwi(), CachedDelegates.Instance.ScaleBS24, Strings.q()),
                 CreateArrowSymbol(2.1, 65d), CreateHatchSymbol(3d, 110d), CreateTriangleSymbol(6d, 260d),
                 CreateZigzagSymbol(2.2, 100d), CreateWedgeSymbol(0.12, 8d)
-            }, types);
+            }, ref entries);
             AddSecondaryGroupedEntry(Strings.bwJ(), Strings.bwj(), Strings.bwK(), true,
                 new[] { Strings.bwk(), Strings.bRd() }, BuildLegs, new ColumnFormula[]
                 {
@@ -246,7 +249,7 @@ namespace Charting
                     CreateStarSymbol(2.8, 90d), CreateCircleSymbol(1.2, 50d), CreateHexSymbol(0.6, 25d),
                     CreateLineSymbol(1d, 40d), CreateArrowSymbol(2.2, 70d), CreateHatchSymbol(3.2, 120d),
                     CreateTriangleSymbol(6.4, 280d), CreateZigzagSymbol(2.4, 110d), CreateWedgeSymbol(0.12, 8d)
-                }, types);
+                }, ref entries);
             AddSecondaryGroupedEntry(Strings.bwO(), Strings.bwo(), Strings.bwP(), true, tags, BuildWings, new ColumnFormula[]
             {
                 CreateSpiralSymbol(1.1, 70d),
@@ -255,7 +258,7 @@ namespace Charting
                 CreateHexSymbol(0.6, 22d), CreateLineSymbol(1.2, 40d), CreateArrowSymbol(2d, 55d),
                 CreateHatchSymbol(3d, 100d), CreateTriangleSymbol(5.6, 240d), CreateZigzagSymbol(2d, 90d),
                 CreateWedgeSymbol(0.12, 8d)
-            }, types);
+            }, ref entries);
         }
 
         /// <summary>
@@ -280,7 +283,7 @@ namespace Charting
             // The 1e-9 margin keeps a resolved amount that equals context.Value only up to
             // floating-point rounding from being reported as larger. The check also requires the
             // item found under context.Name to have a non-empty D.
-            if (FindItemByName(context.Name).D.Length > 0 && ResolveAmount(context) > context.Value + 1e-9)
+            if (FindItemByName(context.Name).Hint.Length > 0 && ResolveAmount(context) > context.Value + 1e-9)
             {
                 // Both numbers use InvariantCulture so the tag text, including its decimal
                 // separator, does not change with the user's locale.

@@ -14,7 +14,7 @@ namespace Charting {
         }
 
         static void ApplyTextHints(string bv, LabelInfo bw) {
-            KeyMatchState bx = default(KeyMatchState);
+            KeyMarks bx = default(KeyMarks);
             bx.Text = bv;
             // Only labels with this one name take text hints; DetectKeyword returns the same name.
             if (bw.Name != Resources.Strings.BqR()) return;
@@ -81,7 +81,7 @@ namespace Charting {
         }
 
         static void RegisterBuilders(List<ComponentType> bv) {
-            TagLookup bw = default(TagLookup);
+            TagEntries bw = default(TagEntries);
             bw.Items = bv;
             // Each tag is bound to the first item carrying it. Later assignments to the same item
             // overwrite earlier resolvers.
@@ -124,7 +124,7 @@ namespace Charting {
 
         static SectorConfig AddSegmentedPart(ChartSettings bv, string bw, string bx, string by, Vector3 bz, Vector3 ca, Quantity cb, Quantity cc, Quantity cd) {
             // A near-zero offset (under 1e-9) falls back to a plain plane item with no position.
-            if (ca.Magnitude() < 1E-09) return AddPlaneItem(bv, bw, bx, by, bz, cb, cc, cd, null);
+            if (ca.Magnitude < 1E-09) return AddPlaneItem(bv, bw, bx, by, bz, cb, cc, cd, null);
             bool ce = IsNearAxisAligned(bz);
             // The part is placed at offset plus direction times start, and its length is end minus
             // start. For example, start 2 and end 5 give length 3 from offset + 2·direction. The
@@ -143,7 +143,7 @@ namespace Charting {
         }
 
         static void AddBodyParts(ChartSettings bv, EvaluationContext bw, string bx, string by, Vector3 bz, Quantity ca, string cb, bool cc) {
-            MeasureState cd = default(MeasureState);
+            ValueDefault cd = default(ValueDefault);
             cd.Context = bw;
             // IsLeft is true only when the side suffix equals bdI. An empty suffix reads the
             // shared, unsuffixed variables.

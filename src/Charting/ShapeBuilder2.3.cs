@@ -659,7 +659,7 @@ namespace Charting
             l.IsFilled = isFilled;
             // The base caption is added only when the origin is away from zero, using a 1e-9
             // tolerance.
-            if (origin.Magnitude() > 1E-09)
+            if (origin.Magnitude > 1E-09)
             {
                 l.Caption = Resources.Strings.PlusBase();
             }

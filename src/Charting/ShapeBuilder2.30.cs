@@ -30,7 +30,7 @@ namespace Charting
             Pricer pricer = new Pricer();
             pricer.UseAlternate = useAlternate;
             pricer.Market = context;
-            pricer.Material = material;
+            pricer.TagName = material;
             pricer.Upper = position;
             pricer.Middle = axis;
             pricer.Spread = offsetDirection;
@@ -276,7 +276,7 @@ namespace Charting
         {
             // scope is passed by ref to each lookup, so whatever FindFirstByTitle changes in it
             // carries over to the next call.
-            TitleScope scope = new TitleScope { Types = types };
+            TitleEntries scope = new TitleEntries { Items = types };
             FindFirstByTitle(Resources.Strings.bDT(), ref scope).Resolver = CachedDelegates.Instance.CalcBf90;
             FindFirstByTitle(Resources.Strings.bDt(), ref scope).Resolver = CachedDelegates.Instance.CalcBG45;
             // This uses the same title as the line above, found again to set the options provider

@@ -44,7 +44,7 @@ namespace Charting
             // Extends 0.01 past sleeveEnd to overlap the flange face. The next piece has the same
             // span without that overlap.
             AddPlaneItem(settings, Strings.CCj(), Strings.CCK(), Strings.bai(), UpAxis, sleeveStart, sleeveEnd + (Quantity)0.01, bodySize * 1.06, null);
-            AddPlaneItem(settings, Strings.CCk(), Strings.CCL(), Strings.bai(), UpAxis, sleeveStart, sleeveEnd, bodySize * 1.1, 5.0, ScaledOffset(context, 0.02, 0.6));
+            AddSpacedGrooves(settings, Strings.CCk(), Strings.CCL(), Strings.bai(), UpAxis, sleeveStart, sleeveEnd, bodySize * 1.1, 5, ScaledOffset(context, 0.02, 0.6));
             // The cap is placed from neckEnd plus the gap length. It does not depend on the sleeve
             // positions.
             Quantity capStart = neckEnd + gapLength, capEnd = capStart + capLength;
@@ -64,7 +64,7 @@ namespace Charting
         {
             // This is a struct that gets only Components before the lookups. It is passed by ref
             // so each lookup can update it.
-            IdLookupScope scope;
+            IdEntries scope;
             scope.Components = components;
 
             string[] selectorIds =
@@ -119,7 +119,7 @@ namespace Charting
             Quantity clearance = ReadValue(context, Strings.bCl());
             foreach (SeriesConfig series in settings.Series.Where(CachedDelegates.Instance.IsFlagged).ToList())
             {
-                Vector3 direction = Vector3.FromArray(series.DefaultValues).Normalized();
+                Vector3 direction = Vector3.FromArray(series.DefaultValues).Normalized;
                 double distance = Vector3.FromArray(series.Bounds).Dot(direction);
                 // The bar's span always ends at the projected distance and begins one clearance
                 // earlier.
@@ -332,7 +332,7 @@ namespace Charting
 
         private static void RegisterSecondaryHandlers(List<ComponentType> components)
         {
-            CategoryLookupScope scope;
+            CategoryEntries scope;
             // This is a struct passed by ref, with only Components set before the lookups.
             scope.Components = components;
 

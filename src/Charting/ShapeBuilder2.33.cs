@@ -10,7 +10,7 @@ namespace Charting
     {
         private static ChartSettings BuildFrame(EvaluationContext context)
         {
-            FrameScope scope = default(FrameScope);
+            PairedLabelState scope = default(PairedLabelState);
             scope.Context = context;
             scope.Chart = new ChartSettings();
             AddEntryPair(scope.Chart, Strings.bSP(), Strings.bSp(), false);
@@ -179,7 +179,7 @@ namespace Charting
 
         private static void RegisterBuilders2(List<ComponentType> items)
         {
-            RegistryScope scope = default(RegistryScope);
+            GroupEntries scope = default(GroupEntries);
             scope.Items = items;
             // Each group gets exactly one resolver, on the first item found in that group.
             FindFirstByGroup(Strings.abx(), ref scope).Resolver = BuildBaseLayout;
@@ -377,7 +377,7 @@ namespace Charting
 
         private static ChartSettings BuildRoofLayout(EvaluationContext context)
         {
-            RoofScope scope = default(RoofScope);
+            LabelGroupState scope = default(LabelGroupState);
             scope.Context = context;
             scope.Chart = new ChartSettings();
             AddEntryPair(scope.Chart, Strings.CeF(), Strings.Cef(), false);

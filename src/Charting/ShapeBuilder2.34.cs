@@ -11,15 +11,16 @@ internal static partial class ShapeBuilder2
 {
     private static void BindPrimaryChart(List<ComponentType> Catalogos)
     {
+        var Donos = new OwnerEntries { Items = Catalogos };
         // Each catalog entry found by owner gets its resolver. The cached delegates are created
         // once and then reused on later calls.
-        FindFirstByOwner(Strings.CeP(), Catalogos).Resolver = BuildPrimaryChart;
-        FindFirstByOwner(Strings.bbz(), Catalogos).Resolver = CachedDelegates.ZToI446 ?? (CachedDelegates.ZToI446 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBKAttribute));
-        FindFirstByOwner(Strings.bCa(), Catalogos).Resolver = CachedDelegates.ZToI447 ?? (CachedDelegates.ZToI447 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBkAttribute));
-        FindFirstByOwner(Strings.agq(), Catalogos).Resolver = CachedDelegates.ZToI448 ?? (CachedDelegates.ZToI448 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBLAttribute));
-        FindFirstByOwner(Strings.Cep(), Catalogos).Resolver = CachedDelegates.ZToI449 ?? (CachedDelegates.ZToI449 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBlAttribute));
-        FindFirstByOwner(Strings.bCB(), Catalogos).Resolver = CachedDelegates.ZToI450 ?? (CachedDelegates.ZToI450 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBMAttribute));
-        FindFirstByOwner(Strings.bCb(), Catalogos).Resolver = CachedDelegates.ZToI451 ?? (CachedDelegates.ZToI451 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBmAttribute));
+        FindFirstByOwner(Strings.CeP(), ref Donos).Resolver = BuildPrimaryChart;
+        FindFirstByOwner(Strings.bbz(), ref Donos).Resolver = CachedDelegates.ZToI446 ?? (CachedDelegates.ZToI446 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBKAttribute));
+        FindFirstByOwner(Strings.bCa(), ref Donos).Resolver = CachedDelegates.ZToI447 ?? (CachedDelegates.ZToI447 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBkAttribute));
+        FindFirstByOwner(Strings.agq(), ref Donos).Resolver = CachedDelegates.ZToI448 ?? (CachedDelegates.ZToI448 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBLAttribute));
+        FindFirstByOwner(Strings.Cep(), ref Donos).Resolver = CachedDelegates.ZToI449 ?? (CachedDelegates.ZToI449 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBlAttribute));
+        FindFirstByOwner(Strings.bCB(), ref Donos).Resolver = CachedDelegates.ZToI450 ?? (CachedDelegates.ZToI450 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBMAttribute));
+        FindFirstByOwner(Strings.bCb(), ref Donos).Resolver = CachedDelegates.ZToI451 ?? (CachedDelegates.ZToI451 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBmAttribute));
     }
     private static ChartSettings BuildPrimaryChart(EvaluationContext Contexto)
     {
@@ -169,6 +170,7 @@ internal static partial class ShapeBuilder2
         var Diametro = Ponte ? ReadValue(Contexto, Strings.bAw()) : Quantity.FromNumber(0d);
         var Largura = Ponte ? Quantity.FromNumber(0d) : ReadValue(Contexto, Strings.BNQ());
         var Profundidade = Ponte ? Quantity.FromNumber(0d) : ReadValue(Contexto, Strings.bbF());
+        var Simbolo = new OffsetSymbolState { Chart = Catalogo, UseRange = Ponte, Diameter = Diametro, Width = Largura, Height = Profundidade };
         // The small type returns inside this block, so everything after it applies only to the
         // other types.
         if (Pequeno)
@@ -197,11 +199,11 @@ internal static partial class ShapeBuilder2
         double Raio3 = RoundToTenth(0.05 * Valor + 15);
         if (Tipo == Strings.agq())
         {
-            CreateOffsetSymbol(Strings.CFe(), Strings.CFF(), Strings.bai(), (Quantity)0d, (Quantity)RoundToTenth(2 * Raio1), Raio1, Catalogo, Ponte, Diametro, Largura, Profundidade);
+            CreateOffsetSymbol(Strings.CFe(), Strings.CFF(), Strings.bai(), (Quantity)0d, (Quantity)RoundToTenth(2 * Raio1), Raio1, ref Simbolo);
             for (int i = 1; i <= 2; i++)
             {
                 var Posicao = Altura * (Quantity)(0.35 * i);
-                CreateOffsetSymbol(Strings.Cer() + i.ToString(), Strings.CeS() + i.ToString(), Strings.bai(), Posicao - (Quantity)RoundToTenth(Raio3 / 2), Posicao + (Quantity)RoundToTenth(Raio3 / 2), RoundToTenth(0.4 * Raio3), Catalogo, Ponte, Diametro, Largura, Profundidade);
+                CreateOffsetSymbol(Strings.Cer() + i.ToString(), Strings.CeS() + i.ToString(), Strings.bai(), Posicao - (Quantity)RoundToTenth(Raio3 / 2), Posicao + (Quantity)RoundToTenth(Raio3 / 2), RoundToTenth(0.4 * Raio3), ref Simbolo);
             }
             double Altura_Ref = Referencia.GetVariable(Strings.BNP());
             double Comprimento = RoundToTenth(Math.Max(40, 0.2 * Valor + 20));
@@ -246,9 +248,9 @@ internal static partial class ShapeBuilder2
         else
         {
             double Cota = Contexto.GetVariable(Strings.bCn());
-            CreateOffsetSymbol(Strings.BOh(), Strings.biH(), Strings.bai(), (Quantity)0d, (Quantity)RoundToTenth(0.6 * Cota), Raio1, Catalogo, Ponte, Diametro, Largura, Profundidade);
+            CreateOffsetSymbol(Strings.BOh(), Strings.biH(), Strings.bai(), (Quantity)0d, (Quantity)RoundToTenth(0.6 * Cota), Raio1, ref Simbolo);
         }
-        CreateOffsetSymbol(Strings.bIR(), Strings.bIr(), Strings.bai(), Altura - (Quantity)Raio2, Altura, Raio3, Catalogo, Ponte, Diametro, Largura, Profundidade);
+        CreateOffsetSymbol(Strings.bIR(), Strings.bIr(), Strings.bai(), Altura - (Quantity)Raio2, Altura, Raio3, ref Simbolo);
         // Example with Largura_Ref = 1200 and Profundidade_Ref = 800. aHx gives positions ±300 and
         // opening min(600, 200) = 200. CFG gives -400, 0 and 400, with opening min(600, 240, 400)
         // = 240. Every type caps the opening at 600.
@@ -309,20 +311,21 @@ internal static partial class ShapeBuilder2
     }
     private static void BindSecondaryCharts(List<ComponentType> Catalogos)
     {
-        FindFirstByRef(Strings.bMA(), Catalogos).Resolver = BuildSecondaryChart;
+        var Referencias = new RefEntries { Items = Catalogos };
+        FindFirstByRef(Strings.bMA(), ref Referencias).Resolver = BuildSecondaryChart;
         // For each of the two entries, the CAN formula is re-pointed to a curve. The curve reads
         // the bAw formula and reuses CAN's transform. The transform is copied before the evaluator
         // is replaced.
         foreach (string Nome in new string[] { Strings.bzX(), Strings.bzx() })
         {
             var Curva = new ScaledCurve();
-            var Formula = FindFirstByRef(Nome, Catalogos).FindById(Strings.CAN());
-            Curva.Source = FindFirstByRef(Nome, Catalogos).FindById(Strings.bAw());
+            var Formula = FindFirstByRef(Nome, ref Referencias).FindById(Strings.CAN());
+            Curva.Source = FindFirstByRef(Nome, ref Referencias).FindById(Strings.bAw());
             Curva.Transform = Formula.Transform;
             Formula.Evaluator = new Func<EvaluationContext, double>(Curva.Evaluate);
         }
-        FindFirstByRef(Strings.aTI(), Catalogos).Resolver = CachedDelegates.ZToI453 ?? (CachedDelegates.ZToI453 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBNFalse));
-        FindFirstByRef(Strings.bbZ(), Catalogos).Resolver = CachedDelegates.ZToI454 ?? (CachedDelegates.ZToI454 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBnMatchKind));
+        FindFirstByRef(Strings.aTI(), ref Referencias).Resolver = CachedDelegates.ZToI453 ?? (CachedDelegates.ZToI453 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBNFalse));
+        FindFirstByRef(Strings.bbZ(), ref Referencias).Resolver = CachedDelegates.ZToI454 ?? (CachedDelegates.ZToI454 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBnMatchKind));
     }
     private static ChartSettings BuildSecondaryChart(EvaluationContext Contexto)
     {
@@ -451,6 +454,6 @@ internal static partial class ShapeBuilder2
         // If the item is not found, x is also null and the || stops before DefaultOptionsProvider
         // is reached. An expression-backed quantity is returned only when the item defines P and
         // its default options for this context list P. Every other case gets a plain number.
-        return x == null || !Familia.DefaultOptionsProvider(E).Contains(P) ? Quantity.FromNumber(E.GetVariable(P)) : Quantity.FromExpression(x.RenderTemplate(), E.GetVariable(P));
+        return x == null || !Familia.DefaultOptionsProvider(E).Contains(P) ? Quantity.FromNumber(E.GetVariable(P)) : Quantity.FromExpression(x.RenderTemplate, E.GetVariable(P));
     }
 }

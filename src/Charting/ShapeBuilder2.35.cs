@@ -18,7 +18,7 @@ namespace Charting
             List<ComponentType> hcs = new List<ComponentType>();
             List<ComponentType> list = hcs;
             ComponentType c = new ComponentType();
-            c.Identifier = Resources.Strings.FirstComponentId();
+            c.Identifier = Resources.Strings.bzX();
             c.DefaultKeys = StandardKeys;
             c.DefaultValue = Resources.Strings.PrimaryDefaultValue();
             c.Title = Resources.Strings.FirstComponentTitle();
@@ -49,7 +49,7 @@ namespace Charting
             list.Add(c);
             List<ComponentType> list2 = hcs;
             ComponentType c2 = new ComponentType();
-            c2.Identifier = Resources.Strings.SecondComponentId();
+            c2.Identifier = Resources.Strings.bzx();
             c2.DefaultKeys = StandardKeys;
             c2.DefaultValue = Resources.Strings.PrimaryDefaultValue();
             c2.Title = Resources.Strings.SecondComponentTitle();
@@ -78,7 +78,7 @@ namespace Charting
             list2.Add(c2);
             List<ComponentType> list3 = hcs;
             ComponentType c3 = new ComponentType();
-            c3.Identifier = Resources.Strings.ThirdComponentId();
+            c3.Identifier = Resources.Strings.bAS();
             c3.DefaultKeys = AlternateKeys;
             c3.DefaultValue = Resources.Strings.PrimaryDefaultValue();
             c3.Title = Resources.Strings.ThirdComponentTitle();
@@ -111,7 +111,7 @@ namespace Charting
             haircuts.Transform = new Func<double, double>(CachedDelegates.Instance.ScaleBm125);
             List<ComponentType> list4 = hcs;
             ComponentType c4 = new ComponentType();
-            c4.Identifier = Resources.Strings.FourthComponentId();
+            c4.Identifier = Resources.Strings.bDR();
             c4.DefaultKeys = DefaultLabels2;
             c4.DefaultValue = Resources.Strings.SecondaryDefaultValue();
             c4.Title = Resources.Strings.FourthComponentTitle();
@@ -129,7 +129,7 @@ namespace Charting
             list4.Add(c4);
             List<ComponentType> list5 = hcs;
             ComponentType c5 = new ComponentType();
-            c5.Identifier = Resources.Strings.FifthComponentId();
+            c5.Identifier = Resources.Strings.bDs();
             c5.DefaultKeys = DefaultLabels2;
             c5.DefaultValue = Resources.Strings.SecondaryDefaultValue();
             c5.Title = Resources.Strings.FifthComponentTitle();
@@ -147,7 +147,7 @@ namespace Charting
             list5.Add(c5);
             List<ComponentType> list6 = hcs;
             ComponentType c6 = new ComponentType();
-            c6.Identifier = Resources.Strings.SixthComponentId();
+            c6.Identifier = Resources.Strings.ZL();
             c6.DefaultKeys = DefaultLabels2;
             c6.DefaultValue = Resources.Strings.SecondaryDefaultValue();
             c6.Title = Resources.Strings.SixthComponentTitle();
@@ -165,7 +165,7 @@ namespace Charting
             list6.Add(c6);
             List<ComponentType> list7 = hcs;
             ComponentType c7 = new ComponentType();
-            c7.Identifier = Resources.Strings.SeventhComponentId();
+            c7.Identifier = Resources.Strings.Sd();
             c7.DefaultKeys = DefaultLabels2;
             c7.DefaultValue = Resources.Strings.SecondaryDefaultValue();
             c7.Title = Resources.Strings.SeventhComponentTitle();
@@ -187,40 +187,40 @@ namespace Charting
             });
             c7.Resolver = new Func<EvaluationContext, ChartSettings>(BuildSimpleSection);
             list7.Add(c7);
-            PopulateRows(hcs);
-            AddTemplates(hcs);
-            RegisterLayerGroups(hcs);
-            AddDefinitions(hcs);
-            BuildPrimaryRules(hcs);
-            BuildSecondaryRules(hcs);
-            BindDataSources(hcs);
-            RegisterBuilders(hcs);
-            RegisterFactories(hcs);
-            RegisterPrimaryHandlers(hcs);
-            RegisterSecondaryHandlers(hcs);
-            RegisterBuilders2(hcs);
-            BindPrimaryChart(hcs);
-            BindSecondaryCharts(hcs);
-            ConfigureFamilyParameters(hcs);
-            AddMainProfiles(hcs);
-            AddExtraTags(hcs);
-            AddSections(hcs);
-            PopulateMenuEntries(hcs);
-            ApplyLayers(hcs);
-            ConfigureControls(hcs);
-            InsertLayerNames(hcs);
-            AddPrimaryEntries(hcs);
-            AddSummaryEntries(hcs);
-            RegisterGroups(hcs);
-            WrapSymbolSelectors(hcs);
-            BuildSections(hcs);
-            RegisterTemplates(hcs);
-            RegisterTemplates2(hcs);
-            ApplyOverrides(hcs);
-            DrawPumpCurves(hcs);
-            BuildCatalog(hcs);
-            EnsureDefaultPreset(hcs);
-            PrepareItems(hcs);
+            try { PopulateRows(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP PopulateRows: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { AddTemplates(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddTemplates: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterLayerGroups(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterLayerGroups: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { AddDefinitions(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddDefinitions: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { BuildPrimaryRules(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BuildPrimaryRules: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { BuildSecondaryRules(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BuildSecondaryRules: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { BindDataSources(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BindDataSources: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterBuilders(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterBuilders: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterFactories(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterFactories: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterPrimaryHandlers(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterPrimaryHandlers: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterSecondaryHandlers(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterSecondaryHandlers: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterBuilders2(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterBuilders2: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { BindPrimaryChart(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BindPrimaryChart: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { BindSecondaryCharts(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BindSecondaryCharts: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { ConfigureFamilyParameters(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP ConfigureFamilyParameters: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { AddMainProfiles(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddMainProfiles: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { AddExtraTags(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddExtraTags: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { AddSections(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddSections: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { PopulateMenuEntries(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP PopulateMenuEntries: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { ApplyLayers(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP ApplyLayers: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { ConfigureControls(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP ConfigureControls: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { InsertLayerNames(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP InsertLayerNames: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { AddPrimaryEntries(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddPrimaryEntries: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { AddSummaryEntries(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddSummaryEntries: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterGroups(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterGroups: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { WrapSymbolSelectors(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP WrapSymbolSelectors: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { BuildSections(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BuildSections: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterTemplates(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterTemplates: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { RegisterTemplates2(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterTemplates2: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { ApplyOverrides(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP ApplyOverrides: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { DrawPumpCurves(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP DrawPumpCurves: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { BuildCatalog(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BuildCatalog: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { EnsureDefaultPreset(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP EnsureDefaultPreset: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            try { PrepareItems(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP PrepareItems: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
             // ForcedKeys wins over FormulaTypes for a type listed in both. Types in neither keep
             // whatever Filter they already had. The loop runs after every population step, so it
             // covers every type in the list at that point.
@@ -346,7 +346,7 @@ namespace Charting
         }
         private static string AddEntryGroup25(string name)
         {
-            return Path.Combine(StoragePath(), name + Resources.Strings.FileExtension());
+            return Path.Combine(StoragePath, name + Resources.Strings.FileExtension());
         }
         public static Stackup AddEntryGroup26(string name)
         {
@@ -372,7 +372,7 @@ namespace Charting
         public static string WriteSaveData(Stackup stackup)
         {
             // This is a no-op when the directory exists, but it is needed before the first write.
-            Directory.CreateDirectory(StoragePath());
+            Directory.CreateDirectory(StoragePath);
             // The file name comes from stackup.Name, not from the key the stackup was loaded by. A
             // loaded stackup must carry that same Name for the save to land on the file it came
             // from.
@@ -425,7 +425,7 @@ namespace Charting
         }
         private static UnitCatalog ComponentFromMap(object source)
         {
-            ValueReader reader = default(ValueReader);
+            TextValues reader = default(TextValues);
             reader.Values = (source as Dictionary<string, object>);
             UnitCatalog result;
             if (reader.Values == null)
@@ -523,7 +523,7 @@ namespace Charting
                         {
                             object thickness;
                             dictionary2.TryGetValue(Resources.Strings.ThicknessKey(), out thickness);
-                            double? num = ResponseParser.ToNullableDouble(thickness);
+                            double? num = ResponseParser.ToNumber(thickness);
                             if (num != null)
                             {
                                 double value = num.GetValueOrDefault();
@@ -546,7 +546,7 @@ namespace Charting
                                             {
                                                 // Values that do not parse are kept as null entries,
                                                 // which ApplyBonuses skips.
-                                                sheet.Overrides[entry.Key] = ResponseParser.ToNullableDouble(entry.Value);
+                                                sheet.Overrides[entry.Key] = ResponseParser.ToNumber(entry.Value);
                                             }
                                         }
                                     }

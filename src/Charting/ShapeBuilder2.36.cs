@@ -14,8 +14,8 @@ internal static partial class ShapeBuilder2
     {
         // Padding both ends with the same separator that replaces Strings.S() means a token at the
         // very start or end is bounded the same way as one in the middle. A null text is treated
-        // as Strings.q() before Codec.a runs.
-        string normalized = Strings.es() + Codec.a(text ?? Strings.q()).Replace(Strings.S(), Strings.es()) + Strings.es();
+        // as Strings.q() before Codec.normalizarPadraoNomenclatura runs.
+        string normalized = Strings.es() + Codec.normalizarPadraoNomenclatura(text ?? Strings.q()).Replace(Strings.S(), Strings.es()) + Strings.es();
         // The resolvers are tried in this order and the first non-null result wins, so moving one
         // ahead of another changes which name a text gets.
         string name = ResolveMatchingName(normalized) ?? ClassifyText(normalized) ?? ResolvePattern(normalized) ?? DetectKeyword(normalized) ?? MatchCategory(normalized) ?? ClassifyPattern(normalized) ?? ExtractPattern(normalized) ?? ResolveAlias(normalized);
@@ -349,7 +349,7 @@ internal static partial class ShapeBuilder2
         {
             reporter.Filter.Tags.Add(Strings.BHe() + reporter.Market.Value.ToString(Strings.KP(), InvariantCulture) + Strings.EB() + component.Hint + Strings.es() + reporter.Market.Weight.ToString(Strings.KP(), InvariantCulture) + Strings.CGf());
         }
-        bool hasErrors = reporter.Market.HasErrors();
+        bool hasErrors = reporter.Market.HasErrors;
         reporter.Filter.Notes = (hasErrors ? Strings.CGg() : Strings.CGG());
         if (hasErrors)
         {
@@ -392,7 +392,7 @@ internal static partial class ShapeBuilder2
         {
             reporter.Filter.Entries.Add(new DisplayOptions
             {
-                Title = formula.RenderTemplate(),
+                Title = formula.RenderTemplate,
                 Description = formula.Id,
                 Threshold = System.Math.Round(reporter.Market.GetVariable(formula.Id), 3),
                 IsEnabled = formula.IsVisible

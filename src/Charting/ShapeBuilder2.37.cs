@@ -215,7 +215,7 @@ internal static partial class ShapeBuilder2
         {
             cj -= (Quantity)(0.0 - cd);
         }
-        if (!cj.IsConstant())
+        if (!cj.IsConstant)
         {
             return cj;
         }
@@ -235,7 +235,7 @@ internal static partial class ShapeBuilder2
             // changed.
             if (!by.IsVisible && bw.Contains(by.Key))
             {
-                by.jlr = false;
+                by.IsOpen = false;
             }
         }
         foreach (var ce in bv.Series)
@@ -249,7 +249,7 @@ internal static partial class ShapeBuilder2
     {
         // The extents come from the built model's segments, excluding the flagged ones. If none
         // remain, the previous extents are kept.
-        var bx = ShapeBuilder.BuildModelCore(bv).A.Where(CachedDelegates.Instance.IsNotFlaggedSegment).ToList();
+        var bx = ShapeBuilder.BuildModelCore(bv).Panels.Where(CachedDelegates.Instance.IsNotFlaggedSegment).ToList();
         if (bx.Count == 0)
         {
             return;
@@ -357,7 +357,7 @@ internal static partial class ShapeBuilder2
         SeriesConfig val = CreateMarker(bv, bw, bx, by);
         // A constant quantity leaves Name unset, so only size-driven positions carry an
         // expression.
-        if (!bz.IsConstant())
+        if (!bz.IsConstant)
         {
             val.Name = bz.Expression;
         }

@@ -185,7 +185,7 @@ namespace Charting {
         /// each default, and limit sets both the series limits and the chart offset.
         /// </summary>
         internal static ChartSettings BuildDefaultModel(IDictionary<string, double> overrides = null, double limit = 100.0) {
-            ShapeBuilder2.dpp state = new ShapeBuilder2.dpp {
+            ShapeBuilder2.TypedValueState state = new ShapeBuilder2.TypedValueState {
                 A = new ChartSettings()
             };
             ShapeBuilder2.AddEntryPair(state.A, Resources.Strings.CGx(), Resources.Strings.CGY(), false);

@@ -307,7 +307,7 @@ namespace Charting
       Quantity top = ShapeBuilder2.ScaledOffset(context, 0.06, 3.0);
       Quantity lip = ShapeBuilder2.ScaledOffset(context, 0.02, 1.0);
       ShapeBuilder2.AddSegment(settings, context, Resources.Strings.bas(), Resources.Strings.baT(), Resources.Strings.baU(), ShapeBuilder2.UpAxis * -1.0, ShapeBuilder2.Origin, (Quantity) 0.0, false, false);
-      ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.BnC(), Resources.Strings.bEV(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, (Quantity) -0.5, top, layout.Right, (double[]) null);
+      ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.BnC(), Resources.Strings.bEV(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, (Quantity) (-0.5), top, layout.Right, (double[]) null);
       // This layer overlaps the layer below by 0.3 and rises lip above top, which keeps the
       // stacked layers joined.
       ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.bEv(), Resources.Strings.bEW(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, top - (Quantity) 0.3, top + lip, layout.Right - ShapeBuilder2.ScaledOffset(context, 0.06, 3.0), (double[]) null);
@@ -326,7 +326,7 @@ namespace Charting
       Quantity flangeHeight = ShapeBuilder2.ScaledOffset(context, 0.06, 3.0);
       Quantity flangeWidth = ShapeBuilder2.ScaledOffset(context, 0.06, 2.5);
       ShapeBuilder2.AddSegment(settings, context, Resources.Strings.bas(), Resources.Strings.bEx(), Resources.Strings.baU(), ShapeBuilder2.UpAxis * -1.0, ShapeBuilder2.Origin, (Quantity) 0.0, false, true, ShapeBuilder2.ResolveMeasure(context, Resources.Strings.bDV()));
-      ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.bEY(), Resources.Strings.bEy(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, (Quantity) -0.5, top, layout.Right, (double[]) null);
+      ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.bEY(), Resources.Strings.bEy(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, (Quantity) (-0.5), top, layout.Right, (double[]) null);
       ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.bEZ(), Resources.Strings.bEz(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, top - (Quantity) 0.3, top + lip, layout.Right - ShapeBuilder2.ScaledOffset(context, 0.06, 3.0), (double[]) null);
       // Both flanges share one shape. Only the two width values swap between the two suffixes.
       foreach ((string suffix, Quantity first, Quantity second) in new (string, Quantity, Quantity)[2]
@@ -485,15 +485,15 @@ namespace Charting
       {
         ShapeBuilder2.AddSegment(settings, context, Resources.Strings.BNf(), Resources.Strings.bea(), Resources.Strings.baU(), ShapeBuilder2.UpAxis * -1.0, ShapeBuilder2.Origin, (Quantity) 0.0, false, true);
         // The rise plane begins 0.5 below the origin so it overlaps the lower segment.
-        ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.beJ(), Resources.Strings.bej(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, (Quantity) -0.5, rise, outer.Left + ShapeBuilder2.ScaledOffset(context, 0.08, 4.0), (double[]) null);
-        ShapeBuilder2.AddSimpleItem(settings, Resources.Strings.beK(), Resources.Strings.bek(), ShapeBuilder2.UpAxis, (Quantity) -0.01, rise + (Quantity) 0.01, inner.Spacing);
+        ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.beJ(), Resources.Strings.bej(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, (Quantity) (-0.5), rise, outer.Left + ShapeBuilder2.ScaledOffset(context, 0.08, 4.0), (double[]) null);
+        ShapeBuilder2.AddSimpleItem(settings, Resources.Strings.beK(), Resources.Strings.bek(), ShapeBuilder2.UpAxis, (Quantity) (-0.01), rise + (Quantity) 0.01, inner.Spacing);
         ShapeBuilder2.AddSegment(settings, context, Resources.Strings.BYh(), Resources.Strings.beD(), Resources.Strings.bBF(), ShapeBuilder2.UpAxis, ShapeBuilder2.Origin, rise, true, false);
       }
       else
       {
         Quantity depth = ShapeBuilder2.ResolveMeasure(context, Resources.Strings.bDV());
         ShapeBuilder2.AddSideBands(settings, context, outer, Resources.Strings.BNf(), Resources.Strings.bea(), ShapeBuilder2.UpAxis * -1.0, ShapeBuilder2.Origin, (Quantity) 0.0, depth, false);
-        ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.beJ(), Resources.Strings.beL(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, (Quantity) -0.5, rise, outer.Left + ShapeBuilder2.ScaledOffset(context, 0.08, 4.0), (double[]) null);
+        ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.beJ(), Resources.Strings.beL(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, (Quantity) (-0.5), rise, outer.Left + ShapeBuilder2.ScaledOffset(context, 0.08, 4.0), (double[]) null);
         ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.bel(), Resources.Strings.beM(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, rise - (Quantity) 0.3, rise + ShapeBuilder2.ScaledOffset(context, 0.015, 0.8), outer.Left + ShapeBuilder2.ScaledOffset(context, 0.04, 2.0), (double[]) null);
         ShapeBuilder2.AddSimpleItem(settings, Resources.Strings.bem(), Resources.Strings.beN(), ShapeBuilder2.UpAxis, rise - inner.Bottom, rise + ShapeBuilder2.ScaledOffset(context, 0.015, 0.8) + (Quantity) 0.01, inner.Left);
         ShapeBuilder2.AddSimpleItem(settings, Resources.Strings.bEQ(), Resources.Strings.ben(), ShapeBuilder2.UpAxis, -depth - (Quantity) 0.01, rise - inner.Bottom + (Quantity) 0.01, inner.Spacing);

@@ -18,7 +18,7 @@ internal static partial class ShapeBuilder2
 	{
 		NameFilter2 filter = new NameFilter2();
 		filter.Name = name;
-		return set.Items.First(filter.IsNamed);
+		return set.A.First(filter.IsNamed);
 	}
 
 	internal static double ReadSizeOrTwo(EvaluationContext context)
@@ -84,7 +84,7 @@ internal static partial class ShapeBuilder2
 	{
 		// The angle is in radians. Rounding to 2 decimals removes floating-point noise: radius 10
 		// at π/2 gives (0, 10) rather than (6.1e-16, 10).
-		list.Points.Add(new double[2]
+		list.A.Add(new double[2]
 		{
 			System.Math.Round(radius * System.Math.Cos(angle), 2),
 			System.Math.Round(radius * System.Math.Sin(angle), 2)
@@ -95,10 +95,10 @@ internal static partial class ShapeBuilder2
 	{
 		// A null Type, a missing id or an inapplicable formula all fall back to an offset;
 		// UseAlternate picks the height-based one.
-		ColumnFormula formula = curve.Type?.FindById(key + curve.Suffix);
+		ColumnFormula formula = curve.Component?.FindById(key + curve.Suffix);
 		if (formula == null || !formula.IsApplicable(curve.Context))
 		{
-			if (!curve.UseAlternate)
+			if (!curve.UseTotals)
 			{
 				return ScaledOffset(curve.Context, first, second);
 			}
@@ -176,7 +176,7 @@ internal static partial class ShapeBuilder2
 	/// </summary>
 	private static void SetCurveFunctions(string id, Func<EvaluationContext, double> evaluator, Func<double, double> transform, ref CurveLookup lookup)
 	{
-		ColumnFormula formula = lookup.Type.FindById(id);
+		ColumnFormula formula = lookup.Component.FindById(id);
 		if (formula != null)
 		{
 			formula.Evaluator = evaluator;
@@ -273,7 +273,7 @@ internal static partial class ShapeBuilder2
 	{
 		FunctionMatcher matcher = new FunctionMatcher();
 		matcher.Name = name;
-		return table.Items.FirstOrDefault(matcher.MatchesSeries);
+		return table.Types.FirstOrDefault(matcher.MatchesSeries);
 	}
 
 	internal static double ReadEffectiveLength(EvaluationContext context)
@@ -295,7 +295,7 @@ internal static partial class ShapeBuilder2
 	{
 		CurveValue curveValue = new CurveValue();
 		curveValue.Mapper = mapper;
-		curveValue.Curve = table.Primary.FindById(id);
+		curveValue.Curve = table.SizedType.FindById(id);
 		if (curveValue.Curve != null)
 		{
 			curveValue.Measure = curveValue.Curve.Evaluator ?? new Func<EvaluationContext, double>(curveValue.ComputeCurve);
@@ -304,7 +304,7 @@ internal static partial class ShapeBuilder2
 	}
 
 	/// <summary>
-	/// Looks up the id in Secondary, while RedirectFunction uses Primary. Clearing Evaluator leaves
+	/// Looks up the id in ConvertedType, while RedirectFunction uses SizedType. Clearing Evaluator leaves
 	/// the new Transform as the only function on the formula. The template changes only when one is
 	/// given.
 	/// </summary>
@@ -312,7 +312,7 @@ internal static partial class ShapeBuilder2
 	{
 		CurveRedirect redirect = new CurveRedirect();
 		redirect.Function = function;
-		ColumnFormula formula = table.Secondary.FindById(id);
+		ColumnFormula formula = table.ConvertedType.FindById(id);
 		if (formula != null)
 		{
 			formula.Transform = new Func<double, double>(redirect.Evaluate);
@@ -326,7 +326,7 @@ internal static partial class ShapeBuilder2
 
 	private static Quantity PlaceCurve(double scale, ref ScaledPlacement placement)
 	{
-		return ScaledOffset(placement.Context, scale * placement.FactorX, scale * placement.FactorY);
+		return ScaledOffset(placement.Context, scale * placement.Factor, scale * placement.Minimum);
 	}
 
 	private static void AddStroke(string id, string name, List<double[]> points, ref StrokeCollection strokes)
@@ -336,10 +336,10 @@ internal static partial class ShapeBuilder2
 		SectorConfig sector = CreateSurface(id, name + Strings.Cjm(), Strings.q(), new DataNode
 		{
 			Samples = points
-		}, new double[3], null, strokes.Start.Value, strokes.End.Value);
+		}, new double[3], null, strokes.Bottom.Value, strokes.Top.Value);
 		sector.IsVisible = true;
-		ResultWriter.SetRangeValues(sector, strokes.Start, strokes.End);
-		strokes.Target.Shapes.Add(sector);
+		ResultWriter.SetRangeValues(sector, strokes.Bottom, strokes.Top);
+		strokes.Settings.Sectors.Add(sector);
 	}
 
 	internal static string FormatNumber(double value)

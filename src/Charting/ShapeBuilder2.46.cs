@@ -31,14 +31,14 @@ namespace Charting
         {
             // With no component, or a formula that does not apply in this context, the size falls
             // back to the scaled factor and offset.
-            ColumnFormula formula = state.Component?.FindById(name + state.Suffix);
+            ColumnFormula formula = state.Item?.FindById(name + state.Suffix);
             if (formula != null && formula.IsApplicable(state.Context))
             {
                 return ResolveMeasure(state.Context, name + state.Suffix);
             }
             // UseHeight switches between the two scaling bases. Every Draw and Resolve helper here
             // follows this same rule.
-            if (!state.UseHeight)
+            if (!state.IsAlternate)
             {
                 return ScaledOffset(state.Context, factor, offset);
             }
@@ -49,17 +49,17 @@ namespace Charting
         {
             LabelMatcher2 matcher = new LabelMatcher2();
             matcher.Label = alias;
-            return search.Items.FirstOrDefault(matcher.Matches);
+            return search.Sections.FirstOrDefault(matcher.Matches);
         }
 
         private static Quantity DrawAliasedSymbol(string name, double factor, double offset, ref AliasedSymbolState state)
         {
-            ColumnFormula formula = state.Component?.FindById(state.Prefix + name + state.Suffix);
+            ColumnFormula formula = state.Item?.FindById(state.MiddleSuffix + name + state.NominalSuffix);
             if (formula != null && formula.IsApplicable(state.Context))
             {
-                return ResolveMeasure(state.Context, state.Prefix + name + state.Suffix);
+                return ResolveMeasure(state.Context, state.MiddleSuffix + name + state.NominalSuffix);
             }
-            if (!state.UseHeight)
+            if (!state.UseWeight)
             {
                 return ScaledOffset(state.Context, factor, offset);
             }
@@ -69,12 +69,12 @@ namespace Charting
         private static Vector3 SumDistinctPoints(Vector3 point, ref PointSet set)
         {
             var sum = new Vector3(0, 0, 0);
-            var points = set.Points;
+            var points = set.Directions;
             foreach (var other in points)
             {
                 // Points within 1e-6 of the given point are skipped, including the point itself.
                 // The result is a sum, not an average. An empty set gives the zero vector.
-                if ((other - point).Magnitude() > 1E-06)
+                if ((other - point).Magnitude > 1E-06)
                 {
                     sum += other;
                 }
@@ -87,7 +87,7 @@ namespace Charting
         {
             TagMatcher2 matcher = new TagMatcher2();
             matcher.Tag = code;
-            return search.Items.FirstOrDefault(matcher.Matches);
+            return search.Types.FirstOrDefault(matcher.Matches);
         }
 
         private static Quantity DrawCodedSymbol(string name, double factor, double offset, ref CodedSymbolState state)
@@ -97,7 +97,7 @@ namespace Charting
             {
                 return ResolveMeasure(state.Context, Resources.Strings.CjN() + name + state.Suffix);
             }
-            if (!state.UseHeight)
+            if (!state.Alternate)
             {
                 return ScaledOffset(state.Context, factor, offset);
             }
@@ -199,7 +199,7 @@ namespace Charting
 
         private static Quantity DrawBarbSymbol(double factor, double offset, ref BarbState state)
         {
-            if (!state.UseHeight)
+            if (!state.IsFilled)
             {
                 return ScaledOffset(state.Context, factor, offset);
             }
@@ -308,7 +308,7 @@ namespace Charting
             return CreateSeries(Resources.Strings.bwY(), Resources.Strings.Cjp(), function.Apply, Resources.Strings.q());
         }
 
-        private static void DrawFramedSymbol(string name, string label, double horizontal, double vertical, Quantity level, bool useAlternate, ref SymbolFrame frame, ref FrameQuantity extent)
+        private static void DrawFramedSymbol(string name, string label, double horizontal, double vertical, Quantity level, bool useAlternate, ref DiagramState frame, ref SymbolState extent)
         {
             FrameFlag flag;
             flag.UseAlternate = useAlternate;
@@ -319,24 +319,24 @@ namespace Charting
             // These repeat the 0.65/7 and 0.06/4 pairs used for height and thickness above, as
             // plain doubles for the side offsets. Keep them in step with those calls. For example,
             // size 40 gives 33 and 6.4.
-            double heightValue = (flag.UseAlternate ? RoundToTenth(0.65 * frame.AltSize + 7) : RoundToTenth(0.65 * frame.Size + 7));
-            double thicknessValue = (flag.UseAlternate ? RoundToTenth(0.06 * frame.AltSize + 4) : RoundToTenth(0.06 * frame.Size + 4));
+            double heightValue = (flag.UseAlternate ? RoundToTenth(0.65 * frame.Amount + 7) : RoundToTenth(0.65 * frame.Nominal + 7));
+            double thicknessValue = (flag.UseAlternate ? RoundToTenth(0.06 * frame.Amount + 4) : RoundToTenth(0.06 * frame.Nominal + 4));
             // Each stacked piece reaches 0.5 into its neighbour. This one starts 0.5 below the
             // base, and the annotation starts 0.5 below this one's top.
-            AddSizedPart(frame.Chart, name + Resources.Strings.CjQ(), label + Resources.Strings.Cjq(), Resources.Strings.tO(), frame.Base - (Quantity)0.5, frame.Base + extent.Height, width, width, horizontal, vertical);
-            CreateTextAnnotation(frame.Chart, name, label + Resources.Strings.CjR(), Resources.Strings.tO(), frame.Base + extent.Height - (Quantity)0.5, level - height - gap + (Quantity)0.5, ResolveFrameValue(0.5, 20, ref frame, ref flag), horizontal, vertical);
-            AddSizedPart(frame.Chart, name + Resources.Strings.Cjr(), label + Resources.Strings.CjS(), Resources.Strings.tO(), level - height - gap, level - height, ResolveFrameValue(0.5, 30, ref frame, ref flag), ResolveFrameValue(1.3, 14, ref frame, ref flag) + thickness * (Quantity)2.0 + gap, horizontal, vertical);
+            AddSizedPart(frame.Map, name + Resources.Strings.CjQ(), label + Resources.Strings.Cjq(), Resources.Strings.tO(), frame.FloorLevel - (Quantity)0.5, frame.FloorLevel + extent.Thickness, width, width, horizontal, vertical);
+            CreateTextAnnotation(frame.Map, name, label + Resources.Strings.CjR(), Resources.Strings.tO(), frame.FloorLevel + extent.Thickness - (Quantity)0.5, level - height - gap + (Quantity)0.5, ResolveFrameValue(0.5, 20, ref frame, ref flag), horizontal, vertical);
+            AddSizedPart(frame.Map, name + Resources.Strings.Cjr(), label + Resources.Strings.CjS(), Resources.Strings.tO(), level - height - gap, level - height, ResolveFrameValue(0.5, 30, ref frame, ref flag), ResolveFrameValue(1.3, 14, ref frame, ref flag) + thickness * (Quantity)2.0 + gap, horizontal, vertical);
             // Places one side piece on each side of the centre line. With the values above, they
             // sit at vertical ± (33 + 3.2) = vertical ± 36.2.
             foreach (double side in new double[] { -1.0, 1.0 })
             {
-                AddSizedPart(frame.Chart, name + ((side < 0.0) ? Resources.Strings.CjT() : Resources.Strings.Cjs()), label + Resources.Strings.Cjt(), Resources.Strings.tO(), level - height - (Quantity)0.5, level + height + thickness + (Quantity)0.5, ResolveFrameValue(0.12, 5, ref frame, ref flag), thickness, horizontal, RoundToTenth(vertical + side * (heightValue + 0.5 * thicknessValue)));
+                AddSizedPart(frame.Map, name + ((side < 0.0) ? Resources.Strings.CjT() : Resources.Strings.Cjs()), label + Resources.Strings.Cjt(), Resources.Strings.tO(), level - height - (Quantity)0.5, level + height + thickness + (Quantity)0.5, ResolveFrameValue(0.12, 5, ref frame, ref flag), thickness, horizontal, RoundToTenth(vertical + side * (heightValue + 0.5 * thicknessValue)));
             }
 
-            AddSizedPart(frame.Chart, name + Resources.Strings.CjU(), label + Resources.Strings.Cju(), Resources.Strings.tO(), level + height, level + height + thickness, ResolveFrameValue(0.12, 5, ref frame, ref flag), ResolveFrameValue(1.3, 14, ref frame, ref flag) + thickness * (Quantity)2.0, horizontal, vertical);
+            AddSizedPart(frame.Map, name + Resources.Strings.CjU(), label + Resources.Strings.Cju(), Resources.Strings.tO(), level + height, level + height + thickness, ResolveFrameValue(0.12, 5, ref frame, ref flag), ResolveFrameValue(1.3, 14, ref frame, ref flag) + thickness * (Quantity)2.0, horizontal, vertical);
         }
 
-        private static Quantity ResolveFrameValue(double factor, double offset, ref SymbolFrame frame, ref FrameFlag flag)
+        private static Quantity ResolveFrameValue(double factor, double offset, ref DiagramState frame, ref FrameFlag flag)
         {
             if (!flag.UseAlternate)
             {
@@ -345,14 +345,14 @@ namespace Charting
             return ScaledOffsetFromHeight(frame.Context, factor, offset);
         }
 
-        private static void DrawBandSymbol(string name, string label, string tag, bool useAlternate, double horizontal, double vertical, Quantity level, Quantity center, ref SymbolFrame frame)
+        private static void DrawBandSymbol(string name, string label, string tag, bool useAlternate, double horizontal, double vertical, Quantity level, Quantity center, ref DiagramState frame)
         {
             BandFlag flag;
             flag.UseAlternate = useAlternate;
             // One flag picks both the size and the elevation, so the alternate and normal sets are
             // never mixed.
-            double size = (flag.UseAlternate ? frame.AltSize : frame.Size);
-            double elevation = (flag.UseAlternate ? frame.AltElevation : frame.Elevation);
+            double size = (flag.UseAlternate ? frame.Amount : frame.Nominal);
+            double elevation = (flag.UseAlternate ? frame.UpperLevel : frame.Level);
             // For example, size 40 gives lower 33, middle 38 and upper 65. The segment centre then
             // sits at elevation + 33 + 38 + 32.5 = elevation + 103.5.
             double lowerSize = RoundToTenth(0.65 * size + 7);
@@ -362,13 +362,13 @@ namespace Charting
             // annotation starts at the top of those two parts.
             Quantity top = level + ResolveBandValue(0.65, 7, ref frame, ref flag) + ResolveBandValue(0.45, 20, ref frame, ref flag);
             Quantity width = ResolveBandValue(0.5, 45, ref frame, ref flag);
-            TagShape(CreateTextAnnotation(frame.Chart, name + Resources.Strings.Cdg(), Resources.Strings.CjV() + label, Resources.Strings.tO(), level, top + (Quantity)0.5, ResolveBandValue(0.25, 10, ref frame, ref flag), horizontal, vertical), tag);
-            TagShape(AddSegmentedPart(frame.Chart, name, Resources.Strings.Cjv() + label + Resources.Strings.dt(), Resources.Strings.bwp(), DownVector * -1.0, new Vector3(horizontal, 0, RoundToTenth(elevation + lowerSize + middleSize + 0.5 * upperSize)), center - ResolveBandValue(0.1, 5, ref frame, ref flag), center + ResolveBandValue(0.1, 5, ref frame, ref flag), width), tag);
+            TagShape(CreateTextAnnotation(frame.Map, name + Resources.Strings.Cdg(), Resources.Strings.CjV() + label, Resources.Strings.tO(), level, top + (Quantity)0.5, ResolveBandValue(0.25, 10, ref frame, ref flag), horizontal, vertical), tag);
+            TagShape(AddSegmentedPart(frame.Map, name, Resources.Strings.Cjv() + label + Resources.Strings.dt(), Resources.Strings.bwp(), DownVector * -1.0, new Vector3(horizontal, 0, RoundToTenth(elevation + lowerSize + middleSize + 0.5 * upperSize)), center - ResolveBandValue(0.1, 5, ref frame, ref flag), center + ResolveBandValue(0.1, 5, ref frame, ref flag), width), tag);
             // The second segment begins 0.5 before the first one ends. It is 0.82 times as wide.
-            TagShape(AddSegmentedPart(frame.Chart, name + Resources.Strings.CjW(), Resources.Strings.Cjw() + label, Resources.Strings.bYN(), DownVector * -1.0, new Vector3(horizontal, 0, RoundToTenth(elevation + lowerSize + middleSize + 0.5 * upperSize)), center + ResolveBandValue(0.1, 5, ref frame, ref flag) - (Quantity)0.5, center + ResolveBandValue(0.1, 5, ref frame, ref flag) + ResolveBandValue(0.03, 2, ref frame, ref flag), width * (Quantity)0.82), tag);
+            TagShape(AddSegmentedPart(frame.Map, name + Resources.Strings.CjW(), Resources.Strings.Cjw() + label, Resources.Strings.bYN(), DownVector * -1.0, new Vector3(horizontal, 0, RoundToTenth(elevation + lowerSize + middleSize + 0.5 * upperSize)), center + ResolveBandValue(0.1, 5, ref frame, ref flag) - (Quantity)0.5, center + ResolveBandValue(0.1, 5, ref frame, ref flag) + ResolveBandValue(0.03, 2, ref frame, ref flag), width * (Quantity)0.82), tag);
         }
 
-        private static Quantity ResolveBandValue(double factor, double offset, ref SymbolFrame frame, ref BandFlag flag)
+        private static Quantity ResolveBandValue(double factor, double offset, ref DiagramState frame, ref BandFlag flag)
         {
             if (!flag.UseAlternate)
             {
@@ -408,7 +408,7 @@ namespace Charting
 
         private static Quantity ResolveValueOrDefault(double factor, double offset, ref ValueDefault state)
         {
-            if (!state.UseHeight)
+            if (!state.IsLeft)
             {
                 return ScaledOffset(state.Context, factor, offset);
             }
@@ -426,26 +426,26 @@ namespace Charting
         {
             GroupMatcher matcher = new GroupMatcher();
             matcher.Group = group;
-            return search.Items.First(matcher.Matches);
+            return search.Components.First(matcher.Matches);
         }
 
         private static ComponentType FindFirstByCategory(string region, ref CategoryEntries search)
         {
             RegionMatcher matcher = new RegionMatcher();
             matcher.Region = region;
-            return search.Items.First(matcher.Matches);
+            return search.Components.First(matcher.Matches);
         }
 
         private static void DrawPairedLabels(string name, string label, string caption, Vector3 origin, Vector3 direction, Quantity start, Quantity end, ref PairedLabelState state)
         {
             string qualifiedRoot = Resources.Strings.bJI() + name.ToLowerInvariant();
-            AddSegmentedPart(state.Chart, qualifiedRoot, label, Resources.Strings.BPU(), direction, origin, start, end, Quantity.FromNumber(state.Thickness));
+            AddSegmentedPart(state.Chart, qualifiedRoot, label, Resources.Strings.BPU(), direction, origin, start, end, Quantity.FromNumber(state.Adjusted));
             // The collar runs from start past the gap plus a scaled length. It is 1.4 times the
             // base thickness, rounded to a tenth, so a thickness of 10 gives 14.
-            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bJW(), label + Resources.Strings.CjY(), Resources.Strings.BPU(), direction, origin, start, start + (Quantity)state.Gap + ScaledOffset(state.Context, 0.2, 6), Quantity.FromNumber(RoundToTenth(state.Thickness * 1.4)));
+            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bJW(), label + Resources.Strings.CjY(), Resources.Strings.BPU(), direction, origin, start, start + (Quantity)state.WallThickness + ScaledOffset(state.Context, 0.2, 6), Quantity.FromNumber(RoundToTenth(state.Adjusted * 1.4)));
             // This band covers 45% to 25% of the length back from the end, at 1.45 times the
             // thickness. A thickness of 10 gives 14.5.
-            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bct(), label + Resources.Strings.CdG(), Resources.Strings.BPU(), direction, origin, end - state.Length * (Quantity)0.45, end - state.Length * (Quantity)0.25, Quantity.FromNumber(RoundToTenth(state.Thickness * 1.45)));
+            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bct(), label + Resources.Strings.CdG(), Resources.Strings.BPU(), direction, origin, end - state.Depth * (Quantity)0.45, end - state.Depth * (Quantity)0.25, Quantity.FromNumber(RoundToTenth(state.Adjusted * 1.45)));
             // The marker is placed at the end point along the direction.
             state.Chart.Series.Add(CreateMarker(name, caption, origin + direction * end.Value, direction, end));
         }
@@ -462,11 +462,11 @@ namespace Charting
             string qualifiedRoot = Resources.Strings.bJI() + name.ToLowerInvariant();
             // The main segment straddles the midpoint. For example, length 200, inner gap 10 and
             // outer gap 15 give a range from 90 to 115.
-            Quantity start = state.Length / (Quantity)2.0 - (Quantity)state.InnerGap;
-            Quantity end = state.Length / (Quantity)2.0 + state.OuterGap;
-            AddSegmentedPart(state.Chart, qualifiedRoot, label, Resources.Strings.bai(), direction, origin, start, end, state.Thickness);
-            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bpD(), label + Resources.Strings.Cjy(), Resources.Strings.bai(), direction, origin, start, state.Length / (Quantity)2.0 + ScaledOffset(state.Context, 0.15, 6), state.Thickness * (Quantity)1.25);
-            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bhH(), label + Resources.Strings.bdm(), Resources.Strings.bai(), direction, origin, end - ScaledOffset(state.Context, 0.25, 8), end, state.Thickness * (Quantity)1.1);
+            Quantity start = state.Width / (Quantity)2.0 - (Quantity)state.WallThickness;
+            Quantity end = state.Width / (Quantity)2.0 + state.Depth;
+            AddSegmentedPart(state.Chart, qualifiedRoot, label, Resources.Strings.bai(), direction, origin, start, end, state.OuterSize);
+            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bpD(), label + Resources.Strings.Cjy(), Resources.Strings.bai(), direction, origin, start, state.Width / (Quantity)2.0 + ScaledOffset(state.Context, 0.15, 6), state.OuterSize * (Quantity)1.25);
+            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bhH(), label + Resources.Strings.bdm(), Resources.Strings.bai(), direction, origin, end - ScaledOffset(state.Context, 0.25, 8), end, state.OuterSize * (Quantity)1.1);
             // This envelope extends 0.01 beyond both ends of the main segment. It is the only part
             // here explicitly made visible.
             AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bdR(), label + Resources.Strings.brp(), Resources.Strings.q(), direction, origin, start - (Quantity)0.01, end + (Quantity)0.01, BuildAmount(state.Context)).IsVisible = true;
@@ -534,7 +534,7 @@ namespace Charting
             matcher.Code = code;
             // Throws if no chart entry matches the code. The entry's Threshold is passed together
             // with the code to build the quantity.
-            return Quantity.FromExpression(matcher.Code, source.Chart.Entries.First(matcher.Matches).Threshold);
+            return Quantity.FromExpression(matcher.Code, source.A.Entries.First(matcher.Matches).Threshold);
         }
 
         internal static string[] GetDefaultKeys2(EvaluationContext context)
@@ -561,17 +561,17 @@ namespace Charting
             // The centre sits halfway up the segment. For example, elevation 100, offset 20 and
             // height 35 put it at z 137.5.
             Vector3 center = new Vector3(0, 0, RoundToTenth(state.Elevation + offset + 0.5 * height));
-            Quantity inner = state.Diameter / (Quantity)2.0;
+            Quantity inner = state.Width / (Quantity)2.0;
             // The segment runs radially from the half-diameter out past the gap and the depth. For
             // example, diameter 80, gap 5 and depth 12 give inner 40 and outer 57.
-            Quantity outer = state.Diameter / (Quantity)2.0 + state.Gap + state.Depth;
+            Quantity outer = state.Width / (Quantity)2.0 + state.Thickness + state.Flange;
             SectorConfig value = CreateShape(name, label, Resources.Strings.BnL(), Resources.Strings.bai(), ToDoubleArray(center + direction * inner.Value), ComputeAngle(direction), new (string, double)[]
             {
                 (Resources.Strings.BNo(), ComputeAdjusted(height)),
                 (Resources.Strings.BNP(), (outer - inner).Value)
             });
             ResultWriter.SetRangeValues(value, inner, outer);
-            state.Chart.Sectors.Add(value);
+            state.Settings.Sectors.Add(value);
             // This companion shape starts 1 unit inside the visible one. Its depth of (outer -
             // inner) + 1.01 must match the range set below, from inner - 1 to outer + 0.01. Change
             // both together.
@@ -581,11 +581,11 @@ namespace Charting
                 (Resources.Strings.BNP(), (outer - inner).Value + 1.01)
             }));
             ResultWriter.SetRangeValues(hidden, inner - (Quantity)1.0, outer + (Quantity)0.01);
-            state.Chart.Sectors.Add(hidden);
+            state.Settings.Sectors.Add(hidden);
             // The marker goes at the outer edge of the segment, along the same direction.
             SeriesConfig marker = CreateMarker(markerName, caption, center + direction * outer.Value, direction, outer);
             marker.IsFilled = filled;
-            state.Chart.Series.Add(marker);
+            state.Settings.Series.Add(marker);
         }
 
         internal static double AngularDistance(double first, double second)

@@ -76,7 +76,7 @@ namespace Charting
 
             internal ChartSettings CalcFifthByLimit(EvaluationContext context)
             {
-                return ShapeBuilder2.BuildChart(context, Resources.Strings.ZL());
+                return ShapeBuilder2.BuildBranchFitting(context, Resources.Strings.ZL());
             }
 
             internal string[] SelectKindsSixth(EvaluationContext context)
@@ -86,7 +86,7 @@ namespace Charting
 
             internal ChartSettings CalcSixthByLimit(EvaluationContext context)
             {
-                return ShapeBuilder2.BuildChart(context, Resources.Strings.rW());
+                return ShapeBuilder2.BuildBranchFitting(context, Resources.Strings.rW());
             }
 
             internal string[] SelectKindsSeventh(EvaluationContext context)
@@ -96,7 +96,7 @@ namespace Charting
 
             internal ChartSettings CalcSeventhByLimit(EvaluationContext context)
             {
-                return ShapeBuilder2.BuildChart(context, Resources.Strings.bet());
+                return ShapeBuilder2.BuildBranchFitting(context, Resources.Strings.bet());
             }
 
             internal string[] SelectKindsEighth(EvaluationContext context)
@@ -106,7 +106,7 @@ namespace Charting
 
             internal ChartSettings CalcEighthByLimit(EvaluationContext context)
             {
-                return ShapeBuilder2.BuildChart(context, Resources.Strings.cnQ());
+                return ShapeBuilder2.BuildBranchFitting(context, Resources.Strings.cnQ());
             }
 
             internal string[] SelectKindsNinth(EvaluationContext context)
@@ -150,7 +150,7 @@ namespace Charting
 
             internal ChartSettings CalcTwelfthByLimit(EvaluationContext context)
             {
-                return ShapeBuilder2.BuildChart(context, Resources.Strings.bpP());
+                return ShapeBuilder2.BuildBranchFitting(context, Resources.Strings.bpP());
             }
 
             internal string[] SelectKindsTwelfth(EvaluationContext context)
@@ -236,7 +236,7 @@ namespace Charting
 
             internal string[] SelectLabelsOne(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 1);
+                return ShapeBuilder2.SelectKinds(context, 1);
             }
 
             internal ChartSettings CalcOne90(EvaluationContext context)
@@ -246,7 +246,7 @@ namespace Charting
 
             internal string[] SelectLabelsTwo(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 2);
+                return ShapeBuilder2.SelectKinds(context, 2);
             }
 
             internal ChartSettings CalcTwo45(EvaluationContext context)
@@ -256,7 +256,7 @@ namespace Charting
 
             internal string[] SelectLabelsOneAlt(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 1);
+                return ShapeBuilder2.SelectKinds(context, 1);
             }
 
             internal ChartSettings CalcOne90Alt(EvaluationContext context)
@@ -266,7 +266,7 @@ namespace Charting
 
             internal string[] SelectLabelsTwoAlt(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 2);
+                return ShapeBuilder2.SelectKinds(context, 2);
             }
 
             internal ChartSettings CalcTwo45Alt(EvaluationContext context)
@@ -276,7 +276,7 @@ namespace Charting
 
             internal string[] SelectLabelsTwoBeta(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 2);
+                return ShapeBuilder2.SelectKinds(context, 2);
             }
 
             internal ChartSettings CalcTwo22(EvaluationContext context)
@@ -286,7 +286,7 @@ namespace Charting
 
             internal string[] SelectLabelsTwoGamma(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 2);
+                return ShapeBuilder2.SelectKinds(context, 2);
             }
 
             internal ChartSettings CalcTwo11(EvaluationContext context)
@@ -296,42 +296,42 @@ namespace Charting
 
             internal string[] SelectLabelsZero(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 0);
+                return ShapeBuilder2.SelectKinds(context, 0);
             }
 
             internal ChartSettings CalcZeroByLimit(EvaluationContext context)
             {
-                return ShapeBuilder2.BuildCurveSheet(context, Resources.Strings.ZL());
+                return ShapeBuilder2.BuildTextSheet(context, Resources.Strings.ZL());
             }
 
             internal string[] SelectLabelsZeroAlt(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 0);
+                return ShapeBuilder2.SelectKinds(context, 0);
             }
 
             internal ChartSettings CalcZeroByLimitAlt(EvaluationContext context)
             {
-                return ShapeBuilder2.BuildCurveSheet(context, Resources.Strings.rW());
+                return ShapeBuilder2.BuildTextSheet(context, Resources.Strings.rW());
             }
 
             internal string[] SelectLabelsZeroWrapped(EvaluationContext context)
             {
-                return ShapeBuilder2.AddMappedVariants(ShapeBuilder2.B(context, 0));
+                return ShapeBuilder2.AddMappedVariants(ShapeBuilder2.SelectKinds(context, 0));
             }
 
             internal ChartSettings CalcZeroByLimitWide(EvaluationContext context)
             {
-                return ShapeBuilder2.BuildCurveSheet(context, Resources.Strings.bet());
+                return ShapeBuilder2.BuildTextSheet(context, Resources.Strings.bet());
             }
 
             internal string[] SelectLabelsZeroBeta(EvaluationContext context)
             {
-                return ShapeBuilder2.B(context, 0);
+                return ShapeBuilder2.SelectKinds(context, 0);
             }
 
             internal string[] SelectLabelsZeroWrappedAlt(EvaluationContext context)
             {
-                return ShapeBuilder2.AddMappedVariants(ShapeBuilder2.B(context, 0));
+                return ShapeBuilder2.AddMappedVariants(ShapeBuilder2.SelectKinds(context, 0));
             }
 
             internal bool IsEligibleAndNotExcluded(EvaluationContext context)
@@ -940,7 +940,7 @@ namespace Charting
 
             internal double CalcPeakValue(EvaluationContext context)
             {
-                double value = context.Value, peak = ShapeBuilder2.bC(context);
+                double value = context.Value, peak = ShapeBuilder2.ResolveAmount(context);
                 // The peak must exceed value by more than 1e-9 to use the combined formula. Equal
                 // values, values within the tolerance, and a NaN peak all fall back to the plain
                 // linear rule, because the negated comparison is true for NaN.
@@ -971,11 +971,11 @@ namespace Charting
 
             internal double CalcExcessValue(EvaluationContext context)
             {
-                // This is ScaleBW35 plus twice the amount by which bC exceeds the value. For
-                // example, value = 100 and bC = 130 gives 350 + 350 + 2 * 30 = 760. When bC is at
+                // This is ScaleBW35 plus twice the amount by which ResolveAmount exceeds the value. For
+                // example, value = 100 and ResolveAmount = 130 gives 350 + 350 + 2 * 30 = 760. When it is at
                 // or below the value, the Math.Max clamp removes the extra term, giving exactly
                 // 3.5 * value + 350.
-                return 3.5 * context.Value + 350.0 + 2.0 * Math.Max(0.0, ShapeBuilder2.bC(context) - context.Value);
+                return 3.5 * context.Value + 350.0 + 2.0 * Math.Max(0.0, ShapeBuilder2.ResolveAmount(context) - context.Value);
             }
 
             internal bool IsSubtypeMatch(ComponentType component)
@@ -1116,9 +1116,9 @@ namespace Charting
 
             internal ChartSettings SelectOrCalcBH(EvaluationContext context)
             {
-                // When bb returns false, the secondary scene is built; otherwise the tertiary
+                // When IsSpecialKind returns false, the secondary scene is built; otherwise the tertiary
                 // scene is built.
-                if (!ShapeBuilder2.bb(context))
+                if (!ShapeBuilder2.IsSpecialKind(context))
                 {
                     return ShapeBuilder2.BuildSecondaryScene(context);
                 }
@@ -1479,7 +1479,7 @@ namespace Charting
                 // selector delegates are created on first use and cached in the fields. Concurrent
                 // first calls can at most create equivalent delegates, and the last assignment
                 // wins.
-                return new Dictionary<string, object>{[Resources.Strings.Zc()] = sheet.Thickness, [Resources.Strings.BRD()] = sheet.Overrides.ToDictionary(DoubleEntryKeySelector ?? (DoubleEntryKeySelector = new Func<KeyValuePair<string, double?>, string>(Instance.GetKeyOfBoolEntry)), DoubleEntryValueSelector ?? (DoubleEntryValueSelector = new Func<KeyValuePair<string, double?>, object>(Instance.GetBoolEntryAsNumber))), [Resources.Strings.CFz()] = sheet.Labels.ToDictionary(KVPString501 ?? (KVPString501 = new Func<KeyValuePair<string, string>, string>(Instance.GetKeyOfBoolEntry)), KVPObject502 ?? (KVPObject502 = new Func<KeyValuePair<string, string>, object>(Instance.GetBoolEntryAsNumber))), [Resources.Strings.BYI()] = sheet.Items.Select(CachedFilters.kkp ?? (CachedFilters.kkp = new Func<UnitCatalog, Dictionary<string, object>>(ShapeBuilder2.ComponentToMap))).ToArray()};
+                return new Dictionary<string, object>{[Resources.Strings.ThicknessKey()] = sheet.Thickness, [Resources.Strings.OverridesKey()] = sheet.Overrides.ToDictionary(DoubleEntryKeySelector ?? (DoubleEntryKeySelector = new Func<KeyValuePair<string, double?>, string>(Instance.GetKeyOfBoolEntry)), DoubleEntryValueSelector ?? (DoubleEntryValueSelector = new Func<KeyValuePair<string, double?>, object>(Instance.GetBoolEntryAsNumber))), [Resources.Strings.LabelsKey()] = sheet.Labels.ToDictionary(KVPString501 ?? (KVPString501 = new Func<KeyValuePair<string, string>, string>(Instance.GetKeyOfBoolEntry)), KVPObject502 ?? (KVPObject502 = new Func<KeyValuePair<string, string>, object>(Instance.GetBoolEntryAsNumber))), [Resources.Strings.ItemsKey()] = sheet.Items.Select(CachedFilters.kkp ?? (CachedFilters.kkp = new Func<UnitCatalog, Dictionary<string, object>>(ShapeBuilder2.ComponentToMap))).ToArray()};
             }
 
             internal string GetKeyOfBoolEntry(KeyValuePair<string, double?> entry)
@@ -1647,32 +1647,32 @@ namespace Charting
 
             internal double GetDLowerValue(Panel2 panel)
             {
-                return panel.BaseNormal.jnz;
+                return panel.BaseNormal.X;
             }
 
             internal double GetTotLowerValue(Panel2 panel)
             {
-                return panel.Centroid.jnz;
+                return panel.Centroid.X;
             }
 
             internal double GetDUpperValue(Panel2 panel)
             {
-                return panel.BaseNormal.joa;
+                return panel.BaseNormal.Y;
             }
 
             internal double GetTotUpperValue(Panel2 panel)
             {
-                return panel.Centroid.joa;
+                return panel.Centroid.Y;
             }
 
             internal double GetDBase(Panel2 panel)
             {
-                return panel.BaseNormal.B;
+                return panel.BaseNormal.Z;
             }
 
             internal double GetTotBase(Panel2 panel)
             {
-                return panel.Centroid.B;
+                return panel.Centroid.Z;
             }
 
             internal double[] RoundPairToTwoDecimals(double[] values)

@@ -169,7 +169,7 @@ namespace Charting
       if (!IsUnnamedTarget(component, context))
         return;
       foreach (SectorConfig sector in settings.Sectors.Where(ShouldSkip))
-        sector.IsActive = false;
+        sector.IsOpen = false;
     }
 
     internal static bool IsKnownName(string name)

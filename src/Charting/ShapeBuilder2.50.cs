@@ -526,7 +526,7 @@ internal static partial class ShapeBuilder2
             // The size comes from MaxLimit, then MinLimit, then the bar value. The result is half
             // of A plus 3 clearance, e.g. A 40 gives 23.
             double num = bv.MaxLimit ?? bv.MinLimit ?? Bar.Value;
-            return ComputeDimensions(num, Factor).A / 2.0 + 3.0;
+            return ComputeDimensions(num, Factor).Left / 2.0 + 3.0;
         }
 
         internal bool IsAboveHalf(SeriesConfig bv)
@@ -564,7 +564,7 @@ internal static partial class ShapeBuilder2
         {
             // Uses 6 clearance instead of the 3 in HeightCalculator. Example: A 40 and Bounds[2]
             // 100 give (74, 126).
-            double num = ComputeDimensions(bv.MaxLimit ?? bv.MinLimit ?? Source.Value, Scale).A / 2.0 + 6.0;
+            double num = ComputeDimensions(bv.MaxLimit ?? bv.MinLimit ?? Source.Value, Scale).Left / 2.0 + 6.0;
             return (bv.Bounds[2] - num, bv.Bounds[2] + num);
         }
     }

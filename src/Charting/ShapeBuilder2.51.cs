@@ -1303,7 +1303,7 @@ internal static partial class ShapeBuilder2
 		{
 			// Invariant culture keeps the decimal separator independent of the user's locale. A
 			// null Unit is replaced by a fixed string.
-			return bv.RenderTemplate() + Resources.Strings.jo() + (Market.GetVariable(bv.Id)).ToString(Resources.Strings.KP(), InvariantCulture) + Resources.Strings.es() + (bv.Unit ?? Resources.Strings.ly());
+			return bv.RenderTemplate + Resources.Strings.jo() + (Market.GetVariable(bv.Id)).ToString(Resources.Strings.KP(), InvariantCulture) + Resources.Strings.es() + (bv.Unit ?? Resources.Strings.ly());
 		}
 
 		internal bool HasKey(KeyValuePair<string, double> bv)
@@ -1434,9 +1434,9 @@ internal static partial class ShapeBuilder2
 		internal bool Contains2(string bv)
 		{
 			// Accepts either of two delimited forms of the encoded name.
-			if (!Text.Contains(Resources.Strings.es() + Codec.a(bv).Replace(Resources.Strings.S(), Resources.Strings.es()) + Resources.Strings.es()))
+			if (!Text.Contains(Resources.Strings.es() + Codec.normalizarPadraoNomenclatura(bv).Replace(Resources.Strings.S(), Resources.Strings.es()) + Resources.Strings.es()))
 			{
-				return Text.Contains(Resources.Strings.es() + Codec.a(bv).Replace(Resources.Strings.S(), Resources.Strings.es()) + Resources.Strings.cOd());
+				return Text.Contains(Resources.Strings.es() + Codec.normalizarPadraoNomenclatura(bv).Replace(Resources.Strings.S(), Resources.Strings.es()) + Resources.Strings.cOd());
 			}
 			return true;
 		}

@@ -452,14 +452,14 @@ internal static partial class ShapeBuilder2
 
 	private struct BarbState
 	{
-		public bool Flag;
+		public bool IsFilled;
 
 		public EvaluationContext Context;
 	}
 
 	private struct MarkFlag
 	{
-		public bool IsSet;
+		public bool UseHeight;
 	}
 
 	private struct SymbolFrame
@@ -481,14 +481,14 @@ internal static partial class ShapeBuilder2
 
 	private struct FrameFlag
 	{
-		public bool IsSet;
+		public bool UseAlternate;
 	}
 
 	private struct KeyMarks
 	{
-		public string Key;
+		public string Text;
 
-		public Dictionary<string, bool> Marks;
+		public Dictionary<string, bool> Flags;
 	}
 
 	private struct TagEntries
@@ -498,7 +498,7 @@ internal static partial class ShapeBuilder2
 
 	private struct ValueDefault
 	{
-		public bool UseDefault;
+		public bool IsLeft;
 
 		public EvaluationContext Context;
 	}
@@ -510,17 +510,17 @@ internal static partial class ShapeBuilder2
 
 	private struct IdEntries
 	{
-		public List<ComponentType> Items;
+		public List<ComponentType> Components;
 	}
 
 	private struct CategoryEntries
 	{
-		public List<ComponentType> Items;
+		public List<ComponentType> Components;
 	}
 
 	private struct ChoiceFlag
 	{
-		public bool IsSet;
+		public bool UseHeight;
 	}
 
 	private struct MarkContext
@@ -540,7 +540,7 @@ internal static partial class ShapeBuilder2
 
 	private struct BandFlag
 	{
-		public bool IsSet;
+		public bool UseAlternate;
 	}
 
 	private static class CachedFilters
@@ -800,6 +800,192 @@ internal static partial class ShapeBuilder2
 		public static Func<EvaluationContext, ChartSettings> ChartBuilder102;
 
 		public static Func<EvaluationContext, string[]> TagSelector6;
+
+		public static Func<EvaluationContext, ChartSettings> BuildDiagramCallback;
+
+		public static Func<EvaluationContext, string> FormatCountLabelCallback;
+
+		public static Func<char, bool> DigitFilter;
+
+		public static Func<EvaluationContext, ChartSettings> G;
+
+		public static Func<EvaluationContext, bool> kkg;
+
+		public static Func<UnitCatalog, Dictionary<string, object>> kkp;
+	}
+
+	private sealed partial class CachedDelegates
+	{
+		public static Func<EvaluationContext, double> CachedCostByItem;
+		public static Func<double, double> CachedCostByValue;
+		public static Func<EvaluationContext, double> CachedWeightByItem;
+		public static Func<double, double> CachedWeightByValue;
+		public static Func<KeyValuePair<string, double?>, string> DoubleEntryKeySelector;
+		public static Func<KeyValuePair<string, double?>, object> DoubleEntryValueSelector;
+		public static Func<double, double> DoubleMap001;
+		public static Func<double, double> DoubleMap002;
+		public static Func<double, double> DoubleMap007;
+		public static Func<double, double> DoubleMap008;
+		public static Func<double, double> DoubleMap009;
+		public static Func<double, double> DoubleMap010;
+		public static Func<double, double> DoubleMap011;
+		public static Func<double, double> DoubleMap012;
+		public static Func<double, double> DoubleMap124;
+		public static Func<double, double> DoubleMap125;
+		public static Func<double, double> DoubleMap126;
+		public static Func<double, double> DoubleMap127;
+		public static Func<double, double> DoubleMap129;
+		public static Func<double, double> DoubleMap131;
+		public static Func<double, double> DoubleMap316;
+		public static Func<double, double> DoubleMap319;
+		public static Func<double, double> DoubleMap322;
+		public static Func<double, double> DoubleMap323;
+		public static Func<double, double> DoubleMap324;
+		public static Func<double, double> DoubleMap325;
+		public static Func<double, double> DoubleMap326;
+		public static Func<double, double> DoubleMap327;
+		public static Func<double, double> DoubleMap328;
+		public static Func<double, double> DoubleMap329;
+		public static Func<double, double> DoubleMap330;
+		public static Func<double, double> DoubleMap331;
+		public static Func<double, double> DoubleMap332;
+		public static Func<double, double> DoubleMap333;
+		public static Func<double, double> DoubleMap334;
+		public static Func<double, double> DoubleMap335;
+		public static Func<double, double> DoubleMap336;
+		public static Func<double, double> DoubleMap337;
+		public static Func<double, double> DoubleMap338;
+		public static Func<double, double> DoubleMap339;
+		public static Func<double, double> DoubleMap340;
+		public static Func<double, double> DoubleMap341;
+		public static Func<double, double> DoubleMap342;
+		public static Func<double, double> DoubleMap343;
+		public static Func<double, double> DoubleMap344;
+		public static Func<double, double> DoubleMap345;
+		public static Func<double, double> DoubleMap346;
+		public static Func<double, double> DoubleMap347;
+		public static Func<double, double> DoubleMap348;
+		public static Func<double, double> DoubleMap349;
+		public static Func<double, double> DoubleMap350;
+		public static Func<double, double> DoubleMap351;
+		public static Func<double, double> DoubleMap352;
+		public static Func<double, double> DoubleMap353;
+		public static Func<double, double> DoubleMap354;
+		public static Func<double, double> DoubleMap355;
+		public static Func<double, double> DoubleMap356;
+		public static Func<double, double> DoubleMap357;
+		public static Func<double, double> DoubleMap358;
+		public static Func<double, double> DoubleMap359;
+		public static Func<double, double> DoubleMap360;
+		public static Func<double, double> DoubleMap361;
+		public static Func<double, double> DoubleMap362;
+		public static Func<double, double> DoubleMap363;
+		public static Func<double, double> DoubleMap364;
+		public static Func<double, double> DoubleMap365;
+		public static Func<double, double> DoubleMap366;
+		public static Func<double, double> DoubleMap367;
+		public static Func<double, double> DoubleMap368;
+		public static Func<double, double> DoubleMap369;
+		public static Func<double, double> DoubleMap370;
+		public static Func<double, double> DoubleMap371;
+		public static Func<double, double> DoubleMap372;
+		public static Func<double, double> DoubleMap373;
+		public static Func<double, double> DoubleMap374;
+		public static Func<double, double> DoubleMap375;
+		public static Func<double, double> DoubleMap376;
+		public static Func<double, double> DoubleMap377;
+		public static Func<double, double> DoubleMap378;
+		public static Func<double, double> DoubleMap379;
+		public static Func<double, double> DoubleMap380;
+		public static Func<double, double> DoubleMap381;
+		public static Func<double, double> DoubleMap382;
+		public static Func<double, double> DoubleMap383;
+		public static Func<double, double> DoubleMap384;
+		public static Func<double, double> DoubleMap385;
+		public static Func<double, double> DoubleMap386;
+		public static Func<double, double> DoubleMap387;
+		public static Func<double, double> DoubleMap388;
+		public static Func<double, double> DoubleMap389;
+		public static Func<double, double> DoubleMap390;
+		public static Func<double, double> DoubleMap391;
+		public static Func<double, double> DoubleMap420;
+		public static Func<double, double> DoubleMap421;
+		public static Func<double, double> DoubleMap422;
+		public static Func<double, double> DoubleMap423;
+		public static Func<double, double> DoubleMap424;
+		public static Func<double, double> DoubleMap425;
+		public static Func<double, double> DoubleMap426;
+		public static Func<double, double> DoubleMap427;
+		public static Func<double, double> DoubleMap455;
+		public static Func<double, double> DoubleMap456;
+		public static Func<double, double> DoubleMap457;
+		public static Func<double, double> DoubleMap459;
+		public static Func<double, double> DoubleMap667;
+		public static Func<double, bool> DoubleTest151;
+		public static Func<HexColor, bool> JTest121;
+		public static Predicate<SectorConfig> KPredicate317;
+		public static Predicate<SectorConfig> KPredicate318;
+		public static Predicate<SectorConfig> KTest150;
+		public static Func<SectorConfig, bool> KTest312;
+		public static Func<SectorConfig, bool> KTest313;
+		public static Func<SectorConfig, bool> KTest314;
+		public static Func<KeyValuePair<string, string>, object> KVPObject502;
+		public static Func<KeyValuePair<string, string>, string> KVPString501;
+		public static Func<SeriesConfig, bool> LTest320;
+		public static Func<string, string> StringMap005;
+		public static Func<string, string> StringMap123;
+		public static Predicate<string> StringPredicate152;
+		public static Predicate<string> StringPredicate321;
+		public static Predicate<string> StringPredicate452;
+		public static Func<string, bool> StringTest004;
+		public static Func<string, bool> StringTest122;
+		public static Func<string, bool> StringTest185;
+		public static Predicate<ColumnFormula> XPredicate315;
+		public static Func<IEnumerable<ColumnFormula>> XSource084;
+		public static Func<ComponentType, bool> YTest006;
+		public static Func<ComponentType, bool> YTest184;
+		public static Func<ComponentType, bool> YTest417;
+		public static Func<EvaluationContext, double> ZToDouble003;
+		public static Func<EvaluationContext, double> ZToDouble045;
+		public static Func<EvaluationContext, double> ZToDouble046;
+		public static Func<EvaluationContext, double> ZToDouble128;
+		public static Func<EvaluationContext, double> ZToDouble130;
+		public static Func<EvaluationContext, double> ZToDouble458;
+		public static Func<EvaluationContext, double> ZToDouble460;
+		public static Func<EvaluationContext, double> ZToDouble461;
+		public static Func<EvaluationContext, ChartSettings> ZToI086;
+		public static Func<EvaluationContext, ChartSettings> ZToI088;
+		public static Func<EvaluationContext, ChartSettings> ZToI090;
+		public static Func<EvaluationContext, ChartSettings> ZToI091;
+		public static Func<EvaluationContext, ChartSettings> ZToI093;
+		public static Func<EvaluationContext, ChartSettings> ZToI095;
+		public static Func<EvaluationContext, ChartSettings> ZToI097;
+		public static Func<EvaluationContext, ChartSettings> ZToI099;
+		public static Func<EvaluationContext, ChartSettings> ZToI446;
+		public static Func<EvaluationContext, ChartSettings> ZToI447;
+		public static Func<EvaluationContext, ChartSettings> ZToI448;
+		public static Func<EvaluationContext, ChartSettings> ZToI449;
+		public static Func<EvaluationContext, ChartSettings> ZToI450;
+		public static Func<EvaluationContext, ChartSettings> ZToI451;
+		public static Func<EvaluationContext, ChartSettings> ZToI453;
+		public static Func<EvaluationContext, ChartSettings> ZToI454;
+		public static Func<EvaluationContext, string[]> ZToStrings085;
+		public static Func<EvaluationContext, string[]> ZToStrings087;
+		public static Func<EvaluationContext, string[]> ZToStrings089;
+		public static Func<EvaluationContext, string[]> ZToStrings092;
+		public static Func<EvaluationContext, string[]> ZToStrings094;
+		public static Func<EvaluationContext, string[]> ZToStrings096;
+		public static Func<EvaluationContext, string[]> ZToStrings098;
+		public static Func<EvaluationContext, string[]> ZToStrings205;
+		public static Func<EvaluationContext, string[]> ZToStrings206;
+		public static Func<EvaluationContext, string[]> ZToStrings207;
+		public static Func<EvaluationContext, string[]> ZToStrings208;
+		public static Func<EvaluationContext, string[]> ZToStrings209;
+		public static Func<EvaluationContext, string[]> ZToStrings210;
+		public static Func<EvaluationContext, string[]> ZToStrings211;
+		public static Func<EvaluationContext, string[]> ZToStrings212;
+		public static Func<EvaluationContext, string[]> ZToStrings418;
+		public static Func<EvaluationContext, string[]> ZToStrings419;
 	}
 
 	private struct CurveLookup
@@ -825,55 +1011,55 @@ internal static partial class ShapeBuilder2
 
 		public double Margin;
 
-		public bool IsValid;
+		public bool IsClamped;
 	}
 
 	private struct ScaledPlacement
 	{
 		public EvaluationContext Context;
 
-		public double Scale;
+		public double Factor;
 
-		public double Offset;
+		public double Minimum;
 	}
 
 	private struct StrokeCollection
 	{
-		public Quantity First;
+		public Quantity Bottom;
 
-		public Quantity Second;
+		public Quantity Top;
 
 		public ChartSettings Settings;
 	}
 
 	private struct LayoutState
 	{
-		public ComponentType Component;
+		public ComponentType Item;
 
-		public string Name;
+		public string Suffix;
 
 		public EvaluationContext Context;
 
-		public bool Flag;
+		public bool IsAlternate;
 	}
 
 	private struct PointSet
 	{
-		public List<Vector3> Points;
+		public List<Vector3> Directions;
 	}
 
 	private struct FunctionTable
 	{
-		public List<ComponentType> Items;
+		public List<ComponentType> Types;
 
-		public ComponentType Primary;
+		public ComponentType SizedType;
 
-		public ComponentType Secondary;
+		public ComponentType ConvertedType;
 	}
 
 	private struct ItemSet
 	{
-		public List<ComponentType> Items;
+		public List<ComponentType> A;
 	}
 
 	private struct ElementCollection
@@ -888,54 +1074,54 @@ internal static partial class ShapeBuilder2
 
 	private struct PointList
 	{
-		public List<double[]> Points;
+		public List<double[]> A;
 	}
 
 	private struct AliasEntries
 	{
-		public List<ComponentType> Items;
+		public List<ComponentType> Sections;
 	}
 
 	private struct AliasedSymbolState
 	{
-		public ComponentType Component;
+		public ComponentType Item;
 
-		public string Name;
+		public string MiddleSuffix;
 
-		public string Alias;
+		public string NominalSuffix;
 
 		public EvaluationContext Context;
 
-		public bool Flag;
+		public bool UseWeight;
 	}
 
 	private struct CodeEntries
 	{
-		public List<ComponentType> Items;
+		public List<ComponentType> Types;
 	}
 
 	private struct CodedSymbolState
 	{
 		public ComponentType Component;
 
-		public string Code;
+		public string Suffix;
 
 		public EvaluationContext Context;
 
-		public bool Flag;
+		public bool Alternate;
 	}
 
 	private struct PairedLabelState
 	{
-		public ChartSettings Settings;
+		public ChartSettings Chart;
 
-		public double Start;
+		public Quantity Depth;
 
-		public double End;
+		public double WallThickness;
 
 		public EvaluationContext Context;
 
-		public Quantity Size;
+		public double Adjusted;
 	}
 
 	private struct OwnerEntries
@@ -945,11 +1131,11 @@ internal static partial class ShapeBuilder2
 
 	private struct OffsetSymbolState
 	{
-		public bool Flag;
+		public bool UseRange;
 
-		public ChartSettings Settings;
+		public ChartSettings Chart;
 
-		public Quantity Size;
+		public Quantity Diameter;
 
 		public Quantity Width;
 
@@ -958,18 +1144,18 @@ internal static partial class ShapeBuilder2
 
 	private struct TypedValueState
 	{
-		public ChartSettings Settings;
+		public ChartSettings A;
 	}
 
 	private struct RingSegmentState
 	{
-		public double Angle;
-
-		public Quantity Radius;
+		public double Elevation;
 
 		public Quantity Width;
 
-		public Quantity Height;
+		public Quantity Thickness;
+
+		public Quantity Flange;
 
 		public ChartSettings Settings;
 	}
@@ -981,15 +1167,15 @@ internal static partial class ShapeBuilder2
 
 	private struct LabelGroupState
 	{
-		public Quantity Start;
+		public Quantity Width;
 
-		public double Angle;
+		public double WallThickness;
 
-		public Quantity End;
+		public Quantity Depth;
 
-		public ChartSettings Settings;
+		public ChartSettings Chart;
 
-		public Quantity Size;
+		public Quantity OuterSize;
 
 		public EvaluationContext Context;
 	}
@@ -1008,11 +1194,11 @@ internal static partial class ShapeBuilder2
 	{
 		public ComponentType Component;
 
-		public string Name;
+		public string Suffix;
 
 		public EvaluationContext Context;
 
-		public bool Flag;
+		public bool UseTotals;
 	}
 
 	private struct ItemCollection
@@ -1022,11 +1208,11 @@ internal static partial class ShapeBuilder2
 
 	private struct ProfileData
 	{
-		public double Width;
+		public double BaseHalfWidth;
+
+		public double TopHalfWidth;
 
 		public double Height;
-
-		public double Depth;
 
 		public List<double[]> Points;
 	}

@@ -194,9 +194,9 @@ internal static partial class ShapeBuilder2
         double spanVariable = evaluation.GetVariable(Resources.Strings.bAz());
         double widthVariable = evaluation.GetVariable(Resources.Strings.baa());
         // Half width is the span divided by 2.12. A span of 106 gives 50.
-        profile.HalfWidth = RoundToTenth(spanVariable / 2.12);
-        profile.InnerHeight = 0.42 * widthVariable;
-        profile.OuterHeight = 0.85 * widthVariable;
+        profile.BaseHalfWidth = RoundToTenth(spanVariable / 2.12);
+        profile.TopHalfWidth = 0.42 * widthVariable;
+        profile.Height = 0.85 * widthVariable;
         profile.Points = new List<double[]>();
         // Both sides append to the same point list, +1 first and then -1. The list order is the
         // outline order.
@@ -225,7 +225,7 @@ internal static partial class ShapeBuilder2
             // at 0.45, 0.65 and 0.85 of the half width. A half width of 20 gives 9, 13 and 17.
             for (int index = 1; index <= 3; index++)
             {
-                AddSizedPart(settings, Resources.Strings.bHN() + suffix + Resources.Strings.S() + index, Resources.Strings.bHn() + index + Resources.Strings.bHO() + suffix + Resources.Strings.dt(), Resources.Strings.BNG(), baseLevel + pegSize * 4.0 - 0.2, baseLevel + pegSize * 4.0 + ScaledOffset(context, 0.012, 0.7), pegWidth * (0.9 + 0.25 * index), 1.2, 0.0, RoundToTenth(side * profile.HalfWidth * (0.25 + 0.2 * index)));
+                AddSizedPart(settings, Resources.Strings.bHN() + suffix + Resources.Strings.S() + index, Resources.Strings.bHn() + index + Resources.Strings.bHO() + suffix + Resources.Strings.dt(), Resources.Strings.BNG(), baseLevel + pegSize * 4.0 - 0.2, baseLevel + pegSize * 4.0 + ScaledOffset(context, 0.012, 0.7), pegWidth * (0.9 + 0.25 * index), 1.2, 0.0, RoundToTenth(side * profile.BaseHalfWidth * (0.25 + 0.2 * index)));
             }
         }
     }

@@ -13,8 +13,9 @@ namespace Charting
         /// </summary>
         private static void ConfigureParts(List<ComponentType> componentTypes)
         {
-            ComponentType primary = FindEntryOrDefault(Resources.Strings.aTI(), componentTypes);
-            ComponentType secondary = FindEntryOrDefault(Resources.Strings.bbZ(), componentTypes);
+            EntryCollection entries = new EntryCollection { Items = componentTypes };
+            ComponentType primary = FindEntryOrDefault(Resources.Strings.aTI(), ref entries);
+            ComponentType secondary = FindEntryOrDefault(Resources.Strings.bbZ(), ref entries);
 
             if (primary != null)
             {
@@ -404,7 +405,7 @@ namespace Charting
 
             foreach (SeriesConfig series in settings.Series)
             {
-                Vector3 direction = Vector3.FromArray(series.DefaultValues).Normalized();
+                Vector3 direction = Vector3.FromArray(series.DefaultValues).Normalized;
                 double along = Vector3.FromArray(series.Bounds).Dot(direction);
                 Vector3 basePoint = Vector3.FromArray(series.Bounds) - direction * along;
                 Quantity position = series.Name != null ? new Quantity(along, series.Name) : Quantity.FromNumber(along);
@@ -572,7 +573,7 @@ namespace Charting
                 // The size falls back from MaxLimit to MinLimit and then to the context value.
                 double size = series.MaxLimit ?? series.MinLimit ?? context.Value;
                 Bounds dimensions = ComputeDimensions(size, limit);
-                Vector3 direction = Vector3.FromArray(series.DefaultValues).Normalized();
+                Vector3 direction = Vector3.FromArray(series.DefaultValues).Normalized;
                 double along = series.Bounds[2];
                 Vector3 basePoint = Vector3.FromArray(series.Bounds) - direction * Vector3.FromArray(series.Bounds).Dot(direction);
                 double upperStart = upperProfile(direction, along), upperMax = upperStart;

@@ -11,7 +11,7 @@ internal static partial class ShapeBuilder2
 {
     private static ChartSettings BuildBranchFitting(EvaluationContext context, string kind)
     {
-        DirectionScope scope;
+        PointSet scope;
         var settings = new ChartSettings();
         DrawFrame(settings, context);
         bool isThrough = kind == Strings.bet();
@@ -416,7 +416,7 @@ internal static partial class ShapeBuilder2
 
     private static void RegisterTemplates(List<ComponentType> types)
     {
-        TypeListScope scope;
+        CodeEntries scope;
         scope.Types = types;
         // The two new templates are added before the lookups below, so FindEntryByCode can find
         // bqC and bqd.

@@ -360,7 +360,7 @@ namespace Geometry
             List<string> messages = new List<string>();
             // Only these sectors can be moved. When keys repeat, the first sector wins.
             Dictionary<string, SectorConfig> sectors = settings.Sectors
-                .Where(s => s.jlr && !s.IsVisible && s.Style == null)
+                .Where(s => s.IsOpen && !s.IsVisible && s.Style == null)
                 .GroupBy(s => s.Key, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
             Dictionary<string, Vector3> offsets = new Dictionary<string, Vector3>(StringComparer.OrdinalIgnoreCase);
@@ -445,7 +445,7 @@ namespace Geometry
 
                     // Shifts under 0.01 count as no move. The record is skipped, so the pass can
                     // still end.
-                    if (shift.Magnitude() < 0.01)
+                    if (shift.Magnitude < 0.01)
                     {
                         continue;
                     }
@@ -477,7 +477,7 @@ namespace Geometry
                     }
 
                     Vector3 shift = new Vector3(ContainOffset(candidate.Min.X, candidate.Max.X, envelopeMin.X, envelopeMax.X), ContainOffset(candidate.Min.Y, candidate.Max.Y, envelopeMin.Y, envelopeMax.Y), ContainOffset(candidate.Min.Z, candidate.Max.Z, envelopeMin.Z, envelopeMax.Z));
-                    if (!(shift.Magnitude() < 0.01))
+                    if (!(shift.Magnitude < 0.01))
                     {
                         ApplyOffset(sector, shift);
                         moved = true;

@@ -48,7 +48,7 @@ namespace Geometry
 
                 // An open assistant is only brought forward in its current mode. The account and
                 // consent checks are skipped, and a different mode is reported but not switched.
-                if (AssistantForm.A())
+                if (AssistantForm.IsOpen())
                 {
                     ModoIA current = AssistantForm.CurrentMode();
                     AssistantForm.ShowForm(mainHwnd, current);
@@ -63,7 +63,7 @@ namespace Geometry
                 }
 
                 // Without an account nothing starts and the command is cancelled.
-                if (!SessionManager.HasAccount())
+                if (!SessionManager.HasAccount)
                 {
                     MessageDialog.ShowMessage(msgHdr,
                         Resources.Strings.CmD() + ServiceUrls.GetModeName(mode) +
@@ -71,7 +71,7 @@ namespace Geometry
                     return Result.Cancelled;
                 }
 
-                if (!SessionManager.IsExpired())
+                if (!SessionManager.IsExpired)
                 {
                     try
                     {
@@ -82,13 +82,13 @@ namespace Geometry
                     catch { }
                 }
 
-                if (!SessionManager.IsExpired())
+                if (!SessionManager.IsExpired)
                 {
                     MessageDialog.ShowMessage(msgHdr,
                         Resources.Strings.CmE() +
-                        (string.IsNullOrEmpty(SessionManager.ErrorMessage())
+                        (string.IsNullOrEmpty(SessionManager.ErrorMessage)
                             ? Resources.Strings.q()
-                            : Resources.Strings.Br() + SessionManager.ErrorMessage()) +
+                            : Resources.Strings.Br() + SessionManager.ErrorMessage) +
                         Resources.Strings.Cme());
                     return Result.Cancelled;
                 }

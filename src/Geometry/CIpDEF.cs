@@ -149,7 +149,7 @@ namespace Geometry
                     if (!IsTrustedUrl(info.PackageUrl)) return null;
                     // The licence check runs only when HasSecondaryKeys returns true. Otherwise
                     // the notice is accepted after the host check.
-                    if (global::Calculator.KeyStore.HasSecondaryKeys() && !global::Calculator.LicenseValidator.IsValidLicense(info.Version, info.PackageHash, info.Publisher, info.SignerThumbprint)) return null;
+                    if (global::Calculator.KeyStore.HasSecondaryKeys && !global::Calculator.LicenseValidator.IsValidLicense(info.Version, info.PackageHash, info.Publisher, info.SignerThumbprint)) return null;
                     return info;
                 }
             }

@@ -165,7 +165,7 @@ namespace Geometry
 				ny += (atual.Z - proximo.Z) * (atual.X + proximo.X);
 				nz += (atual.X - proximo.X) * (atual.Y + proximo.Y);
 			}
-			return new Vector3(nx, ny, nz).Normalized();
+			return new Vector3(nx, ny, nz).Normalized;
 		}
 
 		public static ContourMap Create(List<Shape> shapes, int width, int height, double azimuth, double elevation, bool isolate = false, string highlight = null, ICollection<string> flagged = null, int supersample = 2)
@@ -267,7 +267,7 @@ namespace Geometry
 				extents.Add(Math.Max(size.X, Math.Max(size.Y, size.Z)));
 			}
 			double maxExtent = ((extents.Count > 0) ? Enumerable.Max(extents) : 1.0);
-			Vector3 light = new Vector3(-0.45, -0.6, 0.75).Normalized();
+			Vector3 light = new Vector3(-0.45, -0.6, 0.75).Normalized;
 			List<ContourSegment> contours = new List<ContourSegment>();
 			foreach (Shape shape in shapes)
 			{

@@ -50,7 +50,7 @@ namespace Geometry
                 }
 
                 // ── STRICT PROJECT MODEL GUARD ──────────────────────────────
-                string _editorFam = TextHelpers.a(doc.Title, doc.PathName);
+                string _editorFam = TextHelpers.CheckReservedFileName(doc.Title, doc.PathName);
                 // Any non-empty text here blocks the command and is appended to the message.
                 if (_editorFam.Length > 0)
                 {
@@ -72,7 +72,7 @@ namespace Geometry
                     return Result.Cancelled;
 
                 // Confirmation listing the chosen changes.
-                if (!_esResult.mul)
+                if (!_esResult.MostrarVistaPrevia)
                 {
                     MessageDialog _confirmar = new MessageDialog(Resources.Strings.CMv());
                     _confirmar.MainInstruction =
@@ -99,7 +99,7 @@ namespace Geometry
                 // confirmed.
                 PipingSystemTools.RunSync(ui, doc, _esResult, esOwner);
                 MessageDialog.ShowMessage(Resources.Strings.CMv(),
-                    _esResult.mul
+                    _esResult.MostrarVistaPrevia
                         ? Resources.Strings.Cma()
                         : Resources.Strings.CmA());
                 return Result.Succeeded;
@@ -193,22 +193,22 @@ namespace Geometry
                 // optional and keeps its default if reading it fails.
                 try
                 {
-                    entry.A = systemType.Name ?? Resources.Strings.q();
+                    entry.Name = systemType.Name ?? Resources.Strings.q();
                 }
                 catch { continue; }
 
-                entry.hxc = systemType.Id.Value;
-                try { entry.a = systemType.Abbreviation ?? Resources.Strings.q(); } catch { }
-                try { entry.B = systemType.SystemClassification.ToString(); } catch { }
+                entry.Id = systemType.Id.Value;
+                try { entry.Abbreviation = systemType.Abbreviation ?? Resources.Strings.q(); } catch { }
+                try { entry.Classification = systemType.SystemClassification.ToString(); } catch { }
                 Parameter? commentParam = GetEditableStringParameter(systemType);
                 // Null means no editable comment parameter exists. An empty string means the
                 // parameter exists but holds no value.
-                entry.b = commentParam != null ? (commentParam.AsString() ?? Resources.Strings.q()) : null;
-                try { entry.C = FormatColor(systemType.LineColor); } catch { }
+                entry.Description = commentParam != null ? (commentParam.AsString() ?? Resources.Strings.q()) : null;
+                try { entry.Color = FormatColor(systemType.LineColor); } catch { }
 
                 // Types with no pipes get 0.
-                contagem.TryGetValue(entry.hxc, out int pipeCount);
-                entry.hxd = pipeCount;
+                contagem.TryGetValue(entry.Id, out int pipeCount);
+                entry.UseCount = pipeCount;
                 result.Add(entry);
             }
             return result;

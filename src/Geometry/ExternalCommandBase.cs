@@ -46,7 +46,7 @@ public abstract class ExternalCommandBase : IExternalCommand
 			// Runs only when primary keys exist. The licence must exist, be verified, and be
 			// within a 60-second grace period (expiry 1000 is accepted up to 1060). Its hardware
 			// id must match the trimmed, lower-case fingerprint exactly.
-			if (global::Calculator.KeyStore.HasPrimaryKeys())
+			if (global::Calculator.KeyStore.HasPrimaryKeys)
 			{
 				global::Calculator.License license = global::Calculator.LicenseManager.GetActiveLicense();
 				if (license == null || !license.GetIsVerified() || (DateTimeOffset.UtcNow.ToUnixTimeSeconds() > license.GetExpiresAtUnix() + 60L || !string.Equals(license.GetHardwareId(), (global::Calculator.HardwareFingerprint.GetFingerprint() ?? Resources.Strings.q()).Trim().ToLowerInvariant(), StringComparison.Ordinal)))

@@ -30,7 +30,7 @@ namespace Geometry
 
                 // Without an account, the user is told so and the command cancels before any form
                 // opens.
-                if (!SessionManager.HasAccount())
+                if (!SessionManager.HasAccount)
                 {
                     MessageDialog.ShowMessage(Resources.Strings.CPB(), Resources.Strings.CPb());
                     return Result.Cancelled;
@@ -38,7 +38,7 @@ namespace Geometry
 
                 // A false result triggers one refresh attempt. The wait stops after 15 s, the task
                 // may keep running, and any failure is ignored.
-                if (!SessionManager.IsExpired())
+                if (!SessionManager.IsExpired)
                 {
                     try
                     {
@@ -51,11 +51,11 @@ namespace Geometry
 
                 // The command only goes on if IsExpired() returns true after the refresh.
                 // Otherwise the stored error message, if any, is shown and the command cancels.
-                if (!SessionManager.IsExpired())
+                if (!SessionManager.IsExpired)
                 {
                     MessageDialog.ShowMessage(Resources.Strings.CPB(),
                         Resources.Strings.CmE() +
-                        (string.IsNullOrEmpty(SessionManager.ErrorMessage()) ? Resources.Strings.q() : Resources.Strings.Br() + SessionManager.ErrorMessage()) +
+                        (string.IsNullOrEmpty(SessionManager.ErrorMessage) ? Resources.Strings.q() : Resources.Strings.Br() + SessionManager.ErrorMessage) +
                         Resources.Strings.Cme());
                     return Result.Cancelled;
                 }
@@ -105,7 +105,7 @@ namespace Geometry
                     {
                     }
                 }
-                while (DiagramDialog.Prompt(janela, resultado, entrada, nomeProjecto, SessionManager.AppVersion()));
+                while (DiagramDialog.Prompt(janela, resultado, entrada, nomeProjecto, SessionManager.AppVersion));
 
                 return Result.Succeeded;
             }

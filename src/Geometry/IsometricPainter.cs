@@ -86,7 +86,7 @@ internal static class IsometricPainter
             sz += (p0.X - p1.X) * (p0.Y + p1.Y);
         }
 
-        return new Vector3(sx, sy, sz).Normalized();
+        return new Vector3(sx, sy, sz).Normalized;
     }
 
     public static void DrawScene(Graphics g, Rectangle rect, List<Shape> paths, Vista view = Vista.Isometrica,

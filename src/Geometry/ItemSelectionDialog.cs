@@ -95,13 +95,13 @@ namespace Geometry
             // Without it, each refresh would feed cell values back into the item and start
             // refreshAll again from inside itself.
             bool updating = false;
-            var tipos = TextHelpers.NameEntries.Select(p => p.Label).ToList();
+            var tipos = TextHelpers.SystemClassifications.Select(p => p.Label).ToList();
             // Turns a label chosen in the classification column back into its stored value. Text
             // with no matching label passes through unchanged, as with the extra per-row entry.
             Func<string, string> normalizeTipoAtual = value =>
             {
-                var found = TextHelpers.NameEntries.FirstOrDefault(p => p.Label == value);
-                return found == null ? value : found.Value;
+                var found = TextHelpers.SystemClassifications.FirstOrDefault(p => p.Label == value);
+                return found == null ? value : found.Key;
             };
 
             // Writes one item's values and editability into its row. It does not touch the alert,
@@ -113,7 +113,7 @@ namespace Geometry
                 try
                 {
                     row.Cells[Resources.Strings.Com()].Value = item.Source != null
-                        ? item.Source.Name + (item.Source.Mark.Length > 0 ? Resources.Strings.eF() + item.Source.Mark + Resources.Strings.dt() : Resources.Strings.q()) + Resources.Strings.Lz() + TextHelpers.DisplayText(item.Source.Level)
+                        ? item.Source.Name + (item.Source.Abbreviation.Length > 0 ? Resources.Strings.eF() + item.Source.Abbreviation + Resources.Strings.dt() : Resources.Strings.q()) + Resources.Strings.Lz() + TextHelpers.GetClassificationLabel(item.Source.Classification)
                         : item.Target != null ? Resources.Strings.cOZ() : Resources.Strings.BSY();
                     row.Cells[Resources.Strings.Con()].Value = item.Source != null ? (object)item.Priority : Resources.Strings.q();
                     row.Cells[Resources.Strings.Coo()].Value = ChangeReport.FormatEntry(item.Match);
@@ -122,7 +122,7 @@ namespace Geometry
                     var tipoCell = (System.Windows.Forms.DataGridViewComboBoxCell)row.Cells[Resources.Strings.Coq()];
                     tipoCell.Items.Clear();
                     tipoCell.Items.AddRange(tipos.Cast<object>().ToArray());
-                    string normalized = TextHelpers.DisplayText(item.Classification);
+                    string normalized = TextHelpers.GetClassificationLabel(item.Classification);
                     // A classification that is not in the shared list is added to this row only,
                     // so the cell can still show it as a valid value.
                     if (!tipos.Contains(normalized))
@@ -173,7 +173,7 @@ namespace Geometry
                             alerts.Add(Resources.Strings.coA() + item.Match.Name);
                         if (item.Source == null && item.Target != null && !item.IsCreated)
                             alerts.Add(Resources.Strings.coa());
-                        if (item.Source != null && item.Source.SystemName == null)
+                        if (item.Source != null && item.Source.Description == null)
                             alerts.Add(Resources.Strings.coB());
                         Color reviewColor;
                         if (c != null)
@@ -214,7 +214,7 @@ namespace Geometry
                             cell.Style.ForeColor = item.HasMatch() ? Color.FromArgb(70, 70, 70) : Color.Empty;
                         }
                         byte r, g, b;
-                        row.Cells[Resources.Strings.BWy()].Style.BackColor = TextHelpers.TryParseRgb(item.Color, out r, out g, out b) ? Color.FromArgb(r, g, b) : Color.White;
+                        row.Cells[Resources.Strings.BWy()].Style.BackColor = TextHelpers.TryParseColor(item.Color, out r, out g, out b) ? Color.FromArgb(r, g, b) : Color.White;
                         row.Cells[Resources.Strings.Cow()].Style.ForeColor = !item.IsAdded() && ChangeReport.GetOldText(item) != ChangeReport.GetNewText(item) ? Color.FromArgb(170, 0, 0) : Color.Empty;
                     }
                 }
@@ -230,7 +230,7 @@ namespace Geometry
                 foreach (DataGridViewRow row in grid.Rows)
                 {
                     var item = (ChangeReport.ChangeItem)row.Tag;
-                    string rowText = RenamePlanner.NormalizeKey(string.Join(Resources.Strings.es(), new[] { item.Source?.Name, item.Source?.Mark, item.Name, item.Code, item.Description, ChangeReport.FormatEntry(item.Match) }));
+                    string rowText = RenamePlanner.NormalizeKey(string.Join(Resources.Strings.es(), new[] { item.Source?.Name, item.Source?.Abbreviation, item.Name, item.Code, item.Description, ChangeReport.FormatEntry(item.Match) }));
                     // An empty filter matches every row. Problem-only mode also hides rows whose
                     // status is BeO().
                     row.Visible = (filterText.Length == 0 || rowText.Contains(filterText)) && (!onlyProblems.Checked || ChangeReport.GetStatus(item) != Resources.Strings.BeO());
@@ -294,7 +294,7 @@ namespace Geometry
                 {
                     // The dialog opens on the row's current colour when it parses; otherwise it
                     // keeps its default.
-                    byte r, g, b; if (TextHelpers.TryParseRgb(item.Color, out r, out g, out b)) dialog.Color = Color.FromArgb(r, g, b);
+                    byte r, g, b; if (TextHelpers.TryParseColor(item.Color, out r, out g, out b)) dialog.Color = Color.FromArgb(r, g, b);
                     if (dialog.ShowDialog(form) != System.Windows.Forms.DialogResult.OK) return;
                     // The open edit is ended before the item is written, so it cannot overwrite
                     // the picked colour. For example, R 255, G 128, B 0 is stored as those three
@@ -350,7 +350,7 @@ namespace Geometry
             // Cancel, Esc and closing the window all return null. The request is filled only after
             // OK.
             if (form.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK) return null;
-            result.ApplyRouting = false;
+            result.MostrarVistaPrevia = false;
             result.IncludeDetails = orientarRedes.Checked;
             // Every returned entry gets IsReverse set to the same value as IncludeDetails.
             foreach (var circuit in result.Rows) circuit.IsReverse = result.IncludeDetails;

@@ -62,7 +62,7 @@ namespace Geometry
             var pn = new StackPanel { Margin = new Thickness(14, 12, 14, 6) };
 
             // Caixa do servidor (antes da área logada)
-            serverBox = new TextBox { Text = SessionManager.ApiEnvironment(), Padding = new Thickness(3), Margin = new Thickness(0, 2, 0, 10) };
+            serverBox = new TextBox { Text = SessionManager.ApiEnvironment, Padding = new Thickness(3), Margin = new Thickness(0, 2, 0, 10) };
 
             // ---------- SESSÃO ATIVA ----------
             signedInPanel = new StackPanel();
@@ -92,7 +92,7 @@ namespace Geometry
             // ---------- LOGIN COM SENHA ----------
             passwordPanel = new StackPanel();
             passwordPanel.Children.Add(new TextBlock { Text = Strings.CMk() });
-            userBox = new TextBox { Text = SessionManager.ApiBaseUrl(), Padding = new Thickness(3), Margin = new Thickness(0, 2, 0, 8) };
+            userBox = new TextBox { Text = SessionManager.ApiBaseUrl, Padding = new Thickness(3), Margin = new Thickness(0, 2, 0, 8) };
             passwordPanel.Children.Add(userBox);
             passwordPanel.Children.Add(new TextBlock { Text = Strings.CML() });
             passwordBox = new PasswordBox { Padding = new Thickness(3), Margin = new Thickness(0, 2, 0, 10) };
@@ -110,10 +110,10 @@ namespace Geometry
 
             // ---------- Rodapé ----------
             pn.Children.Add(new Separator { Margin = new Thickness(0, 10, 0, 6) });
-            pn.Children.Add(new TextBlock { Text = Strings.CMM() + SessionManager.AppVersion(), Foreground = Brushes.DimGray, FontSize = 11 });
+            pn.Children.Add(new TextBlock { Text = Strings.CMM() + SessionManager.AppVersion, Foreground = Brushes.DimGray, FontSize = 11 });
             var osite = new TextBlock { Foreground = Brushes.DimGray, FontSize = 11 };
             osite.Inlines.Add(new Run(Strings.CMm()));
-            var link = new Hyperlink(new Run(SessionManager.DeviceName()));
+            var link = new Hyperlink(new Run(SessionManager.DeviceName));
             // The Uri constructor throws on a malformed string. The link is then left with no
             // target instead of breaking construction.
             try { link.NavigateUri = new Uri(Strings.CMN()); } catch { }
@@ -182,7 +182,7 @@ namespace Geometry
         {
             // The notice and its Lz separator are added only when the notice is non-empty. A null
             // text is concatenated as nothing.
-            statusText.Text = text + (!string.IsNullOrEmpty(SessionManager.Notice()) ? Strings.Lz() + SessionManager.Notice() : Strings.q());
+            statusText.Text = text + (!string.IsNullOrEmpty(SessionManager.Notice) ? Strings.Lz() + SessionManager.Notice : Strings.q());
         }
 
         private async System.Threading.Tasks.Task SignInAsync()
@@ -192,14 +192,14 @@ namespace Geometry
             {
                 // The server typed in the box is applied before logging in, so the request goes to
                 // it.
-                SessionManager.LegacySetting(this.serverBox.Text);
+                SessionManager.LegacySetting = this.serverBox.Text;
                 this.SetStatus(Strings.cOU());
                 await SessionManager.LoginAsync(this.userBox.Text.Trim(), this.passwordBox.Password);
                 // The password is cleared only when LoginAsync returns without throwing. On
                 // failure it stays in the box for another try.
                 this.passwordBox.Clear();
                 // A session error message takes priority over the success text.
-                this.SetStatusWithNotice(SessionManager.ErrorMessage() ?? Strings.cOu());
+                this.SetStatusWithNotice(SessionManager.ErrorMessage ?? Strings.cOu());
             }
             catch (CodedException p)
             {
@@ -211,7 +211,7 @@ namespace Geometry
                 // The message names the environment and the described exception, and any other
                 // error shows its own message.
                 bool conexao = ex is System.Net.Http.HttpRequestException || ex is System.Threading.Tasks.TaskCanceledException;
-                this.SetStatus(conexao ? Strings.Bgf() + SessionManager.ApiEnvironment() + Strings.BgG() + SessionManager.DescribeException(ex) : ex.Message);
+                this.SetStatus(conexao ? Strings.Bgf() + SessionManager.ApiEnvironment + Strings.BgG() + SessionManager.DescribeException(ex) : ex.Message);
             }
         }
 
@@ -229,7 +229,7 @@ namespace Geometry
             try
             {
                 var valid = await SessionManager.IsSessionValidAsync(password);
-                this.SetStatusWithNotice(SessionManager.ErrorMessage() ?? (valid ? Strings.cOW() : Strings.cOv()));
+                this.SetStatusWithNotice(SessionManager.ErrorMessage ?? (valid ? Strings.cOW() : Strings.cOv()));
             }
             catch (Exception ex)
             {
@@ -274,30 +274,30 @@ namespace Geometry
             // Mudou can fire from a thread other than the UI thread, so the refresh is re-queued
             // on the dispatcher before any control is touched.
             if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(new Action(this.RefreshView)); return; }
-            bool hasAccount = SessionManager.HasAccount();
+            bool hasAccount = SessionManager.HasAccount;
             signedInPanel.Visibility = hasAccount ? Visibility.Visible : Visibility.Collapsed;
             passwordPanel.Visibility = hasAccount ? Visibility.Collapsed : Visibility.Visible;
 
-            apiUrlText.Text = SessionManager.ApiBaseUrl();
-            accountText.Text = SessionManager.IsGuest() ? Strings.CMo() : (SessionManager.AccessToken() ?? Strings.pw());
+            apiUrlText.Text = SessionManager.ApiBaseUrl;
+            accountText.Text = SessionManager.IsGuest ? Strings.CMo() : (SessionManager.AccessToken ?? Strings.pw());
             // The day count is added only when ExpiryDays is known and not negative. For example,
             // 3 is shown and -2 is left out.
-            sessionText.Text = (SessionManager.RefreshToken() != null) ? SessionManager.RefreshToken() + (SessionManager.ExpiryDays() != null && SessionManager.ExpiryDays() >= 0 ? Strings.oQ() + SessionManager.ExpiryDays() + Strings.CMP() : Strings.q()) : Strings.pw();
+            sessionText.Text = (SessionManager.RefreshToken != null) ? SessionManager.RefreshToken + (SessionManager.ExpiryDays != null && SessionManager.ExpiryDays >= 0 ? Strings.oQ() + SessionManager.ExpiryDays + Strings.CMP() : Strings.q()) : Strings.pw();
             // When RedirectUrl is set and matches DeviceId ignoring case, the CMp suffix marks
             // them as the same.
-            deviceText.Text = string.IsNullOrEmpty(SessionManager.RedirectUrl()) ? Strings.CMQ() + SessionManager.DeviceId() : SessionManager.RedirectUrl() + (string.Equals(SessionManager.RedirectUrl(), SessionManager.DeviceId(), StringComparison.OrdinalIgnoreCase) ? Strings.CMp() : Strings.q());
+            deviceText.Text = string.IsNullOrEmpty(SessionManager.RedirectUrl) ? Strings.CMQ() + SessionManager.DeviceId : SessionManager.RedirectUrl + (string.Equals(SessionManager.RedirectUrl, SessionManager.DeviceId, StringComparison.OrdinalIgnoreCase) ? Strings.CMp() : Strings.q());
 
             // The retry button is shown only for a locked session that has an account.
-            retryButton.Visibility = (hasAccount && SessionManager.IsLocked()) ? Visibility.Visible : Visibility.Collapsed;
+            retryButton.Visibility = (hasAccount && SessionManager.IsLocked) ? Visibility.Visible : Visibility.Collapsed;
             if (!hasAccount) { noticeText.Text = Strings.q(); return; }
             // The order matters: refreshing wins over everything, then an expired guest, then any
             // guest, then a session with no refresh token.
-            if (SessionManager.IsRefreshing()) noticeText.Text = Strings.CMq();
-            else if (SessionManager.IsGuest() && SessionManager.IsExpired()) noticeText.Text = Strings.CMR() + SessionManager.ExpiryDays().GetValueOrDefault() + Strings.CMr() + ((SessionManager.ExpiryDays() == 1) ? Strings.q() : Strings.no()) + Strings.CMS() + ((SessionManager.ExpiryDays() == 1) ? Strings.q() : Strings.no());
-            else if (SessionManager.IsGuest()) noticeText.Text = Strings.CMs();
-            else if (SessionManager.RefreshToken() == null) noticeText.Text = Strings.q();
-            else if (!SessionManager.IsExpired()) noticeText.Text = Strings.CMT();
-            else noticeText.Text = (SessionManager.ExpiryDays() != null && SessionManager.ExpiryDays() <= 15) ? (Strings.CMt() + SessionManager.ExpiryDays() + Strings.CMU()) : Strings.q();
+            if (SessionManager.IsRefreshing) noticeText.Text = Strings.CMq();
+            else if (SessionManager.IsGuest && SessionManager.IsExpired) noticeText.Text = Strings.CMR() + SessionManager.ExpiryDays.GetValueOrDefault() + Strings.CMr() + ((SessionManager.ExpiryDays == 1) ? Strings.q() : Strings.no()) + Strings.CMS() + ((SessionManager.ExpiryDays == 1) ? Strings.q() : Strings.no());
+            else if (SessionManager.IsGuest) noticeText.Text = Strings.CMs();
+            else if (SessionManager.RefreshToken == null) noticeText.Text = Strings.q();
+            else if (!SessionManager.IsExpired) noticeText.Text = Strings.CMT();
+            else noticeText.Text = (SessionManager.ExpiryDays != null && SessionManager.ExpiryDays <= 15) ? (Strings.CMt() + SessionManager.ExpiryDays + Strings.CMU()) : Strings.q();
         }
 
         // Logo embutida no assembly.
@@ -338,12 +338,12 @@ namespace Geometry
         // "Verificar conexão": atualiza a sessão e reflete o resultado na tela.
         private async void OnVerifyClick(object sender, RoutedEventArgs e)
         {
-            SessionManager.LegacySetting(this.serverBox.Text);   // usa o servidor digitado na caixa
+            SessionManager.LegacySetting = this.serverBox.Text;   // usa o servidor digitado na caixa
             this.SetStatus(Strings.cOS());
             try
             {
                 await SessionManager.RefreshSessionAsync();
-                this.SetStatusWithNotice(SessionManager.ErrorMessage() ?? Strings.cOs());
+                this.SetStatusWithNotice(SessionManager.ErrorMessage ?? Strings.cOs());
             }
             catch (Exception ex)
             {
@@ -388,13 +388,13 @@ namespace Geometry
             try
             {
                 // Only refresh when there is an account but no refresh token yet.
-                if (SessionManager.HasAccount() && SessionManager.RefreshToken() == null)
+                if (SessionManager.HasAccount && SessionManager.RefreshToken == null)
                 {
                     this.SetStatus(Strings.cOt());
                     await SessionManager.RefreshSessionAsync();
                     // ErrorMessage may be null. The status then holds only the session notice, if
                     // there is one.
-                    this.SetStatusWithNotice(SessionManager.ErrorMessage());
+                    this.SetStatusWithNotice(SessionManager.ErrorMessage);
                 }
             }
             catch (Exception ex)

@@ -152,7 +152,7 @@ namespace Geometry
                         gerador.TotalProcessedCount + Resources.Strings.Cql(),
                     MainContent = string.Join(Resources.Strings.Lz(), lines),
                     FooterText = (reportPath != null ? ReportPaths.BuildReportReference(reportPath, reportReference) + Resources.Strings.Lz()
-                        : Resources.Strings.q()) + ParameterScheduler.BuildFullTag(),
+                        : Resources.Strings.q()) + ParameterScheduler.BuildFullTag,
                     CommonButtons = TaskDialogCommonButtons.Close
                 };
 
@@ -199,7 +199,7 @@ namespace Geometry
             {
                 result = e.Message;
                 MessageDialog.ShowMessage(Resources.Strings.aAO(), Resources.Strings.CqN() + e.Message + Resources.Strings.Br() +
-                    ParameterScheduler.BuildFullTag());
+                    ParameterScheduler.BuildFullTag);
                 return Result.Failed;
             }
         }

@@ -53,7 +53,7 @@ namespace Geometry
 
             // 1) Opções do cálculo
             PipeSettings selecao = null;
-            PipeSettings selecaoAnterior = PipeSettings.J();
+            PipeSettings selecaoAnterior = PipeSettings.Load();
             var depositoNomes = new List<string>();
             // If schedule names cannot be read, the dialog gets an empty list and the command goes
             // on.
@@ -69,17 +69,17 @@ namespace Geometry
                     catch { dlgRes = dlgOp.ShowDialog(); }
                     // An override rebuilds the starting settings from the chosen loss method and
                     // reopens the dialog, while `selecao` stays null.
-                    if (dlgOp.IsOverrideConfirmed()) { selecaoAnterior = new PipeSettings(dlgOp.SelectedLossMethod()); continue; }
+                    if (dlgOp.IsOverrideConfirmed) { selecaoAnterior = new PipeSettings(dlgOp.SelectedLossMethod); continue; }
                     // Cancel, or a dialog without settings, ends the command before anything is
                     // changed.
-                    if (dlgRes != DialogResult.OK || dlgOp.CurrentSettings() == null) return Result.Cancelled;
-                    selecao = dlgOp.CurrentSettings();
+                    if (dlgRes != DialogResult.OK || dlgOp.CurrentSettings == null) return Result.Cancelled;
+                    selecao = dlgOp.CurrentSettings;
                 }
             }
 
             // Same call as on settings from the reopened dialog, made before the settings are
             // used.
-            selecao.j();
+            selecao.Save();
             Pipe tuboReferencia = null;
             List<Element> origens;
             List<Element> destinos;
@@ -89,18 +89,18 @@ namespace Geometry
                 // Counts the picking steps shown to the user as "step i of N". When `emo` is set,
                 // picking adds one step if `ely` is set and two if it is not. `emt` adds one more.
                 // For example, `emo` true, `ely` false and `emt` true gives 3.
-                int passoVoltarN = (selecao.emo ? (selecao.ely ? 1 : 2) : 0) + (selecao.emt ? 1 : 0);
+                int passoVoltarN = (selecao.ShowFlowLabels ? (selecao.CheckVelocity ? 1 : 2) : 0) + (selecao.ShowDiameterLabels ? 1 : 0);
                 int passoVoltarIdx = 0;
                 // 2) Seleção manual da origem e do destino, ou busca pelos nomes configurados
-                if (selecao.emo)
+                if (selecao.ShowFlowLabels)
                 {
                     origens = new List<Element>();
-                    if (!selecao.ely)
+                    if (!selecao.CheckVelocity)
                     {
-                        List<Element> preOrigens = selecao.emp ? HydraulicAnalysis.FindElementsByName(doc, selecao.emq) : new List<Element>();
+                        List<Element> preOrigens = selecao.ShowPressureLabels ? HydraulicAnalysis.FindElementsByName(doc, selecao.FlowLabelFormat) : new List<Element>();
                         passoVoltarIdx++;
                         string instrucaoOrigem = Resources.Strings.Cmh() + passoVoltarIdx + Resources.Strings.hM() + passoVoltarN + Resources.Strings.CmI();
-                        if (selecao.ems && !Confirmar(instrucaoOrigem, TextoPreSelecao(preOrigens.Count, selecao.emq), Resources.Strings.Cmi()))
+                        if (selecao.ShowVelocityLabels && !Confirmar(instrucaoOrigem, TextoPreSelecao(preOrigens.Count, selecao.FlowLabelFormat), Resources.Strings.Cmi()))
                             return Result.Cancelled;
                         while (true)
                         {
@@ -123,11 +123,11 @@ namespace Geometry
                         }
                     }
 
-                    List<Element> preDestinos = selecao.emp ? HydraulicAnalysis.FindElementsByName(doc, selecao.emr) : new List<Element>();
+                    List<Element> preDestinos = selecao.ShowPressureLabels ? HydraulicAnalysis.FindElementsByName(doc, selecao.PressureLabelFormat) : new List<Element>();
                     passoVoltarIdx++;
                     string instrucaoDestino = Resources.Strings.Cmh() + passoVoltarIdx + Resources.Strings.hM() + passoVoltarN + Resources.Strings.alm()
-                        + (selecao.ely ? Resources.Strings.CmL() : Resources.Strings.Cmk());
-                    if (selecao.ems && !Confirmar(instrucaoDestino, Resources.Strings.BCE() + ResumoSelecao(origens) + Resources.Strings.Cml() + TextoPreSelecao(preDestinos.Count, selecao.emr), Resources.Strings.Cmi()))
+                        + (selecao.CheckVelocity ? Resources.Strings.CmL() : Resources.Strings.Cmk());
+                    if (selecao.ShowVelocityLabels && !Confirmar(instrucaoDestino, Resources.Strings.BCE() + ResumoSelecao(origens) + Resources.Strings.Cml() + TextoPreSelecao(preDestinos.Count, selecao.PressureLabelFormat), Resources.Strings.Cmi()))
                         return Result.Cancelled;
                     while (true)
                     {
@@ -162,33 +162,33 @@ namespace Geometry
                     }
 
                     notaFornecimento = Resources.Strings.CmO() + origens.Count + Resources.Strings.Cmo() + destinos.Count + Resources.Strings.CmP()
-                        + (selecao.emp
-                            ? Resources.Strings.Cmp() + selecao.emq + Resources.Strings.CmQ() + selecao.emr + Resources.Strings.RB()
+                        + (selecao.ShowPressureLabels
+                            ? Resources.Strings.Cmp() + selecao.FlowLabelFormat + Resources.Strings.CmQ() + selecao.PressureLabelFormat + Resources.Strings.RB()
                             : Resources.Strings.q());
                 }
                 else
                 {
                     // With `ely` set, no origin elements are looked up.
-                    origens = selecao.ely ? new List<Element>() : HydraulicAnalysis.FindElementsByName(doc, selecao.emq);
-                    destinos = HydraulicAnalysis.FindElementsByName(doc, selecao.emr);
+                    origens = selecao.CheckVelocity ? new List<Element>() : HydraulicAnalysis.FindElementsByName(doc, selecao.FlowLabelFormat);
+                    destinos = HydraulicAnalysis.FindElementsByName(doc, selecao.PressureLabelFormat);
                     // `&&` binds tighter than `||`, so this reads (no origins and `ely` not set)
                     // or no destinations. With `ely` set, an empty origin list is expected.
-                    if (origens.Count == 0 && !selecao.ely || destinos.Count == 0)
+                    if (origens.Count == 0 && !selecao.CheckVelocity || destinos.Count == 0)
                     {
-                        Aviso(Resources.Strings.Cmq() + origens.Count + Resources.Strings.CmR() + selecao.emq + Resources.Strings.Cmr()
-                            + destinos.Count + Resources.Strings.CmS() + selecao.emr + Resources.Strings.Cms());
+                        Aviso(Resources.Strings.Cmq() + origens.Count + Resources.Strings.CmR() + selecao.FlowLabelFormat + Resources.Strings.Cmr()
+                            + destinos.Count + Resources.Strings.CmS() + selecao.PressureLabelFormat + Resources.Strings.Cms());
                         return Result.Cancelled;
                     }
-                    notaFornecimento = Resources.Strings.CmT() + selecao.emq + Resources.Strings.qS() + origens.Count + Resources.Strings.Cmt()
-                        + selecao.emr + Resources.Strings.qS() + destinos.Count + Resources.Strings.CmP();
+                    notaFornecimento = Resources.Strings.CmT() + selecao.FlowLabelFormat + Resources.Strings.qS() + origens.Count + Resources.Strings.Cmt()
+                        + selecao.PressureLabelFormat + Resources.Strings.qS() + destinos.Count + Resources.Strings.CmP();
                 }
 
                 // Tubo de referência (opcional): deve estar ligado aos tubos de destino
-                if (selecao.emt)
+                if (selecao.ShowDiameterLabels)
                 {
                     passoVoltarIdx++;
                     string instrucaoReferencia = Resources.Strings.Cmh() + passoVoltarIdx + Resources.Strings.hM() + passoVoltarN + Resources.Strings.CmU();
-                    if (selecao.ems && !Confirmar(instrucaoReferencia, Resources.Strings.BCE() + ResumoSelecao(origens) + Resources.Strings.Cmu() + ResumoSelecao(destinos) + Resources.Strings.F(), Resources.Strings.CmV()))
+                    if (selecao.ShowVelocityLabels && !Confirmar(instrucaoReferencia, Resources.Strings.BCE() + ResumoSelecao(origens) + Resources.Strings.Cmu() + ResumoSelecao(destinos) + Resources.Strings.F(), Resources.Strings.CmV()))
                         return Result.Cancelled;
                     while (true)
                     {
@@ -239,12 +239,12 @@ namespace Geometry
                     // Colouring needs the `emy` option and a view that is not a sheet or schedule
                     // and accepts graphic overrides. When `emy` is set but the view fails this
                     // test, a warning is added instead.
-                    bool podeColorir = selecao.emy && vista != null && !(vista is ViewSheet) && !(vista is ViewSchedule) && vista.AreGraphicsOverridesAllowed();
-                    if (selecao.emy && !podeColorir)
+                    bool podeColorir = selecao.ShowWarnings && vista != null && !(vista is ViewSheet) && !(vista is ViewSchedule) && vista.AreGraphicsOverridesAllowed();
+                    if (selecao.ShowWarnings && !podeColorir)
                         analise.Warnings.Add(Resources.Strings.Cmz());
                     if (podeColorir && colorirVista)
                     {
-                        using (Transaction txCor = new Transaction(doc, Resources.Strings.CNA() + selecao.c() + Resources.Strings.QP() + selecao.elr))
+                        using (Transaction txCor = new Transaction(doc, Resources.Strings.CNA() + selecao.MethodName + Resources.Strings.QP() + selecao.DefaultSystemName))
                         {
                             txCor.Start();
                             try
@@ -278,10 +278,10 @@ namespace Geometry
                 else if (analise.TotalHeadLoss <= 0.05 || analise.LossPerLength < 0.005)
                 {
                     string formato = Resources.Strings.aNX();
-                    double somaRamos = analise.SecondaryBranch.F + analise.PrimaryBranch.f;
-                    double ajusteRamos = analise.PrimaryBranch.c() + analise.SecondaryBranch.c();
-                    string detalhe = Resources.Strings.CNc() + (analise.SecondaryBranch.F + ajusteRamos).ToString(formato)
-                        + Resources.Strings.CND() + Math.Max(0d, -analise.PrimaryBranch.f).ToString(formato)
+                    double somaRamos = analise.SecondaryBranch.Allowance + analise.PrimaryBranch.Rebate;
+                    double ajusteRamos = analise.PrimaryBranch.QuantitySubtotal() + analise.SecondaryBranch.QuantitySubtotal();
+                    string detalhe = Resources.Strings.CNc() + (analise.SecondaryBranch.Allowance + ajusteRamos).ToString(formato)
+                        + Resources.Strings.CND() + Math.Max(0d, -analise.PrimaryBranch.Rebate).ToString(formato)
                         + Resources.Strings.CNd() + somaRamos.ToString(formato)
                         + Resources.Strings.nK() + ajusteRamos.ToString(formato)
                         + Resources.Strings.jf() + analise.TotalHeadLoss.ToString(formato)
@@ -307,7 +307,7 @@ namespace Geometry
                             // The schedule is written in its own transaction, after the result
                             // form is closed. GravarTabela catches its own errors, so this
                             // transaction still commits.
-                            using (Transaction txTabela = new Transaction(doc, Resources.Strings.CNA() + selecao.c() + Resources.Strings.CNG() + selecao.elr))
+                            using (Transaction txTabela = new Transaction(doc, Resources.Strings.CNA() + selecao.MethodName + Resources.Strings.CNG() + selecao.DefaultSystemName))
                             {
                                 txTabela.Start();
                                 GravarTabela(doc, analise, selecao);
@@ -367,14 +367,14 @@ namespace Geometry
                         DialogResult resNovo;
                         try { resNovo = dlgNovo.ShowDialog(new Win32WindowWrapper(uiApp.MainWindowHandle)); }
                         catch { resNovo = dlgNovo.ShowDialog(); }
-                        if (dlgNovo.IsOverrideConfirmed()) { selecaoBase = new PipeSettings(dlgNovo.SelectedLossMethod()); continue; }
+                        if (dlgNovo.IsOverrideConfirmed) { selecaoBase = new PipeSettings(dlgNovo.SelectedLossMethod); continue; }
                         // Cancelling here still counts as success, because the results were
                         // already shown and possibly saved.
-                        if (resNovo != DialogResult.OK || dlgNovo.CurrentSettings() == null) return Result.Succeeded;
-                        novaSelecao = dlgNovo.CurrentSettings();
+                        if (resNovo != DialogResult.OK || dlgNovo.CurrentSettings == null) return Result.Succeeded;
+                        novaSelecao = dlgNovo.CurrentSettings;
                     }
                 }
-                novaSelecao.j();
+                novaSelecao.Save();
                 // An incompatible change ends the command rather than recalculating with a
                 // selection the new options did not produce.
                 string incompativel = MudancaIncompativel(selecao, novaSelecao);
@@ -393,17 +393,17 @@ namespace Geometry
         /// <summary>Mudanças de opção que exigem refazer a seleção; null quando a seleção atual ainda serve.</summary>
         private static string MudancaIncompativel(PipeSettings anterior, PipeSettings nova)
         {
-            // Changing `ely`, `emo` or `emt` changes which picking steps exist, so the stored
+            // Changing CheckVelocity, ShowFlowLabels or ShowDiameterLabels changes which picking steps exist, so the stored
             // origins, destinations and reference pipe no longer match.
-            if (anterior.ely != nova.ely) return Resources.Strings.CNj();
-            if (anterior.emo != nova.emo) return Resources.Strings.CNK();
-            if (anterior.emt != nova.emt) return Resources.Strings.CNk();
-            // With `emo` off, the elements came from the configured names. A different normalized
+            if (anterior.CheckVelocity != nova.CheckVelocity) return Resources.Strings.CNj();
+            if (anterior.ShowFlowLabels != nova.ShowFlowLabels) return Resources.Strings.CNK();
+            if (anterior.ShowDiameterLabels != nova.ShowDiameterLabels) return Resources.Strings.CNk();
+            // With ShowFlowLabels off, the elements came from the configured names. A different normalized
             // name means the stored lists are stale.
-            if (!nova.emo)
+            if (!nova.ShowFlowLabels)
             {
-                if (HydraulicAnalysis.NormalizeName(anterior.emq) != HydraulicAnalysis.NormalizeName(nova.emq)
-                    || HydraulicAnalysis.NormalizeName(anterior.emr) != HydraulicAnalysis.NormalizeName(nova.emr))
+                if (HydraulicAnalysis.NormalizeName(anterior.FlowLabelFormat) != HydraulicAnalysis.NormalizeName(nova.FlowLabelFormat)
+                    || HydraulicAnalysis.NormalizeName(anterior.PressureLabelFormat) != HydraulicAnalysis.NormalizeName(nova.PressureLabelFormat))
                     return Resources.Strings.CNL();
             }
             return null;
@@ -420,7 +420,7 @@ namespace Geometry
                 ScheduleBuilder tabela = new ScheduleBuilder(doc);
                 try
                 {
-                    tabela.WriteSchedule(analise, selecao.elr);
+                    tabela.WriteSchedule(analise, selecao.DefaultSystemName);
                     sub.Commit();
                     analise.SourceElementId = tabela.ScheduleId;
                     analise.ReportTitle = tabela.ScheduleName;
@@ -433,7 +433,7 @@ namespace Geometry
                 catch (Exception ex)
                 {
                     if (sub.HasStarted() && !sub.HasEnded()) sub.RollBack();
-                    analise.Warnings.Insert(0, Resources.Strings.CNl() + ScheduleBuilder.PrefixName(selecao.elr) + Resources.Strings.CNO() + ex.Message);
+                    analise.Warnings.Insert(0, Resources.Strings.CNl() + ScheduleBuilder.PrefixName(selecao.DefaultSystemName) + Resources.Strings.CNO() + ex.Message);
                     analise.ReferenceNotes.AddRange(tabela.Log);
                     analise.ReferenceNotes.Add(Resources.Strings.BLs() + ex.GetType().Name + Resources.Strings.eg() + ex.Message);
                     analise.ReferenceNotes.Add((ex.StackTrace ?? Resources.Strings.q()).Split('\n').FirstOrDefault()?.Trim() ?? Resources.Strings.q());

@@ -465,7 +465,7 @@ namespace Geometry
         /// abbreviation or material is skipped so that copied values survive. When it is false,
         /// only fields flagged as changed are written, and an empty value clears the field.
         /// </summary>
-        private static void AplicarDatosTipo(
+        internal static void AplicarDatosTipo(
             PipingSystemType tipoSistema,
             ChangeReport.ChangeItem nuevo,
             List<string> avisos,
@@ -508,7 +508,7 @@ namespace Geometry
                 byte blue;
                 // An empty colour is ignored. A non-empty colour that does not parse gives a
                 // warning, and the type keeps its colour.
-                if (TextHelpers.A(nuevo.Color, out r, out g, out blue))
+                if (TextHelpers.TryParseColor(nuevo.Color, out r, out g, out blue))
                 {
                     try
                     {
@@ -632,7 +632,7 @@ namespace Geometry
                     }
 
                     PipingSystemType tipoSistema = nuevo.Source != null
-                        ? documento.GetElement(new ElementId(nuevo.Source.hxc)) as PipingSystemType
+                        ? documento.GetElement(new ElementId(nuevo.Source.Id)) as PipingSystemType
                         : null;
                     // A row whose source type has vanished from the document is skipped.
                     if (nuevo.Source != null && tipoSistema == null)
@@ -647,7 +647,7 @@ namespace Geometry
                     // transaction.
                     if (solicitudActual.Status == "Crear copia nueva" || solicitudActual.Status == "Editar original con reasignación")
                     {
-                        if (!Enum.TryParse(nuevo.Classification, out clasificacion) || TextHelpers.A(nuevo.Classification) == null)
+                        if (!Enum.TryParse(nuevo.Classification, out clasificacion) || TextHelpers.FindClassification(nuevo.Classification) == null)
                         {
                             Registrar(Strings.COB() + nuevo.Classification);
                             continue;
@@ -729,9 +729,9 @@ namespace Geometry
                             idPlanDestino = reemplazo.NewSystemTypeId;
                             accionRealizada = Strings.COd();
                             detallesReasignacion.Add(
-                                "- " + solicitudActual.DisplayName() + Strings.eF() + TextHelpers.a(nuevo.Source.B) +
+                                "- " + solicitudActual.DisplayName() + Strings.eF() + TextHelpers.GetClassificationLabel(nuevo.Source.Classification) +
                                 Strings.COE() + reemplazo.NewSystemName +
-                                Strings.aMP() + TextHelpers.a(nuevo.Classification) +
+                                Strings.aMP() + TextHelpers.GetClassificationLabel(nuevo.Classification) +
                                 Strings.COe() + reemplazo.ElementCount.ToString() +
                                 (reemplazo.ElementSummary.Length > 0 ? Strings.sS() + reemplazo.ElementSummary + Strings.ss() : "") +
                                 Strings.COF() + reemplazo.MovedPipes.ToString() +
@@ -814,7 +814,7 @@ namespace Geometry
                         // This exception type is reported as a classification problem for the row.
                         // The transaction is rolled back if it is still open.
                         string mensajeArgumento = "Revit devolvió una clasificación interna inesperada (" +
-                            TextHelpers.a(nuevo.Classification) + Strings.eF() + ex.Message + Strings.dt();
+                            TextHelpers.GetClassificationLabel(nuevo.Classification) + Strings.eF() + ex.Message + Strings.dt();
                         Registrar("Error: " + mensajeArgumento);
                         fallidos.Add(solicitudActual.DisplayName() + ": " + mensajeArgumento);
                     }
@@ -856,7 +856,7 @@ namespace Geometry
                     // conflict.
                     if (entrada.Status == "Eliminar tipo")
                     {
-                        if (documento.GetElement(new ElementId(cambio.Source.hxc)) != null)
+                        if (documento.GetElement(new ElementId(cambio.Source.Id)) != null)
                         {
                             conflictos.Add(entrada.DisplayName() + Strings.COM());
                         }
@@ -902,10 +902,10 @@ namespace Geometry
                     // and 3 left on the old one passes; 40, 36 and 3 is reported.
                     if (entrada.Status == "Editar original con reasignación")
                     {
-                        antesPorId.TryGetValue(cambio.Source.hxc, out cuentaAntes);
+                        antesPorId.TryGetValue(cambio.Source.Id, out cuentaAntes);
                         despuesPorId.TryGetValue(exito.Value, out cuentaDespues);
                         int cuentaRestante = 0;
-                        despuesPorId.TryGetValue(cambio.Source.hxc, out cuentaRestante);
+                        despuesPorId.TryGetValue(cambio.Source.Id, out cuentaRestante);
                         if (cuentaDespues + cuentaRestante != cuentaAntes)
                         {
                             conflictos.Add(
@@ -915,8 +915,8 @@ namespace Geometry
                     }
                     else if (entrada.Status == Strings.Bep())
                     {
-                        antesPorId.TryGetValue(cambio.Source.hxc, out cuentaAntes);
-                        despuesPorId.TryGetValue(cambio.Source.hxc, out cuentaDespues);
+                        antesPorId.TryGetValue(cambio.Source.Id, out cuentaAntes);
+                        despuesPorId.TryGetValue(cambio.Source.Id, out cuentaDespues);
                         if (cuentaAntes != cuentaDespues)
                         {
                             conflictos.Add(
@@ -1110,7 +1110,7 @@ namespace Geometry
 
             lineasResumen.Add("");
             lineasResumen.Add(Strings.CoH());
-            lineasResumen.AddRange(TextHelpers.hwq.Values.Select(valor => "- " + valor));
+            lineasResumen.AddRange(TextHelpers.ClassificationHints.Values.Select(valor => "- " + valor));
             lineasResumen.Add("");
 
             if (solicitud.MostrarVistaPrevia)

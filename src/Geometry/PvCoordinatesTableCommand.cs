@@ -94,7 +94,7 @@ namespace Geometry
                 }
 
                 MessageDialog.ShowMessage(Resources.Strings.Ww(),
-                    Resources.Strings.vq() + coordenador.RecordCount().ToString() + Resources.Strings.Cqd()
+                    Resources.Strings.vq() + coordenador.RecordCount.ToString() + Resources.Strings.Cqd()
                     + prefix + Resources.Strings.CqE());
                 return Result.Succeeded;
             }

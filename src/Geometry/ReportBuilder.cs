@@ -169,7 +169,7 @@ namespace Geometry
       // Applicable columns without a matching entry description are listed as unbound.
       report.UnboundNames = type.GetApplicable(context)
         .Where(column => !model.Entries.Any(e => e.Description == column.Id))
-        .Select(column => column.RenderTemplate()).ToList();
+        .Select(column => column.RenderTemplate).ToList();
 
       // The model is compared with itself so that its own formulas must reproduce its stored
       // values.
@@ -350,7 +350,7 @@ namespace Geometry
             // Without a range, the full 3D distance between the origins must stay within
             // tolerance.
             Check(report, prefix, reference.Key + Strings.CkY(),
-              0d, (referenceOrigin - candidateOrigin).Magnitude(), true, DefaultTolerance);
+              0d, (referenceOrigin - candidateOrigin).Magnitude, true, DefaultTolerance);
           }
         }
 
@@ -397,8 +397,8 @@ namespace Geometry
             candidateValue, true, DefaultTolerance);
         }
 
-        List<double[]> referencePoints = reference.Outer?.Points;
-        List<double[]> candidatePoints = candidate.Outer?.Points;
+        List<double[]> referencePoints = reference.Outer?.Samples;
+        List<double[]> candidatePoints = candidate.Outer?.Samples;
         // Outlines that cannot be compared reliably are replaced by a single warning per sector
         // key.
         if ((skipValue || loose && !hasRange)
@@ -443,8 +443,8 @@ namespace Geometry
           span, ResultWriter.ComputeSpan(candidate),
           !planar || !(Math.Abs(reference.DefaultValues[2]) > 0.999), DefaultTolerance);
 
-        Vector3 referenceDirection = Vector3.FromArray(reference.DefaultValues).Normalized();
-        Vector3 candidateDirection = Vector3.FromArray(candidate.DefaultValues).Normalized();
+        Vector3 referenceDirection = Vector3.FromArray(reference.DefaultValues).Normalized;
+        Vector3 candidateDirection = Vector3.FromArray(candidate.DefaultValues).Normalized;
         Check(report, prefix, Strings.aoh() + reference.Title + Strings.Ckz(),
           1d, referenceDirection.Dot(candidateDirection), true, 1e-09);
 
@@ -464,7 +464,7 @@ namespace Geometry
         else
         {
           Check(report, prefix, Strings.aoh() + reference.Title + Strings.CLA(),
-            0d, (referenceStart - candidateStart).Magnitude(), true, DefaultTolerance);
+            0d, (referenceStart - candidateStart).Magnitude, true, DefaultTolerance);
         }
       }
     }

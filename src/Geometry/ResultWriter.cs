@@ -51,7 +51,7 @@ namespace Geometry
         {
             Charting.Vector3 origen = Charting.Vector3.FromArray(serie.Bounds);
             // For example, Bounds (3,4,0) with DefaultValues (0,2,0) gives 4.
-            return origen.Dot(Charting.Vector3.FromArray(serie.DefaultValues).Normalized());
+            return origen.Dot(Charting.Vector3.FromArray(serie.DefaultValues).Normalized);
         }
 
         public static void SetRangeValues(Charting.SectorConfig sector, Quantity desde, Quantity hasta)

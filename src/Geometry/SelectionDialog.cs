@@ -57,12 +57,12 @@ namespace Geometry
             var hwnd = propietario;
             // With no explicit owner, the process main window is used. If that handle is also
             // zero, the dialog is shown without an owner.
-            if (hwnd == nint.Zero)
+            if (hwnd == IntPtr.Zero)
             {
                 hwnd = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
             }
 
-            if (hwnd != nint.Zero)
+            if (hwnd != IntPtr.Zero)
             {
                 new System.Windows.Interop.WindowInteropHelper(dialogo).Owner = hwnd;
             }
@@ -83,17 +83,17 @@ namespace Geometry
                 Foreground = brochaSecundaria,
                 Margin = new System.Windows.Thickness(14, 6, 14, 4)
             };
-            opcionTodas = new RadioButton { Content = Resources.Strings.Cpo(), IsChecked = true, Margin = new System.Windows.Thickness(0, 2, 0, 2) };
-            opcionSeleccion = new RadioButton { Content = Resources.Strings.CpP(), Margin = new System.Windows.Thickness(0, 2, 0, 2) };
+            opcionTodas = new RadioButton { Content = global::Resources.Strings.Cpo(), IsChecked = true, Margin = new System.Windows.Thickness(0, 2, 0, 2) };
+            opcionSeleccion = new RadioButton { Content = global::Resources.Strings.CpP(), Margin = new System.Windows.Thickness(0, 2, 0, 2) };
 
-            Title = Resources.Strings.CPc();
+            Title = global::Resources.Strings.CPc();
             Width = 1060;
             Height = 720;
             MinWidth = 760;
             MinHeight = 480;
             WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
             ShowInTaskbar = false;
-            FontFamily = new System.Windows.Media.FontFamily(Resources.Strings.cT());
+            FontFamily = new System.Windows.Media.FontFamily(global::Resources.Strings.cT());
             FontSize = 12;
             Background = System.Windows.Media.Brushes.White;
 
@@ -106,14 +106,14 @@ namespace Geometry
             var stack = new StackPanel();
             stack.Children.Add(new TextBlock
             {
-                Text = Resources.Strings.Cpp(),
+                Text = global::Resources.Strings.Cpp(),
                 Foreground = System.Windows.Media.Brushes.White,
                 FontSize = 16,
                 FontWeight = System.Windows.FontWeights.SemiBold
             });
             stack.Children.Add(new TextBlock
             {
-                Text = Resources.Strings.CpQ() + FamilyCleaner.RemoveExcludedWords(origen ?? Resources.Strings.q()),
+                Text = global::Resources.Strings.CpQ() + FamilyCleaner.RemoveExcludedWords(origen ?? global::Resources.Strings.q()),
                 Foreground = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(0xC8, 0xDC, 0xF0)),
                 TextWrapping = System.Windows.TextWrapping.Wrap
@@ -128,7 +128,7 @@ namespace Geometry
             var stackOpciones = new StackPanel { Margin = new System.Windows.Thickness(14, 4, 14, 10) };
             var groupAlcance = new GroupBox
             {
-                Header = Resources.Strings.Cpq(),
+                Header = global::Resources.Strings.Cpq(),
                 Padding = new System.Windows.Thickness(6, 4, 6, 4)
             };
             var stackAlcance = new StackPanel();
@@ -147,11 +147,11 @@ namespace Geometry
             var pieAcciones = new DockPanel { Margin = new System.Windows.Thickness(0, 8, 0, 0) };
 
             var stackSeleccion = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            var botonEscanear = CrearBoton(Resources.Strings.CpR());
+            var botonEscanear = CrearBoton(global::Resources.Strings.CpR());
             botonEscanear.Click += Pulsar_boton_de_escanear_el_browser_corporativo;
-            var botonSeleccionarTodo = CrearBoton(Resources.Strings.Cpr());
+            var botonSeleccionarTodo = CrearBoton(global::Resources.Strings.Cpr());
             botonSeleccionarTodo.Click += Presionar_boton_de_seleccionar_todos;
-            var botonSeleccionarNinguno = CrearBoton(Resources.Strings.CpS());
+            var botonSeleccionarNinguno = CrearBoton(global::Resources.Strings.CpS());
             botonSeleccionarNinguno.Click += Presionar_boton_de_seleccionar_todos2;
             foreach (var boton in new[] { botonEscanear, botonSeleccionarTodo, botonSeleccionarNinguno })
             {
@@ -160,10 +160,10 @@ namespace Geometry
             }
 
             var stackPrincipal = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-            var botonContinuar = CrearBoton(Resources.Strings.Cps(), true);
-            botonContinuar.ToolTip = Resources.Strings.CpT();
+            var botonContinuar = CrearBoton(global::Resources.Strings.Cps(), true);
+            botonContinuar.ToolTip = global::Resources.Strings.CpT();
             botonContinuar.Click += Presionar_boton_de_seleccionar_y_continuar;
-            botonCancelar = CrearBoton(Resources.Strings.Lk());
+            botonCancelar = CrearBoton(global::Resources.Strings.Lk());
             botonCancelar.IsCancel = true;
             botonCancelar.Click += Presionar_boton_de_cancelar_dialogo;
             foreach (var boton in new[] { botonContinuar, botonCancelar })
@@ -204,7 +204,7 @@ namespace Geometry
             var contenidoVista = new DockPanel();
             var etiquetaVista = new TextBlock
             {
-                Text = Resources.Strings.Cpt(),
+                Text = global::Resources.Strings.Cpt(),
                 FontSize = 14,
                 FontWeight = System.Windows.FontWeights.SemiBold,
                 Foreground = brochaPrincipal,
@@ -255,7 +255,7 @@ namespace Geometry
         private void Mostrar_aviso_del_browser_corporativo(string mensaje, bool esError = false)
         {
             // A null message is replaced so the notice never shows stale text.
-            avisoEstado.Text = mensaje ?? Resources.Strings.q();
+            avisoEstado.Text = mensaje ?? global::Resources.Strings.q();
             avisoEstado.Foreground = esError ? brochaError : brochaSecundaria;
         }
 
@@ -279,7 +279,7 @@ namespace Geometry
             opcionTodas.IsEnabled = opcionSeleccion.IsEnabled = !enMarcha;
             // IsCancel stays set, so Esc also reaches Presionar_boton_de_cancelar_dialogo. It
             // cancels the operation when one is running and closes the dialog otherwise.
-            botonCancelar.Content = enMarcha ? Resources.Strings.CpU() : Resources.Strings.Lk();
+            botonCancelar.Content = enMarcha ? global::Resources.Strings.CpU() : global::Resources.Strings.Lk();
         }
 
         private async Task EscanearBrowserCorporativo()
@@ -289,7 +289,7 @@ namespace Geometry
             if (operacionEnCurso) return;
             Marcar_escaneo_en_marcha(true);
             cancelacion = new CancellationTokenSource();
-            Mostrar_aviso_del_browser_corporativo(Resources.Strings.coN(), false);
+            Mostrar_aviso_del_browser_corporativo(global::Resources.Strings.coN(), false);
             try
             {
                 // The await resumes on the UI thread, so the tree can be rebuilt directly
@@ -298,7 +298,7 @@ namespace Geometry
                 Poblar_arbol_y_vista_previa();
                 // The error suffix is added only when the scan reported errors. Otherwise it is
                 // replaced with the same fallback string used for a null message.
-                string detalleErrores = resultadoEscaneo.Errors.Count > 0 ? Resources.Strings.Jy() + resultadoEscaneo.Errors.Count.ToString() + Resources.Strings.con() : Resources.Strings.q();
+                string detalleErrores = resultadoEscaneo.Errors.Count > 0 ? global::Resources.Strings.Jy() + resultadoEscaneo.Errors.Count.ToString() + global::Resources.Strings.con() : global::Resources.Strings.q();
                 if (resultadoEscaneo.IsFallback)
                 {
                     Mostrar_aviso_del_browser_corporativo(resultadoEscaneo.Message + detalleErrores, true);
@@ -307,8 +307,8 @@ namespace Geometry
                 {
                     // The catalog and id part appears only when the scan returned a non-empty id.
                     Mostrar_aviso_del_browser_corporativo(
-                        resultadoEscaneo.Products.Count.ToString() + Resources.Strings.coO() + (resultadoEscaneo.Id.Length > 0 ? Resources.Strings.coo() + resultadoEscaneo.Catalog + Resources.Strings.ceL() + resultadoEscaneo.Id : Resources.Strings.q())
-                        + Resources.Strings.coP() + detalleErrores, false);
+                        resultadoEscaneo.Products.Count.ToString() + global::Resources.Strings.coO() + (resultadoEscaneo.Id.Length > 0 ? global::Resources.Strings.coo() + resultadoEscaneo.Catalog + global::Resources.Strings.ceL() + resultadoEscaneo.Id : global::Resources.Strings.q())
+                        + global::Resources.Strings.coP() + detalleErrores, false);
                 }
             }
             catch (CodedException2 ex)
@@ -322,13 +322,13 @@ namespace Geometry
             }
             catch (OperationCanceledException)
             {
-                Mostrar_aviso_del_browser_corporativo(Resources.Strings.cop(), false);
+                Mostrar_aviso_del_browser_corporativo(global::Resources.Strings.cop(), false);
             }
             catch (Exception ex)
             {
                 resultadoEscaneo = null;
                 Poblar_arbol_y_vista_previa();
-                Mostrar_aviso_del_browser_corporativo(Resources.Strings.coQ() + FamilyCleaner.RemoveExcludedWords(ex.Message), true);
+                Mostrar_aviso_del_browser_corporativo(global::Resources.Strings.coQ() + FamilyCleaner.RemoveExcludedWords(ex.Message), true);
             }
             finally
             {
@@ -376,7 +376,7 @@ namespace Geometry
             var carpetas = Elegir_carpetas();
             if (carpetas.Count == 0)
             {
-                Mostrar_aviso_del_browser_corporativo(Resources.Strings.coq(), true);
+                Mostrar_aviso_del_browser_corporativo(global::Resources.Strings.coq(), true);
                 return;
             }
             var seleccion = new SelectionResult { Completed = false };
@@ -386,7 +386,7 @@ namespace Geometry
             // Both values come from the scan result, so they describe the scan the selection was
             // made from.
             seleccion.IsRecursive = resultadoEscaneo.IsFallback;
-            seleccion.BaseName = resultadoEscaneo.Message ?? Resources.Strings.q();
+            seleccion.BaseName = resultadoEscaneo.Message ?? global::Resources.Strings.q();
             Marcar_escaneo_en_marcha(true);
             cancelacion = new CancellationTokenSource();
             // The Progress is created on the UI thread, so its callback is posted back to that
@@ -400,8 +400,8 @@ namespace Geometry
                     // The counter is 1-based so the message reads as "item i of n", for example 1
                     // of 4 through 4 of 4.
                     indice++;
-                    ((IProgress<string>)progreso).Report(Resources.Strings.wL() + indice.ToString() + Resources.Strings.hM()
-                        + carpetas.Count.ToString() + Resources.Strings.Cqa() + producto.DisplayName + Resources.Strings.qv());
+                    ((IProgress<string>)progreso).Report(global::Resources.Strings.wL() + indice.ToString() + global::Resources.Strings.hM()
+                        + carpetas.Count.ToString() + global::Resources.Strings.Cqa() + producto.DisplayName + global::Resources.Strings.qv());
                     try
                     {
                         seleccion.ResultsByKey[producto.Code] = await CatalogSync.UploadAsync(producto, progreso, cancelacion.Token);
@@ -412,7 +412,7 @@ namespace Geometry
                         // A 401 or 403 code, or that specific error message, stops the whole run.
                         // The error is stored for this code, but the item is not added to
                         // SelectedItems, and no result is returned.
-                        if (ex.ErrorCode == 401 || ex.ErrorCode == 403 || ex.ErrorMessage == Resources.Strings.Bgl())
+                        if (ex.ErrorCode == 401 || ex.ErrorCode == 403 || ex.ErrorMessage == global::Resources.Strings.Bgl())
                         {
                             Mostrar_aviso_del_browser_corporativo(ex.Message, true);
                             return;
@@ -439,7 +439,7 @@ namespace Geometry
                 // error it closes, and the error travels in ErrorsByKey.
                 if (seleccion.ErrorsByKey.Count == seleccion.SelectedItems.Count)
                 {
-                    Mostrar_aviso_del_browser_corporativo(Resources.Strings.coR() + string.Join(Resources.Strings.Jy(), seleccion.ErrorsByKey.Values.Distinct()), true);
+                    Mostrar_aviso_del_browser_corporativo(global::Resources.Strings.coR() + string.Join(global::Resources.Strings.Jy(), seleccion.ErrorsByKey.Values.Distinct()), true);
                     return;
                 }
 
@@ -452,7 +452,7 @@ namespace Geometry
             }
             catch (OperationCanceledException)
             {
-                Mostrar_aviso_del_browser_corporativo(Resources.Strings.cor(), false);
+                Mostrar_aviso_del_browser_corporativo(global::Resources.Strings.cor(), false);
             }
             finally
             {
@@ -486,7 +486,7 @@ namespace Geometry
                 // Cancellation is cooperative. The running operation observes the token and
                 // reports through its own catch. The window stays open.
                 cancelacion?.Cancel();
-                Mostrar_aviso_del_browser_corporativo(Resources.Strings.Cpw(), false);
+                Mostrar_aviso_del_browser_corporativo(global::Resources.Strings.Cpw(), false);
             }
             else
             {
@@ -502,7 +502,7 @@ namespace Geometry
                 // The window stays open until it is closed again once idle.
                 e.Cancel = true;
                 cancelacion?.Cancel();
-                Mostrar_aviso_del_browser_corporativo(Resources.Strings.CpX(), false);
+                Mostrar_aviso_del_browser_corporativo(global::Resources.Strings.CpX(), false);
             }
         }
         private void Pulsar_boton_de_seleccionar_carpeta_especifica(object sender, System.Windows.RoutedEventArgs e) => Sincronizar_cajas_del_mismo_codigo((CheckBox)sender);
@@ -554,7 +554,7 @@ namespace Geometry
                 var stack = new StackPanel();
                 stack.Children.Add(new TextBlock
                 {
-                    Text = par.Key + Resources.Strings.oQ() + par.Value.Count.ToString() + Resources.Strings.dt(),
+                    Text = par.Key + global::Resources.Strings.oQ() + par.Value.Count.ToString() + global::Resources.Strings.dt(),
                     FontSize = 14,
                     FontWeight = System.Windows.FontWeights.SemiBold,
                     Foreground = brochaPrincipal,
@@ -564,12 +564,12 @@ namespace Geometry
                 // checkboxes.
                 if (par.Value.Count == 0)
                 {
-                    stack.Children.Add(new TextBlock { Text = Resources.Strings.Cpu(), Foreground = brochaSecundaria, FontStyle = System.Windows.FontStyles.Italic });
+                    stack.Children.Add(new TextBlock { Text = global::Resources.Strings.Cpu(), Foreground = brochaSecundaria, FontStyle = System.Windows.FontStyles.Italic });
                 }
                 foreach (var item in par.Value)
                 {
                     var fila = new StackPanel();
-                    fila.Children.Add(new TextBlock { Text = FamilyCleaner.RemoveExcludedWords(item.DisplayName) + Resources.Strings.CpV() + item.Revision, FontWeight = System.Windows.FontWeights.SemiBold, TextWrapping = System.Windows.TextWrapping.Wrap });
+                    fila.Children.Add(new TextBlock { Text = FamilyCleaner.RemoveExcludedWords(item.DisplayName) + global::Resources.Strings.CpV() + item.Revision, FontWeight = System.Windows.FontWeights.SemiBold, TextWrapping = System.Windows.TextWrapping.Wrap });
                     fila.Children.Add(new TextBlock { Text = FamilyCleaner.RemoveExcludedWords(CatalogCache.BuildDescription(item)), Foreground = brochaSecundaria, FontSize = 11, TextWrapping = System.Windows.TextWrapping.Wrap });
                     var caja = new CheckBox
                     {
@@ -603,7 +603,7 @@ namespace Geometry
             var pares = CatalogCache.GroupByGroup(resultadoEscaneo?.Products ?? new List<CatalogCache.ProductRecord>());
             if (pares.Count == 0)
             {
-                panelVistaPrevia.Children.Add(new TextBlock { Text = Resources.Strings.Cpv(), Foreground = brochaSecundaria, FontStyle = System.Windows.FontStyles.Italic });
+                panelVistaPrevia.Children.Add(new TextBlock { Text = global::Resources.Strings.Cpv(), Foreground = brochaSecundaria, FontStyle = System.Windows.FontStyles.Italic });
                 return;
             }
             foreach (var par in pares)
@@ -624,7 +624,7 @@ namespace Geometry
                     panel.Children.Add(izda);
                     panel.Children.Add(new TextBlock
                     {
-                        Text = item.Code.Length > 0 ? FamilyCleaner.RemoveExcludedWords(item.Code) : Resources.Strings.CpW(),
+                        Text = item.Code.Length > 0 ? FamilyCleaner.RemoveExcludedWords(item.Code) : global::Resources.Strings.CpW(),
                         TextWrapping = System.Windows.TextWrapping.Wrap,
                         Foreground = item.Code.Length > 0 ? System.Windows.Media.Brushes.Black : brochaSecundaria
                     });
@@ -647,7 +647,7 @@ namespace Geometry
             public bool Completed;
             public CatalogCache.Modo Mode;
             public bool IsRecursive;
-            public string BaseName = Resources.Strings.q();
+            public string BaseName = global::Resources.Strings.q();
             public List<CatalogCache.ProductRecord> SelectedItems = new List<CatalogCache.ProductRecord>();
             public Dictionary<string, string> ResultsByKey = new Dictionary<string, string>();
             public Dictionary<string, string> ErrorsByKey = new Dictionary<string, string>();

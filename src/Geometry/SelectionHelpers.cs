@@ -172,7 +172,7 @@ namespace Geometry
             // order.
             foreach (CampoSelecao field in Enum.GetValues(typeof(CampoSelecao)))
             {
-                SelectionEntry entry = selection.A(field);
+                SelectionEntry entry = selection[field];
                 if (entry == null) continue;
 
                 Element element = null;
@@ -188,7 +188,7 @@ namespace Geometry
                     selection.Notes.Add(Resources.Strings.CQz() + PointSelection.SlotLabels[(int)field] + Resources.Strings.eF()
                         + entry.Note + Resources.Strings.CqA() + entry.Quantity.ToString() + Resources.Strings.Cqa()
                         + (element == null ? Resources.Strings.Cqb() : Resources.Strings.CqB()) + Resources.Strings.CqC());
-                    selection.A(field, (SelectionEntry)null);
+                    selection[field] = null;
                     changed = true;
                     continue;
                 }
@@ -215,9 +215,9 @@ namespace Geometry
         {
             // A null selection leaves the report untouched.
             if (selection == null) return;
-            report.MainId = selection.A(CampoSelecao.Origem)?.Quantity;
-            report.PrefixId = selection.A(CampoSelecao.Passagem)?.Quantity;
-            report.SuffixId = selection.A(CampoSelecao.Boiler)?.Quantity;
+            report.MainId = selection[CampoSelecao.Origem]?.Quantity;
+            report.PrefixId = selection[CampoSelecao.Passagem]?.Quantity;
+            report.SuffixId = selection[CampoSelecao.Boiler]?.Quantity;
             report.Names.AddRange(selection.Notes);
             // The notes are cleared after the copy so the same warning is not reported twice.
             selection.Notes.Clear();

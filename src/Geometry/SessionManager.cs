@@ -254,7 +254,7 @@ internal static class SessionManager
             var license = LicenseManager.Activate(response != null && response.ContainsKey(Strings.cOp()) && response[Strings.cOp()] != null ? Convert.ToString(response[Strings.cOp()]) : null, nonce);
             // With primary keys present, the licence result replaces IsExpired. When the licence
             // is verified and has an owner, that owner also replaces AccessToken.
-            if (KeyStore.HasPrimaryKeys())
+            if (KeyStore.HasPrimaryKeys)
             {
                 IsExpired = license.GetIsVerified() && LicenseManager.HasValidLicense();
                 if (license.GetIsVerified() && !string.IsNullOrEmpty(license.GetOwner())) AccessToken = license.GetOwner();

@@ -100,11 +100,11 @@ internal class EquivalentLengthCommand : IExternalCommand
 				}
 				// A non-OK result and a null settings object both count as cancel, so nothing is
 				// saved or written.
-				if (dialogResult != DialogResult.OK || dialog.CurrentSettings() == null)
+				if (dialogResult != DialogResult.OK || dialog.CurrentSettings == null)
 				{
 					return Result.Cancelled;
 				}
-				mAInWindow = dialog.CurrentSettings();
+				mAInWindow = dialog.CurrentSettings;
 			}
 			// Saved before the transaction, so the chosen settings are kept even if writing the
 			// fittings fails.
@@ -134,7 +134,7 @@ internal class EquivalentLengthCommand : IExternalCommand
 					}
 				}
 				// The summary is shown only after a successful commit.
-				MessageDialog.ShowMessage(Resources.Strings.CpY(), writer.Summary() + Resources.Strings.Cpz());
+				MessageDialog.ShowMessage(Resources.Strings.CpY(), writer.Summary + Resources.Strings.Cpz());
 				return Result.Succeeded;
 			}
 			catch (Exception ex)
@@ -190,7 +190,7 @@ internal class ClearFamilyParametersCommand : IExternalCommand
 			// Title may carry a file extension, which is stripped. A null title falls back to a
 			// resource name.
 			string familyName = Path.GetFileNameWithoutExtension(document.Title ?? Resources.Strings.BwF());
-			ProgressForm progress = new ProgressForm();
+			ParameterCleanupHelper.ProgressDialog progress = new ParameterCleanupHelper.ProgressDialog(Resources.Strings.BLJ());
 			FamilyCleaner.CleanupReport report;
 			try
 			{

@@ -55,7 +55,7 @@ namespace Hydraulics
             // Only when primary keys exist, the active licence must also be verified, unexpired
             // with 60 seconds allowed past expiry, and bound to this machine's fingerprint. The
             // fingerprint is trimmed and lowercased, then compared ordinally.
-            if (Calculator.KeyStore.HasPrimaryKeys())
+            if (Calculator.KeyStore.HasPrimaryKeys)
             {
                 Calculator.License license = Calculator.LicenseManager.GetActiveLicense();
                 bool valid = license != null

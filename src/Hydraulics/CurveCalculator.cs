@@ -59,7 +59,7 @@ namespace Hydraulics
             // at the smallest SearchLimit so that no pump is evaluated past its own range.
             if (batch.IsSorted)
             {
-                var maxFlow = pumps.Min(p => p.SearchLimit());
+                var maxFlow = pumps.Min(p => p.SearchLimit);
                 Func<double, double> totalHead = q => pumps.Sum(p => p.Evaluate(q));
                 Func<double, double> residual = q => totalHead(q) - systemCurve(q);
                 var root = FindRoot(residual, 0, maxFlow);
@@ -92,11 +92,11 @@ namespace Hydraulics
                 // SearchLimit flow.
                 var maxHead = pumps.Max(p => p.PeakValue);
                 // Heads are floored at zero so the search never starts below zero head.
-                var minHead = Math.Max(0, pumps.Max(p => p.Evaluate(p.SearchLimit())));
+                var minHead = Math.Max(0, pumps.Max(p => p.Evaluate(p.SearchLimit)));
                 Func<double, double> totalFlow = h => pumps.Sum(p =>
                 {
                     var pumpFlow = p.FindCrossing(h);
-                    return double.IsNaN(pumpFlow) ? p.SearchLimit() : pumpFlow;
+                    return double.IsNaN(pumpFlow) ? p.SearchLimit : pumpFlow;
                 });
                 // Positive when the system needs more head than h at the flow the pumps give at h.
                 // The root is where these balance.
@@ -118,7 +118,7 @@ namespace Hydraulics
                         var pumpFlow = pumps[i].FindCrossing(head);
                         if (double.IsNaN(pumpFlow))
                         {
-                            pumpFlow = pumps[i].SearchLimit();
+                            pumpFlow = pumps[i].SearchLimit;
                         }
                         var point = CreateOperatingPoint(pumps[i], pumpFlow, head, batch, flow);
                         // The pump gives no flow at the common head. It is reported below with its
@@ -136,7 +136,7 @@ namespace Hydraulics
             foreach (var curve in curves)
             {
                 Func<double, double> residual = q => curve.Evaluate(q) - systemCurve(q);
-                var root = FindRoot(residual, 0, curve.SearchLimit());
+                var root = FindRoot(residual, 0, curve.SearchLimit);
                 var point = root.HasValue
                     ? CreateOperatingPoint(curve, root.Value, curve.Evaluate(root.Value), batch, root.Value)
                     : new FitOptions { Title = curve.ModelName };
@@ -193,18 +193,18 @@ namespace Hydraulics
                     {
                         continue;
                     }
-                    var peak = pump.PeakPosition();
+                    var peak = pump.PeakPosition;
                     // The working flow must exceed the peak position by half again. For example, a
                     // peak at 20 gives a limit of 30.
                     var limit = 1.5 * peak;
-                    var rangeText = Resources.Strings.cF() + FormatNumber(peak, 2) + Resources.Strings.cf() + FormatNumber(pump.Intercept(), 2) + Resources.Strings.cG() + FormatNumber(pump.PeakValue, 2) + Resources.Strings.cg();
+                    var rangeText = Resources.Strings.cF() + FormatNumber(peak, 2) + Resources.Strings.cf() + FormatNumber(pump.Intercept, 2) + Resources.Strings.cG() + FormatNumber(pump.PeakValue, 2) + Resources.Strings.cg();
                     if (point.Tolerance < peak - 1e-09)
                     {
                         report.Codes.Add((2, name + Resources.Strings.cH() + FormatNumber(point.Tolerance, 2) + Resources.Strings.ch() + rangeText + Resources.Strings.cI()));
                     }
-                    else if (!batch.IsSorted && report.PrimaryOptions.Scale > pump.Intercept() + 1e-09)
+                    else if (!batch.IsSorted && report.PrimaryOptions.Scale > pump.Intercept + 1e-09)
                     {
-                        report.Codes.Add((2, name + Resources.Strings.ci() + FormatNumber(report.PrimaryOptions.Scale, 2) + Resources.Strings.cJ() + FormatNumber(pump.Intercept(), 2) + Resources.Strings.cj() + rangeText + Resources.Strings.cK()));
+                        report.Codes.Add((2, name + Resources.Strings.ci() + FormatNumber(report.PrimaryOptions.Scale, 2) + Resources.Strings.cJ() + FormatNumber(pump.Intercept, 2) + Resources.Strings.cj() + rangeText + Resources.Strings.cK()));
                     }
                     else if (point.Tolerance <= limit + 1e-09)
                     {
@@ -227,7 +227,7 @@ namespace Hydraulics
                     report.Codes.Add((1, Resources.Strings.cR() + FormatNumber(report.PrimaryOptions.Tolerance, 2) + Resources.Strings.cr() + FormatNumber(batch.Margin, 2) + Resources.Strings.cS()));
                 }
             }
-            var chartMax = Math.Max(report.ExtraRows.Count > 0 ? report.ExtraRows.Max(p => p[0]) : 0, curves.Max(p => p.SearchLimit()));
+            var chartMax = Math.Max(report.ExtraRows.Count > 0 ? report.ExtraRows.Max(p => p[0]) : 0, curves.Max(p => p.SearchLimit));
             if (report.PrimaryOptions.IsEnabled)
             {
                 // Leaves 15% room past the operating flow on the chart.
@@ -244,7 +244,7 @@ namespace Hydraulics
                 var series = new List<double[]>();
                 for (var i = 0; i <= 50; i++)
                 {
-                    var flow = curve.SearchLimit() * i / 50;
+                    var flow = curve.SearchLimit * i / 50;
                     var head = curve.Evaluate(flow);
                     // Negative heads are left out of the chart series.
                     if (head >= 0)

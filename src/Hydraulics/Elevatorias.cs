@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace Hydraulics;
 
@@ -194,7 +195,7 @@ public sealed class QuadraticModel
     public static List<double[]> Parse(string? text)
     {
         var points = new List<double[]>();
-        foreach (string row in (text ?? Resources.Strings.q()).Split(';', StringSplitOptions.RemoveEmptyEntries))
+        foreach (string row in (text ?? Resources.Strings.q()).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var parts = row.Split('|');
             var values = new double[4];

@@ -61,7 +61,7 @@ namespace Hydraulics {
             // verified, be no more than 60 seconds past its expiry, and match this machine's
             // fingerprint after trimming and lower-casing; otherwise construction throws before
             // any field is set.
-            if (KeyStore.HasPrimaryKeys()) {
+            if (KeyStore.HasPrimaryKeys) {
                 var hP = LicenseManager.GetActiveLicense();
                 if (hP == null || !hP.GetIsVerified() || DateTimeOffset.UtcNow.ToUnixTimeSeconds() > hP.GetExpiresAtUnix() + 60 || !string.Equals(hP.GetHardwareId(), (HardwareFingerprint.GetFingerprint() ?? Resources.Strings.q()).Trim().ToLowerInvariant(), StringComparison.Ordinal)) { throw new LicenseException(Resources.Strings.II()); }
             }

@@ -102,7 +102,7 @@ namespace Hydraulics
         }
         public bool HasPressureShortfall()
         {
-            return Settings.ely || NetPressure >= Settings.ema + Settings.emd;
+            return Settings.CheckVelocity || NetPressure >= Settings.SafetyFactor + Settings.SuctionHeight;
         }
 
         private void AddMessage(int level, string message)
@@ -117,7 +117,7 @@ namespace Hydraulics
         {
             LicenseScope.ValidateEnvironment();
             LicenseManager.EnsureLicensed();
-            if (KeyStore.HasPrimaryKeys())
+            if (KeyStore.HasPrimaryKeys)
             {
                 License license = LicenseManager.GetActiveLicense();
                 // Rejects a missing or unverified license, one expired more than 60 s ago, or a
@@ -141,7 +141,7 @@ namespace Hydraulics
             // a null title becomes the resource default.
             LicenseScope.ValidateEnvironment();
             LicenseManager.EnsureLicensed();
-            if (KeyStore.HasPrimaryKeys())
+            if (KeyStore.HasPrimaryKeys)
             {
                 License license = LicenseManager.GetActiveLicense();
                 if (license == null || !license.GetIsVerified() || DateTimeOffset.UtcNow.ToUnixTimeSeconds() > license.GetExpiresAtUnix() + 60L || !string.Equals(license.GetHardwareId(), (HardwareFingerprint.GetFingerprint() ?? Strings.q()).Trim().ToLowerInvariant(), StringComparison.Ordinal))
@@ -320,7 +320,7 @@ namespace Hydraulics
                 CalculationVersion = reportBuilder.Header();
                 try
                 {
-                    DataVersion = reportBuilder.StationName();
+                    DataVersion = reportBuilder.StationName;
                 }
                 catch { }
             }
@@ -371,7 +371,7 @@ namespace Hydraulics
             };
             try
             {
-                (double, string, string, string, double?, string, bool) result = reportBuilder.ComputeDetailedClearance((Calculator.Z)provider.GetElementItem(fitting), (Catalog.A)first, (Catalog.A)second, !Settings.emz, Strings.Ij());
+                (double, string, string, string, double?, string, bool) result = reportBuilder.ComputeDetailedClearance((Calculator.Z)provider.GetElementItem(fitting), (Catalog.A)first, (Catalog.A)second, !Settings.VerboseLog, Strings.Ij());
                 loss = result.Item1;
                 label = result.Item2;
                 error = result.Item3;
@@ -625,9 +625,9 @@ namespace Hydraulics
         public void Calculate(IList<Element> primaryElements, IList<Element> secondaryElements, Pipe referencePipe)
         {
             PipeSettings settings = Settings;
-            FlowPerHour = settings.els / settings.elt;
+            FlowPerHour = settings.DefaultDiameter / settings.MaxVelocity;
             FlowPerSecond = FlowPerHour / 3600.0;
-            DurationDays = settings.elt / 24.0;
+            DurationDays = settings.MaxVelocity / 24.0;
             // Example: els = 240 and elt = 8 give FlowPerHour = 30 and FlowPerSecond ≈ 0.008333.
             // DurationDays is then 0.333, so 1.3 × 0.0913 × 0.760 × 1000 ≈ 90.2.
             IdealDiameterMm = 1.3 * System.Math.Sqrt(FlowPerSecond) * System.Math.Pow(DurationDays, 0.25) * 1000.0;
@@ -655,10 +655,10 @@ namespace Hydraulics
                 }
             }
             AccumulateBranch(SecondaryBranch, secondaryElements);
-            PrimaryBranch.WindowStart = settings.emm;
-            PrimaryBranch.WindowEnd = settings.emn;
-            SecondaryBranch.WindowStart = settings.emk;
-            SecondaryBranch.WindowEnd = settings.eml;
+            PrimaryBranch.WindowStart = settings.MinVelocityLimit;
+            PrimaryBranch.WindowEnd = settings.MaxVelocityLimit;
+            SecondaryBranch.WindowStart = settings.MinPressure;
+            SecondaryBranch.WindowEnd = settings.RecommendedPressure;
             double? sourceElevation = FindSourceElevation(secondaryElements);
             // Internal-unit Z values of both ends of every secondary pipe that has a location
             // curve.
@@ -720,12 +720,12 @@ namespace Hydraulics
                 highest = ((!highest.HasValue) ? new double?(top) : new double?(System.Math.Max(highest.Value, top)));
                 lowest = ((!lowest.HasValue) ? new double?(bottom) : new double?(System.Math.Min(lowest.Value, bottom)));
             }
-            double? primaryElevation = settings.ely ? ((double?)null) : FindSourceElevation(primaryElements);
+            double? primaryElevation = settings.CheckVelocity ? ((double?)null) : FindSourceElevation(primaryElements);
             if (highest.HasValue && primaryElevation.HasValue)
             {
                 // Heights are in internal units until this conversion. Example in metres: crown at
                 // 3.2 and source at 1.0 with elx set give 2.2.
-                PrimaryBranch.Allowance = ToMeters(settings.elx ? (highest.Value - primaryElevation.Value) : (primaryElevation.Value - lowest.Value));
+                PrimaryBranch.Allowance = ToMeters(settings.IncludeLocalLosses ? (highest.Value - primaryElevation.Value) : (primaryElevation.Value - lowest.Value));
             }
             else if (highest.HasValue)
             {
@@ -733,17 +733,17 @@ namespace Hydraulics
                 // to highest crown.
                 PrimaryBranch.Allowance = ToMeters(highest.Value - lowest.Value);
             }
-            else if (!settings.ely)
+            else if (!settings.CheckVelocity)
             {
                 Warnings.Add(Strings.Is());
             }
-            PrimaryBranch.Rebate = (settings.elx ? (-PrimaryBranch.Allowance) : PrimaryBranch.Allowance);
-            string prefix = settings.ely ? Strings.IT() : Strings.q();
-            if (settings.ely && sourceElevation.HasValue)
+            PrimaryBranch.Rebate = (settings.IncludeLocalLosses ? (-PrimaryBranch.Allowance) : PrimaryBranch.Allowance);
+            string prefix = settings.CheckVelocity ? Strings.IT() : Strings.q();
+            if (settings.CheckVelocity && sourceElevation.HasValue)
             {
                 PressureMessage = prefix + Strings.It() + elevationSource + Strings.IU();
             }
-            else if (!settings.ely && (primaryElevation.HasValue || sourceElevation.HasValue))
+            else if (!settings.CheckVelocity && (primaryElevation.HasValue || sourceElevation.HasValue))
             {
                 PressureMessage = Strings.It() + elevationSource + Strings.IU();
             }
@@ -751,7 +751,7 @@ namespace Hydraulics
             {
                 // Used when no source elevation was found for the mode in use. elz is clamped to
                 // zero or more and added to the secondary lift.
-                MinimumLoss = System.Math.Max(0.0, settings.elz);
+                MinimumLoss = System.Math.Max(0.0, settings.LocalLossFactor);
                 SecondaryBranch.Allowance += MinimumLoss;
                 SecondaryBranch.Rebate = SecondaryBranch.Allowance;
                 PressureMessage = prefix + Strings.Iu() + FormatNumber(MinimumLoss, 2) + Strings.IV();
@@ -776,7 +776,7 @@ namespace Hydraulics
                 // the units is ignored.
                 if (document.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId() != UnitTypeId.Meters)
                 {
-                    Warnings.Add(Strings.Ix() + settings.emu + Strings.IY());
+                    Warnings.Add(Strings.Ix() + settings.VelocityLabelFormat + Strings.IY());
                 }
             }
             catch
@@ -788,9 +788,9 @@ namespace Hydraulics
             PipeSettings settings = Settings;
             // Restores the flow only when it is still zero and elt is positive, which covers a
             // call made without Calculate. If elt ≤ 0 the flow stays 0.
-            if (FlowPerHour == 0.0 && settings.elt > 0.0)
+            if (FlowPerHour == 0.0 && settings.MaxVelocity > 0.0)
             {
-                FlowPerHour = settings.els / settings.elt;
+                FlowPerHour = settings.DefaultDiameter / settings.MaxVelocity;
                 FlowPerSecond = FlowPerHour / 3600.0;
             }
             PriceLine[] branches = new PriceLine[2] { PrimaryBranch, SecondaryBranch };
@@ -800,34 +800,34 @@ namespace Hydraulics
                 // primary branch with ely set.
                 if (!(branch.Discount > 0.0))
                 {
-                    if (!settings.ely || branch != PrimaryBranch)
+                    if (!settings.CheckVelocity || branch != PrimaryBranch)
                     {
                         Warnings.Add(branch.Label + Strings.iC());
                     }
                 }
                 else
                 {
-                    n headLoss = HydraulicCalculator.PipeHeadLoss(settings, FlowPerSecond, branch.Discount);
-                    branch.Quantity = headLoss.A;
-                    branch.ReferenceDay = headLoss.a;
-                    branch.MinimumCharge = headLoss.B;
-                    branch.Markup = headLoss.b;
-                    branch.Reference = headLoss.eyy ?? Strings.q();
-                    if (settings.a() && headLoss.eyy == Strings.Iy())
+                    HeadLossResult headLoss = HydraulicCalculator.PipeHeadLoss(settings, FlowPerSecond, branch.Discount);
+                    branch.Quantity = headLoss.HeadLoss;
+                    branch.ReferenceDay = headLoss.Velocity;
+                    branch.MinimumCharge = headLoss.Reynolds;
+                    branch.Markup = headLoss.FrictionFactor;
+                    branch.Reference = headLoss.Regime ?? Strings.q();
+                    if (settings.IsDarcyWeisbach && headLoss.Regime == Strings.Iy())
                     {
-                        AddMessage(1, branch.Label + Strings.IZ() + FormatNumber(headLoss.B, 0) + Strings.Iz() + headLoss.b.ToString(Strings.iA(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.ia());
+                        AddMessage(1, branch.Label + Strings.IZ() + FormatNumber(headLoss.Reynolds, 0) + Strings.Iz() + headLoss.FrictionFactor.ToString(Strings.iA(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.ia());
                     }
-                    else if (settings.a() && headLoss.eyy == Strings.iB())
+                    else if (settings.IsDarcyWeisbach && headLoss.Regime == Strings.iB())
                     {
-                        AddMessage(0, branch.Label + Strings.IZ() + FormatNumber(headLoss.B, 0) + Strings.ib());
+                        AddMessage(0, branch.Label + Strings.IZ() + FormatNumber(headLoss.Reynolds, 0) + Strings.ib());
                     }
                 }
                 CheckFittingResults(branch);
             }
             // elp is checked only when a() is true and must stay within 0–40.
-            if (settings.a() && (settings.elp < 0.0 || settings.elp > 40.0))
+            if (settings.IsDarcyWeisbach && (settings.WaterTemperature < 0.0 || settings.WaterTemperature > 40.0))
             {
-                Warnings.Add(Strings.ic() + FormatNumber(settings.elp, 1) + Strings.iD());
+                Warnings.Add(Strings.ic() + FormatNumber(settings.WaterTemperature, 1) + Strings.iD());
             }
             TotalHeadLoss = (SecondaryBranch.GrandTotal() + PrimaryBranch.GrandTotal());
             // Example: FlowPerSecond = 0.008333 and TotalHeadLoss = 20 give 1000 × 0.008333 × 20 /
@@ -836,30 +836,30 @@ namespace Hydraulics
             PowerWatts = 9.81 * FlowPerSecond * TotalHeadLoss;
             // Each divisor of zero or less gives 0 instead of a division. The per-section values
             // divide the per-length values by elv.
-            LossPerLength = ((settings.elu > 0.0) ? (PowerHorsepower / settings.elu) : 0.0);
-            PressureLossPerLength = ((settings.elu > 0.0) ? (PowerWatts / settings.elu) : 0.0);
-            HorsepowerPerSection = ((settings.elv > 0.0) ? (LossPerLength / settings.elv) : 0.0);
-            WattsPerSection = ((settings.elv > 0.0) ? (PressureLossPerLength / settings.elv) : 0.0);
+            LossPerLength = ((settings.MinVelocity > 0.0) ? (PowerHorsepower / settings.MinVelocity) : 0.0);
+            PressureLossPerLength = ((settings.MinVelocity > 0.0) ? (PowerWatts / settings.MinVelocity) : 0.0);
+            HorsepowerPerSection = ((settings.PumpEfficiency > 0.0) ? (LossPerLength / settings.PumpEfficiency) : 0.0);
+            WattsPerSection = ((settings.PumpEfficiency > 0.0) ? (PressureLossPerLength / settings.PumpEfficiency) : 0.0);
             // Standard-atmosphere pressure formula as a water column, with emb as the elevation;
             // 10.33 m at emb = 0. Example: emb = 1000 gives 10.33 × (281.65 / 288.15)^5.2559 ≈
             // 9.16 m.
-            AtmosphericPressure = 10.33 * System.Math.Pow((288.15 - 0.0065 * settings.emb) / 288.15, 5.2559);
+            AtmosphericPressure = 10.33 * System.Math.Pow((288.15 - 0.0065 * settings.AtmosphericPressure) / 288.15, 5.2559);
             // Antoine equation for water, giving vapour pressure in mmHg from temperature emc;
             // 133.322 converts mmHg to Pa and 9810 converts Pa to metres of water. Example: emc =
             // 20 gives 10^(8.07131 − 1730.63 / 253.426) ≈ 17.47 mmHg ≈ 2329 Pa ≈ 0.237 m.
-            VaporPressure = 133.322 * System.Math.Pow(10.0, 8.07131 - 1730.63 / (233.426 + settings.emc)) / 9810.0;
-            StaticHeadAdjustment = (settings.ely ? 0.0 : (settings.elx ? PrimaryBranch.Allowance : (-PrimaryBranch.Allowance)));
+            VaporPressure = 133.322 * System.Math.Pow(10.0, 8.07131 - 1730.63 / (233.426 + settings.AmbientTemperature)) / 9810.0;
+            StaticHeadAdjustment = (settings.CheckVelocity ? 0.0 : (settings.IncludeLocalLosses ? PrimaryBranch.Allowance : (-PrimaryBranch.Allowance)));
             // Available suction head is atmospheric plus the static term, minus the primary branch
             // friction subtotal and vapour pressure. Every term must already be in metres of water
             // before this subtraction.
             NetPressure = AtmosphericPressure + StaticHeadAdjustment - PrimaryBranch.QuantitySubtotal() - VaporPressure;
             // The diameter suggested below is √(4Q / (π·v)) × 1000. Example: Q = 0.008333 and v =
             // 1.5 give ≈ 84.1.
-            double pi = settings.a() ? System.Math.PI : 3.14;
+            double pi = settings.IsDarcyWeisbach ? System.Math.PI : 3.14;
             branches = new PriceLine[2] { PrimaryBranch, SecondaryBranch };
             foreach (PriceLine branch in branches)
             {
-                if (!(branch.Discount <= 0.0) && (!settings.ely || branch != PrimaryBranch) && !(FlowPerSecond <= 0.0))
+                if (!(branch.Discount <= 0.0) && (!settings.CheckVelocity || branch != PrimaryBranch) && !(FlowPerSecond <= 0.0))
                 {
                     // An upper limit of 0 or less turns off the high-value check, while the
                     // low-value check always runs. The 1e-9 margin keeps values exactly at a limit
@@ -874,9 +874,9 @@ namespace Hydraulics
                     }
                 }
             }
-            if (!settings.ely && !HasPressureShortfall())
+            if (!settings.CheckVelocity && !HasPressureShortfall())
             {
-                AddMessage(2, Strings.iH() + FormatNumber(NetPressure, 2) + Strings.ih() + FormatNumber(settings.ema + settings.emd, 2) + Strings.iI());
+                AddMessage(2, Strings.iH() + FormatNumber(NetPressure, 2) + Strings.ih() + FormatNumber(settings.SafetyFactor + settings.SuctionHeight, 2) + Strings.iI());
             }
         }
 
@@ -894,7 +894,7 @@ namespace Hydraulics
             {
                 if (branch.Discount > 0.0 && flow > 0.0)
                 {
-                    total += HydraulicCalculator.PipeHeadLoss(Settings, flow, branch.Discount).A * (double)branch.Subtotal();
+                    total += HydraulicCalculator.PipeHeadLoss(Settings, flow, branch.Discount).HeadLoss * (double)branch.Subtotal();
                 }
             }
             return total;
@@ -906,12 +906,12 @@ namespace Hydraulics
         /// </summary>
         internal double? GetPressureAtFlow(double flowPerHour)
         {
-            if (Settings.ely)
+            if (Settings.CheckVelocity)
             {
                 return null;
             }
             double flow = flowPerHour / 3600.0;
-            double loss = ((!(PrimaryBranch.Discount <= 0.0) && !(flow <= 0.0)) ? (HydraulicCalculator.PipeHeadLoss(Settings, flow, PrimaryBranch.Discount).A * (double)PrimaryBranch.Subtotal()) : 0.0);
+            double loss = ((!(PrimaryBranch.Discount <= 0.0) && !(flow <= 0.0)) ? (HydraulicCalculator.PipeHeadLoss(Settings, flow, PrimaryBranch.Discount).HeadLoss * (double)PrimaryBranch.Subtotal()) : 0.0);
             return AtmosphericPressure + StaticHeadAdjustment - loss - VaporPressure;
         }
 
@@ -926,7 +926,7 @@ namespace Hydraulics
             var failed = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(records, (TagRecord x) => x.Weight <= 0.0));
             if (failed.Count > 0)
             {
-                AddMessage(1, branch.Label + Strings.eg() + failed.Count + ((failed.Count == 1) ? Strings.iJ() : Strings.ii()) + Strings.ij() + FormatPipeRecords(failed, true) + Strings.iK() + DataVersion + Strings.ik() + (Settings.emz ? Strings.iL() : Strings.q()) + Strings.il());
+                AddMessage(1, branch.Label + Strings.eg() + failed.Count + ((failed.Count == 1) ? Strings.iJ() : Strings.ii()) + Strings.ij() + FormatPipeRecords(failed, true) + Strings.iK() + DataVersion + Strings.ik() + (Settings.VerboseLog ? Strings.iL() : Strings.q()) + Strings.il());
             }
             var pinned = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(records, (TagRecord x) => x.Weight > 0.0 && x.IsPinned));
             if (pinned.Count > 0)
@@ -979,22 +979,22 @@ namespace Hydraulics
         {
             PipeSettings settings = Settings;
             var lines = new List<string>();
-            lines.Add(settings.d() + Strings.ip());
-            lines.Add(Strings.iQ() + settings.c());
-            lines.Add(Strings.iq() + settings.elr + Strings.iR() + ProjectTitle + Strings.ir() + CreatedAt.ToString(Strings.iS()));
+            lines.Add(settings.ReportTitle + Strings.ip());
+            lines.Add(Strings.iQ() + settings.MethodName);
+            lines.Add(Strings.iq() + settings.DefaultSystemName + Strings.iR() + ProjectTitle + Strings.ir() + CreatedAt.ToString(Strings.iS()));
             lines.Add(Strings.@is() + SupplyNote);
             lines.Add(Strings.iT() + PressureNote);
             lines.Add(Strings.it() + PressureMessage);
             lines.Add(Strings.iU() + (CalculationVersion.Length > 0 ? CalculationVersion : Strings.iu()));
-            lines.Add(Strings.iV() + (settings.emz ? Strings.iW() : Strings.iv()));
+            lines.Add(Strings.iV() + (settings.VerboseLog ? Strings.iW() : Strings.iv()));
             lines.Add(Strings.q());
             lines.Add(Strings.iw());
             // FlowPerSecond is formatted invariantly and then has its point changed to a comma to
             // match FormatNumber output.
-            lines.Add(Strings.iX() + FormatNumber(settings.els, 2) + Strings.ix() + FormatNumber(settings.elt, 2) + Strings.iY() + FormatNumber(FlowPerHour, 3) + Strings.iy() + FormatNumber(FlowPerSecond * 1000.0, 4) + Strings.iZ() + FlowPerSecond.ToString(Strings.iz(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.JA());
-            lines.Add(Strings.Ja() + settings.e());
-            lines.Add(Strings.JB() + FormatNumber(settings.elu, 2) + Strings.Jb() + FormatNumber(settings.elv, 2) + Strings.JC() + (settings.elx ? Strings.JD() : Strings.Jc()) + (settings.ely ? Strings.Jd() : Strings.q()));
-            lines.Add(Strings.JE() + FormatNumber(settings.ema, 2) + Strings.Je() + FormatNumber(settings.emd, 2) + Strings.JF() + FormatNumber(settings.emb, 0) + Strings.Jf() + FormatNumber(settings.emc, 1) + Strings.JG());
+            lines.Add(Strings.iX() + FormatNumber(settings.DefaultDiameter, 2) + Strings.ix() + FormatNumber(settings.MaxVelocity, 2) + Strings.iY() + FormatNumber(FlowPerHour, 3) + Strings.iy() + FormatNumber(FlowPerSecond * 1000.0, 4) + Strings.iZ() + FlowPerSecond.ToString(Strings.iz(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.JA());
+            lines.Add(Strings.Ja() + settings.FormulaDetails);
+            lines.Add(Strings.JB() + FormatNumber(settings.MinVelocity, 2) + Strings.Jb() + FormatNumber(settings.PumpEfficiency, 2) + Strings.JC() + (settings.IncludeLocalLosses ? Strings.JD() : Strings.Jc()) + (settings.CheckVelocity ? Strings.Jd() : Strings.q()));
+            lines.Add(Strings.JE() + FormatNumber(settings.SafetyFactor, 2) + Strings.Je() + FormatNumber(settings.SuctionHeight, 2) + Strings.JF() + FormatNumber(settings.AtmosphericPressure, 0) + Strings.Jf() + FormatNumber(settings.AmbientTemperature, 1) + Strings.JG());
             lines.Add(Strings.Jg() + FormatNumber(IdealDiameterMm, 1) + Strings.IG());
             lines.Add(Strings.JH() + FormatLimits() + Strings.Jh());
             lines.Add(Strings.q());
@@ -1007,13 +1007,13 @@ namespace Hydraulics
                 lines.Add(Strings.JM() + FormatNumber(branch.TaxAmount, 3) + Strings.Jm() + FormatNumber(branch.FeeAmount, 3) + Strings.JN() + FormatNumber(branch.ExtraCharges(), 3) + Strings.EI());
                 lines.Add(Strings.Jn() + FormatNumber(branch.Subtotal(), 3) + Strings.EI());
                 lines.Add(Strings.JO() + FormatNumber(branch.ReferenceDay, 3) + Strings.Jo() + (branch.IsWithinWindow() ? Strings.Jp() : Strings.JP()) + Strings.JQ() + FormatNumber(branch.WindowStart, 2) + Strings.ca() + FormatNumber(branch.WindowEnd, 2) + Strings.Jq());
-                if (settings.a() && branch.Discount > 0.0)
+                if (settings.IsDarcyWeisbach && branch.Discount > 0.0)
                 {
-                    lines.Add(Strings.JR() + FormatNumber(branch.MinimumCharge, 0) + Strings.eF() + branch.Reference + Strings.Jr() + branch.Markup.ToString(Strings.JS(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.Js() + (settings.elo / branch.Discount).ToString(Strings.JT(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ','));
+                    lines.Add(Strings.JR() + FormatNumber(branch.MinimumCharge, 0) + Strings.eF() + branch.Reference + Strings.Jr() + branch.Markup.ToString(Strings.JS(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.Js() + (settings.Roughness / branch.Discount).ToString(Strings.JT(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ','));
                 }
-                lines.Add(Strings.Jt() + settings.D() + Strings.IM() + branch.Quantity.ToString(Strings.JS(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.JU());
+                lines.Add(Strings.Jt() + settings.MethodNotation + Strings.IM() + branch.Quantity.ToString(Strings.JS(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.JU());
                 lines.Add(Strings.Ju() + FormatNumber(branch.BaseTotal(), 3) + Strings.JV() + FormatNumber(branch.ExtraTotal(), 3) + Strings.Jv() + FormatNumber(branch.QuantitySubtotal(), 3) + Strings.EI());
-                lines.Add(Strings.JW() + FormatNumber(branch.Allowance, 3) + Strings.EI() + ((branch == PrimaryBranch && settings.elx) ? Strings.Jw() : Strings.q()));
+                lines.Add(Strings.JW() + FormatNumber(branch.Allowance, 3) + Strings.EI() + ((branch == PrimaryBranch && settings.IncludeLocalLosses) ? Strings.Jw() : Strings.q()));
                 lines.Add(Strings.JX() + branch.Label.ToLowerInvariant() + Strings.eg() + FormatNumber(branch.GrandTotal(), 3) + Strings.EI());
                 lines.Add(Strings.q());
             }
@@ -1038,20 +1038,20 @@ namespace Hydraulics
             lines.Add(Strings.q());
             lines.Add(Strings.jg());
             lines.Add(Strings.jH() + FormatNumber(PowerHorsepower, 3) + Strings.jh() + FormatNumber(PowerWatts, 3) + Strings.jI());
-            lines.Add(Strings.ji() + FormatNumber(settings.elu, 2) + Strings.IM() + FormatNumber(LossPerLength, 3) + Strings.jh() + FormatNumber(PressureLossPerLength, 3) + Strings.jJ());
-            lines.Add(Strings.jj() + FormatNumber(settings.elv, 2) + Strings.IM() + FormatNumber(HorsepowerPerSection, 3) + Strings.jh() + FormatNumber(WattsPerSection, 3) + Strings.jK());
+            lines.Add(Strings.ji() + FormatNumber(settings.MinVelocity, 2) + Strings.IM() + FormatNumber(LossPerLength, 3) + Strings.jh() + FormatNumber(PressureLossPerLength, 3) + Strings.jJ());
+            lines.Add(Strings.jj() + FormatNumber(settings.PumpEfficiency, 2) + Strings.IM() + FormatNumber(HorsepowerPerSection, 3) + Strings.jh() + FormatNumber(WattsPerSection, 3) + Strings.jK());
             lines.Add(Strings.q());
             lines.Add(Strings.jk());
             lines.Add(Strings.jL() + FormatNumber(AtmosphericPressure, 3) + Strings.jl());
             lines.Add(Strings.jM() + FormatNumber(VaporPressure, 3) + Strings.jl());
             lines.Add(Strings.jm() + FormatNumber(StaticHeadAdjustment, 3) + Strings.jN() + FormatNumber(PrimaryBranch.QuantitySubtotal(), 3) + Strings.EI());
             lines.Add(Strings.jn() + FormatNumber(NetPressure, 3) + Strings.EI());
-            lines.Add(Strings.jO() + FormatNumber(settings.ema, 2) + Strings.dO() + FormatNumber(settings.emd, 2) + Strings.jo() + FormatNumber(settings.ema + settings.emd, 2) + Strings.EI());
-            if (settings.ely)
+            lines.Add(Strings.jO() + FormatNumber(settings.SafetyFactor, 2) + Strings.dO() + FormatNumber(settings.SuctionHeight, 2) + Strings.jo() + FormatNumber(settings.SafetyFactor + settings.SuctionHeight, 2) + Strings.EI());
+            if (settings.CheckVelocity)
             {
                 lines.Add(Strings.jP());
             }
-            lines.Add(Strings.jp() + (settings.ely ? Strings.jq() : (HasPressureShortfall() ? Strings.ER() : Strings.jQ())));
+            lines.Add(Strings.jp() + (settings.CheckVelocity ? Strings.jq() : (HasPressureShortfall() ? Strings.ER() : Strings.jQ())));
             if (ExtraNotes.Count > 0)
             {
                 lines.Add(Strings.q());
@@ -1071,13 +1071,13 @@ namespace Hydraulics
                 lines.AddRange(System.Linq.Enumerable.Select(Warnings, (string x) => Strings.BYC() + x));
             }
             lines.Add(Strings.q());
-            lines.Add(Strings.js() + FormatNumber(VelocityLimit, 1) + Strings.jT() + (settings.A() ? (Strings.ju() + FormatNumber(settings.elk, 3) + Strings.jV() + FormatNumber(settings.elm, 3) + Strings.jv() + FormatNumber(settings.ell, 2) + Strings.jW() + FormatNumber(settings.elj, 0) + Strings.jw()) : (settings.a() ? Strings.jU() : Strings.jt())));
-            if (settings.a())
+            lines.Add(Strings.js() + FormatNumber(VelocityLimit, 1) + Strings.jT() + (settings.IsHazenWilliams ? (Strings.ju() + FormatNumber(settings.HazenWilliamsK, 3) + Strings.jV() + FormatNumber(settings.HazenWilliamsFlowExponent, 3) + Strings.jv() + FormatNumber(settings.HazenWilliamsDiameterExponent, 2) + Strings.jW() + FormatNumber(settings.HazenWilliamsC, 0) + Strings.jw()) : (settings.IsDarcyWeisbach ? Strings.jU() : Strings.jt())));
+            if (settings.IsDarcyWeisbach)
             {
-                lines.Add(Strings.jX() + settings.elo.ToString(Strings.jx(), new System.Globalization.CultureInfo(Strings.CQ())) + Strings.jY() + settings.b() + Strings.eF() + settings.C() + Strings.jw());
-                lines.Add(Strings.jy() + settings.B().ToString(Strings.jZ(), new System.Globalization.CultureInfo(Strings.CQ())) + Strings.jz() + FormatNumber(settings.elp, 1) + Strings.KA());
+                lines.Add(Strings.jX() + settings.Roughness.ToString(Strings.jx(), new System.Globalization.CultureInfo(Strings.CQ())) + Strings.jY() + settings.MaterialName + Strings.eF() + settings.MaterialDescription + Strings.jw());
+                lines.Add(Strings.jy() + settings.KinematicViscosity.ToString(Strings.jZ(), new System.Globalization.CultureInfo(Strings.CQ())) + Strings.jz() + FormatNumber(settings.WaterTemperature, 1) + Strings.KA());
             }
-            lines.Add(((settings.a() ? Strings.KB() : Strings.Ka()) + Strings.Kb()));
+            lines.Add(((settings.IsDarcyWeisbach ? Strings.KB() : Strings.Ka()) + Strings.Kb()));
             lines.Add(Strings.KC());
             return string.Join(Strings.Kc(), (IEnumerable<string>)lines);
         }

@@ -105,16 +105,16 @@ namespace Hydraulics
             }
 
             var diametro = diametroMm / 1000.0;
-            switch (aa.HeadLossMethod) {
+            switch (aa.LossMethod) {
                 case MetodoPerda.HazenWilliams: {
-                    item.HeadLoss = aa.HazenWilliamsCoefficient * Math.Pow(vazao, aa.FlowExponent) *
-                             Math.Pow(diametro, 0.0 - aa.DiameterExponent) * Math.Pow(aa.HazenWilliamsC, 0.0 - aa.FlowExponent);
+                    item.HeadLoss = aa.HazenWilliamsK * Math.Pow(vazao, aa.HazenWilliamsFlowExponent) *
+                             Math.Pow(diametro, 0.0 - aa.HazenWilliamsDiameterExponent) * Math.Pow(aa.HazenWilliamsC, 0.0 - aa.HazenWilliamsFlowExponent);
                     item.Velocity = 4.0 * vazao / (Math.PI * diametro * diametro);
                     break;
                 }
                 case MetodoPerda.DarcyWeisbach: {
                     item.Velocity = 4.0 * vazao / (Math.PI * diametro * diametro);
-                    double d  = aa.GetKinematicViscosity();
+                    double d  = aa.KinematicViscosity;
                     // Zero viscosity yields Re = 0, which FrictionFactor reports as undefined with
                     // f = 0, so the head loss is 0.
                     item.Reynolds = d > 0.0 ? item.Velocity * diametro / d : 0.0;
@@ -127,8 +127,8 @@ namespace Hydraulics
                 }
                 default: {
                     // This method takes the flow in L/s and the diameter in mm.
-                    item.HeadLoss = aa.GetEmpiricalCoefficient() * Math.Pow(vazao * 1000.0, aa.GetEmpiricalFlowExponent()) *
-                             Math.Pow(diametroMm, 0.0 - aa.GetEmpiricalDiameterExponent()) / 10.0;
+                    item.HeadLoss = aa.FwhCoefficient * Math.Pow(vazao * 1000.0, aa.FwhFlowExponent) *
+                             Math.Pow(diametroMm, 0.0 - aa.FwhDiameterExponent) / 10.0;
                     item.Velocity = 4.0 * vazao / (Math.PI * diametro * diametro);
                     break;
                 }

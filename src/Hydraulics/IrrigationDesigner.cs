@@ -326,14 +326,14 @@ namespace Hydraulics
         public static double? LookupGridValue(double diameter, double roughness, double slope)
         {
             int key = (int)Math.Round(diameter);
-            if (!global::Calculator.RainwaterTables.ftp.ContainsKey(key)) return null;
+            if (!global::Calculator.RainwaterTables.TabelaHaz.ContainsKey(key)) return null;
 
             int rowIndex = global::Calculator.RainwaterTables.GetDiameterIndex(roughness);
             int columnIndex = global::Calculator.RainwaterTables.GetSlopePercentIndex(slope);
             // Only negative indices are rejected here; upper bounds are not tested.
             if (rowIndex < 0 || columnIndex < 0) return null;
 
-            return global::Calculator.RainwaterTables.ftp[key][rowIndex, columnIndex];
+            return global::Calculator.RainwaterTables.TabelaHaz[key][rowIndex, columnIndex];
         }
 
         /// <summary>
@@ -681,7 +681,7 @@ namespace Hydraulics
             // fails on the licence even when input is null.
             global::Calculator.LicenseScope.ValidateEnvironment();
             global::Calculator.LicenseManager.EnsureLicensed();
-            if (global::Calculator.KeyStore.HasPrimaryKeys())
+            if (global::Calculator.KeyStore.HasPrimaryKeys)
             {
                 global::Calculator.License license = global::Calculator.LicenseManager.GetActiveLicense();
                 // Expiry gets 60 seconds of slack. The fingerprint is trimmed and lower-cased

@@ -222,7 +222,7 @@ internal sealed class MainForm : Form
         readOnlyMode = readOnly;
         if (readOnly)
         {
-            Text = Strings.Nz() + analysis.Settings.MethodName() + Strings.nA() + analysis.Settings.ProjectName + Strings.na();
+            Text = Strings.Nz() + analysis.Settings.MethodName + Strings.nA() + analysis.Settings.DefaultSystemName + Strings.na();
             if (confirmButton != null)
             {
                 confirmButton.Visible = false;
@@ -266,7 +266,7 @@ internal sealed class MainForm : Form
         AutoScaleDimensions = new SizeF(96f, 96f);
         AutoScaleMode = AutoScaleMode.Dpi;
         Font = new Font(Strings.cT(), 9f);
-        Text = Strings.nC() + settings.MethodName() + Strings.nA() + settings.ProjectName + Strings.na();
+        Text = Strings.nC() + settings.MethodName + Strings.nA() + settings.DefaultSystemName + Strings.na();
         StartPosition = FormStartPosition.CenterParent;
         ShowInTaskbar = false;
         MinimizeBox = false;
@@ -372,17 +372,17 @@ internal sealed class MainForm : Form
     private string DescribeMode()
     {
         PipeSettings settings = analysis.Settings;
-        if (settings.IsFixedPressure())
+        if (settings.IsHazenWilliams)
         {
-            return Strings.nE() + FormatNumber(settings.FixedPressure, 0);
+            return Strings.nE() + FormatNumber(settings.HazenWilliamsC, 0);
         }
 
-        if (settings.IsPumpMode())
+        if (settings.IsDarcyWeisbach)
         {
-            return Strings.ne() + settings.PumpFlow.ToString(Strings.jx(), new CultureInfo(Strings.CQ())) + Strings.nF() + settings.PumpHead().ToString(Strings.JT(), new CultureInfo(Strings.CQ())) + Strings.nf() + FormatNumber(settings.PumpEfficiency, 0) + Strings.Kp();
+            return Strings.ne() + settings.Roughness.ToString(Strings.jx(), new CultureInfo(Strings.CQ())) + Strings.nF() + settings.KinematicViscosity.ToString(Strings.JT(), new CultureInfo(Strings.CQ())) + Strings.nf() + FormatNumber(settings.WaterTemperature, 0) + Strings.Kp();
         }
 
-        return Strings.nG() + (settings.HasElevatedTank ? Strings.nH() : Strings.ng());
+        return Strings.nG() + (settings.UsePlasticPipe ? Strings.nH() : Strings.ng());
     }
 
     /// <summary>
@@ -424,7 +424,7 @@ internal sealed class MainForm : Form
         // Decimals follow the rounded value: two below 1, one if it has a fraction, none if it is
         // whole. For example 0.75, 1.5 and 3.
         string text = FormatNumber(num, (num < 1.0) ? 2 : ((num % 1.0 != 0.0) ? 1 : 0));
-        tableLayoutPanel.Controls.Add(new MetricCard(Strings.nh(), FormatNumber(result.FlowPerHour, 2), Strings.Dg(), FormatNumber(result.FlowPerSecond * 1000.0, 3) + Strings.nI() + FormatNumber(settings.UnitFlow, 2) + Strings.ni() + FormatNumber(settings.Simultaneity, 1) + Strings.Gi(), PrimaryColor), 0, 0);
+        tableLayoutPanel.Controls.Add(new MetricCard(Strings.nh(), FormatNumber(result.FlowPerHour, 2), Strings.Dg(), FormatNumber(result.FlowPerSecond * 1000.0, 3) + Strings.nI() + FormatNumber(settings.DefaultDiameter, 2) + Strings.ni() + FormatNumber(settings.MaxVelocity, 1) + Strings.Gi(), PrimaryColor), 0, 0);
         double num2 = result.PrimaryBranch.Rebate + result.SecondaryBranch.Rebate;
         double num3 = result.PrimaryBranch.QuantitySubtotal() + result.SecondaryBranch.QuantitySubtotal();
         // This card splits the total into two bar segments, the Rebate sum and the
@@ -441,7 +441,7 @@ internal sealed class MainForm : Form
         tableLayoutPanel.Controls.Add(new MetricCard(Strings.nL(), FormatNumber(result.HorsepowerPerSection, 2), Strings.EQ(), FormatNumber(result.WattsPerSection, 2) + Strings.nl() + text + Strings.Nl(), PrimaryColor), 2, 0);
         // With the primary branch disabled, the card shows a muted placeholder instead of pressure
         // values.
-        if (settings.IsPrimaryDisabled)
+        if (settings.CheckVelocity)
         {
             tableLayoutPanel.Controls.Add(new MetricCard(Strings.kS(), Strings.Dt(), Strings.q(), Strings.nM(), MutedTextColor), 3, 0);
         }
@@ -450,7 +450,7 @@ internal sealed class MainForm : Form
             // A true HasPressureShortfall() gives the pass colour and the FN badge; false gives
             // the fail colour and the Eq badge. The caption shows required pressure plus safety
             // margin, and net pressure minus both.
-            tableLayoutPanel.Controls.Add(new MetricCard(Strings.nm(), FormatNumber(result.NetPressure, 2), Strings.Df(), Strings.nN() + FormatNumber(settings.RequiredPressure + settings.SafetyMargin, 2) + Strings.nn() + FormatNumber(result.NetPressure - settings.RequiredPressure - settings.SafetyMargin, 2) + Strings.EI(), result.HasPressureShortfall() ? PassColor : FailColor, result.HasPressureShortfall() ? Strings.FN() : Strings.Eq()), 3, 0);
+            tableLayoutPanel.Controls.Add(new MetricCard(Strings.nm(), FormatNumber(result.NetPressure, 2), Strings.Df(), Strings.nN() + FormatNumber(settings.SafetyFactor + settings.SuctionHeight, 2) + Strings.nn() + FormatNumber(result.NetPressure - settings.SafetyFactor - settings.SuctionHeight, 2) + Strings.EI(), result.HasPressureShortfall() ? PassColor : FailColor, result.HasPressureShortfall() ? Strings.FN() : Strings.Eq()), 3, 0);
         }
 
         return tableLayoutPanel;
@@ -517,7 +517,7 @@ internal sealed class MainForm : Form
         GridTable grid = CreateBranchGrid();
         string text = (isPrimary ? Strings.lR() : Strings.lr()) + Strings.EJ() + branch.Index + Strings.nO() + ((branch.Index == 1) ? Strings.q() : Strings.no()) + Strings.dr() + branch.Sequence + Strings.nP() + ((branch.Sequence == 1) ? Strings.nQ() : Strings.np()) + Strings.dr() + branch.Priority + ((branch.Priority == 1) ? Strings.nR() : Strings.nq());
         // A disabled primary branch shows only a notice row; none of its values are listed.
-        if (isPrimary && settings.IsPrimaryDisabled)
+        if (isPrimary && settings.CheckVelocity)
         {
             grid.AddFullWidthRow(Strings.nr());
             return new SectionPanel(Strings.nS(), grid, color);
@@ -565,7 +565,7 @@ internal sealed class MainForm : Form
 
         AddGridRow(grid, Strings.nX(), FormatValue(branch.Subtotal(), 2), Strings.Df());
         AddGridRow(grid, Strings.nx(), FormatDecimal(branch.Quantity), Strings.nY());
-        if (settings.IsPumpMode() && branch.Discount > 0.0)
+        if (settings.IsDarcyWeisbach && branch.Discount > 0.0)
         {
             RowInfo referenceRow = AddGridRow(grid, Strings.ny(), FormatValue(branch.MinimumCharge, 0), Strings.Dt());
             referenceRow.StatusText = branch.Reference;
@@ -575,7 +575,7 @@ internal sealed class MainForm : Form
         }
 
         AddGridRow(grid, Strings.nz(), FormatValue(branch.QuantitySubtotal(), 3), Strings.Df(), highlighted: true);
-        AddGridRow(grid, Strings.OA() + ((isPrimary && settings.IsSuctionLift) ? Strings.Oa() : Strings.q()), ((isPrimary && settings.IsSuctionLift) ? Strings.OB() : Strings.q()) + FormatValue(branch.Allowance, 3), Strings.Df());
+        AddGridRow(grid, Strings.OA() + ((isPrimary && settings.IncludeLocalLosses) ? Strings.Oa() : Strings.q()), ((isPrimary && settings.IncludeLocalLosses) ? Strings.OB() : Strings.q()) + FormatValue(branch.Allowance, 3), Strings.Df());
         AddGridRow(grid, Strings.Ob(), FormatValue(branch.GrandTotal(), 3), Strings.Df(), highlighted: true);
         return new SectionPanel(text, grid, color);
     }
@@ -651,64 +651,64 @@ internal sealed class MainForm : Form
         }.AddSections(new SectionPanel(Strings.OH(), totalsGrid));
         GridTable powerGrid = new GridTable().AddColumn(Strings.q(), 0).AddColumn(Strings.EQ(), 70, true).AddColumn(Strings.Nu(), 70, true);
         powerGrid.AddRow(Strings.Oh(), FormatValue(result.PowerHorsepower, 3), FormatValue(result.PowerWatts, 3));
-        powerGrid.AddRow(Strings.OI() + FormatValue(settings.LossFactor, 2) + Strings.dt(), FormatValue(result.LossPerLength, 3), FormatValue(result.PressureLossPerLength, 3));
-        powerGrid.AddRow(Strings.Oi() + FormatValue(settings.PowerFactor, 2) + Strings.dt(), FormatValue(result.HorsepowerPerSection, 3), FormatValue(result.WattsPerSection, 3)).IsHighlighted = true;
+        powerGrid.AddRow(Strings.OI() + FormatValue(settings.MinVelocity, 2) + Strings.dt(), FormatValue(result.LossPerLength, 3), FormatValue(result.PressureLossPerLength, 3));
+        powerGrid.AddRow(Strings.Oi() + FormatValue(settings.PumpEfficiency, 2) + Strings.dt(), FormatValue(result.HorsepowerPerSection, 3), FormatValue(result.WattsPerSection, 3)).IsHighlighted = true;
         GridTable pressureGrid = new GridTable().AddColumn(Strings.q(), 0).AddColumn(Strings.q(), 80, true).AddColumn(Strings.q(), 26);
-        if (settings.IsPrimaryDisabled)
+        if (settings.CheckVelocity)
         {
             pressureGrid.AddFullWidthRow(Strings.jP());
         }
         else
         {
-            pressureGrid.AddRow(Strings.OJ() + FormatValue(settings.Altitude, 0) + Strings.cg(), FormatValue(result.AtmosphericPressure, 3), Strings.Df());
+            pressureGrid.AddRow(Strings.OJ() + FormatValue(settings.AtmosphericPressure, 0) + Strings.cg(), FormatValue(result.AtmosphericPressure, 3), Strings.Df());
             // Only the magnitude is shown. The label prefix depends on IsSuctionLift, not on the
             // sign.
-            pressureGrid.AddRow((settings.IsSuctionLift ? Strings.EL() : Strings.OB()) + Strings.Oj(), FormatValue(Math.Abs(result.StaticHeadAdjustment), 3), Strings.Df());
+            pressureGrid.AddRow((settings.IncludeLocalLosses ? Strings.EL() : Strings.OB()) + Strings.Oj(), FormatValue(Math.Abs(result.StaticHeadAdjustment), 3), Strings.Df());
             pressureGrid.AddRow(Strings.OK(), FormatValue(result.PrimaryBranch.QuantitySubtotal(), 3), Strings.Df());
-            pressureGrid.AddRow(Strings.Ok() + FormatValue(settings.WaterTemperature, 1) + Strings.Kp(), FormatValue(result.VaporPressure, 3), Strings.Df());
+            pressureGrid.AddRow(Strings.Ok() + FormatValue(settings.AmbientTemperature, 1) + Strings.Kp(), FormatValue(result.VaporPressure, 3), Strings.Df());
             pressureGrid.AddRow(Strings.OL(), FormatValue(result.NetPressure, 3), Strings.Df()).IsHighlighted = true;
-            pressureGrid.AddRow(Strings.Ol(), FormatValue(settings.RequiredPressure + settings.SafetyMargin, 3), Strings.Df());
-            pressureGrid.AddRow(Strings.OM() + ((!result.HasPressureShortfall()) ? Strings.Om() : Strings.ON()), FormatValue(result.NetPressure - settings.RequiredPressure - settings.SafetyMargin, 3), Strings.Df()).IsHighlighted = true;
+            pressureGrid.AddRow(Strings.Ol(), FormatValue(settings.SafetyFactor + settings.SuctionHeight, 3), Strings.Df());
+            pressureGrid.AddRow(Strings.OM() + ((!result.HasPressureShortfall()) ? Strings.Om() : Strings.ON()), FormatValue(result.NetPressure - settings.SafetyFactor - settings.SuctionHeight, 3), Strings.Df()).IsHighlighted = true;
         }
 
         StackPanel2 middleStack = new StackPanel2
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(6, 0, 6, 0)
-        }.AddSections(new SectionPanel(Strings.NU(), powerGrid), new SectionPanel(Strings.kS(), pressureGrid, settings.IsPrimaryDisabled ? default(Color?) : (result.HasPressureShortfall() ? PassColor : FailColor)));
+        }.AddSections(new SectionPanel(Strings.NU(), powerGrid), new SectionPanel(Strings.kS(), pressureGrid, settings.CheckVelocity ? default(Color?) : (result.HasPressureShortfall() ? PassColor : FailColor)));
         GridTable infoGrid = new GridTable().AddColumn(Strings.q(), 132).AddColumn(Strings.q(), 0);
-        infoGrid.AddRow(Strings.lW(), settings.MethodName());
-        if (settings.IsFixedPressure())
+        infoGrid.AddRow(Strings.lW(), settings.MethodName);
+        if (settings.IsHazenWilliams)
         {
-            infoGrid.AddRow(Strings.Ms(), FormatValue(settings.FixedPressure, 0));
+            infoGrid.AddRow(Strings.Ms(), FormatValue(settings.HazenWilliamsC, 0));
         }
-        else if (settings.IsPumpMode())
+        else if (settings.IsDarcyWeisbach)
         {
-            infoGrid.AddRow(Strings.mL(), settings.PumpModel());
-            infoGrid.AddRow(Strings.MT(), settings.PumpFlow.ToString(Strings.jx(), new CultureInfo(Strings.CQ())) + Strings.IG());
-            infoGrid.AddRow(Strings.On(), settings.PumpHead().ToString(Strings.JT(), new CultureInfo(Strings.CQ())) + Strings.nf() + FormatValue(settings.PumpEfficiency, 0) + Strings.Kp());
+            infoGrid.AddRow(Strings.mL(), settings.MaterialName);
+            infoGrid.AddRow(Strings.MT(), settings.Roughness.ToString(Strings.jx(), new CultureInfo(Strings.CQ())) + Strings.IG());
+            infoGrid.AddRow(Strings.On(), settings.KinematicViscosity.ToString(Strings.JT(), new CultureInfo(Strings.CQ())) + Strings.nf() + FormatValue(settings.WaterTemperature, 0) + Strings.Kp());
         }
         else
         {
-            infoGrid.AddRow(Strings.mL(), settings.HasElevatedTank ? Strings.nH() : Strings.ng());
+            infoGrid.AddRow(Strings.mL(), settings.UsePlasticPipe ? Strings.nH() : Strings.ng());
         }
 
-        infoGrid.AddRow(Strings.OO(), Strings.Oo() + FormatValue(settings.SuctionVelocityMin, 1) + Strings.eu() + FormatValue(settings.SuctionVelocityMax, 1) + Strings.OP() + FormatValue(settings.DischargeVelocityMin, 1) + Strings.eu() + FormatValue(settings.DischargeVelocityMax, 1) + Strings.Op());
+        infoGrid.AddRow(Strings.OO(), Strings.Oo() + FormatValue(settings.MinVelocityLimit, 1) + Strings.eu() + FormatValue(settings.MaxVelocityLimit, 1) + Strings.OP() + FormatValue(settings.MinPressure, 1) + Strings.eu() + FormatValue(settings.RecommendedPressure, 1) + Strings.Op());
         infoGrid.AddRow(Strings.OQ(), FormatValue(result.IdealDiameterMm, 1) + Strings.IG());
         infoGrid.AddRow(Strings.Oq() + FormatValue(1.2, 1) + Strings.dt(), FormatValue(result.MinDiameterMm, 1) + Strings.OR() + FormatValue(result.NominalDiameter, 0));
         List<SectionPanel> sections = new List<SectionPanel>
         {
             new SectionPanel(Strings.Or(), infoGrid)
         };
-        if (settings.IsPumpMode())
+        if (settings.IsDarcyWeisbach)
         {
             GridTable pumpGrid = new GridTable().AddColumn(Strings.q(), 0).AddColumn(Strings.lR(), 100, true).AddColumn(Strings.lr(), 100, true);
             // Pump ratios divide PumpFlow by Discount. A disabled primary or a branch without a
             // positive Discount shows the Dt placeholder instead.
-            bool noPrimary = settings.IsPrimaryDisabled || result.PrimaryBranch.Discount <= 0.0;
+            bool noPrimary = settings.CheckVelocity || result.PrimaryBranch.Discount <= 0.0;
             pumpGrid.AddRow(Strings.OS(), noPrimary ? Strings.Dt() : (FormatValue(result.PrimaryBranch.MinimumCharge, 0) + Strings.es() + DescribeReference(result.PrimaryBranch.Reference)), (result.SecondaryBranch.Discount > 0.0) ? (FormatValue(result.SecondaryBranch.MinimumCharge, 0) + Strings.es() + DescribeReference(result.SecondaryBranch.Reference)) : Strings.Dt());
             pumpGrid.AddRow(Strings.nZ(), noPrimary ? Strings.Dt() : FormatDecimal(result.PrimaryBranch.Markup), FormatDecimal(result.SecondaryBranch.Markup));
-            pumpGrid.AddRow(Strings.Os(), noPrimary ? Strings.Dt() : (settings.PumpFlow / result.PrimaryBranch.Discount).ToString(Strings.JT(), new CultureInfo(Strings.CQ())), (result.SecondaryBranch.Discount > 0.0) ? (settings.PumpFlow / result.SecondaryBranch.Discount).ToString(Strings.JT(), new CultureInfo(Strings.CQ())) : Strings.Dt());
+            pumpGrid.AddRow(Strings.Os(), noPrimary ? Strings.Dt() : (settings.Roughness / result.PrimaryBranch.Discount).ToString(Strings.JT(), new CultureInfo(Strings.CQ())), (result.SecondaryBranch.Discount > 0.0) ? (settings.Roughness / result.SecondaryBranch.Discount).ToString(Strings.JT(), new CultureInfo(Strings.CQ())) : Strings.Dt());
             sections.Add(new SectionPanel(Strings.kJ(), pumpGrid));
         }
 
@@ -806,7 +806,7 @@ internal sealed class MainForm : Form
                 grid.AddFullWidthRow(Strings.oC());
             }
 
-            grid.AddFullWidthRow(Strings.oc() + ((!settings.UsesDefaultData) ? Strings.oD() + result.DataVersion + Strings.od() : Strings.oE()) + Strings.oe() + ((result.CalculationVersion.Length > 0) ? result.CalculationVersion : Strings.Dt()) + Strings.oF());
+            grid.AddFullWidthRow(Strings.oc() + ((!settings.VerboseLog) ? Strings.oD() + result.DataVersion + Strings.od() : Strings.oE()) + Strings.oe() + ((result.CalculationVersion.Length > 0) ? result.CalculationVersion : Strings.Dt()) + Strings.oF());
         }
 
         string text = Strings.of() + result.PipeRecords.Count + Strings.im() + ((result.PipeRecords.Count == 1) ? Strings.q() : Strings.no()) + ((missingCount > 0) ? (Strings.EJ() + missingCount + Strings.oG()) : Strings.q()) + ((flaggedCount > 0) ? (Strings.EJ() + flaggedCount + Strings.og()) : Strings.q());
@@ -975,10 +975,10 @@ internal sealed class MainForm : Form
     {
         using PumpSelectionForm form = new PumpSelectionForm(analysis, pipeLossTolerance, true);
         form.ShowDialog(this);
-        if (form.Accepted() && form.Document() != null)
+        if (form.Accepted && form.Document != null)
         {
-            pumpValues = form.Document();
-            pumpReport = form.ReportText();
+            pumpValues = form.Document;
+            pumpReport = form.ReportText;
             // Clearing the path makes the next SaveReport write a fresh file that includes the
             // pump report.
             SetOutputPath(null);
@@ -996,7 +996,7 @@ internal sealed class MainForm : Form
             string initialDirectory = ((savedPath != null) ? Path.GetDirectoryName(savedPath) : ReportPaths.DefaultReportsFolder());
             // Characters not allowed in file names become '_'. A null project name falls back to
             // Io().
-            string safeName = new string((analysis.Settings.ProjectName ?? Strings.Io()).Select((char c) => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()).Trim();
+            string safeName = new string((analysis.Settings.DefaultSystemName ?? Strings.Io()).Select((char c) => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()).Trim();
             // A folder remembered from an earlier export wins, as long as it still exists.
             if (ReportWriter.OutputFolder != null && Directory.Exists(ReportWriter.OutputFolder))
             {
@@ -1073,30 +1073,30 @@ internal sealed class MainForm : Form
         {
             Title = result.ProjectTitle,
             Subtitle = Strings.dd() + typeof(MainForm).Assembly.GetName().Version.ToString(3),
-            Header = settings.ProjectName,
+            Header = settings.DefaultSystemName,
             CreatedAt = result.CreatedAt,
-            ShowGrid = settings.IsFixedPressure(),
-            ShowLegend = settings.IsPumpMode(),
-            Author = settings.MethodName(),
-            MarginLeft = settings.PumpFlow,
-            Remarks = settings.PumpModel() + Strings.eF() + settings.PumpSize() + Strings.dt(),
-            MarginRight = settings.PumpEfficiency,
-            MarginTop = settings.PumpHead(),
-            ShowAxes = settings.HasElevatedTank,
-            ShowNotes = settings.IsSuctionLift,
-            IsLocked = settings.IsPrimaryDisabled,
-            MarginBottom = settings.FixedPressure,
-            LineWidth = settings.UnitFlow,
-            FontSize = settings.Simultaneity,
+            ShowGrid = settings.IsHazenWilliams,
+            ShowLegend = settings.IsDarcyWeisbach,
+            Author = settings.MethodName,
+            MarginLeft = settings.Roughness,
+            Remarks = settings.MaterialName + Strings.eF() + settings.MaterialDescription + Strings.dt(),
+            MarginRight = settings.WaterTemperature,
+            MarginTop = settings.KinematicViscosity,
+            ShowAxes = settings.UsePlasticPipe,
+            ShowNotes = settings.IncludeLocalLosses,
+            IsLocked = settings.CheckVelocity,
+            MarginBottom = settings.HazenWilliamsC,
+            LineWidth = settings.DefaultDiameter,
+            FontSize = settings.MaxVelocity,
             Scale = result.FlowPerHour,
             ScaleOffset = result.FlowPerSecond * 1000.0,
-            MinimumY = settings.LossFactor,
-            MinimumX = settings.PowerFactor,
+            MinimumY = settings.MinVelocity,
+            MinimumX = settings.PumpEfficiency,
             MaximumY = result.IdealDiameterMm,
             MaximumX = result.MinDiameterMm,
             StepY = result.NominalDiameter,
             LineSpacing = 1.2,
-            Prefix = settings.Summary(),
+            Prefix = settings.ParameterSummary,
             Suffix = result.SupplyNote,
             Caption = result.PressureNote,
             Legend = result.PressureMessage,
@@ -1111,8 +1111,8 @@ internal sealed class MainForm : Form
             ZoomX = result.VaporPressure,
             ZoomY = result.StaticHeadAdjustment,
             PaddingX = result.NetPressure,
-            PaddingY = settings.RequiredPressure,
-            Threshold = settings.SafetyMargin,
+            PaddingY = settings.SafetyFactor,
+            Threshold = settings.SuctionHeight,
             IsPrinted = result.HasPressureShortfall(),
             Rows = result.PrimarySegments,
             Columns = result.SecondarySegments,
@@ -1147,7 +1147,7 @@ internal sealed class MainForm : Form
             {
                 // SaveReportFile may return a note through outputNote; it is shown after the path
                 // in the status line.
-                SetOutputPath(ReportPaths.SaveReportFile((analysis.Settings.IsFixedPressure() ? Strings.oo() : (analysis.Settings.IsPumpMode() ? Strings.oO() : Strings.on())) + analysis.CreatedAt.ToString(Strings.dC()) + Strings.oP(), GetFullReportText(), out outputNote));
+                SetOutputPath(ReportPaths.SaveReportFile((analysis.Settings.IsHazenWilliams ? Strings.oo() : (analysis.Settings.IsDarcyWeisbach ? Strings.oO() : Strings.on())) + analysis.CreatedAt.ToString(Strings.dC()) + Strings.oP(), GetFullReportText(), out outputNote));
             }
 
             if (statusLabel != null)
@@ -1329,13 +1329,13 @@ internal sealed class MainForm : Form
             TextRenderer.DrawText(graphics, text2, font2, new Point(rectangle.X + (int)(32f * num), rectangle.Y + (int)(26f * num)), MainForm.MutedTextColor, TextFormatFlags.NoPadding);
             // Texts on the left are clipped to end 16 px before the pill.
             int num9 = rectangle.X - (int)(16f * num);
-            string text3 = settings.ProjectName;
+            string text3 = settings.DefaultSystemName;
             TextRenderer.DrawText(graphics, text3, font, new Rectangle(0, (int)(2f * num), num9, (int)(30f * num)), MainForm.PrimaryColor, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             int width = TextRenderer.MeasureText(text3, font).Width;
             // Placed right after the project name at its unclipped width. When the name fills the
             // space, the width clamps to zero and this text disappears.
             TextRenderer.DrawText(graphics, Strings.cln(), font2, new Rectangle(width, (int)(10f * num), Math.Max(0, num9 - width), (int)(20f * num)), MainForm.MutedTextColor, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
-            string text4 = Strings.DQ() + result.ProjectTitle + Strings.Dq() + result.CreatedAt.ToString(Strings.iS()) + Strings.Dq() + form.DescribeMode() + (settings.IsPrimaryDisabled ? Strings.clo() : settings.IsSuctionLift ? Strings.clO() : Strings.q());
+            string text4 = Strings.DQ() + result.ProjectTitle + Strings.Dq() + result.CreatedAt.ToString(Strings.iS()) + Strings.Dq() + form.DescribeMode() + (settings.CheckVelocity ? Strings.clo() : settings.IncludeLocalLosses ? Strings.clO() : Strings.q());
             TextRenderer.DrawText(graphics, text4, font2, new Rectangle(0, (int)(36f * num), num9, (int)(20f * num)), MainForm.TextColor, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
         }
     }

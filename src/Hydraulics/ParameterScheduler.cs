@@ -496,7 +496,7 @@ namespace Hydraulics {
             // The check runs only when primary keys exist. Expiry has a 60-second grace period,
             // and the hardware id is compared after trimming and lower-casing the local
             // fingerprint.
-            if (KeyStore.HasPrimaryKeys()) {
+            if (KeyStore.HasPrimaryKeys) {
                 License license = LicenseManager.GetActiveLicense();
                 bool valid = license != null && license.GetIsVerified()
                     && DateTimeOffset.UtcNow.ToUnixTimeSeconds() <= license.GetExpiresAtUnix() + 60L
@@ -610,7 +610,7 @@ namespace Hydraulics {
                             foreach (var (paramName, paramValue) in GetDescriptionParameters(owner)) {
                                 // For a name containing Strings.FR(), the part before the first
                                 // ':' becomes an extra stripped word for that candidate only.
-                                string qualifier = paramName.Contains(Strings.FR()) ? paramName.Split(':', StringSplitOptions.None)[0].Trim() : Strings.q();
+                                string qualifier = paramName.Contains(Strings.FR()) ? paramName.Split(new[] { ':' }, StringSplitOptions.None)[0].Trim() : Strings.q();
                                 var extra = new List<string>();
                                 if (qualifier.Length > 0) extra.Add(qualifier);
                                 candidates.Add((prefix + Strings.eg() + paramName, paramValue, extra));
@@ -665,7 +665,7 @@ namespace Hydraulics {
                             unnamed.Add(category.Name + Strings.wX() + IdValue(element.Id).ToString() + Strings.Jy() + familyName + Strings.IJ() + typeName + Strings.sp() + description + Strings.RB());
                         }
                         // Source counts group candidate names by the text before the first ':'.
-                        string sourceKey = sourceName.Split(':', StringSplitOptions.None)[0];
+                        string sourceKey = sourceName.Split(new[] { ':' }, StringSplitOptions.None)[0];
                         sourceCounts[sourceKey] = sourceCounts.TryGetValue(sourceKey, out int count) ? count + 1 : 1;
                         // An identical mark is not written again. It still counts toward the
                         // source tally, but not toward the samples.

@@ -144,7 +144,7 @@ internal sealed class PipeSettings
     /// PipeMaterials[MaterialIndex] is indexed only after MaterialName has confirmed the index is
     /// in range.
     /// </summary>
-    public string MaterialDescription => (MaterialName != Strings.Ki()) ? HydraulicCalculator.PipeMaterials[MaterialIndex].Description : Strings.KJ();
+    public string MaterialDescription => (MaterialName != Strings.Ki()) ? HydraulicCalculator.PipeMaterials[MaterialIndex].Standard : Strings.KJ();
 
     public string MethodName
     {

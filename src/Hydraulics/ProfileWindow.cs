@@ -280,7 +280,7 @@ namespace Hydraulics
             bool hasLength = length > 1E-09;
 
             AddText(target, 20, 10, Strings.aBw() + zone.Name + Strings.aBX(), 15, TitleBrush(), true);
-            AddText(target, 20, 32, string.Format(DisplayCulture, Strings.aBx(), zone.Flow, report.PumpFlow, zone.Demand, hydraulics.UsesFixedRate ? Strings.aBy() : Strings.aBY()), 11, Brushes.DimGray);
+            AddText(target, 20, 32, string.Format(DisplayCulture, Strings.aBx(), zone.Flow, report.PumpFlow, zone.Demand, hydraulics.DistributesFlow ? Strings.aBy() : Strings.aBY()), 11, Brushes.DimGray);
 
             layout.Left = 70;
             layout.Right = 740;
@@ -334,7 +334,7 @@ namespace Hydraulics
                 // than a quarter of the channel's length. Here that is min(52.9, 167.5) = 52.9.
                 cap.Radius = Math.Min(channelHeight * 1.15, (cap.Layout.Right - cap.Layout.Left) / 4.0);
                 cap.Thickness = channelHeight;
-                Func<double, Geometry> buildShape = cap.BuildPath;
+                Func<double, System.Windows.Media.Geometry> buildShape = cap.BuildPath;
 
                 LinearGradientBrush pipeBrush = new LinearGradientBrush
                 {
@@ -353,7 +353,7 @@ namespace Hydraulics
                     Fill = new SolidColorBrush(Color.FromArgb(48, 38, 50, 56)),
                     RenderTransform = new TranslateTransform(3, 0),
                 });
-                Geometry outline = buildShape(0);
+                System.Windows.Media.Geometry outline = buildShape(0);
                 target.Children.Add(new Path
                 {
                     Data = outline,
@@ -362,7 +362,7 @@ namespace Hydraulics
                 // The water is a rectangle intersected with the pipe outline, so its bottom
                 // follows the rounded ends. The extra 1 px of height closes the seam at the
                 // outline's bottom edge.
-                PathGeometry waterGeometry = Geometry.Combine(
+                PathGeometry waterGeometry = System.Windows.Media.Geometry.Combine(
                     new RectangleGeometry(new Rect(cap.Layout.Left, cap.Layout.Bottom - waterDepth, cap.Layout.Right - cap.Layout.Left, waterDepth + 1)),
                     outline,
                     GeometryCombineMode.Intersect,
@@ -498,7 +498,7 @@ namespace Hydraulics
             target.Children.Add(depthTag);
 
             List<double> positions = IrrigationDesigner.SubdivideLength(hasLength ? length : 1, outletCount);
-            double rate = hydraulics.UsesFixedRate ? hydraulics.Rate : zone.Demand;
+            double rate = hydraulics.DistributesFlow ? hydraulics.Rate : zone.Demand;
             double segment = (hasLength ? length : 1) / outletCount;
 
             // With more than 4 outlets the drawing switches to four columns: outlets 0 and 1, a
@@ -598,7 +598,7 @@ namespace Hydraulics
                 string caption;
                 if (wideColumns)
                 {
-                    caption = hydraulics.UsesFixedRate
+                    caption = hydraulics.DistributesFlow
                         ? string.Format(DisplayCulture, Strings.abd(), number + 1, rate)
                         : string.Format(DisplayCulture, Strings.abD(), number + 1);
                     if (hasLength)
@@ -615,7 +615,7 @@ namespace Hydraulics
             // once in a summary line above the channel.
             if (!wideColumns)
             {
-                string summary = hydraulics.UsesFixedRate
+                string summary = hydraulics.DistributesFlow
                     ? string.Format(DisplayCulture, Strings.abf(), outletCount, rate)
                     : string.Format(DisplayCulture, Strings.abF(), rate, outletCount);
                 if (hasLength)
@@ -692,8 +692,8 @@ namespace Hydraulics
                 DrawArrow(target, outletX, riserTop + 14, outletX, mainY - mainWidth / 2.0 - 14, WaterBrush(), 1.6, 7);
                 // Emitters may hold fewer entries than outlets. Missing ones get a prefix plus a
                 // 1-based number and fall back to the zone's per-outlet flow.
-                string emitterName = outletIndex < zone.Emitters.Count ? zone.Emitters[outletIndex].Name : Strings.aaH() + (outletIndex + 1).ToString(Strings.Fq());
-                double emitterFlow = outletIndex < zone.Emitters.Count ? zone.Emitters[outletIndex].Flow : zone.FlowPerOutlet;
+                string emitterName = outletIndex < zone.Emitters.Count ? zone.Emitters[outletIndex].Label : Strings.aaH() + (outletIndex + 1).ToString(Strings.Fq());
+                double emitterFlow = outletIndex < zone.Emitters.Count ? zone.Emitters[outletIndex].ApplicationRate : zone.FlowPerOutlet;
                 // Tags alternate between two heights 56 px apart, so tags for neighbouring outlets
                 // do not overlap.
                 double tagY = riserTop + 40.0 + (n % 2) * 56;
@@ -878,7 +878,7 @@ namespace Hydraulics
                 string.Format(DisplayCulture, Strings.abq(), zone.MinOutlets),
                 zone.UsesEmitters ? string.Format(DisplayCulture, Strings.abr(), zone.SpacedOutlets) : Strings.abR(),
                 string.Format(DisplayCulture, Strings.abS(), zone.OutletCount, zone.Classification == Strings.aac() ? Strings.abT() : (zone.Classification == Strings.aaD() ? Strings.aaD() : Strings.abs())),
-                string.Format(DisplayCulture, Strings.abt(), hydraulics.Rate, hydraulics.UsesFixedRate ? Strings.abu() : Strings.abU()),
+                string.Format(DisplayCulture, Strings.abt(), hydraulics.Rate, hydraulics.DistributesFlow ? Strings.abu() : Strings.abU()),
                 string.Format(DisplayCulture, Strings.abV(), zone.HeadLoss, zone.Pressure),
                 string.Format(DisplayCulture, Strings.abv(), isCircular ? string.Format(DisplayCulture, Strings.abw(), hydraulics.Diameter) : string.Format(DisplayCulture, Strings.abW(), hydraulics.Velocity, hydraulics.Friction)),
             };
@@ -1131,7 +1131,7 @@ namespace Hydraulics
             {
                 Stroke = inflowBrush,
                 StrokeThickness = 2.4,
-                Data = Geometry.Parse(string.Format(System.Globalization.CultureInfo.InvariantCulture, Strings.aCG(), tankX + 6, inflowY, tankX + 26, tankX + 30, inflowY + 36)),
+                Data = System.Windows.Media.Geometry.Parse(string.Format(System.Globalization.CultureInfo.InvariantCulture, Strings.aCG(), tankX + 6, inflowY, tankX + 26, tankX + 30, inflowY + 36)),
             });
             DrawArrow(target, tankX + 30, inflowY + 30, tankX + 30, inflowY + 44, inflowBrush, 2.4, 9);
             AddText(target, 170, inflowY - 34, string.Format(DisplayCulture, Strings.aCg(), row.Requirement), 12, inflowBrush, true);
@@ -1169,7 +1169,7 @@ namespace Hydraulics
                 {
                     Stroke = overflowBrush,
                     StrokeThickness = 2.4,
-                    Data = Geometry.Parse(string.Format(System.Globalization.CultureInfo.InvariantCulture, Strings.aCG(), 1060, overflowY, 1080, 1084, overflowY + 30)),
+                    Data = System.Windows.Media.Geometry.Parse(string.Format(System.Globalization.CultureInfo.InvariantCulture, Strings.aCG(), 1060, overflowY, 1080, 1084, overflowY + 30)),
                 });
             }
 

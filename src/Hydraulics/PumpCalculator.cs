@@ -14,7 +14,7 @@ namespace Hydraulics {
 		internal static SizingResult CalculatePump(double flowPerHour, double head, double efficiency, double secondaryEfficiency) {
 			LicenseScope.ValidateEnvironment();
 			LicenseManager.EnsureLicensed();
-			if (KeyStore.HasPrimaryKeys()) {
+			if (KeyStore.HasPrimaryKeys) {
 				License license = LicenseManager.GetActiveLicense();
 				// The licence stays valid for 60 seconds past its expiry. The hardware id must
 				// match the fingerprint exactly after trimming and lower-casing, with a fallback
@@ -62,13 +62,13 @@ namespace Hydraulics {
 
 		internal static HydraulicAnalysis CalculateSystem(PipeSettings settings, double flowPerHour, DataExtent primary, DataExtent secondary) {
 			if (flowPerHour > 0.0)
-				settings.TotalVolume = flowPerHour * settings.DurationHours;
+				settings.DefaultDiameter = flowPerHour * settings.MaxVelocity;
 			HydraulicAnalysis analysis = new HydraulicAnalysis(settings, Strings.PumpAnalysisName()) {
 				IsFlagged = true
 			};
-			analysis.FlowPerHour = flowPerHour > 0.0 ? flowPerHour : settings.TotalVolume / settings.DurationHours;
+			analysis.FlowPerHour = flowPerHour > 0.0 ? flowPerHour : settings.DefaultDiameter / settings.MaxVelocity;
 			analysis.FlowPerSecond = analysis.FlowPerHour / 3600.0;
-			analysis.DurationDays = settings.DurationHours / 24.0;
+			analysis.DurationDays = settings.MaxVelocity / 24.0;
 			// Example: 0.01 per second over 24 hours (1 day) gives 1.3*0.1*1*1000 = 130 mm ideal
 			// and 1.2*0.1*1000 = 120 mm minimum.
 			analysis.IdealDiameterMm = 1.3 * Math.Sqrt(analysis.FlowPerSecond) * Math.Pow(analysis.DurationDays, 0.25) * 1000.0;
@@ -76,18 +76,18 @@ namespace Hydraulics {
 			analysis.NominalDiameter = HydraulicAnalysis.RoundUpToStandardSize(analysis.MinDiameterMm);
 
 			// Windows and rebates below are still assigned when the primary branch is skipped.
-			if (!settings.PrimaryDisabled)
+			if (!settings.CheckVelocity)
 				ApplyBranch(analysis, analysis.PrimaryBranch, primary, Strings.PrimaryBranchLabel());
 			ApplyBranch(analysis, analysis.SecondaryBranch, secondary, Strings.SecondaryBranchLabel());
-			analysis.PrimaryBranch.WindowStart = settings.PrimaryWindowStart;
-			analysis.PrimaryBranch.WindowEnd = settings.PrimaryWindowEnd;
-			analysis.SecondaryBranch.WindowStart = settings.SecondaryWindowStart;
-			analysis.SecondaryBranch.WindowEnd = settings.SecondaryWindowEnd;
+			analysis.PrimaryBranch.WindowStart = settings.MinVelocityLimit;
+			analysis.PrimaryBranch.WindowEnd = settings.MaxVelocityLimit;
+			analysis.SecondaryBranch.WindowStart = settings.MinPressure;
+			analysis.SecondaryBranch.WindowEnd = settings.RecommendedPressure;
 			analysis.SecondaryBranch.Rebate = analysis.SecondaryBranch.Allowance;
-			analysis.PrimaryBranch.Rebate = settings.InvertPrimary ? -analysis.PrimaryBranch.Allowance : analysis.PrimaryBranch.Allowance;
+			analysis.PrimaryBranch.Rebate = settings.IncludeLocalLosses ? -analysis.PrimaryBranch.Allowance : analysis.PrimaryBranch.Allowance;
 			analysis.SupplyNote = Strings.SupplyNoteText();
 			analysis.PressureNote = Strings.PressureNoteText();
-			analysis.PressureMessage = (settings.PrimaryDisabled ? Strings.PressureMessagePrefix() : Strings.FallbackText()) + Strings.PressureMessageText();
+			analysis.PressureMessage = (settings.CheckVelocity ? Strings.PressureMessagePrefix() : Strings.FallbackText()) + Strings.PressureMessageText();
 			// The store is only loaded when some branch has items.
 			analysis.CalculationVersion = primary != null && primary.Items.Count > 0 || secondary != null && secondary.Items.Count > 0 ? Strings.VersionPrefix() + GetStoreName() + Strings.VersionSuffix() : Strings.DefaultVersionText();
 			// This runs after every branch field, window and rebate has been set.
@@ -138,7 +138,7 @@ namespace Hydraulics {
 			if (store != null || storeError != null)
 				return store;
 			try {
-				store = new ReportBuilder(null, SettingsStore.Load().GetValues(), Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), false);
+				store = new ReportBuilder(null, Catalog.SettingsStore.Load().GetValues(), Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), false);
 			} catch (Exception ex) {
 				storeError = ex.Message;
 			}

@@ -75,7 +75,7 @@ internal sealed class PumpSelectionForm : Form
     /// </summary>
     public bool Accepted { get; private set; }
 
-    private static string SettingsPath => PipeSettings.B(Strings.fN());
+    private static string SettingsPath => PipeSettings.GetDataFilePath(Strings.fN());
 
     /// <summary>
     /// Pairs by index with CamposTexto: key k is saved from and loaded into text box k. Both arrays
@@ -299,7 +299,7 @@ internal sealed class PumpSelectionForm : Form
             Title = Strings.GQ(),
             Subtitle = Strings.Gq(),
             Footer = _analise != null
-                ? Strings.DQ() + _analise.ProjectTitle + Strings.Dq() + _analise.Settings.elr
+                ? Strings.DQ() + _analise.ProjectTitle + Strings.Dq() + _analise.Settings.DefaultSystemName
                 : Strings.GR()
         };
         tabelaDireita.Controls.Add(status, 0, 0);

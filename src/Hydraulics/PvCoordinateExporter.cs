@@ -184,7 +184,7 @@ namespace Hydraulics
             // null document.
             LicenseScope.ValidateEnvironment();
             LicenseManager.EnsureLicensed();
-            if (KeyStore.HasPrimaryKeys())
+            if (KeyStore.HasPrimaryKeys)
             {
                 var blocoO = LicenseManager.GetActiveLicense();
                 // Rejected when the active license is missing or unverified, expired by more than
@@ -296,6 +296,12 @@ namespace Hydraulics
             {
             }
             return string.Empty;
+        }
+
+        // Descricao do elemento: familia e tipo
+        private static string ReadDescription(FamilyInstance fi)
+        {
+            try { return fi.Symbol.FamilyName + ": " + fi.Symbol.Name; } catch { return string.Empty; }
         }
 
         // Valor de um parametro que pode ser texto ou numero

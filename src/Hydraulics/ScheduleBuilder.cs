@@ -141,8 +141,8 @@ namespace Hydraulics
             Linha(Resources.Strings.MK(), Formatar(cab.BasePrice, 2), Formatar(bar.BasePrice, 2), Formatar(cab.BasePrice + bar.BasePrice, 2), Resources.Strings.Df());
             Linha(Resources.Strings.Ph(), Formatar(cab.ExtraCharges(), 2), Formatar(bar.ExtraCharges(), 2), Formatar(cab.ExtraCharges() + bar.ExtraCharges(), 2), Resources.Strings.Df());
             Linha(Resources.Strings.nX(), Formatar(cab.Subtotal(), 2), Formatar(bar.Subtotal(), 2), Formatar(cab.Subtotal() + bar.Subtotal(), 2), Resources.Strings.Df());
-            Secao(Resources.Strings.PI() + m.E());
-            if (m.a())
+            Secao(Resources.Strings.PI() + m.ParameterSummary);
+            if (m.IsDarcyWeisbach)
             {
                 // Branch cells are filled only for a branch with a positive Discount. Otherwise
                 // they become the placeholder.
@@ -160,52 +160,52 @@ namespace Hydraulics
             Linha(Resources.Strings.PL(), Formatar(cab.QuantitySubtotal(), 2), Formatar(bar.QuantitySubtotal(), 2), Formatar(cab.QuantitySubtotal() + bar.QuantitySubtotal(), 2), Resources.Strings.Df());
 
             Secao(Resources.Strings.Pl());
-            Linha(Resources.Strings.PM() + (m.elx ? Resources.Strings.PN() : m.ely ? Resources.Strings.Pm() : Resources.Strings.q()), Formatar(cab.Rebate, 2), Formatar(bar.Rebate, 2), Formatar(cab.Rebate + bar.Rebate, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.PM() + (m.IncludeLocalLosses ? Resources.Strings.PN() : m.CheckVelocity ? Resources.Strings.Pm() : Resources.Strings.q()), Formatar(cab.Rebate, 2), Formatar(bar.Rebate, 2), Formatar(cab.Rebate + bar.Rebate, 2), Resources.Strings.Df());
             // A positive J switches on the suffix on the label, the second branch value and the
             // reference cell. PressureMessage is always written.
-            Linha(Resources.Strings.Pn() + (r.J > 0.0 ? Resources.Strings.PO() : Resources.Strings.q()), Resources.Strings.q(), r.J > 0.0 ? Formatar(r.J, 2) : Resources.Strings.q(), r.PressureMessage, r.J > 0.0 ? Resources.Strings.Df() : Resources.Strings.q());
+            Linha(Resources.Strings.Pn() + (r.MinimumLoss > 0.0 ? Resources.Strings.PO() : Resources.Strings.q()), Resources.Strings.q(), r.MinimumLoss > 0.0 ? Formatar(r.MinimumLoss, 2) : Resources.Strings.q(), r.PressureMessage, r.MinimumLoss > 0.0 ? Resources.Strings.Df() : Resources.Strings.q());
             Linha(Resources.Strings.Po(), Formatar(cab.GrandTotal(), 2), Formatar(bar.GrandTotal(), 2), Formatar(r.TotalHeadLoss, 2), Resources.Strings.Df());
             Linha(Resources.Strings.PP(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.TotalHeadLoss, 2), Resources.Strings.Df(), true);
 
             Secao(Resources.Strings.Pp());
             Linha(Resources.Strings.PQ(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.PowerHorsepower, 2), Resources.Strings.EQ());
             Linha(Resources.Strings.PQ(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.PowerWatts, 2), Resources.Strings.Nu());
-            Linha(Resources.Strings.Pq() + Formatar(m.elu, 2) + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.LossPerLength, 2), Resources.Strings.EQ());
-            Linha(Resources.Strings.Pq() + Formatar(m.elu, 2) + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.PressureLossPerLength, 2), Resources.Strings.Nu());
-            Linha(Resources.Strings.PR() + Formatar(m.elv, 2) + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.HorsepowerPerSection, 2), Resources.Strings.EQ(), true);
-            Linha(Resources.Strings.PR() + Formatar(m.elv, 2) + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.WattsPerSection, 2), Resources.Strings.Nu(), true);
+            Linha(Resources.Strings.Pq() + Formatar(m.MinVelocity, 2) + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.LossPerLength, 2), Resources.Strings.EQ());
+            Linha(Resources.Strings.Pq() + Formatar(m.MinVelocity, 2) + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.PressureLossPerLength, 2), Resources.Strings.Nu());
+            Linha(Resources.Strings.PR() + Formatar(m.PumpEfficiency, 2) + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.HorsepowerPerSection, 2), Resources.Strings.EQ(), true);
+            Linha(Resources.Strings.PR() + Formatar(m.PumpEfficiency, 2) + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.WattsPerSection, 2), Resources.Strings.Nu(), true);
 
             Secao(Resources.Strings.kS());
-            Linha(Resources.Strings.Pr() + Formatar(m.emb, 0) + Resources.Strings.cg(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.AtmosphericPressure, 2), Resources.Strings.PS());
-            Linha(Resources.Strings.Ps() + Formatar(m.emc, 1) + Resources.Strings.Kp(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.VaporPressure, 2), Resources.Strings.PS());
+            Linha(Resources.Strings.Pr() + Formatar(m.AtmosphericPressure, 0) + Resources.Strings.cg(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.AtmosphericPressure, 2), Resources.Strings.PS());
+            Linha(Resources.Strings.Ps() + Formatar(m.AmbientTemperature, 1) + Resources.Strings.Kp(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.VaporPressure, 2), Resources.Strings.PS());
             Linha(Resources.Strings.PT(), Formatar(r.StaticHeadAdjustment, 2), Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.Df());
             Linha(Resources.Strings.Pt(), Formatar(cab.QuantitySubtotal(), 2), Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.Df());
             Linha(Resources.Strings.nm(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.NetPressure, 2), Resources.Strings.Df());
-            Linha(Resources.Strings.Mi(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.ema, 2), Resources.Strings.Df());
-            Linha(Resources.Strings.MJ(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.emd, 2), Resources.Strings.Df());
-            Linha(Resources.Strings.Ol(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.ema + m.emd, 2), Resources.Strings.Df());
-            Linha(Resources.Strings.PU(), Resources.Strings.q(), Resources.Strings.q(), m.ely ? Resources.Strings.jq() : r.HasPressureShortfall() ? Resources.Strings.FN() : Resources.Strings.jQ(), Resources.Strings.q(), true).Background = r.HasPressureShortfall() ? vermeOk : vermeMal;
+            Linha(Resources.Strings.Mi(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.SafetyFactor, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.MJ(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.SuctionHeight, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.Ol(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.SafetyFactor + m.SuctionHeight, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.PU(), Resources.Strings.q(), Resources.Strings.q(), m.CheckVelocity ? Resources.Strings.jq() : r.HasPressureShortfall() ? Resources.Strings.FN() : Resources.Strings.jQ(), Resources.Strings.q(), true).Background = r.HasPressureShortfall() ? vermeOk : vermeMal;
 
             Secao(Resources.Strings.Pu());
             Linha(Resources.Strings.CO(), Resources.Strings.q(), Resources.Strings.q(), nomeDimensionamento, Resources.Strings.q());
-            Linha(Resources.Strings.ki(), Resources.Strings.q(), Resources.Strings.q(), m.c() + (m.a() ? Resources.Strings.PV() : Resources.Strings.q()), Resources.Strings.q());
-            if (m.a())
+            Linha(Resources.Strings.ki(), Resources.Strings.q(), Resources.Strings.q(), m.MethodName + (m.IsDarcyWeisbach ? Resources.Strings.PV() : Resources.Strings.q()), Resources.Strings.q());
+            if (m.IsDarcyWeisbach)
             {
-                Linha(Resources.Strings.Pv() + m.b() + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), m.elo.ToString(Resources.Strings.jx(), Cultura), Resources.Strings.ly());
-                Linha(Resources.Strings.PW() + Formatar(m.elp, 1) + Resources.Strings.Kp(), Resources.Strings.q(), Resources.Strings.q(), m.B().ToString(Resources.Strings.JT(), Cultura), Resources.Strings.Pw());
+                Linha(Resources.Strings.Pv() + m.MaterialName + Resources.Strings.dt(), Resources.Strings.q(), Resources.Strings.q(), m.Roughness.ToString(Resources.Strings.jx(), Cultura), Resources.Strings.ly());
+                Linha(Resources.Strings.PW() + Formatar(m.WaterTemperature, 1) + Resources.Strings.Kp(), Resources.Strings.q(), Resources.Strings.q(), m.KinematicViscosity.ToString(Resources.Strings.JT(), Cultura), Resources.Strings.Pw());
             }
-            else if (m.A())
+            else if (m.IsHazenWilliams)
             {
-                Linha(Resources.Strings.PX(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.elj, 0), Resources.Strings.q());
-                Linha(Resources.Strings.Px(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.elk, 3) + Resources.Strings.gL() + Formatar(m.elm, 3) + Resources.Strings.gL() + Formatar(m.ell, 2), Resources.Strings.q());
+                Linha(Resources.Strings.PX(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.HazenWilliamsC, 0), Resources.Strings.q());
+                Linha(Resources.Strings.Px(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.HazenWilliamsK, 3) + Resources.Strings.gL() + Formatar(m.HazenWilliamsFlowExponent, 3) + Resources.Strings.gL() + Formatar(m.HazenWilliamsDiameterExponent, 2), Resources.Strings.q());
             }
             else
             {
-                Linha(Resources.Strings.PY(), Resources.Strings.q(), Resources.Strings.q(), m.elw ? Resources.Strings.Kn() : Resources.Strings.KN(), Resources.Strings.q());
+                Linha(Resources.Strings.PY(), Resources.Strings.q(), Resources.Strings.q(), m.UsePlasticPipe ? Resources.Strings.Kn() : Resources.Strings.KN(), Resources.Strings.q());
             }
-            Linha(Resources.Strings.Py(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.els, 2) + Resources.Strings.ni() + Formatar(m.elt, 1) + Resources.Strings.Gi(), Resources.Strings.q());
-            Linha(Resources.Strings.PZ(), Resources.Strings.q(), Resources.Strings.q(), m.elx ? Resources.Strings.JD() : Resources.Strings.Jc(), Resources.Strings.q());
-            Linha(Resources.Strings.Pz(), Resources.Strings.q(), Resources.Strings.q(), m.ely ? Resources.Strings.JD() : Resources.Strings.Jc(), Resources.Strings.q());
+            Linha(Resources.Strings.Py(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.DefaultDiameter, 2) + Resources.Strings.ni() + Formatar(m.MaxVelocity, 1) + Resources.Strings.Gi(), Resources.Strings.q());
+            Linha(Resources.Strings.PZ(), Resources.Strings.q(), Resources.Strings.q(), m.IncludeLocalLosses ? Resources.Strings.JD() : Resources.Strings.Jc(), Resources.Strings.q());
+            Linha(Resources.Strings.Pz(), Resources.Strings.q(), Resources.Strings.q(), m.CheckVelocity ? Resources.Strings.JD() : Resources.Strings.Jc(), Resources.Strings.q());
             Linha(Resources.Strings.pA(), Resources.Strings.q(), Resources.Strings.q(), r.CreatedAt.ToString(Resources.Strings.iS()), Resources.Strings.q());
             return lista;
 
@@ -369,6 +369,34 @@ namespace Hydraulics
                     return false;
                 }
             });
+        }
+
+        /// <summary>
+        /// Categoria da tabela nova: a dos tubos do recalque.
+        /// </summary>
+        private Category A()
+        {
+            return Category.GetCategory(documento, BuiltInCategory.OST_PipeCurves);
+        }
+
+        /// <summary>
+        /// Poe na definicao o campo de comentarios, pelo qual GarantirFiltroPorPrimeiraColuna
+        /// filtra o corpo da tabela, quando ela ainda nao tem esse campo nem o de marca.
+        /// </summary>
+        private void A(ScheduleDefinition definicao)
+        {
+            if (ObterPrimeiroCampoRtul(definicao) != null)
+            {
+                return;
+            }
+            try
+            {
+                definicao.AddField(ScheduleFieldType.Instance, new ElementId(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS));
+            }
+            catch (Exception ex)
+            {
+                Log.Add(ex.Message);
+            }
         }
 
         private ScheduleField ObterPrimeiroCampoRtul(ScheduleDefinition definicao)

@@ -30,7 +30,7 @@ namespace Hydraulics
           double defaultIdMm,
           bool defaultIsV)
         {
-            typeOptions = ReportBuilder.TypeOptions;
+            typeOptions = ReportBuilder.TermLabelPairs;
             this.AutoScaleDimensions = new SizeF(96f, 96f);
             this.AutoScaleMode = AutoScaleMode.Dpi;
             this.Font = new Font(Strings.FontName(), 9f);

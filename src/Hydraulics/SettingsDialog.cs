@@ -54,7 +54,7 @@ namespace Hydraulics
         private readonly PipeSettings initialSettings;
 
         /// <summary>
-        /// Null until an OK close passes validation. It is rebuilt from PipeSettings.J() on every
+        /// Null until an OK close passes validation. It is rebuilt from PipeSettings.Load() on every
         /// attempt, so nothing carries over from a rejected one.
         /// </summary>
         public PipeSettings CurrentSettings { get; private set; }
@@ -103,17 +103,17 @@ namespace Hydraulics
                 Location = new Point(466, y),
                 Width = 110,
                 DropDownStyle = ComboBoxStyle.DropDown,
-                Text = initialSettings.elr
+                Text = initialSettings.DefaultSystemName
             };
             if (layoutNames != null) foreach (string layoutName in layoutNames) layoutCombo.Items.Add(layoutName);
             // A blank stored layout name is shown as "Traçado 1".
-            layoutCombo.Text = string.IsNullOrWhiteSpace(initialSettings.elr) ? "Traçado 1" : initialSettings.elr;
+            layoutCombo.Text = string.IsNullOrWhiteSpace(initialSettings.DefaultSystemName) ? "Traçado 1" : initialSettings.DefaultSystemName;
             layoutCombo.DropDownWidth = 220;
             tabPranchas.Controls.Add(layoutCombo);
             y += 36;
 
-            AddNumericField(tabPranchas, ref y, "Vazão de projeto (L/s):", initialSettings.els, 0, 1000000, true, v => CurrentSettings.els = v);
-            AddNumericField(tabPranchas, ref y, "Turnos de rega (h/dia):", initialSettings.elt, 0, 24, true, v => CurrentSettings.elt = v);
+            AddNumericField(tabPranchas, ref y, "Vazão de projeto (L/s):", initialSettings.DefaultDiameter, 0, 1000000, true, v => CurrentSettings.DefaultDiameter = v);
+            AddNumericField(tabPranchas, ref y, "Turnos de rega (h/dia):", initialSettings.MaxVelocity, 0, 24, true, v => CurrentSettings.MaxVelocity = v);
 
             flowLabel = new Label
             {
@@ -124,15 +124,15 @@ namespace Hydraulics
             tabPranchas.Controls.Add(flowLabel);
             y += 30;
 
-            AddNumericField(tabPranchas, ref y, "DN máximo (mm):", initialSettings.elu, 0, 1, true, v => CurrentSettings.elu = v);
-            AddNumericField(tabPranchas, ref y, "Coeficiente de arraste:", initialSettings.elv, 0, 1, true, v => CurrentSettings.elv = v);
+            AddNumericField(tabPranchas, ref y, "DN máximo (mm):", initialSettings.MinVelocity, 0, 1, true, v => CurrentSettings.MinVelocity = v);
+            AddNumericField(tabPranchas, ref y, "Coeficiente de arraste:", initialSettings.PumpEfficiency, 0, 1, true, v => CurrentSettings.PumpEfficiency = v);
 
             routeStreetsCheck = new CheckBox
             {
                 Text = "Roteirizar linhas de distribuição nas quadras (ruas)",
                 Location = new Point(16, y + 4),
                 AutoSize = true,
-                Checked = initialSettings.elx
+                Checked = initialSettings.IncludeLocalLosses
             };
             tabPranchas.Controls.Add(routeStreetsCheck);
             y += 28;
@@ -142,7 +142,7 @@ namespace Hydraulics
                 Text = "Enterrar todas as linhas (ignora os blocos de curva)",
                 Location = new Point(16, y + 4),
                 AutoSize = true,
-                Checked = initialSettings.ely
+                Checked = initialSettings.CheckVelocity
             };
             tabPranchas.Controls.Add(buryAllCheck);
             y += 28;
@@ -166,14 +166,14 @@ namespace Hydraulics
                 Text = "Blocos simples (equivalentes de comprimento)",
                 Location = new Point(14, 20),
                 AutoSize = true,
-                Checked = !initialSettings.emz
+                Checked = !initialSettings.VerboseLog
             };
             detailedSketchRadio = new RadioButton
             {
                 Text = "Croqui detalhado (acessórios em drawing-list com blocos 1:1)",
                 Location = new Point(14, 44),
                 AutoSize = true,
-                Checked = initialSettings.emz
+                Checked = initialSettings.VerboseLog
             };
             bloco.Controls.Add(simpleBlocksRadio);
             bloco.Controls.Add(detailedSketchRadio);
@@ -191,21 +191,21 @@ namespace Hydraulics
                 Text = "Fair-Whipple-Hsiao",
                 Location = new Point(14, 20),
                 AutoSize = true,
-                Checked = initialSettings.eli == MetodoPerda.FairWhippleHsiao
+                Checked = initialSettings.LossMethod == MetodoPerda.FairWhippleHsiao
             };
             hazenWilliamsRadio = new RadioButton
             {
                 Text = "Hazen-Williams (C = 150)",
                 Location = new Point(190, 20),
                 AutoSize = true,
-                Checked = initialSettings.A()
+                Checked = initialSettings.IsHazenWilliams
             };
             darcyWeisbachRadio = new RadioButton
             {
                 Text = "Darcy-Weisbach / Colebrook-White",
                 Location = new Point(340, 20),
                 AutoSize = true,
-                Checked = initialSettings.a()
+                Checked = initialSettings.IsDarcyWeisbach
             };
             metodo.Controls.AddRange(new Control[] { fairWhippleRadio, hazenWilliamsRadio, darcyWeisbachRadio });
             tabPranchas.Controls.Add(metodo);
@@ -229,14 +229,14 @@ namespace Hydraulics
                 Text = "Ferro fundido / aço / PVC / cimento amianto (com correção de parede)",
                 Location = new Point(14, 22),
                 AutoSize = true,
-                Checked = !initialSettings.elw
+                Checked = !initialSettings.UsePlasticPipe
             };
             carbonSteelRadio = new RadioButton
             {
                 Text = "Aço carbono (correção de parede omitida)",
                 Location = new Point(250, 22),
                 AutoSize = true,
-                Checked = initialSettings.elw
+                Checked = initialSettings.UsePlasticPipe
             };
             fwRug.Controls.Add(wallCorrectionRadio);
             fwRug.Controls.Add(carbonSteelRadio);
@@ -251,7 +251,7 @@ namespace Hydraulics
             };
             hazenWilliamsPanel = hwp;
             int yy = 0;
-            AddNumericField(hwp, ref yy, "Coeficiente C de Hazen-Williams:", initialSettings.elj, 0, 1000, true, v => CurrentSettings.elj = v);
+            AddNumericField(hwp, ref yy, "Coeficiente C de Hazen-Williams:", initialSettings.HazenWilliamsC, 0, 1000, true, v => CurrentSettings.HazenWilliamsC = v);
             // Works only because AddNumericField appends its box as the last list entry.
             TextBox hwBox = numericFields[numericFields.Count - 1].control;
             hwp.Controls.Add(new Label
@@ -303,11 +303,11 @@ namespace Hydraulics
             materialCombo.Items.Add("Personalizado...");
             dw.Controls.Add(materialCombo);
             yyy += 32;
-            AddNumericField(dw, ref yyy, "Rugosidade absoluta (mm):", initialSettings.elo, 0, 10, false, v => CurrentSettings.elo = v);
+            AddNumericField(dw, ref yyy, "Rugosidade absoluta (mm):", initialSettings.Roughness, 0, 10, false, v => CurrentSettings.Roughness = v);
             // Keeps a reference to the box just appended by AddNumericField, the same way as for
             // the Hazen-Williams box.
             roughnessBox = numericFields[numericFields.Count - 1].control;
-            AddNumericField(dw, ref yyy, "Temperatura da água (°C):", initialSettings.elp, 0, 100, false, v => CurrentSettings.elp = v);
+            AddNumericField(dw, ref yyy, "Temperatura da água (°C):", initialSettings.WaterTemperature, 0, 100, false, v => CurrentSettings.WaterTemperature = v);
             temperatureBox = numericFields[numericFields.Count - 1].control;
             materialInfoLabel = new Label
             {
@@ -321,9 +321,9 @@ namespace Hydraulics
             // The stored material index is restored only if it is in range and its table roughness
             // matches the stored roughness within 1e-12. Otherwise the appended "Personalizado..."
             // entry is selected, since it sits right after the materials at index Length.
-            int materialIndex = initialSettings.eln >= 0 && initialSettings.eln < HydraulicCalculator.PipeMaterials.Length
-                && Math.Abs(HydraulicCalculator.PipeMaterials[initialSettings.eln].Roughness - initialSettings.elo) < 1e-12
-                ? initialSettings.eln : HydraulicCalculator.PipeMaterials.Length;
+            int materialIndex = initialSettings.MaterialIndex >= 0 && initialSettings.MaterialIndex < HydraulicCalculator.PipeMaterials.Length
+                && Math.Abs(HydraulicCalculator.PipeMaterials[initialSettings.MaterialIndex].Roughness - initialSettings.Roughness) < 1e-12
+                ? initialSettings.MaterialIndex : HydraulicCalculator.PipeMaterials.Length;
             materialCombo.SelectedIndex = materialIndex;
             // Handlers are attached after the initial selection, so setting SelectedIndex during
             // construction does not rewrite the roughness box. UpdateMaterialInfo is then called
@@ -337,10 +337,10 @@ namespace Hydraulics
             TabPage tabVel = CreateTab("Velocidade máxima");
 
             y = 16;
-            AddNumericField(tabVel, ref y, "Ferro fundido (m/s):", initialSettings.ema, 0, 100, false, v => CurrentSettings.ema = v);
-            AddNumericField(tabVel, ref y, "Aço zincado / aço sch 40 (m/s):", initialSettings.emd, 0, 100, false, v => CurrentSettings.emd = v);
-            AddNumericField(tabVel, ref y, "PVC / PEAD - temperatura de referência (°C):", initialSettings.emb, -500, 9000, false, v => CurrentSettings.emb = v);
-            AddNumericField(tabVel, ref y, "Cimento amianto (m/s):", initialSettings.emc, 0, 100, false, v => CurrentSettings.emc = v);
+            AddNumericField(tabVel, ref y, "Ferro fundido (m/s):", initialSettings.SafetyFactor, 0, 100, false, v => CurrentSettings.SafetyFactor = v);
+            AddNumericField(tabVel, ref y, "Aço zincado / aço sch 40 (m/s):", initialSettings.SuctionHeight, 0, 100, false, v => CurrentSettings.SuctionHeight = v);
+            AddNumericField(tabVel, ref y, "PVC / PEAD - temperatura de referência (°C):", initialSettings.AtmosphericPressure, -500, 9000, false, v => CurrentSettings.AtmosphericPressure = v);
+            AddNumericField(tabVel, ref y, "Cimento amianto (m/s):", initialSettings.AmbientTemperature, 0, 100, false, v => CurrentSettings.AmbientTemperature = v);
 
             tabVel.Controls.Add(new Label
             {
@@ -368,21 +368,21 @@ namespace Hydraulics
                 Text = "Sistema inteiro de recalque (uma bomba, do escoamento do poço à ETA)",
                 Location = new Point(14, 22),
                 AutoSize = true,
-                Checked = initialSettings.emo
+                Checked = initialSettings.ShowFlowLabels
             };
             jumpAtStartCheck = new CheckBox
             {
                 Text = "Ressalto no ponto inicial (um trecho depois do ressalto é permitido)",
                 Location = new Point(34, 46),
                 AutoSize = true,
-                Checked = initialSettings.emp
+                Checked = initialSettings.ShowPressureLabels
             };
             separateJumpRadio = new RadioButton
             {
                 Text = "Ressalto em ponto própria (trechos de ressalto sem bomba, vazão adicional em todas as bombas)",
                 Location = new Point(14, 76),
                 AutoSize = true,
-                Checked = !initialSettings.emo
+                Checked = !initialSettings.ShowFlowLabels
             };
             tipo.Controls.Add(wholeSystemRadio);
             tipo.Controls.Add(jumpAtStartCheck);
@@ -390,8 +390,8 @@ namespace Hydraulics
             tabExtras.Controls.Add(tipo);
 
             y = 136;
-            setCodeBox = AddTextField(tabExtras, ref y, "Sigla do conjunto de pranchas (texto):", initialSettings.emq);
-            pumpStandardBox = AddTextField(tabExtras, ref y, "Norma de instalação da bomba:", initialSettings.emr);
+            setCodeBox = AddTextField(tabExtras, ref y, "Sigla do conjunto de pranchas (texto):", initialSettings.FlowLabelFormat);
+            pumpStandardBox = AddTextField(tabExtras, ref y, "Norma de instalação da bomba:", initialSettings.PressureLabelFormat);
 
             GroupBox cor = new GroupBox
             {
@@ -404,14 +404,14 @@ namespace Hydraulics
                 Text = "Coeficiente Camargo correlacionado com a rugosidade absoluta (fora do intervalo -> constante)",
                 Location = new Point(14, 22),
                 AutoSize = true,
-                Checked = initialSettings.emt
+                Checked = initialSettings.ShowDiameterLabels
             };
             constantCoefficientRadio = new RadioButton
             {
                 Text = "Cálculo comercial constante em 1,30",
                 Location = new Point(14, 48),
                 AutoSize = true,
-                Checked = !initialSettings.emt
+                Checked = !initialSettings.ShowDiameterLabels
             };
             cor.Controls.Add(camargoRadio);
             cor.Controls.Add(constantCoefficientRadio);
@@ -422,7 +422,7 @@ namespace Hydraulics
                 Text = "Não incluir o edifício da bomba",
                 Location = new Point(16, y + 96),
                 AutoSize = true,
-                Checked = initialSettings.ems
+                Checked = initialSettings.ShowVelocityLabels
             };
             tabExtras.Controls.Add(excludePumpBuildingCheck);
 
@@ -443,10 +443,10 @@ namespace Hydraulics
                 AutoSize = true,
                 Font = new Font(Font, FontStyle.Bold)
             });
-            AddNumericRow(paw, 40, "Preço fixo (R$/ano/1.000 m³/ano):", new[] { initialSettings.eme, initialSettings.emf, initialSettings.emg },
-              new Action<double>[] { v => CurrentSettings.eme = v, v => CurrentSettings.emf = v, v => CurrentSettings.emg = v });
-            AddNumericRow(paw, 72, "Custo por m (R$/ano/m):", new[] { initialSettings.emh, initialSettings.emi, initialSettings.emj },
-              new Action<double>[] { v => CurrentSettings.emh = v, v => CurrentSettings.emi = v, v => CurrentSettings.emj = v });
+            AddNumericRow(paw, 40, "Preço fixo (R$/ano/1.000 m³/ano):", new[] { initialSettings.FwhPlasticCoefficient, initialSettings.FwhPlasticFlowExponent, initialSettings.FwhPlasticDiameterExponent },
+              new Action<double>[] { v => CurrentSettings.FwhPlasticCoefficient = v, v => CurrentSettings.FwhPlasticFlowExponent = v, v => CurrentSettings.FwhPlasticDiameterExponent = v });
+            AddNumericRow(paw, 72, "Custo por m (R$/ano/m):", new[] { initialSettings.FwhSteelCoefficient, initialSettings.FwhSteelFlowExponent, initialSettings.FwhSteelDiameterExponent },
+              new Action<double>[] { v => CurrentSettings.FwhSteelCoefficient = v, v => CurrentSettings.FwhSteelFlowExponent = v, v => CurrentSettings.FwhSteelDiameterExponent = v });
             tabInsumos.Controls.Add(paw);
 
             Panel pawOperating = new Panel { Location = new Point(0, 0), Size = new Size(596, 118) };
@@ -458,8 +458,8 @@ namespace Hydraulics
                 AutoSize = true,
                 Font = new Font(Font, FontStyle.Bold)
             });
-            AddNumericRow(pawOperating, 40, "Preço operacional por custo operacional (R$/ano/%):", new[] { initialSettings.elk, initialSettings.elm, initialSettings.ell },
-              new Action<double>[] { v => CurrentSettings.elk = v, v => CurrentSettings.elm = v, v => CurrentSettings.ell = v });
+            AddNumericRow(pawOperating, 40, "Preço operacional por custo operacional (R$/ano/%):", new[] { initialSettings.HazenWilliamsK, initialSettings.HazenWilliamsFlowExponent, initialSettings.HazenWilliamsDiameterExponent },
+              new Action<double>[] { v => CurrentSettings.HazenWilliamsK = v, v => CurrentSettings.HazenWilliamsFlowExponent = v, v => CurrentSettings.HazenWilliamsDiameterExponent = v });
             pawOperating.Controls.Add(new Label
             {
                 Text = "Custo operacional por kW: preço da energia (R$/kWh) x base anual (h/ano) x rendimento (%/100).",
@@ -498,11 +498,11 @@ namespace Hydraulics
                 Font = new Font(Font, FontStyle.Bold)
             });
             y += 26;
-            AddNumericRow(tabInsumos, y, "Coeficientes k1, k2 (N = coeficiente tipo x quantidade):", new[] { initialSettings.emm, initialSettings.emn },
-              new Action<double>[] { v => CurrentSettings.emm = v, v => CurrentSettings.emn = v });
+            AddNumericRow(tabInsumos, y, "Coeficientes k1, k2 (N = coeficiente tipo x quantidade):", new[] { initialSettings.MinVelocityLimit, initialSettings.MaxVelocityLimit },
+              new Action<double>[] { v => CurrentSettings.MinVelocityLimit = v, v => CurrentSettings.MaxVelocityLimit = v });
             y += 32;
-            AddNumericRow(tabInsumos, y, "Coeficientes k3, k4 (Y = comprimento líquido, A = área de influência):", new[] { initialSettings.emk, initialSettings.eml },
-              new Action<double>[] { v => CurrentSettings.emk = v, v => CurrentSettings.eml = v });
+            AddNumericRow(tabInsumos, y, "Coeficientes k3, k4 (Y = comprimento líquido, A = área de influência):", new[] { initialSettings.MinPressure, initialSettings.RecommendedPressure },
+              new Action<double>[] { v => CurrentSettings.MinPressure = v, v => CurrentSettings.RecommendedPressure = v });
             y += 40;
 
             Button insb = new Button
@@ -520,14 +520,14 @@ namespace Hydraulics
             TabPage tabNorma = CreateTab("De/Para");
 
             y = 16;
-            mappingPathBox = AddTextField(tabNorma, ref y, "Caminho do De/Para para a rede existente:", initialSettings.emu);
+            mappingPathBox = AddTextField(tabNorma, ref y, "Caminho do De/Para para a rede existente:", initialSettings.VelocityLabelFormat);
 
             updateMappingCheck = new CheckBox
             {
                 Text = "Atualizar o arquivo De/Para com os novos dados calculados",
                 Location = new Point(16, y),
                 AutoSize = true,
-                Checked = initialSettings.emw
+                Checked = initialSettings.ExportReport
             };
             tabNorma.Controls.Add(updateMappingCheck);
             y += 24;
@@ -535,7 +535,7 @@ namespace Hydraulics
             {
                 Location = new Point(34, y),
                 Width = 400,
-                Text = initialSettings.emv
+                Text = initialSettings.DiameterLabelFormat
             };
             tabNorma.Controls.Add(updatedMappingPathBox);
             y += 40;
@@ -545,7 +545,7 @@ namespace Hydraulics
                 Text = "Usar a Representação de Airdita (ARD)",
                 Location = new Point(16, ardTop + 4),
                 AutoSize = true,
-                Checked = initialSettings.emy
+                Checked = initialSettings.ShowWarnings
             };
             tabPranchas.Controls.Add(ardCheck);
             y += 34;
@@ -833,8 +833,8 @@ namespace Hydraulics
         {
             // CurrentSettings must exist before the loop, because each field's commit delegate
             // writes straight into it.
-            CurrentSettings = PipeSettings.J();
-            CurrentSettings.eli = SelectedLossMethod;
+            CurrentSettings = PipeSettings.Load();
+            CurrentSettings.LossMethod = SelectedLossMethod;
 
             // Fields are checked in the order they were added. The first failure focuses that box
             // and stops, and the fields before it have already been committed.
@@ -849,54 +849,54 @@ namespace Hydraulics
             }
 
             // k1 may not exceed k2, and k3 may not exceed k4. Equal values pass.
-            if (CurrentSettings.emm > CurrentSettings.emn || CurrentSettings.emk > CurrentSettings.eml)
+            if (CurrentSettings.MinVelocityLimit > CurrentSettings.MaxVelocityLimit || CurrentSettings.MinPressure > CurrentSettings.RecommendedPressure)
                 return "Cada coeficiente não pode ser MENOR do que a facilidade (ou de influência respectivamente).";
 
             // ScheduleBuilder.ValidateName returns an error text or null. The name is trimmed only
             // after it has been accepted.
             string err = ScheduleBuilder.ValidateName(layoutCombo.Text);
             if (err != null) { layoutCombo.Focus(); return err; }
-            CurrentSettings.elr = layoutCombo.Text.Trim();
+            CurrentSettings.DefaultSystemName = layoutCombo.Text.Trim();
 
-            CurrentSettings.emx = false;
-            CurrentSettings.elw = carbonSteelRadio != null ? carbonSteelRadio.Checked : initialSettings.elw;
-            CurrentSettings.ely = buryAllCheck.Checked;
+            CurrentSettings.OpenReportAfterExport = false;
+            CurrentSettings.UsePlasticPipe = carbonSteelRadio != null ? carbonSteelRadio.Checked : initialSettings.UsePlasticPipe;
+            CurrentSettings.CheckVelocity = buryAllCheck.Checked;
             // Street routing is stored only when not burying everything, matching the checkbox
             // being disabled in that state.
-            CurrentSettings.elx = routeStreetsCheck.Checked && !CurrentSettings.ely;
-            CurrentSettings.emo = wholeSystemRadio.Checked;
-            CurrentSettings.emp = jumpAtStartCheck.Checked;
-            CurrentSettings.emt = camargoRadio.Checked;
-            CurrentSettings.ems = excludePumpBuildingCheck.Checked;
-            CurrentSettings.emq = setCodeBox.Text.Trim();
-            CurrentSettings.emr = pumpStandardBox.Text.Trim();
-            CurrentSettings.emu = mappingPathBox.Text.Trim();
-            CurrentSettings.emv = updatedMappingPathBox.Text.Trim();
-            CurrentSettings.emw = updateMappingCheck.Checked;
+            CurrentSettings.IncludeLocalLosses = routeStreetsCheck.Checked && !CurrentSettings.CheckVelocity;
+            CurrentSettings.ShowFlowLabels = wholeSystemRadio.Checked;
+            CurrentSettings.ShowPressureLabels = jumpAtStartCheck.Checked;
+            CurrentSettings.ShowDiameterLabels = camargoRadio.Checked;
+            CurrentSettings.ShowVelocityLabels = excludePumpBuildingCheck.Checked;
+            CurrentSettings.FlowLabelFormat = setCodeBox.Text.Trim();
+            CurrentSettings.PressureLabelFormat = pumpStandardBox.Text.Trim();
+            CurrentSettings.VelocityLabelFormat = mappingPathBox.Text.Trim();
+            CurrentSettings.DiameterLabelFormat = updatedMappingPathBox.Text.Trim();
+            CurrentSettings.ExportReport = updateMappingCheck.Checked;
             // The custom entry and no selection are both stored as -1.
-            CurrentSettings.eln = materialCombo.SelectedIndex >= 0 && materialCombo.SelectedIndex < HydraulicCalculator.PipeMaterials.Length ? materialCombo.SelectedIndex : -1;
-            CurrentSettings.emy = ardCheck.Checked;
-            CurrentSettings.emz = detailedSketchRadio.Checked;
+            CurrentSettings.MaterialIndex = materialCombo.SelectedIndex >= 0 && materialCombo.SelectedIndex < HydraulicCalculator.PipeMaterials.Length ? materialCombo.SelectedIndex : -1;
+            CurrentSettings.ShowWarnings = ardCheck.Checked;
+            CurrentSettings.VerboseLog = detailedSketchRadio.Checked;
 
             // Pump codes are needed when the jump is separate, or when a whole-system run has the
             // jump at the start. Burying all lines waives both checks below.
-            bool needsPumpCodes = !CurrentSettings.emo || CurrentSettings.emp;
-            if (needsPumpCodes && !CurrentSettings.ely)
+            bool needsPumpCodes = !CurrentSettings.ShowFlowLabels || CurrentSettings.ShowPressureLabels;
+            if (needsPumpCodes && !CurrentSettings.CheckVelocity)
             {
-                if (CurrentSettings.emq.Length == 0 || CurrentSettings.emr.Length == 0) return "Informe a sigla do conjunto de pranchas e a norma de instalação da bomba.";
+                if (CurrentSettings.FlowLabelFormat.Length == 0 || CurrentSettings.PressureLabelFormat.Length == 0) return "Informe a sigla do conjunto de pranchas e a norma de instalação da bomba.";
             }
             // The two codes are compared after HydraulicAnalysis.NormalizeName, so they must still
             // differ once normalised.
-            if (needsPumpCodes && !CurrentSettings.ely && HydraulicAnalysis.NormalizeName(CurrentSettings.emq) == HydraulicAnalysis.NormalizeName(CurrentSettings.emr))
+            if (needsPumpCodes && !CurrentSettings.CheckVelocity && HydraulicAnalysis.NormalizeName(CurrentSettings.FlowLabelFormat) == HydraulicAnalysis.NormalizeName(CurrentSettings.PressureLabelFormat))
                 return "A sigla do conjunto de pranchas e a norma de instalação da bomba devem ser distintas.";
             // The path to the existing mapping file is always required, while the update path is
             // required only when updating is ticked.
-            if (CurrentSettings.emu.Length == 0) return "Informe a sigla e o caminho do De/Para para a rede existente.";
-            if (CurrentSettings.emw && CurrentSettings.emv.Length == 0) return "Informe o caminho do De/Para a ser atualizado com os novos dados.";
+            if (CurrentSettings.VelocityLabelFormat.Length == 0) return "Informe a sigla e o caminho do De/Para para a rede existente.";
+            if (CurrentSettings.ExportReport && CurrentSettings.DiameterLabelFormat.Length == 0) return "Informe o caminho do De/Para a ser atualizado com os novos dados.";
 
             // Above 40 °C a confirmation is asked under method a(). Answering no returns "", which
             // keeps the dialog open with the temperature box focused and no warning.
-            if (CurrentSettings.a() && CurrentSettings.elp > 40
+            if (CurrentSettings.IsDarcyWeisbach && CurrentSettings.WaterTemperature > 40
                 && MessageBox.Show(this, "Temperaturas maiores que 40 °C costumam ser agressivas - o coeficiente tabelado pode não ser aplicável.\nDeseja continuar assim?",
                         Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {

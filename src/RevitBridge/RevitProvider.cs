@@ -1083,7 +1083,7 @@ namespace RevitBridge
             {
                 Color color = view.GetElementOverrides(new ElementId(elementId)).ProjectionLineColor;
                 // Null when the view sets no projection line colour override for the element.
-                return color != null && color.IsValid ? new[] { color.Red, color.Green, color.Blue } : null;
+                return color != null && color.IsValid ? new int[] { color.Red, color.Green, color.Blue } : null;
             }
 
             public void ResetOverrides(long elementId)

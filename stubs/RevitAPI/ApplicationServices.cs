@@ -31,6 +31,16 @@ namespace Autodesk.Revit.ApplicationServices
 
         public Document NewProjectDocument(UnitSystem unitSystem) => new Document(this);
 
+        /// <summary>Opens a file: a .rfa as a family document named after the file; its content belongs to the real host.</summary>
+        public Document OpenDocumentFile(string fileName)
+        {
+            if (!System.IO.File.Exists(fileName)) throw new Exceptions.ArgumentException("The file does not exist.");
+            bool family = fileName.EndsWith(".rfa", StringComparison.OrdinalIgnoreCase);
+            var document = new Document(this, System.IO.Path.GetFileNameWithoutExtension(fileName), family) { PathName = fileName };
+            if (family) document.OwnerFamily = new Family(document, document.Title);
+            return document;
+        }
+
         /// <summary>Runs the failure-processing handlers on the given failures, as the host does when a transaction ends.</summary>
         public FailureProcessingResult RaiseFailuresProcessing(FailuresAccessor accessor)
         {

@@ -434,6 +434,7 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
         ALL_MODEL_MARK = -1001203,
+        ROOM_NUMBER = -1006902,
         ALL_MODEL_TYPE_COMMENTS = -1010103,
         ALL_MODEL_TYPE_MARK = -1002102,
         CURVE_ELEM_LENGTH = -1004005,
@@ -558,6 +559,30 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
+
+        /// <summary>Opens a family of this project for editing, as a family document of its own.</summary>
+        public Document EditFamily(Family family)
+        {
+            if (IsFamilyDocument || family == null || !Contains(family)) throw new Exceptions.ArgumentException("The family is not in this project.");
+            var document = new Document(Application, family.Name, true);
+            document.OwnerFamily = new Family(document, family.Name) { FamilyCategory = family.FamilyCategory };
+            foreach (ElementId id in family.GetFamilySymbolIds()) document.FamilyManager.NewType(GetElement(id).Name);
+            return document;
+        }
+
+        /// <summary>The file stays as it is: the stand-in keeps the family's data in memory and only records the path.</summary>
+        public void Save()
+        {
+            if (string.IsNullOrEmpty(PathName)) throw new Exceptions.InvalidOperationException("The document has never been saved.");
+            SaveAs(PathName);
+        }
+
+        /// <summary>Writes a placeholder file at the path, where the real host writes the family.</summary>
+        public void SaveAs(string path)
+        {
+            System.IO.File.WriteAllText(path, Title);
+            PathName = path;
+        }
 
         public bool Close(bool saveModified)
         {

@@ -363,6 +363,14 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager { get; }
     }
 
+    /// <summary>Insulation or lining that covers a host pipe or duct.</summary>
+    public class InsulationLiningBase : Element
+    {
+        public InsulationLiningBase(Document document, ElementId hostElementId) : base(document) { HostElementId = hostElementId; }
+
+        public ElementId HostElementId { get; }
+    }
+
     /// <summary>A connector element of a family document.</summary>
     public class ConnectorElement : Element
     {

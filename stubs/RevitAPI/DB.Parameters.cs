@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
             DataType = dataType ?? new ForgeTypeId();
         }
 
-        public string Name { get; }
+        public string Name { get; internal set; }
 
         internal ForgeTypeId DataType { get; }
 

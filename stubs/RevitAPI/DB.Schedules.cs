@@ -13,6 +13,8 @@ namespace Autodesk.Revit.DB
 
     public enum ScheduleSortOrder { Ascending, Descending }
 
+    public enum ScheduleFieldDisplayType { Standard, Totals, MinMax, Max, Min }
+
     public enum ScheduleHorizontalAlignment { Left, Center, Right }
 
     public enum SectionType { None, Header, Body, Summary, Footer }
@@ -230,6 +232,8 @@ namespace Autodesk.Revit.DB
         public string ColumnHeading { get => heading ?? Name; set => heading = value; }
 
         public bool IsHidden { get; set; }
+
+        public ScheduleFieldDisplayType DisplayType { get; set; }
 
         public double GridColumnWidth { get; set; } = 0.1;
 

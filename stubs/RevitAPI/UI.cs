@@ -163,6 +163,11 @@ namespace Autodesk.Revit.UI
         public void RequestViewChange(View view) { Document.ActiveView = view; }
 
         public void RefreshActiveView() { }
+
+        /// <summary>The element types whose placement was requested, in order; the host starts placement after the caller returns.</summary>
+        public List<ElementType> PlacementRequests { get; } = new List<ElementType>();
+
+        public void PostRequestForElementTypePlacement(ElementType elementType) { PlacementRequests.Add(elementType); }
     }
 
     public class ExternalCommandData

@@ -1,10 +1,10 @@
 namespace ALVARIX.Norralin
 {
-    /// <summary>The head-loss formula.</summary>
+    /// <summary>The head-loss formula, in the order of the settings dialog's choices.</summary>
     public enum MetodoPerda
     {
+        FairWhippleHsiao,
         HazenWilliams,
         DarcyWeisbach,
-        FairWhippleHsiao,
     }
 }

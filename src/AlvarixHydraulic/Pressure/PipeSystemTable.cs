@@ -199,7 +199,7 @@ namespace AlvarixHydraulic.Pressure
             MessageDialog confirmarDialogo = new MessageDialog(Resources.Strings.aFT() + GetCommandName())
             {
                 MainInstruction = Resources.Strings.cqj() + chosen.Title + Resources.Strings.cqK(),
-                MainContent = Resources.Strings.cqk() + chosen.Total().ToString() + Resources.Strings.cqL(),
+                MainContent = Resources.Strings.cqk() + chosen.Total.ToString() + Resources.Strings.cqL(),
                 CommonButtons = TaskDialogCommonButtons.Yes | TaskDialogCommonButtons.No,
                 DefaultButton = TaskDialogResult.No
             };

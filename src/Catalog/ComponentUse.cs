@@ -1,6 +1,0 @@
-namespace Catalog
-{
-    public class ComponentUse
-    {
-    }
-}

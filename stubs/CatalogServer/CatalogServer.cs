@@ -1,0 +1,153 @@
+// Stand-in for the family catalogue server that the family pane and the assistant reach through the
+// server address setting. It serves a catalogue folder (<folder>\<category>\<family>.rfa, with an
+// optional <family>.png card image beside it) over HTTP on 127.0.0.1 at a free port:
+//   GET /familias/catalogo                     the catalogue JSON built from the folder
+//   GET /familias/imagem/<id>                  the card image of a family
+//   GET /familias/arquivo/<id>/<version>       the .rfa file of a family in that version
+// Every request needs an "Authorization: Bearer <token>" header; without one it answers 401.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
+
+namespace CatalogServer
+{
+    public sealed class FamilyCatalogServer : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        private readonly string folder;
+
+        private FamilyCatalogServer(string folder, int port)
+        {
+            this.folder = folder;
+            BaseAddress = "http://127.0.0.1:" + port;
+            listener.Prefixes.Add(BaseAddress + "/");
+        }
+
+        /// <summary>http://127.0.0.1:port, the value for the server address setting.</summary>
+        public string BaseAddress { get; }
+
+        /// <summary>Starts serving the folder on a free port of 127.0.0.1.</summary>
+        public static FamilyCatalogServer Start(string folder)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new FamilyCatalogServer(Path.GetFullPath(folder), port);
+            server.listener.Start();
+            new Thread(server.Serve) { IsBackground = true }.Start();
+            return server;
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+
+        private void Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = listener.GetContext(); }
+                catch (HttpListenerException) { return; }
+                catch (ObjectDisposedException) { return; }
+                try { Answer(context); }
+                catch (Exception ex) { Send(context.Response, 500, "text/plain", Encoding.UTF8.GetBytes(ex.Message)); }
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            string authorization = context.Request.Headers["Authorization"] ?? "";
+            if (!authorization.StartsWith("Bearer ", StringComparison.Ordinal) || authorization.Substring(7).Trim().Length == 0)
+            {
+                Send(context.Response, 401, "text/plain", Encoding.UTF8.GetBytes("token ausente"));
+                return;
+            }
+            string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+            List<Family> families = Scan();
+            if (parts.Length == 2 && parts[0] == "familias" && parts[1] == "catalogo")
+            {
+                var catalogue = new Dictionary<string, object>
+                {
+                    ["categories"] = families.Select(f => f.Category).Distinct().OrderBy(c => c, StringComparer.Ordinal).ToArray(),
+                    ["families"] = families.Select(f => f.Describe()).ToArray()
+                };
+                Send(context.Response, 200, "application/json", Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(catalogue)));
+                return;
+            }
+            Family family = parts.Length >= 3 && parts[0] == "familias" ? families.FirstOrDefault(f => f.Id == parts[2]) : null;
+            if (family != null && parts.Length == 3 && parts[1] == "imagem" && File.Exists(Path.ChangeExtension(family.Path, ".png")))
+            {
+                Send(context.Response, 200, "image/png", File.ReadAllBytes(Path.ChangeExtension(family.Path, ".png")));
+                return;
+            }
+            if (family != null && parts.Length == 4 && parts[1] == "arquivo" && parts[3] == family.Version)
+            {
+                Send(context.Response, 200, "application/octet-stream", File.ReadAllBytes(family.Path));
+                return;
+            }
+            Send(context.Response, 404, "text/plain", Encoding.UTF8.GetBytes("não encontrado"));
+        }
+
+        private List<Family> Scan()
+        {
+            var families = new List<Family>();
+            foreach (string directory in Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.Ordinal))
+                foreach (string file in Directory.GetFiles(directory, "*.rfa").OrderBy(f => f, StringComparer.Ordinal))
+                    families.Add(new Family(file, Path.GetFileName(directory)));
+            return families;
+        }
+
+        private static void Send(HttpListenerResponse response, int status, string contentType, byte[] body)
+        {
+            response.StatusCode = status;
+            response.ContentType = contentType;
+            response.ContentLength64 = body.Length;
+            response.OutputStream.Write(body, 0, body.Length);
+            response.Close();
+        }
+
+        private sealed class Family
+        {
+            public Family(string path, string category)
+            {
+                Path = path;
+                Category = category;
+                Id = System.IO.Path.GetFileNameWithoutExtension(path);
+                Bytes = File.ReadAllBytes(path);
+                using (var sha = SHA256.Create())
+                    Sha256 = BitConverter.ToString(sha.ComputeHash(Bytes)).Replace("-", "").ToLowerInvariant();
+                // The version follows the content, so a changed file gets a new version.
+                Version = Sha256.Substring(0, 8);
+            }
+
+            public string Path { get; }
+            public string Category { get; }
+            public string Id { get; }
+            public byte[] Bytes { get; }
+            public string Sha256 { get; }
+            public string Version { get; }
+
+            public Dictionary<string, object> Describe() => new Dictionary<string, object>
+            {
+                ["id"] = Id,
+                ["name"] = Id,
+                ["category"] = Category,
+                ["manufacturer"] = "",
+                ["version"] = Version,
+                ["size"] = Bytes.LongLength,
+                ["file_name"] = System.IO.Path.GetFileName(Path),
+                ["sha256"] = Sha256
+            };
+        }
+    }
+}
