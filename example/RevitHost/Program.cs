@@ -1,7 +1,10 @@
 // The host's part of starting the add-in, and no more: load the add-in's assembly, call the application's
 // OnStartup with the stand-in UIControlledApplication, print the ribbon it built, run the command class named
-// on the command line as a click does, raise Idling once and call OnShutdown.
+// on the command line as a click does, raise Idling once and call OnShutdown. Before the command it starts the
+// sign-in stand-in on this machine, points the add-in's server setting at it and signs a user in, so the command
+// meets a signed-in user whose licence the server refuses.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.ApplicationServices;
@@ -25,7 +28,14 @@ internal static class RevitHost
         }
         PrintRibbon(controlled);
 
-        if (args.Length > 0) RunCommand(addin, application, args[0]);
+        if (args.Length > 0)
+        {
+            using (var signIn = new SignInServer.SignInServer(new Dictionary<string, string> { ["user@example.com"] = "password" }))
+            {
+                SignIn(addin, signIn.BaseUrl, "user@example.com", "password");
+                RunCommand(addin, application, args[0]);
+            }
+        }
 
         controlled.RaiseIdling();
         if (external != null)
@@ -53,6 +63,23 @@ internal static class RevitHost
 
     private static string Describe(RibbonItem item) =>
         item is PushButton button ? "Button " + button.Name + " -> " + button.ClassName : item.GetType().Name + " " + item.Name;
+
+    /// <summary>Points the add-in's server setting at the sign-in stand-in and signs the user in, as the login window does.</summary>
+    private static void SignIn(Assembly addin, string serverUrl, string user, string password)
+    {
+        try
+        {
+            addin.GetType("Catalog.AppConfig").GetField("ProductName").SetValue(null, serverUrl);
+            var login = (System.Threading.Tasks.Task)addin.GetType("Geometry.SessionManager").GetMethod("LoginAsync").Invoke(null, new object[] { user, password });
+            login.GetAwaiter().GetResult();
+            Console.WriteLine("Signed in as " + user + " at " + serverUrl);
+        }
+        catch (Exception ex)
+        {
+            Exception inner = ex is TargetInvocationException tie ? tie.InnerException : ex;
+            Console.WriteLine("Sign-in failed: " + inner.GetType().Name + ": " + inner.Message);
+        }
+    }
 
     private static Type[] LoadableTypes(Assembly assembly)
     {

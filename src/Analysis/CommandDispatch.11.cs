@@ -14,7 +14,7 @@ namespace Analysis {
 
             internal string DescribeEntry(global::Calculator.Standards.CatalogItem item)
             {
-                return item.Code + ": " + item.ToString();
+                return item.Code + ": " + item.Description + " (" + item.Unit + ")";
             }
 
             internal string GetEntryKey(global::Calculator.Standards.CatalogItem item)
@@ -419,6 +419,16 @@ namespace Analysis {
             internal string DescribeBoolRow(global::System.ValueTuple<string, string, string, string[]> c)
             {
                 return c.Item1;
+            }
+
+            internal string DescribeBoolRow(global::System.ValueTuple<string, string> pair)
+            {
+                return pair.Item1;
+            }
+
+            internal string CategoryItemName(global::System.ValueTuple<string, string> pair)
+            {
+                return pair.Item2;
             }
 
             /// <summary>

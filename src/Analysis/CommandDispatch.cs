@@ -167,11 +167,11 @@ namespace Analysis
         {
             ReportBuilder builder = new ReportBuilder
             {
-                fields = global::Calculator.ReportBuilder.Entries.Select(DelegateCache.Instance.DescribeBoolRow).ToArray()
+                fields = global::Calculator.ReportBuilder.TermLabelPairs.Select(DelegateCache.Instance.DescribeBoolRow).ToArray()
             };
-            builder.name = string.Join(Strings.KG(), global::Calculator.ReportBuilder.Entries.Select(DelegateCache.Instance.CategoryItemName));
+            builder.name = string.Join(Strings.KG(), global::Calculator.ReportBuilder.TermLabelPairs.Select(DelegateCache.Instance.CategoryItemName));
             // Both mode-style properties come from this one builder, whose fields and name were
-            // filled from ReportBuilder.Entries just above.
+            // filled from ReportBuilder.TermLabelPairs just above.
             Func<string, Dictionary<string, object>> modeProperty = builder.BuildReport;
 
             Dictionary<string, object> calculationProperties = ToDictionary(new object[]

@@ -207,8 +207,12 @@ namespace Analysis
             if (kind == Strings.BRZ() || kind == Strings.BRz())
             {
                 ConnectorElement connector = ConnectorAt(row.Level.ToString()) ?? throw new InvalidOperationException(Strings.aoh() + row.Level + Strings.Brz());
+                // The diameter is given in millimetres and the system by its classification name.
                 if (row.Threshold.HasValue)
-                    (connector.LookupParameter(Strings.Cur()) ?? throw new InvalidOperationException(Strings.Cur())).Set(row.Threshold.Value / 304.8);
+                    (connector.get_Parameter(BuiltInParameter.CONNECTOR_DIAMETER) ?? throw new InvalidOperationException(Strings.BSa())).Set(row.Threshold.Value / 304.8);
+                if (row.FilePath.Length > 0)
+                    (connector.get_Parameter(BuiltInParameter.RBS_SYSTEM_CLASSIFICATION_PARAM) ?? throw new InvalidOperationException(Strings.BSa()))
+                        .Set((int)(Enum.TryParse(row.FilePath, true, out MEPSystemClassification classification) ? classification : throw new InvalidOperationException(row.FilePath)));
                 return;
             }
             FamilyParameter parameter = ParameterGroupHelper.FindFamilyParameter(manager, row.Suffix) ?? throw new InvalidOperationException(Strings.BrF());

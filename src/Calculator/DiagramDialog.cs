@@ -39,12 +39,6 @@ namespace Calculator
         /// </summary>
         internal string SavedPath { get; private set; }
 
-        /// <summary>
-        /// Set by the save button's handler before it shows the file dialog; a test or caller may
-        /// give the path in advance so that no dialog is shown.
-        /// </summary>
-        internal string TargetPath { get; set; }
-
         internal DiagramDialog(TankSizing.Design2 design, TankSizing.DesignInput input, string project, string reference)
         {
             this.design = design;
@@ -86,15 +80,12 @@ namespace Calculator
 
         private void Save()
         {
-            string path = TargetPath;
-            if (string.IsNullOrEmpty(path))
+            string path;
+            using (var chooser = new SaveFileDialog { Filter = "Word (*.docx)|*.docx", FileName = (string.IsNullOrWhiteSpace(project) ? "memorial" : project) + ".docx" })
             {
-                using (var chooser = new SaveFileDialog { Filter = "Word (*.docx)|*.docx", FileName = (string.IsNullOrWhiteSpace(project) ? "memorial" : project) + ".docx" })
-                {
-                    if (chooser.ShowDialog(this) != DialogResult.OK)
-                        return;
-                    path = chooser.FileName;
-                }
+                if (chooser.ShowDialog(this) != DialogResult.OK)
+                    return;
+                path = chooser.FileName;
             }
 
             try

@@ -287,10 +287,10 @@ namespace Calculator
         {
             Catalog.OrderedDictionary<long, Account> accounts = source ?? data.accounts;
             var chain = new List<(Account, int?)>();
-            for (; accounts.ContainsKey(id) && chain.Count < limit; id = accounts.Get(id).gpf)
+            for (; accounts.ContainsKey(id) && chain.Count < limit; id = accounts.Get(id).parentKey)
             {
                 chain.Add((accounts.Get(id), link));
-                link = accounts.Get(id).gpg;
+                link = accounts.Get(id).childIndex;
             }
             chain.Reverse();
             return chain;
@@ -457,7 +457,7 @@ namespace Calculator
             {
                 try
                 {
-                    label = ReadText(owner.Id(name));
+                    label = ReadText(owner.LookupParameter(name));
                 }
                 catch
                 {
@@ -491,7 +491,7 @@ namespace Calculator
             {
                 try
                 {
-                    label = ReadText(parent.Id(name));
+                    label = ReadText(parent.LookupParameter(name));
                 }
                 catch
                 {

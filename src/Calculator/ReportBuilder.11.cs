@@ -601,7 +601,7 @@ public sealed partial class ReportBuilder
             {
                 if (element.IsMepCurve && !resolver.Nodes.ContainsKey(GetKey(element)))
                 {
-                    resolver.Nodes.Get(GetKey(element), this.BuildSymbolInfo(element));
+                    resolver.Nodes.Set(GetKey(element), this.BuildSymbolInfo(element));
                 }
             }
         }
@@ -842,7 +842,7 @@ public sealed partial class ReportBuilder
             var root = entry.Key;
             var node = resolver.Nodes.Get(root);
             // Roots already labelled, or whose node has goy set, are left out.
-            if (resolver.Labels.ContainsKey(root) || node.goy)
+            if (resolver.Labels.ContainsKey(root) || node.matched)
             {
                 continue;
             }
@@ -866,13 +866,13 @@ public sealed partial class ReportBuilder
                 // When the single label's Item2 equals this node's category, this proceeds only if
                 // that category is reserved. Otherwise both categories must be non-null and at
                 // least one of them reserved.
-                if (!(labels[0].Item2 == node.a ? !IsReserved(node.a) : node.a == null || other.a == null || !IsReserved(node.a) && !IsReserved(other.a)))
+                if (!(labels[0].Item2 == node.Name ? !IsReserved(node.Name) : node.Name == null || other.Name == null || !IsReserved(node.Name) && !IsReserved(other.Name)))
                 {
-                    resolver.AddIfUnlinked(root, other.B, string.Concat(new string[] {
-                        PairLabel(node.a, other.a),
-                        labels[0].Item2 == node.a
-                            ? string.Concat(new string[] { Strings.aoG(), node.B, Strings.asc(), other.B, Strings.aMC() })
-                            : string.Concat(Strings.asb(), node.a == Strings.aKy() ? GetShortName(node) : node.a, Strings.asC(), other.a == Strings.aKy() ? GetShortName(other) : other.a),
+                    resolver.AddIfUnlinked(root, other.ShortName, string.Concat(new string[] {
+                        PairLabel(node.Name, other.Name),
+                        labels[0].Item2 == node.Name
+                            ? string.Concat(new string[] { Strings.aoG(), node.ShortName, Strings.asc(), other.ShortName, Strings.aMC() })
+                            : string.Concat(Strings.asb(), node.Name == Strings.aKy() ? GetShortName(node) : node.Name, Strings.asC(), other.Name == Strings.aKy() ? GetShortName(other) : other.Name),
                         Strings.eF(),
                         global::Catalog.NumberFormatter.IntToText(routeCount),
                         Strings.asD()
@@ -897,12 +897,12 @@ public sealed partial class ReportBuilder
             foreach (var link in entry.Value.GroupBy(Helpers.Instance.GroupFirstIdAlt).Select(Helpers.Instance.GroupFirstItem))
             {
                 var other = resolver.Nodes.Get(link.Root);
-                if (resolver.Labels.ContainsKey(link.Root) || node.a == null || other.a == null || node.a == other.a)
+                if (resolver.Labels.ContainsKey(link.Root) || node.Name == null || other.Name == null || node.Name == other.Name)
                 {
                     continue;
                 }
 
-                if (!(IsReserved(node.a) || IsReserved(other.a)))
+                if (!(IsReserved(node.Name) || IsReserved(other.Name)))
                 {
                     continue;
                 }
@@ -914,12 +914,12 @@ public sealed partial class ReportBuilder
                     continue;
                 }
 
-                pending.Add((root, other.B, string.Concat(new string[] {
-                    PairLabel(node.a, other.a),
+                pending.Add((root, other.ShortName, string.Concat(new string[] {
+                    PairLabel(node.Name, other.Name),
                     Strings.asb(),
-                    node.a == Strings.aKy() ? GetShortName(node) : node.a,
+                    node.Name == Strings.aKy() ? GetShortName(node) : node.Name,
                     Strings.asd(),
-                    other.a == Strings.aKy() ? GetShortName(other) : other.a,
+                    other.Name == Strings.aKy() ? GetShortName(other) : other.Name,
                     Strings.VY(),
                     global::Catalog.NumberFormatter.LongToText(link.Target),
                     Strings.asE()
@@ -948,16 +948,16 @@ public sealed partial class ReportBuilder
             }
 
             var first = resolver.Nodes.Get(filter.ExcludedIds[0]);
-            var names = this.GetNames(first.A);
+            var names = this.GetNames(first.Element);
             var header = new global::Catalog.RecordHeader();
             header.Id = filter.ExcludedIds[0];
             header.LinkedIds = filter.ExcludedIds;
             header.Code = names.Item1;
             header.Name = names.Item2;
-            header.Kind = first.A.B() ?? Strings.Ke();
-            header.Owner = first.a == Strings.aKy() ? Strings.pw() : first.a;
+            header.Kind = first.Element.CategoryDisplayName ?? Strings.Ke();
+            header.Owner = first.Name == Strings.aKy() ? Strings.pw() : first.Name;
             header.Location = Strings.ase();
-            header.Status = first.B;
+            header.Status = first.ShortName;
             header.Version = label.Value.Item1;
             header.Remark = this.LookupName(filter.ExcludedIds[0]);
             // The count suffix is added only when the entry covers more than one id.

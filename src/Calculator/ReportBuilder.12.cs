@@ -159,7 +159,7 @@ namespace Calculator
         {
             try
             {
-                return element.PartType ?? Resources.Strings.Empty();
+                return element.CategoryEnumName ?? Resources.Strings.Empty();
             }
             catch
             {

@@ -145,7 +145,7 @@ namespace Calculator
         /// one string key, and the HashSet folds any colours that produce the same key into one
         /// entry.
         /// </summary>
-        private static readonly HashSet<string> ColorValueSet = new HashSet<string>(Categories.Select(new Func<(string, string, int[]), int[]>(Helpers.Instance.GroupFirstIdAlt)).Concat(new[] { DefaultCategory.Item3 }).Concat(RgbColorArray).Select(new Func<int[], string>(Helpers.Instance.JoinIndexes)));
+        private static readonly HashSet<string> ColorValueSet = new HashSet<string>(Categories.Select(new Func<(string, string, int[]), int[]>(Helpers.Instance.GroupFirstId)).Concat(new[] { DefaultCategory.Item3 }).Concat(RgbColorArray).Select(new Func<int[], string>(Helpers.Instance.JoinIndexes)));
         private static readonly string[] EntryLabelSet = new string[] { Resources.Strings.aTL(), Resources.Strings.aUe(), Resources.Strings.aUF() };
         private static readonly string[] ExtraLabelSet = new string[] { Resources.Strings.zW(), Resources.Strings.aUf(), Resources.Strings.aUG(), Resources.Strings.aUg() };
         private static readonly string[] StatusLabelSet = new string[] { Resources.Strings.aUH(), Resources.Strings.aUh(), Resources.Strings.aUI() };
@@ -282,7 +282,7 @@ namespace Calculator
         }
         private Z GetEntry(long id)
         {
-            return this.data.accounts.Get(id).A;
+            return this.data.accounts.Get(id).Element;
         }
         private bool HasEntryWithKey(System.Collections.Generic.KeyValuePair<long, Bucket> entry)
         {

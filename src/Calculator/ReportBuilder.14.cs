@@ -41,8 +41,6 @@ public sealed partial class ReportBuilder
         public string a;
         public string B;
         public string b;
-        public string Identifier;
-        public string Mode;
         public string Name;
         public string ShortName;
         public string Group;
@@ -157,8 +155,8 @@ public sealed partial class ReportBuilder
         public double loss;
         public string note;
         public double gain;
-        public double factor;
-        public double unitLoss;
+        public double? factor;
+        public double? unitLoss;
         public double correction;
         public double staticCorrection;
         public double head;
@@ -166,9 +164,6 @@ public sealed partial class ReportBuilder
         public double totalCorrection;
         public double totalStaticCorrection;
         public double pressure;
-        public string gpa;
-        public double? gpb;
-        public double? gpc;
     }
 
     internal sealed class Account
@@ -223,17 +218,13 @@ public sealed partial class ReportBuilder
         public double inletHead;
         public double pressure;
         public ReportBuilder.ApproachParameters segment;
-        public double setupFactor;
+        public double? setupFactor;
         public string warning;
         public double D;
         public double d;
         public double E;
         public double e;
         public double F;
-        public double? gpn;
-        public double Length;
-        public double Rate;
-        public string Prefix;
     }
 
     internal sealed class Edge2
@@ -282,16 +273,6 @@ public sealed partial class ReportBuilder
         public bool isSplit;
         public double inheritedGain;
         public double staticPressure;
-        public double E;
-        public double gqg;
-        public string Category;
-        public string Comment;
-        public string Description;
-        public double Average;
-        public double Deviation;
-        public double Median;
-        public double Sum;
-        public bool IsValid;
     }
 
     internal sealed class Index
@@ -330,7 +311,6 @@ public sealed partial class ReportBuilder
         public string role;
         public double flow;
         public double velocityFactor;
-        public (string, string, double) mainRun;
         public double reserve;
         public string reserveSource;
         public double pressure;
@@ -425,11 +405,6 @@ public sealed partial class ReportBuilder
 
     internal sealed class DataProvider
     {
-        public System.Collections.Generic.List<string> mismatchNotes = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> excludedNotes = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> derivationNotes = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> uncoveredNotes = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> branchNotes = new System.Collections.Generic.List<string>();
         public System.Collections.Generic.Dictionary<long, double> lengths;
         public System.Collections.Generic.Dictionary<long, double> flows;
         public System.Collections.Generic.Dictionary<long, Catalog.OrderedDictionary<string, int>> tallies;
@@ -760,7 +735,7 @@ public sealed partial class ReportBuilder
         }
 
         internal string GetPartName(ReportBuilder.NameParts parts) {
-            return parts.Name;
+            return parts.a;
         }
 
         /// <summary>
@@ -991,7 +966,7 @@ public sealed partial class ReportBuilder
         /// Exact comparison: only a Value of exactly 0 (or -0.0) is excluded, and NaN is kept.
         /// </summary>
         internal bool HasNonZeroValue(ReportBuilder.Point2 point) {
-            return point.Value != 0d;
+            return point.correction != 0d;
         }
 
         internal bool IsPrimaryTag(global::Catalog.Segment2 segment) {
@@ -1007,7 +982,7 @@ public sealed partial class ReportBuilder
         }
 
         internal bool HasNonZeroValueAlt(ReportBuilder.Point2 point) {
-            return point.Value != 0d;
+            return point.correction != 0d;
         }
 
         internal double GroupName(ValueTuple<long, string, string, string, double> entry) {
@@ -1035,7 +1010,7 @@ public sealed partial class ReportBuilder
         }
 
         internal string GetEdgeKey(ReportBuilder.Edge2 edge) {
-            return edge.key;
+            return global::Catalog.NumberFormatter.LongToText(edge.key);
         }
 
         internal long GetSourceIdAlt(ReportBuilder.Edge2 edge) {
@@ -1121,11 +1096,11 @@ public sealed partial class ReportBuilder
         }
 
         internal double GetMeasure(ReportBuilder.Delta delta) {
-            return delta.Value;
+            return delta.loss;
         }
 
         internal bool HasNonZeroValueThird(ReportBuilder.Point2 point) {
-            return point.Value != 0d;
+            return point.correction != 0d;
         }
 
         internal bool HasNoItems(global::Catalog.A item) {
@@ -1157,7 +1132,9 @@ public sealed partial class ReportBuilder
         /// get the instance held in tallies.
         /// </summary>
         internal global::Catalog.OrderedDictionary<string, int> BucketHasItems(KeyValuePair<long, global::Catalog.OrderedDictionary<string, int>> entry) {
-            return entry.Value.Clone();
+            global::Catalog.OrderedDictionary<string, int> copy = new global::Catalog.OrderedDictionary<string, int>();
+            foreach (KeyValuePair<string, int> pair in entry.Value) copy.Set(pair.Key, pair.Value);
+            return copy;
         }
 
         internal int CountItems(List<int> items) {

@@ -14,22 +14,22 @@ namespace Calculator
             {
                 // Both conditions are required: the link type must equal Io and gpp must be set.
                 // GetPrimaryLink does not check either one.
-                return Links.a(id).a == Resources.Strings.Io() && Links.a(id).gpp != null;
+                return Links.Get(id).kind == Resources.Strings.Io() && Links.Get(id).flag != null;
             }
 
             internal Flag GetPrimaryLink(long id)
             {
-                return Links.a(id).gpp;
+                return Links.Get(id).flag;
             }
 
             internal bool HasSecondaryLink(long id)
             {
-                return Links.a(id).gpq != null;
+                return Links.Get(id).batch != null;
             }
 
             internal Batch GetSecondaryLink(long id)
             {
-                return Links.a(id).gpq;
+                return Links.Get(id).batch;
             }
 
             /// <summary>
@@ -85,7 +85,7 @@ namespace Calculator
 
             internal bool MatchesKey(Z item)
             {
-                return ReportBuilder.GetKey(item) == ReportBuilder.GetKey(Context.Filter.Context.SourceLists.accounts.a(Key.Item2).A);
+                return ReportBuilder.GetKey(item) == ReportBuilder.GetKey(Context.Filter.Context.SourceLists.accounts.Get(Key.Item2).Element);
             }
         }
 
@@ -273,7 +273,7 @@ namespace Calculator
 
             internal string LabelOf(long id)
             {
-                return Owner.BuildDescription(Nodes.Get(id).A);
+                return Owner.BuildDescription(Nodes.Get(id).Element);
             }
 
             internal string FormatRecord(Z record)
@@ -344,7 +344,7 @@ namespace Calculator
                 {
                     Owner.BuildDescription(account.Element),
                     Resources.Strings.sS(),
-                    account.label,
+                    account.system,
                     Resources.Strings.aQp(),
                     ReportBuilder.FormatNumber(account.segment.A, 2),
                     Resources.Strings.cMZ(),
@@ -356,7 +356,7 @@ namespace Calculator
             {
                 return string.Concat(new string[]
                 {
-                    account.label,
+                    account.system,
                     Resources.Strings.Jy(),
                     Owner.BuildDescription(account.Element),
                     Resources.Strings.cMw(),
@@ -374,7 +374,7 @@ namespace Calculator
                 List<string> result = new List<string>();
                 // Edges are visited in CompareGroupKeys order, so the returned lines follow that
                 // order.
-                foreach (KeyValuePair<(long, string), Edge2> entry in Catalog.NumberFormatter.A(Edges.ToList(), new Comparison<KeyValuePair<(long, string), Edge2>>(Helpers.Instance.CompareGroupKeys)))
+                foreach (KeyValuePair<(long, string), Edge2> entry in Catalog.NumberFormatter.SortWith(Edges.ToList(), new Comparison<KeyValuePair<(long, string), Edge2>>(Helpers.Instance.CompareGroupKeys)))
                 {
                     Edge2 edge = entry.Value;
                     // A non-empty per-edge chain (gqi) takes precedence. An empty or null one
@@ -384,7 +384,7 @@ namespace Calculator
                     // Walks the parent chain by following gpf from the edge's start. It stops when
                     // an id is not in the chain or after 5000 steps, so a cyclic chain cannot loop
                     // forever.
-                    for (int step = 0; chain.ContainsKey(current) && step < 5000; current = chain.Get(current).gpf, step++)
+                    for (int step = 0; chain.ContainsKey(current) && step < 5000; current = chain.Get(current).parentKey, step++)
                     {
                         if (current == id)
                         {
@@ -435,7 +435,7 @@ namespace Calculator
 
             internal bool IsMatch(Account account)
             {
-                return account.sourceIndex == Counter.Value && account.label == Name;
+                return account.sourceIndex == Counter.Value && account.system == Name;
             }
         }
 
@@ -446,7 +446,7 @@ namespace Calculator
             internal bool IsOtherLink(KeyValuePair<long, Bucket> entry)
             {
                 // The anchor's own entry is left out, even though its grp may point at itself.
-                return entry.Value.grp == Anchor && entry.Key != Anchor;
+                return entry.Value.key == Anchor && entry.Key != Anchor;
             }
         }
 
@@ -571,7 +571,7 @@ namespace Calculator
                 {
                     if (!Children[id].Any(Roots.Contains))
                     {
-                        Labels.Get(id, (first, second));
+                        Labels.Set(id, (first, second));
                     }
                 }
             }
@@ -583,7 +583,7 @@ namespace Calculator
                 bool hasMember = Owner.data != null && Children[id].Any(IsMember);
                 // The cmB text is used only when the node is reserved and has at least one member.
                 // Every other case falls through to cmb.
-                if (ReportBuilder.IsReserved(Nodes.Get(id).a))
+                if (ReportBuilder.IsReserved(Nodes.Get(id).Name))
                 {
                     if (hasMember)
                     {
@@ -610,7 +610,7 @@ namespace Calculator
 
             internal (string, string) LabelFor((long, string, long, List<long>) group)
             {
-                return (Nodes.Get(group.Item1).gox, Nodes.Get(group.Item1).a);
+                return (Nodes.Get(group.Item1).key, Nodes.Get(group.Item1).Name);
             }
 
             internal int CountGroup(long id)

@@ -188,7 +188,11 @@ namespace Calculator
             return settings;
         }
 
-        public ReportBuilder(global::Catalog.D converter, IList<object> configValues, string unitLabel, bool isLegacyLayout = false)
+        /// <summary>
+        /// The collections every instance starts with; the public constructor runs this before its
+        /// licence checks.
+        /// </summary>
+        private ReportBuilder()
         {
             Remarks = Resources.Strings.akr();
             Clock = () => DateTime.Now;
@@ -265,7 +269,11 @@ namespace Calculator
             descriptionById = new global::Catalog.OrderedDictionary<long, string>();
             pairById = new Dictionary<long, (string, string)>();
             recordCache = new Dictionary<long, ReportBuilder.Label3>();
+        }
 
+        public ReportBuilder(global::Catalog.D converter, IList<object> configValues, string unitLabel, bool isLegacyLayout = false)
+            : this()
+        {
             // Every collection is created before the licence checks, so nothing here depends on
             // them. A failed check throws and no instance is produced.
             LicenseScope.ValidateEnvironment();
@@ -285,6 +293,15 @@ namespace Calculator
                 }
             }
 
+            Configure(converter, configValues, unitLabel, isLegacyLayout);
+        }
+
+        /// <summary>
+        /// Reads the settings by position and the per-user profile; the public constructor runs
+        /// this once its licence checks have passed.
+        /// </summary>
+        private void Configure(global::Catalog.D converter, IList<object> configValues, string unitLabel, bool isLegacyLayout)
+        {
             this.converter = converter;
             // Configuration values are read by fixed position, 0 to 30. A null list behaves like
             // an empty one, and every setting then takes its default.

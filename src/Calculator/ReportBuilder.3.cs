@@ -15,20 +15,20 @@ public sealed partial class ReportBuilder
         foreach (NameParts definition in Definitions)
         {
             ExclusionFilter filter = new ExclusionFilter();
-            string name = definition.Name;
+            string name = definition.a;
             List<global::Catalog.B> candidates =
                 ResolveActors(((definition.tags != null) ? definition.tags : analysisNotes));
             global::Catalog.b component;
             string source;
             (global::Catalog.b, string) located =
-                LocateTarget(name, definition.Identifier);
+                LocateTarget(name, definition.B);
             component = located.Item1;
             source = located.Item2;
             // Components that are not found are not created here. They are gathered and bound
             // together through one temporary definition file after the loop.
             if (component == null)
             {
-                missing.Add((name, definition.Identifier, definition.Mode, candidates));
+                missing.Add((name, definition.B, definition.b, candidates));
                 continue;
             }
 
@@ -46,7 +46,7 @@ public sealed partial class ReportBuilder
             }
 
             // A locked rule is never changed. It is reported in conflictMessages and not verified.
-            if (filter.Exclusions.IsLocked())
+            if (filter.Exclusions.IsTypeBinding)
             {
                 conflictMessages.Add(Resources.Strings.qI() + name + Resources.Strings.alb());
                 continue;
@@ -63,16 +63,16 @@ public sealed partial class ReportBuilder
             {
                 SeenIdFilter seen = new SeenIdFilter
                 {
-                    SeenIds = new HashSet<long>(candidates.Select(Helpers.Instance.CandidateId))
+                    SeenIds = new HashSet<long>(candidates.Select(Helpers.Instance.GetItemId))
                 };
                 // Items are compared by CandidateId, so a candidate with the same id counts as
                 // seen whatever its name.
-                List<global::Catalog.B> extra = filter.Exclusions.GetItems().Where(seen.IsNotSeen).ToList();
+                List<global::Catalog.B> extra = filter.Exclusions.Categories.Where(seen.IsNotSeen).ToList();
                 if (extra.Count > 0)
                 {
                     TryApply(component, converter.CreateInstanceBinding(candidates), true);
                     VerifyEntity(component, GetRule(component), name, messages, status);
-                    List<string> extraNames = global::Catalog.NumberFormatter.SortOrdinal(extra.Select(Helpers.Instance.CandidateName));
+                    List<string> extraNames = global::Catalog.NumberFormatter.SortOrdinal(extra.Select(Helpers.Instance.GetItemName));
                     messages.Add(Resources.Strings.qI() + name + Resources.Strings.alC() +
                         string.Join(Resources.Strings.dr(), extraNames) + Resources.Strings.alc());
                     sectionGroups.Add((name, extraNames));
@@ -84,12 +84,12 @@ public sealed partial class ReportBuilder
             {
                 // Candidates not yet in the rule are appended and the whole rule is re-applied.
                 // With nothing new, the rule is left unchanged and only verified.
-                foreach (global::Catalog.B candidate in added) filter.Exclusions.Add(candidate);
+                foreach (global::Catalog.B candidate in added) filter.Exclusions.AddCategory(candidate);
                 TryApply(component, filter.Exclusions, true);
                 messages.Add(
                     Resources.Strings.qI() +
                     name + Resources.Strings.qS() + source +
-                    Resources.Strings.alD() + string.Join(Resources.Strings.dr(), added.Select(Helpers.Instance.CandidateLabel))
+                    Resources.Strings.alD() + string.Join(Resources.Strings.dr(), added.Select(Helpers.Instance.GetItemNameAlt))
                 );
             }
 
@@ -149,7 +149,7 @@ public sealed partial class ReportBuilder
                 {
                     // A later definition with the same lower-cased name replaces an earlier one. A
                     // definition whose name cannot be read is skipped.
-                    byName[item.GetName().ToLowerInvariant()] = item;
+                    byName[item.Name.ToLowerInvariant()] = item;
                 }
                 catch
                 {
@@ -210,11 +210,11 @@ public sealed partial class ReportBuilder
     /// </summary>
     private global::Catalog.a FindParameter(Z element, string key)
     {
-        NameParts definition = this.DefinitionsByKey[key];
+        NameParts definition = DefinitionsByKey[key];
         global::Catalog.a parameter = null;
         try
         {
-            parameter = element.GetParameterByGuid(definition.Identifier);
+            parameter = element.GetParameterByGuid(definition.B);
         }
         catch
         {
@@ -225,7 +225,7 @@ public sealed partial class ReportBuilder
         {
             try
             {
-                parameter = element.LookupParameter(definition.Name);
+                parameter = element.LookupParameter(definition.a);
             }
             catch
             {
@@ -244,7 +244,7 @@ public sealed partial class ReportBuilder
     {
         try
         {
-            return element.GetParameterByGuid(this.DefinitionsByKey[key].Identifier);
+            return element.GetParameterByGuid(DefinitionsByKey[key].B);
         }
         catch
         {
@@ -262,7 +262,7 @@ public sealed partial class ReportBuilder
         }
 
         global::Catalog.a parameter = this.FindParameter(element, key);
-        string name = this.DefinitionsByKey[key].Name;
+        string name = DefinitionsByKey[key].a;
         if (parameter == null || parameter.IsReadOnly)
         {
             // Failures are tallied per parameter name, not per element. Missing and read-only
@@ -410,7 +410,7 @@ public sealed partial class ReportBuilder
 
     private static double ReadLength(Account account)
     {
-        return RoundThree(account.Length);
+        return RoundThree(account.E);
     }
 
     /// <summary>
@@ -577,7 +577,7 @@ public sealed partial class ReportBuilder
         // and segment entries in first-seen order.
         analysisNotes = new List<string>(PairNameSetA) { Resources.Strings.yI() };
         foreach (Z element in accepted.Select(Helpers.Instance.GetOwner).Concat
-                     (data.buckets.Keys().Where(ContainsKey).Select(GetEntry)).ToList())
+                     (data.extents.Keys().Where(ContainsKey).Select(GetEntry)).ToList())
         {
             string kind = GetKind(element);
             if (!string.IsNullOrEmpty(kind) && !analysisNotes.Contains(kind)) analysisNotes.Add(kind);
@@ -628,7 +628,7 @@ public sealed partial class ReportBuilder
                 Z element = account.Element;
                 string label = ((account.kind == Resources.Strings.all())
                                 ? Resources.Strings.alM()
-                                : account.Prefix) + Resources.Strings.alm() +
+                                : account.system) + Resources.Strings.alm() +
                             GetNames(accepted[account.sourceIndex].owner).Item1;
                 // Length goes to alj and alk accounts of MergedNameSet kinds, and to any other
                 // account whose element already has the parameter.
@@ -641,7 +641,7 @@ public sealed partial class ReportBuilder
 
                 if (account.kind != Resources.Strings.Io() || FindParameter(element, Resources.Strings.aLE()) != null)
                 {
-                    WriteParameter(element, Resources.Strings.aLE(), global::Catalog.NumberFormatter.RoundToDigits(account.Rate, 4));
+                    WriteParameter(element, Resources.Strings.aLE(), global::Catalog.NumberFormatter.RoundToDigits(account.d, 4));
                 }
 
                 WriteParameter(element, Resources.Strings.aLO(), account.status);
@@ -649,10 +649,10 @@ public sealed partial class ReportBuilder
                 if (account.kind == Resources.Strings.alj())
                 {
                     ApproachParameters approach = account.segment;
-                    WriteParameter(element, Resources.Strings.aLf(), RoundThree(approach.Height));
-                    WriteParameter(element, Resources.Strings.aLI(), RoundThree(approach.Depth));
-                    WriteParameter(element, Resources.Strings.aLj(), global::Catalog.NumberFormatter.RoundToDigits(approach.Slope, 5));
-                    WriteParameter(element, Resources.Strings.akh(), global::Catalog.NumberFormatter.RoundToDigits(approach.Size, 2));
+                    WriteParameter(element, Resources.Strings.aLf(), RoundThree(approach.B));
+                    WriteParameter(element, Resources.Strings.aLI(), RoundThree(approach.D));
+                    WriteParameter(element, Resources.Strings.aLj(), global::Catalog.NumberFormatter.RoundToDigits(approach.c, 5));
+                    WriteParameter(element, Resources.Strings.akh(), global::Catalog.NumberFormatter.RoundToDigits(approach.A, 2));
                 }
 
                 branchCount++;
@@ -664,7 +664,7 @@ public sealed partial class ReportBuilder
                 owners[GetKey(index.owner)] = index.owner;
             }
 
-            foreach (KeyValuePair<long, (double, double, string)> segment in data.buckets)
+            foreach (KeyValuePair<long, (double, double, string)> segment in data.extents)
             {
                 long id = segment.Key;
                 (double, double, string) values = segment.Value;
@@ -715,7 +715,7 @@ public sealed partial class ReportBuilder
                     .ToList();
                 WriteParameter(element, Resources.Strings.aLL(), distances.Count > 0 ? RoundThree(distances.Min()) : null);
                 WriteParameter(element, Resources.Strings.aLm(),
-                    lookup.Lookup.ContainsKey(Resources.Strings.akw()) ? RoundThree(lookup.Lookup.Get(Resources.Strings.akw()).distance) : null);
+                    lookup.Lookup.ContainsKey(Resources.Strings.akw()) ? RoundThree(lookup.Lookup.Get(Resources.Strings.akw()).Pressure) : null);
                 WriteParameter(element, Resources.Strings.aLO(), string.Join(Resources.Strings.Jy(), keys.Where(lookup.HasLookupAlt).Select(lookup.LookupStatusText)));
                 WriteParameter(element, Resources.Strings.aLp(), string.Join(Resources.Strings.EL(), keys.Where(lookup.HasLookupThird)));
                 branchCount++;
@@ -925,7 +925,7 @@ public sealed partial class ReportBuilder
             return (0.0, null, reason);
         }
 
-        (double?, string, List<string>) resolved = this.ResolveSegmentSize(element, term, rowNotes);
+        (double?, string, string) resolved = this.ResolveSegmentSize(element, term, rowNotes);
         if (!resolved.Item1.HasValue)
         {
             return (0.0, null, resolved.Item3);
@@ -935,8 +935,8 @@ public sealed partial class ReportBuilder
         if (isEnabled && term == Resources.Strings.SC())
         {
             List<double> childValues = GetFilteredChildren(element).Select(TryGetScaledValue)
-                .Where(Helpers.Instance.HasNumber)
-                .Select(Helpers.Instance.NumberValue).ToList();
+                .Where(Helpers.Instance.HasValue)
+                .Select(Helpers.Instance.GetValue).ToList();
             if (((IEnumerable<double>)childValues).Min() != childValues.Max())
             {
                 skipIds.Add(id);

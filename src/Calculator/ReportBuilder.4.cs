@@ -405,7 +405,7 @@ namespace Calculator
         {
             List<string> rejected = new List<string>();
             // Parameters named after known definitions are never treated as fittings.
-            HashSet<string> known = new HashSet<string>(Definitions.Select(Helpers.Instance.GetDefinitionName), StringComparer.Ordinal);
+            HashSet<string> known = new HashSet<string>(Definitions.Select(Helpers.Instance.GetPartName), StringComparer.Ordinal);
             List<(int, int, int, int, Catalog.a, string, bool)> candidates = new List<(int, int, int, int, Catalog.a, string, bool)>();
             int order = 0;
 

@@ -232,7 +232,7 @@ public sealed partial class ReportBuilder
     {
         // A null set is treated as nothing excluded.
         excluded = excluded ?? new HashSet<long>();
-        RecordLinks(element, null);
+        CollectChildrenWith(element);
         if (candidates != null && candidates.Count > 0)
         {
             List<Catalog.A> shielded = candidates.Where((Catalog.A c) => IsShieldedFrom(element, c, excluded)).ToList();
@@ -244,7 +244,7 @@ public sealed partial class ReportBuilder
         List<Catalog.A> all = (from c in (from c in GetFilteredChildren(element)
                                           where IsShieldedFrom(element, c, excluded)
                                           select c).ToList()
-                               where c.GetProjectBasePointElevation() + converter.GetProjectBasePointElevation() > 0.0
+                               where c.OriginZ > converter.GetProjectBasePointElevation()
                                select c).ToList();
         List<Catalog.A> open = (from c in all
                                 where !IsPathBlocked(element, c)
@@ -467,7 +467,7 @@ public sealed partial class ReportBuilder
             bool isDirect = normalized.Contains(Resources.Strings.amZ()) || normalized.Contains(Resources.Strings.amz()) || normalized.Contains(Resources.Strings.aNA()) || normalized.Contains(Resources.Strings.aNa());
             // aNB counts only as a whole space-separated word, so a longer word that merely
             // contains it does not make the entry a half value. aNb matches anywhere.
-            bool isHalf = (normalized.Contains(Resources.Strings.aNB()) && Enumerable.Contains(normalized.Split(' ', StringSplitOptions.None), Resources.Strings.aNB())) || normalized.Contains(Resources.Strings.aNb());
+            bool isHalf = (normalized.Contains(Resources.Strings.aNB()) && Enumerable.Contains(normalized.Split(new[] { ' ' }, StringSplitOptions.None), Resources.Strings.aNB())) || normalized.Contains(Resources.Strings.aNb());
             if (isDirect || isHalf)
             {
                 ValueTuple<double?, string, string> parsed = ParseHeightEntry(entry.Item2);
@@ -552,7 +552,7 @@ public sealed partial class ReportBuilder
             Z element = null;
             try
             {
-                element = ((data?.accounts != null && data.accounts.ContainsKey(item2.Key)) ? data.accounts.Get(item2.Key).A : null);
+                element = ((data?.accounts != null && data.accounts.ContainsKey(item2.Key)) ? data.accounts.Get(item2.Key).Element : null);
             }
             catch { }
 
@@ -565,7 +565,7 @@ public sealed partial class ReportBuilder
                     Code = names2.Item1,
                     Name = names2.Item2,
                     Kind = element.CategoryDisplayName ?? Resources.Strings.Ke(),
-                    Owner = data.accounts.Get(item2.Key).gpd ?? Resources.Strings.pw(),
+                    Owner = data.accounts.Get(item2.Key).system ?? Resources.Strings.pw(),
                     Location = Resources.Strings.aNi(),
                     Remark = LookupName(item2.Key),
                     Region = Catalog.UiText.Bracket(Resources.Strings.aNJ())

@@ -93,7 +93,7 @@ namespace Calculator
                         catch
                         {
                         }
-                        (string,string,double,double)cellKey=(account.label??Resources.Strings.q(),account.segment.gop??Resources.Strings.q(),elevation,Math.Round(account.segment.b*1000,1));
+                        (string,string,double,double)cellKey=(account.system??Resources.Strings.q(),account.segment.gop??Resources.Strings.q(),elevation,Math.Round(account.segment.b*1000,1));
                         double total;
                         // Cells sum C per owner, gop, elevation and b*1000 rounded to one decimal,
                         // e.g. b=0.02 keys as 20.0. The rounding lets nearly equal doubles share a
@@ -105,20 +105,20 @@ namespace Calculator
                         ClearanceResult group=AlternateResults.Get(GetKey(account.Element));
                         // A row is added only if no existing row matches it in all eight fields,
                         // so duplicate groups appear once.
-                        if(!table.Rows.Any(row=>row.Item1==group.gor&&BuildDescription(group.Element)==row.Item2&&(group.gos??Resources.Strings.q())==row.Item3&&group.got==row.Item4&&group.gou==row.Item5&&group.a==row.Item6&&group.gov==row.Item7&&group.gow==row.Item8))
+                        if(!table.Rows.Any(row=>row.Item1==group.gor.ToString()&&BuildDescription(group.Element)==row.Item2&&(group.gos??Resources.Strings.q())==row.Item3&&group.got==row.Item4&&group.gou==row.Item5&&group.a==row.Item6&&group.gov==row.Item7&&group.gow==row.Item8))
                         {
-                            table.Rows.Add((group.gor,BuildDescription(group.Element),group.gos??Resources.Strings.q(),group.got,group.gou,group.a,group.gov,group.gow));
+                            table.Rows.Add((group.gor.ToString(),BuildDescription(group.Element),group.gos??Resources.Strings.q(),group.got,group.gou,group.a,group.gov,group.gow));
                         }
                     }
                     else
                     {
                         foreach(Delta sample in account.samples)
                         {
-                            if(sample.gpb.HasValue&&sample.gpb.Value>0&&!string.IsNullOrEmpty(sample.gpa))
+                            if(sample.factor.HasValue&&sample.factor.Value>0&&!string.IsNullOrEmpty(sample.note))
                             {
                                 // Only the text before the first ';' counts as the header,
                                 // trimmed. Samples count only when gpb is above 0.
-                                string header=sample.gpa.Split(';')[0].Trim();
+                                string header=sample.note.Split(';')[0].Trim();
                                 int count;
                                 headerCounts[header]=(headerCounts.TryGetValue(header,out count)?count:0)+1;
                             }
@@ -225,7 +225,7 @@ namespace Calculator
                         // Width and Height accumulate over every merged approach account. Flow
                         // keeps only the last account's value.
                         current.Width+=approach.C;
-                        current.Height+=account.gpn.GetValueOrDefault();
+                        current.Height+=account.setupFactor.GetValueOrDefault();
                         double[]vertex=ReadMeasures(account.entry,sample!=null?sample.connector:null);
                         if(vertex!=null)
                         {
@@ -277,11 +277,11 @@ namespace Calculator
                         }
                         // Depth is taken from the first sample that has one, and later samples
                         // leave it alone.
-                        if(current.Depth==0&&sample!=null&&sample.gpc.HasValue)
+                        if(current.Depth==0&&sample!=null&&sample.unitLoss.HasValue)
                         {
-                            current.Depth=sample.gpc.Value;
+                            current.Depth=sample.unitLoss.Value;
                         }
-                        current.Height+=sample?.gpb??0;
+                        current.Height+=sample?.factor??0;
                         double[]vertex=ReadMeasures(account.entry,sample!=null?sample.connector:null);
                         if(vertex!=null)
                         {
@@ -314,11 +314,11 @@ namespace Calculator
             }
             global::Catalog.OrderedDictionary<long,Account>accounts=edge.accounts!=null&&edge.accounts.GetCount()>0?edge.accounts:data.accounts;
             Account source=accounts.ContainsKey(edge.parentKey)?accounts.Get(edge.parentKey):null;
-            result.Lower=edge.gqg;
+            result.Lower=edge.inheritedGain;
             // Upper is 0 unless the source account exists and gpw is a valid sample index.
             result.Upper=source!=null&&edge.childIndex.HasValue&&edge.childIndex.Value<source.samples.Count?source.samples[edge.childIndex.Value].correction:0;
             // Example: D=10, Lower=2, Upper=3, E=1 gives Tolerance 6.
-            result.Tolerance=edge.Pressure-result.Lower-result.Upper+edge.E;
+            result.Tolerance=edge.Pressure-result.Lower-result.Upper+edge.HeadLoss;
             int firstIndex=result.Segments.FindIndex(x=>x.Tag==Resources.Strings.aNU());
             if(firstIndex>=0)
             {
@@ -357,7 +357,7 @@ namespace Calculator
                     Account account=data.accounts.ContainsKey(order.key)?data.accounts.Get(order.key):null;
                     var names=GetNames(order.Element);
                     // Orders come first, then batches. The label falls back to F(), then to q.
-                    rows.Add(new global::Catalog.Point2{Id=order.Element.Id,Label=string.IsNullOrEmpty(names.Item1)?order.Element.Name??Resources.Strings.q():names.Item1,Name=account?.label??order.Label??Resources.Strings.q(),X=order.setHeight,Y=account?.pressure??order.pressure,Z=account?.D??0,Unit=(account?.pressure??order.pressure)< -1e-09?Resources.Strings.aNz():account?.status??Resources.Strings.q(),Group=order.system??Resources.Strings.q(),IsVisible=order.isDefault});
+                    rows.Add(new global::Catalog.Point2{Id=order.Element.Id,Label=string.IsNullOrEmpty(names.Item1)?order.Element.Name??Resources.Strings.q():names.Item1,Name=account?.system??order.system??Resources.Strings.q(),X=order.setHeight,Y=account?.pressure??order.pressure,Z=account?.D??0,Unit=(account?.pressure??order.pressure)< -1e-09?Resources.Strings.aNz():account?.status??Resources.Strings.q(),Group=order.system??Resources.Strings.q(),IsVisible=order.isDefault});
                 }
             }
             foreach(Batch batch in data.batches)
@@ -369,7 +369,7 @@ namespace Calculator
                     double value=account?.pressure??batch.pressure;
                     // Weight is the smallest gro weight, or the value itself when gro is empty.
                     double weight=batch.points.Count>0?batch.points.Min(x=>x.weight):value;
-                    rows.Add(new global::Catalog.Point2{Id=batch.Element.Id,Label=string.IsNullOrEmpty(names.Item1)?batch.Element.Name??Resources.Strings.q():names.Item1,Name=account?.label??batch.name??Resources.Strings.q(),IsSelected=true,Value=value,Limit=batch.limit,Weight=weight,Unit=account?.status??Resources.Strings.q(),Group=batch.system??Resources.Strings.q(),Category=batch.limitSource??Resources.Strings.q(),IsVisible=batch.missingLimit,IsLocked=batch.points.Any(x=>x.correction!=0)});
+                    rows.Add(new global::Catalog.Point2{Id=batch.Element.Id,Label=string.IsNullOrEmpty(names.Item1)?batch.Element.Name??Resources.Strings.q():names.Item1,Name=account?.system??batch.system??Resources.Strings.q(),IsSelected=true,Value=value,Limit=batch.limit,Weight=weight,Unit=account?.status??Resources.Strings.q(),Group=batch.system??Resources.Strings.q(),Category=batch.limitSource??Resources.Strings.q(),IsVisible=batch.missingLimit,IsLocked=batch.points.Any(x=>x.correction!=0)});
                 }
             }
             return rows;
@@ -389,7 +389,7 @@ namespace Calculator
                     // Case-insensitive substring match on gps. An account that throws is skipped.
                     if(account?.Element!=null&&(account.status??Resources.Strings.q()).IndexOf(Resources.Strings.anA(),StringComparison.OrdinalIgnoreCase)>=0)
                     {
-                        matches.Add((account.Element.Id,DescribeNode(account.Element),account.label??Resources.Strings.q(),account.kind??Resources.Strings.q(),account.E));
+                        matches.Add((account.Element.Id,DescribeNode(account.Element),account.system??Resources.Strings.q(),account.kind??Resources.Strings.q(),account.E));
                     }
                 }
                 catch
@@ -438,7 +438,7 @@ namespace Calculator
             {
                 Account account=data.accounts.Get(bucket.Key);
                 var names=GetNames(account.Element);
-                headers.Add(new global::Catalog.RecordHeader{Id=bucket.Key,Code=names.Item1,Name=names.Item2,Kind=account.Element.CategoryDisplayName??Resources.Strings.Ke(),Owner=account.label,Location=Resources.Strings.anb(),Region=bucket.Value.items.Count+Resources.Strings.anC()});
+                headers.Add(new global::Catalog.RecordHeader{Id=bucket.Key,Code=names.Item1,Name=names.Item2,Kind=account.Element.CategoryDisplayName??Resources.Strings.Ke(),Owner=account.system,Location=Resources.Strings.anb(),Region=bucket.Value.items.Count+Resources.Strings.anC()});
             }
             headers.AddRange(GetGroupedEntries());
             headers.AddRange(ToReportEntries());
@@ -464,7 +464,7 @@ namespace Calculator
                     continue;
 
                 var reference = itens[0];
-                var nomes = GetNames(reference.A);
+                var nomes = GetNames(reference.Element);
 
                 string valor;
                 var hasValueForElement = entries.TryGetValue(group.Key, out var nodeValue);
@@ -484,7 +484,7 @@ namespace Calculator
                     valor = Resources.Strings.anc();
                 }
 
-                (double,string)?detected=mode==Resources.Strings.akH()?FindElevationFromSource(reference.A):null;
+                (double,string)?detected=mode==Resources.Strings.akH()?FindElevationFromSource(reference.Element):null;
                 // Elevation detection runs only in mode akH. Otherwise nothing is appended.
                 string between_detection_and_elev=detected.HasValue?global::Catalog.UiText.FormatOptional(detected.Value.Item2+Resources.Strings.eF()+FormatValue(detected.Value.Item1,2)+Resources.Strings.dt()):Resources.Strings.q();
 
@@ -493,8 +493,8 @@ namespace Calculator
                     Id = group.Key,
                     Code = nomes.Item1,
                     Name = nomes.Item2,
-                    Kind = reference.A.B() ?? Resources.Strings.Ke(),
-                    Owner = string.Join(Resources.Strings.hM(), itens.Select(x => x.b).Distinct()),
+                    Kind = reference.Element.CategoryDisplayName ?? Resources.Strings.Ke(),
+                    Owner = string.Join(Resources.Strings.hM(), itens.Select(x => x.system).Distinct()),
                     Location = Resources.Strings.anE(),
                     Remark = LookupName(group.Key),
                     Region = global::Catalog.UiText.FormatOption(valor, computeAllocations) + between_detection_and_elev
@@ -507,7 +507,7 @@ namespace Calculator
         {
             // Combines account keys, position gqz and accepted ids, keeping positive values once
             // each.
-            return data==null?new List<long>():data.accounts.Keys().Concat(data.positions.Values().Select(x=>x.key)).Concat(accepted.Select(x=>x.A)).Where(x=>x>0).Distinct().ToList();
+            return data==null?new List<long>():data.accounts.Keys().Concat(data.positions.Values().Select(x=>x.key)).Concat(accepted.Select(Helpers.Instance.GetOwnerId)).Where(x=>x>0).Distinct().ToList();
         }
 
         public static string FormatList(int count, IEnumerable<string> names)

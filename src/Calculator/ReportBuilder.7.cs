@@ -35,8 +35,8 @@ namespace Calculator
                 {
                     (string, string) names = GetNames(value.Element);
                     // A null category counts as Strings.q(). The substring test ignores case.
-                    bool isDefault = (value.Category ?? Strings.q()).IndexOf(Strings.anI(), StringComparison.OrdinalIgnoreCase) >= 0;
-                    matcher.Key = (isDefault ? DefaultCategory.Item1 : ClassifyVelocity(value.Minimum));
+                    bool isDefault = (value.status ?? Strings.q()).IndexOf(Strings.anI(), StringComparison.OrdinalIgnoreCase) >= 0;
+                    matcher.Key = (isDefault ? DefaultCategory.Item1 : ClassifyVelocity(value.Pressure));
                     int[] indices = (isDefault ? DefaultCategory.Item3 : Categories.First(matcher.MatchesTupleKey).Item3);
                     SampleResult result = new SampleResult
                     {
@@ -57,19 +57,19 @@ namespace Calculator
                         code = ExtractLabel(value.connector, value.Element);
                     }
                     result.Code = code;
-                    result.Description = entry.Key.Item2 ?? value.Description ?? Strings.q();
-                    result.Category = value.Category ?? Strings.q();
+                    result.Description = entry.Key.Item2 ?? value.flowNote ?? Strings.q();
+                    result.Category = value.status == Strings.FN() ? Strings.q() : value.status ?? Strings.q();
                     result.Source = matcher.Key;
                     result.Indices = indices;
-                    result.Minimum = value.Minimum;
-                    result.Maximum = value.Maximum;
-                    result.Average = value.Average;
-                    result.Deviation = value.Deviation;
-                    result.Median = value.Median;
-                    result.Sum = value.Sum;
-                    result.IsValid = value.IsValid;
+                    result.Minimum = value.Pressure;
+                    result.Maximum = value.staticPressure;
+                    result.Average = value.Flow;
+                    result.Deviation = value.HeadLoss;
+                    result.Median = value.nominalValue;
+                    result.Sum = value.allocated;
+                    result.IsValid = value.status == Strings.FN();
                     // Comments are carried over only when allocations are being computed.
-                    result.Comment = (computeAllocations ? value.Comment : null);
+                    result.Comment = (computeAllocations ? value.sizeNote : null);
                     try
                     {
                         // If the location lookup fails, Note is left as Strings.q() and the row is
@@ -87,7 +87,7 @@ namespace Calculator
                         // The chain walk is capped at 2000 steps. An empty path is passed as null,
                         // so it is treated the same as having no path. The seen set keeps each
                         // element id once.
-                        foreach ((Account, int?) item in CollectChain(value.parentKey, value.TargetId, 2000, (value.accounts != null && value.accounts.GetCount() > 0) ? value.accounts : null))
+                        foreach ((Account, int?) item in CollectChain(value.parentKey, value.childIndex, 2000, (value.accounts != null && value.accounts.GetCount() > 0) ? value.accounts : null))
                         {
                             if (item.Item1?.Element != null && seen.Add(item.Item1.Element.Id))
                             {
@@ -127,9 +127,9 @@ namespace Calculator
                     list.Add(result);
                 }
             }
-            return list.OrderBy(Helpers.Instance.ResultOrder)
-                .ThenBy(Helpers.Instance.ResultName, StringComparer.Ordinal)
-                .ThenBy(Helpers.Instance.ResultId)
+            return list.OrderBy(Helpers.Instance.GetMinimum)
+                .ThenBy(Helpers.Instance.GetDescription, StringComparer.Ordinal)
+                .ThenBy(Helpers.Instance.GetSampleId)
                 .ToList();
         }
 
@@ -293,7 +293,7 @@ namespace Calculator
                 dictionary[key] = kind;
                 list.Add((key, filter.Root, filter.Candidates));
             }
-            list = NumberFormatter.SortWith(list, Helpers.Instance.ComparePendingSources);
+            list = NumberFormatter.SortWith(list, Helpers.Instance.CompareByLowestHeight);
             if (skippedNames.Count > 0)
             {
                 conflictMessages.Add(Strings.anN() + string.Join(Strings.KG(), skippedNames));
@@ -372,7 +372,7 @@ namespace Calculator
                     conflictMessages.Add(Strings.ans() + pair.Key + Strings.anT());
                 }
             }
-            accepted = NumberFormatter.SortWith(accepted, Helpers.Instance.CompareAccepted);
+            accepted = NumberFormatter.SortWith(accepted, Helpers.Instance.CompareByScore);
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ public sealed partial class ReportBuilder
                     if (this.IsExcludedDevice(element))
                     {
                         if ((category == Resources.Strings.Ij() || category == Resources.Strings.akw() || category == Resources.Strings.akx()) && category != system)
-                            resolver.SourceLists.mismatchNotes.Add(Resources.Strings.anU() + this.BuildDescription(element) + Resources.Strings.anu() + category + Resources.Strings.anV() + locationKey + Resources.Strings.anv() + system + Resources.Strings.anW() + system + Resources.Strings.F());
+                            resolver.SourceLists.nameList.Add(Resources.Strings.anU() + this.BuildDescription(element) + Resources.Strings.anu() + category + Resources.Strings.anV() + locationKey + Resources.Strings.anv() + system + Resources.Strings.anW() + system + Resources.Strings.F());
                         resolver.SourceLists.positionList.Add(new Edge2
                         {
                             Element = element,
@@ -112,7 +112,7 @@ public sealed partial class ReportBuilder
                     }
                     else if (this.excludedIds.Contains(key))
                     {
-                        resolver.SourceLists.excludedNotes.Add(Resources.Strings.anX() + this.BuildDescription(source.owner) + Resources.Strings.anx() + this.BuildDescription(element));
+                        resolver.SourceLists.codeList.Add(Resources.Strings.anX() + this.BuildDescription(source.owner) + Resources.Strings.anx() + this.BuildDescription(element));
                     }
                     else if (category != Resources.Strings.aKy())
                     {
@@ -186,13 +186,13 @@ public sealed partial class ReportBuilder
                                 next = GetFilteredChildren(element).Where(filter.HasRouteNotReference).ToList();
                                 // A derivation note is written when the arrival connector has the
                                 // aOC name or any onward child leads back to a source.
-                                if (GetNameOrEmpty(connector) == Resources.Strings.aOC() || next.Any(Helpers.Instance.LeadsToSource))
+                                if (GetNameOrEmpty(connector) == Resources.Strings.aOC() || next.Any(Helpers.Instance.HasCategory))
                                 {
                                     string connectorName = GetNameOrEmpty(connector);
                                     // Labels are deduplicated and sorted ordinally so the note
                                     // text is stable between runs.
-                                    string targets = string.Join(Resources.Strings.hM(), NumberFormatter.SortOrdinal(new HashSet<string>(next.Select(Helpers.Instance.GetSourceLabel))));
-                                    resolver.SourceLists.derivationNotes.Add(Resources.Strings.aOc() + this.BuildDescription(element) + Resources.Strings.aOD() + (connectorName.Length > 0 ? connectorName : Resources.Strings.pw()) + Resources.Strings.aOd() + (targets.Length > 0 ? targets : Resources.Strings.pw()) + Resources.Strings.aOE());
+                                    string targets = string.Join(Resources.Strings.hM(), NumberFormatter.SortOrdinal(new HashSet<string>(next.Select(Helpers.Instance.GetNameOrDefault))));
+                                    resolver.SourceLists.primaryList.Add(Resources.Strings.aOc() + this.BuildDescription(element) + Resources.Strings.aOD() + (connectorName.Length > 0 ? connectorName : Resources.Strings.pw()) + Resources.Strings.aOd() + (targets.Length > 0 ? targets : Resources.Strings.pw()) + Resources.Strings.aOE());
                                 }
                                 if (next.Count == 0) this.conflictMessages.Add(Resources.Strings.aOe() + this.BuildDescription(element));
                                 nextSystem = system;
@@ -202,7 +202,7 @@ public sealed partial class ReportBuilder
                                 string kind = GetKind(element);
                                 if (kind == Resources.Strings.yI() || kind == Resources.Strings.aFY())
                                 {
-                                    if (!node.isMarked) resolver.SourceLists.uncoveredNotes.Add(this.BuildDescription(element));
+                                    if (!node.isMarked) resolver.SourceLists.secondaryList.Add(this.BuildDescription(element));
                                 }
                                 foreach (Catalog.A linked in this.CollectChildrenWith(element, connector)) resolver.SourceLists.seenNames.Add(this.GetLocationKey(linked));
                                 next = GetFilteredChildren(element).Where(filter.HasRouteNotReferenceAlt).ToList();
@@ -240,9 +240,9 @@ public sealed partial class ReportBuilder
             // Coordinates are rounded to 5 digits so the same physical point reached twice
             // compares equal; adding 0d turns a rounded negative zero into positive zero.
             var position = (edge.key, edge.system,
-                      NumberFormatter.RoundToDigits(edge.connector.GetX(), 5) + 0d,
-                      NumberFormatter.RoundToDigits(edge.connector.GetY(), 5) + 0d,
-                      NumberFormatter.RoundToDigits(edge.connector.GetZ(), 5) + 0d);
+                      NumberFormatter.RoundToDigits(edge.connector.OriginX, 5) + 0d,
+                      NumberFormatter.RoundToDigits(edge.connector.OriginY, 5) + 0d,
+                      NumberFormatter.RoundToDigits(edge.connector.OriginZ, 5) + 0d);
             // Flow values are stored on every edge, including duplicates, before the duplicate
             // check below.
             var (flow, flowSource, nominalValue, flowNote) = ResolveFlowValues(edge.Element, edge.connector, edge.system);
@@ -325,7 +325,7 @@ public sealed partial class ReportBuilder
                 double flow = accumulatedCosts.GetValueOrDefault(nodeKey, 0d);
                 resolver.SourceLists.extents.Set(nodeKey, (flow, ComputeVelocityFactor(nodeKey, flow), Resources.Strings.aOg()));
                 long? routeAncestor = resolver.FindAncestorWithRoute(node.parentKey);
-                resolver.SourceLists.branchNotes.Add(Resources.Strings.anZ() + this.BuildDescription(node.Element) + Resources.Strings.aOH() + FormatValue(flow, 2) + Resources.Strings.aOh() + (routeAncestor.HasValue ? FormatValue(GetValueOrZero(resolver.Links.Get(routeAncestor.Value).Element), 2) : Resources.Strings.pw()));
+                resolver.SourceLists.tertiaryList.Add(Resources.Strings.anZ() + this.BuildDescription(node.Element) + Resources.Strings.aOH() + FormatValue(flow, 2) + Resources.Strings.aOh() + (routeAncestor.HasValue ? FormatValue(GetValueOrZero(resolver.Links.Get(routeAncestor.Value).Element), 2) : Resources.Strings.pw()));
             }
             else if (node.kind == Resources.Strings.Io())
             {
@@ -412,7 +412,7 @@ public sealed partial class ReportBuilder
                     Label = label,
                     flow = flow,
                     velocityFactor = velocityFactor,
-                    mainRun = mainRun,
+                    anchor = mainRun,
                     reserve = reserve,
                     reserveSource = reserveSource,
                     pressure = node.pressure,
@@ -428,7 +428,7 @@ public sealed partial class ReportBuilder
                     sample.note = Resources.Strings.aOm() + label + Resources.Strings.aON() + FormatValue(mainRun.Item3 + leg.Item3, 4) + Resources.Strings.aOn() + FormatValue(mainRun.Item3, 4) + Resources.Strings.aOO() + FormatValue(leg.Item3, 4) + Resources.Strings.aOo() + FormatValue(reserve, 3);
                 }
                 // With no samples, the maximum falls back to the main run plus the reserve.
-                annotation.maxLoss = node.samples.Count > 0 ? node.samples.Max(new Func<Delta, double>(Helpers.Instance.GetLoss)) : mainRun.Item3 + reserve;
+                annotation.maxLoss = node.samples.Count > 0 ? node.samples.Max(new Func<Delta, double>(Helpers.Instance.GetMeasure)) : mainRun.Item3 + reserve;
                 // The 1e-9 margin keeps a pressure equal to the inlet height from being flagged
                 // through rounding.
                 if (role == Resources.Strings.aOk() && this.inletHeight.HasValue && node.pressure < this.inletHeight.Value - 1e-9)
@@ -561,7 +561,7 @@ public sealed partial class ReportBuilder
                             loss = sample.loss
                         });
                     }
-                    batch.status = !limit.HasValue ? Resources.Strings.aOy() : batch.points.Any(Helpers.Instance.IsCorrected) ? Resources.Strings.aOY() : Resources.Strings.aOx();
+                    batch.status = !limit.HasValue ? Resources.Strings.aOy() : batch.points.Any(Helpers.Instance.HasNonZeroValue) ? Resources.Strings.aOY() : Resources.Strings.aOx();
                     resolver.SourceLists.batches.Add(batch);
                     node.batch = batch;
                 }
@@ -620,7 +620,7 @@ public sealed partial class ReportBuilder
             // Only straight segments and non-excluded alk nodes of kind yF or yd are grouped.
             if (node.kind != Resources.Strings.alj() && !(node.kind == Resources.Strings.alk() && (kind == Resources.Strings.yF() || kind == Resources.Strings.yd()) && !this.IsExcludedCached(element)))
                 continue;
-            var branches = GetFilteredChildren(element).Where(Helpers.Instance.IsBranchTarget).ToList();
+            var branches = GetFilteredChildren(element).Where(Helpers.Instance.HasNoItems).ToList();
             if (branches.Count == 0) continue;
             resolver.SourceLists.buckets.GetOrAdd(nodeKey, new Bucket { key = nodeKey }).items = branches;
             // A node with no terminals below it passes its bucket up through ancestors that also

@@ -119,7 +119,7 @@ namespace Calculator
 						// Tags the position with this pass's accounts and pass index before it may
 						// be kept.
 						czl.accounts = provider.accounts;
-						czl.sourceIndex = new int?(v3);
+						czl.group = new int?(v3);
 						Dictionary<int, double> dictionary2;
 						if (!dictionary.TryGetValue(keyValuePair.Key, out dictionary2))
 						{
@@ -237,11 +237,11 @@ namespace Calculator
 				}
 				rollup.buckets = g5;
 				rollup.names = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetNames));
-				rollup.seenNames = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSeenNames));
-				rollup.seenCodes = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSeenCodes));
-				rollup.primaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.SelectPrimaryList));
-				rollup.secondaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.SelectSecondaryList));
-				rollup.tertiaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.SelectTertiaryList));
+				rollup.nameList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSeenNames));
+				rollup.codeList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSeenCodes));
+				rollup.primaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetPrimaryList));
+				rollup.secondaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSecondaryList));
+				rollup.tertiaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetTertiaryList));
 				// These maps are rebuilt from the winning passes, then overwritten for accepted
 				// owners by the merged totals.
 				this.accumulatedCosts.Clear();
@@ -277,7 +277,7 @@ namespace Calculator
 						List<int> rotas = enumerator15.Current.Value;
 						aC.Records = this.accepted[num9];
 						List<Z> dnos = new List<Z>();
-						foreach (ValueTuple<int, long> secaoKey in aC.Filter.Context.SourceLists.routeLinks)
+						foreach (ValueTuple<int, long> secaoKey in aC.Filter.Context.SourceLists.ranks)
 						{
 							ReportBuilder.KeyMatcher ac = new ReportBuilder.KeyMatcher();
 							ac.Context = aC;
@@ -322,7 +322,7 @@ namespace Calculator
 							// The suffix depends on whether any filtered child has routes.
 							if (!this.data.accounts.ContainsKey(key2))
 							{
-								this.primaryFindings.Add(this.BuildDescription(item) + Strings.QP() + ((!Enumerable.Any<global::Catalog.A>(GetFilteredChildren(item), ReportBuilder.Helpers.Instance.HasRoutes)) ? Strings.aoA() : Strings.aOz()));
+								this.primaryFindings.Add(this.BuildDescription(item) + Strings.QP() + ((!Enumerable.Any<global::Catalog.A>(GetFilteredChildren(item), ReportBuilder.Helpers.Instance.HasItems)) ? Strings.aoA() : Strings.aOz()));
 							}
 						}
 					}
@@ -344,7 +344,7 @@ namespace Calculator
 							hashSet2.Add(key3);
 							if (!this.data.accounts.ContainsKey(key3))
 							{
-								this.secondaryFindings.Add(this.BuildDescription(item2) + Strings.QP() + ((!Enumerable.Any<global::Catalog.A>(GetFilteredChildren(item2), ReportBuilder.Helpers.Instance.HasSegments)) ? Strings.aoB() : Strings.aoa()));
+								this.secondaryFindings.Add(this.BuildDescription(item2) + Strings.QP() + ((!Enumerable.Any<global::Catalog.A>(GetFilteredChildren(item2), ReportBuilder.Helpers.Instance.HasItemsAlt)) ? Strings.aoB() : Strings.aoa()));
 							}
 						}
 					}
@@ -457,8 +457,8 @@ namespace Calculator
 						{
 							List<global::Catalog.A> list2 = GetFilteredChildren(arg);
 							List<global::Catalog.A> arg2 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(list2, ad.Source.IsExcluded));
-							List<global::Catalog.A> list3 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(arg2, ReportBuilder.Helpers.Instance.HasLinks));
-							List<global::Catalog.A> list4 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(arg2, ReportBuilder.Helpers.Instance.NoRoutes));
+							List<global::Catalog.A> list3 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(arg2, ReportBuilder.Helpers.Instance.HasItems));
+							List<global::Catalog.A> list4 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(arg2, ReportBuilder.Helpers.Instance.HasNoItems));
 							bool flag2 = Enumerable.Any<string>(ad.Source.ExcludedNames, new Func<string, bool>(ad.Passes));
 							string text = null;
 							string text2 = null;
@@ -506,7 +506,7 @@ namespace Calculator
 									// This branch has no linked or unrouted children. It flags the
 									// element when every child has no segments and is unresolved,
 									// or when there are no children at all.
-									if (list2.Count > 0 && Enumerable.All<global::Catalog.A>(list2, ReportBuilder.Helpers.Instance.NoSegments) && Enumerable.All<global::Catalog.A>(list2, ad.Source.IsUnresolved))
+									if (list2.Count > 0 && Enumerable.All<global::Catalog.A>(list2, ReportBuilder.Helpers.Instance.HasNoItems) && Enumerable.All<global::Catalog.A>(list2, ad.Source.IsUnresolved))
 									{
 										text2 = Strings.aoH();
 										text3 = Strings.pw();
@@ -622,7 +622,7 @@ namespace Calculator
 				double? num;
 				try
 				{
-					num = component.GetNumericValue();
+					num = component.ConnectorParameterValue();
 				}
 				catch
 				{
@@ -648,7 +648,7 @@ namespace Calculator
 							try
 							{
 								global::Catalog.a parameter = z.LookupParameter(text.Trim());
-								if (parameter != null && parameter.HasValue && parameter.GetTypeName() == Strings.alf() && parameter.AsDouble() > 0.0)
+								if (parameter != null && parameter.HasValue && parameter.StorageTypeName == Strings.alf() && parameter.AsDouble() > 0.0)
 								{
 									return true;
 								}
@@ -724,11 +724,11 @@ namespace Calculator
 									{
 										continue;
 									}
-									if (parameter.GetTypeName() == Strings.aMB())
+									if (parameter.StorageTypeName == Strings.aMB())
 									{
 										flag5 = (parameter.AsInteger() == 1);
 									}
-									else if (parameter.GetTypeName() == Strings.alF())
+									else if (parameter.StorageTypeName == Strings.alF())
 									{
 										string a2 = global::Catalog.NumberFormatter.ToSearchKey(parameter.AsString() ?? Strings.q());
 										flag5 = (a2 == Strings.akd() || a2 == Strings.Ff() || a2 == Strings.aoO() || a2 == Strings.H());

@@ -8,13 +8,13 @@ namespace Calculator
 
 		private const double FootToMetre = 0.3048;
 
-		private readonly Catalog.D converter;
+		private Catalog.D converter;
 
-		private readonly System.Collections.Generic.IList<object> configValues;
+		private System.Collections.Generic.IList<object> configValues;
 
-		private readonly bool isLegacyLayout;
+		private bool isLegacyLayout;
 
-		private readonly string unitLabel;
+		private string unitLabel;
 
 		public System.Func<System.DateTime> Clock;
 

@@ -308,7 +308,7 @@ namespace Calculator
                 summary.Add(Pair(Strings.LabelOperation(), Strings.OperationSequential()));
                 summary.Add(Pair(Strings.LabelSequence(), Strings.SequenceDescription()));
                 summary.Add(Pair(Strings.LabelPressure(), report.Pressure.ToString(Strings.NumberFormatDefault(), Culture) + Strings.PressureMarginSeparator() + report.Margin.ToString(Strings.NumberFormatDefault(), Culture) + Strings.PressureUnit()));
-                summary.Add(Pair(Strings.LabelPipeSpec(), string.Format(Culture, Strings.PipeSpecFormat(), report.Material, report.Velocity, report.Diameter, report.Coefficient)));
+                summary.Add(Pair(Strings.LabelPipeSpec(), string.Format(Culture, Strings.PipeSpecFormat(), report.Length, report.Velocity, report.Diameter, report.Coefficient)));
                 summary.Add(Pair(Strings.LabelPumpFlow(), report.PumpFlow.ToString(Strings.NumberFormatWhole(), Culture) + Strings.FlowUnit()));
             }
             else

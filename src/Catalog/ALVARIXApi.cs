@@ -32,7 +32,11 @@ namespace Catalog
             {
                 int status = (int)resposta.StatusCode;
                 if (!resposta.IsSuccessStatusCode)
-                    throw new CodedException(status, CatalogCache.ErrorMessage(status, null, pedido.RequestUri.Host));
+                {
+                    // The server's own text explains the refusal; without one the status text is shown.
+                    string texto = (await resposta.Content.ReadAsStringAsync().ConfigureAwait(false)).Trim();
+                    throw new CodedException(status, texto.Length > 0 ? texto : resposta.ReasonPhrase);
+                }
                 return await resposta.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
             }
         }

@@ -114,7 +114,7 @@ internal static class FamilyEditService
         }
         internal Task<string> SendPrompt()
         {
-            return Client.SendAsync(Prompt, null, null, CancellationToken);
+            return Client.A(Prompt, CancellationToken);
         }
     }
 }

@@ -409,7 +409,7 @@ internal static class QuoteMatcher
             // GetAwaiter().GetResult() rethrows the original exception rather than an
             // AggregateException, so the catch clauses below see the real type.
             var response = AssistantService.CreateRequestOptions(provider, model, apiKey, endpoint, FormatSummary(type, context), send, null, null, null, Strings.BNg())
-                .SendAsync(Strings.BNH() + request.Trim() + Strings.BNh(), null, null, cancellationToken)
+                .A(Strings.BNH() + request.Trim() + Strings.BNh(), null, null, cancellationToken)
                 .GetAwaiter()
                 .GetResult();
             return ParseResponse(response, out summary, out error);

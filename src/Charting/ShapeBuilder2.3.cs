@@ -145,7 +145,7 @@ namespace Charting
                     continue;
                 }
 
-                if (item.Identifier == Resources.Strings.AguaIrrigacaoB14())
+                if (item.Identifier == Resources.Strings.beU())
                 {
                     // Irrigation receives SharedTags minus the entries rejected by the filter, and
                     // none of the AllowedNames.
@@ -404,11 +404,11 @@ namespace Charting
             item.IsEnabled = true;
             catalog.Products.Add(item);
             catalog.Products.Add(CreateGroup(Resources.Strings.BasicComponent(), Resources.Strings.BasicoTitulo(), Resources.Strings.BasicoResumo(), null));
-            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.AguaHidraulicamenteB14()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 0.5, 4.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetAB), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterAResult), false);
-            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.AguaFriaB14()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 0.9, 6.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetBB), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterBResult), false);
+            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.bDR()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 0.5, 4.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetAB), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterAResult), false);
+            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.bDs()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 0.9, 6.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetBB), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterBResult), false);
             AddIndicatorsTo(catalog.FindProduct(Resources.Strings.Dimensionado()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 1.0, 10.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetAC), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterCResult), false);
-            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.AguaQuenteB14()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 2.0, 20.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetAD), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterDResult), false);
-            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.AguaQuenteCirculacaoB14()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 2.4, 20.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetBD), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterEResult), false);
+            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.bDT()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 2.0, 20.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetAD), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterDResult), false);
+            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.bDt()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.ExtraMetricId(), Resources.Strings.ExtraMetricTemplate(), 2.4, 20.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetBD), new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.GetFilterEResult), false);
             catalog.BaseCodes = new string[7]
             {
                 Resources.Strings.Metric3Id(),
@@ -421,9 +421,9 @@ namespace Charting
             };
 
 
-            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.StandardMode()), CreateIndicators(Resources.Strings.DefaultText(), false), new Func<EvaluationContext, string[]>(catalog.GetBaseCodes), new Func<EvaluationContext, ChartSettings>(BuildBasicProfile), true);
+            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.Sd()), CreateIndicators(Resources.Strings.DefaultText(), false), new Func<EvaluationContext, string[]>(catalog.GetBaseCodes), new Func<EvaluationContext, ChartSettings>(BuildBasicProfile), true);
             AddIndicatorsTo(catalog.FindProduct(Resources.Strings.DimensionadoHidraulicamente()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.CoefficientMetricId(), Resources.Strings.CoefficientMetricTemplate(), 1.9, 30.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(catalog.GetCodesWithDefault), new Func<EvaluationContext, ChartSettings>(BuildSplitProfile), true);
-            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.IntermediateComponent()), CreateIndicators(Resources.Strings.DefaultText(), false), new Func<EvaluationContext, string[]>(catalog.GetBaseCodesAgain), new Func<EvaluationContext, ChartSettings>(BuildSimpleProfile), false);
+            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.ZO()), CreateIndicators(Resources.Strings.DefaultText(), false), new Func<EvaluationContext, string[]>(catalog.GetBaseCodesAgain), new Func<EvaluationContext, ChartSettings>(BuildSimpleProfile), false);
             AddIndicatorsTo(catalog.FindProduct(Resources.Strings.BasicComponent()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.FactorMetricId(), Resources.Strings.FactorMetricTemplate(), 0.45, 20.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(catalog.GetCodesWithExtra), new Func<EvaluationContext, ChartSettings>(BuildEdgeProfile), false);
             // The delegate is called separately for the Custom and irrigation components.
             Func<IEnumerable<ColumnFormula>> baseFormulas = new Func<IEnumerable<ColumnFormula>>(CachedDelegates.Instance.GetCombinedComponents);
@@ -440,7 +440,7 @@ namespace Charting
             // swapped below. Only Transform still follows the 0.45·x + 20 line.
             ColumnFormula x = CreateFormula(Resources.Strings.FactorMetricId(), Resources.Strings.CustomFactorTemplate(), 0.45, 20.0, Resources.Strings.DefaultText(), false);
             x.Evaluator = new Func<EvaluationContext, double>(CachedDelegates.Instance.ComputeAdjustedRange);
-            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.AguaIrrigacaoB14()), baseFormulas().Concat(new ColumnFormula[1] { x }), new Func<EvaluationContext, string[]>(catalog.GetExtraCodesAgain), new Func<EvaluationContext, ChartSettings>(BuildJunctionProfile), false);
+            AddIndicatorsTo(catalog.FindProduct(Resources.Strings.beU()), baseFormulas().Concat(new ColumnFormula[1] { x }), new Func<EvaluationContext, string[]>(catalog.GetExtraCodesAgain), new Func<EvaluationContext, ChartSettings>(BuildJunctionProfile), false);
         }
 
         private static ComponentType CreateGroup(string id, string title, string summary, string note)
@@ -501,7 +501,7 @@ namespace Charting
             selector.NamedCodes = (isPressure ? new[]
             {
                 Resources.Strings.PressureOption()
-            } : ((component.Identifier == Resources.Strings.IntermediateComponent()) ? new[]
+            } : ((component.Identifier == Resources.Strings.ZO()) ? new[]
             {
                 Resources.Strings.HiddenKind(),
                 Resources.Strings.StandardMode()
@@ -509,7 +509,7 @@ namespace Charting
             {
                 Resources.Strings.ReducedMode(),
                 Resources.Strings.StandardMode()
-            } : ((component.Identifier == Resources.Strings.Custom() || component.Identifier == Resources.Strings.AguaIrrigacaoB14()) ? new[]
+            } : ((component.Identifier == Resources.Strings.Custom() || component.Identifier == Resources.Strings.beU()) ? new[]
             {
                 Resources.Strings.CustomOption(),
                 Resources.Strings.StandardMode()
@@ -589,7 +589,7 @@ namespace Charting
             {
                 // The message depends on the component: Basic, Custom or irrigation, rainwater,
                 // sewage, or the default.
-                settings.DefaultCode = settings.DefaultCode + Resources.Strings.ListSeparator() + ((component.Identifier == Resources.Strings.BasicComponent()) ? Resources.Strings.BasicMessage() : ((component.Identifier == Resources.Strings.AguaIrrigacaoB14() || component.Identifier == Resources.Strings.Custom()) ? Resources.Strings.CustomMessage() : ((component.Identifier == Resources.Strings.RainwaterComponent()) ? Resources.Strings.RainwaterMessage() : (EsgotoB14.Contains(component.Identifier) ? Resources.Strings.EsgotoB14Message() : Resources.Strings.DefaultMessage()))));
+                settings.DefaultCode = settings.DefaultCode + Resources.Strings.ListSeparator() + ((component.Identifier == Resources.Strings.BasicComponent()) ? Resources.Strings.BasicMessage() : ((component.Identifier == Resources.Strings.beU() || component.Identifier == Resources.Strings.Custom()) ? Resources.Strings.CustomMessage() : ((component.Identifier == Resources.Strings.RainwaterComponent()) ? Resources.Strings.RainwaterMessage() : (EsgotoB14.Contains(component.Identifier) ? Resources.Strings.EsgotoB14Message() : Resources.Strings.DefaultMessage()))));
             }
 
             settings.Tags.Add(Resources.Strings.GeneralNote());

@@ -37,13 +37,13 @@ namespace Charting
             c.Items.Add(CreateBaseSeries());
             c.Items.Add(CreateOffsetSeries());
             c.Items.Add(CreateTotalSeries());
-            c.Items.Add(CreateSeries(Resources.Strings.ColumnA(), Resources.Strings.TemplateA(), new Func<double, double>(CachedDelegates.Instance.ScaleBc17), Resources.Strings.EmptyText()));
-            c.Items.Add(CreateSeries(Resources.Strings.ColumnB(), Resources.Strings.TemplateB(), new Func<double, double>(CachedDelegates.Instance.ScaleBD19), Resources.Strings.EmptyText()));
-            c.Items.Add(CreateSeries(Resources.Strings.ColumnC(), Resources.Strings.TemplateC(), new Func<double, double>(CachedDelegates.Instance.ScaleBd09), Resources.Strings.EmptyText()));
-            c.Items.Add(CreateSeries(Resources.Strings.ColumnD(), Resources.Strings.TemplateD(), new Func<double, double>(CachedDelegates.Instance.ScaleBE32), Resources.Strings.EmptyText()));
-            c.Items.Add(CreateSeries(Resources.Strings.ColumnE(), Resources.Strings.TemplateE(), new Func<double, double>(CachedDelegates.Instance.ScaleBe22b), Resources.Strings.EmptyText()));
-            c.Items.Add(CreateSeries(Resources.Strings.ColumnF(), Resources.Strings.TemplateF(), new Func<double, double>(CachedDelegates.Instance.ScaleBF025), Resources.Strings.EmptyText()));
-            c.Items.Add(CreateSeries(Resources.Strings.ColumnG(), Resources.Strings.TemplateG(), new Func<double, double>(CachedDelegates.Instance.ClampScaleBf), Resources.Strings.EmptyText()));
+            c.Items.Add(CreateSeries(Resources.Strings.bAw(), Resources.Strings.TemplateA(), new Func<double, double>(CachedDelegates.Instance.ScaleBc17), Resources.Strings.EmptyText()));
+            c.Items.Add(CreateSeries(Resources.Strings.bAx(), Resources.Strings.TemplateB(), new Func<double, double>(CachedDelegates.Instance.ScaleBD19), Resources.Strings.EmptyText()));
+            c.Items.Add(CreateSeries(Resources.Strings.bAy(), Resources.Strings.TemplateC(), new Func<double, double>(CachedDelegates.Instance.ScaleBd09), Resources.Strings.EmptyText()));
+            c.Items.Add(CreateSeries(Resources.Strings.CAm(), Resources.Strings.TemplateD(), new Func<double, double>(CachedDelegates.Instance.ScaleBE32), Resources.Strings.EmptyText()));
+            c.Items.Add(CreateSeries(Resources.Strings.CAN(), Resources.Strings.TemplateE(), new Func<double, double>(CachedDelegates.Instance.ScaleBe22b), Resources.Strings.EmptyText()));
+            c.Items.Add(CreateSeries(Resources.Strings.bab(), Resources.Strings.TemplateF(), new Func<double, double>(CachedDelegates.Instance.ScaleBF025), Resources.Strings.EmptyText()));
+            c.Items.Add(CreateSeries(Resources.Strings.bGR(), Resources.Strings.TemplateG(), new Func<double, double>(CachedDelegates.Instance.ClampScaleBf), Resources.Strings.EmptyText()));
             c.Items.Add(CreateLabeledSeries(Resources.Strings.EmptyText(), false));
             c.Resolver = new Func<EvaluationContext, ChartSettings>(BuildDrawing);
             list.Add(c);
@@ -66,13 +66,13 @@ namespace Charting
             c2.Items.Add(CreateBaseSeries());
             c2.Items.Add(CreateOffsetSeries());
             c2.Items.Add(CreateTotalSeries());
-            c2.Items.Add(CreateSeries(Resources.Strings.ColumnA(), Resources.Strings.TemplateA(), new Func<double, double>(CachedDelegates.Instance.ScaleBG19), Resources.Strings.EmptyText()));
-            c2.Items.Add(CreateSeries(Resources.Strings.ColumnB(), Resources.Strings.TemplateB(), new Func<double, double>(CachedDelegates.Instance.ScaleBg15), Resources.Strings.EmptyText()));
-            c2.Items.Add(CreateSeries(Resources.Strings.ColumnC(), Resources.Strings.TemplateC(), new Func<double, double>(CachedDelegates.Instance.ScaleBH1), Resources.Strings.EmptyText()));
-            c2.Items.Add(CreateSeries(Resources.Strings.ColumnD(), Resources.Strings.TemplateD(), new Func<double, double>(CachedDelegates.Instance.ScaleBh26), Resources.Strings.EmptyText()));
-            c2.Items.Add(CreateSeries(Resources.Strings.ColumnE(), Resources.Strings.TemplateE(), new Func<double, double>(CachedDelegates.Instance.ScaleBI2), Resources.Strings.EmptyText()));
-            c2.Items.Add(CreateSeries(Resources.Strings.ColumnF(), Resources.Strings.TemplateF(), new Func<double, double>(CachedDelegates.Instance.ScaleBi025), Resources.Strings.EmptyText()));
-            c2.Items.Add(CreateSeries(Resources.Strings.ColumnG(), Resources.Strings.TemplateG(), new Func<double, double>(CachedDelegates.Instance.ClampScaleBJ), Resources.Strings.EmptyText()));
+            c2.Items.Add(CreateSeries(Resources.Strings.bAw(), Resources.Strings.TemplateA(), new Func<double, double>(CachedDelegates.Instance.ScaleBG19), Resources.Strings.EmptyText()));
+            c2.Items.Add(CreateSeries(Resources.Strings.bAx(), Resources.Strings.TemplateB(), new Func<double, double>(CachedDelegates.Instance.ScaleBg15), Resources.Strings.EmptyText()));
+            c2.Items.Add(CreateSeries(Resources.Strings.bAy(), Resources.Strings.TemplateC(), new Func<double, double>(CachedDelegates.Instance.ScaleBH1), Resources.Strings.EmptyText()));
+            c2.Items.Add(CreateSeries(Resources.Strings.CAm(), Resources.Strings.TemplateD(), new Func<double, double>(CachedDelegates.Instance.ScaleBh26), Resources.Strings.EmptyText()));
+            c2.Items.Add(CreateSeries(Resources.Strings.CAN(), Resources.Strings.TemplateE(), new Func<double, double>(CachedDelegates.Instance.ScaleBI2), Resources.Strings.EmptyText()));
+            c2.Items.Add(CreateSeries(Resources.Strings.bab(), Resources.Strings.TemplateF(), new Func<double, double>(CachedDelegates.Instance.ScaleBi025), Resources.Strings.EmptyText()));
+            c2.Items.Add(CreateSeries(Resources.Strings.bGR(), Resources.Strings.TemplateG(), new Func<double, double>(CachedDelegates.Instance.ClampScaleBJ), Resources.Strings.EmptyText()));
             c2.Items.Add(CreateLabeledSeries(Resources.Strings.EmptyText(), false));
             c2.Resolver = new Func<EvaluationContext, ChartSettings>(BuildDrawing);
             list2.Add(c2);
@@ -95,12 +95,12 @@ namespace Charting
             c3.Items.Add(CreateBaseSeries());
             c3.Items.Add(CreateOffsetSeries());
             c3.Items.Add(CreateTotalSeries());
-            c3.Items.Add(CreateSeries(Resources.Strings.ColumnA(), Resources.Strings.TemplateA(), new Func<double, double>(CachedDelegates.Instance.ScaleBj16), Resources.Strings.EmptyText()));
-            c3.Items.Add(CreateSeries(Resources.Strings.ColumnB(), Resources.Strings.TemplateH(), new Func<double, double>(CachedDelegates.Instance.ScaleBK11), Resources.Strings.EmptyText()));
-            c3.Items.Add(CreateSeries(Resources.Strings.ColumnC(), Resources.Strings.TemplateI(), new Func<double, double>(CachedDelegates.Instance.ScaleBk06), Resources.Strings.EmptyText()));
-            c3.Items.Add(CreateSeries(Resources.Strings.ColumnH(), Resources.Strings.TemplateJ(), new Func<double, double>(CachedDelegates.Instance.ScaleBL3), Resources.Strings.EmptyText()));
-            c3.Items.Add(CreateSeries(Resources.Strings.ColumnI(), Resources.Strings.TemplateK(), new Func<double, double>(CachedDelegates.Instance.ScaleBl035), Resources.Strings.EmptyText()));
-            c3.Items.Add(CreateSeries(Resources.Strings.ColumnF(), Resources.Strings.TemplateL(), new Func<double, double>(CachedDelegates.Instance.ScaleBM006), Resources.Strings.EmptyText()));
+            c3.Items.Add(CreateSeries(Resources.Strings.bAw(), Resources.Strings.TemplateA(), new Func<double, double>(CachedDelegates.Instance.ScaleBj16), Resources.Strings.EmptyText()));
+            c3.Items.Add(CreateSeries(Resources.Strings.bAx(), Resources.Strings.TemplateH(), new Func<double, double>(CachedDelegates.Instance.ScaleBK11), Resources.Strings.EmptyText()));
+            c3.Items.Add(CreateSeries(Resources.Strings.bAy(), Resources.Strings.TemplateI(), new Func<double, double>(CachedDelegates.Instance.ScaleBk06), Resources.Strings.EmptyText()));
+            c3.Items.Add(CreateSeries(Resources.Strings.bAz(), Resources.Strings.TemplateJ(), new Func<double, double>(CachedDelegates.Instance.ScaleBL3), Resources.Strings.EmptyText()));
+            c3.Items.Add(CreateSeries(Resources.Strings.baa(), Resources.Strings.TemplateK(), new Func<double, double>(CachedDelegates.Instance.ScaleBl035), Resources.Strings.EmptyText()));
+            c3.Items.Add(CreateSeries(Resources.Strings.bab(), Resources.Strings.TemplateL(), new Func<double, double>(CachedDelegates.Instance.ScaleBM006), Resources.Strings.EmptyText()));
             c3.Items.Add(CreateLabeledSeries(Resources.Strings.EmptyText(), false));
             c3.Resolver = new Func<EvaluationContext, ChartSettings>(BuildDrawing);
             list3.Add(c3);
@@ -119,10 +119,10 @@ namespace Charting
             c4.Summary = Resources.Strings.SummaryA();
             c4.Unit = Resources.Strings.SecondaryUnit();
             c4.DefaultOptionsProvider = new Func<EvaluationContext, string[]>(GetKindKeys);
-            c4.Items.Add(CreateSeries(Resources.Strings.ColumnJ(), Resources.Strings.TemplateM(), haircuts.Transform, Resources.Strings.EmptyText()));
-            c4.Items.Add(CreateSeries(Resources.Strings.ColumnK(), Resources.Strings.TemplateN(), new Func<double, double>(haircuts.Low), Resources.Strings.EmptyText()));
-            c4.Items.Add(CreateSeries(Resources.Strings.ColumnL(), Resources.Strings.TemplateO(), new Func<double, double>(CachedDelegates.Instance.ScaleBN135), Resources.Strings.EmptyText()));
-            c4.Items.Add(CreateSeries(Resources.Strings.ColumnM(), Resources.Strings.TemplateP(), new Func<double, double>(CachedDelegates.Instance.ScaleBn08), Resources.Strings.EmptyText()));
+            c4.Items.Add(CreateSeries(Resources.Strings.CAX(), Resources.Strings.TemplateM(), haircuts.Transform, Resources.Strings.EmptyText()));
+            c4.Items.Add(CreateSeries(Resources.Strings.CAx(), Resources.Strings.TemplateN(), new Func<double, double>(haircuts.Low), Resources.Strings.EmptyText()));
+            c4.Items.Add(CreateSeries(Resources.Strings.bAQ(), Resources.Strings.TemplateO(), new Func<double, double>(CachedDelegates.Instance.ScaleBN135), Resources.Strings.EmptyText()));
+            c4.Items.Add(CreateSeries(Resources.Strings.baR(), Resources.Strings.TemplateP(), new Func<double, double>(CachedDelegates.Instance.ScaleBn08), Resources.Strings.EmptyText()));
             c4.Items.Add(CreateTotalSeries());
             c4.Items.Add(CreateLabeledSeries(Resources.Strings.EmptyText(), false));
             c4.Resolver = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBpFirst90);
@@ -137,10 +137,10 @@ namespace Charting
             c5.Summary = Resources.Strings.SummaryA();
             c5.Unit = Resources.Strings.SecondaryUnit();
             c5.DefaultOptionsProvider = new Func<EvaluationContext, string[]>(GetKindKeys);
-            c5.Items.Add(CreateSeries(Resources.Strings.ColumnJ(), Resources.Strings.TemplateM(), haircuts.Transform, Resources.Strings.EmptyText()));
-            c5.Items.Add(CreateSeries(Resources.Strings.ColumnK(), Resources.Strings.TemplateN(), new Func<double, double>(haircuts.High), Resources.Strings.EmptyText()));
-            c5.Items.Add(CreateSeries(Resources.Strings.ColumnL(), Resources.Strings.TemplateO(), new Func<double, double>(CachedDelegates.Instance.ScaleBO135), Resources.Strings.EmptyText()));
-            c5.Items.Add(CreateSeries(Resources.Strings.ColumnM(), Resources.Strings.TemplateP(), new Func<double, double>(CachedDelegates.Instance.ScaleBo08), Resources.Strings.EmptyText()));
+            c5.Items.Add(CreateSeries(Resources.Strings.CAX(), Resources.Strings.TemplateM(), haircuts.Transform, Resources.Strings.EmptyText()));
+            c5.Items.Add(CreateSeries(Resources.Strings.CAx(), Resources.Strings.TemplateN(), new Func<double, double>(haircuts.High), Resources.Strings.EmptyText()));
+            c5.Items.Add(CreateSeries(Resources.Strings.bAQ(), Resources.Strings.TemplateO(), new Func<double, double>(CachedDelegates.Instance.ScaleBO135), Resources.Strings.EmptyText()));
+            c5.Items.Add(CreateSeries(Resources.Strings.baR(), Resources.Strings.TemplateP(), new Func<double, double>(CachedDelegates.Instance.ScaleBo08), Resources.Strings.EmptyText()));
             c5.Items.Add(CreateTotalSeries());
             c5.Items.Add(CreateLabeledSeries(Resources.Strings.EmptyText(), false));
             c5.Resolver = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBQSecond45);
@@ -155,10 +155,10 @@ namespace Charting
             c6.Summary = Resources.Strings.SummaryB();
             c6.Unit = Resources.Strings.SecondaryUnit();
             c6.DefaultOptionsProvider = new Func<EvaluationContext, string[]>(GetRequiredKeys);
-            c6.Items.Add(CreateSeries(Resources.Strings.ColumnJ(), Resources.Strings.TemplateM(), haircuts.Transform, Resources.Strings.EmptyText()));
-            c6.Items.Add(CreateSeries(Resources.Strings.ColumnN(), Resources.Strings.TemplateQ(), new Func<double, double>(CachedDelegates.Instance.ScaleBP13), Resources.Strings.EmptyText()));
-            c6.Items.Add(CreateSeries(Resources.Strings.ColumnL(), Resources.Strings.TemplateO(), new Func<double, double>(CachedDelegates.Instance.ScaleBp135), Resources.Strings.EmptyText()));
-            c6.Items.Add(CreateSeries(Resources.Strings.ColumnM(), Resources.Strings.TemplateP(), new Func<double, double>(CachedDelegates.Instance.ScaleBQ08), Resources.Strings.EmptyText()));
+            c6.Items.Add(CreateSeries(Resources.Strings.CAX(), Resources.Strings.TemplateM(), haircuts.Transform, Resources.Strings.EmptyText()));
+            c6.Items.Add(CreateSeries(Resources.Strings.CAY(), Resources.Strings.TemplateQ(), new Func<double, double>(CachedDelegates.Instance.ScaleBP13), Resources.Strings.EmptyText()));
+            c6.Items.Add(CreateSeries(Resources.Strings.bAQ(), Resources.Strings.TemplateO(), new Func<double, double>(CachedDelegates.Instance.ScaleBp135), Resources.Strings.EmptyText()));
+            c6.Items.Add(CreateSeries(Resources.Strings.baR(), Resources.Strings.TemplateP(), new Func<double, double>(CachedDelegates.Instance.ScaleBQ08), Resources.Strings.EmptyText()));
             c6.Items.Add(CreateTotalSeries());
             c6.Items.Add(CreateLabeledSeries(Resources.Strings.EmptyText(), false));
             c6.Resolver = new Func<EvaluationContext, ChartSettings>(BuildFlangedProfile);
@@ -174,12 +174,12 @@ namespace Charting
             c7.Unit = Resources.Strings.SecondaryUnit();
             c7.DefaultOptionsProvider = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.SelectBqLabels);
             c7.Items.Add(CreateScaledSeries(1.8, 10.0));
-            c7.Items.Add(CreateSeries(Resources.Strings.ColumnL(), Resources.Strings.TemplateR(), new Func<double, double>(CachedDelegates.Instance.ScaleBq135), Resources.Strings.EmptyText()));
+            c7.Items.Add(CreateSeries(Resources.Strings.bAQ(), Resources.Strings.TemplateR(), new Func<double, double>(CachedDelegates.Instance.ScaleBq135), Resources.Strings.EmptyText()));
             c7.Items.Add(CreateTotalSeries());
             c7.Items.Add(CreateLabeledSeries(Resources.Strings.EmptyText(), false));
             c7.Items.Add(new ColumnFormula
             {
-                Id = Resources.Strings.ColumnM(),
+                Id = Resources.Strings.baR(),
                 Template = Resources.Strings.TemplateS(),
                 Transform = new Func<double, double>(CachedDelegates.Instance.ScaleBR_Rounded),
                 Condition = new Func<EvaluationContext, bool>(IsKindMatch),
@@ -187,40 +187,40 @@ namespace Charting
             });
             c7.Resolver = new Func<EvaluationContext, ChartSettings>(BuildSimpleSection);
             list7.Add(c7);
-            try { PopulateRows(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP PopulateRows: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { AddTemplates(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddTemplates: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterLayerGroups(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterLayerGroups: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { AddDefinitions(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddDefinitions: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { BuildPrimaryRules(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BuildPrimaryRules: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { BuildSecondaryRules(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BuildSecondaryRules: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { BindDataSources(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BindDataSources: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterBuilders(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterBuilders: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterFactories(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterFactories: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterPrimaryHandlers(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterPrimaryHandlers: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterSecondaryHandlers(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterSecondaryHandlers: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterBuilders2(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterBuilders2: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { BindPrimaryChart(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BindPrimaryChart: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { BindSecondaryCharts(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BindSecondaryCharts: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { ConfigureFamilyParameters(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP ConfigureFamilyParameters: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { AddMainProfiles(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddMainProfiles: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { AddExtraTags(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddExtraTags: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { AddSections(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddSections: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { PopulateMenuEntries(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP PopulateMenuEntries: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { ApplyLayers(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP ApplyLayers: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { ConfigureControls(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP ConfigureControls: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { InsertLayerNames(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP InsertLayerNames: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { AddPrimaryEntries(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddPrimaryEntries: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { AddSummaryEntries(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP AddSummaryEntries: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterGroups(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterGroups: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { WrapSymbolSelectors(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP WrapSymbolSelectors: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { BuildSections(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BuildSections: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterTemplates(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterTemplates: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { RegisterTemplates2(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP RegisterTemplates2: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { ApplyOverrides(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP ApplyOverrides: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { DrawPumpCurves(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP DrawPumpCurves: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { BuildCatalog(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP BuildCatalog: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { EnsureDefaultPreset(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP EnsureDefaultPreset: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
-            try { PrepareItems(hcs); } catch (Exception __e) { Console.Error.WriteLine("STEP PrepareItems: " + __e.GetType().Name + " " + __e.Message + " " + __e.StackTrace.Split('\n')[1]); }
+            PopulateRows(hcs);
+            AddTemplates(hcs);
+            RegisterLayerGroups(hcs);
+            AddDefinitions(hcs);
+            BuildPrimaryRules(hcs);
+            BuildSecondaryRules(hcs);
+            BindDataSources(hcs);
+            RegisterBuilders(hcs);
+            RegisterFactories(hcs);
+            RegisterPrimaryHandlers(hcs);
+            RegisterSecondaryHandlers(hcs);
+            RegisterBuilders2(hcs);
+            BindPrimaryChart(hcs);
+            BindSecondaryCharts(hcs);
+            ConfigureFamilyParameters(hcs);
+            AddMainProfiles(hcs);
+            AddExtraTags(hcs);
+            AddSections(hcs);
+            PopulateMenuEntries(hcs);
+            ApplyLayers(hcs);
+            ConfigureControls(hcs);
+            InsertLayerNames(hcs);
+            AddPrimaryEntries(hcs);
+            AddSummaryEntries(hcs);
+            RegisterGroups(hcs);
+            WrapSymbolSelectors(hcs);
+            BuildSections(hcs);
+            RegisterTemplates(hcs);
+            RegisterTemplates2(hcs);
+            ApplyOverrides(hcs);
+            DrawPumpCurves(hcs);
+            BuildCatalog(hcs);
+            EnsureDefaultPreset(hcs);
+            PrepareItems(hcs);
             // ForcedKeys wins over FormulaTypes for a type listed in both. Types in neither keep
             // whatever Filter they already had. The loop runs after every population step, so it
             // covers every type in the list at that point.

@@ -86,9 +86,9 @@ namespace Geometry
             string notaFornecimento;
             try
             {
-                // Counts the picking steps shown to the user as "step i of N". When `emo` is set,
-                // picking adds one step if `ely` is set and two if it is not. `emt` adds one more.
-                // For example, `emo` true, `ely` false and `emt` true gives 3.
+                // Counts the picking steps shown to the user as "step i of N". When ShowFlowLabels
+                // is set, picking adds one step if CheckVelocity is set and two if it is not.
+                // ShowDiameterLabels adds one more. For example, true, false and true gives 3.
                 int passoVoltarN = (selecao.ShowFlowLabels ? (selecao.CheckVelocity ? 1 : 2) : 0) + (selecao.ShowDiameterLabels ? 1 : 0);
                 int passoVoltarIdx = 0;
                 // 2) Seleção manual da origem e do destino, ou busca pelos nomes configurados
@@ -168,11 +168,11 @@ namespace Geometry
                 }
                 else
                 {
-                    // With `ely` set, no origin elements are looked up.
+                    // With CheckVelocity set, no origin elements are looked up.
                     origens = selecao.CheckVelocity ? new List<Element>() : HydraulicAnalysis.FindElementsByName(doc, selecao.FlowLabelFormat);
                     destinos = HydraulicAnalysis.FindElementsByName(doc, selecao.PressureLabelFormat);
-                    // `&&` binds tighter than `||`, so this reads (no origins and `ely` not set)
-                    // or no destinations. With `ely` set, an empty origin list is expected.
+                    // `&&` binds tighter than `||`, so this reads (no origins and CheckVelocity not set)
+                    // or no destinations. With CheckVelocity set, an empty origin list is expected.
                     if (origens.Count == 0 && !selecao.CheckVelocity || destinos.Count == 0)
                     {
                         Aviso(Resources.Strings.Cmq() + origens.Count + Resources.Strings.CmR() + selecao.FlowLabelFormat + Resources.Strings.Cmr()
@@ -236,8 +236,8 @@ namespace Geometry
                         analise.Warnings.Add(Resources.Strings.Cmy() + tuboReferencia.Id.Value + Resources.Strings.CmZ());
 
                     Autodesk.Revit.DB.View vista = uidoc.ActiveView;
-                    // Colouring needs the `emy` option and a view that is not a sheet or schedule
-                    // and accepts graphic overrides. When `emy` is set but the view fails this
+                    // Colouring needs the ShowWarnings option and a view that is not a sheet or schedule
+                    // and accepts graphic overrides. When ShowWarnings is set but the view fails this
                     // test, a warning is added instead.
                     bool podeColorir = selecao.ShowWarnings && vista != null && !(vista is ViewSheet) && !(vista is ViewSchedule) && vista.AreGraphicsOverridesAllowed();
                     if (selecao.ShowWarnings && !podeColorir)

@@ -1,16 +1,15 @@
-// Stand-in for the local AI provider server (of the Ollama kind) that the assistant's local mode reaches
-// through the endpoint setting. It listens on 127.0.0.1 at a free port and serves the models it was started
-// with. Every answer is computed from the request, in the format that request uses:
-//   GET  /api/tags                 the model list (any other GET path: the same list)
-//   POST /api/show {model}         the capabilities of a model; 404 for a model it does not serve
-//   POST /api/chat                 a chat turn in the Ollama format ({model, message, done, counts})
-//   GET  /v1/models, POST /v1/chat/completions   the same in the OpenAI-compatible format
-// A POST with messages is a chat turn wherever it is sent, and one with only a model name is a capability
-// probe. The reply text is built from the last user message. When that message is a JSON object
-// {"name": <tool>, "arguments": {...}} naming one of the tools offered in the request, the reply is that
-// tool call instead; after a tool result the reply is text built from that result.
+// Stand-in for the AI provider server that the assistant talks to: in its local mode an Ollama-style server whose
+// address is the endpoint setting. An HttpListener on 127.0.0.1 at a free port, started in-process by the tests,
+// serving the models it was started with. Every answer is computed from the request:
+//   GET  <base>/csS     the model list;
+//   POST <base>/csu     the capabilities of the model the body names (404 for one it does not serve);
+//   POST any other path a chat turn, answered in the format of the request: the local one (it carries cgq or cgR),
+//                       the one with the system prompt in a top-level CXr field, or the chat-completions one.
+// The reply text is built from the last user message. When that message is a JSON object {BgS: tool, cgU: {...}}
+// naming one of the tools offered in the request, the reply is that tool call; after a tool result, the reply is
+// text built from that result. The paths and JSON keys are the names under which the add-in builds its requests and
+// reads the replies through its hidden string table, so they are written here as those names.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -66,93 +65,93 @@ namespace AiServer
                 catch (HttpListenerException) { return; }
                 catch (ObjectDisposedException) { return; }
                 try { Answer(context); }
-                catch (Exception ex) { Send(context.Response, 500, new Dictionary<string, object> { { "error", ex.Message } }); }
+                catch (Exception ex) { Send(context.Response, 500, Map("cgS", ex.Message)); }
             }
+        }
+
+        private static Dictionary<string, object> Map(params object[] pairs)
+        {
+            var map = new Dictionary<string, object>();
+            for (int i = 0; i + 1 < pairs.Length; i += 2)
+                map[(string)pairs[i]] = pairs[i + 1];
+            return map;
         }
 
         private void Answer(HttpListenerContext context)
         {
-            string path = context.Request.Url.AbsolutePath.TrimEnd('/');
-            bool openAi = path.StartsWith("/v1", StringComparison.Ordinal);
+            string path = context.Request.Url.AbsolutePath;
             if (context.Request.HttpMethod == "GET")
             {
-                Send(context.Response, 200, openAi
-                    ? new Dictionary<string, object> { { "object", "list" }, { "data", models.Select(m => (object)new Dictionary<string, object> { { "id", m }, { "object", "model" }, { "owned_by", "library" } }).ToArray() } }
-                    : new Dictionary<string, object> { { "models", models.Select(m => (object)new Dictionary<string, object> { { "name", m }, { "model", m }, { "details", new Dictionary<string, object> { { "format", "gguf" } } } }).ToArray() } });
+                if (path.EndsWith("csS", StringComparison.Ordinal))
+                    Send(context.Response, 200, Map("cKS", models.Select(m => (object)Map("BgS", m, "cgj", m)).ToArray()));
+                else
+                    Send(context.Response, 404, Map("cgS", "no such path: " + path));
                 return;
             }
             string body;
             using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                 body = reader.ReadToEnd();
-            var request = json.DeserializeObject(body) as Dictionary<string, object>;
+            Dictionary<string, object> request;
+            try { request = json.DeserializeObject(body) as Dictionary<string, object>; }
+            catch (ArgumentException) { request = null; }
             if (request == null)
             {
-                Send(context.Response, 400, new Dictionary<string, object> { { "error", "invalid JSON body" } });
+                Send(context.Response, 400, Map("cgS", "invalid JSON body"));
                 return;
             }
-            string model = Text(request, "model") ?? Text(request, "name");
-            if (!(request.TryGetValue("messages", out object list) && list is object[] messages))
-            {
-                // A body with a model and no messages asks what that model can do.
-                if (model != null && models.Contains(model))
-                    Send(context.Response, 200, new Dictionary<string, object> { { "capabilities", new object[] { "completion", "tools" } }, { "model_info", new Dictionary<string, object> { { "general.name", model } } } });
-                else
-                    Send(context.Response, 404, new Dictionary<string, object> { { "error", "model '" + model + "' not found" } });
-                return;
-            }
+            string model = Value(request, "cgj") as string;
+            bool local = request.ContainsKey("cgq") || request.ContainsKey("cgR");
+            bool system = request.ContainsKey("CXr");
             if (model == null || !models.Contains(model))
             {
-                Send(context.Response, 404, new Dictionary<string, object> { { "error", "model '" + model + "' not found, try pulling it first" } });
+                string error = "model '" + model + "' not found";
+                Send(context.Response, 404, local || path.EndsWith("csu", StringComparison.Ordinal) ? Map("cgS", error) : Map("cgS", Map("cgs", error)));
                 return;
             }
-            openAi |= path.EndsWith("/chat/completions", StringComparison.Ordinal) || !(request.ContainsKey("stream") || request.ContainsKey("options") || path.StartsWith("/api", StringComparison.Ordinal));
-            Send(context.Response, 200, Chat(model, messages.OfType<Dictionary<string, object>>().ToList(), request.TryGetValue("tools", out object tools) ? tools as object[] : null, openAi));
+            if (path.EndsWith("csu", StringComparison.Ordinal))
+            {
+                // It can answer tool calls, and reads no images.
+                Send(context.Response, 200, Map("cKu", new object[] { "cgk" }));
+                return;
+            }
+            var messages = (Value(request, "cgK") as object[] ?? new object[0]).OfType<Dictionary<string, object>>().ToList();
+            Send(context.Response, 200, Chat(messages, Value(request, "cgk") as object[], local, system));
         }
 
-        private Dictionary<string, object> Chat(string model, List<Dictionary<string, object>> messages, object[] tools, bool openAi)
+        private Dictionary<string, object> Chat(List<Dictionary<string, object>> messages, object[] tools, bool local, bool system)
         {
-            Dictionary<string, object> last = messages.LastOrDefault();
-            Dictionary<string, object> user = messages.LastOrDefault(m => Text(m, "role") == "user");
-            string question = user == null ? "" : Content(user);
-            string text;
+            string result = messages.Count == 0 ? null : ToolResult(messages[messages.Count - 1]);
+            string question = messages.Where(m => (string)Value(m, "cge") == "cgf").Select(m => Text(Value(m, "cgF"))).LastOrDefault(t => t.Length > 0) ?? "";
             Dictionary<string, object> call = null;
-            if (last != null && Text(last, "role") == "tool")
-            {
-                string result = Content(last);
-                text = "Resultado da ferramenta recebido (" + result.Length + " caracteres) para: " + question;
-            }
+            string text;
+            if (result != null)
+                text = "Resultado da ferramenta (" + result.Length + " caracteres): " + result;
             else if ((call = ToolCall(question, tools)) != null)
-            {
                 text = "";
-            }
             else
             {
                 int words = question.Split(new[] { ' ', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries).Length;
                 text = question.Length == 0 ? "Nenhuma pergunta recebida." : "Você escreveu " + words + (words == 1 ? " palavra" : " palavras") + ": " + question;
             }
-            int promptCount = messages.Sum(m => Content(m).Split(' ').Length);
+            int promptCount = messages.Sum(m => Text(Value(m, "cgF")).Split(' ').Length);
             int replyCount = call == null ? text.Split(' ').Length : json.Serialize(call).Length / 4;
             int id = Interlocked.Increment(ref calls);
-            if (openAi)
+            if (local)
             {
-                var message = new Dictionary<string, object> { { "role", "assistant" }, { "content", call == null ? text : null } };
+                var message = Map("cge", "cgi", "cgF", text);
                 if (call != null)
-                    message["tool_calls"] = new object[] { new Dictionary<string, object> { { "id", "call_" + id }, { "type", "function" }, { "function", new Dictionary<string, object> { { "name", call["name"] }, { "arguments", json.Serialize(call["arguments"]) } } } } };
-                return new Dictionary<string, object>
-                {
-                    { "id", "chatcmpl-" + id }, { "object", "chat.completion" }, { "model", model },
-                    { "choices", new object[] { new Dictionary<string, object> { { "index", 0 }, { "message", message }, { "finish_reason", call == null ? "stop" : "tool_calls" } } } },
-                    { "usage", new Dictionary<string, object> { { "prompt_tokens", promptCount }, { "completion_tokens", replyCount }, { "total_tokens", promptCount + replyCount } } }
-                };
+                    message["cgJ"] = new object[] { Map("Bgr", "call_" + id, "cgB", call) };
+                return Map("cgs", message, "cgV", promptCount, "cgv", replyCount);
             }
-            var reply = new Dictionary<string, object> { { "role", "assistant" }, { "content", text } };
-            if (call != null)
-                reply["tool_calls"] = new object[] { new Dictionary<string, object> { { "function", new Dictionary<string, object> { { "name", call["name"] }, { "arguments", call["arguments"] } } } } };
-            return new Dictionary<string, object>
+            if (system)
             {
-                { "model", model }, { "created_at", DateTime.UtcNow.ToString("o") }, { "message", reply },
-                { "done", true }, { "done_reason", "stop" }, { "prompt_eval_count", promptCount }, { "eval_count", replyCount }
-            };
+                object block = call == null ? Map("yy", "Byg", "Byg", text) : Map("yy", "cgo", "Bgr", "toolu_" + id, "BgS", call["BgS"], "d", call["cgU"]);
+                return Map("cge", "cgi", "cgF", new object[] { block }, "cHe", Map("cHH", promptCount, "cHh", replyCount));
+            }
+            var reply = Map("cge", "cgi", "cgF", call == null ? text : null);
+            if (call != null)
+                reply["cgJ"] = new object[] { Map("Bgr", "call_" + id, "yy", "cgB", "cgB", Map("BgS", call["BgS"], "cgU", json.Serialize(call["cgU"]))) };
+            return Map("cHb", new object[] { Map("cgs", reply) }, "cHe", Map("cHF", promptCount, "cHf", replyCount));
         }
 
         /// <summary>The tool call the message asks for, when it names a tool offered in the request.</summary>
@@ -164,27 +163,32 @@ namespace AiServer
             Dictionary<string, object> asked;
             try { asked = json.DeserializeObject(trimmed) as Dictionary<string, object>; }
             catch (ArgumentException) { return null; }
-            string name = asked == null ? null : Text(asked, "name");
-            bool offered = tools.OfType<Dictionary<string, object>>().Any(tool =>
-                (tool.TryGetValue("function", out object function) ? function as Dictionary<string, object> : tool) is Dictionary<string, object> f && Text(f, "name") == name);
+            string name = Value(asked, "BgS") as string;
+            // Tools come as {yy, cgB: {BgS, wN, cgb}}, or flat as {BgS, wN, cga}.
+            bool offered = tools.OfType<Dictionary<string, object>>().Any(tool => (string)Value(Value(tool, "cgB") as Dictionary<string, object> ?? tool, "BgS") == name);
             if (name == null || !offered)
                 return null;
-            object arguments = asked.TryGetValue("arguments", out object given) && given is Dictionary<string, object> ? given : new Dictionary<string, object>();
-            return new Dictionary<string, object> { { "name", name }, { "arguments", arguments } };
+            return Map("BgS", name, "cgU", Value(asked, "cgU") as Dictionary<string, object> ?? new Dictionary<string, object>());
         }
 
-        private static string Text(Dictionary<string, object> source, string key) =>
-            source != null && source.TryGetValue(key, out object value) ? value as string : null;
-
-        /// <summary>Text content, or the text parts of a content array.</summary>
-        private static string Content(Dictionary<string, object> message)
+        /// <summary>The text of a tool result: a cgh message, or the cgl blocks of a user message.</summary>
+        private static string ToolResult(Dictionary<string, object> message)
         {
-            if (!message.TryGetValue("content", out object content) || content == null)
-                return "";
-            if (content is string text)
-                return text;
-            return string.Join("", ((IEnumerable)content).OfType<Dictionary<string, object>>().Select(part => Text(part, "text") ?? ""));
+            if ((string)Value(message, "cge") == "cgh")
+                return Text(Value(message, "cgF"));
+            var results = Blocks(Value(message, "cgF")).Where(b => (string)Value(b, "yy") == "cgl").Select(b => Text(Value(b, "cgF"))).ToList();
+            return results.Count == 0 ? null : string.Join("\n", results);
         }
+
+        private static object Value(Dictionary<string, object> source, string key) =>
+            source != null && source.TryGetValue(key, out object value) ? value : null;
+
+        private static IEnumerable<Dictionary<string, object>> Blocks(object content) =>
+            (content as object[] ?? new object[0]).OfType<Dictionary<string, object>>();
+
+        /// <summary>Text content, or the text parts (Byg) of a content array.</summary>
+        private static string Text(object content) =>
+            content as string ?? string.Join("", Blocks(content).Select(part => Value(part, "Byg") as string ?? ""));
 
         private void Send(HttpListenerResponse response, int status, object content)
         {

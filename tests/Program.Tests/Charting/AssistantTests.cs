@@ -14,6 +14,7 @@ using S = Resources.Strings;
 namespace Program.Tests.Charting
 {
     /// <summary>The assistant plumbing: the provider conversation, the replies read into records, the call log and the model rules.</summary>
+    [Collection("Charting")]
     public class AssistantTests
     {
         internal static Dictionary<string, object> Map(params object[] pairs)

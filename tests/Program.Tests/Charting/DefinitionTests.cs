@@ -10,6 +10,7 @@ using S = Resources.Strings;
 namespace Program.Tests.Charting
 {
     /// <summary>The definition format, the geometry built from it, the presets and the batch edits checked against a document.</summary>
+    [Collection("Charting")]
     public class DefinitionTests
     {
         /// <summary>A definition with one swept sector (theme alias rz) and one connector.</summary>
@@ -64,6 +65,23 @@ namespace Program.Tests.Charting
             settings.Sectors[0].IsOpen = true;
             settings.Sectors[0].Values.Clear();
             Assert.Single(ShapeBuilder.BuildModelCore(settings).Warnings);
+        }
+
+        [Fact]
+        public void Parameter_formulas_name_known_parameters_and_make_no_cycle()
+        {
+            var names = new[] { "DN", "DN externo" };
+            Assert.Null(QueryHelpers.ValidateExpression(" DN externo ", names, out List<string> references));
+            Assert.Equal(new[] { "DN externo" }, references);
+            Assert.Equal(S.Bys(), QueryHelpers.ValidateExpression(" ", names, out _));
+            Assert.Equal(S.Byt(), QueryHelpers.ValidateExpression("[DN", names, out _));
+            Assert.Equal(S.oD() + "Raio" + S.ByU(), QueryHelpers.ValidateExpression("[Raio]", names, out _));
+            Assert.StartsWith(S.ByX(), QueryHelpers.ValidateExpression("DNx", names, out _));
+            Assert.Equal(S.BZa(), QueryHelpers.ValidateExpression("DN [DN]", names, out _));
+
+            var graph = new Dictionary<string, List<string>> { ["A"] = new List<string> { "B" }, ["B"] = new List<string> { "C" }, ["C"] = new List<string> { "a" } };
+            Assert.Equal(string.Join(S.cG(), "A", "B", "C", "a"), QueryHelpers.FindCycle("A", graph));
+            Assert.Null(QueryHelpers.FindCycle("B", new Dictionary<string, List<string>> { ["B"] = new List<string> { "C" } }));
         }
 
         [Fact]

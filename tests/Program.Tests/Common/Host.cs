@@ -15,6 +15,8 @@ namespace Program.Tests.Common
     {
         public Host()
         {
+            // Answers left queued by an earlier test are dropped.
+            TaskDialog.QueuedResults.Clear();
             Application = new Application();
             Document = new Document(Application);
             UIApplication = new UIApplication(Application);
