@@ -558,7 +558,7 @@ namespace Hydraulics
                 Text = "O arquivo De/Para é gravado no formato '.|.' na pasta C:\\ALVARIX\\De_Para\\ (nome \"ALVARIX_<Sigla da Rede>_<RedeJusante>.txt\").\n As linhas da norma padrão que estiverem no diretório do usuário são importadas primeiro."
             });
 
-            tabs.TabPages.AddRange(new[] { tabPranchas, tabVel });
+            tabs.TabPages.AddRange(new[] { tabPranchas, tabVel, tabExtras, tabInsumos, tabNorma });
             Controls.Add(tabs);
 
             Button bOk = new Button
