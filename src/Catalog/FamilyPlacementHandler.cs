@@ -38,7 +38,7 @@ namespace Catalog
                     {
                         t.Start();
                         // A family already in the project is replaced by the downloaded version.
-                        doc.LoadFamily(FamilyPath, new SobrescreverFamilia(), out familia);
+                        doc.LoadFamily(FamilyPath, new Analysis.FamilyLoadOptions(), out familia);
                         t.Commit();
                     }
                     FamilySymbol tipo = familia?.GetFamilySymbolIds().Select(doc.GetElement).OfType<FamilySymbol>().FirstOrDefault();
@@ -62,21 +62,5 @@ namespace Catalog
         }
 
         public string GetName() => FamilyBrowserPage.FamiliesTitle;
-
-        private sealed class SobrescreverFamilia : IFamilyLoadOptions
-        {
-            public bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues)
-            {
-                overwriteParameterValues = true;
-                return true;
-            }
-
-            public bool OnSharedFamilyFound(Family sharedFamily, bool familyInUse, out FamilySource source, out bool overwriteParameterValues)
-            {
-                source = FamilySource.Family;
-                overwriteParameterValues = true;
-                return true;
-            }
-        }
     }
 }

@@ -9,7 +9,7 @@ using S = Resources.Strings;
 
 namespace Program.Tests.HydraulicsTests
 {
-    /// <summary>The rules the pump line rests on: pump curves, the pump sizing refusal, JSON.</summary>
+    /// <summary>The rules the pump line rests on: friction, pump curves, the pump sizing refusal, JSON.</summary>
     public class RulesTests
     {
         [Fact]
@@ -26,6 +26,22 @@ namespace Program.Tests.HydraulicsTests
         // A pump whose head is 40 - 0.005 q^2.
         private static QuadraticModel Pump(string name) =>
             new QuadraticModel { ModelName = name, Points = { new double[] { 0, 40 }, new double[] { 40, 32 }, new double[] { 80, 8 } } };
+
+        [Fact]
+        public void Friction_is_laminar_below_2300_and_meets_Colebrook_White_above()
+        {
+            Assert.Equal(0.04, HydraulicCalculator.FrictionFactor(1600, 0.001, out string regime, out int passes), 12);
+            Assert.Equal((S.RegimeLaminar(), 0), (regime, passes));
+            Assert.Equal(0, HydraulicCalculator.FrictionFactor(0, 0.001, out regime, out _));
+            Assert.Equal(S.RegimeUndefined(), regime);
+
+            double f = HydraulicCalculator.FrictionFactor(1e5, 0.001, out regime, out passes);
+            Assert.Equal(S.RegimeTurbulent(), regime);
+            Assert.InRange(passes, 1, 100);
+            Assert.Equal(1 / Math.Sqrt(f), -2 * Math.Log10(0.001 / 3.7 + 2.51 / (1e5 * Math.Sqrt(f))), 9);
+            HydraulicCalculator.FrictionFactor(3000, 0.001, out regime, out _);
+            Assert.Equal(S.RegimeTransition(), regime);
+        }
 
         [Fact]
         public void Pump_sizing_is_refused_without_a_licence()
