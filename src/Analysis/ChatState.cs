@@ -1,9 +1,10 @@
 namespace Analysis
 {
     /// <summary>
-    /// State shared by the assistant window and its session: the model link to show when the
-    /// local model lacks a capability (olq), the image attached to the chat (olr) and the
-    /// "locked" flag (A).
+    /// State shared by the assistant window, its session and the tools: why the current model
+    /// cannot take the image of the active view, with the model link to show (olq), the image
+    /// attached to the chat (olr) and the switch of the settings panel (A), which the image of
+    /// the active view needs.
     /// </summary>
     internal static class ChatState
     {

@@ -385,10 +385,10 @@ namespace Analysis
             ValidateKeys(args, Array.Empty<string>());
             // A specific unavailability reason is reported first. The generic message only covers
             // an unavailable export with no reason given.
-            string unavailableReason = ExportState.UnavailableReason;
+            string unavailableReason = ChatState.olq;
             if (unavailableReason != null)
                 throw new AssistantException(unavailableReason);
-            if (!ExportState.IsAvailable)
+            if (!ChatState.A)
                 throw new AssistantException(Strings.cDa());
 
             View view = uiDocument.ActiveView;

@@ -19,8 +19,6 @@ namespace Calculator
 
         bool IsMepSystem { get; }
 
-        bool IsMaterial { get; }
-
         Z TypeElement { get; }
 
         string FamilyName { get; }
@@ -38,8 +36,6 @@ namespace Calculator
         Catalog.a GetParameterByGuid(string guid);
 
         string PartType { get; }
-
-        string PartTypeName { get; }
 
         z PipeSegment { get; }
 

@@ -135,8 +135,6 @@ namespace Catalog
     {
         string Name { get; }
 
-        string GuidString { get; }
-
         string GroupTypeName();
 
         string GroupLabel();

@@ -14,10 +14,6 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string VersionBuild { get; set; } = "25.0.0.0";
 
-        public string VersionName { get; set; } = "2025";
-
-        public string Username { get; set; } = Environment.UserName;
-
         public string SharedParametersFilename { get; set; } = string.Empty;
 
         public event EventHandler<FailuresProcessingEventArgs> FailuresProcessing;
@@ -39,14 +35,6 @@ namespace Autodesk.Revit.ApplicationServices
             var document = new Document(this, System.IO.Path.GetFileNameWithoutExtension(fileName), family) { PathName = fileName };
             if (family) document.OwnerFamily = new Family(document, document.Title);
             return document;
-        }
-
-        /// <summary>Runs the failure-processing handlers on the given failures, as the host does when a transaction ends.</summary>
-        public FailureProcessingResult RaiseFailuresProcessing(FailuresAccessor accessor)
-        {
-            var args = new FailuresProcessingEventArgs(accessor);
-            FailuresProcessing?.Invoke(this, args);
-            return args.ProcessingResult;
         }
     }
 }

@@ -31,12 +31,6 @@ namespace Autodesk.Revit.DB
                 && (view == null || !view.IsHidden(e)));
         }
 
-        public FilteredElementCollector(Document document, ICollection<ElementId> ids)
-        {
-            var set = new HashSet<ElementId>(ids);
-            query = document.Elements.Where(e => set.Contains(e.Id));
-        }
-
         public FilteredElementCollector OfClass(Type type) => Where(e => type.IsInstanceOfType(e));
 
         public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.BuiltInCategory == category);
@@ -45,32 +39,11 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
 
-        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
-
-        public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => !e.ViewSpecific);
-
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesElement);
-
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids)
-        {
-            var set = new HashSet<ElementId>(ids);
-            return Where(e => !set.Contains(e.Id));
-        }
-
-        public FilteredElementCollector UnionWith(FilteredElementCollector other)
-        {
-            List<Element> mine = query.ToList();
-            query = mine.Concat(other.Where(e => !mine.Contains(e)).ToList());
-            return this;
-        }
 
         public IList<Element> ToElements() => query.ToList();
 
         public ICollection<ElementId> ToElementIds() => query.Select(e => e.Id).ToList();
-
-        public Element FirstElement() => query.FirstOrDefault();
-
-        public ElementId FirstElementId() => FirstElement()?.Id;
 
         public int GetElementCount() => query.Count();
 
@@ -90,33 +63,11 @@ namespace Autodesk.Revit.DB
         public abstract bool PassesElement(Element element);
     }
 
-    public class ElementCategoryFilter : ElementFilter
-    {
-        private readonly ElementId categoryId;
-
-        public ElementCategoryFilter(BuiltInCategory category) : this(new ElementId(category)) { }
-
-        public ElementCategoryFilter(ElementId categoryId) { this.categoryId = categoryId; }
-
-        public override bool PassesElement(Element element) => element.Category != null && element.Category.Id == categoryId;
-    }
-
-    public class ElementClassFilter : ElementFilter
-    {
-        private readonly Type type;
-
-        public ElementClassFilter(Type type) { this.type = type; }
-
-        public override bool PassesElement(Element element) => type.IsInstanceOfType(element);
-    }
-
     public class ElementMulticategoryFilter : ElementFilter
     {
         private readonly HashSet<long> categories;
 
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) { this.categories = new HashSet<long>(categories.Select(c => (long)c)); }
-
-        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) { categories = new HashSet<long>(categoryIds.Select(c => c.Value)); }
 
         public override bool PassesElement(Element element) => element.Category != null && categories.Contains(element.Category.Id.Value);
     }
@@ -140,20 +91,7 @@ namespace Autodesk.Revit.DB
 
         public LogicalOrFilter(IList<ElementFilter> filters) { this.filters = filters.ToList(); }
 
-        public LogicalOrFilter(ElementFilter first, ElementFilter second) : this(new List<ElementFilter> { first, second }) { }
-
-        public IList<ElementFilter> GetFilters() => filters.ToList();
-
         public override bool PassesElement(Element element) => filters.Any(f => f.PassesElement(element));
-    }
-
-    public class LogicalAndFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> filters;
-
-        public LogicalAndFilter(IList<ElementFilter> filters) { this.filters = filters.ToList(); }
-
-        public override bool PassesElement(Element element) => filters.All(f => f.PassesElement(element));
     }
 
     /// <summary>A rule on one parameter: compares the element's value with the rule's value.</summary>
@@ -168,8 +106,6 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId ParameterId { get; }
-
-        public ElementId GetRuleParameter() => ParameterId;
 
         public bool ElementPasses(Element element)
         {
@@ -191,8 +127,6 @@ namespace Autodesk.Revit.DB
         private static int Compare(Parameter p, ElementId value) => p.AsElementId().Value.CompareTo(value.Value);
 
         public static FilterRule CreateEqualsRule(ElementId parameter, string value) => new FilterRule(parameter, p => Compare(p, value) == 0);
-        public static FilterRule CreateEqualsRule(ElementId parameter, string value, bool caseSensitive) =>
-            new FilterRule(parameter, p => string.Equals(p.AsString(), value, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
         public static FilterRule CreateEqualsRule(ElementId parameter, int value) => new FilterRule(parameter, p => Compare(p, value, 0) == 0);
         public static FilterRule CreateEqualsRule(ElementId parameter, double value, double epsilon) => new FilterRule(parameter, p => Compare(p, value, epsilon) == 0);
         public static FilterRule CreateEqualsRule(ElementId parameter, ElementId value) => new FilterRule(parameter, p => Compare(p, value) == 0);
@@ -224,8 +158,8 @@ namespace Autodesk.Revit.DB
 
     public class ParameterFilterElement : FilterElement
     {
-        private List<ElementId> categories;
-        private ElementFilter filter;
+        private readonly List<ElementId> categories;
+        private readonly ElementFilter filter;
 
         private ParameterFilterElement(Document document, string name, ICollection<ElementId> categories, ElementFilter filter) : base(document, name)
         {
@@ -244,19 +178,11 @@ namespace Autodesk.Revit.DB
         }
 
         public static bool ElementFilterIsAcceptableForParameterFilterElement(Document document, ISet<ElementId> categories, ElementFilter filter) =>
-            filter is ElementParameterFilter || filter is LogicalOrFilter || filter is LogicalAndFilter;
+            filter is ElementParameterFilter || filter is LogicalOrFilter;
 
         public ICollection<ElementId> GetCategories() => categories.ToList();
 
-        public void SetCategories(ICollection<ElementId> ids) { categories = ids.ToList(); }
-
         public ElementFilter GetElementFilter() => filter;
-
-        public bool SetElementFilter(ElementFilter elementFilter)
-        {
-            filter = elementFilter;
-            return true;
-        }
 
         internal bool Matches(Element element) =>
             element.Category != null && categories.Contains(element.Category.Id) && (filter == null || filter.PassesElement(element));
@@ -264,19 +190,7 @@ namespace Autodesk.Revit.DB
 
     public class SelectionFilterElement : FilterElement
     {
-        private readonly HashSet<ElementId> ids = new HashSet<ElementId>();
-
         private SelectionFilterElement(Document document, string name) : base(document, name) { }
-
-        public static SelectionFilterElement Create(Document document, string name) => new SelectionFilterElement(document, name);
-
-        public void SetElementIds(ICollection<ElementId> elementIds)
-        {
-            ids.Clear();
-            ids.UnionWith(elementIds);
-        }
-
-        public ICollection<ElementId> GetElementIds() => ids.ToList();
     }
 
     public static class ParameterFilterUtilities

@@ -164,7 +164,7 @@ namespace Autodesk.Revit.DB
         public virtual string FamilyName { get; set; } = string.Empty;
     }
 
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+    public enum CategoryType { Model, Annotation, Internal }
 
     public class Category
     {
@@ -210,8 +210,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> items = new List<Category>();
 
-        public int Size => items.Count;
-
         public void Insert(Category category) { if (!items.Contains(category)) items.Add(category); }
 
         public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
@@ -225,10 +223,6 @@ namespace Autodesk.Revit.DB
 
         internal Categories(Document document) { this.document = document; }
 
-        public int Size => this.Count();
-
-        public Category get_Item(BuiltInCategory category) => Category.GetCategory(document, category);
-
         public IEnumerator<Category> GetEnumerator() =>
             Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>()
                 .Where(c => c != BuiltInCategory.INVALID)
@@ -240,10 +234,6 @@ namespace Autodesk.Revit.DB
     public class CategorySet : IEnumerable<Category>
     {
         private readonly List<Category> items = new List<Category>();
-
-        public int Size => items.Count;
-
-        public bool IsEmpty => items.Count == 0;
 
         public bool Insert(Category category)
         {
@@ -272,16 +262,12 @@ namespace Autodesk.Revit.DB
 
         public int Size => items.Count;
 
-        public bool IsEmpty => items.Count == 0;
-
         public bool Insert(Element element)
         {
             if (element == null || items.Contains(element)) return false;
             items.Add(element);
             return true;
         }
-
-        public bool Contains(Element element) => items.Contains(element);
 
         public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
 
@@ -309,8 +295,6 @@ namespace Autodesk.Revit.DB
             ElementId = element?.Id ?? ElementId.InvalidElementId;
             Element = element;
         }
-
-        public Reference(Element element, XYZ globalPoint) : this(element) { GlobalPoint = globalPoint; }
 
         internal Element Element { get; }
 
@@ -359,8 +343,6 @@ namespace Autodesk.Revit.DB
         public static string GetLabelForGroup(ForgeTypeId group) => group?.TypeId ?? string.Empty;
 
         public static string GetLabelForUnit(ForgeTypeId unit) => unit?.TypeId ?? string.Empty;
-
-        public static string GetLabelForSpec(ForgeTypeId spec) => spec?.TypeId ?? string.Empty;
     }
 
     public static class ElementTransformUtils
@@ -381,7 +363,6 @@ namespace Autodesk.Revit.DB
             {
                 case LocationPoint lp:
                     lp.Point = transform.OfPoint(lp.Point);
-                    if (transform.BasisX.AngleTo(XYZ.BasisX) > 1e-12) lp.Rotation += Math.Atan2(transform.BasisX.Y, transform.BasisX.X);
                     break;
                 case LocationCurve lc when lc.Curve is Line line:
                     lc.Curve = Line.CreateBound(transform.OfPoint(line.GetEndPoint(0)), transform.OfPoint(line.GetEndPoint(1)));
@@ -393,67 +374,67 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ElementTypeGroup { ViewType3D, PipeType }
+    public enum ElementTypeGroup { ViewType3D }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
     public enum BuiltInCategory : long
     {
         INVALID = -1,
-        OST_DuctAccessory = -2008016,
-        OST_DuctCurves = -2008000,
-        OST_DuctFitting = -2008010,
-        OST_DuctInsulations = -2008123,
-        OST_DuctLinings = -2008179,
-        OST_DuctTerminal = -2008013,
-        OST_FlexDuctCurves = -2008020,
-        OST_FlexPipeCurves = -2008050,
-        OST_GenericModel = -2000151,
-        OST_MechanicalEquipment = -2001140,
-        OST_MechanicalEquipmentSet = -2001141,
-        OST_MechanicalInsulation = -2008124,
-        OST_PipeAccessory = -2008055,
-        OST_PipeCurves = -2008044,
-        OST_PipeFitting = -2008049,
-        OST_PipeInsulations = -2008122,
-        OST_PipingSystem = -2008043,
-        OST_PlumbingFixtures = -2001160,
-        OST_Rooms = -2000160,
-        OST_Levels = -2000240,
-        OST_Materials = -2000700,
-        OST_ProjectInformation = -2003101,
-        OST_ProjectBasePoint = -2001271,
-        OST_Views = -2000279,
-        OST_Schedules = -2000573,
-        OST_Sheets = -2003100,
-        OST_ConnectorElem = -2000072,
+        OST_DuctAccessory = -2,
+        OST_DuctCurves = -3,
+        OST_DuctFitting = -4,
+        OST_DuctInsulations = -5,
+        OST_DuctLinings = -6,
+        OST_DuctTerminal = -7,
+        OST_FlexDuctCurves = -8,
+        OST_FlexPipeCurves = -9,
+        OST_GenericModel = -10,
+        OST_MechanicalEquipment = -11,
+        OST_MechanicalEquipmentSet = -12,
+        OST_MechanicalInsulation = -13,
+        OST_PipeAccessory = -14,
+        OST_PipeCurves = -15,
+        OST_PipeFitting = -16,
+        OST_PipeInsulations = -17,
+        OST_PipingSystem = -18,
+        OST_PlumbingFixtures = -19,
+        OST_Rooms = -20,
+        OST_Levels = -21,
+        OST_Materials = -22,
+        OST_ProjectInformation = -23,
+        OST_ProjectBasePoint = -24,
+        OST_Views = -25,
+        OST_ConnectorElem = -26,
     }
 
+    // Plain negative values; those that the add-in itself names by number keep that number.
     public enum BuiltInParameter : long
     {
         INVALID = -1,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
         ALL_MODEL_MARK = -1001203,
-        ROOM_NUMBER = -1006902,
+        ALL_MODEL_DESCRIPTION = -1010105,
+        ROOM_NUMBER = -2,
         ALL_MODEL_TYPE_COMMENTS = -1010103,
-        ALL_MODEL_TYPE_MARK = -1002102,
-        CURVE_ELEM_LENGTH = -1004005,
-        ELEM_FAMILY_AND_TYPE_PARAM = -1002052,
-        ELEM_FAMILY_PARAM = -1002051,
-        ELEM_TYPE_PARAM = -1002050,
-        FAMILY_LEVEL_PARAM = -1001352,
-        INSTANCE_REFERENCE_LEVEL_PARAM = -1001350,
-        CONNECTOR_DIAMETER = -1140230,
-        RBS_PIPE_DIAMETER_PARAM = -1140228,
-        RBS_PIPE_OUTER_DIAMETER = -1140219,
-        RBS_PIPING_SYSTEM_TYPE_PARAM = -1140317,
-        RBS_SYSTEM_ABBREVIATION_PARAM = -1140325,
-        RBS_SYSTEM_CLASSIFICATION_PARAM = -1140311,
-        REF_TABLE_ELEM_NAME = -1001101,
-        SYMBOL_NAME_PARAM = -1002002,
-        VIS_GRAPHICS_FILTERS = -1006965,
-        RBS_PIPE_SLOPE = -1140212,
-        RBS_START_OFFSET_PARAM = -1140226,
+        ALL_MODEL_TYPE_MARK = -3,
+        CURVE_ELEM_LENGTH = -4,
+        ELEM_FAMILY_AND_TYPE_PARAM = -5,
+        ELEM_FAMILY_PARAM = -6,
+        ELEM_TYPE_PARAM = -7,
+        FAMILY_LEVEL_PARAM = -8,
+        INSTANCE_REFERENCE_LEVEL_PARAM = -9,
+        CONNECTOR_DIAMETER = -10,
+        RBS_PIPE_DIAMETER_PARAM = -11,
+        RBS_PIPE_OUTER_DIAMETER = -12,
+        RBS_PIPING_SYSTEM_TYPE_PARAM = -13,
+        RBS_SYSTEM_ABBREVIATION_PARAM = -14,
+        RBS_SYSTEM_CLASSIFICATION_PARAM = -15,
+        REF_TABLE_ELEM_NAME = -16,
+        SYMBOL_NAME_PARAM = -17,
+        VIS_GRAPHICS_FILTERS = -18,
+        RBS_PIPE_SLOPE = -19,
+        RBS_START_OFFSET_PARAM = -20,
     }
 
     public class Document
@@ -606,8 +587,6 @@ namespace Autodesk.Revit.DB
             new FamilySymbol(this, family, name);
             return true;
         }
-
-        public bool LoadFamily(string fileName) => LoadFamily(fileName, null, out Family _);
 
         public Family LoadFamily(Document targetDocument)
         {

@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Autodesk.Revit.DB.Electrical): the electrical system, which the add-in only names.
 namespace Autodesk.Revit.DB.Electrical
 {
-    public enum ElectricalSystemType { UndefinedSystemType, PowerCircuit, Data, Controls }
+    public enum ElectricalSystemType { UndefinedSystemType }
 
     public class ElectricalSystem : MEPSystem
     {

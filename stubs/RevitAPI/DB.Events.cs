@@ -9,10 +9,6 @@ namespace Autodesk.Revit.DB.Events
 
         public FailuresProcessingEventArgs(FailuresAccessor accessor) { this.accessor = accessor; }
 
-        public FailureProcessingResult ProcessingResult { get; private set; } = FailureProcessingResult.Continue;
-
         public FailuresAccessor GetFailuresAccessor() => accessor;
-
-        public void SetProcessingResult(FailureProcessingResult result) { ProcessingResult = result; }
     }
 }

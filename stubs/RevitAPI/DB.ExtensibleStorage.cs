@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public }
 
     public class Schema
     {
@@ -66,7 +66,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class FieldBuilder
     {
-        public FieldBuilder SetDocumentation(string documentation) => this;
     }
 
     public class Entity

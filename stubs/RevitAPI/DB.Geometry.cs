@@ -14,8 +14,6 @@ namespace Autodesk.Revit.DB
         public static readonly XYZ BasisY = new XYZ(0, 1, 0);
         public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
 
-        public XYZ() : this(0, 0, 0) { }
-
         public XYZ(double x, double y, double z)
         {
             X = x;
@@ -26,8 +24,6 @@ namespace Autodesk.Revit.DB
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-
-        public double this[int index] => index == 0 ? X : index == 1 ? Y : index == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(index));
 
         public XYZ Add(XYZ other) => new XYZ(X + other.X, Y + other.Y, Z + other.Z);
 
@@ -53,10 +49,6 @@ namespace Autodesk.Revit.DB
 
         public double DistanceTo(XYZ other) => Subtract(other).GetLength();
 
-        public bool IsZeroLength() => GetLength() < 1e-9;
-
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1.0) < 1e-9;
-
         public bool IsAlmostEqualTo(XYZ other) => IsAlmostEqualTo(other, 1e-9);
 
         public bool IsAlmostEqualTo(XYZ other, double tolerance) => DistanceTo(other) <= tolerance;
@@ -68,12 +60,6 @@ namespace Autodesk.Revit.DB
             return Math.Acos(Math.Max(-1.0, Math.Min(1.0, DotProduct(other) / lengths)));
         }
 
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            double angle = Math.Atan2(normal.Normalize().DotProduct(CrossProduct(right)), DotProduct(right));
-            return angle < 0 ? angle + 2 * Math.PI : angle;
-        }
-
         public override string ToString() =>
             string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", X, Y, Z);
 
@@ -81,57 +67,20 @@ namespace Autodesk.Revit.DB
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
         public static XYZ operator -(XYZ a) => a.Negate();
         public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
-        public static XYZ operator *(double f, XYZ a) => a.Multiply(f);
         public static XYZ operator /(XYZ a, double d) => a.Divide(d);
     }
 
     public abstract class GeometryObject
     {
-        public bool Visibility { get; set; } = true;
     }
 
     public abstract class Curve : GeometryObject
     {
         public abstract double Length { get; }
 
-        public bool IsBound { get; protected set; } = true;
-
         public abstract XYZ GetEndPoint(int index);
 
         public abstract XYZ Evaluate(double parameter, bool normalized);
-
-        public abstract Curve CreateTransformed(Transform transform);
-
-        public double Distance(XYZ point) => Project(point).XYZPoint.DistanceTo(point);
-
-        public virtual IntersectionResult Project(XYZ point)
-        {
-            int steps = 200;
-            XYZ best = GetEndPoint(0);
-            double bestParameter = 0;
-            for (int i = 0; i <= steps; i++)
-            {
-                XYZ candidate = Evaluate(i / (double)steps, true);
-                if (candidate.DistanceTo(point) < best.DistanceTo(point)) { best = candidate; bestParameter = i / (double)steps; }
-            }
-            return new IntersectionResult(best, bestParameter, best.DistanceTo(point));
-        }
-    }
-
-    public class IntersectionResult
-    {
-        public IntersectionResult(XYZ point, double parameter, double distance)
-        {
-            XYZPoint = point;
-            Parameter = parameter;
-            Distance = distance;
-        }
-
-        public XYZ XYZPoint { get; }
-
-        public double Parameter { get; }
-
-        public double Distance { get; }
     }
 
     public class Line : Curve
@@ -139,56 +88,31 @@ namespace Autodesk.Revit.DB
         private readonly XYZ start;
         private readonly XYZ end;
 
-        private Line(XYZ start, XYZ end, bool bound)
+        private Line(XYZ start, XYZ end)
         {
             this.start = start;
             this.end = end;
-            IsBound = bound;
         }
 
         public static Line CreateBound(XYZ start, XYZ end)
         {
             if (start.DistanceTo(end) < 1e-9) throw new Exceptions.ArgumentsInconsistentException("The points are too close to make a line.");
-            return new Line(start, end, true);
+            return new Line(start, end);
         }
-
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction.Normalize(), false);
 
         public override double Length => start.DistanceTo(end);
 
         public XYZ Direction => (end - start).Normalize();
-
-        public XYZ Origin => start;
 
         public override XYZ GetEndPoint(int index) =>
             index == 0 ? start : index == 1 ? end : throw new Exceptions.ArgumentOutOfRangeException("index");
 
         public override XYZ Evaluate(double parameter, bool normalized) =>
             start + (end - start) * (normalized ? parameter : parameter / Math.Max(Length, 1e-12));
-
-        public override Curve CreateTransformed(Transform transform) =>
-            new Line(transform.OfPoint(start), transform.OfPoint(end), IsBound);
-
-        public override IntersectionResult Project(XYZ point)
-        {
-            XYZ d = end - start;
-            double t = d.DotProduct(point - start) / Math.Max(d.DotProduct(d), 1e-18);
-            if (IsBound) t = Math.Max(0, Math.Min(1, t));
-            XYZ p = start + d * t;
-            return new IntersectionResult(p, t, p.DistanceTo(point));
-        }
     }
 
     public class Transform
     {
-        public Transform(Transform source)
-        {
-            Origin = source.Origin;
-            BasisX = source.BasisX;
-            BasisY = source.BasisY;
-            BasisZ = source.BasisZ;
-        }
-
         private Transform(XYZ origin, XYZ x, XYZ y, XYZ z)
         {
             Origin = origin;
@@ -204,11 +128,7 @@ namespace Autodesk.Revit.DB
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
 
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
-
-        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
 
         public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
         {
@@ -233,9 +153,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ OfVector(XYZ vector) => BasisX * vector.X + BasisY * vector.Y + BasisZ * vector.Z;
 
-        public Transform Multiply(Transform right) =>
-            new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
-
         public Transform Inverse
         {
             get
@@ -248,16 +165,12 @@ namespace Autodesk.Revit.DB
                 return new Transform(rotation.OfVector(Origin).Negate(), x, y, z);
             }
         }
-
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
     }
 
     public class BoundingBoxXYZ
     {
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
-        public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public abstract class Location
@@ -269,8 +182,6 @@ namespace Autodesk.Revit.DB
         public LocationPoint(XYZ point) { Point = point; }
 
         public XYZ Point { get; set; }
-
-        public double Rotation { get; set; }
     }
 
     public class LocationCurve : Location
@@ -292,7 +203,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum ViewDetailLevel { Coarse, Medium, Fine }
 
     public class Options
     {
@@ -352,16 +263,12 @@ namespace Autodesk.Revit.DB
 
         internal Curve Curve { get; }
 
-        public Curve AsCurve() => Curve;
-
         public IList<XYZ> Tessellate() => new List<XYZ> { Curve.GetEndPoint(0), Curve.GetEndPoint(1) };
     }
 
     public class EdgeArray : IEnumerable<Edge>
     {
         private readonly List<Edge> items = new List<Edge>();
-
-        public int Size => items.Count;
 
         public void Append(Edge edge) => items.Add(edge);
 

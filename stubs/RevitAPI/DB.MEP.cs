@@ -9,13 +9,13 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Reference = 32, Logical = 64 }
+    public enum ConnectorType { End, Reference }
 
-    public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
+    public enum ConnectorProfileType { Round }
 
-    public enum Domain { Undefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
+    public enum Domain { DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
 
-    public enum FlowDirectionType { Bidirectional, In, Out }
+    public enum FlowDirectionType { Bidirectional, In }
 
     public enum MEPSystemClassification
     {
@@ -121,7 +121,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class MEPConnectorInfo
     {
-        public bool IsPrimary { get; set; }
     }
 
     /// <summary>The family-side values of a connector, by connector parameter id.</summary>
@@ -138,10 +137,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Connector> items;
 
         internal ConnectorSet(IEnumerable<Connector> items) { this.items = items.ToList(); }
-
-        public int Size => items.Count;
-
-        public bool IsEmpty => items.Count == 0;
 
         public bool Contains(Connector connector) => items.Contains(connector);
 
@@ -173,8 +168,6 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
 
         public ConnectorSet Connectors => new ConnectorSet(connectors);
-
-        public ConnectorSet UnusedConnectors => new ConnectorSet(connectors.Where(c => !c.IsConnected));
 
         public Connector Lookup(int index) => connectors.FirstOrDefault(c => c.Id == index);
 
@@ -222,10 +215,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double Width { get; set; }
-
-        public double Height { get; set; }
-
         /// <summary>The rise over the run of the curve.</summary>
         public double Slope
         {
@@ -259,18 +248,15 @@ namespace Autodesk.Revit.DB
 
     public class MEPSize
     {
-        public MEPSize(double nominalDiameter, double innerDiameter, double outerDiameter)
+        public MEPSize(double nominalDiameter, double innerDiameter)
         {
             NominalDiameter = nominalDiameter;
             InnerDiameter = innerDiameter;
-            OuterDiameter = outerDiameter;
         }
 
         public double NominalDiameter { get; }
 
         public double InnerDiameter { get; }
-
-        public double OuterDiameter { get; }
     }
 
     public class Segment : ElementType
@@ -300,8 +286,6 @@ namespace Autodesk.Revit.DB
                 return set;
             }
         }
-
-        public bool IsEmpty => members.Count == 0;
 
         internal IReadOnlyList<Element> Members => members;
 

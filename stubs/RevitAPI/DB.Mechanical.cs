@@ -2,7 +2,7 @@
 // fitting model, written from the add-in's callers.
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public enum DuctSystemType { UndefinedSystemType, SupplyAir, ReturnAir, ExhaustAir, Fitting }
+    public enum DuctSystemType { UndefinedSystemType }
 
     public class MechanicalSystem : MEPSystem
     {

@@ -1,6 +1,6 @@
 // Stand-in for the host's API (Autodesk.Revit.DB): parameters, definitions, shared-parameter files, bindings,
-// type ids and unit conversion. Written from the add-in's callers. Shared-parameter files are read and written
-// in their plain tab-separated text form (GROUP and PARAM lines).
+// type ids and unit conversion. Written from the add-in's callers. A shared-parameter file is kept as plain
+// tab-separated GROUP and PARAM lines; other lines are passed over, so an empty file opens with no groups.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -72,14 +72,6 @@ namespace Autodesk.Revit.DB
 
         public bool Set(ElementId newValue) => Store(StorageType.ElementId, newValue);
 
-        public bool SetValueString(string text)
-        {
-            if (StorageType == StorageType.Double && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return Set(d);
-            if (StorageType == StorageType.Integer && int.TryParse(text, out int i)) return Set(i);
-            if (StorageType == StorageType.String) return Set(text);
-            return false;
-        }
-
         public bool ClearValue()
         {
             if (IsReadOnly) return false;
@@ -108,10 +100,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Parameter> items;
 
         internal ParameterSet(IEnumerable<Parameter> items) { this.items = items.ToList(); }
-
-        public int Size => items.Count;
-
-        public bool IsEmpty => items.Count == 0;
 
         public IEnumerator<Parameter> GetEnumerator() => items.GetEnumerator();
 
@@ -201,15 +189,12 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, ForgeTypeId dataType, Guid guid, DefinitionGroup group) : base(name, dataType)
+        internal ExternalDefinition(string name, ForgeTypeId dataType, Guid guid) : base(name, dataType)
         {
             GUID = guid;
-            OwnerGroup = group;
         }
 
         public Guid GUID { get; }
-
-        public DefinitionGroup OwnerGroup { get; }
 
         public bool Visible { get; internal set; } = true;
 
@@ -258,34 +243,26 @@ namespace Autodesk.Revit.DB
         {
             var file = new DefinitionFile(path);
             var groupNames = new Dictionary<string, DefinitionGroup>();
-            bool sawHeader = false;
             foreach (string line in File.ReadAllLines(path))
             {
                 string[] cells = line.Split('\t');
-                if (cells[0] == "*META" || cells[0] == "*GROUP" || cells[0] == "*PARAM") { sawHeader = true; continue; }
                 if (cells[0] == "GROUP" && cells.Length >= 3)
                     groupNames[cells[1]] = file.Groups.Add(cells[2]);
-                else if (cells[0] == "PARAM" && cells.Length >= 6 && Guid.TryParse(cells[1], out Guid guid)
-                         && groupNames.TryGetValue(cells[5], out DefinitionGroup group))
-                    group.Definitions.Add(new ExternalDefinition(cells[2], SpecTypeId.FromFileName(cells[3]), guid, group)
+                else if (cells[0] == "PARAM" && cells.Length >= 5 && Guid.TryParse(cells[1], out Guid guid)
+                         && groupNames.TryGetValue(cells[4], out DefinitionGroup group))
+                    group.Definitions.Add(new ExternalDefinition(cells[2], new ForgeTypeId(cells[3]), guid)
                     {
-                        Visible = cells.Length < 7 || cells[6] != "0",
-                        Description = cells.Length > 7 ? cells[7] : string.Empty,
-                        UserModifiable = cells.Length < 9 || cells[8] != "0",
+                        Visible = cells.Length < 6 || cells[5] != "0",
+                        Description = cells.Length > 6 ? cells[6] : string.Empty,
+                        UserModifiable = cells.Length < 8 || cells[7] != "0",
                     });
             }
-            if (!sawHeader) throw new Exceptions.InvalidOperationException("The shared parameter file is not in the expected format.");
             return file;
         }
 
         internal void Save()
         {
-            var lines = new List<string>
-            {
-                "# This is a shared parameter file.",
-                "*META\tVERSION\tMINVERSION", "META\t2\t1",
-                "*GROUP\tID\tNAME",
-            };
+            var lines = new List<string>();
             int id = 1;
             var ids = new Dictionary<DefinitionGroup, int>();
             foreach (DefinitionGroup group in Groups)
@@ -293,11 +270,10 @@ namespace Autodesk.Revit.DB
                 ids[group] = id;
                 lines.Add("GROUP\t" + id++ + "\t" + group.Name);
             }
-            lines.Add("*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE");
             foreach (DefinitionGroup group in Groups)
                 foreach (ExternalDefinition definition in group.Definitions.OfType<ExternalDefinition>())
-                    lines.Add(string.Join("\t", "PARAM", definition.GUID.ToString(), definition.Name, SpecTypeId.ToFileName(definition.GetDataType()),
-                        string.Empty, ids[group].ToString(CultureInfo.InvariantCulture), definition.Visible ? "1" : "0", definition.Description,
+                    lines.Add(string.Join("\t", "PARAM", definition.GUID.ToString(), definition.Name, definition.GetDataType().TypeId,
+                        ids[group].ToString(CultureInfo.InvariantCulture), definition.Visible ? "1" : "0", definition.Description,
                         definition.UserModifiable ? "1" : "0"));
             File.WriteAllLines(Filename, lines);
         }
@@ -309,8 +285,6 @@ namespace Autodesk.Revit.DB
         private readonly List<DefinitionGroup> items = new List<DefinitionGroup>();
 
         internal DefinitionGroups(DefinitionFile file) { this.file = file; }
-
-        public int Size => items.Count;
 
         public DefinitionGroup this[string name] => items.FirstOrDefault(g => g.Name == name);
 
@@ -358,17 +332,13 @@ namespace Autodesk.Revit.DB
             this.group = group;
         }
 
-        public int Size => items.Count;
-
         public Definition this[string name] => items.FirstOrDefault(d => d.Name == name);
-
-        public bool Contains(Definition definition) => items.Contains(definition);
 
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
             if (this[options.Name] != null) throw new Exceptions.ArgumentException("A definition with this name already exists.");
             var definition = new ExternalDefinition(options.Name, options.Type,
-                options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID, group)
+                options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID)
             {
                 Visible = options.Visible,
                 UserModifiable = options.UserModifiable,
@@ -415,10 +385,6 @@ namespace Autodesk.Revit.DB
 
         internal BindingMap(Document document) { this.document = document; }
 
-        public int Size => entries.Count;
-
-        public bool IsEmpty => entries.Count == 0;
-
         public bool Contains(Definition definition) => IndexOf(definition) >= 0;
 
         public Binding this[Definition definition]
@@ -450,14 +416,6 @@ namespace Autodesk.Revit.DB
             entries[index] = new KeyValuePair<Definition, Binding>(entries[index].Key, binding);
             if (groupTypeId != null && !string.IsNullOrEmpty(groupTypeId.TypeId)) entries[index].Key.GroupTypeId = groupTypeId;
             foreach (Element element in document.Elements.ToList()) BindTo(element);
-            return true;
-        }
-
-        public bool Remove(Definition definition)
-        {
-            int index = IndexOf(definition);
-            if (index < 0) return false;
-            entries.RemoveAt(index);
             return true;
         }
 
@@ -632,33 +590,15 @@ namespace Autodesk.Revit.DB
             if (spec == null || spec.Empty()) return StorageType.String;
             return StorageType.Double;
         }
-
-        private static readonly Dictionary<string, ForgeTypeId> fileNames = new Dictionary<string, ForgeTypeId>
-        {
-            ["TEXT"] = String.Text, ["YESNO"] = Boolean.YesNo, ["INTEGER"] = Int, ["NUMBER"] = Number,
-            ["LENGTH"] = Length, ["ANGLE"] = Angle, ["PIPE_SIZE"] = PipeSize, ["PIPING_FLOW"] = Flow,
-            ["PIPING_PRESSURE"] = Pressure, ["PIPING_SLOPE"] = Slope,
-        };
-
-        internal static ForgeTypeId FromFileName(string name) =>
-            fileNames.TryGetValue(name ?? string.Empty, out ForgeTypeId id) ? id : new ForgeTypeId(name ?? string.Empty);
-
-        internal static string ToFileName(ForgeTypeId spec) =>
-            fileNames.FirstOrDefault(p => p.Value == spec).Key ?? spec?.TypeId ?? "TEXT";
     }
 
     public static class UnitTypeId
     {
         public static ForgeTypeId General { get; } = new ForgeTypeId("unit:general");
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("unit:feet");
         public static ForgeTypeId Meters { get; } = new ForgeTypeId("unit:meters");
-        public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("unit:centimeters");
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("unit:millimeters");
         public static ForgeTypeId LitersPerSecond { get; } = new ForgeTypeId("unit:litersPerSecond");
-        public static ForgeTypeId CubicMetersPerHour { get; } = new ForgeTypeId("unit:cubicMetersPerHour");
         public static ForgeTypeId Pascals { get; } = new ForgeTypeId("unit:pascals");
-        public static ForgeTypeId Kilopascals { get; } = new ForgeTypeId("unit:kilopascals");
-        public static ForgeTypeId MetersOfWaterColumn { get; } = new ForgeTypeId("unit:metersOfWaterColumn");
         public static ForgeTypeId Degrees { get; } = new ForgeTypeId("unit:degrees");
         public static ForgeTypeId Percentage { get; } = new ForgeTypeId("unit:percentage");
 
@@ -677,15 +617,10 @@ namespace Autodesk.Revit.DB
         private static readonly Dictionary<ForgeTypeId, double> perInternal = new Dictionary<ForgeTypeId, double>
         {
             [UnitTypeId.General] = 1.0,
-            [UnitTypeId.Feet] = 1.0,
             [UnitTypeId.Meters] = 0.3048,
-            [UnitTypeId.Centimeters] = 30.48,
             [UnitTypeId.Millimeters] = 304.8,
             [UnitTypeId.LitersPerSecond] = 28.316846592,
-            [UnitTypeId.CubicMetersPerHour] = 101.9406477312,
             [UnitTypeId.Pascals] = 1.0 / 0.3048,
-            [UnitTypeId.Kilopascals] = 1.0 / 304.8,
-            [UnitTypeId.MetersOfWaterColumn] = 1.0 / 0.3048 / 9806.65,
             [UnitTypeId.Degrees] = 180.0 / Math.PI,
             [UnitTypeId.Percentage] = 100.0,
         };
@@ -724,7 +659,7 @@ namespace Autodesk.Revit.DB
         public void SetUnitTypeId(ForgeTypeId unitTypeId) { unit = unitTypeId; }
     }
 
-    public enum UnitSystem { Imperial, Metric }
+    public enum UnitSystem { Imperial }
 
     public abstract class ParameterValue
     {

@@ -7,17 +7,17 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage }
+    public enum ScheduleFieldType { Instance, ElementType, Count }
 
-    public enum ScheduleFilterType { Equal, NotEqual, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, Contains, NotContains, BeginsWith, HasParameter, HasValue, HasNoValue }
+    public enum ScheduleFilterType { Equal, NotEqual, GreaterThan, LessThan, Contains, BeginsWith, HasParameter, HasValue, HasNoValue }
 
     public enum ScheduleSortOrder { Ascending, Descending }
 
-    public enum ScheduleFieldDisplayType { Standard, Totals, MinMax, Max, Min }
+    public enum ScheduleFieldDisplayType { Totals }
 
-    public enum ScheduleHorizontalAlignment { Left, Center, Right }
+    public enum ScheduleHorizontalAlignment { Left, Center }
 
-    public enum SectionType { None, Header, Body, Summary, Footer }
+    public enum SectionType { Header, Body }
 
     public enum HorizontalAlignmentStyle { Left, Center, Right }
 
@@ -263,8 +263,6 @@ namespace Autodesk.Revit.DB
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, string value) : this(fieldId, filterType) { this.value = value; }
 
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, double value) : this(fieldId, filterType) { this.value = value; }
-
-        public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, int value) : this(fieldId, filterType) { this.value = value; }
 
         public ScheduleFieldId FieldId { get; }
 

@@ -1,5 +1,5 @@
 // Stand-in for the host's API (Autodesk.Revit.DB.Structure): the structural type of a placed instance.
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralType { NonStructural }
 }

@@ -6,14 +6,12 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     public class Transaction : IDisposable
     {
         private readonly Document document;
         private FailureHandlingOptions options = new FailureHandlingOptions();
-
-        public Transaction(Document document) : this(document, null) { }
 
         public Transaction(Document document, string name)
         {
@@ -32,12 +30,6 @@ namespace Autodesk.Revit.DB
             return Status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Start(string name)
-        {
-            Name = name;
-            return Start();
-        }
-
         public TransactionStatus Commit() => End(TransactionStatus.Committed);
 
         public TransactionStatus RollBack() => End(TransactionStatus.RolledBack);
@@ -45,8 +37,6 @@ namespace Autodesk.Revit.DB
         public bool HasStarted() => Status != TransactionStatus.Uninitialized;
 
         public bool HasEnded() => Status == TransactionStatus.Committed || Status == TransactionStatus.RolledBack;
-
-        public TransactionStatus GetStatus() => Status;
 
         public FailureHandlingOptions GetFailureHandlingOptions() => options;
 
@@ -67,15 +57,11 @@ namespace Autodesk.Revit.DB
 
     public class TransactionGroup : IDisposable
     {
-        public TransactionGroup(Document document) : this(document, null) { }
-
         public TransactionGroup(Document document, string name) { Name = name; }
 
         public string Name { get; set; }
 
         public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
-
-        public bool IsFailureHandlingForcedModal { get; set; }
 
         public TransactionStatus Start()
         {
@@ -83,23 +69,13 @@ namespace Autodesk.Revit.DB
             return Status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Start(string name)
-        {
-            Name = name;
-            return Start();
-        }
-
         public TransactionStatus Assimilate() => End(TransactionStatus.Committed);
-
-        public TransactionStatus Commit() => End(TransactionStatus.Committed);
 
         public TransactionStatus RollBack() => End(TransactionStatus.RolledBack);
 
         public bool HasStarted() => Status != TransactionStatus.Uninitialized;
 
         public bool HasEnded() => Status == TransactionStatus.Committed || Status == TransactionStatus.RolledBack;
-
-        public TransactionStatus GetStatus() => Status;
 
         public void Dispose()
         {
@@ -128,8 +104,6 @@ namespace Autodesk.Revit.DB
         public bool HasStarted() => Status != TransactionStatus.Uninitialized;
 
         public bool HasEnded() => Status == TransactionStatus.Committed || Status == TransactionStatus.RolledBack;
-
-        public TransactionStatus GetStatus() => Status;
 
         public void Dispose()
         {
@@ -163,9 +137,9 @@ namespace Autodesk.Revit.DB
         FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
     }
 
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
+    public enum FailureSeverity { Warning }
 
-    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
+    public enum FailureProcessingResult { Continue, ProceedWithRollBack }
 
     public class FailuresAccessor
     {
@@ -184,16 +158,9 @@ namespace Autodesk.Revit.DB
     public class FailureMessageAccessor
     {
         private readonly FailureSeverity severity;
-        private readonly string text;
 
-        public FailureMessageAccessor(FailureSeverity severity, string text)
-        {
-            this.severity = severity;
-            this.text = text;
-        }
+        public FailureMessageAccessor(FailureSeverity severity) { this.severity = severity; }
 
         public FailureSeverity GetSeverity() => severity;
-
-        public string GetDescriptionText() => text;
     }
 }

@@ -9,16 +9,15 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType
     {
-        Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report,
-        DraftingView, Legend, SystemBrowser, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport,
-        PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, SystemsAnalysisReport, Internal,
+        Undefined, FloorPlan, ThreeD, Schedule, DrawingSheet, ProjectBrowser, DraftingView, SystemBrowser, EngineeringPlan,
+        Internal,
     }
 
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Section, Schedule, Drafting, Sheet }
+    public enum ViewFamily { ThreeDimensional }
 
-    public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements }
+    public enum TemporaryViewMode { TemporaryHideIsolate }
 
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors }
+    public enum DisplayStyle { HLR, ShadingWithEdges, FlatColors }
 
     public class View : Element
     {
@@ -82,8 +81,6 @@ namespace Autodesk.Revit.DB
         public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories.Contains(categoryId);
 
         public void HideElements(ICollection<ElementId> ids) { hiddenElements.UnionWith(ids); }
-
-        public void UnhideElements(ICollection<ElementId> ids) { hiddenElements.ExceptWith(ids); }
 
         public ICollection<ElementId> GetFilters() => filters.ToList();
 
@@ -263,7 +260,7 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
     }
 
-    public enum FillPatternTarget { Drafting, Model }
+    public enum FillPatternTarget { Drafting }
 
     public class FillPattern
     {
@@ -297,15 +294,15 @@ namespace Autodesk.Revit.DB
             document.OfType<FillPatternElement>().FirstOrDefault(p => p.Name == name && p.pattern.Target == target);
     }
 
-    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
+    public enum ImageFileType { PNG }
 
-    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
+    public enum ImageResolution { DPI_72, DPI_150 }
 
-    public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
+    public enum ExportRange { CurrentView, SetOfViews }
 
-    public enum ZoomFitType { FitToPage, Zoom }
+    public enum ZoomFitType { FitToPage }
 
-    public enum FitDirectionType { Horizontal, Vertical }
+    public enum FitDirectionType { Horizontal }
 
     public class ImageExportOptions
     {

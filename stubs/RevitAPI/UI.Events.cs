@@ -5,8 +5,5 @@ namespace Autodesk.Revit.UI.Events
 {
     public class IdlingEventArgs : EventArgs
     {
-        public bool SetRaiseWithoutDelay { get; private set; }
-
-        public void SetRaiseWithoutDelayValue() { SetRaiseWithoutDelay = true; }
     }
 }

@@ -7,7 +7,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
+    public enum ObjectType { Element }
 
     public interface ISelectionFilter
     {
@@ -29,18 +29,9 @@ namespace Autodesk.Revit.UI.Selection
         /// <summary>The answers to the next multi-element picks, in order.</summary>
         public Queue<IList<Reference>> QueuedMultiPicks { get; } = new Queue<IList<Reference>>();
 
-        /// <summary>The answers to the next point picks, in order.</summary>
-        public Queue<XYZ> QueuedPoints { get; } = new Queue<XYZ>();
-
         public ICollection<ElementId> GetElementIds() => selected.Where(id => document.GetElement(id) != null).ToList();
 
         public void SetElementIds(ICollection<ElementId> ids) { selected = ids.ToList(); }
-
-        public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, null);
-
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-
-        public Reference PickObject(ObjectType objectType, ISelectionFilter filter) => PickObject(objectType, filter, null);
 
         public Reference PickObject(ObjectType objectType, ISelectionFilter filter, string statusPrompt)
         {
@@ -59,12 +50,6 @@ namespace Autodesk.Revit.UI.Selection
         {
             if (QueuedMultiPicks.Count == 0) throw new Exceptions.OperationCanceledException();
             return QueuedMultiPicks.Dequeue().Where(r => Allowed(r, filter)).ToList();
-        }
-
-        public XYZ PickPoint(string statusPrompt)
-        {
-            if (QueuedPoints.Count == 0) throw new Exceptions.OperationCanceledException();
-            return QueuedPoints.Dequeue();
         }
 
         private bool Allowed(Reference reference, ISelectionFilter filter)

@@ -10,7 +10,7 @@ using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum Result { Succeeded, Cancelled, Failed }
 
     public interface IExternalApplication
     {
@@ -36,15 +36,13 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted, Denied }
 
     public class ExternalEvent : IDisposable
     {
         private readonly IExternalEventHandler handler;
 
         private ExternalEvent(IExternalEventHandler handler) { this.handler = handler; }
-
-        public bool IsPending => false;
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
 
@@ -158,11 +156,7 @@ namespace Autodesk.Revit.UI
 
         public void ShowElements(ICollection<ElementId> ids) { }
 
-        public void ShowElements(ElementId id) { }
-
         public void RequestViewChange(View view) { Document.ActiveView = view; }
-
-        public void RefreshActiveView() { }
 
         /// <summary>The element types whose placement was requested, in order; the host starts placement after the caller returns.</summary>
         public List<ElementType> PlacementRequests { get; } = new List<ElementType>();
@@ -175,18 +169,14 @@ namespace Autodesk.Revit.UI
         public ExternalCommandData(UIApplication application) { Application = application; }
 
         public UIApplication Application { get; }
-
-        public View View => Application?.ActiveUIDocument?.ActiveView;
     }
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close, CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
 
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogCommonButtons { Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
 
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-
-    public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
+    public enum TaskDialogCommandLinkId { CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
 
     /// <summary>Prints its title and text to standard output and answers with a queued result, else its default.</summary>
     public class TaskDialog
@@ -203,9 +193,7 @@ namespace Autodesk.Revit.UI
         public string MainContent { get; set; }
         public string FooterText { get; set; }
         public string ExpandedContent { get; set; }
-        public string VerificationText { get; set; }
         public bool AllowCancellation { get; set; } = true;
-        public TaskDialogIcon MainIcon { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Close;
         public TaskDialogResult DefaultButton { get; set; } = TaskDialogResult.None;
 
@@ -228,9 +216,6 @@ namespace Autodesk.Revit.UI
         }
 
         public static TaskDialogResult Show(string title, string mainInstruction) => new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
-
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) =>
-            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
     }
 
     public class RibbonPanel
@@ -247,12 +232,6 @@ namespace Autodesk.Revit.UI
 
         public string Name { get; }
 
-        public string Title { get; set; }
-
-        public bool Enabled { get; set; } = true;
-
-        public bool Visible { get; set; } = true;
-
         public IList<RibbonItem> GetItems() => items.ToList();
 
         public RibbonItem AddItem(RibbonItemData data)
@@ -262,8 +241,6 @@ namespace Autodesk.Revit.UI
             items.Add(item);
             return item;
         }
-
-        public void AddSeparator() => items.Add(new RibbonItem("-", "-"));
     }
 
     public abstract class RibbonItemData
@@ -333,8 +310,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
 
         internal void CopyImages(object small, object large)
         {
@@ -409,12 +384,6 @@ namespace Autodesk.Revit.UI
         private bool shown;
 
         public void Show() { shown = true; }
-
-        public void Hide() { shown = false; }
-
-        public string GetTitle() => Registered.TryGetValue(Id.Guid, out var entry) ? entry.Title : string.Empty;
-
-        public static bool PaneIsRegistered(DockablePaneId id) => Registered.ContainsKey(id.Guid);
     }
 
     public interface IDockablePaneProvider
@@ -433,7 +402,7 @@ namespace Autodesk.Revit.UI
         public bool VisibleByDefault { get; set; } = true;
     }
 
-    public enum DockPosition { Floating, Left, Right, Top, Bottom, Tabbed }
+    public enum DockPosition { Right }
 
     public class DockablePaneState
     {

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
+using ALVARIX.Norralin.Assistente;
 using Analysis;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
+using Geometry;
 using Program.Tests.Common;
 using Xunit;
 using S = Resources.Strings;
@@ -30,6 +32,24 @@ namespace Program.Tests.AnalysisTests
             var page = Reply(S.CZG(), new Dictionary<string, object> { { S.CXu(), 1 }, { S.CZk(), 1 } });
             Assert.Equal(2, page[S.aum()]);
             Assert.Equal(1, page[S.CRC()]);
+        }
+
+        [Fact]
+        public void An_element_clicked_in_the_chat_is_selected_and_a_type_is_refused()
+        {
+            var host = new Host();
+            Pipe pipe = host.Pipe(0, 0, 3, 2, 0, 3);
+            Host.BehindLicence(() => { AssistantSession.Start(ModoIA.Gratis); return 0; });
+            try
+            {
+                Assert.StartsWith(S.Cyw(), AssistantSession.RunElementQuery(pipe.Id.Value));
+                Assert.Equal(new[] { pipe.Id }, host.UIDocument.Selection.GetElementIds());
+                Assert.StartsWith(S.aKW(), AssistantSession.RunElementQuery(host.PipeType.Id.Value));
+            }
+            finally
+            {
+                AssistantSession.Stop();
+            }
         }
 
         [Fact]

@@ -72,20 +72,23 @@ namespace Program.Tests.AnalysisTests
         }
 
         [Fact]
-        public void The_view_image_needs_the_user_setting_and_a_yes()
+        public void The_view_image_needs_the_switch_a_model_that_takes_images_and_a_yes()
         {
             var host = new Host();
-            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N")));
             try
             {
+                ChatState.olq = null;
+                ChatState.A = false;
                 Assert.Equal(S.cDa(), Assert.Throws<AssistantException>(() => Reply(S.CZZ())).Message);
-                new ProviderSettings2 { Enabled = true }.Save(null);
+                ChatState.A = true;
+                ChatState.olq = "modelo sem visão";
+                Assert.Equal("modelo sem visão", Assert.Throws<AssistantException>(() => Reply(S.CZZ())).Message);
+                ChatState.olq = null;
                 Assert.Equal(S.CxS(), Assert.Throws<AssistantException>(() => Reply(S.CZZ(), null, TaskDialogResult.No)).Message);
             }
             finally
             {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old);
+                ChatState.A = false;
             }
         }
 

@@ -1,4 +1,8 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
 using Calculator;
+using Program.Tests.Common;
 using Xunit;
 
 namespace Program.Tests.CalculatorTests
@@ -26,6 +30,23 @@ namespace Program.Tests.CalculatorTests
             Assert.Single(split.Premissas);
             // Each unit keeps its own fixed part, so two halves hold more than one whole tank.
             Assert.True(split.VCalc.Value * 2 > single.VCalc.Value);
+        }
+
+        [Fact]
+        public void TheDesignIsDrawnAndEditAsksForTheInputAgain()
+        {
+            var stage = new TankSizing.Stage { Name = "Fossa" };
+            stage.Units["1"] = TankSizing.BuildTankUnit(10, 130, 1, 20, 1, usefulHeight: 1.5);
+            var design = new TankSizing.Design2 { Stages = { stage } };
+            int drawings = 0;
+            Host.WhenShown<DiagramDialog>(dialog =>
+            {
+                // The plan and the profile are drawn when the dialog opens.
+                drawings = dialog.Controls.OfType<SplitContainer>().Single().Controls.OfType<SplitterPanel>().Count(p => p.Controls.OfType<PictureBox>().Single().Image != null);
+                dialog.EditButton.PerformClick();
+            });
+            Assert.True(DiagramDialog.Prompt(IntPtr.Zero, design, new TankSizing.DesignInput(), "Obra", "1.0"));
+            Assert.Equal(2, drawings);
         }
 
         [Fact]

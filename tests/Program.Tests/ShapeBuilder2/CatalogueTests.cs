@@ -44,6 +44,25 @@ namespace Program.Tests.ShapeBuilder2Tests
         }
 
         [Fact]
+        public void FlowResizesTheDerivedColumnsAndKeepsEnteredOnes()
+        {
+            // The small-bore pit is sized by its flow column: its diameter and height follow the flow.
+            var context = new EvaluationContext { Name = S.zW(), Value = 100 };
+            ShapeBuilder2.ApplyFlow(context, 0, true);
+            Assert.Empty(context.Variables);
+            ShapeBuilder2.ApplyFlow(context, 400, true);
+            Assert.Equal(774, context.Variables[S.bAw()], 6);
+            Assert.Equal(S.Bmx(), context.Messages[S.BTF()]);
+            Assert.Equal(S.Bqo(), context.Messages[S.baH()]);
+            // An entered diameter survives the next flow, which is then marked as derived.
+            context.Messages[S.bAw()] = S.Bmx();
+            ShapeBuilder2.ApplyFlow(context, 200, false);
+            Assert.Equal(774, context.Variables[S.bAw()], 6);
+            Assert.Equal(1072.2, context.Variables[S.baH()], 6);
+            Assert.Equal(S.Bqo(), context.Messages[S.BTF()]);
+        }
+
+        [Fact]
         public void DefaultTankModelTakesItsOverrides()
         {
             ChartSettings model = ShapeBuilder2.BuildDefaultModel(new Dictionary<string, double> { [S.CGy()] = 1200, [S.CgA()] = 20 });

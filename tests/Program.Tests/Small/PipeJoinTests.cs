@@ -28,6 +28,21 @@ namespace Program.Tests.Small
         }
 
         [Fact]
+        public void Align_only_moves_a_smaller_pipe_onto_the_fitting_without_asking_or_joining()
+        {
+            var host = new Host();
+            FamilyInstance elbow = host.Fitting(BuiltInCategory.OST_PipeFitting, 0, 0, 0, 100, XYZ.BasisX);
+            Pipe narrow = host.Pipe(2, 1, 0, 2, 2, 0, 50);
+            host.QueuePicks(elbow, narrow);
+
+            Assert.Equal(Result.Succeeded, host.Run<MoveOnlyCommand>());
+
+            Connector moved = narrow.ConnectorManager.Lookup(0);
+            Assert.False(moved.IsConnected);
+            Assert.True(moved.Origin.IsAlmostEqualTo(elbow.MEPModel.ConnectorManager.Lookup(0).Origin, 1e-6));
+        }
+
+        [Fact]
         public void A_pinned_element_or_a_declined_size_change_leaves_the_model_as_it_was()
         {
             var host = new Host();
