@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -23,51 +22,24 @@ namespace AiServer
 {
     public sealed class LocalModelServer : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly string[] models;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 200 };
+        private readonly Stubs.Loopback loopback;
         private int calls;
 
-        private LocalModelServer(string[] models, int port)
+        private LocalModelServer(string[] models)
         {
             this.models = models;
-            BaseAddress = "http://127.0.0.1:" + port;
-            listener.Prefixes.Add(BaseAddress + "/");
+            loopback = new Stubs.Loopback(Answer);
         }
 
         /// <summary>http://127.0.0.1:port, the value for the endpoint setting of the local mode.</summary>
-        public string BaseAddress { get; }
+        public string BaseAddress => loopback.BaseUrl;
 
         /// <summary>Starts serving the given model names on a free port of 127.0.0.1.</summary>
-        public static LocalModelServer Start(params string[] models)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var server = new LocalModelServer(models, port);
-            server.listener.Start();
-            new Thread(server.Serve) { IsBackground = true }.Start();
-            return server;
-        }
+        public static LocalModelServer Start(params string[] models) => new LocalModelServer(models);
 
-        public void Dispose()
-        {
-            listener.Close();
-        }
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (HttpListenerException) { return; }
-                catch (ObjectDisposedException) { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Send(context.Response, 500, Map("cgS", ex.Message)); }
-            }
-        }
+        public void Dispose() => loopback.Dispose();
 
         private static Dictionary<string, object> Map(params object[] pairs)
         {
@@ -190,14 +162,7 @@ namespace AiServer
         private static string Text(object content) =>
             content as string ?? string.Join("", Blocks(content).Select(part => Value(part, "Byg") as string ?? ""));
 
-        private void Send(HttpListenerResponse response, int status, object content)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(json.Serialize(content));
-            response.StatusCode = status;
-            response.ContentType = "application/json; charset=utf-8";
-            response.ContentLength64 = bytes.Length;
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
-        }
+        private void Send(HttpListenerResponse response, int status, object content) =>
+            Stubs.Loopback.Send(response, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(json.Serialize(content)));
     }
 }

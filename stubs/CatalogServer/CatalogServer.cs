@@ -10,66 +10,37 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
 
 namespace CatalogServer
 {
     public sealed class FamilyCatalogServer : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
         private readonly string folder;
+        private readonly Stubs.Loopback loopback;
 
-        private FamilyCatalogServer(string folder, int port)
+        private FamilyCatalogServer(string folder)
         {
             this.folder = folder;
-            BaseAddress = "http://127.0.0.1:" + port;
-            listener.Prefixes.Add(BaseAddress + "/");
+            loopback = new Stubs.Loopback(Answer);
         }
 
         /// <summary>http://127.0.0.1:port, the value for the server address setting.</summary>
-        public string BaseAddress { get; }
+        public string BaseAddress => loopback.BaseUrl;
 
         /// <summary>Starts serving the folder on a free port of 127.0.0.1.</summary>
-        public static FamilyCatalogServer Start(string folder)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var server = new FamilyCatalogServer(Path.GetFullPath(folder), port);
-            server.listener.Start();
-            new Thread(server.Serve) { IsBackground = true }.Start();
-            return server;
-        }
+        public static FamilyCatalogServer Start(string folder) => new FamilyCatalogServer(Path.GetFullPath(folder));
 
-        public void Dispose()
-        {
-            listener.Close();
-        }
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (HttpListenerException) { return; }
-                catch (ObjectDisposedException) { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Send(context.Response, 500, "text/plain", Encoding.UTF8.GetBytes(ex.Message)); }
-            }
-        }
+        public void Dispose() => loopback.Dispose();
 
         private void Answer(HttpListenerContext context)
         {
             string authorization = context.Request.Headers["Authorization"] ?? "";
             if (!authorization.StartsWith("Bearer ", StringComparison.Ordinal) || authorization.Substring(7).Trim().Length == 0)
             {
-                Send(context.Response, 401, "text/plain", Encoding.UTF8.GetBytes("token ausente"));
+                Stubs.Loopback.Send(context.Response, 401, "text/plain", Encoding.UTF8.GetBytes("token ausente"));
                 return;
             }
             string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
@@ -81,21 +52,21 @@ namespace CatalogServer
                     ["categories"] = families.Select(f => f.Category).Distinct().OrderBy(c => c, StringComparer.Ordinal).ToArray(),
                     ["families"] = families.Select(f => f.Describe()).ToArray()
                 };
-                Send(context.Response, 200, "application/json", Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(catalogue)));
+                Stubs.Loopback.Send(context.Response, 200, "application/json", Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(catalogue)));
                 return;
             }
             Family family = parts.Length >= 3 && parts[0] == "familias" ? families.FirstOrDefault(f => f.Id == parts[2]) : null;
             if (family != null && parts.Length == 3 && parts[1] == "imagem" && File.Exists(Path.ChangeExtension(family.Path, ".png")))
             {
-                Send(context.Response, 200, "image/png", File.ReadAllBytes(Path.ChangeExtension(family.Path, ".png")));
+                Stubs.Loopback.Send(context.Response, 200, "image/png", File.ReadAllBytes(Path.ChangeExtension(family.Path, ".png")));
                 return;
             }
             if (family != null && parts.Length == 4 && parts[1] == "arquivo" && parts[3] == family.Version)
             {
-                Send(context.Response, 200, "application/octet-stream", File.ReadAllBytes(family.Path));
+                Stubs.Loopback.Send(context.Response, 200, "application/octet-stream", File.ReadAllBytes(family.Path));
                 return;
             }
-            Send(context.Response, 404, "text/plain", Encoding.UTF8.GetBytes("não encontrado"));
+            Stubs.Loopback.Send(context.Response, 404, "text/plain", Encoding.UTF8.GetBytes("não encontrado"));
         }
 
         private List<Family> Scan()
@@ -105,15 +76,6 @@ namespace CatalogServer
                 foreach (string file in Directory.GetFiles(directory, "*.rfa").OrderBy(f => f, StringComparer.Ordinal))
                     families.Add(new Family(file, Path.GetFileName(directory)));
             return families;
-        }
-
-        private static void Send(HttpListenerResponse response, int status, string contentType, byte[] body)
-        {
-            response.StatusCode = status;
-            response.ContentType = contentType;
-            response.ContentLength64 = body.Length;
-            response.OutputStream.Write(body, 0, body.Length);
-            response.Close();
         }
 
         private sealed class Family

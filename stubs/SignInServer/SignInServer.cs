@@ -8,16 +8,14 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace SignInServer
 {
     public sealed class SignInServer : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly Stubs.Loopback loopback;
         private readonly Dictionary<string, string> accounts;
         private readonly ConcurrentDictionary<string, string> sessions = new ConcurrentDictionary<string, string>();
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
@@ -25,32 +23,13 @@ namespace SignInServer
         public SignInServer(IDictionary<string, string> accounts)
         {
             this.accounts = new Dictionary<string, string>(accounts, StringComparer.OrdinalIgnoreCase);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port;
-            listener.Prefixes.Add(BaseUrl + "/");
-            listener.Start();
-            Task.Run(Serve);
+            loopback = new Stubs.Loopback(Answer);
         }
 
         /// <summary>The address to give the add-in as its server.</summary>
-        public string BaseUrl { get; }
+        public string BaseUrl => loopback.BaseUrl;
 
-        public void Dispose() => listener.Close();
-
-        private async Task Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch { return; }
-                try { Answer(context); }
-                catch (Exception ex) { Write(context, 500, Error(ex.Message)); }
-            }
-        }
+        public void Dispose() => loopback.Dispose();
 
         private void Answer(HttpListenerContext context)
         {
@@ -102,14 +81,7 @@ namespace SignInServer
 
         private static Dictionary<string, object> Error(string message) => new Dictionary<string, object> { { "message", message } };
 
-        private void Write(HttpListenerContext context, int status, Dictionary<string, object> body)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(json.Serialize(body));
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
-        }
+        private void Write(HttpListenerContext context, int status, Dictionary<string, object> body) =>
+            Stubs.Loopback.Send(context.Response, status, "application/json", Encoding.UTF8.GetBytes(json.Serialize(body)));
     }
 }

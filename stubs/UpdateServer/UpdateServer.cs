@@ -5,9 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 
 namespace UpdateServer
 {
@@ -15,8 +13,8 @@ namespace UpdateServer
     {
         public const string NoticePath = "/v1/updates/prilavel-hid-2026.json";
 
-        private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        private readonly Stubs.Loopback loopback;
 
         /// <param name="notice">The notice's JSON text.</param>
         /// <param name="packages">Package files by path, e.g. "/packages/addin.dll".</param>
@@ -25,37 +23,20 @@ namespace UpdateServer
             files[NoticePath] = Encoding.UTF8.GetBytes(notice);
             foreach (KeyValuePair<string, byte[]> package in packages ?? new Dictionary<string, byte[]>())
                 files["/" + package.Key.TrimStart('/')] = package.Value;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port;
-            listener.Prefixes.Add(BaseUrl + "/");
-            listener.Start();
-            Task.Run(Serve);
+            loopback = new Stubs.Loopback(Answer);
         }
 
         /// <summary>The address to give the add-in as its server.</summary>
-        public string BaseUrl { get; }
+        public string BaseUrl => loopback.BaseUrl;
 
-        public void Dispose() => listener.Close();
+        public void Dispose() => loopback.Dispose();
 
-        private async Task Serve()
+        private void Answer(HttpListenerContext context)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); }
-                catch { return; }
-                string path = context.Request.Url.AbsolutePath;
-                bool found = files.TryGetValue(path, out byte[] bytes) && context.Request.HttpMethod == "GET";
-                if (!found) bytes = Encoding.UTF8.GetBytes("not found");
-                context.Response.StatusCode = found ? 200 : 404;
-                context.Response.ContentType = path == NoticePath ? "application/json" : "application/octet-stream";
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
+            string path = context.Request.Url.AbsolutePath;
+            bool found = files.TryGetValue(path, out byte[] bytes) && context.Request.HttpMethod == "GET";
+            Stubs.Loopback.Send(context.Response, found ? 200 : 404, path == NoticePath ? "application/json" : "application/octet-stream",
+                found ? bytes : Encoding.UTF8.GetBytes("not found"));
         }
     }
 }
