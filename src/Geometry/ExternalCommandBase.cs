@@ -90,4 +90,26 @@ public abstract class ExternalCommandBase : IExternalCommand
 			}
 		}
 	}
+
+	/// <summary>
+	/// Runs an assistant tool on the host's thread as this command. Nothing to change, a No in its
+	/// confirmation or a rolled-back change is logged and answers Cancelled.
+	/// </summary>
+	protected Result RunAssistantTool(UIDocument uiDocument, string toolName, System.Collections.Generic.Dictionary<string, object> args)
+	{
+		try
+		{
+			global::Analysis.CommandDispatch.Execute(toolName, args, new global::Analysis.RevitDispatcher.DispatchContext
+			{
+				application = uiDocument.Application,
+				request = new global::Analysis.RevitDispatcher.DispatchRequest()
+			});
+		}
+		catch (global::Analysis.AssistantException ex)
+		{
+			global::Calculator.ConnectorHelpers.WriteLogEntry(GetCommandName(), ex.Message);
+			return Result.Cancelled;
+		}
+		return Result.Succeeded;
+	}
 }

@@ -62,21 +62,7 @@ namespace AlvarixHydraulic.Pressure
             }
             args[Strings.CxG()] = declividade;
 
-            try
-            {
-                Analysis.CommandDispatch.Execute(Strings.Cxe(), args, new Analysis.RevitDispatcher.DispatchContext
-                {
-                    application = uiDocument.Application,
-                    request = new Analysis.RevitDispatcher.DispatchRequest()
-                });
-            }
-            catch (Analysis.AssistantException ex)
-            {
-                // Nothing to slope, a No in the confirmation or a rolled-back change.
-                ConnectorHelpers.WriteLogEntry(GetCommandName(), ex.Message);
-                return Result.Cancelled;
-            }
-            return Result.Succeeded;
+            return RunAssistantTool(uiDocument, Strings.Cxe(), args);
         }
 
         /// <summary>

@@ -29,21 +29,7 @@ namespace AlvarixHydraulic.Pressure
 
             // The type is named, and the tool resolves the name back to exactly one type.
             var args = new Dictionary<string, object> { { Strings.Cxd(), GetSystemType(document, reference).Name } };
-            try
-            {
-                Analysis.CommandDispatch.Execute(Strings.CxC(), args, new Analysis.RevitDispatcher.DispatchContext
-                {
-                    application = uiDocument.Application,
-                    request = new Analysis.RevitDispatcher.DispatchRequest()
-                });
-            }
-            catch (Analysis.AssistantException ex)
-            {
-                // Nothing selected to change, a No in the confirmation or a rolled-back change.
-                ConnectorHelpers.WriteLogEntry(GetCommandName(), ex.Message);
-                return Result.Cancelled;
-            }
-            return Result.Succeeded;
+            return RunAssistantTool(uiDocument, Strings.CxC(), args);
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Catalog;
 using Autodesk.Revit.UI;
@@ -19,7 +18,7 @@ namespace Program.Tests.Charting
     public class EditorTests
     {
         internal static T Get<T>(object owner, string field)
-            => (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+            => (T)PastLicence.Get(owner, field);
 
         /// <summary>Shows the editor and picks a component type and its size.</summary>
         internal static MainForm Open(string type, string size)
