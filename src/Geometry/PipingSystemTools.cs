@@ -645,7 +645,7 @@ namespace Geometry
                     // Only create and reassignment need a classification, and it must both parse
                     // as an enum and pass TextHelpers.A. Otherwise the row is skipped before any
                     // transaction.
-                    if (solicitudActual.Status == "Crear copia nueva" || solicitudActual.Status == "Editar original con reasignación")
+                    if (solicitudActual.Status == Strings.BDj() || solicitudActual.Status == Strings.BeP())
                     {
                         if (!Enum.TryParse(nuevo.Classification, out clasificacion) || TextHelpers.FindClassification(nuevo.Classification) == null)
                         {
@@ -655,7 +655,7 @@ namespace Geometry
                     }
 
                     // Deletion is refused while any element or piping system still uses the type.
-                    if (solicitudActual.Status == "Eliminar tipo")
+                    if (solicitudActual.Status == Strings.Beo())
                     {
                         int elementosEnUso = FindElementsUsingType(documento, tipoSistema.Id).Count + FindPipingSystemsOfType(documento, tipoSistema.Id).Count;
                         if (elementosEnUso > 0)
@@ -682,7 +682,7 @@ namespace Geometry
                         long idPlanDestino = 0;
                         string accionRealizada;
 
-                        if (solicitudActual.Status == "Crear copia nueva")
+                        if (solicitudActual.Status == Strings.BDj())
                         {
                             PipingSystemType tipoCreado = PipingSystemType.Create(
                                 documento,
@@ -706,7 +706,7 @@ namespace Geometry
                             idPlanDestino = tipoSistema.Id.Value;
                             accionRealizada = "Tipo editado";
                         }
-                        else if (solicitudActual.Status == "Eliminar tipo")
+                        else if (solicitudActual.Status == Strings.Beo())
                         {
                             documento.Delete(tipoSistema.Id);
                             accionRealizada = "Tipo eliminado";
@@ -753,7 +753,7 @@ namespace Geometry
                         // classification string and trimmed name are compared with the row. On a
                         // mismatch only this row's transaction is rolled back, and the loop moves
                         // on.
-                        if (solicitudActual.Status != "Eliminar tipo")
+                        if (solicitudActual.Status != Strings.Beo())
                         {
                             if (tipoPlan == null)
                             {
@@ -769,7 +769,7 @@ namespace Geometry
                                 }
                                 else if (tipoPlan.Name != nuevo.Name.Trim())
                                 {
-                                    if (!(solicitudActual.Status == "Editar original con reasignación" &&
+                                    if (!(solicitudActual.Status == Strings.BeP() &&
                                         tipoPlan.Name == solicitudActual.UniqueName))
                                     {
                                         validacionTransaccional = "El nombre no se ha aplicado: " + tipoPlan.Name + Strings.aMJ();
@@ -854,7 +854,7 @@ namespace Geometry
 
                     // A deleted type that can still be found by its source id is reported as a
                     // conflict.
-                    if (entrada.Status == "Eliminar tipo")
+                    if (entrada.Status == Strings.Beo())
                     {
                         if (documento.GetElement(new ElementId(cambio.Source.Id)) != null)
                         {
@@ -877,7 +877,7 @@ namespace Geometry
                             Strings.COn() + cambio.Classification + Strings.dt());
                     }
 
-                    string nombreEsperado = entrada.Status == "Editar original con reasignación" && tipoFinal.Name == entrada.UniqueName
+                    string nombreEsperado = entrada.Status == Strings.BeP() && tipoFinal.Name == entrada.UniqueName
                         ? entrada.UniqueName
                         : cambio.Name.Trim();
                     if (tipoFinal.Name != nombreEsperado)
@@ -900,7 +900,7 @@ namespace Geometry
                     // Reassignment must conserve elements: the new count plus whatever still uses
                     // the old id must equal the old count. Example: 40 before, 37 on the new type
                     // and 3 left on the old one passes; 40, 36 and 3 is reported.
-                    if (entrada.Status == "Editar original con reasignación")
+                    if (entrada.Status == Strings.BeP())
                     {
                         antesPorId.TryGetValue(cambio.Source.Id, out cuentaAntes);
                         despuesPorId.TryGetValue(exito.Value, out cuentaDespues);
@@ -1018,10 +1018,10 @@ namespace Geometry
             lineasResumen.Add("");
             lineasResumen.Add(
                 Strings.COW() + solicitud.Rows.Count.ToString() +
-                Strings.COw() + solicitud.Rows.Count(s => s.Status == "Crear copia nueva").ToString() +
+                Strings.COw() + solicitud.Rows.Count(s => s.Status == Strings.BDj()).ToString() +
                 Strings.COX() + solicitud.Rows.Count(s => s.Status == Strings.Bep()).ToString() +
-                Strings.COx() + solicitud.Rows.Count(s => s.Status == "Editar original con reasignación").ToString() +
-                Strings.COY() + solicitud.Rows.Count(s => s.Status == "Eliminar tipo").ToString() +
+                Strings.COx() + solicitud.Rows.Count(s => s.Status == Strings.BeP()).ToString() +
+                Strings.COY() + solicitud.Rows.Count(s => s.Status == Strings.Beo()).ToString() +
                 Strings.COy() + exitosos.Count.ToString() +
                 Strings.COZ() + contarMensajes(Strings.COz()).ToString() +
                 Strings.CoA() + contarMensajes(Strings.Coa()).ToString() +

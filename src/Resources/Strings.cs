@@ -12822,7 +12822,7 @@ namespace Resources
         internal static string px() => nameof(px);
         internal static string py() => nameof(py);
         internal static string pz() => nameof(pz);
-        internal static string q() => nameof(q);
+        internal static string q() => "";
         internal static string qA() => nameof(qA);
         internal static string qB() => nameof(qB);
         internal static string qC() => nameof(qC);

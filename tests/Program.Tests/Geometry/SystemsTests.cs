@@ -26,29 +26,44 @@ namespace Program.Tests.GeometryTests
         {
             var host = new Host();
             host.Pipe(0, 0, 0, 3, 0, 0);
-            // The reserved-name check answers with a non-empty text in this string table, so the editor stops there.
+            // A model saved under the reserved name stops the editor at its name check.
+            host.Document.Title = S.BdG();
             Assert.Equal(Result.Cancelled, Ui.Execute<ExportPipingSystemsCommand>(host, out _));
             TextHelpers.ModelSystemType esgoto = ExportPipingSystemsCommand.LoadPipingSystems(host.Document).Single();
             Assert.Equal(("Esgoto", 1, MEPSystemClassification.Sanitary.ToString()), (esgoto.Name, esgoto.UseCount, esgoto.Classification));
         }
 
         [Fact]
-        public void The_editor_dialog_returns_the_renamed_row_the_sync_renames_the_type_and_a_preview_reports_the_project_intact()
+        public void The_editor_dialog_returns_its_renamed_reclassified_and_added_rows_the_sync_renames_the_type_and_a_preview_reports_the_project_intact()
         {
             var host = new Host();
+            PipingSystemType lodo = PipingSystemType.Create(host.Document, MEPSystemClassification.Storm, "Lodo");
             List<ChangeReport.ChangeItem> items = ChangeReport.BuildChanges(ExportPipingSystemsCommand.LoadPipingSystems(host.Document));
             Ui.WhenShown(f => f.Text == S.CMv(), form =>
             {
                 DataGridView grid = Ui.Find<DataGridView>(form);
-                grid.Rows.Cast<DataGridViewRow>().Single(r => ((ChangeReport.ChangeItem)r.Tag).Source?.Name == "Esgoto").Cells[S.CoP()].Value = "Fluido";
+                DataGridViewRow Row(string source) => grid.Rows.Cast<DataGridViewRow>().Single(r => ((ChangeReport.ChangeItem)r.Tag).Source?.Name == source);
+                Row("Esgoto").Cells[S.CoP()].Value = "Fluido";
+                Row("Lodo").Cells[S.Coq()].Value = TextHelpers.SystemClassifications[0].Label;
+                Ui.Find<Button>(form, b => b.Text == S.Coy()).PerformClick();
+                DataGridViewRow added = grid.Rows[grid.Rows.Count - 1];
+                added.Cells[S.CoP()].Value = "Pluvio";
+                added.Cells[S.Cos()].Value = "0,0,255";
                 Ui.Find<Button>(form, b => b.Text == S.CPa()).PerformClick();
             });
             PipingSystemTools.SyncRequest request = ItemSelectionDialog.Show(null, host.Document.Title, items, items.Count);
             Assert.False(request.MostrarVistaPrevia);
-            Assert.Equal("Fluido", request.Rows.Single().Change.Name);
+            Assert.Equal(new[] { S.Bep(), S.BeP(), S.BDj() }, request.Rows.Select(r => r.Status));
 
-            Assert.DoesNotContain("PROYECTO INTACTO", PipingSystemTools.RunSync(host.UIApplication, host.Document, request, null));
-            Assert.Equal("Fluido", host.SystemType.Name);
+            // The report counts one added, one edited and one reclassified row. Creating and reclassifying need a
+            // classification key that the host's enumeration parses; in this string table a key is its own name, so both
+            // rows are logged as refused and nothing fails.
+            string report = PipingSystemTools.RunSync(host.UIApplication, host.Document, request, null);
+            Assert.Contains(S.COw() + "1" + S.COX() + "1" + S.COx() + "1" + S.COY() + "0" + S.COy() + "1", report);
+            Assert.Contains(S.COB() + S.aSu(), report);
+            Assert.DoesNotContain(S.Cog(), report);
+            Assert.DoesNotContain("PROYECTO INTACTO", report);
+            Assert.Equal(("Fluido", MEPSystemClassification.Storm), (host.SystemType.Name, lodo.SystemClassification));
 
             // A preview runs the same steps in a group that it rolls back (this host keeps the changes).
             var other = new Host();
