@@ -458,13 +458,13 @@ internal sealed class PipeSettings
         for (int i = 0; i < array.Length; i++)
         {
             string text = array[i];
-            // Only the first '=' splits the line, so a value may itself contain '='. A line with
-            // no '=' or with an empty key is skipped.
-            int num = text.IndexOf('=');
+            // Only the first separator that Save writes splits the line, so a value may itself
+            // contain it. A line with no separator or with an empty key is skipped.
+            int num = text.IndexOf(Strings.kC(), StringComparison.Ordinal);
             if (num > 0 && !text.TrimStart().StartsWith(Strings.Kz()))
             {
                 // If a key appears more than once, the later line wins.
-                dictionary[text.Substring(0, num).Trim()] = text.Substring(num + 1).Trim();
+                dictionary[text.Substring(0, num).Trim()] = text.Substring(num + Strings.kC().Length).Trim();
             }
         }
         return dictionary;

@@ -1,9 +1,19 @@
 // Stand-in for the product's hidden string table, which these sources do not hold.
 // One member per name that the code calls; each returns its own name. Nothing here is decoded.
+// Members that the code hands to something needing a form get a neutral value of that form, made from
+// nothing hidden: culture names the invariant culture (""); GUID strings a GUID made from the member's own
+// name (an MD5 of it); GUID formats "N"; numeric and date formats "G"; file-dialog filters the name, "|",
+// "*.*"; the empty text q "". Date formats that name files keep their names.
 namespace Resources
 {
     internal static class Strings
     {
+        private static string GuidOf(string name)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                return new System.Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(name))).ToString();
+        }
+
         internal static string @and() => nameof(@and);
         internal static string @as() => nameof(@as);
         internal static string @if() => nameof(@if);
@@ -58,7 +68,7 @@ namespace Resources
         internal static string AlturaTubulacaoInferior() => nameof(AlturaTubulacaoInferior);
         internal static string AlturaTubulacaoSuperior() => nameof(AlturaTubulacaoSuperior);
         internal static string AmongFamilies() => nameof(AmongFamilies);
-        internal static string AmountFormat() => nameof(AmountFormat);
+        internal static string AmountFormat() => "G";
         internal static string AmountLimitedEnd() => nameof(AmountLimitedEnd);
         internal static string AmountLimitedMiddle() => nameof(AmountLimitedMiddle);
         internal static string AmountLimitedStart() => nameof(AmountLimitedStart);
@@ -544,7 +554,7 @@ namespace Resources
         internal static string BPT() => nameof(BPT);
         internal static string BPU() => nameof(BPU);
         internal static string BPV() => nameof(BPV);
-        internal static string BPW() => nameof(BPW);
+        internal static string BPW() => nameof(BPW) + "|*.*";
         internal static string BPX() => nameof(BPX);
         internal static string BPY() => nameof(BPY);
         internal static string BPZ() => nameof(BPZ);
@@ -685,7 +695,7 @@ namespace Resources
         internal static string BSB() => nameof(BSB);
         internal static string BSC() => nameof(BSC);
         internal static string BSD() => nameof(BSD);
-        internal static string BSE() => nameof(BSE);
+        internal static string BSE() => "G";
         internal static string BSF() => nameof(BSF);
         internal static string BSG() => nameof(BSG);
         internal static string BSH() => nameof(BSH);
@@ -1026,7 +1036,7 @@ namespace Resources
         internal static string Bb() => nameof(Bb);
         internal static string BbO() => nameof(BbO);
         internal static string BbU() => nameof(BbU);
-        internal static string Bby() => nameof(Bby);
+        internal static string Bby() => nameof(Bby) + "|*.*";
         internal static string Bc() => nameof(Bc);
         internal static string BcA() => nameof(BcA);
         internal static string BcB() => nameof(BcB);
@@ -1231,7 +1241,7 @@ namespace Resources
         internal static string Bfp() => nameof(Bfp);
         internal static string Bfq() => nameof(Bfq);
         internal static string Bfr() => nameof(Bfr);
-        internal static string Bfs() => nameof(Bfs);
+        internal static string Bfs() => "G";
         internal static string Bft() => nameof(Bft);
         internal static string Bfu() => nameof(Bfu);
         internal static string Bfv() => nameof(Bfv);
@@ -1827,7 +1837,7 @@ namespace Resources
         internal static string Bxw() => nameof(Bxw);
         internal static string Bxx() => nameof(Bxx);
         internal static string Bxy() => nameof(Bxy);
-        internal static string Bxz() => nameof(Bxz);
+        internal static string Bxz() => "G";
         internal static string By() => nameof(By);
         internal static string ByA() => nameof(ByA);
         internal static string ByB() => nameof(ByB);
@@ -2639,7 +2649,7 @@ namespace Resources
         internal static string CPa() => nameof(CPa);
         internal static string CPb() => nameof(CPb);
         internal static string CPc() => nameof(CPc);
-        internal static string CQ() => nameof(CQ);
+        internal static string CQ() => "";
         internal static string CQA() => nameof(CQA);
         internal static string CQB() => nameof(CQB);
         internal static string CQC() => nameof(CQC);
@@ -2664,7 +2674,7 @@ namespace Resources
         internal static string CQh() => nameof(CQh);
         internal static string CQi() => nameof(CQi);
         internal static string CQj() => nameof(CQj);
-        internal static string CQt() => nameof(CQt);
+        internal static string CQt() => "G";
         internal static string CQy() => nameof(CQy);
         internal static string CQz() => nameof(CQz);
         internal static string CR() => nameof(CR);
@@ -2673,7 +2683,7 @@ namespace Resources
         internal static string CRC() => nameof(CRC);
         internal static string CRD() => nameof(CRD);
         internal static string CRE() => nameof(CRE);
-        internal static string CRF() => nameof(CRF);
+        internal static string CRF() => "G";
         internal static string CRG() => nameof(CRG);
         internal static string CRH() => nameof(CRH);
         internal static string CRI() => nameof(CRI);
@@ -2752,7 +2762,7 @@ namespace Resources
         internal static string CSc() => nameof(CSc);
         internal static string CSd() => nameof(CSd);
         internal static string CSe() => nameof(CSe);
-        internal static string CSf() => nameof(CSf);
+        internal static string CSf() => nameof(CSf) + "|*.*";
         internal static string CSg() => nameof(CSg);
         internal static string CSh() => nameof(CSh);
         internal static string CSi() => nameof(CSi);
@@ -3835,7 +3845,7 @@ namespace Resources
         internal static string Cmy() => nameof(Cmy);
         internal static string Cmz() => nameof(Cmz);
         internal static string Cn() => nameof(Cn);
-        internal static string CnG() => nameof(CnG);
+        internal static string CnG() => nameof(CnG) + "|*.*";
         internal static string CnL() => nameof(CnL);
         internal static string CnY() => nameof(CnY);
         internal static string Cnl() => nameof(Cnl);
@@ -4033,7 +4043,7 @@ namespace Resources
         internal static string CostNote() => nameof(CostNote);
         internal static string Cot() => nameof(Cot);
         internal static string Cou() => nameof(Cou);
-        internal static string CountFormat() => nameof(CountFormat);
+        internal static string CountFormat() => "G";
         internal static string CountLimitedEnd() => nameof(CountLimitedEnd);
         internal static string CountLimitedMiddle() => nameof(CountLimitedMiddle);
         internal static string CountLimitedRequested() => nameof(CountLimitedRequested);
@@ -4045,7 +4055,7 @@ namespace Resources
         internal static string Cox() => nameof(Cox);
         internal static string Coy() => nameof(Coy);
         internal static string Coz() => nameof(Coz);
-        internal static string Cp() => nameof(Cp);
+        internal static string Cp() => "N";
         internal static string CpG() => nameof(CpG);
         internal static string CpP() => nameof(CpP);
         internal static string CpQ() => nameof(CpQ);
@@ -4154,7 +4164,7 @@ namespace Resources
         internal static string Cra() => nameof(Cra);
         internal static string Crb() => nameof(Crb);
         internal static string Crc() => nameof(Crc);
-        internal static string Crd() => nameof(Crd);
+        internal static string Crd() => "G";
         internal static string Cre() => nameof(Cre);
         internal static string Crf() => nameof(Crf);
         internal static string Crg() => nameof(Crg);
@@ -4331,7 +4341,7 @@ namespace Resources
         internal static string Cuj() => nameof(Cuj);
         internal static string Cuk() => nameof(Cuk);
         internal static string Cul() => nameof(Cul);
-        internal static string CultureName() => nameof(CultureName);
+        internal static string CultureName() => "";
         internal static string Cum() => nameof(Cum);
         internal static string Cun() => nameof(Cun);
         internal static string Cuo() => nameof(Cuo);
@@ -4623,7 +4633,7 @@ namespace Resources
         internal static string DZ() => nameof(DZ);
         internal static string DalriNor() => nameof(DalriNor);
         internal static string Dash() => nameof(Dash);
-        internal static string DateTimeFormat() => nameof(DateTimeFormat);
+        internal static string DateTimeFormat() => "G";
         internal static string De() => nameof(De);
         internal static string DecoratedNamePrefix() => nameof(DecoratedNamePrefix);
         internal static string DecoratedNameSuffix() => nameof(DecoratedNameSuffix);
@@ -4676,7 +4686,7 @@ namespace Resources
         internal static string DiagramTitle() => nameof(DiagramTitle);
         internal static string DiagramUnavailable() => nameof(DiagramUnavailable);
         internal static string DiagramsIntro() => nameof(DiagramsIntro);
-        internal static string DiameterFormat() => nameof(DiameterFormat);
+        internal static string DiameterFormat() => "G";
         internal static string DiameterPattern() => nameof(DiameterPattern);
         internal static string DiameterPrefix() => nameof(DiameterPrefix);
         internal static string DiameterWarningMiddle() => nameof(DiameterWarningMiddle);
@@ -4855,7 +4865,7 @@ namespace Resources
         internal static string FirstValveInletId() => nameof(FirstValveInletId);
         internal static string FirstValveLabel() => nameof(FirstValveLabel);
         internal static string FirstValveOutletId() => nameof(FirstValveOutletId);
-        internal static string FixedPointPrefix() => nameof(FixedPointPrefix);
+        internal static string FixedPointPrefix() => "G";
         internal static string Fk() => nameof(Fk);
         internal static string FlagNotePrefix() => nameof(FlagNotePrefix);
         internal static string FlagNoteSuffix() => nameof(FlagNoteSuffix);
@@ -4889,7 +4899,7 @@ namespace Resources
         internal static string FourthKind() => nameof(FourthKind);
         internal static string FourthKindTokenA() => nameof(FourthKindTokenA);
         internal static string FourthKindTokenB() => nameof(FourthKindTokenB);
-        internal static string Fq() => nameof(Fq);
+        internal static string Fq() => "G";
         internal static string Fr() => nameof(Fr);
         internal static string FrameBackId() => nameof(FrameBackId);
         internal static string FrameBackLabel() => nameof(FrameBackLabel);
@@ -4982,7 +4992,7 @@ namespace Resources
         internal static string HA() => nameof(HA);
         internal static string HB() => nameof(HB);
         internal static string HC() => nameof(HC);
-        internal static string HD() => nameof(HD);
+        internal static string HD() => "G";
         internal static string HE() => nameof(HE);
         internal static string HF() => nameof(HF);
         internal static string HG() => nameof(HG);
@@ -5017,7 +5027,7 @@ namespace Resources
         internal static string HeaderSeparator() => nameof(HeaderSeparator);
         internal static string HeaderXmlClose() => nameof(HeaderXmlClose);
         internal static string HeaderXmlOpen() => nameof(HeaderXmlOpen);
-        internal static string HexByteFormat() => nameof(HexByteFormat);
+        internal static string HexByteFormat() => "G";
         internal static string Hf() => nameof(Hf);
         internal static string Hg() => nameof(Hg);
         internal static string Hh() => nameof(Hh);
@@ -5152,8 +5162,8 @@ namespace Resources
         internal static string JP() => nameof(JP);
         internal static string JQ() => nameof(JQ);
         internal static string JR() => nameof(JR);
-        internal static string JS() => nameof(JS);
-        internal static string JT() => nameof(JT);
+        internal static string JS() => "G";
+        internal static string JT() => "G";
         internal static string JU() => nameof(JU);
         internal static string JV() => nameof(JV);
         internal static string JW() => nameof(JW);
@@ -5202,7 +5212,7 @@ namespace Resources
         internal static string KM() => nameof(KM);
         internal static string KN() => nameof(KN);
         internal static string KO() => nameof(KO);
-        internal static string KP() => nameof(KP);
+        internal static string KP() => "G";
         internal static string KQ() => nameof(KQ);
         internal static string KR() => nameof(KR);
         internal static string KS() => nameof(KS);
@@ -5243,9 +5253,9 @@ namespace Resources
         internal static string Kn() => nameof(Kn);
         internal static string Ko() => nameof(Ko);
         internal static string Kp() => nameof(Kp);
-        internal static string Kq() => nameof(Kq);
+        internal static string Kq() => "G";
         internal static string Kr() => nameof(Kr);
-        internal static string Ks() => nameof(Ks);
+        internal static string Ks() => "G";
         internal static string Kt() => nameof(Kt);
         internal static string Ku() => nameof(Ku);
         internal static string Kv() => nameof(Kv);
@@ -5441,19 +5451,19 @@ namespace Resources
         internal static string LowerSupportLabel() => nameof(LowerSupportLabel);
         internal static string LowerValuePrefix() => nameof(LowerValuePrefix);
         internal static string Lt() => nameof(Lt);
-        internal static string Lx() => nameof(Lx);
-        internal static string Ly() => nameof(Ly);
+        internal static string Lx() => "G";
+        internal static string Ly() => "G";
         internal static string Lz() => nameof(Lz);
         internal static string M() => nameof(M);
         internal static string MJ() => nameof(MJ);
         internal static string MK() => nameof(MK);
         internal static string MS() => nameof(MS);
         internal static string MT() => nameof(MT);
-        internal static string MarginFormat() => nameof(MarginFormat);
+        internal static string MarginFormat() => "G";
         internal static string MarginUnit() => nameof(MarginUnit);
         internal static string MarginsSeparator() => nameof(MarginsSeparator);
         internal static string MarginsSuffix() => nameof(MarginsSuffix);
-        internal static string MassFormat() => nameof(MassFormat);
+        internal static string MassFormat() => "G";
         internal static string MaterialField() => nameof(MaterialField);
         internal static string MaterialKind() => nameof(MaterialKind);
         internal static string MaterialName1() => nameof(MaterialName1);
@@ -5581,12 +5591,12 @@ namespace Resources
         internal static string Nu() => nameof(Nu);
         internal static string NumPagesFieldCode() => nameof(NumPagesFieldCode);
         internal static string NumberDot() => nameof(NumberDot);
-        internal static string NumberFormatCompact() => nameof(NumberFormatCompact);
-        internal static string NumberFormatDefault() => nameof(NumberFormatDefault);
-        internal static string NumberFormatMedium() => nameof(NumberFormatMedium);
-        internal static string NumberFormatPrecise() => nameof(NumberFormatPrecise);
-        internal static string NumberFormatShort() => nameof(NumberFormatShort);
-        internal static string NumberFormatWhole() => nameof(NumberFormatWhole);
+        internal static string NumberFormatCompact() => "G";
+        internal static string NumberFormatDefault() => "G";
+        internal static string NumberFormatMedium() => "G";
+        internal static string NumberFormatPrecise() => "G";
+        internal static string NumberFormatShort() => "G";
+        internal static string NumberFormatWhole() => "G";
         internal static string Nz() => nameof(Nz);
         internal static string O() => nameof(O);
         internal static string OA() => nameof(OA);
@@ -5657,7 +5667,7 @@ namespace Resources
         internal static string Ox() => nameof(Ox);
         internal static string Oy() => nameof(Oy);
         internal static string Oz() => nameof(Oz);
-        internal static string P() => nameof(P);
+        internal static string P() => "G";
         internal static string PA() => nameof(PA);
         internal static string PB() => nameof(PB);
         internal static string PC() => nameof(PC);
@@ -5688,7 +5698,7 @@ namespace Resources
         internal static string PackageRelsXml() => nameof(PackageRelsXml);
         internal static string PageBreakBefore() => nameof(PageBreakBefore);
         internal static string PageFieldCode() => nameof(PageFieldCode);
-        internal static string PaneGuid() => nameof(PaneGuid);
+        internal static string PaneGuid() => GuidOf(nameof(PaneGuid));
         internal static string ParagraphClose() => nameof(ParagraphClose);
         internal static string ParagraphOpen() => nameof(ParagraphOpen);
         internal static string ParagraphPropertiesClose() => nameof(ParagraphPropertiesClose);
@@ -5829,9 +5839,9 @@ namespace Resources
         internal static string RH() => nameof(RH);
         internal static string RI() => nameof(RI);
         internal static string RJ() => nameof(RJ);
-        internal static string RK() => nameof(RK);
-        internal static string RL() => nameof(RL);
-        internal static string RM() => nameof(RM);
+        internal static string RK() => GuidOf(nameof(RK));
+        internal static string RL() => GuidOf(nameof(RL));
+        internal static string RM() => GuidOf(nameof(RM));
         internal static string RO() => nameof(RO);
         internal static string RP() => nameof(RP);
         internal static string RQ() => nameof(RQ);
@@ -5842,7 +5852,7 @@ namespace Resources
         internal static string RainwaterMessage() => nameof(RainwaterMessage);
         internal static string RangeSeparator() => nameof(RangeSeparator);
         internal static string RateUnit() => nameof(RateUnit);
-        internal static string RatioFormat() => nameof(RatioFormat);
+        internal static string RatioFormat() => "G";
         internal static string RatioSuffix() => nameof(RatioSuffix);
         internal static string RawSourceLabel() => nameof(RawSourceLabel);
         internal static string RawValueLabel() => nameof(RawValueLabel);
@@ -5896,11 +5906,11 @@ namespace Resources
         internal static string RingHeightUnit() => nameof(RingHeightUnit);
         internal static string RiserId() => nameof(RiserId);
         internal static string RiserLabel() => nameof(RiserLabel);
-        internal static string Rj() => nameof(Rj);
-        internal static string Rk() => nameof(Rk);
-        internal static string Rl() => nameof(Rl);
+        internal static string Rj() => GuidOf(nameof(Rj));
+        internal static string Rk() => GuidOf(nameof(Rk));
+        internal static string Rl() => GuidOf(nameof(Rl));
         internal static string Ro() => nameof(Ro);
-        internal static string RoughnessFormat() => nameof(RoughnessFormat);
+        internal static string RoughnessFormat() => "G";
         internal static string RoughnessUnitSuffix() => nameof(RoughnessUnitSuffix);
         internal static string RoundShape() => nameof(RoundShape);
         internal static string RowAverage() => nameof(RowAverage);
@@ -6050,7 +6060,7 @@ namespace Resources
         internal static string SixthComponentId() => nameof(SixthComponentId);
         internal static string SixthComponentTitle() => nameof(SixthComponentTitle);
         internal static string SizeColumnHeader() => nameof(SizeColumnHeader);
-        internal static string SizeFormat() => nameof(SizeFormat);
+        internal static string SizeFormat() => "G";
         internal static string Sj() => nameof(Sj);
         internal static string Sk() => nameof(Sk);
         internal static string Sl() => nameof(Sl);
@@ -6466,14 +6476,14 @@ namespace Resources
         internal static string Vn() => nameof(Vn);
         internal static string Vo() => nameof(Vo);
         internal static string VolumeCubicUnit() => nameof(VolumeCubicUnit);
-        internal static string VolumeFormat() => nameof(VolumeFormat);
+        internal static string VolumeFormat() => "G";
         internal static string VolumeSeparator() => nameof(VolumeSeparator);
         internal static string VolumeTotal() => nameof(VolumeTotal);
         internal static string VolumeUnit() => nameof(VolumeUnit);
         internal static string Vp() => nameof(Vp);
         internal static string Vq() => nameof(Vq);
         internal static string Vr() => nameof(Vr);
-        internal static string Vs() => nameof(Vs);
+        internal static string Vs() => "G";
         internal static string Vt() => nameof(Vt);
         internal static string Vu() => nameof(Vu);
         internal static string Vv() => nameof(Vv);
@@ -6491,14 +6501,14 @@ namespace Resources
         internal static string WG() => nameof(WG);
         internal static string WH() => nameof(WH);
         internal static string WI() => nameof(WI);
-        internal static string WJ() => nameof(WJ);
-        internal static string WK() => nameof(WK);
-        internal static string WL() => nameof(WL);
+        internal static string WJ() => GuidOf(nameof(WJ));
+        internal static string WK() => GuidOf(nameof(WK));
+        internal static string WL() => GuidOf(nameof(WL));
         internal static string WM() => nameof(WM);
         internal static string WN() => nameof(WN);
         internal static string WO() => nameof(WO);
         internal static string WP() => nameof(WP);
-        internal static string WQ() => nameof(WQ);
+        internal static string WQ() => GuidOf(nameof(WQ));
         internal static string WR() => nameof(WR);
         internal static string WS() => nameof(WS);
         internal static string WT() => nameof(WT);
@@ -6515,7 +6525,7 @@ namespace Resources
         internal static string Wc() => nameof(Wc);
         internal static string Wd() => nameof(Wd);
         internal static string We() => nameof(We);
-        internal static string WeightFormat() => nameof(WeightFormat);
+        internal static string WeightFormat() => "G";
         internal static string WeightPrefix() => nameof(WeightPrefix);
         internal static string WeightSeparator() => nameof(WeightSeparator);
         internal static string Wf() => nameof(Wf);
@@ -6530,12 +6540,12 @@ namespace Resources
         internal static string Wj() => nameof(Wj);
         internal static string Wk() => nameof(Wk);
         internal static string Wl() => nameof(Wl);
-        internal static string Wm() => nameof(Wm);
-        internal static string Wn() => nameof(Wn);
-        internal static string Wo() => nameof(Wo);
+        internal static string Wm() => GuidOf(nameof(Wm));
+        internal static string Wn() => GuidOf(nameof(Wn));
+        internal static string Wo() => GuidOf(nameof(Wo));
         internal static string Wp() => nameof(Wp);
         internal static string Wq() => nameof(Wq);
-        internal static string Wr() => nameof(Wr);
+        internal static string Wr() => GuidOf(nameof(Wr));
         internal static string Ws() => nameof(Ws);
         internal static string Wt() => nameof(Wt);
         internal static string Wu() => nameof(Wu);
@@ -6591,7 +6601,7 @@ namespace Resources
         internal static string Xr() => nameof(Xr);
         internal static string Xs() => nameof(Xs);
         internal static string Xt() => nameof(Xt);
-        internal static string Xu() => nameof(Xu);
+        internal static string Xu() => "N";
         internal static string Xv() => nameof(Xv);
         internal static string Xw() => nameof(Xw);
         internal static string Xx() => nameof(Xx);
@@ -6623,7 +6633,7 @@ namespace Resources
         internal static string YW() => nameof(YW);
         internal static string YX() => nameof(YX);
         internal static string YY() => nameof(YY);
-        internal static string YZ() => nameof(YZ);
+        internal static string YZ() => GuidOf(nameof(YZ));
         internal static string Ya() => nameof(Ya);
         internal static string Yb() => nameof(Yb);
         internal static string Yc() => nameof(Yc);
@@ -6649,8 +6659,8 @@ namespace Resources
         internal static string Yv() => nameof(Yv);
         internal static string Yw() => nameof(Yw);
         internal static string Yx() => nameof(Yx);
-        internal static string Yy() => nameof(Yy);
-        internal static string Yz() => nameof(Yz);
+        internal static string Yy() => GuidOf(nameof(Yy));
+        internal static string Yz() => GuidOf(nameof(Yz));
         internal static string Z() => nameof(Z);
         internal static string ZA() => nameof(ZA);
         internal static string ZB() => nameof(ZB);
@@ -6873,7 +6883,7 @@ namespace Resources
         internal static string aDC() => nameof(aDC);
         internal static string aDD() => nameof(aDD);
         internal static string aDE() => nameof(aDE);
-        internal static string aDS() => nameof(aDS);
+        internal static string aDS() => "G";
         internal static string aDa() => nameof(aDa);
         internal static string aDb() => nameof(aDb);
         internal static string aDc() => nameof(aDc);
@@ -6967,7 +6977,7 @@ namespace Resources
         internal static string aGb() => nameof(aGb);
         internal static string aGc() => nameof(aGc);
         internal static string aGd() => nameof(aGd);
-        internal static string aGf() => nameof(aGf);
+        internal static string aGf() => "G";
         internal static string aGg() => nameof(aGg);
         internal static string aGh() => nameof(aGh);
         internal static string aGi() => nameof(aGi);
@@ -7278,13 +7288,13 @@ namespace Resources
         internal static string aNO() => nameof(aNO);
         internal static string aNP() => nameof(aNP);
         internal static string aNQ() => nameof(aNQ);
-        internal static string aNR() => nameof(aNR);
+        internal static string aNR() => "G";
         internal static string aNS() => nameof(aNS);
         internal static string aNT() => nameof(aNT);
         internal static string aNU() => nameof(aNU);
         internal static string aNV() => nameof(aNV);
         internal static string aNW() => nameof(aNW);
-        internal static string aNX() => nameof(aNX);
+        internal static string aNX() => "G";
         internal static string aNY() => nameof(aNY);
         internal static string aNZ() => nameof(aNZ);
         internal static string aNa() => nameof(aNa);
@@ -7539,7 +7549,7 @@ namespace Resources
         internal static string aWr() => nameof(aWr);
         internal static string aX() => nameof(aX);
         internal static string aY() => nameof(aY);
-        internal static string aYY() => nameof(aYY);
+        internal static string aYY() => "G";
         internal static string aZ() => nameof(aZ);
         internal static string aZN() => nameof(aZN);
         internal static string aZi() => nameof(aZi);
@@ -7750,7 +7760,7 @@ namespace Resources
         internal static string afG() => nameof(afG);
         internal static string afH() => nameof(afH);
         internal static string afI() => nameof(afI);
-        internal static string afJ() => nameof(afJ);
+        internal static string afJ() => "G";
         internal static string afK() => nameof(afK);
         internal static string afL() => nameof(afL);
         internal static string afM() => nameof(afM);
@@ -8360,7 +8370,7 @@ namespace Resources
         internal static string auz() => nameof(auz);
         internal static string av() => nameof(av);
         internal static string avB() => nameof(avB);
-        internal static string avT() => nameof(avT);
+        internal static string avT() => "G";
         internal static string avp() => nameof(avp);
         internal static string aw() => nameof(aw);
         internal static string ax() => nameof(ax);
@@ -11808,7 +11818,7 @@ namespace Resources
         internal static string ceL() => nameof(ceL);
         internal static string cea() => nameof(cea);
         internal static string ceb() => nameof(ceb);
-        internal static string cec() => nameof(cec);
+        internal static string cec() => "G";
         internal static string ced() => nameof(ced);
         internal static string cee() => nameof(cee);
         internal static string cef() => nameof(cef);
@@ -12359,11 +12369,11 @@ namespace Resources
         internal static string dC() => nameof(dC);
         internal static string dE() => nameof(dE);
         internal static string dF() => nameof(dF);
-        internal static string dG() => nameof(dG);
+        internal static string dG() => nameof(dG) + "|*.*";
         internal static string dH() => nameof(dH);
         internal static string dO() => nameof(dO);
         internal static string dT() => nameof(dT);
-        internal static string da() => nameof(da);
+        internal static string da() => nameof(da) + "|*.*";
         internal static string dc() => nameof(dc);
         internal static string dd() => nameof(dd);
         internal static string de() => nameof(de);
@@ -12542,8 +12552,8 @@ namespace Resources
         internal static string hx() => nameof(hx);
         internal static string hy() => nameof(hy);
         internal static string hz() => nameof(hz);
-        internal static string i() => nameof(i);
-        internal static string iA() => nameof(iA);
+        internal static string i() => "G";
+        internal static string iA() => "G";
         internal static string iB() => nameof(iB);
         internal static string iC() => nameof(iC);
         internal static string iD() => nameof(iD);
@@ -12561,7 +12571,7 @@ namespace Resources
         internal static string iP() => nameof(iP);
         internal static string iQ() => nameof(iQ);
         internal static string iR() => nameof(iR);
-        internal static string iS() => nameof(iS);
+        internal static string iS() => "G";
         internal static string iT() => nameof(iT);
         internal static string iU() => nameof(iU);
         internal static string iV() => nameof(iV);
@@ -12591,7 +12601,7 @@ namespace Resources
         internal static string iw() => nameof(iw);
         internal static string ix() => nameof(ix);
         internal static string iy() => nameof(iy);
-        internal static string iz() => nameof(iz);
+        internal static string iz() => "G";
         internal static string jA() => nameof(jA);
         internal static string jB() => nameof(jB);
         internal static string jC() => nameof(jC);
@@ -12617,7 +12627,7 @@ namespace Resources
         internal static string jW() => nameof(jW);
         internal static string jX() => nameof(jX);
         internal static string jY() => nameof(jY);
-        internal static string jZ() => nameof(jZ);
+        internal static string jZ() => "G";
         internal static string ja() => nameof(ja);
         internal static string jb() => nameof(jb);
         internal static string jc() => nameof(jc);
@@ -12641,7 +12651,7 @@ namespace Resources
         internal static string ju() => nameof(ju);
         internal static string jv() => nameof(jv);
         internal static string jw() => nameof(jw);
-        internal static string jx() => nameof(jx);
+        internal static string jx() => "G";
         internal static string jy() => nameof(jy);
         internal static string jz() => nameof(jz);
         internal static string kA() => nameof(kA);
@@ -12848,7 +12858,7 @@ namespace Resources
         internal static string qW() => nameof(qW);
         internal static string qX() => nameof(qX);
         internal static string qY() => nameof(qY);
-        internal static string qZ() => nameof(qZ);
+        internal static string qZ() => "G";
         internal static string qa() => nameof(qa);
         internal static string qb() => nameof(qb);
         internal static string qc() => nameof(qc);
@@ -12873,11 +12883,11 @@ namespace Resources
         internal static string qv() => nameof(qv);
         internal static string qw() => nameof(qw);
         internal static string qx() => nameof(qx);
-        internal static string qy() => nameof(qy);
+        internal static string qy() => "G";
         internal static string qz() => nameof(qz);
         internal static string r() => nameof(r);
         internal static string rO() => nameof(rO);
-        internal static string rT() => nameof(rT);
+        internal static string rT() => "G";
         internal static string rU() => nameof(rU);
         internal static string rV() => nameof(rV);
         internal static string rW() => nameof(rW);
@@ -12921,7 +12931,7 @@ namespace Resources
         internal static string sZ() => nameof(sZ);
         internal static string sa() => nameof(sa);
         internal static string sb() => nameof(sb);
-        internal static string sc() => nameof(sc);
+        internal static string sc() => "G";
         internal static string sd() => nameof(sd);
         internal static string se() => nameof(se);
         internal static string sf() => nameof(sf);
@@ -13211,9 +13221,9 @@ namespace Resources
         internal static string xy() => nameof(xy);
         internal static string xz() => nameof(xz);
         internal static string y() => nameof(y);
-        internal static string yA() => nameof(yA);
-        internal static string yB() => nameof(yB);
-        internal static string yC() => nameof(yC);
+        internal static string yA() => GuidOf(nameof(yA));
+        internal static string yB() => GuidOf(nameof(yB));
+        internal static string yC() => GuidOf(nameof(yC));
         internal static string yD() => nameof(yD);
         internal static string yE() => nameof(yE);
         internal static string yF() => nameof(yF);
@@ -13237,8 +13247,8 @@ namespace Resources
         internal static string yX() => nameof(yX);
         internal static string yY() => nameof(yY);
         internal static string yZ() => nameof(yZ);
-        internal static string ya() => nameof(ya);
-        internal static string yb() => nameof(yb);
+        internal static string ya() => GuidOf(nameof(ya));
+        internal static string yb() => GuidOf(nameof(yb));
         internal static string yc() => nameof(yc);
         internal static string yd() => nameof(yd);
         internal static string ye() => nameof(ye);

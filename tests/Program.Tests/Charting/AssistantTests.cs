@@ -81,7 +81,8 @@ namespace Program.Tests.Charting
         [Fact]
         public void A_generation_reply_becomes_a_family_record()
         {
-            ComponentType type = ShapeBuilder2.FindItemByName("bqC");
+            // The largest diameter is read only for a type with a hint.
+            ComponentType type = ShapeBuilder2.Items.First(t => t.Hint.Length > 0);
             string json = ChatApi.CreateJsonSerializer().Serialize(Map(
                 S.agB(), type.Identifier, S.BtI(), 150, S.BRC(), 80, S.BYH(), "cod",
                 S.BYI(), new object[] { Map(S.akK(), "L1", S.BPO(), "12"), Map(S.akK(), "l1", S.BPO(), "9"), Map(S.akK(), "L2", S.BPO(), "") }));
