@@ -240,7 +240,7 @@ namespace Analysis
         }
 
         /// <summary>Lengths are given in millimetres; yes/no and integers as whole numbers.</summary>
-        private static void SetValue(FamilyManager manager, FamilyParameter parameter, FamilyType type, string value)
+        internal static void SetValue(FamilyManager manager, FamilyParameter parameter, FamilyType type, string value)
         {
             manager.CurrentType = type ?? manager.CurrentType;
             switch (parameter.StorageType)
@@ -268,7 +268,7 @@ namespace Analysis
             return Strings.FK();
         }
 
-        private static ForgeTypeId SpecOf(string kind)
+        internal static ForgeTypeId SpecOf(string kind)
         {
             if (kind == Strings.asr()) return SpecTypeId.Length;
             if (kind == Strings.WM()) return SpecTypeId.Number;

@@ -66,9 +66,10 @@ namespace Geometry
         /// <summary>
         /// Shows the editor modal under owner. A layer or a family name pre-selects and sizes a
         /// component; title and icon replace the window's own, and configure may adjust the form
-        /// before it shows. The accepted family may be loaded only when a project is open.
-        /// Succeeded with the accepted definitions in message; Cancelled when closed without
-        /// accepting; Failed with the error.
+        /// before it shows. The accepted definitions become families (FamilyWriter), which may be
+        /// loaded only when a project is open, and the result dialog reports them with the project
+        /// as target. Succeeded with the accepted definitions in message; Cancelled when closed
+        /// without accepting; Failed with the error.
         /// </summary>
         internal static Result ShowEditorWithOptions(UIApplication application, IWin32Window owner, string title, Icon icon, Action<Charting.MainForm> configure,
             string name, Layer layer, out string message)
@@ -85,8 +86,13 @@ namespace Geometry
                     configure?.Invoke(form);
                     if ((owner != null ? form.ShowDialog(owner) : form.ShowDialog()) != DialogResult.OK)
                         return Result.Cancelled;
-                    message = string.Join(Resources.Strings.Lz(), (form.GetReports() ?? new System.Collections.Generic.List<ChartSettings>())
-                        .Select(settings => string.IsNullOrEmpty(settings.DefaultName) ? settings.DefaultCode : settings.DefaultName));
+                    var accepted = form.GetReports() ?? new System.Collections.Generic.List<ChartSettings>();
+                    message = string.Join(Resources.Strings.Lz(), accepted.Select(FamilyWriter.NameOf));
+                    FamilyCounts counts = FamilyWriter.CreateFamilies(application, projectOpen ? document : null, accepted, form.GetReportOptions());
+                    using (var report = new ResultDialog(counts, projectOpen ? document.Title : null))
+                    {
+                        if (owner != null) report.ShowDialog(owner); else report.ShowDialog();
+                    }
                     return Result.Succeeded;
                 }
             }

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class Application
+    public partial class Application
     {
         public Creation.Application Create { get; } = new Creation.Application();
 

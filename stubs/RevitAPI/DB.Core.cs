@@ -303,7 +303,7 @@ namespace Autodesk.Revit.DB
         public XYZ GlobalPoint { get; set; }
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         public Material(Document document, string name) : base(document, BuiltInCategory.OST_Materials) { Name = name; }
     }
@@ -415,6 +415,7 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_DESCRIPTION = -1010105,
+        MATERIAL_ID_PARAM = -40,
         ROOM_NUMBER = -2,
         ALL_MODEL_TYPE_COMMENTS = -1010103,
         ALL_MODEL_TYPE_MARK = -3,
@@ -437,7 +438,7 @@ namespace Autodesk.Revit.DB
         RBS_START_OFFSET_PARAM = -20,
     }
 
-    public class Document
+    public partial class Document
     {
         private readonly Dictionary<long, Element> elements = new Dictionary<long, Element>();
         private long nextId = 100000;
@@ -542,10 +543,11 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
 
-        /// <summary>Opens a family of this project for editing, as a family document of its own.</summary>
+        /// <summary>Opens a family of this project for editing, as a family document of its own: the one it was loaded from, if any.</summary>
         public Document EditFamily(Family family)
         {
             if (IsFamilyDocument || family == null || !Contains(family)) throw new Exceptions.ArgumentException("The family is not in this project.");
+            if (family.Content != null) return family.Content;
             var document = new Document(Application, family.Name, true);
             document.OwnerFamily = new Family(document, family.Name) { FamilyCategory = family.FamilyCategory };
             foreach (ElementId id in family.GetFamilySymbolIds()) document.FamilyManager.NewType(GetElement(id).Name);
@@ -559,11 +561,12 @@ namespace Autodesk.Revit.DB
             SaveAs(PathName);
         }
 
-        /// <summary>Writes a placeholder file at the path, where the real host writes the family.</summary>
+        /// <summary>Writes a placeholder file at the path, where the real host writes the family; the document takes the file's name.</summary>
         public void SaveAs(string path)
         {
             System.IO.File.WriteAllText(path, Title);
             PathName = path;
+            Title = System.IO.Path.GetFileNameWithoutExtension(path);
         }
 
         public bool Close(bool saveModified)
@@ -590,7 +593,7 @@ namespace Autodesk.Revit.DB
 
         public Family LoadFamily(Document targetDocument)
         {
-            var family = new Family(targetDocument, Title) { FamilyCategory = OwnerFamily?.FamilyCategory };
+            var family = new Family(targetDocument, Title) { FamilyCategory = OwnerFamily?.FamilyCategory, Content = this };
             new FamilySymbol(targetDocument, family, Title);
             return family;
         }

@@ -356,7 +356,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A connector element of a family document.</summary>
-    public class ConnectorElement : Element
+    public partial class ConnectorElement : Element
     {
         public ConnectorElement(Document document, Domain domain, XYZ origin) : base(document, BuiltInCategory.OST_ConnectorElem)
         {

@@ -57,7 +57,7 @@ namespace Autodesk.Revit.UI
         public void Dispose() { }
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         private readonly Dictionary<Guid, DockablePane> panes = new Dictionary<Guid, DockablePane>();
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Catalog;
 using Autodesk.Revit.UI;
+using DB = Autodesk.Revit.DB;
 using Charting;
 using Geometry;
 using Program.Tests.Common;
@@ -58,36 +59,70 @@ namespace Program.Tests.Charting
         }
 
         [Fact]
-        public void The_command_opens_the_editor_where_a_sized_component_is_drawn_and_accepted()
+        public void The_command_opens_the_editor_where_a_sized_component_is_drawn_and_accepted_and_becomes_a_family_in_the_project()
         {
             var host = new Host();
+            host.Application.FamilyTemplatePath = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "modelos-" + Guid.NewGuid().ToString("N"))).FullName;
+            string file = System.IO.Path.Combine(AppConfig.DataFolder(), "Curva 1.rfa");
             int solids = 0, rows = 0, inked = 0;
-            string outOfRange = null, message = null;
-            Result result = Host.BehindLicence(() => FamilyEditorCommand.ShowEditorWithOptions(host.UIApplication, null, null, null, editor => editor.Shown += (sender, e) =>
+            string outOfRange = null, message = null, report = null;
+            ChartSettings definition = null;
+            Host.WhenShown<ResultDialog>(dialog => { report = string.Join("|", dialog.Controls[0].Controls.OfType<Label>().Select(l => l.Text)); dialog.Close(); });
+            try
             {
-                Pick(editor, "bqC", "5000");
-                outOfRange = Get<Label>(editor, "errorLabel").Text;
-                Get<TextBox>(editor, "amountBox").Text = "100";
-                solids = Get<ChartSettings>(editor, "definition").Sectors.Count;
-                rows = Get<DataGridView>(editor, "primaryGrid").Rows.Count;
-                Panel preview = Get<Panel>(editor, "chartPanel");
-                using (var image = new Bitmap(preview.Width, preview.Height))
+                Result result = Host.BehindLicence(() => FamilyEditorCommand.ShowEditorWithOptions(host.UIApplication, null, null, null, editor => editor.Shown += (sender, e) =>
                 {
-                    preview.DrawToBitmap(image, new Rectangle(0, 0, image.Width, image.Height));
-                    for (int x = 0; x < image.Width; x += 4)
-                        for (int y = 0; y < image.Height; y += 4)
-                            if (image.GetPixel(x, y).ToArgb() != Color.White.ToArgb()) inked++;
-                }
-                Get<TextBox>(editor, "fileNameBox").Text = "Curva 1";
-                RemoveParameters(editor);
-                Get<Button>(editor, "actionButton").PerformClick();
-            }, null, null, out message));
+                    Pick(editor, "bqC", "5000");
+                    outOfRange = Get<Label>(editor, "errorLabel").Text;
+                    Get<TextBox>(editor, "amountBox").Text = "100";
+                    definition = Get<ChartSettings>(editor, "definition");
+                    solids = definition.Sectors.Count;
+                    rows = Get<DataGridView>(editor, "primaryGrid").Rows.Count;
+                    Panel preview = Get<Panel>(editor, "chartPanel");
+                    using (var image = new Bitmap(preview.Width, preview.Height))
+                    {
+                        preview.DrawToBitmap(image, new Rectangle(0, 0, image.Width, image.Height));
+                        for (int x = 0; x < image.Width; x += 4)
+                            for (int y = 0; y < image.Height; y += 4)
+                                if (image.GetPixel(x, y).ToArgb() != Color.White.ToArgb()) inked++;
+                    }
+                    Get<TextBox>(editor, "fileNameBox").Text = "Curva 1";
+                    RemoveParameters(editor);
+                    // One parameter of its own, with the neutral texts that the string table's defaults stand for.
+                    definition.Units.Add(new UnitCatalog { Prefix = "Angulo", Symbol = S.WM(), Caption = "90", LongName = "", DefaultUnit = "", Category = "" });
+                    // The host has a template for the definition's category.
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(host.Application.FamilyTemplatePath, definition.CurrencyCode + ".rft"), "");
+                    Get<Button>(editor, "actionButton").PerformClick();
+                }, null, null, out message));
 
-            Assert.Equal(Result.Succeeded, result);
-            Assert.Equal("Curva 1", message);
+                Assert.Equal(Result.Succeeded, result);
+                Assert.Equal("Curva 1", message);
+                // The family file is written, the family is loaded into the project and the dialog reports it.
+                Assert.True(System.IO.File.Exists(file));
+                Assert.StartsWith("1 família criada.|", report);
+                DB.Family family = new DB.FilteredElementCollector(host.Document).OfClass(typeof(DB.Family)).Cast<DB.Family>().Single(f => f.Name == "Curva 1");
+                DB.Document content = host.Document.EditFamily(family);
+                Model model = ShapeBuilder.BuildModelCore(definition);
+                List<DB.GenericForm> forms = content.Elements.OfType<DB.GenericForm>().ToList();
+                Assert.Equal(model.Panels.Count(p => !p.IsLocked), forms.Count);
+                Assert.Equal(model.Panels.Count(p => !p.IsLocked && p.IsVisible), forms.Count(f => !f.IsSolid));
+                Assert.Equal(definition.Series.Where(s => s.IsShown).Select(s => s.MinLimit.Value),
+                    content.Elements.OfType<DB.ConnectorElement>().Select(c => Math.Round(c.get_Parameter(DB.BuiltInParameter.CONNECTOR_DIAMETER).AsDouble() * 304.8, 6)));
+                Assert.Equal(90, content.FamilyManager.CurrentType.AsDouble(content.FamilyManager.get_Parameter("Angulo")));
+
+                // A definition whose category has no template is refused by the host; the others are still made.
+                FamilyCounts counts = FamilyWriter.CreateFamilies(host.UIApplication, null, new[] { new ChartSettings { DefaultName = "Sem modelo", CurrencyCode = "outra" }, definition }, null);
+                Assert.Equal(1, counts.count);
+                Assert.StartsWith("Sem modelo" + S.eg(), Assert.Single(counts.errors));
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+                System.IO.Directory.Delete(host.Application.FamilyTemplatePath, true);
+            }
             // The ribbon command itself is refused without a licence.
             string refusal = null;
-            Assert.Equal(Result.Cancelled, new ALVARIX.Norralin.Licenca.P_CriarEditarFamiliasCommand().Execute(host.CommandData, ref refusal, new Autodesk.Revit.DB.ElementSet()));
+            Assert.Equal(Result.Cancelled, new ALVARIX.Norralin.Licenca.P_CriarEditarFamiliasCommand().Execute(host.CommandData, ref refusal, new DB.ElementSet()));
             Assert.StartsWith(S.Bqr(), outOfRange);
             Assert.True(solids > 0);
             Assert.Equal(solids, rows);
