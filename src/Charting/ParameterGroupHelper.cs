@@ -73,19 +73,19 @@ namespace Charting {
         public static void ApplyParameterRule(Document doc, FamilyManager fm, ColumnItem definedColumn, System.Func<string, IList<Element>> lk, System.Func<string, ConnectorElement> fk) {
             FamilyParameter p = FindFamilyParameter(fm, definedColumn.Name) ?? throw new InvalidOperationException("Der Parameter \"" + definedColumn.Name + "\" wurde in der Familie nicht gefunden.");
             switch (definedColumn.Code) {
-                case "ogaormur":
+                case var code when code == Resources.Strings.yU():
                     SetParameterGroup(p, definedColumn.Kind);
                     break;
                 // The formula goes onto the parameter named in Unit, not the one named in Name.
                 // Kind carries the formula text.
-                case "zirl":
+                case var code when code == Resources.Strings.BPR():
                     FamilyParameter l = FindFamilyParameter(fm, definedColumn.Unit) ?? throw new InvalidOperationException("Der Parameter \"" + definedColumn.Unit + "\" wurde in der Familie nicht gefunden.");
                     // Makes sure a current type exists before the formula is set.
                     if (fm.CurrentType == null) fm.NewType("ELPEHEK_KOPPELUNG");
                     // An empty or null Kind clears the formula.
                     fm.SetFormula(l, string.IsNullOrEmpty(definedColumn.Kind) ? null : definedColumn.Kind);
                     break;
-                case "woxponiy":
+                case var code when code == Resources.Strings.Byd():
                     var lis = lk(definedColumn.Unit);
                     if (lis == null || lis.Count == 0) throw new InvalidOperationException("Die verknüpften Räume mit Nummer \"" + definedColumn.Unit + "\" wurden nicht gefunden.");
 
@@ -96,11 +96,11 @@ namespace Charting {
                         fm.AssociateElementParameterToFamilyParameter(rp, p);
                     }
                     break;
-                case "dafwe": case "mifur":
+                case var code when code == Resources.Strings.Bze() || code == Resources.Strings.BzF():
                     ConnectorElement o = fk(definedColumn.Unit) ?? throw new InvalidOperationException("Das Objekt mit Nummer \"" + definedColumn.Unit + "\" wurde nicht gefunden.");
-                    // "mifur" uses ConnectorParameterB, "dafwe" uses ConnectorParameterA.
-                    Autodesk.Revit.DB.Parameter ep = o.get_Parameter(definedColumn.Code == "mifur" ? ConnectorParameterB : ConnectorParameterA);
-                    if (ep == null) throw new InvalidOperationException("Das verknüpfte Objekt bietet den benötigten Parameter nicht: " + (definedColumn.Code == "mifur" ? "zweiter Anschlusswert" : "erster Anschlusswert"));
+                    // The second sample line's code uses ConnectorParameterB, the first's ConnectorParameterA.
+                    Autodesk.Revit.DB.Parameter ep = o.get_Parameter(definedColumn.Code == Resources.Strings.BzF() ? ConnectorParameterB : ConnectorParameterA);
+                    if (ep == null) throw new InvalidOperationException("Das verknüpfte Objekt bietet den benötigten Parameter nicht: " + (definedColumn.Code == Resources.Strings.BzF() ? "zweiter Anschlusswert" : "erster Anschlusswert"));
                     fm.AssociateElementParameterToFamilyParameter(ep, p);
                     break;
                 // An unknown code only throws after the parameter lookup, so a missing parameter

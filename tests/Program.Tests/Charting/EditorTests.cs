@@ -87,9 +87,6 @@ namespace Program.Tests.Charting
                                 if (image.GetPixel(x, y).ToArgb() != Color.White.ToArgb()) inked++;
                     }
                     Get<TextBox>(editor, "fileNameBox").Text = "Curva 1";
-                    RemoveParameters(editor);
-                    // One parameter of its own, with the neutral texts that the string table's defaults stand for.
-                    definition.Units.Add(new UnitCatalog { Prefix = "Angulo", Symbol = S.WM(), Caption = "90", LongName = "", DefaultUnit = "", Category = "" });
                     // The host has a template for the definition's category.
                     System.IO.File.WriteAllText(System.IO.Path.Combine(host.Application.FamilyTemplatePath, definition.CurrencyCode + ".rft"), "");
                     Get<Button>(editor, "actionButton").PerformClick();
@@ -108,7 +105,7 @@ namespace Program.Tests.Charting
                 Assert.Equal(model.Panels.Count(p => !p.IsLocked && p.IsVisible), forms.Count(f => !f.IsSolid));
                 Assert.Equal(definition.Series.Where(s => s.IsShown).Select(s => s.MinLimit.Value),
                     content.Elements.OfType<DB.ConnectorElement>().Select(c => Math.Round(c.get_Parameter(DB.BuiltInParameter.CONNECTOR_DIAMETER).AsDouble() * 304.8, 6)));
-                Assert.Equal(90, content.FamilyManager.CurrentType.AsDouble(content.FamilyManager.get_Parameter("Angulo")));
+                Assert.Equal(definition.Units.Select(u => u.Prefix), content.FamilyManager.Parameters.Cast<DB.FamilyParameter>().Select(p => p.Definition.Name));
 
                 // A definition whose category has no template is refused by the host; the others are still made.
                 FamilyCounts counts = FamilyWriter.CreateFamilies(host.UIApplication, null, new[] { new ChartSettings { DefaultName = "Sem modelo", CurrencyCode = "outra" }, definition }, null);

@@ -66,16 +66,16 @@ namespace Program.Tests.Charting
             Parameter first = connector.AddParameter((BuiltInParameter)(-1133415), StorageType.Double);
             Func<string, ConnectorElement> connectors = number => number == "1" ? connector : null;
 
-            ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = "ogaormur", Name = "dn", Kind = "mehwasiq" }, null, connectors);
-            ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = "zirl", Name = "DN", Unit = "Raio", Kind = "DN / 2" }, null, connectors);
-            ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = "dafwe", Name = "DN", Unit = "1" }, null, connectors);
+            ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = S.yU(), Name = "dn", Kind = "mehwasiq" }, null, connectors);
+            ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = S.BPR(), Name = "DN", Unit = "Raio", Kind = "DN / 2" }, null, connectors);
+            ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = S.Bze(), Name = "DN", Unit = "1" }, null, connectors);
 
             Assert.Equal(GroupTypeId.Mechanical, size.Definition.GetGroupTypeId());
             Assert.Equal("DN / 2", radius.Formula);
             Assert.Equal("ELPEHEK_KOPPELUNG", manager.CurrentType.Name);
             Assert.Contains(first, size.AssociatedParameters);
-            Assert.Contains("zweiter", Assert.Throws<InvalidOperationException>(() => ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = "mifur", Name = "DN", Unit = "1" }, null, connectors)).Message);
-            Assert.Contains("Gruppe", Assert.Throws<InvalidOperationException>(() => ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = "ogaormur", Name = "DN", Kind = "x" }, null, connectors)).Message);
+            Assert.Contains("zweiter", Assert.Throws<InvalidOperationException>(() => ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = S.BzF(), Name = "DN", Unit = "1" }, null, connectors)).Message);
+            Assert.Contains("Gruppe", Assert.Throws<InvalidOperationException>(() => ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = S.yU(), Name = "DN", Kind = "x" }, null, connectors)).Message);
             Assert.Contains("\"Altura\"", Assert.Throws<InvalidOperationException>(() => ParameterGroupHelper.ApplyParameterRule(family, manager, new ColumnItem { Code = "x", Name = "Altura" }, null, connectors)).Message);
         }
 
