@@ -1,9 +1,14 @@
 using System;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using Calculator;
 using Program.Tests.Common;
+using Program.Tests.GeometryTests;
 using Xunit;
+using S = Resources.Strings;
 
 namespace Program.Tests.CalculatorTests
 {
@@ -47,6 +52,60 @@ namespace Program.Tests.CalculatorTests
             });
             Assert.True(DiagramDialog.Prompt(IntPtr.Zero, design, new TankSizing.DesignInput(), "Obra", "1.0"));
             Assert.Equal(2, drawings);
+        }
+
+        [Fact]
+        public void TheReportIsSavedFromTheDiagramAsADocumentWithBothDrawings()
+        {
+            // The septic-tank command past its session and licence checks: the input form, the design, the diagram.
+            var host = new Host();
+            host.Document.Title = "Obra & Casa";
+            Host.WhenShown<ProjectEditorForm>(form =>
+            {
+                ((NumericUpDown)PastLicence.Get(form, "phaseInput")).Value = 40;
+                ((NumericUpDown)PastLicence.Get(form, "flowRateInput")).Value = 65.5m;
+                ((Button)form.AcceptButton).PerformClick();
+            });
+            TankSizing.DesignInput input;
+            using (var form = new ProjectEditorForm())
+            {
+                Assert.Equal(DialogResult.OK, form.ShowDialog());
+                input = form.CurrentSettings();
+            }
+            // TankSizing.Design refuses before it reads its input; past that check it sizes each line from the
+            // catalogue item the form chose.
+            Standards.CatalogItem item = Standards.CatalogItems.Single(i => i.Code == input.Name);
+            var stage = new TankSizing.Stage { Name = "1" };
+            stage.Units[S.aHx()] = TankSizing.BuildTankUnit(input.Phase, item.Price, item.Weight, input.Hours, input.Cycles, ringHeight: input.Efficiency, pipes: input.Pipes);
+            var design = new TankSizing.Design2 { Pipe = item, Demand = input.Phase, Primary = TankSizing.BuildFlowResult(input.Phase * item.Price), Stages = { stage } };
+
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".docx");
+            DiagramDialog shown = null;
+            Host.WhenShown<DiagramDialog>(dialog =>
+            {
+                shown = dialog;
+                // Mono's file chooser: its file-name box and its Save button; then the diagram is closed.
+                Ui.WhenShown(f => !(f is DiagramDialog), chooser =>
+                {
+                    Ui.Find<ComboBox>(chooser, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                    ((Button)chooser.AcceptButton).PerformClick();
+                    Host.WhenShown<DiagramDialog>(again => again.CloseButton.PerformClick());
+                });
+                dialog.SaveButton.PerformClick();
+            });
+            Assert.False(DiagramDialog.Prompt(IntPtr.Zero, design, input, host.UIApplication.ActiveUIDocument.Document.Title, "1.0"));
+            Assert.Equal(path, shown.SavedPath);
+
+            using (var zip = new ZipArchive(File.OpenRead(path)))
+            {
+                string document = new StreamReader(zip.GetEntry(S.EntryDocument()).Open()).ReadToEnd();
+                Assert.Contains("Obra &amp; Casa", document);
+                Assert.Contains("65.5" + S.FlowRateUnit(), document);
+                foreach (string drawing in new[] { "0", "1" })
+                    using (Image image = Image.FromStream(zip.GetEntry(S.MediaPathPrefix() + drawing + S.PngExtension()).Open()))
+                        Assert.True(image.Width > 0 && image.Height > 0);
+            }
+            File.Delete(path);
         }
 
         [Fact]

@@ -4,12 +4,13 @@ using System.IO;
 using System.Linq;
 using ALVARIX.Norralin;
 using Hydraulics;
+using Program.Tests.Common;
 using Xunit;
 using S = Resources.Strings;
 
 namespace Program.Tests.HydraulicsTests
 {
-    /// <summary>The rules the pump line rests on: friction, pump curves, the pump sizing refusal, JSON.</summary>
+    /// <summary>The rules the pump line and the rainwater zones rest on: friction, pump curves, the pump sizing refusal, zones, JSON.</summary>
     public class RulesTests
     {
         [Fact]
@@ -47,6 +48,29 @@ namespace Program.Tests.HydraulicsTests
         public void Pump_sizing_is_refused_without_a_licence()
         {
             Assert.Throws<Calculator.LicenseException>(() => PumpCalculator.CalculatePump(30, 20, 0.7, 0.9));
+        }
+
+        [Fact]
+        public void A_rainwater_zone_raises_a_low_pressure_to_70_flags_no_flow_and_takes_the_larger_outlet_count()
+        {
+            IrrigationDesigner.ZoneResult Zone(double pressure, double flow, double length, double spacing) =>
+                (IrrigationDesigner.ZoneResult)PastLicence.Call(typeof(IrrigationDesigner), "CalculateZone",
+                    new IrrigationDesigner.ZoneInput { Pressure = pressure, Flow = flow, UsesEmitters = length > 0, Length = length, Spacing = spacing }, 224.0, 1, "Z1 ");
+            bool Failed(IrrigationDesigner.ZoneResult zone, string check) => zone.Checks.Any(c => c.Name == "Z1 " + check && !c.Passed);
+
+            // 224 × 200 / 60 per minute needs 7 outlets at 70; a spacing of 0 counts as 15, so 45 m gives 3.
+            IrrigationDesigner.ZoneResult low = Zone(50, 200, 45, 0);
+            Assert.True(Failed(low, S.aAz()));
+            Assert.Equal((70, 7, 3, 7, S.aaC()), (low.Pressure, low.MinOutlets, low.SpacedOutlets, low.OutletCount, low.Classification));
+            Assert.Equal(7, low.Emitters.Count);
+
+            IrrigationDesigner.ZoneResult spaced = Zone(70, 200, 150, 15);
+            Assert.False(Failed(spaced, S.aAz()));
+            Assert.Equal((10, 10, S.aac()), (spaced.SpacedOutlets, spaced.OutletCount, spaced.Classification));
+
+            IrrigationDesigner.ZoneResult dry = Zone(70, 0, 0, 15);
+            Assert.True(Failed(dry, S.aaB()));
+            Assert.Equal((1, 0, S.aaC()), (dry.OutletCount, dry.SpacedOutlets, dry.Classification));
         }
 
         [Fact]
