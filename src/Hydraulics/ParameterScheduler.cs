@@ -503,7 +503,11 @@ namespace Hydraulics {
                     && string.Equals(license.GetHardwareId(), (HardwareFingerprint.GetFingerprint() ?? Strings.q()).Trim().ToLowerInvariant(), StringComparison.Ordinal);
                 if (!valid) throw new LicenseException(Strings.II());
             }
+            return BuildReportCore();
+        }
 
+        /// <summary>BuildReport's work once its licence check has passed.</summary>
+        private string BuildReportCore() {
             var categoryNotes = new List<string>();
             List<(Category, string)> categories = ResolveCategories(CategoryKeys, categoryNotes);
             if (categories.Count == 0) throw new Exception(Strings.wO());

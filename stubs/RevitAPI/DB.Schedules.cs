@@ -1,6 +1,7 @@
 // Stand-in for the host's API (Autodesk.Revit.DB): schedules, their definitions (fields, filters, sorting),
-// the table data of their header and body, and schedule placement on sheets. A schedule's rows are the
-// elements of its category, or for a key schedule the key elements that its body rows create.
+// the table data of their header and body, and schedule placement on sheets. A schedule's rows and fields are
+// the elements of its category (of every category for a multi-category schedule), or for a key schedule the key
+// elements that its body rows create.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,7 +61,7 @@ namespace Autodesk.Revit.DB
         internal Element AddKeyRow()
         {
             var row = new Element(Document, (BuiltInCategory)Definition.CategoryId.Value) { OwnerViewId = Id, Name = "Key" };
-            row.AddParameter("Key Name", StorageType.String);
+            row.AddParameter(BuiltInParameter.REF_TABLE_ELEM_NAME, StorageType.String);
             return row;
         }
     }
@@ -115,7 +116,8 @@ namespace Autodesk.Revit.DB
             var seen = new HashSet<ElementId>();
             IEnumerable<Element> source = IsKeySchedule
                 ? schedule.Document.Elements.Where(e => e.OwnerViewId == schedule.Id)
-                : schedule.Document.Elements.Where(e => !(e is ElementType) && e.Category != null && e.Category.Id == CategoryId);
+                : schedule.Document.Elements.Where(e => !(e is ElementType) && e.Category != null
+                    && (CategoryId == ElementId.InvalidElementId || e.Category.Id == CategoryId));
             IEnumerable<Parameter> parameters = source.SelectMany(e => e.Parameters);
             if (IsKeySchedule)
                 parameters = parameters.Concat(schedule.Document.ParameterBindings.ForwardIteratorDefinitions()
