@@ -15,10 +15,11 @@ namespace Hydraulics {
     /// Escribe en las uniones y accesorios de tubería el valor tabulado que corresponde a su tipo, sentido y diámetro, y devuelve un informe del proceso.
     /// </summary>
     internal sealed class FittingParameterWriter {
-        private static readonly Guid DefaultParameterGuid;
+        private static readonly Guid DefaultParameterGuid = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(Resources.Strings.SU() + DefaultParameterName)));
         private const string DefaultParameterName = "ALVARIX_NUMERO";
         private const string SharedParametersFileName = "ALVARIX_SharedParams.txt";
-        private static readonly BuiltInParameter[] IdentityParameters;
+        // Description, type comments, manufacturer and comments, in that order.
+        private static readonly BuiltInParameter[] IdentityParameters = { (BuiltInParameter)(-1010105), (BuiltInParameter)(-1010103), (BuiltInParameter)(-1010108), (BuiltInParameter)(-1010106) };
 
         private readonly Document _doc;
         private readonly Application _app;
@@ -45,10 +46,11 @@ namespace Hydraulics {
         private readonly SortedDictionary<string, int> _asignaciones = new(StringComparer.Ordinal);
         private readonly SortedDictionary<string, int> _origenesPlu = new(StringComparer.Ordinal);
 
-        private static readonly Regex RxCodo45;
-        private static readonly Regex RxCurva45um;
-        private static readonly Regex RxCurva90um;
-        private static readonly Regex RxEscritura;
+        // A tee (tê, te, tee) as a whole word, so that "te" inside another word does not count.
+        private static readonly Regex RxCodo45 = new Regex(@"\b(te|tee)\b");
+        private static readonly Regex RxCurva45um = new Regex(@"(?<!\d)45(?!\d)");
+        private static readonly Regex RxCurva90um = new Regex(@"(?<!\d)90(?!\d)");
+        private static readonly Regex RxEscritura = new Regex("[a-z0-9]+");
 
         private string ParameterName => _settings.ReferenceName;
 
