@@ -52,7 +52,7 @@ namespace Hydraulics
         protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
         {
             // Scale is 1.0 at 96 DPI, so all pixel offsets in DrawChart follow the monitor's DPI.
-            this.DrawChart(e.Graphics, this.ClientRectangle, this.DeviceDpi / 96f);
+            this.DrawChart(e.Graphics, this.ClientRectangle, UiHelpers.DeviceDpi(this) / 96f);
         }
 
         /// <summary>

@@ -316,7 +316,7 @@ internal sealed class MainForm : Form
 
     private float GetDpiScale()
     {
-        return DeviceDpi / 96f;
+        return UiHelpers.DeviceDpi(this) / 96f;
     }
 
     protected override void OnLoad(EventArgs e)
@@ -1289,7 +1289,7 @@ internal sealed class MainForm : Form
             Graphics graphics = e.Graphics;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-            float num = DeviceDpi / 96f;
+            float num = UiHelpers.DeviceDpi(this) / 96f;
             HydraulicAnalysis result = form.analysis;
             PipeSettings settings = result.Settings;
             int maxLevel = form.GetMaxLevel();
@@ -1374,7 +1374,7 @@ internal sealed class MainForm : Form
         {
             Graphics graphics = e.Graphics;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float num = DeviceDpi / 96f;
+            float num = UiHelpers.DeviceDpi(this) / 96f;
             using (GraphicsPath graphicsPath = MainForm.CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), (int)(6f * num)))
             {
                 graphics.FillPath(Brushes.White, graphicsPath);
@@ -1479,7 +1479,7 @@ internal sealed class MainForm : Form
 
         private float GetDpiScale()
         {
-            return DeviceDpi / 96f;
+            return UiHelpers.DeviceDpi(this) / 96f;
         }
 
         private IEnumerable<Finding> GetDisplayItems()
@@ -1650,7 +1650,7 @@ internal sealed class MainForm : Form
             protected override void OnPaint(PaintEventArgs e)
             {
                 Graphics graphics = e.Graphics;
-                float num = DeviceDpi / 96f;
+                float num = UiHelpers.DeviceDpi(this) / 96f;
                 // Rebuilt on every paint. Clicks hit-test the bounds from the last paint, so a
                 // click before the first paint selects nothing.
                 tabBounds.Clear();
@@ -1807,7 +1807,7 @@ internal sealed class MainForm : Form
 
         private float GetDpiScale()
         {
-            return DeviceDpi / 96f;
+            return UiHelpers.DeviceDpi(this) / 96f;
         }
 
         /// <summary>
@@ -2109,7 +2109,7 @@ internal sealed class MainForm : Form
 
         private float GetDpiScale()
         {
-            return DeviceDpi / 96f;
+            return UiHelpers.DeviceDpi(this) / 96f;
         }
 
         private int HeaderHeight()
@@ -2173,7 +2173,7 @@ internal sealed class MainForm : Form
 
         private float GetDpiScale()
         {
-            return DeviceDpi / 96f;
+            return UiHelpers.DeviceDpi(this) / 96f;
         }
 
         protected override void OnLayout(LayoutEventArgs e)

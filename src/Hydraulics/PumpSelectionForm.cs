@@ -354,7 +354,7 @@ internal sealed class PumpSelectionForm : Form
         if (tabelaDireita == null) return;
         // Absolute row heights are design values at 96 dpi. At 144 dpi the scale is 1.5, so 62
         // becomes 93 and 98 becomes 147.
-        float escala = DeviceDpi / 96f;
+        float escala = UiHelpers.DeviceDpi(this) / 96f;
         tabelaDireita.RowStyles[0] = new RowStyle(SizeType.Absolute, 62f * escala);
         tabelaDireita.RowStyles[1] = new RowStyle(SizeType.Absolute, 98f * escala);
         // With no findings yet the row is a 10 px gap. Otherwise it takes the list's content

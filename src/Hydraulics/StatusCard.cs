@@ -31,7 +31,7 @@ namespace Hydraulics
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             // Logical pixels scale with DPI: at 144 DPI, scale is 1.5 and the badge is 72 px high.
-            float scale = DeviceDpi / 96f;
+            float scale = UiHelpers.DeviceDpi(this) / 96f;
             int state = State;
             string statusText = state == -9 ? Resources.Strings.lc() : state >= 2 ? Resources.Strings.lC() : state == 1 ? Resources.Strings.eY() : Resources.Strings.lb();
             System.Drawing.Color statusColor = state == -9 ? MainForm.MutedTextColor : state >= 2 ? MainForm.FailColor : state == 1 ? MainForm.WarningColor : MainForm.PassColor;

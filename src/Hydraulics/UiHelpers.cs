@@ -10,6 +10,17 @@ namespace Hydraulics
     {
         internal static readonly System.Globalization.CultureInfo NumberCulture = new System.Globalization.CultureInfo(Resources.Strings.CQ());
 
+        /// <summary>The control's DPI; 96 where Windows Forms has no Control.DeviceDpi (Mono).</summary>
+        internal static int DeviceDpi(System.Windows.Forms.Control control)
+        {
+            try { return ReadDeviceDpi(control); }
+            catch (System.MissingMethodException) { return 96; }
+        }
+
+        // Kept apart and not inlined: a method that reads the missing member fails as it is compiled.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(System.Windows.Forms.Control control) => control.DeviceDpi;
+
         internal static string FormatNumber(double value, int decimals)
         {
             // NaN and infinity would otherwise print culture-specific symbols, so they share the

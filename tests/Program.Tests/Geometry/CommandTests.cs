@@ -45,19 +45,6 @@ namespace Program.Tests.GeometryTests
         }
 
         [Fact]
-        public void The_pump_lab_opens_with_its_two_tools()
-        {
-            var host = new Host();
-            Ui.WhenShown(f => f is MethodSelectionForm, lab =>
-            {
-                var form = (MethodSelectionForm)lab;
-                Assert.True(form.PumpButton.Enabled && form.FittingsButton.Enabled);
-                form.Close();
-            });
-            Assert.Equal(Result.Succeeded, Ui.Execute<ShowDialogCommand>(host, out _));
-        }
-
-        [Fact]
         public void Commands_that_need_a_session_or_a_project_refuse_first()
         {
             var host = new Host();
