@@ -883,7 +883,7 @@ internal sealed partial class MainForm : Form
             {
                 // The splitter is kept at least 370 pixels at 96 DPI, scaled by DeviceDpi/96, so
                 // at 144 DPI the minimum is 555. It is never moved back toward a smaller value.
-                this.splitter.SplitterDistance = Math.Max(this.splitter.SplitterDistance, (int)Math.Round(370.0 * (double)this.owner.DeviceDpi / 96.0));
+                this.splitter.SplitterDistance = Math.Max(this.splitter.SplitterDistance, (int)Math.Round(370.0 * (double)Hydraulics.UiHelpers.DeviceDpi(this.owner) / 96.0));
             }
             catch
             {
@@ -892,7 +892,7 @@ internal sealed partial class MainForm : Form
             {
                 // The distance is the larger of min(300, width/2) and width minus 270 scaled
                 // pixels. At 96 DPI, width 1000 gives 730 and width 400 gives 200.
-                this.owner.mainSplit.SplitterDistance = Math.Max(Math.Min(300, this.owner.mainSplit.Width / 2), this.owner.mainSplit.Width - (int)Math.Round(270.0 * (double)this.owner.DeviceDpi / 96.0));
+                this.owner.mainSplit.SplitterDistance = Math.Max(Math.Min(300, this.owner.mainSplit.Width / 2), this.owner.mainSplit.Width - (int)Math.Round(270.0 * (double)Hydraulics.UiHelpers.DeviceDpi(this.owner) / 96.0));
             }
             catch
             {

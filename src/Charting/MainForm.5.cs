@@ -188,10 +188,7 @@ internal sealed partial class MainForm : Form
         this.Load += handlers.OnPanelQuery;
         if (layer != null || name != null)
             this.Load += (sender, e) => ApplySavedState(layer, name);
-        // The splitter layout reads Control.DeviceDpi, which Mono's Windows Forms lacks; there the
-        // splitters keep their first distances.
-        var layouter = new SplitterLayouter { splitter = split, owner = this };
-        this.Shown += (sender, e) => { try { layouter.ApplySplitterLayout(sender, e); } catch (MissingMethodException) { } };
+        this.Shown += new SplitterLayouter { splitter = split, owner = this }.ApplySplitterLayout;
         UpdateButtons();
     }
 

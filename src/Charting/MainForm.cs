@@ -410,11 +410,11 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			form.ShowInTaskbar = false;
 			form.MinimizeBox = false;
 			// Sizes are given at 96 DPI and scaled. At 144 DPI the window is 2250 by 780.
-			form.ClientSize = new Size((int)(1500 * this.DeviceDpi / 96.0), (int)(520 * this.DeviceDpi / 96.0));
+			form.ClientSize = new Size((int)(1500 * Hydraulics.UiHelpers.DeviceDpi(this) / 96.0), (int)(520 * Hydraulics.UiHelpers.DeviceDpi(this) / 96.0));
 			Form v = form;
 			Label label = new Label();
 			label.Dock = DockStyle.Top;
-			label.Height = (int)(34 * this.DeviceDpi / 96.0);
+			label.Height = (int)(34 * Hydraulics.UiHelpers.DeviceDpi(this) / 96.0);
 			label.ForeColor = Color.DimGray;
 			label.Padding = new Padding(6, 4, 6, 0);
 			label.Text = Resources.Strings.BpP();
@@ -422,7 +422,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			Button button = new Button();
 			button.Text = Resources.Strings.Dx();
 			button.Dock = DockStyle.Bottom;
-			button.Height = (int)(30 * this.DeviceDpi / 96.0);
+			button.Height = (int)(30 * Hydraulics.UiHelpers.DeviceDpi(this) / 96.0);
 			button.DialogResult = DialogResult.OK;
 			Button btn = button;
 			Control v_4 = parent;
