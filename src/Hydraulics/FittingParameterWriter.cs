@@ -15,7 +15,7 @@ namespace Hydraulics {
     /// Escribe en las uniones y accesorios de tubería el valor tabulado que corresponde a su tipo, sentido y diámetro, y devuelve un informe del proceso.
     /// </summary>
     internal sealed class FittingParameterWriter {
-        private static readonly Guid DefaultParameterGuid = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(Resources.Strings.SU() + DefaultParameterName)));
+        private static readonly Guid DefaultParameterGuid = HashedGuid(DefaultParameterName);
         private const string DefaultParameterName = "ALVARIX_NUMERO";
         private const string SharedParametersFileName = "ALVARIX_SharedParams.txt";
         // Description, type comments, manufacturer and comments, in that order.
@@ -634,8 +634,12 @@ namespace Hydraulics {
             if (ParameterName == Resources.Strings.Ih()) {
                 return DefaultParameterGuid;
             }
+            return HashedGuid(ParameterName);
+        }
+
+        private static Guid HashedGuid(string name) {
             using var md5 = System.Security.Cryptography.MD5.Create();
-            return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Resources.Strings.SU() + ParameterName)));
+            return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Resources.Strings.SU() + name)));
         }
 
         private bool CreateSharedParameter(List<Category> aa) {

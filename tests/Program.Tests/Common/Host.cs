@@ -79,18 +79,8 @@ namespace Program.Tests.Common
         });
 
         /// <summary>Answers the next form of type T that this thread shows modally: the answer sets its controls and closes it.</summary>
-        public static void WhenShown<T>(Action<T> answer) where T : System.Windows.Forms.Form
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (sender, e) =>
-            {
-                T form = System.Windows.Forms.Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
-                if (form == null) return;
-                timer.Dispose();
-                answer(form);
-            };
-            timer.Start();
-        }
+        public static void WhenShown<T>(Action<T> answer) where T : System.Windows.Forms.Form =>
+            GeometryTests.Ui.WhenShown(form => form is T, form => answer((T)form));
 
         /// <summary>Runs the work a licensed command does once its licence check has passed.</summary>
         public static T BehindLicence<T>(Func<T> work)
