@@ -185,11 +185,13 @@ namespace Analysis
             var culture = System.Globalization.CultureInfo.GetCultureInfo(Strings.CQ());
             List<double> sorted = candidates.Distinct().OrderBy(d => d).ToList();
             message = null;
-            // Candidates are scanned in ascending order and the first one within 0.5 is returned.
-            // With target 10 and candidates 9.6 and 10.1, the result is 9.6.
+            // Candidates are scanned in ascending order and the nearest one within 0.5 is returned;
+            // on a tie the lower one wins. With target 10 and candidates 9.6 and 10.1, the result is 10.1.
+            double? best = null;
             foreach (double candidate in sorted)
-                if (Math.Abs(candidate - target) <= 0.5)
-                    return candidate;
+                if (Math.Abs(candidate - target) <= 0.5 && (best == null || Math.Abs(candidate - target) < Math.Abs(best.Value - target)))
+                    best = candidate;
+            if (best != null) return best;
             message = Strings.BHe() + target.ToString(Strings.KP(), culture) + Strings.cIf()
                 + (sorted.Count == 0 ? Strings.BoP() : string.Join(Strings.dr(), sorted.Select(d => d.ToString(Strings.KP(), culture))))
                 + Strings.cIG();
