@@ -123,6 +123,7 @@ namespace Calculator
             var storageRow = CreateRow(); storageRow.Children.Add(new TextBlock { Text = Strings.acj(), FontWeight = FontWeights.SemiBold, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new UIThickness(0, 0, 16, 0), ToolTip = Strings.acK() });
             irrigationModeCombo = new ComboBox { Width = 140, Margin = new UIThickness(4, 0, 8, 0) };
             irrigationModeCombo.Items.Add(Strings.aBJ()); irrigationModeCombo.Items.Add(Strings.ack()); irrigationModeCombo.ToolTip = Strings.acL(); irrigationModeCombo.SelectedIndex = 0;
+            storageRow.Children.Add(irrigationModeCombo);
             storageRow.Children.Add(CreateLabel(Strings.acl())); storageBox = CreateInputBox(Strings.acM(), 70); storageRow.Children.Add(storageBox);
             balanceBody.Children.Add(storageRow);
             var minimumRow = CreateRow();
@@ -364,7 +365,7 @@ namespace Calculator
                 }
                 result.IncludesWaterBalance = waterBalanceCheck.IsChecked == true;
                 result.IrrigatedArea = ParseNumber(areaBox.Text); result.Efficiency = ParseNumber(efficiencyBox.Text); result.Threshold = ParseNumber(thresholdBox.Text); result.StorageCapacity = ParseNumber(storageBox.Text);
-                result.IrrigationMode = Strings.aBJ();
+                result.IrrigationMode = irrigationModeCombo.SelectedIndex == 1 ? Strings.aBi() : Strings.aBJ();
                 result.Notes = notesBox.Text ?? Strings.q(); result.MinimumBalance = ParseNumber(minimumBalanceBox.Text);
                 result.MonthlyRainfall = new double[12]; result.MonthlyEvapotranspiration = new double[12];
                 for (int month = 0; month < 12; month++) { result.MonthlyRainfall[month] = ParseNumber(rainfallBoxes[month].Text); result.MonthlyEvapotranspiration[month] = ParseNumber(evapotranspirationBoxes[month].Text); }
