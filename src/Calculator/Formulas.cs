@@ -127,7 +127,7 @@ namespace Calculator
             double det = a11 * a22 - a21 * a12;
             if (Math.Abs(det) < 1e-6) return false;
             x = termo * a22 / det;
-            y = -termo * a12 / det;
+            y = -termo * a21 / det;
             return true;
         }
 
