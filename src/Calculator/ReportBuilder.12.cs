@@ -677,7 +677,7 @@ namespace Calculator
                 // Patterns ending in the wildcard marker match when they contain the name
                 // anywhere. Other patterns match only when they start with the name. The test runs
                 // on the pattern, not on the name.
-                if ((pattern.EndsWith(Resources.Strings.WildcardMarker()) && names.Any((string name) => pattern.Contains(name))) || (!pattern.EndsWith(Resources.Strings.WildcardMarker()) && names.Any((string name) => pattern.StartsWith(name))))
+                if ((pattern.EndsWith(Resources.Strings.WildcardMarker()) && names.Any((string name) => name.Length > 0 && pattern.Contains(name))) || (!pattern.EndsWith(Resources.Strings.WildcardMarker()) && names.Any((string name) => name.Length > 0 && pattern.StartsWith(name))))
                 {
                     return true;
                 }
