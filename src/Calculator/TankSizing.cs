@@ -1158,7 +1158,7 @@ namespace Calculator
                 Dosagem = dosage,
                 Verificacoes = new List<Check>
                 {
-                    CreateCheck(Strings.aJT(), true, Strings.FN(), string.Format(Invariant, Strings.aJY(), contactMinutes, unitVolume), Strings.aJy()),
+                    CreateCheck(Strings.aJT(), contactMinutes >= 29.999999999, (contactMinutes >= 29.999999999) ? Strings.FN() : Strings.aaA(), string.Format(Invariant, Strings.aJY(), contactMinutes, unitVolume), Strings.aJy()),
                     CreateCheck(Strings.aBh(), residual >= 0.499999999, Strings.FN(), Strings.aJZ(), Strings.aJz())
                 },
                 Premissas = new List<Assumption>

@@ -109,6 +109,14 @@ namespace Program.Tests.CalculatorTests
         }
 
         [Fact]
+        public void RectangularDisinfectionUnitFailsAContactTimeUnderThirtyMinutes()
+        {
+            TankSizing.Check contact = TankSizing.BuildDosedSlabUnit(10, 130, contactMinutes: 15).Verificacoes.Single(c => c.Label == S.aJT());
+            Assert.False(contact.Passed);
+            Assert.Equal(S.aaA(), contact.Detail);
+        }
+
+        [Fact]
         public void PipeDiameterRejectsAZeroHeightAndInvertsCylinderVolume()
         {
             Assert.Throws<System.ArgumentException>(() => TankSizing.PipeDiameter(3000, 0));
