@@ -525,6 +525,12 @@ namespace Catalog
                 // to "load".
                 btn.Content = Strings.LoadButton();
                 SetMensagem(Strings.LoadingPrefix() + f.name + Strings.LoadingSuffix());
+                if (_event.IsPending)
+                {
+                    SetMensagem(Strings.LoadDenied());
+                    btn.IsEnabled = true;
+                    return;
+                }
                 // The handler is shared by every card. These fields are read only when Revit runs
                 // the handler, so they are set before Raise().
                 _handler.FamilyPath = caminho;

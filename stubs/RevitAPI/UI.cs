@@ -46,6 +46,9 @@ namespace Autodesk.Revit.UI
 
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
 
+        /// <summary>Always false: a raised event runs its handler at once, so none waits.</summary>
+        public bool IsPending => false;
+
         /// <summary>Runs the handler with the host's application at once.</summary>
         public ExternalEventRequest Raise()
         {
