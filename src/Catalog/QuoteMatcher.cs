@@ -320,7 +320,7 @@ internal static class QuoteMatcher
     /// <summary>Resumo do estado atual (elementos, chaves, opcoes e rotulos) enviado junto ao pedido.</summary>
     public static string FormatSummary(ComponentType type, EvaluationContext context)
     {
-        var entries = string.Join(Strings.Lz(), type.GetApplicable(context).Select(e => Strings.BYC() + e.Id + Strings.eg() + e.Template + Strings.jo() + context.GetVariable(e.Id).ToString(Strings.KP(), Invariant) + Strings.IG()));
+        var entries = string.Join(Strings.Lz(), type.GetApplicable(context).Select(e => Strings.BYC() + e.Id + Strings.eg() + e.Template + Strings.jo() + (context.GetVariable(e.Id) > 0 ? context.GetVariable(e.Id) : e.Evaluate(context)).ToString(Strings.KP(), Invariant) + Strings.IG()));
         var source = string.IsNullOrEmpty(context.Source) ? Strings.yx() : context.Source;
         return Strings.BmY() + type.Title + Strings.Bmy() + context.Value.ToString(Strings.KP(), Invariant) + Strings.BmZ() + entries + Strings.Lz()
             + (type.DefaultKeys.Length > 1 ? Strings.Bmz() + string.Join(Strings.dr(), type.DefaultKeys) + Strings.fc() + source + Strings.BNA() : Strings.q())
