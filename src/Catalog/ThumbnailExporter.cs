@@ -1868,7 +1868,7 @@ namespace Catalog
                                             {
                                                 for (int x = 0; x < size; x++)
                                                 {
-                                                    if (background[y * size + x])
+                                                    if (!background[y * size + x] && (thumbnailBytes[y * thumbnailData.Stride + x * 3] + thumbnailBytes[y * thumbnailData.Stride + x * 3 + 1] + thumbnailBytes[y * thumbnailData.Stride + x * 3 + 2]) / 3 > 230)
                                                     {
                                                         int offset = y * thumbnailData.Stride + x * 3;
                                                         thumbnailBytes[offset] = 235;
