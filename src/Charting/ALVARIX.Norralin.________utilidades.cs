@@ -714,7 +714,7 @@ namespace Charting {
                                     // sector line only when its Extras held BVI(). First and the
                                     // Extras indexer depend on that pairing and throw if it
                                     // breaks.
-                                    if (!target.Target.Enabled.HasValue && target.Target.Marker.Length > 0 && !unit.IsDerived && Formula.ExtractBracketNames(context.Source.Sectors.First(new Func<SectorConfig, bool>(target.MatchesTarget)).Extras[Resources.Strings.BVI()]).Any(new Func<string, bool>(context.IsFlagged)))
+                                    if (!target.Target.Enabled.GetValueOrDefault() && target.Target.Marker.Length > 0 && !unit.IsDerived && Formula.ExtractBracketNames(context.Source.Sectors.First(new Func<SectorConfig, bool>(target.MatchesTarget)).Extras[Resources.Strings.BVI()]).Any(new Func<string, bool>(context.IsFlagged)))
                                     {
                                         reporter.AddError(Resources.Strings.BZO());
                                         continue;
