@@ -88,7 +88,7 @@ namespace Charting
 				}
 				// Only a real boolean true counts. The string "true" or the number 1 give false.
 				options.UseDefaults = dictionary.ContainsKey(Strings.BRv()) && dictionary[Strings.BRv()] is bool flag && flag;
-				options.Template = QueryHelpers.ToCanonicalName(GetString(dictionary, Strings.yU()));
+				options.Template = GetString(dictionary, Strings.yU());
 				if (dictionary.ContainsKey(Strings.aki()))
 				{
 					// A missing or non-numeric value becomes 0, and the cast truncates toward
@@ -327,6 +327,7 @@ namespace Charting
 					if (!string.IsNullOrWhiteSpace(item.Template))
 					{
 						state.Filter = state.Filter + Strings.BrP() + QueryHelpers.ToDisplayName(QueryHelpers.ToCanonicalName(item.Template));
+						item.Template = QueryHelpers.ToCanonicalName(item.Template);
 					}
 					nodeNames.Add(item.Suffix);
 					// Later expression rows in this batch read Kind and IsVisible from this record

@@ -56,6 +56,18 @@ namespace Program.Tests.Charting
         }
 
         [Fact]
+        public void An_added_parameter_with_an_unknown_group_is_refused()
+        {
+            var document = new ProjectDocument { Title = "Valvula" };
+            List<Options2> rows = ImportService.ParseRows(new object[] { AssistantTests.Map(S.BMe(), "tt", S.akK(), "Raio", S.BRV(), S.asr(), S.yU(), "grupo x") }, new List<string>());
+
+            ViewState state = Assert.Single(ImportService.ValidateRows(document, rows));
+
+            Assert.False(state.ShowGrid);
+            Assert.Equal(S.RA() + "grupo x" + S.BrN(), state.Query);
+        }
+
+        [Fact]
         public void Parameter_rules_regroup_link_and_set_formulas_in_a_family_document()
         {
             var family = new Document(null, "Valvula", true);
