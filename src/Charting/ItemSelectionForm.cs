@@ -78,7 +78,7 @@ namespace Charting
                 // The box starts checked only when both ShowLabels and ShowGrid are set. The third
                 // column reads "(se creará)" for IsExpanded items.
                 int rowIndex = this.grid.Rows.Add(item.ShowLabels && item.ShowGrid, item.Filter,
-                    item.ShowGrid ? (item.IsExpanded ? "(se creará)" : "sel") : "(archivo o cálculo, no aplica) " + item.Query);
+                    item.ShowGrid ? (item.IsExpanded ? "(se creará)" : item.Query) : "(archivo o cálculo, no aplica) " + item.Query);
                 // The Tag keeps the item so the checkbox state can be written back to it on
                 // Continue.
                 this.grid.Rows[rowIndex].Tag = item;
