@@ -233,7 +233,7 @@ namespace Charting
             // same file is counted as skipped.
             foreach (Record2 item in imported)
             {
-                if (Validate(item).Length > 0 || items.Any(other => string.Equals(other.DisplayText, item.DisplayText.Trim(), StringComparison.OrdinalIgnoreCase)) || MaterialInfo.Catalog.Any(info => string.Equals(info.Description, item.DisplayText.Trim(), StringComparison.OrdinalIgnoreCase)))
+                if (Validate(item).Length > 0 || items.Any(other => string.Equals(other.DisplayText, item.DisplayText.Trim(), StringComparison.OrdinalIgnoreCase)) || MaterialInfo.Catalog.Any(info => string.Equals(info.Description, item.DisplayText.Trim(), StringComparison.OrdinalIgnoreCase) || string.Equals(info.DisplayName, item.DisplayText.Trim(), StringComparison.OrdinalIgnoreCase)))
                 {
                     skipped = skipped + 1;
                     continue;
