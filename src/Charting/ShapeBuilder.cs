@@ -1615,13 +1615,13 @@ namespace Charting
                         {
                             ProfilePointList = new List<Vector3>()
                         };
-                        // Each edge's first sample repeats the previous edge's end, so it is
-                        // dropped. SamplePath never emits an edge's To, so the final end is
+                        // An edge's first sample is dropped only when it repeats the point
+                        // already added. SamplePath never emits an edge's To, so the final end is
                         // appended separately.
                         foreach (Segment2 edge in obj.Edges)
                         {
                             List<Vector3> sampled = SamplePath(new List<Segment2> { edge });
-                            if (sweep.ProfilePointList.Count > 0)
+                            if (sweep.ProfilePointList.Count > 0 && (sampled[0] - sweep.ProfilePointList[sweep.ProfilePointList.Count - 1]).Magnitude < 1e-9)
                                 sampled.RemoveAt(0);
                             sweep.ProfilePointList.AddRange(sampled);
                         }

@@ -68,6 +68,28 @@ namespace Program.Tests.Charting
         }
 
         [Fact]
+        public void A_swept_panel_follows_its_path_through_each_bend()
+        {
+            var bend = new Vector3(10, 0, 0);
+            var panel = new Panel2
+            {
+                Code = S.Bpb(),
+                Origin = new Vector3(1, 0, 0),
+                Target = new Vector3(0, 1, 0),
+                Edges = new List<Segment2>
+                {
+                    new Segment2 { From = new Vector3(0, 0, 0), To = bend },
+                    new Segment2 { From = bend, To = new Vector3(10, 10, 0) }
+                },
+                Polylines = new List<List<double[]>> { new List<double[]> { new double[] { 0, 0 }, new double[] { 1, 0 }, new double[] { 0, 1 } } }
+            };
+
+            List<Shape> faces = ShapeBuilder.BuildPaths(new Model { Panels = { panel } }, null);
+
+            Assert.Contains(faces.SelectMany(f => f.Points), p => (p - bend).Magnitude < 1e-9);
+        }
+
+        [Fact]
         public void Parameter_formulas_name_known_parameters_and_make_no_cycle()
         {
             var names = new[] { "DN", "DN externo" };
