@@ -165,9 +165,10 @@ namespace Charting
             AddFinalGlyph(chart, context, height, shellHeight, shellWidth, x, panelT, rod, depth, boltLength, false);
             AddCircleRing(chart, global::Resources.Strings.bre(), global::Resources.Strings.brF(), global::Resources.Strings.tO(), UpAxis, center, RoundToTenth(0.4 * z), halfH - ScaledOffset(context, 0.04, 3.0), halfH + ScaledOffset(context, 0.12, 8.0), ScaledOffset(context, 0.08, 6.0), 6, 30.0);
 
-            // The guard tests IsCategoryZm, but the host is chosen with IsCategoryCDB; First
-            // throws InvalidOperationException when no sector passes that second test.
-            if (withBranches && chart.Sectors.Any(CachedDelegates.KTest313 ?? (CachedDelegates.KTest313 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryZm))))
+            // The guard tests IsCategoryZm, but the host is chosen with IsCategoryCDB; the guard
+            // also requires a sector passing that second test, so the branches are skipped otherwise.
+            if (withBranches && chart.Sectors.Any(CachedDelegates.KTest313 ?? (CachedDelegates.KTest313 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryZm)))
+                && chart.Sectors.Any(CachedDelegates.KTest314 ?? (CachedDelegates.KTest314 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryCDB))))
             {
                 SectorConfig host = chart.Sectors.First(CachedDelegates.KTest314 ?? (CachedDelegates.KTest314 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryCDB)));
                 double x2 = host.Minimums[0];
