@@ -391,6 +391,10 @@ namespace Charting
             ToleranceMatcher matcher = new ToleranceMatcher();
             matcher.Target = sheet;
             Stackup stackup = AddEntryGroup26(name);
+            if (stackup == null && File.Exists(AddEntryGroup25(name)))
+            {
+                stackup = AddEntryGroup27(File.ReadAllText(AddEntryGroup25(name))) ?? throw new InvalidDataException();
+            }
             // The code argument is used only when a new stackup is created; a stackup loaded from
             // file keeps its stored Code.
             if (stackup == null)

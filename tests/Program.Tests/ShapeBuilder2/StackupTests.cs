@@ -58,6 +58,15 @@ namespace Program.Tests.ShapeBuilder2Tests
         }
 
         [Fact]
+        public void SavingOverAnUnreadableFileKeepsIt()
+        {
+            string path = ShapeBuilder2.SaveRecord(Key, Sheet(100, 300), "c1");
+            File.WriteAllText(path, "{ not json");
+            Assert.ThrowsAny<Exception>(() => ShapeBuilder2.SaveRecord(Key, Sheet(50, 150), "c2"));
+            Assert.Equal("{ not json", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void OnlyPositiveOverridesApply()
         {
             var context = new EvaluationContext();
