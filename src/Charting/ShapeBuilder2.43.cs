@@ -105,9 +105,9 @@ namespace Charting
                 DrawRingSegment(Resources.Strings.bhX() + index, Resources.Strings.Baa() + index, Resources.Strings.hr() + index, Resources.Strings.aVe(), angle, context.GetVariable(Resources.Strings.ChL()), amount, true, ref state);
             }
 
-            // Angles are already in [0, 360), so the first test matches 160 to 200 and the second
-            // matches 340 up to just below 360.
-            if (angles.Any((double x) => Math.Abs(x - 180) <= 20 || Math.Abs(x - 360) <= 20))
+            // Angles are already in [0, 360), so the first test matches 160 to 200, the second
+            // matches 340 up to just below 360, and the third matches 0 to 20.
+            if (angles.Any((double x) => Math.Abs(x - 180) <= 20 || Math.Abs(x - 360) <= 20 || x <= 20))
             {
                 state.Settings.Tags.Add(Resources.Strings.CIL());
             }
