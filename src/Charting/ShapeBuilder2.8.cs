@@ -418,7 +418,9 @@ namespace Charting
             if (isOpen) {
                 // The base is at least 150 high.
                 double baseHeight = RoundToTenth(System.Math.Max(150, 0.15 * span));
-                TagShape(AddRange(block.Parent, Resources.Strings.aIL(), Resources.Strings.biC() + block.Caption, Resources.Strings.aIL(), Quantity.FromNumber(0), Quantity.FromNumber(baseHeight), block.AltBase - wall * 2 - 2, 0, 0), Resources.Strings.biA());
+                TagShape(block.UseAlternate
+                    ? AddRange(block.Parent, Resources.Strings.aIL(), Resources.Strings.biC() + block.Caption, Resources.Strings.aIL(), Quantity.FromNumber(0), Quantity.FromNumber(baseHeight), block.AltBase - wall * 2 - 2, 0, 0)
+                    : AddSpline(block.Parent, Resources.Strings.aIL(), Resources.Strings.biC() + block.Caption, Resources.Strings.aIL(), Quantity.FromNumber(0), Quantity.FromNumber(baseHeight), block.BaseStart - wall * 2 - 2, block.BaseEnd - wall * 2 - 2, 0, 0), Resources.Strings.biA());
             }
             block.Parent.Tags.Add(Resources.Strings.bic());
             return block.Parent;
