@@ -25,7 +25,7 @@ namespace Charting
 
         public bool IsEmpty()
         {
-            return Warnings.Count == 0;
+            return Items.Count == 0;
         }
     }
     internal sealed class ColumnItem
