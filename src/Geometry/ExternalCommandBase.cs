@@ -79,7 +79,8 @@ public abstract class ExternalCommandBase : IExternalCommand
 			try
 			{
 				action();
-				transaction.Commit();
+				TransactionStatus status = transaction.Commit();
+				if (status != TransactionStatus.Committed) { error = status.ToString(); return false; }
 				return true;
 			}
 			catch (Exception ex)
