@@ -443,6 +443,7 @@ namespace Geometry
                     return;
                 }
 
+                seleccion.Completed = true;
                 resultado = seleccion;
                 // Setting DialogResult closes the window and raises Closing. The flag must be
                 // cleared first, or Solicitar_cerrar_dialogo would see an operation in progress,
