@@ -9,18 +9,18 @@ namespace Calculator
     /// </summary>
     internal static class VectorMath
     {
-        public const double FeetPerMeter = 304.8;
+        public const double MillimetersPerFoot = 304.8;
 
         public const double Epsilon = 1e-9;
 
-        public static double FeetToMeters(double value)
+        public static double MillimetersToFeet(double value)
         {
-            return value / FeetPerMeter;
+            return value / MillimetersPerFoot;
         }
 
-        public static double MetersToFeet(double value)
+        public static double FeetToMillimeters(double value)
         {
-            return value * FeetPerMeter;
+            return value * MillimetersPerFoot;
         }
 
         public static double[] Create(double x, double y, double z)

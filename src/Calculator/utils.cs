@@ -191,7 +191,7 @@ namespace Calculator
         {
             // The value is rounded to one decimal and formatted with a fixed culture, so the
             // output does not depend on the user's regional settings.
-            double num = System.Math.Round(VectorMath.MetersToFeet(comprimento), 1);
+            double num = System.Math.Round(VectorMath.FeetToMillimeters(comprimento), 1);
             return num.ToString(Resources.Strings.KP(), new System.Globalization.CultureInfo(Resources.Strings.CQ())) + Resources.Strings.IG();
         }
 
@@ -337,9 +337,9 @@ namespace Calculator
                 {
                     // Round profiles compare radius only. Other profiles must match both width and
                     // height within the same tolerance.
-                    return System.Math.Abs(primeiro.Radius - segundo.Radius) < VectorMath.FeetToMeters(0.500);
+                    return System.Math.Abs(primeiro.Radius - segundo.Radius) < VectorMath.MillimetersToFeet(0.500);
                 }
-                return System.Math.Abs(primeiro.Width - segundo.Width) < VectorMath.FeetToMeters(0.500) && System.Math.Abs(primeiro.Height - segundo.Height) < VectorMath.FeetToMeters(0.500);
+                return System.Math.Abs(primeiro.Width - segundo.Width) < VectorMath.MillimetersToFeet(0.500) && System.Math.Abs(primeiro.Height - segundo.Height) < VectorMath.MillimetersToFeet(0.500);
             }
             catch
             {

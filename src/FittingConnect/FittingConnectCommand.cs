@@ -23,8 +23,8 @@ namespace FittingConnect
     internal class FittingConnectCommand : global::Geometry.ExternalCommandBase
     {
         /// <summary>
-        /// This distance is in feet and is converted with FeetToMeters where it is used: 0.5 ft =
-        /// 0.1524 m. The angle tolerance is passed to IsWithinCone unchanged.
+        /// This distance is in millimetres and is converted with MillimetersToFeet where it is used: 0.5 mm =
+        /// about 0.00164 ft. The angle tolerance is passed to IsWithinCone unchanged.
         /// </summary>
         private const double ToleranciaDistancia = 0.5;
         private const double ToleranciaAngulo = 1d;
@@ -137,7 +137,7 @@ namespace FittingConnect
                     d.Regenerate();
 
                     // Religa apenas os ramais que ficaram alinhados apos a rotacao.
-                    double tolerancia = VectorMath.FeetToMeters(ToleranciaDistancia);
+                    double tolerancia = VectorMath.MillimetersToFeet(ToleranciaDistancia);
                     // Only recorded links are retried. Misaligned or failed ones go to falhas,
                     // named by element, or by id when the owner is gone.
                     foreach (var ligacao in ligacoesExistentes)

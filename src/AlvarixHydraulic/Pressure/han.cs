@@ -51,7 +51,7 @@ namespace AlvarixHydraulic.Pressure {
                 return Result.Cancelled;
             }
 
-            var offset = VectorMath.FeetToMeters( settings.SampleIntervalMs );
+            var offset = VectorMath.MillimetersToFeet( settings.SampleIntervalMs );
             // Pipe type and level are resolved before the transaction, so a missing one cancels
             // without touching the document.
             var pipeType = FindPipeType( document, source, settings, out var pipeTypeSource );
