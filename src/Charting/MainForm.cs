@@ -12,53 +12,53 @@ namespace Charting
 {
 internal sealed partial class MainForm : System.Windows.Forms.Form
 {
-		private static string ApplyOverrides(SectorConfig aa, string ab) {
+		private static string ApplyOverrides(SectorConfig sector, string text) {
 			// Entries are separated by ';' and written as key=number. An entry without exactly one
 			// '=', or with an empty key, is skipped silently.
-			foreach (string ae in Regex.Replace(ab ?? Resources.Strings.q(), Resources.Strings.Bpe(), Resources.Strings.q()).Split(';')) {
-				string[] af = ae.Split('=');
-				if (af.Length == 2) {
-					string ag = ResponseParser.NormalizeKey(af[0]);
-					double? ah = ResponseParser.ToNumber(af[1].Trim());
-					if (ag.Length != 0) {
-						if (!ah.HasValue) {
+			foreach (string entry in Regex.Replace(text ?? Resources.Strings.q(), Resources.Strings.Bpe(), Resources.Strings.q()).Split(';')) {
+				string[] parts = entry.Split('=');
+				if (parts.Length == 2) {
+					string key = ResponseParser.NormalizeKey(parts[0]);
+					double? number = ResponseParser.ToNumber(parts[1].Trim());
+					if (key.Length != 0) {
+						if (!number.HasValue) {
 							// Returns on the first non-numeric value. Entries before it have
-							// already been written to aa and are not undone.
-							return Resources.Strings.BpF() + ae.Trim() + Resources.Strings.RB();
+							// already been written to sector and are not undone.
+							return Resources.Strings.BpF() + entry.Trim() + Resources.Strings.RB();
 						}
-						string ai = ag;
-						if (ai == Resources.Strings.Bpf()) {
+						string name = key;
+						if (name == Resources.Strings.Bpf()) {
 							// Radius and StartAngle are clamped to non-negative values, so -5
 							// becomes 0. The other keys take negative values as given.
-							aa.Radius = Math.Max(0.0, ah.Value);
+							sector.Radius = Math.Max(0.0, number.Value);
 						}
-						else if (ai == Resources.Strings.BpG()) {
-							aa.StartAngle = Math.Max(0.0, ah.Value);
+						else if (name == Resources.Strings.BpG()) {
+							sector.StartAngle = Math.Max(0.0, number.Value);
 						}
-						else if (ai == Resources.Strings.Bpg()) {
-							aa.SweepAngle = ah.Value;
+						else if (name == Resources.Strings.Bpg()) {
+							sector.SweepAngle = number.Value;
 						}
-						else if (ai == Resources.Strings.BpH()) {
-							aa.Spacing = ah.Value;
+						else if (name == Resources.Strings.BpH()) {
+							sector.Spacing = number.Value;
 						}
-						else if (ai == Resources.Strings.BNP() && aa.Theme == Resources.Strings.BnT()) {
-							aa.Spacing = ah.Value;
+						else if (name == Resources.Strings.BNP() && sector.Theme == Resources.Strings.BnT()) {
+							sector.Spacing = number.Value;
 						}
-						else if (ai == Resources.Strings.Bph()) {
-							aa.Ratio = ah.Value;
+						else if (name == Resources.Strings.Bph()) {
+							sector.Ratio = number.Value;
 						}
-						else if (ai == Resources.Strings.BpI()) {
-							aa.FullCircle = ah.Value;
+						else if (name == Resources.Strings.BpI()) {
+							sector.FullCircle = number.Value;
 						}
 						else {
 							// Any other key is stored in Values. If a key repeats, the last entry
 							// wins.
-							aa.Values[ai] = ah.Value;
+							sector.Values[name] = number.Value;
 						}
 					}
 				}
 			}
-			return ResponseParser.ValidateTrack(aa);
+			return ResponseParser.ValidateTrack(sector);
 		}
 
 		private void ReloadObjects() {
@@ -66,23 +66,23 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			// set again.
 			this.editPending = false;
 			this.primaryGrid.Rows.Clear();
-			foreach (SectorConfig ab in this.CurrentSettings().Sectors) {
-				int ac = this.primaryGrid.Rows.Add(new object[]
+			foreach (SectorConfig sector in this.CurrentSettings().Sectors) {
+				int rowIndex = this.primaryGrid.Rows.Add(new object[]
 				{
-					ab.IsOpen,
-					ab.Heading,
-					ab.Theme,
-					((this.CurrentSettings().FindColor(ab.Kind) != null) ? ab.Kind : Resources.Strings.q()),
-					ab.IsVisible,
-					DescribeSummary(ab),
-					FormatNumbers(ab.Minimums),
-					FormatNumbers(ab.Maximums),
-					this.DescribeItem(ab.Style)
+					sector.IsOpen,
+					sector.Heading,
+					sector.Theme,
+					((this.CurrentSettings().FindColor(sector.Kind) != null) ? sector.Kind : Resources.Strings.q()),
+					sector.IsVisible,
+					DescribeSummary(sector),
+					FormatNumbers(sector.Minimums),
+					FormatNumbers(sector.Maximums),
+					this.DescribeItem(sector.Style)
 				});
 				// The tag links the row to its sector, and the change handlers write back through
 				// it.
-				this.primaryGrid.Rows[ac].Tag = ab;
-				SetRowTooltip(this.primaryGrid.Rows[ac], ResponseParser.ValidateTrack(ab));
+				this.primaryGrid.Rows[rowIndex].Tag = sector;
+				SetRowTooltip(this.primaryGrid.Rows[rowIndex], ResponseParser.ValidateTrack(sector));
 			}
 			// Clearing the current cell can throw while an edit is active. Failures are ignored so
 			// the reload still completes.
@@ -94,47 +94,47 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			}
 		}
 
-		private static void SetRowTooltip(DataGridViewRow aa, string ab) {
+		private static void SetRowTooltip(DataGridViewRow row, string message) {
 			// A null message means the row is valid. Any text colours the row and becomes the
 			// tooltip on every cell.
-			aa.DefaultCellStyle.BackColor = ((ab == null) ? Color.White : MainForm.errorColor);
-			aa.Cells[0].ToolTipText = (ab ?? Resources.Strings.q());
-			foreach (object obj in aa.Cells) {
+			row.DefaultCellStyle.BackColor = ((message == null) ? Color.White : MainForm.errorColor);
+			row.Cells[0].ToolTipText = (message ?? Resources.Strings.q());
+			foreach (object obj in row.Cells) {
 				DataGridViewCell dataGridViewCell = (DataGridViewCell)obj;
-				dataGridViewCell.ToolTipText = (ab ?? Resources.Strings.q());
+				dataGridViewCell.ToolTipText = (message ?? Resources.Strings.q());
 			}
 		}
 
-		private void OnObjectCellChanged(int aa, int ab) {
-			DataGridViewRow dataGridViewRow = this.primaryGrid.Rows[aa];
-			SectorConfig k = dataGridViewRow.Tag as SectorConfig;
+		private void OnObjectCellChanged(int rowIndex, int columnIndex) {
+			DataGridViewRow dataGridViewRow = this.primaryGrid.Rows[rowIndex];
+			SectorConfig sector = dataGridViewRow.Tag as SectorConfig;
 			// Rows with no sector tag are ignored.
-			if (k == null) {
+			if (sector == null) {
 				return;
 			}
-			string name = this.primaryGrid.Columns[ab].Name;
-			object value = dataGridViewRow.Cells[ab].Value;
+			string name = this.primaryGrid.Columns[columnIndex].Name;
+			object value = dataGridViewRow.Cells[columnIndex].Value;
 			string text = null;
-			string a = name;
-			if (a != null) {
-				if (a == Resources.Strings.BPb()) {
+			string column = name;
+			if (column != null) {
+				if (column == Resources.Strings.BPb()) {
 					// A null or non-bool cell value counts as false.
-					k.IsOpen = value is bool && (bool)value;
+					sector.IsOpen = value is bool && (bool)value;
 				}
-				else if (a == Resources.Strings.aMl()) {
-					k.IsVisible = value is bool && (bool)value;
+				else if (column == Resources.Strings.aMl()) {
+					sector.IsVisible = value is bool && (bool)value;
 				}
-				else if (a == Resources.Strings.akK()) {
+				else if (column == Resources.Strings.akK()) {
 					// A null cell keeps the old heading.
-					k.Heading = (System.Convert.ToString(value) ?? k.Heading);
+					sector.Heading = (System.Convert.ToString(value) ?? sector.Heading);
 				}
-				else if (a == Resources.Strings.BPd()) {
-					k.Kind = (System.Convert.ToString(value) ?? Resources.Strings.q());
+				else if (column == Resources.Strings.BPd()) {
+					sector.Kind = (System.Convert.ToString(value) ?? Resources.Strings.q());
 				}
-				else if (a == Resources.Strings.BPe()) {
-					text = ApplyOverrides(k, System.Convert.ToString(value));
+				else if (column == Resources.Strings.BPe()) {
+					text = ApplyOverrides(sector, System.Convert.ToString(value));
 				}
-				else if (a == Resources.Strings.BPf()) {
+				else if (column == Resources.Strings.BPf()) {
 					double[] array = ParseNumbers(System.Convert.ToString(value), 3);
 					// The previous Minimums are kept; only the row is flagged.
 					if (array == null) {
@@ -143,63 +143,63 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 					else {
 						// Style belongs to the old minimums. Any real change to the minimums drops
 						// the style and reports it in the status bar.
-						if (k.Style != null && FormatNumbers(array) != FormatNumbers(k.Minimums)) {
-							k.Style = null;
+						if (sector.Style != null && FormatNumbers(array) != FormatNumbers(sector.Minimums)) {
+							sector.Style = null;
 							dataGridViewRow.Cells[Resources.Strings.BPh()].Value = this.DescribeItem((LengthSettings)null);
 							this.statusLabel2.Text = string.Concat(new string[]
 							{
 								Resources.Strings.BpJ(),
-								k.Heading,
+								sector.Heading,
 								Resources.Strings.Bpj()
 							});
 						}
-						k.Minimums = array;
+						sector.Minimums = array;
 					}
 				}
-				else if (a == Resources.Strings.BPg()) {
+				else if (column == Resources.Strings.BPg()) {
 					double[] array2 = ParseNumbers(System.Convert.ToString(value), 3);
 					if (array2 == null) {
 						text = Resources.Strings.BpK();
 					}
 					else {
-						k.Maximums = array2;
+						sector.Maximums = array2;
 					}
 				}
 			}
 			// Remarks are overwritten on every edit, including edits to columns not handled above.
-			k.Remarks = Resources.Strings.Bpk();
+			sector.Remarks = Resources.Strings.Bpk();
 			// A parse or override message takes precedence over the general validation result.
-			SetRowTooltip(dataGridViewRow, text ?? ResponseParser.ValidateTrack(k));
+			SetRowTooltip(dataGridViewRow, text ?? ResponseParser.ValidateTrack(sector));
 			this.ScheduleRefresh();
 		}
 
 		private void ReloadLines() {
 			this.secondaryGrid.Rows.Clear();
-			foreach (SeriesConfig ab in this.CurrentSettings().Series) {
-				string str = (ab.Pattern == Resources.Strings.BpL()) ? Resources.Strings.BPK() : ResponseParser.LocalizeAlt(ab.Axis);
+			foreach (SeriesConfig series in this.CurrentSettings().Series) {
+				string str = (series.Pattern == Resources.Strings.BpL()) ? Resources.Strings.BPK() : ResponseParser.LocalizeAlt(series.Axis);
 				DataGridViewRow dataGridViewRow = this.secondaryGrid.Rows[this.secondaryGrid.Rows.Add(new object[]
 				{
-					ab.IsShown,
-					ab.Title,
-					(ab.Pattern == Resources.Strings.BpL()) ? Resources.Strings.aFR() : Resources.Strings.zZ(),
-					ab.Legend,
+					series.IsShown,
+					series.Title,
+					(series.Pattern == Resources.Strings.BpL()) ? Resources.Strings.aFR() : Resources.Strings.zZ(),
+					series.Legend,
 					str,
-					ab.MinLimit?.ToString(Resources.Strings.KP(), MainForm.invariantCulture) ?? Resources.Strings.q(),
-					ab.MaxLimit?.ToString(Resources.Strings.KP(), MainForm.invariantCulture) ?? Resources.Strings.pw(),
-					FormatNumbers(ab.Bounds),
-					FormatNumbers(Enumerable.ToArray<double>(Enumerable.Select<double, double>(ab.DefaultValues, (Func<double, double>) ((double A) => Math.Round(A, 3))))),
-					ab.Caption,
-					this.DescribeItem(ab.Appearance)
+					series.MinLimit?.ToString(Resources.Strings.KP(), MainForm.invariantCulture) ?? Resources.Strings.q(),
+					series.MaxLimit?.ToString(Resources.Strings.KP(), MainForm.invariantCulture) ?? Resources.Strings.pw(),
+					FormatNumbers(series.Bounds),
+					FormatNumbers(Enumerable.ToArray<double>(Enumerable.Select<double, double>(series.DefaultValues, (Func<double, double>) ((double A) => Math.Round(A, 3))))),
+					series.Caption,
+					this.DescribeItem(series.Appearance)
 				})];
-				dataGridViewRow.Tag = ab;
+				dataGridViewRow.Tag = series;
 				// Rows with this pattern lock the limit and axis cells, matching OnLineRowChanged,
 				// which reads them only for the other pattern.
-				if (ab.Pattern == Resources.Strings.BpL()) {
+				if (series.Pattern == Resources.Strings.BpL()) {
 					dataGridViewRow.Cells[Resources.Strings.Zc()].ReadOnly = true;
 					dataGridViewRow.Cells[Resources.Strings.Zc()].Style.BackColor = Color.Gainsboro;
 					dataGridViewRow.Cells[Resources.Strings.BPj()].ReadOnly = true;
 				}
-				bool flag = !ab.IsShown;
+				bool flag = !series.IsShown;
 				if (flag) {
 					dataGridViewRow.DefaultCellStyle.ForeColor = Color.Gray;
 					dataGridViewRow.Cells[Resources.Strings.Zc()].Style.BackColor = Color.Gainsboro;
@@ -207,47 +207,47 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			}
 		}
 
-		private void OnLineRowChanged(int aa) {
-			DataGridViewRow dataGridViewRow = this.secondaryGrid.Rows[aa];
-			SeriesConfig l = dataGridViewRow.Tag as SeriesConfig;
-			if (l == null) {
+		private void OnLineRowChanged(int rowIndex) {
+			DataGridViewRow dataGridViewRow = this.secondaryGrid.Rows[rowIndex];
+			SeriesConfig series = dataGridViewRow.Tag as SeriesConfig;
+			if (series == null) {
 				return;
 			}
 			string text = null;
 			object value = dataGridViewRow.Cells[Resources.Strings.BPb()].Value;
 			bool flag2 = value is bool && (bool)value;
 			// Visibility changes are recorded by Title, so every toggle is tracked.
-			if (flag2 != l.IsShown) {
-				this.changedKeys.Add(l.Title);
+			if (flag2 != series.IsShown) {
+				this.changedKeys.Add(series.Title);
 			}
-			l.IsShown = flag2;
-			l.Legend = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPi()].Value) ?? Resources.Strings.q());
-			l.Caption = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPN()].Value) ?? Resources.Strings.q());
+			series.IsShown = flag2;
+			series.Legend = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPi()].Value) ?? Resources.Strings.q());
+			series.Caption = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPN()].Value) ?? Resources.Strings.q());
 			// Axis and limit are read only for this pattern. The other pattern's cells are
 			// read-only, and their stored values are left alone.
-			bool flag3 = l.Pattern == Resources.Strings.zZ();
+			bool flag3 = series.Pattern == Resources.Strings.zZ();
 			if (flag3) {
 				int num = Array.IndexOf<string>(ResponseParser.conditionValues, System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPj()].Value));
 				bool flag4 = num >= 0;
 				if (flag4) {
-					l.Axis = ResponseParser.conditionKeys[num];
+					series.Axis = ResponseParser.conditionKeys[num];
 				}
 				string text2 = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.Zc()].Value) ?? Resources.Strings.q()).Trim();
 				double? num2 = ResponseParser.ToNumber(text2);
 				bool flag5 = text2.Length == 0;
 				if (flag5) {
-					l.MinLimit = null;
+					series.MinLimit = null;
 				}
 				else {
 					// The limit must be in (0, 2000]. Blank clears it without a warning. Any other
 					// invalid text also clears it, but flags the row.
 					bool flag6 = !num2.HasValue || num2 <= 0.0 || num2 > 2000.0;
 					if (flag6) {
-						l.MinLimit = null;
+						series.MinLimit = null;
 						text = Resources.Strings.Bpl();
 					}
 					else {
-						l.MinLimit = num2;
+						series.MinLimit = num2;
 					}
 				}
 			}
@@ -256,9 +256,9 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			// Defaults are compared after rounding to 3 places, the same rounding the cell
 			// displays. A displayed value that is merely re-saved does not count as a change and
 			// does not clear Appearance.
-			bool flag7 = l.Appearance != null && ((array != null && FormatNumbers(array) != FormatNumbers(l.Bounds)) || (array2 != null && FormatNumbers(array2) != FormatNumbers(Enumerable.ToArray<double>(Enumerable.Select<double, double>(l.DefaultValues, (Func<double, double>) ((double A) => Math.Round(A, 3)))))));
+			bool flag7 = series.Appearance != null && ((array != null && FormatNumbers(array) != FormatNumbers(series.Bounds)) || (array2 != null && FormatNumbers(array2) != FormatNumbers(Enumerable.ToArray<double>(Enumerable.Select<double, double>(series.DefaultValues, (Func<double, double>) ((double A) => Math.Round(A, 3)))))));
 			if (flag7) {
-				l.Appearance = null;
+				series.Appearance = null;
 				dataGridViewRow.Cells[Resources.Strings.BPh()].Value = this.DescribeItem((LengthSettings)null);
 			}
 			bool flag8 = array == null;
@@ -266,7 +266,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				text = Resources.Strings.Bpi();
 			}
 			else {
-				l.Bounds = array;
+				series.Bounds = array;
 			}
 			// A vector shorter than 1E-06 cannot be normalized, so it is rejected and the old
 			// DefaultValues are kept.
@@ -277,7 +277,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				text = Resources.Strings.BpM();
 			}
 			else {
-				l.DefaultValues = ResponseParser.NormalizeVector(array2);
+				series.DefaultValues = ResponseParser.NormalizeVector(array2);
 			}
 			SetRowTooltip(dataGridViewRow, text);
 			this.ScheduleRefresh();
@@ -294,35 +294,35 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				// The lookup maps displayed text back to a header. It is rebuilt on every reload
 				// and read by OnItemRowChanged.
 				this.nameLookup.Clear();
-				foreach (ParsedLine s in list) {
-					this.nameLookup[s.Body] = s.Header;
+				foreach (ParsedLine item in list) {
+					this.nameLookup[item.Body] = item.Header;
 				}
-				foreach (UnitCatalog j in this.CurrentSettings().Units) {
+				foreach (UnitCatalog unit in this.CurrentSettings().Units) {
 					DataGridViewRow dataGridViewRow = this.tertiaryGrid.Rows[this.tertiaryGrid.Rows.Add(new object[]
 					{
-						j.Prefix,
-						j.Symbol,
-						j.Caption,
-						j.Tooltip,
-						j.IsDerived,
+						unit.Prefix,
+						unit.Symbol,
+						unit.Caption,
+						unit.Tooltip,
+						unit.IsDerived,
 						null,
-						j.DefaultUnit,
-						QueryHelpers.ToDisplayName(j.Category),
-						j.IsLinear,
+						unit.DefaultUnit,
+						QueryHelpers.ToDisplayName(unit.Category),
+						unit.IsLinear,
 						Resources.Strings.q(),
-						j.ShortName
+						unit.ShortName
 					})];
-					dataGridViewRow.Tag = j;
+					dataGridViewRow.Tag = unit;
 					DataGridViewComboBoxCell dataGridViewComboBoxCell = (DataGridViewComboBoxCell)dataGridViewRow.Cells[Resources.Strings.BPQ()];
 					dataGridViewComboBoxCell.Items.Clear();
 					dataGridViewComboBoxCell.Items.Add(Resources.Strings.BoP());
-					foreach (ParsedLine s2 in list) {
-						dataGridViewComboBoxCell.Items.Add(s2.Body);
+					foreach (ParsedLine option in list) {
+						dataGridViewComboBoxCell.Items.Add(option.Body);
 					}
-					ParsedLine s3 = Enumerable.FirstOrDefault<ParsedLine>(list, (Func<ParsedLine, bool>) ((ParsedLine A) => A.Header == j.LongName));
+					ParsedLine match = Enumerable.FirstOrDefault<ParsedLine>(list, (Func<ParsedLine, bool>) ((ParsedLine A) => A.Header == unit.LongName));
 					string text;
-					if (s3 != null) {
-						text = s3.Body;
+					if (match != null) {
+						text = match.Body;
 					}
 					else {
 						text = null;
@@ -330,11 +330,11 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 					string text2 = text;
 					// A stored LongName with no matching item gets its own prefixed entry and a
 					// lookup mapping. This keeps the value intact when the row is read back.
-					bool flag2 = text2 == null && !string.IsNullOrWhiteSpace(j.LongName);
+					bool flag2 = text2 == null && !string.IsNullOrWhiteSpace(unit.LongName);
 					if (flag2) {
-						text2 = Resources.Strings.axr() + j.LongName;
+						text2 = Resources.Strings.axr() + unit.LongName;
 						dataGridViewComboBoxCell.Items.Add(text2);
-						this.nameLookup[text2] = j.LongName;
+						this.nameLookup[text2] = unit.LongName;
 					}
 					// A combo cell whose value is not in its Items raises DataError, so the value
 					// is always one of the items added above.
@@ -347,33 +347,33 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			}
 		}
 
-		private void OnItemRowChanged(int aa) {
-			DataGridViewRow dataGridViewRow = this.tertiaryGrid.Rows[aa];
-			UnitCatalog j = dataGridViewRow.Tag as UnitCatalog;
-			if (j == null) {
+		private void OnItemRowChanged(int rowIndex) {
+			DataGridViewRow dataGridViewRow = this.tertiaryGrid.Rows[rowIndex];
+			UnitCatalog unit = dataGridViewRow.Tag as UnitCatalog;
+			if (unit == null) {
 				return;
 			}
-			j.Prefix = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.akK()].Value) ?? Resources.Strings.q()).Trim();
+			unit.Prefix = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.akK()].Value) ?? Resources.Strings.q()).Trim();
 			// A null symbol falls back to RJ, which always passes the caption check below.
-			j.Symbol = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.SO()].Value) ?? Resources.Strings.RJ());
-			j.Caption = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPO()].Value) ?? Resources.Strings.q());
+			unit.Symbol = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.SO()].Value) ?? Resources.Strings.RJ());
+			unit.Caption = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPO()].Value) ?? Resources.Strings.q());
 			object value = dataGridViewRow.Cells[Resources.Strings.BPP()].Value;
-			j.IsDerived = value is bool && (bool)value;
-			j.Tooltip = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPo()].Value) ?? Resources.Strings.q()).Trim();
+			unit.IsDerived = value is bool && (bool)value;
+			unit.Tooltip = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPo()].Value) ?? Resources.Strings.q()).Trim();
 			string text = System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPQ()].Value) ?? Resources.Strings.BoP();
 			// The "none" entry, or text not found in the lookup, stores q() as LongName.
-			j.LongName = ((text == Resources.Strings.BoP() || !this.nameLookup.TryGetValue(text, out string a)) ? Resources.Strings.q() : a);
-			j.DefaultUnit = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPR()].Value) ?? Resources.Strings.q()).Trim();
-			j.Category = QueryHelpers.ToCanonicalName(System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.yU()].Value));
+			unit.LongName = ((text == Resources.Strings.BoP() || !this.nameLookup.TryGetValue(text, out string header)) ? Resources.Strings.q() : header);
+			unit.DefaultUnit = (System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.BPR()].Value) ?? Resources.Strings.q()).Trim();
+			unit.Category = QueryHelpers.ToCanonicalName(System.Convert.ToString(dataGridViewRow.Cells[Resources.Strings.yU()].Value));
 			value = dataGridViewRow.Cells[Resources.Strings.BPs()].Value;
-			j.IsLinear = value is bool && (bool)value;
+			unit.IsLinear = value is bool && (bool)value;
 			DataGridViewRow r = dataGridViewRow;
 			string text2;
 			// The prefix must be non-empty and contain none of the Bpm characters. The caption
 			// must be blank or numeric, unless Symbol is RJ or BpN.
-			if (j.Prefix.Length != 0 && j.Prefix.IndexOfAny(Resources.Strings.Bpm().ToCharArray()) < 0)
+			if (unit.Prefix.Length != 0 && unit.Prefix.IndexOfAny(Resources.Strings.Bpm().ToCharArray()) < 0)
 			{
-				bool flag3 = j.Symbol == Resources.Strings.RJ() || j.Symbol == Resources.Strings.BpN() || j.Caption.Trim().Length <= 0 || ResponseParser.ToNumber(j.Caption).HasValue;
+				bool flag3 = unit.Symbol == Resources.Strings.RJ() || unit.Symbol == Resources.Strings.BpN() || unit.Caption.Trim().Length <= 0 || ResponseParser.ToNumber(unit.Caption).HasValue;
 				if (flag3)
 				{
 					text2 = null;
@@ -392,18 +392,18 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			this.ScheduleRefresh();
 		}
 
-		internal Form DetachItemsGrid(bool aa) {
-			DataGridView v_ = this.tertiaryGrid;
-			Control parent = v_.Parent;
+		internal Form DetachItemsGrid(bool modal) {
+			DataGridView grid = this.tertiaryGrid;
+			Control parent = grid.Parent;
 			TableLayoutPanel tableLayoutPanel = parent as TableLayoutPanel;
 			TableLayoutPanelCellPosition? num;
 			if (tableLayoutPanel == null) {
 				num = null;
 			}
 			else {
-				num = new TableLayoutPanelCellPosition?(tableLayoutPanel.GetPositionFromControl(v_));
+				num = new TableLayoutPanelCellPosition?(tableLayoutPanel.GetPositionFromControl(grid));
 			}
-			TableLayoutPanelCellPosition? v_2 = num;
+			TableLayoutPanelCellPosition? cell = num;
 			Form form = new Form();
 			form.Text = Resources.Strings.Bpo();
 			form.StartPosition = FormStartPosition.CenterParent;
@@ -411,7 +411,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			form.MinimizeBox = false;
 			// Sizes are given at 96 DPI and scaled. At 144 DPI the window is 2250 by 780.
 			form.ClientSize = new Size((int)(1500 * Hydraulics.UiHelpers.DeviceDpi(this) / 96.0), (int)(520 * Hydraulics.UiHelpers.DeviceDpi(this) / 96.0));
-			Form v = form;
+			Form window = form;
 			Label label = new Label();
 			label.Dock = DockStyle.Top;
 			label.Height = (int)(34 * Hydraulics.UiHelpers.DeviceDpi(this) / 96.0);
@@ -425,49 +425,49 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			button.Height = (int)(30 * Hydraulics.UiHelpers.DeviceDpi(this) / 96.0);
 			button.DialogResult = DialogResult.OK;
 			Button btn = button;
-			Control v_4 = parent;
-			if (v_4 != null) {
-				v_4.Controls.Remove(v_);
+			Control oldParent = parent;
+			if (oldParent != null) {
+				oldParent.Controls.Remove(grid);
 			}
-			v.Controls.Add(v_);
-			v.Controls.Add(lbl);
-			v.Controls.Add(btn);
+			window.Controls.Add(grid);
+			window.Controls.Add(lbl);
+			window.Controls.Add(btn);
 			// Docking is laid out from the back of the z-order. The filled grid must be in front
 			// so it gets only the space left between the top label and the bottom button.
-			v_.BringToFront();
-			v.AcceptButton = btn;
+			grid.BringToFront();
+			window.AcceptButton = btn;
 			FormClosedEventHandler value = delegate(object A, FormClosedEventArgs B) {
 				// If the grid did not come from a table cell, it is re-added filling its old
 				// parent. Otherwise it goes back to its recorded column and row.
-				bool flag2 = v_2 == null || v_4 == null;
+				bool flag2 = cell == null || oldParent == null;
 				if (flag2) {
-					v_.Dock = DockStyle.Fill;
-					v_4?.Controls.Add(v_);
-					v_.BringToFront();
+					grid.Dock = DockStyle.Fill;
+					oldParent?.Controls.Add(grid);
+					grid.BringToFront();
 				}
 				else {
-					TableLayoutPanel v2_ = (TableLayoutPanel)v_4;
-					v2_.Controls.Add(v_, v_2.Value.Column, v_2.Value.Row);
-					v2_.SetColumnSpan(v_, 1);
-					v_.Dock = DockStyle.Fill;
-					v_.BringToFront();
+					TableLayoutPanel table = (TableLayoutPanel)oldParent;
+					table.Controls.Add(grid, cell.Value.Column, cell.Value.Row);
+					table.SetColumnSpan(grid, 1);
+					grid.Dock = DockStyle.Fill;
+					grid.BringToFront();
 				}
 			};
-			v.FormClosed += value;
-			bool flag4 = aa;
+			window.FormClosed += value;
+			bool flag4 = modal;
 			if (flag4) {
 				// Closing the window disposes it, and FormClosed runs before that. The handler
 				// must move the grid out during FormClosed, or the grid is disposed along with the
 				// window.
-				using (v) {
-					v.ShowDialog(this);
+				using (window) {
+					window.ShowDialog(this);
 				}
 				// A modal window is disposed here, so null is returned. A modeless one is returned
 				// open.
 				return null;
 			}
-			v.Show(this);
-			return v;
+			window.Show(this);
+			return window;
 		}
 
 		public ImportState ApplyItemStyles() {
@@ -477,7 +477,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				result = null;
 			}
 			else {
-				ImportState t = QueryHelpers.BuildValidation(this.CurrentSettings());
+				ImportState state = QueryHelpers.BuildValidation(this.CurrentSettings());
 				// The cell writes below must not reach the change handlers. The previous flag is
 				// restored rather than cleared, so nested callers keep their suppression.
 				bool flag2 = this.suppressEvents;
@@ -485,25 +485,25 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				try {
 					foreach (object obj in this.tertiaryGrid.Rows) {
 						DataGridViewRow dataGridViewRow = (DataGridViewRow)obj;
-						UnitCatalog j = dataGridViewRow.Tag as UnitCatalog;
-						bool flag3 = j != null;
+						UnitCatalog unit = dataGridViewRow.Tag as UnitCatalog;
+						bool flag3 = unit != null;
 						if (flag3) {
-							string q = (j.Prefix ?? Resources.Strings.q()).Trim();
-							string str;
-							bool flag4 = t.HeaderMap.TryGetValue(q, out str);
+							string prefix = (unit.Prefix ?? Resources.Strings.q()).Trim();
+							string conflict;
+							bool flag4 = state.HeaderMap.TryGetValue(prefix, out conflict);
 							Color color2;
 							string text;
 							// Precedence: header conflict, then column mapping, then default unit,
 							// then linear, then nothing.
 							if (flag4) {
-								text = Resources.Strings.axr() + str;
+								text = Resources.Strings.axr() + conflict;
 								color2 = Color.FromArgb(170, 40, 30);
 							} else {
 								string text2;
-								bool flag5 = t.ColumnMap.TryGetValue(q, out text2);
+								bool flag5 = state.ColumnMap.TryGetValue(prefix, out text2);
 								if (flag5) {
-									ParsedLine s2 = Enumerable.FirstOrDefault<ParsedLine>(QueryHelpers.BuildItems(this.CurrentSettings()), (Func<ParsedLine, bool>) ((ParsedLine A) => A.Header == j.LongName));
-									text = ((text2 == Resources.Strings.Bpp()) ? (Resources.Strings.Bpq() + ((s2 != null) ? s2.Tag : null) + Resources.Strings.dt()) : (Resources.Strings.BpQ() + (((s2 != null) ? s2.Body : null) ?? j.LongName)));
+									ParsedLine item = Enumerable.FirstOrDefault<ParsedLine>(QueryHelpers.BuildItems(this.CurrentSettings()), (Func<ParsedLine, bool>) ((ParsedLine A) => A.Header == unit.LongName));
+									text = ((text2 == Resources.Strings.Bpp()) ? (Resources.Strings.Bpq() + ((item != null) ? item.Tag : null) + Resources.Strings.dt()) : (Resources.Strings.BpQ() + (((item != null) ? item.Body : null) ?? unit.LongName)));
 									Color color;
 									if (text2 == Resources.Strings.Bpp())
 									{
@@ -517,7 +517,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 								}
 								else
 								{
-									bool flag6 = j.DefaultUnit.Trim().Length > 0;
+									bool flag6 = unit.DefaultUnit.Trim().Length > 0;
 									if (flag6)
 									{
 										text = Resources.Strings.BpR();
@@ -525,7 +525,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 									}
 									else
 									{
-										bool y = j.IsLinear;
+										bool y = unit.IsLinear;
 										if (y)
 										{
 											text = Resources.Strings.Bpr();
@@ -544,8 +544,8 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 							dataGridViewRow.Cells[Resources.Strings.BPU()].ToolTipText = text;
 							// The caption is greyed when its value comes from a default unit, a
 							// Bpp mapping or the linear flag.
-							bool flag7 = j.DefaultUnit.Trim().Length > 0 || (t.ColumnMap.TryGetValue(q, out string y2) && y2 == Resources.Strings.Bpp());
-							bool flag8 = flag7 || j.IsLinear;
+							bool flag7 = unit.DefaultUnit.Trim().Length > 0 || (state.ColumnMap.TryGetValue(prefix, out string y2) && y2 == Resources.Strings.Bpp());
+							bool flag8 = flag7 || unit.IsLinear;
 							if (flag8)
 							{
 								dataGridViewRow.Cells[Resources.Strings.BPO()].Style.ForeColor = Color.DimGray;
@@ -554,7 +554,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 							{
 								dataGridViewRow.Cells[Resources.Strings.BPO()].Style.ForeColor = Color.Black;
 							}
-							bool flag9 = str != null;
+							bool flag9 = conflict != null;
 							if (flag9)
 							{
 								// Only white rows are tinted, so the error colour from
@@ -571,7 +571,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				finally {
 					this.suppressEvents = flag2;
 				}
-				result = t;
+				result = state;
 			}
 			return result;
 		}
@@ -598,17 +598,17 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			return result;
 		}
 
-		private string DescribeItem(LengthSettings ft_part) {
-			if (ft_part == null) {
+		private string DescribeItem(LengthSettings settings) {
+			if (settings == null) {
 				return Resources.Strings.BpS();
 			}
 			// Title is matched to a sector Key ignoring case, to show its Heading. If no sector
 			// matches, the Title is shown.
-			SectorConfig k2 = (this.CurrentSettings() == null) ? null : Enumerable.FirstOrDefault<SectorConfig>(this.CurrentSettings().Sectors, (Func<SectorConfig, bool>) ((SectorConfig A) => !(string.Compare(ft_part.Title, A.Key, StringComparison.OrdinalIgnoreCase) != 0)));
-			string text = LengthSettings.ReplaceEmptyWithDefault(ft_part.Prefix);
-			bool w = ft_part.IsEnabled;
+			SectorConfig sector = (this.CurrentSettings() == null) ? null : Enumerable.FirstOrDefault<SectorConfig>(this.CurrentSettings().Sectors, (Func<SectorConfig, bool>) ((SectorConfig A) => !(string.Compare(settings.Title, A.Key, StringComparison.OrdinalIgnoreCase) != 0)));
+			string text = LengthSettings.ReplaceEmptyWithDefault(settings.Prefix);
+			bool enabled = settings.IsEnabled;
 			string text2;
-			if (w)
+			if (enabled)
 			{
 				text2 = Resources.Strings.Bps();
 			}
@@ -620,7 +620,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			{
 				text,
 				Resources.Strings.Xa(),
-				((k2 != null) ? k2.Heading : null) ?? ft_part.Title,
+				((sector != null) ? sector.Heading : null) ?? settings.Title,
 				text2
 			});
 		}
@@ -631,31 +631,31 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			try {
 				foreach (object obj in this.primaryGrid.Rows) {
 					DataGridViewRow dataGridViewRow = (DataGridViewRow)obj;
-					SectorConfig k = dataGridViewRow.Tag as SectorConfig;
-					bool flag = k != null;
+					SectorConfig sector = dataGridViewRow.Tag as SectorConfig;
+					bool flag = sector != null;
 					if (flag) {
-						string value = FormatNumbers(k.Minimums);
+						string value = FormatNumbers(sector.Minimums);
 						// A cell is written only when the text differs, so values that did not
 						// change are left alone.
 						bool flag2 = !object.Equals(dataGridViewRow.Cells[Resources.Strings.BPf()].Value, value);
 						if (flag2) {
 							dataGridViewRow.Cells[Resources.Strings.BPf()].Value = value;
 						}
-						dataGridViewRow.Cells[Resources.Strings.BPh()].Value = this.DescribeItem(k.Style);
+						dataGridViewRow.Cells[Resources.Strings.BPh()].Value = this.DescribeItem(sector.Style);
 					}
 				}
 				foreach (object obj2 in this.secondaryGrid.Rows) {
 					DataGridViewRow dataGridViewRow2 = (DataGridViewRow)obj2;
-					SeriesConfig l = dataGridViewRow2.Tag as SeriesConfig;
-					bool flag3 = l != null;
+					SeriesConfig series = dataGridViewRow2.Tag as SeriesConfig;
+					bool flag3 = series != null;
 					if (flag3) {
-						string a = FormatNumbers(l.Bounds);
-						bool flag4 = !object.Equals(dataGridViewRow2.Cells[Resources.Strings.BPf()].Value, a);
+						string bounds = FormatNumbers(series.Bounds);
+						bool flag4 = !object.Equals(dataGridViewRow2.Cells[Resources.Strings.BPf()].Value, bounds);
 						if (flag4) {
-							dataGridViewRow2.Cells[Resources.Strings.BPf()].Value = a;
+							dataGridViewRow2.Cells[Resources.Strings.BPf()].Value = bounds;
 						}
-						dataGridViewRow2.Cells[Resources.Strings.BPM()].Value = FormatNumbers(Enumerable.ToArray<double>(Enumerable.Select<double, double>(l.DefaultValues, (Func<double, double>) ((double A) => Math.Round(A, 3)))));
-						dataGridViewRow2.Cells[Resources.Strings.BPh()].Value = this.DescribeItem(l.Appearance);
+						dataGridViewRow2.Cells[Resources.Strings.BPM()].Value = FormatNumbers(Enumerable.ToArray<double>(Enumerable.Select<double, double>(series.DefaultValues, (Func<double, double>) ((double A) => Math.Round(A, 3)))));
+						dataGridViewRow2.Cells[Resources.Strings.BPh()].Value = this.DescribeItem(series.Appearance);
 					}
 				}
 			}
@@ -682,14 +682,14 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				this.UpdateButtons();
 			}
 			else {
-				List<string> cjd = new List<string>();
+				List<string> anchorMessages = new List<string>();
 				try {
 					// References are resolved only when some sector has a key or some series a
 					// tooltip. Cells are then resynced, because resolving can change minimums and
 					// bounds.
 					bool flag2 = Enumerable.Any<SectorConfig>(this.CurrentSettings().Sectors, (Func<SectorConfig, bool>) ((SectorConfig A) => !string.IsNullOrWhiteSpace(A.Key))) || Enumerable.Any<SeriesConfig>(this.CurrentSettings().Series, (Func<SeriesConfig, bool>) ((SeriesConfig A) => !string.IsNullOrWhiteSpace(A.Tooltip)));
 					if (flag2) {
-						cjd = Codec.ResolverAncoragens(this.CurrentSettings());
+						anchorMessages = Codec.ResolverAncoragens(this.CurrentSettings());
 						this.SyncCellValues();
 					}
 					this.analysis = ShapeBuilder.BuildModelCore(this.CurrentSettings());
@@ -717,7 +717,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 						this.layersListBox.Items.Add(Resources.Strings.BpX() + text4);
 					}
 				}
-				foreach (string text5 in cjd)
+				foreach (string text5 in anchorMessages)
 				{
 					this.layersListBox.Items.Add(Resources.Strings.Bpx() + text5);
 				}
@@ -728,9 +728,9 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				}
 				// The model falls back to an empty list, so later readers of model never see null.
 				this.model = ((this.analysis != null) ? LabelPlanner.PlanLabels(this.CurrentSettings(), this.analysis) : new ComponentList());
-				foreach (ComponentRecord g in this.model.items)
+				foreach (ComponentRecord component in this.model.items)
 				{
-					this.layersListBox.Items.Add(Resources.Strings.Bpy() + g.identifier);
+					this.layersListBox.Items.Add(Resources.Strings.Bpy() + component.identifier);
 				}
 				this.UpdateGridStyles();
 				// The tab title counts every message listed, including the summary and component
@@ -746,10 +746,10 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			bool flag = this.editPending && this.tabs.SelectedTab == this.basicTab && this.primaryGrid.SelectedCells.Count > 0;
 			string result;
 			if (flag) {
-				SectorConfig k = this.primaryGrid.CurrentRow?.Tag as SectorConfig;
-				bool flag2 = k != null;
+				SectorConfig sector = this.primaryGrid.CurrentRow?.Tag as SectorConfig;
+				bool flag2 = sector != null;
 				if (flag2) {
-					result = k.Key;
+					result = sector.Key;
 					return result;
 				}
 			}
