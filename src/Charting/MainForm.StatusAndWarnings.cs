@@ -18,9 +18,9 @@ namespace Charting;
 internal sealed partial class MainForm : Form
 {
     public List<ChartSettings> GetReports() => loadedItems;
-    private void SetReports(List<ChartSettings> aa) => loadedItems = aa;
+    private void SetReports(List<ChartSettings> items) => loadedItems = items;
     public string GetTitle() => lastQuery;
-    private void SetTitle(string aa) => lastQuery = aa;
+    private void SetTitle(string title) => lastQuery = title;
 
     /// <summary>
     /// Colours the conflicting rows, marks rejected series and updates the hint banner and tab title.
@@ -32,21 +32,21 @@ internal sealed partial class MainForm : Form
         {
             // Rows without a SectorConfig tag, or whose track fails validation, are left as they
             // are here.
-            if (!(row.Tag is SectorConfig f) || ResponseParser.ValidateTrack(f) != null)
+            if (!(row.Tag is SectorConfig sector) || ResponseParser.ValidateTrack(sector) != null)
                 continue;
-            var conflict = set.Contains(f.Key);
+            var conflict = set.Contains(sector.Key);
             // Non-conflicting rows are reset as well, so a row that stops conflicting loses its
             // earlier colours and tooltip.
             row.DefaultCellStyle.BackColor = conflict ? Color.FromArgb(250, 205, 200) : Color.White;
             row.DefaultCellStyle.ForeColor = conflict ? Color.FromArgb(150, 20, 10) : Color.Black;
-            var ttMsg = conflict ? this.model.FindNamesMatching(f.Key) : Strings.q();
+            var ttMsg = conflict ? this.model.FindNamesMatching(sector.Key) : Strings.q();
             foreach (DataGridViewCell cell in row.Cells) cell.ToolTipText = ttMsg;
         }
 
         var structural = this.model.CategoryNames();
         foreach (DataGridViewRow row in this.secondaryGrid.Rows)
         {
-            if (!(row.Tag is SeriesConfig t) || !structural.Contains(t.Title))
+            if (!(row.Tag is SeriesConfig series) || !structural.Contains(series.Title))
                 continue;
             row.DefaultCellStyle.ForeColor = Color.FromArgb(170, 20, 10);
             foreach (DataGridViewCell cell in row.Cells) cell.ToolTipText = Strings.Bpz();
@@ -78,10 +78,10 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>Arms the progress overlay for one assistant call.</summary>
-    private void StartRun(Provedor aa, string ab, string ac)
+    private void StartRun(Provedor provider, string modelName, string detail)
     {
-        this.expectedSeconds = AssistantService.GetMedianSeconds(aa, ab, ac, out this.estimateCount);
-        this.defaultText = ProviderSettings.AllModelNames[(int)aa] + Strings.gL() + ab + Strings.eF() + (ac == Strings.BNg() ? Strings.BQd() : Strings.BQD()) + Strings.dt();
+        this.expectedSeconds = AssistantService.GetMedianSeconds(provider, modelName, detail, out this.estimateCount);
+        this.defaultText = ProviderSettings.AllModelNames[(int)provider] + Strings.gL() + modelName + Strings.eF() + (detail == Strings.BNg() ? Strings.BQd() : Strings.BQD()) + Strings.dt();
         // Per-run state is reset so the previous call's counts and status key do not show in the
         // new banner.
         this.completedCount = 0;
@@ -107,76 +107,76 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>Formats elapsed seconds as minutes and seconds.</summary>
-    private static string FormatTime(double aa) => ((int)aa / 60).ToString(Strings.Fq(), invariantCulture) + Strings.FR() + ((int)aa % 60).ToString(Strings.Fq(), invariantCulture);
+    private static string FormatTime(double seconds) => ((int)seconds / 60).ToString(Strings.Fq(), invariantCulture) + Strings.FR() + ((int)seconds % 60).ToString(Strings.Fq(), invariantCulture);
 
     private void UpdateProgress()
     {
         // Nothing to show before a run has started.
         if (elapsedWatch == null) return;
-        double aa = elapsedWatch.Elapsed.TotalSeconds;
-        this.progressLabel.Text = BuildStatusText(aa, this.expectedSeconds, this.estimateCount, this.completedCount, this.defaultText, this.activeKey, this.activeIndex);
+        double elapsed = elapsedWatch.Elapsed.TotalSeconds;
+        this.progressLabel.Text = BuildStatusText(elapsed, this.expectedSeconds, this.estimateCount, this.completedCount, this.defaultText, this.activeKey, this.activeIndex);
         if (this.expectedSeconds.HasValue)
         {
             this.progressBar.Style = ProgressBarStyle.Continuous;
             // Capped at 99 so the bar never reads full while the call is still running. With 60 s
             // expected, 45 s elapsed gives 75 and 90 s elapsed stays at 99.
-            this.progressBar.Value = (int)Math.Max(0, Math.Min(99, aa / this.expectedSeconds.Value * 100));
+            this.progressBar.Value = (int)Math.Max(0, Math.Min(99, elapsed / this.expectedSeconds.Value * 100));
         }
     }
 
     /// <summary>Time, estimate and progress banner.</summary>
-    public static string BuildStatusText(double aa, double? ab, int ac, int ad, string ae)
-        => BuildStatusText(aa, ab, ac, ad, ae, null, 0);
+    public static string BuildStatusText(double elapsed, double? expected, int samples, int completed, string heading)
+        => BuildStatusText(elapsed, expected, samples, completed, heading, null, 0);
 
     /// <summary>Overload that replaces the progress line by the text for a status key.</summary>
-    public static string BuildStatusText(double aa, double? ab, int ac, int ad, string ae, string af, int ag)
+    public static string BuildStatusText(double elapsed, double? expected, int samples, int completed, string heading, string statusKey, int statusCount)
     {
         // Status-key text is shown only while nothing has completed; once the completed count is
         // above zero, the counted progress line wins.
-        if (af != null && ad <= 0)
+        if (statusKey != null && completed <= 0)
         {
-            var ai = new CultureInfo(Strings.CQ());
-            string ah;
-            if (af == Strings.BQE())
-                ah = Strings.BQf();
-            else if (af == Strings.BQe())
-                ah = Strings.BQG() + ag.ToString(Strings.Ks(), ai) + Strings.BQg() + (AssistantService.RequestTimeoutMs / 60000) + Strings.FS();
-            else if (af == Strings.RJ())
-                ah = Strings.BQH() + ag.ToString(Strings.Ks(), ai) + Strings.BQh();
-            else if (af == Strings.BQF())
-                ah = Strings.BQI();
+            var culture = new CultureInfo(Strings.CQ());
+            string statusText;
+            if (statusKey == Strings.BQE())
+                statusText = Strings.BQf();
+            else if (statusKey == Strings.BQe())
+                statusText = Strings.BQG() + statusCount.ToString(Strings.Ks(), culture) + Strings.BQg() + (AssistantService.RequestTimeoutMs / 60000) + Strings.FS();
+            else if (statusKey == Strings.RJ())
+                statusText = Strings.BQH() + statusCount.ToString(Strings.Ks(), culture) + Strings.BQh();
+            else if (statusKey == Strings.BQF())
+                statusText = Strings.BQI();
             else
-                ah = ag > 0
-                    ? Strings.BQj() + ag + Strings.BQK() + (AssistantService.ReadTimeoutMs / 60000) + Strings.hG()
+                statusText = statusCount > 0
+                    ? Strings.BQj() + statusCount + Strings.BQK() + (AssistantService.ReadTimeoutMs / 60000) + Strings.hG()
                     : Strings.BQi() + (AssistantService.ReadTimeoutMs / 60000) + Strings.BQJ();
             // Both inner calls go through the five-argument overload, which passes no status key,
             // so they always take the plain-banner branch and cannot recurse again. The first two
             // lines of that banner are kept and the status text replaces the progress line.
-            return BuildStatusText(aa, ab, ac, 0, ae).Split('\n')[0] + Strings.Lz() + BuildStatusText(aa, ab, ac, 0, ae).Split('\n')[1] + Strings.Lz() + ah;
+            return BuildStatusText(elapsed, expected, samples, 0, heading).Split('\n')[0] + Strings.Lz() + BuildStatusText(elapsed, expected, samples, 0, heading).Split('\n')[1] + Strings.Lz() + statusText;
         }
-        var banner = ae + Strings.BQk() + FormatTime(aa);
+        var banner = heading + Strings.BQk() + FormatTime(elapsed);
         // The estimate and sample count are shown only when a median is known; the overrun marker
         // is added once elapsed time passes it.
-        if (ab.HasValue)
-            banner += Strings.BQL() + FormatTime(ab.Value) + Strings.BQl() + ac + (ac == 1 ? Strings.BQm() : Strings.BQM()) + Strings.dt() + (aa > ab.Value ? Strings.BQN() : Strings.q());
+        if (expected.HasValue)
+            banner += Strings.BQL() + FormatTime(expected.Value) + Strings.BQl() + samples + (samples == 1 ? Strings.BQm() : Strings.BQM()) + Strings.dt() + (elapsed > expected.Value ? Strings.BQN() : Strings.q());
         else
             banner += Strings.BQn();
-        banner += Strings.Lz() + (ad > 0 ? Strings.BQo() + ad.ToString(Strings.Ks(), new CultureInfo(Strings.CQ())) + Strings.BQh() : Strings.BQO());
+        banner += Strings.Lz() + (completed > 0 ? Strings.BQo() + completed.ToString(Strings.Ks(), new CultureInfo(Strings.CQ())) + Strings.BQh() : Strings.BQO());
         return banner;
     }
 
     /// <summary>Updates the progress bar and label and scrolls the status into view.</summary>
-    public void ShowProgress(double aa, double? ab, int ac, int ad, string ae) => this.ShowProgress(aa, ab, ac, ad, ae, null, 0);
+    public void ShowProgress(double elapsed, double? expected, int samples, int completed, string heading) => this.ShowProgress(elapsed, expected, samples, completed, heading, null, 0);
 
     /// <summary>Overload that forwards the status key to the banner helper.</summary>
-    public void ShowProgress(double aa, double? ab, int ac, int ad, string ae, string af, int ag)
+    public void ShowProgress(double elapsed, double? expected, int samples, int completed, string heading, string statusKey, int statusCount)
     {
         this.progressBar.Visible = this.progressLabel.Visible = true;
-        this.progressBar.Style = ab.HasValue ? ProgressBarStyle.Continuous : ProgressBarStyle.Marquee;
+        this.progressBar.Style = expected.HasValue ? ProgressBarStyle.Continuous : ProgressBarStyle.Marquee;
         // Same clamp as UpdateProgress: 0 to 99, with the fraction truncated by the int cast.
-        if (ab.HasValue) this.progressBar.Value = (int)Math.Max(0, Math.Min(99, aa / ab.Value * 100));
-        this.progressLabel.Text = BuildStatusText(aa, ab, ac, ad, ae, af, ag);
-        this.statusLabel2.Text = Strings.BQP() + ae + Strings.BQp();
+        if (expected.HasValue) this.progressBar.Value = (int)Math.Max(0, Math.Min(99, elapsed / expected.Value * 100));
+        this.progressLabel.Text = BuildStatusText(elapsed, expected, samples, completed, heading, statusKey, statusCount);
+        this.statusLabel2.Text = Strings.BQP() + heading + Strings.BQp();
         this.ScrollToStatus();
     }
 
@@ -199,43 +199,43 @@ internal sealed partial class MainForm : Form
     /// <summary>Collects the reasons that keep the action button disabled.</summary>
     public List<string> CollectWarnings()
     {
-        var aa = new List<string>();
+        var reasons = new List<string>();
         // The remaining checks all read the settings, so without them a single reason is returned.
         if (this.CurrentSettings() == null)
         {
-            aa.Add(Strings.BQQ());
-            return aa;
+            reasons.Add(Strings.BQQ());
+            return reasons;
         }
         if (includeFlag)
-            aa.Add(Strings.BQq());
+            reasons.Add(Strings.BQq());
         if (this.fileNameBox.Text.Trim().Length == 0)
-            aa.Add(Strings.BQR());
+            reasons.Add(Strings.BQR());
         else if (this.fileNameBox.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-            aa.Add(Strings.BQr());
+            reasons.Add(Strings.BQr());
         if (this.categoryCombo.SelectedIndex < 0)
-            aa.Add(Strings.aAi());
+            reasons.Add(Strings.aAi());
 
-        var e3 = this.CurrentSettings().Series.Where(DelegateCache.Instance.IsDefaultedRow).Select(DelegateCache.Instance.LabelOf).ToList();
-        if (e3.Count > 0)
-            aa.Add(Strings.BQS() + string.Join(Strings.dr(), e3));
+        var defaulted = this.CurrentSettings().Series.Where(DelegateCache.Instance.IsDefaultedRow).Select(DelegateCache.Instance.LabelOf).ToList();
+        if (defaulted.Count > 0)
+            reasons.Add(Strings.BQS() + string.Join(Strings.dr(), defaulted));
 
         if (this.analysis == null || !this.analysis.Panels.Any(DelegateCache.Instance.IsFlagClear))
-            aa.Add(Strings.BQs());
+            reasons.Add(Strings.BQs());
         if (this.analysis != null)
         {
-            var ac = ShapeBuilder.BuildReport(this.analysis);
+            var report = ShapeBuilder.BuildReport(this.analysis);
             // Only the first report entry is listed.
-            if (ac.Count > 0)
-                aa.Add(Strings.BQT() + ac[0]);
+            if (report.Count > 0)
+                reasons.Add(Strings.BQT() + report[0]);
         }
         if (this.CurrentSettings().Units.Any(DelegateCache.Instance.HasNote))
         {
-            var ad = QueryHelpers.BuildValidation(this.CurrentSettings());
-            if (ad.Warnings.Count > 0)
-                aa.Add(Strings.BQt() + ad.Warnings[0] + (ad.Warnings.Count > 1 ? Strings.BcB() + (ad.Warnings.Count - 1) + Strings.dt() : Strings.q()));
+            var validation = QueryHelpers.BuildValidation(this.CurrentSettings());
+            if (validation.Warnings.Count > 0)
+                reasons.Add(Strings.BQt() + validation.Warnings[0] + (validation.Warnings.Count > 1 ? Strings.BcB() + (validation.Warnings.Count - 1) + Strings.dt() : Strings.q()));
         }
 
-        return aa;
+        return reasons;
     }
 
     private void UpdateButtons()
@@ -249,8 +249,8 @@ internal sealed partial class MainForm : Form
         this.SetReports(lines);
         if (this.CurrentSettings() != null && this.IsAdvancedTabShown())
         {
-            int ab = this.CurrentSettings().Series.Count(DelegateCache.Instance.IsDefaultedRowTwo);
-            this.issuesTab.Text = Strings.BQU() + this.CurrentSettings().Series.Count(DelegateCache.Instance.IsActiveRow) + Strings.hM() + this.CurrentSettings().Series.Count + (ab > 0 ? Strings.BQu() : Strings.q()) + Strings.dt();
+            int defaultedCount = this.CurrentSettings().Series.Count(DelegateCache.Instance.IsDefaultedRowTwo);
+            this.issuesTab.Text = Strings.BQU() + this.CurrentSettings().Series.Count(DelegateCache.Instance.IsActiveRow) + Strings.hM() + this.CurrentSettings().Series.Count + (defaultedCount > 0 ? Strings.BQu() : Strings.q()) + Strings.dt();
             // Return here so the no-settings title below is not applied.
             return;
         }
@@ -258,77 +258,77 @@ internal sealed partial class MainForm : Form
             this.issuesTab.Text = Strings.Boz();
     }
 
-    private void SetReports(List<string> aa)
+    private void SetReports(List<string> reasons)
     {
-        var ab = new SegmentBuilder();
+        var builder = new SegmentBuilder();
         this.helpLink.Links.Clear();
-        if (aa.Count == 0)
+        if (reasons.Count == 0)
         {
             this.helpLink.Text = Strings.q();
             return;
         }
 
-        ab.text = new StringBuilder(Strings.BQV());
-        ab.segments = new List<Tuple<int, int, string>>();
-        Action<string, string> ac = ab.AddSegment;
-        for (int ad = 0; ad < aa.Count; ad++)
+        builder.text = new StringBuilder(Strings.BQV());
+        builder.segments = new List<Tuple<int, int, string>>();
+        Action<string, string> addLink = builder.AddSegment;
+        for (int index = 0; index < reasons.Count; index++)
         {
-            if (ad > 0) ab.text.Append(Strings.KG());
-            string ae = aa[ad];
-            if (ae.StartsWith(Strings.BQv()))
+            if (index > 0) builder.text.Append(Strings.KG());
+            string reason = reasons[index];
+            if (reason.StartsWith(Strings.BQv()))
             {
-                ab.text.Append(ae + Strings.cG());
+                builder.text.Append(reason + Strings.cG());
                 // These link keys are the ones HandleWarningLink dispatches on.
-                ac(Strings.BQW(), Strings.Zc());
-                ab.text.Append(Strings.aPf());
-                ac(Strings.BQw() + (ae.Contains(Strings.LY()) ? Strings.BQx() : Strings.BQX()), Strings.BQY());
+                addLink(Strings.BQW(), Strings.Zc());
+                builder.text.Append(Strings.aPf());
+                addLink(Strings.BQw() + (reason.Contains(Strings.LY()) ? Strings.BQx() : Strings.BQX()), Strings.BQY());
             }
-            else if (ae.StartsWith(Strings.akK()))
-                ac(ae, Strings.akK());
-            else if (ae == Strings.aAi())
-                ac(ae, Strings.aAi());
+            else if (reason.StartsWith(Strings.akK()))
+                addLink(reason, Strings.akK());
+            else if (reason == Strings.aAi())
+                addLink(reason, Strings.aAi());
             else
-                ab.text.Append(ae);
+                builder.text.Append(reason);
         }
-        this.helpLink.Text = ab.text.ToString();
-        foreach (var aj in ab.segments)
-            this.helpLink.Links.Add(aj.Item1, aj.Item2, aj.Item3);
+        this.helpLink.Text = builder.text.ToString();
+        foreach (var segment in builder.segments)
+            this.helpLink.Links.Add(segment.Item1, segment.Item2, segment.Item3);
     }
 
     /// <summary>Follows the label's links into the form's editable site.</summary>
-    public void HandleWarningLink(string aa)
+    public void HandleWarningLink(string link)
     {
-        if (aa == Strings.Zc())
+        if (link == Strings.Zc())
         {
             if (this.IsAdvancedTabShown()) this.tabs.SelectedTab = this.issuesTab;
-            foreach (DataGridViewRow ac in this.secondaryGrid.Rows)
+            foreach (DataGridViewRow row in this.secondaryGrid.Rows)
             {
                 // Picks the first shown row with this pattern whose MinLimit is not above zero, so
                 // zero and negative values count as missing.
-                if (ac.Tag is SeriesConfig ad && ad.IsShown && ad.Pattern == Strings.zZ() && !(ad.MinLimit > 0))
+                if (row.Tag is SeriesConfig series && series.IsShown && series.Pattern == Strings.zZ() && !(series.MinLimit > 0))
                 {
                     this.secondaryGrid.Focus();
-                    this.secondaryGrid.CurrentCell = ac.Cells[Strings.Zc()];
+                    this.secondaryGrid.CurrentCell = row.Cells[Strings.Zc()];
                     // Passing true selects the cell's whole content, ready to be overtyped.
                     this.secondaryGrid.BeginEdit(true);
                     return;
                 }
             }
         }
-        else if (aa == Strings.BQY())
+        else if (link == Strings.BQY())
         {
-            var ah = new AllowedNameFilter();
-            ah.allowedNames = this.CurrentSettings()?.Series.Where(DelegateCache.Instance.IsDefaultedRowThree).Select(DelegateCache.Instance.TitleOf).ToList() ?? new List<string>();
+            var filter = new AllowedNameFilter();
+            filter.allowedNames = this.CurrentSettings()?.Series.Where(DelegateCache.Instance.IsDefaultedRowThree).Select(DelegateCache.Instance.TitleOf).ToList() ?? new List<string>();
             // With nothing to hide, the status text is left untouched.
-            if (ah.allowedNames.Count == 0) return;
-            this.ApplyIssueFlags(ah.MatchesAllowedName, false);
-            this.statusLabel2.Text = Strings.BQy() + string.Join(Strings.dr(), ah.allowedNames) + Strings.BQZ();
+            if (filter.allowedNames.Count == 0) return;
+            this.ApplyIssueFlags(filter.MatchesAllowedName, false);
+            this.statusLabel2.Text = Strings.BQy() + string.Join(Strings.dr(), filter.allowedNames) + Strings.BQZ();
         }
-        else if (aa == Strings.akK())
+        else if (link == Strings.akK())
         {
             this.fileNameBox.Focus();
         }
-        else if (aa == Strings.aAi())
+        else if (link == Strings.aAi())
         {
             this.categoryCombo.Focus();
             this.categoryCombo.DroppedDown = true;
@@ -336,14 +336,14 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>Checks/unchecks the rows matching the predicate and re-renders.</summary>
-    private void ApplyIssueFlags(Func<SeriesConfig, bool> aa, bool ab = false)
+    private void ApplyIssueFlags(Func<SeriesConfig, bool> predicate, bool shown = false)
     {
         if (this.CurrentSettings() == null) return;
         this.secondaryGrid.EndEdit();
         // Pending edits are committed first, so an open cell cannot write back over the flags set
         // below.
-        foreach (var f in this.CurrentSettings().Series.Where(aa))
-            f.IsShown = ab;
+        foreach (var series in this.CurrentSettings().Series.Where(predicate))
+            series.IsShown = shown;
         // Grid events raised by the reload are flagged as programmatic. The finally block clears
         // the flag even if ReloadLines throws.
         this.suppressEvents = true;
@@ -362,31 +362,31 @@ internal sealed partial class MainForm : Form
     private Control BuildLayout2()
     {
         // The grid takes the free height; the button row stays pinned to the bottom.
-        var aa = new TableLayoutPanel {
+        var table = new TableLayoutPanel {
             Dock = DockStyle.Fill,
             RowCount = 3, ColumnCount = 1,
         };
-        aa.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        aa.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        aa.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        aa.Controls.Add(new Label {
+        table.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        table.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        table.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        table.Controls.Add(new Label {
             AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(2, 4, 2, 4),
             BackColor = Color.FromArgb(255, 248, 214), ForeColor = Color.FromArgb(110, 70, 0),
             Text = Strings.BQz()
         }, 0, 0);
-        aa.Controls.Add(this.secondaryGrid, 0, 1);
+        table.Controls.Add(this.secondaryGrid, 0, 1);
 
-        var bb = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
-        var cc = new Button { Text = Strings.BqA(), AutoSize = true };
-        cc.Click += this.OnDetailSelectionChanged;
-        var dd = new Button { Text = Strings.Bqa(), AutoSize = true };
-        dd.Click += this.OnShowAllClick;
-        var ee = new Button { Text = Strings.BqB(), AutoSize = true };
-        ee.Click += this.OnShowSelectedClick;
-        bb.Controls.AddRange(new Control[] { cc, dd, ee });
+        var buttonPanel = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
+        var selectionButton = new Button { Text = Strings.BqA(), AutoSize = true };
+        selectionButton.Click += this.OnDetailSelectionChanged;
+        var showAllButton = new Button { Text = Strings.Bqa(), AutoSize = true };
+        showAllButton.Click += this.OnShowAllClick;
+        var showSelectedButton = new Button { Text = Strings.BqB(), AutoSize = true };
+        showSelectedButton.Click += this.OnShowSelectedClick;
+        buttonPanel.Controls.AddRange(new Control[] { selectionButton, showAllButton, showSelectedButton });
 
-        aa.Controls.Add(bb, 0, 2);
-        return aa;
+        table.Controls.Add(buttonPanel, 0, 2);
+        return table;
     }
 
     private void Accept()
@@ -430,96 +430,94 @@ internal sealed partial class MainForm : Form
 
     public bool IsFlagged() => this.includeFlag;
 
-    private void DescribeItem(ComponentType aa = null)
+    private void DescribeItem(ComponentType selected = null)
     {
         // The previous value is restored instead of false, so a caller that had already set
         // isRefreshing keeps it set after this returns.
-        bool ab = this.isRefreshing;
+        bool wasRefreshing = this.isRefreshing;
         this.isRefreshing = true;
         try
         {
-            CatalogNode ac = this.GetSelectedSource();
+            CatalogNode source = this.GetSelectedSource();
             this.categoryItems.Clear();
             this.categoryBox.Items.Clear();
-            if (ac != null) this.categoryItems.AddRange(ac.GetMatchingChildren());
-            this.categoryBox.Items.Add(categoryItems.Count > 0 ? Strings.BqC() : Strings.Bqb() + (ac?.Suffix ?? Strings.Ke()) + Strings.dt());
-            foreach (ComponentType f in this.categoryItems)
-                this.categoryBox.Items.Add(f.Title);
+            if (source != null) this.categoryItems.AddRange(source.GetMatchingChildren());
+            this.categoryBox.Items.Add(categoryItems.Count > 0 ? Strings.BqC() : Strings.Bqb() + (source?.Suffix ?? Strings.Ke()) + Strings.dt());
+            foreach (ComponentType type in this.categoryItems)
+                this.categoryBox.Items.Add(type.Title);
             // Index 0 is always the placeholder entry. The given item is reselected at its list
             // position plus one if it is still present; otherwise the placeholder is selected.
-            this.categoryBox.SelectedIndex = aa != null && this.categoryItems.Contains(aa) ? this.categoryItems.IndexOf(aa) + 1 : 0;
+            this.categoryBox.SelectedIndex = selected != null && this.categoryItems.Contains(selected) ? this.categoryItems.IndexOf(selected) + 1 : 0;
             this.categoryBox.Enabled = this.categoryItems.Count > 0;
-            if (ac != null && categoryItems.Count == 0)
+            if (source != null && categoryItems.Count == 0)
             {
                 this.errorLabel.ForeColor = System.Drawing.Color.DimGray;
-                this.errorLabel.Text = ac.Prefix + Strings.Bqc() + ac.Suffix + Strings.BqD() + ac.Tooltip + Strings.Lt();
+                this.errorLabel.Text = source.Prefix + Strings.Bqc() + source.Suffix + Strings.BqD() + source.Tooltip + Strings.Lt();
             }
         }
         finally
         {
-            this.isRefreshing = ab;
+            this.isRefreshing = wasRefreshing;
         }
     }
 
     /// <summary>Builds the option controls of the top panel.</summary>
-    private void BuildOptions(FlowLayoutPanel aa)
+    private void BuildOptions(FlowLayoutPanel panel)
     {
-        aa.Controls.Add(this.CreateCaption(Strings.Bqd(), true));
-        foreach (CatalogNode f in ProviderCatalog.Nodes) this.kindCombo.Items.Add(f);
+        panel.Controls.Add(this.CreateCaption(Strings.Bqd(), true));
+        foreach (CatalogNode node in ProviderCatalog.Nodes) this.kindCombo.Items.Add(node);
         // Throws if ProviderCatalog.Nodes is empty; the form needs at least one node.
         this.kindCombo.SelectedIndex = 0;
-        aa.Controls.Add(this.kindCombo);
+        panel.Controls.Add(this.kindCombo);
         // kindCombo's initial selection and this first fill both happen before their change
         // handlers are attached, so neither OnCategoryChanged nor OnSourceChanged fires during
         // construction.
         this.DescribeItem();
-        aa.Controls.Add(this.categoryBox);
+        panel.Controls.Add(this.categoryBox);
         kindCombo.SelectedIndexChanged += this.OnCategoryChanged;
-        aa.Controls.Add(this.formatCombo);
+        panel.Controls.Add(this.formatCombo);
         this.buttonRow.Controls.AddRange(new Control[] { this.scopeCombo, this.refreshButton });
-        aa.Controls.Add(this.buttonRow);
+        panel.Controls.Add(this.buttonRow);
 
-        FlowLayoutPanel ab, ac;
-        aa.Controls.Add(ab = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 2, 0, 0) });
-        ab.Controls.AddRange(new Control[] { this.hintLabel2, this.amountBox, this.extraLabel, this.extraBox });
+        FlowLayoutPanel sizeRow, levelRow;
+        panel.Controls.Add(sizeRow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 2, 0, 0) });
+        sizeRow.Controls.AddRange(new Control[] { this.hintLabel2, this.amountBox, this.extraLabel, this.extraBox });
 
-        aa.Controls.Add(ac = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) });
-        ac.Controls.AddRange(new Control[] { this.extraCaption, this.categoryBox2, this.levelBox });
+        panel.Controls.Add(levelRow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) });
+        levelRow.Controls.AddRange(new Control[] { this.extraCaption, this.categoryBox2, this.levelBox });
 
-        FlowLayoutPanel ad = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) };
-        FlowLayoutPanel ae;
+        FlowLayoutPanel countRow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) };
         {
-            var af = ad;
-            af.Controls.Add(new Label { Text = Strings.cX(), AutoSize = true, Margin = new Padding(0, 6, 4, 0) });
-            af.Controls.Add(this.countBox);
-            var ag = ae = new FlowLayoutPanel {
+            countRow.Controls.Add(new Label { Text = Strings.cX(), AutoSize = true, Margin = new Padding(0, 6, 4, 0) });
+            countRow.Controls.Add(this.countBox);
+            var sizeChecks = new FlowLayoutPanel {
                 AutoSize = true, WrapContents = true, MaximumSize = new System.Drawing.Size(340, 0), Margin = new Padding(0) };
-            foreach (string ah in ShapeBuilder2.SkidSizes)
+            foreach (string size in ShapeBuilder2.SkidSizes)
             {
-                var ai = new CheckBox {
-                    Text = ah == Strings.BqE() ? Strings.Bqe() : ah,
+                var checkBox = new CheckBox {
+                    Text = size == Strings.BqE() ? Strings.Bqe() : size,
                     Checked = true, AutoSize = true, Margin = new Padding(0, 0, 8, 0) };
-                if (ah == Strings.BqF())
-                    ai.Text = Strings.Bqf();
-                this.checkBoxesByKey[ah] = ai;
-                ai.CheckedChanged += this.OnSaveClick;
-                ag.Controls.Add(ai);
+                if (size == Strings.BqF())
+                    checkBox.Text = Strings.Bqf();
+                this.checkBoxesByKey[size] = checkBox;
+                checkBox.CheckedChanged += this.OnSaveClick;
+                sizeChecks.Controls.Add(checkBox);
             }
 
             this.countBox.ValueChanged += this.OnSortChanged;
-            this.optionsPanel.Controls.Add(af);
-            this.optionsPanel.Controls.Add(ag);
+            this.optionsPanel.Controls.Add(countRow);
+            this.optionsPanel.Controls.Add(sizeChecks);
 
             this.toolTip.SetToolTip(this.countBox, Strings.BqG());
             // The dictionary is keyed by the raw size string, not the display text. Both lookups
             // throw if SkidSizes lacks those keys.
             this.toolTip.SetToolTip(this.checkBoxesByKey[Strings.BqE()], Strings.Bqg());
             this.toolTip.SetToolTip(this.checkBoxesByKey[Strings.BqH()], Strings.Bqh());
-            aa.Controls.Add(this.optionsPanel);
+            panel.Controls.Add(this.optionsPanel);
             this.detailsPanel.Controls.AddRange(new Control[] { this.folderLabel, this.detailCombo });
-            aa.Controls.Add(this.detailsPanel);
-            aa.Controls.Add(this.noteCaption);
-            aa.Controls.Add(this.errorLabel);
+            panel.Controls.Add(this.detailsPanel);
+            panel.Controls.Add(this.noteCaption);
+            panel.Controls.Add(this.errorLabel);
         }
 
         this.toolTip.SetToolTip(this.formatCombo, Strings.BqI());
