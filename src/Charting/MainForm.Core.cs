@@ -125,10 +125,10 @@ internal sealed partial class MainForm {
         }
         // A current value that is not a default choice is inserted first so it stays selectable;
         // an empty value adds nothing.
-        if(!string.IsNullOrEmpty(option.ApiKey)&&!choices.Contains(option.ApiKey)){
-            modeCombo.Items.Insert(0,option.ApiKey);
+        if(!string.IsNullOrEmpty(option.ModelName)&&!choices.Contains(option.ModelName)){
+            modeCombo.Items.Insert(0,option.ModelName);
         }
-        modeCombo.Text=option.ApiKey;
+        modeCombo.Text=option.ModelName;
         descriptionLabel.Text=AssistantService.ResolveEndpoint(option.Provider);
         // The label is hidden when there is no endpoint text rather than left blank.
         descriptionLabel.Visible=descriptionLabel.Text.Length>0;

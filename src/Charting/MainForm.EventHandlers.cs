@@ -863,7 +863,7 @@ internal sealed partial class MainForm : Form
         {
             // errorMessage and warning are filled through out parameters, so callers read them
             // from this object after Execute returns. options must be set.
-            return QuoteMatcher.RequestQuote(this.scenario, this.snapshot, this.query, this.options.Provider, this.token, this.options.Model, this.options.Credential, this.cancel, out this.errorMessage, out this.warning, null);
+            return QuoteMatcher.RequestQuote(this.scenario, this.snapshot, this.query, this.options.Provider, this.token, this.options.ApiKey, this.options.BaseUrl, this.cancel, out this.errorMessage, out this.warning, null);
         }
     }
 

@@ -194,12 +194,12 @@ internal sealed partial class MainForm : Form
 
     private ChartSettings CurrentSettings() => definition;
 
-    private void SetDefinition(ChartSettings aa) => definition = aa;
+    private void SetDefinition(ChartSettings settings) => definition = settings;
 
     /// <summary>The choices of the footer check boxes when the definition was accepted; null before.</summary>
     public ReportOptions GetReportOptions() => reportOptions;
 
-    private void ApplyReportOptions(ReportOptions aa) => reportOptions = aa;
+    private void ApplyReportOptions(ReportOptions options) => reportOptions = options;
 
     /// <summary>A field caption; required fields are bold.</summary>
     private Label CreateCaption(string text, bool required) => new Label
@@ -232,7 +232,7 @@ internal sealed partial class MainForm : Form
         FamilyRecord record;
         try
         {
-            record = await Task.Run(() => AssistantService.RunAssistantRequest(session, option.Provider, modelName, option.Model, option.Credential, token));
+            record = await Task.Run(() => AssistantService.RunAssistantRequest(session, option.Provider, modelName, option.ApiKey, option.BaseUrl, token));
         }
         finally
         {

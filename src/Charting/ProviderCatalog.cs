@@ -33,14 +33,14 @@ namespace Charting
         /// Case-insensitive ordinal match on Key. Returns null when no node matches, and the first
         /// node when keys repeat.
         /// </summary>
-        public static CatalogNode? FindByKey(string aa)
+        public static CatalogNode? FindByKey(string key)
         {
-            return Nodes.FirstOrDefault(ab => string.Equals(ab.Key, aa, StringComparison.OrdinalIgnoreCase));
+            return Nodes.FirstOrDefault(node => string.Equals(node.Key, key, StringComparison.OrdinalIgnoreCase));
         }
 
-        public static CatalogNode? FindByOption(ComponentType? aa)
+        public static CatalogNode? FindByOption(ComponentType? type)
         {
-            if (aa != null) return FindByKey(aa.Unit);
+            if (type != null) return FindByKey(type.Unit);
             return null;
         }
 
@@ -50,7 +50,7 @@ namespace Charting
         /// </summary>
         public static string JoinLabels()
         {
-            return string.Join(Resources.Strings.KG(), Nodes.Select(aa => aa.Prefix + Resources.Strings.eg() + ((aa.GetMatchingChildren().Count > 0) ? string.Join(Resources.Strings.dr(), aa.GetMatchingChildren().Select(ab => ab.Identifier)) : (Resources.Strings.cNT() + aa.Suffix + (Resources.Strings.dt())))));
+            return string.Join(Resources.Strings.KG(), Nodes.Select(node => node.Prefix + Resources.Strings.eg() + ((node.GetMatchingChildren().Count > 0) ? string.Join(Resources.Strings.dr(), node.GetMatchingChildren().Select(type => type.Identifier)) : (Resources.Strings.cNT() + node.Suffix + (Resources.Strings.dt())))));
         }
     }
 
@@ -72,9 +72,9 @@ namespace Charting
         public Provedor Provider;
 
         public string DisplayName = Resources.Strings.q();
+        public string ModelName = Resources.Strings.q();
+        public string? BaseUrl;
         public string ApiKey = Resources.Strings.q();
-        public string? Credential;
-        public string Model = Resources.Strings.q();
         public string? Location;
 
         public override string ToString() { return DisplayName; }
@@ -85,7 +85,7 @@ namespace Charting
         /// Indexes AllModelNames by the enum's integer value, so every Provedor value must be a
         /// valid index there.
         /// </summary>
-        public static string BuildConfigPath(Provedor aa) { return Resources.Strings.Boh() + ProviderSettings.AllModelNames[(int)aa] + Resources.Strings.BoI() + ProviderSettings.AllModelNames[(int)aa] + Resources.Strings.Boi() + ProviderSettings.GetDisplayName(aa) + Resources.Strings.BoJ(); }
+        public static string BuildConfigPath(Provedor provider) { return Resources.Strings.Boh() + ProviderSettings.AllModelNames[(int)provider] + Resources.Strings.BoI() + ProviderSettings.AllModelNames[(int)provider] + Resources.Strings.Boi() + ProviderSettings.GetDisplayName(provider) + Resources.Strings.BoJ(); }
 
         /// <summary>
         /// Monta os itens do combo: fornecedores configurados, conexão local e escolha gravada.
@@ -93,30 +93,30 @@ namespace Charting
         /// </summary>
         public static List<ProviderOption> LoadOptions()
         {
-            // ac holds configured entries and becomes the result. list holds unconfigured ones,
+            // configured holds configured entries and becomes the result. list holds unconfigured ones,
             // which are appended last.
-            List<ProviderOption> ac = new List<ProviderOption>();
+            List<ProviderOption> configured = new List<ProviderOption>();
             List<ProviderOption> list = new List<ProviderOption>();
-            ProviderSettings2? d = null;
-            try { d = LoaderFactory?.Invoke(); } catch { }
+            ProviderSettings2? settings = null;
+            try { settings = LoaderFactory?.Invoke(); } catch { }
             foreach (Provedor provedor in ProviderSettings.ProviderOrder)
             {
                 // No override means unconfigured. Setting Location here also keeps the entry out
                 // of the saved-choice lookup below.
-                if (d == null || !d.HasProviderOverride(provedor))
+                if (settings == null || !settings.HasProviderOverride(provedor))
                 {
                     string? text2;
                     // Without settings, this falls back to the first supported model, or empty
                     // when there is none.
-                    if (d == null) text2 = ProviderSettings.GetSupportedModels(provedor).FirstOrDefault() ?? Resources.Strings.q();
-                    else text2 = d.GetProviderValue(provedor);
+                    if (settings == null) text2 = ProviderSettings.GetSupportedModels(provedor).FirstOrDefault() ?? Resources.Strings.q();
+                    else text2 = settings.GetProviderValue(provedor);
                     string text = AssistantService.NormalizeModel(provedor, text2);
                     list.Add(new ProviderOption
                     {
                         Provider = provedor,
                         DisplayName = ProviderSettings.AllModelNames[(int)provedor] + Resources.Strings.Boj(),
-                        ApiKey = text,
-                        Model = Resources.Strings.q(),
+                        ModelName = text,
+                        ApiKey = Resources.Strings.q(),
                         Location = BuildConfigPath(provedor)
                     });
                 }
@@ -125,17 +125,17 @@ namespace Charting
                     ProviderOption option = new ProviderOption();
                     option.Provider = provedor;
                     option.DisplayName = ProviderSettings.AllModelNames[(int)provedor];
-                    option.ApiKey = AssistantService.NormalizeModel(provedor, d.GetProviderValue(provedor));
-                    option.Model = d.GetProviderOverride(provedor);
+                    option.ModelName = AssistantService.NormalizeModel(provedor, settings.GetProviderValue(provedor));
+                    option.ApiKey = settings.GetProviderOverride(provedor);
                     // Only Azure builds an endpoint. When that returns null, the out text goes
                     // into Location, so this entry cannot be restored as the saved choice.
                     if (provedor == Provedor.Azure)
                     {
                         string? text2;
-                        option.Credential = ServiceUrls.BuildChatEndpoint(d.Language, option.ApiKey, d.Culture, out text2);
-                        if (option.Credential == null) option.Location = text2;
+                        option.BaseUrl = ServiceUrls.BuildChatEndpoint(settings.Language, option.ModelName, settings.Culture, out text2);
+                        if (option.BaseUrl == null) option.Location = text2;
                     }
-                    ac.Add(option);
+                    configured.Add(option);
                 }
             }
             // The local server comes after all configured providers and before the saved choice is
@@ -147,16 +147,16 @@ namespace Charting
                     ProviderSettings2 local = ProviderSettings2.Load(ProviderSettings2.GetSettingsPath());
                     string? arg;
                     // The entry is added only when validation returns null, and the out value then
-                    // becomes part of Credential.
+                    // becomes part of BaseUrl.
                     if (ServiceUrls.ValidateLocalUrl(local.Endpoint, out arg) == null)
                     {
-                        ac.Add(new ProviderOption
+                        configured.Add(new ProviderOption
                         {
                             Provider = Provedor.Ollama,
                             DisplayName = ProviderSettings.AllModelNames[4],
-                            ApiKey = local.GetProviderValue(Provedor.Ollama),
-                            Model = Resources.Strings.q(),
-                            Credential = arg + Resources.Strings.BoK()
+                            ModelName = local.GetProviderValue(Provedor.Ollama),
+                            ApiKey = Resources.Strings.q(),
+                            BaseUrl = arg + Resources.Strings.BoK()
                         });
                     }
                 }
@@ -167,44 +167,44 @@ namespace Charting
             {
                 if (File.Exists(ChoiceFile()))
                 {
-                    // Expected layout: a provider id on the first line, key text on the second,
+                    // Expected layout: a provider id on the first line, model name on the second,
                     // and an optional flag on the third.
                     string[] array = File.ReadAllText(ChoiceFile()).Split('\n');
                     if (array.Length >= 2 && int.TryParse(array[0].Trim(), out int providerId))
                     {
                         // Only entries without a Location qualify. If a provider id appears twice,
                         // the first match wins.
-                        ProviderOption? saved = ac.FirstOrDefault(o => (int)o.Provider == providerId && o.Location == null);
+                        ProviderOption? saved = configured.FirstOrDefault(o => (int)o.Provider == providerId && o.Location == null);
                         bool flag = array.Length >= 3 && array[2].Trim() == Resources.Strings.Bok();
                         string text3 = array[1].Trim();
                         if (saved != null)
                         {
-                            // The saved text replaces the key only if it is non-empty and is
+                            // The saved text replaces the model name only if it is non-empty and is
                             // either flagged or unchanged by normalization.
                             if (text3.Length > 0 && (flag || AssistantService.NormalizeModel(saved.Provider, text3) == text3))
-                                saved.ApiKey = text3;
-                            // The match moves to the top even when its key is kept.
-                            ac.Remove(saved);
-                            ac.Insert(0, saved);
+                                saved.ModelName = text3;
+                            // The match moves to the top even when its model name is kept.
+                            configured.Remove(saved);
+                            configured.Insert(0, saved);
                         }
                     }
                 }
             }
             catch { }
             // Unconfigured providers always come after the saved choice and the local server.
-            ac.AddRange(list);
-            return ac;
+            configured.AddRange(list);
+            return configured;
         }
 
         /// <summary>
         /// Any I/O failure is swallowed, and the choice is then simply not restored next time.
         /// </summary>
-        public static void SaveChoice(Provedor aa, string ab)
+        public static void SaveChoice(Provedor provider, string modelName)
         {
             try
             {
                 Directory.CreateDirectory(AssistantService.DefaultDataFolder);
-                File.WriteAllText(ChoiceFile(), ((int)aa).ToString(CultureInfo.InvariantCulture) + Resources.Strings.Lz() + ab + Resources.Strings.BoL());
+                File.WriteAllText(ChoiceFile(), ((int)provider).ToString(CultureInfo.InvariantCulture) + Resources.Strings.Lz() + modelName + Resources.Strings.BoL());
             }
             catch { }
         }

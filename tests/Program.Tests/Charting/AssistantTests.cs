@@ -205,8 +205,8 @@ namespace Program.Tests.Charting
 
                 Assert.Equal(Provedor.Anthropic, options[0].Provider);
                 Assert.Null(options[0].Location);
-                Assert.Equal("modelo", options[0].ApiKey);
-                Assert.Equal("chave", options[0].Model);
+                Assert.Equal("modelo", options[0].ModelName);
+                Assert.Equal("chave", options[0].ApiKey);
                 Assert.All(options.Skip(1), o => Assert.Equal(ProviderOption.BuildConfigPath(o.Provider), o.Location));
                 Assert.Equal(ProviderSettings.ProviderOrder.Length, options.Count);
             }

@@ -262,7 +262,7 @@ namespace Program.Tests.Charting
                 {
                     ComboBox providers = Get<ComboBox>(form, "groupPicker");
                     // The local server's entry, its chat address joined from the endpoint setting as the list joins it.
-                    providers.Items.Add(new ProviderOption { Provider = ALVARIX.Norralin.Assistente.Provedor.Ollama, DisplayName = "local", ApiKey = "modelo", Credential = server.BaseAddress + "/" + S.BoK() });
+                    providers.Items.Add(new ProviderOption { Provider = ALVARIX.Norralin.Assistente.Provedor.Ollama, DisplayName = "local", ModelName = "modelo", BaseUrl = server.BaseAddress + "/" + S.BoK() });
                     providers.SelectedIndex = providers.Items.Count - 1;
                     Assert.Equal("modelo", Get<ComboBox>(form, "modeCombo").Text);
                     // The server's reply is built from the prompt, so a prompt holding the answer's JSON gets it back.
