@@ -94,10 +94,10 @@ namespace Catalog
         /// project's lines are dropped and rewritten from Slots, using the same case-insensitive
         /// project match as Load.
         /// </summary>
-        private bool KeepLine(string aa)
+        private bool KeepLine(string line)
         {
-            return !aa.StartsWith(Strings.Kz()) && aa.Trim().Length > 0
-                && !string.Equals(aa.Split('\t')[0], ProjectName, StringComparison.OrdinalIgnoreCase);
+            return !line.StartsWith(Strings.Kz()) && line.Trim().Length > 0
+                && !string.Equals(line.Split('\t')[0], ProjectName, StringComparison.OrdinalIgnoreCase);
         }
 
         public static string FilePath
@@ -113,9 +113,9 @@ namespace Catalog
         /// A null value becomes Strings.q(). The first sequence replaced is the field separator
         /// Save uses, so a value cannot add fields to its line.
         /// </summary>
-        private static string Escape(string aa)
+        private static string Escape(string value)
         {
-            return (aa ?? Strings.q()).Replace(Strings.XV(), Strings.es()).Replace(Strings.LZ(), Strings.es()).Replace(Strings.Lz(), Strings.es());
+            return (value ?? Strings.q()).Replace(Strings.XV(), Strings.es()).Replace(Strings.LZ(), Strings.es()).Replace(Strings.Lz(), Strings.es());
         }
 
         /// <summary>
@@ -123,9 +123,9 @@ namespace Catalog
         /// identifiers are skipped. A later line for the same slot overwrites an earlier one. If
         /// reading fails, whatever was read so far is returned.
         /// </summary>
-        public static PointSelection Load(string aa)
+        public static PointSelection Load(string projectName)
         {
-            PointSelection result = new PointSelection { ProjectName = aa ?? Strings.q() };
+            PointSelection result = new PointSelection { ProjectName = projectName ?? Strings.q() };
             try
             {
                 if (!File.Exists(FilePath))
@@ -231,19 +231,19 @@ namespace Catalog
 
         public const string SafetyMarginHint = "Margem de segurança: considerar todos os tês como saída lateral (e reduções pelo maior diâmetro). Mesma opção da janela de entrada; vale no próximo Recalcular.";
 
-        public static string FormatPointCountMessage(int aa, IList<string> ab)
+        public static string FormatPointCountMessage(int count, IList<string> viewNames)
         {
-            if (aa <= 0)
+            if (count <= 0)
             {
                 return Strings.BCT();
             }
             // The name list is appended only when it has at least one entry.
-            return Strings.BCt() + aa.ToString() + Strings.arZ() + ((ab != null && ab.Count > 0) ? Strings.fa() + string.Join(Strings.dr(), ab) : Strings.q()) + Strings.F();
+            return Strings.BCt() + count.ToString() + Strings.arZ() + ((viewNames != null && viewNames.Count > 0) ? Strings.fa() + string.Join(Strings.dr(), viewNames) : Strings.q()) + Strings.F();
         }
 
-        public static string FormatNamedCount(string aa, int ab)
+        public static string FormatNamedCount(string name, int count)
         {
-            return Strings.BCU() + aa + Strings.BCu() + ab.ToString() + Strings.BCV();
+            return Strings.BCU() + name + Strings.BCu() + count.ToString() + Strings.BCV();
         }
 
         /// <summary>
@@ -287,9 +287,9 @@ namespace Catalog
         /// Matching is case-insensitive against three known names, which rank 0 to 2. Null and
         /// every other name rank 3, which keeps them after the known ones when ordering.
         /// </summary>
-        public static int GetCategoryRank(string aa)
+        public static int GetCategoryRank(string name)
         {
-            string text = (aa ?? Strings.q()).ToUpperInvariant();
+            string text = (name ?? Strings.q()).ToUpperInvariant();
             if (text == Strings.Ij())
             {
                 return 0;
@@ -305,13 +305,13 @@ namespace Catalog
         /// Trimming happens before Distinct, so " A" and "A" merge, but "a" and "A" stay separate.
         /// The sort order depends on the current culture.
         /// </summary>
-        public static List<string> DistinctSortedNames(IEnumerable<string> aa)
+        public static List<string> DistinctSortedNames(IEnumerable<string> names)
         {
-            return (aa ?? Enumerable.Empty<string>())
-                .Where(mm => !string.IsNullOrWhiteSpace(mm))
-                .Select(mm => mm.Trim())
+            return (names ?? Enumerable.Empty<string>())
+                .Where(name => !string.IsNullOrWhiteSpace(name))
+                .Select(name => name.Trim())
                 .Distinct()
-                .OrderBy(nn => nn, StringComparer.CurrentCulture)
+                .OrderBy(name => name, StringComparer.CurrentCulture)
                 .ToList();
         }
 
@@ -330,16 +330,16 @@ namespace Catalog
         /// <summary>
         /// Everything ranked 3 falls into one group, labelled with the first such name encountered.
         /// </summary>
-        public static List<(int status, string rotulo)> GroupByKind(IEnumerable<string> aa)
+        public static List<(int status, string rotulo)> GroupByKind(IEnumerable<string> names)
         {
-            return (from gp in (aa ?? Enumerable.Empty<string>()).GroupBy(GetCategoryRank)
-                    orderby gp.Key
-                    select (gp.Key, gp.Key == 0 ? Strings.Ij() : ((gp.Key == 1) ? Strings.akw() : ((gp.Key == 2) ? Strings.akx() : gp.First())))).ToList();
+            return (from sameRank in (names ?? Enumerable.Empty<string>()).GroupBy(GetCategoryRank)
+                    orderby sameRank.Key
+                    select (sameRank.Key, sameRank.Key == 0 ? Strings.Ij() : ((sameRank.Key == 1) ? Strings.akw() : ((sameRank.Key == 2) ? Strings.akx() : sameRank.First())))).ToList();
         }
 
-        public static string GetLocalizedName(string aa, IEnumerable<string> ab = null)
+        public static string GetLocalizedName(string name, IEnumerable<string> ab = null)
         {
-            string text = (aa ?? Strings.q()).ToUpperInvariant();
+            string text = (name ?? Strings.q()).ToUpperInvariant();
             if (text == Strings.Ij())
             {
                 return Strings.Bcd();
@@ -352,18 +352,18 @@ namespace Catalog
             {
                 return Strings.Bce();
             }
-            return string.IsNullOrEmpty(aa) ? Strings.YI() : aa;
+            return string.IsNullOrEmpty(name) ? Strings.YI() : name;
         }
 
-        public static string FormatWarningList(IEnumerable<string> aa)
+        public static string FormatWarningList(IEnumerable<string> names)
         {
-            List<string> list = DistinctSortedNames(aa);
+            List<string> list = DistinctSortedNames(names);
             return Strings.BcF() + ((list.Count > 0) ? (Strings.Bcf() + string.Join(Strings.dr(), list)) : Strings.q());
         }
 
-        public static string Bracket(string aa)
+        public static string Bracket(string text)
         {
-            return Strings.BcG() + aa + Strings.Bcg();
+            return Strings.BcG() + text + Strings.Bcg();
         }
 
         public static string FormatRange(double aa, double ab)
@@ -400,13 +400,13 @@ namespace Catalog
             return Strings.BcM() + (aa ?? Strings.pw()) + Strings.Bcm() + (ab ? Strings.BcN() : Strings.q()) + Strings.Bcn();
         }
 
-        public static string FormatOptional(string aa)
+        public static string FormatOptional(string text)
         {
-            if (string.IsNullOrEmpty(aa))
+            if (string.IsNullOrEmpty(text))
             {
                 return Strings.q();
             }
-            return Strings.BcO() + aa + Strings.Bco();
+            return Strings.BcO() + text + Strings.Bco();
         }
 
         public static string FormatPluralCounts(int aa, int ab)
@@ -451,13 +451,13 @@ namespace Catalog
         /// the text after its first three characters parses as a long. Region is always the last
         /// field, so with exactly three fields it equals the raw code/name field.
         /// </summary>
-        public static RecordHeader ParseEntry(string aa, string ab)
+        public static RecordHeader ParseEntry(string note, string location)
         {
-            if (string.IsNullOrWhiteSpace(aa))
+            if (string.IsNullOrWhiteSpace(note))
             {
                 return null;
             }
-            string[] array = aa.Split(new string[1] { Strings.Jy() }, StringSplitOptions.None);
+            string[] array = note.Split(new string[1] { Strings.Jy() }, StringSplitOptions.None);
             if (array.Length < 3 || !array[0].StartsWith(Strings.sk(), StringComparison.Ordinal))
             {
                 return null;
@@ -495,7 +495,7 @@ namespace Catalog
                 Code = text,
                 Name = text2,
                 Owner = text3,
-                Location = ab,
+                Location = location,
                 Region = text4,
                 Kind = ((array.Length > 1) ? array[1].Trim() : Strings.Ke())
             };
@@ -546,9 +546,9 @@ namespace Catalog
         /// The name is upper-cased and each keyword is searched as a substring, so keywords only
         /// match if stored in upper case.
         /// </summary>
-        public static bool IsNonPotableSystem(string aa)
+        public static bool IsNonPotableSystem(string systemName)
         {
-            string upper = (aa ?? Strings.q()).ToUpperInvariant();
+            string upper = (systemName ?? Strings.q()).ToUpperInvariant();
             return NonPotableKeywords.Any(m => upper.Contains(m));
         }
 
@@ -558,14 +558,14 @@ namespace Catalog
         /// dead end.
         /// </summary>
         public static HashSet<long> CollectConnected(
-            IEnumerable<long> aa, Func<long, IEnumerable<KeyValuePair<long, string>>> ab, int ac, out bool ad)
+            IEnumerable<long> seeds, Func<long, IEnumerable<KeyValuePair<long, string>>> getNeighbours, int limit, out bool truncated)
         {
-            ad = false;
+            truncated = false;
             HashSet<long> hashSet = new HashSet<long>();
             Queue<long> queue = new Queue<long>();
-            foreach (long item in aa ?? Enumerable.Empty<long>())
+            foreach (long item in seeds ?? Enumerable.Empty<long>())
             {
-                // Seeds are added without checking ac, so the result can exceed ac when there are
+                // Seeds are added without checking limit, so the result can exceed limit when there are
                 // more seeds than that.
                 if (item != 0L && hashSet.Add(item))
                 {
@@ -578,7 +578,7 @@ namespace Catalog
                 IEnumerable<KeyValuePair<long, string>> enumerable;
                 try
                 {
-                    enumerable = ab(id);
+                    enumerable = getNeighbours(id);
                 }
                 catch
                 {
@@ -592,12 +592,12 @@ namespace Catalog
                 {
                     if (kv.Key != 0L && kv.Key != id && !IsNonPotableSystem(kv.Value) && !hashSet.Contains(kv.Key))
                     {
-                        // The check runs only when a new neighbour appears. With ac = 100 and 100
-                        // ids held, the next new id stops the walk with ad = true and returns the
-                        // partial set. Reaching exactly 100 with nothing new leaves ad false.
-                        if (hashSet.Count >= ac)
+                        // The check runs only when a new neighbour appears. With limit = 100 and 100
+                        // ids held, the next new id stops the walk with truncated = true and returns the
+                        // partial set. Reaching exactly 100 with nothing new leaves truncated false.
+                        if (hashSet.Count >= limit)
                         {
-                            ad = true;
+                            truncated = true;
                             return hashSet;
                         }
                         hashSet.Add(kv.Key);
@@ -616,23 +616,23 @@ namespace Catalog
         }
 
         /// <summary>
-        /// Grows aa in place. Each id adds the single id from ab (0 means none) and the ids from
-        /// ac. New ids are followed again until nothing new appears, with no size limit. The return
+        /// Grows ids in place. Each id adds the single id from getLinkedId (0 means none) and the ids from
+        /// getLinkedIds. New ids are followed again until nothing new appears, with no size limit. The return
         /// value is the number of ids added.
         /// </summary>
-        public static int ExpandSet(HashSet<long> aa, Func<long, long> ab, Func<long, IEnumerable<long>> ac)
+        public static int ExpandSet(HashSet<long> ids, Func<long, long> getLinkedId, Func<long, IEnumerable<long>> getLinkedIds)
         {
-            int count = aa.Count;
-            Queue<long> queue = new Queue<long>(aa);
+            int count = ids.Count;
+            Queue<long> queue = new Queue<long>(ids);
             while (queue.Count > 0)
             {
                 long id = queue.Dequeue();
                 List<long> list = new List<long>();
-                // Each lookup is guarded on its own, so a throwing ab still lets ac contribute for
+                // Each lookup is guarded on its own, so a throwing getLinkedId still lets getLinkedIds contribute for
                 // the same id.
                 try
                 {
-                    long item = ab(id);
+                    long item = getLinkedId(id);
                     if (item != 0L)
                     {
                         list.Add(item);
@@ -643,7 +643,7 @@ namespace Catalog
                 }
                 try
                 {
-                    IEnumerable<long> enumerable = ac(id);
+                    IEnumerable<long> enumerable = getLinkedIds(id);
                     if (enumerable != null)
                     {
                         list.AddRange(enumerable);
@@ -654,13 +654,13 @@ namespace Catalog
                 }
                 foreach (long item2 in list)
                 {
-                    if (item2 != 0L && aa.Add(item2))
+                    if (item2 != 0L && ids.Add(item2))
                     {
                         queue.Enqueue(item2);
                     }
                 }
             }
-            return aa.Count - count;
+            return ids.Count - count;
         }
     }
 }

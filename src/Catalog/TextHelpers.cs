@@ -147,7 +147,7 @@ public static class TextHelpers
         public CatalogEntry Entry => Row.Entry;
     }
 
-    public static string ComposeKey(string aa, bool ab) => Strings.BDA() + aa + (ab ? Strings.BDa() : Strings.q());
+    public static string ComposeKey(string name, bool withSuffix) => Strings.BDA() + name + (withSuffix ? Strings.BDa() : Strings.q());
 
     public static ClassificationOption FindClassification(string key) => SystemClassifications.FirstOrDefault(option => option.Key == key);
     /// <summary>
