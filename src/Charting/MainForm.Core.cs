@@ -23,14 +23,14 @@ internal sealed partial class MainForm {
         // CellValueChanged fires for check box and combo cells only once the edit is committed,
         // which the grid otherwise does only when the cell loses focus, so the dirty-state handler
         // is wired next to it.
-        primaryGrid.CellValueChanged += OnItemsCellClick;
-        primaryGrid.CurrentCellDirtyStateChanged += OnItemsCurrentCellDirty;
+        primaryGrid.CellValueChanged += OnPrimaryCellValueChanged;
+        primaryGrid.CurrentCellDirtyStateChanged += OnPrimaryCurrentCellDirty;
         // A combo cell whose value is missing from its column's Items raises DataError when drawn,
         // which can happen after the sub-selector list is rebuilt in ShowDefinition.
         primaryGrid.DataError += DelegateCache.Instance.SuppressDataError;
         primaryGrid.SelectionChanged += OnChartInvalidate;
-        primaryGrid.CellMouseDown += OnItemsMouseDown;
-        primaryGrid.KeyDown += OnKeyDown;
+        primaryGrid.CellMouseDown += OnPrimaryCellMouseDown;
+        primaryGrid.KeyDown += OnPrimaryKeyDown;
         // Handlers on one event run in subscription order, so the repaint runs before
         // OnTabChanged.
         tabs.SelectedIndexChanged += OnChartRepaint;
@@ -77,13 +77,13 @@ internal sealed partial class MainForm {
             DefaultCellStyle = new DataGridViewCellStyle { ForeColor = Color.FromArgb(30, 80, 140) }
         });
 
-        secondaryGrid.CellValueChanged += OnDetailCellClick;
+        secondaryGrid.CellValueChanged += OnSecondaryCellValueChanged;
         secondaryGrid.EnableHeadersVisualStyles = false;
         // DisplayIndex only moves where these two columns are drawn, not their position in
         // Columns; columns are reached by Name elsewhere in this file.
         secondaryGrid.Columns[Resources.Strings.Zc()]!.DisplayIndex = 2;
         secondaryGrid.Columns[Resources.Strings.BPL()]!.DisplayIndex = 3;
-        secondaryGrid.CurrentCellDirtyStateChanged += OnDetailCurrentCellDirty;
+        secondaryGrid.CurrentCellDirtyStateChanged += OnSecondaryCurrentCellDirty;
         secondaryGrid.DataError += DelegateCache.Instance.SuppressDataErrorTwo;
         tertiaryGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = Resources.Strings.akK(), HeaderText = Resources.Strings.Mw(), Width = 170 });
         DataGridViewComboBoxColumn gradiosCombo = new DataGridViewComboBoxColumn {
@@ -113,8 +113,8 @@ internal sealed partial class MainForm {
         // This is the first column shown, so freezing it keeps only this column in view during
         // horizontal scrolling.
         tertiaryGrid.Columns[Resources.Strings.akK()]!.Frozen = true;
-        tertiaryGrid.CellValueChanged += OnSideCellClick;
-        tertiaryGrid.CurrentCellDirtyStateChanged += OnSideCurrentCellDirty;
+        tertiaryGrid.CellValueChanged += OnTertiaryCellValueChanged;
+        tertiaryGrid.CurrentCellDirtyStateChanged += OnTertiaryCurrentCellDirty;
         tertiaryGrid.DataError += DelegateCache.Instance.SuppressDataErrorThree;
     }
     private void RefreshValueChoices(ProviderOption option) {

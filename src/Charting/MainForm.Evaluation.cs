@@ -191,7 +191,7 @@ namespace Charting
                 Width = 150,
                 ReadOnly = true,
             });
-            dataGrid.CellValueChanged += OnRowClick;
+            dataGrid.CellValueChanged += OnDataCellValueChanged;
             dataGrid.DataError += DelegateCache.Instance.SuppressDataErrorFour;
 
             layout.Controls.Add(dataGrid, 0, 1);
@@ -688,7 +688,7 @@ namespace Charting
                 CatalogNode node = ProviderCatalog.FindByOption(type);
                 if (node != null)
                     kindCombo.SelectedItem = node;
-                DescribeItem(type);
+                FillCategoryBox(type);
                 amountBox.Text = amount.HasValue ? amount.Value.ToString(Strings.KP(), invariantCulture) : Strings.q();
             }
             finally

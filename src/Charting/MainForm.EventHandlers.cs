@@ -274,7 +274,7 @@ internal sealed partial class MainForm : Form
         UpdateStatusLabel();
     }
 
-    private void OnPanelRefresh(object sender, EventArgs e)
+    private void OnFormActivated(object sender, EventArgs e)
     {
         UpdateStatusLabel();
     }
@@ -301,12 +301,12 @@ internal sealed partial class MainForm : Form
         loadTimer.Stop();
     }
 
-    private void OnRefreshClick(object sender, EventArgs e)
+    private void OnProgressTick(object sender, EventArgs e)
     {
         this.UpdateProgress();
     }
 
-    private void OnItemsCellClick(object sender, DataGridViewCellEventArgs e)
+    private void OnPrimaryCellValueChanged(object sender, DataGridViewCellEventArgs e)
     {
         // A row index of -1 is the header row, which is ignored.
         if (!suppressEvents && e.RowIndex >= 0)
@@ -315,7 +315,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnItemsCurrentCellDirty(object sender, EventArgs e)
+    private void OnPrimaryCurrentCellDirty(object sender, EventArgs e)
     {
         // A checkbox edit reaches the cell value only on commit. Committing while the cell is
         // dirty makes the value change take effect immediately instead of when the cell loses
@@ -331,12 +331,12 @@ internal sealed partial class MainForm : Form
         chartPanel.Invalidate();
     }
 
-    private void OnItemsMouseDown(object sender, DataGridViewCellMouseEventArgs e)
+    private void OnPrimaryCellMouseDown(object sender, DataGridViewCellMouseEventArgs e)
     {
         editPending = true;
     }
 
-    private void OnKeyDown(object sender, KeyEventArgs e)
+    private void OnPrimaryKeyDown(object sender, KeyEventArgs e)
     {
         editPending = true;
     }
@@ -355,7 +355,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnDetailCellClick(object sender, DataGridViewCellEventArgs e)
+    private void OnSecondaryCellValueChanged(object sender, DataGridViewCellEventArgs e)
     {
         if (!suppressEvents && e.RowIndex >= 0)
         {
@@ -363,7 +363,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnDetailCurrentCellDirty(object sender, EventArgs e)
+    private void OnSecondaryCurrentCellDirty(object sender, EventArgs e)
     {
         // Combo box cells are committed as well, so a chosen entry applies without leaving the
         // cell.
@@ -373,7 +373,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnSideCellClick(object sender, DataGridViewCellEventArgs e)
+    private void OnTertiaryCellValueChanged(object sender, DataGridViewCellEventArgs e)
     {
         if (!suppressEvents && e.RowIndex >= 0)
         {
@@ -381,7 +381,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnSideCurrentCellDirty(object sender, EventArgs e)
+    private void OnTertiaryCurrentCellDirty(object sender, EventArgs e)
     {
         if (tertiaryGrid.IsCurrentCellDirty && (tertiaryGrid.CurrentCell is DataGridViewCheckBoxCell || tertiaryGrid.CurrentCell is DataGridViewComboBoxCell))
         {
@@ -389,7 +389,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnDetailSelectionChanged(object sender, EventArgs e)
+    private void OnHideSelectedClick(object sender, EventArgs e)
     {
         SeriesConfig target = (secondaryGrid.CurrentRow?.Tag) as SeriesConfig;
         if (target != null)
@@ -399,47 +399,47 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnShowAllClick(object sender, EventArgs e)
+    private void OnHideAllClick(object sender, EventArgs e)
     {
         this.ApplyIssueFlags((SeriesConfig row) => true, false);
         statusLabel2.Text = Resources.Strings.BRM();
     }
 
-    private void OnShowSelectedClick(object sender, EventArgs e)
+    private void OnShowAllClick(object sender, EventArgs e)
     {
         this.ApplyIssueFlags((SeriesConfig row) => true, true);
+    }
+
+    private void OnKindChanged(object sender, EventArgs e)
+    {
+        if (!isRefreshing)
+        {
+            this.FillCategoryBox();
+            RebuildControls();
+            RefreshView(true);
+        }
+    }
+
+    private void OnSizeCheckChanged(object sender, EventArgs e)
+    {
+        OnLevelChanged();
+    }
+
+    private void OnCountChanged(object sender, EventArgs e)
+    {
+        OnLevelChanged();
     }
 
     private void OnCategoryChanged(object sender, EventArgs e)
     {
         if (!isRefreshing)
         {
-            this.DescribeItem();
             RebuildControls();
             RefreshView(true);
         }
     }
 
-    private void OnSaveClick(object sender, EventArgs e)
-    {
-        OnLevelChanged();
-    }
-
-    private void OnSortChanged(object sender, EventArgs e)
-    {
-        OnLevelChanged();
-    }
-
-    private void OnSourceChanged(object sender, EventArgs e)
-    {
-        if (!isRefreshing)
-        {
-            RebuildControls();
-            RefreshView(true);
-        }
-    }
-
-    private void OnCheckChanged(object sender, EventArgs e)
+    private void OnCategory2Changed(object sender, EventArgs e)
     {
         if (!isRefreshing)
         {
@@ -447,7 +447,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnOptionChanged(object sender, EventArgs e)
+    private void OnLevelSelected(object sender, EventArgs e)
     {
         if (!isRefreshing)
         {
@@ -455,7 +455,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnPanelSelected(object sender, EventArgs e)
+    private void OnFormatChanged(object sender, EventArgs e)
     {
         if (!isRefreshing)
         {
@@ -464,7 +464,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnDetailToggle(object sender, EventArgs e)
+    private void OnScopeChanged(object sender, EventArgs e)
     {
         if (!isRefreshing)
         {
@@ -477,7 +477,7 @@ internal sealed partial class MainForm : Form
         OpenEditor();
     }
 
-    private void OnFlagChanged(object sender, EventArgs e)
+    private void OnExtraTextChanged(object sender, EventArgs e)
     {
         if (!isRefreshing)
         {
@@ -485,7 +485,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnResetClick(object sender, EventArgs e)
+    private void OnAmountTextChanged(object sender, EventArgs e)
     {
         if (!isRefreshing)
         {
@@ -495,7 +495,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void NumberParser(object sender, EventArgs e)
+    private void OnDetailTextChanged(object sender, EventArgs e)
     {
         if (!isRefreshing)
         {
@@ -510,7 +510,7 @@ internal sealed partial class MainForm : Form
         return global::System.Windows.Forms.TextRenderer.MeasureText(text, levelBox.Font).Width + 26;
     }
 
-    private void OnRowClick(object sender, DataGridViewCellEventArgs e)
+    private void OnDataCellValueChanged(object sender, DataGridViewCellEventArgs e)
     {
         if (!isRefreshing && e.RowIndex >= 0)
         {

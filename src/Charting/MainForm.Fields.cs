@@ -156,7 +156,7 @@ internal sealed partial class MainForm : Form
         groupPicker.SelectedIndexChanged += OnGroupChanged;
         // The first configured provider is preselected; with none, the first entry.
         groupPicker.SelectedItem = options.FirstOrDefault(DelegateCache.Instance.IsUnassigned) ?? options.FirstOrDefault();
-        this.Activated += OnPanelRefresh;
+        this.Activated += OnFormActivated;
         var providerRow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
         providerRow.Controls.AddRange(new Control[] { groupPicker, modeCombo });
         var queryRow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) };
@@ -181,7 +181,7 @@ internal sealed partial class MainForm : Form
         this.Controls.Add(split);
 
         refreshTimer.Tick += OnReloadTick;
-        loadTimer.Tick += OnRefreshClick;
+        loadTimer.Tick += OnProgressTick;
         this.FormClosing += OnFormClosing;
         // The options are built when the form loads, and the given layer or name is applied
         // right after them.

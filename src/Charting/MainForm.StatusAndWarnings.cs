@@ -377,13 +377,13 @@ internal sealed partial class MainForm : Form
         table.Controls.Add(this.secondaryGrid, 0, 1);
 
         var buttonPanel = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
-        var selectionButton = new Button { Text = Strings.BqA(), AutoSize = true };
-        selectionButton.Click += this.OnDetailSelectionChanged;
-        var showAllButton = new Button { Text = Strings.Bqa(), AutoSize = true };
+        var hideSelectedButton = new Button { Text = Strings.BqA(), AutoSize = true };
+        hideSelectedButton.Click += this.OnHideSelectedClick;
+        var hideAllButton = new Button { Text = Strings.Bqa(), AutoSize = true };
+        hideAllButton.Click += this.OnHideAllClick;
+        var showAllButton = new Button { Text = Strings.BqB(), AutoSize = true };
         showAllButton.Click += this.OnShowAllClick;
-        var showSelectedButton = new Button { Text = Strings.BqB(), AutoSize = true };
-        showSelectedButton.Click += this.OnShowSelectedClick;
-        buttonPanel.Controls.AddRange(new Control[] { selectionButton, showAllButton, showSelectedButton });
+        buttonPanel.Controls.AddRange(new Control[] { hideSelectedButton, hideAllButton, showAllButton });
 
         table.Controls.Add(buttonPanel, 0, 2);
         return table;
@@ -430,7 +430,7 @@ internal sealed partial class MainForm : Form
 
     public bool IsFlagged() => this.includeFlag;
 
-    private void DescribeItem(ComponentType selected = null)
+    private void FillCategoryBox(ComponentType selected = null)
     {
         // The previous value is restored instead of false, so a caller that had already set
         // isRefreshing keeps it set after this returns.
@@ -470,11 +470,11 @@ internal sealed partial class MainForm : Form
         this.kindCombo.SelectedIndex = 0;
         panel.Controls.Add(this.kindCombo);
         // kindCombo's initial selection and this first fill both happen before their change
-        // handlers are attached, so neither OnCategoryChanged nor OnSourceChanged fires during
+        // handlers are attached, so neither OnKindChanged nor OnCategoryChanged fires during
         // construction.
-        this.DescribeItem();
+        this.FillCategoryBox();
         panel.Controls.Add(this.categoryBox);
-        kindCombo.SelectedIndexChanged += this.OnCategoryChanged;
+        kindCombo.SelectedIndexChanged += this.OnKindChanged;
         panel.Controls.Add(this.formatCombo);
         this.buttonRow.Controls.AddRange(new Control[] { this.scopeCombo, this.refreshButton });
         panel.Controls.Add(this.buttonRow);
@@ -500,11 +500,11 @@ internal sealed partial class MainForm : Form
                 if (size == Strings.BqF())
                     checkBox.Text = Strings.Bqf();
                 this.checkBoxesByKey[size] = checkBox;
-                checkBox.CheckedChanged += this.OnSaveClick;
+                checkBox.CheckedChanged += this.OnSizeCheckChanged;
                 sizeChecks.Controls.Add(checkBox);
             }
 
-            this.countBox.ValueChanged += this.OnSortChanged;
+            this.countBox.ValueChanged += this.OnCountChanged;
             this.optionsPanel.Controls.Add(countRow);
             this.optionsPanel.Controls.Add(sizeChecks);
 
@@ -525,17 +525,17 @@ internal sealed partial class MainForm : Form
         this.toolTip.SetToolTip(this.amountBox, Strings.BqJ());
         this.toolTip.SetToolTip(this.detailCombo, Strings.Bqj());
 
-        this.categoryBox.SelectedIndexChanged += this.OnSourceChanged;
-        this.categoryBox2.SelectedIndexChanged += this.OnCheckChanged;
-        this.levelBox.SelectedIndexChanged += this.OnOptionChanged;
-        this.formatCombo.SelectedIndexChanged += this.OnPanelSelected;
-        this.scopeCombo.SelectedIndexChanged += this.OnDetailToggle;
+        this.categoryBox.SelectedIndexChanged += this.OnCategoryChanged;
+        this.categoryBox2.SelectedIndexChanged += this.OnCategory2Changed;
+        this.levelBox.SelectedIndexChanged += this.OnLevelSelected;
+        this.formatCombo.SelectedIndexChanged += this.OnFormatChanged;
+        this.scopeCombo.SelectedIndexChanged += this.OnScopeChanged;
         this.refreshButton.Click += this.OnOpenEditorClick;
         this.toolTip.SetToolTip(this.scopeCombo, Strings.BqK());
         this.toolTip.SetToolTip(this.refreshButton, Strings.Bqk());
-        this.extraBox.TextChanged += this.OnFlagChanged;
-        this.amountBox.TextChanged += this.OnResetClick;
-        this.detailCombo.TextChanged += this.NumberParser;
+        this.extraBox.TextChanged += this.OnExtraTextChanged;
+        this.amountBox.TextChanged += this.OnAmountTextChanged;
+        this.detailCombo.TextChanged += this.OnDetailTextChanged;
         this.RebuildControls();
     }
 }
