@@ -118,23 +118,23 @@ internal sealed partial class MainForm {
         tertiaryGrid.DataError += DelegateCache.Instance.SuppressDataErrorThree;
     }
     private void RefreshValueChoices(ProviderOption option) {
-        modeCombo.Items.Clear();
+        modelCombo.Items.Clear();
         string [] choices=AssistantService.DefaultModelList(option.Provider);
         foreach(string choice in choices){
-            modeCombo.Items.Add(choice);
+            modelCombo.Items.Add(choice);
         }
         // A current value that is not a default choice is inserted first so it stays selectable;
         // an empty value adds nothing.
         if(!string.IsNullOrEmpty(option.ModelName)&&!choices.Contains(option.ModelName)){
-            modeCombo.Items.Insert(0,option.ModelName);
+            modelCombo.Items.Insert(0,option.ModelName);
         }
-        modeCombo.Text=option.ModelName;
+        modelCombo.Text=option.ModelName;
         descriptionLabel.Text=AssistantService.ResolveEndpoint(option.Provider);
         // The label is hidden when there is no endpoint text rather than left blank.
         descriptionLabel.Visible=descriptionLabel.Text.Length>0;
     }
     private void UpdateStatusLabel() {
-        if(!(groupPicker.SelectedItem is ProviderOption option)){
+        if(!(providerCombo.SelectedItem is ProviderOption option)){
             return;
         }
         // A non-null Location is shown as the status text in red; null puts Resources.Strings.q()

@@ -20,15 +20,15 @@ namespace Charting
                 ComponentType type = GetSelectedCategory();
                 categoryBox2.Items.Clear();
                 formatCombo.Items.Clear();
-                excludedNames.Clear();
+                formatKeys.Clear();
                 if (type != null)
                 {
                     categoryBox2.Items.AddRange(type.EmptyOptions);
                     foreach (string key in type.DefaultKeys)
                     {
                         // The keys and display names are filled in the same order, so combo index
-                        // i maps to excludedNames[i]. GetSelectedKey depends on this.
-                        excludedNames.Add(key);
+                        // i maps to formatKeys[i]. GetSelectedKey depends on this.
+                        formatKeys.Add(key);
                         formatCombo.Items.Add(type.GetDisplayName(key));
                     }
                 }
@@ -89,9 +89,9 @@ namespace Charting
         {
             // With no selection or an index outside the key list, it returns the yx sentinel that
             // RefreshView and UpdateAdvancedVisibility test for.
-            if (formatCombo.SelectedIndex < 0 || formatCombo.SelectedIndex >= excludedNames.Count)
+            if (formatCombo.SelectedIndex < 0 || formatCombo.SelectedIndex >= formatKeys.Count)
                 return Strings.yx();
-            return excludedNames[formatCombo.SelectedIndex];
+            return formatKeys[formatCombo.SelectedIndex];
         }
 
         private void RebuildValueOptions()
@@ -710,7 +710,7 @@ namespace Charting
                     // with a band label.
                     categoryLocked = true;
                 }
-                int formatIndex = format != null ? excludedNames.IndexOf(format) : -1;
+                int formatIndex = format != null ? formatKeys.IndexOf(format) : -1;
                 if (formatIndex >= 0)
                 {
                     formatCombo.SelectedIndex = formatIndex;

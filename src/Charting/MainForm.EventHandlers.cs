@@ -265,9 +265,9 @@ internal sealed partial class MainForm : Form
         return group;
     }
 
-    private void OnGroupChanged(object sender, EventArgs e)
+    private void OnProviderChanged(object sender, EventArgs e)
     {
-        if (groupPicker.SelectedItem is ProviderOption option)
+        if (providerCombo.SelectedItem is ProviderOption option)
         {
             RefreshValueChoices(option);
         }
@@ -847,7 +847,7 @@ internal sealed partial class MainForm : Form
 
         public ProviderOption options;
 
-        public string token;
+        public string modelName;
 
         public CancellationToken cancel;
 
@@ -863,7 +863,7 @@ internal sealed partial class MainForm : Form
         {
             // errorMessage and warning are filled through out parameters, so callers read them
             // from this object after Execute returns. options must be set.
-            return QuoteMatcher.RequestQuote(this.scenario, this.snapshot, this.query, this.options.Provider, this.token, this.options.ApiKey, this.options.BaseUrl, this.cancel, out this.errorMessage, out this.warning, null);
+            return QuoteMatcher.RequestQuote(this.scenario, this.snapshot, this.query, this.options.Provider, this.modelName, this.options.ApiKey, this.options.BaseUrl, this.cancel, out this.errorMessage, out this.warning, null);
         }
     }
 

@@ -68,8 +68,8 @@ internal sealed partial class MainForm : Form
     private readonly Label errorLabel = new Label { AutoSize = true, MaximumSize = new Size(340, 0) };
 
     // Assistant: provider, lookup and generation, progress.
-    private readonly ComboBox groupPicker = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
-    private readonly ComboBox modeCombo = new ComboBox { Width = 170 };
+    private readonly ComboBox providerCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
+    private readonly ComboBox modelCombo = new ComboBox { Width = 170 };
     private readonly Label descriptionLabel = new Label { AutoSize = true, MaximumSize = new Size(340, 0), ForeColor = Color.DimGray };
     private readonly Label statusLabel = new Label { AutoSize = true, MaximumSize = new Size(340, 0) };
     private readonly TextBox logBox = new TextBox { Width = 330, Height = 48, Multiline = true, ScrollBars = ScrollBars.Vertical };
@@ -89,15 +89,15 @@ internal sealed partial class MainForm : Form
     private List<Shape> analysisRows;
     private ComponentList model = new ComponentList();
     private IsometricPainter.Vista viewState = IsometricPainter.Vista.Isometrica;
-    private double elapsedSeconds;
-    private int selectedRow = -1;
+    private double spinAngle;
+    private int dragX = -1;
     private bool editPending, suppressEvents, isRefreshing, isUpdating, isAdvanced, hasChanges, includeFlag, categoryLocked;
     private readonly bool allowDetails;
     private string lastFilter;
     private readonly HashSet<string> changedKeys = new HashSet<string>();
     private readonly Dictionary<string, string> nameLookup = new Dictionary<string, string>();
     private readonly List<ComponentType> categoryItems = new List<ComponentType>();
-    private readonly List<string> excludedNames = new List<string>();
+    private readonly List<string> formatKeys = new List<string>();
     private List<UnitCatalog> cachedItems;
     private List<ChartSettings> loadedItems;
     private string lastQuery;
@@ -152,13 +152,13 @@ internal sealed partial class MainForm : Form
         logBox.KeyDown += handlers.OnEnterKey;
         runButton.Click += async (sender, e) => await RunSearchAsync();
         List<ProviderOption> options = ProviderOption.LoadOptions();
-        groupPicker.Items.AddRange(options.ToArray());
-        groupPicker.SelectedIndexChanged += OnGroupChanged;
+        providerCombo.Items.AddRange(options.ToArray());
+        providerCombo.SelectedIndexChanged += OnProviderChanged;
         // The first configured provider is preselected; with none, the first entry.
-        groupPicker.SelectedItem = options.FirstOrDefault(DelegateCache.Instance.IsUnassigned) ?? options.FirstOrDefault();
+        providerCombo.SelectedItem = options.FirstOrDefault(DelegateCache.Instance.IsUnassigned) ?? options.FirstOrDefault();
         this.Activated += OnFormActivated;
         var providerRow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
-        providerRow.Controls.AddRange(new Control[] { groupPicker, modeCombo });
+        providerRow.Controls.AddRange(new Control[] { providerCombo, modelCombo });
         var queryRow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) };
         queryRow.Controls.AddRange(new Control[] { generateButton, runButton });
         column.Controls.AddRange(new Control[] { providerRow, descriptionLabel, statusLabel, logBox, queryRow, countLabel });
@@ -219,10 +219,10 @@ internal sealed partial class MainForm : Form
         if (saveCancel != null) { try { saveCancel.Cancel(); } catch { } return; }
         string prompt = logBox.Text.Trim();
         if (prompt.Length < 2) { countLabel.Text = Strings.cNV(); return; }
-        ProviderOption option = groupPicker.SelectedItem as ProviderOption;
+        ProviderOption option = providerCombo.SelectedItem as ProviderOption;
         // An unconfigured provider shows its setup hint instead of calling out.
         if (option == null || option.Location != null) { countLabel.Text = option?.Location ?? Strings.q(); return; }
-        string modelName = modeCombo.Text.Trim();
+        string modelName = modelCombo.Text.Trim();
         ProviderOption.SaveChoice(option.Provider, modelName);
         SetTitle(prompt);
         var session = new SessionState { Primary = prompt };

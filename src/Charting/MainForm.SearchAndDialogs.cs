@@ -32,18 +32,18 @@ internal sealed partial class MainForm : Form
         internal void OnViewButtonClicked(object sender, EventArgs e) { Owner.viewState = (IsometricPainter.Vista)((Button)sender).Tag; Owner.chartPanel.Invalidate(); }
         internal void OnRefreshClicked(object sender, EventArgs e) => Owner.CompleteRun();
         internal void OnViewportInvalidated(object sender, EventArgs e) => Owner.chartPanel.Invalidate();
-        internal void OnCanvasPaint(object sender, PaintEventArgs e) => IsometricPainter.DrawScene(e.Graphics, Owner.chartPanel.ClientRectangle, Owner.analysisRows, Owner.viewState, Owner.elapsedSeconds, Owner.analysis != null ? IsometricPainter.FormatDimensions(Owner.analysis) : null, (IList<Anchor>)Owner.analysis?.Anchors, Owner.CollectKeys(), Owner.showHiddenBox.Checked, Owner.GetSelectedIdentifier());
+        internal void OnCanvasPaint(object sender, PaintEventArgs e) => IsometricPainter.DrawScene(e.Graphics, Owner.chartPanel.ClientRectangle, Owner.analysisRows, Owner.viewState, Owner.spinAngle, Owner.analysis != null ? IsometricPainter.FormatDimensions(Owner.analysis) : null, (IList<Anchor>)Owner.analysis?.Anchors, Owner.CollectKeys(), Owner.showHiddenBox.Checked, Owner.GetSelectedIdentifier());
         /// <summary>
-        /// selectedRow holds the last mouse X while dragging, and -1 means no drag is in progress.
+        /// dragX holds the last mouse X while dragging, and -1 means no drag is in progress.
         /// </summary>
-        internal void OnCanvasMouseDown(object sender, MouseEventArgs e) => Owner.selectedRow = e.X;
+        internal void OnCanvasMouseDown(object sender, MouseEventArgs e) => Owner.dragX = e.X;
         /// <summary>
-        /// Each pixel of horizontal drag adds 0.6 to elapsedSeconds, so 50 px to the right adds 30.
-        /// Resetting selectedRow to e.X makes every move add only its own delta. Dragging always
+        /// Each pixel of horizontal drag adds 0.6 to spinAngle, so 50 px to the right adds 30.
+        /// Resetting dragX to e.X makes every move add only its own delta. Dragging always
         /// switches to the isometric view.
         /// </summary>
-        internal void OnCanvasMouseDrag(object sender, MouseEventArgs e) { if (Owner.selectedRow >= 0 && e.Button == MouseButtons.Left) { Owner.elapsedSeconds += (e.X - Owner.selectedRow) * 0.6; Owner.selectedRow = e.X; Owner.viewState = IsometricPainter.Vista.Isometrica; Owner.chartPanel.Invalidate(); } }
-        internal void OnCanvasMouseUp(object sender, MouseEventArgs e) => Owner.selectedRow = -1;
+        internal void OnCanvasMouseDrag(object sender, MouseEventArgs e) { if (Owner.dragX >= 0 && e.Button == MouseButtons.Left) { Owner.spinAngle += (e.X - Owner.dragX) * 0.6; Owner.dragX = e.X; Owner.viewState = IsometricPainter.Vista.Isometrica; Owner.chartPanel.Invalidate(); } }
+        internal void OnCanvasMouseUp(object sender, MouseEventArgs e) => Owner.dragX = -1;
         internal void OnLayoutResized(object sender, EventArgs e)
         {
             // The width never goes below 200, so a 150 px client area still gives 200. The 6 px
@@ -149,7 +149,7 @@ internal sealed partial class MainForm : Form
             return;
         }
 
-        context.options = groupPicker.SelectedItem as ProviderOption;
+        context.options = providerCombo.SelectedItem as ProviderOption;
         // The online lookup runs only when an option is picked and its Location is null. Otherwise
         // the unmatched lines are listed with at most 4 candidate descriptions.
         if (context.options == null || context.options.Location != null)
@@ -157,7 +157,7 @@ internal sealed partial class MainForm : Form
             countLabel.Text = Resources.Strings.cNv() + string.Join(Resources.Strings.KG(), unmatched) + Resources.Strings.cNW() + string.Join(Resources.Strings.dr(), context.scenario.GetApplicable(current).Select<ColumnFormula, string>(DelegateCache.Instance.CandidateDescription).Take(4)) + Resources.Strings.cNw();
             return;
         }
-        context.token = modeCombo.Text.Trim();
+        context.modelName = modelCombo.Text.Trim();
         // The snapshot is taken on the UI thread, before the background task starts.
         context.snapshot = current.Clone();
         // A non-null loadCancel is what marks a lookup as running for the check at the top.
@@ -165,7 +165,7 @@ internal sealed partial class MainForm : Form
         context.cancel = loadCancel.Token;
 
         runButton.Text = Resources.Strings.Lk();
-        countLabel.Text = Resources.Strings.cNX() + ProviderSettings.AllModelNames[(int)context.options.Provider] + Resources.Strings.gL() + context.token + Resources.Strings.cNx();
+        countLabel.Text = Resources.Strings.cNX() + ProviderSettings.AllModelNames[(int)context.options.Provider] + Resources.Strings.gL() + context.modelName + Resources.Strings.cNx();
         List<ValueRecord> found = null;
         // Reset before every run, because the completion text reads errorMessage.Length and so
         // needs a non-null value.

@@ -260,11 +260,11 @@ namespace Program.Tests.Charting
                 using (var server = AiServer.LocalModelServer.Start("modelo"))
                 using (MainForm form = Open("bqC", "100"))
                 {
-                    ComboBox providers = Get<ComboBox>(form, "groupPicker");
+                    ComboBox providers = Get<ComboBox>(form, "providerCombo");
                     // The local server's entry, its chat address joined from the endpoint setting as the list joins it.
                     providers.Items.Add(new ProviderOption { Provider = ALVARIX.Norralin.Assistente.Provedor.Ollama, DisplayName = "local", ModelName = "modelo", BaseUrl = server.BaseAddress + "/" + S.BoK() });
                     providers.SelectedIndex = providers.Items.Count - 1;
-                    Assert.Equal("modelo", Get<ComboBox>(form, "modeCombo").Text);
+                    Assert.Equal("modelo", Get<ComboBox>(form, "modelCombo").Text);
                     // The server's reply is built from the prompt, so a prompt holding the answer's JSON gets it back.
                     string prompt = "{\"" + S.agB() + "\": \"" + S.bkV() + "\"}";
                     Get<TextBox>(form, "logBox").Text = prompt;
