@@ -85,121 +85,119 @@ namespace Charting {
       cg.DefaultValue = Resources.Strings.bCm();
       cg.Resolver = BuildChart;
     }
-    private static double CubeRoot(double bv) {
-      return Math.Pow(bv, 0.3333333333333333);
+    private static double CubeRoot(double value) {
+      return Math.Pow(value, 0.3333333333333333);
     }
-    private static (double, double, double) SizeRoundPipe(double bv, double bw, double bx, double by, double bz) {
+    private static (double, double, double) SizeRoundPipe(double capacity, double heightRatio, double minHeight, double maxHeight, double minDiameter) {
       // A capacity under 1, including zero or a negative value, is sized as 1.
-      double ca = Math.Max(1, bv) * 1000000;
-      // With height equal to bw times the diameter, V = π D² (bw D) / 4, so D is the cube root of
-      // 4V/(π bw). Capacity 1 with bw 1 gives V = 1,000,000 and D ≈ 108.4.
-      double cb = CubeRoot(4d * ca / (3.141592653589793 * bw));
-      // The height is clamped to [bx, by], and the diameter is then solved again for that height.
-      double cc = Math.Min(by, Math.Max(bx, bw * cb));
-      cb = Math.Sqrt(4d * ca / (3.141592653589793 * cc));
-      // When the minimum diameter bz wins, the height is recomputed for it and not clamped again,
-      // so it can end below bx.
-      if (cb < bz) {
-        cb = bz;
-        cc = 4d * ca / (3.141592653589793 * cb * cb);
+      double volume = Math.Max(1, capacity) * 1000000;
+      // With height equal to heightRatio times the diameter, V = π D² (heightRatio D) / 4, so D is the cube root of
+      // 4V/(π heightRatio). Capacity 1 with heightRatio 1 gives V = 1,000,000 and D ≈ 108.4.
+      double diameter = CubeRoot(4d * volume / (3.141592653589793 * heightRatio));
+      // The height is clamped to [minHeight, maxHeight], and the diameter is then solved again for that height.
+      double height = Math.Min(maxHeight, Math.Max(minHeight, heightRatio * diameter));
+      diameter = Math.Sqrt(4d * volume / (3.141592653589793 * height));
+      // When minDiameter wins, the height is recomputed for it and not clamped again,
+      // so it can end below minHeight.
+      if (diameter < minDiameter) {
+        diameter = minDiameter;
+        height = 4d * volume / (3.141592653589793 * diameter * diameter);
       }
 
-      return (cb, cb, cc);
+      return (diameter, diameter, height);
     }
-    private static (double, double, double) SizeRectPipe(double bv, double bw, double bx, double by, double bz, double ca) {
-      double cb = Math.Max(1, bv) * 1000000;
-      // Width W with length bw·W and height bx·W gives V = bw·bx·W³. The height is clamped to [by,
-      // bz] and the width solved again. Width ca acts as a floor, and when it applies the height
+    private static (double, double, double) SizeRectPipe(double capacity, double lengthRatio, double heightRatio, double minHeight, double maxHeight, double minWidth) {
+      double volume = Math.Max(1, capacity) * 1000000;
+      // Width W with length lengthRatio·W and height heightRatio·W gives V = lengthRatio·heightRatio·W³. The height is clamped to [minHeight,
+      // maxHeight] and the width solved again. Width minWidth acts as a floor, and when it applies the height
       // is recomputed.
-      double cc = CubeRoot(cb / (bw * bx));
-      double cd = Math.Min(bz, Math.Max(by, bx * cc));
-      cc = Math.Sqrt(cb / (bw * cd));
-      if (cc < ca) {
-        cc = ca;
-        cd = cb / (bw * cc * cc);
+      double width = CubeRoot(volume / (lengthRatio * heightRatio));
+      double height = Math.Min(maxHeight, Math.Max(minHeight, heightRatio * width));
+      width = Math.Sqrt(volume / (lengthRatio * height));
+      if (width < minWidth) {
+        width = minWidth;
+        height = volume / (lengthRatio * width * width);
       }
 
-      return (cc, bw * cc, cd);
+      return (width, lengthRatio * width, height);
     }
-    private static Func<EvaluationContext, double> ResolveCurve(ColumnFormula bv) {
-      var bw = new BarEvaluator {
-        Function = bv.Transform
+    private static Func<EvaluationContext, double> ResolveCurve(ColumnFormula column) {
+      var barEvaluator = new BarEvaluator {
+        Function = column.Transform
       };
-      var by = bv.Evaluator;
-      var bx = by;
-      return bx ?? new Func<EvaluationContext, double>(bw.EvaluateBar);
+      var evaluator = column.Evaluator;
+      return evaluator ?? new Func<EvaluationContext, double>(barEvaluator.EvaluateBar);
     }
-    private static void AddPipeSeries(ComponentType bv, string bw, double[] bx, double by, string bz, Func<EvaluationContext, double, (double, double, double)> cil, Func<EvaluationContext, double, (double, double, double)> ret, bool ca) {
-      var cb = new Cashflow {
-        DefaultValue = by,
-        ActiveSplit = cil,
-        LowerSelector = ret,
-        UseUpper = ca
+    private static void AddPipeSeries(ComponentType type, string tag, double[] samples, double defaultValue, string deductedColumn, Func<EvaluationContext, double, (double, double, double)> sizeRound, Func<EvaluationContext, double, (double, double, double)> sizeRect, bool useUpper) {
+      var cashflow = new Cashflow {
+        DefaultValue = defaultValue,
+        ActiveSplit = sizeRound,
+        LowerSelector = sizeRect,
+        UseUpper = useUpper
       };
-      Reading cm = new Reading {
-        Tag = bw,
+      Reading reading = new Reading {
+        Tag = tag,
         Unit = Resources.Strings.bCN(),
-        Samples = bx,
-        Magnitude = cb.DefaultValue
+        Samples = samples,
+        Magnitude = cashflow.DefaultValue
       };
-      var cc = cm;
-      ProfilesByName[bv.Identifier] = cc;
-      cb.Primary = bv.FindById(Resources.Strings.BNp());
-      cb.Base = bv.FindById(Resources.Strings.bCn());
+      ProfilesByName[type.Identifier] = reading;
+      cashflow.Primary = type.FindById(Resources.Strings.BNp());
+      cashflow.Base = type.FindById(Resources.Strings.bCn());
       // Gross, and the Amount of each adjustment below, take the evaluator as it stands before
       // this method replaces it. Moving these assignments after the replacements would make a
       // wrapper call itself.
-      cb.Gross = ResolveCurve(bv.FindById(Resources.Strings.BNP()));
-      cb.Deduction = bz == null ? null : ResolveCurve(bv.FindById(bz));
+      cashflow.Gross = ResolveCurve(type.FindById(Resources.Strings.BNP()));
+      cashflow.Deduction = deductedColumn == null ? null : ResolveCurve(type.FindById(deductedColumn));
       // The matches are collected into a list before the loop changes their evaluators.
-      foreach (var ch in bv.Items.Where(CachedDelegates.Instance.ComponentIsKindA).ToList()) {
-        var ci = new Adjustment {
-          Cashflow = cb,
-          Amount = ResolveCurve(ch)
+      foreach (var column in type.Items.Where(CachedDelegates.Instance.ComponentIsKindA).ToList()) {
+        var adjustment = new Adjustment {
+          Cashflow = cashflow,
+          Amount = ResolveCurve(column)
         };
-        ch.Evaluator = ci.Adjusted;
+        column.Evaluator = adjustment.Adjusted;
       }
 
-      var cd = bv.FindById(Resources.Strings.bAw());
-      if (cd != null && cb.ActiveSplit != null) {
-        var cj = new Payoff {
-          Cashflow = cb,
-          Fallback = ResolveCurve(cd)
+      var diameterColumn = type.FindById(Resources.Strings.bAw());
+      if (diameterColumn != null && cashflow.ActiveSplit != null) {
+        var payoff = new Payoff {
+          Cashflow = cashflow,
+          Fallback = ResolveCurve(diameterColumn)
         };
-        cd.Evaluator = cj.Compute;
-        cd.Label = Resources.Strings.bCO();
+        diameterColumn.Evaluator = payoff.Compute;
+        diameterColumn.Label = Resources.Strings.bCO();
       }
 
-      var ce = bv.FindById(Resources.Strings.BNQ());
-      var cf = bv.FindById(Resources.Strings.bbF());
-      if (ce != null && cb.LowerSelector != null) {
-        var ck = new Spread {
-          Cashflow = cb,
-          UpValue = ResolveCurve(ce),
-          DownValue = ResolveCurve(cf)
+      var widthColumn = type.FindById(Resources.Strings.BNQ());
+      var lengthColumn = type.FindById(Resources.Strings.bbF());
+      if (widthColumn != null && cashflow.LowerSelector != null) {
+        var spread = new Spread {
+          Cashflow = cashflow,
+          UpValue = ResolveCurve(widthColumn),
+          DownValue = ResolveCurve(lengthColumn)
         };
-        ce.Evaluator = ck.UpPayoff;
-        cf.Evaluator = ck.DownPayoff;
-        ce.Label = cf.Label = Resources.Strings.bCO();
+        widthColumn.Evaluator = spread.UpPayoff;
+        lengthColumn.Evaluator = spread.DownPayoff;
+        widthColumn.Label = lengthColumn.Label = Resources.Strings.bCO();
       }
 
       // This column is rewired last, so Gross still holds its original calculation while
       // TotalAmount takes its place.
-      var cn = bv.FindById(Resources.Strings.BNP());
-      cn.Evaluator = cb.TotalAmount;
-      cn.Label = Resources.Strings.bCo();
+      var heightColumn = type.FindById(Resources.Strings.BNP());
+      heightColumn.Evaluator = cashflow.TotalAmount;
+      heightColumn.Label = Resources.Strings.bCo();
       // This column is inserted only after all wiring, so the loop above never wraps it.
-      bv.Items.Insert(0, new ColumnFormula {
+      type.Items.Insert(0, new ColumnFormula {
         Id = Resources.Strings.BTF(),
-        Template = bw + Resources.Strings.bCP(),
+        Template = tag + Resources.Strings.bCP(),
         Unit = Resources.Strings.md(),
-        Transform = cb.FixedRate,
+        Transform = cashflow.FixedRate,
         Label = Resources.Strings.bCD()
       });
     }
-    private static void AddSmallBore(ComponentType bv) {
-      var bw = new Hedge();
-      Reading bx = new Reading {
+    private static void AddSmallBore(ComponentType type) {
+      var hedge = new Hedge();
+      Reading reading = new Reading {
         Tag = Resources.Strings.bby(),
         Samples = new double[] {
           100,
@@ -211,15 +209,15 @@ namespace Charting {
         },
         Magnitude = 200
       };
-      ProfilesByName[bv.Identifier] = bx;
-      bw.Base = bv.FindById(Resources.Strings.BNp());
-      var by = bv.FindById(Resources.Strings.bAw());
-      by.Evaluator = bw.HedgeAmount;
-      by.Label = Resources.Strings.bCO();
-      var bz = bv.FindById(Resources.Strings.baH());
-      bz.Evaluator = CachedDelegates.Instance.ComputeSampleWeight;
-      bz.Label = Resources.Strings.bCO();
-      bv.Items.Insert(0, new ColumnFormula {
+      ProfilesByName[type.Identifier] = reading;
+      hedge.Base = type.FindById(Resources.Strings.BNp());
+      var diameterColumn = type.FindById(Resources.Strings.bAw());
+      diameterColumn.Evaluator = hedge.HedgeAmount;
+      diameterColumn.Label = Resources.Strings.bCO();
+      var heightColumn = type.FindById(Resources.Strings.baH());
+      heightColumn.Evaluator = CachedDelegates.Instance.ComputeSampleWeight;
+      heightColumn.Label = Resources.Strings.bCO();
+      type.Items.Insert(0, new ColumnFormula {
         Id = Resources.Strings.BTF(),
         Template = Resources.Strings.bCp(),
         Unit = Resources.Strings.md(),
@@ -227,114 +225,114 @@ namespace Charting {
         Label = Resources.Strings.bCD()
       });
     }
-    public static void ApplyFlow(EvaluationContext bv, double bw, bool bx) {
-      ComponentType by = FindItemByName(bv.Name);
-      Reading bz = FindByKey(by);
-      // !(bw > 0) also rejects NaN, and the context is left untouched.
-      if (bz == null || !(bw > 0)) {
+    public static void ApplyFlow(EvaluationContext context, double value, bool userEdited) {
+      ComponentType type = FindItemByName(context.Name);
+      Reading reading = FindByKey(type);
+      // !(value > 0) also rejects NaN, and the context is left untouched.
+      if (reading == null || !(value > 0)) {
         return;
       }
 
-      bv.Variables[bz.Label] = bw;
+      context.Variables[reading.Label] = value;
       // The flag records whether the driving value was entered (true) or derived.
-      bv.Messages[bz.Label] = bx ? Resources.Strings.Bmx() : Resources.Strings.Bqo();
-      foreach (var ca in by.GetApplicable(bv)) {
-        if (ca.Id != bz.Label) {
-          string cb;
+      context.Messages[reading.Label] = userEdited ? Resources.Strings.Bmx() : Resources.Strings.Bqo();
+      foreach (var column in type.GetApplicable(context)) {
+        if (column.Id != reading.Label) {
+          string status;
           // Only columns that were never set or are marked as computed get recalculated, so
           // entered values survive. Columns are evaluated in GetApplicable order, so later ones
           // see the earlier results.
-          if (!bv.Messages.TryGetValue(ca.Id, out cb) || cb == Resources.Strings.Bqo()) {
-            bv.Variables[ca.Id] = ca.Evaluate(bv);
-            bv.Messages[ca.Id] = Resources.Strings.Bqo();
+          if (!context.Messages.TryGetValue(column.Id, out status) || status == Resources.Strings.Bqo()) {
+            context.Variables[column.Id] = column.Evaluate(context);
+            context.Messages[column.Id] = Resources.Strings.Bqo();
           }
         }
       }
     }
-    internal static EvaluationContext PropagateSize(EvaluationContext bv, EvaluationContext bw) {
-      Reading bx = FindByKey(FindItemByName(bv.Name));
-      if (bx == null) {
-        // bw is modified in place and also returned.
-        return bw;
+    internal static EvaluationContext PropagateSize(EvaluationContext source, EvaluationContext target) {
+      Reading reading = FindByKey(FindItemByName(source.Name));
+      if (reading == null) {
+        // target is modified in place and also returned.
+        return target;
       }
 
-      double by = bv.GetVariable(bx.Label);
+      double value = source.GetVariable(reading.Label);
       // The 1E-09 tolerance stops rounding noise from starting a full recalculation. The copied
       // value is marked as derived.
-      if (by > 0 && Math.Abs(by - bw.GetVariable(bx.Label)) > 1E-09) {
-        ApplyFlow(bw, by, false);
+      if (value > 0 && Math.Abs(value - target.GetVariable(reading.Label)) > 1E-09) {
+        ApplyFlow(target, value, false);
       }
 
-      return bw;
+      return target;
     }
-    internal static double ComputeArea(ComponentType bv, EvaluationContext bw, string bx) {
-      double by = bw.GetVariable(Resources.Strings.BNp());
-      double bz = bw.GetVariable(Resources.Strings.bCn());
+    internal static double ComputeVolume(ComponentType type, EvaluationContext context, string heightColumn) {
+      double wall = context.GetVariable(Resources.Strings.BNp());
+      double baseValue = context.GetVariable(Resources.Strings.bCn());
       // The small-bore type uses its own height column, not a height minus a base.
-      if (bv.Identifier == Resources.Strings.zW()) {
-        double cb = bw.GetVariable(Resources.Strings.bAw()) - 2 * by;
+      if (type.Identifier == Resources.Strings.zW()) {
+        double innerDiameter = context.GetVariable(Resources.Strings.bAw()) - 2 * wall;
         // 0.785398… is π/4, and the inner diameter is the outer diameter minus two walls. Diameter
         // 1000, wall 5 and height 1000 give 0.7854 × 990² × 1000 / 1e6 ≈ 769.8.
-        return 0.7853981633974483 * cb * cb * bw.GetVariable(Resources.Strings.baH()) / 1000000;
+        return 0.7853981633974483 * innerDiameter * innerDiameter * context.GetVariable(Resources.Strings.baH()) / 1000000;
       }
 
       // The effective height is the named column when it is positive, otherwise BNP, minus the
       // base value.
-      double ca = bx != null && bw.GetVariable(bx) > 0 ? bw.GetVariable(bx) - bz : bw.GetVariable(Resources.Strings.BNP()) - bz;
-      if (IsBridgeType(bw)) {
-        double cb = bw.GetVariable(Resources.Strings.bAw()) - 2 * by;
-        return 0.7853981633974483 * cb * cb * ca / 1000000;
+      double height = heightColumn != null && context.GetVariable(heightColumn) > 0 ? context.GetVariable(heightColumn) - baseValue : context.GetVariable(Resources.Strings.BNP()) - baseValue;
+      if (IsBridgeType(context)) {
+        double innerDiameter = context.GetVariable(Resources.Strings.bAw()) - 2 * wall;
+        return 0.7853981633974483 * innerDiameter * innerDiameter * height / 1000000;
       }
 
-      return (bw.GetVariable(Resources.Strings.BNQ()) - 2 * by) * (bw.GetVariable(Resources.Strings.bbF()) - 2 * by) * ca / 1000000;
+      return (context.GetVariable(Resources.Strings.BNQ()) - 2 * wall) * (context.GetVariable(Resources.Strings.bbF()) - 2 * wall) * height / 1000000;
     }
-    private static string MapCategory(string bv) {
+    private static string MapCategory(string identifier) {
       // These mappings must match the fifth argument passed to AddPipeSeries for the same
       // identifier. That way the computed volume subtracts the same column as the series.
-      if (!(bv == Resources.Strings.bbz()) && !(bv == Resources.Strings.bCa()) && !(bv == Resources.Strings.bCB())) {
-        return !(bv == Resources.Strings.agq()) ? null : Resources.Strings.bbV();
+      if (!(identifier == Resources.Strings.bbz()) && !(identifier == Resources.Strings.bCa()) && !(identifier == Resources.Strings.bCB())) {
+        return !(identifier == Resources.Strings.agq()) ? null : Resources.Strings.bbV();
       }
 
       return Resources.Strings.bbs();
     }
-    private static void WriteSegmentReport(ComponentType bv, EvaluationContext bw, ChartSettings bx, string by) {
-      Reading bz = FindByKey(bv);
-      bool ca = bv.Filter != null && bv.Filter(bw);
-      string cb = null;
-      if (bz != null) {
+    private static void WriteSegmentReport(ComponentType type, EvaluationContext context, ChartSettings settings, string sizeText) {
+      Reading reading = FindByKey(type);
+      bool filtered = type.Filter != null && type.Filter(context);
+      string readingText = null;
+      if (reading != null) {
         // A context value of zero or less falls back to the reading's default magnitude.
-        double cd = bw.GetVariable(bz.Label) > 0 ? bw.GetVariable(bz.Label) : bz.Magnitude;
-        cb = bz.FormatValue(cd);
+        double value = context.GetVariable(reading.Label) > 0 ? context.GetVariable(reading.Label) : reading.Magnitude;
+        readingText = reading.FormatValue(value);
         // This is true when the value was derived rather than entered.
-        bool ce = bw.Messages.TryGetValue(bz.Label, out string cf) && cf == Resources.Strings.Bqo();
-        bx.Units.Add(new UnitCatalog {
-          Prefix = bz.Tag,
-          Symbol = bz.Caption,
-          Caption = cd.ToString(Resources.Strings.Kq(), CultureInfo.InvariantCulture),
-          Tooltip = bz.Suffix,
-          ShortName = ce ? Resources.Strings.bCq() : Resources.Strings.bCQ()
+        bool derived = context.Messages.TryGetValue(reading.Label, out string status) && status == Resources.Strings.Bqo();
+        settings.Units.Add(new UnitCatalog {
+          Prefix = reading.Tag,
+          Symbol = reading.Caption,
+          Caption = value.ToString(Resources.Strings.Kq(), CultureInfo.InvariantCulture),
+          Tooltip = reading.Suffix,
+          ShortName = derived ? Resources.Strings.bCq() : Resources.Strings.bCQ()
         });
-        bx.DefaultCode += Resources.Strings.dr() + bz.Tag.ToLowerInvariant() + Resources.Strings.es() + cb;
-        bx.Tags.Add(bz.Tag + Resources.Strings.es() + cb + (ce ? Resources.Strings.bCR() : Resources.Strings.q()) + Resources.Strings.bCr());
-        if (bz.Label == Resources.Strings.BTF()) {
-          double cg = ComputeArea(bv, bw, MapCategory(bv.Identifier));
+        settings.DefaultCode += Resources.Strings.dr() + reading.Tag.ToLowerInvariant() + Resources.Strings.es() + readingText;
+        settings.Tags.Add(reading.Tag + Resources.Strings.es() + readingText + (derived ? Resources.Strings.bCR() : Resources.Strings.q()) + Resources.Strings.bCr());
+        if (reading.Label == Resources.Strings.BTF()) {
+          double volume = ComputeVolume(type, context, MapCategory(type.Identifier));
           // This flags a computed volume more than 5% away from the nominal: with nominal 1000,
           // 1060 is flagged but 1040 is not. A result of zero or less is never flagged.
-          if (cg > 0 && Math.Abs(cg - cd) > 0.05 * cd) {
-            bx.Tags.Add(Resources.Strings.bCS() + Math.Round(cg).ToString(CultureInfo.InvariantCulture) + Resources.Strings.bCs() + cb + Resources.Strings.bCT());
+          if (volume > 0 && Math.Abs(volume - value) > 0.05 * value) {
+            settings.Tags.Add(Resources.Strings.bCS() + Math.Round(volume).ToString(CultureInfo.InvariantCulture) + Resources.Strings.bCs() + readingText + Resources.Strings.bCT());
           }
         }
       }
 
-      if (ca) {
-        bx.DefaultName = bx.DefaultName.Replace(Resources.Strings.bCt() + by, Resources.Strings.q());
-        bx.Source = cb ?? Resources.Strings.aAT();
+      if (filtered) {
+        settings.DefaultName = settings.DefaultName.Replace(Resources.Strings.bCt() + sizeText, Resources.Strings.q());
+        settings.Source = readingText ?? Resources.Strings.aAT();
       }
 
-      if (cb != null) {
-        bx.DefaultName += Resources.Strings.es() + cb;
-        if (!ca) {
-          bx.Source += Resources.Strings.es() + cb;
+      if (readingText != null) {
+        settings.DefaultName += Resources.Strings.es() + readingText;
+        if (!filtered) {
+          settings.Source += Resources.Strings.es() + readingText;
         }
       }
     }
@@ -416,33 +414,30 @@ namespace Charting {
       bw.Tags.Add(Resources.Strings.bcg());
       return bw;
     }
-    /// <summary>
-    /// bv and bw are the inner and outer radii, bx is the tooth width and by is the tooth count.
-    /// </summary>
-    private static DataNode BuildRingGrid(double bv, double bw, double bx, int by) {
-      var bz = new PointList {
+    private static DataNode BuildRingGrid(double innerRadius, double outerRadius, double toothWidth, int toothCount) {
+      var points = new PointList {
         A = new List<double[]>()
       };
       // The Min(0.9) keeps the asin argument in range when the tooth width is too large for the
       // radius. For example, width 25 on radius 500 gives a half-angle of asin(0.025).
-      double ca = Math.Asin(Math.Min(0.9, bx / 2 / bv));
-      double cb = Math.Asin(Math.Min(0.9, bx / 2 / bw));
-      double cc = 6.283185307179586 / by;
-      for (int cd = 0; cd < by; cd += 1) {
-        double ce = cd * cc;
-        AddPolarPoint(bv, ce - ca, ref bz);
-        AddPolarPoint(bw, ce - cb, ref bz);
-        AddPolarPoint(bw, ce + cb, ref bz);
-        AddPolarPoint(bv, ce + ca, ref bz);
+      double innerHalfAngle = Math.Asin(Math.Min(0.9, toothWidth / 2 / innerRadius));
+      double outerHalfAngle = Math.Asin(Math.Min(0.9, toothWidth / 2 / outerRadius));
+      double step = 6.283185307179586 / toothCount;
+      for (int tooth = 0; tooth < toothCount; tooth += 1) {
+        double angle = tooth * step;
+        AddPolarPoint(innerRadius, angle - innerHalfAngle, ref points);
+        AddPolarPoint(outerRadius, angle - outerHalfAngle, ref points);
+        AddPolarPoint(outerRadius, angle + outerHalfAngle, ref points);
+        AddPolarPoint(innerRadius, angle + innerHalfAngle, ref points);
         // Three evenly spaced points on the inner arc fill the gap up to the next tooth, which
-        // starts at ce + cc - ca. Each segment adds seven points, so 12 segments give 84.
-        for (int cf = 1; cf <= 3; cf += 1) {
-          AddPolarPoint(bv, ce + ca + cf * (cc - 2 * ca) / 4, ref bz);
+        // starts at angle + step - innerHalfAngle. Each segment adds seven points, so 12 segments give 84.
+        for (int k = 1; k <= 3; k += 1) {
+          AddPolarPoint(innerRadius, angle + innerHalfAngle + k * (step - 2 * innerHalfAngle) / 4, ref points);
         }
       }
 
       return new DataNode {
-        Samples = bz.A
+        Samples = points.A
       };
     }
   }
