@@ -16,7 +16,7 @@ namespace Catalog
         /// Matches on exact, case-sensitive equality of Unit and Key, unlike the case-insensitive
         /// FindByKey.
         /// </summary>
-        public List<ComponentType> GetMatchingChildren() { return (from eb in ShapeBuilder2.Items where eb.Unit == Key select eb).ToList(); }
+        public List<ComponentType> GetMatchingChildren() { return (from type in ShapeBuilder2.Items where type.Unit == Key select type).ToList(); }
 
         public string Describe()
         {

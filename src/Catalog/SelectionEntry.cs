@@ -315,16 +315,16 @@ namespace Catalog
                 .ToList();
         }
 
-        public static string FormatCountWithValue(int aa, double? ab, string ac)
+        public static string FormatCountWithValue(int count, double? value, string ac)
         {
-            if (aa <= 0)
+            if (count <= 0)
             {
                 return Strings.BBn().ToLowerInvariant();
             }
             // The culture comes from Strings.CQ() rather than the machine, so the number format
             // does not depend on the user's settings.
             CultureInfo cultureInfo = new CultureInfo(Strings.CQ());
-            return aa.ToString() + ((aa == 1) ? Strings.BcC() : Strings.aps()) + (ab.HasValue ? (Strings.Bcc() + ab.Value.ToString(Strings.aNR(), cultureInfo) + Strings.amU()) : Strings.q()) + (string.IsNullOrEmpty(ac) ? Strings.q() : (Strings.BcD() + ac));
+            return count.ToString() + ((count == 1) ? Strings.BcC() : Strings.aps()) + (value.HasValue ? (Strings.Bcc() + value.Value.ToString(Strings.aNR(), cultureInfo) + Strings.amU()) : Strings.q()) + (string.IsNullOrEmpty(ac) ? Strings.q() : (Strings.BcD() + ac));
         }
 
         /// <summary>
