@@ -845,15 +845,15 @@ internal sealed partial class MainForm : Form
 
         public EvaluationContext snapshot;
 
-        public ProviderOption options;
+        public ProviderOption option;
 
         public string modelName;
 
         public CancellationToken cancel;
 
-        public string errorMessage;
+        public string summary;
 
-        public string warning;
+        public string error;
 
         public LoadContext()
         {
@@ -861,9 +861,9 @@ internal sealed partial class MainForm : Form
 
         internal List<ValueRecord> Execute()
         {
-            // errorMessage and warning are filled through out parameters, so callers read them
-            // from this object after Execute returns. options must be set.
-            return QuoteMatcher.RequestQuote(this.scenario, this.snapshot, this.query, this.options.Provider, this.modelName, this.options.ApiKey, this.options.BaseUrl, this.cancel, out this.errorMessage, out this.warning, null);
+            // summary and error are filled through out parameters, so callers read them
+            // from this object after Execute returns. option must be set.
+            return QuoteMatcher.RequestQuote(this.scenario, this.snapshot, this.query, this.option.Provider, this.modelName, this.option.ApiKey, this.option.BaseUrl, this.cancel, out this.summary, out this.error, null);
         }
     }
 

@@ -149,10 +149,10 @@ internal sealed partial class MainForm : Form
             return;
         }
 
-        context.options = providerCombo.SelectedItem as ProviderOption;
+        context.option = providerCombo.SelectedItem as ProviderOption;
         // The online lookup runs only when an option is picked and its Location is null. Otherwise
         // the unmatched lines are listed with at most 4 candidate descriptions.
-        if (context.options == null || context.options.Location != null)
+        if (context.option == null || context.option.Location != null)
         {
             countLabel.Text = Resources.Strings.cNv() + string.Join(Resources.Strings.KG(), unmatched) + Resources.Strings.cNW() + string.Join(Resources.Strings.dr(), context.scenario.GetApplicable(current).Select<ColumnFormula, string>(DelegateCache.Instance.CandidateDescription).Take(4)) + Resources.Strings.cNw();
             return;
@@ -165,12 +165,12 @@ internal sealed partial class MainForm : Form
         context.cancel = loadCancel.Token;
 
         runButton.Text = Resources.Strings.Lk();
-        countLabel.Text = Resources.Strings.cNX() + ProviderSettings.AllModelNames[(int)context.options.Provider] + Resources.Strings.gL() + context.modelName + Resources.Strings.cNx();
+        countLabel.Text = Resources.Strings.cNX() + ProviderSettings.AllModelNames[(int)context.option.Provider] + Resources.Strings.gL() + context.modelName + Resources.Strings.cNx();
         List<ValueRecord> found = null;
-        // Reset before every run, because the completion text reads errorMessage.Length and so
+        // Reset before every run, because the completion text reads summary.Length and so
         // needs a non-null value.
-        context.errorMessage = Resources.Strings.q();
-        context.warning = null;
+        context.summary = Resources.Strings.q();
+        context.error = null;
         try
         {
             // Execute runs off the UI thread. The await resumes on the UI thread, so the controls
@@ -180,17 +180,17 @@ internal sealed partial class MainForm : Form
         catch (Exception ex)
         {
             // On failure, found stays null and only the message is kept for display.
-            context.warning = ex.Message;
+            context.error = ex.Message;
         }
         finally { loadCancel = null; runButton.Text = Resources.Strings.Bor(); }
 
         // The form may have been closed while the lookup was running.
         if (IsDisposed) return;
-        if (found == null) { countLabel.Text = Resources.Strings.BRG() + context.warning; return; }
-        // An empty result shows the error text that Execute left in the context, if there is any.
+        if (found == null) { countLabel.Text = Resources.Strings.BRG() + context.error; return; }
+        // An empty result shows the summary that Execute left in the context, if there is any.
         if (found.Count == 0)
         {
-            countLabel.Text = Resources.Strings.cNY() + (context.errorMessage.Length > 0 ? Resources.Strings.eg() + context.errorMessage : Resources.Strings.F()) + Resources.Strings.cNy();
+            countLabel.Text = Resources.Strings.cNY() + (context.summary.Length > 0 ? Resources.Strings.eg() + context.summary : Resources.Strings.F()) + Resources.Strings.cNy();
             return;
         }
         RunQuery(found, context.query, true, Resources.Strings.BRh());
