@@ -11,336 +11,336 @@ namespace Analysis;
 internal static partial class CommandDispatch
 {
     // ---- parâmetros filtráveis em comum às categorias ----
-    private static List<(ElementId, string)> GetFilterableParameters(Document ae, ICollection<ElementId> af)
+    private static List<(ElementId, string)> GetFilterableParameters(Document document, ICollection<ElementId> categoryIds)
     {
-        DocumentElementPairer ag = new DocumentElementPairer();
-        ag.document = ae;
-        return ParameterFilterUtilities.GetFilterableParametersInCommon(ag.document, af)
+        DocumentElementPairer pairer = new DocumentElementPairer();
+        pairer.document = document;
+        return ParameterFilterUtilities.GetFilterableParametersInCommon(pairer.document, categoryIds)
             .Where<ElementId>(DelegateCache.Instance.IsPositiveBuiltInId)
-            .Select<ElementId, (ElementId, string)>(ag.PairIdWithName)
+            .Select<ElementId, (ElementId, string)>(pairer.PairIdWithName)
             .ToList();
     }
 
     // Primeiro parâmetro encontrado numa instância ou no seu tipo (até 3000 elementos).
-    private static Parameter? FindMatchingParameter(Document ae, ICollection<ElementId> af, ElementId ag)
+    private static Parameter? FindMatchingParameter(Document document, ICollection<ElementId> categoryIds, ElementId parameterId)
     {
-        SharedParameterResolver ah = new SharedParameterResolver();
-        ah.parameterId = ag;
-        ah.document = ae;
-        List<BuiltInCategory> ai = af.Select<ElementId, BuiltInCategory>(DelegateCache.Instance.ElementIdAsCategory).ToList();
-        Func<Element, Parameter?> aj = ah.ResolveParameter;
-        int ak = 0;
-        foreach (Element al in new FilteredElementCollector(ah.document).WherePasses(new ElementMulticategoryFilter(ai)).WhereElementIsNotElementType())
+        SharedParameterResolver resolver = new SharedParameterResolver();
+        resolver.parameterId = parameterId;
+        resolver.document = document;
+        List<BuiltInCategory> categories = categoryIds.Select<ElementId, BuiltInCategory>(DelegateCache.Instance.ElementIdAsCategory).ToList();
+        Func<Element, Parameter?> readParameter = resolver.ResolveParameter;
+        int scanned = 0;
+        foreach (Element element in new FilteredElementCollector(resolver.document).WherePasses(new ElementMulticategoryFilter(categories)).WhereElementIsNotElementType())
         {
             // The scan stops after 3000 instances; if none of them carries the parameter the
             // result is null.
-            if (++ak > 3000) break;
-            Parameter? am = aj(al);
-            if (am != null) return am;
+            if (++scanned > 3000) break;
+            Parameter? parameter = readParameter(element);
+            if (parameter != null) return parameter;
             // When the instance lacks the parameter, its type is checked before moving to the next
             // instance.
-            Element? an = ah.document.GetElement(al.GetTypeId());
-            if (an != null && (am = aj(an)) != null) return am;
+            Element? elementType = resolver.document.GetElement(element.GetTypeId());
+            if (elementType != null && (parameter = readParameter(elementType)) != null) return parameter;
         }
         return null;
     }
 
     // ---- normalizar/validar a condição ----
-    private static FilterRuleEntry BuildParameterFilterRule(Document ae, ICollection<ElementId> af, List<(ElementId, string)> filt, Dictionary<string, object?> ag)
+    private static FilterRuleEntry BuildParameterFilterRule(Document document, ICollection<ElementId> categoryIds, List<(ElementId, string)> filt, Dictionary<string, object?> condition)
     {
-        ParameterNameMatcher ah = new ParameterNameMatcher();
-        foreach (string @as in ag.Keys)
+        ParameterNameMatcher matcher = new ParameterNameMatcher();
+        foreach (string key in condition.Keys)
         {
             // Only three keys are accepted; any other key throws with its name.
-            if (@as != Resources.Strings.cbC() && @as != Resources.Strings.cbc() && @as != Resources.Strings.CxJ())
-                throw new AssistantException((Resources.Strings.cbk() + @as) + Resources.Strings.up());
+            if (key != Resources.Strings.cbC() && key != Resources.Strings.cbc() && key != Resources.Strings.CxJ())
+                throw new AssistantException((Resources.Strings.cbk() + key) + Resources.Strings.up());
         }
-        string? ai = ag.ContainsKey(Resources.Strings.cbC()) ? ag[Resources.Strings.cbC()] as string : null;
+        string? parameterName = condition.ContainsKey(Resources.Strings.cbC()) ? condition[Resources.Strings.cbC()] as string : null;
         // The parameter name must be non-blank and at most 200 characters.
-        if (string.IsNullOrWhiteSpace(ai) || ai.Length > 200)
+        if (string.IsNullOrWhiteSpace(parameterName) || parameterName.Length > 200)
             throw new AssistantException(Resources.Strings.cbL());
-        string aj = TextUtils.ClassifyCategory((ag.ContainsKey(Resources.Strings.cbc()) ? ag[Resources.Strings.cbc()] as string : null))
-            ?? throw new AssistantException(Resources.Strings.cbl() + Truncate(ai, 60) + Resources.Strings.cbM() + string.Join(Resources.Strings.dr(), TextUtils.KnownStates) + Resources.Strings.F());
-        if (!ag.ContainsKey(Resources.Strings.CxJ()) || ag[Resources.Strings.CxJ()] == null) throw new AssistantException(Resources.Strings.cbm() + Truncate(ai, 60) + Resources.Strings.cbN());
-        object? ak = ag[Resources.Strings.CxJ()];
-        ah.targetName = Helpers.NormalizeText(ai);
-        List<(ElementId, string)> am = filt.Where<(ElementId, string)>(ah.MatchesNameOrBuiltIn).ToList();
-        if (am.Count == 0)
-            throw new AssistantException(Resources.Strings.qI() + Truncate(ai, 60) + Resources.Strings.cbn() + JoinLimited(filt.Select<(ElementId, string), string>(DelegateCache.Instance.DescribeBoolRow).Distinct().OrderBy<string, string>(DelegateCache.Instance.PassThroughText, StringComparer.CurrentCultureIgnoreCase), 60));
+        string operatorName = TextUtils.ClassifyCategory((condition.ContainsKey(Resources.Strings.cbc()) ? condition[Resources.Strings.cbc()] as string : null))
+            ?? throw new AssistantException(Resources.Strings.cbl() + Truncate(parameterName, 60) + Resources.Strings.cbM() + string.Join(Resources.Strings.dr(), TextUtils.KnownStates) + Resources.Strings.F());
+        if (!condition.ContainsKey(Resources.Strings.CxJ()) || condition[Resources.Strings.CxJ()] == null) throw new AssistantException(Resources.Strings.cbm() + Truncate(parameterName, 60) + Resources.Strings.cbN());
+        object? value = condition[Resources.Strings.CxJ()];
+        matcher.targetName = Helpers.NormalizeText(parameterName);
+        List<(ElementId, string)> matches = filt.Where<(ElementId, string)>(matcher.MatchesNameOrBuiltIn).ToList();
+        if (matches.Count == 0)
+            throw new AssistantException(Resources.Strings.qI() + Truncate(parameterName, 60) + Resources.Strings.cbn() + JoinLimited(filt.Select<(ElementId, string), string>(DelegateCache.Instance.DescribeBoolRow).Distinct().OrderBy<string, string>(DelegateCache.Instance.PassThroughText, StringComparer.CurrentCultureIgnoreCase), 60));
         // When several filterable parameters match the name, the first one is used.
-        var (auo, amo) = am[0];
-        Parameter? an = FindMatchingParameter(ae, af, auo);
+        var (parameterId, fieldName) = matches[0];
+        Parameter? parameter = FindMatchingParameter(document, categoryIds, parameterId);
         // Storage type comes from a parameter actually found on an element; failing that, a
         // negative id is treated as built-in and asked of the document, and anything else gets
         // None, which the default case rejects.
-        StorageType ao = an != null ? an.StorageType : (auo.Value < 0L ? ae.get_TypeOfStorage((BuiltInParameter)auo.Value) : StorageType.None);
-        string ap = ao.ToString();
+        StorageType storageType = parameter != null ? parameter.StorageType : (parameterId.Value < 0L ? document.get_TypeOfStorage((BuiltInParameter)parameterId.Value) : StorageType.None);
+        string storageName = storageType.ToString();
         // Rejects operators that do not suit the storage type before any rule is built.
-        if (!TextUtils.StatusMatches(aj, ap))
-            throw new AssistantException(Resources.Strings.cbO() + aj + Resources.Strings.cbo() + amo + Resources.Strings.aMP() + ap + Resources.Strings.Lt());
-        FilterRuleEntry aq = new FilterRuleEntry { Field = amo, Operator = aj, ParameterId = auo };
+        if (!TextUtils.StatusMatches(operatorName, storageName))
+            throw new AssistantException(Resources.Strings.cbO() + operatorName + Resources.Strings.cbo() + fieldName + Resources.Strings.aMP() + storageName + Resources.Strings.Lt());
+        FilterRuleEntry entry = new FilterRuleEntry { Field = fieldName, Operator = operatorName, ParameterId = parameterId };
 
-        switch (ao)
+        switch (storageType)
         {
             case StorageType.String:
             {
                 // Doubles and decimals are formatted with the invariant culture, so 1.5 never
                 // becomes "1,5" under a comma-decimal culture.
-                string at = Convert.ToString(ak is double au ? au.ToString(CultureInfo.InvariantCulture) : (ak is decimal av ? av.ToString(CultureInfo.InvariantCulture) : ak), CultureInfo.InvariantCulture)?.Trim() ?? Resources.Strings.q();
-                if (at.Length == 0 || at.Length > 200) throw new AssistantException((Resources.Strings.cbP() + aq.Field) + Resources.Strings.up());
-                aq.Value = Resources.Strings.aMC() + at + Resources.Strings.aMC();
+                string text = Convert.ToString(value is double doubleValue ? doubleValue.ToString(CultureInfo.InvariantCulture) : (value is decimal decimalValue ? decimalValue.ToString(CultureInfo.InvariantCulture) : value), CultureInfo.InvariantCulture)?.Trim() ?? Resources.Strings.q();
+                if (text.Length == 0 || text.Length > 200) throw new AssistantException((Resources.Strings.cbP() + entry.Field) + Resources.Strings.up());
+                entry.Value = Resources.Strings.aMC() + text + Resources.Strings.aMC();
                 // Any operator not matched earlier falls through to the less-than rule.
-                aq.Rule = aj == Resources.Strings.cbp() ? ParameterFilterRuleFactory.CreateEqualsRule(auo, at)
-                    : aj == Resources.Strings.cbQ() ? ParameterFilterRuleFactory.CreateNotEqualsRule(auo, at)
-                    : aj == Resources.Strings.cbq() ? ParameterFilterRuleFactory.CreateContainsRule(auo, at)
-                    : aj == Resources.Strings.cbR() ? ParameterFilterRuleFactory.CreateBeginsWithRule(auo, at)
-                    : aj == Resources.Strings.cbr() ? ParameterFilterRuleFactory.CreateGreaterRule(auo, at)
-                    : ParameterFilterRuleFactory.CreateLessRule(auo, at);
+                entry.Rule = operatorName == Resources.Strings.cbp() ? ParameterFilterRuleFactory.CreateEqualsRule(parameterId, text)
+                    : operatorName == Resources.Strings.cbQ() ? ParameterFilterRuleFactory.CreateNotEqualsRule(parameterId, text)
+                    : operatorName == Resources.Strings.cbq() ? ParameterFilterRuleFactory.CreateContainsRule(parameterId, text)
+                    : operatorName == Resources.Strings.cbR() ? ParameterFilterRuleFactory.CreateBeginsWithRule(parameterId, text)
+                    : operatorName == Resources.Strings.cbr() ? ParameterFilterRuleFactory.CreateGreaterRule(parameterId, text)
+                    : ParameterFilterRuleFactory.CreateLessRule(parameterId, text);
                 break;
             }
             case StorageType.Integer:
             {
-                bool aw = false;
+                bool isYesNo = false;
                 // If reading the data type throws, the parameter is treated as a plain integer,
                 // not yes/no.
-                try { aw = an != null && an.Definition.GetDataType() == SpecTypeId.Boolean.YesNo; } catch { }
-                int ax;
-                if (aw)
+                try { isYesNo = parameter != null && parameter.Definition.GetDataType() == SpecTypeId.Boolean.YesNo; } catch { }
+                int integer;
+                if (isYesNo)
                 {
-                    int? ay = Helpers.ParseBooleanFlag(ak);
-                    if (!ay.HasValue) throw new AssistantException((Resources.Strings.RB() + aq.Field) + Resources.Strings.cbS());
-                    ax = ay.Value;
-                    aq.Value = ax == 1 ? Resources.Strings.JD() : Resources.Strings.Jc();
+                    int? flag = Helpers.ParseBooleanFlag(value);
+                    if (!flag.HasValue) throw new AssistantException((Resources.Strings.RB() + entry.Field) + Resources.Strings.cbS());
+                    integer = flag.Value;
+                    entry.Value = integer == 1 ? Resources.Strings.JD() : Resources.Strings.Jc();
                 }
                 else
                 {
-                    double? az = Helpers.ParseNumber(ak);
+                    double? number = Helpers.ParseNumber(value);
                     // Accepts only whole numbers within ±int.MaxValue, so 3.0 becomes 3 while 2.5
                     // or 3e10 is rejected before the cast.
-                    if (!(az.HasValue && az == Math.Floor(az.Value) && Math.Abs(az.Value) <= int.MaxValue))
-                        throw new AssistantException((Resources.Strings.RB() + aq.Field) + Resources.Strings.cbs());
-                    ax = (int)az.Value;
-                    aq.Value = ax.ToString(CultureInfo.InvariantCulture);
+                    if (!(number.HasValue && number == Math.Floor(number.Value) && Math.Abs(number.Value) <= int.MaxValue))
+                        throw new AssistantException((Resources.Strings.RB() + entry.Field) + Resources.Strings.cbs());
+                    integer = (int)number.Value;
+                    entry.Value = integer.ToString(CultureInfo.InvariantCulture);
                 }
-                aq.Rule = aj == Resources.Strings.cbp() ? ParameterFilterRuleFactory.CreateEqualsRule(auo, ax)
-                    : aj == Resources.Strings.cbQ() ? ParameterFilterRuleFactory.CreateNotEqualsRule(auo, ax)
-                    : aj == Resources.Strings.cbr() ? ParameterFilterRuleFactory.CreateGreaterRule(auo, ax)
-                    : ParameterFilterRuleFactory.CreateLessRule(auo, ax);
+                entry.Rule = operatorName == Resources.Strings.cbp() ? ParameterFilterRuleFactory.CreateEqualsRule(parameterId, integer)
+                    : operatorName == Resources.Strings.cbQ() ? ParameterFilterRuleFactory.CreateNotEqualsRule(parameterId, integer)
+                    : operatorName == Resources.Strings.cbr() ? ParameterFilterRuleFactory.CreateGreaterRule(parameterId, integer)
+                    : ParameterFilterRuleFactory.CreateLessRule(parameterId, integer);
                 break;
             }
             case StorageType.Double:
             {
                 // Doubles need a concrete parameter because its definition supplies the unit spec.
-                if (an == null) throw new AssistantException((Resources.Strings.cbT() + aq.Field) + Resources.Strings.cbt());
-                double? ba = Helpers.ParseNumber(ak);
-                if (!ba.HasValue) throw new AssistantException((Resources.Strings.RB() + aq.Field) + Resources.Strings.cbU());
+                if (parameter == null) throw new AssistantException((Resources.Strings.cbT() + entry.Field) + Resources.Strings.cbt());
+                double? number = Helpers.ParseNumber(value);
+                if (!number.HasValue) throw new AssistantException((Resources.Strings.RB() + entry.Field) + Resources.Strings.cbU());
                 // Without a measurable spec the value is used as typed, with a fixed tolerance of
                 // 1e-06.
-                double bb = ba.Value, bc = 1e-06;
-                ForgeTypeId? bd = null;
-                try { bd = an.Definition.GetDataType(); } catch { }
-                if (bd != null && UnitUtils.IsMeasurableSpec(bd))
+                double internalValue = number.Value, tolerance = 1e-06;
+                ForgeTypeId? dataType = null;
+                try { dataType = parameter.Definition.GetDataType(); } catch { }
+                if (dataType != null && UnitUtils.IsMeasurableSpec(dataType))
                 {
-                    ForgeTypeId be = ae.GetUnits().GetFormatOptions(bd!).GetUnitTypeId();
+                    ForgeTypeId unitId = document.GetUnits().GetFormatOptions(dataType!).GetUnitTypeId();
                     // The typed value is read in the document's display unit and converted to
                     // internal units, so 100 with millimetres becomes about 0.328 feet.
-                    bb = UnitUtils.ConvertToInternalUnits(ba.Value, be);
+                    internalValue = UnitUtils.ConvertToInternalUnits(number.Value, unitId);
                     // Tolerance is one thousandth of the display unit in internal units, floored
                     // at 1e-09; with millimetres as the display unit this is 0.001 / 304.8 ≈
                     // 3.3e-06 feet.
-                    bc = Math.Max(1e-09, Math.Abs(UnitUtils.ConvertToInternalUnits(0.001, be)));
-                    try { aq.Label = LabelUtils.GetLabelForUnit(be); } catch { }
+                    tolerance = Math.Max(1e-09, Math.Abs(UnitUtils.ConvertToInternalUnits(0.001, unitId)));
+                    try { entry.Label = LabelUtils.GetLabelForUnit(unitId); } catch { }
                 }
-                aq.Value = ba.Value.ToString(Resources.Strings.Ly(), InvariantCulture) + (aq.Label != null ? Resources.Strings.es() + aq.Label : Resources.Strings.q());
-                aq.Rule = aj == Resources.Strings.cbp() ? ParameterFilterRuleFactory.CreateEqualsRule(auo, bb, bc)
-                    : aj == Resources.Strings.cbQ() ? ParameterFilterRuleFactory.CreateNotEqualsRule(auo, bb, bc)
-                    : aj == Resources.Strings.cbr() ? ParameterFilterRuleFactory.CreateGreaterRule(auo, bb, bc)
-                    : ParameterFilterRuleFactory.CreateLessRule(auo, bb, bc);
+                entry.Value = number.Value.ToString(Resources.Strings.Ly(), InvariantCulture) + (entry.Label != null ? Resources.Strings.es() + entry.Label : Resources.Strings.q());
+                entry.Rule = operatorName == Resources.Strings.cbp() ? ParameterFilterRuleFactory.CreateEqualsRule(parameterId, internalValue, tolerance)
+                    : operatorName == Resources.Strings.cbQ() ? ParameterFilterRuleFactory.CreateNotEqualsRule(parameterId, internalValue, tolerance)
+                    : operatorName == Resources.Strings.cbr() ? ParameterFilterRuleFactory.CreateGreaterRule(parameterId, internalValue, tolerance)
+                    : ParameterFilterRuleFactory.CreateLessRule(parameterId, internalValue, tolerance);
                 break;
             }
             case StorageType.ElementId:
             {
                 // A value that is not a string becomes empty and is rejected.
-                string bh = ((ak as string) ?? Resources.Strings.q()).Trim();
-                if (bh.Length == 0) throw new AssistantException((Resources.Strings.RB() + aq.Field) + Resources.Strings.cbu());
-                ElementId? bi = FindElementIdByName(ae, an, bh);
-                if (bi == null) throw new AssistantException(Resources.Strings.cbV() + Truncate(bh, 60) + Resources.Strings.BDQ() + aq.Field + Resources.Strings.cbv());
-                string bj = ae.GetElement(bi)?.Name ?? bh;
-                aq.Value = Resources.Strings.aMC() + Truncate(bj, 80) + Resources.Strings.aMC();
-                aq.Rule = aj == Resources.Strings.cbp() ? ParameterFilterRuleFactory.CreateEqualsRule(auo, bi)
-                    : ParameterFilterRuleFactory.CreateNotEqualsRule(auo, bi);
+                string name = ((value as string) ?? Resources.Strings.q()).Trim();
+                if (name.Length == 0) throw new AssistantException((Resources.Strings.RB() + entry.Field) + Resources.Strings.cbu());
+                ElementId? elementId = FindElementIdByName(document, parameter, name);
+                if (elementId == null) throw new AssistantException(Resources.Strings.cbV() + Truncate(name, 60) + Resources.Strings.BDQ() + entry.Field + Resources.Strings.cbv());
+                string elementName = document.GetElement(elementId)?.Name ?? name;
+                entry.Value = Resources.Strings.aMC() + Truncate(elementName, 80) + Resources.Strings.aMC();
+                entry.Rule = operatorName == Resources.Strings.cbp() ? ParameterFilterRuleFactory.CreateEqualsRule(parameterId, elementId)
+                    : ParameterFilterRuleFactory.CreateNotEqualsRule(parameterId, elementId);
                 break;
             }
             default:
-                throw new AssistantException((Resources.Strings.RB() + aq.Field) + Resources.Strings.cbW());
+                throw new AssistantException((Resources.Strings.RB() + entry.Field) + Resources.Strings.cbW());
         }
-        return aq;
+        return entry;
     }
 
     // Procura pelo nome entre elementos do tipo já referenciado pelo parâmetro, sistemas de tubulação e níveis.
-    private static ElementId? FindElementIdByName(Document ae, Parameter? af, string ag)
+    private static ElementId? FindElementIdByName(Document document, Parameter? parameter, string name)
     {
-        NamedElementFilter ah = new NamedElementFilter();
-        List<Type> ai = new();
+        NamedElementFilter filter = new NamedElementFilter();
+        List<Type> types = new();
         try
         {
             // The element type of the parameter's current value is searched first, then piping
             // system types, then levels; Distinct drops a repeated class.
-            ElementId? aj = af?.AsElementId();
-            Element? ak = aj != null && aj != ElementId.InvalidElementId ? ae.GetElement(aj) : null;
-            if (ak != null) ai.Add(ak.GetType());
+            ElementId? currentId = parameter?.AsElementId();
+            Element? current = currentId != null && currentId != ElementId.InvalidElementId ? document.GetElement(currentId) : null;
+            if (current != null) types.Add(current.GetType());
         }
         catch { }
-        ai.Add(typeof(PipingSystemType));
-        ai.Add(typeof(Level));
-        ah.elementName = Helpers.NormalizeText(ag);
-        foreach (Type am in ai.Distinct())
+        types.Add(typeof(PipingSystemType));
+        types.Add(typeof(Level));
+        filter.elementName = Helpers.NormalizeText(name);
+        foreach (Type type in types.Distinct())
         {
-            List<Element> an;
+            List<Element> elements;
             // A class the collector refuses is skipped instead of failing the search.
-            try { an = new FilteredElementCollector(ae).OfClass(am).ToList(); }
+            try { elements = new FilteredElementCollector(document).OfClass(type).ToList(); }
             catch { continue; }
-            Element? ao = an.FirstOrDefault<Element>(ah.MatchesElementName);
-            if (ao != null) return ao.Id;
+            Element? match = elements.FirstOrDefault<Element>(filter.MatchesElementName);
+            if (match != null) return match.Id;
         }
         return null;
     }
 
     // ---- ler o 'override' ----
-    private static Color ParseColor(string ae, string af)
+    private static Color ParseColor(string text, string key)
     {
-        int[]? ag = TextUtils.ParseRgbColor(ae) ?? throw new AssistantException(Resources.Strings.cbw() + af + Resources.Strings.BJV() + Truncate(ae, 30) + Resources.Strings.cbX());
-        return new Color((byte)ag[0], (byte)ag[1], (byte)ag[2]);
+        int[]? rgb = TextUtils.ParseRgbColor(text) ?? throw new AssistantException(Resources.Strings.cbw() + key + Resources.Strings.BJV() + Truncate(text, 30) + Resources.Strings.cbX());
+        return new Color((byte)rgb[0], (byte)rgb[1], (byte)rgb[2]);
     }
 
-    private static ColorFilterSpec ParseOverrideSettings(Dictionary<string, object?> ae)
+    private static ColorFilterSpec ParseOverrideSettings(Dictionary<string, object?> args)
     {
-        ColorFilterSpec af = new();
+        ColorFilterSpec spec = new();
         // A missing or null override entry yields an empty spec, so nothing is overridden.
-        if (!ae.ContainsKey(Resources.Strings.cbG()) || ae[Resources.Strings.cbG()] == null)
-            return af;
-        if (ae[Resources.Strings.cbG()] is not Dictionary<string, object?> ag) throw new AssistantException(Resources.Strings.cbx());
-        ValidateKeys(ag, new[] { Resources.Strings.cBs(), Resources.Strings.cBt(), Resources.Strings.cBu(), Resources.Strings.cBv(), Resources.Strings.cBw(), Resources.Strings.cBx() });
-        string? ah;
-        if ((ah = ReadOptionalString2(ag, Resources.Strings.cBs())) != null) { af.ForegroundColor = ParseColor(ah, Resources.Strings.cBs()); af.Values.Add(Resources.Strings.cbY() + ah); }
-        if ((ah = ReadOptionalString2(ag, Resources.Strings.cBt())) != null) { af.BackgroundColor = ParseColor(ah, Resources.Strings.cBt()); af.Values.Add(Resources.Strings.cby() + ah); }
-        if ((ah = ReadOptionalString2(ag, Resources.Strings.cBu())) != null) { af.TextColor = ParseColor(ah, Resources.Strings.cBu()); af.Values.Add(Resources.Strings.cbZ() + ah); }
+        if (!args.ContainsKey(Resources.Strings.cbG()) || args[Resources.Strings.cbG()] == null)
+            return spec;
+        if (args[Resources.Strings.cbG()] is not Dictionary<string, object?> overrides) throw new AssistantException(Resources.Strings.cbx());
+        ValidateKeys(overrides, new[] { Resources.Strings.cBs(), Resources.Strings.cBt(), Resources.Strings.cBu(), Resources.Strings.cBv(), Resources.Strings.cBw(), Resources.Strings.cBx() });
+        string? text;
+        if ((text = ReadOptionalString2(overrides, Resources.Strings.cBs())) != null) { spec.ForegroundColor = ParseColor(text, Resources.Strings.cBs()); spec.Values.Add(Resources.Strings.cbY() + text); }
+        if ((text = ReadOptionalString2(overrides, Resources.Strings.cBt())) != null) { spec.BackgroundColor = ParseColor(text, Resources.Strings.cBt()); spec.Values.Add(Resources.Strings.cby() + text); }
+        if ((text = ReadOptionalString2(overrides, Resources.Strings.cBu())) != null) { spec.TextColor = ParseColor(text, Resources.Strings.cBu()); spec.Values.Add(Resources.Strings.cbZ() + text); }
         // Priority must lie between 1 and 16.
-        if (ag.ContainsKey(Resources.Strings.cBv()) && ag[Resources.Strings.cBv()] != null) { af.Priority = (int)ReadOptionalLong(ag, Resources.Strings.cBv(), null, 1, 16)!.Value; af.Values.Add(Resources.Strings.cbz() + af.Priority); }
-        if (ag.ContainsKey(Resources.Strings.cBw()) && ag[Resources.Strings.cBw()] != null) { af.IsVisible = ReadOptionalBool(ag, Resources.Strings.cBw(), true); af.Values.Add(af.IsVisible.Value ? Resources.Strings.cCa() : Resources.Strings.cCA()); }
+        if (overrides.ContainsKey(Resources.Strings.cBv()) && overrides[Resources.Strings.cBv()] != null) { spec.Priority = (int)ReadOptionalLong(overrides, Resources.Strings.cBv(), null, 1, 16)!.Value; spec.Values.Add(Resources.Strings.cbz() + spec.Priority); }
+        if (overrides.ContainsKey(Resources.Strings.cBw()) && overrides[Resources.Strings.cBw()] != null) { spec.IsVisible = ReadOptionalBool(overrides, Resources.Strings.cBw(), true); spec.Values.Add(spec.IsVisible.Value ? Resources.Strings.cCa() : Resources.Strings.cCA()); }
         // Only a true bold flag adds a line to the summary.
-        if (ag.ContainsKey(Resources.Strings.cBx()) && ag[Resources.Strings.cBx()] != null) { af.IsBold = ReadOptionalBool(ag, Resources.Strings.cBx(), false); if (af.IsBold.Value) af.Values.Add(Resources.Strings.cCB()); }
-        return af;
+        if (overrides.ContainsKey(Resources.Strings.cBx()) && overrides[Resources.Strings.cBx()] != null) { spec.IsBold = ReadOptionalBool(overrides, Resources.Strings.cBx(), false); if (spec.IsBold.Value) spec.Values.Add(Resources.Strings.cCB()); }
+        return spec;
     }
 
     // ---- vista que recebe os overrides: o modelo de vista, quando este controla os filtros ----
-    private static View? ResolveOverrideView(Document ae, View? af, bool ag, out string? ah)
+    private static View? ResolveOverrideView(Document document, View? view, bool allowTemplate, out string? notice)
     {
-        ah = null;
+        notice = null;
         // Templates and schedules cannot receive filter overrides here.
-        if (af == null || af.IsTemplate || af is ViewSchedule) throw new AssistantException(Resources.Strings.cCb());
-        bool ai;
-        try { ai = af.AreGraphicsOverridesAllowed(); } catch { ai = false; }
-        if (!ai) throw new AssistantException((Resources.Strings.cCC() + af.Name) + Resources.Strings.cCc());
+        if (view == null || view.IsTemplate || view is ViewSchedule) throw new AssistantException(Resources.Strings.cCb());
+        bool allowed;
+        try { allowed = view.AreGraphicsOverridesAllowed(); } catch { allowed = false; }
+        if (!allowed) throw new AssistantException((Resources.Strings.cCC() + view.Name) + Resources.Strings.cCc());
         // Without a template, or when the template leaves filter management uncontrolled, the view
         // itself is edited.
-        if (af.ViewTemplateId == ElementId.InvalidElementId) return af;
+        if (view.ViewTemplateId == ElementId.InvalidElementId) return view;
         // A template id that does not resolve to a view falls back to the view itself.
-        if (ae.GetElement(af.ViewTemplateId) is not View aj) return af;
-        if (aj.GetNonControlledTemplateParameterIds().Contains(new ElementId(BuiltInParameter.VIS_GRAPHICS_FILTERS)))
-            return af; // gestão de filtros não controlada → edição direta ok
+        if (document.GetElement(view.ViewTemplateId) is not View template) return view;
+        if (template.GetNonControlledTemplateParameterIds().Contains(new ElementId(BuiltInParameter.VIS_GRAPHICS_FILTERS)))
+            return view; // gestão de filtros não controlada → edição direta ok
         // When the template controls filters, edits go to the template only if the caller allows
         // it; otherwise this throws.
-        if (!ag) throw new AssistantException((((Resources.Strings.cCD() + aj.Name) + Resources.Strings.cCd()) + aj.Name) + Resources.Strings.cCE());
+        if (!allowTemplate) throw new AssistantException((((Resources.Strings.cCD() + template.Name) + Resources.Strings.cCd()) + template.Name) + Resources.Strings.cCE());
         // The notice tells the caller that every view using this template is affected.
-        ah = ((Resources.Strings.cCe() + aj.Name) + Resources.Strings.cCF());
-        return aj;
+        notice = ((Resources.Strings.cCe() + template.Name) + Resources.Strings.cCF());
+        return template;
     }
 
-    private static void ApplyFilterOverrides(Document ae, View af, ElementId ag, ColorFilterSpec ah)
+    private static void ApplyFilterOverrides(Document document, View view, ElementId filterId, ColorFilterSpec spec)
     {
         // The filter is added first so that reading and setting its overrides below operate on a
         // filter already on the view.
-        if (!af.GetFilters().Contains(ag)) af.AddFilter(ag);
+        if (!view.GetFilters().Contains(filterId)) view.AddFilter(filterId);
         // Starting from the existing overrides keeps every setting this spec leaves unset.
-        OverrideGraphicSettings ai = af.GetFilterOverrides(ag) ?? new OverrideGraphicSettings();
+        OverrideGraphicSettings overrides = view.GetFilterOverrides(filterId) ?? new OverrideGraphicSettings();
         // The solid fill pattern is looked up only when a surface or cut colour is set; if none is
         // found, only the colour is changed.
-        ElementId aj = (ah.BackgroundColor != null || ah.TextColor != null) ? FindSolidFillPatternId(ae) : ElementId.InvalidElementId;
-        if (ah.ForegroundColor != null) ai.SetProjectionLineColor(ah.ForegroundColor);
-        if (ah.BackgroundColor != null)
+        ElementId solidFillId = (spec.BackgroundColor != null || spec.TextColor != null) ? FindSolidFillPatternId(document) : ElementId.InvalidElementId;
+        if (spec.ForegroundColor != null) overrides.SetProjectionLineColor(spec.ForegroundColor);
+        if (spec.BackgroundColor != null)
         {
-            ai.SetSurfaceForegroundPatternColor(ah.BackgroundColor);
-            if (aj != ElementId.InvalidElementId) ai.SetSurfaceForegroundPatternId(aj);
-            ai.SetSurfaceForegroundPatternVisible(true);
+            overrides.SetSurfaceForegroundPatternColor(spec.BackgroundColor);
+            if (solidFillId != ElementId.InvalidElementId) overrides.SetSurfaceForegroundPatternId(solidFillId);
+            overrides.SetSurfaceForegroundPatternVisible(true);
         }
-        if (ah.TextColor != null)
+        if (spec.TextColor != null)
         {
-            ai.SetCutForegroundPatternColor(ah.TextColor);
-            if (aj != ElementId.InvalidElementId) ai.SetCutForegroundPatternId(aj);
-            ai.SetCutForegroundPatternVisible(true);
+            overrides.SetCutForegroundPatternColor(spec.TextColor);
+            if (solidFillId != ElementId.InvalidElementId) overrides.SetCutForegroundPatternId(solidFillId);
+            overrides.SetCutForegroundPatternVisible(true);
         }
         // The 1–16 value read as priority is applied as the projection line weight.
-        if (ah.Priority.HasValue) ai.SetProjectionLineWeight(ah.Priority.Value);
+        if (spec.Priority.HasValue) overrides.SetProjectionLineWeight(spec.Priority.Value);
         // The bold flag is applied as halftone.
-        if (ah.IsBold.HasValue) ai.SetHalftone(ah.IsBold.Value);
-        af.SetFilterOverrides(ag, ai);
+        if (spec.IsBold.HasValue) overrides.SetHalftone(spec.IsBold.Value);
+        view.SetFilterOverrides(filterId, overrides);
         // Visibility is set separately, after the graphic overrides are stored.
-        if (ah.IsVisible.HasValue) af.SetFilterVisibility(ag, ah.IsVisible.Value);
+        if (spec.IsVisible.HasValue) view.SetFilterVisibility(filterId, spec.IsVisible.Value);
     }
 
-    private static string JoinElementNames(Document ae, ICollection<ElementId> af)
+    private static string JoinElementNames(Document document, ICollection<ElementId> categoryIds)
     {
-        CategoryNameResolver ag = new CategoryNameResolver();
-        ag.document = ae;
-        return string.Join(Resources.Strings.dr(), af.Select<ElementId, string>(ag.ResolveCategoryName));
+        CategoryNameResolver resolver = new CategoryNameResolver();
+        resolver.document = document;
+        return string.Join(Resources.Strings.dr(), categoryIds.Select<ElementId, string>(resolver.ResolveCategoryName));
     }
 
     // ---- listar os filtros do documento e os da vista ativa ----
-    private static object ListParameterFilters(UIDocument ae, Document af, Dictionary<string, object?> ag)
+    private static object ListParameterFilters(UIDocument uiDocument, Document document, Dictionary<string, object?> args)
     {
-        ParameterFilterRowBuilder ah = new ParameterFilterRowBuilder();
-        ah.document = af;
-        ValidateKeys(ag, Array.Empty<string>());
-        List<ParameterFilterElement> ai = new FilteredElementCollector(ah.document).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>()
+        ParameterFilterRowBuilder filterRows = new ParameterFilterRowBuilder();
+        filterRows.document = document;
+        ValidateKeys(args, Array.Empty<string>());
+        List<ParameterFilterElement> filters = new FilteredElementCollector(filterRows.document).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>()
             .OrderBy<ParameterFilterElement, string>(DelegateCache.Instance.FilterElementName, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
         // Only the first 300 filters are described, but the count reports the full total.
-        object[] aj = ai.Take(300).Select<ParameterFilterElement, object>(ah.DescribeParameterFilter).ToArray();
-        Dictionary<string, object> ak = ToDictionary(new object[] { Resources.Strings.aum(), ai.Count, Resources.Strings.cCf(), aj });
-        View? al = ae.ActiveView;
+        object[] rows = filters.Take(300).Select<ParameterFilterElement, object>(filterRows.DescribeParameterFilter).ToArray();
+        Dictionary<string, object> result = ToDictionary(new object[] { Resources.Strings.aum(), filters.Count, Resources.Strings.cCf(), rows });
+        View? activeView = uiDocument.ActiveView;
         try
         {
-            FilterOverrideRowBuilder am = new FilterOverrideRowBuilder();
-            am.parameterRows = ah;
-            am.view = al;
-            string? an = null;
+            FilterOverrideRowBuilder overrideRows = new FilterOverrideRowBuilder();
+            overrideRows.parameterRows = filterRows;
+            overrideRows.view = activeView;
+            string? templateNote = null;
             // Same rule as ResolveOverrideView: when the template controls filters, the rows are
             // read from the template, while the reported name stays the active view's.
-            if (al != null && al.ViewTemplateId != ElementId.InvalidElementId && am.parameterRows.document.GetElement(al.ViewTemplateId) is View ao && !ao.GetNonControlledTemplateParameterIds().Contains(new ElementId(BuiltInParameter.VIS_GRAPHICS_FILTERS)))
+            if (activeView != null && activeView.ViewTemplateId != ElementId.InvalidElementId && overrideRows.parameterRows.document.GetElement(activeView.ViewTemplateId) is View template && !template.GetNonControlledTemplateParameterIds().Contains(new ElementId(BuiltInParameter.VIS_GRAPHICS_FILTERS)))
             {
-                am.view = ao;
-                an = Resources.Strings.cCG() + ao.Name + Resources.Strings.up();
+                overrideRows.view = template;
+                templateNote = Resources.Strings.cCG() + template.Name + Resources.Strings.up();
             }
-            if (am.view != null && am.view.AreGraphicsOverridesAllowed())
+            if (overrideRows.view != null && overrideRows.view.AreGraphicsOverridesAllowed())
             {
-                // am.view is non-null only when al is, since it is al or al's template.
-                ak[Resources.Strings.CzH()] = al!.Name;
-                if (an != null) ak[Resources.Strings.cCg()] = an;
-                ak[Resources.Strings.cCH()] = am.view.GetFilters().Select<ElementId, object>(am.DescribeFilterOverrideRow).ToArray();
+                // overrideRows.view is non-null only when activeView is, since it is activeView or its template.
+                result[Resources.Strings.CzH()] = activeView!.Name;
+                if (templateNote != null) result[Resources.Strings.cCg()] = templateNote;
+                result[Resources.Strings.cCH()] = overrideRows.view.GetFilters().Select<ElementId, object>(overrideRows.DescribeFilterOverrideRow).ToArray();
             }
             else
             {
-                ak[Resources.Strings.CzH()] = (al?.Name ?? Resources.Strings.Ke()) + Resources.Strings.cCh();
+                result[Resources.Strings.CzH()] = (activeView?.Name ?? Resources.Strings.Ke()) + Resources.Strings.cCh();
             }
         }
-        catch (Exception ap)
+        catch (Exception ex)
         {
             // A failure while reading the view is returned in the result, so the document's filter
             // list is still returned.
-            ak[Resources.Strings.cCI()] = Truncate(ap.Message, 200);
+            result[Resources.Strings.cCI()] = Truncate(ex.Message, 200);
         }
-        return ak;
+        return result;
     }
 
     // Até 'max' nomes, separados; quando há mais, termina com reticências.
