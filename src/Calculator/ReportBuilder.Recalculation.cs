@@ -9,20 +9,20 @@ namespace Calculator
 	{
 		private void Recalculate()
 		{
-			ReportBuilder.ResolverContext av = new ReportBuilder.ResolverContext();
-			av.Report = this;
+			ReportBuilder.ResolverContext context = new ReportBuilder.ResolverContext();
+			context.Report = this;
 			ReportBuilder.DataProvider rollup = this.BuildRollup(this.accepted);
 			SortedDictionary<int, List<int>> sortedDictionary = new SortedDictionary<int, List<int>>();
 			for (int i = 0; i < this.accepted.Count; i++)
 			{
-				ReportBuilder.UnionFindGroups dbb = new ReportBuilder.UnionFindGroups();
-				dbb.Context = av;
-				dbb.Request = this.accepted[i];
-				if (dbb.Request.holdings.Count >= 2)
+				ReportBuilder.UnionFindGroups groups = new ReportBuilder.UnionFindGroups();
+				groups.Context = context;
+				groups.Request = this.accepted[i];
+				if (groups.Request.holdings.Count >= 2)
 				{
-					List<HashSet<long>> list = Enumerable.ToList<HashSet<long>>(Enumerable.Select<global::Catalog.A, HashSet<long>>(dbb.Request.holdings, dbb.CollectVisited));
-					List<int> list2 = Enumerable.Range(0, dbb.Request.holdings.Count).ToList<int>();
-					dbb.Parents = new List<int>(list2);
+					List<HashSet<long>> list = Enumerable.ToList<HashSet<long>>(Enumerable.Select<global::Catalog.A, HashSet<long>>(groups.Request.holdings, groups.CollectVisited));
+					List<int> list2 = Enumerable.Range(0, groups.Request.holdings.Count).ToList<int>();
+					groups.Parents = new List<int>(list2);
 					foreach (int num in list2)
 					{
 						foreach (int num2 in Enumerable.Skip<int>(list2, num + 1))
@@ -32,14 +32,14 @@ namespace Calculator
 								// Union step: the root of the later holding is pointed at the root
 								// of the earlier one. Holdings whose visited sets overlap,
 								// directly or through a chain, end up under one root.
-								dbb.Parents[dbb.FindRoot(num2)] = dbb.FindRoot(num);
+								groups.Parents[groups.FindRoot(num2)] = groups.FindRoot(num);
 							}
 						}
 					}
 					global::Catalog.OrderedDictionary<int, List<int>> g = new global::Catalog.OrderedDictionary<int, List<int>>();
 					foreach (int num3 in list2)
 					{
-						g.GetOrAdd(dbb.FindRoot(num3), new List<int>()).Add(num3);
+						g.GetOrAdd(groups.FindRoot(num3), new List<int>()).Add(num3);
 					}
 					List<int> list3 = null;
 					// Keeps the largest group. On equal size the first group in g wins because the
@@ -62,85 +62,85 @@ namespace Calculator
 					{
 						this.keyNames.Add(string.Concat(new string[]
 						{
-							this.BuildDescription(dbb.Request.owner),
+							this.BuildDescription(groups.Request.owner),
 							Strings.eg(),
-							global::Catalog.NumberFormatter.IntToText(dbb.Request.holdings.Count),
+							global::Catalog.NumberFormatter.IntToText(groups.Request.holdings.Count),
 							Strings.aOZ(),
-							string.Join(Strings.KG(), Enumerable.Select<int, string>(list2, dbb.FormatGroupLabel)),
+							string.Join(Strings.KG(), Enumerable.Select<int, string>(list2, groups.FormatGroupLabel)),
 							Strings.Lt()
 						}));
 					}
 				}
 			}
-			// av.SourceLists keeps this unsplit rollup even after rollup is replaced by the merged
+			// context.SourceLists keeps this unsplit rollup even after rollup is replaced by the merged
 			// result below. The node lists built for each split route therefore read route links
 			// and accounts from the unsplit data, not the merged data.
-			av.SourceLists = rollup;
+			context.SourceLists = rollup;
 			if (sortedDictionary.Count > 0)
 			{
-				ReportBuilder.ConnectedTargetFinder dbc = new ReportBuilder.ConnectedTargetFinder();
-				dbc.Context = av;
+				ReportBuilder.ConnectedTargetFinder finder = new ReportBuilder.ConnectedTargetFinder();
+				finder.Context = context;
 				int num4 = Enumerable.Max<List<int>>(sortedDictionary.Values, ReportBuilder.Helpers.Instance.CountItems);
-				dbc.SourceLists = new List<ReportBuilder.DataProvider>();
+				finder.SourceLists = new List<ReportBuilder.DataProvider>();
 				for (int v = 0; v < num4; v++)
 				{
 					List<ReportBuilder.Index> list5 = new List<ReportBuilder.Index>();
 					for (int v2 = 0; v2 < this.accepted.Count; v2++)
 					{
-						ReportBuilder.Index czm = this.accepted[v2];
+						ReportBuilder.Index route = this.accepted[v2];
 						if (sortedDictionary.ContainsKey(v2))
 						{
-							ReportBuilder.ExclusionFilter2 dbd = new ReportBuilder.ExclusionFilter2();
-							dbd.ExcludedValues = sortedDictionary[v2];
+							ReportBuilder.ExclusionFilter2 filter = new ReportBuilder.ExclusionFilter2();
+							filter.ExcludedValues = sortedDictionary[v2];
 							// Each pass gives the filter one member of the route's overlap group,
 							// cycling with v modulo the group size. With groups of 3 and 2, num4
 							// is 3 and the second route gets members 0, 1, 0 over the three
 							// passes. Routes without a group go in unchanged.
-							dbd.ExcludedValue = dbd.ExcludedValues[v % dbd.ExcludedValues.Count];
-							ReportBuilder.Index czm2 = czm.Clone();
-							czm2.holdings = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(czm.holdings, dbd.IsAllowed));
-							list5.Add(czm2);
+							filter.ExcludedValue = filter.ExcludedValues[v % filter.ExcludedValues.Count];
+							ReportBuilder.Index splitRoute = route.Clone();
+							splitRoute.holdings = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(route.holdings, filter.IsAllowed));
+							list5.Add(splitRoute);
 						}
 						else
 						{
-							list5.Add(czm);
+							list5.Add(route);
 						}
 					}
-					dbc.SourceLists.Add(this.BuildRollup(list5));
+					finder.SourceLists.Add(this.BuildRollup(list5));
 				}
 				global::Catalog.OrderedDictionary<ValueTuple<long, string>, ReportBuilder.Edge2> g2 = new global::Catalog.OrderedDictionary<ValueTuple<long, string>, ReportBuilder.Edge2>();
 				Dictionary<ValueTuple<long, string>, Dictionary<int, double>> dictionary = new Dictionary<ValueTuple<long, string>, Dictionary<int, double>>();
-				for (int v3 = 0; v3 < dbc.SourceLists.Count; v3++)
+				for (int v3 = 0; v3 < finder.SourceLists.Count; v3++)
 				{
-					ReportBuilder.DataProvider provider = dbc.SourceLists[v3];
+					ReportBuilder.DataProvider provider = finder.SourceLists[v3];
 					foreach (KeyValuePair<ValueTuple<long, string>, ReportBuilder.Edge2> keyValuePair in provider.positions)
 					{
-						ReportBuilder.Edge2 czl = keyValuePair.Value;
+						ReportBuilder.Edge2 position = keyValuePair.Value;
 						// Tags the position with this pass's accounts and pass index before it may
 						// be kept.
-						czl.accounts = provider.accounts;
-						czl.group = new int?(v3);
+						position.accounts = provider.accounts;
+						position.group = new int?(v3);
 						Dictionary<int, double> dictionary2;
 						if (!dictionary.TryGetValue(keyValuePair.Key, out dictionary2))
 						{
 							dictionary[keyValuePair.Key] = (dictionary2 = new Dictionary<int, double>());
 						}
-						dictionary2[v3] = czl.Pressure;
+						dictionary2[v3] = position.Pressure;
 						// For each position key the lowest Value across passes wins. A value must
 						// undercut the kept one by more than 1E-12, so near ties keep the earlier
 						// pass. Every pass's value is still stored in dictionary, which becomes
 						// flowTable.
-						if (!g2.ContainsKey(keyValuePair.Key) || czl.Pressure < g2.Get(keyValuePair.Key).Pressure - 1E-12)
+						if (!g2.ContainsKey(keyValuePair.Key) || position.Pressure < g2.Get(keyValuePair.Key).Pressure - 1E-12)
 						{
-							g2.Set(keyValuePair.Key, czl);
+							g2.Set(keyValuePair.Key, position);
 						}
 					}
 				}
-				dbc.Links = new global::Catalog.OrderedDictionary<long, ReportBuilder.Account>();
+				finder.Links = new global::Catalog.OrderedDictionary<long, ReportBuilder.Account>();
 				List<long> list6 = new List<long>();
 				Dictionary<long, ValueTuple<double, double>> dictionary3 = new Dictionary<long, ValueTuple<double, double>>();
 				global::Catalog.OrderedDictionary<long, ValueTuple<double, double, global::Catalog.OrderedDictionary<string, int>>> g3 = new global::Catalog.OrderedDictionary<long, ValueTuple<double, double, global::Catalog.OrderedDictionary<string, int>>>();
-				foreach (ReportBuilder.DataProvider provider2 in dbc.SourceLists)
+				foreach (ReportBuilder.DataProvider provider2 in finder.SourceLists)
 				{
 					ReportBuilder.RecordRef recordRef = default(ReportBuilder.RecordRef);
 					recordRef.Record = provider2;
@@ -150,7 +150,7 @@ namespace Calculator
 						{
 							ReportBuilder.IdBox idBox = default(ReportBuilder.IdBox);
 							idBox.Id = enumerator9.Current;
-							ReportBuilder.Account czk = recordRef.Record.accounts.Get(idBox.Id);
+							ReportBuilder.Account account = recordRef.Record.accounts.Get(idBox.Id);
 							double num5;
 							num5 = (recordRef.Record.flows.TryGetValue(idBox.Id, out num5) ? num5 : 0.0);
 							if (this.computeAllocations)
@@ -162,13 +162,13 @@ namespace Calculator
 							}
 							// Lowest sample value, or BaseValue when there are no samples. It is
 							// used only to break load ties.
-							double num7 = (czk.samples.Count > 0) ? Enumerable.Min<ReportBuilder.Delta>(czk.samples, ReportBuilder.Helpers.Instance.GetSampleValue) : czk.pressure;
-							if (!dbc.Links.ContainsKey(idBox.Id))
+							double num7 = (account.samples.Count > 0) ? Enumerable.Min<ReportBuilder.Delta>(account.samples, ReportBuilder.Helpers.Instance.GetSampleValue) : account.pressure;
+							if (!finder.Links.ContainsKey(idBox.Id))
 							{
 								// list6 records first-seen order and is not reordered when a later
 								// pass wins. Lists built from it below follow first appearance.
 								list6.Add(idBox.Id);
-								dbc.Links.Set(idBox.Id, czk);
+								finder.Links.Set(idBox.Id, account);
 								dictionary3[idBox.Id] = new ValueTuple<double, double>(num5, num7);
 								g3.Set(idBox.Id, GetTupleValues(ref recordRef, ref idBox));
 							}
@@ -182,7 +182,7 @@ namespace Calculator
 								// second pass wins.
 								if (num5 > valueTuple.Item1 + 1E-09 || (Math.Abs(num5 - valueTuple.Item1) <= 1E-09 && num7 < valueTuple.Item2 - 1E-12))
 								{
-									dbc.Links.Set(idBox.Id, czk);
+									finder.Links.Set(idBox.Id, account);
 									dictionary3[idBox.Id] = new ValueTuple<double, double>(num5, num7);
 									g3.Set(idBox.Id, GetTupleValues(ref recordRef, ref idBox));
 								}
@@ -192,12 +192,12 @@ namespace Calculator
 				}
 				// The merged result starts as a copy of pass 0. Fields not reassigned below keep
 				// pass 0's values.
-				rollup = dbc.SourceLists[0].Clone();
-				rollup.accounts = dbc.Links;
+				rollup = finder.SourceLists[0].Clone();
+				rollup.accounts = finder.Links;
 				rollup.accountIds = list6;
 				rollup.positions = g2;
 				global::Catalog.OrderedDictionary<long, ValueTuple<double, double, string>> g4 = new global::Catalog.OrderedDictionary<long, ValueTuple<double, double, string>>();
-				foreach (ReportBuilder.DataProvider provider3 in dbc.SourceLists)
+				foreach (ReportBuilder.DataProvider provider3 in finder.SourceLists)
 				{
 					foreach (KeyValuePair<long, ValueTuple<double, double, string>> keyValuePair2 in provider3.extents)
 					{
@@ -206,7 +206,7 @@ namespace Calculator
 						// A pass's totals count only for ids with no merged account, or whose
 						// merged account is the very object this pass holds. This keeps each total
 						// with the pass that won the account.
-						if (!dbc.Links.ContainsKey(key) || dbc.Links.Get(key) == provider3.accounts.GetValueOrDefault(key, null))
+						if (!finder.Links.ContainsKey(key) || finder.Links.Get(key) == provider3.accounts.GetValueOrDefault(key, null))
 						{
 							// Only a strictly greater Item2 (with allocations) or Item1 (without)
 							// replaces the kept total. Ties keep the earlier pass.
@@ -219,11 +219,11 @@ namespace Calculator
 					}
 				}
 				rollup.extents = g4;
-				rollup.legs = Enumerable.ToList<ReportBuilder.Annotation>(Enumerable.Select<long, ReportBuilder.Annotation>(Enumerable.Where<long>(list6, dbc.IsLinkWithNote), dbc.GetNote));
-				rollup.orders = Enumerable.ToList<ReportBuilder.Flag>(Enumerable.Select<long, ReportBuilder.Flag>(Enumerable.Where<long>(list6, dbc.HasPrimaryLink), dbc.GetPrimaryLink));
-				rollup.batches = Enumerable.ToList<ReportBuilder.Batch>(Enumerable.Select<long, ReportBuilder.Batch>(Enumerable.Where<long>(list6, dbc.HasSecondaryLink), dbc.GetSecondaryLink));
+				rollup.legs = Enumerable.ToList<ReportBuilder.Annotation>(Enumerable.Select<long, ReportBuilder.Annotation>(Enumerable.Where<long>(list6, finder.IsLinkWithNote), finder.GetNote));
+				rollup.orders = Enumerable.ToList<ReportBuilder.Flag>(Enumerable.Select<long, ReportBuilder.Flag>(Enumerable.Where<long>(list6, finder.HasPrimaryLink), finder.GetPrimaryLink));
+				rollup.batches = Enumerable.ToList<ReportBuilder.Batch>(Enumerable.Select<long, ReportBuilder.Batch>(Enumerable.Where<long>(list6, finder.HasSecondaryLink), finder.GetSecondaryLink));
 				global::Catalog.OrderedDictionary<long, ReportBuilder.Bucket> g5 = new global::Catalog.OrderedDictionary<long, ReportBuilder.Bucket>();
-				foreach (ReportBuilder.DataProvider provider4 in dbc.SourceLists)
+				foreach (ReportBuilder.DataProvider provider4 in finder.SourceLists)
 				{
 					foreach (KeyValuePair<long, ReportBuilder.Bucket> keyValuePair3 in provider4.buckets)
 					{
@@ -236,12 +236,12 @@ namespace Calculator
 					}
 				}
 				rollup.buckets = g5;
-				rollup.names = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetNames));
-				rollup.nameList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSeenNames));
-				rollup.codeList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSeenCodes));
-				rollup.primaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetPrimaryList));
-				rollup.secondaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSecondaryList));
-				rollup.tertiaryList = dbc.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetTertiaryList));
+				rollup.names = finder.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetNames));
+				rollup.nameList = finder.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSeenNames));
+				rollup.codeList = finder.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSeenCodes));
+				rollup.primaryList = finder.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetPrimaryList));
+				rollup.secondaryList = finder.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetSecondaryList));
+				rollup.tertiaryList = finder.CollectDistinct(new Func<ReportBuilder.DataProvider, List<string>>(ReportBuilder.Helpers.Instance.GetTertiaryList));
 				// These maps are rebuilt from the winning passes, then overwritten for accepted
 				// owners by the merged totals.
 				this.accumulatedCosts.Clear();
@@ -255,12 +255,12 @@ namespace Calculator
 				}
 				for (int v4 = 0; v4 < this.accepted.Count; v4++)
 				{
-					ReportBuilder.Index czm2 = this.accepted[v4];
-					long num8 = GetKey(czm2.owner);
+					ReportBuilder.Index route = this.accepted[v4];
+					long num8 = GetKey(route.owner);
 					if (g4.ContainsKey(num8))
 					{
-						czm2.cost = new double?(g4.Get(num8).Item1);
-						czm2.usage = new double?(g4.Get(num8).Item2);
+						route.cost = new double?(g4.Get(num8).Item1);
+						route.usage = new double?(g4.Get(num8).Item2);
 						this.accumulatedCosts.Set(num8, g4.Get(num8).Item1);
 						this.accumulatedUsage.Set(num8, g4.Get(num8).Item2);
 					}
@@ -271,28 +271,28 @@ namespace Calculator
 				{
 					while (enumerator15.MoveNext())
 					{
-						ReportBuilder.RecordLookup aC = new ReportBuilder.RecordLookup();
-						aC.Filter = dbc;
+						ReportBuilder.RecordLookup lookup = new ReportBuilder.RecordLookup();
+						lookup.Filter = finder;
 						int num9 = enumerator15.Current.Key;
 						List<int> rotas = enumerator15.Current.Value;
-						aC.Records = this.accepted[num9];
+						lookup.Records = this.accepted[num9];
 						List<Z> dnos = new List<Z>();
-						foreach (ValueTuple<int, long> secaoKey in aC.Filter.Context.SourceLists.ranks)
+						foreach (ValueTuple<int, long> secaoKey in lookup.Filter.Context.SourceLists.ranks)
 						{
-							ReportBuilder.KeyMatcher ac = new ReportBuilder.KeyMatcher();
-							ac.Context = aC;
-							ac.Key = secaoKey;
-							if (ac.Key.Item1 == num9 && ac.Context.Filter.Context.SourceLists.accounts.ContainsKey(ac.Key.Item2) && !Enumerable.Any<Z>(dnos, ac.MatchesKey))
+							ReportBuilder.KeyMatcher matcher = new ReportBuilder.KeyMatcher();
+							matcher.Context = lookup;
+							matcher.Key = secaoKey;
+							if (matcher.Key.Item1 == num9 && matcher.Context.Filter.Context.SourceLists.accounts.ContainsKey(matcher.Key.Item2) && !Enumerable.Any<Z>(dnos, matcher.MatchesKey))
 							{
-								dnos.Add(ac.Context.Filter.Context.SourceLists.accounts.Get(ac.Key.Item2).Element);
+								dnos.Add(matcher.Context.Filter.Context.SourceLists.accounts.Get(matcher.Key.Item2).Element);
 							}
 						}
 						this.groupResults.Add(new ReportBuilder.Summary
 						{
 							GroupIndex = num9,
-							index = aC.Records,
+							index = lookup.Records,
 							ranks = rotas,
-							elements = Enumerable.ToList<Z>(Enumerable.Select<int, Z>(rotas, aC.ResolveRecord)),
+							elements = Enumerable.ToList<Z>(Enumerable.Select<int, Z>(rotas, lookup.ResolveRecord)),
 							Others = dnos
 						});
 					}
@@ -354,13 +354,13 @@ namespace Calculator
 			HashSet<ValueTuple<int, int>> hashSet3 = new HashSet<ValueTuple<int, int>>();
 			foreach (ValueTuple<int, long> valueTuple2 in this.data.ranks)
 			{
-				ReportBuilder.Account czk2 = this.data.accounts.GetValueOrDefault(valueTuple2.Item2, null);
+				ReportBuilder.Account account = this.data.accounts.GetValueOrDefault(valueTuple2.Item2, null);
 				// A conflict is a route link whose account belongs to a different route. Both
 				// indexes must lie within accepted. Each ordered pair (account route, link route)
 				// is reported once, so (1,2) and (2,1) give separate messages.
-				if (czk2 != null && czk2.sourceIndex != valueTuple2.Item1 && valueTuple2.Item1 >= 0 && czk2.sourceIndex >= 0 && valueTuple2.Item1 < this.accepted.Count && czk2.sourceIndex < this.accepted.Count && hashSet3.Add(new ValueTuple<int, int>(czk2.sourceIndex, valueTuple2.Item1)))
+				if (account != null && account.sourceIndex != valueTuple2.Item1 && valueTuple2.Item1 >= 0 && account.sourceIndex >= 0 && valueTuple2.Item1 < this.accepted.Count && account.sourceIndex < this.accepted.Count && hashSet3.Add(new ValueTuple<int, int>(account.sourceIndex, valueTuple2.Item1)))
 				{
-					this.conflictMessages.Add(ComposeText(this.BuildDescription(this.accepted[czk2.sourceIndex].owner), this.BuildDescription(this.accepted[valueTuple2.Item1].owner), this.BuildDescription(czk2.Element), FormatValue(this.ToHeightAboveField(this.accepted[czk2.sourceIndex].score), 3)));
+					this.conflictMessages.Add(ComposeText(this.BuildDescription(this.accepted[account.sourceIndex].owner), this.BuildDescription(this.accepted[valueTuple2.Item1].owner), this.BuildDescription(account.Element), FormatValue(this.ToHeightAboveField(this.accepted[account.sourceIndex].score), 3)));
 				}
 			}
 			List<string> list7 = new List<string>();
@@ -378,29 +378,29 @@ namespace Calculator
 
 		/// <summary>
 		/// Returns the violation messages joined with a separator, or the FN text when none apply.
-		/// Limits use a 1E-09 tolerance, so a value equal to a limit does not count. ax is compared
+		/// Limits use a 1E-09 tolerance, so a value equal to a limit does not count. primaryLimit is compared
 		/// with extentY only when it is given.
 		/// </summary>
-		private string DescribeViolations(double av, double aw, double? ax = null, string ay = null, double? az = null)
+		private string DescribeViolations(double minimum, double maximum, double? primaryLimit = null, string limitText = null, double? secondaryLimit = null)
 		{
 			List<string> list = new List<string>();
-			if (av < this.minimumLimit - 1E-09)
+			if (minimum < this.minimumLimit - 1E-09)
 			{
 				list.Add(Strings.aob());
 			}
-			if (aw > this.extentX + 1E-09)
+			if (maximum > this.extentX + 1E-09)
 			{
 				list.Add(Strings.aoC());
 			}
-			if (ax != null && ax.Value > this.extentY + 1E-09)
+			if (primaryLimit != null && primaryLimit.Value > this.extentY + 1E-09)
 			{
 				list.Add(Strings.aoc());
 			}
-			if (!string.IsNullOrEmpty(ay))
+			if (!string.IsNullOrEmpty(limitText))
 			{
-				list.Add(ay);
+				list.Add(limitText);
 			}
-			if (ReportBuilder.IsValidRatio(ax, az))
+			if (ReportBuilder.IsValidRatio(primaryLimit, secondaryLimit))
 			{
 				list.Add(Strings.aoD());
 			}
@@ -412,25 +412,25 @@ namespace Calculator
 		}
 
 		/// <summary>
-		/// True only when both values are present, both exceed 1E-12, and av is below 0.499999999.
+		/// True only when both values are present, both exceed 1E-12, and primaryLimit is below 0.499999999.
 		/// </summary>
-		private static bool IsValidRatio(double? av, double? aw)
+		private static bool IsValidRatio(double? primaryLimit, double? secondaryLimit)
 		{
-			return av != null && aw != null && aw.Value > 1E-12 && av.Value > 1E-12 && av.Value < 0.499999999;
+			return primaryLimit != null && secondaryLimit != null && secondaryLimit.Value > 1E-12 && primaryLimit.Value > 1E-12 && primaryLimit.Value < 0.499999999;
 		}
 
 		/// <summary>
 		/// Lists elements for review. Each element id is considered once, and excluded or ignored
 		/// elements are skipped. Results are sorted by SegmentKind, then SegmentOffset.
 		/// </summary>
-		internal List<global::Catalog.RecordHeader> FindCandidates(Func<long, string, bool> av)
+		internal List<global::Catalog.RecordHeader> FindCandidates(Func<long, string, bool> predicate)
 		{
-			ReportBuilder.LabelResolver2 aD = new ReportBuilder.LabelResolver2();
-			aD.Owner = this;
-			aD.Predicate = av;
+			ReportBuilder.LabelResolver2 resolver = new ReportBuilder.LabelResolver2();
+			resolver.Owner = this;
+			resolver.Predicate = predicate;
 			List<global::Catalog.RecordHeader> list = new List<global::Catalog.RecordHeader>();
 			HashSet<long> hashSet = new HashSet<long>();
-			aD.ExcludedNames = new string[]
+			resolver.ExcludedNames = new string[]
 			{
 				Strings.Ij(),
 				Strings.akw(),
@@ -439,15 +439,15 @@ namespace Calculator
 			using (List<Z>.Enumerator enumerator = Enumerable.ToList<Z>(Enumerable.SelectMany<string, Z>(Enumerable.Concat<string>(ReportBuilder.NameSetR, new string[]
 			{
 				Strings.yg()
-			}), aD.LookupRecords)).GetEnumerator())
+			}), resolver.LookupRecords)).GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
 					Z arg = enumerator.Current;
-					ReportBuilder.ValueChecker ad = new ReportBuilder.ValueChecker();
-					ad.Source = aD;
-					ad.Id = GetKey(arg);
-					if (hashSet.Add(ad.Id) && !this.excludedIds.Contains(ad.Id) && !arg.IsMepSystem)
+					ReportBuilder.ValueChecker checker = new ReportBuilder.ValueChecker();
+					checker.Source = resolver;
+					checker.Id = GetKey(arg);
+					if (hashSet.Add(checker.Id) && !this.excludedIds.Contains(checker.Id) && !arg.IsMepSystem)
 					{
 						bool flag = this.IsExcludedDevice(arg);
 						// An element qualifies if it is an excluded device. It also qualifies if
@@ -456,10 +456,10 @@ namespace Calculator
 						if (flag || (!(GetKind(arg) != Strings.yg()) && !this.IsExcludedCached(arg)))
 						{
 							List<global::Catalog.A> list2 = GetFilteredChildren(arg);
-							List<global::Catalog.A> arg2 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(list2, ad.Source.IsExcluded));
+							List<global::Catalog.A> arg2 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(list2, checker.Source.IsExcluded));
 							List<global::Catalog.A> list3 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(arg2, ReportBuilder.Helpers.Instance.HasItems));
 							List<global::Catalog.A> list4 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(arg2, ReportBuilder.Helpers.Instance.HasNoItems));
-							bool flag2 = Enumerable.Any<string>(ad.Source.ExcludedNames, new Func<string, bool>(ad.Passes));
+							bool flag2 = Enumerable.Any<string>(checker.Source.ExcludedNames, new Func<string, bool>(checker.Passes));
 							string text = null;
 							string text2 = null;
 							string text3 = null;
@@ -474,7 +474,7 @@ namespace Calculator
 									}
 									List<string> list6 = Enumerable.ToList<string>(Enumerable.Select<global::Catalog.A, string>(Enumerable.Where<global::Catalog.A>(list5, new Func<global::Catalog.A, bool>(this.MatchesTokenList)), new Func<global::Catalog.A, string>(this.GetLocationKey)));
 									text2 = Strings.aod();
-									text3 = ad.Source.JoinKeys(list3);
+									text3 = checker.Source.JoinKeys(list3);
 									// FindEntry is consulted only when no child or parent yielded
 									// a location key.
 									global::Catalog.RecordHeader e = (list6.Count > 0) ? null : this.FindEntry(list3, 3000);
@@ -498,7 +498,7 @@ namespace Calculator
 								else if (list4.Count > 0)
 								{
 									text2 = Strings.aoH();
-									text3 = ad.Source.JoinKeys(list4);
+									text3 = checker.Source.JoinKeys(list4);
 									text = Strings.aoh() + text3 + Strings.aoI();
 								}
 								else
@@ -506,7 +506,7 @@ namespace Calculator
 									// This branch has no linked or unrouted children. It flags the
 									// element when every child has no segments and is unresolved,
 									// or when there are no children at all.
-									if (list2.Count > 0 && Enumerable.All<global::Catalog.A>(list2, ReportBuilder.Helpers.Instance.HasNoItems) && Enumerable.All<global::Catalog.A>(list2, ad.Source.IsUnresolved))
+									if (list2.Count > 0 && Enumerable.All<global::Catalog.A>(list2, ReportBuilder.Helpers.Instance.HasNoItems) && Enumerable.All<global::Catalog.A>(list2, checker.Source.IsUnresolved))
 									{
 										text2 = Strings.aoH();
 										text3 = Strings.pw();
@@ -522,16 +522,16 @@ namespace Calculator
 							}
 							else if (flag)
 							{
-								List<global::Catalog.A> list7 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(list4, new Func<global::Catalog.A, bool>(ad.Rejects)));
+								List<global::Catalog.A> list7 = Enumerable.ToList<global::Catalog.A>(Enumerable.Where<global::Catalog.A>(list4, new Func<global::Catalog.A, bool>(checker.Rejects)));
 								if (list7.Count > 0)
 								{
 									text2 = Strings.aoj();
-									text3 = ad.Source.JoinKeys(list7);
+									text3 = checker.Source.JoinKeys(list7);
 									string[] array3 = new string[7];
 									array3[0] = Strings.aoh();
 									array3[1] = text3;
 									array3[2] = Strings.aoK();
-									string[] array4 = Enumerable.ToArray<string>(Enumerable.Where<string>(ad.Source.ExcludedNames, new Func<string, bool>(ad.Accepts)));
+									string[] array4 = Enumerable.ToArray<string>(Enumerable.Where<string>(checker.Source.ExcludedNames, new Func<string, bool>(checker.Accepts)));
 									array3[3] = string.Join(Strings.hM(), array4);
 									array3[4] = Strings.aok();
 									array3[5] = text3;
@@ -542,7 +542,7 @@ namespace Calculator
 							else if (list3.Count > 0 && list4.Count > 0)
 							{
 								text2 = Strings.aol();
-								text3 = ad.Source.JoinKeys(list4);
+								text3 = checker.Source.JoinKeys(list4);
 								text = string.Concat(new string[]
 								{
 									Strings.aoM(),
@@ -567,7 +567,7 @@ namespace Calculator
 								ValueTuple<string, string> valueTuple = this.GetNames(arg);
 								list.Add(new global::Catalog.RecordHeader
 								{
-									Id = ad.Id,
+									Id = checker.Id,
 									Code = valueTuple.Item1,
 									Name = valueTuple.Item2,
 									Kind = (arg.Name ?? Strings.Ke()),
@@ -584,26 +584,26 @@ namespace Calculator
 			return Enumerable.ToList<global::Catalog.RecordHeader>(Enumerable.ThenBy<global::Catalog.RecordHeader, long>(Enumerable.OrderBy<global::Catalog.RecordHeader, int>(list, ReportBuilder.Helpers.Instance.SegmentKind), ReportBuilder.Helpers.Instance.SegmentOffset));
 		}
 
-		internal bool IsCandidateAllowed(Z av)
+		internal bool IsCandidateAllowed(Z element)
 		{
-			ReportBuilder.EntryRef aw = default(ReportBuilder.EntryRef);
-			aw.Target = av;
-			aw.Owner = this;
+			ReportBuilder.EntryRef entryRef = default(ReportBuilder.EntryRef);
+			entryRef.Target = element;
+			entryRef.Owner = this;
 			// Outside the akh mode, HasPositiveValue alone decides.
 			if (!(this.mode == Strings.akh()))
 			{
-				return this.HasPositiveValue(ref aw);
+				return this.HasPositiveValue(ref entryRef);
 			}
-			ValueTuple<string, string> valueTuple = this.GetNames(aw.Target);
-			ValueTuple<double, string>? num = this.FindElevationFromSource(aw.Target);
+			ValueTuple<string, string> valueTuple = this.GetNames(entryRef.Target);
+			ValueTuple<double, string>? num = this.FindElevationFromSource(entryRef.Target);
 			// ParseDiameterText runs only when FindElevationFromSource returns null. If neither
 			// finds a value and no static rule exists for the code and name key, HasPositiveValue
 			// decides. Otherwise the element is allowed.
-			if (!(num ?? this.ParseDiameterText(aw.Target)).HasValue)
+			if (!(num ?? this.ParseDiameterText(entryRef.Target)).HasValue)
 			{
 				if (FindStaticRule(valueTuple.Item1 + Strings.es() + valueTuple.Item2) == null)
 				{
-					return this.HasPositiveValue(ref aw);
+					return this.HasPositiveValue(ref entryRef);
 				}
 			}
 			return true;
@@ -615,9 +615,9 @@ namespace Calculator
 		/// with a value above zero. Read errors count as no value, and null name lists count as
 		/// empty.
 		/// </summary>
-		internal bool HasPositiveSignal(Z av)
+		internal bool HasPositiveSignal(Z element)
 		{
-			foreach (global::Catalog.A component in GetFilteredChildren(av))
+			foreach (global::Catalog.A component in GetFilteredChildren(element))
 			{
 				double? num;
 				try
@@ -639,8 +639,8 @@ namespace Calculator
 				{
 					foreach (Z z in new Z[]
 					{
-						av,
-						this.SafeGetParent(av)
+						element,
+						this.SafeGetParent(element)
 					})
 					{
 						if (z != null)
@@ -677,14 +677,14 @@ namespace Calculator
 		/// one of the listed strings. Returns null when neither side or both sides are flagged, aoP
 		/// when only the akL side is, and aoo when only the aoN side is.
 		/// </summary>
-		internal static string GetTrendLabel(Z av, Z aw)
+		internal static string GetTrendLabel(Z element, Z parent)
 		{
 			bool flag = false;
 			bool flag2 = false;
 			foreach (Z z in new Z[]
 			{
-				av,
-				aw
+				element,
+				parent
 			})
 			{
 				if (z != null)
@@ -779,14 +779,14 @@ namespace Calculator
 			{
 				while (enumerator.MoveNext())
 				{
-					Z av = enumerator.Current;
-					long num = GetKey(av);
-					if (hashSet.Add(num) && !av.IsMepSystem && this.IsExcludedDevice(av))
+					Z element = enumerator.Current;
+					long num = GetKey(element);
+					if (hashSet.Add(num) && !element.IsMepSystem && this.IsExcludedDevice(element))
 					{
 						string trend;
 						try
 						{
-							trend = GetTrendLabel(av, this.SafeGetParent(av));
+							trend = GetTrendLabel(element, this.SafeGetParent(element));
 						}
 						catch
 						{
@@ -796,13 +796,13 @@ namespace Calculator
 						// are listed.
 						if (trend != null && !(trend == text))
 						{
-							ValueTuple<string, string> valueTuple = this.GetNames(av);
+							ValueTuple<string, string> valueTuple = this.GetNames(element);
 							// The location falls back to pw when no child has features or reading
 							// fails.
 							string text2 = Strings.pw();
 							try
 							{
-								global::Catalog.A component = Enumerable.FirstOrDefault<global::Catalog.A>(GetFilteredChildren(av), new Func<global::Catalog.A, bool>(this.HasFeatures));
+								global::Catalog.A component = Enumerable.FirstOrDefault<global::Catalog.A>(GetFilteredChildren(element), new Func<global::Catalog.A, bool>(this.HasFeatures));
 								if (component != null)
 								{
 									text2 = this.GetLocationKey(component);
@@ -816,7 +816,7 @@ namespace Calculator
 								Strings.sk(),
 								global::Catalog.NumberFormatter.LongToText(num),
 								Strings.Jy(),
-								av.Name ?? Strings.Ke(),
+								element.Name ?? Strings.Ke(),
 								Strings.Jy(),
 								valueTuple.Item1,
 								Strings.IJ(),
