@@ -349,9 +349,9 @@ public sealed partial class ReportBuilder
         ClearanceResult result = new ClearanceResult
         {
             Element = element,
-            gor = key,
-            gos = source,
-            got = ((approach != null) ? approach.B : 0.0)
+            key = key,
+            source = source,
+            flow = ((approach != null) ? approach.B : 0.0)
         };
         // Three passes in priority order: a named head or pressure parameter, then a height
         // reading scaled by factor, then a velocity-based computation. Each pass returns on its
@@ -394,7 +394,7 @@ public sealed partial class ReportBuilder
             // Zero or negative heads are skipped, so a later entry can still supply the value.
             if (head <= 0.0)
                 continue;
-            result.gou = head;
+            result.head = head;
             result.a = Resources.Strings.ams();
             result.B = Resources.Strings.amT() + entry.Item1 + Resources.Strings.aMK() + rawName + Resources.Strings.amt() + FormatValue(head, 3) + Resources.Strings.amU() + (isPressure ? Resources.Strings.amV() : (normalized.Contains(Resources.Strings.amS()) ? (Resources.Strings.eF() + FormatValue(parsed.Item1.Value, 2) + Resources.Strings.amu()) : Resources.Strings.q()));
             return result;
@@ -445,9 +445,9 @@ public sealed partial class ReportBuilder
         {
             // The summary shows the raw reading and the scaled result. A reading of 4.0 with
             // factor 0.5 gives 2.0.
-            result.gou = reading.Item1.Value * factor;
+            result.head = reading.Item1.Value * factor;
             result.a = Resources.Strings.amx();
-            result.B = Resources.Strings.amY() + FormatValue(reading.Item1.Value, 2) + Resources.Strings.alT() + reading.Item2 + Resources.Strings.amy() + FormatValue(result.gou, 3) + Resources.Strings.amU();
+            result.B = Resources.Strings.amY() + FormatValue(reading.Item1.Value, 2) + Resources.Strings.alT() + reading.Item2 + Resources.Strings.amy() + FormatValue(result.head, 3) + Resources.Strings.amU();
             return result;
         }
         double? velocity = null;
@@ -493,30 +493,30 @@ public sealed partial class ReportBuilder
                 }
             }
         }
-        // With no velocity parameter, defaultHeight is used and gow is set. The report rows and
+        // With no velocity parameter, defaultHeight is used and usedDefaultVelocity is set. The report rows and
         // summary count these separately.
         if (!velocity.HasValue)
         {
             velocity = defaultHeight;
-            result.gow = true;
+            result.usedDefaultVelocity = true;
             velocitySource = Resources.Strings.aND();
         }
-        result.gov = velocity;
+        result.velocity = velocity;
         // Without an approach or with a non-positive value, no head is produced. The result is
         // marked aNE, with the reason in b.
-        if (approach == null || result.got <= 0.0)
+        if (approach == null || result.flow <= 0.0)
         {
             result.b = Resources.Strings.aNd();
             result.a = Resources.Strings.aNE();
             result.B = Resources.Strings.aNe() + result.b;
             return result;
         }
-        // Head from the approach value and velocity: squared = (36 × got)² / v², then divided by
-        // 9.80665. With got 0.5 and v 6.0, squared = 18² / 36 = 9.0, so gou ≈ 0.918.
-        double squared = Math.Pow(36.0 * result.got, 2.0) / Math.Pow(velocity.Value, 2.0);
-        result.gou = squared / 9.80665;
+        // Head from the approach value and velocity: squared = (36 × flow)² / v², then divided by
+        // 9.80665. With flow 0.5 and v 6.0, squared = 18² / 36 = 9.0, so head ≈ 0.918.
+        double squared = Math.Pow(36.0 * result.flow, 2.0) / Math.Pow(velocity.Value, 2.0);
+        result.head = squared / 9.80665;
         result.a = Resources.Strings.aNF();
-        result.B = Resources.Strings.aNf() + FormatValue(result.got, 3) + Resources.Strings.aNG() + FormatValue(velocity.Value, 2) + Resources.Strings.aNg() + FormatValue(squared, 2) + Resources.Strings.aNH() + FormatValue(result.gou, 3) + Resources.Strings.aNh() + FormatValue(velocity.Value, 2) + Resources.Strings.aNI() + velocitySource + Resources.Strings.dt();
+        result.B = Resources.Strings.aNf() + FormatValue(result.flow, 3) + Resources.Strings.aNG() + FormatValue(velocity.Value, 2) + Resources.Strings.aNg() + FormatValue(squared, 2) + Resources.Strings.aNH() + FormatValue(result.head, 3) + Resources.Strings.aNh() + FormatValue(velocity.Value, 2) + Resources.Strings.aNI() + velocitySource + Resources.Strings.dt();
         return result;
     }
 
@@ -528,8 +528,8 @@ public sealed partial class ReportBuilder
             ClearanceResult value = item.Value;
             ValueTuple<string, string> names = GetNames(value.Element);
             // Rows are added only with a reason in b, or when the default velocity was used; the
-            // latter show a range from defaultHeight to gou.
-            string text = ((value.b != null) ? Catalog.UiText.Bracket(value.b) : (value.gow ? Catalog.UiText.FormatRange(defaultHeight, value.gou) : null));
+            // latter show a range from defaultHeight to head.
+            string text = ((value.b != null) ? Catalog.UiText.Bracket(value.b) : (value.usedDefaultVelocity ? Catalog.UiText.FormatRange(defaultHeight, value.head) : null));
             if (text != null)
             {
                 list.Add(new Catalog.RecordHeader
@@ -538,7 +538,7 @@ public sealed partial class ReportBuilder
                     Code = names.Item1,
                     Name = names.Item2,
                     Kind = value.Element.CategoryDisplayName ?? Resources.Strings.Ke(),
-                    Owner = value.gos ?? Resources.Strings.pw(),
+                    Owner = value.source ?? Resources.Strings.pw(),
                     Location = Resources.Strings.aNi(),
                     Remark = LookupName(item.Key),
                     Region = text
@@ -587,7 +587,7 @@ public sealed partial class ReportBuilder
         int computed = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.aNF());
         int missing = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.aNE());
         // This counts a subset of computed, not an extra group.
-        int computedWithDefault = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.aNF() && c.gow);
+        int computedWithDefault = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.aNF() && c.usedDefaultVelocity);
         List<string> parts = new List<string>();
         if (fromParameter > 0)
         {

@@ -503,7 +503,7 @@ public sealed partial class ReportBuilder
                         if (result.b == null)
                         {
                             this.namesById.Remove(nodeKey);
-                            sample.loss = result.gou + extra * unitLoss;
+                            sample.loss = result.head + extra * unitLoss;
                             // The factor is derived back from the loss. Example: result value 0.6,
                             // extra 1, unitLoss 0.2 gives loss 0.8 and factor 4; a near-zero unit
                             // loss keeps the plain factor to avoid dividing by it.

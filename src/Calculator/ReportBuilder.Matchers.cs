@@ -315,18 +315,18 @@ namespace Calculator
             {
                 return string.Concat(new string[]
                 {
-                    result.gos,
+                    result.source,
                     Resources.Strings.Jy(),
                     Owner.BuildDescription(result.Element),
                     Resources.Strings.cMw(),
-                    ReportBuilder.FormatValue(result.got, 3),
+                    ReportBuilder.FormatValue(result.flow, 3),
                     Resources.Strings.cMX(),
                     result.a,
                     Resources.Strings.cMx(),
-                    ReportBuilder.FormatValue(result.gou, 3),
+                    ReportBuilder.FormatValue(result.head, 3),
                     Resources.Strings.amU(),
-                    result.gov.HasValue && result.a == Resources.Strings.aNF()
-                        ? string.Concat(Resources.Strings.cMY(), ReportBuilder.FormatValue(result.gov.Value, 2), Resources.Strings.Em(), result.gow ? Resources.Strings.cMy() : Resources.Strings.q())
+                    result.velocity.HasValue && result.a == Resources.Strings.aNF()
+                        ? string.Concat(Resources.Strings.cMY(), ReportBuilder.FormatValue(result.velocity.Value, 2), Resources.Strings.Em(), result.usedDefaultVelocity ? Resources.Strings.cMy() : Resources.Strings.q())
                         : Resources.Strings.q(),
                     Resources.Strings.QP(),
                     result.B

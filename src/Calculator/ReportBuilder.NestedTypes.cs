@@ -100,12 +100,12 @@ public sealed partial class ReportBuilder
 
     internal sealed class ClearanceResult
     {
-        public long gor;
-        public string gos;
-        public double got;
-        public double gou;
-        public double? gov;
-        public bool gow;
+        public long key;
+        public string source;
+        public double flow;
+        public double head;
+        public double? velocity;
+        public bool usedDefaultVelocity;
         public string a;
         public string b;
         public string B;

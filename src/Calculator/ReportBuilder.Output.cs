@@ -105,9 +105,9 @@ namespace Calculator
                         ClearanceResult group=AlternateResults.Get(GetKey(account.Element));
                         // A row is added only if no existing row matches it in all eight fields,
                         // so duplicate groups appear once.
-                        if(!table.Rows.Any(row=>row.Item1==group.gor.ToString()&&BuildDescription(group.Element)==row.Item2&&(group.gos??Resources.Strings.q())==row.Item3&&group.got==row.Item4&&group.gou==row.Item5&&group.a==row.Item6&&group.gov==row.Item7&&group.gow==row.Item8))
+                        if(!table.Rows.Any(row=>row.Item1==group.key.ToString()&&BuildDescription(group.Element)==row.Item2&&(group.source??Resources.Strings.q())==row.Item3&&group.flow==row.Item4&&group.head==row.Item5&&group.a==row.Item6&&group.velocity==row.Item7&&group.usedDefaultVelocity==row.Item8))
                         {
-                            table.Rows.Add((group.gor.ToString(),BuildDescription(group.Element),group.gos??Resources.Strings.q(),group.got,group.gou,group.a,group.gov,group.gow));
+                            table.Rows.Add((group.key.ToString(),BuildDescription(group.Element),group.source??Resources.Strings.q(),group.flow,group.head,group.a,group.velocity,group.usedDefaultVelocity));
                         }
                     }
                     else
