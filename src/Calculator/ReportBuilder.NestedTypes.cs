@@ -71,8 +71,8 @@ public sealed partial class ReportBuilder
     {
         /// <summary>
         /// Set by GetPipeSegment: A accumulated flow, a declared flow, B design flow, b diameter
-        /// (m), C length (m), c unit head loss (m/m), D velocity (m/s), gon table summary, goo pipe
-        /// type, gop where the type came from, goq notes.
+        /// (m), C length (m), c unit head loss (m/m), D velocity (m/s), and where the pipe type came
+        /// from (pipeTypeSource).
         /// </summary>
         public double A;
         public double a;
@@ -81,10 +81,10 @@ public sealed partial class ReportBuilder
         public double C;
         public double c;
         public double D;
-        public string gon;
-        public string goo;
-        public string gop;
-        public System.Collections.Generic.List<string> goq;
+        public string tableSummary;
+        public string pipeType;
+        public string pipeTypeSource;
+        public System.Collections.Generic.List<string> segmentNotes;
         public double Start;
         public double End;
         public double Minimum;

@@ -93,9 +93,9 @@ namespace Calculator
                         catch
                         {
                         }
-                        (string,string,double,double)cellKey=(account.system??Resources.Strings.q(),account.segment.gop??Resources.Strings.q(),elevation,Math.Round(account.segment.b*1000,1));
+                        (string,string,double,double)cellKey=(account.system??Resources.Strings.q(),account.segment.pipeTypeSource??Resources.Strings.q(),elevation,Math.Round(account.segment.b*1000,1));
                         double total;
-                        // Cells sum C per owner, gop, elevation and b*1000 rounded to one decimal,
+                        // Cells sum C per owner, pipeTypeSource, elevation and b*1000 rounded to one decimal,
                         // e.g. b=0.02 keys as 20.0. The rounding lets nearly equal doubles share a
                         // cell.
                         cellTotals[cellKey]=(cellTotals.TryGetValue(cellKey,out total)?total:0)+account.segment.C;

@@ -30,7 +30,7 @@ namespace Calculator
                     { Resources.Strings.tN(), "elementos contados" },
                     { Resources.Strings.akV(), "nós com pontas abertas" }
                 },
-                Sizes = data.accounts.Values().Where(IsPipeAccount).GroupBy(account => account.segment.goo).ToDictionary(group => group.Key, group => group.Count()),
+                Sizes = data.accounts.Values().Where(IsPipeAccount).GroupBy(account => account.segment.pipeType).ToDictionary(group => group.Key, group => group.Count()),
                 Ranks = data.pairCounts.GroupBy(entry => entry.Key.Item1).ToDictionary(group => group.Key, group => group.Sum(entry => entry.Value))
             };
             List<string> lines = writer.Lines;

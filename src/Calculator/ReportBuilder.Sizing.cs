@@ -761,14 +761,14 @@ namespace Calculator
             segment.A = accumulated;
             segment.a = declared;
             segment.B = flow;
-            segment.gon = BuildTableSummary(GetKey(element));
+            segment.tableSummary = BuildTableSummary(GetKey(element));
             segment.b = diameterMeters;
             segment.C = lengthMeters;
             segment.c = headLoss;
             segment.D = velocity;
-            segment.goq = notes;
-            segment.goo = pipeType;
-            segment.gop = pipeSource;
+            segment.segmentNotes = notes;
+            segment.pipeType = pipeType;
+            segment.pipeTypeSource = pipeSource;
             rateCache[cacheKey] = segment;
             return segment;
         }
