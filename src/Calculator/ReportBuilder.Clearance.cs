@@ -351,7 +351,7 @@ public sealed partial class ReportBuilder
             Element = element,
             key = key,
             source = source,
-            flow = ((approach != null) ? approach.B : 0.0)
+            flow = ((approach != null) ? approach.designFlow : 0.0)
         };
         // Three passes in priority order: a named head or pressure parameter, then a height
         // reading scaled by factor, then a velocity-based computation. Each pass returns on its

@@ -375,13 +375,13 @@ public sealed partial class ReportBuilder
                 if (this.includeTopLevelSetup && !resolver.Links.ContainsKey(node.parentKey))
                 {
                     node.setupFactor = 1d;
-                    setupLoss = 1d * segment.c;
+                    setupLoss = 1d * segment.unitHeadLoss;
                 }
                 foreach (var sample in node.samples)
                 {
                     // Example: unitLoss 0.2, quantity 5 and a setup loss of 0.2 give a sample loss
                     // of 1.2.
-                    sample.loss = segment.c * segment.C + setupLoss;
+                    sample.loss = segment.unitHeadLoss * segment.length + setupLoss;
                     sample.note = setupLoss != 0d ? Resources.Strings.aOj() + FormatValue(1d, 2) + Resources.Strings.aOK() + FormatValue(setupLoss, 4) + Resources.Strings.amU() : Resources.Strings.q();
                 }
             }
@@ -482,7 +482,7 @@ public sealed partial class ReportBuilder
                     if (!string.IsNullOrEmpty(computed.Item3)) this.namesById.Set(nodeKey, this.BuildDescription(element) + Resources.Strings.sM() + computed.Item3 + Resources.Strings.aOS());
                     var mainSource = this.FindMainSource(sample.connector, node.system, 8);
                     var segment = mainSource != null ? this.GetPipeSegment(mainSource, node.system) : inheritedSegment;
-                    double unitLoss = segment != null ? segment.c : 0d;
+                    double unitLoss = segment != null ? segment.unitHeadLoss : 0d;
                     sample.note = (string.IsNullOrEmpty(computed.Item2) ? Resources.Strings.aOs() : computed.Item2) + (mainSource != null ? Resources.Strings.q() : Resources.Strings.aOT());
                     // The setup term adds exactly 1 to the factor, so the extra computed later is
                     // 1 here and 0 otherwise.

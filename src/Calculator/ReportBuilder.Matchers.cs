@@ -245,7 +245,7 @@ namespace Calculator
             {
                 // The 1e-09 margin keeps values that equal extentY up to rounding error from
                 // counting as above it.
-                return account.segment.D > Owner.extentY + 1e-09;
+                return account.segment.velocity > Owner.extentY + 1e-09;
             }
 
             internal string NameOf(long id)
@@ -263,7 +263,7 @@ namespace Calculator
             {
                 // All three conditions must hold: type equal to alj, a non-positive gpm.A, and no
                 // bucket under the same key.
-                return entry.Value.kind == Resources.Strings.alj() && entry.Value.segment.A <= 0d && !Owner.data.buckets.ContainsKey(entry.Key);
+                return entry.Value.kind == Resources.Strings.alj() && entry.Value.segment.accumulatedFlow <= 0d && !Owner.data.buckets.ContainsKey(entry.Key);
             }
 
             internal int CountMembers(long id)
@@ -346,9 +346,9 @@ namespace Calculator
                     Resources.Strings.sS(),
                     account.system,
                     Resources.Strings.aQp(),
-                    ReportBuilder.FormatNumber(account.segment.A, 2),
+                    ReportBuilder.FormatNumber(account.segment.accumulatedFlow, 2),
                     Resources.Strings.cMZ(),
-                    ReportBuilder.FormatNumber(account.segment.a, 2)
+                    ReportBuilder.FormatNumber(account.segment.declaredFlow, 2)
                 });
             }
 
@@ -360,11 +360,11 @@ namespace Calculator
                     Resources.Strings.Jy(),
                     Owner.BuildDescription(account.Element),
                     Resources.Strings.cMw(),
-                    ReportBuilder.FormatNumber(account.segment.B, 3),
+                    ReportBuilder.FormatNumber(account.segment.designFlow, 3),
                     Resources.Strings.cMz(),
-                    ReportBuilder.FormatNumber(account.segment.b * 1000d, 1),
+                    ReportBuilder.FormatNumber(account.segment.diameter * 1000d, 1),
                     Resources.Strings.cmA(),
-                    ReportBuilder.FormatNumber(account.segment.D, 2),
+                    ReportBuilder.FormatNumber(account.segment.velocity, 2),
                     Resources.Strings.Op()
                 });
             }

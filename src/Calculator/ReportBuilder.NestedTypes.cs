@@ -70,17 +70,16 @@ public sealed partial class ReportBuilder
     internal sealed class ApproachParameters
     {
         /// <summary>
-        /// Set by GetPipeSegment: A accumulated flow, a declared flow, B design flow, b diameter
-        /// (m), C length (m), c unit head loss (m/m), D velocity (m/s), and where the pipe type came
-        /// from (pipeTypeSource).
+        /// Set by GetPipeSegment: diameter and length in metres, unitHeadLoss in m/m, velocity in
+        /// m/s.
         /// </summary>
-        public double A;
-        public double a;
-        public double B;
-        public double b;
-        public double C;
-        public double c;
-        public double D;
+        public double accumulatedFlow;
+        public double declaredFlow;
+        public double designFlow;
+        public double diameter;
+        public double length;
+        public double unitHeadLoss;
+        public double velocity;
         public string tableSummary;
         public string pipeType;
         public string pipeTypeSource;

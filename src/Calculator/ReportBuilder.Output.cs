@@ -93,12 +93,12 @@ namespace Calculator
                         catch
                         {
                         }
-                        (string,string,double,double)cellKey=(account.system??Resources.Strings.q(),account.segment.pipeTypeSource??Resources.Strings.q(),elevation,Math.Round(account.segment.b*1000,1));
+                        (string,string,double,double)cellKey=(account.system??Resources.Strings.q(),account.segment.pipeTypeSource??Resources.Strings.q(),elevation,Math.Round(account.segment.diameter*1000,1));
                         double total;
-                        // Cells sum C per owner, pipeTypeSource, elevation and b*1000 rounded to one decimal,
-                        // e.g. b=0.02 keys as 20.0. The rounding lets nearly equal doubles share a
+                        // Cells sum length per owner, pipeTypeSource, elevation and diameter*1000 rounded to one decimal,
+                        // e.g. diameter 0.02 keys as 20.0. The rounding lets nearly equal doubles share a
                         // cell.
-                        cellTotals[cellKey]=(cellTotals.TryGetValue(cellKey,out total)?total:0)+account.segment.C;
+                        cellTotals[cellKey]=(cellTotals.TryGetValue(cellKey,out total)?total:0)+account.segment.length;
                     }
                     else if(AlternateResults.ContainsKey(GetKey(account.Element)))
                     {
@@ -198,11 +198,11 @@ namespace Calculator
                     if(account.kind==Resources.Strings.alj()&&account.segment!=null)
                     {
                         ApproachParameters approach=account.segment;
-                        lastStartY=approach.B;
+                        lastStartY=approach.designFlow;
                         // Consecutive approach accounts merge into one segment only while the
                         // current segment has the same tag, StartY within 1e-06 and EndY within
-                        // 0.001 of b*1000. A change in either value starts a new segment.
-                        if(current==null||current.Tag!=Resources.Strings.aNU()||Math.Abs(current.StartY-approach.B)>1e-06||Math.Abs(current.EndY-approach.b*1000)>0.001)
+                        // 0.001 of diameter*1000. A change in either value starts a new segment.
+                        if(current==null||current.Tag!=Resources.Strings.aNU()||Math.Abs(current.StartY-approach.designFlow)>1e-06||Math.Abs(current.EndY-approach.diameter*1000)>0.001)
                         {
                             double endX=0;
                             try
@@ -219,12 +219,12 @@ namespace Calculator
                             catch
                             {
                             }
-                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),StartX=approach.A,StartY=approach.B,EndX=endX,EndY=approach.b*1000,Length=approach.D,Depth=approach.c,Temperature=account.pressure};
+                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),StartX=approach.accumulatedFlow,StartY=approach.designFlow,EndX=endX,EndY=approach.diameter*1000,Length=approach.velocity,Depth=approach.unitHeadLoss,Temperature=account.pressure};
                             result.Segments.Add(current);
                         }
                         // Width and Height accumulate over every merged approach account. Flow
                         // keeps only the last account's value.
-                        current.Width+=approach.C;
+                        current.Width+=approach.length;
                         current.Height+=account.setupFactor.GetValueOrDefault();
                         double[]vertex=ReadMeasures(account.entry,sample!=null?sample.connector:null);
                         if(vertex!=null)

@@ -649,10 +649,10 @@ public sealed partial class ReportBuilder
                 if (account.kind == Resources.Strings.alj())
                 {
                     ApproachParameters approach = account.segment;
-                    WriteParameter(element, Resources.Strings.aLf(), RoundThree(approach.B));
-                    WriteParameter(element, Resources.Strings.aLI(), RoundThree(approach.D));
-                    WriteParameter(element, Resources.Strings.aLj(), global::Catalog.NumberFormatter.RoundToDigits(approach.c, 5));
-                    WriteParameter(element, Resources.Strings.akh(), global::Catalog.NumberFormatter.RoundToDigits(approach.A, 2));
+                    WriteParameter(element, Resources.Strings.aLf(), RoundThree(approach.designFlow));
+                    WriteParameter(element, Resources.Strings.aLI(), RoundThree(approach.velocity));
+                    WriteParameter(element, Resources.Strings.aLj(), global::Catalog.NumberFormatter.RoundToDigits(approach.unitHeadLoss, 5));
+                    WriteParameter(element, Resources.Strings.akh(), global::Catalog.NumberFormatter.RoundToDigits(approach.accumulatedFlow, 2));
                 }
 
                 branchCount++;

@@ -81,8 +81,8 @@ namespace Calculator
                     return (0d, 0d, 0d, Resources.Strings.pw());
                 }
                 ApproachParameters segment = Owner.GetPipeSegment(pipe, Owner.currentVariant);
-                double unitLoss = ComputeHeadLoss(flow, segment.b, segment.pipeType);
-                (double?, string, string) length = Owner.LookupValue(term, Owner.ResolveCached(pipe).Item1 == Resources.Strings.Kn(), segment.b * 1000d);
+                double unitLoss = ComputeHeadLoss(flow, segment.diameter, segment.pipeType);
+                (double?, string, string) length = Owner.LookupValue(term, Owner.ResolveCached(pipe).Item1 == Resources.Strings.Kn(), segment.diameter * 1000d);
                 double equivalent = length.Item1.GetValueOrDefault();
                 return (equivalent, unitLoss, equivalent * unitLoss, length.Item2 ?? length.Item3);
             }

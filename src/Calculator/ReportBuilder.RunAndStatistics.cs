@@ -158,9 +158,9 @@ namespace Calculator
                     account.F = calculator.Baseline - limits.Min();
                 }
 
-                double? primaryLimit = account.kind == Resources.Strings.alj() ? account.segment.D : (double?)null;
+                double? primaryLimit = account.kind == Resources.Strings.alj() ? account.segment.velocity : (double?)null;
                 string limitText = account.kind == Resources.Strings.alj() ? null : account.warning;
-                double? secondaryLimit = account.kind == Resources.Strings.alj() ? account.segment.B : (double?)null;
+                double? secondaryLimit = account.kind == Resources.Strings.alj() ? account.segment.designFlow : (double?)null;
                 double minimum = account.E;
                 double maximum = account.e;
                 // For this account kind the range checked is the spread of sample scales, not the

@@ -758,14 +758,14 @@ namespace Calculator
             double velocity = diameterMeters > 0d ? flow / 1000d / (Math.PI * diameterMeters * diameterMeters / 4d) : 0d;
 
             ApproachParameters segment = new ApproachParameters();
-            segment.A = accumulated;
-            segment.a = declared;
-            segment.B = flow;
+            segment.accumulatedFlow = accumulated;
+            segment.declaredFlow = declared;
+            segment.designFlow = flow;
             segment.tableSummary = BuildTableSummary(GetKey(element));
-            segment.b = diameterMeters;
-            segment.C = lengthMeters;
-            segment.c = headLoss;
-            segment.D = velocity;
+            segment.diameter = diameterMeters;
+            segment.length = lengthMeters;
+            segment.unitHeadLoss = headLoss;
+            segment.velocity = velocity;
             segment.segmentNotes = notes;
             segment.pipeType = pipeType;
             segment.pipeTypeSource = pipeSource;

@@ -75,11 +75,11 @@ namespace Program.Tests.CalculatorTests
             var segment = (ReportBuilder.ApproachParameters)Call(solver, "GetPipeSegment", item, Strings.Ij());
 
             double flow = 0.3 * Math.Sqrt(9);
-            Assert.Equal(flow, segment.B, 9);
-            Assert.Equal(0.025, segment.b, 9);
-            Assert.Equal(10, segment.C, 6);
-            Assert.Equal(flow / 1000 / (Math.PI * 0.025 * 0.025 / 4), segment.D, 9);
-            Assert.Equal(0.0008695 * Math.Pow(flow / 1000, 1.75) / Math.Pow(0.025, 4.75), segment.c, 12);
+            Assert.Equal(flow, segment.designFlow, 9);
+            Assert.Equal(0.025, segment.diameter, 9);
+            Assert.Equal(10, segment.length, 6);
+            Assert.Equal(flow / 1000 / (Math.PI * 0.025 * 0.025 / 4), segment.velocity, 9);
+            Assert.Equal(0.0008695 * Math.Pow(flow / 1000, 1.75) / Math.Pow(0.025, 4.75), segment.unitHeadLoss, 12);
         }
 
         [Fact]
