@@ -395,8 +395,8 @@ public sealed partial class ReportBuilder
             if (head <= 0.0)
                 continue;
             result.head = head;
-            result.a = Resources.Strings.ams();
-            result.B = Resources.Strings.amT() + entry.Item1 + Resources.Strings.aMK() + rawName + Resources.Strings.amt() + FormatValue(head, 3) + Resources.Strings.amU() + (isPressure ? Resources.Strings.amV() : (normalized.Contains(Resources.Strings.amS()) ? (Resources.Strings.eF() + FormatValue(parsed.Item1.Value, 2) + Resources.Strings.amu()) : Resources.Strings.q()));
+            result.method = Resources.Strings.ams();
+            result.detail = Resources.Strings.amT() + entry.Item1 + Resources.Strings.aMK() + rawName + Resources.Strings.amt() + FormatValue(head, 3) + Resources.Strings.amU() + (isPressure ? Resources.Strings.amV() : (normalized.Contains(Resources.Strings.amS()) ? (Resources.Strings.eF() + FormatValue(parsed.Item1.Value, 2) + Resources.Strings.amu()) : Resources.Strings.q()));
             return result;
         }
         ValueTuple<double?, string> reading = new ValueTuple<double?, string>(null, null);
@@ -446,8 +446,8 @@ public sealed partial class ReportBuilder
             // The summary shows the raw reading and the scaled result. A reading of 4.0 with
             // factor 0.5 gives 2.0.
             result.head = reading.Item1.Value * factor;
-            result.a = Resources.Strings.amx();
-            result.B = Resources.Strings.amY() + FormatValue(reading.Item1.Value, 2) + Resources.Strings.alT() + reading.Item2 + Resources.Strings.amy() + FormatValue(result.head, 3) + Resources.Strings.amU();
+            result.method = Resources.Strings.amx();
+            result.detail = Resources.Strings.amY() + FormatValue(reading.Item1.Value, 2) + Resources.Strings.alT() + reading.Item2 + Resources.Strings.amy() + FormatValue(result.head, 3) + Resources.Strings.amU();
             return result;
         }
         double? velocity = null;
@@ -503,20 +503,20 @@ public sealed partial class ReportBuilder
         }
         result.velocity = velocity;
         // Without an approach or with a non-positive value, no head is produced. The result is
-        // marked aNE, with the reason in b.
+        // marked aNE, with its reason set.
         if (approach == null || result.flow <= 0.0)
         {
-            result.b = Resources.Strings.aNd();
-            result.a = Resources.Strings.aNE();
-            result.B = Resources.Strings.aNe() + result.b;
+            result.reason = Resources.Strings.aNd();
+            result.method = Resources.Strings.aNE();
+            result.detail = Resources.Strings.aNe() + result.reason;
             return result;
         }
         // Head from the approach value and velocity: squared = (36 × flow)² / v², then divided by
         // 9.80665. With flow 0.5 and v 6.0, squared = 18² / 36 = 9.0, so head ≈ 0.918.
         double squared = Math.Pow(36.0 * result.flow, 2.0) / Math.Pow(velocity.Value, 2.0);
         result.head = squared / 9.80665;
-        result.a = Resources.Strings.aNF();
-        result.B = Resources.Strings.aNf() + FormatValue(result.flow, 3) + Resources.Strings.aNG() + FormatValue(velocity.Value, 2) + Resources.Strings.aNg() + FormatValue(squared, 2) + Resources.Strings.aNH() + FormatValue(result.head, 3) + Resources.Strings.aNh() + FormatValue(velocity.Value, 2) + Resources.Strings.aNI() + velocitySource + Resources.Strings.dt();
+        result.method = Resources.Strings.aNF();
+        result.detail = Resources.Strings.aNf() + FormatValue(result.flow, 3) + Resources.Strings.aNG() + FormatValue(velocity.Value, 2) + Resources.Strings.aNg() + FormatValue(squared, 2) + Resources.Strings.aNH() + FormatValue(result.head, 3) + Resources.Strings.aNh() + FormatValue(velocity.Value, 2) + Resources.Strings.aNI() + velocitySource + Resources.Strings.dt();
         return result;
     }
 
@@ -527,9 +527,9 @@ public sealed partial class ReportBuilder
         {
             ClearanceResult value = item.Value;
             ValueTuple<string, string> names = GetNames(value.Element);
-            // Rows are added only with a reason in b, or when the default velocity was used; the
+            // Rows are added only with a reason, or when the default velocity was used; the
             // latter show a range from defaultHeight to head.
-            string text = ((value.b != null) ? Catalog.UiText.Bracket(value.b) : (value.usedDefaultVelocity ? Catalog.UiText.FormatRange(defaultHeight, value.head) : null));
+            string text = ((value.reason != null) ? Catalog.UiText.Bracket(value.reason) : (value.usedDefaultVelocity ? Catalog.UiText.FormatRange(defaultHeight, value.head) : null));
             if (text != null)
             {
                 list.Add(new Catalog.RecordHeader
@@ -582,12 +582,12 @@ public sealed partial class ReportBuilder
             return null;
         }
         List<ClearanceResult> list = Enumerable.ToList(AlternateResults.Values());
-        int fromParameter = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.ams());
-        int fromHeight = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.amx());
-        int computed = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.aNF());
-        int missing = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.aNE());
+        int fromParameter = Enumerable.Count(list, (ClearanceResult c) => c.method == Resources.Strings.ams());
+        int fromHeight = Enumerable.Count(list, (ClearanceResult c) => c.method == Resources.Strings.amx());
+        int computed = Enumerable.Count(list, (ClearanceResult c) => c.method == Resources.Strings.aNF());
+        int missing = Enumerable.Count(list, (ClearanceResult c) => c.method == Resources.Strings.aNE());
         // This counts a subset of computed, not an extra group.
-        int computedWithDefault = Enumerable.Count(list, (ClearanceResult c) => c.a == Resources.Strings.aNF() && c.usedDefaultVelocity);
+        int computedWithDefault = Enumerable.Count(list, (ClearanceResult c) => c.method == Resources.Strings.aNF() && c.usedDefaultVelocity);
         List<string> parts = new List<string>();
         if (fromParameter > 0)
         {

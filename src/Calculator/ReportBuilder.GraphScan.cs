@@ -500,7 +500,7 @@ public sealed partial class ReportBuilder
                         var result = BuildHeightResult(element, node.system, segment, unitLoss);
                         this.AlternateResults.Set(nodeKey, result);
                         double extra = factor - computed.Item1;
-                        if (result.b == null)
+                        if (result.reason == null)
                         {
                             this.namesById.Remove(nodeKey);
                             sample.loss = result.head + extra * unitLoss;
@@ -509,7 +509,7 @@ public sealed partial class ReportBuilder
                             // loss keeps the plain factor to avoid dividing by it.
                             sample.factor = unitLoss > 1e-12 ? sample.loss / unitLoss : factor;
                         }
-                        sample.note = result.B + (extra > 0d ? Resources.Strings.aOt() + FormatValue(extra, 2) + Resources.Strings.EI() : Resources.Strings.q()) + (mainSource != null ? Resources.Strings.q() : Resources.Strings.aOT());
+                        sample.note = result.detail + (extra > 0d ? Resources.Strings.aOt() + FormatValue(extra, 2) + Resources.Strings.EI() : Resources.Strings.q()) + (mainSource != null ? Resources.Strings.q() : Resources.Strings.aOT());
                     }
                 }
                 if (node.isMarked)

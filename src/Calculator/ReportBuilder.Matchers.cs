@@ -321,15 +321,15 @@ namespace Calculator
                     Resources.Strings.cMw(),
                     ReportBuilder.FormatValue(result.flow, 3),
                     Resources.Strings.cMX(),
-                    result.a,
+                    result.method,
                     Resources.Strings.cMx(),
                     ReportBuilder.FormatValue(result.head, 3),
                     Resources.Strings.amU(),
-                    result.velocity.HasValue && result.a == Resources.Strings.aNF()
+                    result.velocity.HasValue && result.method == Resources.Strings.aNF()
                         ? string.Concat(Resources.Strings.cMY(), ReportBuilder.FormatValue(result.velocity.Value, 2), Resources.Strings.Em(), result.usedDefaultVelocity ? Resources.Strings.cMy() : Resources.Strings.q())
                         : Resources.Strings.q(),
                     Resources.Strings.QP(),
-                    result.B
+                    result.detail
                 });
             }
 

@@ -105,9 +105,9 @@ public sealed partial class ReportBuilder
         public double head;
         public double? velocity;
         public bool usedDefaultVelocity;
-        public string a;
-        public string b;
-        public string B;
+        public string method;
+        public string reason;
+        public string detail;
         public Z Element;
         public long elementId;
         public string name;

@@ -105,9 +105,9 @@ namespace Calculator
                         ClearanceResult group=AlternateResults.Get(GetKey(account.Element));
                         // A row is added only if no existing row matches it in all eight fields,
                         // so duplicate groups appear once.
-                        if(!table.Rows.Any(row=>row.Item1==group.key.ToString()&&BuildDescription(group.Element)==row.Item2&&(group.source??Resources.Strings.q())==row.Item3&&group.flow==row.Item4&&group.head==row.Item5&&group.a==row.Item6&&group.velocity==row.Item7&&group.usedDefaultVelocity==row.Item8))
+                        if(!table.Rows.Any(row=>row.Item1==group.key.ToString()&&BuildDescription(group.Element)==row.Item2&&(group.source??Resources.Strings.q())==row.Item3&&group.flow==row.Item4&&group.head==row.Item5&&group.method==row.Item6&&group.velocity==row.Item7&&group.usedDefaultVelocity==row.Item8))
                         {
-                            table.Rows.Add((group.key.ToString(),BuildDescription(group.Element),group.source??Resources.Strings.q(),group.flow,group.head,group.a,group.velocity,group.usedDefaultVelocity));
+                            table.Rows.Add((group.key.ToString(),BuildDescription(group.Element),group.source??Resources.Strings.q(),group.flow,group.head,group.method,group.velocity,group.usedDefaultVelocity));
                         }
                     }
                     else
