@@ -493,11 +493,11 @@ public sealed partial class ReportBuilder
                 }
             }
         }
-        // With no velocity parameter, defaultHeight is used and usedDefaultVelocity is set. The report rows and
+        // With no velocity parameter, defaultVelocity is used and usedDefaultVelocity is set. The report rows and
         // summary count these separately.
         if (!velocity.HasValue)
         {
-            velocity = defaultHeight;
+            velocity = defaultVelocity;
             result.usedDefaultVelocity = true;
             velocitySource = Resources.Strings.aND();
         }
@@ -528,8 +528,8 @@ public sealed partial class ReportBuilder
             ClearanceResult value = item.Value;
             ValueTuple<string, string> names = GetNames(value.Element);
             // Rows are added only with a reason, or when the default velocity was used; the
-            // latter show a range from defaultHeight to head.
-            string text = ((value.reason != null) ? Catalog.UiText.Bracket(value.reason) : (value.usedDefaultVelocity ? Catalog.UiText.FormatRange(defaultHeight, value.head) : null));
+            // latter show a range from defaultVelocity to head.
+            string text = ((value.reason != null) ? Catalog.UiText.Bracket(value.reason) : (value.usedDefaultVelocity ? Catalog.UiText.FormatRange(defaultVelocity, value.head) : null));
             if (text != null)
             {
                 list.Add(new Catalog.RecordHeader
@@ -599,7 +599,7 @@ public sealed partial class ReportBuilder
         }
         if (computed > 0)
         {
-            parts.Add(Catalog.NumberFormatter.IntToText(computed) + Resources.Strings.aNk() + ((computedWithDefault > 0) ? (Resources.Strings.aNL() + Catalog.NumberFormatter.IntToText(computedWithDefault) + Resources.Strings.aNl() + defaultHeight.ToString(Resources.Strings.Kq(), new CultureInfo(Resources.Strings.CQ())) + Resources.Strings.aNM()) : Resources.Strings.q()));
+            parts.Add(Catalog.NumberFormatter.IntToText(computed) + Resources.Strings.aNk() + ((computedWithDefault > 0) ? (Resources.Strings.aNL() + Catalog.NumberFormatter.IntToText(computedWithDefault) + Resources.Strings.aNl() + defaultVelocity.ToString(Resources.Strings.Kq(), new CultureInfo(Resources.Strings.CQ())) + Resources.Strings.aNM()) : Resources.Strings.q()));
         }
         if (missing > 0)
         {

@@ -226,7 +226,7 @@ namespace Calculator
             currentVariant = Resources.Strings.Ij();
             reachabilityCache = new Dictionary<(long, double, double, double), bool>();
             AlternateResults = new global::Catalog.OrderedDictionary<long, ReportBuilder.ClearanceResult>();
-            defaultHeight = 3d;
+            defaultVelocity = 3d;
             accepted = new List<ReportBuilder.Index>();
             excludedIds = new HashSet<long>();
             tagNotes = new List<string>();
@@ -358,11 +358,11 @@ namespace Calculator
             // Strict mode can only be on when allocations are computed, whatever position 29
             // holds.
             isStrict = computeAllocations && ConfigBool(29, false);
-            defaultHeight = ConfigDouble(30, 3d);
-            // A zero or negative height falls back to 3, the same value set during field setup.
-            if (defaultHeight <= 0d)
+            defaultVelocity = ConfigDouble(30, 3d);
+            // A zero or negative velocity falls back to 3, the same value set during field setup.
+            if (defaultVelocity <= 0d)
             {
-                defaultHeight = 3d;
+                defaultVelocity = 3d;
             }
             pipeRole = computeAllocations
                 ? Resources.Strings.aLB() + (isStrict ? Resources.Strings.aLC() : Resources.Strings.aLb()) + Resources.Strings.dt()

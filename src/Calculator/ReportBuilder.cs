@@ -184,7 +184,7 @@ namespace Calculator
 
 		internal readonly Catalog.OrderedDictionary<long, ReportBuilder.ClearanceResult> AlternateResults;
 
-		private double defaultHeight;
+		private double defaultVelocity;
 
 		/// <summary>
 		/// Standard gravity in m/s².
