@@ -37,7 +37,7 @@ namespace Calculator
             // When the profile's cacheKey equals sO, the range check uses the chosen variant
             // instead.
             string rangeKey=profile.cacheKey==Resources.Strings.sO()?variant:profile.cacheKey;
-            int index=CheckAngleRange(diameter,rangeKey,notes);
+            int index=FindSizeRow(diameter,rangeKey,notes);
             double?[] values=profile.Lookup(key,variant);
             string usedVariant=variant;
             // If the requested variant has no table, the SN table is used and a note records the

@@ -8,7 +8,7 @@ namespace Calculator;
 
 public sealed partial class ReportBuilder
 {
-    private void BuildRollup(List<string> messages)
+    private void BindSharedParameters(List<string> messages)
     {
         List<(string, string, string, List<global::Catalog.B>)> missing =
             new List<(string, string, string, List<global::Catalog.B>)>();
@@ -613,7 +613,7 @@ public sealed partial class ReportBuilder
         {
             // Missing parameters are bound before any value is written. The regenerate that
             // follows may fail without stopping the writes.
-            BuildRollup(limitNotes);
+            BindSharedParameters(limitNotes);
             try
             {
                 converter.Regenerate();
@@ -834,7 +834,7 @@ public sealed partial class ReportBuilder
         {
             List<string> notes = new List<string>();
             bool isMain = GetKind(element) == Resources.Strings.yF();
-            (string, string) filtered = this.FilterCandidates(element, isMain, notes);
+            (string, string) filtered = this.ResolveFittingTerm(element, isMain, notes);
             cachedRows[id] = (filtered.Item1, filtered.Item2, notes);
         }
 

@@ -82,7 +82,7 @@ namespace Calculator
                 }
                 ApproachParameters segment = Owner.GetPipeSegment(pipe, Owner.currentVariant);
                 double unitLoss = ComputeHeadLoss(flow, segment.diameter, segment.pipeType);
-                (double?, string, string) length = Owner.LookupValue(term, Owner.ResolveCached(pipe).Item1 == Resources.Strings.Kn(), segment.diameter * 1000d);
+                (double?, string, string) length = Owner.LookupValue(term, Owner.ResolveLossTable(pipe).Item1 == Resources.Strings.Kn(), segment.diameter * 1000d);
                 double equivalent = length.Item1.GetValueOrDefault();
                 return (equivalent, unitLoss, equivalent * unitLoss, length.Item2 ?? length.Item3);
             }
@@ -226,7 +226,7 @@ namespace Calculator
         /// reason when there is none. Pipe fittings without a rule are generic (alP): the way the
         /// flow passes them decides.
         /// </summary>
-        private (string, string) FilterCandidates(Z element, bool isMain, List<string> notes)
+        private (string, string) ResolveFittingTerm(Z element, bool isMain, List<string> notes)
         {
             (string, string) names = GetNames(element);
             string text = NormalizeText2(names.Item1 + Resources.Strings.es() + names.Item2);
@@ -251,7 +251,7 @@ namespace Calculator
         /// The row of the loss tables for a size in millimetres: the number of the table's class
         /// bounds below it. A size outside the table's range is noted and takes the nearest row.
         /// </summary>
-        private int CheckAngleRange(double size, string tableKey, List<string> notes)
+        private int FindSizeRow(double size, string tableKey, List<string> notes)
         {
             if (tableKey == null || !profile.rawValues.TryGetValue(tableKey, out double[] bounds))
             {
@@ -275,7 +275,7 @@ namespace Calculator
         /// Tags and Names give akf, Keywords and Synonyms give akG, the first list of each pair
         /// ranking first. Null when no word matches. Cached per element.
         /// </summary>
-        private Label3 BuildRecord(Z element)
+        private Label3 FindPipeFormula(Z element)
         {
             long key = GetKey(element);
             if (recordCache.TryGetValue(key, out Label3 cached))
@@ -349,7 +349,7 @@ namespace Calculator
         /// words give none takes the one of a pipe joined to it, and is listed in descriptionById.
         /// (null, null) when neither gives one. Cached per element.
         /// </summary>
-        private (string, string) ResolveCached(Z element)
+        private (string, string) ResolveLossTable(Z element)
         {
             long key = GetKey(element);
             if (pairById.TryGetValue(key, out (string, string) cached))
@@ -357,7 +357,7 @@ namespace Calculator
                 return cached;
             }
             (string, string) result = (null, null);
-            Label3 record = BuildRecord(element);
+            Label3 record = FindPipeFormula(element);
             Z from = null;
             if (record == null)
             {
@@ -365,7 +365,7 @@ namespace Calculator
                 {
                     foreach (Catalog.A parent in GetFilteredParents(child))
                     {
-                        if (record == null && parent.Owner.IsMepCurve && (record = BuildRecord(parent.Owner)) != null)
+                        if (record == null && parent.Owner.IsMepCurve && (record = FindPipeFormula(parent.Owner)) != null)
                         {
                             from = parent.Owner;
                         }

@@ -31,7 +31,7 @@ namespace Calculator
             // The smallest child reading is used only when the system equals Strings.SC() and
             // isEnabled is off. Every other case uses the largest.
             double size = system == Strings.SC() && !isEnabled ? sizes.Min() : sizes.Max();
-            string material = ResolveCached(element).Item1;
+            string material = ResolveLossTable(element).Item1;
             if (descriptionById.ContainsKey(GetKey(element)))
             {
                 notes.Add(Strings.alU());
@@ -53,7 +53,7 @@ namespace Calculator
             string tableKey = profile.cacheKey == Strings.sO() ? material : profile.cacheKey;
             // The range index comes from the original material, before the lookup may switch to
             // Strings.SN(). The fallback row is read at that same index.
-            int index = CheckAngleRange(size, tableKey, notes);
+            int index = FindSizeRow(size, tableKey, notes);
             double?[] values = profile.Lookup(system, material);
             string usedMaterial = material;
             // If the material has no row for this system, the Strings.SN() row is used.
@@ -725,7 +725,7 @@ namespace Calculator
                 accumulated = 0d;
             }
 
-            Label3 record = BuildRecord(element);
+            Label3 record = FindPipeFormula(element);
             string pipeType;
             string pipeSource;
             // The system alias wins unless it equals the Strings.sO() marker. The element's record

@@ -103,10 +103,10 @@ namespace Program.Tests.CalculatorTests
         {
             ReportBuilder solver = Solver(new Host(), out _);
             var notes = new List<string>();
-            Assert.Equal(1, Call(solver, "CheckAngleRange", 30.0, Strings.Kn(), notes));
+            Assert.Equal(1, Call(solver, "FindSizeRow", 30.0, Strings.Kn(), notes));
             Assert.Empty(notes);
-            Assert.Equal(0, Call(solver, "CheckAngleRange", 20.0, Strings.Kn(), notes));
-            Assert.Equal(8, Call(solver, "CheckAngleRange", 200.0, Strings.Kn(), notes));
+            Assert.Equal(0, Call(solver, "FindSizeRow", 20.0, Strings.Kn(), notes));
+            Assert.Equal(8, Call(solver, "FindSizeRow", 200.0, Strings.Kn(), notes));
             Assert.Equal(2, notes.Count);
         }
 
@@ -123,9 +123,9 @@ namespace Program.Tests.CalculatorTests
             }
             Calculator.Z plastic = Pipe("PVC " + Strings.tb()), metal = Pipe("Aço " + Strings.th()), unknown = Pipe("Cobre");
 
-            Assert.Equal(Strings.akf(), ((dynamic)Call(solver, "BuildRecord", plastic)).Name);
-            Assert.Equal((Strings.SN(), Strings.TypeScope()), Call(solver, "ResolveCached", metal));
-            Assert.Null(Call(solver, "BuildRecord", unknown));
+            Assert.Equal(Strings.akf(), ((dynamic)Call(solver, "FindPipeFormula", plastic)).Name);
+            Assert.Equal((Strings.SN(), Strings.TypeScope()), Call(solver, "ResolveLossTable", metal));
+            Assert.Null(Call(solver, "FindPipeFormula", unknown));
         }
 
         [Fact]
@@ -136,8 +136,8 @@ namespace Program.Tests.CalculatorTests
             Calculator.Z fitting = provider.GetElementItem(host.Fitting(BuiltInCategory.OST_PipeFitting, 0, 0, 0, 25, XYZ.BasisX, XYZ.BasisY));
             var notes = new List<string>();
 
-            Assert.Equal((Strings.alP(), (string)null), Call(solver, "FilterCandidates", fitting, true, notes));
-            var (term, reason) = ((string, string))Call(solver, "FilterCandidates", fitting, false, notes);
+            Assert.Equal((Strings.alP(), (string)null), Call(solver, "ResolveFittingTerm", fitting, true, notes));
+            var (term, reason) = ((string, string))Call(solver, "ResolveFittingTerm", fitting, false, notes);
             Assert.Null(term);
             Assert.NotEmpty(reason);
         }
