@@ -37,10 +37,10 @@ public sealed partial class ReportBuilder
 
     internal sealed class NameParts
     {
-        public string A;
-        public string a;
-        public string B;
-        public string b;
+        public string Key;
+        public string ParameterName;
+        public string Guid;
+        public string Mode;
         public string Name;
         public string ShortName;
         public string Group;
@@ -734,7 +734,7 @@ public sealed partial class ReportBuilder
         }
 
         internal string GetPartName(ReportBuilder.NameParts parts) {
-            return parts.a;
+            return parts.ParameterName;
         }
 
         /// <summary>

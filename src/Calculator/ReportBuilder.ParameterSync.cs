@@ -15,20 +15,20 @@ public sealed partial class ReportBuilder
         foreach (NameParts definition in Definitions)
         {
             ExclusionFilter filter = new ExclusionFilter();
-            string name = definition.a;
+            string name = definition.ParameterName;
             List<global::Catalog.B> candidates =
                 ResolveActors(((definition.tags != null) ? definition.tags : analysisNotes));
             global::Catalog.b component;
             string source;
             (global::Catalog.b, string) located =
-                LocateTarget(name, definition.B);
+                LocateTarget(name, definition.Guid);
             component = located.Item1;
             source = located.Item2;
             // Components that are not found are not created here. They are gathered and bound
             // together through one temporary definition file after the loop.
             if (component == null)
             {
-                missing.Add((name, definition.B, definition.b, candidates));
+                missing.Add((name, definition.Guid, definition.Mode, candidates));
                 continue;
             }
 
@@ -214,7 +214,7 @@ public sealed partial class ReportBuilder
         global::Catalog.a parameter = null;
         try
         {
-            parameter = element.GetParameterByGuid(definition.B);
+            parameter = element.GetParameterByGuid(definition.Guid);
         }
         catch
         {
@@ -225,7 +225,7 @@ public sealed partial class ReportBuilder
         {
             try
             {
-                parameter = element.LookupParameter(definition.a);
+                parameter = element.LookupParameter(definition.ParameterName);
             }
             catch
             {
@@ -244,7 +244,7 @@ public sealed partial class ReportBuilder
     {
         try
         {
-            return element.GetParameterByGuid(DefinitionsByKey[key].B);
+            return element.GetParameterByGuid(DefinitionsByKey[key].Guid);
         }
         catch
         {
@@ -262,7 +262,7 @@ public sealed partial class ReportBuilder
         }
 
         global::Catalog.a parameter = this.FindParameter(element, key);
-        string name = DefinitionsByKey[key].a;
+        string name = DefinitionsByKey[key].ParameterName;
         if (parameter == null || parameter.IsReadOnly)
         {
             // Failures are tallied per parameter name, not per element. Missing and read-only

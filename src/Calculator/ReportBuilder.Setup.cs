@@ -380,8 +380,8 @@ namespace Calculator
         private static string[] DefaultTags => NameSetR;
 
         /// <summary>
-        /// Built on first access and reused afterwards. A is the lookup key in DefinitionsByKey, so
-        /// A values must stay distinct.
+        /// Built on first access and reused afterwards. Key is the lookup key in DefinitionsByKey, so
+        /// Key values must stay distinct.
         /// </summary>
         private static ReportBuilder.NameParts[] Definitions
         {
@@ -390,82 +390,82 @@ namespace Calculator
                 return profileTypes ?? (profileTypes = [
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLc(),
-                        a = Resources.Strings.aLD(),
-                        B = Resources.Strings.aLd(),
-                        b = Resources.Strings.wQ(),
+                        Key = Resources.Strings.aLc(),
+                        ParameterName = Resources.Strings.aLD(),
+                        Guid = Resources.Strings.aLd(),
+                        Mode = Resources.Strings.wQ(),
                         tags = MergedNameSet
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLE(),
-                        a = Resources.Strings.aLe(),
-                        B = Resources.Strings.aLF(),
-                        b = Resources.Strings.wQ(),
+                        Key = Resources.Strings.aLE(),
+                        ParameterName = Resources.Strings.aLe(),
+                        Guid = Resources.Strings.aLF(),
+                        Mode = Resources.Strings.wQ(),
                         tags = PairNameSetA.Concat(TripleNameSet).ToArray<string>()
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLf(),
-                        a = Resources.Strings.aLG(),
-                        B = Resources.Strings.aLg(),
-                        b = Resources.Strings.wQ(),
+                        Key = Resources.Strings.aLf(),
+                        ParameterName = Resources.Strings.aLG(),
+                        Guid = Resources.Strings.aLg(),
+                        Mode = Resources.Strings.wQ(),
                         tags = null
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.akh(),
-                        a = Resources.Strings.aLH(),
-                        B = Resources.Strings.aLh(),
-                        b = Resources.Strings.wQ(),
+                        Key = Resources.Strings.akh(),
+                        ParameterName = Resources.Strings.aLH(),
+                        Guid = Resources.Strings.aLh(),
+                        Mode = Resources.Strings.wQ(),
                         tags = null
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLI(),
-                        a = Resources.Strings.aLi(),
-                        B = Resources.Strings.aLJ(),
-                        b = Resources.Strings.wQ(),
+                        Key = Resources.Strings.aLI(),
+                        ParameterName = Resources.Strings.aLi(),
+                        Guid = Resources.Strings.aLJ(),
+                        Mode = Resources.Strings.wQ(),
                         tags = PairNameSetA
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLj(),
-                        a = Resources.Strings.aLK(),
-                        B = Resources.Strings.aLk(),
-                        b = Resources.Strings.wQ(),
+                        Key = Resources.Strings.aLj(),
+                        ParameterName = Resources.Strings.aLK(),
+                        Guid = Resources.Strings.aLk(),
+                        Mode = Resources.Strings.wQ(),
                         tags = PairNameSetA
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLL(),
-                        a = Resources.Strings.aLl(),
-                        B = Resources.Strings.aLM(),
-                        b = Resources.Strings.wQ(),
+                        Key = Resources.Strings.aLL(),
+                        ParameterName = Resources.Strings.aLl(),
+                        Guid = Resources.Strings.aLM(),
+                        Mode = Resources.Strings.wQ(),
                         tags = ReportBuilder.DefaultTags
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLm(),
-                        a = Resources.Strings.aLN(),
-                        B = Resources.Strings.aLn(),
-                        b = Resources.Strings.wQ(),
+                        Key = Resources.Strings.aLm(),
+                        ParameterName = Resources.Strings.aLN(),
+                        Guid = Resources.Strings.aLn(),
+                        Mode = Resources.Strings.wQ(),
                         tags = ReportBuilder.DefaultTags
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLO(),
-                        a = Resources.Strings.aLo(),
-                        B = Resources.Strings.aLP(),
-                        b = Resources.Strings.wo(),
+                        Key = Resources.Strings.aLO(),
+                        ParameterName = Resources.Strings.aLo(),
+                        Guid = Resources.Strings.aLP(),
+                        Mode = Resources.Strings.wo(),
                         tags = PairNameSetA.Concat(TripleNameSet).Concat(ReportBuilder.DefaultTags).ToArray<string>()
                     },
                     new ReportBuilder.NameParts
                     {
-                        A = Resources.Strings.aLp(),
-                        a = Resources.Strings.aLQ(),
-                        B = Resources.Strings.aLq(),
-                        b = Resources.Strings.wo(),
+                        Key = Resources.Strings.aLp(),
+                        ParameterName = Resources.Strings.aLQ(),
+                        Guid = Resources.Strings.aLq(),
+                        Mode = Resources.Strings.wo(),
                         tags = PairNameSetA.Concat(TripleNameSet).Concat(ReportBuilder.DefaultTags).ToArray<string>()
                     }
                 ]);
@@ -473,11 +473,11 @@ namespace Calculator
         }
 
         /// <summary>
-        /// ToDictionary throws on a duplicate A, so a repeated key breaks every lookup through this
+        /// ToDictionary throws on a duplicate Key, so a repeated key breaks every lookup through this
         /// property.
         /// </summary>
         private static System.Collections.Generic.Dictionary<string, ReportBuilder.NameParts> DefinitionsByKey =>
-            profileLookup ?? (profileLookup = ReportBuilder.Definitions.ToDictionary((definition) => definition.A));
+            profileLookup ?? (profileLookup = ReportBuilder.Definitions.ToDictionary((definition) => definition.Key));
 
         /// <summary>
         /// Names that throw, resolve to null or fail B() are skipped. Input order is kept, and
