@@ -265,7 +265,7 @@ namespace Analysis
             });
         }
 
-        static object RunPipePairingReport(UIDocument uiDoc, Document doc, Dictionary<string, object> p, RevitDispatcher.DispatchContext eb)
+        static object RunPipePairingReport(UIDocument uiDoc, Document doc, Dictionary<string, object> p, RevitDispatcher.DispatchContext context)
         {
             var joiner = new ConnectionJoiner();
             ValidateKeys(p, new[] { Strings.CXx(), Strings.wA(), Strings.CXy() });
@@ -295,7 +295,7 @@ namespace Analysis
             // In pair mode, only elements named in some pair are scanned for open connectors.
             var free = CollectOpenConnectors(doc, PrimaryCategories.Concat(SecondaryCategories), all ? null : new Func<Element, bool>(joiner.IsInElementSet));
             var pres = new List<(ConnectorInfo, ConnectorInfo, double)>();
-            var pog = new List<string>();
+            var problems = new List<string>();
             if (all)
             {
                 foreach (var (x, y, d) in Helpers.ClusterPoints(free.Select((t, i) => ToConnectorPoint(t, i)).ToList(), tol)) pres.Add((free[x], free[y], d));
@@ -310,23 +310,23 @@ namespace Analysis
                     projector.items = free.Where(endpoints.MatchesSecondEndpoint).ToList();
                     // A pair whose element has no open connector is recorded as an issue and
                     // skipped.
-                    if (sel.Count == 0 || projector.items.Count == 0) { pog.Add(pair.Item1.ToString() + Strings.CYC() + pair.Item2 + Strings.eg() + (sel.Count == 0 ? pair.Item1 : pair.Item2) + Strings.CYc()); continue; }
+                    if (sel.Count == 0 || projector.items.Count == 0) { problems.Add(pair.Item1.ToString() + Strings.CYC() + pair.Item2 + Strings.eg() + (sel.Count == 0 ? pair.Item1 : pair.Item2) + Strings.CYc()); continue; }
                     // Both lists are non-empty here. The pair kept is the closest combination of
                     // open connectors across the two elements.
                     var best = sel.SelectMany(projector.ProjectPairs).OrderBy(x => x.Item3).First();
                     // The closest ends are still too far apart, so the pair is reported rather
                     // than connected.
-                    if (best.Item3 > tol) pog.Add(pair.Item1.ToString() + Strings.CYC() + pair.Item2 + Strings.CYD() + FormatNumber(best.Item3, Strings.KP()) + Strings.CYd() + FormatNumber(tol, Strings.Kq()) + Strings.CYE());
+                    if (best.Item3 > tol) problems.Add(pair.Item1.ToString() + Strings.CYC() + pair.Item2 + Strings.CYD() + FormatNumber(best.Item3, Strings.KP()) + Strings.CYd() + FormatNumber(tol, Strings.Kq()) + Strings.CYE());
                     else pres.Add(best);
                 }
             }
 
             joiner.pairs = new List<(ConnectorInfo, ConnectorInfo, double)>();
             foreach (var (x, y, d) in pres)
-                if (Math.Abs(x.Length - y.Length) > 0.6) pog.Add(x.Element.Id.Value.ToString() + Strings.CYC() + y.Element.Id.Value + Strings.BXJ() + FormatNumber(x.Length, Strings.Kq()) + Strings.hd() + FormatNumber(y.Length, Strings.Kq()) + Strings.CYe());
+                if (Math.Abs(x.Length - y.Length) > 0.6) problems.Add(x.Element.Id.Value.ToString() + Strings.CYC() + y.Element.Id.Value + Strings.BXJ() + FormatNumber(x.Length, Strings.Kq()) + Strings.hd() + FormatNumber(y.Length, Strings.Kq()) + Strings.CYe());
                 else joiner.pairs.Add((x, y, d));
 
-            if (joiner.pairs.Count == 0) throw new AssistantException(Strings.CYF() + (pog.Count > 0 ? Strings.es() + string.Join(Strings.es(), pog.Take(10)) : Strings.CYf() + FormatNumber(tol, Strings.Kq()) + Strings.Iw()));
+            if (joiner.pairs.Count == 0) throw new AssistantException(Strings.CYF() + (problems.Count > 0 ? Strings.es() + string.Join(Strings.es(), problems.Take(10)) : Strings.CYf() + FormatNumber(tol, Strings.Kq()) + Strings.Iw()));
             // The cap is applied after size filtering. The dialog, the connection run and the
             // result all use the capped list.
             if (joiner.pairs.Count > 500) joiner.pairs = joiner.pairs.Take(500).ToList();
@@ -334,7 +334,7 @@ namespace Analysis
 
             // The dialog throws on No or on cancellation, so the model is never changed before the
             // user confirms.
-            ShowReportDialog(Strings.CYG() + joiner.pairs.Count + Strings.CYg(), Strings.CYH(), lines, pog, eb);
+            ShowReportDialog(Strings.CYG() + joiner.pairs.Count + Strings.CYg(), Strings.CYH(), lines, problems, context);
             joiner.connectedCount = 0; joiner.errors = new List<string>();
             // Counters are reset just before this call, so the counts reflect only this run.
             RunInTransactionGroup(doc, Strings.CYh(), joiner.ConnectAll);
@@ -345,7 +345,7 @@ namespace Analysis
             return ToDictionary(new object[]
             {
                 Strings.CRd(), joiner.connectedCount + Strings.CYI(), Strings.CYi(), joiner.connectedCount, Strings.CYJ(), joiner.pairs.Take(100).Select(x => (object)(x.Item1.Element.Id.Value + Strings.CYC() + x.Item2.Element.Id.Value)).ToArray(),
-                Strings.CYj(), joiner.errors.Take(30).ToArray(), Strings.BHb(), pog.Take(30).ToArray()
+                Strings.CYj(), joiner.errors.Take(30).ToArray(), Strings.BHb(), problems.Take(30).ToArray()
             });
         }
     }

@@ -236,13 +236,13 @@ namespace Analysis
             // Absent or null means not given and returns null; a present but empty or non-array
             // value throws.
             if (!p.ContainsKey(chave) || p[chave] == null) return null;
-            object[] er = p[chave] as object[];
-            if (er == null || er.Length == 0) throw new AssistantException(Strings.RB() + chave + Strings.ced());
-            if (er.Length > 2000) throw new AssistantException(Strings.cAC() + 2000.ToString() + Strings.cAc());
+            object[] values = p[chave] as object[];
+            if (values == null || values.Length == 0) throw new AssistantException(Strings.RB() + chave + Strings.ced());
+            if (values.Length > 2000) throw new AssistantException(Strings.cAC() + 2000.ToString() + Strings.cAc());
             var l = new List<long>();
             // Every entry must convert to a positive long. Distinct keeps first-seen order, so [5,
             // 5, 7] becomes [5, 7].
-            foreach (object o in er) { long id; if (!TryConvertToLong(o, out id) || id <= 0) throw new AssistantException(Strings.cAD()); l.Add(id); }
+            foreach (object o in values) { long id; if (!TryConvertToLong(o, out id) || id <= 0) throw new AssistantException(Strings.cAD()); l.Add(id); }
             return l.Distinct().ToList();
         }
 
@@ -251,10 +251,10 @@ namespace Analysis
             var lista = new List<string>();
             // Unlike ReadIdList, absence yields an empty list, not null.
             if (!p.ContainsKey(chave) || p[chave] == null) return lista;
-            object[] er = p[chave] as object[];
-            if (er == null) throw new AssistantException(Strings.RB() + chave + Strings.ceE());
-            if (er.Length > maximo) throw new AssistantException(Strings.RB() + chave + Strings.cee() + maximo.ToString() + Strings.Cun());
-            foreach (object o in er)
+            object[] values = p[chave] as object[];
+            if (values == null) throw new AssistantException(Strings.RB() + chave + Strings.ceE());
+            if (values.Length > maximo) throw new AssistantException(Strings.RB() + chave + Strings.cee() + maximo.ToString() + Strings.Cun());
+            foreach (object o in values)
             {
                 string t = o as string;
                 // The 200-character limit is checked before trimming. Stored values are trimmed.
