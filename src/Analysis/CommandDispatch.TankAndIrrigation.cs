@@ -15,7 +15,7 @@ namespace Analysis
         /// before anything is computed. If any note lands in log.Header, the run stops early and
         /// returns only a partial figure, or none.
         /// </summary>
-        private static object BuildSimulationRequest(Dictionary<string, object> args)
+        private static object RunTankDesign(Dictionary<string, object> args)
         {
             var matcher = new TypeNameMatcher();
             ValidateKeys(args, new[] { Strings.CtV(), Strings.aEa(), Strings.aHZ(), Strings.CtX(), Strings.CtY(), Strings.CtZ(), Strings.CUA(), Strings.CUB(), Strings.CUC(), Strings.CUD(), Strings.aHx(), Strings.zB(), Strings.aHY(), Strings.CUf(), Strings.CUg(), Strings.CUh(), Strings.CUi(), Strings.CUj(), Strings.CUk(), Strings.CUl() });
@@ -181,7 +181,7 @@ namespace Analysis
         /// optional zones and an optional monthly water balance. Like the tank request, any note in
         /// log.Header returns early.
         /// </summary>
-        private static object BuildDosingRequest(Dictionary<string, object> args)
+        private static object RunIrrigationDesign(Dictionary<string, object> args)
         {
             ValidateKeys(args, new[] { Strings.CUn(), Strings.CUo(), Strings.CUp(), Strings.CUT(), Strings.CUU(), Strings.CUV(), Strings.aVL() });
             var log = new MessageLog();

@@ -116,11 +116,11 @@ namespace Analysis
             }
             if (kind == "costGr")
             {
-                return BuildSimulationRequest(args);
+                return RunTankDesign(args);
             }
             if (kind == "boxesGr")
             {
-                return BuildDosingRequest(args);
+                return RunIrrigationDesign(args);
             }
             throw new AssistantException("alvarixCreateEnvironment: kind invalido: " + kind);
         }
