@@ -973,7 +973,7 @@ namespace Analysis {
                 }
                 // The name is capped at 100 characters and the joined category names at 300, which
                 // keeps the row bounded for filters with many categories.
-                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.Bgr(), filter.Id.Value, Resources.Strings.akK(), CommandDispatch.Truncate(filter.Name, 100), Resources.Strings.cCv(), CommandDispatch.Truncate(CommandDispatch.JoinElementNames(document, filter.GetCategories()), 300), Resources.Strings.cCW(), (num >= 0) ? ((object)num) : ((object)Resources.Strings.crU()) });
+                return CommandDispatch.ToDictionary(new object[] { Resources.Strings.Bgr(), filter.Id.Value, Resources.Strings.akK(), CommandDispatch.Truncate(filter.Name, 100), Resources.Strings.cCv(), CommandDispatch.Truncate(CommandDispatch.JoinCategoryNames(document, filter.GetCategories()), 300), Resources.Strings.cCW(), (num >= 0) ? ((object)num) : ((object)Resources.Strings.crU()) });
             }
         }
 
@@ -1008,7 +1008,7 @@ namespace Analysis {
         {
             public Autodesk.Revit.DB.Document document;
 
-            public global::System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> elementIds;
+            public global::System.Collections.Generic.List<Autodesk.Revit.DB.ElementId> categoryIds;
 
             public global::System.Collections.Generic.List<global::System.ValueTuple<Autodesk.Revit.DB.ElementId, string>> idNamePairs;
 
@@ -1026,7 +1026,7 @@ namespace Analysis {
 
             internal FilterRuleEntry BuildFilterRule(global::System.Collections.Generic.Dictionary<string, object> spec)
             {
-                return CommandDispatch.BuildParameterFilterRule(this.document, this.elementIds, this.idNamePairs, spec);
+                return CommandDispatch.BuildParameterFilterRule(this.document, this.categoryIds, this.idNamePairs, spec);
             }
 
             /// <summary>
@@ -1036,7 +1036,7 @@ namespace Analysis {
             internal void CreateParameterFilter()
             {
                 // Revit rejects a filter name that is already used in the document.
-                this.createdFilter = Autodesk.Revit.DB.ParameterFilterElement.Create(this.document, this.filterName, this.elementIds, this.elementFilter);
+                this.createdFilter = Autodesk.Revit.DB.ParameterFilterElement.Create(this.document, this.filterName, this.categoryIds, this.elementFilter);
                 if (this.applyOverrides)
                 {
                     CommandDispatch.ApplyFilterOverrides(this.document, this.view, this.createdFilter.Id, this.overrideSettings);

@@ -289,7 +289,7 @@ internal static partial class CommandDispatch
         if (spec.IsVisible.HasValue) view.SetFilterVisibility(filterId, spec.IsVisible.Value);
     }
 
-    private static string JoinElementNames(Document document, ICollection<ElementId> categoryIds)
+    private static string JoinCategoryNames(Document document, ICollection<ElementId> categoryIds)
     {
         CategoryNameResolver resolver = new CategoryNameResolver();
         resolver.document = document;

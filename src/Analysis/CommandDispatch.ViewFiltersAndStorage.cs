@@ -38,7 +38,7 @@ namespace Analysis
             if (categoryNames.Count == 0)
                 throw new AssistantException(Strings.cCJ() + string.Join(Strings.dr(), TextUtils.CategoryTable.Select(DelegateCache.Instance.CategoryItemName)) + Strings.F());
 
-            creator.elementIds = new List<ElementId>();
+            creator.categoryIds = new List<ElementId>();
             foreach (string categoryName in categoryNames)
             {
                 int index = TextUtils.FindCategoryIndex(categoryName);
@@ -47,8 +47,8 @@ namespace Analysis
                 if (index < 0)
                     throw new AssistantException(Strings.cCj() + Truncate(categoryName, 40) + Strings.cCK() + string.Join(Strings.dr(), TextUtils.CategoryTable.Select(DelegateCache.Instance.DescribeOptionalRow)) + Strings.F());
                 var categoryId = new ElementId(ParseBuiltInCategory(index));
-                if (!creator.elementIds.Contains(categoryId))
-                    creator.elementIds.Add(categoryId);
+                if (!creator.categoryIds.Contains(categoryId))
+                    creator.categoryIds.Add(categoryId);
             }
 
             string combine = TextUtils.MapKindAlias(args.ContainsKey(Strings.cbd()) ? args[Strings.cbd()] as string : null) ?? throw new AssistantException(Strings.cCk());
@@ -61,7 +61,7 @@ namespace Analysis
 
             // Rules are built against the parameters filterable for all chosen categories, so a
             // parameter missing from any one of them cannot be used.
-            creator.idNamePairs = GetFilterableParameters(creator.document, creator.elementIds);
+            creator.idNamePairs = GetFilterableParameters(creator.document, creator.categoryIds);
             List<FilterRuleEntry> entries = rules.Select(DelegateCache.Instance.AsDictionary).Select(creator.BuildFilterRule).ToList();
 
             // With one entry, OR and AND give the same result, so the single
@@ -74,7 +74,7 @@ namespace Analysis
 
             // Revit rejects some rule and category combinations. Checking here turns that into an
             // assistant error before the dialog and transaction.
-            if (!ParameterFilterElement.ElementFilterIsAcceptableForParameterFilterElement(creator.document, new HashSet<ElementId>(creator.elementIds), creator.elementFilter))
+            if (!ParameterFilterElement.ElementFilterIsAcceptableForParameterFilterElement(creator.document, new HashSet<ElementId>(creator.categoryIds), creator.elementFilter))
                 throw new AssistantException(Strings.cCM());
 
             List<string> existingNames = new FilteredElementCollector(creator.document).OfClass(typeof(FilterElement)).Select(DelegateCache.Instance.ElementName).ToList();
@@ -99,7 +99,7 @@ namespace Analysis
             var details = new List<string>
             {
                 Strings.vt() + creator.filterName + (creator.filterName != requestedName ? Strings.cCN() + requestedName + Strings.aMJ() : Strings.q()),
-                Strings.XH() + JoinElementNames(creator.document, creator.elementIds),
+                Strings.XH() + JoinCategoryNames(creator.document, creator.categoryIds),
                 Strings.cCn() + (combine == Strings.BzL() ? Strings.cCo() : Strings.cCO()) + Strings.Qq()
             };
             details.AddRange(entries.Select(DelegateCache.Instance.RuleDescriptionText));
@@ -125,7 +125,7 @@ namespace Analysis
                 Strings.CRd(), Strings.cCU() + (creator.applyOverrides ? Strings.cCu() : Strings.q()) + Strings.CYx(),
                 Strings.cCV(), creator.createdFilter.Id.Value,
                 Strings.akK(), creator.filterName,
-                Strings.cCv(), JoinElementNames(creator.document, creator.elementIds),
+                Strings.cCv(), JoinCategoryNames(creator.document, creator.categoryIds),
                 Strings.cCW(), entries.Select(DelegateCache.Instance.RuleDescriptionValue).ToArray(),
                 Strings.cCw(), combine,
                 Strings.cCX(), creator.applyOverrides ? creator.view.Name : null,
