@@ -20,7 +20,7 @@ namespace Calculator
             ReportBuilder.Document2 settings = BuildPipeCatalog();
             try
             {
-                string path = Path.Combine(unitLabel ?? Resources.Strings.q(), Resources.Strings.Ky(), Resources.Strings.tq());
+                string path = Path.Combine(appDataFolder ?? Resources.Strings.q(), Resources.Strings.Ky(), Resources.Strings.tq());
                 if (!File.Exists(path))
                 {
                     return settings;
@@ -271,7 +271,7 @@ namespace Calculator
             recordCache = new Dictionary<long, ReportBuilder.Label3>();
         }
 
-        public ReportBuilder(global::Catalog.D converter, IList<object> configValues, string unitLabel, bool isLegacyLayout = false)
+        public ReportBuilder(global::Catalog.D converter, IList<object> configValues, string appDataFolder, bool isLegacyLayout = false)
             : this()
         {
             // Every collection is created before the licence checks, so nothing here depends on
@@ -293,20 +293,20 @@ namespace Calculator
                 }
             }
 
-            Configure(converter, configValues, unitLabel, isLegacyLayout);
+            Configure(converter, configValues, appDataFolder, isLegacyLayout);
         }
 
         /// <summary>
         /// Reads the settings by position and the per-user profile; the public constructor runs
         /// this once its licence checks have passed.
         /// </summary>
-        private void Configure(global::Catalog.D converter, IList<object> configValues, string unitLabel, bool isLegacyLayout)
+        private void Configure(global::Catalog.D converter, IList<object> configValues, string appDataFolder, bool isLegacyLayout)
         {
             this.converter = converter;
             // Configuration values are read by fixed position, 0 to 30. A null list behaves like
             // an empty one, and every setting then takes its default.
             this.configValues = configValues ?? new List<object>();
-            this.unitLabel = unitLabel;
+            this.appDataFolder = appDataFolder;
             this.isLegacyLayout = isLegacyLayout;
             parameterTypes = ToStringList(ConfigValueOrDefault(0, Resources.Strings.akv()));
             fixtureNames = ToStringList(ConfigValueOrDefault(1, Resources.Strings.akW()));
@@ -372,7 +372,7 @@ namespace Calculator
             blockedCodes = excludedCodes.Where(code => ContainsMarker(code)).ToList();
             altitudeKeys = roughnessNotes.Select(global::Catalog.NumberFormatter.ToSearchKey).ToList();
             classTokens = materialNames.Select(global::Catalog.NumberFormatter.ToSearchKey).ToList();
-            // Runs last because LoadSettings builds its path from unitLabel, which is assigned
+            // Runs last because LoadSettings builds its path from appDataFolder, which is assigned
             // above.
             profile = this.LoadSettings();
         }

@@ -14,7 +14,7 @@ namespace Calculator
 
 		private bool isLegacyLayout;
 
-		private string unitLabel;
+		private string appDataFolder;
 
 		public System.Func<System.DateTime> Clock;
 
