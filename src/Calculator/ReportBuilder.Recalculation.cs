@@ -80,9 +80,9 @@ namespace Calculator
 			{
 				ReportBuilder.ConnectedTargetFinder finder = new ReportBuilder.ConnectedTargetFinder();
 				finder.Context = context;
-				int num4 = Enumerable.Max<List<int>>(sortedDictionary.Values, ReportBuilder.Helpers.Instance.CountItems);
+				int passCount = Enumerable.Max<List<int>>(sortedDictionary.Values, ReportBuilder.Helpers.Instance.CountItems);
 				finder.SourceLists = new List<ReportBuilder.DataProvider>();
-				for (int v = 0; v < num4; v++)
+				for (int v = 0; v < passCount; v++)
 				{
 					List<ReportBuilder.Index> list5 = new List<ReportBuilder.Index>();
 					for (int v2 = 0; v2 < this.accepted.Count; v2++)
@@ -93,7 +93,7 @@ namespace Calculator
 							ReportBuilder.ExclusionFilter2 filter = new ReportBuilder.ExclusionFilter2();
 							filter.ExcludedValues = sortedDictionary[v2];
 							// Each pass gives the filter one member of the route's overlap group,
-							// cycling with v modulo the group size. With groups of 3 and 2, num4
+							// cycling with v modulo the group size. With groups of 3 and 2, passCount
 							// is 3 and the second route gets members 0, 1, 0 over the three
 							// passes. Routes without a group go in unchanged.
 							filter.ExcludedValue = filter.ExcludedValues[v % filter.ExcludedValues.Count];
@@ -151,25 +151,25 @@ namespace Calculator
 							ReportBuilder.IdBox idBox = default(ReportBuilder.IdBox);
 							idBox.Id = enumerator9.Current;
 							ReportBuilder.Account account = recordRef.Record.accounts.Get(idBox.Id);
-							double num5;
-							num5 = (recordRef.Record.flows.TryGetValue(idBox.Id, out num5) ? num5 : 0.0);
+							double load;
+							load = (recordRef.Record.flows.TryGetValue(idBox.Id, out load) ? load : 0.0);
 							if (this.computeAllocations)
 							{
-								double num6;
+								double allocated;
 								// With computeAllocations the allocated load replaces the base
 								// load. A missing entry counts as 0.
-								num5 = (recordRef.Record.lengths.TryGetValue(idBox.Id, out num6) ? num6 : 0.0);
+								load = (recordRef.Record.lengths.TryGetValue(idBox.Id, out allocated) ? allocated : 0.0);
 							}
 							// Lowest sample value, or BaseValue when there are no samples. It is
 							// used only to break load ties.
-							double num7 = (account.samples.Count > 0) ? Enumerable.Min<ReportBuilder.Delta>(account.samples, ReportBuilder.Helpers.Instance.GetSampleValue) : account.pressure;
+							double lowestSample = (account.samples.Count > 0) ? Enumerable.Min<ReportBuilder.Delta>(account.samples, ReportBuilder.Helpers.Instance.GetSampleValue) : account.pressure;
 							if (!finder.Links.ContainsKey(idBox.Id))
 							{
 								// list6 records first-seen order and is not reordered when a later
 								// pass wins. Lists built from it below follow first appearance.
 								list6.Add(idBox.Id);
 								finder.Links.Set(idBox.Id, account);
-								dictionary3[idBox.Id] = new ValueTuple<double, double>(num5, num7);
+								dictionary3[idBox.Id] = new ValueTuple<double, double>(load, lowestSample);
 								g3.Set(idBox.Id, GetTupleValues(ref recordRef, ref idBox));
 							}
 							else
@@ -180,10 +180,10 @@ namespace Calculator
 								// 1E-09 and its minimum sample value is lower by more than 1E-12.
 								// Example: loads 5.0 and 5.0 with minima 2.0 then 1.5 means the
 								// second pass wins.
-								if (num5 > valueTuple.Item1 + 1E-09 || (Math.Abs(num5 - valueTuple.Item1) <= 1E-09 && num7 < valueTuple.Item2 - 1E-12))
+								if (load > valueTuple.Item1 + 1E-09 || (Math.Abs(load - valueTuple.Item1) <= 1E-09 && lowestSample < valueTuple.Item2 - 1E-12))
 								{
 									finder.Links.Set(idBox.Id, account);
-									dictionary3[idBox.Id] = new ValueTuple<double, double>(num5, num7);
+									dictionary3[idBox.Id] = new ValueTuple<double, double>(load, lowestSample);
 									g3.Set(idBox.Id, GetTupleValues(ref recordRef, ref idBox));
 								}
 							}
@@ -256,13 +256,13 @@ namespace Calculator
 				for (int v4 = 0; v4 < this.accepted.Count; v4++)
 				{
 					ReportBuilder.Index route = this.accepted[v4];
-					long num8 = GetKey(route.owner);
-					if (g4.ContainsKey(num8))
+					long ownerKey = GetKey(route.owner);
+					if (g4.ContainsKey(ownerKey))
 					{
-						route.cost = new double?(g4.Get(num8).Item1);
-						route.usage = new double?(g4.Get(num8).Item2);
-						this.accumulatedCosts.Set(num8, g4.Get(num8).Item1);
-						this.accumulatedUsage.Set(num8, g4.Get(num8).Item2);
+						route.cost = new double?(g4.Get(ownerKey).Item1);
+						route.usage = new double?(g4.Get(ownerKey).Item2);
+						this.accumulatedCosts.Set(ownerKey, g4.Get(ownerKey).Item1);
+						this.accumulatedUsage.Set(ownerKey, g4.Get(ownerKey).Item2);
 					}
 				}
 				// SortedDictionary yields split routes in ascending index order, so groupResults
@@ -273,23 +273,23 @@ namespace Calculator
 					{
 						ReportBuilder.RecordLookup lookup = new ReportBuilder.RecordLookup();
 						lookup.Filter = finder;
-						int num9 = enumerator15.Current.Key;
+						int routeIndex = enumerator15.Current.Key;
 						List<int> rotas = enumerator15.Current.Value;
-						lookup.Records = this.accepted[num9];
+						lookup.Records = this.accepted[routeIndex];
 						List<Z> dnos = new List<Z>();
 						foreach (ValueTuple<int, long> secaoKey in lookup.Filter.Context.SourceLists.ranks)
 						{
 							ReportBuilder.KeyMatcher matcher = new ReportBuilder.KeyMatcher();
 							matcher.Context = lookup;
 							matcher.Key = secaoKey;
-							if (matcher.Key.Item1 == num9 && matcher.Context.Filter.Context.SourceLists.accounts.ContainsKey(matcher.Key.Item2) && !Enumerable.Any<Z>(dnos, matcher.MatchesKey))
+							if (matcher.Key.Item1 == routeIndex && matcher.Context.Filter.Context.SourceLists.accounts.ContainsKey(matcher.Key.Item2) && !Enumerable.Any<Z>(dnos, matcher.MatchesKey))
 							{
 								dnos.Add(matcher.Context.Filter.Context.SourceLists.accounts.Get(matcher.Key.Item2).Element);
 							}
 						}
 						this.groupResults.Add(new ReportBuilder.Summary
 						{
-							GroupIndex = num9,
+							GroupIndex = routeIndex,
 							index = lookup.Records,
 							ranks = rotas,
 							elements = Enumerable.ToList<Z>(Enumerable.Select<int, Z>(rotas, lookup.ResolveRecord)),
