@@ -14,7 +14,7 @@ namespace Calculator
 
 		private bool isLegacyLayout;
 
-		private string unitLabel;
+		private string appDataFolder;
 
 		public System.Func<System.DateTime> Clock;
 
@@ -184,7 +184,7 @@ namespace Calculator
 
 		internal readonly Catalog.OrderedDictionary<long, ReportBuilder.ClearanceResult> AlternateResults;
 
-		private double defaultHeight;
+		private double defaultVelocity;
 
 		/// <summary>
 		/// Standard gravity in m/s².

@@ -37,7 +37,7 @@ namespace Calculator
             // When the profile's cacheKey equals sO, the range check uses the chosen variant
             // instead.
             string rangeKey=profile.cacheKey==Resources.Strings.sO()?variant:profile.cacheKey;
-            int index=CheckAngleRange(diameter,rangeKey,notes);
+            int index=FindSizeRow(diameter,rangeKey,notes);
             double?[] values=profile.Lookup(key,variant);
             string usedVariant=variant;
             // If the requested variant has no table, the SN table is used and a note records the
@@ -93,21 +93,21 @@ namespace Calculator
                         catch
                         {
                         }
-                        (string,string,double,double)cellKey=(account.system??Resources.Strings.q(),account.segment.gop??Resources.Strings.q(),elevation,Math.Round(account.segment.b*1000,1));
+                        (string,string,double,double)cellKey=(account.system??Resources.Strings.q(),account.segment.pipeTypeSource??Resources.Strings.q(),elevation,Math.Round(account.segment.diameter*1000,1));
                         double total;
-                        // Cells sum C per owner, gop, elevation and b*1000 rounded to one decimal,
-                        // e.g. b=0.02 keys as 20.0. The rounding lets nearly equal doubles share a
+                        // Cells sum length per owner, pipeTypeSource, elevation and diameter*1000 rounded to one decimal,
+                        // e.g. diameter 0.02 keys as 20.0. The rounding lets nearly equal doubles share a
                         // cell.
-                        cellTotals[cellKey]=(cellTotals.TryGetValue(cellKey,out total)?total:0)+account.segment.C;
+                        cellTotals[cellKey]=(cellTotals.TryGetValue(cellKey,out total)?total:0)+account.segment.length;
                     }
                     else if(AlternateResults.ContainsKey(GetKey(account.Element)))
                     {
                         ClearanceResult group=AlternateResults.Get(GetKey(account.Element));
                         // A row is added only if no existing row matches it in all eight fields,
                         // so duplicate groups appear once.
-                        if(!table.Rows.Any(row=>row.Item1==group.gor.ToString()&&BuildDescription(group.Element)==row.Item2&&(group.gos??Resources.Strings.q())==row.Item3&&group.got==row.Item4&&group.gou==row.Item5&&group.a==row.Item6&&group.gov==row.Item7&&group.gow==row.Item8))
+                        if(!table.Rows.Any(row=>row.Item1==group.key.ToString()&&BuildDescription(group.Element)==row.Item2&&(group.source??Resources.Strings.q())==row.Item3&&group.flow==row.Item4&&group.head==row.Item5&&group.method==row.Item6&&group.velocity==row.Item7&&group.usedDefaultVelocity==row.Item8))
                         {
-                            table.Rows.Add((group.gor.ToString(),BuildDescription(group.Element),group.gos??Resources.Strings.q(),group.got,group.gou,group.a,group.gov,group.gow));
+                            table.Rows.Add((group.key.ToString(),BuildDescription(group.Element),group.source??Resources.Strings.q(),group.flow,group.head,group.method,group.velocity,group.usedDefaultVelocity));
                         }
                     }
                     else
@@ -198,11 +198,11 @@ namespace Calculator
                     if(account.kind==Resources.Strings.alj()&&account.segment!=null)
                     {
                         ApproachParameters approach=account.segment;
-                        lastStartY=approach.B;
+                        lastStartY=approach.designFlow;
                         // Consecutive approach accounts merge into one segment only while the
                         // current segment has the same tag, StartY within 1e-06 and EndY within
-                        // 0.001 of b*1000. A change in either value starts a new segment.
-                        if(current==null||current.Tag!=Resources.Strings.aNU()||Math.Abs(current.StartY-approach.B)>1e-06||Math.Abs(current.EndY-approach.b*1000)>0.001)
+                        // 0.001 of diameter*1000. A change in either value starts a new segment.
+                        if(current==null||current.Tag!=Resources.Strings.aNU()||Math.Abs(current.StartY-approach.designFlow)>1e-06||Math.Abs(current.EndY-approach.diameter*1000)>0.001)
                         {
                             double endX=0;
                             try
@@ -219,12 +219,12 @@ namespace Calculator
                             catch
                             {
                             }
-                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),StartX=approach.A,StartY=approach.B,EndX=endX,EndY=approach.b*1000,Length=approach.D,Depth=approach.c,Temperature=account.pressure};
+                            current=new global::Catalog.Segment2{Tag=Resources.Strings.aNU(),StartX=approach.accumulatedFlow,StartY=approach.designFlow,EndX=endX,EndY=approach.diameter*1000,Length=approach.velocity,Depth=approach.unitHeadLoss,Temperature=account.pressure};
                             result.Segments.Add(current);
                         }
                         // Width and Height accumulate over every merged approach account. Flow
                         // keeps only the last account's value.
-                        current.Width+=approach.C;
+                        current.Width+=approach.length;
                         current.Height+=account.setupFactor.GetValueOrDefault();
                         double[]vertex=ReadMeasures(account.entry,sample!=null?sample.connector:null);
                         if(vertex!=null)

@@ -8,27 +8,27 @@ namespace Calculator;
 
 public sealed partial class ReportBuilder
 {
-    private void BuildRollup(List<string> messages)
+    private void BindSharedParameters(List<string> messages)
     {
         List<(string, string, string, List<global::Catalog.B>)> missing =
             new List<(string, string, string, List<global::Catalog.B>)>();
         foreach (NameParts definition in Definitions)
         {
             ExclusionFilter filter = new ExclusionFilter();
-            string name = definition.a;
+            string name = definition.ParameterName;
             List<global::Catalog.B> candidates =
                 ResolveActors(((definition.tags != null) ? definition.tags : analysisNotes));
             global::Catalog.b component;
             string source;
             (global::Catalog.b, string) located =
-                LocateTarget(name, definition.B);
+                LocateTarget(name, definition.Guid);
             component = located.Item1;
             source = located.Item2;
             // Components that are not found are not created here. They are gathered and bound
             // together through one temporary definition file after the loop.
             if (component == null)
             {
-                missing.Add((name, definition.B, definition.b, candidates));
+                missing.Add((name, definition.Guid, definition.Mode, candidates));
                 continue;
             }
 
@@ -214,7 +214,7 @@ public sealed partial class ReportBuilder
         global::Catalog.a parameter = null;
         try
         {
-            parameter = element.GetParameterByGuid(definition.B);
+            parameter = element.GetParameterByGuid(definition.Guid);
         }
         catch
         {
@@ -225,7 +225,7 @@ public sealed partial class ReportBuilder
         {
             try
             {
-                parameter = element.LookupParameter(definition.a);
+                parameter = element.LookupParameter(definition.ParameterName);
             }
             catch
             {
@@ -244,7 +244,7 @@ public sealed partial class ReportBuilder
     {
         try
         {
-            return element.GetParameterByGuid(DefinitionsByKey[key].B);
+            return element.GetParameterByGuid(DefinitionsByKey[key].Guid);
         }
         catch
         {
@@ -262,7 +262,7 @@ public sealed partial class ReportBuilder
         }
 
         global::Catalog.a parameter = this.FindParameter(element, key);
-        string name = DefinitionsByKey[key].a;
+        string name = DefinitionsByKey[key].ParameterName;
         if (parameter == null || parameter.IsReadOnly)
         {
             // Failures are tallied per parameter name, not per element. Missing and read-only
@@ -613,7 +613,7 @@ public sealed partial class ReportBuilder
         {
             // Missing parameters are bound before any value is written. The regenerate that
             // follows may fail without stopping the writes.
-            BuildRollup(limitNotes);
+            BindSharedParameters(limitNotes);
             try
             {
                 converter.Regenerate();
@@ -649,10 +649,10 @@ public sealed partial class ReportBuilder
                 if (account.kind == Resources.Strings.alj())
                 {
                     ApproachParameters approach = account.segment;
-                    WriteParameter(element, Resources.Strings.aLf(), RoundThree(approach.B));
-                    WriteParameter(element, Resources.Strings.aLI(), RoundThree(approach.D));
-                    WriteParameter(element, Resources.Strings.aLj(), global::Catalog.NumberFormatter.RoundToDigits(approach.c, 5));
-                    WriteParameter(element, Resources.Strings.akh(), global::Catalog.NumberFormatter.RoundToDigits(approach.A, 2));
+                    WriteParameter(element, Resources.Strings.aLf(), RoundThree(approach.designFlow));
+                    WriteParameter(element, Resources.Strings.aLI(), RoundThree(approach.velocity));
+                    WriteParameter(element, Resources.Strings.aLj(), global::Catalog.NumberFormatter.RoundToDigits(approach.unitHeadLoss, 5));
+                    WriteParameter(element, Resources.Strings.akh(), global::Catalog.NumberFormatter.RoundToDigits(approach.accumulatedFlow, 2));
                 }
 
                 branchCount++;
@@ -834,7 +834,7 @@ public sealed partial class ReportBuilder
         {
             List<string> notes = new List<string>();
             bool isMain = GetKind(element) == Resources.Strings.yF();
-            (string, string) filtered = this.FilterCandidates(element, isMain, notes);
+            (string, string) filtered = this.ResolveFittingTerm(element, isMain, notes);
             cachedRows[id] = (filtered.Item1, filtered.Item2, notes);
         }
 

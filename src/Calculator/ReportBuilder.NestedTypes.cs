@@ -37,10 +37,10 @@ public sealed partial class ReportBuilder
 
     internal sealed class NameParts
     {
-        public string A;
-        public string a;
-        public string B;
-        public string b;
+        public string Key;
+        public string ParameterName;
+        public string Guid;
+        public string Mode;
         public string Name;
         public string ShortName;
         public string Group;
@@ -70,21 +70,20 @@ public sealed partial class ReportBuilder
     internal sealed class ApproachParameters
     {
         /// <summary>
-        /// Set by GetPipeSegment: A accumulated flow, a declared flow, B design flow, b diameter
-        /// (m), C length (m), c unit head loss (m/m), D velocity (m/s), gon table summary, goo pipe
-        /// type, gop where the type came from, goq notes.
+        /// Set by GetPipeSegment: diameter and length in metres, unitHeadLoss in m/m, velocity in
+        /// m/s.
         /// </summary>
-        public double A;
-        public double a;
-        public double B;
-        public double b;
-        public double C;
-        public double c;
-        public double D;
-        public string gon;
-        public string goo;
-        public string gop;
-        public System.Collections.Generic.List<string> goq;
+        public double accumulatedFlow;
+        public double declaredFlow;
+        public double designFlow;
+        public double diameter;
+        public double length;
+        public double unitHeadLoss;
+        public double velocity;
+        public string tableSummary;
+        public string pipeType;
+        public string pipeTypeSource;
+        public System.Collections.Generic.List<string> segmentNotes;
         public double Start;
         public double End;
         public double Minimum;
@@ -100,15 +99,15 @@ public sealed partial class ReportBuilder
 
     internal sealed class ClearanceResult
     {
-        public long gor;
-        public string gos;
-        public double got;
-        public double gou;
-        public double? gov;
-        public bool gow;
-        public string a;
-        public string b;
-        public string B;
+        public long key;
+        public string source;
+        public double flow;
+        public double head;
+        public double? velocity;
+        public bool usedDefaultVelocity;
+        public string method;
+        public string reason;
+        public string detail;
         public Z Element;
         public long elementId;
         public string name;
@@ -735,7 +734,7 @@ public sealed partial class ReportBuilder
         }
 
         internal string GetPartName(ReportBuilder.NameParts parts) {
-            return parts.a;
+            return parts.ParameterName;
         }
 
         /// <summary>
