@@ -13,7 +13,7 @@ namespace Charting
         /// This builds seven hand-written component types, then hands the same list to each
         /// population step in turn, so the order of those calls is the order of their changes.
         /// </summary>
-        private static List<ComponentType> AddEntryGroup24()
+        private static List<ComponentType> BuildItemList()
         {
             List<ComponentType> hcs = new List<ComponentType>();
             List<ComponentType> list = hcs;
@@ -277,7 +277,7 @@ namespace Charting
             // The file key uses the resolved Source and Weight from the context, not the raw key
             // and weight arguments. Saving must build the key the same way, or the saved profile
             // is never found.
-            Stackup stackup = AddEntryGroup26(BuildKey(type, res.Source, res.Weight));
+            Stackup stackup = LoadStackup(BuildKey(type, res.Source, res.Weight));
             // The sheet is looked up with the evaluated value as thickness. With no stackup or no
             // matching sheet, the evaluation is returned unchanged.
             Sheet sheet = stackup?.FindByThickness(value);
@@ -344,23 +344,23 @@ namespace Charting
                 .Select(new Func<IGrouping<string, UnitCatalog>, UnitCatalog>(CachedDelegates.Instance.LastItemOfGroup))
                 .ToList<UnitCatalog>();
         }
-        private static string AddEntryGroup25(string name)
+        private static string GetStackupPath(string name)
         {
             return Path.Combine(StoragePath, name + Resources.Strings.FileExtension());
         }
-        public static Stackup AddEntryGroup26(string name)
+        public static Stackup LoadStackup(string name)
         {
             Stackup result;
             try
             {
-                string path = AddEntryGroup25(name);
+                string path = GetStackupPath(name);
                 if (!File.Exists(path))
                 {
                     result = null;
                 }
                 else
                 {
-                    result = AddEntryGroup27(File.ReadAllText(path));
+                    result = ParseStackup(File.ReadAllText(path));
                 }
             }
             catch
@@ -376,10 +376,10 @@ namespace Charting
             // The file name comes from stackup.Name, not from the key the stackup was loaded by. A
             // loaded stackup must carry that same Name for the save to land on the file it came
             // from.
-            string path = AddEntryGroup25(stackup.Name);
+            string path = GetStackupPath(stackup.Name);
             // The whole file is rewritten on every save; sheets not carried in the stackup are
             // lost.
-            File.WriteAllText(path, AddEntryGroup16(stackup));
+            File.WriteAllText(path, SerializeStackup(stackup));
             return path;
         }
         /// <summary>
@@ -390,7 +390,7 @@ namespace Charting
         {
             ToleranceMatcher matcher = new ToleranceMatcher();
             matcher.Target = sheet;
-            Stackup stackup = AddEntryGroup26(name);
+            Stackup stackup = LoadStackup(name);
             // The code argument is used only when a new stackup is created; a stackup loaded from
             // file keeps its stored Code.
             if (stackup == null)
@@ -456,7 +456,7 @@ namespace Charting
             }
             return result;
         }
-        public static string AddEntryGroup16(Stackup stackup)
+        public static string SerializeStackup(Stackup stackup)
         {
             Dictionary<string, object> kK = new Dictionary<string, object>();
             kK[Resources.Strings.NameKey()] = stackup.Name;
@@ -468,20 +468,20 @@ namespace Charting
             kK[Resources.Strings.VersionKey()] = stackup.Version;
             kK[Resources.Strings.NotesKey()] = stackup.Notes;
             // The top-level InfoKey holds the format version. It shares its name with the unit
-            // tooltip key but lives in a different dictionary. AddEntryGroup27 does not read it
+            // tooltip key but lives in a different dictionary. ParseStackup does not read it
             // back.
             kK[Resources.Strings.InfoKey()] = Resources.Strings.FormatVersion();
             kK[Resources.Strings.SequencesKey()] = (from unit in stackup.Sequences
                                                     select ComponentToMap(unit)).ToArray<Dictionary<string, object>>();
             // The sheet payload must use the thickness, overrides, labels and items keys that
-            // AddEntryGroup27 reads.
+            // ParseStackup reads.
             kK[Resources.Strings.SheetsKey()] = (from sheet in stackup.Sheets
                                                  select CachedDelegates.Instance.BuildPayloadDictionary(sheet)).ToArray<object>();
             return new JsonSerializer().Serialize(kK);
         }
-        public static Stackup AddEntryGroup27(string json)
+        public static Stackup ParseStackup(string json)
         {
-            // Deserialize exceptions propagate to the caller, and AddEntryGroup26 catches them. A
+            // Deserialize exceptions propagate to the caller, and LoadStackup catches them. A
             // root that is not an object gives null.
             Dictionary<string, object> dictionary = new JsonSerializer().Deserialize(json) as Dictionary<string, object>;
             Stackup result;

@@ -429,7 +429,7 @@ internal static partial class ShapeBuilder2
     /// <summary>
     /// The list is built on first access and then reused.
     /// </summary>
-    private static List<ComponentType> ItemList => generatedFamilies ?? (generatedFamilies = AddEntryGroup24());
+    private static List<ComponentType> ItemList => generatedFamilies ?? (generatedFamilies = BuildItemList());
     public static IReadOnlyList<ComponentType> Items => ItemList;
     public static ComponentType FindItemByName(string Nome)
     {

@@ -51,7 +51,7 @@ namespace Program.Tests.ShapeBuilder2Tests
             ShapeBuilder2.SaveRecord(Key, Sheet(100, 300), "c1");
             ShapeBuilder2.SaveRecord(Key, Sheet(50, 150), "c2");
             ShapeBuilder2.SaveRecord(Key, Sheet(100, 310), "c3");
-            Stackup stackup = ShapeBuilder2.AddEntryGroup26(Key);
+            Stackup stackup = ShapeBuilder2.LoadStackup(Key);
             Assert.Equal("c1", stackup.Code);
             Assert.Equal(new[] { 50.0, 100.0 }, stackup.Sheets.Select(s => s.Thickness));
             Assert.Equal(310, stackup.FindByThickness(100).Overrides[S.bqe()]);
@@ -78,12 +78,12 @@ namespace Program.Tests.ShapeBuilder2Tests
             stackup.Sheets.Add(Sheet(80, null));
             ShapeBuilder2.WriteSaveData(stackup);
             // A sheet without a positive size is dropped; a null override is kept as null.
-            Sheet read = ShapeBuilder2.AddEntryGroup26(Key).Sheets.Single();
+            Sheet read = ShapeBuilder2.LoadStackup(Key).Sheets.Single();
             Assert.Null(read.Overrides[S.bqe()]);
             File.WriteAllText(ShapeBuilder2.WriteSaveData(stackup), "{ not json");
-            Assert.Null(ShapeBuilder2.AddEntryGroup26(Key));
-            Assert.Null(ShapeBuilder2.AddEntryGroup27("[1, 2]"));
-            Assert.Null(ShapeBuilder2.AddEntryGroup26("missing"));
+            Assert.Null(ShapeBuilder2.LoadStackup(Key));
+            Assert.Null(ShapeBuilder2.ParseStackup("[1, 2]"));
+            Assert.Null(ShapeBuilder2.LoadStackup("missing"));
         }
     }
 }
