@@ -458,26 +458,26 @@ namespace Charting
         }
         public static string SerializeStackup(Stackup stackup)
         {
-            Dictionary<string, object> kK = new Dictionary<string, object>();
-            kK[Resources.Strings.NameKey()] = stackup.Name;
-            kK[Resources.Strings.CodeKey()] = stackup.Code;
-            kK[Resources.Strings.TitleKey()] = stackup.Title;
+            Dictionary<string, object> root = new Dictionary<string, object>();
+            root[Resources.Strings.NameKey()] = stackup.Name;
+            root[Resources.Strings.CodeKey()] = stackup.Code;
+            root[Resources.Strings.TitleKey()] = stackup.Title;
             // This is stored as a JSON boolean. The reader accepts only a bool, so any other
             // stored type reads as false.
-            kK[Resources.Strings.SymmetricKey()] = stackup.IsSymmetric;
-            kK[Resources.Strings.VersionKey()] = stackup.Version;
-            kK[Resources.Strings.NotesKey()] = stackup.Notes;
+            root[Resources.Strings.SymmetricKey()] = stackup.IsSymmetric;
+            root[Resources.Strings.VersionKey()] = stackup.Version;
+            root[Resources.Strings.NotesKey()] = stackup.Notes;
             // The top-level InfoKey holds the format version. It shares its name with the unit
             // tooltip key but lives in a different dictionary. ParseStackup does not read it
             // back.
-            kK[Resources.Strings.InfoKey()] = Resources.Strings.FormatVersion();
-            kK[Resources.Strings.SequencesKey()] = (from unit in stackup.Sequences
+            root[Resources.Strings.InfoKey()] = Resources.Strings.FormatVersion();
+            root[Resources.Strings.SequencesKey()] = (from unit in stackup.Sequences
                                                     select ComponentToMap(unit)).ToArray<Dictionary<string, object>>();
             // The sheet payload must use the thickness, overrides, labels and items keys that
             // ParseStackup reads.
-            kK[Resources.Strings.SheetsKey()] = (from sheet in stackup.Sheets
+            root[Resources.Strings.SheetsKey()] = (from sheet in stackup.Sheets
                                                  select CachedDelegates.Instance.BuildPayloadDictionary(sheet)).ToArray<object>();
-            return new JsonSerializer().Serialize(kK);
+            return new JsonSerializer().Serialize(root);
         }
         public static Stackup ParseStackup(string json)
         {
