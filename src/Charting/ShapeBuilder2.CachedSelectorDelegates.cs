@@ -419,17 +419,17 @@ namespace Charting
                 return sector.Key.StartsWith(Resources.Strings.CaY());
             }
 
-            internal bool IsCategoryRO(SectorConfig sector)
+            internal bool SectorKeyIsBRO(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.bRO();
             }
 
-            internal bool IsCategoryZm(SectorConfig sector)
+            internal bool SectorKeyIsZm(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.zm();
             }
 
-            internal bool IsCategoryCDB(SectorConfig sector)
+            internal bool SectorKeyIsCDB(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.CDB();
             }
@@ -449,12 +449,12 @@ namespace Charting
                 });
             }
 
-            internal bool IsCategoryAorB(SectorConfig sector)
+            internal bool SectorKeyIsAimOrBhd(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.aIM() || sector.Key == Resources.Strings.bhD();
             }
 
-            internal bool IsCategoryThree(SectorConfig sector)
+            internal bool SectorKeyIsBaiBhrOrAim(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.bai() || sector.Key == Resources.Strings.bhr() || sector.Key == Resources.Strings.aIM();
             }

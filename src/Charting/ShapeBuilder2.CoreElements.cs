@@ -9,7 +9,7 @@ namespace Charting
     internal static partial class ShapeBuilder2
     {
         /// <summary>
-        /// Replaces the base frame's sectors of the IsCategoryRO kind with a new panel frame, then
+        /// Replaces the base frame's sectors that SectorKeyIsBRO matches with a new panel frame, then
         /// adds the motor, the rings, the slide tracks and the four housing feet.
         /// </summary>
         private static ChartSettings BuildPrimary(EvaluationContext context)
@@ -40,7 +40,7 @@ namespace Charting
             // The index is read before RemoveMatching runs, and the new frame sectors are inserted
             // there.
             int pathStart = FindIndexByName(result, global::Resources.Strings.bRO());
-            RemoveMatching(result, CachedDelegates.KTest312 ?? (CachedDelegates.KTest312 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryRO)));
+            RemoveMatching(result, CachedDelegates.KTest312 ?? (CachedDelegates.KTest312 = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsBRO)));
 
             ChartSettings frame = new ChartSettings();
             AddSegmentedPart(frame, global::Resources.Strings.bRO(), global::Resources.Strings.bRo(), global::Resources.Strings.bai(), outward, center, (Quantity)0.0, ScaledOffset(context, 0.1, 6.0), depth * (Quantity)0.62);
@@ -165,11 +165,11 @@ namespace Charting
             AddFinalGlyph(chart, context, height, shellHeight, shellWidth, x, panelT, rod, depth, boltLength, false);
             AddCircleRing(chart, global::Resources.Strings.bre(), global::Resources.Strings.brF(), global::Resources.Strings.tO(), UpAxis, center, RoundToTenth(0.4 * z), halfH - ScaledOffset(context, 0.04, 3.0), halfH + ScaledOffset(context, 0.12, 8.0), ScaledOffset(context, 0.08, 6.0), 6, 30.0);
 
-            // The guard tests IsCategoryZm, but the host is chosen with IsCategoryCDB; First
+            // The guard tests SectorKeyIsZm, but the host is chosen with SectorKeyIsCDB; First
             // throws InvalidOperationException when no sector passes that second test.
-            if (withBranches && chart.Sectors.Any(CachedDelegates.KTest313 ?? (CachedDelegates.KTest313 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryZm))))
+            if (withBranches && chart.Sectors.Any(CachedDelegates.KTest313 ?? (CachedDelegates.KTest313 = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsZm))))
             {
-                SectorConfig host = chart.Sectors.First(CachedDelegates.KTest314 ?? (CachedDelegates.KTest314 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryCDB)));
+                SectorConfig host = chart.Sectors.First(CachedDelegates.KTest314 ?? (CachedDelegates.KTest314 = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsCDB)));
                 double x2 = host.Minimums[0];
                 double y = host.Minimums[1];
                 double diameter = RoundToTenth(3.0 * size + 150.0);
