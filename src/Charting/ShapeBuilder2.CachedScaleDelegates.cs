@@ -84,7 +84,7 @@ namespace Charting
 				return 0.06 * value + 3.0;
 			}
 
-			internal bool WeaponIsKindA(HexColor color)
+			internal bool ColorIsKindA(HexColor color)
 			{
 				return color.Name == Strings.BNG();
 			}
@@ -111,7 +111,7 @@ namespace Charting
 				return sector.Key == Strings.aIM() || sector.Key.StartsWith(Strings.cnP());
 			}
 
-			internal bool WeaponIsKindB(HexColor color)
+			internal bool ColorIsKindB(HexColor color)
 			{
 				return color.Name == Strings.aIM();
 			}
@@ -371,7 +371,7 @@ namespace Charting
 				return string.Equals(unit.Prefix, Strings.bcY(), StringComparison.OrdinalIgnoreCase);
 			}
 
-			internal bool WeaponIsKindC(HexColor color)
+			internal bool ColorIsKindC(HexColor color)
 			{
 				return color.Name == Strings.bai();
 			}
@@ -742,12 +742,12 @@ namespace Charting
 				return formula.Id == Strings.bAr();
 			}
 
-			internal bool WeaponIsKindD(HexColor color)
+			internal bool ColorIsKindD(HexColor color)
 			{
 				return color.Name == Strings.BNG();
 			}
 
-			internal bool WeaponIsKindE(HexColor color)
+			internal bool ColorIsKindE(HexColor color)
 			{
 				return color.Name == Strings.BNG();
 			}
@@ -804,12 +804,12 @@ namespace Charting
 				return ShapeBuilder2.RoundToTenth(0.5 * value + 10.0);
 			}
 
-			internal bool WeaponIsKindF(HexColor color)
+			internal bool ColorIsKindF(HexColor color)
 			{
 				return color.Name == Strings.aIM();
 			}
 
-			internal bool WeaponIsKindG(HexColor color)
+			internal bool ColorIsKindG(HexColor color)
 			{
 				return color.Name == Strings.bai();
 			}
@@ -825,7 +825,7 @@ namespace Charting
 				return sector.Key == Strings.bIR() || sector.Key == Strings.CCr() || sector.Key.StartsWith(Strings.cnP()) || sector.Key == Strings.aIM();
 			}
 
-			internal bool WeaponIsKindH(HexColor color)
+			internal bool ColorIsKindH(HexColor color)
 			{
 				return color.Name == Strings.aIM();
 			}
@@ -870,12 +870,12 @@ namespace Charting
 				return sector.Key == Strings.bai() || sector.Key.StartsWith(Strings.Cdq()) || sector.Key.StartsWith(Strings.bJf()) || sector.Key.StartsWith(Strings.CEB()) || sector.Key.StartsWith(Strings.CEC()) || sector.Key.StartsWith(Strings.bJe()) || sector.Key.StartsWith(Strings.bJl()) || sector.Key.StartsWith(Strings.Cds()) || sector.Key.EndsWith(Strings.bJW()) || sector.Key.EndsWith(Strings.bct());
 			}
 
-			internal bool WeaponIsKindI(HexColor color)
+			internal bool ColorIsKindI(HexColor color)
 			{
 				return color.Name == Strings.ZZ();
 			}
 
-			internal bool WeaponIsKindJ(HexColor color)
+			internal bool ColorIsKindJ(HexColor color)
 			{
 				return color.Name == Strings.BPU();
 			}

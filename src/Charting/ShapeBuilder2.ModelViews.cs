@@ -180,7 +180,7 @@ internal static partial class ShapeBuilder2
     {
         ProfileData profile = default;
         // If no colour matches, nothing is renamed and the rest still runs.
-        HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.JTest121 ??= CachedDelegates.Instance.WeaponIsKindE);
+        HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.JTest121 ??= CachedDelegates.Instance.ColorIsKindE);
         if (color != null)
         {
             color.DisplayName = Resources.Strings.bav();

@@ -285,9 +285,9 @@ namespace Charting
         {
             ChartSettings settings = BuildFrame(context);
             settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindG);
-            settings.Colors.RemoveAll(CachedDelegates.Instance.WeaponIsKindI);
+            settings.Colors.RemoveAll(CachedDelegates.Instance.ColorIsKindI);
 
-            HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.WeaponIsKindJ);
+            HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindJ);
             if (color != null)
             {
                 color.DisplayName = Resources.Strings.biy();

@@ -86,7 +86,7 @@ namespace Charting
 		}
 		private static void AddOutline(ChartSettings settings, EvaluationContext context, Quantity start)
 		{
-			HexColor color = Enumerable.FirstOrDefault<HexColor>(settings.Colors, CachedDelegates.Instance.WeaponIsKindA);
+			HexColor color = Enumerable.FirstOrDefault<HexColor>(settings.Colors, CachedDelegates.Instance.ColorIsKindA);
 			// Only the first matching colour is relabelled. When none matches, the colours stay as
 			// they are.
 			if (color != null)
@@ -357,7 +357,7 @@ namespace Charting
 			// missing match puts the ribs first.
 			int index = settings.Sectors.FindIndex(CachedDelegates.Instance.LoadIsKindC);
 			settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindOrPrefixB);
-			HexColor color = Enumerable.FirstOrDefault<HexColor>(settings.Colors, CachedDelegates.Instance.WeaponIsKindB);
+			HexColor color = Enumerable.FirstOrDefault<HexColor>(settings.Colors, CachedDelegates.Instance.ColorIsKindB);
 			if (color != null)
 			{
 				color.DisplayName = Strings.bbE();

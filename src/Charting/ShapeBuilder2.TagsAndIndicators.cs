@@ -197,7 +197,7 @@ namespace Charting
 
             // A colour matching the predicate is preferred, otherwise the first colour is used.
             // With no colours at all, the names and code are not touched either.
-            HexColor color = settings.Colors.FirstOrDefault(new Func<HexColor, bool>(CachedDelegates.Instance.WeaponIsKindC)) ?? settings.Colors.FirstOrDefault();
+            HexColor color = settings.Colors.FirstOrDefault(new Func<HexColor, bool>(CachedDelegates.Instance.ColorIsKindC)) ?? settings.Colors.FirstOrDefault();
             if (color != null)
             {
                 color.DisplayName = record.DisplayText;

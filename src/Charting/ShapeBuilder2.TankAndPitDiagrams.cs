@@ -21,12 +21,12 @@ namespace Charting
             EvaluationContext source = StripLabelSuffixes(context);
             ChartSettings settings = new ChartSettings();
             AddLabel(settings, source, variant == 1 ? Resources.Strings.bhL() : Resources.Strings.bhk());
-            HexColor firstColor = settings.Colors.FirstOrDefault(CachedDelegates.Instance.WeaponIsKindF);
+            HexColor firstColor = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindF);
             if (firstColor != null) {
                 firstColor.HexValue = variant == 1 ? Resources.Strings.bgo() : Resources.Strings.bGq();
                 firstColor.LineWidth = variant == 1 ? 60 : 40;
             }
-            HexColor secondColor = settings.Colors.FirstOrDefault(CachedDelegates.Instance.WeaponIsKindG);
+            HexColor secondColor = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindG);
             if (secondColor != null) {
                 secondColor.DisplayName = Resources.Strings.bhl();
                 secondColor.HexValue = Resources.Strings.bFP();
@@ -135,7 +135,7 @@ namespace Charting
             }
             settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindF);
             AddAnnotation(settings, Resources.Strings.bhz(), Resources.Strings.bIA(), Resources.Strings.bIa(), 30);
-            HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.WeaponIsKindH);
+            HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindH);
             if (color != null) {
                 color.DisplayName = Resources.Strings.bbE();
                 color.HexValue = Resources.Strings.bIB();
