@@ -340,7 +340,7 @@ namespace Charting {
     }
     private static ChartSettings BuildReport(EvaluationContext bv) {
       ChartSettings bw = BuildBranchModel(bv, false);
-      bw.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindD);
+      bw.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindD);
       Quantity bx = ReadValue(bv, Resources.Strings.BNP());
       Quantity by = ReadValue(bv, Resources.Strings.bAw());
       double bz = bv.Value;

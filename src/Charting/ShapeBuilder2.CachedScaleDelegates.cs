@@ -89,22 +89,22 @@ namespace Charting
 				return color.Name == Strings.BNG();
 			}
 
-			internal bool LoadIsKindA(SectorConfig sector)
+			internal bool SectorIsKindA(SectorConfig sector)
 			{
 				return sector.Key == Strings.bbb();
 			}
 
-			internal bool LoadIsKindB(SectorConfig sector)
+			internal bool SectorIsKindB(SectorConfig sector)
 			{
 				return sector.Key == Strings.aIM();
 			}
 
-			internal bool LoadIsKindC(SectorConfig sector)
+			internal bool SectorIsKindC(SectorConfig sector)
 			{
 				return sector.Key == Strings.aIM();
 			}
 
-			internal bool LoadIsKindOrPrefixB(SectorConfig sector)
+			internal bool SectorIsKindOrPrefixB(SectorConfig sector)
 			{
 				// == is checked before StartsWith; a null Key fails the first test and then throws
 				// in StartsWith.
@@ -353,7 +353,7 @@ namespace Charting
 				return 200.0;
 			}
 
-			internal bool LoadIsKindD(SectorConfig sector)
+			internal bool SectorIsKindD(SectorConfig sector)
 			{
 				return sector.Key == Strings.aIM();
 			}
@@ -363,10 +363,10 @@ namespace Charting
 				return text != Strings.boU();
 			}
 
-			internal bool MountIsOrdinalMatch(UnitCatalog unit)
+			internal bool UnitPrefixIsBcYIgnoringCase(UnitCatalog unit)
 			{
 				// Ordinal and case-insensitive. The static string.Equals returns false for a null
-				// Prefix instead of throwing, unlike the == test in MountIsKindA, which is
+				// Prefix instead of throwing, unlike the == test in UnitPrefixIsCGi, which is
 				// case-sensitive.
 				return string.Equals(unit.Prefix, Strings.bcY(), StringComparison.OrdinalIgnoreCase);
 			}
@@ -465,12 +465,12 @@ namespace Charting
 				return !ShapeBuilder2.HasOption(context);
 			}
 
-			internal bool MountIsKindA(UnitCatalog unit)
+			internal bool UnitPrefixIsCGi(UnitCatalog unit)
 			{
 				return unit.Prefix == Strings.CGi();
 			}
 
-			internal string LoadLabelOrDefault(SectorConfig sector)
+			internal string SectorLabelOrDefault(SectorConfig sector)
 			{
 				string str;
 				// A missing key returns the fallback string, not null. A null Extras throws before
@@ -814,12 +814,12 @@ namespace Charting
 				return color.Name == Strings.bai();
 			}
 
-			internal bool LoadIsKindE(SectorConfig sector)
+			internal bool SectorIsKindE(SectorConfig sector)
 			{
 				return sector.Key == Strings.bIR();
 			}
 
-			internal bool LoadIsKindF(SectorConfig sector)
+			internal bool SectorIsKindF(SectorConfig sector)
 			{
 				// A null Key passes the first two == tests and then throws in StartsWith.
 				return sector.Key == Strings.bIR() || sector.Key == Strings.CCr() || sector.Key.StartsWith(Strings.cnP()) || sector.Key == Strings.aIM();
@@ -862,7 +862,7 @@ namespace Charting
 				return ShapeBuilder2.LabelSegments(ShapeBuilder2.BuildFront(context));
 			}
 
-			internal bool LoadIsKindG(SectorConfig sector)
+			internal bool SectorIsKindG(SectorConfig sector)
 			{
 				// Exact match first, then prefix tests, then suffix tests. StartsWith and EndsWith
 				// with a plain string argument compare by the current culture, while == compares
@@ -891,7 +891,7 @@ namespace Charting
 				};
 			}
 
-			internal bool LoadHasTagMatch(SectorConfig sector)
+			internal bool SectorHasTagMatch(SectorConfig sector)
 			{
 				// The matcher carries the sector so MatchesAnnotationKey can test each cleanout
 				// mode against it. Any stops at the first mode that matches. The prefix test on
@@ -913,7 +913,7 @@ namespace Charting
 				return ShapeBuilder2.SelectLabelKind(series) != null;
 			}
 
-			internal bool LoadIsKindH(SectorConfig sector)
+			internal bool SectorIsKindH(SectorConfig sector)
 			{
 				return sector.Key == Strings.bai() || sector.Key == Strings.bhr() || sector.Key == Strings.aIM();
 			}
@@ -930,7 +930,7 @@ namespace Charting
 				return text.StartsWith(Strings.cnS());
 			}
 
-			internal bool LoadIsKindI(SectorConfig sector)
+			internal bool SectorIsKindI(SectorConfig sector)
 			{
 				return sector.Key == Strings.bai() || sector.Key == Strings.bhr() || sector.Key == Strings.aIM();
 			}
@@ -950,7 +950,7 @@ namespace Charting
 				return text.StartsWith(Strings.cnS());
 			}
 
-			internal bool LoadIsKindJ(SectorConfig sector)
+			internal bool SectorIsKindJ(SectorConfig sector)
 			{
 				return sector.Key == Strings.bai() || sector.Key == Strings.bhr() || sector.Key == Strings.aIM();
 			}

@@ -505,7 +505,7 @@ namespace Charting
             // affected.
             result.Sectors.RemoveAll(global::Charting.ShapeBuilder2.CachedDelegates.KTest150 ??
                 (global::Charting.ShapeBuilder2.CachedDelegates.KTest150 = new
-                    global::System.Predicate<SectorConfig>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.LoadIsKindH)));
+                    global::System.Predicate<SectorConfig>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.SectorIsKindH)));
             diameter =
                 model.Bar.GetVariable(Resources.Strings.bAw());
             model.Length = model.Bar.GetVariable(Resources.Strings.BNP());

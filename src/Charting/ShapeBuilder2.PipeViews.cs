@@ -284,7 +284,7 @@ namespace Charting
         private static ChartSettings BuildSide(EvaluationContext context)
         {
             ChartSettings settings = BuildFrame(context);
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindG);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindG);
             settings.Colors.RemoveAll(CachedDelegates.Instance.ColorIsKindI);
 
             HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindJ);
@@ -562,7 +562,7 @@ namespace Charting
                 }
             }
 
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadHasTagMatch);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorHasTagMatch);
             AddFrameLines(settings);
 
             Quantity extension = ReadValue(context, Resources.Strings.bCl());

@@ -12,7 +12,7 @@ namespace Charting {
         private static ChartSettings BuildMainDial(EvaluationContext context) {
             ProfileModel profile = new ProfileModel();
             ChartSettings settings = BuildBranchModel(context, false);
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindI);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindI);
             PropagateSize(
                     context,
                     CreateEvaluation(
@@ -261,7 +261,7 @@ namespace Charting {
         private static ChartSettings BuildSecondaryDial(EvaluationContext context) {
             ParabolaProfile profile = new ParabolaProfile();
             ChartSettings settings = BuildBranchModel(context, false);
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindJ);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindJ);
             PropagateSize(
                     context,
                     CreateEvaluation(

@@ -334,8 +334,8 @@ namespace Charting
 			// end, so removing them again shifts none of the earlier indices. If the builder
 			// produced no sector matching a predicate, FindIndex gives -1 and the indexer
 			// assignment below throws.
-			int bodyIndex = settings.Sectors.FindIndex(CachedDelegates.Instance.LoadIsKindA);
-			int capIndex = settings.Sectors.FindIndex(CachedDelegates.Instance.LoadIsKindB);
+			int bodyIndex = settings.Sectors.FindIndex(CachedDelegates.Instance.SectorIsKindA);
+			int capIndex = settings.Sectors.FindIndex(CachedDelegates.Instance.SectorIsKindB);
 			// AddPlaneItem appends, so the sector is moved out and then written over the matching
 			// sector in place. This keeps the layer order of the base build. The body spans three
 			// thicknesses below top.
@@ -355,8 +355,8 @@ namespace Charting
 			// The index is found before RemoveAll, so it can be past the end once sectors are
 			// removed, or -1 when nothing matches. The insert below clamps it into 0..Count, and a
 			// missing match puts the ribs first.
-			int index = settings.Sectors.FindIndex(CachedDelegates.Instance.LoadIsKindC);
-			settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindOrPrefixB);
+			int index = settings.Sectors.FindIndex(CachedDelegates.Instance.SectorIsKindC);
+			settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindOrPrefixB);
 			HexColor color = Enumerable.FirstOrDefault<HexColor>(settings.Colors, CachedDelegates.Instance.ColorIsKindB);
 			if (color != null)
 			{

@@ -160,7 +160,7 @@ namespace Charting
         /// </summary>
         private static void EnsureDefaultNote(ComponentType component, EvaluationContext context, ChartSettings settings, MaterialInfo material)
         {
-            if (material != null && material.IsMandatory && !settings.Units.Any(new Func<UnitCatalog, bool>(CachedDelegates.Instance.MountIsOrdinalMatch)))
+            if (material != null && material.IsMandatory && !settings.Units.Any(new Func<UnitCatalog, bool>(CachedDelegates.Instance.UnitPrefixIsBcYIgnoringCase)))
             {
                 settings.Units.Add(new UnitCatalog
                 {
@@ -545,7 +545,7 @@ namespace Charting
                     settings.DefaultCode = value + settings.DefaultCode.Substring(component.Title.Length);
                 }
 
-                UnitCatalog unit = settings.Units.FirstOrDefault(new Func<UnitCatalog, bool>(CachedDelegates.Instance.MountIsKindA));
+                UnitCatalog unit = settings.Units.FirstOrDefault(new Func<UnitCatalog, bool>(CachedDelegates.Instance.UnitPrefixIsCGi));
                 if (unit != null && (unit.Caption ?? Resources.Strings.DefaultText()).StartsWith(component.Title))
                 {
                     unit.Caption = value + unit.Caption.Substring(component.Title.Length);
@@ -561,7 +561,7 @@ namespace Charting
 
             // This collects distinct, sorted labels from all sectors that pass the prefix filter.
             List<string> list = settings.Sectors
-                .Select(new Func<SectorConfig, string>(CachedDelegates.Instance.LoadLabelOrDefault))
+                .Select(new Func<SectorConfig, string>(CachedDelegates.Instance.SectorLabelOrDefault))
                 .SelectMany(new Func<string, IEnumerable<string>>(CachedDelegates.Instance.GetLookupValues))
                 .Where(new Func<string, bool>(CachedDelegates.Instance.StartsWithPrefix))
                 .Distinct()

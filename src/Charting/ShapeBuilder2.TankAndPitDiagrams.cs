@@ -128,12 +128,12 @@ namespace Charting
             ChartSettings settings = BuildTertiaryScene(context);
             // The index is taken before the RemoveAll below, so it may point past the shortened
             // list. The insert further down clamps it.
-            int insertIndex = settings.Sectors.FindIndex(CachedDelegates.Instance.LoadIsKindE);
+            int insertIndex = settings.Sectors.FindIndex(CachedDelegates.Instance.SectorIsKindE);
             if (insertIndex < 0)
             {
                 insertIndex = settings.Sectors.Count;
             }
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindF);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindF);
             AddAnnotation(settings, Resources.Strings.bhz(), Resources.Strings.bIA(), Resources.Strings.bIa(), 30);
             HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindH);
             if (color != null) {
