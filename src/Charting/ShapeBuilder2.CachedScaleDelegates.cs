@@ -460,7 +460,7 @@ namespace Charting
 				return 0.4 * ((context.Weight > 0.0) ? context.Weight : context.Value) + 30.0;
 			}
 
-			internal bool UnitIsNotRestricted(EvaluationContext context)
+			internal bool HasNoOption(EvaluationContext context)
 			{
 				return !ShapeBuilder2.HasOption(context);
 			}
@@ -835,7 +835,7 @@ namespace Charting
 				return text.StartsWith(Strings.cnR()) || text.StartsWith(Strings.cnr());
 			}
 
-			internal bool UnitIsNotBounded(EvaluationContext context)
+			internal bool IsNotBridgeType(EvaluationContext context)
 			{
 				return !ShapeBuilder2.IsBridgeType(context);
 			}
@@ -1006,13 +1006,13 @@ namespace Charting
 				return ShapeBuilder2.RoundToTenth(0.72 * context.Value + 4.0);
 			}
 
-			internal bool UnitIsFlagged(EvaluationContext context)
+			internal bool HasNoOptionAndCodeIsBjy(EvaluationContext context)
 			{
 				// HasOption is checked first; Code is compared only when HasOption is false.
 				return !ShapeBuilder2.HasOption(context) && context.Code == Strings.bjy();
 			}
 
-			internal bool UnitIsPresent(EvaluationContext context)
+			internal bool IsNotNullWithoutOption(EvaluationContext context)
 			{
 				// The null check has to stay first: && short-circuits, so HasOption is never
 				// called with a null context. A null context yields false.
@@ -1160,14 +1160,14 @@ namespace Charting
 				}, formula.Id);
 			}
 
-			internal bool UnitIsFlaggedNotKind(EvaluationContext context)
+			internal bool HasOptionAndCodeIsNotBkw(EvaluationContext context)
 			{
-				// This and UnitIsFlaggedKind are exclusive, and together they cover every context
+				// This and HasOptionAndCodeIsBkw are exclusive, and together they cover every context
 				// where HasOption is true.
 				return ShapeBuilder2.HasOption(context) && context.Code != Strings.bkw();
 			}
 
-			internal bool UnitIsFlaggedKind(EvaluationContext context)
+			internal bool HasOptionAndCodeIsBkw(EvaluationContext context)
 			{
 				return ShapeBuilder2.HasOption(context) && context.Code == Strings.bkw();
 			}
@@ -1573,7 +1573,7 @@ namespace Charting
 				};
 			}
 
-			internal bool UnitIsNotFlagged(EvaluationContext context)
+			internal bool IsNotKnownInput(EvaluationContext context)
 			{
 				return !ShapeBuilder2.IsKnownInput(context);
 			}

@@ -64,9 +64,9 @@ internal static partial class ShapeBuilder2
         // FindById has an entry to return.
         foreach (ColumnFormula formula in secondary.Items.Where(CachedDelegates.Instance.ComponentIsKindC))
         {
-            formula.Condition = CachedDelegates.Instance.UnitIsFlaggedNotKind;
+            formula.Condition = CachedDelegates.Instance.HasOptionAndCodeIsNotBkw;
         }
-        secondary.FindById(Strings.bkZ()).Condition = CachedDelegates.Instance.UnitIsFlaggedKind;
+        secondary.FindById(Strings.bkZ()).Condition = CachedDelegates.Instance.HasOptionAndCodeIsBkw;
         secondary.DefaultOptionsProvider = CachedDelegates.Instance.GetTagSetByKind;
         secondary.Resolver = CachedDelegates.Instance.GetFilterRResult;
         secondary.OptionsProvider = CachedDelegates.Instance.GetSingleTagC;

@@ -349,7 +349,7 @@ namespace Charting
                 copy.Unit = original.Unit;
                 copy.IsRequired = original.IsRequired;
                 Func<EvaluationContext, bool> condition;
-                // Items without their own condition get UnitIsNotFlagged instead of a wrapper
+                // Items without their own condition get IsNotKnownInput instead of a wrapper
                 // around null.
                 if (gate.Condition != null)
                 {
@@ -357,7 +357,7 @@ namespace Charting
                 }
                 else
                 {
-                    condition = CachedDelegates.Instance.UnitIsNotFlagged;
+                    condition = CachedDelegates.Instance.IsNotKnownInput;
                 }
                 copy.Condition = condition;
                 // A new ColumnFormula is stored, so the original object in the list is not

@@ -48,7 +48,7 @@ namespace Charting
                     ColumnFormula formula = componentType.FindById(id);
                     if (formula != null)
                     {
-                        formula.Condition = CachedDelegates.Instance.UnitIsNotBounded;
+                        formula.Condition = CachedDelegates.Instance.IsNotBridgeType;
                     }
                 }
 

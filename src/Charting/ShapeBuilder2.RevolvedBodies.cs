@@ -550,7 +550,7 @@ namespace Charting {
                                 Label = Resources.Strings.bKb(),
                                 Transform = CachedDelegates.Instance.ComputeCurveP,
                                 Evaluator = CachedDelegates.Instance.ComputeCurveQ,
-                                Condition = CachedDelegates.Instance.UnitIsFlagged
+                                Condition = CachedDelegates.Instance.HasNoOptionAndCodeIsBjy
                             });
                 }
             }
@@ -564,7 +564,7 @@ namespace Charting {
                 drainType.DefaultKeys = drainType.DefaultKeys.Concat(
                         new string[] { Resources.Strings.Bmm() }).ToArray();
 
-                System.Func<EvaluationContext, bool> present = CachedDelegates.Instance.UnitIsPresent;
+                System.Func<EvaluationContext, bool> present = CachedDelegates.Instance.IsNotNullWithoutOption;
 
                 drainType.Items.Add(
                         new ColumnFormula {

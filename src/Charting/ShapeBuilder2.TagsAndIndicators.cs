@@ -480,7 +480,7 @@ namespace Charting
                     Evaluator = current.Evaluator,
                     IsVisible = current.IsVisible,
                     Unit = current.Unit,
-                    Condition = ((gate.Predicate != null) ? new Func<EvaluationContext, bool>(gate.IsUngatedAndTrue) : new Func<EvaluationContext, bool>(CachedDelegates.Instance.UnitIsNotRestricted))
+                    Condition = ((gate.Predicate != null) ? new Func<EvaluationContext, bool>(gate.IsUngatedAndTrue) : new Func<EvaluationContext, bool>(CachedDelegates.Instance.HasNoOption))
                 };
             }
 
