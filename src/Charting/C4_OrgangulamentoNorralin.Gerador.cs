@@ -152,7 +152,7 @@ namespace Charting {
       cb.Gross = ResolveCurve(bv.FindById(Resources.Strings.BNP()));
       cb.Deduction = bz == null ? null : ResolveCurve(bv.FindById(bz));
       // The matches are collected into a list before the loop changes their evaluators.
-      foreach (var ch in bv.Items.Where(CachedDelegates.Instance.ComponentIsKindA).ToList()) {
+      foreach (var ch in bv.Items.Where(CachedDelegates.Instance.FormulaIsKindA).ToList()) {
         var ci = new Adjustment {
           Cashflow = cb,
           Amount = ResolveCurve(ch)

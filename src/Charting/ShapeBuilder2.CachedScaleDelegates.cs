@@ -336,7 +336,7 @@ namespace Charting
 				};
 			}
 
-			internal bool ComponentIsKindA(ColumnFormula formula)
+			internal bool FormulaIsKindA(ColumnFormula formula)
 			{
 				return formula.Id.StartsWith(Strings.cnp());
 			}
@@ -436,7 +436,7 @@ namespace Charting
 				return ShapeBuilder2.BuildWideProfile(context, 45.0, false);
 			}
 
-			internal IEnumerable<ColumnFormula> GetCombinedComponents()
+			internal IEnumerable<ColumnFormula> GetCombinedIndicators()
 			{
 				// Builds the unsuffixed indicator set twice and keeps only entries 0 and 6 from
 				// it. That set must have at least seven entries or the indexer throws. The
@@ -498,9 +498,9 @@ namespace Charting
 				return text;
 			}
 
-			internal IEnumerable<ColumnFormula> GetCombinedComponentsAlt()
+			internal IEnumerable<ColumnFormula> GetCombinedIndicatorsAlt()
 			{
-				// Unlike GetCombinedComponents, this keeps every unsuffixed indicator, placed
+				// Unlike GetCombinedIndicators, this keeps every unsuffixed indicator, placed
 				// before the suffixed ones. Concat is deferred, so each enumeration walks both
 				// sequences again.
 				return Enumerable.Concat<ColumnFormula>(ShapeBuilder2.CreateIndicators(Strings.q(), false), ShapeBuilder2.CreateIndicators(Strings.bdI(), true));
@@ -680,7 +680,7 @@ namespace Charting
 				};
 			}
 
-			internal bool ComponentIsNotExcluded(ColumnFormula formula)
+			internal bool FormulaIsNotExcluded(ColumnFormula formula)
 			{
 				// A null Id passes, since it differs from all three strings.
 				return formula.Id != Strings.BNQ() && formula.Id != Strings.bbF() && formula.Id != Strings.BTF();
@@ -690,7 +690,7 @@ namespace Charting
 			/// Copies exactly these seven properties. Any property of ColumnFormula not listed here
 			/// keeps its default in the copy, so a new property has to be added here too.
 			/// </summary>
-			internal ColumnFormula CloneComponent(ColumnFormula formula)
+			internal ColumnFormula CloneFormula(ColumnFormula formula)
 			{
 				var plantilla = new ColumnFormula();
 				plantilla.Id = formula.Id;
@@ -737,7 +737,7 @@ namespace Charting
 				return component.Identifier == Strings.bzx();
 			}
 
-			internal bool ComponentIsKindA2(ColumnFormula formula)
+			internal bool FormulaIsKindA2(ColumnFormula formula)
 			{
 				return formula.Id == Strings.bAr();
 			}
@@ -840,7 +840,7 @@ namespace Charting
 				return !ShapeBuilder2.IsBridgeType(context);
 			}
 
-			internal bool ComponentIsKindB(ColumnFormula formula)
+			internal bool FormulaIsKindB(ColumnFormula formula)
 			{
 				return formula.Id == Strings.BNP() || formula.Id.StartsWith(Strings.cnp());
 			}
@@ -1146,7 +1146,7 @@ namespace Charting
 				};
 			}
 
-			internal bool ComponentIsKindC(ColumnFormula formula)
+			internal bool FormulaIsKindC(ColumnFormula formula)
 			{
 				// A new array is built on every call. Enumerable.Contains uses ordinal string
 				// equality, so a null Id gives false instead of throwing.
@@ -1424,7 +1424,7 @@ namespace Charting
 				return text + Strings.bdI();
 			}
 
-			internal IEnumerable<ColumnFormula> GetCombinedComponentsB()
+			internal IEnumerable<ColumnFormula> GetCombinedSeries()
 			{
 				// Unsuffixed series first, then suffixed; Concat is deferred like the indicator
 				// versions above.
@@ -1554,9 +1554,9 @@ namespace Charting
 				};
 			}
 
-			internal bool ComponentIsNotExcludedB(ColumnFormula formula)
+			internal bool FormulaIsNotExcludedB(ColumnFormula formula)
 			{
-				// Same rule as ComponentIsNotExcluded, with four excluded ids; a null Id passes.
+				// Same rule as FormulaIsNotExcluded, with four excluded ids; a null Id passes.
 				return formula.Id != Strings.cns() && formula.Id != Strings.cnT() && formula.Id != Strings.cnt() && formula.Id != Strings.cnU();
 			}
 

@@ -62,7 +62,7 @@ internal static partial class ShapeBuilder2
         // item is then switched to the "kind" condition. This order must stay: if the loop ran
         // second, it would overwrite the bkZ override. The bkZ series is added just above, so
         // FindById has an entry to return.
-        foreach (ColumnFormula formula in secondary.Items.Where(CachedDelegates.Instance.ComponentIsKindC))
+        foreach (ColumnFormula formula in secondary.Items.Where(CachedDelegates.Instance.FormulaIsKindC))
         {
             formula.Condition = CachedDelegates.Instance.HasOptionAndCodeIsNotBkw;
         }

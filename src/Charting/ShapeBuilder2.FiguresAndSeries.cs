@@ -260,7 +260,7 @@ namespace Charting
             }
             // This is called once per use, so each group gets its own enumeration of the combined
             // set.
-            Func<IEnumerable<ColumnFormula>> combinedSeries = CachedDelegates.Instance.GetCombinedComponentsB;
+            Func<IEnumerable<ColumnFormula>> combinedSeries = CachedDelegates.Instance.GetCombinedSeries;
 
             AttachSeries(FindEntryByName(Resources.Strings.bDR(), ref groups),
                 CreateSeriesSet(Resources.Strings.q(), false).Concat(new ColumnFormula[] { CreateSeries(Resources.Strings.bnq(), Resources.Strings.bnR(), 0.6, 5d, Resources.Strings.q(), false) }),
@@ -314,7 +314,7 @@ namespace Charting
                     CreateSeriesSet(Resources.Strings.q(), false)[0],
                     CreateSeries(Resources.Strings.bnU(), Resources.Strings.bnW(), 0.45, 9d, Resources.Strings.q(), false),
                     CreateSeries(Resources.Strings.bnV(), Resources.Strings.bnv(), 0.15, 5d, Resources.Strings.q(), false)
-                }.Concat(CreateSeriesSet(Resources.Strings.bdI(), true).Where(CachedDelegates.Instance.ComponentIsNotExcludedB)),
+                }.Concat(CreateSeriesSet(Resources.Strings.bdI(), true).Where(CachedDelegates.Instance.FormulaIsNotExcludedB)),
                 CachedDelegates.Instance.GetTagSetFixedC, BuildCapPanel, new string[] { Resources.Strings.Bmf() });
         }
 

@@ -394,7 +394,7 @@ namespace Charting
             OptionsProvider = CachedDelegates.Instance.GetTagPairC,
             DefaultOptionsProvider = drawing.DefaultOptionsProvider,
             Resolver = BuildMainDial,
-            Items = drawing.Items.Where(CachedDelegates.Instance.ComponentIsNotExcluded).Select<ColumnFormula, ColumnFormula>(CachedDelegates.Instance.CloneComponent).ToList()
+            Items = drawing.Items.Where(CachedDelegates.Instance.FormulaIsNotExcluded).Select<ColumnFormula, ColumnFormula>(CachedDelegates.Instance.CloneFormula).ToList()
           };
           collection.Items.Insert(collection.Items.IndexOf(drawing) + 1, variant);
           AddPipeSeries(variant, Strings.bby(), new double[7]

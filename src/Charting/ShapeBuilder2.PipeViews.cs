@@ -71,7 +71,7 @@ namespace Charting
                 // This relies on EmptyOptions being set above. Both component types reaching this
                 // point have at least one option.
                 measurer.Kind = componentType.EmptyOptions[0];
-                foreach (ColumnFormula item in componentType.Items.Where(CachedDelegates.Instance.ComponentIsKindB))
+                foreach (ColumnFormula item in componentType.Items.Where(CachedDelegates.Instance.FormulaIsKindB))
                 {
                     var selector = new MeasureSelector { Measurer = measurer, Inner = item.Evaluator };
                     if (selector.Inner != null)

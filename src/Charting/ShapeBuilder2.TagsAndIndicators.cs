@@ -426,7 +426,7 @@ namespace Charting
             AddIndicatorsTo(catalog.FindProduct(Resources.Strings.ZO()), CreateIndicators(Resources.Strings.DefaultText(), false), new Func<EvaluationContext, string[]>(catalog.GetBaseCodesAgain), new Func<EvaluationContext, ChartSettings>(BuildSimpleProfile), false);
             AddIndicatorsTo(catalog.FindProduct(Resources.Strings.BasicComponent()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.FactorMetricId(), Resources.Strings.FactorMetricTemplate(), 0.45, 20.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(catalog.GetCodesWithExtra), new Func<EvaluationContext, ChartSettings>(BuildEdgeProfile), false);
             // The delegate is called separately for the Custom and irrigation components.
-            Func<IEnumerable<ColumnFormula>> baseFormulas = new Func<IEnumerable<ColumnFormula>>(CachedDelegates.Instance.GetCombinedComponents);
+            Func<IEnumerable<ColumnFormula>> baseFormulas = new Func<IEnumerable<ColumnFormula>>(CachedDelegates.Instance.GetCombinedIndicators);
             catalog.ExtraCodes = new string[5]
             {
                 Resources.Strings.FactorMetricId(),
