@@ -40,7 +40,7 @@ namespace Charting
             // The index is read before RemoveMatching runs, and the new frame sectors are inserted
             // there.
             int pathStart = FindIndexByName(result, global::Resources.Strings.bRO());
-            RemoveMatching(result, CachedDelegates.KTest312 ?? (CachedDelegates.KTest312 = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsBRO)));
+            RemoveMatching(result, CachedDelegates.SectorKeyIsBROFunc ?? (CachedDelegates.SectorKeyIsBROFunc = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsBRO)));
 
             ChartSettings frame = new ChartSettings();
             AddSegmentedPart(frame, global::Resources.Strings.bRO(), global::Resources.Strings.bRo(), global::Resources.Strings.bai(), outward, center, (Quantity)0.0, ScaledOffset(context, 0.1, 6.0), depth * (Quantity)0.62);
@@ -167,9 +167,9 @@ namespace Charting
 
             // The guard tests SectorKeyIsZm, but the host is chosen with SectorKeyIsCDB; First
             // throws InvalidOperationException when no sector passes that second test.
-            if (withBranches && chart.Sectors.Any(CachedDelegates.KTest313 ?? (CachedDelegates.KTest313 = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsZm))))
+            if (withBranches && chart.Sectors.Any(CachedDelegates.SectorKeyIsZmFunc ?? (CachedDelegates.SectorKeyIsZmFunc = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsZm))))
             {
-                SectorConfig host = chart.Sectors.First(CachedDelegates.KTest314 ?? (CachedDelegates.KTest314 = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsCDB)));
+                SectorConfig host = chart.Sectors.First(CachedDelegates.SectorKeyIsCDBFunc ?? (CachedDelegates.SectorKeyIsCDBFunc = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsCDB)));
                 double x2 = host.Minimums[0];
                 double y = host.Minimums[1];
                 double diameter = RoundToTenth(3.0 * size + 150.0);
@@ -369,7 +369,7 @@ namespace Charting
                 {
                     // FindIndex returns -1 when no item matches, so num + 1 is 0 and the new
                     // formula goes first in the list.
-                    int num = front.Items.FindIndex(CachedDelegates.XPredicate315 ?? (CachedDelegates.XPredicate315 = new Predicate<ColumnFormula>(CachedDelegates.Instance.IsItemCodeMatch)));
+                    int num = front.Items.FindIndex(CachedDelegates.IsItemCodeMatchPredicate ?? (CachedDelegates.IsItemCodeMatchPredicate = new Predicate<ColumnFormula>(CachedDelegates.Instance.IsItemCodeMatch)));
                     front.Items.Insert(num + 1, new ColumnFormula
                     {
                         Id = global::Resources.Strings.bbs(),

@@ -503,8 +503,8 @@ namespace Charting
             result = BuildBranchModel(model.Bar, false);
             // Removed before any shape is added here, so only sectors from BuildBranchModel are
             // affected.
-            result.Sectors.RemoveAll(global::Charting.ShapeBuilder2.CachedDelegates.KTest150 ??
-                (global::Charting.ShapeBuilder2.CachedDelegates.KTest150 = new
+            result.Sectors.RemoveAll(global::Charting.ShapeBuilder2.CachedDelegates.SectorIsKindHPredicate ??
+                (global::Charting.ShapeBuilder2.CachedDelegates.SectorIsKindHPredicate = new
                     global::System.Predicate<SectorConfig>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.SectorIsKindH)));
             diameter =
                 model.Bar.GetVariable(Resources.Strings.bAw());
@@ -565,8 +565,8 @@ namespace Charting
                             FindClearHeight(result, model.Bar, model.Length,
                             0.55 * model.Length, 0.62 * model.Length, model.GapWidth)
                         },
-                    global::Charting.ShapeBuilder2.CachedDelegates.DoubleTest151 ??
-                    (global::Charting.ShapeBuilder2.CachedDelegates.DoubleTest151 = new
+                    global::Charting.ShapeBuilder2.CachedDelegates.IsNotNaNFunc ??
+                    (global::Charting.ShapeBuilder2.CachedDelegates.IsNotNaNFunc = new
                         global::System.Func<double, bool>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.IsNotNaN))));
             System.Collections.Generic.List<double[]>
                 points = new System.Collections.Generic.List<double[]>();
@@ -844,9 +844,9 @@ namespace Charting
                     { [Resources.Strings.bcp()] = Resources.Strings.bjK() });
                 // Removal runs before the add, so the new tag survives even if it matches the
                 // removal predicate.
-                result.Tags.RemoveAll(global::Charting.ShapeBuilder2.CachedDelegates.StringPredicate152
+                result.Tags.RemoveAll(global::Charting.ShapeBuilder2.CachedDelegates.StartsWithPrefixBPredicate
                     ??
-                    (global::Charting.ShapeBuilder2.CachedDelegates.StringPredicate152 = new
+                    (global::Charting.ShapeBuilder2.CachedDelegates.StartsWithPrefixBPredicate = new
                         global::System.Predicate<string
                         >(global::Charting.ShapeBuilder2.CachedDelegates.Instance.StartsWithPrefixB)));
                 result.Tags.Add(Resources.Strings.bjO());

@@ -10,7 +10,7 @@ internal static partial class ShapeBuilder2
     {
         // The preset is added only when no existing type satisfies this predicate, so repeated
         // calls never add a second copy.
-        if (types.Any(global::Charting.ShapeBuilder2.CachedDelegates.YTest417 ?? (global::Charting.ShapeBuilder2.CachedDelegates.YTest417 = new Func<ComponentType, bool>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.IsSubtypeMatch))))
+        if (types.Any(global::Charting.ShapeBuilder2.CachedDelegates.IsSubtypeMatchFunc ?? (global::Charting.ShapeBuilder2.CachedDelegates.IsSubtypeMatchFunc = new Func<ComponentType, bool>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.IsSubtypeMatch))))
         {
             return;
         }

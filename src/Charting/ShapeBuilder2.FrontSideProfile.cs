@@ -117,7 +117,7 @@ namespace Charting
             double lift = RoundToTenth(0.04 * context.Value + 2.500), halfThickness = RoundToTenth(0.03 * context.Value + 2.875), level = RoundToTenth(referenceHeight - lift),
                 offset = RoundToTenth(-(0.450 * referenceWidth + halfThickness + 0.50)), spread = RoundToTenth(0.360 * referenceWidth);
             // The ??= builds the predicate once and reuses the cached delegate on later calls.
-            settings.Sectors.RemoveAll(CachedDelegates.KPredicate317 ??= new Predicate<SectorConfig>(CachedDelegates.Instance.SectorKeyIsAimOrBhd));
+            settings.Sectors.RemoveAll(CachedDelegates.SectorKeyIsAimOrBhdPredicate ??= new Predicate<SectorConfig>(CachedDelegates.Instance.SectorKeyIsAimOrBhd));
             AddSegmentedPart(settings, Strings.bhD(), Strings.bSl(), Strings.bHr(), DownVector, new Vector3(offset, 0.0, level),
                 width * (Quantity)(-0.18), width * (Quantity)0.18, ScaledOffset(context, 0.06, 5.75));
             foreach ((double side, string suffix) in new (double, string)[]
@@ -317,7 +317,7 @@ namespace Charting
         {
             Curve2 curve = new Curve2();
             ChartSettings settings = BuildBranchModel(context, false);
-            settings.Sectors.RemoveAll(CachedDelegates.KPredicate318 ??= new Predicate<SectorConfig>(CachedDelegates.Instance.SectorKeyIsBaiBhrOrAim));
+            settings.Sectors.RemoveAll(CachedDelegates.SectorKeyIsBaiBhrOrAimPredicate ??= new Predicate<SectorConfig>(CachedDelegates.Instance.SectorKeyIsBaiBhrOrAim));
             // The returned context is not kept; width and peak below are read from context itself.
             PropagateSize(context, CreateEvaluation(FindItemByName(context.Name), context.Value, context.Code, null, null, 0.0));
             double width = context.GetVariable(Strings.bAw());
@@ -460,7 +460,7 @@ namespace Charting
                 curve.Start - innerRadius
             });
             AddSimplifiedShape(settings, Strings.bai(), Strings.bjo(), Strings.bai(), points, 0.000, 360.000);
-            SeriesConfig firstSeries = settings.Series.FirstOrDefault(CachedDelegates.LTest320 ??= new Func<SeriesConfig, bool>(CachedDelegates.Instance.IsTypeMatch));
+            SeriesConfig firstSeries = settings.Series.FirstOrDefault(CachedDelegates.IsTypeMatchFunc ??= new Func<SeriesConfig, bool>(CachedDelegates.Instance.IsTypeMatch));
             // The first matching series' max limit is used, else its min limit, else the part's
             // nominal size.
             double limit = firstSeries?.MaxLimit ?? firstSeries?.MinLimit ?? context.Value;
@@ -518,7 +518,7 @@ namespace Charting
             settings.Tags.Add(Strings.bsF());
             // Runs after bsF is added, so a matching bsF is removed too. bsf is added afterwards
             // and stays.
-            settings.Tags.RemoveAll(CachedDelegates.StringPredicate321 ??= new Predicate<string>(CachedDelegates.Instance.StartsWithPrefixM));
+            settings.Tags.RemoveAll(CachedDelegates.StartsWithPrefixMPredicate ??= new Predicate<string>(CachedDelegates.Instance.StartsWithPrefixM));
             settings.Tags.Add(Strings.bsf());
             return settings;
         }

@@ -242,7 +242,7 @@ internal static partial class ShapeBuilder2
             }
             // Tags are removed before CFf is added. This way the new tag stays even if it would
             // match the predicate.
-            Catalogo.Tags.RemoveAll(CachedDelegates.StringPredicate452 ?? (CachedDelegates.StringPredicate452 = new Predicate<string>(CachedDelegates.Instance.StartsWithOther)));
+            Catalogo.Tags.RemoveAll(CachedDelegates.StartsWithOtherPredicate ?? (CachedDelegates.StartsWithOtherPredicate = new Predicate<string>(CachedDelegates.Instance.StartsWithOther)));
             Catalogo.Tags.Add(Strings.CFf());
         }
         else

@@ -442,7 +442,7 @@ namespace Charting
                     type.DefaultKeys = keys.ToArray();
                 }
             }
-            optionsType = types.FirstOrDefault(CachedDelegates.YTest184 ?? (CachedDelegates.YTest184 = new Func<ComponentType, bool>(CachedDelegates.Instance.PartIsKindE)));
+            optionsType = types.FirstOrDefault(CachedDelegates.PartIsKindEFunc ?? (CachedDelegates.PartIsKindEFunc = new Func<ComponentType, bool>(CachedDelegates.Instance.PartIsKindE)));
             // Acts only when bkM is present but not first. It rebuilds the options with bkM first,
             // followed by the entries that pass LabelIsNotSpecial.
             if (optionsType?.EmptyOptions != null && optionsType.EmptyOptions.Length != 0 && optionsType.EmptyOptions[0] != Resources.Strings.bkM() && optionsType.EmptyOptions.Contains(Resources.Strings.bkM()))
@@ -450,7 +450,7 @@ namespace Charting
                 optionsType.EmptyOptions = new string[1]
                 {
                     Resources.Strings.bkM()
-                }.Concat(optionsType.EmptyOptions.Where(CachedDelegates.StringTest185 ?? (CachedDelegates.StringTest185 = new Func<string, bool>(CachedDelegates.Instance.LabelIsNotSpecial)))).ToArray();
+                }.Concat(optionsType.EmptyOptions.Where(CachedDelegates.LabelIsNotSpecialFunc ?? (CachedDelegates.LabelIsNotSpecialFunc = new Func<string, bool>(CachedDelegates.Instance.LabelIsNotSpecial)))).ToArray();
             }
         }
 

@@ -180,7 +180,7 @@ internal static partial class ShapeBuilder2
     {
         ProfileData profile = default;
         // If no colour matches, nothing is renamed and the rest still runs.
-        HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.JTest121 ??= CachedDelegates.Instance.ColorIsKindE);
+        HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.ColorIsKindEFunc ??= CachedDelegates.Instance.ColorIsKindE);
         if (color != null)
         {
             color.DisplayName = Resources.Strings.bav();
@@ -481,7 +481,7 @@ internal static partial class ShapeBuilder2
         lookup.Component = component;
         // Derived entries are appended after all existing options, so original positions are kept.
         // Only options that pass the filter get a derived copy.
-        lookup.Component.EmptyOptions = lookup.Component.EmptyOptions.Concat(lookup.Component.EmptyOptions.Where(CachedDelegates.StringTest122 ??= CachedDelegates.Instance.NotContainsEither).Select(CachedDelegates.StringMap123 ??= CachedDelegates.Instance.AppendSecondSeparator)).ToArray();
+        lookup.Component.EmptyOptions = lookup.Component.EmptyOptions.Concat(lookup.Component.EmptyOptions.Where(CachedDelegates.NotContainsEitherFunc ??= CachedDelegates.Instance.NotContainsEither).Select(CachedDelegates.AppendSecondSeparatorFunc ??= CachedDelegates.Instance.AppendSecondSeparator)).ToArray();
         SetCurveFunctions(Resources.Strings.bAw(), ComputeCircumradius, CachedDelegates.DoubleMap124 ??= CachedDelegates.Instance.ComputeCurveB, ref lookup);
         SetCurveFunctions(Resources.Strings.BNP(), ComputeHeight2, CachedDelegates.DoubleMap125 ??= CachedDelegates.Instance.ComputeCurveC, ref lookup);
         SetCurveFunctions(Resources.Strings.bbV(), ComputeBaseHeight, CachedDelegates.DoubleMap126 ??= CachedDelegates.Instance.ComputeCurveD, ref lookup);

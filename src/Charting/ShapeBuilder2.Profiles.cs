@@ -524,7 +524,7 @@ namespace Charting
       
       // The delegate is created once and cached in a static field. It is invoked separately at
       // each use below, and each invocation yields its own sequence.
-      Func<IEnumerable<ColumnFormula>> combinedComponents = ShapeBuilder2.CachedDelegates.XSource084 ?? (ShapeBuilder2.CachedDelegates.XSource084 = new Func<IEnumerable<ColumnFormula>>(ShapeBuilder2.CachedDelegates.Instance.GetCombinedIndicatorsAlt));
+      Func<IEnumerable<ColumnFormula>> combinedComponents = ShapeBuilder2.CachedDelegates.GetCombinedIndicatorsAltFunc ?? (ShapeBuilder2.CachedDelegates.GetCombinedIndicatorsAltFunc = new Func<IEnumerable<ColumnFormula>>(ShapeBuilder2.CachedDelegates.Instance.GetCombinedIndicatorsAlt));
       // Set before BuildKeys and BuildKeyList are bound below. Those are instance methods on this
       // lookup, so when they run they see these keys.
       lookup.ExtraKeys = new string[5]

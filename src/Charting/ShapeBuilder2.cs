@@ -586,8 +586,8 @@ internal static partial class ShapeBuilder2
 		// added after the whole original array, which stays unchanged. For example, three options
 		// with one accepted give four options. Options the test rejects are not copied.
 		fallbackType.EmptyOptions = fallbackType.EmptyOptions.Concat(fallbackType.EmptyOptions
-			.Where(CachedDelegates.StringTest004 ?? (CachedDelegates.StringTest004 = new Func<string, bool>(CachedDelegates.Instance.NotContainsSeparator)))
-			.Select(CachedDelegates.StringMap005 ?? (CachedDelegates.StringMap005 = new Func<string, string>(CachedDelegates.Instance.AppendSeparator)))).ToArray();
+			.Where(CachedDelegates.NotContainsSeparatorFunc ?? (CachedDelegates.NotContainsSeparatorFunc = new Func<string, bool>(CachedDelegates.Instance.NotContainsSeparator)))
+			.Select(CachedDelegates.AppendSeparatorFunc ?? (CachedDelegates.AppendSeparatorFunc = new Func<string, string>(CachedDelegates.Instance.AppendSeparator)))).ToArray();
 		fallbackType.Resolver = builders.CreateFallback;
 		// Only each column's Evaluator is reassigned, not the Items collection, so enumerating it
 		// with foreach does not invalidate the loop.
@@ -608,7 +608,7 @@ internal static partial class ShapeBuilder2
 		fallbackType.FindById(Strings.bAt()).Template = Strings.bAU();
 		builders.FindSeriesByName(Strings.bAu()).Resolver = BuildWindows;
 		// The extra series is built only when no existing series passes PartIsKindA.
-		if (!builders.Series.Any(CachedDelegates.YTest006 ?? (CachedDelegates.YTest006 = new Func<ComponentType, bool>(CachedDelegates.Instance.PartIsKindA))))
+		if (!builders.Series.Any(CachedDelegates.PartIsKindAFunc ?? (CachedDelegates.PartIsKindAFunc = new Func<ComponentType, bool>(CachedDelegates.Instance.PartIsKindA))))
 		{
 			// This is the caller's list (see above), so the Add below grows types.
 			List<ComponentType> series = builders.Series;
