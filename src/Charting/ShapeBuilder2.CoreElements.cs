@@ -375,7 +375,7 @@ namespace Charting
                         Id = global::Resources.Strings.bbs(),
                         Template = global::Resources.Strings.bSG(),
                         Evaluator = new Func<EvaluationContext, double>(ComputeHeight),
-                        Transform = CachedDelegates.DoubleMap316 ?? (CachedDelegates.DoubleMap316 = new Func<double, double>(CachedDelegates.Instance.CalcAB)),
+                        Transform = CachedDelegates.CalcABFunc ?? (CachedDelegates.CalcABFunc = new Func<double, double>(CachedDelegates.Instance.CalcAB)),
                         Label = global::Resources.Strings.bSg(),
                         Unit = global::Resources.Strings.ly()
                     });

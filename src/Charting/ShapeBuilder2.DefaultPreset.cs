@@ -39,7 +39,7 @@ internal static partial class ShapeBuilder2
         {
             Id = Resources.Strings.BqZ(),
             Template = Resources.Strings.bYc(),
-            Transform = global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap420 ?? (global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap420 = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ConstantTwo)),
+            Transform = global::Charting.ShapeBuilder2.CachedDelegates.ConstantTwoFunc ?? (global::Charting.ShapeBuilder2.CachedDelegates.ConstantTwoFunc = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ConstantTwo)),
             Unit = Resources.Strings.cx(),
             Label = Resources.Strings.bYD() + 6 + Resources.Strings.bYd()
         });
@@ -47,14 +47,14 @@ internal static partial class ShapeBuilder2
         item.Items.AddRange(new ColumnFormula[9]
         {
             CreateAltConstraint(),
-            CreateSeries(Resources.Strings.bTu(), Resources.Strings.bYE(), global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap421 ?? (global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap421 = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBX14)), Resources.Strings.bCI()),
+            CreateSeries(Resources.Strings.bTu(), Resources.Strings.bYE(), global::Charting.ShapeBuilder2.CachedDelegates.ScaleBX14Func ?? (global::Charting.ShapeBuilder2.CachedDelegates.ScaleBX14Func = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBX14)), Resources.Strings.bCI()),
             CreateDefaultConstraint(),
-            CreateSeries(Resources.Strings.bYe(), Resources.Strings.bYF(), global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap422 ?? (global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap422 = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBx35)), Resources.Strings.bYf()),
-            CreateSeries(Resources.Strings.bRf(), Resources.Strings.bRG(), global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap423 ?? (global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap423 = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBY02)), Resources.Strings.q()),
-            CreateSeries(Resources.Strings.bWw(), Resources.Strings.bWX(), global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap424 ?? (global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap424 = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBy28)), Resources.Strings.q()),
-            CreateSeries(Resources.Strings.bWW(), Resources.Strings.bWx(), global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap425 ?? (global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap425 = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBZ5)), Resources.Strings.q()),
-            CreateSeries(Resources.Strings.bYG(), Resources.Strings.bYg(), global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap426 ?? (global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap426 = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBz4)), Resources.Strings.q()),
-            CreateSeries(Resources.Strings.bYH(), Resources.Strings.bYh(), global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap427 ?? (global::Charting.ShapeBuilder2.CachedDelegates.DoubleMap427 = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBA4)), Resources.Strings.q())
+            CreateSeries(Resources.Strings.bYe(), Resources.Strings.bYF(), global::Charting.ShapeBuilder2.CachedDelegates.ScaleBx35Func ?? (global::Charting.ShapeBuilder2.CachedDelegates.ScaleBx35Func = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBx35)), Resources.Strings.bYf()),
+            CreateSeries(Resources.Strings.bRf(), Resources.Strings.bRG(), global::Charting.ShapeBuilder2.CachedDelegates.ScaleBY02Func ?? (global::Charting.ShapeBuilder2.CachedDelegates.ScaleBY02Func = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBY02)), Resources.Strings.q()),
+            CreateSeries(Resources.Strings.bWw(), Resources.Strings.bWX(), global::Charting.ShapeBuilder2.CachedDelegates.ScaleBy28Func ?? (global::Charting.ShapeBuilder2.CachedDelegates.ScaleBy28Func = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBy28)), Resources.Strings.q()),
+            CreateSeries(Resources.Strings.bWW(), Resources.Strings.bWx(), global::Charting.ShapeBuilder2.CachedDelegates.ScaleBZ5Func ?? (global::Charting.ShapeBuilder2.CachedDelegates.ScaleBZ5Func = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBZ5)), Resources.Strings.q()),
+            CreateSeries(Resources.Strings.bYG(), Resources.Strings.bYg(), global::Charting.ShapeBuilder2.CachedDelegates.ScaleBz4Func ?? (global::Charting.ShapeBuilder2.CachedDelegates.ScaleBz4Func = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBz4)), Resources.Strings.q()),
+            CreateSeries(Resources.Strings.bYH(), Resources.Strings.bYh(), global::Charting.ShapeBuilder2.CachedDelegates.ScaleBA4Func ?? (global::Charting.ShapeBuilder2.CachedDelegates.ScaleBA4Func = new Func<double, double>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.ScaleBA4)), Resources.Strings.q())
         });
         // The preset is added only once all its columns are in place.
         types.Add(item);

@@ -368,7 +368,7 @@ namespace Charting
             AppendArc(points, curve.Ceiling - curve.Depth - curve.Start, curve.Start, curve.Start, -90.000, 0.000, 10);
             // The bump heights were appended after the stepped heights, so the list must be sorted
             // before it is walked or the wall would zig-zag.
-            foreach (double height in heights.OrderBy(CachedDelegates.DoubleMap319 ??= new Func<double, double>(CachedDelegates.Instance.Identity2)))
+            foreach (double height in heights.OrderBy(CachedDelegates.Identity2Func ??= new Func<double, double>(CachedDelegates.Instance.Identity2)))
             {
                 points.Add(new double[]
                 {

@@ -403,11 +403,11 @@ internal static partial class ShapeBuilder2
         Ganho.Intercept = Intercepto;
         return CreateSeries(Strings.asr(), Strings.CFM(), new Func<double, double>(Ganho.Apply), Strings.CFm());
     }
-    private static ColumnFormula CreateBaseSeries() => CreateSeries(Strings.bAQ(), Strings.bnL(), CachedDelegates.DoubleMap455 ?? (CachedDelegates.DoubleMap455 = new Func<double, double>(CachedDelegates.Instance.ScaleBa145)), Strings.q());
-    private static ColumnFormula CreateOffsetSeries() => CreateSeries(Strings.baR(), Strings.CFN(), CachedDelegates.DoubleMap456 ?? (CachedDelegates.DoubleMap456 = new Func<double, double>(CachedDelegates.Instance.ScaleBB055)), Strings.q());
+    private static ColumnFormula CreateBaseSeries() => CreateSeries(Strings.bAQ(), Strings.bnL(), CachedDelegates.ScaleBa145Func ?? (CachedDelegates.ScaleBa145Func = new Func<double, double>(CachedDelegates.Instance.ScaleBa145)), Strings.q());
+    private static ColumnFormula CreateOffsetSeries() => CreateSeries(Strings.baR(), Strings.CFN(), CachedDelegates.ScaleBB055Func ?? (CachedDelegates.ScaleBB055Func = new Func<double, double>(CachedDelegates.Instance.ScaleBB055)), Strings.q());
     private static ColumnFormula CreateTotalSeries()
     {
-        var Formula = CreateSeries(Strings.BUI(), Strings.CFn(), CachedDelegates.DoubleMap457 ?? (CachedDelegates.DoubleMap457 = new Func<double, double>(CachedDelegates.Instance.Identity22)), Strings.q());
+        var Formula = CreateSeries(Strings.BUI(), Strings.CFn(), CachedDelegates.Identity22Func ?? (CachedDelegates.Identity22Func = new Func<double, double>(CachedDelegates.Instance.Identity22)), Strings.q());
         // Replaces the evaluator that CreateSeries left unset with a fixed one.
         Formula.Evaluator = CachedDelegates.ZToDouble458 ?? (CachedDelegates.ZToDouble458 = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBOLimited));
         return Formula;
@@ -420,7 +420,7 @@ internal static partial class ShapeBuilder2
     {
         Id = Strings.bAr() + Cat,
         Template = dl ? Strings.CFo() : Strings.CFO(),
-        Transform = CachedDelegates.DoubleMap459 ?? (CachedDelegates.DoubleMap459 = new Func<double, double>(CachedDelegates.Instance.ApplyGlobalRound)),
+        Transform = CachedDelegates.ApplyGlobalRoundFunc ?? (CachedDelegates.ApplyGlobalRoundFunc = new Func<double, double>(CachedDelegates.Instance.ApplyGlobalRound)),
         Evaluator = dl ? CachedDelegates.ZToDouble460 ?? (CachedDelegates.ZToDouble460 = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBoPositive)) : CachedDelegates.ZToDouble461 ?? (CachedDelegates.ZToDouble461 = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBPLevel)),
         Condition = IsKindMatch,
         Label = Strings.CFP()

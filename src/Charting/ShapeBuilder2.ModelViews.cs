@@ -482,12 +482,12 @@ internal static partial class ShapeBuilder2
         // Derived entries are appended after all existing options, so original positions are kept.
         // Only options that pass the filter get a derived copy.
         lookup.Component.EmptyOptions = lookup.Component.EmptyOptions.Concat(lookup.Component.EmptyOptions.Where(CachedDelegates.NotContainsEitherFunc ??= CachedDelegates.Instance.NotContainsEither).Select(CachedDelegates.AppendSecondSeparatorFunc ??= CachedDelegates.Instance.AppendSecondSeparator)).ToArray();
-        SetCurveFunctions(Resources.Strings.bAw(), ComputeCircumradius, CachedDelegates.DoubleMap124 ??= CachedDelegates.Instance.ComputeCurveB, ref lookup);
-        SetCurveFunctions(Resources.Strings.BNP(), ComputeHeight2, CachedDelegates.DoubleMap125 ??= CachedDelegates.Instance.ComputeCurveC, ref lookup);
-        SetCurveFunctions(Resources.Strings.bbV(), ComputeBaseHeight, CachedDelegates.DoubleMap126 ??= CachedDelegates.Instance.ComputeCurveD, ref lookup);
-        SetCurveFunctions(Resources.Strings.bbs(), ComputeTopHeight, CachedDelegates.DoubleMap127 ??= CachedDelegates.Instance.ComputeCurveE, ref lookup);
-        SetCurveFunctions(Resources.Strings.bAt(), CachedDelegates.ZToDouble128 ??= CachedDelegates.Instance.ComputeCurveF, CachedDelegates.DoubleMap129 ??= CachedDelegates.Instance.ComputeCurveG, ref lookup);
-        SetCurveFunctions(Resources.Strings.bCl(), CachedDelegates.ZToDouble130 ??= CachedDelegates.Instance.ComputeCurveH, CachedDelegates.DoubleMap131 ??= CachedDelegates.Instance.ComputeCurveI, ref lookup);
+        SetCurveFunctions(Resources.Strings.bAw(), ComputeCircumradius, CachedDelegates.ComputeCurveBFunc ??= CachedDelegates.Instance.ComputeCurveB, ref lookup);
+        SetCurveFunctions(Resources.Strings.BNP(), ComputeHeight2, CachedDelegates.ComputeCurveCFunc ??= CachedDelegates.Instance.ComputeCurveC, ref lookup);
+        SetCurveFunctions(Resources.Strings.bbV(), ComputeBaseHeight, CachedDelegates.ComputeCurveDFunc ??= CachedDelegates.Instance.ComputeCurveD, ref lookup);
+        SetCurveFunctions(Resources.Strings.bbs(), ComputeTopHeight, CachedDelegates.ComputeCurveEFunc ??= CachedDelegates.Instance.ComputeCurveE, ref lookup);
+        SetCurveFunctions(Resources.Strings.bAt(), CachedDelegates.ZToDouble128 ??= CachedDelegates.Instance.ComputeCurveF, CachedDelegates.ComputeCurveGFunc ??= CachedDelegates.Instance.ComputeCurveG, ref lookup);
+        SetCurveFunctions(Resources.Strings.bCl(), CachedDelegates.ZToDouble130 ??= CachedDelegates.Instance.ComputeCurveH, CachedDelegates.ComputeCurveIFunc ??= CachedDelegates.Instance.ComputeCurveI, ref lookup);
         // This runs after every SetCurveFunctions call, so the evaluators set above are wrapped
         // too. Entries with a null evaluator stay null. Calling this method again would wrap the
         // wrappers and append the extra EmptyOptions a second time.

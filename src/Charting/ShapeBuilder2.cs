@@ -517,9 +517,9 @@ internal static partial class ShapeBuilder2
 		builders.FindSeriesByName(Strings.ZO()).Resolver = BuildWheel;
 		// The ?? pattern builds each delegate once and keeps it in CachedDelegates, so later calls
 		// reuse the same instance instead of creating a new one.
-		builders.FindSeriesByName(Strings.ZO()).FindById(Strings.bAQ()).Transform = CachedDelegates.DoubleMap001 ?? (CachedDelegates.DoubleMap001 = new Func<double, double>(CachedDelegates.Instance.ScaleHeavy));
+		builders.FindSeriesByName(Strings.ZO()).FindById(Strings.bAQ()).Transform = CachedDelegates.ScaleHeavyFunc ?? (CachedDelegates.ScaleHeavyFunc = new Func<double, double>(CachedDelegates.Instance.ScaleHeavy));
 		ColumnFormula formula = builders.FindSeriesByName(Strings.BqU()).FindById(Strings.bAq());
-		formula.Transform = CachedDelegates.DoubleMap002 ?? (CachedDelegates.DoubleMap002 = new Func<double, double>(CachedDelegates.Instance.ScaleLight));
+		formula.Transform = CachedDelegates.ScaleLightFunc ?? (CachedDelegates.ScaleLightFunc = new Func<double, double>(CachedDelegates.Instance.ScaleLight));
 		formula.Evaluator = CachedDelegates.ZToDouble003 ?? (CachedDelegates.ZToDouble003 = new Func<EvaluationContext, double>(CachedDelegates.Instance.ComputeBaseRange));
 		ComponentType bodyType = builders.FindSeriesByName(Strings.bAR());
 		bodyType.Resolver = BuildBodyParts;
@@ -636,12 +636,12 @@ internal static partial class ShapeBuilder2
 			y.Items.Add(CreateBaseSeries());
 			y.Items.Add(CreateOffsetSeries());
 			y.Items.Add(CreateTotalSeries());
-			y.Items.Add(CreateSeries(Strings.bAw(), Strings.bAX(), CachedDelegates.DoubleMap007 ?? (CachedDelegates.DoubleMap007 = new Func<double, double>(CachedDelegates.Instance.ScaleMedium)), Strings.q()));
-			y.Items.Add(CreateSeries(Strings.bAx(), Strings.bAY(), CachedDelegates.DoubleMap008 ?? (CachedDelegates.DoubleMap008 = new Func<double, double>(CachedDelegates.Instance.ScaleMediumLow)), Strings.q()));
-			y.Items.Add(CreateSeries(Strings.bAy(), Strings.bAZ(), CachedDelegates.DoubleMap009 ?? (CachedDelegates.DoubleMap009 = new Func<double, double>(CachedDelegates.Instance.ScaleSmall)), Strings.q()));
-			y.Items.Add(CreateSeries(Strings.bAz(), Strings.baA(), CachedDelegates.DoubleMap010 ?? (CachedDelegates.DoubleMap010 = new Func<double, double>(CachedDelegates.Instance.ScaleWide)), Strings.q()));
-			y.Items.Add(CreateSeries(Strings.baa(), Strings.baB(), CachedDelegates.DoubleMap011 ?? (CachedDelegates.DoubleMap011 = new Func<double, double>(CachedDelegates.Instance.ScaleTight)), Strings.q()));
-			y.Items.Add(CreateSeries(Strings.bab(), Strings.baC(), CachedDelegates.DoubleMap012 ?? (CachedDelegates.DoubleMap012 = new Func<double, double>(CachedDelegates.Instance.ScaleMinimal)), Strings.q()));
+			y.Items.Add(CreateSeries(Strings.bAw(), Strings.bAX(), CachedDelegates.ScaleMediumFunc ?? (CachedDelegates.ScaleMediumFunc = new Func<double, double>(CachedDelegates.Instance.ScaleMedium)), Strings.q()));
+			y.Items.Add(CreateSeries(Strings.bAx(), Strings.bAY(), CachedDelegates.ScaleMediumLowFunc ?? (CachedDelegates.ScaleMediumLowFunc = new Func<double, double>(CachedDelegates.Instance.ScaleMediumLow)), Strings.q()));
+			y.Items.Add(CreateSeries(Strings.bAy(), Strings.bAZ(), CachedDelegates.ScaleSmallFunc ?? (CachedDelegates.ScaleSmallFunc = new Func<double, double>(CachedDelegates.Instance.ScaleSmall)), Strings.q()));
+			y.Items.Add(CreateSeries(Strings.bAz(), Strings.baA(), CachedDelegates.ScaleWideFunc ?? (CachedDelegates.ScaleWideFunc = new Func<double, double>(CachedDelegates.Instance.ScaleWide)), Strings.q()));
+			y.Items.Add(CreateSeries(Strings.baa(), Strings.baB(), CachedDelegates.ScaleTightFunc ?? (CachedDelegates.ScaleTightFunc = new Func<double, double>(CachedDelegates.Instance.ScaleTight)), Strings.q()));
+			y.Items.Add(CreateSeries(Strings.bab(), Strings.baC(), CachedDelegates.ScaleMinimalFunc ?? (CachedDelegates.ScaleMinimalFunc = new Func<double, double>(CachedDelegates.Instance.ScaleMinimal)), Strings.q()));
 			y.Items.Add(CreateLabeledSeries(Strings.q(), false));
 			// The resolver is set before the series goes into the list, so the series is complete
 			// once it is added.
