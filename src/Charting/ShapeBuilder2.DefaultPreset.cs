@@ -28,8 +28,8 @@ internal static partial class ShapeBuilder2
             EmptyOptions = ModeNames,
             Category = Resources.Strings.bYb(),
             Hint = Resources.Strings.bYC(),
-            OptionsProvider = global::Charting.ShapeBuilder2.CachedDelegates.ZToStrings418 ?? (global::Charting.ShapeBuilder2.CachedDelegates.ZToStrings418 = new Func<EvaluationContext, string[]>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.SelectFilteredLabels)),
-            DefaultOptionsProvider = global::Charting.ShapeBuilder2.CachedDelegates.ZToStrings419 ?? (global::Charting.ShapeBuilder2.CachedDelegates.ZToStrings419 = new Func<EvaluationContext, string[]>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.SelectFixedLabels)),
+            OptionsProvider = global::Charting.ShapeBuilder2.CachedDelegates.SelectFilteredLabelsFunc ?? (global::Charting.ShapeBuilder2.CachedDelegates.SelectFilteredLabelsFunc = new Func<EvaluationContext, string[]>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.SelectFilteredLabels)),
+            DefaultOptionsProvider = global::Charting.ShapeBuilder2.CachedDelegates.SelectFixedLabelsFunc ?? (global::Charting.ShapeBuilder2.CachedDelegates.SelectFixedLabelsFunc = new Func<EvaluationContext, string[]>(global::Charting.ShapeBuilder2.CachedDelegates.Instance.SelectFixedLabels)),
             Resolver = global::Charting.ShapeBuilder2.CachedFilters.BuildDiagramCallback ?? (global::Charting.ShapeBuilder2.CachedFilters.BuildDiagramCallback = new Func<EvaluationContext, ChartSettings>(BuildDiagram)),
             LabelProvider = global::Charting.ShapeBuilder2.CachedFilters.FormatCountLabelCallback ?? (global::Charting.ShapeBuilder2.CachedFilters.FormatCountLabelCallback = new Func<EvaluationContext, string>(FormatCountLabel))
         };

@@ -15,12 +15,12 @@ internal static partial class ShapeBuilder2
         // Each catalog entry found by owner gets its resolver. The cached delegates are created
         // once and then reused on later calls.
         FindFirstByOwner(Strings.CeP(), ref Donos).Resolver = BuildPrimaryChart;
-        FindFirstByOwner(Strings.bbz(), ref Donos).Resolver = CachedDelegates.ZToI446 ?? (CachedDelegates.ZToI446 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBKAttribute));
-        FindFirstByOwner(Strings.bCa(), ref Donos).Resolver = CachedDelegates.ZToI447 ?? (CachedDelegates.ZToI447 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBkAttribute));
-        FindFirstByOwner(Strings.agq(), ref Donos).Resolver = CachedDelegates.ZToI448 ?? (CachedDelegates.ZToI448 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBLAttribute));
-        FindFirstByOwner(Strings.Cep(), ref Donos).Resolver = CachedDelegates.ZToI449 ?? (CachedDelegates.ZToI449 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBlAttribute));
-        FindFirstByOwner(Strings.bCB(), ref Donos).Resolver = CachedDelegates.ZToI450 ?? (CachedDelegates.ZToI450 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBMAttribute));
-        FindFirstByOwner(Strings.bCb(), ref Donos).Resolver = CachedDelegates.ZToI451 ?? (CachedDelegates.ZToI451 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBmAttribute));
+        FindFirstByOwner(Strings.bbz(), ref Donos).Resolver = CachedDelegates.CalcBKAttributeFunc ?? (CachedDelegates.CalcBKAttributeFunc = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBKAttribute));
+        FindFirstByOwner(Strings.bCa(), ref Donos).Resolver = CachedDelegates.CalcBkAttributeFunc ?? (CachedDelegates.CalcBkAttributeFunc = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBkAttribute));
+        FindFirstByOwner(Strings.agq(), ref Donos).Resolver = CachedDelegates.CalcBLAttributeFunc ?? (CachedDelegates.CalcBLAttributeFunc = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBLAttribute));
+        FindFirstByOwner(Strings.Cep(), ref Donos).Resolver = CachedDelegates.CalcBlAttributeFunc ?? (CachedDelegates.CalcBlAttributeFunc = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBlAttribute));
+        FindFirstByOwner(Strings.bCB(), ref Donos).Resolver = CachedDelegates.CalcBMAttributeFunc ?? (CachedDelegates.CalcBMAttributeFunc = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBMAttribute));
+        FindFirstByOwner(Strings.bCb(), ref Donos).Resolver = CachedDelegates.CalcBmAttributeFunc ?? (CachedDelegates.CalcBmAttributeFunc = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBmAttribute));
     }
     private static ChartSettings BuildPrimaryChart(EvaluationContext Contexto)
     {
@@ -324,8 +324,8 @@ internal static partial class ShapeBuilder2
             Curva.Transform = Formula.Transform;
             Formula.Evaluator = new Func<EvaluationContext, double>(Curva.Evaluate);
         }
-        FindFirstByRef(Strings.aTI(), ref Referencias).Resolver = CachedDelegates.ZToI453 ?? (CachedDelegates.ZToI453 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBNFalse));
-        FindFirstByRef(Strings.bbZ(), ref Referencias).Resolver = CachedDelegates.ZToI454 ?? (CachedDelegates.ZToI454 = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBnMatchKind));
+        FindFirstByRef(Strings.aTI(), ref Referencias).Resolver = CachedDelegates.CalcBNFalseFunc ?? (CachedDelegates.CalcBNFalseFunc = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBNFalse));
+        FindFirstByRef(Strings.bbZ(), ref Referencias).Resolver = CachedDelegates.CalcBnMatchKindFunc ?? (CachedDelegates.CalcBnMatchKindFunc = new Func<EvaluationContext, ChartSettings>(CachedDelegates.Instance.CalcBnMatchKind));
     }
     private static ChartSettings BuildSecondaryChart(EvaluationContext Contexto)
     {
@@ -409,7 +409,7 @@ internal static partial class ShapeBuilder2
     {
         var Formula = CreateSeries(Strings.BUI(), Strings.CFn(), CachedDelegates.Identity22Func ?? (CachedDelegates.Identity22Func = new Func<double, double>(CachedDelegates.Instance.Identity22)), Strings.q());
         // Replaces the evaluator that CreateSeries left unset with a fixed one.
-        Formula.Evaluator = CachedDelegates.ZToDouble458 ?? (CachedDelegates.ZToDouble458 = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBOLimited));
+        Formula.Evaluator = CachedDelegates.CalcBOLimitedFunc ?? (CachedDelegates.CalcBOLimitedFunc = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBOLimited));
         return Formula;
     }
     /// <summary>
@@ -421,7 +421,7 @@ internal static partial class ShapeBuilder2
         Id = Strings.bAr() + Cat,
         Template = dl ? Strings.CFo() : Strings.CFO(),
         Transform = CachedDelegates.ApplyGlobalRoundFunc ?? (CachedDelegates.ApplyGlobalRoundFunc = new Func<double, double>(CachedDelegates.Instance.ApplyGlobalRound)),
-        Evaluator = dl ? CachedDelegates.ZToDouble460 ?? (CachedDelegates.ZToDouble460 = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBoPositive)) : CachedDelegates.ZToDouble461 ?? (CachedDelegates.ZToDouble461 = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBPLevel)),
+        Evaluator = dl ? CachedDelegates.CalcBoPositiveFunc ?? (CachedDelegates.CalcBoPositiveFunc = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBoPositive)) : CachedDelegates.CalcBPLevelFunc ?? (CachedDelegates.CalcBPLevelFunc = new Func<EvaluationContext, double>(CachedDelegates.Instance.CalcBPLevel)),
         Condition = IsKindMatch,
         Label = Strings.CFP()
     };

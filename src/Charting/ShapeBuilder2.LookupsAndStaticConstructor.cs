@@ -47,12 +47,12 @@ internal static partial class ShapeBuilder2
 	{
 		// The delegate is created on first use and kept in a static field, so later calls reuse it
 		// instead of allocating a new one.
-		return ReadOrComputeValue(context, Strings.bAw(), CachedDelegates.ZToDouble045 ?? (CachedDelegates.ZToDouble045 = CachedDelegates.Instance.ComputeMinSpread));
+		return ReadOrComputeValue(context, Strings.bAw(), CachedDelegates.ComputeMinSpreadFunc ?? (CachedDelegates.ComputeMinSpreadFunc = CachedDelegates.Instance.ComputeMinSpread));
 	}
 
 	internal static double ReadHeight(EvaluationContext context)
 	{
-		return ReadOrComputeValue(context, Strings.bCj(), CachedDelegates.ZToDouble046 ?? (CachedDelegates.ZToDouble046 = CachedDelegates.Instance.ComputeSpreadFactor));
+		return ReadOrComputeValue(context, Strings.bCj(), CachedDelegates.ComputeSpreadFactorFunc ?? (CachedDelegates.ComputeSpreadFactorFunc = CachedDelegates.Instance.ComputeSpreadFactor));
 	}
 
 	/// <summary>

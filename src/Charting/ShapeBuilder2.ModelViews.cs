@@ -486,8 +486,8 @@ internal static partial class ShapeBuilder2
         SetCurveFunctions(Resources.Strings.BNP(), ComputeHeight2, CachedDelegates.ComputeCurveCFunc ??= CachedDelegates.Instance.ComputeCurveC, ref lookup);
         SetCurveFunctions(Resources.Strings.bbV(), ComputeBaseHeight, CachedDelegates.ComputeCurveDFunc ??= CachedDelegates.Instance.ComputeCurveD, ref lookup);
         SetCurveFunctions(Resources.Strings.bbs(), ComputeTopHeight, CachedDelegates.ComputeCurveEFunc ??= CachedDelegates.Instance.ComputeCurveE, ref lookup);
-        SetCurveFunctions(Resources.Strings.bAt(), CachedDelegates.ZToDouble128 ??= CachedDelegates.Instance.ComputeCurveF, CachedDelegates.ComputeCurveGFunc ??= CachedDelegates.Instance.ComputeCurveG, ref lookup);
-        SetCurveFunctions(Resources.Strings.bCl(), CachedDelegates.ZToDouble130 ??= CachedDelegates.Instance.ComputeCurveH, CachedDelegates.ComputeCurveIFunc ??= CachedDelegates.Instance.ComputeCurveI, ref lookup);
+        SetCurveFunctions(Resources.Strings.bAt(), CachedDelegates.ComputeCurveFFunc ??= CachedDelegates.Instance.ComputeCurveF, CachedDelegates.ComputeCurveGFunc ??= CachedDelegates.Instance.ComputeCurveG, ref lookup);
+        SetCurveFunctions(Resources.Strings.bCl(), CachedDelegates.ComputeCurveHFunc ??= CachedDelegates.Instance.ComputeCurveH, CachedDelegates.ComputeCurveIFunc ??= CachedDelegates.Instance.ComputeCurveI, ref lookup);
         // This runs after every SetCurveFunctions call, so the evaluators set above are wrapped
         // too. Entries with a null evaluator stay null. Calling this method again would wrap the
         // wrappers and append the extra EmptyOptions a second time.

@@ -75,17 +75,17 @@ namespace Charting
         {
             ElementCollection elements = default(ElementCollection);
             elements.Items = types;
-            FindElementByName(Resources.Strings.Sc(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings205 ?? (CachedDelegates.ZToStrings205 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetByVersion));
+            FindElementByName(Resources.Strings.Sc(), ref elements).DefaultOptionsProvider = CachedDelegates.GetTagSetByVersionFunc ?? (CachedDelegates.GetTagSetByVersionFunc = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetByVersion));
             ComponentType type = FindElementByName(Resources.Strings.blY(), ref elements);
             type.FindById(Resources.Strings.bAQ()).Template = Resources.Strings.bly();
             type.FindById(Resources.Strings.bAq()).Template = Resources.Strings.blZ();
-            type.DefaultOptionsProvider = CachedDelegates.ZToStrings206 ?? (CachedDelegates.ZToStrings206 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetByVersionB));
-            FindElementByName(Resources.Strings.blz(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings207 ?? (CachedDelegates.ZToStrings207 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedA));
-            FindElementByName(Resources.Strings.bfH(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings208 ?? (CachedDelegates.ZToStrings208 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedB));
-            FindElementByName(Resources.Strings.zA(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings209 ?? (CachedDelegates.ZToStrings209 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedC));
-            FindElementByName(Resources.Strings.bMA(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings210 ?? (CachedDelegates.ZToStrings210 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetFixedA));
-            FindElementByName(Resources.Strings.bMa(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings211 ?? (CachedDelegates.ZToStrings211 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedD));
-            FindElementByName(Resources.Strings.zD(), ref elements).DefaultOptionsProvider = CachedDelegates.ZToStrings212 ?? (CachedDelegates.ZToStrings212 = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetByKindB));
+            type.DefaultOptionsProvider = CachedDelegates.GetTagSetByVersionBFunc ?? (CachedDelegates.GetTagSetByVersionBFunc = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetByVersionB));
+            FindElementByName(Resources.Strings.blz(), ref elements).DefaultOptionsProvider = CachedDelegates.GetTagSetJoinedAFunc ?? (CachedDelegates.GetTagSetJoinedAFunc = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedA));
+            FindElementByName(Resources.Strings.bfH(), ref elements).DefaultOptionsProvider = CachedDelegates.GetTagSetJoinedBFunc ?? (CachedDelegates.GetTagSetJoinedBFunc = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedB));
+            FindElementByName(Resources.Strings.zA(), ref elements).DefaultOptionsProvider = CachedDelegates.GetTagSetJoinedCFunc ?? (CachedDelegates.GetTagSetJoinedCFunc = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedC));
+            FindElementByName(Resources.Strings.bMA(), ref elements).DefaultOptionsProvider = CachedDelegates.GetTagSetFixedAFunc ?? (CachedDelegates.GetTagSetFixedAFunc = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetFixedA));
+            FindElementByName(Resources.Strings.bMa(), ref elements).DefaultOptionsProvider = CachedDelegates.GetTagSetJoinedDFunc ?? (CachedDelegates.GetTagSetJoinedDFunc = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetJoinedD));
+            FindElementByName(Resources.Strings.zD(), ref elements).DefaultOptionsProvider = CachedDelegates.GetTagSetByKindBFunc ?? (CachedDelegates.GetTagSetByKindBFunc = new Func<EvaluationContext, string[]>(CachedDelegates.Instance.GetTagSetByKindB));
         }
 
         /// <summary>

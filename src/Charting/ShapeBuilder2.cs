@@ -520,7 +520,7 @@ internal static partial class ShapeBuilder2
 		builders.FindSeriesByName(Strings.ZO()).FindById(Strings.bAQ()).Transform = CachedDelegates.ScaleHeavyFunc ?? (CachedDelegates.ScaleHeavyFunc = new Func<double, double>(CachedDelegates.Instance.ScaleHeavy));
 		ColumnFormula formula = builders.FindSeriesByName(Strings.BqU()).FindById(Strings.bAq());
 		formula.Transform = CachedDelegates.ScaleLightFunc ?? (CachedDelegates.ScaleLightFunc = new Func<double, double>(CachedDelegates.Instance.ScaleLight));
-		formula.Evaluator = CachedDelegates.ZToDouble003 ?? (CachedDelegates.ZToDouble003 = new Func<EvaluationContext, double>(CachedDelegates.Instance.ComputeBaseRange));
+		formula.Evaluator = CachedDelegates.ComputeBaseRangeFunc ?? (CachedDelegates.ComputeBaseRangeFunc = new Func<EvaluationContext, double>(CachedDelegates.Instance.ComputeBaseRange));
 		ComponentType bodyType = builders.FindSeriesByName(Strings.bAR());
 		bodyType.Resolver = BuildBodyParts;
 		bodyType.DefaultKeys = new string[2]
