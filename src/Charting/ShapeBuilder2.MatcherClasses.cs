@@ -14,22 +14,22 @@ internal static partial class ShapeBuilder2
         /// Linear width, e.g. 50 gives 400. NarrowWidth gives 70 for the same input, and FixedFour
         /// ignores its input.
         /// </summary>
-        internal double WideWidth(double ea)
+        internal double WideWidth(double value)
         {
-            return 4.0 * ea + 200.0;
+            return 4.0 * value + 200.0;
         }
 
-        internal double NarrowWidth(double ea)
+        internal double NarrowWidth(double value)
         {
-            return 0.8 * ea + 30.0;
+            return 0.8 * value + 30.0;
         }
 
-        internal double FixedFour(double ea)
+        internal double FixedFour(double value)
         {
             return 4.0;
         }
 
-        internal string[] GetLabels(EvaluationContext ea)
+        internal string[] GetLabels(EvaluationContext context)
         {
             return new string[3]
             {
@@ -46,23 +46,23 @@ internal static partial class ShapeBuilder2
 
         public string[] ExtraKeys;
 
-        internal ComponentType FindSeries(string bv)
+        internal ComponentType FindSeries(string name)
         {
             SeriesNameMatcher loc = new SeriesNameMatcher();
-            loc.Name = bv;
+            loc.Name = name;
             // First throws when no item has this identifier. Among equal identifiers the earliest
             // in Items wins.
             return System.Linq.Enumerable.First(Items, loc.MatchesName);
         }
 
-        internal string[] BuildKeys(EvaluationContext bv)
+        internal string[] BuildKeys(EvaluationContext context)
         {
             // sewerTypeKeys come first and duplicates between the two lists are kept. ExtraKeys
             // must be non-null.
             return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat<string>(sewerTypeKeys, ExtraKeys));
         }
 
-        internal string[] BuildKeyList(EvaluationContext bv)
+        internal string[] BuildKeyList(EvaluationContext context)
         {
             return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat<string>(sewerTypeKeys, ExtraKeys));
         }
@@ -72,9 +72,9 @@ internal static partial class ShapeBuilder2
     {
         public string Name;
 
-        internal bool MatchesName(ComponentType bv)
+        internal bool MatchesName(ComponentType type)
         {
-            return bv.Identifier == Name;
+            return type.Identifier == Name;
         }
     }
 
@@ -82,11 +82,11 @@ internal static partial class ShapeBuilder2
     {
         public string Key;
 
-        internal bool EqualsKeyIgnoreCase(string bv)
+        internal bool EqualsKeyIgnoreCase(string text)
         {
             // Ordinal and case-insensitive, so the comparison does not depend on the current
             // culture. Two nulls compare equal.
-            return string.Equals(bv, Key, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(text, Key, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -94,9 +94,9 @@ internal static partial class ShapeBuilder2
     {
         public string Label;
 
-        internal bool MatchesLabel(ComponentType bv)
+        internal bool MatchesLabel(ComponentType type)
         {
-            return bv.Identifier == Label;
+            return type.Identifier == Label;
         }
     }
 
@@ -104,13 +104,13 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, ChartSettings> Selector;
 
-        internal ChartSettings SelectOrDefault(EvaluationContext bv)
+        internal ChartSettings SelectOrDefault(EvaluationContext context)
         {
-            if (!(bv.Source == Resources.Strings.Bmm()))
+            if (!(context.Source == Resources.Strings.Bmm()))
             {
-                return Selector(bv);
+                return Selector(context);
             }
-            return BuildIndicator(bv);
+            return BuildIndicator(context);
         }
     }
 
@@ -118,9 +118,9 @@ internal static partial class ShapeBuilder2
     {
         public string Kind;
 
-        internal ChartSettings CreateShape(EvaluationContext bv)
+        internal ChartSettings CreateShape(EvaluationContext context)
         {
-            return BuildDiagram(bv, Kind);
+            return BuildDiagram(context, Kind);
         }
     }
 
@@ -128,11 +128,11 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, string[]> Source;
 
-        internal string[] FilterExcluded(EvaluationContext bv)
+        internal string[] FilterExcluded(EvaluationContext context)
         {
             // Except also drops duplicates from the source list, keeping the first occurrence of
             // each in order.
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Source(bv), cleanoutSizes));
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Source(context), cleanoutSizes));
         }
     }
 
@@ -140,13 +140,13 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, ChartSettings> Fallback;
 
-        internal ChartSettings ChooseShape(EvaluationContext bv)
+        internal ChartSettings ChooseShape(EvaluationContext context)
         {
-            if (!(bv.Code == Resources.Strings.Tv()))
+            if (!(context.Code == Resources.Strings.Tv()))
             {
-                return BuildSide(bv);
+                return BuildSide(context);
             }
-            return Fallback(bv);
+            return Fallback(context);
         }
     }
 
@@ -154,17 +154,17 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, string[]> Provider;
 
-        internal string[] FilterProvided(EvaluationContext bv)
+        internal string[] FilterProvided(EvaluationContext context)
         {
-            if (!(bv.Code == Resources.Strings.Tv()))
+            if (!(context.Code == Resources.Strings.Tv()))
             {
-                return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Provider(bv), new string[2]
+                return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Provider(context), new string[2]
                 {
                     Resources.Strings.bAw(),
                     Resources.Strings.baH()
                 }));
             }
-            return Provider(bv);
+            return Provider(context);
         }
     }
 
@@ -172,18 +172,18 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, string[]> Values;
 
-        internal string[] FilterValues(EvaluationContext bv)
+        internal string[] FilterValues(EvaluationContext context)
         {
-            if (!IsBridgeType(bv))
+            if (!IsBridgeType(context))
             {
-                return Values(bv);
+                return Values(context);
             }
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Values(bv), cleanoutTypes));
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Values(context), cleanoutTypes));
         }
 
-        internal string[] FilterValuesNoCheck(EvaluationContext bv)
+        internal string[] FilterValuesNoCheck(EvaluationContext context)
         {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Values(bv), cleanoutTypes));
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Values(context), cleanoutTypes));
         }
     }
 
@@ -191,9 +191,9 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, string[]> Getter;
 
-        internal string[] GetFiltered(EvaluationContext bv)
+        internal string[] GetFiltered(EvaluationContext context)
         {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Getter(bv), cleanoutTypes));
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Getter(context), cleanoutTypes));
         }
     }
 
@@ -201,9 +201,9 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, string[]> Lister;
 
-        internal string[] ListFiltered(EvaluationContext bv)
+        internal string[] ListFiltered(EvaluationContext context)
         {
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Lister(bv), cleanoutSizes));
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Except(Lister(context), cleanoutSizes));
         }
     }
 
@@ -211,15 +211,15 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, ChartSettings> Builder;
 
-        internal ChartSettings BuildOrDefault(EvaluationContext bv)
+        internal ChartSettings BuildOrDefault(EvaluationContext context)
         {
             // Builder is used when Source is set and differs from yx, or whenever Code equals Tv.
             // The rear model is built only for an empty or yx Source with any other Code.
-            if ((!string.IsNullOrEmpty(bv.Source) && !(bv.Source == Resources.Strings.yx())) || !(bv.Code != Resources.Strings.Tv()))
+            if ((!string.IsNullOrEmpty(context.Source) && !(context.Source == Resources.Strings.yx())) || !(context.Code != Resources.Strings.Tv()))
             {
-                return Builder(bv);
+                return Builder(context);
             }
-            return BuildRearModel(bv);
+            return BuildRearModel(context);
         }
     }
 
@@ -229,27 +229,27 @@ internal static partial class ShapeBuilder2
 
         public Func<string, bool> Predicate;
 
-        internal bool ContainsInValues(SectorConfig bv)
+        internal bool ContainsInValues(SectorConfig sector)
         {
-            if (bv.Extras != null)
+            if (sector.Extras != null)
             {
                 // Predicate is built on first use and reused afterwards. Sectors without Extras
                 // never match.
-                return System.Linq.Enumerable.Any(bv.Extras.Values, Predicate ?? (Predicate = ContainsText));
+                return System.Linq.Enumerable.Any(sector.Extras.Values, Predicate ?? (Predicate = ContainsText));
             }
             return false;
         }
 
-        internal bool ContainsText(string bv)
+        internal bool ContainsText(string text)
         {
             // Null values count as no match. Needle itself must not be null, because
             // string.Contains rejects a null argument.
-            return bv?.Contains(Needle) ?? false;
+            return text?.Contains(Needle) ?? false;
         }
 
-        internal bool ContainsInC(SeriesConfig bv)
+        internal bool ContainsInC(SeriesConfig series)
         {
-            return bv.Name?.Contains(Needle) ?? false;
+            return series.Name?.Contains(Needle) ?? false;
         }
     }
 
@@ -261,24 +261,24 @@ internal static partial class ShapeBuilder2
 
         public Func<EvaluationContext, ChartSettings> Fallback;
 
-        internal string[] MapName(string bv)
+        internal string[] MapName(string name)
         {
             // A real name goes to Mapper, and an unset Mapper yields null. An empty or yx name
             // gets Defaults with cnY appended.
-            if (!string.IsNullOrEmpty(bv) && !(bv == Resources.Strings.yx()))
+            if (!string.IsNullOrEmpty(name) && !(name == Resources.Strings.yx()))
             {
-                return Mapper?.Invoke(bv);
+                return Mapper?.Invoke(name);
             }
             return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat<string>(Defaults, new string[1] { Resources.Strings.cnY() }));
         }
 
-        internal ChartSettings MapShape(EvaluationContext bv)
+        internal ChartSettings MapShape(EvaluationContext context)
         {
-            if (!(bv.Type == Resources.Strings.cnY()))
+            if (!(context.Type == Resources.Strings.cnY()))
             {
-                return Fallback(bv);
+                return Fallback(context);
             }
-            return BuildPanel(bv);
+            return BuildPanel(context);
         }
     }
 
@@ -286,13 +286,13 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, bool> Extra;
 
-        internal bool IsVisible(EvaluationContext bv)
+        internal bool IsVisible(EvaluationContext context)
         {
             // The cnY type is always visible. Other types follow Extra and default to visible when
             // Extra is unset.
-            if (!(bv.Type == Resources.Strings.cnY()))
+            if (!(context.Type == Resources.Strings.cnY()))
             {
-                return Extra?.Invoke(bv) ?? true;
+                return Extra?.Invoke(context) ?? true;
             }
             return true;
         }
@@ -302,9 +302,9 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, double> Inner;
 
-        internal double ComputeValue(EvaluationContext bv)
+        internal double ComputeValue(EvaluationContext context)
         {
-            return Inner(StripLabelSuffixes(bv));
+            return Inner(StripLabelSuffixes(context));
         }
     }
 
@@ -338,52 +338,52 @@ internal static partial class ShapeBuilder2
 
         public double Offset;
 
-        internal bool MatchesCategory(SectorConfig bv)
+        internal bool MatchesCategory(SectorConfig sector)
         {
             // cny, Cer and bIp match as prefixes and bIR only exactly. bIZ counts only when
             // IncludeLegacy is set.
-            if (!bv.Key.StartsWith(Resources.Strings.cny()) && !(bv.Key == Resources.Strings.bIR()) && !bv.Key.StartsWith(Resources.Strings.Cer()) && !bv.Key.StartsWith(Resources.Strings.bIp()))
+            if (!sector.Key.StartsWith(Resources.Strings.cny()) && !(sector.Key == Resources.Strings.bIR()) && !sector.Key.StartsWith(Resources.Strings.Cer()) && !sector.Key.StartsWith(Resources.Strings.bIp()))
             {
                 if (IncludeLegacy)
                 {
-                    return bv.Key == Resources.Strings.bIZ();
+                    return sector.Key == Resources.Strings.bIZ();
                 }
                 return false;
             }
             return true;
         }
 
-        internal SectorConfig CreateBlock(string bv, string bw, string bx, global::Geometry.Quantity by, global::Geometry.Quantity bz, double ca)
+        internal SectorConfig CreateBlock(string key, string label, string material, global::Geometry.Quantity start, global::Geometry.Quantity end, double shift)
         {
             if (!UseAlternate)
             {
-                // The same 2·ca shift is added to both ends, so the spline keeps its length and
+                // The same 2·shift is added to both ends, so the spline keeps its length and
                 // only moves.
-                return AddSpline(Parent, bv, bw, bx, by, bz, BaseStart + (global::Geometry.Quantity)RoundToTenth(2.0 * ca), BaseEnd + (global::Geometry.Quantity)RoundToTenth(2.0 * ca), 0.0, 0.0);
+                return AddSpline(Parent, key, label, material, start, end, BaseStart + (global::Geometry.Quantity)RoundToTenth(2.0 * shift), BaseEnd + (global::Geometry.Quantity)RoundToTenth(2.0 * shift), 0.0, 0.0);
             }
-            return AddRange(Parent, bv, bw, bx, by, bz, AltBase + (global::Geometry.Quantity)RoundToTenth(2.0 * ca), 0.0, 0.0);
+            return AddRange(Parent, key, label, material, start, end, AltBase + (global::Geometry.Quantity)RoundToTenth(2.0 * shift), 0.0, 0.0);
         }
 
-        internal void DrawBlock(string bv, string bw, double bx, double by, double bz)
+        internal void DrawBlock(string key, string label, double side, double level, double bottom)
         {
-            double ca = bx * Scale;
-            // The height never drops below MinHeight + 40. Example: MinHeight 60 and bz 80 give
+            double offset = side * Scale;
+            // The height never drops below MinHeight + 40. Example: MinHeight 60 and bottom 80 give
             // 100.
-            bz = Math.Max(MinHeight + 40.0, bz);
+            bottom = Math.Max(MinHeight + 40.0, bottom);
             // Caption must be set before drawing. All leading '(' characters are removed after the
             // leading whitespace, then the dr text is prefixed. Every dt in the caption is turned
             // into q before a single dt is appended, so only the closing one remains.
-            TagShape(AddRange(Parent, bv + Resources.Strings.bcu(), bw + Resources.Strings.cnZ() + Caption.TrimStart().TrimStart('(').Insert(0, Resources.Strings.dr()).Replace(Resources.Strings.dt(), Resources.Strings.q()) + Resources.Strings.dt(), Resources.Strings.td(), global::Geometry.Quantity.FromNumber(bz), global::Geometry.Quantity.FromNumber(RoundToTenth(Top - 5.0)), global::Geometry.Quantity.FromNumber(Spacing), ca, 0.0), Resources.Strings.biA());
-            // Centred on by, ±0.8 Spacing, with thickness 1.25 Spacing. Example: by 100 and
+            TagShape(AddRange(Parent, key + Resources.Strings.bcu(), label + Resources.Strings.cnZ() + Caption.TrimStart().TrimStart('(').Insert(0, Resources.Strings.dr()).Replace(Resources.Strings.dt(), Resources.Strings.q()) + Resources.Strings.dt(), Resources.Strings.td(), global::Geometry.Quantity.FromNumber(bottom), global::Geometry.Quantity.FromNumber(RoundToTenth(Top - 5.0)), global::Geometry.Quantity.FromNumber(Spacing), offset, 0.0), Resources.Strings.biA());
+            // Centred on level, ±0.8 Spacing, with thickness 1.25 Spacing. Example: level 100 and
             // Spacing 10 give 92 to 108 with thickness 12.5.
-            TagShape(AddRange(Parent, bv + Resources.Strings.bJZ(), bw + Resources.Strings.cnz(), Resources.Strings.td(), global::Geometry.Quantity.FromNumber(RoundToTenth(by - 0.8 * Spacing)), global::Geometry.Quantity.FromNumber(RoundToTenth(by + 0.8 * Spacing)), global::Geometry.Quantity.FromNumber(RoundToTenth(1.25 * Spacing)), ca, 0.0), Resources.Strings.biA());
-            TagShape(AddSegmentedPart(Parent, bv + Resources.Strings.cOA(), bw + Resources.Strings.cOa(), Resources.Strings.td(), UpAxis * bx, new Vector3(0.0, 0.0, RoundToTenth(by)), global::Geometry.Quantity.FromNumber(RoundToTenth(Scale)), global::Geometry.Quantity.FromNumber(RoundToTenth(Margin + 5.0)), global::Geometry.Quantity.FromNumber(Spacing)), Resources.Strings.biA());
+            TagShape(AddRange(Parent, key + Resources.Strings.bJZ(), label + Resources.Strings.cnz(), Resources.Strings.td(), global::Geometry.Quantity.FromNumber(RoundToTenth(level - 0.8 * Spacing)), global::Geometry.Quantity.FromNumber(RoundToTenth(level + 0.8 * Spacing)), global::Geometry.Quantity.FromNumber(RoundToTenth(1.25 * Spacing)), offset, 0.0), Resources.Strings.biA());
+            TagShape(AddSegmentedPart(Parent, key + Resources.Strings.cOA(), label + Resources.Strings.cOa(), Resources.Strings.td(), UpAxis * side, new Vector3(0.0, 0.0, RoundToTenth(level)), global::Geometry.Quantity.FromNumber(RoundToTenth(Scale)), global::Geometry.Quantity.FromNumber(RoundToTenth(Margin + 5.0)), global::Geometry.Quantity.FromNumber(Spacing)), Resources.Strings.biA());
             // This range ends at Origin + 0.6 Offset + 120, and the next one starts there. Both
             // must use the same expression or a gap or overlap appears. Example: Offset 100 gives
             // 0 to 180.
-            TagShape(AddRange(Parent, bv + Resources.Strings.cOB(), bw + Resources.Strings.cOb(), Resources.Strings.td(), Origin, Origin + (global::Geometry.Quantity)RoundToTenth(0.6 * Offset + 120.0), global::Geometry.Quantity.FromNumber(Spacing), ca, 0.0), Resources.Strings.bcE());
+            TagShape(AddRange(Parent, key + Resources.Strings.cOB(), label + Resources.Strings.cOb(), Resources.Strings.td(), Origin, Origin + (global::Geometry.Quantity)RoundToTenth(0.6 * Offset + 120.0), global::Geometry.Quantity.FromNumber(Spacing), offset, 0.0), Resources.Strings.bcE());
             // Continues for 0.3 Offset + 15 past the first range. Offset 100 gives 180 to 225.
-            TagShape(AddRange(Parent, bv + Resources.Strings.cOC(), bw + Resources.Strings.cOc(), Resources.Strings.td(), Origin + (global::Geometry.Quantity)RoundToTenth(0.6 * Offset + 120.0), Origin + (global::Geometry.Quantity)RoundToTenth(0.6 * Offset + 120.0 + 0.3 * Offset + 15.0), global::Geometry.Quantity.FromNumber(RoundToTenth(1.2 * Spacing)), ca, 0.0), Resources.Strings.bcE());
+            TagShape(AddRange(Parent, key + Resources.Strings.cOC(), label + Resources.Strings.cOc(), Resources.Strings.td(), Origin + (global::Geometry.Quantity)RoundToTenth(0.6 * Offset + 120.0), Origin + (global::Geometry.Quantity)RoundToTenth(0.6 * Offset + 120.0 + 0.3 * Offset + 15.0), global::Geometry.Quantity.FromNumber(RoundToTenth(1.2 * Spacing)), offset, 0.0), Resources.Strings.bcE());
         }
     }
 
@@ -391,9 +391,9 @@ internal static partial class ShapeBuilder2
     {
         public string Name;
 
-        internal bool MatchesSeriesName(ComponentType bv)
+        internal bool MatchesSeriesName(ComponentType type)
         {
-            return bv.Identifier == Name;
+            return type.Identifier == Name;
         }
     }
 
@@ -409,9 +409,9 @@ internal static partial class ShapeBuilder2
 
         public double Gap;
 
-        internal (double Min, double Max, double Default) MeasureTriple(EvaluationContext bv, double bw)
+        internal (double Min, double Max, double Default) MeasureTriple(EvaluationContext context, double size)
         {
-            return SizeRoundPipe(bw, Size, Padding, Width, Gap);
+            return SizeRoundPipe(size, Size, Padding, Width, Gap);
         }
     }
 
@@ -419,9 +419,9 @@ internal static partial class ShapeBuilder2
     {
         public ColumnFormula Source;
 
-        internal double ConvertCurve(double bv)
+        internal double ConvertCurve(double value)
         {
-            return RoundToTenth(Source.Transform(bv));
+            return RoundToTenth(Source.Transform(value));
         }
     }
 
@@ -431,14 +431,14 @@ internal static partial class ShapeBuilder2
 
         public TripleMeasurer Measurer;
 
-        internal double ComputeWithKind(EvaluationContext bv)
+        internal double ComputeWithKind(EvaluationContext context)
         {
-            if (!IsBridgeType(bv))
+            if (!IsBridgeType(context))
             {
-                return Inner(bv);
+                return Inner(context);
             }
-            // The Code override is set on the object Clone returns, and bv is left as passed in.
-            EvaluationContext val = bv.Clone();
+            // The Code override is set on the object Clone returns, and context is left as passed in.
+            EvaluationContext val = context.Clone();
             val.Code = Measurer.Kind;
             return Inner(val);
         }
@@ -448,9 +448,9 @@ internal static partial class ShapeBuilder2
     {
         public string Kind;
 
-        internal bool MatchesKind(SectorConfig bv)
+        internal bool MatchesKind(SectorConfig sector)
         {
-            return bv.Key == Kind;
+            return sector.Key == Kind;
         }
     }
 
@@ -458,9 +458,9 @@ internal static partial class ShapeBuilder2
     {
         public string Category;
 
-        internal bool IsCategory(SectorConfig bv)
+        internal bool IsCategory(SectorConfig sector)
         {
-            return bv.Key == Category;
+            return sector.Key == Category;
         }
     }
 
@@ -468,12 +468,12 @@ internal static partial class ShapeBuilder2
     {
         public SectorConfig Annotation;
 
-        internal bool MatchesAnnotationKey(string bv)
+        internal bool MatchesAnnotationKey(string text)
         {
             // Matches the key exactly or followed by one of the three suffixes bdI, bdR or cOD.
-            if (!(Annotation.Key == bv) && !(Annotation.Key == bv + Resources.Strings.bdI()) && !(Annotation.Key == bv + Resources.Strings.bdR()))
+            if (!(Annotation.Key == text) && !(Annotation.Key == text + Resources.Strings.bdI()) && !(Annotation.Key == text + Resources.Strings.bdR()))
             {
-                return Annotation.Key == bv + Resources.Strings.cOD();
+                return Annotation.Key == text + Resources.Strings.cOD();
             }
             return true;
         }
@@ -483,9 +483,9 @@ internal static partial class ShapeBuilder2
     {
         public string Tag;
 
-        internal bool MatchesTag(global::Geometry.DisplayOptions bv)
+        internal bool MatchesTag(global::Geometry.DisplayOptions options)
         {
-            return bv.Title == Tag;
+            return options.Title == Tag;
         }
     }
 
@@ -495,15 +495,15 @@ internal static partial class ShapeBuilder2
 
         public string Key;
 
-        internal bool IsKeyOrChild(SectorConfig bv)
+        internal bool IsKeyOrChild(SectorConfig sector)
         {
             // Only hidden sectors match, either on Key exactly or on the bEK + lowercased legend
             // title + S prefix. ToLowerInvariant keeps the prefix independent of culture.
-            if (!bv.IsVisible)
+            if (!sector.IsVisible)
             {
-                if (!(bv.Key == Key))
+                if (!(sector.Key == Key))
                 {
-                    return bv.Key.StartsWith(Resources.Strings.bEK() + Legend.Title.ToLowerInvariant() + Resources.Strings.S());
+                    return sector.Key.StartsWith(Resources.Strings.bEK() + Legend.Title.ToLowerInvariant() + Resources.Strings.S());
                 }
                 return true;
             }
@@ -521,34 +521,34 @@ internal static partial class ShapeBuilder2
 
         public double Limit;
 
-        internal double MeasureHalfSize(SeriesConfig bv)
+        internal double MeasureHalfSize(SeriesConfig series)
         {
             // The size comes from MaxLimit, then MinLimit, then the bar value. The result is half
             // of A plus 3 clearance, e.g. A 40 gives 23.
-            double num = bv.MaxLimit ?? bv.MinLimit ?? Bar.Value;
+            double num = series.MaxLimit ?? series.MinLimit ?? Bar.Value;
             return ComputeDimensions(num, Factor).Left / 2.0 + 3.0;
         }
 
-        internal bool IsAboveHalf(SeriesConfig bv)
+        internal bool IsAboveHalf(SeriesConfig series)
         {
             // The threshold is 0.5·Factor. A value exactly at it counts as below, so IsAboveHalf
             // and IsAtOrBelowHalf never both hold.
-            return bv.Bounds[2] > 0.5 * Factor;
+            return series.Bounds[2] > 0.5 * Factor;
         }
 
-        internal bool IsAtOrBelowHalf(SeriesConfig bv)
+        internal bool IsAtOrBelowHalf(SeriesConfig series)
         {
-            return bv.Bounds[2] <= 0.5 * Factor;
+            return series.Bounds[2] <= 0.5 * Factor;
         }
 
-        internal double OffsetTop(SeriesConfig bv)
+        internal double OffsetTop(SeriesConfig series)
         {
-            return bv.Bounds[2] + MeasureHalfSize(bv) - Offset;
+            return series.Bounds[2] + MeasureHalfSize(series) - Offset;
         }
 
-        internal double OffsetBottom(SeriesConfig bv)
+        internal double OffsetBottom(SeriesConfig series)
         {
-            return Limit - (bv.Bounds[2] - MeasureHalfSize(bv));
+            return Limit - (series.Bounds[2] - MeasureHalfSize(series));
         }
     }
 
@@ -560,12 +560,12 @@ internal static partial class ShapeBuilder2
 
         public double HalfSpan;
 
-        internal (double Inicio, double Fim) ComputeRange(SeriesConfig bv)
+        internal (double Inicio, double Fim) ComputeRange(SeriesConfig series)
         {
             // Uses 6 clearance instead of the 3 in HeightCalculator. Example: A 40 and Bounds[2]
             // 100 give (74, 126).
-            double num = ComputeDimensions(bv.MaxLimit ?? bv.MinLimit ?? Source.Value, Scale).Left / 2.0 + 6.0;
-            return (bv.Bounds[2] - num, bv.Bounds[2] + num);
+            double num = ComputeDimensions(series.MaxLimit ?? series.MinLimit ?? Source.Value, Scale).Left / 2.0 + 6.0;
+            return (series.Bounds[2] - num, series.Bounds[2] + num);
         }
     }
 
@@ -575,13 +575,13 @@ internal static partial class ShapeBuilder2
 
         public RangeCalculator Range;
 
-        internal bool IsOutside((double Inicio, double Fim) bv)
+        internal bool IsOutside((double Inicio, double Fim) range)
         {
             // The window is Center ± HalfSpan/2. A range that only touches the window is not
             // outside. Example: Center 100 and HalfSpan 20 give 90 to 110.
-            if (!(Center + Range.HalfSpan / 2.0 < bv.Inicio))
+            if (!(Center + Range.HalfSpan / 2.0 < range.Inicio))
             {
-                return Center - Range.HalfSpan / 2.0 > bv.Fim;
+                return Center - Range.HalfSpan / 2.0 > range.Fim;
             }
             return true;
         }
@@ -621,70 +621,70 @@ internal static partial class ShapeBuilder2
 
         public double Magnitude;
 
-        internal global::Geometry.Quantity PickSizeByDirection(Vector3 bv)
+        internal global::Geometry.Quantity PickSizeByDirection(Vector3 direction)
         {
             // A direction with |X| > 0.5 takes the BNQ measure and any other takes bbF. Either
             // measure is halved.
-            if (!(Math.Abs(bv.X) > 0.5))
+            if (!(Math.Abs(direction.X) > 0.5))
             {
                 return ResolveMeasure(Bar, Resources.Strings.bbF()) * (global::Geometry.Quantity)0.5;
             }
             return ResolveMeasure(Bar, Resources.Strings.BNQ()) * (global::Geometry.Quantity)0.5;
         }
 
-        internal double Interpolate(double bv)
+        internal double Interpolate(double value)
         {
             // Linear from StartValue at 0 to EndValue at Length. Length must be non-zero. Example:
-            // Start 10, End 30, Length 100, bv 25 gives 15.
-            return StartValue + ((EndValue - StartValue) * bv / Length);
+            // Start 10, End 30, Length 100, value 25 gives 15.
+            return StartValue + ((EndValue - StartValue) * value / Length);
         }
 
-        internal double InterpolateShifted(double bv)
+        internal double InterpolateShifted(double value)
         {
-            return Interpolate(bv) - Shift;
+            return Interpolate(value) - Shift;
         }
 
-        internal double ComputeCurve(double bv)
+        internal double ComputeCurve(double value)
         {
             // The last Width of the run is a half-ellipse of height Amplitude, centred at Length -
             // Width/2 and sitting on EndValue rather than on the interpolated line. Max(0, ...)
             // keeps rounding from putting a negative number under the root. From Length on, the
             // result is EndValue flat.
-            if (bv >= Length - Width)
+            if (value >= Length - Width)
             {
-                if (!(bv >= Length))
+                if (!(value >= Length))
                 {
-                    // With Length = 100 and Width = 20, this branch covers 80 <= bv < 100 and the
+                    // With Length = 100 and Width = 20, this branch covers 80 <= value < 100 and the
                     // peak EndValue + Amplitude is at 90.
-                    return EndValue + (Amplitude * Math.Sqrt(Math.Max(0.0, 1.0 - Math.Pow((bv - (Length - Width / 2.0)) / (Width / 2.0), 2.0))));
+                    return EndValue + (Amplitude * Math.Sqrt(Math.Max(0.0, 1.0 - Math.Pow((value - (Length - Width / 2.0)) / (Width / 2.0), 2.0))));
                 }
                 return EndValue;
             }
-            double num = Interpolate(bv);
+            double num = Interpolate(value);
             foreach (double item in Gaps)
             {
                 // Each gap is centred on its entry: the argument runs from 0 at item - GapWidth/2
                 // to 1 at item + GapWidth/2. Bumps from overlapping gaps add together.
-                num += GapHeight * SineBulge((bv - (item - GapWidth / 2.0)) / GapWidth);
+                num += GapHeight * SineBulge((value - (item - GapWidth / 2.0)) / GapWidth);
             }
             return num;
         }
 
-        internal double ComputeTail(double bv)
+        internal double ComputeTail(double value)
         {
-            // A downward parabola: Length + Extra + Bulge at bv = 0, Length + Extra at bv = Span,
+            // A downward parabola: Length + Extra + Bulge at value = 0, Length + Extra at value = Span,
             // and +0.75 Bulge at Span/2.
-            return Length + Extra + Bulge * (1.0 - bv / Span * (bv / Span));
+            return Length + Extra + Bulge * (1.0 - value / Span * (value / Span));
         }
 
-        internal double ComputeWave(double bv)
+        internal double ComputeWave(double value)
         {
-            if (!(bv >= Period + 10.0))
+            if (!(value >= Period + 10.0))
             {
-                // A half sine over Period + 10. It is 0 at bv <= 0, because of the Max, peaks at
+                // A half sine over Period + 10. It is 0 at value <= 0, because of the Max, peaks at
                 // Magnitude halfway, and is 0 from Period + 10 onward. Example: Period 90 peaks at
                 // 50.
-                return Magnitude * Math.Sin(Math.PI * Math.Max(0.0, bv) / (Period + 10.0));
+                return Magnitude * Math.Sin(Math.PI * Math.Max(0.0, value) / (Period + 10.0));
             }
             return 0.0;
         }
@@ -693,14 +693,14 @@ internal static partial class ShapeBuilder2
         /// The direction is ignored; the parameter only lets this method serve as a
         /// Func&lt;Vector3, double, double&gt;.
         /// </summary>
-        internal double CurveAt(Vector3 bv, double bw)
+        internal double CurveAt(Vector3 axis, double height)
         {
-            return ComputeCurve(bw);
+            return ComputeCurve(height);
         }
 
-        internal double CurveShiftedAt(Vector3 bv, double bw)
+        internal double CurveShiftedAt(Vector3 axis, double height)
         {
-            return InterpolateShifted(bw);
+            return InterpolateShifted(height);
         }
     }
 
@@ -714,19 +714,19 @@ internal static partial class ShapeBuilder2
 
         public CurveModel Model;
 
-        internal double HalfSizeFor(Vector3 bv, double bw)
+        internal double HalfSizeFor(Vector3 axis, double height)
         {
             // Uses the same |X| > 0.5 split as CurveModel.PickSizeByDirection.
-            if (!(Math.Abs(bv.X) > 0.5))
+            if (!(Math.Abs(axis.X) > 0.5))
             {
                 return SmallSize / 2.0;
             }
             return LargeSize / 2.0;
         }
 
-        internal double CurveOffset(Vector3 bv, double bw)
+        internal double CurveOffset(Vector3 axis, double height)
         {
-            return Curve(bv, bw) - Model.Baseline;
+            return Curve(axis, height) - Model.Baseline;
         }
     }
 
@@ -766,103 +766,103 @@ internal static partial class ShapeBuilder2
 
         public double InnerInset;
 
-        internal double DomeAt(double bv)
+        internal double DomeAt(double value)
         {
             // The normalised offset is clamped to [-1, 1], so beyond Center ± Radius the dome
             // stays at Peak - Depth. Example: Peak 100, Depth 20, Center 50, Radius 25 gives 100
             // at 50, 80 at 75 and still 80 at 90.
-            return Peak - (Depth * Math.Pow(Math.Max(-1.0, Math.Min(1.0, (bv - Center) / Radius)), 2.0));
+            return Peak - (Depth * Math.Pow(Math.Max(-1.0, Math.Min(1.0, (value - Center) / Radius)), 2.0));
         }
 
-        internal double DropAt(double bv)
+        internal double DropAt(double value)
         {
             // The denominator is floored at 1 so Top <= Pivot cannot divide by zero or flip the
             // sign. The position is not clamped, so the curve keeps falling past Top.
-            return Base - (Drop * Math.Pow((bv - Pivot) / Math.Max(1.0, Top - Pivot), 2.0));
+            return Base - (Drop * Math.Pow((value - Pivot) / Math.Max(1.0, Top - Pivot), 2.0));
         }
 
-        internal double PriceAt(double bv)
+        internal double PriceAt(double value)
         {
-            return RoundToTenth(Split2 + bv * SplitSpan);
+            return RoundToTenth(Split2 + value * SplitSpan);
         }
 
-        internal double ProfileAt(double bv)
+        internal double ProfileAt(double value)
         {
-            if (bv < Split2)
+            if (value < Split2)
             {
-                // A quarter circle of radius Split2 that starts at Peak - Depth - Split2 when bv =
-                // 0 and rises to Peak - Depth when bv = Split2.
-                return Peak - Depth - Split2 + Math.Sqrt(Math.Max(0.0, Split2 * Split2 - (Split2 - bv) * (Split2 - bv)));
+                // A quarter circle of radius Split2 that starts at Peak - Depth - Split2 when value =
+                // 0 and rises to Peak - Depth when value = Split2.
+                return Peak - Depth - Split2 + Math.Sqrt(Math.Max(0.0, Split2 * Split2 - (Split2 - value) * (Split2 - value)));
             }
-            if (bv > Bottom)
+            if (value > Bottom)
             {
                 // A circle of radius Height: Top + Height at Bottom, falling to Top at Bottom +
                 // Height. Max(0, ...) keeps it at Top beyond that point.
-                return Top + Math.Sqrt(Math.Max(0.0, Height * Height - (bv - Bottom) * (bv - Bottom)));
+                return Top + Math.Sqrt(Math.Max(0.0, Height * Height - (value - Bottom) * (value - Bottom)));
             }
-            double num = DomeAt(bv);
+            double num = DomeAt(value);
             foreach (double item in Dips)
             {
-                num += DipDepth * SineBulge((bv - (item - DipWidth / 2.0)) / DipWidth);
+                num += DipDepth * SineBulge((value - (item - DipWidth / 2.0)) / DipWidth);
             }
             return num;
         }
 
-        internal double StepAt(int bv)
+        internal double StepAt(int index)
         {
             // Sixteen equal steps: 0 gives Split2 and 16 gives Split2 + SplitSpan. SplitSpan is a
             // double, so there is no integer division.
-            return Split2 + SplitSpan * bv / 16.0;
+            return Split2 + SplitSpan * index / 16.0;
         }
 
-        internal bool AllDipsClear(double bv)
+        internal bool AllDipsClear(double value)
         {
             DipChecker loc = new DipChecker();
             loc.Model = this;
-            loc.Level = bv;
+            loc.Level = value;
             // All returns true for an empty Dips list, so every level counts as clear.
             return System.Linq.Enumerable.All(Dips, loc.IsOutsideDip);
         }
 
-        internal double UpperBound(double bv)
+        internal double UpperBound(double value)
         {
-            if (!(bv <= Top))
+            if (!(value <= Top))
             {
                 // Past Top the bound follows a circle of radius Height about (Top, Bottom).
                 // LowerBound uses the same circle shrunk by Inset so the two bounds stay Inset
                 // apart.
-                return Bottom + Math.Sqrt(Math.Max(0.0, Height * Height - (bv - Top) * (bv - Top)));
+                return Bottom + Math.Sqrt(Math.Max(0.0, Height * Height - (value - Top) * (value - Top)));
             }
-            return DropAt(bv);
+            return DropAt(value);
         }
 
-        internal double LowerBound(double bv)
+        internal double LowerBound(double value)
         {
-            if (!(bv <= Top))
+            if (!(value <= Top))
             {
-                return Bottom + Math.Sqrt(Math.Max(0.0, (Height - Inset) * (Height - Inset) - (bv - Top) * (bv - Top)));
+                return Bottom + Math.Sqrt(Math.Max(0.0, (Height - Inset) * (Height - Inset) - (value - Top) * (value - Top)));
             }
-            return DropAt(bv) - Inset;
+            return DropAt(value) - Inset;
         }
 
-        internal double ProfileFor(Vector3 bv, double bw)
+        internal double ProfileFor(Vector3 axis, double height)
         {
-            return ProfileAt(bw);
+            return ProfileAt(height);
         }
 
-        internal double ProfileAdjusted(Vector3 bv, double bw)
+        internal double ProfileAdjusted(Vector3 axis, double height)
         {
             // Inside [Split2, Bottom] only DomeAt is used, so the dips are not included here. The
             // inner end is offset by InnerInset instead of Inset.
-            if (!(bw < Split2))
+            if (!(height < Split2))
             {
-                if (!(bw > Bottom))
+                if (!(height > Bottom))
                 {
-                    return DomeAt(bw) - Inset;
+                    return DomeAt(height) - Inset;
                 }
-                return ProfileAt(bw) - Inset;
+                return ProfileAt(height) - Inset;
             }
-            return ProfileAt(bw) - InnerInset;
+            return ProfileAt(height) - InnerInset;
         }
     }
 
@@ -872,11 +872,11 @@ internal static partial class ShapeBuilder2
 
         public ProfileModel Model;
 
-        internal bool IsOutsideDip(double bv)
+        internal bool IsOutsideDip(double value)
         {
             // A level is clear when it lies more than half a dip width plus 2 from the dip centre.
             // Example: DipWidth 10 means a distance greater than 7.
-            return Math.Abs(Level - bv) > Model.DipWidth / 2.0 + 2.0;
+            return Math.Abs(Level - value) > Model.DipWidth / 2.0 + 2.0;
         }
     }
 
@@ -896,58 +896,58 @@ internal static partial class ShapeBuilder2
 
         public Func<EvaluationContext, ChartSettings> Fallback;
 
-        internal ComponentType FindSeriesByName(string bv)
+        internal ComponentType FindSeriesByName(string name)
         {
             NameFilter loc = new NameFilter();
-            loc.Name = bv;
+            loc.Name = name;
             return System.Linq.Enumerable.First(Series, loc.MatchesSeriesNameExact);
         }
 
-        internal ChartSettings CreatePrimary(EvaluationContext bv)
+        internal ChartSettings CreatePrimary(EvaluationContext context)
         {
-            if (!(bv.Source == Resources.Strings.Bmm()))
+            if (!(context.Source == Resources.Strings.Bmm()))
             {
-                return BuildPrimary(bv);
+                return BuildPrimary(context);
             }
-            return BuildCabin(bv);
+            return BuildCabin(context);
         }
 
-        internal ChartSettings CreateSecondary(EvaluationContext bv)
+        internal ChartSettings CreateSecondary(EvaluationContext context)
         {
-            if (!(bv.Source == Resources.Strings.Bmm()))
+            if (!(context.Source == Resources.Strings.Bmm()))
             {
-                return BuildSecondary(bv);
+                return BuildSecondary(context);
             }
-            return BuildChassis(bv);
+            return BuildChassis(context);
         }
 
-        internal ChartSettings CreateTertiary(EvaluationContext bv)
+        internal ChartSettings CreateTertiary(EvaluationContext context)
         {
-            if (!(bv.Source == Resources.Strings.Bmm()))
+            if (!(context.Source == Resources.Strings.Bmm()))
             {
-                return BuildTertiary(bv);
+                return BuildTertiary(context);
             }
-            return BuildGrille(bv);
+            return BuildGrille(context);
         }
 
-        internal double MeasureCurve(EvaluationContext bv)
+        internal double MeasureCurve(EvaluationContext context)
         {
-            return Curve.Transform(bv.Value);
+            return Curve.Transform(context.Value);
         }
 
-        internal double MeasureSize(EvaluationContext bv)
+        internal double MeasureSize(EvaluationContext context)
         {
-            if (!(bv.Source == Resources.Strings.Bmm()))
+            if (!(context.Source == Resources.Strings.Bmm()))
             {
-                return Sizer(bv);
+                return Sizer(context);
             }
             // For the Bmm source the size is linear, e.g. a value of 100 gives 390.
-            return 3.4 * bv.Value + 50.0;
+            return 3.4 * context.Value + 50.0;
         }
 
-        internal ChartSettings CreateFallback(EvaluationContext bv)
+        internal ChartSettings CreateFallback(EvaluationContext context)
         {
-            return BuildWithOverlay(bv, Fallback);
+            return BuildWithOverlay(context, Fallback);
         }
     }
 
@@ -955,9 +955,9 @@ internal static partial class ShapeBuilder2
     {
         public string Name;
 
-        internal bool MatchesSeriesNameExact(ComponentType bv)
+        internal bool MatchesSeriesNameExact(ComponentType type)
         {
-            return bv.Identifier == Name;
+            return type.Identifier == Name;
         }
     }
 
@@ -965,9 +965,9 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, double> Inner;
 
-        internal double ComputeInner(EvaluationContext bv)
+        internal double ComputeInner(EvaluationContext context)
         {
-            return Inner(ApplyVariant(bv));
+            return Inner(ApplyVariant(context));
         }
     }
 
@@ -1009,22 +1009,22 @@ internal static partial class ShapeBuilder2
 
         public double Lift;
 
-        internal double ParabolaAt(double bv)
+        internal double ParabolaAt(double value)
         {
-            return Max - (Slope * Math.Pow((bv - Pivot) / Math.Max(1.0, Limit - Pivot), 2.0));
+            return Max - (Slope * Math.Pow((value - Pivot) / Math.Max(1.0, Limit - Pivot), 2.0));
         }
 
-        internal double ProfileAt(double bv)
+        internal double ProfileAt(double value)
         {
-            if (bv < LowEdge)
+            if (value < LowEdge)
             {
                 // Mirrors ProfileModel.ProfileAt: a quarter circle of radius LowEdge ending at
-                // Base when bv reaches LowEdge.
-                return Base - LowEdge + Math.Sqrt(Math.Max(0.0, LowEdge * LowEdge - (LowEdge - bv) * (LowEdge - bv)));
+                // Base when value reaches LowEdge.
+                return Base - LowEdge + Math.Sqrt(Math.Max(0.0, LowEdge * LowEdge - (LowEdge - value) * (LowEdge - value)));
             }
-            if (bv > HighEdge)
+            if (value > HighEdge)
             {
-                return Limit + Math.Sqrt(Math.Max(0.0, Rise * Rise - (bv - HighEdge) * (bv - HighEdge)));
+                return Limit + Math.Sqrt(Math.Max(0.0, Rise * Rise - (value - HighEdge) * (value - HighEdge)));
             }
             double num = Base;
             var array = new (double, double)[2] { (DipLeft, DipLeftLevel), (DipRight, DipRightLevel) };
@@ -1033,37 +1033,37 @@ internal static partial class ShapeBuilder2
                 // For each dip the first argument goes from 0 at num2 - DipSpan to 1 at num2, and
                 // the second from 1 at num3 to 0 at num3 + DipSpan. Min takes the lower of the two
                 // edges.
-                num -= DipDepth * Math.Min(SmoothStep((bv - (num2 - DipSpan)) / DipSpan), SmoothStep((num3 + DipSpan - bv) / DipSpan));
+                num -= DipDepth * Math.Min(SmoothStep((value - (num2 - DipSpan)) / DipSpan), SmoothStep((num3 + DipSpan - value) / DipSpan));
             }
             // The bump ramps over 15% of Ramp, e.g. Ramp 200 gives 30. A Ramp of zero divides by
             // zero below.
             double num4 = 0.15 * Ramp;
             // The bump rises after DipLeftLevel + DipSpan and falls before DipRight - DipSpan, so
             // it sits between the two dips.
-            return num + Bump * Math.Min(SmoothStep((bv - DipLeftLevel - DipSpan) / num4), SmoothStep((DipRight - DipSpan - bv) / num4));
+            return num + Bump * Math.Min(SmoothStep((value - DipLeftLevel - DipSpan) / num4), SmoothStep((DipRight - DipSpan - value) / num4));
         }
 
-        internal double DriftAt(double bv)
+        internal double DriftAt(double value)
         {
             // Adds a linear fall of DipDepth from Pivot to Limit on top of the parabola, using the
             // same floored denominator as ParabolaAt.
-            return ParabolaAt(bv) - Drift - DipDepth * (bv - Pivot) / Math.Max(1.0, Limit - Pivot);
+            return ParabolaAt(value) - Drift - DipDepth * (value - Pivot) / Math.Max(1.0, Limit - Pivot);
         }
 
-        internal double ShapeFor(Vector3 bv, double bw)
+        internal double ShapeFor(Vector3 axis, double height)
         {
-            return ProfileAt(bw);
+            return ProfileAt(height);
         }
 
-        internal double ShapeAdjusted(Vector3 bv, double bw)
+        internal double ShapeAdjusted(Vector3 axis, double height)
         {
             // At and beyond LowEdge the adjusted shape is flat at Base - Lift; dips, bump and the
             // upper arc are not included.
-            if (!(bw < LowEdge))
+            if (!(height < LowEdge))
             {
                 return Base - Lift;
             }
-            return ProfileAt(bw) - Lift;
+            return ProfileAt(height) - Lift;
         }
     }
 
@@ -1073,15 +1073,15 @@ internal static partial class ShapeBuilder2
 
         public double AltTarget;
 
-        internal bool IsNearTarget(double bv)
+        internal bool IsNearTarget(double value)
         {
             // Absolute tolerance of 1e-6, so it does not scale with the size of the value.
-            return Math.Abs(bv - Target) < 1E-06;
+            return Math.Abs(value - Target) < 1E-06;
         }
 
-        internal bool IsNearAltTarget(double bv)
+        internal bool IsNearAltTarget(double value)
         {
-            return Math.Abs(bv - AltTarget) < 1E-06;
+            return Math.Abs(value - AltTarget) < 1E-06;
         }
     }
 
@@ -1089,9 +1089,9 @@ internal static partial class ShapeBuilder2
     {
         public string Name;
 
-        internal bool MatchesSeries(ComponentType bv)
+        internal bool MatchesSeries(ComponentType type)
         {
-            return bv.Identifier == Name;
+            return type.Identifier == Name;
         }
     }
 
@@ -1105,20 +1105,20 @@ internal static partial class ShapeBuilder2
 
         public Func<EvaluationContext, bool> HideWhen;
 
-        internal ChartSettings Create(EvaluationContext bv)
+        internal ChartSettings Create(EvaluationContext context)
         {
-            if (!HasOption(bv))
+            if (!HasOption(context))
             {
-                return BuildSedanMesh(bv);
+                return BuildSedanMesh(context);
             }
-            return WhenTrue(bv);
+            return WhenTrue(context);
         }
 
-        internal string[] Names(EvaluationContext bv)
+        internal string[] Names(EvaluationContext context)
         {
-            if (!HasOption(bv))
+            if (!HasOption(context))
             {
-                if (!(bv.Code == Resources.Strings.bjy()))
+                if (!(context.Code == Resources.Strings.bjy()))
                 {
                     return new string[2]
                     {
@@ -1128,31 +1128,31 @@ internal static partial class ShapeBuilder2
                 }
                 return new string[1] { Resources.Strings.baR() };
             }
-            return NamesWhenTrue(bv);
+            return NamesWhenTrue(context);
         }
 
-        internal bool ShouldShow(EvaluationContext bv)
+        internal bool ShouldShow(EvaluationContext context)
         {
             // An unset ShowWhen counts as true. Without the option, ShouldShow and ShouldHide
             // split on whether Code equals bjy, so exactly one of them holds.
-            if (ShowWhen?.Invoke(bv) ?? true)
+            if (ShowWhen?.Invoke(context) ?? true)
             {
-                if (!HasOption(bv))
+                if (!HasOption(context))
                 {
-                    return bv.Code != Resources.Strings.bjy();
+                    return context.Code != Resources.Strings.bjy();
                 }
                 return true;
             }
             return false;
         }
 
-        internal bool ShouldHide(EvaluationContext bv)
+        internal bool ShouldHide(EvaluationContext context)
         {
-            if (HideWhen?.Invoke(bv) ?? true)
+            if (HideWhen?.Invoke(context) ?? true)
             {
-                if (!HasOption(bv))
+                if (!HasOption(context))
                 {
-                    return bv.Code == Resources.Strings.bjy();
+                    return context.Code == Resources.Strings.bjy();
                 }
                 return true;
             }
@@ -1166,18 +1166,18 @@ internal static partial class ShapeBuilder2
 
         public Func<EvaluationContext, string[]> NameSource;
 
-        internal ChartSettings CreateWithNames(EvaluationContext bv)
+        internal ChartSettings CreateWithNames(EvaluationContext context)
         {
-            if (!HasOption(bv))
+            if (!HasOption(context))
             {
-                return BuildRoadsterMesh(bv);
+                return BuildRoadsterMesh(context);
             }
-            return Builder(bv);
+            return Builder(context);
         }
 
-        internal string[] NamesFor(EvaluationContext bv)
+        internal string[] NamesFor(EvaluationContext context)
         {
-            if (!HasOption(bv))
+            if (!HasOption(context))
             {
                 return new string[3]
                 {
@@ -1186,7 +1186,7 @@ internal static partial class ShapeBuilder2
                     Resources.Strings.bAr()
                 };
             }
-            return NameSource(bv);
+            return NameSource(context);
         }
     }
 
@@ -1194,13 +1194,13 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, ChartSettings> Builder;
 
-        internal ChartSettings CreateDefault(EvaluationContext bv)
+        internal ChartSettings CreateDefault(EvaluationContext context)
         {
-            if (!(bv.Source == Resources.Strings.Bmm()))
+            if (!(context.Source == Resources.Strings.Bmm()))
             {
-                return Builder(bv);
+                return Builder(context);
             }
-            return BuildWheelMesh(bv, false);
+            return BuildWheelMesh(context, false);
         }
     }
 
@@ -1212,18 +1212,18 @@ internal static partial class ShapeBuilder2
 
         public Func<EvaluationContext, double> Measure;
 
-        internal double ComputeCurve(EvaluationContext bv)
+        internal double ComputeCurve(EvaluationContext context)
         {
-            return Curve.Transform(bv.Value);
+            return Curve.Transform(context.Value);
         }
 
-        internal double ComputeValue(EvaluationContext bv)
+        internal double ComputeValue(EvaluationContext context)
         {
-            if (!(bv.Source == Resources.Strings.Bmm()))
+            if (!(context.Source == Resources.Strings.Bmm()))
             {
-                return Measure(bv);
+                return Measure(context);
             }
-            return Mapper(bv.Value);
+            return Mapper(context.Value);
         }
     }
 
@@ -1231,9 +1231,9 @@ internal static partial class ShapeBuilder2
     {
         public Func<double, double> Function;
 
-        internal double Evaluate(double bv)
+        internal double Evaluate(double value)
         {
-            return Function(bv);
+            return Function(value);
         }
     }
 
@@ -1241,9 +1241,9 @@ internal static partial class ShapeBuilder2
     {
         public EvaluationContext Bar;
 
-        internal bool IsAtBar(double bv)
+        internal bool IsAtBar(double value)
         {
-            return Math.Abs(bv - Bar.Value) < 1E-06;
+            return Math.Abs(value - Bar.Value) < 1E-06;
         }
     }
 
@@ -1251,9 +1251,9 @@ internal static partial class ShapeBuilder2
     {
         public string Name;
 
-        internal bool IsNamed(ComponentType bv)
+        internal bool IsNamed(ComponentType type)
         {
-            return bv.Identifier == Name;
+            return type.Identifier == Name;
         }
     }
 
@@ -1261,13 +1261,13 @@ internal static partial class ShapeBuilder2
     {
         public Func<EvaluationContext, double> Getter;
 
-        internal double SampleAt(double bv)
+        internal double SampleAt(double value)
         {
             Func<EvaluationContext, double> func = Getter;
             EvaluationContext val = new EvaluationContext();
             // Only Name and Value are set; every other field of the context keeps its default.
             val.Name = Resources.Strings.bCb();
-            val.Value = bv;
+            val.Value = value;
             return RoundToTenth(func(val));
         }
     }
@@ -1276,9 +1276,9 @@ internal static partial class ShapeBuilder2
     {
         public string Name;
 
-        internal bool IsSeriesNamed(ComponentType bv)
+        internal bool IsSeriesNamed(ComponentType type)
         {
-            return bv.Identifier == Name;
+            return type.Identifier == Name;
         }
     }
 
@@ -1286,9 +1286,9 @@ internal static partial class ShapeBuilder2
     {
         public string Name;
 
-        internal bool HasSeriesName(ComponentType bv)
+        internal bool HasSeriesName(ComponentType type)
         {
-            return bv.Identifier == Name;
+            return type.Identifier == Name;
         }
     }
 
@@ -1318,9 +1318,9 @@ internal static partial class ShapeBuilder2
     {
         public Func<double, double> Function;
 
-        internal double EvaluateBar(EvaluationContext bv)
+        internal double EvaluateBar(EvaluationContext context)
         {
-            return Function(bv.Value);
+            return Function(context.Value);
         }
     }
 
@@ -1328,9 +1328,9 @@ internal static partial class ShapeBuilder2
     {
         public string Kind;
 
-        internal bool IsKind(HexColor bv)
+        internal bool IsKind(HexColor color)
         {
-            return bv.Name == Kind;
+            return color.Name == Kind;
         }
     }
 
@@ -1352,15 +1352,15 @@ internal static partial class ShapeBuilder2
 
         public bool UseUpper;
 
-        internal double SelectValue(EvaluationContext bv)
+        internal double SelectValue(EvaluationContext context)
         {
             // A positive value of the BNp variable overrides the Primary formula. Zero, a negative
             // value or NaN fails the "> 0" test, so the value is evaluated from Primary instead.
-            if (!(bv.GetVariable(Resources.Strings.BNp()) > 0.0))
+            if (!(context.GetVariable(Resources.Strings.BNp()) > 0.0))
             {
-                return Primary.Evaluate(bv);
+                return Primary.Evaluate(context);
             }
-            return bv.GetVariable(Resources.Strings.BNp());
+            return context.GetVariable(Resources.Strings.BNp());
         }
     }
 }
