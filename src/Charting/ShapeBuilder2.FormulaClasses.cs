@@ -15,15 +15,15 @@ internal static partial class ShapeBuilder2
 		/// A strictly positive context variable overrides the formula. Zero, negative or NaN values
 		/// fall back to Base. A null Base gives 0 even when the variable is set.
 		/// </summary>
-		internal double BaseAmount(EvaluationContext bv)
+		internal double BaseAmount(EvaluationContext context)
 		{
 			if (Base != null)
 			{
-				if (!(bv.GetVariable(Resources.Strings.bCn()) > 0.0))
+				if (!(context.GetVariable(Resources.Strings.bCn()) > 0.0))
 				{
-					return Base.Evaluate(bv);
+					return Base.Evaluate(context);
 				}
-				return bv.GetVariable(Resources.Strings.bCn());
+				return context.GetVariable(Resources.Strings.bCn());
 			}
 			return 0.0;
 		}
@@ -32,42 +32,42 @@ internal static partial class ShapeBuilder2
 		/// Same override rule as BaseAmount: only a strictly positive variable replaces
 		/// DefaultValue.
 		/// </summary>
-		internal double FallbackRate(EvaluationContext bv)
+		internal double FallbackRate(EvaluationContext context)
 		{
-			if (!(bv.GetVariable(Resources.Strings.BTF()) > 0.0))
+			if (!(context.GetVariable(Resources.Strings.BTF()) > 0.0))
 			{
 				return DefaultValue;
 			}
-			return bv.GetVariable(Resources.Strings.BTF());
+			return context.GetVariable(Resources.Strings.BTF());
 		}
 
-		internal (double D, double Q, double v) SplitAmounts(EvaluationContext bv)
+		internal (double D, double Q, double v) SplitAmounts(EvaluationContext context)
 		{
-			if (!IsBridgeType(bv))
+			if (!IsBridgeType(context))
 			{
-				return LowerSelector(bv, FallbackRate(bv));
+				return LowerSelector(context, FallbackRate(context));
 			}
-			return ActiveSplit(bv, FallbackRate(bv));
+			return ActiveSplit(context, FallbackRate(context));
 		}
 
-		internal double NetExcess(EvaluationContext bv)
+		internal double NetExcess(EvaluationContext context)
 		{
 			if (Deduction != null)
 			{
 				// Clamped at zero, so a deduction larger than gross never yields a negative
 				// excess. A null Deduction gives 0.
-				return Math.Max(0.0, Gross(bv) - Deduction(bv));
+				return Math.Max(0.0, Gross(context) - Deduction(context));
 			}
 			return 0.0;
 		}
 
-		internal double TotalAmount(EvaluationContext bv)
+		internal double TotalAmount(EvaluationContext context)
 		{
 			// SplitAmounts is evaluated in full here, even though only v is used.
-			return this.BaseAmount(bv) + this.SplitAmounts(bv).v + this.NetExcess(bv);
+			return this.BaseAmount(context) + this.SplitAmounts(context).v + this.NetExcess(context);
 		}
 
-		internal double FixedRate(double bv)
+		internal double FixedRate(double value)
 		{
 			return DefaultValue;
 		}
@@ -84,15 +84,15 @@ internal static partial class ShapeBuilder2
 		/// is swapped for the total. For example, gross 100 with amount 40 gives 40, while amount
 		/// 60 gives 60 + total - 100.
 		/// </summary>
-		internal double Adjusted(EvaluationContext bv)
+		internal double Adjusted(EvaluationContext context)
 		{
-			double bw = Amount(bv);
-			double bx = Cashflow.Gross(bv);
-			if (!(bw > 0.5 * bx))
+			double amount = Amount(context);
+			double gross = Cashflow.Gross(context);
+			if (!(amount > 0.5 * gross))
 			{
-				return bw;
+				return amount;
 			}
-			return bw + Cashflow.TotalAmount(bv) - bx;
+			return amount + Cashflow.TotalAmount(context) - gross;
 		}
 	}
 
@@ -102,13 +102,13 @@ internal static partial class ShapeBuilder2
 
 		public Cashflow Cashflow;
 
-		internal double Compute(EvaluationContext bv)
+		internal double Compute(EvaluationContext context)
 		{
-			if (!IsBridgeType(bv))
+			if (!IsBridgeType(context))
 			{
-				return Fallback(bv);
+				return Fallback(context);
 			}
-			return Cashflow.SplitAmounts(bv).D + 2.0 * Cashflow.SelectValue(bv);
+			return Cashflow.SplitAmounts(context).D + 2.0 * Cashflow.SelectValue(context);
 		}
 	}
 
@@ -124,22 +124,22 @@ internal static partial class ShapeBuilder2
 		/// For non-bridge types, UseUpper picks Q or D here and the opposite one in DownPayoff. The
 		/// two payoffs therefore never take the same component.
 		/// </summary>
-		internal double UpPayoff(EvaluationContext bv)
+		internal double UpPayoff(EvaluationContext context)
 		{
-			if (!IsBridgeType(bv))
+			if (!IsBridgeType(context))
 			{
-				return (Cashflow.UseUpper ? Cashflow.SplitAmounts(bv).Q : Cashflow.SplitAmounts(bv).D) + 2.0 * Cashflow.SelectValue(bv);
+				return (Cashflow.UseUpper ? Cashflow.SplitAmounts(context).Q : Cashflow.SplitAmounts(context).D) + 2.0 * Cashflow.SelectValue(context);
 			}
-			return UpValue(bv);
+			return UpValue(context);
 		}
 
-		internal double DownPayoff(EvaluationContext bv)
+		internal double DownPayoff(EvaluationContext context)
 		{
-			if (!IsBridgeType(bv))
+			if (!IsBridgeType(context))
 			{
-				return (Cashflow.UseUpper ? Cashflow.SplitAmounts(bv).D : Cashflow.SplitAmounts(bv).Q) + 2.0 * Cashflow.SelectValue(bv);
+				return (Cashflow.UseUpper ? Cashflow.SplitAmounts(context).D : Cashflow.SplitAmounts(context).Q) + 2.0 * Cashflow.SelectValue(context);
 			}
-			return DownValue(bv);
+			return DownValue(context);
 		}
 	}
 
@@ -151,9 +151,9 @@ internal static partial class ShapeBuilder2
 		/// The comparison is ordinal and case-sensitive, as in the other identifier matchers except
 		/// NameEqualityMatcher.
 		/// </summary>
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Code;
+			return type.Identifier == Code;
 		}
 	}
 
@@ -161,20 +161,20 @@ internal static partial class ShapeBuilder2
 	{
 		public ColumnFormula Base;
 
-		internal double HedgeRate(EvaluationContext bv)
+		internal double HedgeRate(EvaluationContext context)
 		{
 			// Same override rule as Cashflow.BaseAmount; Base must be non-null when the variable
 			// is not positive.
-			if (!(bv.GetVariable(Resources.Strings.BNp()) > 0.0))
+			if (!(context.GetVariable(Resources.Strings.BNp()) > 0.0))
 			{
-				return Base.Evaluate(bv);
+				return Base.Evaluate(context);
 			}
-			return bv.GetVariable(Resources.Strings.BNp());
+			return context.GetVariable(Resources.Strings.BNp());
 		}
 
-		internal double HedgeAmount(EvaluationContext bv)
+		internal double HedgeAmount(EvaluationContext context)
 		{
-			return ComputeBounds(bv).Item1 + 2.0 * this.HedgeRate(bv);
+			return ComputeBounds(context).Item1 + 2.0 * this.HedgeRate(context);
 		}
 	}
 
@@ -186,16 +186,16 @@ internal static partial class ShapeBuilder2
 
 		public bool UseAlternate;
 
-		internal double Smooth(double bv)
+		internal double Smooth(double value)
 		{
-			return RoundToTenth(Slope * bv + Intercept);
+			return RoundToTenth(Slope * value + Intercept);
 		}
 
-		internal double Evaluate(EvaluationContext bv)
+		internal double Evaluate(EvaluationContext context)
 		{
 			// Weight is used only when UseAlternate is set and Weight is strictly positive;
 			// otherwise Value is used. Unlike Smooth, the result is not rounded.
-			return Slope * ((UseAlternate && bv.Weight > 0.0) ? bv.Weight : bv.Value) + Intercept;
+			return Slope * ((UseAlternate && context.Weight > 0.0) ? context.Weight : context.Value) + Intercept;
 		}
 	}
 
@@ -203,9 +203,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Key;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Key;
+			return type.Identifier == Key;
 		}
 	}
 
@@ -223,37 +223,37 @@ internal static partial class ShapeBuilder2
 
 		public string[] EmptyValues;
 
-		internal string[] Names(EvaluationContext bv)
+		internal string[] Names(EvaluationContext context)
 		{
-			if (!IsKnownInput(bv))
+			if (!IsKnownInput(context))
 			{
-				return Secondary(bv);
+				return Secondary(context);
 			}
-			return Primary(bv);
+			return Primary(context);
 		}
 
-		internal ChartSettings Row(EvaluationContext bv)
+		internal ChartSettings Row(EvaluationContext context)
 		{
-			if (!IsKnownInput(bv))
+			if (!IsKnownInput(context))
 			{
-				return SecondaryRow(bv);
+				return SecondaryRow(context);
 			}
-			return PrimaryRow(bv);
+			return PrimaryRow(context);
 		}
 
 		/// <summary>
 		/// Returns an empty array rather than null for known input or a missing Fallback, so
 		/// callers can enumerate the result directly.
 		/// </summary>
-		internal string[] FallbackNames(EvaluationContext bv)
+		internal string[] FallbackNames(EvaluationContext context)
 		{
-			if (!IsKnownInput(bv))
+			if (!IsKnownInput(context))
 			{
 				if (Fallback == null)
 				{
 					return new string[0];
 				}
-				return Fallback(bv);
+				return Fallback(context);
 			}
 			return new string[0];
 		}
@@ -263,10 +263,10 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<EvaluationContext, bool> Condition;
 
-		internal bool Allows(EvaluationContext bv)
+		internal bool Allows(EvaluationContext context)
 		{
 			// Short-circuits, so Condition is never invoked for known input.
-			return !IsKnownInput(bv) && Condition(bv);
+			return !IsKnownInput(context) && Condition(context);
 		}
 	}
 
@@ -276,12 +276,12 @@ internal static partial class ShapeBuilder2
 
 		public GroupClosure Lookup;
 
-		internal string[] Resolve(string bv)
+		internal string[] Resolve(string text)
 		{
-			if (!IsKnownName2(bv))
+			if (!IsKnownName2(text))
 			{
 				// Returns null when no Resolver is set.
-				return Resolver?.Invoke(bv);
+				return Resolver?.Invoke(text);
 			}
 			return Lookup.EmptyValues;
 		}
@@ -291,15 +291,15 @@ internal static partial class ShapeBuilder2
 	{
 		public double Threshold;
 
-		internal bool Accepts(string bv)
+		internal bool Accepts(string text)
 		{
 			// Only thresholds strictly above 65 plus a small margin take the second filter, so
 			// exactly 65 uses the first.
 			if (!(Threshold > 65.000000001))
 			{
-				return bv != Resources.Strings.bOL();
+				return text != Resources.Strings.bOL();
 			}
-			return bv != Resources.Strings.Bmf();
+			return text != Resources.Strings.Bmf();
 		}
 	}
 
@@ -307,11 +307,11 @@ internal static partial class ShapeBuilder2
 	{
 		public ComponentType Position;
 
-		internal bool Includes(string bv)
+		internal bool Includes(string text)
 		{
 			// Only the one name is conditional. It is kept only when Position's identifier is in
 			// FlangeSizes, and every other name passes.
-			return bv != Resources.Strings.Zq() || FlangeSizes.Contains(Position.Identifier);
+			return text != Resources.Strings.Zq() || FlangeSizes.Contains(Position.Identifier);
 		}
 	}
 
@@ -321,11 +321,11 @@ internal static partial class ShapeBuilder2
 
 		public Func<string, string[]> Resolver;
 
-		internal string[] Lookup(string bv)
+		internal string[] Lookup(string text)
 		{
-			if (!IsKnownName2(bv))
+			if (!IsKnownName2(text))
 			{
-				return Resolver?.Invoke(bv);
+				return Resolver?.Invoke(text);
 			}
 			return Values;
 		}
@@ -335,13 +335,13 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<EvaluationContext, ChartSettings> Primary;
 
-		internal ChartSettings Select(EvaluationContext bv)
+		internal ChartSettings Select(EvaluationContext context)
 		{
-			if (!IsSpecialForm(bv))
+			if (!IsSpecialForm(context))
 			{
-				return Primary(bv);
+				return Primary(context);
 			}
-			return BuildBaseBlock(bv);
+			return BuildBaseBlock(context);
 		}
 	}
 
@@ -353,14 +353,14 @@ internal static partial class ShapeBuilder2
 
 		public bool UseAlternate;
 
-		internal double Smooth(double bv)
+		internal double Smooth(double value)
 		{
-			return RoundToTenth(Slope * bv + Intercept);
+			return RoundToTenth(Slope * value + Intercept);
 		}
 
-		internal double Evaluate(EvaluationContext bv)
+		internal double Evaluate(EvaluationContext context)
 		{
-			return Slope * ((UseAlternate && bv.Weight > 0.0) ? bv.Weight : bv.Value) + Intercept;
+			return Slope * ((UseAlternate && context.Weight > 0.0) ? context.Weight : context.Value) + Intercept;
 		}
 	}
 
@@ -368,9 +368,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Label;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Label;
+			return type.Identifier == Label;
 		}
 	}
 
@@ -392,33 +392,33 @@ internal static partial class ShapeBuilder2
 
 		public Func<string, string[]> Resolver;
 
-		internal string[] Names(EvaluationContext bv)
+		internal string[] Names(EvaluationContext context)
 		{
-			if (!IsStandardShape(bv))
+			if (!IsStandardShape(context))
 			{
-				return Secondary(bv);
+				return Secondary(context);
 			}
-			return Primary(bv);
+			return Primary(context);
 		}
 
-		internal ChartSettings Row(EvaluationContext bv)
+		internal ChartSettings Row(EvaluationContext context)
 		{
-			if (!IsStandardShape(bv))
+			if (!IsStandardShape(context))
 			{
-				return SecondaryRow(bv);
+				return SecondaryRow(context);
 			}
-			return PrimaryRow(bv);
+			return PrimaryRow(context);
 		}
 
-		internal string[] FallbackNames(EvaluationContext bv)
+		internal string[] FallbackNames(EvaluationContext context)
 		{
-			if (!IsStandardShape(bv))
+			if (!IsStandardShape(context))
 			{
 				if (Fallback == null)
 				{
 					return new string[0];
 				}
-				return Fallback(bv);
+				return Fallback(context);
 			}
 			return new string[0];
 		}
@@ -428,13 +428,13 @@ internal static partial class ShapeBuilder2
 		/// A null array disables its key, so that key falls through to Resolver, which may itself
 		/// return null.
 		/// </summary>
-		internal string[] Lookup(string bv)
+		internal string[] Lookup(string text)
 		{
-			if (FirstValues == null || !string.Equals(bv, Resources.Strings.boU(), StringComparison.OrdinalIgnoreCase))
+			if (FirstValues == null || !string.Equals(text, Resources.Strings.boU(), StringComparison.OrdinalIgnoreCase))
 			{
-				if (SecondValues == null || !string.Equals(bv, Resources.Strings.bou(), StringComparison.OrdinalIgnoreCase))
+				if (SecondValues == null || !string.Equals(text, Resources.Strings.bou(), StringComparison.OrdinalIgnoreCase))
 				{
-					return Resolver?.Invoke(bv);
+					return Resolver?.Invoke(text);
 				}
 				return SecondValues;
 			}
@@ -446,9 +446,9 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<EvaluationContext, bool> Condition;
 
-		internal bool Allows(EvaluationContext bv)
+		internal bool Allows(EvaluationContext context)
 		{
-			return !IsStandardShape(bv) && Condition(bv);
+			return !IsStandardShape(context) && Condition(context);
 		}
 	}
 
@@ -456,9 +456,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Tag;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Tag;
+			return type.Identifier == Tag;
 		}
 	}
 
@@ -476,42 +476,42 @@ internal static partial class ShapeBuilder2
 
 		public Func<string, string[]> Resolver;
 
-		internal string[] Names(EvaluationContext bv)
+		internal string[] Names(EvaluationContext context)
 		{
-			if (!IsListedPart(bv))
+			if (!IsListedPart(context))
 			{
-				return SecondaryNames(bv);
+				return SecondaryNames(context);
 			}
-			return PrimaryNames(bv);
+			return PrimaryNames(context);
 		}
 
-		internal ChartSettings Row(EvaluationContext bv)
+		internal ChartSettings Row(EvaluationContext context)
 		{
-			if (!IsListedPart(bv))
+			if (!IsListedPart(context))
 			{
-				return SecondaryRow(bv);
+				return SecondaryRow(context);
 			}
-			return PrimaryRow(bv);
+			return PrimaryRow(context);
 		}
 
-		internal string[] FallbackNames(EvaluationContext bv)
+		internal string[] FallbackNames(EvaluationContext context)
 		{
-			if (!IsListedPart(bv))
+			if (!IsListedPart(context))
 			{
 				if (Fallback == null)
 				{
 					return new string[0];
 				}
-				return Fallback(bv);
+				return Fallback(context);
 			}
 			return new string[0];
 		}
 
-		internal string[] Lookup(string bv)
+		internal string[] Lookup(string text)
 		{
-			if (!string.Equals(bv, Resources.Strings.bQq(), StringComparison.OrdinalIgnoreCase))
+			if (!string.Equals(text, Resources.Strings.bQq(), StringComparison.OrdinalIgnoreCase))
 			{
-				return Resolver?.Invoke(bv);
+				return Resolver?.Invoke(text);
 			}
 			return DefaultValues;
 		}
@@ -521,9 +521,9 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<EvaluationContext, bool> Condition;
 
-		internal bool Allows(EvaluationContext bv)
+		internal bool Allows(EvaluationContext context)
 		{
-			return !IsListedPart(bv) && Condition(bv);
+			return !IsListedPart(context) && Condition(context);
 		}
 	}
 
@@ -535,26 +535,26 @@ internal static partial class ShapeBuilder2
 
 		public Func<EvaluationContext, ChartSettings> SecondaryProvider;
 
-		internal ComponentType FindItem(string bv)
+		internal ComponentType FindItem(string text)
 		{
 			var matcher = new PathMatcher();
-			matcher.Path = bv;
+			matcher.Path = text;
 			// First throws InvalidOperationException when no item's identifier equals the path
 			// exactly.
 			return Items.First(matcher.Matches);
 		}
 
-		internal ChartSettings Primary(EvaluationContext bv)
+		internal ChartSettings Primary(EvaluationContext context)
 		{
-			return AddCoreElements(PrimaryProvider(bv), bv, false);
+			return AddCoreElements(PrimaryProvider(context), context, false);
 		}
 
 		/// <summary>
 		/// Identical to Primary except for the flag passed to AddCoreElements.
 		/// </summary>
-		internal ChartSettings Secondary(EvaluationContext bv)
+		internal ChartSettings Secondary(EvaluationContext context)
 		{
-			return AddCoreElements(SecondaryProvider(bv), bv, true);
+			return AddCoreElements(SecondaryProvider(context), context, true);
 		}
 	}
 
@@ -562,9 +562,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Path;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Path;
+			return type.Identifier == Path;
 		}
 	}
 
@@ -572,9 +572,9 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<SectorConfig, bool> Predicate;
 
-		internal bool Accepts(SectorConfig bv)
+		internal bool Accepts(SectorConfig sector)
 		{
-			return Predicate(bv);
+			return Predicate(sector);
 		}
 	}
 
@@ -582,9 +582,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Chain;
 
-		internal bool Matches(SectorConfig bv)
+		internal bool Matches(SectorConfig sector)
 		{
-			return bv.Key == Chain;
+			return sector.Key == Chain;
 		}
 	}
 
@@ -592,9 +592,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Id;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Id;
+			return type.Identifier == Id;
 		}
 	}
 
@@ -602,9 +602,9 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<EvaluationContext, ChartSettings> Source;
 
-		internal ChartSettings Convert(EvaluationContext bv)
+		internal ChartSettings Convert(EvaluationContext context)
 		{
-			return AddAccents(Source(bv), bv);
+			return AddAccents(Source(context), context);
 		}
 	}
 
@@ -612,14 +612,14 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<EvaluationContext, ChartSettings> Fallback;
 
-		internal ChartSettings Select(EvaluationContext bv)
+		internal ChartSettings Select(EvaluationContext context)
 		{
 			// Fallback is consulted only for the one matching code.
-			if (!(bv.Code == Resources.Strings.Tv()))
+			if (!(context.Code == Resources.Strings.Tv()))
 			{
-				return BuildSide2(bv);
+				return BuildSide2(context);
 			}
-			return Fallback(bv);
+			return Fallback(context);
 		}
 	}
 
@@ -659,24 +659,24 @@ internal static partial class ShapeBuilder2
 
 		public double TailOffset;
 
-		internal double Dome(double bv)
+		internal double Dome(double value)
 		{
 			// The normalised distance is clamped to [-1, 1], so beyond Center ± Width the value
 			// stays at Ceiling - Depth. For example, Ceiling 10, Depth 4, Center 0, Width 5 gives
 			// 9 at 2.5 and 6 at 20.
-			return Ceiling - Depth * Math.Pow(Math.Max(-1.0, Math.Min(1.0, (bv - Center) / Width)), 2.0);
+			return Ceiling - Depth * Math.Pow(Math.Max(-1.0, Math.Min(1.0, (value - Center) / Width)), 2.0);
 		}
 
-		internal double Parabola(double bv)
+		internal double Parabola(double value)
 		{
 			// The span is floored at 1, so an Extent at or below Origin cannot divide by zero or
 			// flip the sign.
-			return Peak - Curvature * Math.Pow((bv - Origin) / Math.Max(1.0, Extent - Origin), 2.0);
+			return Peak - Curvature * Math.Pow((value - Origin) / Math.Max(1.0, Extent - Origin), 2.0);
 		}
 
-		internal double Linear(double bv)
+		internal double Linear(double value)
 		{
-			return RoundToTenth(Start + bv * Step2);
+			return RoundToTenth(Start + value * Step2);
 		}
 
 		/// <summary>
@@ -684,65 +684,65 @@ internal static partial class ShapeBuilder2
 		/// square-root argument at zero or above, so inputs far outside the arc give a flat value
 		/// rather than NaN.
 		/// </summary>
-		internal double Sweep(double bv)
+		internal double Sweep(double value)
 		{
-			if (bv < Start)
+			if (value < Start)
 			{
-				return Ceiling - Depth - Start + Math.Sqrt(Math.Max(0.0, Start * Start - (Start - bv) * (Start - bv)));
+				return Ceiling - Depth - Start + Math.Sqrt(Math.Max(0.0, Start * Start - (Start - value) * (Start - value)));
 			}
-			if (bv > End)
+			if (value > End)
 			{
-				return Extent + Math.Sqrt(Math.Max(0.0, Reach * Reach - (bv - End) * (bv - End)));
+				return Extent + Math.Sqrt(Math.Max(0.0, Reach * Reach - (value - End) * (value - End)));
 			}
-			double num = Dome(bv);
+			double num = Dome(value);
 			// Each offset adds a bulge whose argument runs from 0 at offset - BumpWidth/2 to 1 at
 			// offset + BumpWidth/2. With no offsets the result is the plain dome.
 			foreach (double offset in this.Offsets)
 			{
-				num += Bump * SineBulge((bv - (offset - BumpWidth / 2.0)) / BumpWidth);
+				num += Bump * SineBulge((value - (offset - BumpWidth / 2.0)) / BumpWidth);
 			}
 			return num;
 		}
 
-		internal double Step(int bv)
+		internal double Step(int index)
 		{
 			// Step2 is spread over 16 steps. Start 0 and Step2 8 give 0.5 at step 1 and 8 at step
 			// 16.
-			return Start + Step2 * (double)bv / 16.0;
+			return Start + Step2 * (double)index / 16.0;
 		}
 
 		/// <summary>
-		/// Returns true when bv lies more than BumpWidth/2 + 2 from every offset. It also returns
+		/// Returns true when value lies more than BumpWidth/2 + 2 from every offset. It also returns
 		/// true when Offsets is empty.
 		/// </summary>
-		internal bool AllWithin(double bv)
+		internal bool AllWithin(double value)
 		{
 			var band = new WithinBand();
 			band.Curve = this;
-			band.Value = bv;
+			band.Value = value;
 			return Offsets.All(band.Outside);
 		}
 
-		internal double Level(Vector3 bv, double bw)
+		internal double Level(Vector3 axis, double height)
 		{
-			return Sweep(bw);
+			return Sweep(height);
 		}
 
 		/// <summary>
 		/// Below Start the arc is lowered by Tail; elsewhere it is lowered by TailOffset. The
 		/// middle band uses the dome without the bulges.
 		/// </summary>
-		internal double Spread(Vector3 bv, double bw)
+		internal double Spread(Vector3 axis, double height)
 		{
-			if (!(bw < Start))
+			if (!(height < Start))
 			{
-				if (!(bw > End))
+				if (!(height > End))
 				{
-					return Dome(bw) - TailOffset;
+					return Dome(height) - TailOffset;
 				}
-				return Sweep(bw) - TailOffset;
+				return Sweep(height) - TailOffset;
 			}
-			return Sweep(bw) - Tail;
+			return Sweep(height) - Tail;
 		}
 	}
 
@@ -752,9 +752,9 @@ internal static partial class ShapeBuilder2
 
 		public Curve2 Curve;
 
-		internal bool Outside(double bv)
+		internal bool Outside(double value)
 		{
-			return Math.Abs(Value - bv) > Curve.BumpWidth / 2.0 + 2.0;
+			return Math.Abs(Value - value) > Curve.BumpWidth / 2.0 + 2.0;
 		}
 	}
 
@@ -764,12 +764,12 @@ internal static partial class ShapeBuilder2
 
 		public string[] Values;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Label;
+			return type.Identifier == Label;
 		}
 
-		internal string[] Select(EvaluationContext bv)
+		internal string[] Select(EvaluationContext context)
 		{
 			return Values;
 		}
@@ -781,9 +781,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -793,9 +793,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -805,9 +805,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -817,9 +817,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -829,9 +829,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -841,9 +841,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -853,12 +853,12 @@ internal static partial class ShapeBuilder2
 
 		public string[] Values;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Name;
+			return type.Identifier == Name;
 		}
 
-		internal string[] Select(EvaluationContext bv)
+		internal string[] Select(EvaluationContext context)
 		{
 			return Values;
 		}
@@ -870,9 +870,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -882,9 +882,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -894,9 +894,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -906,9 +906,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -918,9 +918,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -930,9 +930,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -942,9 +942,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -954,9 +954,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -966,9 +966,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -978,9 +978,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -992,11 +992,11 @@ internal static partial class ShapeBuilder2
 		/// A name equal to either flag string is accepted only when the context carries that flag.
 		/// All other names pass.
 		/// </summary>
-		internal bool Accepts(string bv)
+		internal bool Accepts(string text)
 		{
-			if (!(bv == Resources.Strings.BqE()) || HasFlag(Market, Resources.Strings.BqE()))
+			if (!(text == Resources.Strings.BqE()) || HasFlag(Market, Resources.Strings.BqE()))
 			{
-				if (bv == Resources.Strings.BqH())
+				if (text == Resources.Strings.BqH())
 				{
 					return HasFlag(Market, Resources.Strings.BqH());
 				}
@@ -1010,9 +1010,9 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<EvaluationContext, ChartSettings> Source;
 
-		internal ChartSettings Round(EvaluationContext bv)
+		internal ChartSettings Round(EvaluationContext context)
 		{
-			return EnsureDefaultEntry(Source(bv));
+			return EnsureDefaultEntry(Source(context));
 		}
 	}
 
@@ -1020,9 +1020,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Symbol;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Symbol;
+			return type.Identifier == Symbol;
 		}
 	}
 
@@ -1046,50 +1046,50 @@ internal static partial class ShapeBuilder2
 
 		public Quantity Base;
 
-		internal Quantity Price(double bv, double bw)
+		internal Quantity Price(double factor, double offset)
 		{
 			if (!UseAlternate)
 			{
-				return ScaledOffset(Market, bv, bw);
+				return ScaledOffset(Market, factor, offset);
 			}
-			return ScaledOffsetFromHeight(Market, bv, bw);
+			return ScaledOffsetFromHeight(Market, factor, offset);
 		}
 
 		/// <summary>
 		/// Modifies the given config in place when TagName is set, and returns the same instance
 		/// either way.
 		/// </summary>
-		internal SectorConfig Tag(SectorConfig bv)
+		internal SectorConfig Tag(SectorConfig sector)
 		{
 			if (TagName != null)
 			{
-				TagShape(bv, TagName);
+				TagShape(sector, TagName);
 			}
-			return bv;
+			return sector;
 		}
 
-		internal SectorConfig PriceWithShift(string bv, string bw, string bx, Quantity by, Quantity bz, Quantity ca, double cb, double cc)
+		internal SectorConfig PriceWithShift(string key, string heading, string kind, Quantity start, Quantity end, Quantity size, double lowerShift, double middleShift)
 		{
 			// Removes from the combined vector its component along Spread, leaving it
 			// perpendicular to Spread. The removal is exact only when Spread has unit length.
-			Vector3 other = Upper + this.Lower * cb + this.Middle * cc;
+			Vector3 other = Upper + this.Lower * lowerShift + this.Middle * middleShift;
 			Vector3 other2 = other - this.Spread * other.Dot(this.Spread);
-			return Tag(AddSegmentedPart(Source, bv, bw, bx, this.Spread, other2, Base + by, Base + bz, ca));
+			return Tag(AddSegmentedPart(Source, key, heading, kind, this.Spread, other2, Base + start, Base + end, size));
 		}
 
-		internal SectorConfig PriceWithCurve(string bv, string bw, string bx, Quantity by, Quantity bz, Quantity ca, Quantity cb)
+		internal SectorConfig PriceWithCurve(string name, string label, string colorKey, Quantity start, Quantity end, Quantity width, Quantity depth)
 		{
 			// When Spread is within about 8 degrees of the Z axis, the Base offsets are used
-			// directly. Otherwise the size spans cb centred on Upper.Z and the offsets go into the
+			// directly. Otherwise the size spans depth centred on Upper.Z and the offsets go into the
 			// last argument.
 			if (Math.Abs(Spread.Z) > 0.99)
 			{
-				return Tag(AddSizedPart(Source, bv, bw, bx, Base + by, Base + bz, ca, cb, Upper.X, Upper.Y));
+				return Tag(AddSizedPart(Source, name, label, colorKey, Base + start, Base + end, width, depth, Upper.X, Upper.Y));
 			}
-			// The negated midpoint of the two offsets, rounded. For example, Base 100, by 10 and
-			// bz 30 give -(100 + 20) = -120.
-			double bu = RoundToTenth(-(Base.Value + 0.5 * (by.Value + bz.Value)));
-			return Tag(AddSizedPart(Source, bv, bw, bx, Quantity.FromNumber(Upper.Z) - cb * 0.5, Quantity.FromNumber(Upper.Z) + cb * 0.5, ca, bz - by, Upper.X, bu));
+			// The negated midpoint of the two offsets, rounded. For example, Base 100, start 10 and
+			// end 30 give -(100 + 20) = -120.
+			double midpoint = RoundToTenth(-(Base.Value + 0.5 * (start.Value + end.Value)));
+			return Tag(AddSizedPart(Source, name, label, colorKey, Quantity.FromNumber(Upper.Z) - depth * 0.5, Quantity.FromNumber(Upper.Z) + depth * 0.5, width, end - start, Upper.X, midpoint));
 		}
 	}
 
@@ -1099,13 +1099,13 @@ internal static partial class ShapeBuilder2
 
 		public EvaluationContext Market;
 
-		internal Quantity Price(double bv, double bw)
+		internal Quantity Price(double factor, double offset)
 		{
 			if (!UseAlternate)
 			{
-				return ScaledOffset(Market, bv, bw);
+				return ScaledOffset(Market, factor, offset);
 			}
-			return ScaledOffsetFromHeight(Market, bv, bw);
+			return ScaledOffsetFromHeight(Market, factor, offset);
 		}
 	}
 
@@ -1115,13 +1115,13 @@ internal static partial class ShapeBuilder2
 
 		public EvaluationContext Market;
 
-		internal Quantity Price(double bv, double bw)
+		internal Quantity Price(double factor, double offset)
 		{
 			if (!UseAlternate)
 			{
-				return ScaledOffset(Market, bv, bw);
+				return ScaledOffset(Market, factor, offset);
 			}
-			return ScaledOffsetFromHeight(Market, bv, bw);
+			return ScaledOffsetFromHeight(Market, factor, offset);
 		}
 	}
 
@@ -1129,9 +1129,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Title;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Title;
+			return type.Identifier == Title;
 		}
 	}
 
@@ -1139,9 +1139,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Group;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Group;
+			return type.Identifier == Group;
 		}
 	}
 
@@ -1149,9 +1149,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Region;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Region;
+			return type.Identifier == Region;
 		}
 	}
 
@@ -1159,9 +1159,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Sector;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Sector;
+			return type.Identifier == Sector;
 		}
 	}
 
@@ -1169,9 +1169,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Class;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Class;
+			return type.Identifier == Class;
 		}
 	}
 
@@ -1179,9 +1179,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Type;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Type;
+			return type.Identifier == Type;
 		}
 	}
 
@@ -1191,15 +1191,15 @@ internal static partial class ShapeBuilder2
 
 		public Func<double, double> Transform;
 
-		internal double Evaluate(EvaluationContext bv)
+		internal double Evaluate(EvaluationContext context)
 		{
 			// Only the matching code uses the column formula's transform; every other code uses
 			// the local Transform.
-			if (!(bv.Code == Resources.Strings.Bnt()))
+			if (!(context.Code == Resources.Strings.Bnt()))
 			{
-				return Transform(bv.Value);
+				return Transform(context.Value);
 			}
-			return Source.Transform(bv.Value);
+			return Source.Transform(context.Value);
 		}
 	}
 
@@ -1207,9 +1207,9 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<double, double> Transform;
 
-		internal double Round(double bv)
+		internal double Round(double value)
 		{
-			return RoundToTenth(Transform(bv));
+			return RoundToTenth(Transform(value));
 		}
 	}
 
@@ -1219,9 +1219,9 @@ internal static partial class ShapeBuilder2
 
 		public double Intercept;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return Slope * bv + Intercept;
+			return Slope * value + Intercept;
 		}
 	}
 
@@ -1229,10 +1229,10 @@ internal static partial class ShapeBuilder2
 	{
 		public string Name;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
 			// Unlike the other identifier matchers, this one ignores case.
-			return string.Equals(bv.Identifier, Name, StringComparison.OrdinalIgnoreCase);
+			return string.Equals(type.Identifier, Name, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 
@@ -1240,14 +1240,14 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<double, double> Transform;
 
-		internal double Low(double bv)
+		internal double Low(double value)
 		{
-			return 0.6 * Transform(bv);
+			return 0.6 * Transform(value);
 		}
 
-		internal double High(double bv)
+		internal double High(double value)
 		{
-			return 0.9 * Transform(bv);
+			return 0.9 * Transform(value);
 		}
 	}
 
@@ -1255,11 +1255,11 @@ internal static partial class ShapeBuilder2
 	{
 		public Sheet Target;
 
-		internal bool Matches(Sheet bv)
+		internal bool Matches(Sheet sheet)
 		{
 			// Thicknesses within 1e-6 count as equal, which absorbs floating-point noise from unit
 			// conversion.
-			return Math.Abs(bv.Thickness - Target.Thickness) < 1E-06;
+			return Math.Abs(sheet.Thickness - Target.Thickness) < 1E-06;
 		}
 	}
 
@@ -1277,43 +1277,43 @@ internal static partial class ShapeBuilder2
 
 		public Func<string, bool> NameFilter;
 
-		internal bool IsTagged(ColumnFormula bv)
+		internal bool IsTagged(ColumnFormula formula)
 		{
 			string value;
 			// A missing message id counts as untagged instead of throwing.
-			return Market.Messages.TryGetValue(bv.Id, out value) && value == Resources.Strings.Bqo();
+			return Market.Messages.TryGetValue(formula.Id, out value) && value == Resources.Strings.Bqo();
 		}
 
-		internal bool IsExcluded(ColumnFormula bv)
+		internal bool IsExcluded(ColumnFormula formula)
 		{
-			return Exclusions.Contains(bv.Id);
+			return Exclusions.Contains(formula.Id);
 		}
 
-		internal bool PassesFilter(string bv)
+		internal bool PassesFilter(string text)
 		{
-			return ContainsName(Filter, bv);
+			return ContainsName(Filter, text);
 		}
 
-		internal bool IsIncluded(ColumnFormula bv)
+		internal bool IsIncluded(ColumnFormula formula)
 		{
-			return !Exclusions.Contains(bv.Id);
+			return !Exclusions.Contains(formula.Id);
 		}
 
-		internal string Describe(ColumnFormula bv)
+		internal string Describe(ColumnFormula formula)
 		{
 			// Invariant culture keeps the decimal separator independent of the user's locale. A
 			// null Unit is replaced by a fixed string.
-			return bv.RenderTemplate + Resources.Strings.jo() + (Market.GetVariable(bv.Id)).ToString(Resources.Strings.KP(), InvariantCulture) + Resources.Strings.es() + (bv.Unit ?? Resources.Strings.ly());
+			return formula.RenderTemplate + Resources.Strings.jo() + (Market.GetVariable(formula.Id)).ToString(Resources.Strings.KP(), InvariantCulture) + Resources.Strings.es() + (formula.Unit ?? Resources.Strings.ly());
 		}
 
-		internal bool HasKey(KeyValuePair<string, double> bv)
+		internal bool HasKey(KeyValuePair<string, double> entry)
 		{
-			return Keys.Contains(bv.Key);
+			return Keys.Contains(entry.Key);
 		}
 
-		internal bool HasKey(KeyValuePair<string, string> bv)
+		internal bool HasKey(KeyValuePair<string, string> entry)
 		{
-			return Keys.Contains(bv.Key);
+			return Keys.Contains(entry.Key);
 		}
 	}
 
@@ -1321,10 +1321,10 @@ internal static partial class ShapeBuilder2
 	{
 		public UnitCatalog Issuer;
 
-		internal bool Matches(UnitCatalog bv)
+		internal bool Matches(UnitCatalog unit)
 		{
 			// Prefixes are compared ignoring case.
-			return string.Equals(bv.Prefix, Issuer.Prefix, StringComparison.OrdinalIgnoreCase);
+			return string.Equals(unit.Prefix, Issuer.Prefix, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 
@@ -1347,14 +1347,14 @@ internal static partial class ShapeBuilder2
 	{
 		public double Radius;
 
-		internal double[] Points(int bv)
+		internal double[] Points(int index)
 		{
-			// The angles are 60° × bv + 30°, so bv 0 to 5 gives six points and bv 6 repeats bv 0.
-			// With Radius 2, bv 0 gives (1.732, 1). Values are rounded to three decimals.
+			// The angles are 60° × index + 30°, so index 0 to 5 gives six points and index 6 repeats index 0.
+			// With Radius 2, index 0 gives (1.732, 1). Values are rounded to three decimals.
 			return new double[2]
 			{
-				Math.Round(Radius * Math.Cos(1.0471975511965976 * (double)bv + 0.5235987755982988), 3),
-				Math.Round(Radius * Math.Sin(1.0471975511965976 * (double)bv + 0.5235987755982988), 3)
+				Math.Round(Radius * Math.Cos(1.0471975511965976 * (double)index + 0.5235987755982988), 3),
+				Math.Round(Radius * Math.Sin(1.0471975511965976 * (double)index + 0.5235987755982988), 3)
 			};
 		}
 	}
@@ -1363,9 +1363,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Code;
 
-		internal bool Matches(DisplayOptions bv)
+		internal bool Matches(DisplayOptions options)
 		{
-			return bv.Title == Code;
+			return options.Title == Code;
 		}
 	}
 
@@ -1373,16 +1373,16 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<double, double> Transform;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return RoundToTenth(Transform(bv));
+			return RoundToTenth(Transform(value));
 		}
 
-		internal double Evaluate(EvaluationContext bv)
+		internal double Evaluate(EvaluationContext context)
 		{
 			// Weight is used whenever it is positive, with no flag involved, unlike
 			// Linear.Evaluate.
-			return Transform((bv.Weight > 0.0) ? bv.Weight : bv.Value);
+			return Transform((context.Weight > 0.0) ? context.Weight : context.Value);
 		}
 	}
 
@@ -1390,14 +1390,14 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<double, double> Transform;
 
-		internal double Low(double bv)
+		internal double Low(double value)
 		{
-			return 2.2 * Transform(bv);
+			return 2.2 * Transform(value);
 		}
 
-		internal double High(double bv)
+		internal double High(double value)
 		{
-			return 2.6 * Transform(bv);
+			return 2.6 * Transform(value);
 		}
 	}
 
@@ -1405,9 +1405,9 @@ internal static partial class ShapeBuilder2
 	{
 		public EvaluationContext Market;
 
-		internal bool Matches(LabelSource bv)
+		internal bool Matches(LabelSource source)
 		{
-			return bv.Name == Market.Code;
+			return source.Name == Market.Code;
 		}
 	}
 
@@ -1415,9 +1415,9 @@ internal static partial class ShapeBuilder2
 	{
 		public Func<double, double> Transform;
 
-		internal double Round(double bv)
+		internal double Round(double value)
 		{
-			return RoundToTenth(Transform(bv));
+			return RoundToTenth(Transform(value));
 		}
 	}
 
@@ -1431,12 +1431,12 @@ internal static partial class ShapeBuilder2
 
 		public Match LastMatch;
 
-		internal bool Contains2(string bv)
+		internal bool Contains2(string text)
 		{
 			// Accepts either of two delimited forms of the encoded name.
-			if (!Text.Contains(Resources.Strings.es() + Codec.normalizarPadraoNomenclatura(bv).Replace(Resources.Strings.S(), Resources.Strings.es()) + Resources.Strings.es()))
+			if (!Text.Contains(Resources.Strings.es() + Codec.normalizarPadraoNomenclatura(text).Replace(Resources.Strings.S(), Resources.Strings.es()) + Resources.Strings.es()))
 			{
-				return Text.Contains(Resources.Strings.es() + Codec.normalizarPadraoNomenclatura(bv).Replace(Resources.Strings.S(), Resources.Strings.es()) + Resources.Strings.cOd());
+				return Text.Contains(Resources.Strings.es() + Codec.normalizarPadraoNomenclatura(text).Replace(Resources.Strings.S(), Resources.Strings.es()) + Resources.Strings.cOd());
 			}
 			return true;
 		}
@@ -1463,9 +1463,9 @@ internal static partial class ShapeBuilder2
 	{
 		public string Name;
 
-		internal bool Matches(ComponentType bv)
+		internal bool Matches(ComponentType type)
 		{
-			return bv.Identifier == Name;
+			return type.Identifier == Name;
 		}
 	}
 
@@ -1479,34 +1479,34 @@ internal static partial class ShapeBuilder2
 
 		public Func<EvaluationContext, double> AlternateValue;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return RoundToTenth(Primary(bv));
+			return RoundToTenth(Primary(value));
 		}
 
-		internal double Evaluate(EvaluationContext bv)
+		internal double Evaluate(EvaluationContext context)
 		{
-			if (!IsSpecialKind(bv))
+			if (!IsSpecialKind(context))
 			{
-				return Primary(bv.Value);
+				return Primary(context.Value);
 			}
-			return Alternate(bv.Value);
+			return Alternate(context.Value);
 		}
 
-		internal double PrimaryAt(double bv)
+		internal double PrimaryAt(double value)
 		{
 			// The new context sets only Value, and every other field keeps its default.
 			return PrimaryValue(new EvaluationContext
 			{
-				Value = bv
+				Value = value
 			});
 		}
 
-		internal double AlternateAt(double bv)
+		internal double AlternateAt(double value)
 		{
 			return AlternateValue(new EvaluationContext
 			{
-				Value = bv
+				Value = value
 			});
 		}
 	}
@@ -1521,16 +1521,16 @@ internal static partial class ShapeBuilder2
 
 		public bool UseAlternate;
 
-		internal double Apply(double bv)
+		internal double Apply(double value)
 		{
-			return RoundToTenth(Slope * bv + Intercept);
+			return RoundToTenth(Slope * value + Intercept);
 		}
 
-		internal double Evaluate(EvaluationContext bv)
+		internal double Evaluate(EvaluationContext context)
 		{
 			// The label and flag are passed through, so the result may differ from Apply for the
 			// same slope and intercept.
-			return ComputeScaledValue(bv, Label, Slope, Intercept, UseAlternate);
+			return ComputeScaledValue(context, Label, Slope, Intercept, UseAlternate);
 		}
 	}
 }
