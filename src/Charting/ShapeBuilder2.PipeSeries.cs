@@ -150,7 +150,7 @@ namespace Charting {
       cashflow.Gross = ResolveCurve(type.FindById(Resources.Strings.BNP()));
       cashflow.Deduction = deductedColumn == null ? null : ResolveCurve(type.FindById(deductedColumn));
       // The matches are collected into a list before the loop changes their evaluators.
-      foreach (var column in type.Items.Where(CachedDelegates.Instance.ComponentIsKindA).ToList()) {
+      foreach (var column in type.Items.Where(CachedDelegates.Instance.FormulaIsKindA).ToList()) {
         var adjustment = new Adjustment {
           Cashflow = cashflow,
           Amount = ResolveCurve(column)
@@ -338,7 +338,7 @@ namespace Charting {
     }
     private static ChartSettings BuildReport(EvaluationContext bv) {
       ChartSettings bw = BuildBranchModel(bv, false);
-      bw.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindD);
+      bw.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindD);
       Quantity bx = ReadValue(bv, Resources.Strings.BNP());
       Quantity by = ReadValue(bv, Resources.Strings.bAw());
       double bz = bv.Value;

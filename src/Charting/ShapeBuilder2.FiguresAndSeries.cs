@@ -260,7 +260,7 @@ namespace Charting
             }
             // This is called once per use, so each group gets its own enumeration of the combined
             // set.
-            Func<IEnumerable<ColumnFormula>> combinedSeries = CachedDelegates.Instance.GetCombinedComponentsB;
+            Func<IEnumerable<ColumnFormula>> combinedSeries = CachedDelegates.Instance.GetCombinedSeries;
 
             AttachSeries(FindEntryByName(Resources.Strings.bDR(), ref groups),
                 CreateSeriesSet(Resources.Strings.q(), false).Concat(new ColumnFormula[] { CreateSeries(Resources.Strings.bnq(), Resources.Strings.bnR(), 0.6, 5d, Resources.Strings.q(), false) }),
@@ -314,7 +314,7 @@ namespace Charting
                     CreateSeriesSet(Resources.Strings.q(), false)[0],
                     CreateSeries(Resources.Strings.bnU(), Resources.Strings.bnW(), 0.45, 9d, Resources.Strings.q(), false),
                     CreateSeries(Resources.Strings.bnV(), Resources.Strings.bnv(), 0.15, 5d, Resources.Strings.q(), false)
-                }.Concat(CreateSeriesSet(Resources.Strings.bdI(), true).Where(CachedDelegates.Instance.ComponentIsNotExcludedB)),
+                }.Concat(CreateSeriesSet(Resources.Strings.bdI(), true).Where(CachedDelegates.Instance.FormulaIsNotExcludedB)),
                 CachedDelegates.Instance.GetTagSetFixedC, BuildCapPanel, new string[] { Resources.Strings.Bmf() });
         }
 
@@ -349,7 +349,7 @@ namespace Charting
                 copy.Unit = original.Unit;
                 copy.IsRequired = original.IsRequired;
                 Func<EvaluationContext, bool> condition;
-                // Items without their own condition get UnitIsNotFlagged instead of a wrapper
+                // Items without their own condition get IsNotKnownInput instead of a wrapper
                 // around null.
                 if (gate.Condition != null)
                 {
@@ -357,7 +357,7 @@ namespace Charting
                 }
                 else
                 {
-                    condition = CachedDelegates.Instance.UnitIsNotFlagged;
+                    condition = CachedDelegates.Instance.IsNotKnownInput;
                 }
                 copy.Condition = condition;
                 // A new ColumnFormula is stored, so the original object in the list is not

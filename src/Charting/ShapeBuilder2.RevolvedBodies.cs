@@ -12,7 +12,7 @@ namespace Charting {
         private static ChartSettings BuildMainDial(EvaluationContext context) {
             ProfileModel profile = new ProfileModel();
             ChartSettings settings = BuildBranchModel(context, false);
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindI);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindI);
             PropagateSize(
                     context,
                     CreateEvaluation(
@@ -261,7 +261,7 @@ namespace Charting {
         private static ChartSettings BuildSecondaryDial(EvaluationContext context) {
             ParabolaProfile profile = new ParabolaProfile();
             ChartSettings settings = BuildBranchModel(context, false);
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindJ);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindJ);
             PropagateSize(
                     context,
                     CreateEvaluation(
@@ -550,7 +550,7 @@ namespace Charting {
                                 Label = Resources.Strings.bKb(),
                                 Transform = CachedDelegates.Instance.ComputeCurveP,
                                 Evaluator = CachedDelegates.Instance.ComputeCurveQ,
-                                Condition = CachedDelegates.Instance.UnitIsFlagged
+                                Condition = CachedDelegates.Instance.HasNoOptionAndCodeIsBjy
                             });
                 }
             }
@@ -564,7 +564,7 @@ namespace Charting {
                 drainType.DefaultKeys = drainType.DefaultKeys.Concat(
                         new string[] { Resources.Strings.Bmm() }).ToArray();
 
-                System.Func<EvaluationContext, bool> present = CachedDelegates.Instance.UnitIsPresent;
+                System.Func<EvaluationContext, bool> present = CachedDelegates.Instance.IsNotNullWithoutOption;
 
                 drainType.Items.Add(
                         new ColumnFormula {

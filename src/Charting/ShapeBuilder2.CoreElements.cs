@@ -9,7 +9,7 @@ namespace Charting
     internal static partial class ShapeBuilder2
     {
         /// <summary>
-        /// Replaces the base frame's sectors of the IsCategoryRO kind with a new panel frame, then
+        /// Replaces the base frame's sectors that SectorKeyIsBRO matches with a new panel frame, then
         /// adds the motor, the rings, the slide tracks and the four housing feet.
         /// </summary>
         private static ChartSettings BuildPrimary(EvaluationContext context)
@@ -40,7 +40,7 @@ namespace Charting
             // The index is read before RemoveMatching runs, and the new frame sectors are inserted
             // there.
             int pathStart = FindIndexByName(result, global::Resources.Strings.bRO());
-            RemoveMatching(result, CachedDelegates.KTest312 ?? (CachedDelegates.KTest312 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryRO)));
+            RemoveMatching(result, CachedDelegates.SectorKeyIsBROFunc ?? (CachedDelegates.SectorKeyIsBROFunc = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsBRO)));
 
             ChartSettings frame = new ChartSettings();
             AddSegmentedPart(frame, global::Resources.Strings.bRO(), global::Resources.Strings.bRo(), global::Resources.Strings.bai(), outward, center, (Quantity)0.0, ScaledOffset(context, 0.1, 6.0), depth * (Quantity)0.62);
@@ -165,12 +165,12 @@ namespace Charting
             AddFinalGlyph(chart, context, height, shellHeight, shellWidth, x, panelT, rod, depth, boltLength, false);
             AddCircleRing(chart, global::Resources.Strings.bre(), global::Resources.Strings.brF(), global::Resources.Strings.tO(), UpAxis, center, RoundToTenth(0.4 * z), halfH - ScaledOffset(context, 0.04, 3.0), halfH + ScaledOffset(context, 0.12, 8.0), ScaledOffset(context, 0.08, 6.0), 6, 30.0);
 
-            // The guard tests IsCategoryZm, but the host is chosen with IsCategoryCDB; the guard
+            // The guard tests SectorKeyIsZm, but the host is chosen with SectorKeyIsCDB; the guard
             // also requires a sector passing that second test, so the branches are skipped otherwise.
-            if (withBranches && chart.Sectors.Any(CachedDelegates.KTest313 ?? (CachedDelegates.KTest313 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryZm)))
-                && chart.Sectors.Any(CachedDelegates.KTest314 ?? (CachedDelegates.KTest314 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryCDB))))
+            if (withBranches && chart.Sectors.Any(CachedDelegates.SectorKeyIsZmFunc ?? (CachedDelegates.SectorKeyIsZmFunc = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsZm)))
+                && chart.Sectors.Any(CachedDelegates.SectorKeyIsCDBFunc ?? (CachedDelegates.SectorKeyIsCDBFunc = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsCDB))))
             {
-                SectorConfig host = chart.Sectors.First(CachedDelegates.KTest314 ?? (CachedDelegates.KTest314 = new Func<SectorConfig, bool>(CachedDelegates.Instance.IsCategoryCDB)));
+                SectorConfig host = chart.Sectors.First(CachedDelegates.SectorKeyIsCDBFunc ?? (CachedDelegates.SectorKeyIsCDBFunc = new Func<SectorConfig, bool>(CachedDelegates.Instance.SectorKeyIsCDB)));
                 double x2 = host.Minimums[0];
                 double y = host.Minimums[1];
                 double diameter = RoundToTenth(3.0 * size + 150.0);
@@ -370,13 +370,13 @@ namespace Charting
                 {
                     // FindIndex returns -1 when no item matches, so num + 1 is 0 and the new
                     // formula goes first in the list.
-                    int num = front.Items.FindIndex(CachedDelegates.XPredicate315 ?? (CachedDelegates.XPredicate315 = new Predicate<ColumnFormula>(CachedDelegates.Instance.IsItemCodeMatch)));
+                    int num = front.Items.FindIndex(CachedDelegates.IsItemCodeMatchPredicate ?? (CachedDelegates.IsItemCodeMatchPredicate = new Predicate<ColumnFormula>(CachedDelegates.Instance.IsItemCodeMatch)));
                     front.Items.Insert(num + 1, new ColumnFormula
                     {
                         Id = global::Resources.Strings.bbs(),
                         Template = global::Resources.Strings.bSG(),
                         Evaluator = new Func<EvaluationContext, double>(ComputeHeight),
-                        Transform = CachedDelegates.DoubleMap316 ?? (CachedDelegates.DoubleMap316 = new Func<double, double>(CachedDelegates.Instance.CalcAB)),
+                        Transform = CachedDelegates.CalcABFunc ?? (CachedDelegates.CalcABFunc = new Func<double, double>(CachedDelegates.Instance.CalcAB)),
                         Label = global::Resources.Strings.bSg(),
                         Unit = global::Resources.Strings.ly()
                     });

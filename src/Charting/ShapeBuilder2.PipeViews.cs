@@ -48,7 +48,7 @@ namespace Charting
                     ColumnFormula formula = componentType.FindById(id);
                     if (formula != null)
                     {
-                        formula.Condition = CachedDelegates.Instance.UnitIsNotBounded;
+                        formula.Condition = CachedDelegates.Instance.IsNotBridgeType;
                     }
                 }
 
@@ -71,7 +71,7 @@ namespace Charting
                 // This relies on EmptyOptions being set above. Both component types reaching this
                 // point have at least one option.
                 measurer.Kind = componentType.EmptyOptions[0];
-                foreach (ColumnFormula item in componentType.Items.Where(CachedDelegates.Instance.ComponentIsKindB))
+                foreach (ColumnFormula item in componentType.Items.Where(CachedDelegates.Instance.FormulaIsKindB))
                 {
                     var selector = new MeasureSelector { Measurer = measurer, Inner = item.Evaluator };
                     if (selector.Inner != null)
@@ -284,10 +284,10 @@ namespace Charting
         private static ChartSettings BuildSide(EvaluationContext context)
         {
             ChartSettings settings = BuildFrame(context);
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindG);
-            settings.Colors.RemoveAll(CachedDelegates.Instance.WeaponIsKindI);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindG);
+            settings.Colors.RemoveAll(CachedDelegates.Instance.ColorIsKindI);
 
-            HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.WeaponIsKindJ);
+            HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindJ);
             if (color != null)
             {
                 color.DisplayName = Resources.Strings.biy();
@@ -562,7 +562,7 @@ namespace Charting
                 }
             }
 
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadHasTagMatch);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorHasTagMatch);
             AddFrameLines(settings);
 
             Quantity extension = ReadValue(context, Resources.Strings.bCl());

@@ -419,17 +419,17 @@ namespace Charting
                 return sector.Key.StartsWith(Resources.Strings.CaY());
             }
 
-            internal bool IsCategoryRO(SectorConfig sector)
+            internal bool SectorKeyIsBRO(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.bRO();
             }
 
-            internal bool IsCategoryZm(SectorConfig sector)
+            internal bool SectorKeyIsZm(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.zm();
             }
 
-            internal bool IsCategoryCDB(SectorConfig sector)
+            internal bool SectorKeyIsCDB(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.CDB();
             }
@@ -449,12 +449,12 @@ namespace Charting
                 });
             }
 
-            internal bool IsCategoryAorB(SectorConfig sector)
+            internal bool SectorKeyIsAimOrBhd(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.aIM() || sector.Key == Resources.Strings.bhD();
             }
 
-            internal bool IsCategoryThree(SectorConfig sector)
+            internal bool SectorKeyIsBaiBhrOrAim(SectorConfig sector)
             {
                 return sector.Key == Resources.Strings.bai() || sector.Key == Resources.Strings.bhr() || sector.Key == Resources.Strings.aIM();
             }
@@ -1479,7 +1479,7 @@ namespace Charting
                 // selector delegates are created on first use and cached in the fields. Concurrent
                 // first calls can at most create equivalent delegates, and the last assignment
                 // wins.
-                return new Dictionary<string, object>{[Resources.Strings.ThicknessKey()] = sheet.Thickness, [Resources.Strings.OverridesKey()] = sheet.Overrides.ToDictionary(DoubleEntryKeySelector ?? (DoubleEntryKeySelector = new Func<KeyValuePair<string, double?>, string>(Instance.GetKeyOfBoolEntry)), DoubleEntryValueSelector ?? (DoubleEntryValueSelector = new Func<KeyValuePair<string, double?>, object>(Instance.GetBoolEntryAsNumber))), [Resources.Strings.LabelsKey()] = sheet.Labels.ToDictionary(KVPString501 ?? (KVPString501 = new Func<KeyValuePair<string, string>, string>(Instance.GetKeyOfBoolEntry)), KVPObject502 ?? (KVPObject502 = new Func<KeyValuePair<string, string>, object>(Instance.GetBoolEntryAsNumber))), [Resources.Strings.ItemsKey()] = sheet.Items.Select(CachedFilters.kkp ?? (CachedFilters.kkp = new Func<UnitCatalog, Dictionary<string, object>>(ShapeBuilder2.ComponentToMap))).ToArray()};
+                return new Dictionary<string, object>{[Resources.Strings.ThicknessKey()] = sheet.Thickness, [Resources.Strings.OverridesKey()] = sheet.Overrides.ToDictionary(DoubleEntryKeySelector ?? (DoubleEntryKeySelector = new Func<KeyValuePair<string, double?>, string>(Instance.GetKeyOfBoolEntry)), DoubleEntryValueSelector ?? (DoubleEntryValueSelector = new Func<KeyValuePair<string, double?>, object>(Instance.GetBoolEntryAsNumber))), [Resources.Strings.LabelsKey()] = sheet.Labels.ToDictionary(GetKeyOfBoolEntryFunc ?? (GetKeyOfBoolEntryFunc = new Func<KeyValuePair<string, string>, string>(Instance.GetKeyOfBoolEntry)), GetBoolEntryAsNumberFunc ?? (GetBoolEntryAsNumberFunc = new Func<KeyValuePair<string, string>, object>(Instance.GetBoolEntryAsNumber))), [Resources.Strings.ItemsKey()] = sheet.Items.Select(CachedFilters.kkp ?? (CachedFilters.kkp = new Func<UnitCatalog, Dictionary<string, object>>(ShapeBuilder2.ComponentToMap))).ToArray()};
             }
 
             internal string GetKeyOfBoolEntry(KeyValuePair<string, double?> entry)

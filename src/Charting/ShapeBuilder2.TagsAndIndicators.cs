@@ -160,7 +160,7 @@ namespace Charting
         /// </summary>
         private static void EnsureDefaultNote(ComponentType component, EvaluationContext context, ChartSettings settings, MaterialInfo material)
         {
-            if (material != null && material.IsMandatory && !settings.Units.Any(new Func<UnitCatalog, bool>(CachedDelegates.Instance.MountIsOrdinalMatch)))
+            if (material != null && material.IsMandatory && !settings.Units.Any(new Func<UnitCatalog, bool>(CachedDelegates.Instance.UnitPrefixIsBcYIgnoringCase)))
             {
                 settings.Units.Add(new UnitCatalog
                 {
@@ -197,7 +197,7 @@ namespace Charting
 
             // A colour matching the predicate is preferred, otherwise the first colour is used.
             // With no colours at all, the names and code are not touched either.
-            HexColor color = settings.Colors.FirstOrDefault(new Func<HexColor, bool>(CachedDelegates.Instance.WeaponIsKindC)) ?? settings.Colors.FirstOrDefault();
+            HexColor color = settings.Colors.FirstOrDefault(new Func<HexColor, bool>(CachedDelegates.Instance.ColorIsKindC)) ?? settings.Colors.FirstOrDefault();
             if (color != null)
             {
                 color.DisplayName = record.DisplayText;
@@ -426,7 +426,7 @@ namespace Charting
             AddIndicatorsTo(catalog.FindProduct(Resources.Strings.ZO()), CreateIndicators(Resources.Strings.DefaultText(), false), new Func<EvaluationContext, string[]>(catalog.GetBaseCodesAgain), new Func<EvaluationContext, ChartSettings>(BuildSimpleProfile), false);
             AddIndicatorsTo(catalog.FindProduct(Resources.Strings.BasicComponent()), CreateIndicators(Resources.Strings.DefaultText(), false).Concat(new ColumnFormula[1] { CreateFormula(Resources.Strings.FactorMetricId(), Resources.Strings.FactorMetricTemplate(), 0.45, 20.0, Resources.Strings.DefaultText(), false) }), new Func<EvaluationContext, string[]>(catalog.GetCodesWithExtra), new Func<EvaluationContext, ChartSettings>(BuildEdgeProfile), false);
             // The delegate is called separately for the Custom and irrigation components.
-            Func<IEnumerable<ColumnFormula>> baseFormulas = new Func<IEnumerable<ColumnFormula>>(CachedDelegates.Instance.GetCombinedComponents);
+            Func<IEnumerable<ColumnFormula>> baseFormulas = new Func<IEnumerable<ColumnFormula>>(CachedDelegates.Instance.GetCombinedIndicators);
             catalog.ExtraCodes = new string[5]
             {
                 Resources.Strings.FactorMetricId(),
@@ -480,7 +480,7 @@ namespace Charting
                     Evaluator = current.Evaluator,
                     IsVisible = current.IsVisible,
                     Unit = current.Unit,
-                    Condition = ((gate.Predicate != null) ? new Func<EvaluationContext, bool>(gate.IsUngatedAndTrue) : new Func<EvaluationContext, bool>(CachedDelegates.Instance.UnitIsNotRestricted))
+                    Condition = ((gate.Predicate != null) ? new Func<EvaluationContext, bool>(gate.IsUngatedAndTrue) : new Func<EvaluationContext, bool>(CachedDelegates.Instance.HasNoOption))
                 };
             }
 
@@ -545,7 +545,7 @@ namespace Charting
                     settings.DefaultCode = value + settings.DefaultCode.Substring(component.Title.Length);
                 }
 
-                UnitCatalog unit = settings.Units.FirstOrDefault(new Func<UnitCatalog, bool>(CachedDelegates.Instance.MountIsKindA));
+                UnitCatalog unit = settings.Units.FirstOrDefault(new Func<UnitCatalog, bool>(CachedDelegates.Instance.UnitPrefixIsCGi));
                 if (unit != null && (unit.Caption ?? Resources.Strings.DefaultText()).StartsWith(component.Title))
                 {
                     unit.Caption = value + unit.Caption.Substring(component.Title.Length);
@@ -561,7 +561,7 @@ namespace Charting
 
             // This collects distinct, sorted labels from all sectors that pass the prefix filter.
             List<string> list = settings.Sectors
-                .Select(new Func<SectorConfig, string>(CachedDelegates.Instance.LoadLabelOrDefault))
+                .Select(new Func<SectorConfig, string>(CachedDelegates.Instance.SectorLabelOrDefault))
                 .SelectMany(new Func<string, IEnumerable<string>>(CachedDelegates.Instance.GetLookupValues))
                 .Where(new Func<string, bool>(CachedDelegates.Instance.StartsWithPrefix))
                 .Distinct()

@@ -21,12 +21,12 @@ namespace Charting
             EvaluationContext source = StripLabelSuffixes(context);
             ChartSettings settings = new ChartSettings();
             AddLabel(settings, source, variant == 1 ? Resources.Strings.bhL() : Resources.Strings.bhk());
-            HexColor firstColor = settings.Colors.FirstOrDefault(CachedDelegates.Instance.WeaponIsKindF);
+            HexColor firstColor = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindF);
             if (firstColor != null) {
                 firstColor.HexValue = variant == 1 ? Resources.Strings.bgo() : Resources.Strings.bGq();
                 firstColor.LineWidth = variant == 1 ? 60 : 40;
             }
-            HexColor secondColor = settings.Colors.FirstOrDefault(CachedDelegates.Instance.WeaponIsKindG);
+            HexColor secondColor = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindG);
             if (secondColor != null) {
                 secondColor.DisplayName = Resources.Strings.bhl();
                 secondColor.HexValue = Resources.Strings.bFP();
@@ -128,14 +128,14 @@ namespace Charting
             ChartSettings settings = BuildTertiaryScene(context);
             // The index is taken before the RemoveAll below, so it may point past the shortened
             // list. The insert further down clamps it.
-            int insertIndex = settings.Sectors.FindIndex(CachedDelegates.Instance.LoadIsKindE);
+            int insertIndex = settings.Sectors.FindIndex(CachedDelegates.Instance.SectorIsKindE);
             if (insertIndex < 0)
             {
                 insertIndex = settings.Sectors.Count;
             }
-            settings.Sectors.RemoveAll(CachedDelegates.Instance.LoadIsKindF);
+            settings.Sectors.RemoveAll(CachedDelegates.Instance.SectorIsKindF);
             AddAnnotation(settings, Resources.Strings.bhz(), Resources.Strings.bIA(), Resources.Strings.bIa(), 30);
-            HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.WeaponIsKindH);
+            HexColor color = settings.Colors.FirstOrDefault(CachedDelegates.Instance.ColorIsKindH);
             if (color != null) {
                 color.DisplayName = Resources.Strings.bbE();
                 color.HexValue = Resources.Strings.bIB();

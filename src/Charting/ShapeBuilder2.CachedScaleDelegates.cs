@@ -84,34 +84,34 @@ namespace Charting
 				return 0.06 * value + 3.0;
 			}
 
-			internal bool WeaponIsKindA(HexColor color)
+			internal bool ColorIsKindA(HexColor color)
 			{
 				return color.Name == Strings.BNG();
 			}
 
-			internal bool LoadIsKindA(SectorConfig sector)
+			internal bool SectorIsKindA(SectorConfig sector)
 			{
 				return sector.Key == Strings.bbb();
 			}
 
-			internal bool LoadIsKindB(SectorConfig sector)
+			internal bool SectorIsKindB(SectorConfig sector)
 			{
 				return sector.Key == Strings.aIM();
 			}
 
-			internal bool LoadIsKindC(SectorConfig sector)
+			internal bool SectorIsKindC(SectorConfig sector)
 			{
 				return sector.Key == Strings.aIM();
 			}
 
-			internal bool LoadIsKindOrPrefixB(SectorConfig sector)
+			internal bool SectorIsKindOrPrefixB(SectorConfig sector)
 			{
 				// == is checked before StartsWith; a null Key fails the first test and then throws
 				// in StartsWith.
 				return sector.Key == Strings.aIM() || sector.Key.StartsWith(Strings.cnP());
 			}
 
-			internal bool WeaponIsKindB(HexColor color)
+			internal bool ColorIsKindB(HexColor color)
 			{
 				return color.Name == Strings.aIM();
 			}
@@ -336,7 +336,7 @@ namespace Charting
 				};
 			}
 
-			internal bool ComponentIsKindA(ColumnFormula formula)
+			internal bool FormulaIsKindA(ColumnFormula formula)
 			{
 				return formula.Id.StartsWith(Strings.cnp());
 			}
@@ -353,7 +353,7 @@ namespace Charting
 				return 200.0;
 			}
 
-			internal bool LoadIsKindD(SectorConfig sector)
+			internal bool SectorIsKindD(SectorConfig sector)
 			{
 				return sector.Key == Strings.aIM();
 			}
@@ -363,15 +363,15 @@ namespace Charting
 				return text != Strings.boU();
 			}
 
-			internal bool MountIsOrdinalMatch(UnitCatalog unit)
+			internal bool UnitPrefixIsBcYIgnoringCase(UnitCatalog unit)
 			{
 				// Ordinal and case-insensitive. The static string.Equals returns false for a null
-				// Prefix instead of throwing, unlike the == test in MountIsKindA, which is
+				// Prefix instead of throwing, unlike the == test in UnitPrefixIsCGi, which is
 				// case-sensitive.
 				return string.Equals(unit.Prefix, Strings.bcY(), StringComparison.OrdinalIgnoreCase);
 			}
 
-			internal bool WeaponIsKindC(HexColor color)
+			internal bool ColorIsKindC(HexColor color)
 			{
 				return color.Name == Strings.bai();
 			}
@@ -436,7 +436,7 @@ namespace Charting
 				return ShapeBuilder2.BuildWideProfile(context, 45.0, false);
 			}
 
-			internal IEnumerable<ColumnFormula> GetCombinedComponents()
+			internal IEnumerable<ColumnFormula> GetCombinedIndicators()
 			{
 				// Builds the unsuffixed indicator set twice and keeps only entries 0 and 6 from
 				// it. That set must have at least seven entries or the indexer throws. The
@@ -460,17 +460,17 @@ namespace Charting
 				return 0.4 * ((context.Weight > 0.0) ? context.Weight : context.Value) + 30.0;
 			}
 
-			internal bool UnitIsNotRestricted(EvaluationContext context)
+			internal bool HasNoOption(EvaluationContext context)
 			{
 				return !ShapeBuilder2.HasOption(context);
 			}
 
-			internal bool MountIsKindA(UnitCatalog unit)
+			internal bool UnitPrefixIsCGi(UnitCatalog unit)
 			{
 				return unit.Prefix == Strings.CGi();
 			}
 
-			internal string LoadLabelOrDefault(SectorConfig sector)
+			internal string SectorLabelOrDefault(SectorConfig sector)
 			{
 				string str;
 				// A missing key returns the fallback string, not null. A null Extras throws before
@@ -498,9 +498,9 @@ namespace Charting
 				return text;
 			}
 
-			internal IEnumerable<ColumnFormula> GetCombinedComponentsAlt()
+			internal IEnumerable<ColumnFormula> GetCombinedIndicatorsAlt()
 			{
-				// Unlike GetCombinedComponents, this keeps every unsuffixed indicator, placed
+				// Unlike GetCombinedIndicators, this keeps every unsuffixed indicator, placed
 				// before the suffixed ones. Concat is deferred, so each enumeration walks both
 				// sequences again.
 				return Enumerable.Concat<ColumnFormula>(ShapeBuilder2.CreateIndicators(Strings.q(), false), ShapeBuilder2.CreateIndicators(Strings.bdI(), true));
@@ -680,7 +680,7 @@ namespace Charting
 				};
 			}
 
-			internal bool ComponentIsNotExcluded(ColumnFormula formula)
+			internal bool FormulaIsNotExcluded(ColumnFormula formula)
 			{
 				// A null Id passes, since it differs from all three strings.
 				return formula.Id != Strings.BNQ() && formula.Id != Strings.bbF() && formula.Id != Strings.BTF();
@@ -690,7 +690,7 @@ namespace Charting
 			/// Copies exactly these seven properties. Any property of ColumnFormula not listed here
 			/// keeps its default in the copy, so a new property has to be added here too.
 			/// </summary>
-			internal ColumnFormula CloneComponent(ColumnFormula formula)
+			internal ColumnFormula CloneFormula(ColumnFormula formula)
 			{
 				var plantilla = new ColumnFormula();
 				plantilla.Id = formula.Id;
@@ -737,17 +737,17 @@ namespace Charting
 				return component.Identifier == Strings.bzx();
 			}
 
-			internal bool ComponentIsKindA2(ColumnFormula formula)
+			internal bool FormulaIsKindA2(ColumnFormula formula)
 			{
 				return formula.Id == Strings.bAr();
 			}
 
-			internal bool WeaponIsKindD(HexColor color)
+			internal bool ColorIsKindD(HexColor color)
 			{
 				return color.Name == Strings.BNG();
 			}
 
-			internal bool WeaponIsKindE(HexColor color)
+			internal bool ColorIsKindE(HexColor color)
 			{
 				return color.Name == Strings.BNG();
 			}
@@ -804,28 +804,28 @@ namespace Charting
 				return ShapeBuilder2.RoundToTenth(0.5 * value + 10.0);
 			}
 
-			internal bool WeaponIsKindF(HexColor color)
+			internal bool ColorIsKindF(HexColor color)
 			{
 				return color.Name == Strings.aIM();
 			}
 
-			internal bool WeaponIsKindG(HexColor color)
+			internal bool ColorIsKindG(HexColor color)
 			{
 				return color.Name == Strings.bai();
 			}
 
-			internal bool LoadIsKindE(SectorConfig sector)
+			internal bool SectorIsKindE(SectorConfig sector)
 			{
 				return sector.Key == Strings.bIR();
 			}
 
-			internal bool LoadIsKindF(SectorConfig sector)
+			internal bool SectorIsKindF(SectorConfig sector)
 			{
 				// A null Key passes the first two == tests and then throws in StartsWith.
 				return sector.Key == Strings.bIR() || sector.Key == Strings.CCr() || sector.Key.StartsWith(Strings.cnP()) || sector.Key == Strings.aIM();
 			}
 
-			internal bool WeaponIsKindH(HexColor color)
+			internal bool ColorIsKindH(HexColor color)
 			{
 				return color.Name == Strings.aIM();
 			}
@@ -835,12 +835,12 @@ namespace Charting
 				return text.StartsWith(Strings.cnR()) || text.StartsWith(Strings.cnr());
 			}
 
-			internal bool UnitIsNotBounded(EvaluationContext context)
+			internal bool IsNotBridgeType(EvaluationContext context)
 			{
 				return !ShapeBuilder2.IsBridgeType(context);
 			}
 
-			internal bool ComponentIsKindB(ColumnFormula formula)
+			internal bool FormulaIsKindB(ColumnFormula formula)
 			{
 				return formula.Id == Strings.BNP() || formula.Id.StartsWith(Strings.cnp());
 			}
@@ -862,7 +862,7 @@ namespace Charting
 				return ShapeBuilder2.LabelSegments(ShapeBuilder2.BuildFront(context));
 			}
 
-			internal bool LoadIsKindG(SectorConfig sector)
+			internal bool SectorIsKindG(SectorConfig sector)
 			{
 				// Exact match first, then prefix tests, then suffix tests. StartsWith and EndsWith
 				// with a plain string argument compare by the current culture, while == compares
@@ -870,12 +870,12 @@ namespace Charting
 				return sector.Key == Strings.bai() || sector.Key.StartsWith(Strings.Cdq()) || sector.Key.StartsWith(Strings.bJf()) || sector.Key.StartsWith(Strings.CEB()) || sector.Key.StartsWith(Strings.CEC()) || sector.Key.StartsWith(Strings.bJe()) || sector.Key.StartsWith(Strings.bJl()) || sector.Key.StartsWith(Strings.Cds()) || sector.Key.EndsWith(Strings.bJW()) || sector.Key.EndsWith(Strings.bct());
 			}
 
-			internal bool WeaponIsKindI(HexColor color)
+			internal bool ColorIsKindI(HexColor color)
 			{
 				return color.Name == Strings.ZZ();
 			}
 
-			internal bool WeaponIsKindJ(HexColor color)
+			internal bool ColorIsKindJ(HexColor color)
 			{
 				return color.Name == Strings.BPU();
 			}
@@ -891,7 +891,7 @@ namespace Charting
 				};
 			}
 
-			internal bool LoadHasTagMatch(SectorConfig sector)
+			internal bool SectorHasTagMatch(SectorConfig sector)
 			{
 				// The matcher carries the sector so MatchesAnnotationKey can test each cleanout
 				// mode against it. Any stops at the first mode that matches. The prefix test on
@@ -913,7 +913,7 @@ namespace Charting
 				return ShapeBuilder2.SelectLabelKind(series) != null;
 			}
 
-			internal bool LoadIsKindH(SectorConfig sector)
+			internal bool SectorIsKindH(SectorConfig sector)
 			{
 				return sector.Key == Strings.bai() || sector.Key == Strings.bhr() || sector.Key == Strings.aIM();
 			}
@@ -930,7 +930,7 @@ namespace Charting
 				return text.StartsWith(Strings.cnS());
 			}
 
-			internal bool LoadIsKindI(SectorConfig sector)
+			internal bool SectorIsKindI(SectorConfig sector)
 			{
 				return sector.Key == Strings.bai() || sector.Key == Strings.bhr() || sector.Key == Strings.aIM();
 			}
@@ -950,7 +950,7 @@ namespace Charting
 				return text.StartsWith(Strings.cnS());
 			}
 
-			internal bool LoadIsKindJ(SectorConfig sector)
+			internal bool SectorIsKindJ(SectorConfig sector)
 			{
 				return sector.Key == Strings.bai() || sector.Key == Strings.bhr() || sector.Key == Strings.aIM();
 			}
@@ -1006,13 +1006,13 @@ namespace Charting
 				return ShapeBuilder2.RoundToTenth(0.72 * context.Value + 4.0);
 			}
 
-			internal bool UnitIsFlagged(EvaluationContext context)
+			internal bool HasNoOptionAndCodeIsBjy(EvaluationContext context)
 			{
 				// HasOption is checked first; Code is compared only when HasOption is false.
 				return !ShapeBuilder2.HasOption(context) && context.Code == Strings.bjy();
 			}
 
-			internal bool UnitIsPresent(EvaluationContext context)
+			internal bool IsNotNullWithoutOption(EvaluationContext context)
 			{
 				// The null check has to stay first: && short-circuits, so HasOption is never
 				// called with a null context. A null context yields false.
@@ -1146,7 +1146,7 @@ namespace Charting
 				};
 			}
 
-			internal bool ComponentIsKindC(ColumnFormula formula)
+			internal bool FormulaIsKindC(ColumnFormula formula)
 			{
 				// A new array is built on every call. Enumerable.Contains uses ordinal string
 				// equality, so a null Id gives false instead of throwing.
@@ -1160,14 +1160,14 @@ namespace Charting
 				}, formula.Id);
 			}
 
-			internal bool UnitIsFlaggedNotKind(EvaluationContext context)
+			internal bool HasOptionAndCodeIsNotBkw(EvaluationContext context)
 			{
-				// This and UnitIsFlaggedKind are exclusive, and together they cover every context
+				// This and HasOptionAndCodeIsBkw are exclusive, and together they cover every context
 				// where HasOption is true.
 				return ShapeBuilder2.HasOption(context) && context.Code != Strings.bkw();
 			}
 
-			internal bool UnitIsFlaggedKind(EvaluationContext context)
+			internal bool HasOptionAndCodeIsBkw(EvaluationContext context)
 			{
 				return ShapeBuilder2.HasOption(context) && context.Code == Strings.bkw();
 			}
@@ -1424,7 +1424,7 @@ namespace Charting
 				return text + Strings.bdI();
 			}
 
-			internal IEnumerable<ColumnFormula> GetCombinedComponentsB()
+			internal IEnumerable<ColumnFormula> GetCombinedSeries()
 			{
 				// Unsuffixed series first, then suffixed; Concat is deferred like the indicator
 				// versions above.
@@ -1554,9 +1554,9 @@ namespace Charting
 				};
 			}
 
-			internal bool ComponentIsNotExcludedB(ColumnFormula formula)
+			internal bool FormulaIsNotExcludedB(ColumnFormula formula)
 			{
-				// Same rule as ComponentIsNotExcluded, with four excluded ids; a null Id passes.
+				// Same rule as FormulaIsNotExcluded, with four excluded ids; a null Id passes.
 				return formula.Id != Strings.cns() && formula.Id != Strings.cnT() && formula.Id != Strings.cnt() && formula.Id != Strings.cnU();
 			}
 
@@ -1573,7 +1573,7 @@ namespace Charting
 				};
 			}
 
-			internal bool UnitIsNotFlagged(EvaluationContext context)
+			internal bool IsNotKnownInput(EvaluationContext context)
 			{
 				return !ShapeBuilder2.IsKnownInput(context);
 			}
