@@ -87,7 +87,7 @@ internal class EquivalentLengthCommand : IExternalCommand
 				return Result.Cancelled;
 			}
 			HeadLossSettings mAInWindow;
-			using (SettingsDialog2 dialog = new SettingsDialog2(HeadLossSettings.Load()))
+			using (HeadLossSettingsDialog dialog = new HeadLossSettingsDialog(HeadLossSettings.Load()))
 			{
 				DialogResult dialogResult;
 				try

@@ -21,7 +21,7 @@ namespace Program.Tests.HydraulicsTests
             FamilyInstance valve = Piece(host, BuiltInCategory.OST_PipeAccessory, "Registro de gaveta", "Aço galvanizado");
             FamilyInstance flange = Piece(host, BuiltInCategory.OST_PipeFitting, "Flange", "PVC");
             HeadLossSettings settings = null;
-            Ui.WhenShown(f => f is SettingsDialog2, dialog =>
+            Ui.WhenShown(f => f is HeadLossSettingsDialog, dialog =>
             {
                 ((TextBox)PastLicence.Get(dialog, "referenceNameBox")).Text = "Leq";
                 ((TextBox)PastLicence.Get(dialog, "primaryCodesBox")).Text = "PVC";
@@ -37,7 +37,7 @@ namespace Program.Tests.HydraulicsTests
                 Ui.Find<Button>(dialog, b => b.Text == S.RO()).PerformClick();
                 groupings.EditingControl.Text = "Registro";
                 Ui.Find<Button>(dialog, b => b.Text == S.FN()).PerformClick();
-                settings = ((SettingsDialog2)dialog).CurrentSettings;
+                settings = ((HeadLossSettingsDialog)dialog).CurrentSettings;
             });
             // The writer's own licence check refuses here; its work then runs past that check on the dialog's settings.
             Assert.Equal(Result.Failed, Ui.Execute<EquivalentLengthCommand>(host, out _));

@@ -11,7 +11,7 @@ namespace Hydraulics;
 /// Edits head-loss settings across five tabs. The object passed in is only read, and a new one is
 /// built on OK and exposed through CurrentSettings.
 /// </summary>
-internal sealed class SettingsDialog2 : System.Windows.Forms.Form {
+internal sealed class HeadLossSettingsDialog : System.Windows.Forms.Form {
    private readonly System.Windows.Forms.TextBox referenceNameBox;
    private readonly System.Windows.Forms.CheckBox showSummaryCheck;
    private readonly System.Windows.Forms.CheckBox showLabelsCheck;
@@ -30,7 +30,7 @@ internal sealed class SettingsDialog2 : System.Windows.Forms.Form {
 
    public HeadLossSettings CurrentSettings { get; private set; }
 
-   public SettingsDialog2(HeadLossSettings settings) {
+   public HeadLossSettingsDialog(HeadLossSettings settings) {
       // A null argument opens the dialog on defaults.
       settings = settings ?? HeadLossSettings.CreateDefaults();
       base.SuspendLayout();
