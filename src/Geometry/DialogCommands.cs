@@ -86,7 +86,7 @@ internal class EquivalentLengthCommand : IExternalCommand
 				MessageDialog.ShowMessage(Resources.Strings.CpY(), Resources.Strings.CmH());
 				return Result.Cancelled;
 			}
-			HeadLossSettings mAInWindow;
+			HeadLossSettings settings;
 			using (HeadLossSettingsDialog dialog = new HeadLossSettingsDialog(HeadLossSettings.Load()))
 			{
 				DialogResult dialogResult;
@@ -104,17 +104,17 @@ internal class EquivalentLengthCommand : IExternalCommand
 				{
 					return Result.Cancelled;
 				}
-				mAInWindow = dialog.CurrentSettings;
+				settings = dialog.CurrentSettings;
 			}
 			// Saved before the transaction, so the chosen settings are kept even if writing the
 			// fittings fails.
-			mAInWindow.Save();
+			settings.Save();
 			try
 			{
-				FittingParameterWriter writer = new FittingParameterWriter(document, mAInWindow);
+				FittingParameterWriter writer = new FittingParameterWriter(document, settings);
 				// The undo entry name carries ReferenceName, so it shows which settings were
 				// applied.
-				using (Transaction transaction = new Transaction(document, (Resources.Strings.CpZ() + mAInWindow.ReferenceName)))
+				using (Transaction transaction = new Transaction(document, (Resources.Strings.CpZ() + settings.ReferenceName)))
 				{
 					transaction.Start();
 					try
@@ -178,9 +178,7 @@ internal class ClearFamilyParametersCommand : IExternalCommand
 			{
 				Tuple.Create(Resources.Strings.CQC(), (string)null)
 			};
-            // This value only feeds the label text. The export call below passes a literal 512, so
-            // change both together.
-            int imageSize = 512;
+            int imageSize = ThumbnailExporter.DefaultSize;
             // A negative return means the dialog was dismissed.
             if (SettingsDialogHelper.ShowOptionsDialog(parentWindow, dialogTitle, caption, dialogMessage, buttons, 0, ref prefix, Resources.Strings.CQc() + imageSize.ToString() + Resources.Strings.CQD(), ref exportImage) < 0)
 			{
@@ -270,7 +268,7 @@ internal class ClearFamilyParametersCommand : IExternalCommand
 				string Conclusao;
 				try
 				{
-					Conclusao = ThumbnailExporter.ExportThumbnail(document, imagePath, true, 512, noRemovido, familyName);
+					Conclusao = ThumbnailExporter.ExportThumbnail(document, imagePath, true, imageSize, noRemovido, familyName);
 				}
 				catch (Exception ex)
 				{
