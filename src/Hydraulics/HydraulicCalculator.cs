@@ -34,17 +34,17 @@ namespace Hydraulics
         }
 
         ///<summary>Massa específica da água em kg/m³ a partir da temperatura em °C.</summary>
-        public static double WaterDensity(double aa)
+        public static double WaterDensity(double temperaturaEmGraus)
         {
             // Peaks at 999.97 kg/m³ near 3.98 °C; gives about 998.2 at 20 °C.
-            return 999.97495 * (1.0 - (aa - 3.983035) * (aa - 3.983035) *
-                                (aa + 301.797) / (522528.9 * (aa + 69.34881)));
+            return 999.97495 * (1.0 - (temperaturaEmGraus - 3.983035) * (temperaturaEmGraus - 3.983035) *
+                                (temperaturaEmGraus + 301.797) / (522528.9 * (temperaturaEmGraus + 69.34881)));
         }
 
         /// <summary>Viscosidade cinemática em m²/s: μ / ρ (viscosidade dinâmica / densidade).</summary>
-        public static double KinematicViscosity(double aa)
+        public static double KinematicViscosity(double temperaturaEmGraus)
         {
-            return DynamicViscosity(aa) / WaterDensity(aa);
+            return DynamicViscosity(temperaturaEmGraus) / WaterDensity(temperaturaEmGraus);
         }
 
         ///<summary>
@@ -55,31 +55,31 @@ namespace Hydraulics
         ///     e tolerância 1.0e-12. A faixa de transição (2300 ≤ Re &lt; 4000)
         ///     usa o mesmo ramo turbulento e é sinalizada no regime devolvido.
         /// </summary>
-        public static double FrictionFactor(double aa, double ab, out string ac, out int ad)
+        public static double FrictionFactor(double reynolds, double rugosidadeRelativa, out string regime, out int iteracoes)
         {
-            ad = 0;
+            iteracoes = 0;
             // Non-positive Re returns f = 0 with 0 iterations.
-            if (aa <= 0.0) {
-                ac = Resources.Strings.RegimeUndefined();
+            if (reynolds <= 0.0) {
+                regime = Resources.Strings.RegimeUndefined();
                 return 0.0;
             }
 
-            if (aa < 2300.0) {
-                ac = Resources.Strings.RegimeLaminar();
+            if (reynolds < LaminarLimitReynolds) {
+                regime = Resources.Strings.RegimeLaminar();
                 // Re = 1600 gives f = 0.04; the iteration count stays 0.
-                return 64.0 / aa;
+                return 64.0 / reynolds;
             }
 
-            ac = aa < 4000.0 ? Resources.Strings.RegimeTransition() : Resources.Strings.RegimeTurbulent();
-            var pipPara = Math.Log10(ab / 3.7 + 5.74 / Math.Pow(aa, 0.9));
+            regime = reynolds < TurbulentLimitReynolds ? Resources.Strings.RegimeTransition() : Resources.Strings.RegimeTurbulent();
+            var p = Math.Log10(rugosidadeRelativa / 3.7 + 5.74 / Math.Pow(reynolds, 0.9));
             // Swamee-Jain seed written as 1/√f: 1/√(0.25/p²) equals |2p|, which is -2p whenever
             // ε/3.7 + 5.74/Re^0.9 is below 1.
-            double d  = 1.0 / Math.Sqrt(0.25 / (pipPara * pipPara));
-            // ad returns the iteration count; if the tolerance is never met the loop ends with ad
-            // = 101 and the last estimate is used.
-            for (ad = 1; ad <= 100; ad++) {
+            double d  = 1.0 / Math.Sqrt(0.25 / (p * p));
+            // iteracoes returns the iteration count; if the tolerance is never met the loop ends with
+            // iteracoes = 101 and the last estimate is used.
+            for (iteracoes = 1; iteracoes <= 100; iteracoes++) {
                 // Iterates on x = 1/√f, so 2.51·x/Re is the 2.51/(Re·√f) term of Colebrook-White.
-                double d2 = -2.0 * Math.Log10(ab / 3.7 + 2.51 * d / aa);
+                double d2 = -2.0 * Math.Log10(rugosidadeRelativa / 3.7 + 2.51 * d / reynolds);
                 if (Math.Abs(d2 - d) < 1.0E-12) {
                     d = d2;
                     break;
@@ -95,7 +95,7 @@ namespace Hydraulics
         ///     Velocidade, Reynolds, f e perda de carga unitária num trecho,
         ///     para a vazão em m³/s e o diâmetro interno em mm.
         /// </summary>
-        public static HeadLossResult PipeHeadLoss(PipeSettings aa, double vazao, double diametroMm)
+        public static HeadLossResult PipeHeadLoss(PipeSettings configuracao, double vazao, double diametroMm)
         {
             var item = new HeadLossResult { Regime = Resources.Strings.RegimeUndefined() };
             // Non-positive diameters return zeros with an undefined regime instead of dividing by
@@ -105,30 +105,30 @@ namespace Hydraulics
             }
 
             var diametro = diametroMm / 1000.0;
-            switch (aa.LossMethod) {
+            switch (configuracao.LossMethod) {
                 case MetodoPerda.HazenWilliams: {
-                    item.HeadLoss = aa.HazenWilliamsK * Math.Pow(vazao, aa.HazenWilliamsFlowExponent) *
-                             Math.Pow(diametro, 0.0 - aa.HazenWilliamsDiameterExponent) * Math.Pow(aa.HazenWilliamsC, 0.0 - aa.HazenWilliamsFlowExponent);
+                    item.HeadLoss = configuracao.HazenWilliamsK * Math.Pow(vazao, configuracao.HazenWilliamsFlowExponent) *
+                             Math.Pow(diametro, 0.0 - configuracao.HazenWilliamsDiameterExponent) * Math.Pow(configuracao.HazenWilliamsC, 0.0 - configuracao.HazenWilliamsFlowExponent);
                     item.Velocity = 4.0 * vazao / (Math.PI * diametro * diametro);
                     break;
                 }
                 case MetodoPerda.DarcyWeisbach: {
                     item.Velocity = 4.0 * vazao / (Math.PI * diametro * diametro);
-                    double d  = aa.KinematicViscosity;
+                    double d  = configuracao.KinematicViscosity;
                     // Zero viscosity yields Re = 0, which FrictionFactor reports as undefined with
                     // f = 0, so the head loss is 0.
                     item.Reynolds = d > 0.0 ? item.Velocity * diametro / d : 0.0;
                     // Roughness is divided by the diameter in mm, so it must also be in mm: 0.045
                     // / 50 = 0.0009.
-                    item.FrictionFactor = FrictionFactor(item.Reynolds, aa.Roughness / diametroMm, out item.Regime, out item.Iterations);
+                    item.FrictionFactor = FrictionFactor(item.Reynolds, configuracao.Roughness / diametroMm, out item.Regime, out item.Iterations);
                     // 19.62 is 2·g, giving f·v²/(2gD) in metres of head per metre of pipe.
                     item.HeadLoss = item.FrictionFactor * item.Velocity * item.Velocity / (19.62 * diametro);
                     break;
                 }
                 default: {
                     // This method takes the flow in L/s and the diameter in mm.
-                    item.HeadLoss = aa.FwhCoefficient * Math.Pow(vazao * 1000.0, aa.FwhFlowExponent) *
-                             Math.Pow(diametroMm, 0.0 - aa.FwhDiameterExponent) / 10.0;
+                    item.HeadLoss = configuracao.FwhCoefficient * Math.Pow(vazao * 1000.0, configuracao.FwhFlowExponent) *
+                             Math.Pow(diametroMm, 0.0 - configuracao.FwhDiameterExponent) / 10.0;
                     item.Velocity = 4.0 * vazao / (Math.PI * diametro * diametro);
                     break;
                 }

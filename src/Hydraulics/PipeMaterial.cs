@@ -12,11 +12,11 @@ namespace Hydraulics
 
         public string Standard;
 
-        public PipeMaterial(string aa, double ab, string ac)
+        public PipeMaterial(string name, double roughness, string standard)
         {
-            this.Name = aa;
-            Roughness = ab;
-            this.Standard = ac;
+            this.Name = name;
+            Roughness = roughness;
+            this.Standard = standard;
         }
 
         public override string ToString()
