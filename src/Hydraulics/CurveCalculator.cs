@@ -275,7 +275,7 @@ namespace Hydraulics
                 var efficiency = point.XMin.Value / 100;
                 // Flow divided by 3600 turns an hourly rate into a per-second one. For example, 36
                 // per hour at head 20 and 50% efficiency gives 9.81·0.01·20/0.5 = 3.924.
-                point.XMax = 9.81 * flowPerSecond * head / efficiency;
+                point.XMax = HydraulicCalculator.Gravity * flowPerSecond * head / efficiency;
                 // The same point in the 75-based unit gives 1000·0.01·20/(75·0.5) ≈ 5.33.
                 point.YMin = 1000 * flowPerSecond * head / (75 * efficiency);
             }

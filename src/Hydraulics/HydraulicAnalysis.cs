@@ -833,7 +833,7 @@ namespace Hydraulics
             // Example: FlowPerSecond = 0.008333 and TotalHeadLoss = 20 give 1000 × 0.008333 × 20 /
             // 75 ≈ 2.22 here and 9.81 × 0.008333 × 20 ≈ 1.63 on the next line.
             PowerHorsepower = 1000.0 * FlowPerSecond * TotalHeadLoss / 75.0;
-            PowerWatts = 9.81 * FlowPerSecond * TotalHeadLoss;
+            PowerWatts = HydraulicCalculator.Gravity * FlowPerSecond * TotalHeadLoss;
             // Each divisor of zero or less gives 0 instead of a division. The per-section values
             // divide the per-length values by elv.
             LossPerLength = ((settings.MinVelocity > 0.0) ? (PowerHorsepower / settings.MinVelocity) : 0.0);

@@ -106,7 +106,7 @@ namespace Hydraulics
 
             // The canvas is fixed at the CanvasWidth × CanvasHeight layout, and the Viewbox scales
             // it uniformly to the window. Both draw methods position everything in these units.
-            canvas = new Canvas { Width = 1200, Height = 640, Background = Brushes.White };
+            canvas = new Canvas { Width = CanvasWidth, Height = CanvasHeight, Background = Brushes.White };
             Border frame = new Border
             {
                 BorderBrush = new SolidColorBrush(Color.FromRgb(176, 176, 176)),

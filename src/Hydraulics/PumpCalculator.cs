@@ -47,7 +47,7 @@ namespace Hydraulics {
 			// Example: 36 per hour gives 0.01 per second, and with a head of 30 that is
 			// 1000*0.01*30/75 = 4 hp and 9.81*0.01*30 = 2.943 kW.
 			result.HydraulicHorsepower = 1000.0 * result.FlowPerSecond * head / 75.0;
-			result.HydraulicPowerKw = 9.81 * result.FlowPerSecond * head;
+			result.HydraulicPowerKw = HydraulicCalculator.Gravity * result.FlowPerSecond * head;
 			result.ShaftHorsepower = result.HydraulicHorsepower / efficiency;
 			result.ShaftPowerKw = result.HydraulicPowerKw / efficiency;
 			result.MotorHorsepower = result.HasSecondaryEfficiency() ? result.ShaftHorsepower / result.SecondaryEfficiency : result.ShaftHorsepower;
