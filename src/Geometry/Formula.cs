@@ -149,10 +149,10 @@ namespace Geometry
             /// Whitespace is skipped before every token test, so the grammar tolerates spaces
             /// between tokens.
             /// </summary>
-            private bool Accept(char aa)
+            private bool Accept(char c)
             {
                 SkipWhitespace();
-                if (Position < Source.Length && Source[Position] == aa)
+                if (Position < Source.Length && Source[Position] == c)
                 {
                     Position++;
                     return true;
@@ -166,14 +166,14 @@ namespace Geometry
             public double ParseSum()
             {
                 // This is left-associative: "8-3-2" evaluates to 3.
-                double aa = ParseProduct();
+                double valor = ParseProduct();
                 while (true)
                 {
-                    if (Accept('+')) aa += ParseProduct();
-                    else if (Accept('-')) aa -= ParseProduct();
+                    if (Accept('+')) valor += ParseProduct();
+                    else if (Accept('-')) valor -= ParseProduct();
                     else break;
                 }
-                return aa;
+                return valor;
             }
 
             /// <summary>
@@ -182,21 +182,21 @@ namespace Geometry
             private double ParseProduct()
             {
                 // This is left-associative: "8/4/2" evaluates to 1.
-                double aa = ParseFactor();
+                double valor = ParseFactor();
                 while (true)
                 {
-                    if (Accept('*')) aa *= ParseFactor();
+                    if (Accept('*')) valor *= ParseFactor();
                     else if (Accept('/'))
                     {
-                        double ab = ParseFactor();
+                        double divisor = ParseFactor();
                         // A divisor with magnitude below 1e-15 counts as zero, so near-zero
                         // results of subtraction also throw.
-                        if (Math.Abs(ab) < 1e-15) throw new DivideByZeroException();
-                        aa /= ab;
+                        if (Math.Abs(divisor) < 1e-15) throw new DivideByZeroException();
+                        valor /= divisor;
                     }
                     else break;
                 }
-                return aa;
+                return valor;
             }
 
             /// <summary>
@@ -257,7 +257,7 @@ namespace Geometry
                 if (Position + 2 < Source.Length && Source.Substring(Position, 3) == Resources.Strings.Ckh())
                 {
                     Position += 3;
-                    double aa = ParseSum();
+                    double a = ParseSum();
                     SkipWhitespace();
                     // A comma straight after the first expression selects the truth-value form.
                     // Otherwise a single relation character must follow.
@@ -268,7 +268,7 @@ namespace Geometry
                         if (!Accept(',')) throw new FormatException(Resources.Strings.cOJ());
                         double defecto = ParseSum();
                         if (!Accept(')')) throw new FormatException(Resources.Strings.cOj());
-                        return Math.Abs(aa) > 0.5 ? caso : defecto;
+                        return Math.Abs(a) > 0.5 ? caso : defecto;
                     }
                     // End of input maps to a space, which falls through to the FormatException
                     // below.
@@ -287,7 +287,7 @@ namespace Geometry
                             double e = ParseSum();
                             if (!Accept(')')) throw new FormatException(Resources.Strings.cOj());
                             // The comparisons are strict, so equal operands return e.
-                            return (op == '<' ? aa < b : aa > b) ? d : e;
+                            return (op == '<' ? a < b : a > b) ? d : e;
                     }
                     throw new FormatException(Resources.Strings.cOK());
                 }
