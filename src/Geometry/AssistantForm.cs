@@ -122,7 +122,7 @@ namespace Geometry
         public static ModoIA CurrentMode() { var q = current; return q == null ? ModoIA.Pro : q.mode; }
 
         /// <summary>Apresenta (ou traz à frente) a janela do assistente, numa thread de interface própria.</summary>
-        public static void ShowForm(IntPtr nh, ModoIA ac)
+        public static void ShowForm(IntPtr ownerHandle, ModoIA formMode)
         {
             // current is copied once so the check and the use see the same instance even if the
             // window thread clears it meanwhile.
@@ -147,7 +147,7 @@ namespace Geometry
                     // unhandled UI errors there are logged instead of raising the default error
                     // dialog.
                     Application.ThreadException += (s, e) => AssistantSession.WriteLog(Resources.Strings.cqR() + e.Exception.GetType().Name + Resources.Strings.eg() + e.Exception.Message);
-                    w = new AssistantForm(ac);
+                    w = new AssistantForm(formMode);
                     // Set before Show so IsOpen and a second ShowForm already see this window.
                     current = w;
                     w.Show();
@@ -458,29 +458,29 @@ namespace Geometry
             }
         }
 
-        private static Image LoadImage(string aa)
+        private static Image LoadImage(string name)
         {
             // The bitmap is copied because one read from a stream needs that stream for its whole
             // lifetime; the copy outlives the disposed stream.
-            using (var le = Assembly.GetExecutingAssembly().GetManifestResourceStream(Resources.Strings.Cj() + aa))
+            using (var le = Assembly.GetExecutingAssembly().GetManifestResourceStream(Resources.Strings.Cj() + name))
                 if (le == null) return null;
                 else
                     using (var bmp = new Bitmap(le)) return new Bitmap(bmp);
         }
 
         // Bloqueia os atalhos de navegação do navegador embutido; Esc interrompe o envio em curso.
-        protected override bool ProcessCmdKey(ref System.Windows.Forms.Message mm, Keys kk)
+        protected override bool ProcessCmdKey(ref System.Windows.Forms.Message msg, Keys keyData)
         {
             // Refresh, back, forward and these Ctrl shortcuts are swallowed, so the browser never
             // reloads or leaves the generated conversation page.
-            Keys k = kk & Keys.KeyCode; bool ctrl = (kk & Keys.Control) != 0;
+            Keys k = keyData & Keys.KeyCode; bool ctrl = (keyData & Keys.Control) != 0;
             if (k == Keys.F5 || k == Keys.BrowserRefresh || k == Keys.BrowserBack || k == Keys.BrowserForward
                 || (ctrl && (k == Keys.R || k == Keys.N || k == Keys.O || k == Keys.P || k == Keys.L || k == Keys.F5))
-                || kk == (Keys.Alt | Keys.Left) || kk == (Keys.Alt | Keys.Right))
+                || keyData == (Keys.Alt | Keys.Left) || keyData == (Keys.Alt | Keys.Right))
                 return true;
-            if (kk == Keys.Escape && busy)                           // Esc interrompe o envio em curso
+            if (keyData == Keys.Escape && busy)                      // Esc interrompe o envio em curso
             { try { requestCancel?.Cancel(); } catch { } return true; }
-            return base.ProcessCmdKey(ref mm, kk);
+            return base.ProcessCmdKey(ref msg, keyData);
         }
 
         // Documento carregado: descarrega o HTML que aguardava.
@@ -818,12 +818,12 @@ namespace Geometry
         }
 
         // Limpa a conversa (pergunta antes quando há histórico enviado).
-        private void ClearConversation(bool aa)
+        private void ClearConversation(bool ask)
         {
-            // Ignored while a request runs. With aa true it asks first when the session has
-            // history and adds a notice; with aa false it clears silently.
+            // Ignored while a request runs. With ask true it asks first when the session has
+            // history and adds a notice; with ask false it clears silently.
             if (busy) return;
-            if (aa && chatSession != null && chatSession.oga.Count > 0
+            if (ask && chatSession != null && chatSession.oga.Count > 0
                 && MessageBox.Show(this, Resources.Strings.Crm(), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             chatSession = null;
             ChatState.olr = null;
@@ -839,7 +839,7 @@ namespace Geometry
                     chatBrowser.Document.Body.InnerHtml = Resources.Strings.q();
             }
             catch { }
-            if (aa) AddMessage(Resources.Strings.azI(), Resources.Strings.CrN());
+            if (ask) AddMessage(Resources.Strings.azI(), Resources.Strings.CrN());
             UpdateStatus();
         }
 
@@ -1496,20 +1496,20 @@ namespace Geometry
         }
 
         // Guarda a imagem (lida uma única vez) para anexar no próximo envio.
-        private void AttachFile(string aa)
+        private void AttachFile(string path)
         {
             try
             {
-                var fi = new FileInfo(aa);
+                var fi = new FileInfo(path);
                 // Size is checked before reading, so an oversized file is never loaded.
                 if (fi.Length > MaxAttachmentBytes) { AddMessage(Resources.Strings.sr(), Resources.Strings.CSG()); return; }
-                var ac = File.ReadAllBytes(aa);
+                var data = File.ReadAllBytes(path);
                 // Decoding the bytes rejects non-images before they replace the pending
                 // attachment; on failure the previous attachment stays.
-                using (var ms = new MemoryStream(ac)) using (Image.FromStream(ms)) { } // valida o formato
+                using (var ms = new MemoryStream(data)) using (Image.FromStream(ms)) { } // valida o formato
                 // ContentType ends in the lowercased extension without its dot, e.g. a .JPG file
                 // gives jpg after the prefix.
-                pendingAttachment = new ResponseSnapshot { Data = ac, Title = Path.GetFileName(aa), ContentType = Resources.Strings.CSg() + Path.GetExtension(aa).TrimStart('.').ToLowerInvariant() };
+                pendingAttachment = new ResponseSnapshot { Data = data, Title = Path.GetFileName(path), ContentType = Resources.Strings.CSg() + Path.GetExtension(path).TrimStart('.').ToLowerInvariant() };
                 UpdateAttachmentLink();
             }
             catch (Exception ex) { AddMessage(Resources.Strings.sr(), Resources.Strings.CSH() + ex.Message); }
