@@ -88,32 +88,32 @@ namespace Hydraulics {
             return Regex.Replace(sb.ToString().ToLowerInvariant(), Resources.Strings.rs(), Resources.Strings.es()).Trim();
         }
 
-        private static string FormatNumber(double aa, int ab = 2) {
-            var ac = aa.ToString(Resources.Strings.rT() + ab, CultureInfo.InvariantCulture);
+        private static string FormatNumber(double valor, int decimales = 2) {
+            var texto = valor.ToString(Resources.Strings.rT() + decimales, CultureInfo.InvariantCulture);
             // Trailing zeros are trimmed only when the text contains F(). Output without it keeps
             // its zeros, so a whole number is never shortened.
-            if (ac.Contains(Resources.Strings.F())) {
-                ac = ac.TrimEnd('0').TrimEnd('.');
+            if (texto.Contains(Resources.Strings.F())) {
+                texto = texto.TrimEnd('0').TrimEnd('.');
             }
-            return ac.Replace(Resources.Strings.F(), Resources.Strings.LY());
+            return texto.Replace(Resources.Strings.F(), Resources.Strings.LY());
         }
 
-        private static long GetIdValue(Element aa) {
-            return aa.Id.Value;
+        private static long GetIdValue(Element elemento) {
+            return elemento.Id.Value;
         }
 
-        private (string familia, string tipo) GetFamilyAndType(Element aa) {
+        private (string familia, string tipo) GetFamilyAndType(Element elemento) {
             try {
-                if (_doc.GetElement(aa.GetTypeId()) is ElementType ab) {
+                if (_doc.GetElement(elemento.GetTypeId()) is ElementType tipoElemento) {
                     // The type name is read in its own try, so a failure there still keeps the
                     // family name instead of blanking both fields.
-                    string ac = Resources.Strings.q();
+                    string tipo = Resources.Strings.q();
                     try {
-                        ac = ab.Name;
+                        tipo = tipoElemento.Name;
                     }
                     catch {
                     }
-                    return (ab.FamilyName ?? Resources.Strings.q(), ac ?? Resources.Strings.q());
+                    return (tipoElemento.FamilyName ?? Resources.Strings.q(), tipo ?? Resources.Strings.q());
                 }
             }
             catch {
@@ -123,12 +123,12 @@ namespace Hydraulics {
             return (Resources.Strings.q(), Resources.Strings.q());
         }
 
-        private static ConnectorManager? GetConnectorManager(Element aa) {
+        private static ConnectorManager? GetConnectorManager(Element elemento) {
             try {
-                if (aa is Pipe linea) {
+                if (elemento is Pipe linea) {
                     return linea.ConnectorManager;
                 }
-                if (aa is FamilyInstance fi) {
+                if (elemento is FamilyInstance fi) {
                     return fi.MEPModel?.ConnectorManager;
                 }
             }
@@ -139,22 +139,22 @@ namespace Hydraulics {
             return null;
         }
 
-        private static List<double> GetRoundDiameters(Element aa) {
-            var ab = new List<double>();
+        private static List<double> GetRoundDiameters(Element elemento) {
+            var diametros = new List<double>();
             try {
-                var ac = GetConnectorManager(aa);
-                if (ac == null) {
-                    return ab;
+                var gestor = GetConnectorManager(elemento);
+                if (gestor == null) {
+                    return diametros;
                 }
-                foreach (Connector ad in ac.Connectors) {
+                foreach (Connector conector in gestor.Connectors) {
                     try {
                         // Sólo conectores circulares.
-                        if (ad.Shape == ConnectorProfileType.Round) {
+                        if (conector.Shape == ConnectorProfileType.Round) {
                             // Revit stores lengths in feet. Radius × 2 × 304.8 is the diameter in
                             // millimetres, rounded to 0.1: a 0.082 ft radius gives 49.987 and is
                             // stored as 50.0. One entry is added per round connector, so
                             // duplicates are kept.
-                            ab.Add(Math.Round(ad.Radius * 2.0 * 304.8, 1));
+                            diametros.Add(Math.Round(conector.Radius * 2.0 * 304.8, 1));
                         }
                     }
                     catch {
@@ -165,19 +165,19 @@ namespace Hydraulics {
             }
             // The list may be empty when there is no connector manager or no round connector. The
             // caller treats that as "no diameter".
-            return ab;
+            return diametros;
         }
 
         /// <summary>
         /// Ángulo real de la pieza en grados: prueba los parámetros de ángulo del elemento y normaliza de radianes a grados si procede; null si no hay parámetro válido.
         /// </summary>
-        private static double? GetAngleDegrees(Element aa) {
+        private static double? GetAngleDegrees(Element elemento) {
             // The parameters are tried in this order and the first value in range wins. A later
             // name is consulted only when an earlier one is missing, not a double, or out of
             // range.
             foreach (string nombreAng in new[] { Resources.Strings.rt(), Resources.Strings.rU(), Resources.Strings.ru(), Resources.Strings.rV() }) {
                 try {
-                    var pa = aa.LookupParameter(nombreAng);
+                    var pa = elemento.LookupParameter(nombreAng);
                     if (pa != null && pa.HasValue && pa.StorageType == StorageType.Double) {
                         double val = pa.AsDouble();
                         bool enRadianes;
@@ -202,9 +202,9 @@ namespace Hydraulics {
         /// <summary>
         /// PartType del FamilyInstance: lo lee del MEPModel por reflexión y, en su defecto, del parámetro de tipo de pieza de la familia.
         /// </summary>
-        private static string GetPartType(FamilyInstance aa) {
+        private static string GetPartType(FamilyInstance instancia) {
             try {
-                object? mep = aa.MEPModel;
+                object? mep = instancia.MEPModel;
                 // The property is read by reflection, so any MEPModel type that exposes it works.
                 // A missing property just drops to the family parameter below.
                 var pt = mep?.GetType().GetProperty(Resources.Strings.rv())?.GetValue(mep, null);
@@ -215,7 +215,7 @@ namespace Hydraulics {
             catch {
             }
             try {
-                var pa = aa.Symbol?.Family?.get_Parameter((BuiltInParameter)(-1114206));
+                var pa = instancia.Symbol?.Family?.get_Parameter((BuiltInParameter)(-1114206));
                 if (pa != null && pa.HasValue && pa.StorageType == StorageType.Integer) {
                     return ((PartType)pa.AsInteger()).ToString();
                 }
@@ -229,135 +229,135 @@ namespace Hydraulics {
         /// <summary>
         /// Reglas de texto sobre el nombre normalizado. Devuelve el código de objetivo o null.
         /// </summary>
-        private static string MatchTargetByText(string aa) {
+        private static string MatchTargetByText(string nombre) {
             // The checks run in this order and the first hit wins. A name containing tokens from
             // several groups gets the earliest group's code.
-            if (aa.Contains(Resources.Strings.rW()) || aa.Contains(Resources.Strings.rw())) {
+            if (nombre.Contains(Resources.Strings.rW()) || nombre.Contains(Resources.Strings.rw())) {
                 return Resources.Strings.rX();
             }
-            if (RxCodo45.IsMatch(aa) || aa.Contains(Resources.Strings.rx())) {
+            if (RxCodo45.IsMatch(nombre) || nombre.Contains(Resources.Strings.rx())) {
                 return Resources.Strings.rY();
             }
-            if (aa.Contains(Resources.Strings.ry()) || aa.Contains(Resources.Strings.rZ()) || aa.Contains(Resources.Strings.rz()) || aa.Contains(Resources.Strings.SA())) {
+            if (nombre.Contains(Resources.Strings.ry()) || nombre.Contains(Resources.Strings.rZ()) || nombre.Contains(Resources.Strings.rz()) || nombre.Contains(Resources.Strings.SA())) {
                 return Resources.Strings.Sa();
             }
-            if (aa.Contains(Resources.Strings.SB()) || aa.Contains(Resources.Strings.Sb())) {
+            if (nombre.Contains(Resources.Strings.SB()) || nombre.Contains(Resources.Strings.Sb())) {
                 return Resources.Strings.SC();
             }
-            if (aa.Contains(Resources.Strings.Sc()) || aa.Contains(Resources.Strings.SD()) || aa.Contains(Resources.Strings.Sd())) {
+            if (nombre.Contains(Resources.Strings.Sc()) || nombre.Contains(Resources.Strings.SD()) || nombre.Contains(Resources.Strings.Sd())) {
                 return Resources.Strings.SE();
             }
             return null;
         }
 
-        private string MatchTargetByRules(string aa) {
+        private string MatchTargetByRules(string nombre) {
             foreach (KeyValuePair<string[], string> regla in _settings.Groupings) {
                 // Groupings are tried in their stored order and the first rule whose tokens all
                 // occur wins. A rule with an empty token array matches every name, because All is
                 // true on an empty sequence.
-                if (regla.Key.All(t => aa.Contains(t))) {
+                if (regla.Key.All(t => nombre.Contains(t))) {
                     return regla.Value;
                 }
             }
             return null!;
         }
 
-        private static string BuildElbowCode(Element aa, string ab, List<string> ac) {
+        private static string BuildElbowCode(Element elemento, string nombre, List<string> avisos) {
             // The prefix depends on the same rz() token that MatchTargetByText uses for elbows.
-            string code = ab.Contains(Resources.Strings.rz()) ? Resources.Strings.SF() : Resources.Strings.Se();
-            double? grados = GetAngleDegrees(aa);
+            string code = nombre.Contains(Resources.Strings.rz()) ? Resources.Strings.SF() : Resources.Strings.Se();
+            double? grados = GetAngleDegrees(elemento);
             double angulo;
             if (grados.HasValue) {
                 angulo = grados.Value;
             }
-            else if (RxCurva45um.IsMatch(ab)) {
+            else if (RxCurva45um.IsMatch(nombre)) {
                 angulo = 45;
             }
-            else if (RxCurva90um.IsMatch(ab)) {
+            else if (RxCurva90um.IsMatch(nombre)) {
                 angulo = 90;
             }
             else {
                 // With no angle at all, 90 is assumed and a warning is recorded.
                 angulo = 90;
-                ac.Add(Resources.Strings.Sf());
+                avisos.Add(Resources.Strings.Sf());
             }
             // The angle snaps to the nearest tabulated bend: 67.5 or less gives 45, anything above
             // gives 90. A deviation over 3° is only warned about. For example, 60° becomes 45 with
             // a warning, and 88° becomes 90 silently.
             int cuanto = angulo <= 67.5 ? 45 : 90;
             if (Math.Abs(angulo - cuanto) > 3) {
-                ac.Add(Resources.Strings.SG() + FormatNumber(angulo, 1) + Resources.Strings.Sg() + cuanto + Resources.Strings.SH());
+                avisos.Add(Resources.Strings.SG() + FormatNumber(angulo, 1) + Resources.Strings.Sg() + cuanto + Resources.Strings.SH());
             }
             return code + Resources.Strings.S() + cuanto;
         }
 
-        private string ResolveTarget(FamilyInstance aa, bool ab, List<string> ac, out string ad) {
-            ad = null!;
-            var (ae, af) = GetFamilyAndType(aa);
-            string ag = NormalizeKey(ae + Resources.Strings.es() + af);
-            string ah = null!;
-            string ai = Resources.Strings.q();
+        private string ResolveTarget(FamilyInstance instancia, bool esCodo, List<string> avisos, out string motivo) {
+            motivo = null!;
+            var (familia, tipo) = GetFamilyAndType(instancia);
+            string nombre = NormalizeKey(familia + Resources.Strings.es() + tipo);
+            string objetivo = null!;
+            string tipoPieza = Resources.Strings.q();
             // Fittings try the part type first, then the text rules, then the configured
-            // groupings. Accessories reverse the last two and have no part type, so for them ai
-            // stays Strings.q().
-            if (ab) {
-                ai = GetPartType(aa);
-                if (ai == Resources.Strings.Sh()) {
-                    ah = Resources.Strings.Sa();
+            // groupings. Accessories reverse the last two and have no part type, so for them
+            // tipoPieza stays Strings.q().
+            if (esCodo) {
+                tipoPieza = GetPartType(instancia);
+                if (tipoPieza == Resources.Strings.Sh()) {
+                    objetivo = Resources.Strings.Sa();
                 }
-                else if (ai == Resources.Strings.SI() || ai == Resources.Strings.Si() || ai == Resources.Strings.SJ()) {
-                    ah = Resources.Strings.rY();
+                else if (tipoPieza == Resources.Strings.SI() || tipoPieza == Resources.Strings.Si() || tipoPieza == Resources.Strings.SJ()) {
+                    objetivo = Resources.Strings.rY();
                     // The other two part types are mapped to the same code but flagged in the
                     // warnings.
-                    if (ai != Resources.Strings.SI()) {
-                        ac.Add(ai + Resources.Strings.Sj());
+                    if (tipoPieza != Resources.Strings.SI()) {
+                        avisos.Add(tipoPieza + Resources.Strings.Sj());
                     }
                 }
-                else if (ai == Resources.Strings.SK() || ai == Resources.Strings.Sk()) {
-                    ah = Resources.Strings.rX();
+                else if (tipoPieza == Resources.Strings.SK() || tipoPieza == Resources.Strings.Sk()) {
+                    objetivo = Resources.Strings.rX();
                 }
-                else if (ai == Resources.Strings.SL()) {
-                    ah = Resources.Strings.SE();
+                else if (tipoPieza == Resources.Strings.SL()) {
+                    objetivo = Resources.Strings.SE();
                 }
-                else if (ai == Resources.Strings.Sl()) {
-                    ah = Resources.Strings.SC();
+                else if (tipoPieza == Resources.Strings.Sl()) {
+                    objetivo = Resources.Strings.SC();
                 }
-                if (ah == null!) {
-                    ah = MatchTargetByText(ag);
+                if (objetivo == null!) {
+                    objetivo = MatchTargetByText(nombre);
                 }
-                if (ah == null!) {
-                    ah = MatchTargetByRules(ag);
+                if (objetivo == null!) {
+                    objetivo = MatchTargetByRules(nombre);
                 }
             }
             else {
-                ah = MatchTargetByRules(ag);
-                if (ah == null!) {
-                    ah = MatchTargetByText(ag);
+                objetivo = MatchTargetByRules(nombre);
+                if (objetivo == null!) {
+                    objetivo = MatchTargetByText(nombre);
                 }
             }
-            if (ah == null!) {
-                // ad is set only on failure. The part type is appended when one was read.
-                ad = Resources.Strings.SM() + (ai.Length > 0 ? Resources.Strings.Sm() + ai + Resources.Strings.dt() : Resources.Strings.q());
+            if (objetivo == null!) {
+                // motivo is set only on failure. The part type is appended when one was read.
+                motivo = Resources.Strings.SM() + (tipoPieza.Length > 0 ? Resources.Strings.Sm() + tipoPieza + Resources.Strings.dt() : Resources.Strings.q());
                 return null!;
             }
-            if (ah == Resources.Strings.Sa()) {
+            if (objetivo == Resources.Strings.Sa()) {
                 // Elbows get their final code only here, because it needs the angle and the
                 // normalized name.
-                ah = BuildElbowCode(aa, ag, ac);
+                objetivo = BuildElbowCode(instancia, nombre, avisos);
             }
-            return ah;
+            return objetivo;
         }
 
-        private string ClassifyText(string aa) {
-            string fed = NormalizeKey(aa);
-            if (fed.Length == 0) {
+        private string ClassifyText(string texto) {
+            string normalizado = NormalizeKey(texto);
+            if (normalizado.Length == 0) {
                 return null!;
             }
             // The tokens keep their positions, so FindFirstIndex can compare where each group
             // first appears.
-            var t = RxEscritura.Matches(fed).Cast<Match>().Select(m => (m.Value, m.Index)).ToList();
-            int? pri = FindFirstIndex(_settings.PrimaryCodes, _settings.SecondaryCodes, t, fed);
-            int? seg = FindFirstIndex(_settings.TertiaryCodes, _settings.QuaternaryCodes, t, fed);
+            var t = RxEscritura.Matches(normalizado).Cast<Match>().Select(m => (m.Value, m.Index)).ToList();
+            int? pri = FindFirstIndex(_settings.PrimaryCodes, _settings.SecondaryCodes, t, normalizado);
+            int? seg = FindFirstIndex(_settings.TertiaryCodes, _settings.QuaternaryCodes, t, normalizado);
             // Null means neither group appeared in the text. When both appear, the one found
             // earlier in the text wins. On equal positions SN() wins, because pri < seg is false.
             if (!pri.HasValue && !seg.HasValue) return null!;
@@ -366,14 +366,14 @@ namespace Hydraulics {
             return pri < seg ? Resources.Strings.Kn() : Resources.Strings.SN();
         }
 
-        private string GetMaterialName(ElementId aa) {
+        private string GetMaterialName(ElementId id) {
             try {
                 // A null or invalid id, a non-material element, or any exception yields null.
-                if (aa == null || aa == ElementId.InvalidElementId) {
+                if (id == null || id == ElementId.InvalidElementId) {
                     return null!;
                 }
-                if (_doc.GetElement(aa) is Material ab) {
-                    return ab.Name;
+                if (_doc.GetElement(id) is Material material) {
+                    return material.Name;
                 }
             }
             catch {
@@ -387,30 +387,30 @@ namespace Hydraulics {
         /// name carries the SP() token, then other material-valued parameters. The instance is
         /// handled before its type. Geometry materials come last.
         /// </summary>
-        private List<(string donde, string valor)> GetOwnCandidates(Element aa) {
-            var ab = new List<(string donde, string valor)>();
+        private List<(string donde, string valor)> GetOwnCandidates(Element elemento) {
+            var candidatos = new List<(string donde, string valor)>();
             // El tipo cuenta igual que la instancia: muchas familias sólo rellenan estos datos en el tipo.
-            var ac = new List<(string prefijo, Element candidato)> { (Resources.Strings.Sn(), aa) };
+            var fuentes = new List<(string prefijo, Element candidato)> { (Resources.Strings.Sn(), elemento) };
             try {
-                var ad = _doc.GetElement(aa.GetTypeId());
-                if (ad != null) {
-                    ac.Add((Resources.Strings.SO(), ad));
+                var tipoElemento = _doc.GetElement(elemento.GetTypeId());
+                if (tipoElemento != null) {
+                    fuentes.Add((Resources.Strings.SO(), tipoElemento));
                 }
             }
             catch {
             }
-            foreach (var (af, ag) in ac) {
-                foreach (BuiltInParameter ak in IdentityParameters) {
+            foreach (var (prefijo, fuente) in fuentes) {
+                foreach (BuiltInParameter parametroId in IdentityParameters) {
                     try {
-                        var al = ag.get_Parameter(ak);
-                        if (al == null) {
+                        var parametro = fuente.get_Parameter(parametroId);
+                        if (parametro == null) {
                             continue;
                         }
                         // Material-valued parameters are resolved to the material name. Other
                         // parameters use the stored string, falling back to the display string.
-                        string ba = al.StorageType != StorageType.ElementId ? al.AsString() ?? al.AsValueString() : GetMaterialName(al.AsElementId());
-                        if (!string.IsNullOrEmpty(ba)) {
-                            ab.Add((Resources.Strings.So() + af + Resources.Strings.eg() + al.Definition.Name, ba));
+                        string valor = parametro.StorageType != StorageType.ElementId ? parametro.AsString() ?? parametro.AsValueString() : GetMaterialName(parametro.AsElementId());
+                        if (!string.IsNullOrEmpty(valor)) {
+                            candidatos.Add((Resources.Strings.So() + prefijo + Resources.Strings.eg() + parametro.Definition.Name, valor));
                         }
                     }
                     catch {
@@ -418,20 +418,20 @@ namespace Hydraulics {
                 }
                 var resto = new List<(string donde, string valor)>();
                 try {
-                    foreach (Parameter pa in ag.Parameters) {
+                    foreach (Parameter pa in fuente.Parameters) {
                         try {
                             string nombre = pa.Definition.Name;
                             bool esAis = NormalizeKey(nombre).Contains(Resources.Strings.SP());
                             if (pa.StorageType == StorageType.ElementId) {
                                 string valId = GetMaterialName(pa.AsElementId());
                                 if (!string.IsNullOrEmpty(valId)) {
-                                    (esAis ? ab : resto).Add((Resources.Strings.So() + af + Resources.Strings.eg() + nombre, valId));
+                                    (esAis ? candidatos : resto).Add((Resources.Strings.So() + prefijo + Resources.Strings.eg() + nombre, valId));
                                 }
                             }
                             else if (pa.StorageType == StorageType.String && esAis) {
                                 string ss = pa.AsString();
                                 if (!string.IsNullOrWhiteSpace(ss)) {
-                                    ab.Add((Resources.Strings.So() + af + Resources.Strings.eg() + nombre, ss));
+                                    candidatos.Add((Resources.Strings.So() + prefijo + Resources.Strings.eg() + nombre, ss));
                                 }
                             }
                         }
@@ -443,36 +443,36 @@ namespace Hydraulics {
                 }
                 // The remaining material parameters of this element are appended after its
                 // prioritized ones. They still come before anything from the type element.
-                ab.AddRange(resto);
+                candidatos.AddRange(resto);
             }
             try {
-                foreach (ElementId mid in aa.GetMaterialIds(false)) {
+                foreach (ElementId mid in elemento.GetMaterialIds(false)) {
                     string mn = GetMaterialName(mid);
                     if (!string.IsNullOrEmpty(mn)) {
-                        ab.Add((Resources.Strings.Sp(), mn));
+                        candidatos.Add((Resources.Strings.Sp(), mn));
                     }
                 }
             }
             catch {
             }
-            return ab;
+            return candidatos;
         }
 
-        private static List<Element> GetConnectedElements(Element aa) {
-            var ab = new List<Element>();
+        private static List<Element> GetConnectedElements(Element elemento) {
+            var conectados = new List<Element>();
             try {
-                var ac = GetConnectorManager(aa);
-                if (ac == null) {
-                    return ab;
+                var gestor = GetConnectorManager(elemento);
+                if (gestor == null) {
+                    return conectados;
                 }
-                foreach (Connector fi in ac.Connectors) {
+                foreach (Connector conector in gestor.Connectors) {
                     try {
-                        foreach (Connector su in fi.AllRefs) {
-                            Element ah = su.Owner;
+                        foreach (Connector referencia in conector.AllRefs) {
+                            Element vecino = referencia.Owner;
                             // The same neighbour can appear once per shared connector. The caller
                             // removes duplicates through its visited set.
-                            if (ah != null && ah.Id != aa.Id && ah is Pipe or FamilyInstance) {
-                                ab.Add(ah);
+                            if (vecino != null && vecino.Id != elemento.Id && vecino is Pipe or FamilyInstance) {
+                                conectados.Add(vecino);
                             }
                         }
                     }
@@ -482,52 +482,52 @@ namespace Hydraulics {
             }
             catch {
             }
-            return ab;
+            return conectados;
         }
 
         /// <summary>
         /// This walks outward through connectors, one ring per step, for at most
         /// _settings.DecimalPlaces rings. A value of 0 returns an empty list.
         /// </summary>
-        private List<(string donde, string valor)> GetNeighbourCandidates(Element aa) {
-            var ab = new List<(string donde, string valor)>();
-            var ac = new HashSet<long> { GetIdValue(aa) };
-            var ad = new List<Element> { aa };
+        private List<(string donde, string valor)> GetNeighbourCandidates(Element elemento) {
+            var candidatos = new List<(string donde, string valor)>();
+            var visitados = new HashSet<long> { GetIdValue(elemento) };
+            var anillo = new List<Element> { elemento };
             for (int i = 0; i < _settings.DecimalPlaces; i++) {
-                var af = new List<Element>();
-                foreach (Element az in ad) {
-                    foreach (Element ai in GetConnectedElements(az)) {
+                var siguiente = new List<Element>();
+                foreach (Element actual in anillo) {
+                    foreach (Element vecino in GetConnectedElements(actual)) {
                         // The visited set starts with the element itself, so it and any element
                         // already seen are never read again.
-                        if (ac.Add(GetIdValue(ai))) {
-                            if (ai is Pipe aj) {
-                                Segment? ak = null;
+                        if (visitados.Add(GetIdValue(vecino))) {
+                            if (vecino is Pipe tubo) {
+                                Segment? segmento = null;
                                 try {
-                                    ak = aj.PipeSegment;
+                                    segmento = tubo.PipeSegment;
                                 }
                                 catch {
                                 }
-                                if (ak == null) {
+                                if (segmento == null) {
                                     try {
                                         // The segment is read from a parameter when the
                                         // PipeSegment property is null or throws.
-                                        ak = _doc.GetElement(((Element)aj).get_Parameter((BuiltInParameter)(-1140277))?.AsElementId() ?? ElementId.InvalidElementId) as Segment;
+                                        segmento = _doc.GetElement(((Element)tubo).get_Parameter((BuiltInParameter)(-1140277))?.AsElementId() ?? ElementId.InvalidElementId) as Segment;
                                     }
                                     catch {
-                                        ak = null;
+                                        segmento = null;
                                     }
                                 }
-                                if (ak != null) {
-                                    string al = GetMaterialName(ak.MaterialId);
-                                    if (!string.IsNullOrEmpty(al)) {
-                                        ab.Add((Resources.Strings.SQ() + GetIdValue(ai) + Resources.Strings.Sq(), al));
+                                if (segmento != null) {
+                                    string material = GetMaterialName(segmento.MaterialId);
+                                    if (!string.IsNullOrEmpty(material)) {
+                                        candidatos.Add((Resources.Strings.SQ() + GetIdValue(vecino) + Resources.Strings.Sq(), material));
                                     }
                                 }
                                 try {
-                                    var an = ((Element)aj).get_Parameter((BuiltInParameter)(-1140202));
-                                    string? ao = an?.AsValueString() ?? an?.AsString();
-                                    if (!string.IsNullOrEmpty(ao)) {
-                                        ab.Add((Resources.Strings.SQ() + GetIdValue(ai) + Resources.Strings.SR(), ao));
+                                    var parametro = ((Element)tubo).get_Parameter((BuiltInParameter)(-1140202));
+                                    string? valor = parametro?.AsValueString() ?? parametro?.AsString();
+                                    if (!string.IsNullOrEmpty(valor)) {
+                                        candidatos.Add((Resources.Strings.SQ() + GetIdValue(vecino) + Resources.Strings.SR(), valor));
                                     }
                                 }
                                 catch {
@@ -537,68 +537,68 @@ namespace Hydraulics {
                                 // accessories.
                                 continue;
                             }
-                            af.Add(ai);
+                            siguiente.Add(vecino);
                         }
                     }
                 }
                 // The walk stops at the first ring that produced any value. Nearer pipes always
                 // take precedence over farther ones.
-                if (ab.Count > 0) {
+                if (candidatos.Count > 0) {
                     break;
                 }
-                ad = af;
+                anillo = siguiente;
             }
-            return ab;
+            return candidatos;
         }
 
-        private string FindCode(Element aa, out string ab, out string ac, List<string> ad) {
-            ab = Resources.Strings.q();
-            ac = Resources.Strings.q();
+        private string FindCode(Element elemento, out string origen, out string valorHallado, List<string> sinClasificar) {
+            origen = Resources.Strings.q();
+            valorHallado = Resources.Strings.q();
             var fuentes = new (string prefijo, Func<Element, List<(string donde, string valor)>> fuente)[] { (Resources.Strings.Sr(), GetOwnCandidates), (Resources.Strings.SS(), GetNeighbourCandidates) };
             // The element's own values are tried before its neighbours', and the first value that
             // classifies decides the code and its source. Values that do not classify are
-            // collected once each in ad for the report.
+            // collected once each in sinClasificar for the report.
             foreach (var (prefijo, fuente) in fuentes) {
-                foreach (var (donde, valor) in fuente(aa)) {
+                foreach (var (donde, valor) in fuente(elemento)) {
                     string tgt = ClassifyText(valor);
-                    if (tgt != null) { ab = prefijo; ac = valor; return tgt; }
-                    if (!ad.Contains(valor)) ad.Add(valor);
+                    if (tgt != null) { origen = prefijo; valorHallado = valor; return tgt; }
+                    if (!sinClasificar.Contains(valor)) sinClasificar.Add(valor);
                 }
             }
             return null!;
         }
 
-        private int FindColumnIndex(double aa, string ab, List<string> ac) {
-            // Out-of-range diameters are only warned about; a column is still chosen. The group ab
+        private int FindColumnIndex(double diametro, string grupo, List<string> avisos) {
+            // Out-of-range diameters are only warned about; a column is still chosen. The group
             // must be a key in BaseValues, LimitValues and SeriesByGroup, or the indexer throws
             // KeyNotFoundException.
-            if (aa < _settings.BaseValues[ab]) {
-                ac.Add(Resources.Strings.Ss() + FormatNumber(aa, 1) + Resources.Strings.ST());
+            if (diametro < _settings.BaseValues[grupo]) {
+                avisos.Add(Resources.Strings.Ss() + FormatNumber(diametro, 1) + Resources.Strings.ST());
             }
-            if (aa > _settings.LimitValues[ab]) {
-                ac.Add(Resources.Strings.Ss() + FormatNumber(aa, 1) + Resources.Strings.St());
+            if (diametro > _settings.LimitValues[grupo]) {
+                avisos.Add(Resources.Strings.Ss() + FormatNumber(diametro, 1) + Resources.Strings.St());
             }
-            var ad = _settings.SeriesByGroup[ab];
+            var serie = _settings.SeriesByGroup[grupo];
             // This picks the first series entry the value does not exceed. With series 20, 25, 32,
             // a diameter of 24 gives index 1, and 40 falls through to the last column.
-            for (int ae = 0; ae < ad.Length; ae++) {
-                if (aa <= ad[ae]) {
-                    return ae;
+            for (int indice = 0; indice < serie.Length; indice++) {
+                if (diametro <= serie[indice]) {
+                    return indice;
                 }
             }
             return HeadLossSettings.ColumnNames.Length - 1;
         }
 
-        private List<FamilyInstance> CollectInstances(BuiltInCategory aa) {
+        private List<FamilyInstance> CollectInstances(BuiltInCategory categoria) {
             // With UseAlternateFactor and an active view, only elements visible in that view are
             // collected. Otherwise the whole document is used.
             var collector = _settings.UseAlternateFactor && _doc.ActiveView != null ? new FilteredElementCollector(_doc, _doc.ActiveView.Id) : new FilteredElementCollector(_doc);
-            return collector.OfCategory(aa).WhereElementIsNotElementType().OfType<FamilyInstance>().ToList();
+            return collector.OfCategory(categoria).WhereElementIsNotElementType().OfType<FamilyInstance>().ToList();
         }
 
-        private bool HasParameter(Element aa) {
-            if (aa.LookupParameter(ParameterName) != null) return true;
-            var et = _doc.GetElement(aa.GetTypeId());
+        private bool HasParameter(Element elemento) {
+            if (elemento.LookupParameter(ParameterName) != null) return true;
+            var et = _doc.GetElement(elemento.GetTypeId());
             // A parameter on the type counts as present too.
             return et != null && et.LookupParameter(ParameterName) != null;
         }
@@ -615,16 +615,16 @@ namespace Hydraulics {
             return (null, null);
         }
 
-        private bool InsertBinding(Definition aa, Binding ab, bool ac) {
-            BindingMap ad = _doc.ParameterBindings;
+        private bool InsertBinding(Definition definicion, Binding enlace, bool reinsertar) {
+            BindingMap mapa = _doc.ParameterBindings;
             try {
                 // The grouped overload is tried first. If it throws, the same insert is repeated
                 // without a group. An exception from that second call propagates.
-                return ac ? ad.ReInsert(aa, ab, GroupTypeId.AnalysisResults) : ad.Insert(aa, ab, GroupTypeId.AnalysisResults);
+                return reinsertar ? mapa.ReInsert(definicion, enlace, GroupTypeId.AnalysisResults) : mapa.Insert(definicion, enlace, GroupTypeId.AnalysisResults);
             }
             catch {
             }
-            return ac ? ad.ReInsert(aa, ab) : ad.Insert(aa, ab);
+            return reinsertar ? mapa.ReInsert(definicion, enlace) : mapa.Insert(definicion, enlace);
         }
 
         private Guid GetParameterGuid() {
@@ -642,7 +642,7 @@ namespace Hydraulics {
             return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Resources.Strings.SU() + name)));
         }
 
-        private bool CreateSharedParameter(List<Category> aa) {
+        private bool CreateSharedParameter(List<Category> categorias) {
             string df = _app.SharedParametersFilename ?? Resources.Strings.q();
             string sp = df;
             // When no shared parameter file is set or the file is missing, a file in the temp
@@ -705,7 +705,7 @@ namespace Hydraulics {
                     _acciones.Add(Resources.Strings.SY() + sGrupo + Resources.Strings.Sy() + guid + Resources.Strings.Lt());
                 }
                 CategorySet cats = _app.Create.NewCategorySet();
-                foreach (Category cat in aa) {
+                foreach (Category cat in categorias) {
                     if (cat != null) {
                         cats.Insert(cat);
                     }
@@ -733,21 +733,21 @@ namespace Hydraulics {
         /// <summary>
         /// Lee el valor del parámetro: real -> double, entero -> int, cadena -> string (vacía -> null); null si no tiene valor.
         /// </summary>
-        private static object? ReadValue(Parameter aa) {
+        private static object? ReadValue(Parameter parametro) {
             try {
-                if (!aa.HasValue) {
+                if (!parametro.HasValue) {
                     return null;
                 }
-                switch (aa.StorageType) {
+                switch (parametro.StorageType) {
                     case StorageType.Double:
-                        return aa.AsDouble();
+                        return parametro.AsDouble();
                     case StorageType.String: {
-                            string? st = aa.AsString();
+                            string? st = parametro.AsString();
                             // An empty string reads as null.
                             return string.IsNullOrEmpty(st) ? (object)null! : st;
                         }
                     case StorageType.Integer:
-                        return aa.AsInteger();
+                        return parametro.AsInteger();
                 }
             }
             catch {
@@ -756,24 +756,24 @@ namespace Hydraulics {
             return null; // ElementId u otro tipo
         }
 
-        private static bool IsEmptyValue(object? aa) {
-            if (aa == null) {
+        private static bool IsEmptyValue(object? valor) {
+            if (valor == null) {
                 return true;
             }
             // A numeric zero counts as empty, so zeros are overwritten even when overwriting is
             // off.
-            if (aa is double ad && ad == 0) {
+            if (valor is double real && real == 0) {
                 return true;
             }
-            if (aa is int an && an == 0) {
+            if (valor is int entero && entero == 0) {
                 return true;
             }
-            return aa is string bs && bs.Length == 0;
+            return valor is string cadena && cadena.Length == 0;
         }
 
-        private static bool IsLengthParameter(Parameter aa) {
+        private static bool IsLengthParameter(Parameter parametro) {
             try {
-                return aa.Definition.GetDataType() == SpecTypeId.Length;
+                return parametro.Definition.GetDataType() == SpecTypeId.Length;
             }
             catch {
                 return false;
@@ -783,23 +783,23 @@ namespace Hydraulics {
         /// <summary>
         /// Escribe el valor en el parámetro devolviendo (resultado, motivo). En los parámetros de longitud el valor se interpreta en metros.
         /// </summary>
-        private static (string resultado, string motivo) WriteValue(Parameter aa, double ab, bool ac) {
-            // Read-only is checked first. Then, unless ac allows overwriting, an existing
+        private static (string resultado, string motivo) WriteValue(Parameter parametro, double valor, bool sobrescribir) {
+            // Read-only is checked first. Then, unless sobrescribir allows overwriting, an existing
             // non-empty value is left alone.
-            if (aa.IsReadOnly) {
+            if (parametro.IsReadOnly) {
                 return (Resources.Strings.sA(), Resources.Strings.sa());
             }
-            if (!ac && !IsEmptyValue(ReadValue(aa))) {
+            if (!sobrescribir && !IsEmptyValue(ReadValue(parametro))) {
                 return (Resources.Strings.sB(), Resources.Strings.sb());
             }
-            switch (aa.StorageType) {
+            switch (parametro.StorageType) {
                 case StorageType.Double:
-                    // For length parameters ab is taken as metres and converted to feet: 0.5 is
+                    // For length parameters valor is taken as metres and converted to feet: 0.5 is
                     // stored as about 1.6404.
-                    aa.Set(IsLengthParameter(aa) ? UnitUtils.ConvertToInternalUnits(ab, UnitTypeId.Meters) : ab);
+                    parametro.Set(IsLengthParameter(parametro) ? UnitUtils.ConvertToInternalUnits(valor, UnitTypeId.Meters) : valor);
                     return (Resources.Strings.sC(), Resources.Strings.q());
                 case StorageType.String:
-                    aa.Set(ab.ToString(Resources.Strings.sc(), CultureInfo.InvariantCulture));
+                    parametro.Set(valor.ToString(Resources.Strings.sc(), CultureInfo.InvariantCulture));
                     // RJ() marks a write as text. AnalyzeFittings turns that into a per-element
                     // warning.
                     return (Resources.Strings.sC(), Resources.Strings.RJ());
@@ -985,11 +985,11 @@ namespace Hydraulics {
                 }
             }
             try {
-                var long191 = _doc.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId();
+                var unidadLongitud = _doc.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId();
                 // A warning is added when the project's length unit is not metres. The write
                 // itself does not depend on this.
-                if (long191 != UnitTypeId.Meters) {
-                    _acciones.Add(Resources.Strings.su() + UnitUtils.GetTypeCatalogStringForUnit(long191) + Resources.Strings.sV());
+                if (unidadLongitud != UnitTypeId.Meters) {
+                    _acciones.Add(Resources.Strings.su() + UnitUtils.GetTypeCatalogStringForUnit(unidadLongitud) + Resources.Strings.sV());
                 }
             }
             catch {
@@ -1030,18 +1030,18 @@ namespace Hydraulics {
 
         public string Summary => Resources.Strings.TD() + _escritos + Resources.Strings.TK() + _conMismo + Resources.Strings.Tk() + _sinPendiente.Count + Resources.Strings.Te() + _sinArbol.Count + Resources.Strings.TF() + _sinParametro.Count;
 
-        private static int? FindFirstIndex(List<string> aa, List<string> ab, List<(string valor, int indice)> ac, string ae) {
+        private static int? FindFirstIndex(List<string> palabras, List<string> fragmentos, List<(string valor, int indice)> tokens, string normalizado) {
             var candidatos = new List<int>();
-            foreach (var (valor, indice) in ac) {
+            foreach (var (valor, indice) in tokens) {
                 // The first list must equal a whole token. The second list is matched as
                 // substrings anywhere in the text. The smallest position from either list is
                 // returned.
-                if (aa.Contains(valor)) {
+                if (palabras.Contains(valor)) {
                     candidatos.Add(indice);
                 }
             }
-            foreach (var texto in ab) {
-                int pos = ae.IndexOf(texto, StringComparison.Ordinal);
+            foreach (var texto in fragmentos) {
+                int pos = normalizado.IndexOf(texto, StringComparison.Ordinal);
                 if (pos >= 0) {
                     candidatos.Add(pos);
                 }
@@ -1050,18 +1050,18 @@ namespace Hydraulics {
             return candidatos.Count > 0 ? candidatos.Min() : null;
         }
 
-        private string GetFamilyName(FamilyInstance aa) {
-            return GetFamilyAndType(aa).familia;
+        private string GetFamilyName(FamilyInstance instancia) {
+            return GetFamilyAndType(instancia).familia;
         }
 
-        private static void AppendSection(string aa, List<string> ab, ref List<string> ac) {
+        private static void AppendSection(string titulo, List<string> lineas, ref List<string> informe) {
             // Empty lists add no heading at all.
-            if (ab.Count == 0) {
+            if (lineas.Count == 0) {
                 return;
             }
-            ac.Add(Resources.Strings.q());
-            ac.Add(aa + Resources.Strings.eF() + ab.Count + Resources.Strings.Qq());
-            ac.AddRange(ab.Select(r => Resources.Strings.Eu() + r));
+            informe.Add(Resources.Strings.q());
+            informe.Add(titulo + Resources.Strings.eF() + lineas.Count + Resources.Strings.Qq());
+            informe.AddRange(lineas.Select(r => Resources.Strings.Eu() + r));
         }
     }
 }
