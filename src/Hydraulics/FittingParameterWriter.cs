@@ -47,7 +47,7 @@ namespace Hydraulics {
         private readonly SortedDictionary<string, int> _origenesPlu = new(StringComparer.Ordinal);
 
         // A tee (tê, te, tee) as a whole word, so that "te" inside another word does not count.
-        private static readonly Regex RxCodo45 = new Regex(@"\b(te|tee)\b");
+        private static readonly Regex RxTe = new Regex(@"\b(te|tee)\b");
         private static readonly Regex RxCurva45um = new Regex(@"(?<!\d)45(?!\d)");
         private static readonly Regex RxCurva90um = new Regex(@"(?<!\d)90(?!\d)");
         private static readonly Regex RxEscritura = new Regex("[a-z0-9]+");
@@ -235,7 +235,7 @@ namespace Hydraulics {
             if (nombre.Contains(Resources.Strings.rW()) || nombre.Contains(Resources.Strings.rw())) {
                 return Resources.Strings.rX();
             }
-            if (RxCodo45.IsMatch(nombre) || nombre.Contains(Resources.Strings.rx())) {
+            if (RxTe.IsMatch(nombre) || nombre.Contains(Resources.Strings.rx())) {
                 return Resources.Strings.rY();
             }
             if (nombre.Contains(Resources.Strings.ry()) || nombre.Contains(Resources.Strings.rZ()) || nombre.Contains(Resources.Strings.rz()) || nombre.Contains(Resources.Strings.SA())) {
