@@ -598,13 +598,13 @@ internal sealed class MainForm : Form
         tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
         tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
         tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-        StackPanel2 primaryStack = new StackPanel2
+        SectionStackPanel primaryStack = new SectionStackPanel
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(0, 0, 6, 0),
             stretchLast = true
         }.AddSections(CreateBranchSection(result.PrimaryBranch, NegativeColor, isPrimary: true));
-        StackPanel2 secondaryStack = new StackPanel2
+        SectionStackPanel secondaryStack = new SectionStackPanel
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(6, 0, 0, 0),
@@ -644,7 +644,7 @@ internal sealed class MainForm : Form
         totalsGrid.AddRow(Strings.Of(), FormatValue(result.PrimaryBranch.QuantitySubtotal(), 3), FormatValue(result.SecondaryBranch.QuantitySubtotal(), 3), FormatValue(result.PrimaryBranch.QuantitySubtotal() + result.SecondaryBranch.QuantitySubtotal(), 3)).IsHighlighted = true;
         totalsGrid.AddRow(Strings.OG(), FormatValue(result.PrimaryBranch.Rebate, 3), FormatValue(result.SecondaryBranch.Rebate, 3), FormatValue(result.PrimaryBranch.Rebate + result.SecondaryBranch.Rebate, 3));
         totalsGrid.AddRow(Strings.Og(), FormatValue(result.PrimaryBranch.GrandTotal(), 3), FormatValue(result.SecondaryBranch.GrandTotal(), 3), FormatValue(result.TotalHeadLoss, 3)).IsHighlighted = true;
-        StackPanel2 totalsStack = new StackPanel2
+        SectionStackPanel totalsStack = new SectionStackPanel
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(0, 0, 6, 0)
@@ -671,7 +671,7 @@ internal sealed class MainForm : Form
             pressureGrid.AddRow(Strings.OM() + ((!result.HasPressureShortfall()) ? Strings.Om() : Strings.ON()), FormatValue(result.NetPressure - settings.SafetyFactor - settings.SuctionHeight, 3), Strings.Df()).IsHighlighted = true;
         }
 
-        StackPanel2 middleStack = new StackPanel2
+        SectionStackPanel middleStack = new SectionStackPanel
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(6, 0, 6, 0)
@@ -712,7 +712,7 @@ internal sealed class MainForm : Form
             sections.Add(new SectionPanel(Strings.kJ(), pumpGrid));
         }
 
-        StackPanel2 infoStack = new StackPanel2
+        SectionStackPanel infoStack = new SectionStackPanel
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(6, 0, 0, 0)
@@ -810,7 +810,7 @@ internal sealed class MainForm : Form
         }
 
         string text = Strings.of() + result.PipeRecords.Count + Strings.im() + ((result.PipeRecords.Count == 1) ? Strings.q() : Strings.no()) + ((missingCount > 0) ? (Strings.EJ() + missingCount + Strings.oG()) : Strings.q()) + ((flaggedCount > 0) ? (Strings.EJ() + flaggedCount + Strings.og()) : Strings.q());
-        StackPanel2 stack = new StackPanel2();
+        SectionStackPanel stack = new SectionStackPanel();
         stack.stretchLast = true;
         // Warning accent if anything is missing or flagged, pass accent if records exist, no
         // accent for an empty list.
@@ -2159,13 +2159,13 @@ internal sealed class MainForm : Form
         }
     }
 
-    internal sealed class StackPanel2 : Panel
+    internal sealed class SectionStackPanel : Panel
     {
         public bool stretchLast;
 
         public int spacing = 10;
 
-        public StackPanel2()
+        public SectionStackPanel()
         {
             AutoScroll = true;
             BackColor = MainForm.BackgroundColor;
@@ -2217,7 +2217,7 @@ internal sealed class MainForm : Form
             }
         }
 
-        public StackPanel2 AddSections(params SectionPanel[] c)
+        public SectionStackPanel AddSections(params SectionPanel[] c)
         {
             foreach (SectionPanel section in c)
             {

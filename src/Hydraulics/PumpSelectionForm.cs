@@ -55,7 +55,7 @@ internal sealed class PumpSelectionForm : Form
     private MainForm.FindingsListPanel? listaAchados;
     private MainForm.TabPanel abas = null!;
     private ChartControl grafico = null!;
-    private MainForm.StackPanel2 pilhaResumo = null!, pilhaHoras = null!;
+    private MainForm.SectionStackPanel pilhaResumo = null!, pilhaHoras = null!;
     private Label lblStatus = null!;
 
     /// <summary>
@@ -326,9 +326,9 @@ internal sealed class PumpSelectionForm : Form
         var painelGrafico = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(6) };
         painelGrafico.Controls.Add(grafico);
         abas.AddTab(Strings.Gs(), painelGrafico);
-        pilhaResumo = new MainForm.StackPanel2 { Dock = DockStyle.Fill };
+        pilhaResumo = new MainForm.SectionStackPanel { Dock = DockStyle.Fill };
         abas.AddTab(Strings.GT(), pilhaResumo);
-        pilhaHoras = new MainForm.StackPanel2 { Dock = DockStyle.Fill };
+        pilhaHoras = new MainForm.SectionStackPanel { Dock = DockStyle.Fill };
         abas.AddTab(Strings.Gt(), pilhaHoras);
         tabelaDireita.Controls.Add(abas, 0, 3);
 
