@@ -152,7 +152,7 @@ namespace Geometry
             var botonSeleccionarTodo = CrearBoton(global::Resources.Strings.Cpr());
             botonSeleccionarTodo.Click += Presionar_boton_de_seleccionar_todos;
             var botonSeleccionarNinguno = CrearBoton(global::Resources.Strings.CpS());
-            botonSeleccionarNinguno.Click += Presionar_boton_de_seleccionar_todos2;
+            botonSeleccionarNinguno.Click += Presionar_boton_de_seleccionar_ninguno;
             foreach (var boton in new[] { botonEscanear, botonSeleccionarTodo, botonSeleccionarNinguno })
             {
                 boton.Margin = new System.Windows.Thickness(0, 0, 6, 0);
@@ -477,7 +477,7 @@ namespace Geometry
         }
 
         private void Presionar_boton_de_seleccionar_todos(object sender, System.Windows.RoutedEventArgs e) => Seleccionar_todos(true);
-        private void Presionar_boton_de_seleccionar_todos2(object sender, System.Windows.RoutedEventArgs e) => Seleccionar_todos(false);
+        private void Presionar_boton_de_seleccionar_ninguno(object sender, System.Windows.RoutedEventArgs e) => Seleccionar_todos(false);
         private async void Pulsar_boton_de_escanear_el_browser_corporativo(object sender, System.Windows.RoutedEventArgs e) => await EscanearBrowserCorporativo();
         private void Presionar_boton_de_cancelar_dialogo(object sender, System.Windows.RoutedEventArgs e)
         {
