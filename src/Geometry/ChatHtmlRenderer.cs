@@ -273,18 +273,18 @@ namespace Geometry
                     // missing ones fall back to the aVv() alignment.
                     int cols = header.Length;
                     // Alinhamento de cada coluna, lido da linha separadora.
-                    var al = new string[cols];
+                    var alinhamento = new string[cols];
                     for (int cI = 0; cI < cols; cI++)
                     {
-                        string sg = cI < sep.Length
+                        string separador = cI < sep.Length
                             ? sep[cI].Replace(Strings.es(), Strings.q()) : Strings.q();
                         // An FR() marker at both ends selects avp(). An FR() marker at the end
                         // only selects aZp(). Anything else selects aVv().
-                        al[cI] = sg.StartsWith(Strings.FR()) && sg.EndsWith(Strings.FR()) ? Strings.avp()
-                               : sg.EndsWith(Strings.FR()) ? Strings.aZp() : Strings.aVv();
+                        alinhamento[cI] = separador.StartsWith(Strings.FR()) && separador.EndsWith(Strings.FR()) ? Strings.avp()
+                               : separador.EndsWith(Strings.FR()) ? Strings.aZp() : Strings.aVv();
                     }
                     // Corpo: linhas com "|" depois do separador.
-                    var rs = new List<string[]>();
+                    var corpo = new List<string[]>();
                     i += 2;
                     // The body ends at the first line that is blank, has no '|', or starts a
                     // fence. A fence line that contains '|' is therefore left for the fence
@@ -293,15 +293,15 @@ namespace Geometry
                         && !lines[i].Trim().StartsWith(Strings.SectionMarker()))
                     {
                         string[] cells = SplitTableRow(lines[i]);
-                        // Body rows are padded or cut to the header's width, so rs[k][cI] is
+                        // Body rows are padded or cut to the header's width, so corpo[k][cI] is
                         // always in range below.
                         var row = new string[cols];
                         for (int cI = 0; cI < cols; cI++)
                             { row[cI] = cI < cells.Length ? cells[cI] : Strings.q(); }
-                        rs.Add(row); i++;
+                        corpo.Add(row); i++;
                     }
                     var all = new List<string[]> { header };
-                    all.AddRange(rs);
+                    all.AddRange(corpo);
                     int tableIndex = -1;   // -1 = tabela nao guardada
                     if (tables != null)
                     {
@@ -313,15 +313,15 @@ namespace Geometry
                     }
                     html.Append(Strings.CsE());
                     for (int cI = 0; cI < cols; cI++)
-                        { html.Append(Strings.Cse()).Append(al[cI]).Append(Strings.CsF()).Append(RenderInlineMarkdown(header[cI])).Append(Strings.Csf()); }
+                        { html.Append(Strings.Cse()).Append(alinhamento[cI]).Append(Strings.CsF()).Append(RenderInlineMarkdown(header[cI])).Append(Strings.Csf()); }
                     html.Append(Strings.CsG());
-                    for (int k = 0; k < rs.Count; k++)
+                    for (int k = 0; k < corpo.Count; k++)
                     {
                         // Odd body rows, meaning the second, fourth and so on, get CsH(). The rest
                         // get Csg().
                         html.Append(k % 2 == 1 ? Strings.CsH() : Strings.Csg());
                         for (int cI = 0; cI < cols; cI++)
-                            { html.Append(Strings.Csh()).Append(al[cI]).Append(Strings.CsF()).Append(RenderInlineMarkdown(rs[k][cI])).Append(Strings.CsI()); }
+                            { html.Append(Strings.Csh()).Append(alinhamento[cI]).Append(Strings.CsF()).Append(RenderInlineMarkdown(corpo[k][cI])).Append(Strings.CsI()); }
                         html.Append(Strings.Csi());
                     }
                     html.Append(Strings.CsJ());
