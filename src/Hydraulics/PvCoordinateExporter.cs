@@ -398,7 +398,7 @@ namespace Hydraulics
         }
 
         // Coleta os Z de solidos e malhas da geometria, inclusive instancias aninhadas
-        private void CollectHeights(GeometryElement eleGeom, List<double> zAll, List<double> zAu, bool auxiliar, List<string> fami)
+        private void CollectHeights(GeometryElement eleGeom, List<double> zAll, List<double> zAuxiliar, bool auxiliar, List<string> fami)
         {
             // Heights are raw internal Z values in feet. BuildReport converts and shifts them
             // later.
@@ -415,42 +415,42 @@ namespace Hydraulics
                     if (aux && !auxiliar && fam.Length > 0 && !fami.Contains(fam)) fami.Add(fam);
                     // GetInstanceGeometry returns nested geometry already placed in model
                     // coordinates, so its Z values compare directly with the parent's.
-                    try { CollectHeights(inst.GetInstanceGeometry(), zAll, zAu, aux, fami); }
+                    try { CollectHeights(inst.GetInstanceGeometry(), zAll, zAuxiliar, aux, fami); }
                     catch { }
                     continue;
                 }
                 var zs = new List<double>();
                 // Solidos de volume zero sao ignorados
-                if (obj is Solid focado)
+                if (obj is Solid solido)
                 {
                     try
                     {
                         // A solid with a volume at or below 1e-9 cubic feet is skipped entirely.
-                        if (focado.Volume <= 1e-9) continue;
+                        if (solido.Volume <= 1e-9) continue;
                         // Edges are tessellated, so curved edges contribute their intermediate
                         // points and not only their end points.
-                        foreach (Edge b in focado.Edges)
+                        foreach (Edge b in solido.Edges)
                             foreach (var ponto in b.Tessellate())
                                 zs.Add(ponto.Z);
                     }
                     catch { }
                 }
-                else if (obj is Mesh fio)
+                else if (obj is Mesh malha)
                 {
                     try
                     {
-                        foreach (var v in fio.Vertices) zs.Add(v.Z);
+                        foreach (var v in malha.Vertices) zs.Add(v.Z);
                     }
                     catch { }
                 }
                 // Curves, points and other geometry add nothing. Every sampled Z goes to the
                 // overall list, and inside auxiliary parts to the auxiliary list as well.
                 zAll.AddRange(zs);
-                if (auxiliar) zAu.AddRange(zs);
+                if (auxiliar) zAuxiliar.AddRange(zs);
             }
         }
 
-        private void CollectInstanceHeights(FamilyInstance fi, List<double> zAll, List<double> zAu, bool auxiliar,
+        private void CollectInstanceHeights(FamilyInstance fi, List<double> zAll, List<double> zAuxiliar, bool auxiliar,
             HashSet<long> visitados, List<string> fami)
         {
             // The set is shared across one element's walk and stops a subcomponent from being
@@ -469,7 +469,7 @@ namespace Hydraulics
             try
             {
                 var eleGeom = fi.get_Geometry(_opcaoGeometriaEsquerda);
-                if (eleGeom != null) CollectHeights(eleGeom, zAll, zAu, aux, fami);
+                if (eleGeom != null) CollectHeights(eleGeom, zAll, zAuxiliar, aux, fami);
             }
             catch { }
 
@@ -480,7 +480,7 @@ namespace Hydraulics
             foreach (var sid in subs)
             {
                 if (_doc.GetElement(sid) is FamilyInstance sub)
-                    CollectInstanceHeights(sub, zAll, zAu, aux, visitados, fami);
+                    CollectInstanceHeights(sub, zAll, zAuxiliar, aux, visitados, fami);
             }
         }
 
@@ -515,18 +515,18 @@ namespace Hydraulics
         private Dictionary<string, KeyValuePair<Definition, Binding>> GetBindings()
         {
             // Keyed by definition name. If two bindings share a name, the last one iterated wins.
-            var jooo = new Dictionary<string, KeyValuePair<Definition, Binding>>();
-            var eit = _doc.ParameterBindings.ForwardIterator();
-            eit.Reset();
-            while (eit.MoveNext())
+            var vinculos = new Dictionary<string, KeyValuePair<Definition, Binding>>();
+            var iterador = _doc.ParameterBindings.ForwardIterator();
+            iterador.Reset();
+            while (iterador.MoveNext())
             {
                 try
                 {
-                    if (eit.Key != null) jooo[eit.Key.Name] = new KeyValuePair<Definition, Binding>(eit.Key, (Binding)eit.Current);
+                    if (iterador.Key != null) vinculos[iterador.Key.Name] = new KeyValuePair<Definition, Binding>(iterador.Key, (Binding)iterador.Current);
                 }
                 catch { }
             }
-            return jooo;
+            return vinculos;
         }
 
         private bool InsertBinding(Definition def, Binding bind, bool esob)
@@ -770,18 +770,18 @@ namespace Hydraulics
 
             // Rows are limited to elements that carry the first shared parameter. HasParameter is
             // tried first, and a not-empty filter is used when that is rejected.
-            if (camposPorParam.TryGetValue(Resources.Strings.Mw(), out var csrPV))
+            if (camposPorParam.TryGetValue(Resources.Strings.Mw(), out var primeiroCampo))
             {
                 try
                 {
-                    definicao.AddFilter(new ScheduleFilter(csrPV.FieldId, ScheduleFilterType.HasParameter));
+                    definicao.AddFilter(new ScheduleFilter(primeiroCampo.FieldId, ScheduleFilterType.HasParameter));
                     caso.Add(Resources.Strings.Vv());
                 }
                 catch
                 {
                     try
                     {
-                        definicao.AddFilter(new ScheduleFilter(csrPV.FieldId, ScheduleFilterType.NotEqual, string.Empty));
+                        definicao.AddFilter(new ScheduleFilter(primeiroCampo.FieldId, ScheduleFilterType.NotEqual, string.Empty));
                         caso.Add(Resources.Strings.VW());
                     }
                     catch (Exception ex) { caso.Add(Resources.Strings.Vw() + ex.Message); }
