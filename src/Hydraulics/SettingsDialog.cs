@@ -434,20 +434,20 @@ namespace Hydraulics
             // ---------------- Aba Insumos ----------------
             TabPage tabInsumos = CreateTab("Insumos");
 
-            Panel paw = new Panel { Location = new Point(0, 0), Size = new Size(596, 118) };
-            fixedPricesPanel = paw;
-            paw.Controls.Add(new Label
+            Panel pricesPanel = new Panel { Location = new Point(0, 0), Size = new Size(596, 118) };
+            fixedPricesPanel = pricesPanel;
+            pricesPanel.Controls.Add(new Label
             {
                 Text = "Preços não operacionais",
                 Location = new Point(16, 14),
                 AutoSize = true,
                 Font = new Font(Font, FontStyle.Bold)
             });
-            AddNumericRow(paw, 40, "Preço fixo (R$/ano/1.000 m³/ano):", new[] { initialSettings.FwhPlasticCoefficient, initialSettings.FwhPlasticFlowExponent, initialSettings.FwhPlasticDiameterExponent },
+            AddNumericRow(pricesPanel, 40, "Preço fixo (R$/ano/1.000 m³/ano):", new[] { initialSettings.FwhPlasticCoefficient, initialSettings.FwhPlasticFlowExponent, initialSettings.FwhPlasticDiameterExponent },
               new Action<double>[] { v => CurrentSettings.FwhPlasticCoefficient = v, v => CurrentSettings.FwhPlasticFlowExponent = v, v => CurrentSettings.FwhPlasticDiameterExponent = v });
-            AddNumericRow(paw, 72, "Custo por m (R$/ano/m):", new[] { initialSettings.FwhSteelCoefficient, initialSettings.FwhSteelFlowExponent, initialSettings.FwhSteelDiameterExponent },
+            AddNumericRow(pricesPanel, 72, "Custo por m (R$/ano/m):", new[] { initialSettings.FwhSteelCoefficient, initialSettings.FwhSteelFlowExponent, initialSettings.FwhSteelDiameterExponent },
               new Action<double>[] { v => CurrentSettings.FwhSteelCoefficient = v, v => CurrentSettings.FwhSteelFlowExponent = v, v => CurrentSettings.FwhSteelDiameterExponent = v });
-            tabInsumos.Controls.Add(paw);
+            tabInsumos.Controls.Add(pricesPanel);
 
             Panel pawOperating = new Panel { Location = new Point(0, 0), Size = new Size(596, 118) };
             operatingPricesPanel = pawOperating;
