@@ -93,26 +93,26 @@ internal static class IsometricPainter
         double spin = 0, string label = null, IList<Anchor> cruzamentos = null,
         ICollection<string> cruzFlagged = null, bool mostrarDiametros = false, string raster = null)
     {
-        ProjectionContext rc1 = new()
+        ProjectionContext context = new()
         {
             Bounds = rect
         };
         // Below 4 pixels on either side nothing is drawn, not even the empty-model message.
-        if (rc1.Bounds.Width < 4 || rc1.Bounds.Height < 4)
+        if (context.Bounds.Width < 4 || context.Bounds.Height < 4)
         {
             return;
         }
 
         if (paths == null || paths.Count == 0)
         {
-            using (LinearGradientBrush lb = new(rc1.Bounds, Color.FromArgb(250, 251, 253), Color.FromArgb(228, 232, 238), 90f))
+            using (LinearGradientBrush lb = new(context.Bounds, Color.FromArgb(250, 251, 253), Color.FromArgb(228, 232, 238), 90f))
             {
-                g.FillRectangle(lb, rc1.Bounds);
+                g.FillRectangle(lb, context.Bounds);
             }
 
             using (Font f = new(Resources.Strings.FontName(), 10f))
             {
-                DrawCentered(g, Resources.Strings.EmptyPreviewMessage(), f, rc1.Bounds);
+                DrawCentered(g, Resources.Strings.EmptyPreviewMessage(), f, context.Bounds);
             }
 
             return;
@@ -121,15 +121,15 @@ internal static class IsometricPainter
         VistaAngulos(view, spin, out double rz, out double rx);
         // The raster is sized to the bounds and drawn unscaled, so each raster pixel is one screen
         // pixel. The overlay's toScreen needs this Raster to be set first.
-        rc1.Raster = ContourMap.Create(paths, rc1.Bounds.Width, rc1.Bounds.Height, rz, rx, mostrarDiametros, raster, cruzFlagged, 2);
-        using (Bitmap bmp = ToBitmap(rc1.Raster))
+        context.Raster = ContourMap.Create(paths, context.Bounds.Width, context.Bounds.Height, rz, rx, mostrarDiametros, raster, cruzFlagged, 2);
+        using (Bitmap bmp = ToBitmap(context.Raster))
         {
-            g.DrawImageUnscaled(bmp, rc1.Bounds.Left, rc1.Bounds.Top);
+            g.DrawImageUnscaled(bmp, context.Bounds.Left, context.Bounds.Top);
         }
 
         // vector overlay on top of raster: dashed markers for the hidden shapes.
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        Func<Vector3, PointF> toScreen = new(rc1.ToScreenPoint);
+        Func<Vector3, PointF> toScreen = new(context.ToScreenPoint);
         using (Pen pen = new(Color.FromArgb(200, 200, 70, 50), 1f))
         {
             pen.DashStyle = DashStyle.Dash;
@@ -153,7 +153,7 @@ internal static class IsometricPainter
                     {
                         Vector3 pt4 = pt2 + (pt3 - pt2) * (j / 12d);
                         Vector3 pt5 = pt2 + (pt3 - pt2) * ((j + 1) / 12d);
-                        if (rc1.Raster.IsVisible((pt4 + pt5) * 0.5, 3.0))
+                        if (context.Raster.IsVisible((pt4 + pt5) * 0.5, 3.0))
                         {
                             g.DrawLine(pen, toScreen(pt4), toScreen(pt5));
                         }
@@ -217,7 +217,7 @@ internal static class IsometricPainter
             g.DrawString(text + (mostrarDiametros
                     ? Resources.Strings.HighlightSuffix()
                     : Resources.Strings.Empty()) + (string.IsNullOrEmpty(label) ? Resources.Strings.Empty() : Resources.Strings.LabelSeparator() + label), brand, br,
-                rc1.Bounds.Left + 6, rc1.Bounds.Bottom - 18);
+                context.Bounds.Left + 6, context.Bounds.Bottom - 18);
         }
     }
 
