@@ -502,11 +502,11 @@ internal sealed class PipeSettings
             }
             // With no current file, the first older file fills every entry except the loss method,
             // which keeps the constructor's default value.
-            if (ReadKeyValueFile(CombineDataPath(Strings.kA())) is Dictionary<string, string> Dictionary)
+            if (ReadKeyValueFile(CombineDataPath(Strings.kA())) is Dictionary<string, string> olderFile)
             {
                 foreach (var item2 in result.GetEntries())
                 {
-                    if (!(item2.Key == Strings.ka()) && Dictionary.TryGetValue(item2.Key, out var value2))
+                    if (!(item2.Key == Strings.ka()) && olderFile.TryGetValue(item2.Key, out var value2))
                     {
                         try
                         {
@@ -520,11 +520,11 @@ internal sealed class PipeSettings
             }
             // The second older file is applied after the first and sets only the Hazen-Williams
             // coefficients, so its values win over the first file's for those four keys.
-            if (ReadKeyValueFile(CombineDataPath(Strings.kB())) is Dictionary<string, string> Dictionary2)
+            if (ReadKeyValueFile(CombineDataPath(Strings.kB())) is Dictionary<string, string> hazenWilliamsFile)
             {
                 foreach (var (key, _, set) in result.GetHazenWilliamsEntries())
                 {
-                    if (Dictionary2.TryGetValue(key, out var value3))
+                    if (hazenWilliamsFile.TryGetValue(key, out var value3))
                     {
                         try
                         {
