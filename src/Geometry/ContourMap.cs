@@ -521,43 +521,43 @@ namespace Geometry
 
 		private static void ScanFill(ContourSegment segment, int rasterWidth, int rasterHeight, Action<int, int, int> visit)
 		{
-			int num = Math.Max(0, (int)Math.Floor(segment.MinY));
-			int num2 = Math.Min(rasterHeight - 1, (int)Math.Ceiling(segment.MaxY));
-			List<double> list = new List<double>(16);
-			for (int i = num; i <= num2; i++)
+			int firstRow = Math.Max(0, (int)Math.Floor(segment.MinY));
+			int lastRow = Math.Min(rasterHeight - 1, (int)Math.Ceiling(segment.MaxY));
+			List<double> crossings = new List<double>(16);
+			for (int i = firstRow; i <= lastRow; i++)
 			{
-				double num3 = i + 0.5;
-				list.Clear();
+				double rowCentre = i + 0.5;
+				crossings.Clear();
 				// Crossings from every ring are pooled and paired even-odd, so the rings after the
 				// first cut holes out of it.
 				for (int j = 0; j < segment.XPaths.Count; j++)
 				{
-					double[] array = segment.XPaths[j];
-					double[] array2 = segment.YPaths[j];
-					int num4 = array.Length;
-					for (int k = 0; k < num4; k++)
+					double[] xs = segment.XPaths[j];
+					double[] ys = segment.YPaths[j];
+					int pointCount = xs.Length;
+					for (int k = 0; k < pointCount; k++)
 					{
-						int num5 = (k + 1) % num4;
-						double num6 = array2[k];
-						double num7 = array2[num5];
+						int next = (k + 1) % pointCount;
+						double y0 = ys[k];
+						double y1 = ys[next];
 						// Half-open crossing test at the row centre: a vertex on the scanline is
 						// counted once, and horizontal edges never add a crossing.
-						if ((num6 <= num3 && num3 < num7) || (num7 <= num3 && num3 < num6))
+						if ((y0 <= rowCentre && rowCentre < y1) || (y1 <= rowCentre && rowCentre < y0))
 						{
-							list.Add(array[k] + (num3 - num6) * (array[num5] - array[k]) / (num7 - num6));
+							crossings.Add(xs[k] + (rowCentre - y0) * (xs[next] - xs[k]) / (y1 - y0));
 						}
 					}
 				}
-				if (list.Count < 2) continue;
-				list.Sort();
-				for (int l = 0; l + 1 < list.Count; l += 2)
+				if (crossings.Count < 2) continue;
+				crossings.Sort();
+				for (int l = 0; l + 1 < crossings.Count; l += 2)
 				{
 					// A cell m is filled when its centre m+0.5 lies in [left, right). With left
 					// 2.3 and right 5.5, cells 2 to 4 are filled; cell 5, whose centre sits
 					// exactly on the right crossing, is not.
-					int num8 = Math.Max(0, (int)Math.Ceiling(list[l] - 0.5));
-					int num9 = Math.Min(rasterWidth - 1, (int)Math.Ceiling(list[l + 1] - 0.5) - 1);
-					for (int m = num8; m <= num9; m++)
+					int firstCell = Math.Max(0, (int)Math.Ceiling(crossings[l] - 0.5));
+					int lastCell = Math.Min(rasterWidth - 1, (int)Math.Ceiling(crossings[l + 1] - 0.5) - 1);
+					for (int m = firstCell; m <= lastCell; m++)
 					{
 						visit(m, i, i * rasterWidth + m);
 					}
@@ -567,53 +567,53 @@ namespace Geometry
 
 		private static void OutlineEdges(List<ContourSegment> contours, int[] owners, float[] depths, int rasterWidth, int rasterHeight, int[] pixels, int scale)
 		{
-			byte[] array = new byte[owners.Length];
+			byte[] marks = new byte[owners.Length];
 			for (int i = 0; i < rasterHeight; i++)
 			{
 				for (int j = 0; j < rasterWidth; j++)
 				{
-					int num = i * rasterWidth + j;
-					int num2 = owners[num];
+					int cell = i * rasterWidth + j;
+					int owner = owners[cell];
 					// Only the right and lower neighbours are checked, so each adjacent pair is
 					// compared once.
 					for (int k = 0; k < 2; k++)
 					{
-						int num3 = j + ((k == 0) ? 1 : 0);
-						int num4 = i + ((k == 1) ? 1 : 0);
-						if (num3 >= rasterWidth || num4 >= rasterHeight) continue;
-						int num5 = num4 * rasterWidth + num3;
-						int num6 = owners[num5];
-						if (num2 == num6) continue;
+						int nx = j + ((k == 0) ? 1 : 0);
+						int ny = i + ((k == 1) ? 1 : 0);
+						if (nx >= rasterWidth || ny >= rasterHeight) continue;
+						int neighbour = ny * rasterWidth + nx;
+						int neighbourOwner = owners[neighbour];
+						if (owner == neighbourOwner) continue;
 						// Mark 2 is a silhouette against empty cells and blends slightly stronger
 						// than mark 1.
-						if (num2 < 0 || num6 < 0)
+						if (owner < 0 || neighbourOwner < 0)
 						{
-							if (num2 >= 0)
+							if (owner >= 0)
 							{
-								array[num] = 2;
+								marks[cell] = 2;
 							}
-							if (num6 >= 0)
+							if (neighbourOwner >= 0)
 							{
-								array[num5] = 2;
+								marks[neighbour] = 2;
 							}
 						}
-						else if (contours[num2].LabelIndex != contours[num6].LabelIndex || (!contours[num2].SharesGroup(contours[num6]) && contours[num2].Normal.Dot(contours[num6].Normal) < 0.94) || Math.Abs(depths[num] - depths[num5]) > 20f)
+						else if (contours[owner].LabelIndex != contours[neighbourOwner].LabelIndex || (!contours[owner].SharesGroup(contours[neighbourOwner]) && contours[owner].Normal.Dot(contours[neighbourOwner].Normal) < 0.94) || Math.Abs(depths[cell] - depths[neighbour]) > 20f)
 						{
 							// The line goes on the farther cell, so the nearer face keeps its full
 							// extent. With supersampling both cells are marked, giving a two-cell
 							// line that averages into about one output pixel.
-							if (depths[num] <= depths[num5])
+							if (depths[cell] <= depths[neighbour])
 							{
-								array[num5] = 1;
+								marks[neighbour] = 1;
 							}
 							else
 							{
-								array[num] = 1;
+								marks[cell] = 1;
 							}
 							if (scale > 1)
 							{
-								array[num] = Math.Max(array[num], (byte)1);
-								array[num5] = Math.Max(array[num5], (byte)1);
+								marks[cell] = Math.Max(marks[cell], (byte)1);
+								marks[neighbour] = Math.Max(marks[neighbour], (byte)1);
 							}
 						}
 					}
@@ -621,9 +621,9 @@ namespace Geometry
 			}
 			for (int l = 0; l < owners.Length; l++)
 			{
-				if (array[l] > 0)
+				if (marks[l] > 0)
 				{
-					pixels[l] = Blend(pixels[l], 2633786, (array[l] == 2) ? 0.45 : 0.42);
+					pixels[l] = Blend(pixels[l], 2633786, (marks[l] == 2) ? 0.45 : 0.42);
 				}
 			}
 		}
@@ -631,28 +631,28 @@ namespace Geometry
 		private static void Downsample(ContourMap map, int[] pixels)
 		{
 			int scale = map.Scale;
-			int num = map.Width * scale;
+			int sourceWidth = map.Width * scale;
 			for (int i = 0; i < map.Height; i++)
 			{
 				for (int j = 0; j < map.Width; j++)
 				{
-					int num2 = 0;
-					int num3 = 0;
-					int num4 = 0;
+					int red = 0;
+					int green = 0;
+					int blue = 0;
 					for (int k = 0; k < scale; k++)
 					{
 						for (int l = 0; l < scale; l++)
 						{
-							int num5 = pixels[(i * scale + k) * num + j * scale + l];
-							num2 += (num5 >> 16) & 0xFF;
-							num3 += (num5 >> 8) & 0xFF;
-							num4 += num5 & 0xFF;
+							int pixel = pixels[(i * scale + k) * sourceWidth + j * scale + l];
+							red += (pixel >> 16) & 0xFF;
+							green += (pixel >> 8) & 0xFF;
+							blue += pixel & 0xFF;
 						}
 					}
-					int num6 = scale * scale;
+					int count = scale * scale;
 					// Box average of scale*scale cells, truncated. Alpha is forced opaque, since
 					// the internal colours carry none.
-					map.Pixels[i * map.Width + j] = (int)(0xFF000000u | (uint)((num2 / num6 << 16) | (num3 / num6 << 8) | (num4 / num6)));
+					map.Pixels[i * map.Width + j] = (int)(0xFF000000u | (uint)((red / count << 16) | (green / count << 8) | (blue / count)));
 				}
 			}
 		}
