@@ -257,32 +257,32 @@ namespace Analysis
 
             internal Dictionary<string, object> BuildParameterMap(PriceLine line)
             {
-                // Each value is rounded to the precision shown beside it. The window is written as
+                // Each value is rounded to the precision shown beside it. The velocity limits are written as
                 // start, separator, end, using the current culture's number format.
                 Dictionary<string, object> map = ToDictionary(new object[]
                 {
-                    Resources.Strings.Cvs(), RoundFinite(line.Discount, 2),
-                    Resources.Strings.crY(), RoundFinite(line.ReferenceDay, 3),
-                    Resources.Strings.cry(), RoundFinite(line.WindowStart, 2).ToString() + Resources.Strings.ca() + RoundFinite(line.WindowEnd, 2).ToString(),
-                    Resources.Strings.crZ(), line.IsWithinWindow(),
-                    Resources.Strings.crz(), RoundFinite(line.Quantity, 6),
-                    Resources.Strings.cSA(), RoundFinite(line.BasePrice, 3),
-                    Resources.Strings.CvU(), RoundFinite(line.ExtraCharges(), 3),
-                    Resources.Strings.cSa(), RoundFinite(line.Subtotal(), 3),
-                    Resources.Strings.cSB(), RoundFinite(line.BaseTotal(), 3),
-                    Resources.Strings.cSb(), RoundFinite(line.ExtraTotal(), 3),
-                    Resources.Strings.cSC(), RoundFinite(line.QuantitySubtotal(), 3),
-                    Resources.Strings.Cvt(), RoundFinite(line.Allowance, 3),
-                    Resources.Strings.cSc(), RoundFinite(line.Rebate, 3),
-                    Resources.Strings.cSD(), RoundFinite(line.GrandTotal(), 3)
+                    Resources.Strings.Cvs(), RoundFinite(line.DiameterMm, 2),
+                    Resources.Strings.crY(), RoundFinite(line.Velocity, 3),
+                    Resources.Strings.cry(), RoundFinite(line.MinVelocity, 2).ToString() + Resources.Strings.ca() + RoundFinite(line.MaxVelocity, 2).ToString(),
+                    Resources.Strings.crZ(), line.IsVelocityWithinLimits(),
+                    Resources.Strings.crz(), RoundFinite(line.UnitHeadLoss, 6),
+                    Resources.Strings.cSA(), RoundFinite(line.PipeLength, 3),
+                    Resources.Strings.CvU(), RoundFinite(line.EquivalentLength(), 3),
+                    Resources.Strings.cSa(), RoundFinite(line.TotalLength(), 3),
+                    Resources.Strings.cSB(), RoundFinite(line.PipeLoss(), 3),
+                    Resources.Strings.cSb(), RoundFinite(line.EquivalentLengthLoss(), 3),
+                    Resources.Strings.cSC(), RoundFinite(line.HeadLoss(), 3),
+                    Resources.Strings.Cvt(), RoundFinite(line.StaticHeight, 3),
+                    Resources.Strings.cSc(), RoundFinite(line.StaticHead, 3),
+                    Resources.Strings.cSD(), RoundFinite(line.TotalHead(), 3)
                 });
                 // Extended fields are added through the indexer, so they overwrite any earlier
                 // entry with the same key.
                 if (options.IsDarcyWeisbach)
                 {
-                    map[Resources.Strings.cSd()] = RoundFinite(line.MinimumCharge, 0);
-                    map[Resources.Strings.cSE()] = RoundFinite(line.Markup, 5);
-                    map[Resources.Strings.cSe()] = line.Reference;
+                    map[Resources.Strings.cSd()] = RoundFinite(line.Reynolds, 0);
+                    map[Resources.Strings.cSE()] = RoundFinite(line.FrictionFactor, 5);
+                    map[Resources.Strings.cSe()] = line.Regime;
                 }
                 return map;
             }

@@ -365,7 +365,7 @@ namespace Analysis
             // This block reads PrimaryBranch, which is only filled with two branches.
             if (!builder.options.CheckVelocity)
                 result[Resources.Strings.CvK()] = ToDictionary(new object[] { Resources.Strings.Cvk(), RoundFinite(analysis.AtmosphericPressure, 3), Resources.Strings.CvL(), RoundFinite(analysis.VaporPressure, 3)
-                    , Resources.Strings.Cvl(), RoundFinite(analysis.StaticHeadAdjustment, 3), Resources.Strings.CvM(), RoundFinite(analysis.PrimaryBranch.QuantitySubtotal(), 3)
+                    , Resources.Strings.Cvl(), RoundFinite(analysis.StaticHeadAdjustment, 3), Resources.Strings.CvM(), RoundFinite(analysis.PrimaryBranch.HeadLoss(), 3)
                     , Resources.Strings.Cvm(), RoundFinite(analysis.NetPressure, 3), Resources.Strings.CvN(), RoundFinite(builder.options.SafetyFactor + builder.options.SuctionHeight, 3)
                     , Resources.Strings.sC(), analysis.HasPressureShortfall() });
 
@@ -377,15 +377,15 @@ namespace Analysis
             if (analysis.PipeRecords.Count > 0)
                 result[Resources.Strings.Cvn()] = analysis.PipeRecords.Select(DelegateCache.Instance.BuildRowData).ToList();
 
-            log.A(Resources.Strings.CvO(), analysis.SecondaryBranch.IsWithinWindow(),
-                RoundFinite(analysis.SecondaryBranch.ReferenceDay, 3).ToString() + Resources.Strings.Cvo() + RoundFinite(analysis.SecondaryBranch.WindowStart, 2).ToString()
-                + Resources.Strings.eu() + RoundFinite(analysis.SecondaryBranch.WindowEnd, 2).ToString() + Resources.Strings.Jq(), Resources.Strings.CvP());
+            log.A(Resources.Strings.CvO(), analysis.SecondaryBranch.IsVelocityWithinLimits(),
+                RoundFinite(analysis.SecondaryBranch.Velocity, 3).ToString() + Resources.Strings.Cvo() + RoundFinite(analysis.SecondaryBranch.MinVelocity, 2).ToString()
+                + Resources.Strings.eu() + RoundFinite(analysis.SecondaryBranch.MaxVelocity, 2).ToString() + Resources.Strings.Jq(), Resources.Strings.CvP());
 
             if (!builder.options.CheckVelocity)
             {
-                log.A(Resources.Strings.Cvp(), analysis.PrimaryBranch.IsWithinWindow(),
-                    RoundFinite(analysis.PrimaryBranch.ReferenceDay, 3).ToString() + Resources.Strings.Cvo() + RoundFinite(analysis.PrimaryBranch.WindowStart, 2).ToString()
-                    + Resources.Strings.eu() + RoundFinite(analysis.PrimaryBranch.WindowEnd, 2).ToString() + Resources.Strings.Jq(), Resources.Strings.CvP());
+                log.A(Resources.Strings.Cvp(), analysis.PrimaryBranch.IsVelocityWithinLimits(),
+                    RoundFinite(analysis.PrimaryBranch.Velocity, 3).ToString() + Resources.Strings.Cvo() + RoundFinite(analysis.PrimaryBranch.MinVelocity, 2).ToString()
+                    + Resources.Strings.eu() + RoundFinite(analysis.PrimaryBranch.MaxVelocity, 2).ToString() + Resources.Strings.Jq(), Resources.Strings.CvP());
 
                 log.A(Resources.Strings.kS(), analysis.HasPressureShortfall(), Resources.Strings.CvQ()
                     + RoundFinite(analysis.NetPressure, 2).ToString() + Resources.Strings.Cvq() + RoundFinite(builder.options.SafetyFactor + builder.options.SuctionHeight, 2).ToString() + Resources.Strings.EI(),

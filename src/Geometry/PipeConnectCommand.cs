@@ -278,10 +278,10 @@ namespace Geometry
                 else if (analise.TotalHeadLoss <= 0.05 || analise.LossPerLength < 0.005)
                 {
                     string formato = Resources.Strings.aNX();
-                    double somaRamos = analise.SecondaryBranch.Allowance + analise.PrimaryBranch.Rebate;
-                    double ajusteRamos = analise.PrimaryBranch.QuantitySubtotal() + analise.SecondaryBranch.QuantitySubtotal();
-                    string detalhe = Resources.Strings.CNc() + (analise.SecondaryBranch.Allowance + ajusteRamos).ToString(formato)
-                        + Resources.Strings.CND() + Math.Max(0d, -analise.PrimaryBranch.Rebate).ToString(formato)
+                    double somaRamos = analise.SecondaryBranch.StaticHeight + analise.PrimaryBranch.StaticHead;
+                    double ajusteRamos = analise.PrimaryBranch.HeadLoss() + analise.SecondaryBranch.HeadLoss();
+                    string detalhe = Resources.Strings.CNc() + (analise.SecondaryBranch.StaticHeight + ajusteRamos).ToString(formato)
+                        + Resources.Strings.CND() + Math.Max(0d, -analise.PrimaryBranch.StaticHead).ToString(formato)
                         + Resources.Strings.CNd() + somaRamos.ToString(formato)
                         + Resources.Strings.nK() + ajusteRamos.ToString(formato)
                         + Resources.Strings.jf() + analise.TotalHeadLoss.ToString(formato)

@@ -7,36 +7,36 @@ namespace Hydraulics
     {
         public string Label;
 
-        public int Index, Sequence, Priority;
+        public int PipeCount, FittingCount, AccessoryCount;
 
-        public double BasePrice, TaxAmount, FeeAmount, Discount, ReferenceDay, WindowStart, WindowEnd;
+        public double PipeLength, FittingLength, AccessoryLength, DiameterMm, Velocity, MinVelocity, MaxVelocity;
 
-        public double Quantity, MinimumCharge, Markup, Allowance, Rebate;
+        public double UnitHeadLoss, Reynolds, FrictionFactor, StaticHeight, StaticHead;
 
-        public string Reference = Strings.q();
+        public string Regime = Strings.q();
 
         public List<string> Notes = new();
 
         [System.Runtime.CompilerServices.SpecialName]
-        public double ExtraCharges() => this.TaxAmount + this.FeeAmount;
+        public double EquivalentLength() => this.FittingLength + this.AccessoryLength;
 
         [System.Runtime.CompilerServices.SpecialName]
-        public double Subtotal() => this.BasePrice + this.ExtraCharges();
+        public double TotalLength() => this.PipeLength + this.EquivalentLength();
 
         [System.Runtime.CompilerServices.SpecialName]
-        public bool IsWithinWindow() => this.ReferenceDay >= this.WindowStart && this.ReferenceDay <= this.WindowEnd;
+        public bool IsVelocityWithinLimits() => this.Velocity >= this.MinVelocity && this.Velocity <= this.MaxVelocity;
 
         [System.Runtime.CompilerServices.SpecialName]
-        public double BaseTotal() => this.Quantity * this.BasePrice;
+        public double PipeLoss() => this.UnitHeadLoss * this.PipeLength;
 
         [System.Runtime.CompilerServices.SpecialName]
-        public double ExtraTotal() => this.Quantity * this.ExtraCharges();
+        public double EquivalentLengthLoss() => this.UnitHeadLoss * this.EquivalentLength();
 
         [System.Runtime.CompilerServices.SpecialName]
-        public double QuantitySubtotal() => this.Quantity * this.Subtotal();
+        public double HeadLoss() => this.UnitHeadLoss * this.TotalLength();
 
         [System.Runtime.CompilerServices.SpecialName]
-        public double GrandTotal() => this.QuantitySubtotal() + this.Rebate;
+        public double TotalHead() => this.HeadLoss() + this.StaticHead;
     }
 
     internal sealed class TagRecord

@@ -581,10 +581,10 @@ namespace Hydraulics
         #region Analiz
 
         /// <summary>
-        /// Adds to whatever the branch already holds: Index counts pipes, BasePrice sums length in
-        /// metres and Discount keeps the largest diameter in millimetres. Sequence and TaxAmount
-        /// count and sum fittings, and Priority and FeeAmount do the same for accessories. Running
-        /// Calculate twice on one instance adds everything a second time.
+        /// Adds to whatever the branch already holds: PipeCount counts pipes, PipeLength sums length
+        /// in metres and DiameterMm keeps the largest diameter in millimetres. FittingCount and
+        /// FittingLength count and sum fittings, and AccessoryCount and AccessoryLength do the same
+        /// for accessories. Running Calculate twice on one instance adds everything a second time.
         /// </summary>
         private void AccumulateBranch(PriceLine branch, IList<Element> elements)
         {
@@ -593,31 +593,31 @@ namespace Hydraulics
                 Pipe pipe = element as Pipe;
                 if (pipe != null)
                 {
-                    branch.Index++;
+                    branch.PipeCount++;
                     try
                     {
-                        branch.BasePrice += ToMeters(pipe.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).AsDouble());
+                        branch.PipeLength += ToMeters(pipe.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH).AsDouble());
                     }
                     catch { }
                     try
                     {
                         double diameter = ToMillimeters(pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble());
-                        if (diameter > branch.Discount)
+                        if (diameter > branch.DiameterMm)
                         {
-                            branch.Discount = diameter;
+                            branch.DiameterMm = diameter;
                         }
                     }
                     catch { }
                 }
                 else if (IsEquipmentInstance(element))
                 {
-                    branch.Sequence++;
-                    branch.TaxAmount += AnalyzeFitting(element, elements, branch, false);
+                    branch.FittingCount++;
+                    branch.FittingLength += AnalyzeFitting(element, elements, branch, false);
                 }
                 else if (IsAccessoryInstance(element))
                 {
-                    branch.Priority++;
-                    branch.FeeAmount += AnalyzeFitting(element, elements, branch, true);
+                    branch.AccessoryCount++;
+                    branch.AccessoryLength += AnalyzeFitting(element, elements, branch, true);
                 }
             }
         }
@@ -655,10 +655,10 @@ namespace Hydraulics
                 }
             }
             AccumulateBranch(SecondaryBranch, secondaryElements);
-            PrimaryBranch.WindowStart = settings.MinVelocityLimit;
-            PrimaryBranch.WindowEnd = settings.MaxVelocityLimit;
-            SecondaryBranch.WindowStart = settings.MinPressure;
-            SecondaryBranch.WindowEnd = settings.RecommendedPressure;
+            PrimaryBranch.MinVelocity = settings.MinVelocityLimit;
+            PrimaryBranch.MaxVelocity = settings.MaxVelocityLimit;
+            SecondaryBranch.MinVelocity = settings.MinPressure;
+            SecondaryBranch.MaxVelocity = settings.RecommendedPressure;
             double? sourceElevation = FindSourceElevation(secondaryElements);
             // Internal-unit Z values of both ends of every secondary pipe that has a location
             // curve.
@@ -688,13 +688,13 @@ namespace Hydraulics
                 }
                 // The secondary lift in metres. With no secondary pipes, it keeps its prior value
                 // and a warning is added.
-                SecondaryBranch.Allowance = ToMeters(top - bottom);
+                SecondaryBranch.StaticHeight = ToMeters(top - bottom);
             }
             else
             {
                 Warnings.Add(Strings.IS());
             }
-            SecondaryBranch.Rebate = SecondaryBranch.Allowance;
+            SecondaryBranch.StaticHead = SecondaryBranch.StaticHeight;
             IList<Pipe> primaryPipes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<Pipe>(primaryElements));
             double? highest = null;
             double? lowest = null;
@@ -725,19 +725,19 @@ namespace Hydraulics
             {
                 // Heights are in internal units until this conversion. Example in metres: crown at
                 // 3.2 and source at 1.0 with elx set give 2.2.
-                PrimaryBranch.Allowance = ToMeters(settings.IncludeLocalLosses ? (highest.Value - primaryElevation.Value) : (primaryElevation.Value - lowest.Value));
+                PrimaryBranch.StaticHeight = ToMeters(settings.IncludeLocalLosses ? (highest.Value - primaryElevation.Value) : (primaryElevation.Value - lowest.Value));
             }
             else if (highest.HasValue)
             {
                 // With no source elevation, the primary lift is the full span from lowest invert
                 // to highest crown.
-                PrimaryBranch.Allowance = ToMeters(highest.Value - lowest.Value);
+                PrimaryBranch.StaticHeight = ToMeters(highest.Value - lowest.Value);
             }
             else if (!settings.CheckVelocity)
             {
                 Warnings.Add(Strings.Is());
             }
-            PrimaryBranch.Rebate = (settings.IncludeLocalLosses ? (-PrimaryBranch.Allowance) : PrimaryBranch.Allowance);
+            PrimaryBranch.StaticHead = (settings.IncludeLocalLosses ? (-PrimaryBranch.StaticHeight) : PrimaryBranch.StaticHeight);
             string prefix = settings.CheckVelocity ? Strings.IT() : Strings.q();
             if (settings.CheckVelocity && sourceElevation.HasValue)
             {
@@ -752,16 +752,16 @@ namespace Hydraulics
                 // Used when no source elevation was found for the mode in use. elz is clamped to
                 // zero or more and added to the secondary lift.
                 MinimumLoss = System.Math.Max(0.0, settings.LocalLossFactor);
-                SecondaryBranch.Allowance += MinimumLoss;
-                SecondaryBranch.Rebate = SecondaryBranch.Allowance;
+                SecondaryBranch.StaticHeight += MinimumLoss;
+                SecondaryBranch.StaticHead = SecondaryBranch.StaticHeight;
                 PressureMessage = prefix + Strings.Iu() + FormatNumber(MinimumLoss, 2) + Strings.IV();
             }
             RecalculateResults();
             // Warns when the largest secondary diameter is below the ideal diameter. Both values
             // must be positive.
-            if (IdealDiameterMm > 0.0 && SecondaryBranch.Discount > 0.0 && SecondaryBranch.Discount < IdealDiameterMm)
+            if (IdealDiameterMm > 0.0 && SecondaryBranch.DiameterMm > 0.0 && SecondaryBranch.DiameterMm < IdealDiameterMm)
             {
-                Warnings.Add(Strings.Iv() + FormatNumber(SecondaryBranch.Discount, 1) + Strings.IW() + FormatNumber(IdealDiameterMm, 1) + Strings.Iw());
+                Warnings.Add(Strings.Iv() + FormatNumber(SecondaryBranch.DiameterMm, 1) + Strings.IW() + FormatNumber(IdealDiameterMm, 1) + Strings.Iw());
             }
             // Each element id shared by both lists is counted once, and at most the first 10 are
             // listed.
@@ -798,7 +798,7 @@ namespace Hydraulics
             {
                 // A branch without a diameter gets no head loss values. It warns unless it is the
                 // primary branch with ely set.
-                if (!(branch.Discount > 0.0))
+                if (!(branch.DiameterMm > 0.0))
                 {
                     if (!settings.CheckVelocity || branch != PrimaryBranch)
                     {
@@ -807,12 +807,12 @@ namespace Hydraulics
                 }
                 else
                 {
-                    HeadLossResult headLoss = HydraulicCalculator.PipeHeadLoss(settings, FlowPerSecond, branch.Discount);
-                    branch.Quantity = headLoss.HeadLoss;
-                    branch.ReferenceDay = headLoss.Velocity;
-                    branch.MinimumCharge = headLoss.Reynolds;
-                    branch.Markup = headLoss.FrictionFactor;
-                    branch.Reference = headLoss.Regime ?? Strings.q();
+                    HeadLossResult headLoss = HydraulicCalculator.PipeHeadLoss(settings, FlowPerSecond, branch.DiameterMm);
+                    branch.UnitHeadLoss = headLoss.HeadLoss;
+                    branch.Velocity = headLoss.Velocity;
+                    branch.Reynolds = headLoss.Reynolds;
+                    branch.FrictionFactor = headLoss.FrictionFactor;
+                    branch.Regime = headLoss.Regime ?? Strings.q();
                     if (settings.IsDarcyWeisbach && headLoss.Regime == Strings.Iy())
                     {
                         AddMessage(1, branch.Label + Strings.IZ() + FormatNumber(headLoss.Reynolds, 0) + Strings.Iz() + headLoss.FrictionFactor.ToString(Strings.iA(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.ia());
@@ -829,7 +829,7 @@ namespace Hydraulics
             {
                 Warnings.Add(Strings.ic() + FormatNumber(settings.WaterTemperature, 1) + Strings.iD());
             }
-            TotalHeadLoss = (SecondaryBranch.GrandTotal() + PrimaryBranch.GrandTotal());
+            TotalHeadLoss = (SecondaryBranch.TotalHead() + PrimaryBranch.TotalHead());
             // Example: FlowPerSecond = 0.008333 and TotalHeadLoss = 20 give 1000 × 0.008333 × 20 /
             // 75 ≈ 2.22 here and 9.81 × 0.008333 × 20 ≈ 1.63 on the next line.
             PowerHorsepower = 1000.0 * FlowPerSecond * TotalHeadLoss / 75.0;
@@ -848,29 +848,29 @@ namespace Hydraulics
             // 133.322 converts mmHg to Pa and 9810 converts Pa to metres of water. Example: emc =
             // 20 gives 10^(8.07131 − 1730.63 / 253.426) ≈ 17.47 mmHg ≈ 2329 Pa ≈ 0.237 m.
             VaporPressure = 133.322 * System.Math.Pow(10.0, 8.07131 - 1730.63 / (233.426 + settings.AmbientTemperature)) / 9810.0;
-            StaticHeadAdjustment = (settings.CheckVelocity ? 0.0 : (settings.IncludeLocalLosses ? PrimaryBranch.Allowance : (-PrimaryBranch.Allowance)));
+            StaticHeadAdjustment = (settings.CheckVelocity ? 0.0 : (settings.IncludeLocalLosses ? PrimaryBranch.StaticHeight : (-PrimaryBranch.StaticHeight)));
             // Available suction head is atmospheric plus the static term, minus the primary branch
             // friction subtotal and vapour pressure. Every term must already be in metres of water
             // before this subtraction.
-            NetPressure = AtmosphericPressure + StaticHeadAdjustment - PrimaryBranch.QuantitySubtotal() - VaporPressure;
+            NetPressure = AtmosphericPressure + StaticHeadAdjustment - PrimaryBranch.HeadLoss() - VaporPressure;
             // The diameter suggested below is √(4Q / (π·v)) × 1000. Example: Q = 0.008333 and v =
             // 1.5 give ≈ 84.1.
             double pi = settings.IsDarcyWeisbach ? System.Math.PI : 3.14;
             branches = new PriceLine[2] { PrimaryBranch, SecondaryBranch };
             foreach (PriceLine branch in branches)
             {
-                if (!(branch.Discount <= 0.0) && (!settings.CheckVelocity || branch != PrimaryBranch) && !(FlowPerSecond <= 0.0))
+                if (!(branch.DiameterMm <= 0.0) && (!settings.CheckVelocity || branch != PrimaryBranch) && !(FlowPerSecond <= 0.0))
                 {
                     // An upper limit of 0 or less turns off the high-value check, while the
                     // low-value check always runs. The 1e-9 margin keeps values exactly at a limit
                     // from warning.
-                    if (branch.WindowEnd > 0.0 && branch.ReferenceDay > branch.WindowEnd + 1E-09)
+                    if (branch.MaxVelocity > 0.0 && branch.Velocity > branch.MaxVelocity + 1E-09)
                     {
-                        AddMessage(1, branch.Label + Strings.id() + FormatNumber(branch.ReferenceDay, 2) + Strings.iE() + FormatNumber(branch.WindowEnd, 2) + Strings.ie() + FormatNumber(System.Math.Sqrt(4.0 * FlowPerSecond / (pi * branch.WindowEnd)) * 1000.0, 1) + Strings.iF());
+                        AddMessage(1, branch.Label + Strings.id() + FormatNumber(branch.Velocity, 2) + Strings.iE() + FormatNumber(branch.MaxVelocity, 2) + Strings.ie() + FormatNumber(System.Math.Sqrt(4.0 * FlowPerSecond / (pi * branch.MaxVelocity)) * 1000.0, 1) + Strings.iF());
                     }
-                    else if (branch.ReferenceDay < branch.WindowStart - 1E-09)
+                    else if (branch.Velocity < branch.MinVelocity - 1E-09)
                     {
-                        AddMessage(1, branch.Label + Strings.id() + FormatNumber(branch.ReferenceDay, 2) + Strings.@if() + FormatNumber(branch.WindowStart, 2) + Strings.iG() + FormatNumber(System.Math.Sqrt(4.0 * FlowPerSecond / (pi * branch.WindowStart)) * 1000.0, 1) + Strings.ig());
+                        AddMessage(1, branch.Label + Strings.id() + FormatNumber(branch.Velocity, 2) + Strings.@if() + FormatNumber(branch.MinVelocity, 2) + Strings.iG() + FormatNumber(System.Math.Sqrt(4.0 * FlowPerSecond / (pi * branch.MinVelocity)) * 1000.0, 1) + Strings.ig());
                     }
                 }
             }
@@ -882,19 +882,19 @@ namespace Hydraulics
 
         /// <summary>
         /// Static terms plus friction recomputed at the given flow, with each branch's A multiplied
-        /// by its Subtotal. A flow of zero or less, or a branch without a diameter, adds no
+        /// by its TotalLength. A flow of zero or less, or a branch without a diameter, adds no
         /// friction.
         /// </summary>
         internal double GetTotalPressureAt(double flowPerHour)
         {
             double flow = flowPerHour / 3600.0;
-            double total = PrimaryBranch.Rebate + SecondaryBranch.Rebate;
+            double total = PrimaryBranch.StaticHead + SecondaryBranch.StaticHead;
             PriceLine[] branches = new PriceLine[2] { PrimaryBranch, SecondaryBranch };
             foreach (PriceLine branch in branches)
             {
-                if (branch.Discount > 0.0 && flow > 0.0)
+                if (branch.DiameterMm > 0.0 && flow > 0.0)
                 {
-                    total += HydraulicCalculator.PipeHeadLoss(Settings, flow, branch.Discount).HeadLoss * (double)branch.Subtotal();
+                    total += HydraulicCalculator.PipeHeadLoss(Settings, flow, branch.DiameterMm).HeadLoss * (double)branch.TotalLength();
                 }
             }
             return total;
@@ -911,7 +911,7 @@ namespace Hydraulics
                 return null;
             }
             double flow = flowPerHour / 3600.0;
-            double loss = ((!(PrimaryBranch.Discount <= 0.0) && !(flow <= 0.0)) ? (HydraulicCalculator.PipeHeadLoss(Settings, flow, PrimaryBranch.Discount).HeadLoss * (double)PrimaryBranch.Subtotal()) : 0.0);
+            double loss = ((!(PrimaryBranch.DiameterMm <= 0.0) && !(flow <= 0.0)) ? (HydraulicCalculator.PipeHeadLoss(Settings, flow, PrimaryBranch.DiameterMm).HeadLoss * (double)PrimaryBranch.TotalLength()) : 0.0);
             return AtmosphericPressure + StaticHeadAdjustment - loss - VaporPressure;
         }
 
@@ -1001,20 +1001,20 @@ namespace Hydraulics
             foreach (PriceLine branch in new PriceLine[] { PrimaryBranch, SecondaryBranch })
             {
                 lines.Add(Strings.JI() + branch.Label + Strings.Ji());
-                lines.Add(Strings.JJ() + branch.Index + Strings.Jj() + branch.Sequence + Strings.JK() + branch.Priority + Strings.Jk());
-                lines.Add(Strings.JL() + FormatNumber(branch.Discount, 1) + Strings.IG());
-                lines.Add(Strings.Jl() + FormatNumber(branch.BasePrice, 3) + Strings.EI());
-                lines.Add(Strings.JM() + FormatNumber(branch.TaxAmount, 3) + Strings.Jm() + FormatNumber(branch.FeeAmount, 3) + Strings.JN() + FormatNumber(branch.ExtraCharges(), 3) + Strings.EI());
-                lines.Add(Strings.Jn() + FormatNumber(branch.Subtotal(), 3) + Strings.EI());
-                lines.Add(Strings.JO() + FormatNumber(branch.ReferenceDay, 3) + Strings.Jo() + (branch.IsWithinWindow() ? Strings.Jp() : Strings.JP()) + Strings.JQ() + FormatNumber(branch.WindowStart, 2) + Strings.ca() + FormatNumber(branch.WindowEnd, 2) + Strings.Jq());
-                if (settings.IsDarcyWeisbach && branch.Discount > 0.0)
+                lines.Add(Strings.JJ() + branch.PipeCount + Strings.Jj() + branch.FittingCount + Strings.JK() + branch.AccessoryCount + Strings.Jk());
+                lines.Add(Strings.JL() + FormatNumber(branch.DiameterMm, 1) + Strings.IG());
+                lines.Add(Strings.Jl() + FormatNumber(branch.PipeLength, 3) + Strings.EI());
+                lines.Add(Strings.JM() + FormatNumber(branch.FittingLength, 3) + Strings.Jm() + FormatNumber(branch.AccessoryLength, 3) + Strings.JN() + FormatNumber(branch.EquivalentLength(), 3) + Strings.EI());
+                lines.Add(Strings.Jn() + FormatNumber(branch.TotalLength(), 3) + Strings.EI());
+                lines.Add(Strings.JO() + FormatNumber(branch.Velocity, 3) + Strings.Jo() + (branch.IsVelocityWithinLimits() ? Strings.Jp() : Strings.JP()) + Strings.JQ() + FormatNumber(branch.MinVelocity, 2) + Strings.ca() + FormatNumber(branch.MaxVelocity, 2) + Strings.Jq());
+                if (settings.IsDarcyWeisbach && branch.DiameterMm > 0.0)
                 {
-                    lines.Add(Strings.JR() + FormatNumber(branch.MinimumCharge, 0) + Strings.eF() + branch.Reference + Strings.Jr() + branch.Markup.ToString(Strings.JS(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.Js() + (settings.Roughness / branch.Discount).ToString(Strings.JT(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ','));
+                    lines.Add(Strings.JR() + FormatNumber(branch.Reynolds, 0) + Strings.eF() + branch.Regime + Strings.Jr() + branch.FrictionFactor.ToString(Strings.JS(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.Js() + (settings.Roughness / branch.DiameterMm).ToString(Strings.JT(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ','));
                 }
-                lines.Add(Strings.Jt() + settings.MethodNotation + Strings.IM() + branch.Quantity.ToString(Strings.JS(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.JU());
-                lines.Add(Strings.Ju() + FormatNumber(branch.BaseTotal(), 3) + Strings.JV() + FormatNumber(branch.ExtraTotal(), 3) + Strings.Jv() + FormatNumber(branch.QuantitySubtotal(), 3) + Strings.EI());
-                lines.Add(Strings.JW() + FormatNumber(branch.Allowance, 3) + Strings.EI() + ((branch == PrimaryBranch && settings.IncludeLocalLosses) ? Strings.Jw() : Strings.q()));
-                lines.Add(Strings.JX() + branch.Label.ToLowerInvariant() + Strings.eg() + FormatNumber(branch.GrandTotal(), 3) + Strings.EI());
+                lines.Add(Strings.Jt() + settings.MethodNotation + Strings.IM() + branch.UnitHeadLoss.ToString(Strings.JS(), System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',') + Strings.JU());
+                lines.Add(Strings.Ju() + FormatNumber(branch.PipeLoss(), 3) + Strings.JV() + FormatNumber(branch.EquivalentLengthLoss(), 3) + Strings.Jv() + FormatNumber(branch.HeadLoss(), 3) + Strings.EI());
+                lines.Add(Strings.JW() + FormatNumber(branch.StaticHeight, 3) + Strings.EI() + ((branch == PrimaryBranch && settings.IncludeLocalLosses) ? Strings.Jw() : Strings.q()));
+                lines.Add(Strings.JX() + branch.Label.ToLowerInvariant() + Strings.eg() + FormatNumber(branch.TotalHead(), 3) + Strings.EI());
                 lines.Add(Strings.q());
             }
             if (PipeRecords.Count > 0)
@@ -1030,11 +1030,11 @@ namespace Hydraulics
                 lines.Add(Strings.q());
             }
             lines.Add(Strings.jB());
-            lines.Add(Strings.jb() + FormatNumber(PrimaryBranch.BaseTotal() + SecondaryBranch.BaseTotal(), 3) + Strings.jC() + FormatNumber(PrimaryBranch.ExtraTotal() + SecondaryBranch.ExtraTotal(), 3) + Strings.jc() + FormatNumber(PrimaryBranch.QuantitySubtotal() + SecondaryBranch.QuantitySubtotal(), 3) + Strings.EI());
-            lines.Add(Strings.jD() + FormatNumber(PrimaryBranch.Rebate + SecondaryBranch.Rebate, 3) + Strings.jd() + FormatNumber(PrimaryBranch.QuantitySubtotal() + SecondaryBranch.QuantitySubtotal(), 3) + Strings.EI());
+            lines.Add(Strings.jb() + FormatNumber(PrimaryBranch.PipeLoss() + SecondaryBranch.PipeLoss(), 3) + Strings.jC() + FormatNumber(PrimaryBranch.EquivalentLengthLoss() + SecondaryBranch.EquivalentLengthLoss(), 3) + Strings.jc() + FormatNumber(PrimaryBranch.HeadLoss() + SecondaryBranch.HeadLoss(), 3) + Strings.EI());
+            lines.Add(Strings.jD() + FormatNumber(PrimaryBranch.StaticHead + SecondaryBranch.StaticHead, 3) + Strings.jd() + FormatNumber(PrimaryBranch.HeadLoss() + SecondaryBranch.HeadLoss(), 3) + Strings.EI());
             lines.Add(Strings.jE() + FormatNumber(TotalHeadLoss, 3) + Strings.EI());
-            lines.Add(Strings.je() + FormatNumber(PrimaryBranch.BasePrice, 3) + Strings.jF() + FormatNumber(SecondaryBranch.BasePrice, 3) + Strings.jf() + FormatNumber(PrimaryBranch.BasePrice + SecondaryBranch.BasePrice, 3) + Strings.EI());
-            lines.Add(Strings.jG() + FormatNumber(PrimaryBranch.ExtraCharges(), 3) + Strings.jF() + FormatNumber(SecondaryBranch.ExtraCharges(), 3) + Strings.jf() + FormatNumber(PrimaryBranch.ExtraCharges() + SecondaryBranch.ExtraCharges(), 3) + Strings.EI());
+            lines.Add(Strings.je() + FormatNumber(PrimaryBranch.PipeLength, 3) + Strings.jF() + FormatNumber(SecondaryBranch.PipeLength, 3) + Strings.jf() + FormatNumber(PrimaryBranch.PipeLength + SecondaryBranch.PipeLength, 3) + Strings.EI());
+            lines.Add(Strings.jG() + FormatNumber(PrimaryBranch.EquivalentLength(), 3) + Strings.jF() + FormatNumber(SecondaryBranch.EquivalentLength(), 3) + Strings.jf() + FormatNumber(PrimaryBranch.EquivalentLength() + SecondaryBranch.EquivalentLength(), 3) + Strings.EI());
             lines.Add(Strings.q());
             lines.Add(Strings.jg());
             lines.Add(Strings.jH() + FormatNumber(PowerHorsepower, 3) + Strings.jh() + FormatNumber(PowerWatts, 3) + Strings.jI());
@@ -1044,7 +1044,7 @@ namespace Hydraulics
             lines.Add(Strings.jk());
             lines.Add(Strings.jL() + FormatNumber(AtmosphericPressure, 3) + Strings.jl());
             lines.Add(Strings.jM() + FormatNumber(VaporPressure, 3) + Strings.jl());
-            lines.Add(Strings.jm() + FormatNumber(StaticHeadAdjustment, 3) + Strings.jN() + FormatNumber(PrimaryBranch.QuantitySubtotal(), 3) + Strings.EI());
+            lines.Add(Strings.jm() + FormatNumber(StaticHeadAdjustment, 3) + Strings.jN() + FormatNumber(PrimaryBranch.HeadLoss(), 3) + Strings.EI());
             lines.Add(Strings.jn() + FormatNumber(NetPressure, 3) + Strings.EI());
             lines.Add(Strings.jO() + FormatNumber(settings.SafetyFactor, 2) + Strings.dO() + FormatNumber(settings.SuctionHeight, 2) + Strings.jo() + FormatNumber(settings.SafetyFactor + settings.SuctionHeight, 2) + Strings.EI());
             if (settings.CheckVelocity)

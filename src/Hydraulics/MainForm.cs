@@ -425,10 +425,10 @@ internal sealed class MainForm : Form
         // whole. For example 0.75, 1.5 and 3.
         string text = FormatNumber(num, (num < 1.0) ? 2 : ((num % 1.0 != 0.0) ? 1 : 0));
         tableLayoutPanel.Controls.Add(new MetricCard(Strings.nh(), FormatNumber(result.FlowPerHour, 2), Strings.Dg(), FormatNumber(result.FlowPerSecond * 1000.0, 3) + Strings.nI() + FormatNumber(settings.DefaultDiameter, 2) + Strings.ni() + FormatNumber(settings.MaxVelocity, 1) + Strings.Gi(), PrimaryColor), 0, 0);
-        double num2 = result.PrimaryBranch.Rebate + result.SecondaryBranch.Rebate;
-        double num3 = result.PrimaryBranch.QuantitySubtotal() + result.SecondaryBranch.QuantitySubtotal();
-        // This card splits the total into two bar segments, the Rebate sum and the
-        // QuantitySubtotal sum. MetricCard draws the bar and legend instead of the caption when
+        double num2 = result.PrimaryBranch.StaticHead + result.SecondaryBranch.StaticHead;
+        double num3 = result.PrimaryBranch.HeadLoss() + result.SecondaryBranch.HeadLoss();
+        // This card splits the total into two bar segments, the StaticHead sum and the
+        // HeadLoss sum. MetricCard draws the bar and legend instead of the caption when
         // their positive sum is above zero.
         tableLayoutPanel.Controls.Add(new MetricCard(Strings.nJ(), FormatNumber(result.TotalHeadLoss, 2), Strings.Df(), Strings.nj() + FormatNumber(num2, 2) + Strings.nK() + FormatNumber(num3, 2) + Strings.EI(), PrimaryColor)
         {
@@ -515,7 +515,7 @@ internal sealed class MainForm : Form
     {
         PipeSettings settings = analysis.Settings;
         GridTable grid = CreateBranchGrid();
-        string text = (isPrimary ? Strings.lR() : Strings.lr()) + Strings.EJ() + branch.Index + Strings.nO() + ((branch.Index == 1) ? Strings.q() : Strings.no()) + Strings.dr() + branch.Sequence + Strings.nP() + ((branch.Sequence == 1) ? Strings.nQ() : Strings.np()) + Strings.dr() + branch.Priority + ((branch.Priority == 1) ? Strings.nR() : Strings.nq());
+        string text = (isPrimary ? Strings.lR() : Strings.lr()) + Strings.EJ() + branch.PipeCount + Strings.nO() + ((branch.PipeCount == 1) ? Strings.q() : Strings.no()) + Strings.dr() + branch.FittingCount + Strings.nP() + ((branch.FittingCount == 1) ? Strings.nQ() : Strings.np()) + Strings.dr() + branch.AccessoryCount + ((branch.AccessoryCount == 1) ? Strings.nR() : Strings.nq());
         // A disabled primary branch shows only a notice row; none of its values are listed.
         if (isPrimary && settings.CheckVelocity)
         {
@@ -523,30 +523,30 @@ internal sealed class MainForm : Form
             return new SectionPanel(Strings.nS(), grid, color);
         }
 
-        AddGridRow(grid, Strings.ns(), FormatValue(branch.Discount, 1), Strings.ly());
-        RowInfo rangeRow = AddGridRow(grid, Strings.nT(), FormatValue(branch.ReferenceDay, 2), Strings.nt());
-        // The range check and bar apply only to branches with a positive Discount.
-        if (branch.Discount > 0.0)
+        AddGridRow(grid, Strings.ns(), FormatValue(branch.DiameterMm, 1), Strings.ly());
+        RowInfo rangeRow = AddGridRow(grid, Strings.nT(), FormatValue(branch.Velocity, 2), Strings.nt());
+        // The range check and bar apply only to branches with a positive DiameterMm.
+        if (branch.DiameterMm > 0.0)
         {
             // The 1E-09 slack stops a value equal to a limit, up to rounding, from being flagged.
-            // A WindowEnd of 0 or less means no upper limit is checked.
-            bool aboveMax = branch.WindowEnd > 0.0 && branch.ReferenceDay > branch.WindowEnd + 1E-09;
-            bool belowMin = branch.ReferenceDay < branch.WindowStart - 1E-09;
+            // A MaxVelocity of 0 or less means no upper limit is checked.
+            bool aboveMax = branch.MaxVelocity > 0.0 && branch.Velocity > branch.MaxVelocity + 1E-09;
+            bool belowMin = branch.Velocity < branch.MinVelocity - 1E-09;
             // 1 draws the badge as a warning, -1 in the pass colour.
             rangeRow.StatusKind = ((aboveMax || belowMin) ? 1 : (-1));
-            rangeRow.StatusText = (aboveMax ? Strings.nu() : belowMin ? Strings.nU() : Strings.FN()) + Strings.Eu() + FormatValue(branch.WindowStart, 1) + Strings.eu() + FormatValue(branch.WindowEnd, 1);
-            rangeRow.BarValue = branch.ReferenceDay;
-            rangeRow.BarMinimum = branch.WindowStart;
-            rangeRow.BarMaximum = branch.WindowEnd;
+            rangeRow.StatusText = (aboveMax ? Strings.nu() : belowMin ? Strings.nU() : Strings.FN()) + Strings.Eu() + FormatValue(branch.MinVelocity, 1) + Strings.eu() + FormatValue(branch.MaxVelocity, 1);
+            rangeRow.BarValue = branch.Velocity;
+            rangeRow.BarMinimum = branch.MinVelocity;
+            rangeRow.BarMaximum = branch.MaxVelocity;
         }
 
-        AddGridRow(grid, Strings.MK(), FormatValue(branch.BasePrice, 2), Strings.Df());
-        RowInfo extraRow = AddGridRow(grid, Strings.nV(), FormatValue(branch.ExtraCharges(), 2), Strings.Df());
+        AddGridRow(grid, Strings.MK(), FormatValue(branch.PipeLength, 2), Strings.Df());
+        RowInfo extraRow = AddGridRow(grid, Strings.nV(), FormatValue(branch.EquivalentLength(), 2), Strings.Df());
         int missing = CountMissing(branch.Label);
         int flagged = CountFlagged(branch.Label);
         // Missing weights take precedence over flagged records. With neither, an OK badge appears
-        // only when Sequence + Priority is positive and records exist; otherwise the status cell
-        // stays blank.
+        // only when FittingCount + AccessoryCount is positive and records exist; otherwise the
+        // status cell stays blank.
         if (missing > 0)
         {
             extraRow.StatusKind = 1;
@@ -557,26 +557,26 @@ internal sealed class MainForm : Form
             extraRow.StatusKind = 1;
             extraRow.StatusText = flagged + Strings.nw();
         }
-        else if (branch.Sequence + branch.Priority > 0 && analysis.PipeRecords.Count > 0)
+        else if (branch.FittingCount + branch.AccessoryCount > 0 && analysis.PipeRecords.Count > 0)
         {
             extraRow.StatusKind = -1;
             extraRow.StatusText = Strings.FN();
         }
 
-        AddGridRow(grid, Strings.nX(), FormatValue(branch.Subtotal(), 2), Strings.Df());
-        AddGridRow(grid, Strings.nx(), FormatDecimal(branch.Quantity), Strings.nY());
-        if (settings.IsDarcyWeisbach && branch.Discount > 0.0)
+        AddGridRow(grid, Strings.nX(), FormatValue(branch.TotalLength(), 2), Strings.Df());
+        AddGridRow(grid, Strings.nx(), FormatDecimal(branch.UnitHeadLoss), Strings.nY());
+        if (settings.IsDarcyWeisbach && branch.DiameterMm > 0.0)
         {
-            RowInfo referenceRow = AddGridRow(grid, Strings.ny(), FormatValue(branch.MinimumCharge, 0), Strings.Dt());
-            referenceRow.StatusText = branch.Reference;
+            RowInfo referenceRow = AddGridRow(grid, Strings.ny(), FormatValue(branch.Reynolds, 0), Strings.Dt());
+            referenceRow.StatusText = branch.Regime;
             // Iy is drawn as a warning and iB as info. Any other reference uses the pass colour.
-            referenceRow.StatusKind = ((branch.Reference == Strings.Iy()) ? 1 : ((branch.Reference == Strings.iB()) ? 0 : (-1)));
-            AddGridRow(grid, Strings.nZ(), FormatDecimal(branch.Markup), Strings.Dt());
+            referenceRow.StatusKind = ((branch.Regime == Strings.Iy()) ? 1 : ((branch.Regime == Strings.iB()) ? 0 : (-1)));
+            AddGridRow(grid, Strings.nZ(), FormatDecimal(branch.FrictionFactor), Strings.Dt());
         }
 
-        AddGridRow(grid, Strings.nz(), FormatValue(branch.QuantitySubtotal(), 3), Strings.Df(), highlighted: true);
-        AddGridRow(grid, Strings.OA() + ((isPrimary && settings.IncludeLocalLosses) ? Strings.Oa() : Strings.q()), ((isPrimary && settings.IncludeLocalLosses) ? Strings.OB() : Strings.q()) + FormatValue(branch.Allowance, 3), Strings.Df());
-        AddGridRow(grid, Strings.Ob(), FormatValue(branch.GrandTotal(), 3), Strings.Df(), highlighted: true);
+        AddGridRow(grid, Strings.nz(), FormatValue(branch.HeadLoss(), 3), Strings.Df(), highlighted: true);
+        AddGridRow(grid, Strings.OA() + ((isPrimary && settings.IncludeLocalLosses) ? Strings.Oa() : Strings.q()), ((isPrimary && settings.IncludeLocalLosses) ? Strings.OB() : Strings.q()) + FormatValue(branch.StaticHeight, 3), Strings.Df());
+        AddGridRow(grid, Strings.Ob(), FormatValue(branch.TotalHead(), 3), Strings.Df(), highlighted: true);
         return new SectionPanel(text, grid, color);
     }
 
@@ -634,16 +634,16 @@ internal sealed class MainForm : Form
 
         tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         GridTable totalsGrid = CreateTotalsGrid();
-        totalsGrid.AddRow(Strings.OC(), FormatValue(result.PrimaryBranch.BasePrice, 2), FormatValue(result.SecondaryBranch.BasePrice, 2), FormatValue(result.PrimaryBranch.BasePrice + result.SecondaryBranch.BasePrice, 2));
-        totalsGrid.AddRow(Strings.Oc(), FormatValue(result.PrimaryBranch.TaxAmount, 2), FormatValue(result.SecondaryBranch.TaxAmount, 2), FormatValue(result.PrimaryBranch.TaxAmount + result.SecondaryBranch.TaxAmount, 2));
-        totalsGrid.AddRow(Strings.OD(), FormatValue(result.PrimaryBranch.FeeAmount, 2), FormatValue(result.SecondaryBranch.FeeAmount, 2), FormatValue(result.PrimaryBranch.FeeAmount + result.SecondaryBranch.FeeAmount, 2));
-        totalsGrid.AddRow(Strings.Od(), FormatValue(result.PrimaryBranch.Subtotal(), 2), FormatValue(result.SecondaryBranch.Subtotal(), 2), FormatValue(result.PrimaryBranch.Subtotal() + result.SecondaryBranch.Subtotal(), 2)).IsHighlighted = true;
-        totalsGrid.AddRow(Strings.OE(), FormatDecimal(result.PrimaryBranch.Quantity), FormatDecimal(result.SecondaryBranch.Quantity), Strings.q());
-        totalsGrid.AddRow(Strings.Oe(), FormatValue(result.PrimaryBranch.BaseTotal(), 3), FormatValue(result.SecondaryBranch.BaseTotal(), 3), FormatValue(result.PrimaryBranch.BaseTotal() + result.SecondaryBranch.BaseTotal(), 3));
-        totalsGrid.AddRow(Strings.OF(), FormatValue(result.PrimaryBranch.ExtraTotal(), 3), FormatValue(result.SecondaryBranch.ExtraTotal(), 3), FormatValue(result.PrimaryBranch.ExtraTotal() + result.SecondaryBranch.ExtraTotal(), 3));
-        totalsGrid.AddRow(Strings.Of(), FormatValue(result.PrimaryBranch.QuantitySubtotal(), 3), FormatValue(result.SecondaryBranch.QuantitySubtotal(), 3), FormatValue(result.PrimaryBranch.QuantitySubtotal() + result.SecondaryBranch.QuantitySubtotal(), 3)).IsHighlighted = true;
-        totalsGrid.AddRow(Strings.OG(), FormatValue(result.PrimaryBranch.Rebate, 3), FormatValue(result.SecondaryBranch.Rebate, 3), FormatValue(result.PrimaryBranch.Rebate + result.SecondaryBranch.Rebate, 3));
-        totalsGrid.AddRow(Strings.Og(), FormatValue(result.PrimaryBranch.GrandTotal(), 3), FormatValue(result.SecondaryBranch.GrandTotal(), 3), FormatValue(result.TotalHeadLoss, 3)).IsHighlighted = true;
+        totalsGrid.AddRow(Strings.OC(), FormatValue(result.PrimaryBranch.PipeLength, 2), FormatValue(result.SecondaryBranch.PipeLength, 2), FormatValue(result.PrimaryBranch.PipeLength + result.SecondaryBranch.PipeLength, 2));
+        totalsGrid.AddRow(Strings.Oc(), FormatValue(result.PrimaryBranch.FittingLength, 2), FormatValue(result.SecondaryBranch.FittingLength, 2), FormatValue(result.PrimaryBranch.FittingLength + result.SecondaryBranch.FittingLength, 2));
+        totalsGrid.AddRow(Strings.OD(), FormatValue(result.PrimaryBranch.AccessoryLength, 2), FormatValue(result.SecondaryBranch.AccessoryLength, 2), FormatValue(result.PrimaryBranch.AccessoryLength + result.SecondaryBranch.AccessoryLength, 2));
+        totalsGrid.AddRow(Strings.Od(), FormatValue(result.PrimaryBranch.TotalLength(), 2), FormatValue(result.SecondaryBranch.TotalLength(), 2), FormatValue(result.PrimaryBranch.TotalLength() + result.SecondaryBranch.TotalLength(), 2)).IsHighlighted = true;
+        totalsGrid.AddRow(Strings.OE(), FormatDecimal(result.PrimaryBranch.UnitHeadLoss), FormatDecimal(result.SecondaryBranch.UnitHeadLoss), Strings.q());
+        totalsGrid.AddRow(Strings.Oe(), FormatValue(result.PrimaryBranch.PipeLoss(), 3), FormatValue(result.SecondaryBranch.PipeLoss(), 3), FormatValue(result.PrimaryBranch.PipeLoss() + result.SecondaryBranch.PipeLoss(), 3));
+        totalsGrid.AddRow(Strings.OF(), FormatValue(result.PrimaryBranch.EquivalentLengthLoss(), 3), FormatValue(result.SecondaryBranch.EquivalentLengthLoss(), 3), FormatValue(result.PrimaryBranch.EquivalentLengthLoss() + result.SecondaryBranch.EquivalentLengthLoss(), 3));
+        totalsGrid.AddRow(Strings.Of(), FormatValue(result.PrimaryBranch.HeadLoss(), 3), FormatValue(result.SecondaryBranch.HeadLoss(), 3), FormatValue(result.PrimaryBranch.HeadLoss() + result.SecondaryBranch.HeadLoss(), 3)).IsHighlighted = true;
+        totalsGrid.AddRow(Strings.OG(), FormatValue(result.PrimaryBranch.StaticHead, 3), FormatValue(result.SecondaryBranch.StaticHead, 3), FormatValue(result.PrimaryBranch.StaticHead + result.SecondaryBranch.StaticHead, 3));
+        totalsGrid.AddRow(Strings.Og(), FormatValue(result.PrimaryBranch.TotalHead(), 3), FormatValue(result.SecondaryBranch.TotalHead(), 3), FormatValue(result.TotalHeadLoss, 3)).IsHighlighted = true;
         SectionStackPanel totalsStack = new SectionStackPanel
         {
             Dock = DockStyle.Fill,
@@ -664,7 +664,7 @@ internal sealed class MainForm : Form
             // Only the magnitude is shown. The label prefix depends on IsSuctionLift, not on the
             // sign.
             pressureGrid.AddRow((settings.IncludeLocalLosses ? Strings.EL() : Strings.OB()) + Strings.Oj(), FormatValue(Math.Abs(result.StaticHeadAdjustment), 3), Strings.Df());
-            pressureGrid.AddRow(Strings.OK(), FormatValue(result.PrimaryBranch.QuantitySubtotal(), 3), Strings.Df());
+            pressureGrid.AddRow(Strings.OK(), FormatValue(result.PrimaryBranch.HeadLoss(), 3), Strings.Df());
             pressureGrid.AddRow(Strings.Ok() + FormatValue(settings.AmbientTemperature, 1) + Strings.Kp(), FormatValue(result.VaporPressure, 3), Strings.Df());
             pressureGrid.AddRow(Strings.OL(), FormatValue(result.NetPressure, 3), Strings.Df()).IsHighlighted = true;
             pressureGrid.AddRow(Strings.Ol(), FormatValue(settings.SafetyFactor + settings.SuctionHeight, 3), Strings.Df());
@@ -703,12 +703,12 @@ internal sealed class MainForm : Form
         if (settings.IsDarcyWeisbach)
         {
             GridTable pumpGrid = new GridTable().AddColumn(Strings.q(), 0).AddColumn(Strings.lR(), 100, true).AddColumn(Strings.lr(), 100, true);
-            // Pump ratios divide PumpFlow by Discount. A disabled primary or a branch without a
-            // positive Discount shows the Dt placeholder instead.
-            bool noPrimary = settings.CheckVelocity || result.PrimaryBranch.Discount <= 0.0;
-            pumpGrid.AddRow(Strings.OS(), noPrimary ? Strings.Dt() : (FormatValue(result.PrimaryBranch.MinimumCharge, 0) + Strings.es() + DescribeReference(result.PrimaryBranch.Reference)), (result.SecondaryBranch.Discount > 0.0) ? (FormatValue(result.SecondaryBranch.MinimumCharge, 0) + Strings.es() + DescribeReference(result.SecondaryBranch.Reference)) : Strings.Dt());
-            pumpGrid.AddRow(Strings.nZ(), noPrimary ? Strings.Dt() : FormatDecimal(result.PrimaryBranch.Markup), FormatDecimal(result.SecondaryBranch.Markup));
-            pumpGrid.AddRow(Strings.Os(), noPrimary ? Strings.Dt() : (settings.Roughness / result.PrimaryBranch.Discount).ToString(Strings.JT(), new CultureInfo(Strings.CQ())), (result.SecondaryBranch.Discount > 0.0) ? (settings.Roughness / result.SecondaryBranch.Discount).ToString(Strings.JT(), new CultureInfo(Strings.CQ())) : Strings.Dt());
+            // Pump ratios divide PumpFlow by DiameterMm. A disabled primary or a branch without a
+            // positive DiameterMm shows the Dt placeholder instead.
+            bool noPrimary = settings.CheckVelocity || result.PrimaryBranch.DiameterMm <= 0.0;
+            pumpGrid.AddRow(Strings.OS(), noPrimary ? Strings.Dt() : (FormatValue(result.PrimaryBranch.Reynolds, 0) + Strings.es() + DescribeReference(result.PrimaryBranch.Regime)), (result.SecondaryBranch.DiameterMm > 0.0) ? (FormatValue(result.SecondaryBranch.Reynolds, 0) + Strings.es() + DescribeReference(result.SecondaryBranch.Regime)) : Strings.Dt());
+            pumpGrid.AddRow(Strings.nZ(), noPrimary ? Strings.Dt() : FormatDecimal(result.PrimaryBranch.FrictionFactor), FormatDecimal(result.SecondaryBranch.FrictionFactor));
+            pumpGrid.AddRow(Strings.Os(), noPrimary ? Strings.Dt() : (settings.Roughness / result.PrimaryBranch.DiameterMm).ToString(Strings.JT(), new CultureInfo(Strings.CQ())), (result.SecondaryBranch.DiameterMm > 0.0) ? (settings.Roughness / result.SecondaryBranch.DiameterMm).ToString(Strings.JT(), new CultureInfo(Strings.CQ())) : Strings.Dt());
             sections.Add(new SectionPanel(Strings.kJ(), pumpGrid));
         }
 
@@ -1239,26 +1239,26 @@ internal sealed class MainForm : Form
         return new ToleranceBand
         {
             Code = code,
-            Index = branch.Index,
-            Group = branch.Sequence,
-            Order = branch.Priority,
-            Start = branch.BasePrice,
-            End = branch.TaxAmount,
-            Step = branch.FeeAmount,
-            Mean = branch.MinimumCharge,
-            Spread = branch.Markup,
-            Description = branch.Reference,
-            Minimum = branch.Discount,
-            Value = branch.ReferenceDay,
-            Lower = branch.WindowStart,
-            Upper = branch.WindowEnd,
-            LowerLimit = branch.Quantity,
-            UpperLimit = branch.BaseTotal(),
-            Nominal = branch.ExtraTotal(),
-            Deviation = branch.QuantitySubtotal(),
-            MinAllowed = branch.Allowance,
-            MaxAllowed = branch.Rebate,
-            Tolerance = branch.GrandTotal()
+            Index = branch.PipeCount,
+            Group = branch.FittingCount,
+            Order = branch.AccessoryCount,
+            Start = branch.PipeLength,
+            End = branch.FittingLength,
+            Step = branch.AccessoryLength,
+            Mean = branch.Reynolds,
+            Spread = branch.FrictionFactor,
+            Description = branch.Regime,
+            Minimum = branch.DiameterMm,
+            Value = branch.Velocity,
+            Lower = branch.MinVelocity,
+            Upper = branch.MaxVelocity,
+            LowerLimit = branch.UnitHeadLoss,
+            UpperLimit = branch.PipeLoss(),
+            Nominal = branch.EquivalentLengthLoss(),
+            Deviation = branch.HeadLoss(),
+            MinAllowed = branch.StaticHeight,
+            MaxAllowed = branch.StaticHead,
+            Tolerance = branch.TotalHead()
         };
     }
 

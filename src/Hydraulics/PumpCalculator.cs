@@ -79,41 +79,41 @@ namespace Hydraulics {
 			if (!settings.CheckVelocity)
 				ApplyBranch(analysis, analysis.PrimaryBranch, primary, Strings.PrimaryBranchLabel());
 			ApplyBranch(analysis, analysis.SecondaryBranch, secondary, Strings.SecondaryBranchLabel());
-			analysis.PrimaryBranch.WindowStart = settings.MinVelocityLimit;
-			analysis.PrimaryBranch.WindowEnd = settings.MaxVelocityLimit;
-			analysis.SecondaryBranch.WindowStart = settings.MinPressure;
-			analysis.SecondaryBranch.WindowEnd = settings.RecommendedPressure;
-			analysis.SecondaryBranch.Rebate = analysis.SecondaryBranch.Allowance;
-			analysis.PrimaryBranch.Rebate = settings.IncludeLocalLosses ? -analysis.PrimaryBranch.Allowance : analysis.PrimaryBranch.Allowance;
+			analysis.PrimaryBranch.MinVelocity = settings.MinVelocityLimit;
+			analysis.PrimaryBranch.MaxVelocity = settings.MaxVelocityLimit;
+			analysis.SecondaryBranch.MinVelocity = settings.MinPressure;
+			analysis.SecondaryBranch.MaxVelocity = settings.RecommendedPressure;
+			analysis.SecondaryBranch.StaticHead = analysis.SecondaryBranch.StaticHeight;
+			analysis.PrimaryBranch.StaticHead = settings.IncludeLocalLosses ? -analysis.PrimaryBranch.StaticHeight : analysis.PrimaryBranch.StaticHeight;
 			analysis.SupplyNote = Strings.SupplyNoteText();
 			analysis.PressureNote = Strings.PressureNoteText();
 			analysis.PressureMessage = (settings.CheckVelocity ? Strings.PressureMessagePrefix() : Strings.FallbackText()) + Strings.PressureMessageText();
 			// The store is only loaded when some branch has items.
 			analysis.CalculationVersion = primary != null && primary.Items.Count > 0 || secondary != null && secondary.Items.Count > 0 ? Strings.VersionPrefix() + GetStoreName() + Strings.VersionSuffix() : Strings.DefaultVersionText();
-			// This runs after every branch field, window and rebate has been set.
+			// This runs after every branch field, velocity limit and static head has been set.
 			analysis.RecalculateResults();
-			if (analysis.IdealDiameterMm > 0.0 && analysis.SecondaryBranch.Discount > 0.0 && analysis.SecondaryBranch.Discount < analysis.IdealDiameterMm)
-				analysis.Warnings.Add(Strings.DiameterWarningPrefix() + HydraulicAnalysis.FormatNumber(analysis.SecondaryBranch.Discount, 1) + Strings.DiameterWarningMiddle() + HydraulicAnalysis.FormatNumber(analysis.IdealDiameterMm, 1) + Strings.DiameterWarningSuffix());
+			if (analysis.IdealDiameterMm > 0.0 && analysis.SecondaryBranch.DiameterMm > 0.0 && analysis.SecondaryBranch.DiameterMm < analysis.IdealDiameterMm)
+				analysis.Warnings.Add(Strings.DiameterWarningPrefix() + HydraulicAnalysis.FormatNumber(analysis.SecondaryBranch.DiameterMm, 1) + Strings.DiameterWarningMiddle() + HydraulicAnalysis.FormatNumber(analysis.IdealDiameterMm, 1) + Strings.DiameterWarningSuffix());
 			return analysis;
 		}
 
 		private static void ApplyBranch(HydraulicAnalysis analysis, PriceLine line, DataExtent extent, string title) {
 			if (extent == null)
 				return;
-			line.Discount = extent.MinX;
-			line.BasePrice = extent.MaxX;
-			line.Allowance = extent.MaxY;
-			// Index is 1 only when both X bounds are positive.
-			line.Index = extent.MinX > 0.0 && extent.MaxX > 0.0 ? 1 : 0;
+			line.DiameterMm = extent.MinX;
+			line.PipeLength = extent.MaxX;
+			line.StaticHeight = extent.MaxY;
+			// PipeCount is 1 only when both X bounds are positive.
+			line.PipeCount = extent.MinX > 0.0 && extent.MaxX > 0.0 ? 1 : 0;
 			double activeTotal = extent.Items.Where((DataItem entry) => entry.HasValidCategory()).Sum((DataItem entry) => entry.ScaledValue());
-			// Items are split into fee and tax only when their scaled values add up to MinY within
-			// 0.0005. Otherwise, including when there are no items, all of MinY goes to tax and no
-			// records are added.
+			// Items are split into accessory and fitting lengths only when their scaled values add
+			// up to MinY within 0.0005. Otherwise, including when there are no items, all of MinY
+			// goes to FittingLength and no records are added.
 			if (extent.Items.Count > 0 && Math.Abs(extent.Items.Sum((DataItem entry) => entry.ScaledValue()) - extent.MinY) < 0.0005) {
-				line.FeeAmount = activeTotal;
-				line.TaxAmount = extent.MinY - activeTotal;
-				line.Sequence = extent.Items.Where((DataItem entry) => !entry.HasValidCategory()).Sum((DataItem entry) => entry.Scale);
-				line.Priority = extent.Items.Where((DataItem entry) => entry.HasValidCategory()).Sum((DataItem entry) => entry.Scale);
+				line.AccessoryLength = activeTotal;
+				line.FittingLength = extent.MinY - activeTotal;
+				line.FittingCount = extent.Items.Where((DataItem entry) => !entry.HasValidCategory()).Sum((DataItem entry) => entry.Scale);
+				line.AccessoryCount = extent.Items.Where((DataItem entry) => entry.HasValidCategory()).Sum((DataItem entry) => entry.Scale);
 				foreach (DataItem item in extent.Items) {
 					analysis.PipeRecords.Add(new TagRecord {
 						Title = title,
@@ -129,8 +129,8 @@ namespace Hydraulics {
 				}
 				return;
 			}
-			line.TaxAmount = extent.MinY;
-			line.FeeAmount = 0.0;
+			line.FittingLength = extent.MinY;
+			line.AccessoryLength = 0.0;
 		}
 
 		internal static ReportBuilder GetStore() {

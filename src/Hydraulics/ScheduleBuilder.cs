@@ -132,39 +132,39 @@ namespace Hydraulics
                 Resources.Strings.q(),
                 Formatar(r.MinDiameterMm, 1) + Resources.Strings.cG() + Formatar(r.NominalDiameter, 0),
                 Resources.Strings.ly());
-            Linha(Resources.Strings.Pf(), Formatar(cab.Discount, 1), Formatar(bar.Discount, 1), Resources.Strings.q(), Resources.Strings.ly());
-            Linha(Resources.Strings.nT(), Formatar(cab.ReferenceDay, 2), Formatar(bar.ReferenceDay, 2), Resources.Strings.q(), Resources.Strings.nt());
-            // The fill is the first colour only when both branches are within their window.
-            Linha(Resources.Strings.PG(), cab.IsWithinWindow() ? Resources.Strings.FN() : Resources.Strings.Pg(), bar.IsWithinWindow() ? Resources.Strings.FN() : Resources.Strings.Pg(), Resources.Strings.q(), Resources.Strings.q()).Background = (cab.IsWithinWindow() && bar.IsWithinWindow()) ? vermeOk : vermeMal;
+            Linha(Resources.Strings.Pf(), Formatar(cab.DiameterMm, 1), Formatar(bar.DiameterMm, 1), Resources.Strings.q(), Resources.Strings.ly());
+            Linha(Resources.Strings.nT(), Formatar(cab.Velocity, 2), Formatar(bar.Velocity, 2), Resources.Strings.q(), Resources.Strings.nt());
+            // The fill is the first colour only when both branches are within their velocity limits.
+            Linha(Resources.Strings.PG(), cab.IsVelocityWithinLimits() ? Resources.Strings.FN() : Resources.Strings.Pg(), bar.IsVelocityWithinLimits() ? Resources.Strings.FN() : Resources.Strings.Pg(), Resources.Strings.q(), Resources.Strings.q()).Background = (cab.IsVelocityWithinLimits() && bar.IsVelocityWithinLimits()) ? vermeOk : vermeMal;
 
             Secao(Resources.Strings.PH());
-            Linha(Resources.Strings.MK(), Formatar(cab.BasePrice, 2), Formatar(bar.BasePrice, 2), Formatar(cab.BasePrice + bar.BasePrice, 2), Resources.Strings.Df());
-            Linha(Resources.Strings.Ph(), Formatar(cab.ExtraCharges(), 2), Formatar(bar.ExtraCharges(), 2), Formatar(cab.ExtraCharges() + bar.ExtraCharges(), 2), Resources.Strings.Df());
-            Linha(Resources.Strings.nX(), Formatar(cab.Subtotal(), 2), Formatar(bar.Subtotal(), 2), Formatar(cab.Subtotal() + bar.Subtotal(), 2), Resources.Strings.Df());
+            Linha(Resources.Strings.MK(), Formatar(cab.PipeLength, 2), Formatar(bar.PipeLength, 2), Formatar(cab.PipeLength + bar.PipeLength, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.Ph(), Formatar(cab.EquivalentLength(), 2), Formatar(bar.EquivalentLength(), 2), Formatar(cab.EquivalentLength() + bar.EquivalentLength(), 2), Resources.Strings.Df());
+            Linha(Resources.Strings.nX(), Formatar(cab.TotalLength(), 2), Formatar(bar.TotalLength(), 2), Formatar(cab.TotalLength() + bar.TotalLength(), 2), Resources.Strings.Df());
             Secao(Resources.Strings.PI() + m.ParameterSummary);
             if (m.IsDarcyWeisbach)
             {
-                // Branch cells are filled only for a branch with a positive Discount. Otherwise
+                // Branch cells are filled only for a branch with a positive DiameterMm. Otherwise
                 // they become the placeholder.
-                Linha(Resources.Strings.Pi(), cab.Discount > 0.0 ? Formatar(cab.MinimumCharge, 0) + Resources.Strings.eF() + cab.Reference + Resources.Strings.dt() : Resources.Strings.q(), bar.Discount > 0.0 ? Formatar(bar.MinimumCharge, 0) + Resources.Strings.eF() + bar.Reference + Resources.Strings.dt() : Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.q());
-                Linha(Resources.Strings.PJ(), cab.Discount > 0.0 ? FormatDecimal(cab.Markup) : Resources.Strings.q(), bar.Discount > 0.0 ? FormatDecimal(bar.Markup) : Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.q());
+                Linha(Resources.Strings.Pi(), cab.DiameterMm > 0.0 ? Formatar(cab.Reynolds, 0) + Resources.Strings.eF() + cab.Regime + Resources.Strings.dt() : Resources.Strings.q(), bar.DiameterMm > 0.0 ? Formatar(bar.Reynolds, 0) + Resources.Strings.eF() + bar.Regime + Resources.Strings.dt() : Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.q());
+                Linha(Resources.Strings.PJ(), cab.DiameterMm > 0.0 ? FormatDecimal(cab.FrictionFactor) : Resources.Strings.q(), bar.DiameterMm > 0.0 ? FormatDecimal(bar.FrictionFactor) : Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.q());
             }
-            Linha(Resources.Strings.Pj(), FormatDecimal(cab.Quantity), FormatDecimal(bar.Quantity), Resources.Strings.q(), Resources.Strings.nY());
-            Linha(Resources.Strings.PK(), Formatar(cab.BaseTotal(), 2), Formatar(bar.BaseTotal(), 2), Formatar(cab.BaseTotal() + bar.BaseTotal(), 2), Resources.Strings.Df());
+            Linha(Resources.Strings.Pj(), FormatDecimal(cab.UnitHeadLoss), FormatDecimal(bar.UnitHeadLoss), Resources.Strings.q(), Resources.Strings.nY());
+            Linha(Resources.Strings.PK(), Formatar(cab.PipeLoss(), 2), Formatar(bar.PipeLoss(), 2), Formatar(cab.PipeLoss() + bar.PipeLoss(), 2), Resources.Strings.Df());
             Linha(
                 Resources.Strings.Pk(),
-                Formatar(cab.ExtraTotal(), 2),
-                Formatar(bar.ExtraTotal(), 2),
-                Formatar(cab.ExtraTotal() + bar.ExtraTotal(), 2),
+                Formatar(cab.EquivalentLengthLoss(), 2),
+                Formatar(bar.EquivalentLengthLoss(), 2),
+                Formatar(cab.EquivalentLengthLoss() + bar.EquivalentLengthLoss(), 2),
                 Resources.Strings.Df());
-            Linha(Resources.Strings.PL(), Formatar(cab.QuantitySubtotal(), 2), Formatar(bar.QuantitySubtotal(), 2), Formatar(cab.QuantitySubtotal() + bar.QuantitySubtotal(), 2), Resources.Strings.Df());
+            Linha(Resources.Strings.PL(), Formatar(cab.HeadLoss(), 2), Formatar(bar.HeadLoss(), 2), Formatar(cab.HeadLoss() + bar.HeadLoss(), 2), Resources.Strings.Df());
 
             Secao(Resources.Strings.Pl());
-            Linha(Resources.Strings.PM() + (m.IncludeLocalLosses ? Resources.Strings.PN() : m.CheckVelocity ? Resources.Strings.Pm() : Resources.Strings.q()), Formatar(cab.Rebate, 2), Formatar(bar.Rebate, 2), Formatar(cab.Rebate + bar.Rebate, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.PM() + (m.IncludeLocalLosses ? Resources.Strings.PN() : m.CheckVelocity ? Resources.Strings.Pm() : Resources.Strings.q()), Formatar(cab.StaticHead, 2), Formatar(bar.StaticHead, 2), Formatar(cab.StaticHead + bar.StaticHead, 2), Resources.Strings.Df());
             // A positive J switches on the suffix on the label, the second branch value and the
             // reference cell. PressureMessage is always written.
             Linha(Resources.Strings.Pn() + (r.MinimumLoss > 0.0 ? Resources.Strings.PO() : Resources.Strings.q()), Resources.Strings.q(), r.MinimumLoss > 0.0 ? Formatar(r.MinimumLoss, 2) : Resources.Strings.q(), r.PressureMessage, r.MinimumLoss > 0.0 ? Resources.Strings.Df() : Resources.Strings.q());
-            Linha(Resources.Strings.Po(), Formatar(cab.GrandTotal(), 2), Formatar(bar.GrandTotal(), 2), Formatar(r.TotalHeadLoss, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.Po(), Formatar(cab.TotalHead(), 2), Formatar(bar.TotalHead(), 2), Formatar(r.TotalHeadLoss, 2), Resources.Strings.Df());
             Linha(Resources.Strings.PP(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.TotalHeadLoss, 2), Resources.Strings.Df(), true);
 
             Secao(Resources.Strings.Pp());
@@ -179,7 +179,7 @@ namespace Hydraulics
             Linha(Resources.Strings.Pr() + Formatar(m.AtmosphericPressure, 0) + Resources.Strings.cg(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.AtmosphericPressure, 2), Resources.Strings.PS());
             Linha(Resources.Strings.Ps() + Formatar(m.AmbientTemperature, 1) + Resources.Strings.Kp(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.VaporPressure, 2), Resources.Strings.PS());
             Linha(Resources.Strings.PT(), Formatar(r.StaticHeadAdjustment, 2), Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.Df());
-            Linha(Resources.Strings.Pt(), Formatar(cab.QuantitySubtotal(), 2), Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.Df());
+            Linha(Resources.Strings.Pt(), Formatar(cab.HeadLoss(), 2), Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.Df());
             Linha(Resources.Strings.nm(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.NetPressure, 2), Resources.Strings.Df());
             Linha(Resources.Strings.Mi(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.SafetyFactor, 2), Resources.Strings.Df());
             Linha(Resources.Strings.MJ(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.SuctionHeight, 2), Resources.Strings.Df());

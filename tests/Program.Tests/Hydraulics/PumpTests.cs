@@ -84,7 +84,7 @@ namespace Program.Tests.HydraulicsTests
                 a.ProjectTitle = host.Document.Title;
             });
             analysis.Calculate(new Element[] { suction }, new Element[] { riser, top }, top);
-            Assert.Equal((18d, 12d), (analysis.FlowPerHour, Math.Round(analysis.SecondaryBranch.Allowance, 9)));
+            Assert.Equal((18d, 12d), (analysis.FlowPerHour, Math.Round(analysis.SecondaryBranch.StaticHeight, 9)));
 
             string document = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".docx");
             int cards = 0, findings = 0;
