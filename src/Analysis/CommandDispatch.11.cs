@@ -9,7 +9,7 @@ namespace Analysis {
             internal object BuildRowData(global::Hydraulics.TagRecord record)
             {
                 // One fitting of the pump line: its branch, id, family, equivalent length and loss.
-                return CommandDispatch.ToDictionary(new object[] { "ramal", record.Title, Resources.Strings.Bgr(), record.CreatedStamp, Resources.Strings.akK(), record.Owner, "acessorio", record.IsActive, "rotulo", record.Tags, "leq_m", record.Score, "perda_mca", CommandDispatch.RoundFinite(record.Weight, 4), "erro", record.Source });
+                return CommandDispatch.ToDictionary(new object[] { "ramal", record.Title, Resources.Strings.Bgr(), record.ElementIdValue, Resources.Strings.akK(), record.Owner, "acessorio", record.IsAccessory, "rotulo", record.Tags, "leq_m", record.Score, "perda_mca", CommandDispatch.RoundFinite(record.Weight, 4), "erro", record.Error });
             }
 
             internal string DescribeEntry(global::Calculator.Standards.CatalogItem item)

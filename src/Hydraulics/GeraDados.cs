@@ -43,11 +43,11 @@ namespace Hydraulics
     {
         public string Title;
 
-        public bool IsActive;
+        public bool IsAccessory;
 
-        public long CreatedStamp;
+        public long ElementIdValue;
 
-        public string? Owner, Token, Source, Tags;
+        public string? Owner, Token, Error, Tags;
 
         public double? Score;
 

@@ -365,8 +365,8 @@ namespace Hydraulics
             var record = new TagRecord
             {
                 Title = branch.Label,
-                IsActive = isAccessory,
-                CreatedStamp = fitting.Id.Value,
+                IsAccessory = isAccessory,
+                ElementIdValue = fitting.Id.Value,
                 Owner = owner
             };
             try
@@ -386,7 +386,7 @@ namespace Hydraulics
             }
             record.Weight = loss;
             record.Tags = label;
-            record.Source = error;
+            record.Error = error;
             PipeRecords.Add(record);
             if (error != null)
             {
@@ -1025,7 +1025,7 @@ namespace Hydraulics
                 {
                     // Failed records show their error source in the last column instead of the
                     // scope.
-                    lines.Add(record.Title.PadRight(10) + Strings.Jy() + record.CreatedStamp.ToString().PadRight(9) + Strings.Jy() + record.Owner + Strings.Jy() + (record.Token ?? Strings.JZ()) + Strings.Jy() + (record.Score.HasValue ? FormatNumber(record.Score.Value, 0) : Strings.Dt()) + Strings.Jy() + FormatNumber(record.Weight, 2) + Strings.Jy() + ((record.Weight <= 0.0) ? (Strings.jA() + (record.Source ?? Strings.ja()) + Strings.dt()) : (record.Scope + (record.IsPinned ? Strings.Jz() : Strings.q()))));
+                    lines.Add(record.Title.PadRight(10) + Strings.Jy() + record.ElementIdValue.ToString().PadRight(9) + Strings.Jy() + record.Owner + Strings.Jy() + (record.Token ?? Strings.JZ()) + Strings.Jy() + (record.Score.HasValue ? FormatNumber(record.Score.Value, 0) : Strings.Dt()) + Strings.Jy() + FormatNumber(record.Weight, 2) + Strings.Jy() + ((record.Weight <= 0.0) ? (Strings.jA() + (record.Error ?? Strings.ja()) + Strings.dt()) : (record.Scope + (record.IsPinned ? Strings.Jz() : Strings.q()))));
                 }
                 lines.Add(Strings.q());
             }
@@ -1087,7 +1087,7 @@ namespace Hydraulics
 
         internal static string FormatPipeRecord(TagRecord record, bool includeDetails)
         {
-            return Strings.KD() + record.Owner + Strings.Kd() + record.CreatedStamp + ((!record.Score.HasValue) ? Strings.q() : (Strings.KE() + FormatNumber(record.Score.Value, 0))) + (includeDetails ? (Strings.eF() + (record.Token == null ? Strings.Kf() : (record.Token + Strings.eg() + (record.Source ?? Strings.KF()))) + Strings.dt()) : (Strings.cG() + (record.Token ?? Strings.Ke()) + Strings.jo() + FormatNumber(record.Weight, 2) + Strings.EI()));
+            return Strings.KD() + record.Owner + Strings.Kd() + record.ElementIdValue + ((!record.Score.HasValue) ? Strings.q() : (Strings.KE() + FormatNumber(record.Score.Value, 0))) + (includeDetails ? (Strings.eF() + (record.Token == null ? Strings.Kf() : (record.Token + Strings.eg() + (record.Error ?? Strings.KF()))) + Strings.dt()) : (Strings.cG() + (record.Token ?? Strings.Ke()) + Strings.jo() + FormatNumber(record.Weight, 2) + Strings.EI()));
         }
 
         /// <summary>

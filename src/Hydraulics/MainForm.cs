@@ -760,7 +760,7 @@ internal sealed class MainForm : Form
         {
             // Records whose Title is not the primary branch label are listed under the lr() name.
             // The scope is hidden for records without weight.
-            RowInfo row = grid.AddRow(record.Title == result.PrimaryBranch.Label ? Strings.lR() : Strings.lr(), record.IsActive ? Strings.OY() : Strings.Ik(), record.Owner, record.CreatedStamp.ToString(), record.Token ?? Strings.Oy(), record.Score.HasValue ? FormatValue(record.Score.Value, 0) : Strings.Dt(), FormatValue(record.Weight, 2), (record.Weight <= 0.0) ? Strings.Dt() : record.Scope);
+            RowInfo row = grid.AddRow(record.Title == result.PrimaryBranch.Label ? Strings.lR() : Strings.lr(), record.IsAccessory ? Strings.OY() : Strings.Ik(), record.Owner, record.ElementIdValue.ToString(), record.Token ?? Strings.Oy(), record.Score.HasValue ? FormatValue(record.Score.Value, 0) : Strings.Dt(), FormatValue(record.Weight, 2), (record.Weight <= 0.0) ? Strings.Dt() : record.Scope);
             // Checks run in this order and each record is counted once. No weight means missing;
             // otherwise a pinned record or a matching tag means flagged; otherwise OK.
             if (record.Weight <= 0.0)

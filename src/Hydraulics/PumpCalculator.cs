@@ -117,8 +117,8 @@ namespace Hydraulics {
 				foreach (DataItem item in extent.Items) {
 					analysis.PipeRecords.Add(new TagRecord {
 						Title = title,
-						IsActive = item.HasValidCategory(),
-						CreatedStamp = 0L,
+						IsAccessory = item.HasValidCategory(),
+						ElementIdValue = 0L,
 						Owner = Strings.RecordTitlePrefix() + item.Label + Strings.Separator() + item.Scale.ToString(),
 						Token = item.Label,
 						Score = item.RawValue,
