@@ -280,7 +280,7 @@ namespace Hydraulics
             }
             if (tabela == null)
             {
-                categoria = A();
+                categoria = ObterCategoriaTubos();
                 tabela = ViewSchedule.CreateSchedule(documento, categoria.Id);
                 tabela.Name = ScheduleName;
                 CreatedNew = true;
@@ -294,7 +294,7 @@ namespace Hydraulics
             }
             ScheduleId = tabela.Id;
             definicao = tabela.Definition;
-            A(definicao);
+            GarantirCampoComentarios(definicao);
             GarantirFiltroPorPrimeiraColuna(definicao);
             // Each display setting is in its own try, so one that Revit refuses does not stop the
             // others.
@@ -374,7 +374,7 @@ namespace Hydraulics
         /// <summary>
         /// Categoria da tabela nova: a dos tubos do recalque.
         /// </summary>
-        private Category A()
+        private Category ObterCategoriaTubos()
         {
             return Category.GetCategory(documento, BuiltInCategory.OST_PipeCurves);
         }
@@ -383,7 +383,7 @@ namespace Hydraulics
         /// Poe na definicao o campo de comentarios, pelo qual GarantirFiltroPorPrimeiraColuna
         /// filtra o corpo da tabela, quando ela ainda nao tem esse campo nem o de marca.
         /// </summary>
-        private void A(ScheduleDefinition definicao)
+        private void GarantirCampoComentarios(ScheduleDefinition definicao)
         {
             if (ObterPrimeiroCampoRtul(definicao) != null)
             {
