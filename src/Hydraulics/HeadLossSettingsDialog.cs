@@ -426,10 +426,10 @@ internal sealed class HeadLossSettingsDialog : System.Windows.Forms.Form {
                cells.Add((values != null && values[i].HasValue) ? FormatNumber(values[i].Value) : Strings.q());
             }
 
-            int num = valuesGrid.Rows.Add(cells.ToArray());
+            int rowIndex = valuesGrid.Rows.Add(cells.ToArray());
             // The Tag carries the settings key that ValidateAndBuild reads back. The two label
             // cells are only for display.
-            valuesGrid.Rows[num].Tag = HeadLossSettings.BuildKey(material, condition);
+            valuesGrid.Rows[rowIndex].Tag = HeadLossSettings.BuildKey(material, condition);
          }
       }
 
@@ -449,9 +449,9 @@ internal sealed class HeadLossSettingsDialog : System.Windows.Forms.Form {
          // entries to line up between the base and limit columns.
          cells.AddRange(settings.SeriesByGroup[condition].Select((double value) => (object)FormatNumber(value)));
          cells.Add(FormatNumber(settings.LimitValues[condition]));
-         int num = seriesGrid.Rows.Add(cells.ToArray());
+         int rowIndex = seriesGrid.Rows.Add(cells.ToArray());
          // The Tag holds the condition key used to write this row back.
-         seriesGrid.Rows[num].Tag = condition;
+         seriesGrid.Rows[rowIndex].Tag = condition;
       }
    }
 
@@ -484,40 +484,40 @@ internal sealed class HeadLossSettingsDialog : System.Windows.Forms.Form {
    private void InsertGroupingRow() {
       // Commits the current edit before rows shift.
       groupingsGrid.EndEdit();
-      int num = GetCurrentRowIndex(groupingsGrid);
+      int currentIndex = GetCurrentRowIndex(groupingsGrid);
       // The new row goes just below the current one, or at the end when no cell is current. With
       // the third row current (index 2), it lands at index 3.
-      int num2 = ((num >= 0) ? (num + 1) : groupingsGrid.Rows.Count);
-      groupingsGrid.Rows.Insert(num2, Strings.q(), Strings.Tq());
+      int newIndex = ((currentIndex >= 0) ? (currentIndex + 1) : groupingsGrid.Rows.Count);
+      groupingsGrid.Rows.Insert(newIndex, Strings.q(), Strings.Tq());
       NumberRowHeaders(groupingsGrid);
-      groupingsGrid.CurrentCell = groupingsGrid.Rows[num2].Cells[Strings.uG()];
+      groupingsGrid.CurrentCell = groupingsGrid.Rows[newIndex].Cells[Strings.uG()];
       groupingsGrid.BeginEdit(selectAll: true);
    }
 
    private void RemoveGroupingRow() {
       groupingsGrid.CancelEdit();
-      int num = GetCurrentRowIndex(groupingsGrid);
-      if (num >= 0) {
-         groupingsGrid.Rows.RemoveAt(num);
+      int currentIndex = GetCurrentRowIndex(groupingsGrid);
+      if (currentIndex >= 0) {
+         groupingsGrid.Rows.RemoveAt(currentIndex);
          NumberRowHeaders(groupingsGrid);
       }
    }
 
    private void MoveGroupingRow(int offset) {
       groupingsGrid.EndEdit();
-      int num = GetCurrentRowIndex(groupingsGrid);
-      int num2 = num + offset;
+      int currentIndex = GetCurrentRowIndex(groupingsGrid);
+      int newIndex = currentIndex + offset;
       // Out-of-range moves are ignored, so Up on the first row and Down on the last do nothing.
-      if (num >= 0 && num2 >= 0 && num2 < groupingsGrid.Rows.Count) {
+      if (currentIndex >= 0 && newIndex >= 0 && newIndex < groupingsGrid.Rows.Count) {
          int columnIndex = groupingsGrid.CurrentCell.ColumnIndex;
-         System.Windows.Forms.DataGridViewRow dataGridViewRow = groupingsGrid.Rows[num];
+         System.Windows.Forms.DataGridViewRow dataGridViewRow = groupingsGrid.Rows[currentIndex];
          // A row must leave the collection before it can be inserted again, and it keeps its cell
          // values.
-         groupingsGrid.Rows.RemoveAt(num);
-         groupingsGrid.Rows.Insert(num2, dataGridViewRow);
+         groupingsGrid.Rows.RemoveAt(currentIndex);
+         groupingsGrid.Rows.Insert(newIndex, dataGridViewRow);
          NumberRowHeaders(groupingsGrid);
          // Keeps the moved row current in the same column so repeated clicks keep moving it.
-         groupingsGrid.CurrentCell = groupingsGrid.Rows[num2].Cells[columnIndex];
+         groupingsGrid.CurrentCell = groupingsGrid.Rows[newIndex].Cells[columnIndex];
       }
    }
 
@@ -594,11 +594,11 @@ internal sealed class HeadLossSettingsDialog : System.Windows.Forms.Form {
 
          // Rows whose key ends with Strings.uQ() may not be left fully empty. Other rows may be,
          // and they then store a null table.
-         bool flag = key.EndsWith(Strings.uQ());
+         bool mustBeFilled = key.EndsWith(Strings.uQ());
          // A row must be either all empty or all filled. With four columns, two numbers and two
          // blanks are rejected.
          if (emptyCount == values.Length) {
-            if (flag) {
+            if (mustBeFilled) {
                return string.Concat(new string[] { Strings.uO(), (row.Index + 1).ToString(), Strings.uq(), row.Cells[Strings.Uz()].Value?.ToString(), Strings.uR() });
             }
 
