@@ -463,7 +463,7 @@ namespace Hydraulics
             // When the header section has fewer than five columns, each row is collapsed into a
             // single text in the first column (see TextoLinhaUnica). Styling is then done per row
             // instead of per column.
-            bool colunaUnica = numberOfColumns < 5;
+            bool colunaUnica = numberOfColumns < ColunasResultado;
             if (colunaUnica)
             {
                 Log.Add(Resources.Strings.pn() + numberOfColumns.ToString() + Resources.Strings.pO());
@@ -486,7 +486,7 @@ namespace Hydraulics
                 // The first five columns add up to 170 mm (72 + 26 + 26 + 28 + 18). Any further
                 // column is set to 5 mm. The values are converted from millimetres to Revit
                 // internal units.
-                double millimeters = UnitUtils.ConvertToInternalUnits((j < 5) ? ColunaLarguraMm[j] : 5.0, UnitTypeId.Millimeters);
+                double millimeters = UnitUtils.ConvertToInternalUnits((j < ColunasResultado) ? ColunaLarguraMm[j] : 5.0, UnitTypeId.Millimeters);
                 try
                 {
                     list[j].GridColumnWidth = millimeters;
@@ -572,7 +572,7 @@ namespace Hydraulics
                         {
                             // Columns beyond the fifth are blanked, and a null cell is written as
                             // q().
-                            secao.SetCellText(num2, firstColumnNumber + n, (n < 5) ? (linhaTabela.Cells[n] ?? Resources.Strings.q()) : Resources.Strings.q());
+                            secao.SetCellText(num2, firstColumnNumber + n, (n < ColunasResultado) ? (linhaTabela.Cells[n] ?? Resources.Strings.q()) : Resources.Strings.q());
                         }
                         catch
                         {
@@ -655,7 +655,7 @@ namespace Hydraulics
             // Each step below runs only while the header section still reports fewer than five
             // columns. The steps go from least to most intrusive: regenerate and refresh the view,
             // then refresh the header and body sections, then insert columns directly.
-            if (ContarColunasTabela() < 5)
+            if (ContarColunasTabela() < ColunasResultado)
             {
                 try
                 {
@@ -674,7 +674,7 @@ namespace Hydraulics
                 }
                 RegistrarEstado(Resources.Strings.pS());
             }
-            if (ContarColunasTabela() < 5)
+            if (ContarColunasTabela() < ColunasResultado)
             {
                 try
                 {
@@ -693,13 +693,13 @@ namespace Hydraulics
                 }
                 RegistrarEstado(Resources.Strings.pT());
             }
-            if (ContarColunasTabela() < 5)
+            if (ContarColunasTabela() < ColunasResultado)
             {
                 TableSectionData sectionData = tabela.GetTableData().GetSectionData(SectionType.Header);
                 int num = 0;
                 // At most five columns are inserted here. The loop also stops early once the
                 // section reaches five columns, or when neither position accepts an insert.
-                while (sectionData.NumberOfColumns < 5 && num++ < 5)
+                while (sectionData.NumberOfColumns < ColunasResultado && num++ < 5)
                 {
                     // An insert after the last column is tried first, then one before the first
                     // column. The section is read again after every insert so the counts stay
