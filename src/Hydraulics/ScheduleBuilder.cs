@@ -528,12 +528,12 @@ namespace Hydraulics
             {
                 // The data starts right below the title row. For example, with firstRowNumber 0
                 // and 40 rows, rows 1 to 40 are inserted.
-                int num = firstRowNumber + 1 + l;
-                if (!secao.CanInsertRow(num))
+                int numeroLinha = firstRowNumber + 1 + l;
+                if (!secao.CanInsertRow(numeroLinha))
                 {
                     throw new InvalidOperationException(Resources.Strings.pp() + (l + 1).ToString() + Resources.Strings.pQ());
                 }
-                secao.InsertRow(num);
+                secao.InsertRow(numeroLinha);
             }
             Autodesk.Revit.DB.Color color = new Autodesk.Revit.DB.Color(31, 78, 121);
             Autodesk.Revit.DB.Color color2 = new Autodesk.Revit.DB.Color(byte.MaxValue, byte.MaxValue, byte.MaxValue);
@@ -546,19 +546,19 @@ namespace Hydraulics
             // call on the same instance adds to the earlier count.
             for (int m = 0; m < linhas.Count; RowsWritten++, m++)
             {
-                int num2 = firstRowNumber + 1 + m;
+                int numeroLinha = firstRowNumber + 1 + m;
                 ScheduleRow linhaTabela = linhas[m];
                 // Only data rows and the column-header row need their cells split apart. Section
                 // and signature rows get merged across the full width further down anyway.
                 if (!colunaUnica && (linhaTabela.Type == TipoLinha.Dado || linhaTabela.Type == TipoLinha.Colunas))
                 {
-                    DesfazerMesclagemLinha(secao, num2, firstColumnNumber, numberOfColumns);
+                    DesfazerMesclagemLinha(secao, numeroLinha, firstColumnNumber, numberOfColumns);
                 }
                 if (colunaUnica)
                 {
                     try
                     {
-                        secao.SetCellText(num2, firstColumnNumber, TextoLinhaUnica(linhaTabela));
+                        secao.SetCellText(numeroLinha, firstColumnNumber, TextoLinhaUnica(linhaTabela));
                     }
                     catch
                     {
@@ -572,7 +572,7 @@ namespace Hydraulics
                         {
                             // Columns beyond the fifth are blanked, and a null cell is written as
                             // q().
-                            secao.SetCellText(num2, firstColumnNumber + n, (n < ColunasResultado) ? (linhaTabela.Cells[n] ?? Resources.Strings.q()) : Resources.Strings.q());
+                            secao.SetCellText(numeroLinha, firstColumnNumber + n, (n < ColunasResultado) ? (linhaTabela.Cells[n] ?? Resources.Strings.q()) : Resources.Strings.q());
                         }
                         catch
                         {
@@ -584,32 +584,32 @@ namespace Hydraulics
                 switch (linhaTabela.Type)
                 {
                     case TipoLinha.Colunas:
-                        for (int num3 = 0; num3 < numberOfColumns; num3++)
+                        for (int coluna = 0; coluna < numberOfColumns; coluna++)
                         {
-                            AplicarEstilo(secao, num2, firstColumnNumber + num3, true, false, color2, color, (num3 == 0 || colunaUnica) ? HorizontalAlignmentStyle.Left : HorizontalAlignmentStyle.Center);
+                            AplicarEstilo(secao, numeroLinha, firstColumnNumber + coluna, true, false, color2, color, (coluna == 0 || colunaUnica) ? HorizontalAlignmentStyle.Left : HorizontalAlignmentStyle.Center);
                         }
                         continue;
                     case TipoLinha.Secao:
-                        for (int num4 = 0; num4 < numberOfColumns; num4++)
+                        for (int coluna = 0; coluna < numberOfColumns; coluna++)
                         {
-                            AplicarEstilo(secao, num2, firstColumnNumber + num4, true, false, color, color4, HorizontalAlignmentStyle.Left);
+                            AplicarEstilo(secao, numeroLinha, firstColumnNumber + coluna, true, false, color, color4, HorizontalAlignmentStyle.Left);
                         }
                         try
                         {
-                            secao.MergeCells(new TableMergedCell(num2, firstColumnNumber, num2, firstColumnNumber + numberOfColumns - 1));
+                            secao.MergeCells(new TableMergedCell(numeroLinha, firstColumnNumber, numeroLinha, firstColumnNumber + numberOfColumns - 1));
                         }
                         catch
                         {
                         }
                         continue;
                     case TipoLinha.Assinatura:
-                        for (int num5 = 0; num5 < numberOfColumns; num5++)
+                        for (int coluna = 0; coluna < numberOfColumns; coluna++)
                         {
-                            AplicarEstilo(secao, num2, firstColumnNumber + num5, false, true, color6, color2, HorizontalAlignmentStyle.Right);
+                            AplicarEstilo(secao, numeroLinha, firstColumnNumber + coluna, false, true, color6, color2, HorizontalAlignmentStyle.Right);
                         }
                         try
                         {
-                            secao.MergeCells(new TableMergedCell(num2, firstColumnNumber, num2, firstColumnNumber + numberOfColumns - 1));
+                            secao.MergeCells(new TableMergedCell(numeroLinha, firstColumnNumber, numeroLinha, firstColumnNumber + numberOfColumns - 1));
                         }
                         catch
                         {
@@ -619,16 +619,16 @@ namespace Hydraulics
                 Autodesk.Revit.DB.Color color7 = linhaTabela.IsHighlighted ? color5 : color2;
                 if (colunaUnica)
                 {
-                    AplicarEstilo(secao, num2, firstColumnNumber, linhaTabela.IsHighlighted || linhaTabela.Background != null, false, linhaTabela.Background ?? color3, color7, HorizontalAlignmentStyle.Left);
+                    AplicarEstilo(secao, numeroLinha, firstColumnNumber, linhaTabela.IsHighlighted || linhaTabela.Background != null, false, linhaTabela.Background ?? color3, color7, HorizontalAlignmentStyle.Left);
                     continue;
                 }
-                for (int num6 = 0; num6 < numberOfColumns; num6++)
+                for (int coluna = 0; coluna < numberOfColumns; coluna++)
                 {
                     // Background is applied as the text colour, not the cell fill, and only to
                     // columns 1 to 3. Those cells are also set bold. Column 0 and column 4 keep
                     // black text.
-                    Autodesk.Revit.DB.Color corTexto = (num6 >= 1 && num6 <= 3 && linhaTabela.Background != null) ? linhaTabela.Background : color3;
-                    AplicarEstilo(secao, num2, firstColumnNumber + num6, linhaTabela.IsHighlighted || (num6 >= 1 && num6 <= 3 && linhaTabela.Background != null), false, corTexto, color7, (num6 == 0) ? HorizontalAlignmentStyle.Left : HorizontalAlignmentStyle.Center);
+                    Autodesk.Revit.DB.Color corTexto = (coluna >= 1 && coluna <= 3 && linhaTabela.Background != null) ? linhaTabela.Background : color3;
+                    AplicarEstilo(secao, numeroLinha, firstColumnNumber + coluna, linhaTabela.IsHighlighted || (coluna >= 1 && coluna <= 3 && linhaTabela.Background != null), false, corTexto, color7, (coluna == 0) ? HorizontalAlignmentStyle.Left : HorizontalAlignmentStyle.Center);
                 }
             }
         }
@@ -696,42 +696,42 @@ namespace Hydraulics
             if (ContarColunasTabela() < ColunasResultado)
             {
                 TableSectionData sectionData = tabela.GetTableData().GetSectionData(SectionType.Header);
-                int num = 0;
+                int tentativas = 0;
                 // At most five columns are inserted here. The loop also stops early once the
                 // section reaches five columns, or when neither position accepts an insert.
-                while (sectionData.NumberOfColumns < ColunasResultado && num++ < 5)
+                while (sectionData.NumberOfColumns < ColunasResultado && tentativas++ < 5)
                 {
                     // An insert after the last column is tried first, then one before the first
                     // column. The section is read again after every insert so the counts stay
                     // current.
-                    int num2 = sectionData.LastColumnNumber + 1;
-                    bool flag = false;
+                    int posicao = sectionData.LastColumnNumber + 1;
+                    bool podeInserir = false;
                     try
                     {
-                        flag = sectionData.CanInsertColumn(num2);
+                        podeInserir = sectionData.CanInsertColumn(posicao);
                     }
                     catch
                     {
                     }
-                    if (!flag)
+                    if (!podeInserir)
                     {
                         try
                         {
-                            num2 = sectionData.FirstColumnNumber;
-                            flag = sectionData.CanInsertColumn(num2);
+                            posicao = sectionData.FirstColumnNumber;
+                            podeInserir = sectionData.CanInsertColumn(posicao);
                         }
                         catch
                         {
                         }
                     }
-                    if (!flag)
+                    if (!podeInserir)
                     {
                         Log.Add(Resources.Strings.pt());
                         break;
                     }
                     try
                     {
-                        sectionData.InsertColumn(num2);
+                        sectionData.InsertColumn(posicao);
                     }
                     catch (Exception ex3)
                     {
