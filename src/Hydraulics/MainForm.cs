@@ -342,20 +342,20 @@ internal sealed class MainForm : Form
     {
         if (layout != null && findingsPanel != null)
         {
-            float num = GetDpiScale();
+            float scale = GetDpiScale();
             layout.SuspendLayout();
-            layout.RowStyles[0] = new RowStyle(SizeType.Absolute, 62f * num);
-            layout.RowStyles[1] = new RowStyle(SizeType.Absolute, 98f * num);
+            layout.RowStyles[0] = new RowStyle(SizeType.Absolute, 62f * scale);
+            layout.RowStyles[1] = new RowStyle(SizeType.Absolute, 98f * scale);
             // Floored at 200 so a very narrow layout still measures wrapped text at a usable
             // width.
             int width = Math.Max(200, layout.ClientSize.Width - layout.Padding.Horizontal);
-            int num2 = findingsPanel.MeasureContentHeight(width) + findingsPanel.Margin.Vertical;
+            int findingsHeight = findingsPanel.MeasureContentHeight(width) + findingsPanel.Margin.Vertical;
             // The findings row gets its content height, capped at 22% of the client height, with a
             // floor of 96 px scaled. At 100% with a 760 px client the cap is max(96, 167) = 167. A
             // list measuring 300 px therefore gets 167 and scrolls.
-            int num3 = Math.Max((int)(96f * num), (int)(ClientSize.Height * 0.22));
-            layout.RowStyles[2] = new RowStyle(SizeType.Absolute, Math.Min(num2, num3));
-            layout.RowStyles[4] = new RowStyle(SizeType.Absolute, 54f * num);
+            int maxFindingsHeight = Math.Max((int)(96f * scale), (int)(ClientSize.Height * 0.22));
+            layout.RowStyles[2] = new RowStyle(SizeType.Absolute, Math.Min(findingsHeight, maxFindingsHeight));
+            layout.RowStyles[4] = new RowStyle(SizeType.Absolute, 54f * scale);
             layout.ResumeLayout(performLayout: true);
         }
     }
@@ -420,22 +420,22 @@ internal sealed class MainForm : Form
         }
 
         tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-        double num = ReportWriter.RoundToScale(result.HorsepowerPerSection);
+        double horsepower = ReportWriter.RoundToScale(result.HorsepowerPerSection);
         // Decimals follow the rounded value: two below 1, one if it has a fraction, none if it is
         // whole. For example 0.75, 1.5 and 3.
-        string text = FormatNumber(num, (num < 1.0) ? 2 : ((num % 1.0 != 0.0) ? 1 : 0));
+        string text = FormatNumber(horsepower, (horsepower < 1.0) ? 2 : ((horsepower % 1.0 != 0.0) ? 1 : 0));
         tableLayoutPanel.Controls.Add(new MetricCard(Strings.nh(), FormatNumber(result.FlowPerHour, 2), Strings.Dg(), FormatNumber(result.FlowPerSecond * 1000.0, 3) + Strings.nI() + FormatNumber(settings.DefaultDiameter, 2) + Strings.ni() + FormatNumber(settings.MaxVelocity, 1) + Strings.Gi(), PrimaryColor), 0, 0);
-        double num2 = result.PrimaryBranch.StaticHead + result.SecondaryBranch.StaticHead;
-        double num3 = result.PrimaryBranch.HeadLoss() + result.SecondaryBranch.HeadLoss();
+        double staticHead = result.PrimaryBranch.StaticHead + result.SecondaryBranch.StaticHead;
+        double headLoss = result.PrimaryBranch.HeadLoss() + result.SecondaryBranch.HeadLoss();
         // This card splits the total into two bar segments, the StaticHead sum and the
         // HeadLoss sum. MetricCard draws the bar and legend instead of the caption when
         // their positive sum is above zero.
-        tableLayoutPanel.Controls.Add(new MetricCard(Strings.nJ(), FormatNumber(result.TotalHeadLoss, 2), Strings.Df(), Strings.nj() + FormatNumber(num2, 2) + Strings.nK() + FormatNumber(num3, 2) + Strings.EI(), PrimaryColor)
+        tableLayoutPanel.Controls.Add(new MetricCard(Strings.nJ(), FormatNumber(result.TotalHeadLoss, 2), Strings.Df(), Strings.nj() + FormatNumber(staticHead, 2) + Strings.nK() + FormatNumber(headLoss, 2) + Strings.EI(), PrimaryColor)
         {
             segments = new (string, double, Color)[2]
             {
-                (Strings.nj() + FormatNumber(num2, 2) + Strings.EI(), num2, PrimaryColor),
-                (Strings.nk() + FormatNumber(num3, 2) + Strings.EI(), num3, AccentColor)
+                (Strings.nj() + FormatNumber(staticHead, 2) + Strings.EI(), staticHead, PrimaryColor),
+                (Strings.nk() + FormatNumber(headLoss, 2) + Strings.EI(), headLoss, AccentColor)
             }
         }, 1, 0);
         tableLayoutPanel.Controls.Add(new MetricCard(Strings.nL(), FormatNumber(result.HorsepowerPerSection, 2), Strings.EQ(), FormatNumber(result.WattsPerSection, 2) + Strings.nl() + text + Strings.Nl(), PrimaryColor), 2, 0);
