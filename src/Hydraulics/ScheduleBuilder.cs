@@ -132,39 +132,39 @@ namespace Hydraulics
                 Resources.Strings.q(),
                 Formatar(r.MinDiameterMm, 1) + Resources.Strings.cG() + Formatar(r.NominalDiameter, 0),
                 Resources.Strings.ly());
-            Linha(Resources.Strings.Pf(), Formatar(cab.Discount, 1), Formatar(bar.Discount, 1), Resources.Strings.q(), Resources.Strings.ly());
-            Linha(Resources.Strings.nT(), Formatar(cab.ReferenceDay, 2), Formatar(bar.ReferenceDay, 2), Resources.Strings.q(), Resources.Strings.nt());
-            // The fill is the first colour only when both branches are within their window.
-            Linha(Resources.Strings.PG(), cab.IsWithinWindow() ? Resources.Strings.FN() : Resources.Strings.Pg(), bar.IsWithinWindow() ? Resources.Strings.FN() : Resources.Strings.Pg(), Resources.Strings.q(), Resources.Strings.q()).Background = (cab.IsWithinWindow() && bar.IsWithinWindow()) ? vermeOk : vermeMal;
+            Linha(Resources.Strings.Pf(), Formatar(cab.DiameterMm, 1), Formatar(bar.DiameterMm, 1), Resources.Strings.q(), Resources.Strings.ly());
+            Linha(Resources.Strings.nT(), Formatar(cab.Velocity, 2), Formatar(bar.Velocity, 2), Resources.Strings.q(), Resources.Strings.nt());
+            // The fill is the first colour only when both branches are within their velocity limits.
+            Linha(Resources.Strings.PG(), cab.IsVelocityWithinLimits() ? Resources.Strings.FN() : Resources.Strings.Pg(), bar.IsVelocityWithinLimits() ? Resources.Strings.FN() : Resources.Strings.Pg(), Resources.Strings.q(), Resources.Strings.q()).Background = (cab.IsVelocityWithinLimits() && bar.IsVelocityWithinLimits()) ? vermeOk : vermeMal;
 
             Secao(Resources.Strings.PH());
-            Linha(Resources.Strings.MK(), Formatar(cab.BasePrice, 2), Formatar(bar.BasePrice, 2), Formatar(cab.BasePrice + bar.BasePrice, 2), Resources.Strings.Df());
-            Linha(Resources.Strings.Ph(), Formatar(cab.ExtraCharges(), 2), Formatar(bar.ExtraCharges(), 2), Formatar(cab.ExtraCharges() + bar.ExtraCharges(), 2), Resources.Strings.Df());
-            Linha(Resources.Strings.nX(), Formatar(cab.Subtotal(), 2), Formatar(bar.Subtotal(), 2), Formatar(cab.Subtotal() + bar.Subtotal(), 2), Resources.Strings.Df());
+            Linha(Resources.Strings.MK(), Formatar(cab.PipeLength, 2), Formatar(bar.PipeLength, 2), Formatar(cab.PipeLength + bar.PipeLength, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.Ph(), Formatar(cab.EquivalentLength(), 2), Formatar(bar.EquivalentLength(), 2), Formatar(cab.EquivalentLength() + bar.EquivalentLength(), 2), Resources.Strings.Df());
+            Linha(Resources.Strings.nX(), Formatar(cab.TotalLength(), 2), Formatar(bar.TotalLength(), 2), Formatar(cab.TotalLength() + bar.TotalLength(), 2), Resources.Strings.Df());
             Secao(Resources.Strings.PI() + m.ParameterSummary);
             if (m.IsDarcyWeisbach)
             {
-                // Branch cells are filled only for a branch with a positive Discount. Otherwise
+                // Branch cells are filled only for a branch with a positive DiameterMm. Otherwise
                 // they become the placeholder.
-                Linha(Resources.Strings.Pi(), cab.Discount > 0.0 ? Formatar(cab.MinimumCharge, 0) + Resources.Strings.eF() + cab.Reference + Resources.Strings.dt() : Resources.Strings.q(), bar.Discount > 0.0 ? Formatar(bar.MinimumCharge, 0) + Resources.Strings.eF() + bar.Reference + Resources.Strings.dt() : Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.q());
-                Linha(Resources.Strings.PJ(), cab.Discount > 0.0 ? FormatDecimal(cab.Markup) : Resources.Strings.q(), bar.Discount > 0.0 ? FormatDecimal(bar.Markup) : Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.q());
+                Linha(Resources.Strings.Pi(), cab.DiameterMm > 0.0 ? Formatar(cab.Reynolds, 0) + Resources.Strings.eF() + cab.Regime + Resources.Strings.dt() : Resources.Strings.q(), bar.DiameterMm > 0.0 ? Formatar(bar.Reynolds, 0) + Resources.Strings.eF() + bar.Regime + Resources.Strings.dt() : Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.q());
+                Linha(Resources.Strings.PJ(), cab.DiameterMm > 0.0 ? FormatDecimal(cab.FrictionFactor) : Resources.Strings.q(), bar.DiameterMm > 0.0 ? FormatDecimal(bar.FrictionFactor) : Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.q());
             }
-            Linha(Resources.Strings.Pj(), FormatDecimal(cab.Quantity), FormatDecimal(bar.Quantity), Resources.Strings.q(), Resources.Strings.nY());
-            Linha(Resources.Strings.PK(), Formatar(cab.BaseTotal(), 2), Formatar(bar.BaseTotal(), 2), Formatar(cab.BaseTotal() + bar.BaseTotal(), 2), Resources.Strings.Df());
+            Linha(Resources.Strings.Pj(), FormatDecimal(cab.UnitHeadLoss), FormatDecimal(bar.UnitHeadLoss), Resources.Strings.q(), Resources.Strings.nY());
+            Linha(Resources.Strings.PK(), Formatar(cab.PipeLoss(), 2), Formatar(bar.PipeLoss(), 2), Formatar(cab.PipeLoss() + bar.PipeLoss(), 2), Resources.Strings.Df());
             Linha(
                 Resources.Strings.Pk(),
-                Formatar(cab.ExtraTotal(), 2),
-                Formatar(bar.ExtraTotal(), 2),
-                Formatar(cab.ExtraTotal() + bar.ExtraTotal(), 2),
+                Formatar(cab.EquivalentLengthLoss(), 2),
+                Formatar(bar.EquivalentLengthLoss(), 2),
+                Formatar(cab.EquivalentLengthLoss() + bar.EquivalentLengthLoss(), 2),
                 Resources.Strings.Df());
-            Linha(Resources.Strings.PL(), Formatar(cab.QuantitySubtotal(), 2), Formatar(bar.QuantitySubtotal(), 2), Formatar(cab.QuantitySubtotal() + bar.QuantitySubtotal(), 2), Resources.Strings.Df());
+            Linha(Resources.Strings.PL(), Formatar(cab.HeadLoss(), 2), Formatar(bar.HeadLoss(), 2), Formatar(cab.HeadLoss() + bar.HeadLoss(), 2), Resources.Strings.Df());
 
             Secao(Resources.Strings.Pl());
-            Linha(Resources.Strings.PM() + (m.IncludeLocalLosses ? Resources.Strings.PN() : m.CheckVelocity ? Resources.Strings.Pm() : Resources.Strings.q()), Formatar(cab.Rebate, 2), Formatar(bar.Rebate, 2), Formatar(cab.Rebate + bar.Rebate, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.PM() + (m.IncludeLocalLosses ? Resources.Strings.PN() : m.CheckVelocity ? Resources.Strings.Pm() : Resources.Strings.q()), Formatar(cab.StaticHead, 2), Formatar(bar.StaticHead, 2), Formatar(cab.StaticHead + bar.StaticHead, 2), Resources.Strings.Df());
             // A positive J switches on the suffix on the label, the second branch value and the
             // reference cell. PressureMessage is always written.
             Linha(Resources.Strings.Pn() + (r.MinimumLoss > 0.0 ? Resources.Strings.PO() : Resources.Strings.q()), Resources.Strings.q(), r.MinimumLoss > 0.0 ? Formatar(r.MinimumLoss, 2) : Resources.Strings.q(), r.PressureMessage, r.MinimumLoss > 0.0 ? Resources.Strings.Df() : Resources.Strings.q());
-            Linha(Resources.Strings.Po(), Formatar(cab.GrandTotal(), 2), Formatar(bar.GrandTotal(), 2), Formatar(r.TotalHeadLoss, 2), Resources.Strings.Df());
+            Linha(Resources.Strings.Po(), Formatar(cab.TotalHead(), 2), Formatar(bar.TotalHead(), 2), Formatar(r.TotalHeadLoss, 2), Resources.Strings.Df());
             Linha(Resources.Strings.PP(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.TotalHeadLoss, 2), Resources.Strings.Df(), true);
 
             Secao(Resources.Strings.Pp());
@@ -179,7 +179,7 @@ namespace Hydraulics
             Linha(Resources.Strings.Pr() + Formatar(m.AtmosphericPressure, 0) + Resources.Strings.cg(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.AtmosphericPressure, 2), Resources.Strings.PS());
             Linha(Resources.Strings.Ps() + Formatar(m.AmbientTemperature, 1) + Resources.Strings.Kp(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.VaporPressure, 2), Resources.Strings.PS());
             Linha(Resources.Strings.PT(), Formatar(r.StaticHeadAdjustment, 2), Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.Df());
-            Linha(Resources.Strings.Pt(), Formatar(cab.QuantitySubtotal(), 2), Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.Df());
+            Linha(Resources.Strings.Pt(), Formatar(cab.HeadLoss(), 2), Resources.Strings.q(), Resources.Strings.q(), Resources.Strings.Df());
             Linha(Resources.Strings.nm(), Resources.Strings.q(), Resources.Strings.q(), Formatar(r.NetPressure, 2), Resources.Strings.Df());
             Linha(Resources.Strings.Mi(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.SafetyFactor, 2), Resources.Strings.Df());
             Linha(Resources.Strings.MJ(), Resources.Strings.q(), Resources.Strings.q(), Formatar(m.SuctionHeight, 2), Resources.Strings.Df());
@@ -280,7 +280,7 @@ namespace Hydraulics
             }
             if (tabela == null)
             {
-                categoria = A();
+                categoria = ObterCategoriaTubos();
                 tabela = ViewSchedule.CreateSchedule(documento, categoria.Id);
                 tabela.Name = ScheduleName;
                 CreatedNew = true;
@@ -294,7 +294,7 @@ namespace Hydraulics
             }
             ScheduleId = tabela.Id;
             definicao = tabela.Definition;
-            A(definicao);
+            GarantirCampoComentarios(definicao);
             GarantirFiltroPorPrimeiraColuna(definicao);
             // Each display setting is in its own try, so one that Revit refuses does not stop the
             // others.
@@ -374,7 +374,7 @@ namespace Hydraulics
         /// <summary>
         /// Categoria da tabela nova: a dos tubos do recalque.
         /// </summary>
-        private Category A()
+        private Category ObterCategoriaTubos()
         {
             return Category.GetCategory(documento, BuiltInCategory.OST_PipeCurves);
         }
@@ -383,7 +383,7 @@ namespace Hydraulics
         /// Poe na definicao o campo de comentarios, pelo qual GarantirFiltroPorPrimeiraColuna
         /// filtra o corpo da tabela, quando ela ainda nao tem esse campo nem o de marca.
         /// </summary>
-        private void A(ScheduleDefinition definicao)
+        private void GarantirCampoComentarios(ScheduleDefinition definicao)
         {
             if (ObterPrimeiroCampoRtul(definicao) != null)
             {
@@ -463,7 +463,7 @@ namespace Hydraulics
             // When the header section has fewer than five columns, each row is collapsed into a
             // single text in the first column (see TextoLinhaUnica). Styling is then done per row
             // instead of per column.
-            bool colunaUnica = numberOfColumns < 5;
+            bool colunaUnica = numberOfColumns < ColunasResultado;
             if (colunaUnica)
             {
                 Log.Add(Resources.Strings.pn() + numberOfColumns.ToString() + Resources.Strings.pO());
@@ -486,7 +486,7 @@ namespace Hydraulics
                 // The first five columns add up to 170 mm (72 + 26 + 26 + 28 + 18). Any further
                 // column is set to 5 mm. The values are converted from millimetres to Revit
                 // internal units.
-                double millimeters = UnitUtils.ConvertToInternalUnits((j < 5) ? ColunaLarguraMm[j] : 5.0, UnitTypeId.Millimeters);
+                double millimeters = UnitUtils.ConvertToInternalUnits((j < ColunasResultado) ? ColunaLarguraMm[j] : 5.0, UnitTypeId.Millimeters);
                 try
                 {
                     list[j].GridColumnWidth = millimeters;
@@ -528,12 +528,12 @@ namespace Hydraulics
             {
                 // The data starts right below the title row. For example, with firstRowNumber 0
                 // and 40 rows, rows 1 to 40 are inserted.
-                int num = firstRowNumber + 1 + l;
-                if (!secao.CanInsertRow(num))
+                int numeroLinha = firstRowNumber + 1 + l;
+                if (!secao.CanInsertRow(numeroLinha))
                 {
                     throw new InvalidOperationException(Resources.Strings.pp() + (l + 1).ToString() + Resources.Strings.pQ());
                 }
-                secao.InsertRow(num);
+                secao.InsertRow(numeroLinha);
             }
             Autodesk.Revit.DB.Color color = new Autodesk.Revit.DB.Color(31, 78, 121);
             Autodesk.Revit.DB.Color color2 = new Autodesk.Revit.DB.Color(byte.MaxValue, byte.MaxValue, byte.MaxValue);
@@ -546,19 +546,19 @@ namespace Hydraulics
             // call on the same instance adds to the earlier count.
             for (int m = 0; m < linhas.Count; RowsWritten++, m++)
             {
-                int num2 = firstRowNumber + 1 + m;
+                int numeroLinha = firstRowNumber + 1 + m;
                 ScheduleRow linhaTabela = linhas[m];
                 // Only data rows and the column-header row need their cells split apart. Section
                 // and signature rows get merged across the full width further down anyway.
                 if (!colunaUnica && (linhaTabela.Type == TipoLinha.Dado || linhaTabela.Type == TipoLinha.Colunas))
                 {
-                    DesfazerMesclagemLinha(secao, num2, firstColumnNumber, numberOfColumns);
+                    DesfazerMesclagemLinha(secao, numeroLinha, firstColumnNumber, numberOfColumns);
                 }
                 if (colunaUnica)
                 {
                     try
                     {
-                        secao.SetCellText(num2, firstColumnNumber, TextoLinhaUnica(linhaTabela));
+                        secao.SetCellText(numeroLinha, firstColumnNumber, TextoLinhaUnica(linhaTabela));
                     }
                     catch
                     {
@@ -572,7 +572,7 @@ namespace Hydraulics
                         {
                             // Columns beyond the fifth are blanked, and a null cell is written as
                             // q().
-                            secao.SetCellText(num2, firstColumnNumber + n, (n < 5) ? (linhaTabela.Cells[n] ?? Resources.Strings.q()) : Resources.Strings.q());
+                            secao.SetCellText(numeroLinha, firstColumnNumber + n, (n < ColunasResultado) ? (linhaTabela.Cells[n] ?? Resources.Strings.q()) : Resources.Strings.q());
                         }
                         catch
                         {
@@ -584,32 +584,32 @@ namespace Hydraulics
                 switch (linhaTabela.Type)
                 {
                     case TipoLinha.Colunas:
-                        for (int num3 = 0; num3 < numberOfColumns; num3++)
+                        for (int coluna = 0; coluna < numberOfColumns; coluna++)
                         {
-                            AplicarEstilo(secao, num2, firstColumnNumber + num3, true, false, color2, color, (num3 == 0 || colunaUnica) ? HorizontalAlignmentStyle.Left : HorizontalAlignmentStyle.Center);
+                            AplicarEstilo(secao, numeroLinha, firstColumnNumber + coluna, true, false, color2, color, (coluna == 0 || colunaUnica) ? HorizontalAlignmentStyle.Left : HorizontalAlignmentStyle.Center);
                         }
                         continue;
                     case TipoLinha.Secao:
-                        for (int num4 = 0; num4 < numberOfColumns; num4++)
+                        for (int coluna = 0; coluna < numberOfColumns; coluna++)
                         {
-                            AplicarEstilo(secao, num2, firstColumnNumber + num4, true, false, color, color4, HorizontalAlignmentStyle.Left);
+                            AplicarEstilo(secao, numeroLinha, firstColumnNumber + coluna, true, false, color, color4, HorizontalAlignmentStyle.Left);
                         }
                         try
                         {
-                            secao.MergeCells(new TableMergedCell(num2, firstColumnNumber, num2, firstColumnNumber + numberOfColumns - 1));
+                            secao.MergeCells(new TableMergedCell(numeroLinha, firstColumnNumber, numeroLinha, firstColumnNumber + numberOfColumns - 1));
                         }
                         catch
                         {
                         }
                         continue;
                     case TipoLinha.Assinatura:
-                        for (int num5 = 0; num5 < numberOfColumns; num5++)
+                        for (int coluna = 0; coluna < numberOfColumns; coluna++)
                         {
-                            AplicarEstilo(secao, num2, firstColumnNumber + num5, false, true, color6, color2, HorizontalAlignmentStyle.Right);
+                            AplicarEstilo(secao, numeroLinha, firstColumnNumber + coluna, false, true, color6, color2, HorizontalAlignmentStyle.Right);
                         }
                         try
                         {
-                            secao.MergeCells(new TableMergedCell(num2, firstColumnNumber, num2, firstColumnNumber + numberOfColumns - 1));
+                            secao.MergeCells(new TableMergedCell(numeroLinha, firstColumnNumber, numeroLinha, firstColumnNumber + numberOfColumns - 1));
                         }
                         catch
                         {
@@ -619,16 +619,16 @@ namespace Hydraulics
                 Autodesk.Revit.DB.Color color7 = linhaTabela.IsHighlighted ? color5 : color2;
                 if (colunaUnica)
                 {
-                    AplicarEstilo(secao, num2, firstColumnNumber, linhaTabela.IsHighlighted || linhaTabela.Background != null, false, linhaTabela.Background ?? color3, color7, HorizontalAlignmentStyle.Left);
+                    AplicarEstilo(secao, numeroLinha, firstColumnNumber, linhaTabela.IsHighlighted || linhaTabela.Background != null, false, linhaTabela.Background ?? color3, color7, HorizontalAlignmentStyle.Left);
                     continue;
                 }
-                for (int num6 = 0; num6 < numberOfColumns; num6++)
+                for (int coluna = 0; coluna < numberOfColumns; coluna++)
                 {
                     // Background is applied as the text colour, not the cell fill, and only to
                     // columns 1 to 3. Those cells are also set bold. Column 0 and column 4 keep
                     // black text.
-                    Autodesk.Revit.DB.Color corTexto = (num6 >= 1 && num6 <= 3 && linhaTabela.Background != null) ? linhaTabela.Background : color3;
-                    AplicarEstilo(secao, num2, firstColumnNumber + num6, linhaTabela.IsHighlighted || (num6 >= 1 && num6 <= 3 && linhaTabela.Background != null), false, corTexto, color7, (num6 == 0) ? HorizontalAlignmentStyle.Left : HorizontalAlignmentStyle.Center);
+                    Autodesk.Revit.DB.Color corTexto = (coluna >= 1 && coluna <= 3 && linhaTabela.Background != null) ? linhaTabela.Background : color3;
+                    AplicarEstilo(secao, numeroLinha, firstColumnNumber + coluna, linhaTabela.IsHighlighted || (coluna >= 1 && coluna <= 3 && linhaTabela.Background != null), false, corTexto, color7, (coluna == 0) ? HorizontalAlignmentStyle.Left : HorizontalAlignmentStyle.Center);
                 }
             }
         }
@@ -655,7 +655,7 @@ namespace Hydraulics
             // Each step below runs only while the header section still reports fewer than five
             // columns. The steps go from least to most intrusive: regenerate and refresh the view,
             // then refresh the header and body sections, then insert columns directly.
-            if (ContarColunasTabela() < 5)
+            if (ContarColunasTabela() < ColunasResultado)
             {
                 try
                 {
@@ -674,7 +674,7 @@ namespace Hydraulics
                 }
                 RegistrarEstado(Resources.Strings.pS());
             }
-            if (ContarColunasTabela() < 5)
+            if (ContarColunasTabela() < ColunasResultado)
             {
                 try
                 {
@@ -693,45 +693,45 @@ namespace Hydraulics
                 }
                 RegistrarEstado(Resources.Strings.pT());
             }
-            if (ContarColunasTabela() < 5)
+            if (ContarColunasTabela() < ColunasResultado)
             {
                 TableSectionData sectionData = tabela.GetTableData().GetSectionData(SectionType.Header);
-                int num = 0;
+                int tentativas = 0;
                 // At most five columns are inserted here. The loop also stops early once the
                 // section reaches five columns, or when neither position accepts an insert.
-                while (sectionData.NumberOfColumns < 5 && num++ < 5)
+                while (sectionData.NumberOfColumns < ColunasResultado && tentativas++ < 5)
                 {
                     // An insert after the last column is tried first, then one before the first
                     // column. The section is read again after every insert so the counts stay
                     // current.
-                    int num2 = sectionData.LastColumnNumber + 1;
-                    bool flag = false;
+                    int posicao = sectionData.LastColumnNumber + 1;
+                    bool podeInserir = false;
                     try
                     {
-                        flag = sectionData.CanInsertColumn(num2);
+                        podeInserir = sectionData.CanInsertColumn(posicao);
                     }
                     catch
                     {
                     }
-                    if (!flag)
+                    if (!podeInserir)
                     {
                         try
                         {
-                            num2 = sectionData.FirstColumnNumber;
-                            flag = sectionData.CanInsertColumn(num2);
+                            posicao = sectionData.FirstColumnNumber;
+                            podeInserir = sectionData.CanInsertColumn(posicao);
                         }
                         catch
                         {
                         }
                     }
-                    if (!flag)
+                    if (!podeInserir)
                     {
                         Log.Add(Resources.Strings.pt());
                         break;
                     }
                     try
                     {
-                        sectionData.InsertColumn(num2);
+                        sectionData.InsertColumn(posicao);
                     }
                     catch (Exception ex3)
                     {
