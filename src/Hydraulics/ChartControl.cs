@@ -25,7 +25,7 @@ namespace Hydraulics
         public System.Nullable<double> FixedMinY;
         public System.Nullable<double> FixedMaxY;
         public System.Func<double, string> LabelFormatter;
-        public System.Nullable<double> FixedYStep;
+        public System.Nullable<double> FixedXStep;
         public bool LegendOnLeft;
         public readonly System.Collections.Generic.List<ChartControl.LineSeries> Series = new System.Collections.Generic.List<ChartControl.LineSeries>();
         public readonly System.Collections.Generic.List<ChartControl.DataPoint> Points = new System.Collections.Generic.List<ChartControl.DataPoint>();
@@ -139,7 +139,7 @@ namespace Hydraulics
             if (maxY <= minY)
                 maxY = minY + 1.0;
             double yStep = ChartControl.NiceStep(maxY - minY, 6);
-            double xStep = this.FixedYStep ?? ChartControl.NiceStep(maxX - minX, 8);
+            double xStep = this.FixedXStep ?? ChartControl.NiceStep(maxX - minX, 8);
             // Rounds the top up to a whole step. For example, a top of 37.8 with step 5 becomes
             // 40. The epsilon stops an exact multiple from being bumped up by float noise.
             maxY = System.Math.Ceiling(maxY / yStep - 1E-09) * yStep;

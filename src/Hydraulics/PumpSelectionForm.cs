@@ -831,7 +831,7 @@ internal sealed class PumpSelectionForm : Form
         // The Y axis runs 15 % above the max level. For example, 3.0 gives 3.45, so the max-level
         // line does not sit on the top edge.
         chart.FixedMaxY = ent.MaxLevel * 1.15;
-        chart.FixedYStep = ent.HorizonHours > 24d ? 12 : 2;
+        chart.FixedXStep = ent.HorizonHours > 24d ? 12 : 2;
         chart.LegendOnLeft = true;
         if (ent.HorizonHours > 24d)
         {
