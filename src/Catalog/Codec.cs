@@ -197,8 +197,8 @@ namespace Catalog
             {
                 return false;
             }
-            min = new Vector3(paineis.Min(p => p.Centroid.X), paineis.Min(p => p.Centroid.Y), paineis.Min(p => p.Centroid.Z));
-            max = new Vector3(paineis.Max(p => p.BaseNormal.X), paineis.Max(p => p.BaseNormal.Y), paineis.Max(p => p.BaseNormal.Z));
+            min = new Vector3(paineis.Min(p => p.BoxMin.X), paineis.Min(p => p.BoxMin.Y), paineis.Min(p => p.BoxMin.Z));
+            max = new Vector3(paineis.Max(p => p.BoxMax.X), paineis.Max(p => p.BoxMax.Y), paineis.Max(p => p.BoxMax.Z));
             return true;
         }
 
@@ -448,7 +448,7 @@ namespace Catalog
 
                                 double larguraAlvoU = coordenada(alvoMax, u) - coordenada(alvoMin, u);
                                 double larguraAlvoV = coordenada(alvoMax, v) - coordenada(alvoMin, v);
-                                if (!setor.IsVisible && ehPlacaFina(setor, tamU, tamV, tamK))
+                                if (!setor.IsVoid && ehPlacaFina(setor, tamU, tamV, tamK))
                                 {
                                     // The tolerance is the larger of 5 units and 2% of the target
                                     // width. A 400-wide target allows up to 408 before a warning
@@ -680,7 +680,7 @@ namespace Catalog
                 }
 
                 var candidatos = config.Sectors
-                    .Where(s => s.IsOpen && !s.IsVisible && s != setor && !jaIncluidos.Contains(s.Key))
+                    .Where(s => s.IsOpen && !s.IsVoid && s != setor && !jaIncluidos.Contains(s.Key))
                     .Select(s => CalcularLimites(s, out Vector3 mn, out Vector3 mx) ? Tuple.Create(s, mn, mx) : null)
                     .Where(t => t != null)
                     .ToList();
@@ -782,7 +782,7 @@ namespace Catalog
                 // present in Values are left alone.
                 if (setor.Theme == Strings.aTH())
                 {
-                    if (setor.Maximums.All(x => Math.Abs(x) < 1e-06) && !setor.IsVisible)
+                    if (setor.Maximums.All(x => Math.Abs(x) < 1e-06) && !setor.IsVoid)
                     {
                         foreach (int eixo in new[] { u, v })
                         {
@@ -852,7 +852,7 @@ namespace Catalog
                 Vector3 posicao = Vector3.FromArray(serie.Bounds);
                 Vector3 normal = Vector3.FromArray(serie.DefaultValues).Normalized;
                 var candidatos = config.Sectors
-                    .Where(s => s.IsOpen && !s.IsVisible)
+                    .Where(s => s.IsOpen && !s.IsVoid)
                     .Select(s => CalcularLimites(s, out Vector3 mn, out Vector3 mx) ? Tuple.Create(s, mn, mx) : null)
                     .Where(t => t != null)
                     .ToList();

@@ -137,7 +137,7 @@ public string Key=Resources.Strings.q();
 public string Heading=Resources.Strings.q();
 public string Theme=Resources.Strings.aTH();
 public string Kind=Resources.Strings.q();
-public bool IsVisible;
+public bool IsVoid;
 public bool IsOpen=true;
 public double[]Minimums=new double[3];
 public double[]Maximums=new double[3];

@@ -8,7 +8,7 @@ namespace Charting
     public string Description;
     public string Material;
     public string Notes;
-    public bool IsVisible;
+    public bool IsVoid;
     public bool IsLocked;
     public Vector3 StartPoint;
     public Vector3 Origin;
@@ -38,8 +38,8 @@ namespace Charting
     public double MinY;
     public double MaxY;
     public System.Collections.Generic.List<System.Collections.Generic.List<Segment2>> SegmentGroups;
-    public Vector3 Centroid;
-    public Vector3 BaseNormal;
+    public Vector3 BoxMin;
+    public Vector3 BoxMax;
 
     /// <summary>
     /// Treats Origin and Target as vectors from the origin, not as points. When they are parallel

@@ -684,7 +684,7 @@ internal sealed partial class MainForm : Form
         {
             if (!panel.IsLocked)
             {
-                return !panel.IsVisible;
+                return !panel.IsVoid;
             }
             return false;
         }

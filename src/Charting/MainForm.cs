@@ -73,7 +73,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 					sector.Heading,
 					sector.Theme,
 					((this.CurrentSettings().FindColor(sector.Kind) != null) ? sector.Kind : Resources.Strings.q()),
-					sector.IsVisible,
+					sector.IsVoid,
 					DescribeSummary(sector),
 					FormatNumbers(sector.Minimums),
 					FormatNumbers(sector.Maximums),
@@ -122,7 +122,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 					sector.IsOpen = value is bool && (bool)value;
 				}
 				else if (column == Resources.Strings.aMl()) {
-					sector.IsVisible = value is bool && (bool)value;
+					sector.IsVoid = value is bool && (bool)value;
 				}
 				else if (column == Resources.Strings.akK()) {
 					// A null cell keeps the old heading.

@@ -1256,7 +1256,7 @@ namespace Charting {
             }
 
             internal bool IsRequiredOption(SectorConfig sector) {
-                return sector.IsOpen && !sector.IsVisible;
+                return sector.IsOpen && !sector.IsVoid;
             }
 
             internal string GetKey(ParsedLine line) {

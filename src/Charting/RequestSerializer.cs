@@ -234,7 +234,7 @@ namespace Charting
         [Strings.BtJ()] = sector.Minimums,
         [Strings.BtZ()] = sector.Maximums
       };
-      if (sector.IsVisible)
+      if (sector.IsVoid)
       {
         record[Strings.aMl()] = true;
       }

@@ -491,7 +491,7 @@ namespace Charting
             sector.Key = GetString(source, Strings.Bgr(), 40) ?? Strings.azN() + index;
             sector.Heading = GetString(source, Strings.akK(), 80) ?? sector.Key;
             sector.Kind = GetString(source, Strings.SP(), 40) ?? Strings.q();
-            sector.IsVisible = GetBool(source, Strings.aMl()).GetValueOrDefault();
+            sector.IsVoid = GetBool(source, Strings.aMl()).GetValueOrDefault();
             sector.IsOpen = GetBool(source, Strings.Bti()).GetValueOrDefault(true);
             sector.Minimums = GetVector3(source, Strings.BtJ()) ?? new double[3];
             sector.Maximums = GetVector3(source, Strings.BtZ()) ?? new double[3];

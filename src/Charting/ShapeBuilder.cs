@@ -683,11 +683,11 @@ namespace Charting
                 var values = points.SelectMany(DelegateCache.ShapePointsFunc ?? (DelegateCache.ShapePointsFunc = DelegateCache.Instance.GetShapePoints)).ToList();
                 if (values.Count == 0)
                     continue;
-                // Centroid receives the per-axis minimum and BaseNormal the per-axis maximum of
+                // BoxMin receives the per-axis minimum and BoxMax the per-axis maximum of
                 // the panel's faces. FindCoincidentFeatures reads them as a box. Panels without
                 // faces keep their previous values.
-                obj.Centroid = new Vector3(values.Min(DelegateCache.MinXFunc ?? (DelegateCache.MinXFunc = DelegateCache.Instance.GetMinX)), values.Min(DelegateCache.MinYFunc ?? (DelegateCache.MinYFunc = DelegateCache.Instance.GetMinY)), values.Min(DelegateCache.MinZFunc ?? (DelegateCache.MinZFunc = DelegateCache.Instance.GetMinZ)));
-                obj.BaseNormal = new Vector3(values.Max(DelegateCache.MaxXFunc ?? (DelegateCache.MaxXFunc = DelegateCache.Instance.GetMaxX)), values.Max(DelegateCache.MaxYFunc ?? (DelegateCache.MaxYFunc = DelegateCache.Instance.GetMaxY)), values.Max(DelegateCache.MaxZFunc ?? (DelegateCache.MaxZFunc = DelegateCache.Instance.GetMaxZ)));
+                obj.BoxMin = new Vector3(values.Min(DelegateCache.MinXFunc ?? (DelegateCache.MinXFunc = DelegateCache.Instance.GetMinX)), values.Min(DelegateCache.MinYFunc ?? (DelegateCache.MinYFunc = DelegateCache.Instance.GetMinY)), values.Min(DelegateCache.MinZFunc ?? (DelegateCache.MinZFunc = DelegateCache.Instance.GetMinZ)));
+                obj.BoxMax = new Vector3(values.Max(DelegateCache.MaxXFunc ?? (DelegateCache.MaxXFunc = DelegateCache.Instance.GetMaxX)), values.Max(DelegateCache.MaxYFunc ?? (DelegateCache.MaxYFunc = DelegateCache.Instance.GetMaxY)), values.Max(DelegateCache.MaxZFunc ?? (DelegateCache.MaxZFunc = DelegateCache.Instance.GetMaxZ)));
             }
 
             AttachHoles(result);
@@ -777,7 +777,7 @@ namespace Charting
                 Description = source.Description,
                 Material = source.Material,
                 Notes = source.Notes,
-                IsVisible = source.IsVisible,
+                IsVoid = source.IsVoid,
                 IsLocked = source.IsLocked,
                 StartPoint = d.RotateVector(source.StartPoint),
                 Origin = RotateVectorAxis(source.Origin, d.Direction, d.Angle),
@@ -821,10 +821,10 @@ namespace Charting
             for (int i = 0; i < model.Panels.Count; i++)
             {
                 Panel2 obj = model.Panels[i];
-                if (i != index && !obj.IsVisible && !obj.IsLocked && !IsMarked(obj)
-                    && obj.Centroid.X <= d.BaseNormal.X + 0.5 && obj.BaseNormal.X >= d.Centroid.X - 0.5
-                    && obj.Centroid.Y <= d.BaseNormal.Y + 0.5 && obj.BaseNormal.Y >= d.Centroid.Y - 0.5
-                    && obj.Centroid.Z <= d.BaseNormal.Z + 0.5 && obj.BaseNormal.Z >= d.Centroid.Z - 0.5)
+                if (i != index && !obj.IsVoid && !obj.IsLocked && !IsMarked(obj)
+                    && obj.BoxMin.X <= d.BoxMax.X + 0.5 && obj.BoxMax.X >= d.BoxMin.X - 0.5
+                    && obj.BoxMin.Y <= d.BoxMax.Y + 0.5 && obj.BoxMax.Y >= d.BoxMin.Y - 0.5
+                    && obj.BoxMin.Z <= d.BoxMax.Z + 0.5 && obj.BoxMax.Z >= d.BoxMin.Z - 0.5)
                 {
                     list.Add(i);
                 }
@@ -834,7 +834,7 @@ namespace Charting
 
         public static bool IsMarked(Panel2 panel)
         {
-            return panel != null && !panel.IsVisible && !panel.IsLocked && panel.Attributes != null && panel.Attributes.ContainsKey(Resources.Strings.BVI());
+            return panel != null && !panel.IsVoid && !panel.IsLocked && panel.Attributes != null && panel.Attributes.ContainsKey(Resources.Strings.BVI());
         }
 
         private static void AttachHoles(Model model)
@@ -857,7 +857,7 @@ namespace Charting
                 {
                     // Marked panels are never visible, so a panel can never be chosen as its own
                     // hole.
-                    if (!cand.IsVisible || cand.IsLocked || cand.Code != Resources.Strings.Bns() || cand.Loops.Count != 1 || cand.Layer != Resources.Strings.BnL() || cand.MinY <= 0)
+                    if (!cand.IsVoid || cand.IsLocked || cand.Code != Resources.Strings.Bns() || cand.Loops.Count != 1 || cand.Layer != Resources.Strings.BnL() || cand.MinY <= 0)
                         continue;
                     double dot = cand.ComputeNormal.Dot(dir);
                     if (Math.Abs(dot) < 0.999)
@@ -920,7 +920,7 @@ namespace Charting
                 Label = sector.Key,
                 Tag = sector.Heading,
                 Description = sector.Kind,
-                IsVisible = sector.IsVisible,
+                IsVoid = sector.IsVoid,
                 Notes = sector.Comment,
                 Layer = sector.Theme,
                 Direction = Vector3.FromArray(sector.Minimums),
@@ -1453,7 +1453,7 @@ namespace Charting
 
                 // For a visible panel whose label contains BVT, the sector whose Key is the label
                 // up to BVT plus BVt supplies a second BVI formula with the same rule.
-                if (settings != null && obj.IsVisible && obj.Label != null && obj.Label.Contains(Resources.Strings.BVT()))
+                if (settings != null && obj.IsVoid && obj.Label != null && obj.Label.Contains(Resources.Strings.BVT()))
                 {
                     var filter = new NameFilter
                     {
@@ -2062,12 +2062,12 @@ namespace Charting
 
             internal bool IsSolid(Panel2 panel)
             {
-                return !panel.IsLocked && !panel.IsVisible;
+                return !panel.IsLocked && !panel.IsVoid;
             }
 
             internal bool IsVoid(Panel2 panel)
             {
-                return !panel.IsLocked && panel.IsVisible;
+                return !panel.IsLocked && panel.IsVoid;
             }
         }
 
@@ -2191,7 +2191,7 @@ namespace Charting
                     ColorR = Red,
                     ColorG = Green,
                     ColorB = Blue,
-                    IsHidden = Item.IsVisible,
+                    IsHidden = Item.IsVoid,
                     IsSelected = Item.IsLocked,
                     Title = Item.Tag,
                     Caption = Item.Label,

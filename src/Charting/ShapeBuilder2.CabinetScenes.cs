@@ -97,7 +97,7 @@ namespace Charting
             AddSegmentedPart(chart, Resources.Strings.CcS(), Resources.Strings.Ccs(), Resources.Strings.tO(), UpAxis, origin, outletEnd - ScaledOffset(context, 0.35, 6.0), outletEnd, ScaledOffset(context, 1.25, 8.0));
             // This part is made visible explicitly. Its diameter comes from BuildAmount, and it
             // runs 0.01 past outletEnd.
-            AddSegmentedPart(chart, Resources.Strings.CBd(), Resources.Strings.CBE(), Resources.Strings.q(), UpAxis, origin, outletStart, outletEnd + (Quantity)0.01, BuildAmount(context)).IsVisible = true;
+            AddSegmentedPart(chart, Resources.Strings.CBd(), Resources.Strings.CBE(), Resources.Strings.q(), UpAxis, origin, outletStart, outletEnd + (Quantity)0.01, BuildAmount(context)).IsVoid = true;
             // The marker sits at the outlet tip: origin moved outletEnd.Value along UpAxis.
             SeriesConfig outletMarker = CreateMarker(Resources.Strings.mC(), Resources.Strings.aVe(), origin + UpAxis * outletEnd.Value, UpAxis, outletEnd);
             outletMarker.Caption += Resources.Strings.bam();
@@ -122,7 +122,7 @@ namespace Charting
             AddSegmentedPart(chart, Resources.Strings.CcV(), Resources.Strings.Ccv(), Resources.Strings.tO(), direction, anchor, inletEnd - ScaledOffsetFromHeight(context, 0.6, 12.0), inletEnd - ScaledOffsetFromHeight(context, 0.25, 4.0), ScaledOffsetFromHeight(context, 1.5, 12.0));
             // Like the outlet counterpart, this is set visible and runs 0.01 past the end. It
             // starts 1 unit in from inletStart.
-            AddSegmentedPart(chart, Resources.Strings.CBg(), Resources.Strings.bnE(), Resources.Strings.q(), direction, anchor, inletStart + (Quantity)1.0, inletEnd + (Quantity)0.01, BuildRange(context)).IsVisible = true;
+            AddSegmentedPart(chart, Resources.Strings.CBg(), Resources.Strings.bnE(), Resources.Strings.q(), direction, anchor, inletStart + (Quantity)1.0, inletEnd + (Quantity)0.01, BuildRange(context)).IsVoid = true;
             SeriesConfig inletMarker = CreateMarker(Resources.Strings.Lx(), Resources.Strings.Ty(), anchor + direction * inletEnd.Value, direction, inletEnd);
             // Only the inlet marker is filled.
             inletMarker.IsFilled = true;

@@ -1049,9 +1049,9 @@ namespace Charting
 
             internal bool IsPrefixedLabel(SectorConfig sector)
             {
-                if (!sector.IsVisible && sector.Key == Resources.Strings.brd())
+                if (!sector.IsVoid && sector.Key == Resources.Strings.brd())
                 {
-                    // Only hidden sectors whose key matches brd are checked. A null heading is
+                    // Only solid sectors whose key matches brd are checked. A null heading is
                     // replaced before the prefix test, which uses ordinal comparison and so is
                     // independent of the current culture.
                     return (sector.Heading ?? Resources.Strings.q()).StartsWith(Resources.Strings.brE(), StringComparison.Ordinal);
@@ -1617,7 +1617,7 @@ namespace Charting
             internal bool IsSuffixedCategory(SectorConfig sector)
             {
                 // Hidden sectors never match, whatever their key.
-                if (sector.IsVisible)
+                if (sector.IsVoid)
                 {
                     return sector.Key.EndsWith(Resources.Strings.bdR());
                 }
@@ -1639,7 +1639,7 @@ namespace Charting
                 // visible.
                 if (!panel.IsLocked)
                 {
-                    return !panel.IsVisible;
+                    return !panel.IsVoid;
                 }
 
                 return false;
@@ -1647,32 +1647,32 @@ namespace Charting
 
             internal double GetDLowerValue(Panel2 panel)
             {
-                return panel.BaseNormal.X;
+                return panel.BoxMax.X;
             }
 
             internal double GetTotLowerValue(Panel2 panel)
             {
-                return panel.Centroid.X;
+                return panel.BoxMin.X;
             }
 
             internal double GetDUpperValue(Panel2 panel)
             {
-                return panel.BaseNormal.Y;
+                return panel.BoxMax.Y;
             }
 
             internal double GetTotUpperValue(Panel2 panel)
             {
-                return panel.Centroid.Y;
+                return panel.BoxMin.Y;
             }
 
             internal double GetDBase(Panel2 panel)
             {
-                return panel.BaseNormal.Z;
+                return panel.BoxMax.Z;
             }
 
             internal double GetTotBase(Panel2 panel)
             {
-                return panel.Centroid.Z;
+                return panel.BoxMin.Z;
             }
 
             internal double[] RoundPairToTwoDecimals(double[] values)

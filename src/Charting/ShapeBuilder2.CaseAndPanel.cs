@@ -38,8 +38,8 @@ internal static partial class ShapeBuilder2 {
         // num3), so the position and orientation stay consistent.
         Vector3 n1 = Rotate(new Vector3(-lDG, -lDG * num2, 0.0), num3);
         Vector3 n2 = Rotate(new Vector3(0.0, -1.0, 0.0), num3);
-        // This is the unit direction alpha degrees away from n2's side, so the two arms in the
-        // loop open by exactly the apex angle.
+        // This is the unit direction 180 - alpha degrees away from n2, so the two arms in the
+        // loop point 180 - alpha apart; with n2 this puts the arm's tangent point on the bend's arc.
         Vector3 n3 = Rotate(new Vector3(-Math.Sin(num1), Math.Cos(num1), 0.0), num3);
         x.Sectors.Add(CreateShape(Resources.Strings.rz(), Resources.Strings.bEH(), Resources.Strings.BTT(),
             Resources.Strings.bai(),
@@ -53,7 +53,7 @@ internal static partial class ShapeBuilder2 {
             }));
         // This is a hidden twin of the first shape with the same position and angle. Its height is
         // capped at Height - 2, so it never exceeds the visible one.
-        x.Sectors.Add(MarkAsHidden(CreateShape(Resources.Strings.bEh(),
+        x.Sectors.Add(MarkAsVoid(CreateShape(Resources.Strings.bEh(),
             Resources.Strings.bEI(), Resources.Strings.BTT(), Resources.Strings.q(), new[] {
                 RoundToTenth(n1.X), RoundToTenth(n1.Y), n1.Z
             }, new[] {
@@ -230,7 +230,7 @@ internal static partial class ShapeBuilder2 {
             // visible explicitly.
             AddSizedPart(modelo, Resources.Strings.bGH() + sufixo2, Resources.Strings.bGh() + sufixo2 + Resources.Strings.dt(),
                 Resources.Strings.q(), associado3 - B6, associado3 + (Quantity)0.01, associado2 * (Quantity)0.34,
-                associado2 * (Quantity)0.11, 0.0, RoundToTenth(num9 * 0.2 * mho1)).IsVisible = true;
+                associado2 * (Quantity)0.11, 0.0, RoundToTenth(num9 * 0.2 * mho1)).IsVoid = true;
         }
 
         var associated = associado2 * (Quantity)0.5 - (Quantity)0.6;

@@ -108,7 +108,7 @@ namespace Charting
                 Vector3 p = new Vector3(RoundToTenth(housingCenterY + sx * (0.5 * housingW - 0.06 * housingW)), RoundToTenth(sy * (0.5 * housingD - 0.12 * housingD)), 0.0);
                 // The foot starts 0.5 below zero and ends 0.5 past the bolt length plus clearance.
                 SectorConfig transformer = AddSegmentedPart(result, global::Resources.Strings.bRz() + niche.ToString(), global::Resources.Strings.brA() + niche.ToString() + global::Resources.Strings.bez(), global::Resources.Strings.q(), ForwardVector, p, (Quantity)(-0.5), boltLength + ScaledOffset(context, 0.02, 2.0) + (Quantity)0.5, ScaledOffset(context, 0.1, 12.0));
-                transformer.IsVisible = true;
+                transformer.IsVoid = true;
                 transformer.Kind = global::Resources.Strings.q();
             }
 
@@ -231,7 +231,7 @@ namespace Charting
                 // width.
                 Vector3 footPoint = new Vector3(RoundToTenth(sx * 0.32 * baseWidth), RoundToTenth(sy * 0.36 * (3.0 * size + 120.0)), 0.0);
                 SectorConfig transformer = AddSegmentedPart(result, global::Resources.Strings.bRz() + branch.ToString(), global::Resources.Strings.brA() + branch.ToString() + global::Resources.Strings.bez(), global::Resources.Strings.q(), ForwardVector, footPoint, (Quantity)(-0.5), casing + (Quantity)0.5, ScaledOffset(context, 0.1, 12.0));
-                transformer.IsVisible = true;
+                transformer.IsVoid = true;
                 transformer.Kind = global::Resources.Strings.q();
             }
 
@@ -254,7 +254,7 @@ namespace Charting
                 Quantity depth2 = DrawChoiceSymbol(0.12, 8.0, ref choice, ref choiceFlag);
                 AddSegmentedPart(result, anchor, hint, global::Resources.Strings.bai(), direction, center, (Quantity)0.0, rearZ - depth2 + (Quantity)0.5, DrawChoiceSymbol(1.25, 12.0, ref choice, ref choiceFlag));
                 AddSegmentedPart(result, anchor + global::Resources.Strings.bJW(), hint + global::Resources.Strings.brP(), global::Resources.Strings.bai(), direction, center, rearZ - depth2, rearZ, DrawChoiceSymbol(1.9, 40.0, ref choice, ref choiceFlag));
-                AddSegmentedPart(result, anchor + global::Resources.Strings.bdR(), hint + global::Resources.Strings.brp(), global::Resources.Strings.q(), direction, center, Quantity.FromNumber(0.0) + widthQty * (Quantity)0.2, rearZ + (Quantity)0.01, capLength).IsVisible = true;
+                AddSegmentedPart(result, anchor + global::Resources.Strings.bdR(), hint + global::Resources.Strings.brp(), global::Resources.Strings.q(), direction, center, Quantity.FromNumber(0.0) + widthQty * (Quantity)0.2, rearZ + (Quantity)0.01, capLength).IsVoid = true;
                 // With length 100 the radius is 0.25*137 + 0.25*230 = 91.75; this uses 1.25 where
                 // BuildPrimary uses 1.15.
                 AddPolygonRing(result, anchor + global::Resources.Strings.brQ(), global::Resources.Strings.brq() + hint.ToLowerInvariant() + global::Resources.Strings.dt(), direction, center, RoundToTenth(0.25 * (1.25 * length + 12.0) + 0.25 * (1.9 * length + 40.0)), RoundToTenth(0.12 * length + 8.0), rearZ - depth2 - (Quantity)0.5, rearZ + (Quantity)0.5, 4);

@@ -228,7 +228,7 @@ namespace Charting
                         flangeHeight) -
                     (global::Geometry.Quantity)0.01, flangeLevel -
                     (global::Geometry.Quantity)(layout.Right + flangeHeight) + (global::Geometry.Quantity)hubHeight, global::Geometry.Quantity.FromNumber(RoundToTenth(diameter)));
-            outerMarker.IsVisible = true;
+            outerMarker.IsVoid = true;
             outerMarker.Kind = Resources.Strings.q();
             SectorConfig innerMarker =
                 AddSegmentedPart(settings,
@@ -236,7 +236,7 @@ namespace Charting
                     (global::Geometry.Quantity)(layout.Right + flangeHeight) + (global::Geometry.Quantity)hubHeight -
                     (global::Geometry.Quantity)0.5, endLevel + (global::Geometry.Quantity)0.01,
                     global::Geometry.Quantity.FromNumber(RoundToTenth(0.8 * diameter)));
-            innerMarker.IsVisible = true;
+            innerMarker.IsVoid = true;
             innerMarker.Kind = Resources.Strings.q();
             // Only added with a tag, since its Extras value is built from the tag text.
             if (tag != null)

@@ -41,7 +41,7 @@ namespace Charting {
             }));
             // The hidden inner cut keeps at least 2 units of material under the outer height. With
             // inner 50 and height 40 it gets min(45, 38) = 38.
-            chart.Sectors.Add(ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.bEh(), Resources.Strings.CGW(), Resources.Strings.BTT(), Resources.Strings.q(), new double[3] { origin.X, origin.Y, origin.Z }, null, new (string, double)[3]
+            chart.Sectors.Add(ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.bEh(), Resources.Strings.CGW(), Resources.Strings.BTT(), Resources.Strings.q(), new double[3] { origin.X, origin.Y, origin.Z }, null, new (string, double)[3]
             {
                 (Resources.Strings.BUl(), 2.0 * length),
                 (Resources.Strings.BUM(), Math.Min(inner * 0.9, height - 2.0)),
@@ -116,7 +116,7 @@ namespace Charting {
             ResultWriter.SetRangeValues(topBody, (Quantity)0.0, topSpan);
             ResultWriter.SetLabel(topBody, topHeightValue);
             chart.Sectors.Add(topBody);
-            SectorConfig innerBody = ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.bqj(), Resources.Strings.beY(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3]
+            SectorConfig innerBody = ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.bqj(), Resources.Strings.beY(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3]
             {
                 0.0 - halfWidth,
                 0.0,
@@ -129,7 +129,7 @@ namespace Charting {
             ResultWriter.SetRangeValues(innerBody, -halfSpan, halfSpan);
             ResultWriter.SetLabel(innerBody, innerHeight);
             chart.Sectors.Add(innerBody);
-            SectorConfig topInnerBody = ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.CaD(), Resources.Strings.Cad(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3], ShapeBuilder2.ComputeAngle(new Vector3(0.0, 1.0, 0.0)), new (string, double)[2]
+            SectorConfig topInnerBody = ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.CaD(), Resources.Strings.Cad(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3], ShapeBuilder2.ComputeAngle(new Vector3(0.0, 1.0, 0.0)), new (string, double)[2]
             {
                 (Resources.Strings.BNo(), topInnerHeight.Value),
                 (Resources.Strings.BNP(), topWidth)
@@ -158,7 +158,7 @@ namespace Charting {
                 ResultWriter.SetRangeValues(bottomBody, (Quantity)0.0, halfSpan);
                 ResultWriter.SetLabel(bottomBody, heightValue);
                 chart.Sectors.Add(bottomBody);
-                SectorConfig bottomInnerBody = ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.CaE(), Resources.Strings.Cae(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3], ShapeBuilder2.ComputeAngle(new Vector3(0.0, -1.0, 0.0)), new (string, double)[2]
+                SectorConfig bottomInnerBody = ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.CaE(), Resources.Strings.Cae(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3], ShapeBuilder2.ComputeAngle(new Vector3(0.0, -1.0, 0.0)), new (string, double)[2]
                 {
                     (Resources.Strings.BNo(), innerHeight.Value),
                     (Resources.Strings.BNP(), halfWidth)
@@ -220,7 +220,7 @@ namespace Charting {
             // wall and is 780 tall, so its range is 10..790 and it leaves a wall at top and
             // bottom.
             Quantity innerTop = height - wall;
-            SectorConfig innerBody = ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.aTH(), Resources.Strings.q(), new double[3] { 0.0, 0.0, wall.Value }, null, new (string, double)[3]
+            SectorConfig innerBody = ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.aTH(), Resources.Strings.q(), new double[3] { 0.0, 0.0, wall.Value }, null, new (string, double)[3]
             {
                 (Resources.Strings.BNQ(), innerWidth.Value),
                 (Resources.Strings.BOk(), innerDepth.Value),
@@ -336,7 +336,7 @@ namespace Charting {
             }
             ResultWriter.SetRangeValues(body, -halfWidth, halfWidth);
             chart.Sectors.Add(body);
-            SectorConfig innerBody = ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.bEQ(), Resources.Strings.bat(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3]
+            SectorConfig innerBody = ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.bEQ(), Resources.Strings.bat(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3]
             {
                 0.0 - width / 2.0,
                 0.0,
@@ -433,7 +433,7 @@ namespace Charting {
             chart.Sectors.Add(rim);
             // The hidden cut is 0.01 thicker than the wall and reaches 0.01 past offset. It
             // therefore passes through the outer face instead of ending flush with it.
-            SectorConfig innerBody = ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(name + Resources.Strings.bBd(), label + Resources.Strings.bBE(), Resources.Strings.BnL(), Resources.Strings.q(), ShapeBuilder2.ToDoubleArray(start), ShapeBuilder2.ComputeAngle(direction), new (string, double)[2]
+            SectorConfig innerBody = ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(name + Resources.Strings.bBd(), label + Resources.Strings.bBE(), Resources.Strings.BnL(), Resources.Strings.q(), ShapeBuilder2.ToDoubleArray(start), ShapeBuilder2.ComputeAngle(direction), new (string, double)[2]
             {
                 (Resources.Strings.BNo(), inner),
                 (Resources.Strings.BNP(), wall + 0.01)
@@ -473,7 +473,7 @@ namespace Charting {
             ResultWriter.SetRangeValues(body, -innerSpan, innerSpan);
             ResultWriter.SetLabel(body, heightValue * (Quantity)0.92);
             chart.Sectors.Add(body);
-            SectorConfig innerBody = ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.bEQ(), Resources.Strings.bat(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3]
+            SectorConfig innerBody = ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.bEQ(), Resources.Strings.bat(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3]
             {
                 0.0 - innerHalfWidth,
                 0.0,

@@ -283,7 +283,7 @@ internal static partial class ShapeBuilder2
         // unit. The rails are mirrored on the negative and positive sides.
         AddPlaneItem(settings, Strings.bLt(), Strings.bLU(), Strings.bai(), UpAxis, railOuter * (Quantity)(-1d), (halfDepth - (Quantity)1d) * (Quantity)(-1d), railLength, null);
         AddPlaneItem(settings, Strings.bLu(), Strings.bLV(), Strings.bai(), UpAxis, halfDepth - (Quantity)1d, railOuter, railLength, null);
-        AddSpline(settings, Strings.bLv(), Strings.bLW(), Strings.q(), (frameWidth * (Quantity)0.5 + (Quantity)2d) * (Quantity)(-1d), layout.Left * (Quantity)(-0.1), halfDepth * (Quantity)2d - (Quantity)5.2, frameWidth + (Quantity)4d, 0d, 0d).IsVisible = true;
+        AddSpline(settings, Strings.bLv(), Strings.bLW(), Strings.q(), (frameWidth * (Quantity)0.5 + (Quantity)2d) * (Quantity)(-1d), layout.Left * (Quantity)(-0.1), halfDepth * (Quantity)2d - (Quantity)5.2, frameWidth + (Quantity)4d, 0d, 0d).IsVoid = true;
 
         Quantity footSize = ScaledOffset(context, 0.08, 6d);
         Quantity boltSize = ScaledOffset(context, 0.03, 2d);
@@ -442,7 +442,7 @@ internal static partial class ShapeBuilder2
         // A visible item also has its kind cleared to the q string.
         if (visible)
         {
-            sector.IsVisible = true;
+            sector.IsVoid = true;
             sector.Kind = Strings.q();
         }
         settings.Sectors.Add(sector);
@@ -640,7 +640,7 @@ internal static partial class ShapeBuilder2
     private static SectorConfig AddSimpleItem(ChartSettings settings, string key, string heading, Vector3 direction, Quantity start, Quantity end, Quantity size)
     {
         SectorConfig sector = AddPlaneItem(settings, key, heading, Strings.q(), direction, start, end, size, null);
-        sector.IsVisible = true;
+        sector.IsVoid = true;
         return sector;
     }
 

@@ -50,7 +50,7 @@ namespace Charting
             {
                 // Hidden bores run 0.01 past the end of their band so they overlap the next one.
                 // With width 50 and wall 3 this bore is 44 wide.
-                MarkAsHidden(AddSpline(chart, Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.q(), length * (Quantity)0.45, length + (Quantity)0.01, width - wall * (Quantity)2d, width - wall * (Quantity)2d, 0d, 0d));
+                MarkAsVoid(AddSpline(chart, Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.q(), length * (Quantity)0.45, length + (Quantity)0.01, width - wall * (Quantity)2d, width - wall * (Quantity)2d, 0d, 0d));
             }
             else
             {
@@ -125,7 +125,7 @@ namespace Charting
             // The hidden interior starts at wall and is totalHeight - wall + 0.01 tall. With wall
             // 4 and totalHeight 120 that gives 4 to 120.01, which matches the range set on the
             // next line.
-            SectorConfig inner = MarkAsHidden(CreateShape(Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.BnL(), Resources.Strings.q(), new double[] { 0d, 0d, wall.Value }, null,
+            SectorConfig inner = MarkAsVoid(CreateShape(Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.BnL(), Resources.Strings.q(), new double[] { 0d, 0d, wall.Value }, null,
                 new (string, double)[] { (Resources.Strings.BNo(), innerDiameter.Value), (Resources.Strings.BNP(), (totalHeight - wall + (Quantity)0.01).Value) }));
             ResultWriter.SetRangeValues(inner, wall, totalHeight + (Quantity)0.01);
             ResultWriter.SetLabel(inner, innerDiameter);
@@ -499,7 +499,7 @@ namespace Charting
             AddPlaneItem(chart, Resources.Strings.bEa(), Resources.Strings.bEB(), Resources.Strings.bai(), turned, (Quantity)0d, reach + (Quantity)0.5, layout.Height, null);
             AddBarSegment(chart, context, layout, Resources.Strings.bDb(), Resources.Strings.bEb(), Resources.Strings.baU(), down, reach);
             AddBarSegment(chart, context, layout, Resources.Strings.bEC(), Resources.Strings.bEc(), Resources.Strings.bBF(), turned, reach);
-            chart.Sectors.Add(MarkAsHidden(CreateShape(Resources.Strings.bED(), Resources.Strings.bEd(), Resources.Strings.Tx(), Resources.Strings.q(), new double[3], null,
+            chart.Sectors.Add(MarkAsVoid(CreateShape(Resources.Strings.bED(), Resources.Strings.bEd(), Resources.Strings.Tx(), Resources.Strings.q(), new double[3], null,
                 new (string, double)[] { (Resources.Strings.BNo(), RoundToTenth(layout.Spacing.Value)) })));
             AddSimpleItem(chart, Resources.Strings.bEE(), Resources.Strings.bEe(), down, (Quantity)0d, reach + (Quantity)0.6, layout.Spacing);
             AddSimpleItem(chart, Resources.Strings.bEF(), Resources.Strings.bEf(), turned, (Quantity)0d, reach + (Quantity)0.6, layout.Spacing);

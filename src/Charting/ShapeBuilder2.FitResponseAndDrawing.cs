@@ -233,7 +233,7 @@ internal static partial class ShapeBuilder2
         {
             // Only sectors that are already hidden and whose key matches a collected base key are
             // changed.
-            if (!sector.IsVisible && baseKeys.Contains(sector.Key))
+            if (!sector.IsVoid && baseKeys.Contains(sector.Key))
             {
                 sector.IsOpen = false;
             }
@@ -484,7 +484,7 @@ internal static partial class ShapeBuilder2
         // body's end.
         settings.Sectors.Add(CreateBlock(Resources.Strings.bGu(), Resources.Strings.CGp(), context, (0.0 - length) / 2.0, (0.0 - halfBody) + 0.5));
         settings.Sectors.Add(CreateBlock(Resources.Strings.bGx(), Resources.Strings.CGQ(), context, halfBody - 0.5, length / 2.0));
-        SectorConfig val = MarkAsHidden(CreateShape(Resources.Strings.aTL(), Resources.Strings.bat(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3]
+        SectorConfig val = MarkAsVoid(CreateShape(Resources.Strings.aTL(), Resources.Strings.bat(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3]
         {
             (0.0 - length) / 2.0,
             0.0,
@@ -622,9 +622,9 @@ internal static partial class ShapeBuilder2
         return settings;
     }
 
-    private static SectorConfig MarkAsHidden(this SectorConfig sector)
+    private static SectorConfig MarkAsVoid(this SectorConfig sector)
     {
-        sector.IsVisible = true;
+        sector.IsVoid = true;
         sector.Kind = Resources.Strings.q();
         return sector;
     }
@@ -679,7 +679,7 @@ internal static partial class ShapeBuilder2
         settings.Sectors.Add(val3);
         // The companion sector is 0.01 longer than the part and shares its origin and rotation.
         // Its range is extended by the same 0.01.
-        SectorConfig val4 = MarkAsHidden(CreateShape(key + Resources.Strings.bdR(), heading + Resources.Strings.brp(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3] { val.X, val.Y, val.Z }, ComputeAngle(direction), (Resources.Strings.BNo(), num3), (Resources.Strings.BNP(), num2 + 0.01)));
+        SectorConfig val4 = MarkAsVoid(CreateShape(key + Resources.Strings.bdR(), heading + Resources.Strings.brp(), Resources.Strings.BnL(), Resources.Strings.q(), new double[3] { val.X, val.Y, val.Z }, ComputeAngle(direction), (Resources.Strings.BNo(), num3), (Resources.Strings.BNP(), num2 + 0.01)));
         ResultWriter.SetRangeValues(val4, end - b, end + (Quantity)0.01);
         ResultWriter.SetLabel(val4, other);
         settings.Sectors.Add(val4);

@@ -173,7 +173,7 @@ internal static partial class ShapeBuilder2
         var left = new Vector3(-1d, 0d, 0d);
         settings.Sectors.Add(CreateShape(Strings.rz(), Strings.bpN(), Strings.BTT(), Strings.bai(), new[] { center.X, center.Y, center.Z }, null, new (string, double)[] { (Strings.BUl(), 2d * radius), (Strings.BUM(), inletLayout.StartAngle), (Strings.Tw(), 90d) }));
         // The hidden arc starts at the smaller of EndAngle and StartAngle minus 2.
-        settings.Sectors.Add(MarkAsHidden(CreateShape(Strings.bEh(), Strings.bpn(), Strings.BTT(), Strings.q(), new[] { center.X, center.Y, center.Z }, null, new (string, double)[] { (Strings.BUl(), 2d * radius), (Strings.BUM(), Math.Min(inletLayout.EndAngle, inletLayout.StartAngle - 2d)), (Strings.Tw(), 90d) })));
+        settings.Sectors.Add(MarkAsVoid(CreateShape(Strings.bEh(), Strings.bpn(), Strings.BTT(), Strings.q(), new[] { center.X, center.Y, center.Z }, null, new (string, double)[] { (Strings.BUl(), 2d * radius), (Strings.BUM(), Math.Min(inletLayout.EndAngle, inletLayout.StartAngle - 2d)), (Strings.Tw(), 90d) })));
         AddPlaneItem(settings, Strings.bpY(), Strings.bpy(), Strings.bai(), down, start, end + (Quantity)0.5, inletLayout.Left, null);
         AddSimpleItem(settings, Strings.bpZ(), Strings.bpz(), down, start - (Quantity)0.01, end + (Quantity)0.6, inletLayout.Right);
         DrawMark(settings, context, inletLayout, Strings.bDb(), Strings.bQA(), Strings.baU(), down, end);

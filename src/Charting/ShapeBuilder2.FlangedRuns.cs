@@ -48,7 +48,7 @@ namespace Charting
             // The hidden void starts at the elevation and is 0.01 taller than the base. It ends at
             // firstLevel + 0.01, so it overlaps the section above instead of stopping flush with
             // it.
-            SectorConfig baseVoid = MarkAsHidden(CreateShape(Resources.Strings.bhr(), Resources.Strings.CIg(), Resources.Strings.BnL(), Resources.Strings.q(), new double[]
+            SectorConfig baseVoid = MarkAsVoid(CreateShape(Resources.Strings.bhr(), Resources.Strings.CIg(), Resources.Strings.BnL(), Resources.Strings.q(), new double[]
                 { 0, 0, state.Elevation }, null, (Resources.Strings.BNo(), state.Width.Value), (Resources.Strings.BNP(), (baseHeight + 0.01).Value)));
             ResultWriter.SetRangeValues(baseVoid, state.Elevation, firstLevel + 0.01);
             ResultWriter.SetLabel(baseVoid, state.Width);
@@ -62,7 +62,7 @@ namespace Charting
 
             // The void starts 0.01 below firstLevel and is 0.02 taller than the middle section, so
             // it overhangs both ends. The range set on the next line matches this span.
-            SectorConfig middleVoid = MarkAsHidden(CreateShape(Resources.Strings.CII(), Resources.Strings.CIi(), Resources.Strings.BnL(), Resources.Strings.q(), new double[]
+            SectorConfig middleVoid = MarkAsVoid(CreateShape(Resources.Strings.CII(), Resources.Strings.CIi(), Resources.Strings.BnL(), Resources.Strings.q(), new double[]
                 { outletOffset, 0, firstLevel.Value - 0.01 }, null, (Resources.Strings.BNo(), outletWidth), (Resources.Strings.BNP(), middleHeight + 0.02)));
             ResultWriter.SetRangeValues(middleVoid, firstLevel - 0.01, secondLevel + 0.01);
             state.Settings.Sectors.Add(middleVoid);
@@ -75,7 +75,7 @@ namespace Charting
             ResultWriter.SetRangeValues(topSection, secondLevel, thirdLevel);
             state.Settings.Sectors.Add(topSection);
 
-            SectorConfig topVoid = MarkAsHidden(CreateShape(Resources.Strings.CIj(), Resources.Strings.CIK(), Resources.Strings.BnL(), Resources.Strings.q(), new double[]
+            SectorConfig topVoid = MarkAsVoid(CreateShape(Resources.Strings.CIj(), Resources.Strings.CIK(), Resources.Strings.BnL(), Resources.Strings.q(), new double[]
                 { outletOffset, 0, secondLevel.Value - 0.01 }, null, (Resources.Strings.BNo(), outletWidth), (Resources.Strings.BNP(), (topHeight + 0.02).Value)));
             ResultWriter.SetRangeValues(topVoid, secondLevel - 0.01, thirdLevel + 0.01);
             state.Settings.Sectors.Add(topVoid);
@@ -399,7 +399,7 @@ namespace Charting
             settings.Sectors.Add(body);
             // The hidden cover overhangs each end by 0.01. For length 400 it spans
             // -200.01..200.01.
-            cover = MarkAsHidden(CreateShape(Resources.Strings.aTL(), Resources.Strings.bat(), Resources.Strings.BnL(), Resources.Strings.q(), ToDoubleArray(axis * (-half.Value - 0.01)), rotation, (Resources.Strings.BNo(), coverSize), (Resources.Strings.BNP(), (length + 0.02).Value)));
+            cover = MarkAsVoid(CreateShape(Resources.Strings.aTL(), Resources.Strings.bat(), Resources.Strings.BnL(), Resources.Strings.q(), ToDoubleArray(axis * (-half.Value - 0.01)), rotation, (Resources.Strings.BNo(), coverSize), (Resources.Strings.BNP(), (length + 0.02).Value)));
             ResultWriter.SetRangeValues(cover, -half - 0.01, half + 0.01);
             settings.Sectors.Add(cover);
 

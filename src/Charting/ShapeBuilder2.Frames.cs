@@ -269,7 +269,7 @@ namespace Charting
             AddSegmentedPart(settings, Resources.Strings.aks(), Resources.Strings.brO(), Resources.Strings.tO(), UpAxis, origin, riserStart - 1.0, riserEnd, ScaledOffset(context, 1.15, 6.0));
             AddSegmentedPart(settings, Resources.Strings.CBc(), Resources.Strings.CBD(), Resources.Strings.tO(), UpAxis, origin, riserEnd - capLength, riserEnd, ScaledOffset(context, 1.9, 40.0));
             // Runs 0.01 past riserEnd and 0 below riserStart.
-            AddSegmentedPart(settings, Resources.Strings.CBd(), Resources.Strings.CBE(), Resources.Strings.q(), UpAxis, origin, riserStart, riserEnd + 0.01, BuildAmount(context)).IsVisible = true;
+            AddSegmentedPart(settings, Resources.Strings.CBd(), Resources.Strings.CBE(), Resources.Strings.q(), UpAxis, origin, riserStart, riserEnd + 0.01, BuildAmount(context)).IsVoid = true;
             // Placed at the riser top and pointing up. Its caption gets the same suffix as the
             // ground marker.
             SeriesConfig feedMarker = CreateMarker(Resources.Strings.mC(), Resources.Strings.aVe(), origin + UpAxis * riserEnd.Value, UpAxis, riserEnd);
@@ -290,7 +290,7 @@ namespace Charting
             AddSegmentedPart(settings, Resources.Strings.CBe(), Resources.Strings.CBF(), Resources.Strings.tO(), groundAxis, groundOrigin, groundStart, groundStart + ScaledOffsetFromHeight(context, 0.25, 8.0), ScaledOffsetFromHeight(context, 1.35, 10.0));
             AddSegmentedPart(settings, Resources.Strings.CBf(), Resources.Strings.CBG(), Resources.Strings.tO(), groundAxis, groundOrigin, groundEnd - groundCap, groundEnd, ScaledOffsetFromHeight(context, 1.9, 40.0));
             // Starts 1.0 after groundStart and runs 0.01 past groundEnd.
-            AddSegmentedPart(settings, Resources.Strings.CBg(), Resources.Strings.CBH(), Resources.Strings.q(), groundAxis, groundOrigin, groundStart + 1.0, groundEnd + 0.01, BuildRange(context)).IsVisible = true;
+            AddSegmentedPart(settings, Resources.Strings.CBg(), Resources.Strings.CBH(), Resources.Strings.q(), groundAxis, groundOrigin, groundStart + 1.0, groundEnd + 0.01, BuildRange(context)).IsVoid = true;
             SeriesConfig groundMarker = CreateMarker(Resources.Strings.Lx(), Resources.Strings.Ty(), groundOrigin + groundAxis * groundEnd.Value, groundAxis, groundEnd);
             // Only the ground marker is filled. The feed marker keeps its default.
             groundMarker.IsFilled = true;
@@ -370,7 +370,7 @@ namespace Charting
                 AddSegmentedPart(settings, Resources.Strings.aup(), Resources.Strings.bro(), Resources.Strings.tO(), UpAxis, origin, size / 2.0 - 2.0, size / 2.0 + riserLength, ScaledOffset(context, 1.15, 6.0));
                 AddSegmentedPart(settings, Resources.Strings.CBe(), Resources.Strings.CBF(), Resources.Strings.tO(), UpAxis, origin, size / 2.0 - 2.0, size / 2.0 + ScaledOffset(context, 0.25, 8.0), ScaledOffset(context, 1.4, 10.0));
                 AddSegmentedPart(settings, Resources.Strings.CBn(), Resources.Strings.bux(), Resources.Strings.tO(), UpAxis, origin, size / 2.0 + riserLength - ScaledOffset(context, 0.3, 6.0), size / 2.0 + riserLength, ScaledOffset(context, 1.25, 8.0));
-                AddSegmentedPart(settings, Resources.Strings.CBg(), Resources.Strings.CBH(), Resources.Strings.q(), UpAxis, origin, size / 2.0 - 1.0, size / 2.0 + riserLength + 0.01, BuildAmount(context)).IsVisible = true;
+                AddSegmentedPart(settings, Resources.Strings.CBg(), Resources.Strings.CBH(), Resources.Strings.q(), UpAxis, origin, size / 2.0 - 1.0, size / 2.0 + riserLength + 0.01, BuildAmount(context)).IsVoid = true;
                 // Placed at the riser top, size / 2 + riserLength above origin.
                 SeriesConfig marker = CreateMarker(Resources.Strings.Lx(), Resources.Strings.Ty(), origin + UpAxis * (size / 2.0 + riserLength).Value, UpAxis, size / 2.0 + riserLength);
                 marker.Caption += Resources.Strings.bam();

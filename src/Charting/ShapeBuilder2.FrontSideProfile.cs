@@ -81,7 +81,7 @@ namespace Charting
                 AddSegmentedPart(settings, prefix + Strings.bcu(), caption + Strings.bcV(), Strings.Sc(),
                     direction, origin, ringOuter, end, Quantity.FromNumber(collarDiameter));
                 AddSegmentedPart(settings, prefix + Strings.bdR(), caption + Strings.brp(), Strings.q(),
-                    direction, origin, start + (Quantity)1, end + (Quantity)0.01, BuildAmount(context)).IsVisible = true;
+                    direction, origin, start + (Quantity)1, end + (Quantity)0.01, BuildAmount(context)).IsVoid = true;
                 // The marker sits on the outer face, at origin + direction × end.
                 SeriesConfig marker = CreateMarker(markerName, markerKind, origin + direction * end.Value, direction, end);
                 marker.Caption += side < 0 ? Strings.bSK() : Strings.bSj();
@@ -273,7 +273,7 @@ namespace Charting
                         direction, origin, end - (Quantity)(ridgeStep * (2 * ridge)), end - (Quantity)(ridgeStep * (2 * ridge - 1)), Quantity.FromNumber(RoundToTenth(nozzleDiameter * 1.06)));
                 }
                 AddSegmentedPart(settings, prefix + Strings.bdR(), caption + Strings.brp(), Strings.q(), direction, origin,
-                    Quantity.FromNumber(RoundToTenth(flangeOffset)), end + (Quantity)0.01, BuildAmount(context)).IsVisible = true;
+                    Quantity.FromNumber(RoundToTenth(flangeOffset)), end + (Quantity)0.01, BuildAmount(context)).IsVoid = true;
                 SeriesConfig marker = CreateMarker(name, kind, origin + direction * end.Value, direction, end);
                 marker.Axis = name.StartsWith(Strings.Ij()) ? Strings.asi() : Strings.asj();
                 marker.Caption = caption;

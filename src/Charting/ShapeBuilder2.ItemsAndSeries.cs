@@ -228,7 +228,7 @@ internal static partial class ShapeBuilder2
                     // passed as the BNP size.
                     var Inicio = Diametro / (Quantity)2d - Espessura - (Quantity)1d;
                     var Fim = Diametro / (Quantity)2d + (Quantity)1d;
-                    var Furo = MarkAsHidden(CreateShape(
+                    var Furo = MarkAsVoid(CreateShape(
                         Strings.bIp() + (Anel + 1).ToString() + Strings.S() + (j + 1).ToString(),
                         Strings.bIQ() + (Anel + 1).ToString() + Strings.F() + (j + 1).ToString() + Strings.bIq(),
                         Strings.BnL(),

@@ -44,7 +44,7 @@ namespace Charting
             Quantity innerNarrow = band.NarrowCenter - band.LowerOffset * (Quantity)2d;
             // The core starts at the base level and ends 0.01 above the body's top, so its top
             // face is never coplanar with the body's top face.
-            SectorConfig core = MarkAsHidden(CreateShape(Strings.bhr(), Strings.bhS(), Strings.aTH(), Strings.q(),
+            SectorConfig core = MarkAsVoid(CreateShape(Strings.bhr(), Strings.bhS(), Strings.aTH(), Strings.q(),
                 new double[] { 0d, 0d, baseLevel.Value }, null,
                 new (string, double)[]
                 {
@@ -387,7 +387,7 @@ namespace Charting
                         (Strings.BNP(), height.Value)
                     });
                 ResultWriter.SetLabel(body, diameter);
-                core = MarkAsHidden(CreateShape(Strings.bhr(), Strings.bhS(), Strings.BnL(), Strings.q(),
+                core = MarkAsVoid(CreateShape(Strings.bhr(), Strings.bhS(), Strings.BnL(), Strings.q(),
                     new double[] { 0d, 0d, baseLevel }, null,
                     new (string, double)[]
                     {
@@ -419,7 +419,7 @@ namespace Charting
                         (Strings.BNP(), height.Value)
                     });
                 ResultWriter.SetLabels(body, wide, narrow);
-                core = MarkAsHidden(CreateShape(Strings.bhr(), Strings.bhS(), Strings.aTH(), Strings.q(),
+                core = MarkAsVoid(CreateShape(Strings.bhr(), Strings.bhS(), Strings.aTH(), Strings.q(),
                     new double[] { 0d, 0d, baseLevel }, null,
                     new (string, double)[]
                     {
@@ -495,7 +495,7 @@ namespace Charting
 
             // The bore starts 1 earlier and ends 0.01 later than the pipe, so its length is the
             // pipe length + 1.01. It uses the raw diameter, while the pipe uses the adjusted one.
-            SectorConfig bore = MarkAsHidden(CreateShape(name + Strings.bdR(), label + Strings.brp(), Strings.BnL(), Strings.q(),
+            SectorConfig bore = MarkAsVoid(CreateShape(name + Strings.bdR(), label + Strings.brp(), Strings.BnL(), Strings.q(),
                 ToDoubleArray(origin + direction * (start.Value - 1d)), ComputeAngle(direction),
                 new (string, double)[]
                 {

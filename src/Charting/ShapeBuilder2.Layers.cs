@@ -134,7 +134,7 @@ namespace Charting
       AddSegment(settings, context, Strings.bEC(), Strings.beD(), Strings.bBF(), UpAxis, Origin, top, true, false, default(Quantity));
       // The hidden copy uses spacing instead of height, starts 0.02 higher and is offset by −0.01
       // along the first axis.
-      settings.Sectors.Add(MarkAsHidden(CreateShape(Strings.beh(), Strings.beI(), Strings.Bnl(), Strings.q(), new double[3]
+      settings.Sectors.Add(MarkAsVoid(CreateShape(Strings.beh(), Strings.beI(), Strings.Bnl(), Strings.q(), new double[3]
       {
         -0.01,
         0.0,
@@ -152,9 +152,9 @@ namespace Charting
 
     internal static bool ShouldSkip(SectorConfig sector)
     {
-      // The && binds tighter than ||. A hidden sector is skipped when its key equals bbk, or when
-      // both its key and its heading end in the given suffixes. Visible sectors are never skipped.
-      return !sector.IsVisible && (sector.Key == Strings.bbk() || sector.Key.EndsWith(Strings.bFl()) && sector.Heading.EndsWith(Strings.bFM()));
+      // The && binds tighter than ||. A solid sector is skipped when its key equals bbk, or when
+      // both its key and its heading end in the given suffixes. Void sectors are never skipped.
+      return !sector.IsVoid && (sector.Key == Strings.bbk() || sector.Key.EndsWith(Strings.bFl()) && sector.Heading.EndsWith(Strings.bFM()));
     }
 
     internal static bool IsUnnamedTarget(ComponentType component, EvaluationContext context)

@@ -206,7 +206,7 @@ namespace Charting
             AddSpline(chart, Strings.bai(), Strings.ads(), Strings.bai(), (Quantity)0.0, height, width, depth, 0.0, 0.0);
             // Inset by the wall on every side. It extends 0.01 past the top so the cut passes
             // fully through the top face.
-            AddSpline(chart, Strings.bhr(), Strings.CEf(), Strings.q(), (Quantity)wall, height + (Quantity)0.01, width - (Quantity)(2.0 * wall), depth - (Quantity)(2.0 * wall), 0.0, 0.0).IsVisible = true;
+            AddSpline(chart, Strings.bhr(), Strings.CEf(), Strings.q(), (Quantity)wall, height + (Quantity)0.01, width - (Quantity)(2.0 * wall), depth - (Quantity)(2.0 * wall), 0.0, 0.0).IsVoid = true;
             // Top lip one wall thick, 20 deeper than the body so it overhangs.
             AddSpline(chart, Strings.CEG(), Strings.CEg(), Strings.bai(), height - (Quantity)wall, height, width, depth + (Quantity)20.0, 0.0, 0.0);
             // Band one wall thick, starting six walls below the top.
@@ -257,7 +257,7 @@ namespace Charting
             chart.Sectors.Add(CreateShape(Strings.bNY(), Strings.CES(), Strings.Bnl(), Strings.bai(), new double[3] { 0.0, 0.0, 0.0 - pitDepth }, null, new (string, double)[] { (Strings.BUJ(), pitWidth), (Strings.BUj(), pitLength), (Strings.BNP(), pitDepth + 0.5) }));
             // The hidden cut starts 0.01 lower and reaches wall + 0.02 higher, so it passes
             // through both faces. It is 95% of size wide and shortened by a wall at each end.
-            chart.Sectors.Add(MarkAsHidden(CreateShape(Strings.CEs(), Strings.CET(), Strings.Bnl(), Strings.q(), new double[3] { 0.0, 0.0, 0.0 - pitDepth - 0.01 }, null, new (string, double)[] { (Strings.BUJ(), RoundToTenth(size * 0.95)), (Strings.BUj(), RoundToTenth(pitLength - 2.0 * wall)), (Strings.BNP(), pitDepth + wall + 0.02) })));
+            chart.Sectors.Add(MarkAsVoid(CreateShape(Strings.CEs(), Strings.CET(), Strings.Bnl(), Strings.q(), new double[3] { 0.0, 0.0, 0.0 - pitDepth - 0.01 }, null, new (string, double)[] { (Strings.BUJ(), RoundToTenth(size * 0.95)), (Strings.BUj(), RoundToTenth(pitLength - 2.0 * wall)), (Strings.BNP(), pitDepth + wall + 0.02) })));
             // The shaft starts 1 short of the pit depth and runs to shaftStart + shaftLength.
             AddPlaneItem(chart, Strings.bEt(), Strings.CEt(), Strings.bai(), ForwardVector * -1.0, Quantity.FromNumber(pitDepth - 1.0), shaftStart + shaftLength, shaftSize, null);
             AddPlaneItem(chart, Strings.CEU(), Strings.CEu(), Strings.bai(), ForwardVector * -1.0, shaftStart, shaftStart + ScaledOffset(context, 0.06, 3.0), shaftSize * (Quantity)1.1, null);
@@ -340,7 +340,7 @@ namespace Charting
             // Eight blades every 45°. Each spans ±4° about its angle, so blade 0 covers −4° to 4°.
             for (int blade = 0; blade < 8; blade++)
             {
-                SectorConfig bladeSector = MarkAsHidden(CreateShape(Strings.Cec() + (blade + 1).ToString(), Strings.CeD() + (blade + 1).ToString() + Strings.bJN(), Strings.BnM(), Strings.q(), new double[3]
+                SectorConfig bladeSector = MarkAsVoid(CreateShape(Strings.Cec() + (blade + 1).ToString(), Strings.CeD() + (blade + 1).ToString() + Strings.bJN(), Strings.BnM(), Strings.q(), new double[3]
                 {
                     0.0,
                     0.0,

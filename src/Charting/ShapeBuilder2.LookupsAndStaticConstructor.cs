@@ -337,7 +337,7 @@ internal static partial class ShapeBuilder2
 		{
 			Samples = points
 		}, new double[3], null, strokes.Bottom.Value, strokes.Top.Value);
-		sector.IsVisible = true;
+		sector.IsVoid = true;
 		ResultWriter.SetRangeValues(sector, strokes.Bottom, strokes.Top);
 		strokes.Settings.Sectors.Add(sector);
 	}

@@ -497,9 +497,9 @@ internal static partial class ShapeBuilder2
 
         internal bool IsKeyOrChild(SectorConfig sector)
         {
-            // Only hidden sectors match, either on Key exactly or on the bEK + lowercased legend
+            // Only solid sectors match, either on Key exactly or on the bEK + lowercased legend
             // title + S prefix. ToLowerInvariant keeps the prefix independent of culture.
-            if (!sector.IsVisible)
+            if (!sector.IsVoid)
             {
                 if (!(sector.Key == Key))
                 {

@@ -320,7 +320,7 @@ namespace Charting {
             AddPlaneItem(settings, Resources.Strings.bEa(), Resources.Strings.bEB(), Resources.Strings.bai(), secondAxis, 0, branchLength - span + 0.5, size, null);
             AddBodyParts(settings, context, Resources.Strings.bDb(), Resources.Strings.bNK(), firstAxis, branchLength, Resources.Strings.q(), false);
             AddBodyParts(settings, context, Resources.Strings.bEC(), Resources.Strings.bNL(), secondAxis, branchLength, Resources.Strings.q(), false);
-            settings.Sectors.Add(MarkAsHidden(CreateShape(Resources.Strings.bED(), Resources.Strings.bEd(), Resources.Strings.Tx(), Resources.Strings.q(), new double[3], null, new (string, double)[] { (Resources.Strings.BNo(), RoundToTenth(0.9 * outerSize.Value)) })));
+            settings.Sectors.Add(MarkAsVoid(CreateShape(Resources.Strings.bED(), Resources.Strings.bEd(), Resources.Strings.Tx(), Resources.Strings.q(), new double[3], null, new (string, double)[] { (Resources.Strings.BNo(), RoundToTenth(0.9 * outerSize.Value)) })));
             AddSimpleItem(settings, Resources.Strings.bEE(), Resources.Strings.bEe(), firstAxis, 0, branchLength - span + 0.6, outerSize * 0.9);
             AddSimpleItem(settings, Resources.Strings.bEF(), Resources.Strings.bEf(), secondAxis, 0, branchLength - span + 0.6, outerSize * 0.9);
             settings.Series.Add(CreateAnnotatedLine(Resources.Strings.baU(), Resources.Strings.q(), context, firstAxis, branchLength, false));

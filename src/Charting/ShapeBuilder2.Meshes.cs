@@ -58,7 +58,7 @@ namespace Charting
                 AddSimpleItem(mesh, Resources.Strings.bKP(), Resources.Strings.bKp(), UpAxis, start - (Quantity)0.01, Quantity.FromNumber(0.01), length * (Quantity)0.85);
                 // Hidden companion shape that uses 85% of the length and the full height variable.
                 // Its start offset is the same rounded bodyStart as the visible shape above.
-                mesh.Sectors.Add(MarkAsHidden(CreateShape(Resources.Strings.beh(), Resources.Strings.beI(), Resources.Strings.Bnl(), Resources.Strings.q(), new double[3], BaseRotation, new ValueTuple<string, double>[]
+                mesh.Sectors.Add(MarkAsVoid(CreateShape(Resources.Strings.beh(), Resources.Strings.beI(), Resources.Strings.Bnl(), Resources.Strings.q(), new double[3], BaseRotation, new ValueTuple<string, double>[]
                 {
                     new ValueTuple<string, double>(Resources.Strings.BUJ(), innerLength),
                     new ValueTuple<string, double>(Resources.Strings.BUj(), heightValue),
@@ -602,7 +602,7 @@ namespace Charting
                                 // from 1 in placement order.
                                 if (!(Math.Abs(x) + holeSize / 2.0 > limit) && !(Math.Abs(y) + holeSize / 2.0 > limit) && !(Math.Sqrt(x * x + y * y) > maxDistance))
                                 {
-                                    AddRange(strokes.Settings, Resources.Strings.bkP() + (++count).ToString(), Resources.Strings.bkp() + count.ToString() + Resources.Strings.bbg(), Resources.Strings.q(), strokes.Bottom, strokes.Top, Quantity.FromNumber(holeSize), x, y).IsVisible = true;
+                                    AddRange(strokes.Settings, Resources.Strings.bkP() + (++count).ToString(), Resources.Strings.bkp() + count.ToString() + Resources.Strings.bbg(), Resources.Strings.q(), strokes.Bottom, strokes.Top, Quantity.FromNumber(holeSize), x, y).IsVoid = true;
                                 }
                             }
                         }

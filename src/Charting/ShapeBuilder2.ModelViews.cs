@@ -519,11 +519,11 @@ internal static partial class ShapeBuilder2
         AddSegmentedPart(settings, name, label + Resources.Strings.bhG(), Resources.Strings.bai(), direction, shift, start, neck, Quantity.FromNumber(outer));
         // The core runs 1 below start and 0.01 past the neck so it overlaps the adjoining
         // segments.
-        AddSegmentedPart(settings, name + Resources.Strings.bdR(), label + Resources.Strings.bhg(), Resources.Strings.q(), direction, shift, start - 1.0, neck + 0.01, Quantity.FromNumber(core)).IsVisible = true;
+        AddSegmentedPart(settings, name + Resources.Strings.bdR(), label + Resources.Strings.bhg(), Resources.Strings.q(), direction, shift, start - 1.0, neck + 0.01, Quantity.FromNumber(core)).IsVoid = true;
         // The body starts 1 below the neck so it overlaps the outer segment.
         SectorConfig body = AddSegmentedPart(settings, name + Resources.Strings.bhH(), label + Resources.Strings.bhh(), Resources.Strings.bai(), direction, shift, neck - 1.0, top, Quantity.FromNumber(inner));
         TagShape(body, tag);
-        AddSegmentedPart(settings, name + Resources.Strings.bBd(), label + Resources.Strings.bBE(), Resources.Strings.q(), direction, shift, top - depth, top + 0.01, Quantity.FromNumber(size)).IsVisible = true;
+        AddSegmentedPart(settings, name + Resources.Strings.bBd(), label + Resources.Strings.bBE(), Resources.Strings.q(), direction, shift, top - depth, top + 0.01, Quantity.FromNumber(size)).IsVoid = true;
         // Only untagged parts get a cap. Tagged parts instead get an inner segment whose extras
         // entry is built from the tag.
         if (tag == null)

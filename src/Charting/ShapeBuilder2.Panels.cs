@@ -54,7 +54,7 @@ internal static partial class ShapeBuilder2
     
     // The hidden inner shape is capped at height - 2, so it stays inside the visible body even
     // when spacing exceeds the height.
-    settings.Sectors.Add(MarkAsHidden(CreateShape(Strings.bEh(), Strings.bEI(), Strings.BTT(), Strings.q(), new double[3]
+    settings.Sectors.Add(MarkAsVoid(CreateShape(Strings.bEh(), Strings.bEI(), Strings.BTT(), Strings.q(), new double[3]
     {
       center.X,
       center.Y,

@@ -230,7 +230,7 @@ namespace Charting
                bodyLength + (Quantity)1.0,
                outerWidth - (Quantity)(2.0 * wall),
                outerHeight - (Quantity)(2.0 * wall),
-               0d, 0d).IsVisible = true;
+               0d, 0d).IsVoid = true;
 
             int index = 0;
             foreach (double position in new[] { -0.35 * spacing, 0.35 * spacing })

@@ -43,10 +43,10 @@ namespace Charting
       for (int index = startIndex; index < settings.Sectors.Count; ++index)
       {
         SectorConfig sector = settings.Sectors[index];
-        // Only hidden sectors receive the label entry, and visible ones are left untouched. An
+        // Only solid sectors receive the label entry, and void ones are left untouched. An
         // existing entry under the same key is overwritten. If startIndex is at or past the end of
         // the list, nothing happens.
-        if (!sector.IsVisible)
+        if (!sector.IsVoid)
           sector.Extras[Resources.Strings.BVI()] = Resources.Strings.qY() + label + Resources.Strings.ss();
       }
     }
@@ -184,7 +184,7 @@ namespace Charting
       ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.bEa(), Resources.Strings.bEB(), Resources.Strings.bai(), turned, (Quantity) 0.0, offset + (Quantity) 0.5, layout.Height, (double[]) null);
       ShapeBuilder2.AddSegment(settings, context, Resources.Strings.bDb(), Resources.Strings.bEb(), Resources.Strings.baU(), straight, ShapeBuilder2.Origin, offset, false, false);
       ShapeBuilder2.AddSegment(settings, context, Resources.Strings.bEC(), Resources.Strings.bEc(), Resources.Strings.bBF(), turned, ShapeBuilder2.Origin, offset, false, false);
-      settings.Sectors.Add(ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.bED(), Resources.Strings.bEd(), Resources.Strings.Tx(), Resources.Strings.q(), new double[3], (double[]) null, new (string, double)[1]
+      settings.Sectors.Add(ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.bED(), Resources.Strings.bEd(), Resources.Strings.Tx(), Resources.Strings.q(), new double[3], (double[]) null, new (string, double)[1]
       {
         (Resources.Strings.BNo(), ShapeBuilder2.RoundToTenth(layout.Spacing.Value))
       })));
@@ -227,7 +227,7 @@ namespace Charting
         (Resources.Strings.BUM(), height),
         (Resources.Strings.Tw(), angle)
       }));
-      settings.Sectors.Add(ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.bEh(), Resources.Strings.bEI(), Resources.Strings.BTT(), Resources.Strings.q(), new double[3]
+      settings.Sectors.Add(ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.bEh(), Resources.Strings.bEI(), Resources.Strings.BTT(), Resources.Strings.q(), new double[3]
       {
         corner.X,
         corner.Y,
@@ -421,7 +421,7 @@ namespace Charting
         Heading = Resources.Strings.beE(),
         Theme = Resources.Strings.BnT(),
         Kind = Resources.Strings.q(),
-        IsVisible = true,
+        IsVoid = true,
         Minimums = new double[3]{ -0.01, 0.0, 0.0 },
         Maximums = ShapeBuilder2.BaseRotation,
         Remarks = Resources.Strings.agB(),
@@ -465,7 +465,7 @@ namespace Charting
         }));
         ShapeBuilder2.AddPlaneItem(settings, Resources.Strings.bar(), Resources.Strings.bec(), Resources.Strings.bai(), ShapeBuilder2.UpAxis, lower - (Quantity) 0.5, upper + (Quantity) 0.5, inner.Height, (double[]) null);
         ShapeBuilder2.AddSegment(settings, context, Resources.Strings.BYh(), Resources.Strings.beD(), Resources.Strings.bBF(), ShapeBuilder2.UpAxis, ShapeBuilder2.Origin, upper, true, false);
-        settings.Sectors.Add(ShapeBuilder2.MarkAsHidden(ShapeBuilder2.CreateShape(Resources.Strings.beh(), Resources.Strings.beI(), Resources.Strings.Bnl(), Resources.Strings.q(), new double[3]
+        settings.Sectors.Add(ShapeBuilder2.MarkAsVoid(ShapeBuilder2.CreateShape(Resources.Strings.beh(), Resources.Strings.beI(), Resources.Strings.Bnl(), Resources.Strings.q(), new double[3]
         {
           -0.01,
           0.0,

@@ -521,7 +521,7 @@ internal static partial class ShapeBuilder2
             double boltX = RoundToTenth(sideX < 0 ? slabLeft + 0.5 * frameBar : slabRight - 0.5 * frameBar);
             double boltY = RoundToTenth(sideY < 0 ? slabFront + 0.5 * frameBar : slabBack - 0.5 * frameBar);
             SectorConfig bolt = AddSegmentedPart(state.Map, Strings.FrameBoltId() + boltIndex.ToString(), Strings.FrameBoltLabel() + boltIndex.ToString() + Strings.FrameBoltSuffix(), Strings.NoneText(), ForwardVector, new Vector3(boltX, boltY, 0d), (Quantity)(-0.5), state.FloorLevel + (Quantity)0.5, ScaledOffset(state.Context, 0.1, 12d));
-            bolt.IsVisible = true;
+            bolt.IsVoid = true;
             bolt.Kind = Strings.NoneText();
         }
 

@@ -109,7 +109,7 @@ namespace Charting
             }
             // The shell starts 1 after start and runs 0.01 past end, so it covers the flange face.
             // It is forced visible whatever AddSegmentedPart set.
-            AddSegmentedPart(chart, id + Resources.Strings.bdR(), label + Resources.Strings.brp(), Resources.Strings.q(), direction, origin, start + (global::Geometry.Quantity)1d, end + (global::Geometry.Quantity)0.01, outerSize).IsVisible = true;
+            AddSegmentedPart(chart, id + Resources.Strings.bdR(), label + Resources.Strings.brp(), Resources.Strings.q(), direction, origin, start + (global::Geometry.Quantity)1d, end + (global::Geometry.Quantity)0.01, outerSize).IsVoid = true;
             // The marker sits at the far end of the body, origin plus direction scaled by end.
             series = CreateMarker(seriesName, seriesLabel, origin + direction * end.Value, direction, end);
             // Read back from state after the barb calls, so a change made there reaches the
@@ -216,7 +216,7 @@ namespace Charting
                 // Each bolt runs from 0.5 below the base to 0.5 above the block height, so it
                 // shows through both faces.
                 SectorConfig bolt = AddSegmentedPart(chart, Resources.Strings.bRz() + index.ToString(), Resources.Strings.brA() + index.ToString() + Resources.Strings.bez(), Resources.Strings.q(), ForwardVector, position, (global::Geometry.Quantity)(-0.5), height + (global::Geometry.Quantity)0.5, ScaledOffset(context, 0.1, 12d));
-                bolt.IsVisible = true;
+                bolt.IsVoid = true;
                 bolt.Kind = Resources.Strings.q();
             }
         }

@@ -366,10 +366,10 @@ namespace Charting
 
             if (prefix is not null)
             {
-                // Only visible sectors added by this call get the prefixed parameter.
+                // Only solid sectors added by this call get the prefixed parameter.
                 for (int i = partCountBegin; i < data.Sectors.Count; i++)
                 {
-                    if (!data.Sectors[i].IsVisible)
+                    if (!data.Sectors[i].IsVoid)
                     {
                         data.Sectors[i].Extras[Resources.Strings.BVI()] = Resources.Strings.qY() + prefix + Resources.Strings.ss();
                     }
@@ -414,7 +414,7 @@ namespace Charting
             // Full width is twice cshwd.
             data.Sectors.Add(CreateShape(Resources.Strings.rz(), Resources.Strings.bpN(), Resources.Strings.BTT(), Resources.Strings.bai(), new double[] { succ.X, succ.Y, succ.Z }, null, new (string, double)[] { (Resources.Strings.BUl(), 2 * cshwd), (Resources.Strings.BUM(), vals.StartAngle), (Resources.Strings.Tw(), angleDegree) }));
             // The hidden inner outline is kept at least 2 below StartAngle.
-            data.Sectors.Add(MarkAsHidden(CreateShape(Resources.Strings.bEh(), Resources.Strings.bpn(), Resources.Strings.BTT(), Resources.Strings.q(),
+            data.Sectors.Add(MarkAsVoid(CreateShape(Resources.Strings.bEh(), Resources.Strings.bpn(), Resources.Strings.BTT(), Resources.Strings.q(),
                 new double[] { succ.X, succ.Y, succ.Z }, null, new (string, double)[] { (Resources.Strings.BUl(), 2 * cshwd), (Resources.Strings.BUM(), Math.Min(vals.EndAngle, vals.StartAngle - 2)), (Resources.Strings.Tw(), angleDegree) })));
 
             // The two sides swap their normals. Each side's facing is the other side's normal,

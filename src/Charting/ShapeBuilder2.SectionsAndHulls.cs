@@ -354,7 +354,7 @@ namespace Charting
                 }));
 
             // With limit 50 and depth 40 the hidden depth is min(45, 38) = 38.
-            result.Sectors.Add(MarkAsHidden(CreateShape(Resources.Strings.bEh(), Resources.Strings.bEI(), Resources.Strings.BTT(), Resources.Strings.q(),
+            result.Sectors.Add(MarkAsVoid(CreateShape(Resources.Strings.bEh(), Resources.Strings.bEI(), Resources.Strings.BTT(), Resources.Strings.q(),
                 new double[] { corner.X, corner.Y, corner.Z }, null,
                 new (string, double)[]
                 {

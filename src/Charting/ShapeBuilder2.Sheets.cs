@@ -212,7 +212,7 @@ internal static partial class ShapeBuilder2
 			(Resources.Strings.BUM(), layout.InnerRadius),
 			(Resources.Strings.Tw(), angle)
 		}));
-		chart.Sectors.Add(MarkAsHidden(CreateShape(Resources.Strings.bEh(), Resources.Strings.bpn(), Resources.Strings.BTT(), Resources.Strings.q(), new double[3] { corner.X, corner.Y, corner.Z }, null, new(string, double)[3]
+		chart.Sectors.Add(MarkAsVoid(CreateShape(Resources.Strings.bEh(), Resources.Strings.bpn(), Resources.Strings.BTT(), Resources.Strings.q(), new double[3] { corner.X, corner.Y, corner.Z }, null, new(string, double)[3]
 		{
 			(Resources.Strings.BUl(), 2.0 * radius),
 			(Resources.Strings.BUM(), Math.Min(layout.OuterRadius, layout.InnerRadius - 2.0)),
@@ -488,7 +488,7 @@ internal static partial class ShapeBuilder2
 			SectorConfig sector = AddSegmentedPart(chart, name + Resources.Strings.S() + (i + 1), label + Resources.Strings.es() + (i + 1) + Resources.Strings.bez(), Resources.Strings.q(), axis, point, start, end, Quantity.FromNumber(size));
 			// Visibility and kind are set after creation, which overrides whatever
 			// AddSegmentedPart assigned.
-			sector.IsVisible = true;
+			sector.IsVoid = true;
 			sector.Kind = Resources.Strings.q();
 		}
 	}

@@ -469,7 +469,7 @@ namespace Charting
             AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bhH(), label + Resources.Strings.bdm(), Resources.Strings.bai(), direction, origin, end - ScaledOffset(state.Context, 0.25, 8), end, state.OuterSize * (Quantity)1.1);
             // This envelope extends 0.01 beyond both ends of the main segment. It is the only part
             // here explicitly made visible.
-            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bdR(), label + Resources.Strings.brp(), Resources.Strings.q(), direction, origin, start - (Quantity)0.01, end + (Quantity)0.01, BuildAmount(state.Context)).IsVisible = true;
+            AddSegmentedPart(state.Chart, qualifiedRoot + Resources.Strings.bdR(), label + Resources.Strings.brp(), Resources.Strings.q(), direction, origin, start - (Quantity)0.01, end + (Quantity)0.01, BuildAmount(state.Context)).IsVoid = true;
             var value = CreateMarker(name, caption, origin + direction * end.Value, direction, end);
             // Only this marker's caption gets the extra suffix. The paired-label marker above does
             // not.
@@ -575,7 +575,7 @@ namespace Charting
             // This companion shape starts 1 unit inside the visible one. Its depth of (outer -
             // inner) + 1.01 must match the range set below, from inner - 1 to outer + 0.01. Change
             // both together.
-            SectorConfig hidden = MarkAsHidden(CreateShape(name + Resources.Strings.bdR(), label + Resources.Strings.brp(), Resources.Strings.BnL(), Resources.Strings.q(), ToDoubleArray(center + direction * (inner.Value - 1.0)), ComputeAngle(direction), new (string, double)[]
+            SectorConfig hidden = MarkAsVoid(CreateShape(name + Resources.Strings.bdR(), label + Resources.Strings.brp(), Resources.Strings.BnL(), Resources.Strings.q(), ToDoubleArray(center + direction * (inner.Value - 1.0)), ComputeAngle(direction), new (string, double)[]
             {
                 (Resources.Strings.BNo(), height),
                 (Resources.Strings.BNP(), (outer - inner).Value + 1.01)

@@ -643,7 +643,7 @@ namespace Charting
         {
             // The figure always ends up visible with the default kind.
             SectorConfig k2 = AddSegmentedPart(settings, name, title, Resources.Strings.DefaultText(), axis, origin, start, end, size);
-            k2.IsVisible = true;
+            k2.IsVoid = true;
             k2.Kind = Resources.Strings.DefaultText();
             return k2;
         }

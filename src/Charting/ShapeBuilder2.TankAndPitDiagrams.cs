@@ -77,15 +77,15 @@ namespace Charting
             Quantity outerWidth = diameter * 1;
             // The two inner ranges overlap by about 1 around height. The upper one ends 0.05 into
             // the top band.
-            AddRange(settings, Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.q(), wall, height + 0.01, innerWidth, 0, 0).IsVisible = true;
-            AddRange(settings, Resources.Strings.bhs(), Resources.Strings.bhT(), Resources.Strings.q(), height - 1.01, topLevel - bandHeight + 0.05, innerWidth, 0, 0).IsVisible = true;
+            AddRange(settings, Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.q(), wall, height + 0.01, innerWidth, 0, 0).IsVoid = true;
+            AddRange(settings, Resources.Strings.bhs(), Resources.Strings.bhT(), Resources.Strings.q(), height - 1.01, topLevel - bandHeight + 0.05, innerWidth, 0, 0).IsVoid = true;
             if (variant > 0)
             {
-                AddRange(settings, Resources.Strings.bht(), Resources.Strings.bhU(), Resources.Strings.q(), topLevel - bandHeight, topLevel + 0.01, outerWidth + 1, 0, 0).IsVisible = true;
+                AddRange(settings, Resources.Strings.bht(), Resources.Strings.bhU(), Resources.Strings.q(), topLevel - bandHeight, topLevel + 0.01, outerWidth + 1, 0, 0).IsVoid = true;
             }
             else
             {
-                AddSpline(settings, Resources.Strings.bht(), Resources.Strings.bhu(), Resources.Strings.q(), topLevel - bandHeight, topLevel + 0.01, diameter * 0.98 + 1, diameter * 0.98 + 1, 0, 0).IsVisible = true;
+                AddSpline(settings, Resources.Strings.bht(), Resources.Strings.bhu(), Resources.Strings.q(), topLevel - bandHeight, topLevel + 0.01, diameter * 0.98 + 1, diameter * 0.98 + 1, 0, 0).IsVoid = true;
             }
             (variant > 0 ? AddRange(settings, Resources.Strings.aIM(), variant == 1 ? Resources.Strings.bhW() : Resources.Strings.bhv(), Resources.Strings.aIM(), topLevel - bandHeight, topLevel, outerWidth, 0, 0) : AddSpline(settings, Resources.Strings.aIM(), Resources.Strings.bhV(), Resources.Strings.aIM(), topLevel - bandHeight, topLevel, diameter * 0.98, diameter * 0.98, 0, 0)).Extras[Resources.Strings.BVI()] = Resources.Strings.bbD();
             AddWheelSpokes(settings, source, variant, topLevel, bandHeight);
@@ -312,7 +312,7 @@ namespace Charting
                             // outer face, so it crosses the whole wall.
                             Quantity inner = block.AltBase / 2 - wall - 1;
                             Quantity outer = block.AltBase / 2 + 1;
-                            SectorConfig spokeShape = MarkAsHidden(CreateShape(
+                            SectorConfig spokeShape = MarkAsVoid(CreateShape(
                                 Resources.Strings.bIp() + (ring + 1) + Resources.Strings.S() + (spoke + 1),
                                 Resources.Strings.bIQ() + (ring + 1) + Resources.Strings.F() + (spoke + 1) + Resources.Strings.bIq(),
                                 Resources.Strings.BnL(), Resources.Strings.q(),

@@ -302,15 +302,15 @@ internal static partial class ShapeBuilder2 {
 
   static void AddAngleMarker(ChartSettings settings, string sectorName, string sectorTitle, string seriesName, string seriesTitle, Vector3 direction, Quantity start, Quantity end, double elevation, double size, bool filled) {
     Vector3 offset = new Vector3(0.0, 0.0, elevation);
-    // The visible sector sits at direction * start, lifted by elevation, with length end - start.
+    // The solid sector sits at direction * start, lifted by elevation, with length end - start.
     // Direction (0,1,0), start 10, end 30 and elevation 5 give origin (0,10,5) and length 20.
     SectorConfig sector = CreateShape(sectorName, sectorTitle, Resources.Strings.BnL(), Resources.Strings.bai(), ToDoubleArray(direction * start.Value + offset), ComputeAngle(direction), [new(Resources.Strings.BNo(), ComputeAdjusted(size)),new(Resources.Strings.BNP(), (end - start).Value),]);
     ResultWriter.SetRangeValues(sector, start, end);
     settings.Sectors.Add(sector);
-    // The hidden twin starts one unit inward and runs 0.01 past the end. Its length is (end -
+    // The void twin starts one unit inward and runs 0.01 past the end. Its length is (end -
     // start) + 1.01 and its range is start - 1 to end + 0.01, so start 10 and end 30 give a range
-    // of 9 to 30.01. It takes the raw size, while the visible sector uses ComputeAdjusted(size).
-    SectorConfig hiddenSector = MarkAsHidden(CreateShape(sectorName + Resources.Strings.bdR(), sectorTitle + Resources.Strings.brp(), Resources.Strings.BnL(), Resources.Strings.q(), ToDoubleArray(direction * (start.Value - 1.0) + offset), ComputeAngle(direction), [new(Resources.Strings.BNo(), size),new(Resources.Strings.BNP(), (end - start).Value + 1.01),]));
+    // of 9 to 30.01. It takes the raw size, while the solid sector uses ComputeAdjusted(size).
+    SectorConfig hiddenSector = MarkAsVoid(CreateShape(sectorName + Resources.Strings.bdR(), sectorTitle + Resources.Strings.brp(), Resources.Strings.BnL(), Resources.Strings.q(), ToDoubleArray(direction * (start.Value - 1.0) + offset), ComputeAngle(direction), [new(Resources.Strings.BNo(), size),new(Resources.Strings.BNP(), (end - start).Value + 1.01),]));
     ResultWriter.SetRangeValues(hiddenSector, start - 1.0, end + 0.01);
     settings.Sectors.Add(hiddenSector);
     // The marker sits at the outer end of the range.
@@ -371,7 +371,7 @@ internal static partial class ShapeBuilder2 {
     // and ends 0.01 above top. Width 100, LowerWidth 10 and top 80 give an inner width of 80
     // spanning heights 10 to 80.01.
     Quantity innerWidth = width - band.LowerWidth * 2.0;
-    SectorConfig innerSector = MarkAsHidden(CreateShape(Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.BnL(), Resources.Strings.q(), new[] {
+    SectorConfig innerSector = MarkAsVoid(CreateShape(Resources.Strings.bhr(), Resources.Strings.bhS(), Resources.Strings.BnL(), Resources.Strings.q(), new[] {
         0.0,
         0.0,
         band.LowerWidth.Value,

@@ -116,7 +116,7 @@ namespace Geometry
         private static GenericForm NewForm(Document family, Panel2 panel)
         {
             SketchPlane plane = SketchPlane.Create(family, Plane.CreateByOriginAndBasis(Feet(panel.StartPoint), Direction(panel.Origin), Direction(panel.Target)));
-            bool solid = !panel.IsVisible;
+            bool solid = !panel.IsVoid;
             if (panel.Code == Strings.BnM())
                 return family.FamilyCreate.NewRevolution(solid, Loops(panel.Loops), plane, Line.CreateBound(Feet(panel.Offset), Feet(panel.Shift)), panel.Width, panel.Height);
             if (panel.Code == Strings.BnT())

@@ -29,7 +29,7 @@ namespace Geometry
             // Panels are grouped by label case-insensitively. Hidden, unlocked, labelled panels
             // are the only ones considered.
             foreach (IGrouping<string, Panel2> group in model.Panels
-                         .Where(panel => !panel.IsVisible && !panel.IsLocked && panel.Label != null)
+                         .Where(panel => !panel.IsVoid && !panel.IsLocked && panel.Label != null)
                          .GroupBy(panel => panel.Label, StringComparer.OrdinalIgnoreCase))
             {
                 List<Panel2> panels = group.ToList();
@@ -37,8 +37,8 @@ namespace Geometry
                 {
                     Name = group.Key,
                     Text = panels[0].Tag ?? group.Key,
-                    Min = new Vector3(panels.Min(p => p.Centroid.X), panels.Min(p => p.Centroid.Y), panels.Min(p => p.Centroid.Z)),
-                    Max = new Vector3(panels.Max(p => p.BaseNormal.X), panels.Max(p => p.BaseNormal.Y), panels.Max(p => p.BaseNormal.Z))
+                    Min = new Vector3(panels.Min(p => p.BoxMin.X), panels.Min(p => p.BoxMin.Y), panels.Min(p => p.BoxMin.Z)),
+                    Max = new Vector3(panels.Max(p => p.BoxMax.X), panels.Max(p => p.BoxMax.Y), panels.Max(p => p.BoxMax.Z))
                 });
             }
 
@@ -360,7 +360,7 @@ namespace Geometry
             List<string> messages = new List<string>();
             // Only these sectors can be moved. When keys repeat, the first sector wins.
             Dictionary<string, SectorConfig> sectors = settings.Sectors
-                .Where(s => s.IsOpen && !s.IsVisible && s.Style == null)
+                .Where(s => s.IsOpen && !s.IsVoid && s.Style == null)
                 .GroupBy(s => s.Key, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
             Dictionary<string, Vector3> offsets = new Dictionary<string, Vector3>(StringComparer.OrdinalIgnoreCase);

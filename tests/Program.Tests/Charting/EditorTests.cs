@@ -102,7 +102,7 @@ namespace Program.Tests.Charting
                 Model model = ShapeBuilder.BuildModelCore(definition);
                 List<DB.GenericForm> forms = content.Elements.OfType<DB.GenericForm>().ToList();
                 Assert.Equal(model.Panels.Count(p => !p.IsLocked), forms.Count);
-                Assert.Equal(model.Panels.Count(p => !p.IsLocked && p.IsVisible), forms.Count(f => !f.IsSolid));
+                Assert.Equal(model.Panels.Count(p => !p.IsLocked && p.IsVoid), forms.Count(f => !f.IsSolid));
                 Assert.Equal(definition.Series.Where(s => s.IsShown).Select(s => s.MinLimit.Value),
                     content.Elements.OfType<DB.ConnectorElement>().Select(c => Math.Round(c.get_Parameter(DB.BuiltInParameter.CONNECTOR_DIAMETER).AsDouble() * 304.8, 6)));
                 Assert.Equal(definition.Units.Select(u => u.Prefix), content.FamilyManager.Parameters.Cast<DB.FamilyParameter>().Select(p => p.Definition.Name));

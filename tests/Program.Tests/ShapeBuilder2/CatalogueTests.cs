@@ -35,8 +35,8 @@ namespace Program.Tests.ShapeBuilder2Tests
         public void ModelIsBuiltWithItsSolidsAndConnectors()
         {
             ChartSettings model = ShapeBuilder2.Evaluate(ShapeBuilder2.CreateEvaluation(Bend, 100));
-            Assert.Contains(model.Sectors, s => !s.IsVisible);
-            Assert.Contains(model.Sectors, s => s.IsVisible);
+            Assert.Contains(model.Sectors, s => !s.IsVoid);
+            Assert.Contains(model.Sectors, s => s.IsVoid);
             // Two ports whose directions are 157.5° apart: a 22.5° bend.
             Assert.Equal(2, model.Series.Count);
             Vector3 a = Vector3.FromArray(model.Series[0].DefaultValues), b = Vector3.FromArray(model.Series[1].DefaultValues);
