@@ -398,7 +398,7 @@ namespace Analysis
             {
                 // Connector origins are in Revit's internal feet, and 304.8 converts to
                 // millimetres. For example, 0.5 ft gives 152.4 mm.
-                return (origin, other, origin.Connector.Origin.DistanceTo(other.Connector.Origin) * 304.8);
+                return (origin, other, origin.Connector.Origin.DistanceTo(other.Connector.Origin) * MillimetersPerFoot);
             }
         }
 
@@ -416,7 +416,7 @@ namespace Analysis
                     {
                         // Item3 is a diameter in millimetres, and dividing by 304.8 gives the feet
                         // the parameter stores. For example, 50 mm becomes about 0.164 ft.
-                        item.Item1.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(item.Item3 / 304.8);
+                        item.Item1.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(item.Item3 / MillimetersPerFoot);
                         appliedCount++;
                     }
                     catch (Exception ex)

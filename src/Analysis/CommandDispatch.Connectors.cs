@@ -178,15 +178,15 @@ namespace Analysis
         {
             // Diameter is 2 × radius × 304.8, rounded to 0.1 mm. A radius of 0.25 ft gives 152.4
             // mm. Non-round connectors report 0, so two of them always pass the 0.6 mm size check.
-            try { return c.Shape == ConnectorProfileType.Round ? Math.Round(c.Radius * 2 * 304.8, 1) : 0.0; }
+            try { return c.Shape == ConnectorProfileType.Round ? Math.Round(c.Radius * 2 * MillimetersPerFoot, 1) : 0.0; }
             catch { return 0.0; }
         }
 
         static double GetPipeDiameterMm(Pipe p)
         {
             // pasar pies a mm
-            try { return Math.Round(p.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble() * 304.8, 1); }
-            catch { return Math.Round(p.Diameter * 304.8, 1); }
+            try { return Math.Round(p.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble() * MillimetersPerFoot, 1); }
+            catch { return Math.Round(p.Diameter * MillimetersPerFoot, 1); }
         }
 
         static string FormatNumber(double v, string f = "0.##") => v.ToString(f, InvariantCulture);
@@ -213,7 +213,7 @@ namespace Analysis
         /// Revit's internal length unit is the foot, and 304.8 mm is one foot. An origin X of 2.5
         /// ft becomes 762 mm. Clustering tolerances are therefore in millimetres.
         /// </summary>
-        static Helpers.SpatialPoint ToConnectorPoint(ConnectorInfo t, int i) => new Helpers.SpatialPoint { Id = t.Element.Id.Value, Index = i, X = t.Connector.Origin.X * 304.8, Y = t.Connector.Origin.Y * 304.8, Z = t.Connector.Origin.Z * 304.8 };
+        static Helpers.SpatialPoint ToConnectorPoint(ConnectorInfo t, int i) => new Helpers.SpatialPoint { Id = t.Element.Id.Value, Index = i, X = t.Connector.Origin.X * MillimetersPerFoot, Y = t.Connector.Origin.Y * MillimetersPerFoot, Z = t.Connector.Origin.Z * MillimetersPerFoot };
 
         static object RunConnectorReport(Document doc, Dictionary<string, object> p)
         {

@@ -125,7 +125,7 @@ namespace Analysis {
                 // Revit stores lengths in feet, and 304.8 is millimetres per foot, so this returns
                 // millimetres rounded to one decimal place, whatever the method name says. For
                 // example, 0.08333 ft (one inch) gives 25.4.
-                return global::System.Math.Round(size.NominalDiameter * 304.8, 1);
+                return global::System.Math.Round(size.NominalDiameter * MillimetersPerFoot, 1);
             }
 
             internal string DescribeBoolRow(global::System.ValueTuple<Autodesk.Revit.DB.Plumbing.Pipe, double, double> m)

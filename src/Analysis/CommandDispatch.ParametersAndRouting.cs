@@ -257,13 +257,13 @@ record.Id = pipe.Id.Value;
 record.Key = pipe.GetTypeId().Value + Resources.Strings.RT() + Math.Round(GetPipeDiameterMm(pipe)).ToString();
 // 304.8 converts the API's internal feet to millimetres, so 1 ft becomes 304.8; the diameter in
 // the key is also in millimetres.
-record.PointX = endPoint.X * 304.8;
-record.PointY = endPoint.Y * 304.8;
-record.PointZ = endPoint.Z * 304.8;
+record.PointX = endPoint.X * MillimetersPerFoot;
+record.PointY = endPoint.Y * MillimetersPerFoot;
+record.PointZ = endPoint.Z * MillimetersPerFoot;
 // The Dir fields hold the second endpoint in millimetres, not a direction vector.
-record.DirX = endPoint2.X * 304.8;
-record.DirY = endPoint2.Y * 304.8;
-record.DirZ = endPoint2.Z * 304.8;
+record.DirX = endPoint2.X * MillimetersPerFoot;
+record.DirY = endPoint2.Y * MillimetersPerFoot;
+record.DirZ = endPoint2.Z * MillimetersPerFoot;
 pipeRecords.Add(record);
 }
 }
@@ -281,9 +281,9 @@ continue;
 Helpers.LabeledPoint point = default(Helpers.LabeledPoint);
 point.Id = element.Id.Value;
 point.Label = familyInstance.GetTypeId().Value.ToString(CultureInfo.InvariantCulture);
-point.X = locationPoint.Point.X * 304.8;
-point.Y = locationPoint.Point.Y * 304.8;
-point.Z = locationPoint.Point.Z * 304.8;
+point.X = locationPoint.Point.X * MillimetersPerFoot;
+point.Y = locationPoint.Point.Y * MillimetersPerFoot;
+point.Z = locationPoint.Point.Z * MillimetersPerFoot;
 fittingPoints.Add(point);
 }
 List<List<long>> fittingGroups = Helpers.ClusterPoints(fittingPoints, tolerance);

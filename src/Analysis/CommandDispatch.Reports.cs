@@ -173,7 +173,7 @@ namespace Analysis
                 XYZ p0 = line.GetEndPoint(0), p1 = line.GetEndPoint(1);
                 double run = Math.Sqrt((p1.X - p0.X) * (p1.X - p0.X) + (p1.Y - p0.Y) * (p1.Y - p0.Y));
                 // Vertical and very short pipes have no meaningful slope.
-                if (run * 304.8 < 10.0)
+                if (run * MillimetersPerFoot < 10.0)
                     continue;
                 double diameter = GetPipeDiameterMm(pipe), slope = Helpers.PercentError(p1.Z - p0.Z, run), minimum = Helpers.ThresholdScore(diameter);
                 if (slope + 1e-9 < minimum)

@@ -260,7 +260,7 @@ private static object CheckPipeSlopes(
         // Runs under 10 mm are skipped so the slope percentage never divides by a near-zero
         // length, e.g. 0.03 ft = 9.144 mm is skipped.
         double hFt = Math.Sqrt((p1.X - p0.X) * (p1.X - p0.X) + (p1.Y - p0.Y) * (p1.Y - p0.Y));
-        if (hFt * 304.8 < 10.0)
+        if (hFt * MillimetersPerFoot < 10.0)
         {
             skipped.Add(Strings.sk() + id + Strings.CYz());
             continue;
@@ -296,7 +296,7 @@ private static object CheckPipeSlopes(
             : Line.CreateBound(pBajoNuevo, pAlto);
         // The last value is how far the low end moves, in mm; e.g. going from Z 0 to -0.1 ft
         // records -30.48.
-        adjuster.pipes.Add((pipe, nuevaCurva, actualPct, diameterMm, (nuevoZbajo - pBajo.Z) * 304.8));
+        adjuster.pipes.Add((pipe, nuevaCurva, actualPct, diameterMm, (nuevoZbajo - pBajo.Z) * MillimetersPerFoot));
     }
 
     if (adjuster.pipes.Count == 0)
