@@ -390,11 +390,10 @@ namespace Charting
         {
             ToleranceMatcher matcher = new ToleranceMatcher();
             matcher.Target = sheet;
-            Stackup stackup = LoadStackup(name);
-            if (stackup == null && File.Exists(GetStackupPath(name)))
-            {
-                stackup = ParseStackup(File.ReadAllText(GetStackupPath(name))) ?? throw new InvalidDataException();
-            }
+            // Unlike LoadStackup, a stored file that cannot be read or parsed stops the save, so
+            // its sheets are not overwritten by a new stackup.
+            string path = GetStackupPath(name);
+            Stackup stackup = File.Exists(path) ? ParseStackup(File.ReadAllText(path)) ?? throw new InvalidDataException() : null;
             // The code argument is used only when a new stackup is created; a stackup loaded from
             // file keeps its stored Code.
             if (stackup == null)
