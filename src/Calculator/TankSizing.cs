@@ -1141,6 +1141,7 @@ namespace Calculator
             double commercialVolume = width * length * height * 1000.0;
             double appliedDose = dose ?? (treatedEffluent ? 25.0 : 45.0);
             Dosagem dosage = BuildDosage(totalFlow / (double)unitCount, appliedDose, 0.65, 0.12, 200.0, 1.2, residual);
+            bool contactOk = contactMinutes >= 29.999999999;
             return new Unidade
             {
                 Tipo = Strings.aHY(),
@@ -1158,7 +1159,7 @@ namespace Calculator
                 Dosagem = dosage,
                 Verificacoes = new List<Check>
                 {
-                    CreateCheck(Strings.aJT(), contactMinutes >= 29.999999999, (contactMinutes >= 29.999999999) ? Strings.FN() : Strings.aaA(), string.Format(Invariant, Strings.aJY(), contactMinutes, unitVolume), Strings.aJy()),
+                    CreateCheck(Strings.aJT(), contactOk, contactOk ? Strings.FN() : Strings.aaA(), string.Format(Invariant, Strings.aJY(), contactMinutes, unitVolume), Strings.aJy()),
                     CreateCheck(Strings.aBh(), residual >= 0.499999999, Strings.FN(), Strings.aJZ(), Strings.aJz())
                 },
                 Premissas = new List<Assumption>
