@@ -282,9 +282,7 @@ internal static class QuoteMatcher
                     result.Tags.Add(Strings.Bmv() + line.Name + Strings.BmR() + string.Join(Strings.dr(), type.GetApplicable(target).Select(e => e.Template)) + Strings.dt());
                     continue;
                 }
-                // A stored override is used only when positive; otherwise the entry's formula is
-                // evaluated on the working copy.
-                var current = target.GetVariable(entry.Id) > 0 ? target.GetVariable(entry.Id) : entry.Evaluate(target);
+                var current = CurrentValue(entry, target);
                 // Absolute value wins, then factor, then increment. Nullable arithmetic falls
                 // through: with no MaxValue the product is null, so DefaultValue is added instead.
                 // If all three are null, the result is null and the line goes to the tags.
@@ -317,10 +315,19 @@ internal static class QuoteMatcher
         return result;
     }
 
+    /// <summary>
+    /// A stored override is used only when positive; otherwise the entry's formula is evaluated
+    /// on the context.
+    /// </summary>
+    static double CurrentValue(ColumnFormula entry, EvaluationContext context)
+    {
+        return context.GetVariable(entry.Id) > 0 ? context.GetVariable(entry.Id) : entry.Evaluate(context);
+    }
+
     /// <summary>Resumo do estado atual (elementos, chaves, opcoes e rotulos) enviado junto ao pedido.</summary>
     public static string FormatSummary(ComponentType type, EvaluationContext context)
     {
-        var entries = string.Join(Strings.Lz(), type.GetApplicable(context).Select(e => Strings.BYC() + e.Id + Strings.eg() + e.Template + Strings.jo() + (context.GetVariable(e.Id) > 0 ? context.GetVariable(e.Id) : e.Evaluate(context)).ToString(Strings.KP(), Invariant) + Strings.IG()));
+        var entries = string.Join(Strings.Lz(), type.GetApplicable(context).Select(e => Strings.BYC() + e.Id + Strings.eg() + e.Template + Strings.jo() + CurrentValue(e, context).ToString(Strings.KP(), Invariant) + Strings.IG()));
         var source = string.IsNullOrEmpty(context.Source) ? Strings.yx() : context.Source;
         return Strings.BmY() + type.Title + Strings.Bmy() + context.Value.ToString(Strings.KP(), Invariant) + Strings.BmZ() + entries + Strings.Lz()
             + (type.DefaultKeys.Length > 1 ? Strings.Bmz() + string.Join(Strings.dr(), type.DefaultKeys) + Strings.fc() + source + Strings.BNA() : Strings.q())
