@@ -394,11 +394,12 @@ namespace Calculator
         }
 
         /// <summary>
-        /// Shows the selected item's unit, price and weight, and resets capacity to the item's
-        /// limit clamped to 0–500. This runs on every catalogue or phase change, so any capacity
-        /// typed or loaded earlier is replaced. Does nothing when no item is selected.
+        /// Shows the selected item's unit, price and weight, and, unless resetCapacity is false,
+        /// resets capacity to the item's limit clamped to 0–500. A catalogue change resets it; a
+        /// phase change and the end of LoadSettings keep the capacity typed or loaded. Does
+        /// nothing when no item is selected.
         /// </summary>
-        private void RefreshCatalogDetails()
+        private void RefreshCatalogDetails(bool resetCapacity = true)
         {
             var entry = catalogCombo.SelectedItem as ItemEntry;
             Standards.CatalogItem item = entry != null ? entry.Item : null;
@@ -407,7 +408,7 @@ namespace Calculator
             ((Label)unitLabel).Text = DescribeUnit(item.Unit);
             priceLabel.Text = Strings.aHd() + item.Price.ToString(Strings.Kq(), FormatCulture) + Strings.aHE() + item.Unit + Strings.aHe();
             weightLabel.Text = Strings.aHF() + item.Weight.ToString(Strings.Kq(), FormatCulture);
-            capacityInput.Value = (decimal)Math.Max(0, Math.Min(500, item.Limit));
+            if (resetCapacity) capacityInput.Value = (decimal)Math.Max(0, Math.Min(500, item.Limit));
 
             // Worked example: phase 20 and capacity 25 give a loading of 20 × 25 / 1000 = 0.5.
             // With a price of 700, demand is 14000, which exceeds 12000 and turns the banner red.
@@ -545,7 +546,7 @@ namespace Calculator
                 entriesCountLabel.Text = profileEntries.Count.ToString() + Strings.aHD();
             }
 
-            RefreshCatalogDetails();
+            RefreshCatalogDetails(false);
             UpdateOptionState();
         }
 
@@ -849,6 +850,6 @@ namespace Calculator
 
         private void OnAcceptClick(object s, EventArgs args) => Accept();   // acepta el resultado y cierra (ESC=cancelar, Enter=aceptar)
 
-        private void OnPhaseChanged(object s, EventArgs args) => RefreshCatalogDetails();
+        private void OnPhaseChanged(object s, EventArgs args) => RefreshCatalogDetails(false);
     }
 }

@@ -72,6 +72,14 @@ namespace Program.Tests.CalculatorTests
                 Assert.Equal(DialogResult.OK, form.ShowDialog());
                 input = form.CurrentSettings();
             }
+            // Edit opens the form again on the last input, which keeps its capacity.
+            input.Capacity = 7;
+            Host.WhenShown<ProjectEditorForm>(form => ((Button)form.AcceptButton).PerformClick());
+            using (var form = new ProjectEditorForm(input))
+            {
+                form.ShowDialog();
+                Assert.Equal(7, form.CurrentSettings().Capacity);
+            }
             // TankSizing.Design refuses before it reads its input; past that check it sizes each line from the
             // catalogue item the form chose.
             Standards.CatalogItem item = Standards.CatalogItems.Single(i => i.Code == input.Name);
