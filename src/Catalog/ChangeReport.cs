@@ -248,7 +248,7 @@ public static class ChangeReport
         }
         else if(field == Strings.BeK())
         {
-         return source == null ? (item.Classification ?? Strings.q()).Length > 0 : item.Classification != source.Classification;
+         return source == null ? (item.Classification ?? Strings.q()).Length > 0 : item.Classification != (source.Classification ?? Strings.q());
         }
 
         // Field names not listed above report no change.
@@ -321,7 +321,7 @@ public static class ChangeReport
             item.IsAdded()
                 ? (item.IsCreated ? Strings.BDj() : Strings.BeO())
                 : (item.IsLocked ? Strings.Beo() : (
-                        item.Classification != item.Source.Classification
+                        item.Classification != (item.Source.Classification ?? Strings.q())
                             ? Strings.BeP()
                             : (
                                 DescribeChanges(item).Count > 0

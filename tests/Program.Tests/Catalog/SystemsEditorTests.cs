@@ -25,6 +25,10 @@ namespace Program.Tests.CatalogTests
             Assert.Equal(2 + TextHelpers.StandardCatalog.Count, rows.Count);
             Assert.Same(TextHelpers.StandardCatalog[0], rows[2].Target);
             Assert.All(rows, r => Assert.Equal(Strings.BeO(), ChangeReport.GetStatus(r)));
+            // A system read without a classification is unchanged too.
+            var unclassified = System(3, "Gas", "GS");
+            unclassified.Classification = null;
+            Assert.Equal(Strings.BeO(), ChangeReport.GetStatus(ChangeReport.BuildChanges(new[] { unclassified })[0]));
 
             lodo.Name = "Pluvio";
             pluvio.Name = "Fluido";
