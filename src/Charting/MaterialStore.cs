@@ -50,11 +50,18 @@ namespace Charting
         }
 
         /// <summary>
-        /// A missing, unreadable or malformed file gives an empty list, never an exception. Parse
-        /// errors are discarded here.
+        /// A missing, unreadable or malformed file gives an empty list, never an exception. Read and
+        /// parse errors are discarded here.
         /// </summary>
-        public static List<Record2> LoadAll()
+        public static List<Record2> LoadAll() => LoadAll(out _);
+
+        /// <summary>
+        /// As LoadAll, with the read or parse error of an existing file in error, so that the
+        /// write methods return it instead of overwriting the file with an empty list.
+        /// </summary>
+        private static List<Record2> LoadAll(out string error)
         {
+            error = Resources.Strings.q();
             try
             {
                 if (!File.Exists(StorageFilePath))
@@ -62,10 +69,11 @@ namespace Charting
                     return new List<Record2>();
                 }
 
-                return Parse(File.ReadAllText(StorageFilePath, Encoding.UTF8), out _);
+                return Parse(File.ReadAllText(StorageFilePath, Encoding.UTF8), out error);
             }
-            catch
+            catch (Exception ex)
             {
+                error = Resources.Strings.CKG() + ex.Message;
                 return new List<Record2>();
             }
         }
@@ -140,7 +148,12 @@ namespace Charting
 
             item.DisplayText = item.DisplayText.Trim();
             item.Code = item.Code.ToUpperInvariant();
-            List<Record2> items = LoadAll();
+            List<Record2> items = LoadAll(out error);
+            if (error.Length > 0)
+            {
+                return error;
+            }
+
             var existing = originalName == null
                 ? null
                 : items.FirstOrDefault(other => string.Equals(other.DisplayText, originalName, StringComparison.OrdinalIgnoreCase));
@@ -187,7 +200,12 @@ namespace Charting
         /// </summary>
         public static string Remove(string name)
         {
-            List<Record2> items = LoadAll();
+            List<Record2> items = LoadAll(out string error);
+            if (error.Length > 0)
+            {
+                return error;
+            }
+
             if (items.RemoveAll(item => string.Equals(item.DisplayText, (name ?? Resources.Strings.q()).Trim(), StringComparison.OrdinalIgnoreCase)) == 0)
             {
                 return Resources.Strings.CKc() + name + Resources.Strings.CKF();
@@ -228,7 +246,12 @@ namespace Charting
             {
                 return Resources.Strings.CKG() + ex.Message;
             }
-            items = LoadAll();
+            items = LoadAll(out string loadError);
+            if (loadError.Length > 0)
+            {
+                return loadError;
+            }
+
             // Items are added to the list as they are accepted, so a later duplicate within the
             // same file is counted as skipped.
             foreach (Record2 item in imported)

@@ -122,10 +122,16 @@ namespace Program.Tests.Charting
             {
                 Assert.Empty(MaterialStore.LoadAll());
                 Assert.Equal(S.CKc() + "tubo" + S.CKF(), MaterialStore.Remove("tubo"));
+                // A stored file that cannot be parsed is kept: the save is refused.
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(MaterialStore.StorageFilePath, "[{");
+                Assert.NotEqual(S.q(), MaterialStore.Save(new Record2 { DisplayText = "tubo", Code = "#12345a" }));
+                Assert.Equal("[{", File.ReadAllText(MaterialStore.StorageFilePath));
             }
             finally
             {
                 MaterialStore.StorageFolder = saved;
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
             }
         }
     }
