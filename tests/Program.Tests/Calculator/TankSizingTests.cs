@@ -72,9 +72,13 @@ namespace Program.Tests.CalculatorTests
                 Assert.Equal(DialogResult.OK, form.ShowDialog());
                 input = form.CurrentSettings();
             }
-            // Edit opens the form again on the last input, which keeps its capacity.
+            // Edit opens the form again on the last input, which keeps its capacity, also through a phase change.
             input.Capacity = 7;
-            Host.WhenShown<ProjectEditorForm>(form => ((Button)form.AcceptButton).PerformClick());
+            Host.WhenShown<ProjectEditorForm>(form =>
+            {
+                ((NumericUpDown)PastLicence.Get(form, "phaseInput")).Value = 50;
+                ((Button)form.AcceptButton).PerformClick();
+            });
             using (var form = new ProjectEditorForm(input))
             {
                 form.ShowDialog();
